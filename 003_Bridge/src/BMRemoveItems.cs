@@ -1,0 +1,251 @@
+using Expert_Server_Configuration.Project.ServerProperties;
+using PlugIn;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using UaBase;
+
+namespace Bridge
+{
+    /// <summary>
+    /// Method node that unsubscribes the items whose ids arrive as an XML string list. It exposes
+    /// one input argument, ItemIDs, and two outputs, Success and Message.
+    /// </summary>
+    public class BMRemoveItems : IDeviceItem, IDeviceMethod
+    {
+        public Resources.DataTransferEngine Server { get; private set; }
+        public BridgeDevice Device { get; private set; }
+        public bool Enabled { get; set; }
+        public ChildType Type { get => ChildType.Method; set { } }
+        public string ItemID { get; set; }
+        public string ServerID { get; set; }
+        public string Name { get; set; }
+
+        /// <summary>
+        /// These are the items resolved during the last Call, kept after the call returns.
+        /// </summary>
+        public List<Resources.EVirtualItem> VirtualItems { get; private set; } = new List<Resources.EVirtualItem>();
+
+
+        public ItemProperties Properties { get; set; } = new ItemProperties();
+
+        public int Refs { get; set; } = 0;
+        public uint TypeDefinition { get; set; } = 0;
+        public Dictionary<string, IDeviceChild> Children { get; set; } = new Dictionary<string, IDeviceChild>();
+
+        public BMRemoveItems(string name, string methodID, Resources.DataTransferEngine theserver, BridgeDevice bridgedevice, ItemProperties initialproperties)
+        {
+            Name = name;
+            ItemID = methodID;
+            Server = theserver;
+            Device = bridgedevice;
+            Properties = new ItemProperties();
+            Properties.DataType = initialproperties.DataType;
+            Properties.Value = initialproperties.Value;
+            Properties.StatusCode = initialproperties.StatusCode;
+            Properties.Writeable = initialproperties.Writeable;
+            Properties.Description = initialproperties.Description;
+            CreateInputArguments();
+            CreateOutputArguments();
+        }
+
+        void CreateInputArguments()
+        {
+            ItemProperties iprops = new ItemProperties();
+            iprops.DataType = typeof(string);
+            iprops.Value = "";
+            iprops.StatusCode = 0;
+            iprops.Writeable = true;
+            iprops.Description = "The item IDs to delete";
+
+            // The child key is the method id plus ".ItemIDs". Two methods with the same ItemID
+            // would collide in the shared key space.
+            BridgeAttribute inputArgumentItemsToRemove = new BridgeAttribute("ItemIDs", ItemID + ".ItemIDs", BridgeAttribute.AttributeItems.InputArgument, iprops, null);
+            Children.Add(inputArgumentItemsToRemove.ItemID, inputArgumentItemsToRemove);
+        }
+
+        void CreateOutputArguments()
+        {
+            ItemProperties successProp = new ItemProperties();
+            successProp.DataType = typeof(bool);
+            successProp.Value = false;
+            successProp.StatusCode = 0;
+            successProp.Writeable = false;
+            successProp.Description = "True if the RemoveItem succeeded";
+
+            BridgeAttribute successArgumentItemsToRemove = new BridgeAttribute("Success", ItemID + ".Success", BridgeAttribute.AttributeItems.OutputArgument, successProp, null);
+            Children.Add(successArgumentItemsToRemove.ItemID, successArgumentItemsToRemove);
+
+            //add the message
+            ItemProperties messageProp = new ItemProperties();
+            messageProp.DataType = typeof(string);
+            messageProp.Value = "No message specified";
+            messageProp.StatusCode = 0;
+            messageProp.Writeable = false;
+            messageProp.Description = "The message accompanied by the call if any exists";
+
+            BridgeAttribute messageArgumentItemsToRemove = new BridgeAttribute("Message", ItemID + ".Message", BridgeAttribute.AttributeItems.OutputArgument, messageProp, null);
+            Children.Add(messageArgumentItemsToRemove.ItemID, messageArgumentItemsToRemove);
+        }
+
+
+        public List<IDeviceChild> Browse()
+        {
+            return Children.Values.ToList();
+        }
+
+        public List<IDeviceItem> GetInputArguments()
+        {
+            // Every child must be a BridgeAttribute. Any other child type makes the `as` cast
+            // yield null and the lambda throw.
+            return Children.Values.Where(c => (c as BridgeAttribute).AttributeType == BridgeAttribute.AttributeItems.InputArgument).Cast<IDeviceItem>().ToList();
+        }
+
+        public List<IDeviceItem> GetOutputArguments()
+        {
+            return Children.Values.Where(c => (c as BridgeAttribute).AttributeType == BridgeAttribute.AttributeItems.OutputArgument).Cast<IDeviceItem>().ToList();
+        }
+
+        public int DecreaseRef()
+        {
+            // The count never drops below zero, so extra releases are ignored.
+            if (Refs > 0) Refs--;
+            return Refs;
+        }
+
+        public int IncreaseRef()
+        {
+            Refs++;
+            return Refs;
+        }
+
+        public void SetValue(object value)
+        {
+            if (value is Resources.ItemProperties)
+            {
+                //update the attributes of the parent folders
+                Resources.ItemProperties props = value as Resources.ItemProperties;
+                Properties.Value = props.Value;
+                // Resources.ItemProperties carries a status object, and only its numeric Code is
+                // stored here.
+                Properties.StatusCode = props.StatusCode.Code;
+                Properties.SourceTimestamp = props.SourceTimestamp;
+                Properties.ResultID = props.ResultID;
+                Properties.PendingPropertyUpdate = true;
+
+                //SetAttributes
+                SetAttributeValues(props);
+            }
+            else if (value is ItemProperties)
+            {
+                ItemProperties props = value as ItemProperties;
+                Properties.Value = props.Value;
+                Properties.StatusCode = props.StatusCode;
+                Properties.SourceTimestamp = props.SourceTimestamp;
+                Properties.ResultID = props.ResultID;
+                Properties.PendingPropertyUpdate = true;
+            }
+            else
+            {
+                Properties.Value = value;
+                Properties.StatusCode = 0;
+                // A raw value carries no status or timestamp of its own, so it is marked good and
+                // stamped with the current UTC time.
+                Properties.SourceTimestamp = DateTime.UtcNow;
+            }
+        }
+
+
+        void SetAttributeValues(Resources.ItemProperties props)
+        {
+            foreach (IDeviceChild attribute in Children.Values)
+            {
+                CheckForUpdate(attribute, props);
+            }
+        }
+        void CheckForUpdate(IDeviceChild attribute, Resources.ItemProperties props)
+        {
+            SetValue(attribute, props);
+
+            foreach (IDeviceChild child in attribute.Children.Values)
+            {
+                CheckForUpdate(child, props);
+            }
+        }
+        void SetValue(IDeviceChild attribute, Resources.ItemProperties props)
+        {
+        }
+
+        public List<object> Call(List<object> inputarguments)
+        {
+            // Exactly one input argument is accepted. Any other count, including zero, throws
+            // before VirtualItems is touched, so the previous call's list survives a rejected
+            // call.
+            if (!(inputarguments.Count == 1)) throw new ArgumentNullException("Input arguments are not specified");
+            // VirtualItems holds only the items named by the current call. It is cleared first so
+            // that ids from an earlier call are never unsubscribed twice.
+            VirtualItems.Clear();
+            object vitemlist = inputarguments[0];
+            // The input must be XML that XmlSerializer reads as List<string>, i.e. an
+            // ArrayOfString root with string children. A non-string argument becomes null here and
+            // makes the parse throw.
+            List<string> itemstoremove = DeSerializeFromXml(vitemlist as string);
+            foreach (string s in itemstoremove)
+            {
+                // Each id must be a key of Server.FlatItems. An unknown id throws
+                // KeyNotFoundException and nothing is unsubscribed, since the unsubscribe happens
+                // only after the whole list resolves.
+                VirtualItems.Add(Server.FlatItems[s]);
+            }
+
+            var outputargs = GetOutputArguments();
+            (Server as Resources.EServer).UnSubscribeToItems(VirtualItems.Cast<Resources.EItem>().ToList(), true);
+            // Index 0 is the Success output because CreateOutputArguments adds Success before
+            // Message. Changing that order changes which output gets the flag.
+            outputargs[0].SetValue(true);//success
+            List<object> returnables = new List<object>();
+            foreach (IDeviceItem s in outputargs)
+            {
+                // Outputs are returned in dictionary order, Success then Message. Message keeps
+                // its default text because nothing in the call sets it.
+                returnables.Add(s.Properties.Value);
+            }
+            return returnables;
+        }
+
+        private List<string> DeSerializeFromXml(string xmllistofitems)
+        {
+            var xsz = new XmlSerializer(typeof(List<string>));
+            XDocument xmldoc = XDocument.Parse(xmllistofitems);
+            List<string> itemlist = null;
+            using (var reader = xmldoc.CreateReader())
+            {
+                var obj = xsz.Deserialize(reader);
+                itemlist = obj as List<string>;
+            }
+            return itemlist;
+        }
+
+        List<Resources.Resource> ParsexmlResources(string xmlitem)
+        {
+            var xml = XDocument.Parse(xmlitem);
+            Resources.InterProcess.xmlComputer xcomputer = Resources.InterProcess.ResourceTransformations.GetXmlComputer(xml.Root.Elements("Computer").FirstOrDefault());
+            if (xcomputer.IsNull) throw new FormatException("The supplied xml was not in the proper format");
+            foreach (XElement xs in xml.Descendants("Server").ToList())
+            {
+                //create the new xml server
+                Resources.InterProcess.xmlServer xser = Resources.InterProcess.ResourceTransformations.GetXmlServer(xs);
+                xcomputer.Servers.Add(xser);
+            }
+            Resources.ENetwork network = new Resources.ENetwork(null, "Entire Network");
+            List<Resources.Resource> al = Resources.InterProcess.ResourceTransformations.GetResourcesFromCacheResources(new List<Resources.InterProcess.xmlComputer>() { xcomputer }, ((Resources.EServer)Server).Computer, network);
+            return al;
+        }
+
+        public void AddValueToQueue(object value)
+        {
+        }
+    }
+}

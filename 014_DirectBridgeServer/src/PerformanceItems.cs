@@ -1,0 +1,23 @@
+using Opc.Ua;
+using PlugIn;
+using Opc.Ua.REAL;
+using System.Windows.Forms;
+
+namespace DirectBridgeServer
+{
+    /// <summary>
+    /// Performance statistics of running process
+    /// </summary>
+    public enum PerformanceItems
+    {
+        /// <summary>
+        /// Get average CPU usage
+        /// </summary>
+        CPUUsage,
+        /// <summary>
+        /// Current memory allocated
+        /// </summary>
+        MemoryMBytes,
+        Unknown
+    }
+}

@@ -1,0 +1,10 @@
+namespace Resources
+{
+    public enum VirtualItemErrorCode
+    {
+        /// <summary>
+        /// This is the only value, so it equals 0.
+        /// </summary>
+        CalculationFailed
+    }
+}
