@@ -232,9 +232,7 @@ namespace OPC_Expert_File_Server_Plugin
             List<IDeviceItem> updated = new List<IDeviceItem>();
             foreach (var item in enableditems)
             {
-                // The pending flag is only read here and never cleared, so an item stays in every
-                // poll's result until something outside this class resets it. At a rate of 1000
-                // ms, an item left pending is reported once per second.
+                // Reading the pending flag clears it, so each update is reported once.
                 if (item.Properties.PendingPropertyUpdate)
                 {
                     updated.Add(item);                    

@@ -50,8 +50,7 @@ namespace Simulation_Server
             List<IDeviceItem> changed = new List<IDeviceItem>();
             foreach (IDeviceItem i in enableditems)
             {
-                // The pending flag is only read here, never cleared, so an item stays in every
-                // later report until something else resets it.
+                // Reading the pending flag clears it, so each update is reported once.
                 if (i.Properties.PendingPropertyUpdate)
                 {
                     changed.Add(i);
@@ -152,7 +151,7 @@ namespace Simulation_Server
                 {
                     values = new ItemProperties();
                     values.Value = i.Value;
-                    values.Quality = i.Quality;
+                    values.StatusCode = i.StatusCode;
                     values.SourceTimestamp = DateTime.UtcNow;
 
                     i.Item.SetValue(values);

@@ -14,6 +14,8 @@ namespace Simulation_Server
         public ChildType Type { get { return ChildType.Branch; } set { } }
         public string ItemID { get; set; }
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
         public Dictionary<string, IDeviceChild> Children { get; set; } = new Dictionary<string, IDeviceChild>();
 
         public List<IDeviceChild> Browse()

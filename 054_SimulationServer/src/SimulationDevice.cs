@@ -30,6 +30,7 @@ namespace Simulation_Server
         public Guid UniqueID { get { return new Guid("FF424ECF-0A6C-4D77-9492-B0468400497A"); } set { } }
         public bool Connected { get; set; } = false;
         public string Name { get; set; } = "Simulation Device";
+        public string NodeID { get; set; }
         private Dictionary<string, IDeviceChild> Children = new Dictionary<string, IDeviceChild>();
         public Dictionary<string, string> ConfigurationSettings { get; set; } = new Dictionary<string, string>();
         public List<IMethods> BaseMethods { get; private set; } = new List<IMethods>();
@@ -66,6 +67,11 @@ namespace Simulation_Server
             return (from c in Children.Values select c).ToList<IDeviceChild>();
         }
 
+        public List<IDeviceChild> Browse(IDeviceChild nodetobrowse)
+        {
+            return nodetobrowse.Browse();
+        }
+
         public bool CheckUpdateRate(ref int rate)
         {
             throw new NotImplementedException();
@@ -86,7 +92,7 @@ namespace Simulation_Server
         private Dictionary<string, IDeviceChild> m_simulationhierarchy = new Dictionary<string, IDeviceChild>();
         private Dictionary<string, List<IDeviceChild>> m_ItemPathLookup = new Dictionary<string, List<IDeviceChild>>();
 
-        public ChildReference GetChildByID(string Identifier, bool isitem)
+        public ChildReference GetChildByID(string Identifier, ChildType nodetype)
         {
             ChildReference reference = new ChildReference();
 
@@ -197,9 +203,18 @@ namespace Simulation_Server
             return true;
         }
 
-        public List<IDeviceItem> ReadItems(List<IDeviceItem> items)
+        public List<ItemContainer> ReadItems(List<IDeviceItem> items)
+        {
+            return items.Select(i => new ItemContainer(i, i.Properties.StatusCode)).ToList();
+        }
+
+        public List<IDeviceItem> GetItemProperties(List<IDeviceItem> items)
         {
             return items;
+        }
+
+        public void AllSessionsClosed()
+        {
         }
 
         public void RemoveChildByID(string itemid)
@@ -240,9 +255,9 @@ namespace Simulation_Server
             return true;
         }
 
-        public List<IDeviceItem> WriteItems(List<ItemContainer> itemcontainers)
+        public List<ItemContainer> WriteItems(List<ItemContainer> itemcontainers)
         {
-            List<IDeviceItem> returnlist = new List<IDeviceItem>();
+            List<ItemContainer> returnlist = new List<ItemContainer>();
             foreach (ItemContainer container in itemcontainers)
             {
                 if (container.Item.Properties.Writeable)
@@ -253,7 +268,7 @@ namespace Simulation_Server
                     {
                         ItemProperties values = new ItemProperties();
                         values.Value = container.Value;
-                        values.Quality = container.Quality;
+                        values.StatusCode = container.StatusCode;
                         values.SourceTimestamp = DateTime.UtcNow;
 
                         container.Item.SetValue(values);
@@ -270,9 +285,10 @@ namespace Simulation_Server
                     container.Item.Properties.ResultID = ResultReadOnly;
                 }
 
-                // Every item is returned whether written or refused; callers check ResultID to
-                // tell which.
-                returnlist.Add(container.Item);
+                // Every container is returned whether written or refused; its StatusCode carries
+                // the item's ResultID.
+                container.StatusCode = (uint)container.Item.Properties.ResultID;
+                returnlist.Add(container);
             }
             return returnlist;
 

@@ -23,6 +23,8 @@ namespace Simulation_Server
         public ItemProperties Properties { get; set; } = new ItemProperties();
         public string ItemID { get; set; }
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
         public int Refs { get; set; } = 0;
         public ChildType Type { get { return ChildType.Item; }  set { } }
         public bool Enabled { get; set; } = false;
@@ -47,13 +49,13 @@ namespace Simulation_Server
 
         public void SetValue(object value)
         {
-            // Only an ItemProperties argument updates value, quality and timestamp and clears
+            // Only an ItemProperties argument updates value, status code and timestamp and clears
             // ResultID; any other argument just marks the item pending.
             if(value is ItemProperties)
             {
                 ItemProperties values = value as ItemProperties;
                 Properties.Value = values.Value;
-                Properties.Quality = values.Quality;
+                Properties.StatusCode = values.StatusCode;
                 Properties.SourceTimestamp = values.SourceTimestamp;
                 Properties.ResultID = 0;
 
@@ -83,8 +85,8 @@ namespace Simulation_Server
             if(!String.IsNullOrEmpty(reader.GetAttribute("Value")))
             Properties.Value = Convert.ChangeType(reader.GetAttribute("Value"), Properties.DataType);
             Properties.Description = reader.GetAttribute("Description");
-            // Every item loaded from file starts with quality 192.
-            Properties.Quality = 192;
+            // Every item loaded from file starts with status Good.
+            Properties.StatusCode = 0;
             if(!string.IsNullOrEmpty(reader.GetAttribute("UpdateRate")))
             Properties.UpdateRate = int.Parse(reader.GetAttribute("UpdateRate"));
         }
