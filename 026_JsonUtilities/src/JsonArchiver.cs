@@ -36,6 +36,7 @@ namespace JsonUtilities
         public JsonArchiver(string file_name)
         {
             ArchiveFilePath = file_name;
+            InitializeArchiveFile(file_name);
         }
 
         #region Private Methods
@@ -587,6 +588,13 @@ namespace JsonUtilities
                                 last_index += (line_length + _new_line_count);
                                 return last_index;
                             }
+                            // A record reached by the jumps that does not match: restart from its own length line,
+                            // so the next jumps land on the record just above it and none is skipped.
+                            if (line_length > 0)
+                            {
+                                last_index += (line_length + _new_line_count);
+                                continue;
+                            }
                         }
                         // If nothing matched, steps back one length-line width and tries again.
                         // The loop ends once the index goes below zero.
@@ -648,6 +656,13 @@ namespace JsonUtilities
                             {
                                 last_index += (line_length + _new_line_count);
                                 return ParseCSVLine(split, last_index);
+                            }
+                            // A record reached by the jumps that does not match: restart from its own length line,
+                            // so the next jumps land on the record just above it and none is skipped.
+                            if (line_length > 0)
+                            {
+                                last_index += (line_length + _new_line_count);
+                                continue;
                             }
                         }
                         last_index -= (8 + _new_line_count);

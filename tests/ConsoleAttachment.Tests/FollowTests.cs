@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace ConsoleAttachment.Tests
+{
+    public class FollowTests
+    {
+        [Fact]
+        public void PrintsTheFileThenTheLinesAnotherWriterAppends()
+        {
+            string log = Path.Combine(Path.GetTempPath(), "attach-" + Guid.NewGuid().ToString("N") + ".log");
+            File.WriteAllText(log, "first line\n");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConsoleAttachment.exe");
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + log + "\"")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true
+            };
+            var lines = new BlockingCollection<string>();
+            using (var process = Process.Start(start))
+            using (var writer = new StreamWriter(new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true })
+            {
+                process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+                process.BeginOutputReadLine();
+                Assert.True(lines.TryTake(out string first, 10000));
+                Assert.Equal("first line", first);
+                System.Threading.Thread.Sleep(1000);   // the watcher starts after the first print
+
+                writer.WriteLine("appended 1");
+                Assert.True(lines.TryTake(out string second, 10000));
+                Assert.Equal("appended 1", second);
+                writer.WriteLine("appended 2");
+                Assert.True(lines.TryTake(out string third, 10000));
+                Assert.Equal("appended 2", third);
+
+                process.StandardInput.WriteLine();   // any input ends it
+                Assert.True(process.WaitForExit(10000));
+            }
+            File.Delete(log);
+        }
+    }
+}
