@@ -73,7 +73,14 @@ namespace Access_Control_Manager
             IdentityUsernamePasswordRejected = 5,
             IdentityWindowsUserRejected = 6,
             AccessRejected = 7,
-            FilterMatchRejected = 8
+            FilterMatchRejected = 8,
+            // Names the UA server plug-in (045) reads the clauses under.
+            ApplicationCertificate = ApplicationCertificateRejected,
+            UserIdentity = IdentityCertificateRejected,
+            UserAccount = IdentityUsernamePasswordRejected,
+            WindowsUser = IdentityWindowsUserRejected,
+            SecurityEndpoint = FilterMatchRejected,
+            UserGroup = 9
         };
 
         public enum TrustType

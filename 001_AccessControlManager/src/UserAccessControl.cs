@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
 using System.Xml;
-using UserAccessControlManager;
+using static Access_Control_Manager.UserAccessControlManager;
 using Opc.Ua;
 
 namespace Access_Control_Manager
@@ -708,7 +708,7 @@ namespace Access_Control_Manager
         {
             // DeviceResource must be set before this runs, or it throws. Entries of this kind are
             // checked on that node only, not its ancestors.
-            if (DeviceResource.GetAccessControlEntry(UserAccountManager, security, out var entry))
+            if (DeviceResource.GetAccessControlEntry(UserAccountManager, security, out AccessControlEntry entry))
             {
                 if (entry.AccessDenied(security.AccessType))
                 {
@@ -804,7 +804,7 @@ namespace Access_Control_Manager
                             break;
                         }
 
-                        if (resource.GetAccessControlEntry(UserAccountManager, security, out var entry)) // if an access control entry exists
+                        if (resource.GetAccessControlEntry(UserAccountManager, security, out AccessControlEntry entry)) // if an access control entry exists
                         {
                             
                             if (entry.AccessDenied(security.AccessType)) // check if access is denied for requested operation
@@ -926,7 +926,7 @@ namespace Access_Control_Manager
                 {
                     for (; resource != null; resource = resource.Parent) // check access control entries upwards to root
                     {
-                        if (resource.GetAccessControlEntry(UserAccountManager, security, out var entry)) // if an access control entry exists
+                        if (resource.GetAccessControlEntry(UserAccountManager, security, out AccessControlEntry entry)) // if an access control entry exists
                         {
                             
                             if (entry.AccessDenied(security.AccessType)) // check if access is denied for requested operation
@@ -992,7 +992,7 @@ namespace Access_Control_Manager
         {
             // An entry on this node decides the result, and its subtree is not searched. Without
             // one, the first child subtree that returns true allows access.
-            if (resource.GetAccessControlEntry(UserAccountManager, security, out var entry)) // if an access control entry exists
+            if (resource.GetAccessControlEntry(UserAccountManager, security, out AccessControlEntry entry)) // if an access control entry exists
             {
                 if (entry.AccessDenied(security.AccessType)) // check if access is denied for requested operation
                 {
@@ -1038,7 +1038,7 @@ namespace Access_Control_Manager
         {
             for (; resource != null; resource = resource.Parent) // check access control entries upwards to root
             {
-                if (resource.GetAccessControlEntry(UserAccountManager, security, out var entry)) // if an access control entry exists
+                if (resource.GetAccessControlEntry(UserAccountManager, security, out AccessControlEntry entry)) // if an access control entry exists
                 {
                     if (entry.AccessDenied(security.AccessType)) // check if access is denied for requested operation
                     {

@@ -208,7 +208,7 @@ namespace Access_Control_Manager
         public UserAccessControl UserAccessControl { get; set; } = null;
         public Dictionary<string, string> UsernamePasswords { get; set; } = new Dictionary<string, string>();
         public string ServerCachePath { get; private set; }
-        public FilterChoices Logging { get; set; } = FilterChoices.FilterFlag0;
+        public FilterChoices Logging { get; set; } = FilterChoices.Off;
         public string WorkingDirectory { get; set; }
         public static string ServerCacheFileName { get; set; } = "AccessControl.xml";
         public string DeviceWrapperName { get; set; } = null;
@@ -569,8 +569,8 @@ namespace Access_Control_Manager
 
             bool allowed = CheckPermissionInternal(security);
 
-            // Decisions are written to the CSV log only above FilterFlag1.
-            if (Logging > FilterChoices.FilterFlag1)
+            // Decisions are written to the CSV log only above Error.
+            if (Logging > FilterChoices.Error)
             {
                 string node = security.NodeIndentifier;
                 // Falls back to the first path element when the request has no node ID.

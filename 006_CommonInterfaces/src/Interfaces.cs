@@ -1560,7 +1560,7 @@ namespace CommonInterfaces
                             {
                                 Guid gServerClassID = GUIDFromProgID(computer, server);
                                 Dictionary<Utilities.ServerInstallationKeys, string> sargs =
-                                    Resources.EComputer.GetServerInstallArguments(gServerClassID);
+                                    Utilities.GetServerInstallArguments(gServerClassID);
                                 if (sargs.ContainsKey(Utilities.ServerInstallationKeys.ConnectionType))
                                 {
                                     string uahostname = new Uri(sargs[Utilities.ServerInstallationKeys.UAServerUrl]).Host;

@@ -3,7 +3,7 @@ namespace CommonInterfaces
     using System;
 
     [Serializable]
-    public class ResourceInfo
+    internal class ResourceInfo
     {
         public bool bShowInHex;
         public Level MessageLevel;

@@ -3,7 +3,7 @@ namespace CommonInterfaces
     using System;
 
     [Serializable]
-    public class ResourceQueue : SafeQueue<ResourceInfo>
+    internal class ResourceQueue : SafeQueue<ResourceInfo>
     {
         public void EnqueueIfUnique(ResourceInfo info)
         {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using CsvClassLibrary.Rules;
-using CsvClassLibrary.Rules.Filter;
 
 namespace CsvClassLibrary
 {
@@ -188,7 +187,7 @@ namespace CsvClassLibrary
             string path = rule.Path;
 
             // Exact file name given: combine folder, name and extension
-            if(rule.Filter == OpenSourceRule.FilterType.Equals && !string.IsNullOrEmpty(rule.FilterString) && !string.IsNullOrEmpty(rule.Extension))
+            if(rule.Filter == OpenSourceRule.FilterType.Exact && !string.IsNullOrEmpty(rule.FilterString) && !string.IsNullOrEmpty(rule.Extension))
             {
                 path = Path.Combine(path, rule.FilterString + rule.Extension);
             }
@@ -237,7 +236,7 @@ namespace CsvClassLibrary
 
                 bool includeExtension = !string.IsNullOrEmpty(rule.Extension);
 
-                // The Equals filter lands here with no predicate: it matches the name without its
+                // The Exact filter lands here with no predicate: it matches the name without its
                 // extension, and the extension is checked only when one is given.
                 if (filterFunction == null)
                 {
@@ -889,9 +888,9 @@ namespace CsvClassLibrary
                     }
 
                     // if element in timestamp column, then set as timestamp
-                    if (rule.TimeType == SetExcelFormatRule.Timestamp.None && c == timestampCol)
+                    if (rule.TimeType == SetExcelFormatRule.Timestamp.Column && c == timestampCol)
                     {
-                        // Only with TimeType None does a column supply the timestamp; with the
+                        // Only with TimeType Column does a column supply the timestamp; with the
                         // other types the column is treated as ordinary data.
                         timestampCell = cell;
                         continue;
@@ -917,7 +916,7 @@ namespace CsvClassLibrary
                 }
 
                 // SystemTime and FileTime are passed in in different formats e.g. 2023-07-17T23:59:17.2008627+02:00 vs 17/07/2023 23:59:17
-                if (rule.TimeType != SetExcelFormatRule.Timestamp.None)
+                if (rule.TimeType != SetExcelFormatRule.Timestamp.Column)
                 {
                     if (DateTime.TryParse(timestampCell, out var time))
                     {

@@ -4,14 +4,14 @@ using System.IO;
 namespace CsvClassLibrary
 {
     [Serializable]
-    public class OpenSourceRule : Rule
+    public class OpenSourceRuleOLD : Rule
     {
         /// <summary>
         /// Getter-only, so it is set only by a constructor.
         /// </summary>
         public bool RelativePath { get; }
         public string FilePath { get; set; } = "";
-        public OpenSourceRule() : base()
+        public OpenSourceRuleOLD() : base()
         {
             Axis = Axis.Table;
             Type = "OpenSourceRule";
@@ -20,11 +20,11 @@ namespace CsvClassLibrary
         /// <summary>
         /// RelativePath keeps its default of false here.
         /// </summary>
-        public OpenSourceRule(string path) : this()
+        public OpenSourceRuleOLD(string path) : this()
         {
             FilePath = path;
         }
-        public OpenSourceRule(string path, bool relative) : this(path)
+        public OpenSourceRuleOLD(string path, bool relative) : this(path)
         {
             RelativePath = relative;
         }

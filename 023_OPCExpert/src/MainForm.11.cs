@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Debugging;
 using Resources;
 using Resources.Extensions;

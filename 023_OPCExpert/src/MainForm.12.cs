@@ -12,7 +12,7 @@ using Resources;
 using Resources.Extensions;
 
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Newtonsoft.Json;
 
 namespace OPCExpert

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using CommonInterfaces;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Debugging;
 using Opc.Ua;
 using Resources;

@@ -17,7 +17,7 @@ using CommonInterfaces.Extensions.Arrays;
 using CommonInterfaces.Extensions.Files;
 using CommonInterfaces.Extensions.Math;
 using CommonInterfaces.ICParsing;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using CommonInterfaces.Modals;
 using ConfigurationClasses;
 using CommonInterfaces.Data;

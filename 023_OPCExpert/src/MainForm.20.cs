@@ -1,7 +1,7 @@
 using CommonInterfaces;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using CommonInterfaces.Modals;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Debugging;
 using Expert_Server_Configuration;
 using OPCExpert.ExpertSettings;

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Debugging;
 using Expert_Server_Configuration;
 using OPCExpert.Modals;

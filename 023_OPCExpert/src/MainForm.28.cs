@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CommonInterfaces.Modals;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Expert_Server_Configuration;
 using ExpertModals;
 using Resources;

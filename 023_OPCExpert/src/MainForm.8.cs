@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using CommonInterfaces;
 using CommonInterfaces.TreeTypes;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using ComServer;
 using static CommonInterfaces.Utilities;
 using CommonInterfaces.Modals;

@@ -1,4 +1,4 @@
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Debugging;
 using Expert_Server_Configuration;
 using Opc.Ua;

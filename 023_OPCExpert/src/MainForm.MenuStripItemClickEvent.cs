@@ -1,8 +1,8 @@
 using CommonInterfaces;
 using CommonInterfaces.Forms;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using CommonInterfaces.Modals;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using CommonInterfaces.Windows;
 using Debugging;
 using ExpertModals;

@@ -1,6 +1,6 @@
 using Access_Control_Manager;
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Debugging;
 using ExpertModals;
 using ExpertOPCServerControl;

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using CommonInterfaces.Modals;
 using Debugging;
 using Expert_Server_Configuration;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 
 namespace OPCExpert
 {

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using CommonInterfaces;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using CommonInterfaces.Modals;
 using Debugging;
 using Expert_Server_Configuration;

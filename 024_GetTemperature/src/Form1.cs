@@ -724,7 +724,7 @@ namespace GetTemperature
             if (String.IsNullOrEmpty(this.Station1.Text))
                 this.Station1.Text = "KCAK";
 
-            const string XML_PATH_FORMAT = "http://www.weather.gov/xml/current_obs/{0}.xml";
+            string XML_PATH_FORMAT = Properties.Settings.Default.StationUrlFormat;
             string xmlPath = string.Format(XML_PATH_FORMAT, Station1.Text);
             // Load sits outside the try, so a network or download failure goes to the caller.
             // Callers use that to show their "verify your network" message, and the timer ticks
@@ -799,7 +799,7 @@ namespace GetTemperature
             if (String.IsNullOrEmpty(this.Station2.Text))
                 this.Station2.Text = "PASC";
 
-            const string XML_PATH_FORMAT = "http://www.weather.gov/xml/current_obs/{0}.xml";
+            string XML_PATH_FORMAT = Properties.Settings.Default.StationUrlFormat;
             string xmlPath = string.Format(XML_PATH_FORMAT, Station2.Text);
             _document.Load(xmlPath);
 
@@ -1312,7 +1312,7 @@ namespace GetTemperature
             if (String.IsNullOrEmpty(this.Station1.Text))
                 this.Station1.Text = "KCAK";
 
-            const string XML_PATH_FORMAT = "http://www.weather.gov/xml/current_obs/{0}.xml";
+            string XML_PATH_FORMAT = Properties.Settings.Default.StationUrlFormat;
             string xmlPath = string.Format(XML_PATH_FORMAT, Station1.Text);
             _document.Load(xmlPath);
 
@@ -1340,7 +1340,7 @@ namespace GetTemperature
             if (String.IsNullOrEmpty(this.Station2.Text))
                 this.Station2.Text = "PASC";
 
-            const string XML_PATH_FORMAT = "http://www.weather.gov/xml/current_obs/{0}.xml";
+            string XML_PATH_FORMAT = Properties.Settings.Default.StationUrlFormat;
             string xmlPath = string.Format(XML_PATH_FORMAT, Station2.Text);
             _document.Load(xmlPath);
 

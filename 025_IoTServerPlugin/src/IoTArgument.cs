@@ -20,6 +20,8 @@ namespace IoT_Server_Plugin {
         public ChildType Type { get => ChildType.Argument; set { } }
         public string ItemID { get; set; }
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
         public ItemProperties Properties { get; set; } = new ItemProperties();
         public Dictionary<string, IDeviceChild> Children { get; set; } = new Dictionary<string, IDeviceChild>();
         public int Refs { get; set; } = 0;
@@ -37,7 +39,7 @@ namespace IoT_Server_Plugin {
             Properties = new ItemProperties();
             Properties.DataType = initialproperties.DataType;
             Properties.Value = initialproperties.Value;
-            Properties.Quality = initialproperties.Quality;
+            Properties.StatusCode = initialproperties.StatusCode;
             Properties.Writeable = initialproperties.Writeable;
             Properties.Description = initialproperties.Description;
         }
@@ -73,7 +75,7 @@ namespace IoT_Server_Plugin {
             if (value is Resources.ItemProperties res_props)
             {
                 Properties.Value = res_props.Value;
-                Properties.Quality = res_props.Quality;
+                Properties.StatusCode = res_props.StatusCode.Code;
                 Properties.SourceTimestamp = res_props.SourceTimestamp;
                 Properties.ResultID = res_props.ResultID;
                 Properties.PendingPropertyUpdate = true;
@@ -81,7 +83,7 @@ namespace IoT_Server_Plugin {
             else if (value is ItemProperties item_props)
             {
                 Properties.Value = item_props.Value;
-                Properties.Quality = item_props.Quality;
+                Properties.StatusCode = item_props.StatusCode;
                 Properties.SourceTimestamp = item_props.SourceTimestamp;
                 Properties.ResultID = item_props.ResultID;
                 Properties.PendingPropertyUpdate = true;
@@ -89,7 +91,7 @@ namespace IoT_Server_Plugin {
             else
             {
                 Properties.Value = value;
-                Properties.Quality = 192;
+                Properties.StatusCode = 0;
                 Properties.SourceTimestamp = System.DateTime.UtcNow;
                 Properties.PendingPropertyUpdate = true;
             }

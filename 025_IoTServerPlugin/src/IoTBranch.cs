@@ -16,6 +16,8 @@ namespace IoT_Server_Plugin {
         public ChildType Type { get => ChildType.Branch; set { } }
         public string ItemID { get; set; }
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
         public Dictionary<string, IDeviceChild> Children { get; set; } = new Dictionary<string, IDeviceChild>();
         #endregion
 

@@ -27,6 +27,7 @@ namespace IoT_Server_Plugin
         // properties
         public Guid UniqueID { get; set; } = Guid.NewGuid();
         public string Name { get; set; } = "OPC Expert IoT Server";
+        public string NodeID { get; set; }
         public bool Connected { get; set; }
         public Dictionary<string, string> ConfigurationSettings { get; set; } = new Dictionary<string, string>();
 
@@ -92,6 +93,11 @@ namespace IoT_Server_Plugin
             return Children.Values.ToList();
         }
 
+        public List<IDeviceChild> Browse(IDeviceChild nodetobrowse)
+        {
+            return nodetobrowse.Browse();
+        }
+
         public bool CheckUpdateRate(ref int rate)
         {
             return true;
@@ -119,7 +125,7 @@ namespace IoT_Server_Plugin
             Utilities.WriteLog($"Server disconnect successful");
         }
 
-        public ChildReference GetChildByID(string Identifier, bool isitem)
+        public ChildReference GetChildByID(string Identifier, ChildType nodetype)
         {
             var result = new PlugIn.ChildReference();
 
@@ -158,10 +164,10 @@ namespace IoT_Server_Plugin
             return true;
         }
 
-        public List<IDeviceItem> ReadItems(List<IDeviceItem> items)
+        public List<ItemContainer> ReadItems(List<IDeviceItem> items)
         {
             // -not implemented-
-            return items;
+            return items.Select(i => new ItemContainer(i, i.Properties.StatusCode)).ToList();
         }
 
         public void RemoveChildByID(string itemid)
@@ -198,9 +204,9 @@ namespace IoT_Server_Plugin
             return true;
         }
 
-        public List<IDeviceItem> WriteItems(List<ItemContainer> itemcontainers)
+        public List<ItemContainer> WriteItems(List<ItemContainer> itemcontainers)
         {
-            List<IDeviceItem> list = new List<IDeviceItem>();
+            List<ItemContainer> list = new List<ItemContainer>();
             foreach (ItemContainer container in itemcontainers)
             {
                 if (container.Item.Properties.Writeable)
@@ -211,7 +217,7 @@ namespace IoT_Server_Plugin
                     {
                         ItemProperties properties = new ItemProperties();
                         properties.Value = container.Value;
-                        properties.Quality = container.Quality;
+                        properties.StatusCode = container.StatusCode;
                         properties.SourceTimestamp = DateTime.UtcNow;
                         container.Item.SetValue(properties);
                     }
@@ -224,7 +230,7 @@ namespace IoT_Server_Plugin
                 {
                     container.Item.Properties.ResultID = unchecked((int)0x80730000);
                 }
-                list.Add(container.Item);
+                list.Add(container);
             }
             return list;
         }
@@ -237,7 +243,7 @@ namespace IoT_Server_Plugin
         public static ulong MessageCount = 0;
         public static JsonArchiver JsonArchiver { get; set; }
 
-        public List<IDeviceItem> CallMethod(IDeviceMethod themethod, List<IDeviceItem> inputarguments)
+        public List<object> CallMethod(IDeviceMethod themethod, List<object> inputarguments)
         {
             try
             {

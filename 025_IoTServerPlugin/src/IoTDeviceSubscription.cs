@@ -31,7 +31,7 @@ namespace IoT_Server_Plugin
         #endregion
 
         #region Events
-        public override event DataChange DataChanged;
+        public event DataChange DataChanged;
         public event DataRequest DataRequested;
         #endregion
 
@@ -88,7 +88,7 @@ namespace IoT_Server_Plugin
 
         #region Overrides
 
-        public override bool AddItems(List<IDeviceItem> items)
+        public bool AddItems(List<IDeviceItem> items)
         {
             foreach (IDeviceItem item in items)
             {
@@ -96,7 +96,7 @@ namespace IoT_Server_Plugin
                 {
                     // New items start with quality 0 until a value arrives; items already present
                     // keep their current quality.
-                    item.Properties.Quality = 0;
+                    item.Properties.StatusCode = 0x80000000;
 
                     Items.Add(item.ItemID, item);
                 }
@@ -112,7 +112,7 @@ namespace IoT_Server_Plugin
             return true;
         }
 
-        public override bool Enable(bool enable)
+        public bool Enable(bool enable)
         {
             Enabled = enable;
 
@@ -121,7 +121,7 @@ namespace IoT_Server_Plugin
             return true;
         }
 
-        public override List<IDeviceItem> EnableItems(List<IDeviceItem> items, bool enable)
+        public List<IDeviceItem> EnableItems(List<IDeviceItem> items, bool enable)
         {
             foreach (IDeviceItem item in items)
             {
@@ -136,22 +136,22 @@ namespace IoT_Server_Plugin
             return items;
         }
 
-        public override void OnDataChanged(object sender, List<IDeviceItem> items)
+        public void OnDataChanged(object sender, List<IDeviceItem> items)
         {
             DataChanged?.Invoke(this, items);
         }
 
-        public override List<IDeviceItem> ReadItems(List<IDeviceItem> items)
+        public List<IDeviceItem> ReadItems(List<IDeviceItem> items)
         {
             return items;
         }
 
-        public override void Refresh()
+        public void Refresh()
         {
 
         }
 
-        public override bool RemoveItems(List<IDeviceItem> items)
+        public bool RemoveItems(List<IDeviceItem> items)
         {
             foreach (IDeviceItem item in items)
             {
@@ -165,13 +165,13 @@ namespace IoT_Server_Plugin
         /// Non-writeable items are skipped silently, yet every item is still returned as if
         /// updated.
         /// </summary>
-        public override List<IDeviceItem> WriteItems(List<ItemContainer> items)
+        public List<IDeviceItem> WriteItems(List<ItemContainer> items)
         {
             foreach (ItemContainer container in items)
             {
                 if (container.Item.Properties.Writeable)
                 {
-                    container.Item.SetValue(new ItemProperties { Value = container.Value, Quality = container.Quality, SourceTimestamp = DateTime.UtcNow });
+                    container.Item.SetValue(new ItemProperties { Value = container.Value, StatusCode = container.StatusCode, SourceTimestamp = DateTime.UtcNow });
                 }
             }
 

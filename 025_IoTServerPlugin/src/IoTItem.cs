@@ -17,6 +17,8 @@ namespace IoT_Server_Plugin
         public ChildType Type { get => ChildType.Item; set { } }
         public string ItemID { get; set; }
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
         public ItemProperties Properties { get; set; } = new ItemProperties();
         public int Refs { get; set; } = 0;
         public Dictionary<string, IDeviceChild> Children { get; set; } = new Dictionary<string, IDeviceChild>();
@@ -89,16 +91,16 @@ namespace IoT_Server_Plugin
                     this.Properties.Value = Convert.ChangeType(attr_value, this.Properties.DataType);
                     if (this.Properties.Value != null)
                     {
-                        this.Properties.Quality = (ushort)Quality.Good;
+                        this.Properties.StatusCode = 0;
                     } else
                     {
-                        this.Properties.Quality = (ushort)Quality.Bad;
+                        this.Properties.StatusCode = 0x80000000;
                     }
                 }
             }
             catch (Exception)
             {
-                this.Properties.Quality = (ushort)Quality.Bad;
+                this.Properties.StatusCode = 0x80000000;
             }
             this.Properties.Description = reader.GetAttribute("Description");
             if (!string.IsNullOrEmpty(reader.GetAttribute("UpdateRate")))

@@ -29,6 +29,10 @@ namespace IoT_Server_Plugin
 
         public string Name { get; set; }
 
+        public string ServerID { get; set; }
+
+        public uint TypeDefinition { get; set; }
+
         public bool Enabled { get; set; } = false;
 
         public Dictionary<string, IDeviceChild> Children { get; set; } = new Dictionary<string, IDeviceChild>();
@@ -60,7 +64,18 @@ namespace IoT_Server_Plugin
             return Children.Values.ToList<IDeviceChild>();
         }
 
-        public List<IDeviceItem> Call(List<IDeviceItem> inputarguments)
+        /// <summary>
+        /// The values are given to the input arguments in their order; the outputs' values come back.
+        /// </summary>
+        public List<object> Call(List<object> arguments)
+        {
+            List<IDeviceItem> inputarguments = GetInputArguments();
+            for (int i = 0; i < inputarguments.Count && i < arguments.Count; i++)
+                inputarguments[i].Properties.Value = arguments[i];
+            return CallItems(inputarguments)?.Select(o => o.Properties.Value).ToList();
+        }
+
+        private List<IDeviceItem> CallItems(List<IDeviceItem> inputarguments)
         {
             // Name matching is exact and case-sensitive, so a name must match both this switch and
             // the ones in CreateInputArguments and CreateOutputArguments to behave consistently.
@@ -238,7 +253,7 @@ namespace IoT_Server_Plugin
         {
             try
             {
-                IoTArgument arg = new IoTArgument(name,string.Format("{0}.Input.{1}",ItemID,name),IoTArgument.AttributeItems.InputArgument, new ItemProperties { DataType = type, Quality = 0xC0 , Writeable = false});
+                IoTArgument arg = new IoTArgument(name,string.Format("{0}.Input.{1}",ItemID,name),IoTArgument.AttributeItems.InputArgument, new ItemProperties { DataType = type, StatusCode = 0, Writeable = false});
 
                 // Dictionary.Add throws on a duplicate key; the exception is logged and swallowed,
                 // so the first argument with that ID is kept.
@@ -256,7 +271,7 @@ namespace IoT_Server_Plugin
             {
                 // Outputs use an ".Output." segment, so an input and an output may share a name
                 // without a key clash.
-                IoTArgument arg = new IoTArgument(name, string.Format("{0}.Output.{1}",ItemID,name), IoTArgument.AttributeItems.OutputArgument, new ItemProperties { DataType = type, Quality = 0xC0 , Writeable = false});
+                IoTArgument arg = new IoTArgument(name, string.Format("{0}.Output.{1}",ItemID,name), IoTArgument.AttributeItems.OutputArgument, new ItemProperties { DataType = type, StatusCode = 0, Writeable = false});
 
                 Children.Add(arg.ItemID, arg);
             }

@@ -11,7 +11,7 @@ using Opc.Ua;
 using Resources;
 namespace Licensing
 {
-    public class LicenseManager : IDisposable
+    public partial class LicenseManager : IDisposable
     {
         public delegate void demoexpiredhandler(object sender, EventArgs e);
         public delegate void keychangedhandler(Object sender, LicenseManager.InformationPack newkey);
@@ -555,7 +555,7 @@ namespace Licensing
 
                 //check for running in process mode.
                 
-                bool isServiceRunning = ServiceController.GetServices().ToList().Exists(s => s.ServiceName == "AutomationService"
+                bool isServiceRunning = Environment.OSVersion.Platform == PlatformID.Win32NT && ServiceController.GetServices().ToList().Exists(s => s.ServiceName == "AutomationService"
                         && s.DisplayName == "FlexII AutomationService");
 
                 if (isServiceRunning)
@@ -818,6 +818,7 @@ free_up:
                 TimeSpan t = DateTime.Now - ttlm;
                 if (t > new TimeSpan(90, 0, 0, 0))
                 {
+                    LicenseManagerStatic.OnMonthsExpired(sToCheck);
                     System.Threading.Thread.Sleep(60000);
                     Environment.Exit(0);
                 }

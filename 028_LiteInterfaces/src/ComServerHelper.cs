@@ -54,9 +54,9 @@ namespace LiteInterfaces
             {
                 // Chooses the 32-bit CLSID view when this process runs on a 64-bit system.
                 var wow = (Windows.Is64BitLocal()) ? "Wow6432Node\\" : string.Empty;
-                // Note the branch order: a name or IP that NetworkHelper calls local goes through
-                // OpenRemoteBaseKey, every other computer reads this machine's ClassesRoot.
-                var reg_key = (NetworkHelper.IsLocalNameOrIp(computer)) ?
+                // A remote computer's registry is opened through OpenRemoteBaseKey; this
+                // machine's is read from ClassesRoot.
+                var reg_key = (!NetworkHelper.IsLocalNameOrIp(computer)) ?
                     RegistryKey.OpenRemoteBaseKey(RegistryHive.ClassesRoot, computer).OpenSubKey(wow + "CLSID", false) :
                     Registry.ClassesRoot.OpenSubKey(wow + "CLSID", false);
 

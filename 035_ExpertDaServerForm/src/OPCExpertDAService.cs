@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.ServiceProcess;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using ComServer;
 using Debugging;
 

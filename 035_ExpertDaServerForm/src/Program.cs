@@ -13,7 +13,7 @@ using System.Linq;
 using System.Resources;
 using System.ServiceProcess;
 using System.Windows.Forms;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Debugging;
 
 namespace Expert_Da_Server_Form

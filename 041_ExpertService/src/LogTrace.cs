@@ -4,7 +4,7 @@ using System.IO;
 
 namespace Expert_Service
 {
-    public static class LogTrace
+    public static class ServiceLogTrace // renamed so the service's calls reach Debugging.LogTrace, which its constructor initialises
     {
         public static TextWriterTraceListener MainListener;
         public static string MainFilePath;

@@ -90,6 +90,12 @@ namespace Redundancy
 
         public bool Enable(bool enable)
         {
+            if (enable)
+                t_polltimer.Start();
+            else
+                t_polltimer.Stop();
+
+            Enabled = enable;
             return true;
         }
 

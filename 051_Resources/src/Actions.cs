@@ -8,8 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Trig = CommonInterfaces.TriggerEvent;
-using CommServeAnywhere;
-using DeltaVForecast;
 using System.Collections.Generic;
 using System.Linq;
 using Opc.Xml.Da;
@@ -22,9 +20,7 @@ using System.Xml;
 using System.Media;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using OPCResource;
-using Applications;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 
 namespace Resources
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using Opc.Da;
 using OpcRcw.Da;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 
 namespace Resources
 {

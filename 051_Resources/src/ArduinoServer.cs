@@ -6,7 +6,6 @@ using Debugging;
 using Opc.Ua;
 using Resources.Extensions;
 using Resources;
-using Resources.Browsers;
 using Opc.Da;
 using System.Threading;
 

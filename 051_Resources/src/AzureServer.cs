@@ -1,7 +1,6 @@
 using Microsoft.Azure.Devices;
 using Microsoft.Azure.Devices.Client;
 using Opc.Ua;
-using Resources.DiagnosticType;
 using Resources.Extensions;
 using Resources.InterProcess;
 using System;
@@ -23,7 +22,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using CommonInterfaces;
 using Debugging;
-using WcfClient;
 using Xi.Contracts.Data;
 namespace Resources
 

@@ -10,7 +10,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using Cache;
 using CommonInterfaces;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Debugging;
 using Opc.Ae;
 using Opc.Ua;

@@ -9,12 +9,10 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Debugging;
-using InterfaceLibrary;
 using Opc.Da;
 using Opc.Ua;
 using Resources.Extensions;
 using CommonInterfaces;
-using CSVlibrary;
 
 namespace Resources
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Debugging;
 using Opc.Da;
-using ResourceManagement;
 using System.Security.Cryptography;
 using System.Runtime.Versioning;
 using CommonInterfaces;

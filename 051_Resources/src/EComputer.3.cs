@@ -1,10 +1,5 @@
 using Opc.Ua;
-using static Resources.Channel;
 using System.Xml.Serialization;
-using static Utilities.Device;
-using static Resources.Record;
-using static FormMain;
-using static Resources.EDeviceType;
 
 namespace Resources
 {

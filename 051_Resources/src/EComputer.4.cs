@@ -11,7 +11,6 @@ using System.Management;
 using System.Net.Sockets;
 using System.ServiceModel;
 using Debugging;
-using Encryption;
 using System.DirectoryServices;
 using System.ServiceProcess;
 

@@ -12,7 +12,7 @@ using CommonInterfaces;
 using Debugging;
 using Opc.Ua;
 using Resources.Drivers;
-using Resources.Drivers.FileManager.HeaderFormats;
+using static Resources.Drivers.FileManager.HeaderFormats;
 using Resources.Extensions;
 using Resources.InterProcess;
 

@@ -9,8 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Debugging;
 using Newtonsoft.Json.Linq;
-using ConfigDB;
-using ExpertErrorLogging;
 using RpnParser.NewFormulaParser;
 using RpnParser;
 using CommonInterfaces;

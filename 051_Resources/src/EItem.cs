@@ -8,7 +8,7 @@ using Xi.Contract.Data;
 
 using Debugging;
 
-using Resources.InterProcess.Excelxml;
+using static Resources.InterProcess.Excelxml;
 using Resources.InterProcess.Excelxml.Common;
 
 using Resources.Extensions;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Debugging;
 using System.Runtime.Serialization;
 using Opc.Da;
@@ -10,8 +10,6 @@ using System.Threading;
 using System.Data.SqlClient;
 using Quality = Opc.Da.Quality;
 using System.Data;
-using Resources.ServersXMLTableAdapters;
-using Resources.Tables;
 using CommonInterfaces;
 
 namespace Resources

@@ -15,7 +15,7 @@ using Debugging;
 using CsvHelper;
 using CsvHelper.Configuration.Attributes;
 using Resources.InterProcess;
-using Resources.InterProcess.Excelxml;
+using static Resources.InterProcess.Excelxml;
 using Resources.Extensions;
 using CommonInterfaces;
 using CommonInterfaces.Modals;

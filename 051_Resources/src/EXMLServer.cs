@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommonInterfaces;
-using TDInterfaceCollection;
 using Opc.Da;
 using System.Threading;
 using System.Windows.Forms;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Debugging;
 using Microsoft.Office.Interop.Excel;
 using Resources.Extensions;

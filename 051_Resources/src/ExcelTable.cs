@@ -4,7 +4,7 @@ using System.Linq;
 using Debugging;
 using Microsoft.Office.Interop.Excel;
 using Resources.Extensions;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 
 namespace Resources
 {

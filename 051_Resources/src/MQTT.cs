@@ -2,7 +2,7 @@ using Microsoft.Win32.SafeHandles;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Resources;
-using SparkplugBDataExchange.SparkplugBInterfaces;
+using static SparkplugBDataExchange.SparkplugBInterfaces;
 using System;
 using System.Collections.Generic;
 using System.Data;

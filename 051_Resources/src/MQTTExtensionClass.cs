@@ -1,5 +1,4 @@
-using emulator;
-using MQTT_Library.MQTT;
+using static MQTT_Library.MQTT;
 using System;
 using System.Collections.Generic;
 using System.Linq;

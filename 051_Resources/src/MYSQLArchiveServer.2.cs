@@ -1,5 +1,4 @@
 using Debugging;
-using Resources.Enumerators;
 using Resources.Extensions;
 using Resources.InterProcess;
 using System;

@@ -13,16 +13,10 @@ using System.Drawing.Design;
 using System.Net.NetworkInformation;
 using System.Timers;
 using MySqlConnector;
-using Utilities;
-using ResourcesConstants;
-using Snapshot_NameSpace;
 using Resources;
 using Resources.InterProcess;
 using static Debugging.QueryHelper;
-using static Utilities.ConversionProcess;
-using ZallaroHistorian;
 using Debugging;
-using static ResourcesConstants.ResourceConstants;
 using Licensing;
 using static DebuggingTools.DebuggingTool;
 

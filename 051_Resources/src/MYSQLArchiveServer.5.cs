@@ -3,7 +3,6 @@ using Debugging;
 using MySqlConnector;
 using Opc.Ua;
 using Opc.Ua.Client;
-using Snapshot;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Debugging;
-using MQTTServer;
 using MySqlConnector;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using MySqlConnector;
 using Resources.Extensions;
 using Resources.InterProcess;

@@ -1,6 +1,5 @@
 using CsvHelper.Configuration;
 using Opc.Ua;
-using Resources.Connection;
 using Resources.Extensions;
 using System;
 using System.Collections.Concurrent;

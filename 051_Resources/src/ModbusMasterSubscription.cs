@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Resources.InterProcess;
 using Opc.Ua;
-using Resource;
 
 namespace Resources
 {

@@ -1,4 +1,4 @@
-using MQTT_Library.MQTT;
+using static MQTT_Library.MQTT;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -30,7 +30,7 @@ using Debugging;
 
 using Resources.Modals;
 
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 
 namespace Resources
 {

@@ -1,7 +1,5 @@
-using MQTT_Library.MQTT;
+using static MQTT_Library.MQTT;
 using Opc.Ua;
-using org.eclipse.tahu.mqtt.message;
-using org.eclipse.tahu.mqtt.payload;
 using Resources.InterProcess;
 using System;
 using System.Collections.Generic;

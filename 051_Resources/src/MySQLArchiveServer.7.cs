@@ -9,14 +9,11 @@ using System.Data.SqlClient;
 using Xi.Common.Support.Forms;
 using Xi.Common.Support.Util;
 using CommonInterfaces;
-using OPCDAInterface;
 using System.Linq;
 using Debugging;
-using Resources.GroupInformation;
 using Resources.InterProcess;
 using MySqlConnector;
 using Xi.Common.Support.Render.Forms;
-using Resources.HDASupport;
 
 
 namespace Resources

@@ -13,7 +13,7 @@ using System.Linq;
 using Debugging;
 using System.Runtime.InteropServices;
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using System.Threading.Tasks;
 using Resources;
 using Resources.Extensions;

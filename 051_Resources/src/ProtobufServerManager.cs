@@ -1,5 +1,5 @@
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Expert_Server_Configuration;
 using Opc.Ua;
 using System;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 
-using Resources.Server;
 using Resources.Extensions;
 using System.Xml.Serialization;
 using Newtonsoft.Json;

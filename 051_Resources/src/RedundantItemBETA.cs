@@ -1,4 +1,3 @@
-using Resources.Server;
 using Resources.Extensions;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using Opc.Ae;
 
 using Opc.Hda;
 
-using ResourceClasses;
 
 using Resources.InterProcess;
 

@@ -5,11 +5,10 @@ using System.Text;
 using System.Xml.Serialization;
 using System.Data.SqlClient;
 #if !NEW_PROTOTYPE_SYSTEM
-using InterfaceClasses;
 #endif
 using System.Threading;
 using System.Xml.Schema;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 #if NEW_PROTOTYPE_SYSTEM
 using NCDataConnections;
 #endif

@@ -82,10 +82,6 @@ namespace Resources
         }
 
 
-        private partial class ExcelHistoryValue
-        {
-            public ItemContainer _GroupContainer;
-        }
 
         #endregion
 

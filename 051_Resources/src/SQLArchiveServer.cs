@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using System.Xml.Serialization;
 using System.Runtime.InteropServices;
 using Resources;
-using Resources.IServer;
+using static Resources.IServer;
 using System.Threading;
 using System.Text;
 using System.Linq;

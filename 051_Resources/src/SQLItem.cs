@@ -4,7 +4,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using Opc.Ua;
 using Resources;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Debugging;
 using System.Data.SqlClient;
 using System.Threading;

@@ -1,15 +1,13 @@
 using Debugging;
 using OpcRcw.Comn;
 using OpcRcw.Da;
-using OpcXmlDa;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Resources;
 using Resources.Extensions;
 using Resources.InterProcess;
-using Resources.InterProcess.Excelxml;
+using static Resources.InterProcess.Excelxml;
 using CommonInterfaces;
-using Snapshot;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -8,8 +8,8 @@ using Opc.Ua;
 using Opc.Ua.Client;
 
 using Resources.Extensions;
-using Resources.InterProcess.Excelxml;
-using Resources.InterProcess.Excelxml.ExcelColumns;
+using static Resources.InterProcess.Excelxml;
+using static Resources.InterProcess.Excelxml.ExcelColumns;
 
 namespace Resources
 {

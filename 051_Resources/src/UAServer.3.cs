@@ -15,7 +15,7 @@ using Debugging;
 using CommonFunctions;
 using System.Net.Sockets;
 using LiteInterface;
-using static Resources.InterProcess_Resources;
+using Resources.InterProcess_Resources;
 using AggregateFilter = Opc.Ua.AggregateFilter;
 using ConfigurationLocations = Opc.Ua.Configuration.ConfigurationLocations;
 using DAServer;

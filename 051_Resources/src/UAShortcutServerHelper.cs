@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using CommonInterfaces;
 using System.IO;
 using Expert_Server_Configuration;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 using System.Management;
-using OpcNetApi.Com;
 using Resources.InterProcess;
 using System.ServiceProcess;
 using System.ServiceModel;

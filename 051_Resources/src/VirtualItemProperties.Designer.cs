@@ -10,8 +10,7 @@ using CommonInterfaces.Modals;
 using RpnParser;
 using Resources.InterProcess;
 using Nevron.Chart.WinForm;
-using XiModal;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 
 namespace Resources
 {

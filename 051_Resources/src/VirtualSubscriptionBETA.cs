@@ -4,7 +4,6 @@ using System.Linq;
 using Opc.Da;
 using System.Threading;
 using Debugging;
-using Resources.ProtoBuf;
 using Opc.Ua;
 using ProtoBuf;
 using Resources.InterProcess;

@@ -10,7 +10,7 @@ using System.Reflection;
 using System.ServiceModel;
 using System.ServiceProcess;
 using static SparkplugBDataExchange.SparkplugBInterfaces.CommandObject;
-using SparkplugBDataExchange.SparkplugBInterfaces;
+using static SparkplugBDataExchange.SparkplugBInterfaces;
 using Xi.Common;
 
 namespace Resources

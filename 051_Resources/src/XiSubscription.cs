@@ -12,7 +12,7 @@ using Xi.Client.Base.API;
 using Debugging;
 using System.Runtime.Serialization;
 using Xi.Client.Base;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Xi.Contracts.Constants;
 using Xi.Contracts.Data;
 

@@ -16,7 +16,7 @@ using Opc.Ua;
 using Debugging;
 
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Resources.Drivers;
 using Resources.Drivers.FileManager;
 using ExpertModals;

@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using ConfigurationClasses;
 using Debugging;
 using Expert_Server_Configuration;

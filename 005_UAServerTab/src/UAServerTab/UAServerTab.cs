@@ -7,7 +7,7 @@ using System.Linq;
 using Opc.Ua;
 using Opc.Ua.Configuration;
 using System.Linq.Expressions;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using Resources;
 using Expert_Server_Configuration;
 #pragma warning disable 612, 618

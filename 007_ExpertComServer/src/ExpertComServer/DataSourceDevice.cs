@@ -24,7 +24,7 @@ using Resources;
 using Resources.InterProcess;
 using Resources.Extensions;
 using CommonInterfaces;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 using System.Diagnostics;
 using Debugging;
 using Opc.Ua;

@@ -12,7 +12,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using CommonInterfaces;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Opc;
 using OpcCom;
 using Debugging;

@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 using CommonInterfaces;
 using CommonInterfaces.Modals;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 
 using Debugging;
 using Resources;

@@ -584,7 +584,7 @@ namespace SelvaRo_Device_Driver
                         FlexIIVersionContainer version_container = FlexIIVersionContainer.GetVersion(subFile.FullName);
                         if (version_container != null)
                         {
-                            m_connectionlogger.WriteImportantInfo("FlexII Bridge version details [Time: \"" + version_container.Time + "\", Version: \"" + version_container.Version.V + "\"] from \"" + subFile.FullName + "\"");
+                            m_connectionlogger.WriteImportantInfo("FlexII Bridge version details [Time: \"" + version_container.Time + "\", Version: \"" + version_container.Version.VersionString + "\"] from \"" + subFile.FullName + "\"");
                         }
                         else
                         {

@@ -506,7 +506,7 @@ Type = type.Type;
 			m_connectionlogger = logger;
 			// The separator joins element names when paths are built in UpdateItem, so it must
 			// match the one used in item IDs.
-			m_server_separator = m_server.ConfigurationSettings[ConfigurationSetting.PathSeparator.ToString()];
+			m_server_separator = m_server.ConfigurationSettings[ConfigurationSetting.Separator.ToString()];
             Name = name;
             UpdateRate = rate;
             Items = new SafeDictionary<string, IDeviceItem>();

@@ -31,6 +31,8 @@ namespace Protobuf_Server_Plugin
         public ChildType Type { get { return ChildType.Argument; } set { } }
         public string ItemID { get; set; }
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
         public ItemProperties Properties { get; set; } = new ItemProperties();
         public int Refs { get; set; } = 0;
 
@@ -44,7 +46,7 @@ namespace Protobuf_Server_Plugin
             Properties = new ItemProperties();
             Properties.DataType = initialproperties.DataType;
             Properties.Value = initialproperties.Value;
-            Properties.Quality = initialproperties.Quality;
+            Properties.StatusCode = initialproperties.StatusCode;
             Properties.Writeable = initialproperties.Writeable;
             Properties.Description = initialproperties.Description;
         }
@@ -82,7 +84,7 @@ namespace Protobuf_Server_Plugin
             if (value is ItemProperties inputProps)
             {
                 Properties.Value = inputProps.Value;
-                Properties.Quality = inputProps.Quality;
+                Properties.StatusCode = inputProps.StatusCode;
                 Properties.SourceTimestamp = inputProps.SourceTimestamp;
                 Properties.ResultID = inputProps.ResultID;
                 Properties.PendingPropertyUpdate = true;
@@ -90,7 +92,7 @@ namespace Protobuf_Server_Plugin
             else if (value is Resources.ItemProperties inputProps2)
             {
                 Properties.Value = inputProps2.Value;
-                Properties.Quality = inputProps2.Quality;
+                Properties.StatusCode = inputProps2.StatusCode.Code;
                 Properties.SourceTimestamp = inputProps2.SourceTimestamp;
                 Properties.ResultID = inputProps2.ResultID;
                 Properties.PendingPropertyUpdate = true;
@@ -100,7 +102,7 @@ namespace Protobuf_Server_Plugin
                 // Any other object becomes the raw value with quality 192 and the current UTC time
                 // as its timestamp.
                 Properties.Value = value;
-                Properties.Quality = 192u;
+                Properties.StatusCode = 0u;
                 Properties.SourceTimestamp = DateTime.UtcNow;
                 // Every path sets the pending flag so the change is picked up as a property
                 // update.

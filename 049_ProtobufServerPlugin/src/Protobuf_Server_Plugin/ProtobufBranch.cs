@@ -22,6 +22,8 @@ namespace Protobuf_Server_Plugin
         public ChildType Type { get { return ChildType.Node; } set { } }
         public string ItemID { get; set; }
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
 
         public List<IDeviceChild> Browse()
         {

@@ -23,6 +23,8 @@ using System.Collections.Specialized;
 
 using PlugIn.Interfaces;
 using PlugIn.Helpers;
+using ItemProperties = PlugIn.ItemProperties;
+using ItemContainer = PlugIn.ItemContainer;
 
 namespace Protobuf_Server_Plugin
 {
@@ -75,6 +77,8 @@ namespace Protobuf_Server_Plugin
         /// 
         /// </summary>
         public bool Connected { get; set; }
+
+        public string NodeID { get; set; }
 
         /// <summary>
         /// 
@@ -210,6 +214,11 @@ namespace Protobuf_Server_Plugin
             // reached by browsing each branch.
             return Children.Values.ToList();
         }
+
+        public List<IDeviceChild> Browse(IDeviceChild nodetobrowse)
+        {
+            return nodetobrowse.Browse();
+        }
         
         /// <summary>
         /// 
@@ -264,7 +273,7 @@ namespace Protobuf_Server_Plugin
         /// <param name="Identifier"></param>
         /// <param name="isitem"></param>
         /// <returns></returns>
-        public ChildReference GetChildByID(string Identifier, bool isitem)
+        public ChildReference GetChildByID(string Identifier, ChildType nodetype)
         {
             ChildReference childReference = new ChildReference();
 
@@ -323,9 +332,9 @@ namespace Protobuf_Server_Plugin
         /// </summary>
         /// <param name="items"></param>
         /// <returns></returns>
-        public List<IDeviceItem> ReadItems(List<IDeviceItem> items)
+        public List<ItemContainer> ReadItems(List<IDeviceItem> items)
         {
-            return items;
+            return items.Select(i => new ItemContainer(i, i.Properties.StatusCode)).ToList();
         }
 
         /// <summary>
@@ -382,9 +391,9 @@ namespace Protobuf_Server_Plugin
         /// </summary>
         /// <param name="itemcontainers"></param>
         /// <returns></returns>
-        public List<IDeviceItem> WriteItems(List<ItemContainer> itemcontainers)
+        public List<ItemContainer> WriteItems(List<ItemContainer> itemcontainers)
         {
-            List<IDeviceItem> devicesitems = new List<IDeviceItem>();
+            List<ItemContainer> devicesitems = new List<ItemContainer>();
 
             foreach (ItemContainer itemcontainer in itemcontainers)
             {
@@ -399,7 +408,7 @@ namespace Protobuf_Server_Plugin
                         ItemProperties properties = new ItemProperties();
 
                         properties.Value = itemcontainer.Value;
-                        properties.Quality = itemcontainer.Quality;
+                        properties.StatusCode = itemcontainer.StatusCode;
                         // Stamped with UTC, unlike ProtobufItem.SetValue with a raw value, which
                         // uses local time.
                         properties.SourceTimestamp = DateTime.UtcNow;
@@ -416,7 +425,7 @@ namespace Protobuf_Server_Plugin
                     itemcontainer.Item.Properties.ResultID = ResultWriteNotSupported;
                 }
 
-                devicesitems.Add(itemcontainer.Item);
+                devicesitems.Add(itemcontainer);
             }
 
             return devicesitems;
@@ -428,7 +437,7 @@ namespace Protobuf_Server_Plugin
         /// <param name="themethod"></param>
         /// <param name="inputarguments"></param>
         /// <returns></returns>
-        public List<IDeviceItem> CallMethod(IDeviceMethod themethod, List<IDeviceItem> inputarguments)
+        public List<object> CallMethod(IDeviceMethod themethod, List<object> inputarguments)
         {
             try
             {

@@ -76,7 +76,7 @@ namespace Protobuf_Server_Plugin
                 if (!Items.ContainsKey(item.ItemID))
                 {
                     // New items start at quality 0 until their first value arrives.
-                    item.Properties.Quality = 0;
+                    item.Properties.StatusCode = 0x80000000;
 
                     Items.Add(item.ItemID, item);
                 }
@@ -156,7 +156,7 @@ namespace Protobuf_Server_Plugin
                     item.Item.SetValue(new ItemProperties
                     {
                         Value = item.Value,
-                        Quality = item.Quality,
+                        StatusCode = item.StatusCode,
                         SourceTimestamp = DateTime.UtcNow
                     });
                 }

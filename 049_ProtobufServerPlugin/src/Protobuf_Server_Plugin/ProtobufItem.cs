@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 
 using PlugIn;
 using Resources;
+using ItemProperties = PlugIn.ItemProperties;
 
 namespace Protobuf_Server_Plugin
 {
@@ -25,6 +26,8 @@ namespace Protobuf_Server_Plugin
         public string ItemID { get; set; }
 
         public string Name { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; }
         public ItemProperties Properties { get; set; } = new ItemProperties();
 
         public int Refs { get; set; } = 0;
@@ -78,16 +81,16 @@ namespace Protobuf_Server_Plugin
             if (value is ItemProperties properties)
             {
                 Properties.Value            = properties.Value;
-                Properties.Quality          = properties.Quality;
+                Properties.StatusCode       = properties.StatusCode;
                 Properties.SourceTimestamp  = properties.SourceTimestamp;
-                Properties.ResultID         = ResultID.S_OK;
+                Properties.ResultID         = 0;
             }
             else
             {
                 Properties.SourceTimestamp  = DateTime.Now;
-                Properties.Quality          = OpcQuality.Good;
+                Properties.StatusCode       = 0;
                 Properties.Value            = value;
-                Properties.ResultID         = ResultID.S_OK;
+                Properties.ResultID         = 0;
             }
 
             // Set on every write, even when the value is unchanged; the subscription's poll
@@ -121,17 +124,17 @@ namespace Protobuf_Server_Plugin
 
                     if (Properties.Value != null)
                     {
-                        Properties.Quality = OpcQuality.Good;
+                        Properties.StatusCode = 0;
                     }
                     else
                     {
-                        Properties.Quality = OpcQuality.Bad;
+                        Properties.StatusCode = 0x80000000;
                     }
                 }
             }
             catch (Exception e)
             {
-                Properties.Quality = OpcQuality.Bad;
+                Properties.StatusCode = 0x80000000;
 
                 Utilities.WriteLog(e);
             }

@@ -28,6 +28,10 @@ namespace Protobuf_Server_Plugin
         public string ItemID { get; set; }
 
         public string Name { get; set; }
+
+        public string ServerID { get; set; }
+
+        public uint TypeDefinition { get; set; }
                 
         public Dictionary<string, IDeviceChild> Children { get; set; } = new Dictionary<string, IDeviceChild>();
 
@@ -54,7 +58,18 @@ namespace Protobuf_Server_Plugin
             return Enumerable.ToList<IDeviceChild>((IEnumerable<IDeviceChild>) this.Children.Values);
         }
 
-        public List<IDeviceItem> Call(List<IDeviceItem> inputarguments)
+        /// <summary>
+        /// The values are given to the input arguments in their order; the outputs' values come back.
+        /// </summary>
+        public List<object> Call(List<object> arguments)
+        {
+            List<IDeviceItem> inputarguments = GetInputArguments();
+            for (int i = 0; i < inputarguments.Count && i < arguments.Count; i++)
+                inputarguments[i].Properties.Value = arguments[i];
+            return CallItems(inputarguments)?.Select(o => o.Properties.Value).ToList();
+        }
+
+        private List<IDeviceItem> CallItems(List<IDeviceItem> inputarguments)
         {
             // Dispatch depends on Name, which is the method type given at construction; an unknown
             // name returns null rather than an empty list.
@@ -127,7 +142,7 @@ namespace Protobuf_Server_Plugin
                         var xml_input = new ProtobufArgument("InputArgument", ItemID + ".InputArgument", ProtobufArgument.AttributeItems.InputArgument, new ItemProperties()
                         {
                             DataType = typeof(XmlElement), 
-                            Quality = (uint) 192, 
+                            StatusCode = 0, 
                             Writeable = false
                         });
                         // Children is keyed by ItemID, and Add throws on a duplicate key; the
@@ -137,7 +152,7 @@ namespace Protobuf_Server_Plugin
                         var topic_input = new ProtobufArgument("Topic", ItemID + ".Topic", ProtobufArgument.AttributeItems.InputArgument, new ItemProperties()
                         {
                             DataType = typeof(string),
-                            Quality = (uint) 192, 
+                            StatusCode = 0, 
                             Writeable = false
                         });
                         this.Children.Add(topic_input.ItemID, topic_input);
@@ -148,7 +163,7 @@ namespace Protobuf_Server_Plugin
                         var payload_input = new ProtobufArgument("InputArgument", ItemID + ".InputArgument", ProtobufArgument.AttributeItems.InputArgument, new ItemProperties()
                         {
                             DataType = typeof(byte[]), 
-                            Quality = (uint) 192,
+                            StatusCode = 0,
                             Writeable = false
                         });
                         this.Children.Add(payload_input.ItemID, payload_input);
@@ -156,7 +171,7 @@ namespace Protobuf_Server_Plugin
                         var topic_input = new ProtobufArgument("Topic", ItemID + ".Topic", ProtobufArgument.AttributeItems.InputArgument, new ItemProperties()
                         {
                             DataType = typeof(string), 
-                            Quality = (uint) 192,
+                            StatusCode = 0,
                             Writeable = false
                         });
                         this.Children.Add(topic_input.ItemID, topic_input);
@@ -167,7 +182,7 @@ namespace Protobuf_Server_Plugin
                         var next = new ProtobufArgument("Next", ItemID + ".Next", ProtobufArgument.AttributeItems.InputArgument, new ItemProperties()
                         {
                             DataType = typeof(bool), 
-                            Quality = (uint) 192, 
+                            StatusCode = 0, 
                             Writeable = false
                         });
                         this.Children.Add(next.ItemID, next);
@@ -175,7 +190,7 @@ namespace Protobuf_Server_Plugin
                         var index = new ProtobufArgument("Index", ItemID + ".Index", ProtobufArgument.AttributeItems.InputArgument, new ItemProperties()
                         {
                             DataType = typeof(long), 
-                            Quality = (uint) 192, 
+                            StatusCode = 0, 
                             Writeable = false
                         });
                         this.Children.Add(index.ItemID, index);
@@ -185,7 +200,7 @@ namespace Protobuf_Server_Plugin
                             new ItemProperties()
                             {
                                 DataType = typeof(int),
-                                Quality = (uint) 192,
+                                StatusCode = 0,
                                 Writeable = false
                             });
                         this.Children.Add(case_type.ItemID, case_type);
@@ -193,7 +208,7 @@ namespace Protobuf_Server_Plugin
                         var topic_input = new ProtobufArgument("Topic", ItemID + ".Topic", ProtobufArgument.AttributeItems.InputArgument, new ItemProperties()
                         {
                             DataType = typeof(string), 
-                            Quality = (uint) 192, 
+                            StatusCode = 0, 
                             Writeable = false
                         });
                         this.Children.Add(topic_input.ItemID, topic_input);
@@ -218,7 +233,7 @@ namespace Protobuf_Server_Plugin
                         var bytes_output = new ProtobufArgument("OutputArgument", string.Format("{0}.{1}", ItemID, "OutputArgument"), ProtobufArgument.AttributeItems.OutputArgument, new ItemProperties()
                         {
                             DataType = typeof(byte[]), 
-                            Quality = (uint) 192, 
+                            StatusCode = 0, 
                             Writeable = false
                         });
                         this.Children.Add(bytes_output.ItemID, bytes_output);
@@ -229,7 +244,7 @@ namespace Protobuf_Server_Plugin
                         var xml_output = new ProtobufArgument("OutputArgument", string.Format("{0}.{1}", ItemID, "OutputArgument"), ProtobufArgument.AttributeItems.OutputArgument, new ItemProperties()
                         {
                             DataType = typeof(XmlElement), 
-                            Quality = (uint) 192, 
+                            StatusCode = 0, 
                             Writeable = false
                         });
                         this.Children.Add(xml_output.ItemID, xml_output);
@@ -240,7 +255,7 @@ namespace Protobuf_Server_Plugin
                         var xml_output = new ProtobufArgument("OutputArgument", string.Format("{0}.{1}", ItemID, "OutputArgument"), ProtobufArgument.AttributeItems.OutputArgument, new ItemProperties()
                         {
                             DataType = typeof(XmlElement),
-                            Quality = (uint) 192,
+                            StatusCode = 0,
                             Writeable = false
                         });
                         this.Children.Add(xml_output.ItemID, xml_output);

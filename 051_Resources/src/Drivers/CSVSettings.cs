@@ -4,7 +4,7 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Resources.Drivers;
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 
 
 namespace Resources.Drivers

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using CommonInterfaces.Utilities;
+using static CommonInterfaces.Utilities;
 
 namespace Resources.Drivers
 {

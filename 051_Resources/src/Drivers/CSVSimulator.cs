@@ -18,8 +18,7 @@ namespace Resources.Drivers
     /// passed. The same reader also answers seeks and history reads, so those calls stop playback
     /// and rewind the shared reader first.
     /// </summary>
-    [Serializable]
-    public class CSVSimulator : IDisposable, IQuery
+    public partial class CSVSimulator : IDisposable, IQuery
     {
         
         /// <summary>

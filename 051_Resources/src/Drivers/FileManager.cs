@@ -10,10 +10,8 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Opc.Ua;
-using ContractResources;
 using Resources;
 using LiteInterfaces;
-using LiteResourcesEM;
 using Opc.Ua.Security.Certificates;
 using Opc.Ua.Configuration;
 using Microsoft.VisualBasic.FileIO;

@@ -9,10 +9,8 @@ using System.Xml.Serialization;
 
 
 using Opc.Ua;
-using ContractResources;
 using Resources;
 using Resources.Drivers;
-using LiteResourcesEM;
 using LiteInterfaces;
 
 namespace Resources.Drivers

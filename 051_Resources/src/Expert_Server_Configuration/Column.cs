@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Expert_Server_Configuration.Resources;
+using Resources;
 
 #pragma warning disable IDE0041 
 #pragma warning disable IDE1006 

@@ -13,8 +13,8 @@ using System.Globalization;
 using System.Linq;
 using Resources;
 using Resources.Extensions;
-using Resources.InterProcess.Excelxml;
-using Resources.InterProcess.Excelxml.ExcelColumns;
+using static Resources.InterProcess.Excelxml;
+using static Resources.InterProcess.Excelxml.ExcelColumns;
 
 namespace Expert_Server_Configuration
 {

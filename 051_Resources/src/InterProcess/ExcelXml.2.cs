@@ -4,12 +4,9 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Text;
 using static Resources.Extensions.Extensions;
-using Resources.Logging;
-using Resources.Enumeration;
 using Xi.Common.Support.Localization;
 using CsvHelper.Configuration;
 using System.Globalization;
-using Resources.ResourceMessages;
 
 
 namespace Resources.InterProcess

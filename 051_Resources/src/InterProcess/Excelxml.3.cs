@@ -2,15 +2,8 @@ using CommonInterfaces;
 using CsvClassLibrary;
 using Debugging;
 using EasyModbus.Gui;
-using LiteInterfaces.Store;
-using MQTTLibrary;
-using MQTTSysLibrary;
-using Opc.Ua.JsonResource;
-using OPCExpert.CommandLine;
 using Resources.Extensions;
 using Resources.InterProcess;
-using Resources.Serialization;
-using Resources.Serialization.Xi;
 using RpnParser;
 using SparkplugBDataExchange;
 using System;
@@ -19,8 +12,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using static CommonInterfaces.Enums;
-using static Resources.ExcelxmlCore;
 
 namespace Resources.InterProcess
 {

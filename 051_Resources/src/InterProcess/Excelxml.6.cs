@@ -2,11 +2,6 @@ using CsvHelper;
 using CsvHelper.Configuration;
 using Debugging;
 using Resources.Extensions;
-using Resources.Virtual.Browse.VirtualFolder;
-using Resources.Virtual.Browse.VirtualFolder.SubItems;
-using Resources.Virtual.Browse.VirtualFolder.SubItems.Calc;
-using Resources.Virtual.Browse.VirtualFolder.SubItems.Opc;
-using Resources.Virtual.Browse.VirtualFolder.SubItems.UA;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,8 +11,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Xi.Common.Support;
-using static Resources.Virtual.Browse.VirtualFolder.CSVServer;
-using static Resources.Virtual.Browse.VirtualFolder.CSVServerOLD;
 
 namespace Resources.InterProcess
 {

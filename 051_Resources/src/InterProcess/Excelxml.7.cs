@@ -5,8 +5,6 @@ using Debugging;
 using Opc.Ua.Server;
 using Resources.Extensions;
 using Resources.InterProcess;
-using Resources.InterProcess.UA;
-using Resources.InterProcess.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -18,7 +16,6 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
-using ServiceResources;
 
 namespace Resources.InterProcess
 {

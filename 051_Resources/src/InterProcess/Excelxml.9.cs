@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Debugging;
 using Opc;
 using Opc.Xml.Hda;
-using PCF.Extensions;
 using Resources.Extensions;
 
 
@@ -17,9 +16,6 @@ using Opc.Ua;
 using Xi.Common.Support;
 using System.Management;
 using Opc.Ua.Security.Certificates;
-using Resources.Certificates;
-using CoreSystemCertificate = Resources.Certificates.CoreSystemCertificate;
-using Resources.SharedData;
 using System.Runtime.Remoting.Messaging;
 using System.CodeDom;
 using System.ServiceProcess;
@@ -29,7 +25,7 @@ using EasyModbus;
 
 namespace Resources.InterProcess
 {
-    public class Excelxml
+    public partial class Excelxml
     {
         private static XNamespace ns;
         private static string separator;

@@ -1,4 +1,4 @@
-using CommonInterfaces.Interfaces;
+using static CommonInterfaces.Interfaces;
 using Opc.Ua.Client;
 using Resources;
 using Resources.Drivers;

@@ -1,7 +1,5 @@
-using EAF_Files;
 using Expert_Server_Configuration;
 using Opc.Ua;
-using OpcExpert.UI;
 using Resources;
 using System;
 

@@ -1,5 +1,5 @@
 using Resources.InterProcess;
-using Resources.InterProcess.ExpertConfiguration;
+using static Resources.InterProcess.ExpertConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -16,8 +16,6 @@ using Opc.Ua.Client;
 using Opc.Ua.Client.ComplexTypes;
 using Opc.Ua.Configuration;
 using Opc.Ua.Server;
-using Equipment_Manager.AgEquipmentConfiguration.XSD;
-using Equipment_Manager.Unified_Architecture_Nodeset.NodeManager;
 using Nevron.Chart;
 using Nevron.System;
 using Nevron.GraphicsCore;

@@ -9,14 +9,11 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 
 using Debugging;
-using Framework.OPC;
 using Nevron.Chart;
 using Nevron.Chart.Windows;
 using Nevron.GraphicsCore;
 using Resources.Extensions;
-using Framework.OPC.Interfaces;
 using OpcRcw.Ae;
-using Resources.BatchAnalytics;
 
 namespace Resources.Modals
 {

@@ -11,6 +11,7 @@ namespace Resources.Modals
     using Resources;
     using CommonInterfaces;
     using Resources.InterProcess;
+    using Action = Resources.Action;
 
     public partial class TriggerForm : Form
     {

@@ -1,4 +1,3 @@
-using Resources.Utility;
 namespace Resources.UserControls
 {
     partial class DataPoolOptions

@@ -3,7 +3,6 @@ using System;
 using System.Windows.Forms;
 
 using Resources.InterProcess;
-using Resources.Utility;
 
 namespace Resources.UserControls
 {

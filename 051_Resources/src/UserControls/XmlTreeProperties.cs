@@ -1,6 +1,5 @@
 using CommonInterfaces.Modals;
 using Resources;
-using Resources.Conversions;
 using Resources.InterProcess_Resources;
 using System;
 using System.Collections.Generic;

@@ -3,8 +3,6 @@ using Resources;
 using System.ComponentModel.Design;
 
 using Opc.Ua;
-using LiteResourcesEM;
-using ContractResources;
 
 
 

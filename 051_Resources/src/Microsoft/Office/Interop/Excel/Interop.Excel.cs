@@ -1,3 +1,4 @@
+#if EMBEDDED_EXCEL_INTEROP // Excel's interop types come from stubs/Microsoft.Office.Interop.Excel
 namespace Microsoft.Office.Interop.Excel
 {
 using System;
@@ -377,6 +378,7 @@ using System.Reflection;
     }
 }
 
+#endif
 namespace NetFwTypeLib
 {
 

@@ -1,0 +1,281 @@
+// Stands in for the OPC UA .NET stack: client subscriptions and monitored items with their notification events.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Opc.Ua.Client
+{
+    public delegate void MonitoredItemNotificationEventHandler(MonitoredItem monitoredItem, MonitoredItemNotificationEventArgs e);
+    public delegate void PublishStateChangedEventHandler(object sender, EventArgs e);
+    public delegate void SubscriptionStateChangedEventHandler(Subscription subscription, SubscriptionStateChangedEventArgs e);
+    public delegate void FastDataChangeNotificationEventHandler(Subscription subscription, DataChangeNotification notification, IList<string> stringTable);
+    public delegate void FastEventNotificationEventHandler(Subscription subscription, EventNotificationList notification, IList<string> stringTable);
+
+    public class MonitoredItemNotificationEventArgs : EventArgs
+    {
+        public MonitoredItemNotificationEventArgs(IEncodeable notificationValue) { NotificationValue = notificationValue; }
+        public IEncodeable NotificationValue { get; }
+    }
+
+    [Flags] public enum SubscriptionChangeMask { None = 0, Created = 1, Deleted = 2, Modified = 4, ItemsAdded = 8, ItemsRemoved = 16, ItemsCreated = 32, ItemsDeleted = 64, ItemsModified = 128, Transferred = 256 }
+
+    public class SubscriptionStateChangedEventArgs : EventArgs
+    {
+        public SubscriptionStateChangedEventArgs(SubscriptionChangeMask status) { Status = status; }
+        public SubscriptionChangeMask Status { get; }
+    }
+
+    public class MonitoredItemStatus
+    {
+        public bool Created => Id != 0;
+        public uint Id { get; internal set; }
+        public ServiceResult Error { get; internal set; }
+        public MonitoringMode MonitoringMode { get; internal set; }
+        public double SamplingInterval { get; internal set; }
+        public uint QueueSize { get; internal set; }
+        public MonitoringFilter Filter { get; internal set; }
+    }
+
+    /// <summary>An item that a client monitors in a subscription.</summary>
+    public class MonitoredItem
+    {
+        private static long s_handles;
+        private readonly object m_cacheLock = new object();
+        private readonly Queue<IEncodeable> m_cache = new Queue<IEncodeable>();
+        private IEncodeable m_lastNotification;
+
+        public MonitoredItem() { ClientHandle = (uint)System.Threading.Interlocked.Increment(ref s_handles); }
+        public MonitoredItem(uint clientHandle) { ClientHandle = clientHandle; }
+        public MonitoredItem(MonitoredItem template) : this(template, false) { }
+        public MonitoredItem(MonitoredItem template, bool copyEventHandlers) : this()
+        {
+            if (template == null) return;
+            DisplayName = template.DisplayName; StartNodeId = template.StartNodeId; RelativePath = template.RelativePath;
+            NodeClass = template.NodeClass; AttributeId = template.AttributeId; IndexRange = template.IndexRange; Encoding = template.Encoding;
+            MonitoringMode = template.MonitoringMode; SamplingInterval = template.SamplingInterval; Filter = template.Filter;
+            QueueSize = template.QueueSize; DiscardOldest = template.DiscardOldest; Handle = template.Handle;
+            if (copyEventHandlers) Notification = template.Notification;
+        }
+
+        public string DisplayName { get; set; }
+        public NodeId StartNodeId { get; set; } = NodeId.Null;
+        public string RelativePath { get; set; }
+        public NodeClass NodeClass { get; set; } = NodeClass.Variable;
+        public uint AttributeId { get; set; } = Attributes.Value;
+        public string IndexRange { get; set; }
+        public QualifiedName Encoding { get; set; }
+        public MonitoringMode MonitoringMode { get; set; } = MonitoringMode.Reporting;
+        public int SamplingInterval { get; set; } = -1;
+        public MonitoringFilter Filter { get; set; }
+        public uint QueueSize { get; set; }
+        public bool DiscardOldest { get; set; } = true;
+        public uint ClientHandle { get; }
+        public object Handle { get; set; }
+        public Subscription Subscription { get; internal set; }
+        public NodeId ResolvedNodeId => StartNodeId;
+        public bool Created => Status.Created;
+        public MonitoredItemStatus Status { get; } = new MonitoredItemStatus();
+        public IEncodeable LastValue { get { lock (m_cacheLock) return m_lastNotification; } }
+        public int CacheQueueSize { get; set; } = 1;
+
+        public event MonitoredItemNotificationEventHandler Notification;
+
+        /// <summary>Stores a notification for this item and raises the Notification event.</summary>
+        public void SaveValueInCache(IEncodeable newValue)
+        {
+            lock (m_cacheLock)
+            {
+                m_lastNotification = newValue;
+                m_cache.Enqueue(newValue);
+                while (m_cache.Count > Math.Max(1, CacheQueueSize)) m_cache.Dequeue();
+            }
+            Notification?.Invoke(this, new MonitoredItemNotificationEventArgs(newValue));
+        }
+        public IList<DataValue> DequeueValues()
+        {
+            lock (m_cacheLock)
+            {
+                List<DataValue> values = m_cache.OfType<MonitoredItemNotification>().Select(n => n.Value).ToList();
+                m_cache.Clear();
+                return values;
+            }
+        }
+        public IList<EventFieldList> DequeueEvents()
+        {
+            lock (m_cacheLock)
+            {
+                List<EventFieldList> values = m_cache.OfType<EventFieldList>().ToList();
+                m_cache.Clear();
+                return values;
+            }
+        }
+        public static IList<DataValue> GetValues(MonitoredItem item) => item.DequeueValues();
+        public ServiceResult GetServiceResult(IEncodeable notification) => notification is MonitoredItemNotification m ? new ServiceResult(m.Value.StatusCode) : ServiceResult.Good;
+        public override string ToString() => DisplayName ?? StartNodeId?.ToString();
+    }
+
+    /// <summary>A subscription of a client session with its monitored items.</summary>
+    public class Subscription : IDisposable
+    {
+        private readonly object m_lock = new object();
+        private readonly List<MonitoredItem> m_items = new List<MonitoredItem>();
+        private static long s_ids;
+
+        public Subscription() { }
+        public Subscription(Subscription template) : this(template, false) { }
+        public Subscription(Subscription template, bool copyEventHandlers)
+        {
+            if (template == null) return;
+            DisplayName = template.DisplayName; PublishingInterval = template.PublishingInterval; KeepAliveCount = template.KeepAliveCount;
+            LifetimeCount = template.LifetimeCount; MaxNotificationsPerPublish = template.MaxNotificationsPerPublish; PublishingEnabled = template.PublishingEnabled;
+            Priority = template.Priority; TimestampsToReturn = template.TimestampsToReturn; Handle = template.Handle;
+            foreach (MonitoredItem item in template.MonitoredItems) AddItem(new MonitoredItem(item, copyEventHandlers));
+            if (copyEventHandlers)
+            {
+                StateChanged = template.StateChanged; PublishStatusChanged = template.PublishStatusChanged;
+                FastDataChangeCallback = template.FastDataChangeCallback; FastEventCallback = template.FastEventCallback;
+            }
+        }
+
+        public string DisplayName { get; set; } = "Subscription";
+        public int PublishingInterval { get; set; }
+        public uint KeepAliveCount { get; set; } = 10;
+        public uint LifetimeCount { get; set; } = 1000;
+        public uint MaxNotificationsPerPublish { get; set; }
+        public bool PublishingEnabled { get; set; } = true;
+        public byte Priority { get; set; }
+        public TimestampsToReturn TimestampsToReturn { get; set; } = TimestampsToReturn.Both;
+        public int MaxMessageCount { get; set; } = 10;
+        public object Handle { get; set; }
+        public Session Session { get; internal set; }
+        public uint Id { get; private set; }
+        public bool Created => Id != 0;
+        public double CurrentPublishingInterval { get; private set; }
+        public uint CurrentKeepAliveCount { get; private set; }
+        public uint CurrentLifetimeCount { get; private set; }
+        public bool CurrentPublishingEnabled { get; private set; }
+        public bool PublishingStopped => !Created || !CurrentPublishingEnabled;
+        public DateTime LastNotificationTime { get; private set; }
+        public uint MonitoredItemCount { get { lock (m_lock) return (uint)m_items.Count; } }
+        public IEnumerable<MonitoredItem> MonitoredItems { get { lock (m_lock) return m_items.ToArray(); } }
+        public bool DisableMonitoredItemCache { get; set; }
+
+        public FastDataChangeNotificationEventHandler FastDataChangeCallback { get; set; }
+        public FastEventNotificationEventHandler FastEventCallback { get; set; }
+        public event SubscriptionStateChangedEventHandler StateChanged;
+        public event PublishStateChangedEventHandler PublishStatusChanged;
+
+        public void AddItem(MonitoredItem monitoredItem)
+        {
+            lock (m_lock) { if (m_items.Contains(monitoredItem)) return; m_items.Add(monitoredItem); monitoredItem.Subscription = this; }
+            StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.ItemsAdded));
+        }
+        public void AddItems(IEnumerable<MonitoredItem> monitoredItems) { foreach (MonitoredItem m in monitoredItems) AddItem(m); }
+        public void RemoveItem(MonitoredItem monitoredItem)
+        {
+            lock (m_lock) { if (!m_items.Remove(monitoredItem)) return; monitoredItem.Subscription = null; monitoredItem.Status.Id = 0; }
+            StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.ItemsRemoved));
+        }
+        public void RemoveItems(IEnumerable<MonitoredItem> monitoredItems) { foreach (MonitoredItem m in monitoredItems.ToList()) RemoveItem(m); }
+        public MonitoredItem FindItemByClientHandle(uint clientHandle) { lock (m_lock) return m_items.FirstOrDefault(m => m.ClientHandle == clientHandle); }
+
+        private Session RequireSession()
+        {
+            if (Session == null) throw new ServiceResultException(StatusCodes.BadNoSubscription, "Subscription has not been added to a session.");
+            return Session;
+        }
+
+        /// <summary>Creates the subscription on the server through the session's transport.</summary>
+        public void Create()
+        {
+            Session session = RequireSession();
+            session.ToString();
+            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "CreateSubscription", PublishingInterval, KeepAliveCount, LifetimeCount);
+            Id = (uint)System.Threading.Interlocked.Increment(ref s_ids);
+            CurrentPublishingInterval = PublishingInterval; CurrentKeepAliveCount = KeepAliveCount; CurrentLifetimeCount = LifetimeCount; CurrentPublishingEnabled = PublishingEnabled;
+            StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.Created));
+            CreateItems();
+        }
+        public void Delete(bool silent)
+        {
+            if (!Created) return;
+            try { Session session = RequireSession(); UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "DeleteSubscriptions", Id); }
+            catch (ServiceResultException) when (silent) { }
+            finally
+            {
+                Id = 0; CurrentPublishingEnabled = false;
+                lock (m_lock) foreach (MonitoredItem m in m_items) m.Status.Id = 0;
+                StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.Deleted));
+            }
+        }
+        public void Modify()
+        {
+            Session session = RequireSession();
+            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "ModifySubscription", Id, PublishingInterval);
+            CurrentPublishingInterval = PublishingInterval;
+            StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.Modified));
+        }
+        public void SetPublishingMode(bool enabled)
+        {
+            Session session = RequireSession();
+            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "SetPublishingMode", Id, enabled);
+            PublishingEnabled = CurrentPublishingEnabled = enabled;
+        }
+        public IList<MonitoredItem> CreateItems()
+        {
+            List<MonitoredItem> toCreate;
+            lock (m_lock) toCreate = m_items.Where(m => !m.Created).ToList();
+            if (toCreate.Count == 0) return toCreate;
+            Session session = RequireSession();
+            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "CreateMonitoredItems", Id, toCreate.Count);
+            return toCreate;
+        }
+        public IList<MonitoredItem> ModifyItems()
+        {
+            Session session = RequireSession();
+            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "ModifyMonitoredItems", Id);
+            return MonitoredItems.ToList();
+        }
+        public IList<MonitoredItem> DeleteItems()
+        {
+            Session session = RequireSession();
+            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "DeleteMonitoredItems", Id);
+            return new List<MonitoredItem>();
+        }
+        public List<ServiceResult> SetMonitoringMode(MonitoringMode monitoringMode, IList<MonitoredItem> monitoredItems)
+        {
+            Session session = RequireSession();
+            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "SetMonitoringMode", Id, monitoringMode);
+            foreach (MonitoredItem m in monitoredItems) { m.MonitoringMode = monitoringMode; m.Status.MonitoringMode = monitoringMode; }
+            return monitoredItems.Select(m => ServiceResult.Good).ToList();
+        }
+        public void ApplyChanges() { DeleteItems(); ModifyItems(); CreateItems(); }
+        public void ConditionRefresh()
+        {
+            Session session = RequireSession();
+            session.Call(ObjectTypeIds.ConditionType, MethodIds.ConditionType_ConditionRefresh, Id);
+        }
+
+        /// <summary>Hands a notification message from the server to the items and the session.</summary>
+        internal void SaveMessage(NotificationMessage message)
+        {
+            LastNotificationTime = DateTime.UtcNow;
+            foreach (ExtensionObject body in message.NotificationData)
+            {
+                if (body.Body is DataChangeNotification dcn)
+                {
+                    FastDataChangeCallback?.Invoke(this, dcn, null);
+                    foreach (MonitoredItemNotification n in dcn.MonitoredItems) FindItemByClientHandle(n.ClientHandle)?.SaveValueInCache(n);
+                }
+                else if (body.Body is EventNotificationList enl)
+                {
+                    FastEventCallback?.Invoke(this, enl, null);
+                    foreach (EventFieldList e in enl.Events) FindItemByClientHandle(e.ClientHandle)?.SaveValueInCache(e);
+                }
+            }
+            Session?.RaiseNotification(this, message);
+        }
+
+        public void Dispose() { }
+    }
+}
