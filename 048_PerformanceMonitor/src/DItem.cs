@@ -62,7 +62,7 @@ namespace PerformanceMonitor {
             this._Properties = new ItemProperties();
             this._Properties.DataType = _datetype;
             this._Properties.Writeable = false;
-            if (this._ItemID != "Performance Monitor.Sample Rate" || this._ItemID != "Performance Monitor.Duration Period") {
+            if (this._ItemID == "Performance Monitor->Sample Rate" || this._ItemID == "Performance Monitor->Duration Period") {
                 this._Properties.Writeable = true;
             }
             this.Type = ChildType.Node;

@@ -339,6 +339,7 @@ namespace PerformanceMonitor
             {
                 return "Performance Monitor";
             }
+            set { } // the plug-in's name is fixed
         }
 
         public string NodeID { get; set; }
@@ -908,6 +909,16 @@ namespace PerformanceMonitor
         {
         }
 
+        public List<IDeviceItem> GetItemProperties(List<IDeviceItem> items)
+        {
+            return items;
+        }
+
+        public void AllSessionsClosed()
+        {
+            RemoveSubscriptions();
+        }
+
         public List<ItemContainer> ReadItems(List<IDeviceItem> items)
         {
 
@@ -925,7 +936,7 @@ namespace PerformanceMonitor
        
             foreach (ItemContainer icItemContainer in itemcontainer)
             {
-                if (icItemContainer.Item.ItemID != "Performance Monitor.Sample Rate" && icItemContainer.Item.ItemID != "Performance Monitor.Duration Period")
+                if (icItemContainer.Item.ItemID != "Performance Monitor->Sample Rate" && icItemContainer.Item.ItemID != "Performance Monitor->Duration Period")
                     continue;
                 ChildReference CR = GetChildByID(icItemContainer.Item.ItemID, true);
                 if (CR != null)
@@ -935,7 +946,7 @@ namespace PerformanceMonitor
                     int iRate = -1;
                     if (int.TryParse(icItemContainer.Value.ToString(), out iRate))
                     {
-                        if (icItemContainer.Item.ItemID == "Performance Monitor.Sample Rate")
+                        if (icItemContainer.Item.ItemID == "Performance Monitor->Sample Rate")
                         {
                                 iSampleRate = iRate;
                                 Properties.Settings.Default.SampleRate = iSampleRate;
