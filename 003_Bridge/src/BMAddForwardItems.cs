@@ -1,7 +1,6 @@
 using Cache;
 using Opc.Ua;
 using PlugIn;
-using PlugIn.EventItems;
 using Resources;
 using Resources.Extensions;
 using Resources.InterProcess;

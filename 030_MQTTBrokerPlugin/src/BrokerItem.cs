@@ -7,6 +7,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using ItemProperties = PlugIn.ItemProperties;
 
 namespace MQTT_Broker_Plugin
 {

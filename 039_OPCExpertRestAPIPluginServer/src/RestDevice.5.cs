@@ -1,7 +1,6 @@
 using Opc.Ua.Security.Certificates;
 using OPC_Expert_Rest_API_Plugin_Server.Licensing;
 using PlugIn;
-using PlugInData;
 using Resources;
 using Resources.InterProcess;
 using System;

@@ -10,6 +10,8 @@ using System.Timers;
 using Resources;
 using OPC_Expert_Rest_API_Plugin_Server.Web_Utilities;
 using ItemProperties = PlugIn.ItemProperties;
+using DataChange = PlugIn.DataChange;
+using ItemContainer = PlugIn.ItemContainer;
 
 namespace OPC_Expert_Rest_API_Plugin_Server
 {

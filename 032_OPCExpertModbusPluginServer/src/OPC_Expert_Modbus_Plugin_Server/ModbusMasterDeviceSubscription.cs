@@ -6,6 +6,9 @@ using PlugIn;
 using PlugIn.Helpers;
 using EasyModbus;
 using Resources;
+using DataChange = PlugIn.DataChange;
+using ItemContainer = PlugIn.ItemContainer;
+using ItemProperties = PlugIn.ItemProperties;
 
 namespace OPC_Expert_Modbus_Plugin_Server
 {

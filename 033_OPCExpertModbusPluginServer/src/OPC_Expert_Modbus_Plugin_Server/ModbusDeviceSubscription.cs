@@ -9,6 +9,8 @@ using PlugIn.Helpers;
 using OPC_Expert_Modbus_Plugin_Server;
 using System.CodeDom;
 using Resources;
+using DataChange = PlugIn.DataChange;
+using ItemContainer = PlugIn.ItemContainer;
 
 namespace OPC_Expert_Modbus_Plugin_Server
 {

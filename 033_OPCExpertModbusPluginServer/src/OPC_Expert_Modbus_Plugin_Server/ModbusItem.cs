@@ -8,6 +8,7 @@ using Resources;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using System.Xml;
+using ItemContainer = PlugIn.ItemContainer;
 
 namespace OPC_Expert_Modbus_Plugin_Server
 {
