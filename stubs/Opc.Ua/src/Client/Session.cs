@@ -11,9 +11,18 @@ using System.Threading.Tasks;
 
 namespace Opc.Ua.Client
 {
-    public delegate void KeepAliveEventHandler(Session session, KeepAliveEventArgs e);
-    public delegate void NotificationEventHandler(Session session, NotificationEventArgs e);
-    public delegate void PublishErrorEventHandler(Session session, PublishErrorEventArgs e);
+    public delegate void KeepAliveEventHandler(ISession session, KeepAliveEventArgs e);
+    public delegate void NotificationEventHandler(ISession session, NotificationEventArgs e);
+    public delegate void PublishErrorEventHandler(ISession session, PublishErrorEventArgs e);
+
+    /// <summary>The session as its event handlers see it.</summary>
+    public interface ISession : IDisposable
+    {
+        string SessionName { get; }
+        NodeId SessionId { get; }
+        bool Connected { get; }
+        IEnumerable<Subscription> Subscriptions { get; }
+    }
 
     public class KeepAliveEventArgs : EventArgs
     {
@@ -48,7 +57,7 @@ namespace Opc.Ua.Client
     }
 
     /// <summary>A session with a UA server.</summary>
-    public class Session : IDisposable
+    public class Session : ISession
     {
         private readonly object m_lock = new object();
         private readonly List<Subscription> m_subscriptions = new List<Subscription>();
@@ -91,7 +100,7 @@ namespace Opc.Ua.Client
         public EncodeableFactory Factory { get; }
         public SystemContext SystemContext { get; }
         public SessionDiagnostics SessionDiagnostics { get; }
-        public object TransportChannel => m_connected ? this : null;
+        public Session TransportChannel => m_connected ? this : null;
         public object Handle { get; set; }
         public NodeCache NodeCache => m_nodeCache ?? (m_nodeCache = new NodeCache(this));
         private NodeCache m_nodeCache;
@@ -116,15 +125,35 @@ namespace Opc.Ua.Client
         {
             if (endpoint == null) throw new ArgumentNullException(nameof(endpoint));
             X509Certificate2 certificate = configuration?.SecurityConfiguration?.ApplicationCertificate?.Certificate;
-            Session session = new Session(configuration, endpoint, certificate)
-            {
-                SessionName = sessionName,
-                SessionTimeout = sessionTimeout,
-                Identity = identity ?? new UserIdentity(),
-                OperationTimeout = endpoint.Configuration?.OperationTimeout ?? configuration?.TransportQuotas?.OperationTimeout ?? 120000,
-            };
-            UaTransport.Request(endpoint.EndpointUrl, session.OperationTimeout, "CreateSession", sessionName);
+            Session session = new Session(configuration, endpoint, certificate);
+            session.Open(sessionName, sessionTimeout, identity);
             return session;
+        }
+
+        /// <summary>Opens this session on its endpoint (used by sessions of derived types).</summary>
+        protected void Open(string sessionName, uint sessionTimeout, IUserIdentity identity)
+        {
+            if (ConfiguredEndpoint == null) throw new ArgumentNullException("endpoint");
+            SessionName = sessionName;
+            SessionTimeout = sessionTimeout;
+            Identity = identity ?? new UserIdentity();
+            OperationTimeout = ConfiguredEndpoint.Configuration?.OperationTimeout ?? Configuration?.TransportQuotas?.OperationTimeout ?? 120000;
+            UaTransport.Request(ConfiguredEndpoint.EndpointUrl, OperationTimeout, "CreateSession", sessionName);
+        }
+
+        /// <summary>A new session on the template's endpoint, with the same identity and copies of its subscriptions.</summary>
+        public static Session Recreate(Session template)
+        {
+            Session session = new Session(template.Configuration, template.ConfiguredEndpoint, template.ClientCertificate);
+            session.Open(template.SessionName, (uint)template.SessionTimeout, template.Identity);
+            session.CopySubscriptions(template);
+            return session;
+        }
+
+        /// <summary>Adds a copy of each of the template's subscriptions, with their event handlers.</summary>
+        protected void CopySubscriptions(Session template)
+        {
+            foreach (Subscription subscription in template.Subscriptions) AddSubscription(new Subscription(subscription, true));
         }
 
         private object Request(string service, params object[] args)
@@ -275,7 +304,20 @@ namespace Opc.Ua.Client
                 nodes.Add(new ReadValueId { NodeId = nodeId, AttributeId = a });
             Read(null, 0, TimestampsToReturn.Neither, nodes, out DataValueCollection values, out _);
             if (StatusCode.IsBad(values[0].StatusCode)) throw new ServiceResultException(values[0].StatusCode);
-            return new Node { NodeId = nodeId, NodeClass = (NodeClass)Convert.ToInt32(values[0].Value), BrowseName = values[1].Value as QualifiedName, DisplayName = values[2].Value as LocalizedText, Description = values[3].Value as LocalizedText };
+            NodeClass nodeClass = (NodeClass)Convert.ToInt32(values[0].Value);
+            Node node = nodeClass == NodeClass.Variable ? new VariableNode() : new Node();
+            node.NodeId = nodeId; node.NodeClass = nodeClass; node.BrowseName = values[1].Value as QualifiedName; node.DisplayName = values[2].Value as LocalizedText; node.Description = values[3].Value as LocalizedText;
+            if (node is VariableNode variable)
+            {
+                ReadValueIdCollection more = new ReadValueIdCollection();
+                foreach (uint a in new[] { Attributes.Value, Attributes.DataType, Attributes.AccessLevel })
+                    more.Add(new ReadValueId { NodeId = nodeId, AttributeId = a });
+                Read(null, 0, TimestampsToReturn.Both, more, out DataValueCollection attributes, out _);
+                variable.Value = attributes[0];
+                variable.DataType = attributes[1].Value as NodeId;
+                variable.AccessLevel = attributes[2].Value == null ? (byte)0 : Convert.ToByte(attributes[2].Value);
+            }
+            return node;
         }
 
         // history continuation points kept on the session between calls
@@ -312,15 +354,33 @@ namespace Opc.Ua.Client
         public void Clear() { lock (m_nodes) m_nodes.Clear(); }
     }
 
-    /// <summary>The attributes of a node as read by a client.</summary>
-    public class Node
+    /// <summary>A node of a server's address space as a client sees it.</summary>
+    public interface INode
     {
+        ExpandedNodeId NodeId { get; }
+        NodeClass NodeClass { get; }
+        QualifiedName BrowseName { get; }
+        LocalizedText DisplayName { get; }
+    }
+
+    /// <summary>The attributes of a node as read by a client.</summary>
+    public class Node : INode
+    {
+        ExpandedNodeId INode.NodeId => NodeId;
         public NodeId NodeId { get; set; }
         public NodeClass NodeClass { get; set; }
         public QualifiedName BrowseName { get; set; }
         public LocalizedText DisplayName { get; set; }
         public LocalizedText Description { get; set; }
         public override string ToString() => DisplayName?.Text ?? BrowseName?.Name ?? NodeId?.ToString();
+    }
+
+    /// <summary>A variable node with its value, data type and access level.</summary>
+    public class VariableNode : Node
+    {
+        public DataValue Value { get; set; }
+        public NodeId DataType { get; set; }
+        public byte AccessLevel { get; set; }
     }
 
     /// <summary>Browses a session's address space with fixed settings, following continuation points.</summary>

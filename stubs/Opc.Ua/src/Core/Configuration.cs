@@ -115,7 +115,11 @@ namespace Opc.Ua
         public override string ToString() => SubjectName ?? Thumbprint ?? string.Empty;
     }
 
-    public class CertificateIdentifierCollection : List<CertificateIdentifier> { }
+    public class CertificateIdentifierCollection : List<CertificateIdentifier>
+    {
+        /// <summary>Adds a certificate held in memory (the list serves as a certificate store).</summary>
+        public Task Add(X509Certificate2 certificate, string password) { Add(new CertificateIdentifier(certificate)); return Task.CompletedTask; }
+    }
 
     public interface ICertificateStore : IDisposable
     {
@@ -698,6 +702,12 @@ namespace Opc.Ua
         public virtual Task ValidateAsync(X509Certificate2Collection certificateChain, CancellationToken ct) { Validate(certificateChain); return Task.CompletedTask; }
         public virtual Task ValidateAsync(X509Certificate2Collection chain, ConfiguredEndpoint endpoint, CancellationToken ct) { Validate(chain, endpoint); return Task.CompletedTask; }
 
+        protected virtual Task InternalValidateAsync(X509Certificate2Collection certificates, ConfiguredEndpoint endpoint, CancellationToken ct)
+        {
+            InternalValidate(certificates[0]);
+            return Task.CompletedTask;
+        }
+
         private void InternalValidate(X509Certificate2 certificate)
         {
             DateTime now = DateTime.Now;
@@ -705,6 +715,7 @@ namespace Opc.Ua
                 throw new ServiceResultException(StatusCodes.BadCertificateTimeInvalid, "Certificate has expired or is not yet valid.");
             foreach (CertificateStoreIdentifier store in new CertificateStoreIdentifier[] { m_trustedStore, m_issuerStore })
             {
+                if (store is CertificateTrustList list && list.TrustedCertificates.Any(c => c.Certificate?.Thumbprint == certificate.Thumbprint)) return;
                 if (store?.StorePath == null) continue;
                 using (ICertificateStore s = store.OpenStore())
                     if (s.FindByThumbprint(certificate.Thumbprint).Result.Count > 0) return;

@@ -64,6 +64,14 @@ namespace Opc.Ua
             set => Description.EndpointUrl = value?.ToString();
         }
         public void Update(EndpointDescription description) { if (description != null) Description = description; }
+        /// <summary>Reads the server's endpoints again and takes the one with this URL, security mode and policy.</summary>
+        public void UpdateFromServer()
+        {
+            DiscoveryClient client = DiscoveryClient.Create(EndpointUrl, Configuration);
+            EndpointDescriptionCollection endpoints = client.GetEndpoints(null);
+            Update(endpoints.FirstOrDefault(e => e.EndpointUrl == Description.EndpointUrl && e.SecurityMode == Description.SecurityMode && e.SecurityPolicyUri == Description.SecurityPolicyUri)
+                ?? endpoints.FirstOrDefault(e => e.SecurityMode == Description.SecurityMode && e.SecurityPolicyUri == Description.SecurityPolicyUri));
+        }
         public void Update(EndpointConfiguration configuration) { if (configuration != null) Configuration = configuration; }
         public override string ToString()
             => Description == null ? string.Empty :

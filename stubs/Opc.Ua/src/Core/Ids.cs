@@ -97,6 +97,7 @@ namespace Opc.Ua
         public static readonly NodeId DataTypesFolder = new NodeId(90u);
         public static readonly NodeId ReferenceTypesFolder = new NodeId(91u);
         public static readonly NodeId Server = new NodeId(2253u);
+        public static readonly NodeId HistoryServerCapabilities_AggregateFunctions = new NodeId(11201u);
     }
 
     public static partial class ObjectTypes
@@ -124,6 +125,7 @@ namespace Opc.Ua
     public static partial class ObjectTypeIds
     {
         public static readonly NodeId BaseObjectType = new NodeId(58u);
+        public static readonly NodeId AggregateFunctionType = new NodeId(2340u);
         public static readonly NodeId FolderType = new NodeId(61u);
         public static readonly NodeId BaseEventType = new NodeId(2041u);
         public static readonly NodeId AuditEventType = new NodeId(2052u);

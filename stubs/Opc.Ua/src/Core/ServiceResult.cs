@@ -121,5 +121,12 @@ namespace Opc.Ua
             if (response != null && response.Count > 0 && response.Count != request.Count)
                 throw new ServiceResultException(StatusCodes.BadUnexpectedError, "The server forgot to fill in the DiagnosticInfos array correctly when returning an operation level error.");
         }
+        /// <summary>The result of one operation of a service call, with the diagnostic text the server sent for it.</summary>
+        public static ServiceResult GetResult(StatusCode statusCode, int index, DiagnosticInfoCollection diagnosticInfos, ResponseHeader responseHeader)
+        {
+            if (StatusCode.IsGood(statusCode)) return ServiceResult.Good;
+            DiagnosticInfo info = diagnosticInfos != null && index >= 0 && index < diagnosticInfos.Count ? diagnosticInfos[index] : null;
+            return info?.AdditionalInfo != null ? new ServiceResult(statusCode, new LocalizedText(info.AdditionalInfo)) : new ServiceResult(statusCode);
+        }
     }
 }
