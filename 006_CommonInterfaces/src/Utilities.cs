@@ -62,6 +62,11 @@ namespace CommonInterfaces
             DAXML = 128,
             RestAPI = 256,
             MQTTPublisher = 512,
+            HDA = HDA_1_0,
+            Historical = HDA_1_0,
+            RTFilter = 1024,
+            Redundant = 2048,
+            OPCX = 4096,
         }
 
         /// <summary>The flags of <see cref="ServerType"/> under the name some callers use.</summary>
@@ -124,6 +129,8 @@ namespace CommonInterfaces
             public string Support { get; set; }
             public ServerType Type { get; set; }
             public ServerConnectionType InstallType { get; set; }
+            /// <summary>Options a new archive or publisher server is created with.</summary>
+            public Dictionary<string, string> NewOptions { get; set; }
 
             /// <summary>True once a ProgID has been set.</summary>
             public bool Set { get { return !string.IsNullOrEmpty(ProgID); } }
