@@ -6,14 +6,15 @@ namespace LiteInterfaces
     public class FirewallSettings
     {
         private static Guid Guid = new Guid("{304CE942-6E39-40D8-943A-B913C40C9CD4}");
-        private object m_instance = Activator.CreateInstance(Type.GetTypeFromCLSID(Guid));
+        private object m_instance;
 
-        private static Type FwPolicy2Type = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+        private static Type FwPolicy2Type;
         /// <summary>
-        /// Created in the field initializer, so a missing FwPolicy2 class makes the constructor
-        /// throw before Enabled can return null.
+        /// Created on the first Enabled call, inside its try, so where the FwPolicy2 class cannot
+        /// be had (no COM activation under Mono) Enabled returns null instead of the constructor
+        /// throwing.
         /// </summary>
-        private dynamic m_policy = Activator.CreateInstance(FwPolicy2Type);
+        private dynamic m_policy;
 
         // Test method
         private void Test()
@@ -89,6 +90,11 @@ namespace LiteInterfaces
 
                 // Enabled reports on every current profile at once; the Test method below passes
                 // the same bitmask to FirewallEnabled.
+                // Mono aborts the whole runtime on a COM activation outside Windows instead of throwing.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    throw new PlatformNotSupportedException("The firewall's COM classes exist only on Windows.");
+                m_instance = m_instance ?? Activator.CreateInstance(Type.GetTypeFromCLSID(Guid));
+                m_policy = m_policy ?? Activator.CreateInstance(FwPolicy2Type = FwPolicy2Type ?? Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
                 return m_policy.FirewallEnabled(m_policy.CurrentProfileTypes());
 
             }

@@ -253,6 +253,7 @@ namespace OPC_Expert_Service_Assistant
         {
             try
             {
+                AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
                 WriteLog("{0} started", AppDomain.CurrentDomain.FriendlyName);
                 MacAddressTests();
                 CleanUpSystemTray();
@@ -269,10 +270,15 @@ namespace OPC_Expert_Service_Assistant
                 PopulateContextMenu();
                 InitializeRefreshTimer(RefreshRate);
                 InitializeKeyboardListener();
-                ListenForProcesses();
-                ServiceCreationEventListener();
-                ServiceModifiedEventListener();
-                ServiceDeletedEventListener();
+                // Mono's WMI event watcher throws from its finalizer even when its constructor
+                // failed, which ends the process; it exists only on Windows.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    ListenForProcesses();
+                    ServiceCreationEventListener();
+                    ServiceModifiedEventListener();
+                    ServiceDeletedEventListener();
+                }
                 // Failures while removing stale tray icons are ignored, so startup continues.
                 ExceptionCatcher.TryCatch(() => Windows.RemovePhantomIcons());
                 StopLoadingState();
@@ -345,7 +351,7 @@ namespace OPC_Expert_Service_Assistant
             byte[] buffer;
             
 
-            ResourceManager manager = new ResourceManager("Properties.Resources", Assembly.GetExecutingAssembly());
+            ResourceManager manager = new ResourceManager("OPC_Expert_Service_Assistant.Properties.Resources", Assembly.GetExecutingAssembly());
 
             try
             {
@@ -805,12 +811,21 @@ namespace OPC_Expert_Service_Assistant
 
         private static void ListenForProcesses()
         {
-            // Win32_ProcessStartTrace reports every process start on the machine.
-            m_process_watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_ProcessStartTrace"));
+            try
+            {
+                // Win32_ProcessStartTrace reports every process start on the machine.
+                m_process_watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_ProcessStartTrace"));
 
-            //Register for the event.
-            m_process_watcher.EventArrived += ProcessWatch_EventArrived;
-            m_process_watcher.Start();
+                //Register for the event.
+                m_process_watcher.EventArrived += ProcessWatch_EventArrived;
+                m_process_watcher.Start();
+            }
+            catch (Exception e)
+            {
+                // As with the service watchers: without WMI (Mono) startup goes on without it.
+                m_process_watcher = null;
+                WriteError(e);
+            }
         }
         private static void ServiceDeletedEventListener()
         {
@@ -1807,7 +1822,8 @@ namespace OPC_Expert_Service_Assistant
             Type t = icon.GetType();
             BindingFlags bindingFlags = BindingFlags.Instance | BindingFlags.NonPublic;
             t.GetField("text", bindingFlags).SetValue(icon, text);
-            if ((bool)t.GetField("added", bindingFlags).GetValue(icon))
+            // Mono's NotifyIcon has no "added" field; it reads the stored text when it shows the tip.
+            if (t.GetField("added", bindingFlags)?.GetValue(icon) is bool added && added)
             {
                 t.GetMethod("UpdateIcon", bindingFlags).Invoke(icon, new object[] { true });
             }

@@ -1,6 +1,6 @@
 using LiteInterfaces.Interfaces;
-using LiteInterfaces.NetworkStatistics;
-using LiteInterfaces.PInvoke;
+using static LiteInterfaces.NetworkStatistics;
+using static LiteInterfaces.PInvoke;
 
 using OPC_Expert_Service_Assistant.Controls;
 using OPC_Expert_Service_Assistant.Properties;
@@ -230,7 +230,17 @@ namespace OPC_Expert_Service_Assistant
     bool LoadListView()
     {
         var inserted_items = false;
-        var services = ServiceController.GetServices();
+        ServiceController[] services;
+        try
+        {
+            services = ServiceController.GetServices();
+        }
+        catch (Exception e)
+        {
+            // No service control manager to ask (Mono outside Windows): the list stays empty.
+            WriteError(e);
+            return inserted_items;
+        }
         foreach (var service in services)
         {
             if (!m_items.ContainsKey(service.ServiceName))
@@ -911,22 +921,22 @@ namespace OPC_Expert_Service_Assistant
                 {
                     switch (item.ConnectionType)
                     {
-                        case INetworkConnectionType.Listening:
+                        case INetworkConnectionType.TcpConnection:
                             // A Listening entry that matches a port in ListeningPortServices is
                             // re-typed as Outgoing before it is stored.
                             if (ListeningPortServices.Instances.TryGetValue(item, out var inner_watcher))
                             {
-                                item.SetConnectionType(INetworkConnectionType.Outgoing);
+                                item.SetConnectionType(INetworkConnectionType.TcpOutgoingConnection);
                             }
 
                             watcher.TcpConnectionCollection.UpdateItem(item);
                             break;
-                        case INetworkConnectionType.Outgoing:
-                        case INetworkConnectionType.Incoming:
+                        case INetworkConnectionType.TcpOutgoingConnection:
+                        case INetworkConnectionType.TcpIncomingConnection:
                             watcher.TcpConnectionCollection.UpdateItem(item);
                             break;
                         default:
-                        case INetworkConnectionType.WildCard:
+                        case INetworkConnectionType.Unknown:
                             watcher.ListeningPortCollection.UpdateItem(item);
                             break;
                     }
@@ -939,17 +949,17 @@ namespace OPC_Expert_Service_Assistant
                 // that port.
                 switch (item.ConnectionType)
                 {
-                    case INetworkConnectionType.Outgoing:
-                    case INetworkConnectionType.Incoming:
+                    case INetworkConnectionType.TcpOutgoingConnection:
+                    case INetworkConnectionType.TcpIncomingConnection:
                         if (ListeningPortServices.Instances.TryGetValue(item, out ServiceWatcher inner_watcher))
                         {
                             inner_watcher.TcpConnectionCollection.UpdateClient(item);
                         }
                         break;
-                    case INetworkConnectionType.Listening:
+                    case INetworkConnectionType.TcpConnection:
                         if (ListeningPortServices.Instances.TryGetValue(item, out ServiceWatcher inner_watcher_0))
                         {
-                            item.SetConnectionType(INetworkConnectionType.Outgoing);
+                            item.SetConnectionType(INetworkConnectionType.TcpOutgoingConnection);
                             inner_watcher_0.TcpConnectionCollection.UpdateClient(item);
                         }
                         break;

@@ -159,7 +159,7 @@ namespace OPC_Expert_Service_Assistant
                     System.Diagnostics.Process.Start(item.ServiceListViewItem.ServiceWatcher.PluginServerContainer.ServiceDirectory);
                 }
             } catch (Exception ex) {
-                Program.WriteError(e: ex);
+                Program.WriteError(ex);
                 Program.UpdateState(Program.State.Attention);
             }
         }
@@ -186,7 +186,7 @@ namespace OPC_Expert_Service_Assistant
                 Program.UpdateState(Program.State.Good);
             }
             catch (Exception ex) {
-                Program.WriteError(e: ex);
+                Program.WriteError(ex);
                 Program.UpdateState(Program.State.Attention);
             }
         }

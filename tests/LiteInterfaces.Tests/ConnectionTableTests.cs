@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -38,5 +40,44 @@ public class ConnectionTableTests
             }
         }
         listener.Stop();
+    }
+
+    /// <summary>
+    /// The table is read in two calls (size, then fill). Sockets that other threads or processes
+    /// open in between must not make a read come back empty.
+    /// </summary>
+    [Fact]
+    public void TableReadsStayWholeWhileOtherSocketsOpen()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        bool stop = false;
+        var churn = new Thread(() =>
+        {
+            var open = new List<TcpListener>();
+            while (!Volatile.Read(ref stop))
+            {
+                var other = new TcpListener(IPAddress.Loopback, 0);
+                other.Start();
+                open.Add(other);
+            }
+            open.ForEach(l => l.Stop());
+        });
+        churn.Start();
+        try
+        {
+            using (var helper = new IPHelperWrapper())
+            {
+                for (int i = 0; i < 10; i++)
+                    Assert.Contains(helper.GetAllConnections(), r => r.Protocol == NetworkStatistics.ProtocolType.TCP && r.LocalPort == (uint)port && r.ConnectionType == INetworkConnectionType.TcpListener);
+            }
+        }
+        finally
+        {
+            Volatile.Write(ref stop, true);
+            churn.Join();
+            listener.Stop();
+        }
     }
 }

@@ -15,6 +15,12 @@ namespace LiteInterfaces.Networking
             return Dns.GetHostAddresses(host);
         }
 
+        /// <summary>The addresses DNS gives for this computer's host name.</summary>
+        public static IPAddress[] GetLocalIPAddressesViaDNS()
+        {
+            return Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+        }
+
         /// <summary>The unicast addresses of this computer's network interfaces.</summary>
         public static IPAddress[] GetLocalIPAddresses()
         {

@@ -1,4 +1,4 @@
-using LiteInterfaces.NetworkStatistics;
+using static LiteInterfaces.NetworkStatistics;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -271,10 +271,10 @@ namespace OPC_Expert_Service_Assistant.Controls
         {
             switch (connection)
             {
-                case INetworkConnectionType.Incoming:
+                case INetworkConnectionType.TcpIncomingConnection:
                     // Alpha is 1, so this background is almost fully transparent.
                     return Color.FromArgb(1, 230, 171, 135);
-                case INetworkConnectionType.Outgoing:
+                case INetworkConnectionType.TcpOutgoingConnection:
                     return Color.LightGoldenrodYellow;
                 default:
                     return Color.White;
@@ -284,14 +284,14 @@ namespace OPC_Expert_Service_Assistant.Controls
         {
             switch (connection)
             {
-                case INetworkConnectionType.Incoming:
+                case INetworkConnectionType.TcpIncomingConnection:
                     return "Incoming";
-                case INetworkConnectionType.Outgoing:
+                case INetworkConnectionType.TcpOutgoingConnection:
                     return "Outgoing";
-                case INetworkConnectionType.Listener:
+                case INetworkConnectionType.TcpListener:
                     return "Listener";
                 // Module connections are deliberately labelled the same as Listener.
-                case INetworkConnectionType.Module:
+                case INetworkConnectionType.UdpListener:
                     return "Listener";
                 default:
                     return connection.ToString();

@@ -1,4 +1,4 @@
-using LiteInterfaces.NetworkStatistics;
+using static LiteInterfaces.NetworkStatistics;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -95,7 +95,7 @@ namespace OPC_Expert_Service_Assistant.Controls
             // Unforced updates skip UDP rows and TCP rows whose state has not changed, so address
             // and timestamp refresh only on a state change.
             if (!force && 
-                (connection.Protocol == ProtocolType.Udp || 
+                (connection.Protocol == ProtocolType.UDP || 
                  m_state.Tag is TcpState tag && tag == connection.State))
             {
                 //Nothing to update
@@ -110,7 +110,7 @@ namespace OPC_Expert_Service_Assistant.Controls
                 m_port.Text = connection.LocalPort.ToString();
                 m_port.Tag = connection.LocalPort;
 
-                if (connection.Protocol == ProtocolType.Tcp)
+                if (connection.Protocol == ProtocolType.TCP)
                 {
                     m_state.Text = connection.State.ToString();
                     m_state.Tag = connection.State;

@@ -1,4 +1,4 @@
-using LiteInterfaces.NetworkStatistics;
+using static LiteInterfaces.NetworkStatistics;
 
 namespace OPC_Expert_Service_Assistant.Controls
 {

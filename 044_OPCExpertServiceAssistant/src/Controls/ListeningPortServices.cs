@@ -1,4 +1,4 @@
-using LiteInterfaces.NetworkStatistics;
+using static LiteInterfaces.NetworkStatistics;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-using LiteInterfaces.NetworkStatistics;
+using static LiteInterfaces.NetworkStatistics;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Net.NetworkInformation;
 
 using System.Windows.Forms;
-using LiteInterfaces.NetworkStatistics;
+using static LiteInterfaces.NetworkStatistics;
 
 namespace OPC_Expert_Service_Assistant.Controls
 {
@@ -143,7 +143,7 @@ namespace OPC_Expert_Service_Assistant.Controls
 
                 // For outgoing connections the remote end is shown as the source, and the local
                 // end as the destination.
-                if (connection.ConnectionType == LiteInterfaces.NetworkStatistics.INetworkConnectionType.Outgoing)
+                if (connection.ConnectionType == LiteInterfaces.NetworkStatistics.INetworkConnectionType.TcpOutgoingConnection)
                 {
                     this.m_source_address.Text = connection.GetUserFriendlyRemoteAddress();
                     this.m_source_port.Text = connection.RemotePort.ToString();
@@ -318,7 +318,7 @@ namespace OPC_Expert_Service_Assistant.Controls
                 this.m_protocol.Tag = connection.Protocol;
 
                 // For outgoing connections the remote address is shown as the source.
-                if (connection.ConnectionType == LiteInterfaces.NetworkStatistics.INetworkConnectionType.Outgoing)
+                if (connection.ConnectionType == LiteInterfaces.NetworkStatistics.INetworkConnectionType.TcpOutgoingConnection)
                 {
                     this.m_source_address.Text = connection.GetUserFriendlyRemoteAddress();
                     this.m_source_port.Text = connection.RemotePort.ToString();
