@@ -29,7 +29,20 @@ namespace CSVfileServer
         /// <param name="reader"></param>
         /// <param name="attributes"></param>
         public static void WriteConfigFile(string path, CsvFileReader reader, Dictionary<string, int> attributes) {
+            Configuration configuration = new Configuration
+            {
+                Path = reader.Path,
+                StartPostion = reader.StartPosition,
+                EndPosition = reader.EndPosition,
+                Delimiter = reader.Delimiter,
+                ColumnIndexes = attributes
+            };
 
+            using (Stream stream = new FileStream(path, FileMode.Create))
+            {
+                IFormatter formatter = new BinaryFormatter();
+                formatter.Serialize(stream, configuration);
+            }
         }
         /// <summary>
         /// Reads config file from a stream path.

@@ -8,6 +8,7 @@ using System.ServiceProcess;
 using System.Windows.Forms;
 using CSVfileServer.Properties;
 using CsvClassLibrary;
+using CsvClassLibrary.Rules;
 using System.Xml.Linq;
 using GenerateXMLForm;
 using CSVfileServer.Modals;
