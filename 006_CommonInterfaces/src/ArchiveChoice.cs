@@ -8,6 +8,7 @@ namespace CommonInterfaces
     [Serializable]
     public enum ArchiveChoice
     {
-        Snapshot, Continuous, ContinuousandSnapshot
+        Snapshot, Continuous, ContinuousandSnapshot,
+        ArchiveUntilGood, ArchiveUntilOK, ArchiveEverything, Watchdog
     }
 }

@@ -10,5 +10,14 @@ namespace CommonInterfaces
     {
         NoValueChange, ValueChange, ValueEqualTo, ValueOutOfRange, Disconnected,
         BadQuality, UncertainQuality, Good, 
+        TriggerCleared, ValueChangeEqTo, ValufeChangeOutOfRange,
+        TriggerTriggeredBecauseItemWentDisconnected, TriggerTriggeredBecauseValueChanged,
+        TriggerTriggeredBecauseValueEqualCriteria, TriggerTriggeredBecauseValueMatchingSpecifiedInequalityChanged,
+        TriggerTriggeredBecauseValueMatchingSpecifiedQualityBecameTrue,
+        TriggerTriggeredBecauseValueMatchingSpecifiedQualityBecameUncertain,
+        TriggerTriggeredBecauseValueRemainedUnchangedForSpecifiedNumberOfSeconds,
+        OnNoChange, OnValueChanged, OnValueEqualTo, OnValueOutOfRange, OnDisconnected, OnBadQuality,
+        OnUncertainQuality, OnGood,
+        OnWrite, OnTrue, OnFalse, OnChange, OnLowToHigh, OnHighToLow, OnLC, OnHC,
     }
 }

@@ -538,6 +538,23 @@ namespace CommonInterfaces
 
         #region Registry and COM
 
+        /// <summary>One registry value to write: key path, value name, kind and data.</summary>
+        public class RegistryKeySet
+        {
+            public string KeyName { get; set; }
+            public string ValueName { get; set; }
+            public RegistryValueKind ValueKind { get; set; }
+            public object Value { get; set; }
+
+            public RegistryKeySet(string subkey, string name, RegistryValueKind type, object value)
+            {
+                KeyName = subkey;
+                ValueName = name;
+                ValueKind = type;
+                Value = value;
+            }
+        }
+
         public static class RegistryExtensions
         {
             public enum RegistryHiveType

@@ -10,7 +10,6 @@ using System.Threading;
 using Trig = CommonInterfaces.TriggerEvent;
 using System.Collections.Generic;
 using System.Linq;
-using Opc.Xml.Da;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Security.AccessControl;

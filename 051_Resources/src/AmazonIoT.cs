@@ -1,6 +1,7 @@
 using Debugging;
 using Google.Protobuf;
 using MQTT_Library;
+using static MQTT_Library.MQTT;
 using Config = System.Configuration.ConfigurationManager;
 using System;
 using System.Collections.Generic;

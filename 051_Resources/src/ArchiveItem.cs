@@ -9,7 +9,7 @@ using static CommonInterfaces.Interfaces;
 namespace Resources
 {
     [Serializable()]
-    public class ArchiveItem : CommonInterfaces.Interfaces.EItem
+    public class ArchiveItem : EItem
     {
         private Opc.Da.ItemResult handle;
 
@@ -92,7 +92,7 @@ namespace Resources
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        public override CommonInterfaces.Interfaces.ItemProperties Write(object value)
+        public override ItemProperties Write(object value)
         {
             try
             {
@@ -171,12 +171,12 @@ namespace Resources
         /// <summary>
         /// Archive items get values only through Write and never subscribe.
         /// </summary>
-        public override bool Subscribe(ref int iUpdateRate)
+        public bool Subscribe(ref int iUpdateRate)
         {
             return false;
         }
 
-        public override ItemProperties Remove()
+        public ItemProperties Remove()
         {
             ItemProperties props = Properties;
             // Subscription must be a DBSubscription. ResultID reports whether removal succeeded.

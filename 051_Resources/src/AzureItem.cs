@@ -1,4 +1,3 @@
-using Xi.Common.Support.Extensions;
 using System;
 using System.Xml;
 using System.Xml.Serialization;
@@ -29,6 +28,8 @@ namespace Resources
             DirectoryPath.Add(new BrowseObject(GetType(), UserFriendlyName));
         }
 
+        public override ItemProperties Read() { return Properties; }
+        public System.Xml.Schema.XmlSchema GetSchema() { return null; }
         /// <summary>
         /// Reads attributes only. The "Type" attribute is read but not used. Type.GetType returns
         /// null for a name it cannot resolve in the loaded assemblies.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using DotNetty.Common.Utilities;
 
 using Resources;
 using Resources.InterProcess;

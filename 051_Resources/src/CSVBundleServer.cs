@@ -46,6 +46,11 @@ namespace Resources
         public bool EnableOnAdd = true;
 
         /// <summary>
+        /// Whether a source server's disconnection and reconnection are archived (PushData, qualities 54 and 55).
+        /// </summary>
+        public bool RecordExpertDisconnections { get; set; } = true;
+
+        /// <summary>
         /// The list of branches that the server is using.
         /// </summary>
         public List<XMLBranch> _GroupedBranches = new List<XMLBranch>();
@@ -1805,7 +1810,7 @@ namespace Resources
         /// <param name="Settings">The csv settings with preferences.</param>
         /// <param name="time">The time to convert.</param>
         /// <returns></returns>
-        private static string GetItemTime(CSVSettings Settings, DateTime time)
+        protected static string GetItemTime(CSVSettings Settings, DateTime time)
         {
             if (Settings.ItemTimeLocal)
             {
@@ -1837,7 +1842,7 @@ namespace Resources
         }
 
         /// <inheritdoc />
-        public bool WriteItemsUpdate(List<ItemContainer> ItemValues)
+        public virtual bool WriteItemsUpdate(List<ItemContainer> ItemValues)
         { 
             // While the server is reconnecting or disconnected, nothing is written and no live
             // updates are sent.

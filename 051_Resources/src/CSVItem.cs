@@ -182,7 +182,7 @@ namespace Resources
             Properties = newProperties;
             var item = new ItemContainer(this, newProperties.Value, newProperties.GetQuality(), newProperties.SourceTimestamp);
             
-            ((CSVServerOLD)Server).WriteItemsUpdate(new List<ItemContainer>{item});
+            ((CSVBundleServer)Server).WriteItemsUpdate(new List<ItemContainer>{item});
 
             return Properties;
         }

@@ -10,7 +10,7 @@ namespace Resources
     using System.Xml.Serialization;
 
     /// <summary>
-    /// Works with either a CSVServerOLD or a CSVSArchiveServer as Server. An optional
+    /// Works with either a CSVBundleServer or a CSVSArchiveServer as Server. An optional
     /// SimulationSubscription is kept in step on add, remove and enable.
     /// </summary>
     [Serializable]
@@ -77,9 +77,9 @@ namespace Resources
         public bool Write(List<ItemContainer> ItemValues)
         {
             var result = false;
-            // Only the CSVServerOLD path reports a result. The archive path returns true whenever
+            // Only the CSVBundleServer path reports a result. The archive path returns true whenever
             // WriteItems does not throw.
-            if (Server is CSVServerOLD) result = (Server as CSVServerOLD).WriteItemsUpdate(ItemValues);
+            if (Server is CSVBundleServer) result = (Server as CSVBundleServer).WriteItemsUpdate(ItemValues);
             else
             {
                 (Server as CSVSArchiveServer).WriteItems(ItemValues);
@@ -91,8 +91,8 @@ namespace Resources
 
         public bool AddItems(List<EItem> items)
         {
-            Mode mode = Server is CSVServerOLD ?
-                (Server as CSVServerOLD).Settings.Mode : (Server as CSVSArchiveServer).Settings.Mode;
+            Mode mode = Server is CSVBundleServer ?
+                (Server as CSVBundleServer).Settings.Mode : (Server as CSVSArchiveServer).Settings.Mode;
 
             // In playback mode each item gets quality 192. Subscription is set only when a
             // simulation subscription exists.
@@ -167,10 +167,10 @@ namespace Resources
             try
             {
                 if (enable)
-                    if (Server is CSVServerOLD) (Server as CSVServerOLD).StartDayTimer();
+                    if (Server is CSVBundleServer) (Server as CSVBundleServer).StartDayTimer();
                     else (Server as CSVSArchiveServer).StartDayTimer();
                 else
-                       if (Server is CSVServerOLD) (Server as CSVServerOLD).StopDayTimer();
+                       if (Server is CSVBundleServer) (Server as CSVBundleServer).StopDayTimer();
                 else (Server as CSVSArchiveServer).StopDayTimer();
                 if (m_subscription != null) m_subscription.EnableItems(items, enable);
                 foreach (EItem test in items)

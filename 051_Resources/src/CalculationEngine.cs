@@ -277,10 +277,10 @@ namespace Resources
                     }
 
 
-                    switch ((element as RpnFunction).Name)
+                    switch ((element as RpnFunction).Name.ToLower())
                     {
-                        case "Ping":
-                        case "PingPort":
+                        case "ping":
+                        case "pingport":
                             {
                                 return true;
                             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Resources.InterProcess;
 
 namespace Resources
 {
@@ -27,7 +28,7 @@ namespace Resources
             Server = server;
             UpdateRate = updaterate;
             Name = name;
-            Items = new List<EItem>();
+            Items = new SafeList<EItem>();
             if (items != null)
                 AddItems(items);
         }
@@ -100,7 +101,7 @@ namespace Resources
 
             return rsult;
         }
-        public List<EItem> ReadItems(List<EItem> items, bool async)
+        public List<EItem> ReadItems(List<EItem> items)
         {
             throw new NotImplementedException(this.GetType().Name + ": ReadItems");
         }
@@ -130,6 +131,37 @@ namespace Resources
             return items;
         }
 
+
+        public List<EItem> EnableItems(bool enable)
+        {
+            return EnableItems(Items.ToList(), enable);
+        }
+
+        /// <summary>
+        /// Each database item polls at the subscription's rate, so the new rate is handed to every item.
+        /// </summary>
+        public bool Modify(int updaterrate)
+        {
+            UpdateRate = updaterrate;
+            foreach (EItem item in Items)
+            {
+                ItemProperties ip = item.Properties;
+                ip.UpdateRate = updaterrate;
+                item.SetProperties(ip);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Each database item writes its own value to its table; false when any write fails.
+        /// </summary>
+        public bool Write(List<ItemContainer> ItemValues)
+        {
+            bool result = true;
+            foreach (ItemContainer c in ItemValues.Where(c => c.Item is ISISItem))
+                result &= (c.Item as ISISItem).Write(c.Value).ResultID == 0;
+            return result;
+        }
 
         public void Enable(bool enable)
         {
@@ -172,7 +204,8 @@ namespace Resources
         // Properties
         public Object Clienthandle { get; set; }
         public Int32 UpdateRate { get; set; }
-        public List<EItem> Items { get; set; }
+        public SafeList<EItem> Items { get; set; }
+        public string Alias { get; set; }
         public EServer Server { get; set; }
         public String Name { get; set; }
         public Boolean Enabled { get; set; }

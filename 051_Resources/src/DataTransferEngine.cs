@@ -1880,7 +1880,7 @@ namespace Resources
         {
             if (eVirtualItem.Archiving)
             {
-                if (it.Server is CSVServerOLD csvs)
+                if (it.Server is CSVBundleServer csvs)
                 {
                     if (csvs.Settings.bArchiveTotalLimit && !csvs.Settings.bArchiveTotalLimitBuffer)
                     {
@@ -1911,6 +1911,7 @@ namespace Resources
         #endregion
         #region IXmlSerializable
 
+        public System.Xml.Schema.XmlSchema GetSchema() { return null; }
         public void ReadXml(XmlReader reader)
         {
 
@@ -2024,6 +2025,7 @@ namespace Resources
                 return startCalculations;
             }
 
+            public System.Xml.Schema.XmlSchema GetSchema() { return null; }
             public void ReadXml(System.Xml.XmlReader reader)
             {
                 while (reader.Read())

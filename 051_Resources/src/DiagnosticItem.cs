@@ -271,7 +271,7 @@ namespace Resources
 			return Properties;
 		}
 		
-		public ItemProperties Write(Object value)
+		public override ItemProperties Write(Object value)
 		{
 			// Writes to a non-writeable item are ignored, and the unchanged properties are
 			// returned.

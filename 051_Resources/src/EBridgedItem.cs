@@ -100,9 +100,9 @@ namespace Resources
             _State = BridgeState.BothDisconnected;
 
 
-            // Archive, XML and ISIS destinations show only their own name. Other links show
+            // XML destinations show only their own name. Other links show
             // "source --> destination".
-            if (Destination is ArchiveItem || Destination is XMLItem || Destination is ISISItem)
+            if (Destination is XMLItem)
                 UserFriendlyName = Destination.UserFriendlyName;
             else
                 UserFriendlyName = Source.UserFriendlyName + " --> " + Destination.UserFriendlyName;
@@ -172,7 +172,7 @@ namespace Resources
             if (State == BridgeState.BothConnected || ItemBaseState == EItem.ItemState.ManualPoll)
             {
                 //if the destination server is "Server" then do archive write
-                if (Destination is ExcelItem || Destination is XMLItem || Destination is ArchiveItem || Destination is ISISItem)
+                if (Destination is ExcelItem || Destination is XMLItem)
                 {
 
                     // File-style destinations are written only while their server is connected.
@@ -269,7 +269,7 @@ namespace Resources
         /// remove the bridge link
         /// </summary>
         /// <returns></returns>
-        public override Resources.ItemProperties Remove()
+        public Resources.ItemProperties Remove()
         {
             //Source Server
             ItemProperties eTemp = Source.Properties;
@@ -479,7 +479,7 @@ namespace Resources
         /// </summary>
         /// <param name="iUpdateRate"></param>
         /// <returns></returns>
-        public override bool Subscribe(ref int iUpdateRate)
+        public bool Subscribe(ref int iUpdateRate)
         {
             bool bSuccess = false;
 

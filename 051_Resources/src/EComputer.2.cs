@@ -404,7 +404,7 @@ namespace Resources
             StartMode startMode = StartMode.Auto;
             try
             {
-                bRes = ServiceInstaller.InstallService(servicecommand, serviceName, serviceDisplayName, servDescription, startMode, ref start);
+                bRes = ServiceInstallationHelpers.ServiceInstaller.InstallService(servicecommand, serviceName, serviceDisplayName, servDescription, startMode, ref start);
 
             }
             catch (Exception e)
@@ -443,7 +443,7 @@ namespace Resources
                 }
                 catch (Exception e) { LogTrace.WriteWarning("An error occurred stopping the Expert service: " + e.ToString()); }
             }
-            bool bRes = ServiceInstaller.UnInstallService(ServiceName);
+            bool bRes = ServiceInstallationHelpers.ServiceInstaller.UnInstallService(ServiceName);
             sc.Close();
         }
 

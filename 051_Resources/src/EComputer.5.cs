@@ -84,6 +84,7 @@ namespace Resources
 
                         if (pr.Status == IPStatus.Success)
                         {
+                            PingStats.Add(pr.RoundtripTime);
                             pingSuccess = true;
                             retMsg += retMsg.Length == 0 ? "OPC Expert was successfully able to ping the " + UserFriendlyName + " computer." : Environment.NewLine;
                         }
@@ -411,7 +412,7 @@ namespace Resources
                 {
                     // A server with the default install type is not treated as a mimic, so it is
                     // never reported as broken.
-                    if (s.InstallType == default(Utilities.ServerInstallationTypes))
+                    if (s.InstallType == default(Utilities.ServerConnectionType))
                     {
                         continue;
                     }
@@ -451,7 +452,7 @@ namespace Resources
                         continue;
                     }
 
-                    if (server.InstallType == default(Utilities.ServerInstallationTypes))
+                    if (server.InstallType == default(Utilities.ServerConnectionType))
                     {
                         continue;
                     }

@@ -27,187 +27,20 @@ namespace Resources;
 public partial class EComputer : Resource, IXmlSerializable
 {
     /// <summary>
-    /// Builds the install arguments for a registered server from its CLSID and AppID keys. It
-    /// returns an empty dictionary when the GUID is found in neither registry view. When the ProgId
-    /// value is absent, it hands over to the legacy lookup instead.
+    /// Builds the install arguments for a registered server from its CLSID and AppID keys. The
+    /// registry reading is in CommonInterfaces.Utilities, which CommonInterfaces itself calls too.
     /// </summary>
     public static Dictionary<ServerInstallationKeys, string> GetServerInstallArguments(Guid serverguid)
     {
-        Dictionary<ServerInstallationKeys, string> resultInstallArgs = new Dictionary<ServerInstallationKeys, string>();
-        ServerConnectionType serverConnType = ServerConnectionType.Unknown;
-
-        RegistryKey regkey = Registry.ClassesRoot;
-        RegistryKey regAppId;
-        // CLSID subkey of HKCR for this server, opened by its GUID in brace format, e.g.
-        // "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}". OpenSubKey returns null when the CLSID root is
-        // missing, and the chained call would then throw NullReferenceException, so both CLSID and
-        // the GUID key are assumed to exist on the first hop.
-        RegistryKey subKey = regkey.OpenSubKey(@"CLSID").OpenSubKey(serverguid.ToString("B"));
-        if (subKey == null)
-        {
-            // There was no native 64-bit registry hive.
-            // restart with 32-bit registry hive
-            regkey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32);
-            // Any later lookup, including the AppID one below, uses whichever view regkey now
-            // points at. So after this fallback, AppID is read from the 32-bit view as well.
-            subKey = regkey.OpenSubKey(@"CLSID").OpenSubKey(serverguid.ToString("B"));
-        }
-        if (subKey != null)
-        {
-            // The ProgId value is used twice: as a presence marker for a server in the current
-            // format, and as the fallback text for parsing the connection type.
-            string connectionType = subKey.GetValue(ServerInstallationKeys.ProgId.ToString()) as string;
-
-            if (connectionType != null)
-            {
-                resultInstallArgs.Add(ServerInstallationKeys.ProgId, connectionType);
-
-                string addressSpacePath = subKey.GetValue(ServerInstallationKeys.AddressSpacePath.ToString()) as string;
-                // AddressSpacePath and ConfigFilePath are added even when null. Callers must
-                // therefore expect those keys with null values rather than missing keys.
-                resultInstallArgs.Add(ServerInstallationKeys.AddressSpacePath, addressSpacePath);
-
-                string strAppIdInstallPath = subKey.GetValue(ServerInstallationKeys.ConfigFilePath.ToString()) as string;
-                resultInstallArgs.Add(ServerInstallationKeys.ConfigFilePath, strAppIdInstallPath);
-
-                string nodeIdPrefix = subKey.GetValue(ServerInstallationKeys.NodeIdPrefix.ToString()) as string;
-                // NodeIdPrefix is only recorded when it holds real text. An empty or whitespace
-                // value leaves the key out entirely.
-                if (!string.IsNullOrWhiteSpace(nodeIdPrefix))
-                {
-                    resultInstallArgs.Add(ServerInstallationKeys.NodeIdPrefix, nodeIdPrefix);
-                }
-                string connTypeStr = subKey.GetValue(ServerInstallationKeys.ConnectionType.ToString()) as string;
-                ServerConnectionType connType;
-                try
-                {
-                    // With no ConnectionType value, the ProgId text itself is parsed as the enum
-                    // name. It only succeeds if the ProgId equals a ServerConnectionType member
-                    // name, case-sensitively.
-                    if(connTypeStr == null)
-                        connType = (ServerConnectionType)Enum.Parse(typeof(ServerConnectionType), connectionType);
-                    else
-                        connType = (ServerConnectionType)Enum.Parse(typeof(ServerConnectionType), connTypeStr);
-                }
-                catch (Exception)
-                {
-                    // Any parse failure, whether unknown text or empty text, is treated as
-                    // MimicDa.
-                    connType = ServerConnectionType.MimicDa;
-                }
-                resultInstallArgs.Add(ServerInstallationKeys.ConnectionType, connType.ToString());
-                // serverConnType is assigned but never read or returned in this method. The value
-                // that counts is the ConnectionType entry in the dictionary.
-                serverConnType = connType;
-            }
-            else
-            {
-                //This is the case where we're trying to detect a legacy server and its in 32 bit mode on its running 64bit os
-                return GetLegacyServerInstallArguments(serverguid);
-            }
-        }
-
-
-        // The AppID key is read even when the CLSID lookup found nothing. This still throws if the
-        // AppID root itself cannot be opened.
-        regAppId = regkey.OpenSubKey(@"AppID").OpenSubKey(serverguid.ToString("B"));
-        var remoteServer = regAppId?.GetValue("RemoteServerName") as string;
-        if (remoteServer != null)
-        {
-            serverConnType = ServerConnectionType.Tunnel;
-            // Dictionary.Add throws ArgumentException if ProgId was already added above. A server
-            // that has both a ProgId value and a RemoteServerName therefore raises an exception
-            // here instead of being marked as a tunnel.
-            resultInstallArgs.Add(ServerInstallationKeys.ProgId, remoteServer);
-        }
-        return resultInstallArgs;
+        return CommonInterfaces.Utilities.GetServerInstallArguments(serverguid);
     }
 
     /// <summary>
-    /// Reads a server registered under the WOW6432Node branch of HKCR, the 32-bit registration on a
-    /// 64-bit OS. Unlike the current-format path, it records InstallPath instead of
-    /// AddressSpacePath, and it always supplies a NodeIdPrefix.
+    /// Reads a server registered under the WOW6432Node branch of HKCR (see CommonInterfaces.Utilities).
     /// </summary>
     public static Dictionary<ServerInstallationKeys, string> GetLegacyServerInstallArguments(Guid serverguid)
     {
-        Dictionary<ServerInstallationKeys, string> resultInstallArgs = new Dictionary<ServerInstallationKeys, string>();
-        ServerConnectionType serverConnType = ServerConnectionType.Unknown;
-
-        RegistryKey regkey = Registry.ClassesRoot;
-        RegistryKey regAppId;
-        RegistryKey subKey = regkey.OpenSubKey("WOW6432Node").OpenSubKey("CLSID").OpenSubKey(serverguid.ToString("B"));
-        if (subKey == null)
-        {
-            // There was no native 64-bit registry hive.
-            // restart with 32-bit registry hive
-            regkey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32);
-            // In the 32-bit view this nests a second WOW6432Node under the redirected root. If
-            // that path is missing, the chained OpenSubKey calls throw NullReferenceException
-            // rather than returning null.
-            subKey = regkey.OpenSubKey("WOW6432Node").OpenSubKey("CLSID").OpenSubKey(serverguid.ToString("B"));
-        }
-        if (subKey != null)
-        {
-            //GET progid
-            string strProgId = subKey.GetValue(ServerInstallationKeys.ProgId.ToString()) as string;
-
-            if (strProgId != null)
-            {
-                //Get the installed path
-                string strInstallPath = subKey.GetValue(ServerInstallationKeys.InstallPath.ToString()) as string;
-                resultInstallArgs.Add(ServerInstallationKeys.InstallPath, strInstallPath);
-
-                string strAppIdInstallPath = subKey.GetValue(ServerInstallationKeys.ConfigFilePath.ToString()) as string;
-                resultInstallArgs.Add(ServerInstallationKeys.ConfigFilePath, strAppIdInstallPath);
-                resultInstallArgs.Add(ServerInstallationKeys.ProgId, strProgId);
-
-                string nodeIdPrefix = subKey.GetValue(ServerInstallationKeys.NodeIdPrefix.ToString()) as string;
-                if (!string.IsNullOrWhiteSpace(nodeIdPrefix))
-                {
-                    resultInstallArgs.Add(ServerInstallationKeys.NodeIdPrefix, nodeIdPrefix);
-                }
-                else
-                {
-                    // This is hardcoded.  It is known that the broken servers are ns = 2
-                    resultInstallArgs.Add(ServerInstallationKeys.NodeIdPrefix, @"ns=2;s=");
-                }
-
-                string connTypeStr = subKey.GetValue(ServerInstallationKeys.ConnectionType.ToString()) as string;
-                ServerConnectionType connType;
-                // Empty or whitespace ConnectionType falls straight to MimicDa without logging.
-                // Only unparsable text is logged.
-                if (!string.IsNullOrWhiteSpace(connTypeStr))
-                {
-                    try
-                    {
-                        connType = (ServerConnectionType)Enum.Parse(typeof(ServerConnectionType), connTypeStr);
-                    }
-                    catch (Exception)
-                    {
-                        LogTrace.WriteError($"24101701 - Failed to parse connection type of server with GUID {serverguid}, flaging server as \"MimicDA\"");
-                        connType = ServerConnectionType.MimicDa;
-                    }
-                }
-                else
-                {
-                    connType = ServerConnectionType.MimicDa;
-                }
-                resultInstallArgs.Add(ServerInstallationKeys.ConnectionType, connType.ToString());
-
-                serverConnType = connType;
-            }
-        }
-        regAppId = regkey.OpenSubKey(@"AppID").OpenSubKey(serverguid.ToString("B"));
-        var remoteServer = regAppId?.GetValue("RemoteServerName") as string;
-        if (remoteServer != null)
-        {
-            serverConnType = ServerConnectionType.Tunnel;
-            // This is the same duplicate-key case as the current-format path: ProgId is always
-            // added above whenever the CLSID branch ran, so Add throws when RemoteServerName is
-            // also present.
-            resultInstallArgs.Add(ServerInstallationKeys.ProgId, remoteServer);
-        }
-        return resultInstallArgs;
+        return CommonInterfaces.Utilities.GetLegacyServerInstallArguments(serverguid);
     }
 
     /// <summary>

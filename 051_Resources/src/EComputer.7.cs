@@ -14,7 +14,6 @@ using Xi.Contracts.Constants;
 using Microsoft.VisualBasic;
 using Xi.Common.Support;
 using Xi.Contracts.Data;
-using Xi.Contracts.Interface;
 using Xi.Contracts;
 using CommonInterfaces;
 using static CommonInterfaces.Utilities;
@@ -345,11 +344,11 @@ namespace Resources
             int scanport = 0;
             foreach (var svr in knownUAServers)
             {
-                if ((svr.Type & CommonInterfaces.ServerClass.OPCUA) == 0)
+                if ((svr.Type & CommonInterfaces.Utilities.ServerType.OPC_UA) == 0)
                     continue; // not a UA server
                 
                 // Known servers whose ProgID yields no port are skipped.
-                if (!CommonInterfaces.PortInformation.TryGetPort(svr.ProgID, ref scanport))
+                if (!CommonInterfaces.PortInformation.TryGetPort(svr.ProgID, out scanport))
                     continue;
 
                 if (!check4SpecialPort && scanport == 4840)
@@ -378,7 +377,7 @@ namespace Resources
                     if (server is UAServer uaserver)
                     {
                         var port = 0;
-                        if (CommonInterfaces.PortInformation.TryGetPort(uaserver.Url, ref port))
+                        if (CommonInterfaces.PortInformation.TryGetPort(uaserver.Url, out port))
                         {
                             openPorts.Add(port); // this port is listed on the port list
                         }
@@ -602,7 +601,7 @@ namespace Resources
             var progid_ports = new Dictionary<int, List<string>>();
             var known_servers = CommonInterfaces.Utilities.LoadKnownOPCServers(Resources.Properties.Resources.OPC_Server_GUIDs, Environment.MachineName, true);
             // Only entries flagged as OPC UA are kept for the port list.
-            known_servers = (from s in known_servers where ((s.Type & CommonInterfaces.ServerClass.OPCUA) != 0) select s).ToList<CommonInterfaces.Utilities.ServerInfo>();
+            known_servers = (from s in known_servers where ((s.Type & CommonInterfaces.Utilities.ServerType.OPC_UA) != 0) select s).ToList<CommonInterfaces.Utilities.ServerInfo>();
 
             // this progid_ports will contain all the port to be checked 
             // we want to make sure we check all the known ports
@@ -790,11 +789,11 @@ namespace Resources
             int scanport = 0;
             foreach (var svr in known_servers)
             {
-                if ((svr.Type & CommonInterfaces.ServerClass.OPCUA) == 0)
+                if ((svr.Type & CommonInterfaces.Utilities.ServerType.OPC_UA) == 0)
                     continue; // not a UA server
                 
                 // Known servers whose ProgID yields no port are skipped.
-                if (!CommonInterfaces.PortInformation.TryGetPort(svr.ProgID, ref scanport))
+                if (!CommonInterfaces.PortInformation.TryGetPort(svr.ProgID, out scanport))
                     continue;
 
                 if (!check4SpecialPort && scanport == 4840)
@@ -903,7 +902,7 @@ namespace Resources
                     if (!(svr_uri is UAServer))
                         continue;
                     int port = 0;
-                    if (PortInformation.TryGetPort(svr_uri.Url, ref port))
+                    if (PortInformation.TryGetPort(svr_uri.Url, out port))
                     {
                         openPorts.Add(port);
                     }

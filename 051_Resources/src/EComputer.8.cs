@@ -636,18 +636,18 @@ namespace Resources
                         {
                             var sName = Path.GetFileNameWithoutExtension(subdirfiles[0]);
                             // We may have already created a CSV server from a saved file
-                            CSVServerOLD csv = null;
+                            CSVBundleServer csv = null;
                             // An existing playback server with the same name is reused, so
                             // rediscovery does not create duplicates.
-                            if (!Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == sName && (t as CSVServerOLD).Settings.Mode == Drivers.Mode.Playback))
+                            if (!Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == sName && (t as CSVBundleServer).Settings.Mode == Drivers.Mode.Playback))
                             {
                                 CSVSettings s = new CSVSettings();
                                 s.FilePath = subdirfiles[0];
-                                csv = new CSVServerOLD(this, sName, s);
+                                csv = new CSVBundleServer(this, sName, s);
                             }
                             else
                             {
-                                csv = Servers.First(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == sName && (t as CSVServerOLD).Settings.Mode == Drivers.Mode.Playback) as CSVServerOLD;
+                                csv = Servers.First(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == sName && (t as CSVBundleServer).Settings.Mode == Drivers.Mode.Playback) as CSVBundleServer;
                             }
 
                             try

@@ -118,7 +118,7 @@ namespace Resources
                     toadd = true;
                 else if ((type & BrowseType.AE) == BrowseType.AE && cacheserver is AEServer)
                     toadd = true;
-                else if ((type & BrowseType.CSV) == BrowseType.CSV && cacheserver is CSVServerOLD)
+                else if ((type & BrowseType.CSV) == BrowseType.CSV && cacheserver is CSVBundleServer)
                     toadd = true;
                 else if ((type & BrowseType.DA) == BrowseType.DA && cacheserver is OPCServer)
                     toadd = true;
@@ -158,14 +158,14 @@ namespace Resources
                 // type; the existing instance is returned instead of the new one, so callers keep
                 // working with the object that already holds state.
                 var online = this.Servers.FirstOrDefault((EServer s) => s.GetProgIDIdentifier().ToLower() == server.GetProgIDIdentifier().ToLower() && s.GetType() == server.GetType());
-                if (server is CSVServerOLD)
+                if (server is CSVBundleServer)
                 {
                     // CSV entries can share a ProgID, so they only count as the same server when
                     // Settings and AppID also match.
                     online = this.Servers.FirstOrDefault((EServer s) =>
                         s.GetProgIDIdentifier().ToLower() == server.GetProgIDIdentifier().ToLower()
-                        && s is CSVServerOLD
-                        && (s as CSVServerOLD).Settings == (server as CSVServerOLD).Settings
+                        && s is CSVBundleServer
+                        && (s as CSVBundleServer).Settings == (server as CSVBundleServer).Settings
                         && s.AppID == server.AppID
                         && s.GetType() == server.GetType());
                 }
@@ -202,7 +202,7 @@ namespace Resources
                 {
                     // Creating the SerialPort does not open it.
                     System.IO.Ports.SerialPort serialPort = new System.IO.Ports.SerialPort("COM2", 19200, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
-                    ArduinoServer server = new ArduinoServer(Computer: this, SerialPort: serialPort);
+                    ArduinoServer server = new ArduinoServer(this, serialPort);
                     returnvalue.Add(server);
                 }
             }
@@ -238,7 +238,7 @@ namespace Resources
             // address, First() throws and no rows are returned.
             if (installtype == CommonInterfaces.Utilities.ServerConnectionType.OPCEXPERT_REMOTE_SERVER)
             {
-                string ipaddress = (new EComputer(Computer: null, host)).ResolveIPAddresses().First().ToString();
+                string ipaddress = (new EComputer(null, host)).ResolveIPAddresses().First().ToString();
                 RegistryKey local = Registry.ClassesRoot;
                 RegistryKey subkeyappid = local.CreateSubKey("AppID").CreateSubKey("{" + guid + "}");
                 subkeyappid.SetValue("", description);
@@ -428,7 +428,7 @@ namespace Resources
         /// </summary>
         public static void AddServiceToRegistry(string ServiceName, string Exepath, string servicearguments)
         {
-            AddServiceToRegistry(ServiceName, Exepath, servicearguments, wowcompatible: true);
+            AddServiceToRegistry(ServiceName, Exepath, servicearguments, true);
         }
         #endregion
 

@@ -4,12 +4,10 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-using Xi.Contract.Data;
 
 using Debugging;
 
 using static Resources.InterProcess.Excelxml;
-using Resources.InterProcess.Excelxml.Common;
 
 using Resources.Extensions;
 
@@ -85,12 +83,22 @@ namespace Resources
             Disconnected = 3,
             Fail = 13,
         }
+
+        /// <summary>
+        /// The data type of an item whose type the server has not told yet.
+        /// </summary>
+        public class UnknownType { }
+
+        /// <summary>
+        /// The data type of an item whose server gave no answer when asked for it.
+        /// </summary>
+        public class NoReply { }
         #endregion
         MaxAgeSet m_MaxAge = new MaxAgeSet();
         public MaxAgeSet MaxAge { get { return m_MaxAge; } private set { m_MaxAge = value; } }
 
         [NonSerialized]
-        private ItemVQT m_value = null;
+        private ItemVQT m_value;
         [NonSerialized]
         private CommonInterfaces.SafeQueue<ItemVQT> m_bufferedvalues = null;
         public string oLastValue = null;
@@ -99,6 +107,15 @@ namespace Resources
         public CommonInterfaces.SafeQueue<ItemVQT> BufferedValues { get { return m_bufferedvalues; } set { m_bufferedvalues = value; } }
 
         public abstract ItemProperties Read();
+
+        /// <summary>
+        /// Writes one value, with good quality and the current time, through the item's server.
+        /// </summary>
+        public virtual ItemProperties Write(object value)
+        {
+            Server.WriteItems(new List<ItemContainer>() { new ItemContainer(this, value, 0xC0u, DateTime.Now) });
+            return Properties;
+        }
 
         public WatchDog Watchdog { get; protected set; }
 
@@ -152,6 +169,16 @@ namespace Resources
         }
         
         public EServer Server { get; set; }
+
+        /// <summary>
+        /// The item that stands for this one in its subscription: the subscription holds one
+        /// item per identifier, and copies of it are known by that item.
+        /// </summary>
+        public EItem GetSubscriptionIdentifier()
+        {
+            string identifier = Resources.Extensions.Extensions.GetItemIdentifier(this);
+            return Subscription?.Items?.ToList().FirstOrDefault(i => i == this || Resources.Extensions.Extensions.GetItemIdentifier(i) == identifier) ?? this;
+        }
         public Resource Branch { get; set; }
 
         public EItem(Resource parent, ItemProperties properties)
@@ -795,7 +822,7 @@ namespace Resources
                     //Newly added columns below
                     case ExcelColumns.Column.SourceServerIdentifier:
                         {
-                            dictColumns.Add(column, CommonInterfaces.Utilities.GetServerIdentifierUrl(Server));
+                            dictColumns.Add(column, Server?.Url);
                             break;
                         }
                     case ExcelColumns.Column.UpdateRate: //For now this column is not being used and the dump does not include this.
@@ -968,7 +995,7 @@ namespace Resources
                         }
                     case ExcelColumns.Column.SourceServerIdentifier:
                         {
-                            record.SourceServerIdentifier = CommonInterfaces.Utilities.GetServerIdentifierUrl(Server);
+                            record.SourceServerIdentifier = Server?.Url;
                             break;
                         }
                     case ExcelColumns.Column.SourceMaxAge:

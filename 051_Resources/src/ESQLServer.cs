@@ -121,9 +121,10 @@ namespace Resources
 		/// Nothing happens here; values for subscribed items arrive through the subscription's
 		/// DataChanged event.
 		/// </summary>
-		public override void ReadItems(List<EItem> lItems)
+		public override List<ItemContainer> ReadItems(List<EItem> lItems)
 		{
 			//nothing to do here
+			return new List<ItemContainer>();
 		}
 
 
@@ -527,7 +528,7 @@ WHERE database_id > 4 AND NOT name Like 'ReportServer%'";
 			}
 		}
 
-		protected override void RemoveDataChangedEvent(ISubscription subscription)
+		internal override void RemoveDataChangedEvent(ISubscription subscription)
 		{
 			if (State == ServerState.Asynchronous)
 			{

@@ -372,8 +372,8 @@ namespace Resources
                     {
                         // The disconnect flag is the inverse of Connected: a connect event pushes
                         // false and a disconnect event pushes true.
-                        if ((inputitems[0].Server as CSVServerOLD).RecordExpertDisconnections)
-                            (inputitems[0].Server as CSVServerOLD).PushData(!server.Connected, inputitems);
+                        if ((inputitems[0].Server as CSVBundleServer).RecordExpertDisconnections)
+                            (inputitems[0].Server as CSVBundleServer).PushData(!server.Connected, inputitems);
                     }
                     // This check looks only at Connected, not FinishedResubscribing, because the
                     // server may not have resubscribed yet.

@@ -10,14 +10,12 @@ using System.Xml;
 using System.Xml.Xsl;
 using Opc;
 using Xi.Contracts.Data;
-using Xi.Common.Support.Extensions;
 using Resources.Extensions;
 using System.IO;
 using System.Runtime.InteropServices;
 using Xi.Contracts.Constants;
 using System.Runtime.Serialization;
 using Debugging;
-using Xi.Common.Support.Constants;
 using System.Security.Cryptography;
 using System.Globalization;
 
@@ -255,8 +253,9 @@ namespace Resources
             }
         }
 
-        public override void ReadItems(List<EItem> lItems)
+        public override List<ItemContainer> ReadItems(List<EItem> lItems)
         {
+            return new List<ItemContainer>();
         }
 
         public override Opc.Da.ServerStatus CheckServerStatus()
@@ -1596,17 +1595,12 @@ namespace Resources
             return foundelm;
         }
 
-        public override List<EItem> WriteItems(List<ItemContainer> itemstowrite)
+        public override List<ItemContainer> WriteItems(List<ItemContainer> itemstowrite)
         {
-            throw new NotImplementedException();
+            return Write(itemstowrite) ? new List<ItemContainer>() : itemstowrite;
         }
 
         public override bool CheckForDisconnection(uint errorcode)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool GetItemProperties(List<EItem> Items)
         {
             throw new NotImplementedException();
         }

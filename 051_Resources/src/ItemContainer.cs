@@ -111,6 +111,16 @@ namespace Resources
 
         }
 
+        /// <summary>
+        /// Takes the value, status code and timestamps from the item's current properties.
+        /// </summary>
+        public ItemContainer(EItem item) : this(item, item.Properties.StatusCode) { }
+
+        /// <summary>
+        /// The status code as a number (the classic quality or the UA code).
+        /// </summary>
+        public uint Quality => StatusCode.Code;
+
 
 
         public string GetValueAsString()

@@ -1,6 +1,7 @@
 using System;
 
 using System.Collections.Generic;
+using Resources.Extensions;
 using System.Runtime.Serialization;
 
 
@@ -299,6 +300,30 @@ namespace Resources
                 return StatusCode.FlagBits;
             }
 
+        }
+
+        /// <summary>
+        /// The quality as a number: set and read through SetQuality/GetQuality.
+        /// </summary>
+        public uint Quality
+        {
+            get { return GetQuality(); }
+            set { SetQuality(value); }
+        }
+
+        /// <summary>
+        /// Where the item lives in its source (e.g. the location of an Xi value), used to name
+        /// exported ranges and bindings.
+        /// </summary>
+        public string ItemLocation { get; set; }
+
+        /// <summary>
+        /// The source timestamp under the name the archive writers use.
+        /// </summary>
+        public DateTime Timestamp
+        {
+            get { return SourceTimestamp; }
+            set { SourceTimestamp = value; }
         }
 
         // This sets a new overall quality code. Used when validating a new value

@@ -14,6 +14,11 @@ namespace Resources
 
 
 
+        public ItemVQT(object value, uint _StatusCode) :
+            this(value, _StatusCode, DateTime.Now)
+        {
+        }
+
         public ItemVQT(object value, uint _StatusCode, DateTime _SourceTimeStamp) :
             this(value, _StatusCode, _SourceTimeStamp, DateTime.Now)
         {
@@ -31,6 +36,11 @@ namespace Resources
 
         }
 
+
+        /// <summary>
+        /// The status code under the name the archive and MQTT writers use.
+        /// </summary>
+        public uint Quality => StatusCode;
 
         public string GetValueAsString()
         {

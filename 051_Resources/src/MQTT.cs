@@ -828,17 +828,6 @@ namespace Resources
             }
         }
 
-        public class IClientCommandsCallback : ICommandCallback
-        {
-            public IClientCommandsCallback()
-            {
-            }
-
-            public void UpdatedTesting(string symbol)
-            {
-            }
-        }
-
         public class SparkplugB
         {
             public struct MessageTypes

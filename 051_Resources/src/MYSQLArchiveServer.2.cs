@@ -303,7 +303,7 @@ namespace Resources
                     ResourceInfo ri = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     ri.Source = GetType().Name;
                     ri.Description = e.Message;
-                    ri.MessageLevel = ResourceInfo.Level.Error;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Error;
                     ri.ErrorCode = 0x87000000;
                     this.ResourceInfo.EnqueueIfUnique(ri);
 

@@ -15,10 +15,8 @@ using System.Timers;
 using MySqlConnector;
 using Resources;
 using Resources.InterProcess;
-using static Debugging.QueryHelper;
 using Debugging;
 using Licensing;
-using static DebuggingTools.DebuggingTool;
 
 namespace Resources
 {
@@ -49,7 +47,7 @@ namespace Resources
                         // iUpdateRate is overwritten with the granted rate, so the next item
                         // requests the rate already granted, and the message reports the last
                         // granted rate.
-                        ISubscription customSubscription = AddSubscription(updateRate, bCreateNew: true, out iUpdateRate, out bNew);
+                        ISubscription customSubscription = AddSubscription(updateRate, true, ref iUpdateRate, ref bNew);
                         // The data-changed handler is only hooked when an existing subscription is
                         // returned, so a reused subscription is not left without one.
                         if (!bNew)
@@ -83,7 +81,7 @@ namespace Resources
             {
                 ri.ComputerName = items[0].Server.Computer.UserFriendlyName;
                 ri.DestinationComputerName = null;
-                ri.MessageLevel = ResourceInfo.Level.Information;
+                ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                 ri.ErrorCode = 2264924160u;
                 ri.Description = "Subscribed to \"" + items[0].UserFriendlyName + "\" from " + items[0].Server.UserFriendlyName + " on " + items[0].Server.Computer.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                 ri.Date = DateTime.Now;
@@ -92,7 +90,7 @@ namespace Resources
             {
                 ri.ComputerName = items[0].Server.Computer.UserFriendlyName;
                 ri.DestinationComputerName = null;
-                ri.MessageLevel = ResourceInfo.Level.Information;
+                ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                 ri.ErrorCode = 2264924160u;
                 ri.Description = "Subscribed " + items.Count().ToString() + " items from " + items[0].Server.UserFriendlyName + " on " + items[0].Server.Computer.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                 ri.Date = DateTime.Now;

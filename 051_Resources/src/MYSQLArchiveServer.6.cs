@@ -69,10 +69,7 @@ namespace Resources
                 EItem item = null;
                 item = Items[name];
                 DateTime sourcetimestamp = DateTime.Parse(timestamp + "Z");
-                returnValue = new ItemContainer(item, value: value,
-                    quality: uint.Parse(quality),
-                    SourceTimestamp: sourcetimestamp,
-                    MessageID: int.Parse(messageid), serverFormat: servertype);
+                returnValue = new ItemContainer(item, value, uint.Parse(quality), sourcetimestamp, int.Parse(messageid), servertype);
 
             }
             catch (MissingMemberException ex)

@@ -472,7 +472,7 @@ namespace Resources
                         sQueryCols = sQueryCols.Remove(sQueryCols.Length - 1);
                         sQueryVals = sQueryVals.Remove(sQueryVals.Length - 1);
                         sQueryCols += ",TimeStamp";
-                        sQueryVals = sQueryVals + ",'" + DateTime.Now.GetItemTime(ItemLocalChoice, ItemTimeChoice) + "'";
+                        sQueryVals = sQueryVals + ",'" + GetItemTime(DateTime.Now, ItemLocalChoice, ItemTimeChoice) + "'";
                         iQuery = iQuery + "Insert INTO " + UserFriendlyName + "." + tableName + " (" + sQueryCols + ") Values(" + sQueryVals + "); ";
                         lock (oWriteLock)
                         {

@@ -521,6 +521,7 @@ namespace Resources
             LastUpdate = DateTime.Now;
             base.SetProperties(properties);
         }
+        public override ItemProperties Read() { return Properties; }
         public System.Xml.Schema.XmlSchema GetSchema()
         {
             return null;

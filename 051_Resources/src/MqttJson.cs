@@ -4,7 +4,6 @@ using System.Linq;
 using MQTT_Library;
 using Newtonsoft.Json;
 using CsvHelper.Configuration.Attributes;
-using Xi.Common.Support.Extensions;
 using System.Text.RegularExpressions;
 
 namespace Resources

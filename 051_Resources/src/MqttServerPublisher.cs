@@ -23,7 +23,6 @@ using System.Xml.Schema;
 using System.ComponentModel;
 using System.ServiceModel;
 using MQTT_Library;
-using MQTT_Library.Wcf;
 using Resources.InterProcess;
 using System.Collections;
 using System.Net.NetworkInformation;
@@ -664,7 +663,7 @@ namespace Resources
                     else if (ServiceType == MQTT_Library.MQTT.ServiceType.MQTTJson)
                     {
                         // The JSON death notice is sent at QoS 0 and not retained.
-                        string topic = MQTT_APIInterface.MqttJson.ConvertToDeathCommandTypeTopic(DefaultTopic);
+                        string topic = MqttJson.ConvertToDeathCommandTypeTopic(DefaultTopic);
                         string death_message = "Broker issued a death certificate for publisher Topic " +
                             Environment.MachineName + " because publisher sent disconnection request to broker";
 
@@ -790,7 +789,7 @@ namespace Resources
                 }
                 else if (ServiceType == MQTT_Library.MQTT.ServiceType.MQTTJson)
                 {
-                    SubscribeToTopic(MQTT_APIInterface.MqttJson.RebirthTopic(string.Format("{0}/{1}", MQTT_APIInterface.MqttJson.Namespace, Environment.MachineName)));
+                    SubscribeToTopic(MqttJson.RebirthTopic(string.Format("{0}/{1}", MqttJson.Namespace, Environment.MachineName)));
                 }
             }
             else
@@ -3457,7 +3456,7 @@ namespace Resources
                             }
                         }
                     }
-                    else if (packet.Topic.StartsWith(MQTT_APIInterface.MqttJson.Namespace))
+                    else if (packet.Topic.StartsWith(MqttJson.Namespace))
                     {
                         RespondToMqttJsonCommandPublishes(packet);
                     }
@@ -3549,12 +3548,12 @@ namespace Resources
 
         private void RespondToMqttJsonCommandPublishes(MQTT_Library.MQTT.PublishPacket packet)
         {
-            string command = MQTT_APIInterface.MqttJson.GetCommand((string)packet.Topic);
+            string command = MqttJson.GetCommand((string)packet.Topic);
             switch (command)
             {
                 case "REBIRTH":
                 case "POLL":
-                    MQTT_APIInterface.MqttJson.RebirthRequest request;
+                    MqttJson.RebirthRequest request;
                     if (packet.PayloadAsString().JsonTryParseTo(out request))
                     {
                         WriteLog(true, "Received rebirth request from Client ID: \"" + request.Client + "\" on computer \"" + request.Computer + "\"");

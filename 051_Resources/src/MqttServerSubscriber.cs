@@ -5183,6 +5183,7 @@ namespace Resources
 
         #region Xml Serialization
 
+        public System.Xml.Schema.XmlSchema GetSchema() { return null; }
         public void ReadXml(XmlReader reader)
         {
             Alias = reader.GetAttribute("Alias");

@@ -6,14 +6,11 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using System.Data;
 using System.Data.SqlClient;
-using Xi.Common.Support.Forms;
-using Xi.Common.Support.Util;
 using CommonInterfaces;
 using System.Linq;
 using Debugging;
 using Resources.InterProcess;
 using MySqlConnector;
-using Xi.Common.Support.Render.Forms;
 
 
 namespace Resources
@@ -283,7 +280,7 @@ namespace Resources
                     string sLine = livelineupdates.Dequeue() as string;
                     // Each line is split into fields: [0] item id, [1] value, [2] quality, [3]
                     // source timestamp.
-                    string[] lineupdate = sLine.SplitLineInformation(5).ToArray();
+                    string[] lineupdate = Interfaces.SplitLineInformation(sLine, 5).ToArray();
 
                     // Lines whose id is "*" and ids unknown to Items are skipped and produce no
                     // result entry.

@@ -446,6 +446,17 @@ namespace Resources
 			}
 		}
 
+        /// <summary>
+        /// Every wrapped subscription takes the new rate, so it still holds after a switch-over.
+        /// </summary>
+        public bool Modify(int updaterate)
+        {
+            bool retVal = true;
+            foreach (ISubscription s in m_subscriptions) retVal &= s.Modify(updaterate);
+            if (retVal) UpdateRate = updaterate;
+            return retVal;
+        }
+
         #region ISubscription Members
 
 

@@ -348,6 +348,29 @@ namespace Resources
 
 
 
+		/// <summary>
+		/// What kind of resource this is, in words for messages ("computer", "OPC UA server",
+		/// "folder" ...); capitalize starts it with a capital letter.
+		/// </summary>
+		public string GetResourceTypeString(bool capitalize)
+		{
+			string type;
+			if (this is ENetwork) type = "network";
+			else if (this is EWorkGroup) type = "workgroup";
+			else if (this is EComputer) type = "computer";
+			else if (this is OPCServer) type = "OPC DA server";
+			else if (this is HDAServer) type = "OPC HDA server";
+			else if (this is AEServer) type = "OPC AE server";
+			else if (this is UAServer) type = "OPC UA server";
+			else if (this is XiServer) type = "OPC Xi server";
+			else if (this is OpcXmlServer) type = "OPC XML-DA server";
+			else if (this is EServer) type = "server";
+			else if (this is EBranch) type = "folder";
+			else if (this is EItem) type = "item";
+			else type = "resource";
+			return capitalize ? char.ToUpper(type[0]) + type.Substring(1) : type;
+		}
+
         /// <summary>
         /// A virtual method that is used to update a resource's description (and therefore its UserFriendlyName)
         /// </summary>

@@ -9,6 +9,7 @@ using System.Data.SqlClient;
 using System.Threading;
 using System.Xml.Schema;
 using static CommonInterfaces.Interfaces;
+using StatusCodes = Opc.Ua.StatusCodes;
 #if NEW_PROTOTYPE_SYSTEM
 using NCDataConnections;
 #endif
@@ -259,10 +260,10 @@ namespace Resources
                                             _bWaitingForResponse = false;
                                         }
                                     }
-                                    foreach (ItemContainer ic in WrittenItems)
+                                    foreach (ItemContainer wic in WrittenItems)
                                     {
-                                        ic.Item.Properties.SetQuality(192);
-                                        ic.Item.Properties.ResultID = ResultIDs.S_OK;
+                                        wic.Item.Properties.SetQuality(192);
+                                        wic.Item.Properties.ResultID = ResultIDs.S_OK;
                                     }
                                     WrittenItems.Clear();
                                     updateQuery.Clear();
@@ -433,10 +434,10 @@ namespace Resources
                                             _bWaitingForResponse = false;
                                         }
                                     }
-                                    foreach (ItemContainer ic in WrittenItems)
+                                    foreach (ItemContainer wic in WrittenItems)
                                     {
-                                        ic.Item.Properties.SetQuality(192);
-                                        ic.Item.Properties.ResultID = ResultIDs.S_OK;
+                                        wic.Item.Properties.SetQuality(192);
+                                        wic.Item.Properties.ResultID = ResultIDs.S_OK;
                                     }
                                     WrittenItems.Clear();
                                     updateQuery.Clear();

@@ -30,8 +30,10 @@ namespace Resources
 
         #region Create Historical Query
 
-        private string CreateSQLQuery(List<ExcelHistoryValue> ExcelHistoryValues, StringBuilder sHistoricalTableQuery, int iMessageID, bool? aeValues, string sFileName)
+        private string CreateSQLQuery(List<ExcelHistoryValue> ExcelHistoryValues, StringBuilder sb, int iMessageID, string sFileName, bool? bComplicatedEvent = null)
         {
+            StringBuilder sHistoricalTableQuery = sb;
+            bool? aeValues = bComplicatedEvent;
             string sSQLQuery = "";
             if (aeValues == null)
             {

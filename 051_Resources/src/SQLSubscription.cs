@@ -600,6 +600,39 @@ namespace Resources
             catch { }
         }
 
+        public List<EItem> EnableItems(bool enable)
+        {
+            return EnableItems(Items.ToList(), enable);
+        }
+
+        /// <summary>
+        /// The polling thread sleeps UpdateRate between reads, so the new rate applies from the next poll.
+        /// </summary>
+        public bool Modify(int updaterrate)
+        {
+            UpdateRate = updaterrate;
+            foreach (EItem item in Items) item.Properties.UpdateRate = updaterrate;
+            return true;
+        }
+
+        /// <summary>
+        /// The server reads the table for the items' subscriptions; the values arrive through DataChanged.
+        /// </summary>
+        public List<EItem> ReadItems(List<EItem> items)
+        {
+            Server.ReadItems(items);
+            return items;
+        }
+
+        /// <summary>
+        /// Values are archived by the server; true whenever WriteItems does not throw.
+        /// </summary>
+        public bool Write(List<ItemContainer> ItemValues)
+        {
+            Server.WriteItems(ItemValues);
+            return true;
+        }
+
         public bool RemoveItems(List<EItem> itemsToRemove)
         {
             bool result = true;

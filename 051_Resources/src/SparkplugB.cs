@@ -1783,7 +1783,7 @@ namespace Resources
             }
         }
 
-        public static XmlElement Decode(MQTT.PublishPacket packet)
+        public static XmlElement Decode(MQTT_Library.MQTT.PublishPacket packet)
         {
             return SparkplugB.Decode(packet.Payload(), packet.Topic);
         }
@@ -1805,7 +1805,7 @@ namespace Resources
             }
         }
 
-        public static string StringDecode(MQTT.PublishPacket packet)
+        public static string StringDecode(MQTT_Library.MQTT.PublishPacket packet)
         {
             return SparkplugB.StringDecode(packet.Payload(), packet.Topic);
         }

@@ -19,6 +19,7 @@ namespace Resources
     [Serializable]
     public class TrendItem : EItem
     {
+        public override ItemProperties Read() { return Properties; }
         public object LastValue = null;
         [NonSerialized]
         public NDockAxisAnchor m_Anchor = null;

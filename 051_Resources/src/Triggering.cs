@@ -296,7 +296,14 @@ namespace Resources
         public abstract void Trigger(TriggerEvent trig);
         public abstract void Trigger(TriggerEvent trig, Trigger thetrigger);
         internal abstract void Create();
-        public abstract string SerializeToXml();
+        public virtual string SerializeToXml()
+        {
+            System.Text.StringBuilder input = new StringBuilder();
+            System.Xml.XmlWriter output = System.Xml.XmlWriter.Create(input);
+            System.Xml.Serialization.XmlSerializer x = new System.Xml.Serialization.XmlSerializer(typeof(Action));
+            x.Serialize(output, this);
+            return input.ToString();
+        }
 
         /// <summary>
         /// Keeps subscribers out of binary serialization of the action.

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using CommonInterfaces.Modals;
 using Debugging;
 using Opc.Ua;
-using Xi.Common.Support.Extensions;
 namespace Resources
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Opc.Ua;
-using Opc.Ua.Bindings;
 using Opc.Ua.Client;
 using Opc.Ua.Security.Certificates;
 using Debugging;

@@ -145,7 +145,7 @@ namespace Resources
 		{
 			string csv = base.GetCSV(standardcolumns);
 			csv = csv.Replace(Server.ProgID, expertitem.Server.Url + "->" + Server.ProgID);
-			csv = csv.Replace(GetItemIdentifier(), expertitem.GetItemIdentifier());
+			csv = csv.Replace(this.GetItemIdentifier(), expertitem.GetItemIdentifier());
 			return csv;
 		}
 

@@ -10,16 +10,10 @@ using Opc.Ua.Client;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Resources;
-using Interprocess;
 using Debugging;
-using CommonFunctions;
 using System.Net.Sockets;
-using LiteInterface;
 using Resources.InterProcess_Resources;
 using AggregateFilter = Opc.Ua.AggregateFilter;
-using ConfigurationLocations = Opc.Ua.Configuration.ConfigurationLocations;
-using DAServer;
-using static Resources.iEServer;
 
 namespace Resources
 {
@@ -42,7 +36,7 @@ namespace Resources
             ResourceInfo message = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName)
             {
                 Source = GetType().Name,
-                MessageLevel = ResourceInfo.Level.Error
+                MessageLevel = Resources.ResourceInfo.Level.Error
             };
             // Logged before the null check, so a null exception still leaves a trace; e?.Message
             // keeps the log line from throwing, and Environment.StackTrace is the stack of this
@@ -76,29 +70,29 @@ namespace Resources
             {
                 // The ServerState values are small enum numbers, so an error code equal to one of
                 // them is reported just by the state name.
-                case (uint) ServerState.Running:
-                    message.Description = ServerState.Running.ToString();
+                case (uint) Opc.Ua.ServerState.Running:
+                    message.Description = Opc.Ua.ServerState.Running.ToString();
                     break;
-                case (uint) ServerState.Failed:
-                    message.Description = ServerState.Failed.ToString();
+                case (uint) Opc.Ua.ServerState.Failed:
+                    message.Description = Opc.Ua.ServerState.Failed.ToString();
                     break;
-                case (uint) ServerState.NoConfiguration:
-                    message.Description = ServerState.NoConfiguration.ToString();
+                case (uint) Opc.Ua.ServerState.NoConfiguration:
+                    message.Description = Opc.Ua.ServerState.NoConfiguration.ToString();
                     break;
-                case (uint) ServerState.Suspended:
-                    message.Description = ServerState.Suspended.ToString();
+                case (uint) Opc.Ua.ServerState.Suspended:
+                    message.Description = Opc.Ua.ServerState.Suspended.ToString();
                     break;
-                case (uint) ServerState.Shutdown:
-                    message.Description = ServerState.Shutdown.ToString();
+                case (uint) Opc.Ua.ServerState.Shutdown:
+                    message.Description = Opc.Ua.ServerState.Shutdown.ToString();
                     break;
-                case (uint) ServerState.Test:
-                    message.Description = ServerState.Test.ToString();
+                case (uint) Opc.Ua.ServerState.Test:
+                    message.Description = Opc.Ua.ServerState.Test.ToString();
                     break;
-                case (uint) ServerState.CommunicationFault:
-                    message.Description = ServerState.CommunicationFault.ToString();
+                case (uint) Opc.Ua.ServerState.CommunicationFault:
+                    message.Description = Opc.Ua.ServerState.CommunicationFault.ToString();
                     break;
-                case (uint) ServerState.Unknown:
-                    message.Description = ServerState.Unknown.ToString();
+                case (uint) Opc.Ua.ServerState.Unknown:
+                    message.Description = Opc.Ua.ServerState.Unknown.ToString();
                     break;
                 // This code only ever comes wrapped in an ExpertException here, since any other
                 // exception would have taken its code from the inner error; the cast on the next

@@ -7,11 +7,7 @@ using Newtonsoft.Json.Serialization;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Opc.Ua.Configuration;
-using Resources.ASN1;
 using Resources.Extensions;
-using Resources.LogItems;
-using Resources.Resource_Tree;
-using Snapshot;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,7 +19,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using resource = LiteInterfaces.IResource;
 
 namespace Resources
 {

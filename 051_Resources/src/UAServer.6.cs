@@ -2,7 +2,6 @@ using Debugging;
 using EasyModbus.Exceptions;
 using Opc.Ua;
 using Opc.Ua.Client;
-using Opc.Ua.Client.ComplexTypes;
 using Opc.Ua.Configuration;
 using System;
 using System.Collections;

@@ -16,7 +16,6 @@ using System.Security.Cryptography;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using static Resources.EEventLog;
 using static Resources.FilterDefinition;
 using Browser = Opc.Ua.Client.Browser;
 

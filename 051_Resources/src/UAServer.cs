@@ -20,7 +20,7 @@ namespace Resources
     /// <summary>
     /// This class is used to wrap information to/from an OPC UA Server
     /// </summary>
-    public partial class UAServer : EServer, System.Xml.Serialization.IXmlSerializable, CommonInterfaces.IHistorical, CommonInterfaces.IAlarmsConditions
+    public partial class UAServer : EServer, System.Xml.Serialization.IXmlSerializable, IHistorical, IAlarmsConditions
     {
         #region EServer class implementation
 
@@ -362,7 +362,7 @@ namespace Resources
                     LogTrace.WriteInfo("Existing subscription properties: " + subscription.Name + " enabled= " + subscription.Enabled.ToString() + " Updaterate= " + subscription.UpdateRate.ToString());
                     bExists = true;
                     Debugging.LogTrace.WriteMethodLog(false, "AddSubscription: " + sName + " enabled= " + active.ToString() + " Updaterate= " + iUpdateRate.ToString() + " Exists= " + bExists.ToString());
-                    return (subscription as EServer.ISubscription);
+                    return (subscription as ISubscription);
                 }
             }
 
@@ -472,7 +472,7 @@ namespace Resources
         }
         private void ReEnableSubscription(ISubscription expertsub)
         {
-            (expertsub as EServer.UASubscription).ReEnable();
+            (expertsub as UASubscription).ReEnable();
         }
         /// <summary>
         /// The handlers are detached first so that no status events reach this server while the

@@ -954,7 +954,8 @@ namespace Resources
         private ISubscription AddSubscription(ISubscription subscription)
         {
             var updaterate = subscription.UpdateRate;
-            return AddSubscription(subscription.Name, subscription.Enabled, ref updaterate);
+            var exists = false;
+            return AddSubscription(subscription.Name, subscription.Enabled, ref updaterate, ref exists);
         }
 
         private ISubscription AddSubscription(ISubscription template, ref bool exists)
@@ -990,7 +991,7 @@ namespace Resources
         public bool DiscoverEndPoints(bool silent)
         {
             BState = BaseState.Waiting;
-            bool retval = TheExpertServer.DiscoverEndPoints(silent, false);
+            bool retval = TheExpertServer.DiscoverEndPoints(silent);
             BState = BaseState.None;
             return retval;
         }
@@ -1326,7 +1327,7 @@ namespace Resources
         /// After a publish error while connected, communication is marked closed until the
         /// keep-alive determines the cause.
         /// </summary>
-        private void M_session_PublishError(Session session, PublishErrorEventArgs e)
+        private void M_session_PublishError(ISession session, PublishErrorEventArgs e)
         {
             if (Connected && CheckPublishError)
             {
@@ -1822,7 +1823,7 @@ namespace Resources
                     // An automatic reconnect starts only if one is not already running and the
                     // computer state is not the default. Pending subscriptions are stopped first
                     // so they do not start while the reconnect is in progress.
-                    if (AutoReconnect && !IsReconnecting && (Computer.State != default(RunStates)))
+                    if (AutoReconnect && !IsReconnecting && (Computer.State != default(EComputer.ComputerState)))
                     {
                         LogTrace.WriteInfo("Automatically attempting to reconnect to server");
                         SubscriptionManager?.Stop();

@@ -1279,7 +1279,7 @@ namespace Resources
       // attempted when the old one is already gone on the server.
       try
       {
-        (((Server as UAServer).Pointer as Session).RemoveSubscription(m_subscription));
+        ((Server as UAServer).Pointer as Session).RemoveSubscription(m_subscription);
       }
       catch (Exception e)
       {
@@ -1290,7 +1290,7 @@ namespace Resources
       {
         // Create a new subscription object and copy the settings from the original.
         m_subscription = new Subscription(m_subscription, true);
-        (((Server as UAServer).Pointer as Session).AddSubscription(m_subscription));
+        ((Server as UAServer).Pointer as Session).AddSubscription(m_subscription);
 
         m_subscription.Create();
 
@@ -2025,7 +2025,7 @@ namespace Resources
         m_synctimer = null;
         LogTrace.WriteError($"SynchronousPollThread {ex}");
 
-        Task.Run(new Action(StartSyncReadThread));
+        Task.Run(new System.Action(StartSyncReadThread));
       }
     }
 

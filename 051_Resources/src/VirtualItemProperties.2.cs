@@ -397,7 +397,6 @@ namespace Resources
             cb_OutputItem.Checked = false;
         }
 
-        private delegate void delVoidVirtualItem(EVirtualItem item);
         /// <summary>
         /// Fills the dialog from an existing calculation. Can be called from any thread, because it
         /// re-invokes itself on the grid's thread.

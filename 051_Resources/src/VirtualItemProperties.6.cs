@@ -140,8 +140,6 @@ namespace Resources
             }
         }
 
-        public enum CalculationDialogMode { CreateMode, EditMode, BridgeMode, BidirectionalMode };
-        public enum Functions {Array, Random, Ramp, Cosine, Sine };
 
 
         #region delegates

@@ -109,11 +109,8 @@ namespace Resources
             }
         }
 
-        public delegate void delVoidSubscribeItem(EVirtualItem item);
 
-        public delegate void delVoidGrabAllTreeChildItems(TreeNode tn, ref List<EItem> fillThis);
 
-        public delegate void delVoidCheckWindowsException(Exception ex, string debugMessage, bool bExitWhenDone);
 
         #region Treeview Drag Drop
 

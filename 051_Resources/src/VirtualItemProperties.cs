@@ -1,6 +1,5 @@
 using CommonInterfaces;
 using CommonInterfaces.Modals;
-using CommonInterfaces.Utilities.Enterprise;
 using Debugging;
 using Nevron.Chart;
 using Opc.Ua;
@@ -38,7 +37,6 @@ namespace Resources
         AnchorStyles PreviousBottomAnchors = AnchorStyles.None;
         AnchorStyles PreviousButtonAnchors = AnchorStyles.None;
         Size PreviousMinimumSize;
-        public delegate void dItemAdded(UAItem _UAItem);
         public dItemAdded ItemAdded;
         public UAItem _UAItemEditMode;
         public CalculationDialogMode DialogMode { get; set; } = CalculationDialogMode.CreateMode;
@@ -47,100 +45,20 @@ namespace Resources
         bool bNewItem = true;
         public EVirtualItem CurrentItemInForm;
         Dictionary<string, Resource> VirtualDictionary = new Dictionary<string, Resource>();
-        public delegate bool delboolisCalculationAlreadyInListView(Resource item);
         public delboolisCalculationAlreadyInListView delisCalculationAlreadyInListView = null;
         private EVirtualServer _virtualserver;
         private bool bDontSubscribe;
-        public delegate EVirtualItem delVirtualItemCreateVirtualItem(Resource item);
         public delVirtualItemCreateVirtualItem delCreateVirtualItem = null;
-        public delegate void delVoidSubscribeItem(EVirtualItem _item);
         public delVoidSubscribeItem delSubscribeItem = null;
-        public delegate void delVoidGrabAllTreeChildItems();
         public delVoidGrabAllTreeChildItems delGrabAllTreeChildItems = null;
-        public delegate void delVoidCheckWindowsException();
         public delVoidCheckWindowsException delCheckWindowsException = null;
         public EventHandler RestartUAServerManagerDelegate;
         private bool apply_success = false;
-        public delegate bool ApplyCalculationEditDelegate(bool bApply);
         public ApplyCalculationEditDelegate ApplyCalculationEdit;
-        public delegate bool AddCalculationDelegate(ListView.ListViewItemCollection item);
         public AddCalculationDelegate AddCalculation;
-        public delegate bool CheckExistingCalculationDelegate(string _CheckExistingCalculation);
         public CheckExistingCalculationDelegate CheckForExistingCalculation;
 
         private IContainer components = null;
-        private Label lb_TypeDescription;
-        private NumericUpDown nup_Rate;
-        private ComboBox cmb_Type;
-        private Button btn_Details;
-        private DataGridView dgv_Items;
-        private Label label4;
-        private Label label2;
-        private TextBox tb_Name;
-        private Label label1;
-        private Button btn_Validate;
-        private Button btn_Apply;
-        private TextBox tb_Expression;
-        private TextBox tb_SetInitialValue;
-        private CheckBox cb_SetInitialValue;
-        private ComboBox cmb_TimeFrameChoice;
-        private TextBox tb_OutputItem;
-        private CheckBox cb_OutputItem;
-        private GroupBox gb_Quality;
-        private RadioButton rbtn_DoCalculate;
-        private RadioButton rbtn_DoNotCalculate;
-        private GroupBox gb_Category;
-        private ListBox listBox1;
-        private GroupBox gb_Functions;
-        private ListBox listBox2;
-        private NumericUpDown nup_Delay;
-        private CheckBox cb_DelayFirstCalculation;
-        private ContextMenuStrip cmsVirtualRightClick;
-        private ToolStripMenuItem TSMI_ItemValue;
-        private ToolStripMenuItem TSMI_ItemQuality;
-        private ToolStripMenuItem TSMI_ItemValueChanged;
-        private ToolStripMenuItem TSMI_ItemTimestamp;
-        private TabControl tabControl1;
-        private TabPage tabPage1;
-        private TabPage tabPage2;
-        private Label label7;
-        private Label label3;
-        private ComboBox cmb_Functions;
-        private GroupBox groupBox1;
-        private CheckBox cb_TimeInput;
-        private RadioButton rbtn_TimePeriod;
-        private TextBox tb_TimeInput;
-        private RadioButton rbtn_ChangeAmount;
-        private CheckBox cb_ChangeInput;
-        private NumericUpDown nud_ChangeAmount;
-        private TextBox tb_ChangeInput;
-        private NumericUpDown nud_TimePeriod;
-        private CheckBox cb_ScanInput;
-        private NumericUpDown nud_To;
-        private TextBox tb_FromInput;
-        private Label label5;
-        private NumericUpDown nud_ScanRate;
-        private TextBox tb_ToInput;
-        private NumericUpDown nud_From;
-        private TextBox tb_ScanInput;
-        private CheckBox cb_FromInput;
-        private CheckBox cb_ToInput;
-        private Label label6;
-        private Label label9;
-        private Label lb_Explanation;
-        private TabPage tabPage3;
-        private Label lb_HelpDragDrop;
-        private Label lb_HelpEquation;
-        private Label label8;
-        private Label lb_Example;
-        private CheckBox cb_CheckLastWrittenValue;
-        private GroupBox groupBox2;
-        private ToolTip toolTip1;
-        private DataGridViewTextBoxColumn Path;
-        private DataGridViewTextBoxColumn Column_Computer;
-        private DataGridViewTextBoxColumn Column_Server;
-        private DataGridViewTextBoxColumn Column_Name;
-        private Button btn_ok;
 
         /// <summary>
         /// Each generator argument is either the number in its spin box or, when its checkbox is
@@ -212,7 +130,7 @@ namespace Resources
             this.Text = "Edit Calculation";
             tb_Name.Text = item.UserFriendlyName + " Calculation";
             // This overrides the String default set above with the item's own data type.
-            cmb_Type.SelectedItem = item.Properties.DataType.GetKnownDataType();
+            cmb_Type.SelectedItem = KnownDataTypes.GetKnownDataType(item.Properties.DataType);
             DialogMode = CalculationDialogMode.EditMode;
         }
         /// <summary>
@@ -285,7 +203,7 @@ namespace Resources
                 finally
                 {
                     tb_Name.Text = _singleItem.UserFriendlyName + " Calculation";
-                    cmb_Type.SelectedItem = _singleItem.Properties.DataType.GetKnownDataType();
+                    cmb_Type.SelectedItem = KnownDataTypes.GetKnownDataType(_singleItem.Properties.DataType);
                 }
             }
 
@@ -353,7 +271,7 @@ namespace Resources
                     finally
                     {
                         tb_Name.Text = _singleItem.UserFriendlyName + " Calculation";
-                        cmb_Type.SelectedItem = _singleItem.Properties.DataType.GetKnownDataType();
+                        cmb_Type.SelectedItem = KnownDataTypes.GetKnownDataType(_singleItem.Properties.DataType);
                     }
                 }
             }

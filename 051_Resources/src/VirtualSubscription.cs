@@ -139,12 +139,12 @@ namespace Resources
             destinationservers[item.DestinationItem.Server].Add(item.DestinationItem);
 
 
-          // EnableOnAdd is shared by the whole subscription. A CSVServerOLD destination sets it to
+          // EnableOnAdd is shared by the whole subscription. A CSVBundleServer destination sets it to
           // that server's value, and any item with EnableOnAdd false turns it off.
           if (item.DestinationItem is CSVItem)
           {
-            if (item.DestinationItem.Server is CSVServerOLD)
-              EnableOnAdd = (item.DestinationItem.Server as CSVServerOLD).EnableOnAdd;
+            if (item.DestinationItem.Server is CSVBundleServer)
+              EnableOnAdd = (item.DestinationItem.Server as CSVBundleServer).EnableOnAdd;
           }
           if(!item.EnableOnAdd)
           EnableOnAdd = item.EnableOnAdd; // user can enable or not thos item on add

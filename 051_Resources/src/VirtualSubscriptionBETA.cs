@@ -8,7 +8,6 @@ using Opc.Ua;
 using ProtoBuf;
 using Resources.InterProcess;
 using Opc.Ua.Client;
-using Xi.Common.Support.Xicsv;
 using Resources.Extensions;
 
 namespace Resources

@@ -8,7 +8,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using CommonInterfaces;
 using Debugging;
-using Opc.Ua.Client.ComplexTypes;
 
 namespace Resources
 {

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Xi.Client.Base;
-using Xi.Common.Support.Mapping;
-using Xi.Common.Support.XiBase;
 using Xi.Contracts.Data;
 using static Resources.EItem;
 using Xi.Common.Support;

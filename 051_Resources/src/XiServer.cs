@@ -15,7 +15,6 @@ using System.Windows.Forms;
 using Xi.Client.Base;
 using Xi.Client.Base.API;
 using Xi.Client.Credentials;
-using Xi.Common.Support.Logging;
 using Xi.Contracts.Constants;
 using Xi.Contracts.Data;
 

@@ -66,7 +66,8 @@ namespace Microsoft.Office.Interop.Excel
         string Name { get; }
         Range Cells { get; }
         Range UsedRange { get; }
-        Range get_Range(object Cell1, object Cell2 = null);
+        [System.Runtime.CompilerServices.IndexerName("Range")]
+        Range this[object Cell1, object Cell2 = null] { get; }
     }
 
     public interface Worksheet : _Worksheet

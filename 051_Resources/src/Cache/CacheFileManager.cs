@@ -374,7 +374,7 @@ namespace Cache {
                             // attributes. The continue skips the item and branch merge below, so
                             // their items are only what the serialized server holds.
                             if (server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVReadServer).Name ||
-                                server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVServerOLD).Name ||
+                                server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVBundleServer).Name ||
                                 server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVSArchiveServer).Name) {
                                //csv servers are saved as a whole
                                EServer csvserver = resources.FirstOrDefault(r => r.GetType().Name == server.Parameters[xmlServer.ParameterConstants.Type]) as EServer;
@@ -752,7 +752,7 @@ namespace Cache {
             } else if (server.Parameters[xmlServer.ParameterConstants.Type] == typeof(EVirtualServer).Name ||
                         server.Parameters[xmlServer.ParameterConstants.Type] == typeof(DataTransferEngine).Name) {
                 //don't save the Bridge
-            } else if (server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVServerOLD).Name) {
+            } else if (server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVBundleServer).Name) {
                 xserver.SetAttributeValue(xmlServer.ParameterConstants.URL, server.Parameters[xmlServer.ParameterConstants.URL]);
             } else if (server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVReadServer).Name) {
                 xserver.SetAttributeValue(xmlServer.ParameterConstants.URL, server.Parameters[xmlServer.ParameterConstants.URL]);

@@ -142,7 +142,7 @@ namespace Resources.Drivers
     /// GetOptions, so renaming one breaks saved files or callers.
     /// </summary>
     [Serializable]
-    public class CSVSettings : Drivers.ServerOptions, IXmlSerializable
+    public class CSVSettings : ServerOptions, IXmlSerializable
     {
 
         #region Members

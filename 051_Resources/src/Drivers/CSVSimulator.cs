@@ -37,7 +37,7 @@ namespace Resources.Drivers
         private TimeSpan m_simoffset;
         [NonSerialized()]
         private System.Timers.Timer m_simulationtimer;
-        private CSVServerOLD m_server;
+        private CSVBundleServer m_server;
         private CSVSettings m_settings;
         private FileManager m_filemanager;
         /// <summary>
@@ -70,7 +70,7 @@ namespace Resources.Drivers
         /// Reuses the server's FileManager when it has one. In that case m_settings is never
         /// assigned here, while Initialize and the readers dereference m_settings.
         /// </summary>
-        public CSVSimulator(CSVServerOLD server)
+        public CSVSimulator(CSVBundleServer server)
         {
             m_server = server;
             if (m_server.FileManager != null)
@@ -177,7 +177,7 @@ namespace Resources.Drivers
             // server already has a FileManager.
             if (m_settings.Mode == Mode.Playback)
             {
-                List<xmlComputer> computers = CSVServerOLD.LoadCSVItems(m_settings.FilePath);
+                List<xmlComputer> computers = CSVBundleServer.LoadCSVItems(m_settings.FilePath);
 
                 
                 HeaderInfo.NumberOfItems = items.Count;

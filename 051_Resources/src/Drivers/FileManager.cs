@@ -66,6 +66,7 @@ namespace Resources.Drivers
             }
             #endregion
             #region IXMLSerializable Implemenation
+            public System.Xml.Schema.XmlSchema GetSchema() { return null; }
             public void ReadXml(System.Xml.XmlReader reader)
             {
                 string stype = reader.GetAttribute(typeof(HeaderFormat).Name);

@@ -286,7 +286,7 @@ namespace Expert_Server_Configuration
                 // differently on machines with different regional settings.
                 CsvConfiguration csvconfiguration = new CsvConfiguration(CultureInfo.CurrentCulture);
                 csvconfiguration.HasHeaderRecord = false;
-                using (var csv = new CsvReader(sRead, csvconfiguration, false))
+                using (var csv = new CsvReader(sRead, csvconfiguration))
                 {
 
                     // Each record overwrites every member, so with several lines only the last
@@ -622,15 +622,15 @@ namespace Expert_Server_Configuration
         }
 
         /// <summary>
-        /// Builds one quoted, comma-terminated row, and for export types other than all and bridge
+        /// Builds one quoted, comma-terminated row, and for export types other than both and bridge
         /// a second row. Each value is followed by a comma, including the last, so a row of three
         /// values ends with a trailing comma.
         /// </summary>
-        public string GetCSV(List<Column> columnstouse, ExportType exporttype)
+        public string GetCSV(List<ExcelColumns.Column> columnstouse, ExportType exporttype)
         {
             var columns = columnstouse;
             // Dictionary.Add throws ArgumentException if columnstouse lists the same column twice.
-            var output = new Dictionary<Column, string>();
+            var output = new Dictionary<ExcelColumns.Column, string>();
             StringBuilder sb = new StringBuilder();
             string columnseparator = ",";
             // Cells come out in the order columns are added. A column with no case, or
@@ -640,100 +640,100 @@ namespace Expert_Server_Configuration
             {
                 switch (col)
                 {
-                    case Column.SourceComputer:
+                    case ExcelColumns.Column.SourceComputer:
                         output.Add(col, this.SourceComputer);
                         break;
-                    case Column.SourceServerAlias:
+                    case ExcelColumns.Column.SourceServerAlias:
                         // This column takes SourceServer, the friendly server name, not
                         // SourceServerAlias.
                         output.Add(col, this.SourceServer);
                         break; ;
-                    case Column.SourceProgID:
+                    case ExcelColumns.Column.SourceProgID:
                         output.Add(col, this.SourceServerProgID);
                         break; ;
-                    case Column.SourceAppID:
+                    case ExcelColumns.Column.SourceAppID:
                         output.Add(col, "");
                         break; ;
-                    case Column.SourceItemName:
+                    case ExcelColumns.Column.SourceItemName:
                         output.Add(col, this.SourceName);
                         break; ;
-                    case Column.SourceItemAlias:
+                    case ExcelColumns.Column.SourceItemAlias:
                         output.Add(col, this.SourceAlias);
                         break;
-                    case Column.SourceItemID:
+                    case ExcelColumns.Column.SourceItemID:
                         output.Add(col, this.SourceItemID);
                         break;
-                    case Column.SourceItemLocation:
+                    case ExcelColumns.Column.SourceItemLocation:
                         output.Add(col, "");
                         break;
-                    case Column.SourceServerType:
+                    case ExcelColumns.Column.SourceServerType:
                         output.Add(col, "");
                         break;
-                    case Column.SourceDataType:
+                    case ExcelColumns.Column.SourceDataType:
                         output.Add(col, this.SourceDatatype);
                         break;
-                    case Column.Expression:
+                    case ExcelColumns.Column.Expression:
                         output.Add(col, this.Expression);
                         break;
-                    case Column.UpdateRate:
+                    case ExcelColumns.Column.UpdateRate:
                         output.Add(col, this.UpdateRate.ToString());
                         break;
-                    case Column.DestinationComputer:
+                    case ExcelColumns.Column.DestinationComputer:
                         output.Add(col, DestinationComputer);
                         break;
-                    case Column.DestinationServerAlias:
+                    case ExcelColumns.Column.DestinationServerAlias:
                         output.Add(col, "");
                         break;
-                    case Column.DestinationProgID:
+                    case ExcelColumns.Column.DestinationProgID:
                         output.Add(col, this.DestinationServerProgID);
                         break;
-                    case Column.DestinationAppID:
+                    case ExcelColumns.Column.DestinationAppID:
                         output.Add(col, "");
                         break;
-                    case Column.DestinationItemName:
+                    case ExcelColumns.Column.DestinationItemName:
                         output.Add(col, this.DestinationName);
                         break;
-                    case Column.DestinationItemAlias:
+                    case ExcelColumns.Column.DestinationItemAlias:
                         output.Add(col, this.DestinationAlias);
                         break;
-                    case Column.DestinationItemID:
+                    case ExcelColumns.Column.DestinationItemID:
                         output.Add(col, this.DestinationItemID);
                         break;
-                    case Column.DestinationItemLocation:
+                    case ExcelColumns.Column.DestinationItemLocation:
                         output.Add(col, "");
                         break;
-                    case Column.DestinationServerType:
+                    case ExcelColumns.Column.DestinationServerType:
                         output.Add(col, "");
                         break;
-                    case Column.DestinationDataType:
+                    case ExcelColumns.Column.DestinationDataType:
                         output.Add(col, this.DestinationDatatype);
                         break;
-                    case Column.CalculationName:
+                    case ExcelColumns.Column.CalculationName:
                         // CalculationName is filled from SourceName.
                         output.Add(col, this.SourceName);
                         break;
-                        case Column.InputAliases:
+                        case ExcelColumns.Column.InputAliases:
                         break;
-                    case Column.Value:
+                    case ExcelColumns.Column.Value:
                         output.Add(col, this.CalculationValue);
                         break;
-                    case Column.Quality:
+                    case ExcelColumns.Column.Quality:
                         output.Add(col, this.CalculationQuality);
                         break;
-                    case Column.Timestamp:
+                    case ExcelColumns.Column.Timestamp:
                         output.Add(col, this.CalculationTimeStamp);
                         break;
-                    case Column.InputItem:
+                    case ExcelColumns.Column.InputItem:
                         output.Add(col, "");
                         break;
-                    case Column.EnableOnAdd:
+                    case ExcelColumns.Column.EnableOnAdd:
                         output.Add(col, "");
                         break;
-                    case Column.SubscriptionState:
+                    case ExcelColumns.Column.SubscriptionState:
                         // Both state columns are fixed at "1" and appear only in the first row.
                         output.Add(col, "1");
                         break;
-                    case Column.ServerState:
+                    case ExcelColumns.Column.ServerState:
                         output.Add(col, "1");
                         break;
                     default:
@@ -751,99 +751,99 @@ namespace Expert_Server_Configuration
 
             // A new dictionary is created so the second row does not hit duplicate keys from the
             // first.
-            output = new Dictionary<Column, string>();
+            output = new Dictionary<ExcelColumns.Column, string>();
             // The second row describes the destination end. Source-named columns are filled from
             // the destination members, so both ends share one column layout.
-            if (exporttype != ExportType.all && exporttype != ExportType.bridge)
+            if (exporttype != ExportType.both && exporttype != ExportType.bridge)
             {
                 foreach (var col in columns) // some getters return empty if they are not the correct item.
                 {
                     switch (col)
                     {
-                        case Column.SourceComputer:
+                        case ExcelColumns.Column.SourceComputer:
                             output.Add(col, this.DestinationComputer);
                             break;
-                        case Column.SourceServerAlias:
+                        case ExcelColumns.Column.SourceServerAlias:
                             output.Add(col, this.DestinationServer);
                             break; ;
-                        case Column.SourceProgID:
+                        case ExcelColumns.Column.SourceProgID:
                             output.Add(col, this.DestinationServerProgID);
                             break; ;
-                        case Column.SourceAppID:
+                        case ExcelColumns.Column.SourceAppID:
                             output.Add(col, "");
                             break; ;
-                        case Column.SourceItemName:
+                        case ExcelColumns.Column.SourceItemName:
                             output.Add(col, this.DestinationName);
                             break; ;
-                        case Column.SourceItemAlias:
+                        case ExcelColumns.Column.SourceItemAlias:
                             output.Add(col, this.DestinationAlias);
                             break;
-                        case Column.SourceItemID:
+                        case ExcelColumns.Column.SourceItemID:
                             output.Add(col, this.DestinationItemID);
                             break;
-                        case Column.SourceItemLocation:
+                        case ExcelColumns.Column.SourceItemLocation:
                             output.Add(col, "");
                             break;
-                        case Column.SourceServerType:
+                        case ExcelColumns.Column.SourceServerType:
                             output.Add(col, "");
                             break;
-                        case Column.SourceDataType:
+                        case ExcelColumns.Column.SourceDataType:
                             output.Add(col, this.DestinationDatatype);
                             break;
-                        case Column.Expression:
+                        case ExcelColumns.Column.Expression:
                             output.Add(col, this.Expression);
                             break;
-                        case Column.UpdateRate:
+                        case ExcelColumns.Column.UpdateRate:
                             output.Add(col, this.UpdateRate.ToString());
                             break;
-                        case Column.DestinationComputer:
+                        case ExcelColumns.Column.DestinationComputer:
                             output.Add(col, DestinationComputer);
                             break;
-                        case Column.DestinationServerAlias:
+                        case ExcelColumns.Column.DestinationServerAlias:
                             output.Add(col, "");
                             break;
-                        case Column.DestinationProgID:
+                        case ExcelColumns.Column.DestinationProgID:
                             output.Add(col, this.DestinationServerProgID);
                             break;
-                        case Column.DestinationAppID:
+                        case ExcelColumns.Column.DestinationAppID:
                             output.Add(col, "");
                             break;
-                        case Column.DestinationItemName:
+                        case ExcelColumns.Column.DestinationItemName:
                             output.Add(col, this.DestinationName);
                             break;
-                        case Column.DestinationItemAlias:
+                        case ExcelColumns.Column.DestinationItemAlias:
                             output.Add(col, this.DestinationAlias);
                             break;
-                        case Column.DestinationItemID:
+                        case ExcelColumns.Column.DestinationItemID:
                             output.Add(col, this.DestinationItemID);
                             break;
-                        case Column.DestinationItemLocation:
+                        case ExcelColumns.Column.DestinationItemLocation:
                             output.Add(col, "");
                             break;
-                        case Column.DestinationServerType:
+                        case ExcelColumns.Column.DestinationServerType:
                             output.Add(col, "");
                             break;
-                        case Column.DestinationDataType:
+                        case ExcelColumns.Column.DestinationDataType:
                             output.Add(col, this.DestinationDatatype);
                             break;
-                        case Column.CalculationName:
+                        case ExcelColumns.Column.CalculationName:
                             output.Add(col, this.SourceName);
                             break;
-                        case Column.InputAliases:
+                        case ExcelColumns.Column.InputAliases:
                             break;
-                        case Column.Value:
+                        case ExcelColumns.Column.Value:
                             output.Add(col, this.CalculationValue);
                             break;
-                        case Column.Quality:
+                        case ExcelColumns.Column.Quality:
                             output.Add(col, this.CalculationQuality);
                             break;
-                        case Column.Timestamp:
+                        case ExcelColumns.Column.Timestamp:
                             output.Add(col, this.CalculationTimeStamp);
                             break;
-                        case Column.InputItem:
+                        case ExcelColumns.Column.InputItem:
                             output.Add(col, "");
                             break;
-                        case Column.EnableOnAdd:
+                        case ExcelColumns.Column.EnableOnAdd:
                             output.Add(col, "");
                             break;
                         default:
@@ -885,7 +885,7 @@ namespace Expert_Server_Configuration
             { 
             CsvConfiguration csvconfiguration = new CsvConfiguration(CultureInfo.CurrentCulture);
             csvconfiguration.HasHeaderRecord = false;
-            using (var csv = new CsvReader(sRead, csvconfiguration,false))
+            using (var csv = new CsvReader(sRead, csvconfiguration))
             {
 
                 var records = csv.GetRecords<ItemInformation>();

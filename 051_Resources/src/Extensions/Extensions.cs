@@ -428,7 +428,7 @@ namespace Resources.Extensions
             if (serv is RedundantServer redServer) return redServer.ProgID;
             if (serv is EVirtualServer virtServer) return virtServer.UserFriendlyName;
             if (serv is DataTransferEngine dteServer) return dteServer.UserFriendlyName;
-            if (serv is CSVServerOLD csv)
+            if (serv is CSVBundleServer csv)
             {
                 // Ensures the ".oea" extension. "data" becomes "data.oea", while any URL already
                 // containing ".oea" anywhere is kept as it is.
@@ -536,7 +536,7 @@ namespace Resources.Extensions
             if (serv is XiServer xiServer) return xiServer.Url;
             if (serv is ArduinoServer ardServer) return ardServer.ProgID;
             if (serv is RedundantServer) return serv.ProgID;
-            if (serv is CSVServerOLD) return serv.UserFriendlyName;
+            if (serv is CSVBundleServer) return serv.UserFriendlyName;
             if (serv is SQLArchiveServer sqlServer) return serv.ProgID.ToString();
             return serv.ProgID.ToString();
         }
@@ -557,7 +557,7 @@ namespace Resources.Extensions
         public static EComputer.BrowseType GetBrowseType(this EServer server)
         {
             if (server is AEServer) return EComputer.BrowseType.AE;
-            if (server is CSVServerOLD) return EComputer.BrowseType.CSV;
+            if (server is CSVBundleServer) return EComputer.BrowseType.CSV;
             if (server is OPCServer) return EComputer.BrowseType.DA;
             if (server is HDAServer) return EComputer.BrowseType.HDA;
             if (server is UAServer) return EComputer.BrowseType.UA;
@@ -766,12 +766,12 @@ namespace Resources.Extensions
             return result != null;
         }
 
-        public static bool HasCsvServerOLD(this List<EServer> collection, CSVServerOLD server)
+        public static bool HasCsvServerOLD(this List<EServer> collection, CSVBundleServer server)
         {
             return collection.HasCsvServerOLD(server, out _);
         }
 
-        public static bool HasCsvServerOLD(this List<EServer> collection, CSVServerOLD server, out EServer result)
+        public static bool HasCsvServerOLD(this List<EServer> collection, CSVBundleServer server, out EServer result)
         {
             result = null;
             if (collection == null)
@@ -784,10 +784,10 @@ namespace Resources.Extensions
             {
                 if (_server.GetProgIDIdentifier().ToLower() != server.GetProgIDIdentifier().ToLower()) continue;
 
-                if (!(_server is CSVServerOLD _csv)) continue;
+                if (!(_server is CSVBundleServer _csv)) continue;
 
                 // Beyond the identifier, a match needs the same Settings (compared with ==), the
-                // same AppID and the same exact type. Only CSVServerOLD entries can match.
+                // same AppID and the same exact type. Only CSVBundleServer entries can match.
                 if (_csv.Settings == server.Settings)
                 {
                     if (_server.AppID == server.AppID && _server.GetType() == server.GetType())

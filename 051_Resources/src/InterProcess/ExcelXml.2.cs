@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Text;
 using static Resources.Extensions.Extensions;
-using Xi.Common.Support.Localization;
 using CsvHelper.Configuration;
 using System.Globalization;
 

@@ -1,7 +1,6 @@
 using CommonInterfaces;
 using CsvClassLibrary;
 using Debugging;
-using EasyModbus.Gui;
 using Resources.Extensions;
 using Resources.InterProcess;
 using RpnParser;

@@ -77,7 +77,7 @@ namespace Resources.InterProcess
                             // destination is written as "CSV".
                             if ((item as EVirtualItem).DestinationItem != null && (item as EVirtualItem).DestinationItem.Server.Computer != null)
                                 SetxData(data, (item as EVirtualItem).DestinationItem.Server.Computer.BrowsePath);
-                            else if ((item as EVirtualItem).DestinationItem != null && (item as EVirtualItem).DestinationItem.Server is CSVServerOLD)
+                            else if ((item as EVirtualItem).DestinationItem != null && (item as EVirtualItem).DestinationItem.Server is CSVBundleServer)
                                 SetxData(data, "CSV");
                             else
                                 SetxData(data, "N/A");

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using Debugging;
 using Opc;
-using Opc.Xml.Hda;
 using Resources.Extensions;
 
 
@@ -27,8 +26,6 @@ namespace Resources.InterProcess
 {
     public partial class Excelxml
     {
-        private static XNamespace ns;
-        private static string separator;
         #region ResourceTools
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace Resources.InterProcess
             }
             catch (Exception exc)
             {
-                CommonInterfaces.Debugging.LogTrace.WriteError("20112601 - There was an error trying to evaluate the expression. Exception: " + exc.Message);
+                Debugging.LogTrace.WriteError("20112601 - There was an error trying to evaluate the expression. Exception: " + exc.Message);
             }
             return (result == null) ? null : result.ToString();
         }
@@ -164,7 +164,7 @@ namespace Resources.InterProcess
             }
             catch (Exception exc)
             {
-                CommonInterfaces.Debugging.LogTrace.WriteError("22080201 - There was an error trying to evaluate the expression. Exception: " + exc.Message);
+                Debugging.LogTrace.WriteError("22080201 - There was an error trying to evaluate the expression. Exception: " + exc.Message);
             }
             return result;
         }
@@ -255,7 +255,7 @@ namespace Resources.InterProcess
             {
                 uaquality = StatusCodes.Bad;
                 quality = 8;
-                CommonInterfaces.Debugging.LogTrace.WriteError("22080201 - There was an error trying to evaluate the expression. Exception: " + exc.Message);
+                Debugging.LogTrace.WriteError("22080201 - There was an error trying to evaluate the expression. Exception: " + exc.Message);
             }
 
             if (ChangeQuality)
@@ -2517,6 +2517,7 @@ namespace Resources.InterProcess
                     break;
 
                 case OperatorType.Power:
+                    doubleResult = Math.Pow(lhs.NumValue, rhs.NumValue);
                     break;
 
                 default:
@@ -2598,6 +2599,7 @@ namespace Resources.InterProcess
                     break;
 
                 case OperatorType.PowEq:
+                    newValue = Math.Pow(oldValue, newValue);
                     break;
 
                 default:

@@ -35,7 +35,7 @@ namespace Resources.InterProcess
 					return Parameters[ParameterConstants.Name];
 				else if (Parameters[ParameterConstants.Type] == typeof(DataTransferEngine).Name)
 					return Parameters[ParameterConstants.Name];
-				else if (Parameters[ParameterConstants.Type] == typeof(CSVServerOLD).Name)
+				else if (Parameters[ParameterConstants.Type] == typeof(CSVBundleServer).Name)
 				{
 					// The check is Contains, so a URL with ".oea" anywhere in it is returned
 					// unchanged; otherwise ".oea" is appended, e.g. "plant1" becomes "plant1.oea".

@@ -337,14 +337,14 @@ namespace Resources.InterProcess
             {
                 server = new EVirtualServer(computer, null);
             }
-            else if (serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVReadServer).Name || serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVServerOLD).Name || serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVSArchiveServer).Name)
+            else if (serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVReadServer).Name || serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVBundleServer).Name || serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVSArchiveServer).Name)
             {
                 var resultsettingsFilePath = new CSVSettings();
                 string foundra = serv.Parameters[xmlServer.ParameterConstants.RawXml];
 
                 // Maps the saved type name to the matching CSV server class so the XmlSerializer
                 // reads RawXml into the right concrete type.
-                var type = serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVServerOLD).Name ? typeof(CSVServerOLD)
+                var type = serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVBundleServer).Name ? typeof(CSVBundleServer)
                     : serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVReadServer).Name ? typeof(CSVReadServer)
                     : serv.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVSArchiveServer).Name ? typeof(CSVSArchiveServer) : null;
 
@@ -481,19 +481,19 @@ namespace Resources.InterProcess
                 serv.Parameters.Add(xmlServer.ParameterConstants.Name, eServer.UserFriendlyName);
             }
             // CSVServer              
-            else if (eServer.GetType() == typeof(CSVServerOLD))
+            else if (eServer.GetType() == typeof(CSVBundleServer))
             {
                 serv.Parameters.Add(xmlServer.ParameterConstants.Name, eServer.UserFriendlyName);
                 // Ensures the saved URL carries ".oea". For example "data.csv" is stored as
                 // "data.csv.oea". Contains matches ".oea" anywhere in the path, not just at the
                 // end.
-                if ((eServer as CSVServerOLD).Settings.FilePath.Contains(".oea"))
+                if ((eServer as CSVBundleServer).Settings.FilePath.Contains(".oea"))
                 {
-                    serv.Parameters.Add(xmlServer.ParameterConstants.URL, (eServer as CSVServerOLD).Settings.FilePath);
+                    serv.Parameters.Add(xmlServer.ParameterConstants.URL, (eServer as CSVBundleServer).Settings.FilePath);
                 }
                 else
                 {
-                    serv.Parameters.Add(xmlServer.ParameterConstants.URL, (eServer as CSVServerOLD).Settings.FilePath + ".oea");
+                    serv.Parameters.Add(xmlServer.ParameterConstants.URL, (eServer as CSVBundleServer).Settings.FilePath + ".oea");
                 }
             }
             // CSVServer              
@@ -1212,7 +1212,7 @@ namespace Resources.InterProcess
                 {
                     type = typeof(EBranch).Name;
                 }
-                else if (innerparent.GetType().Name == typeof(CSVServerOLD).Name)
+                else if (innerparent.GetType().Name == typeof(CSVBundleServer).Name)
                 {
                     type = typeof(CSVBranch).Name;
                 }

@@ -8,7 +8,6 @@ using Xi.Contracts.Data;
 using Resources.Extensions;
 using System.Timers;
 using Xi.Contracts.Constants;
-using Xi.Contracts.Util;
 using System.Security.AccessControl;
 using Opc.Da;
 

@@ -207,7 +207,7 @@ namespace Resources.Modals
         /// <param name="type"></param>
         /// <param name="container"></param>
         /// <returns></returns>
-        public bool TryReadPreviousContainer(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
+        public bool TryReadPreviousContainer(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
         {
             if (UseMemoryCache)
             {
@@ -231,14 +231,14 @@ namespace Resources.Modals
         /// <param name="encoded"></param>
         /// <param name="type"></param>
         /// <returns></returns>
-        public JsonTreeViewer.JsonViewContainer ReadPreviousContainer(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type)
+        public JsonTreeViewer.JsonViewContainer ReadPreviousContainer(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type)
         {
             bool first = true;
             string filepath = FindFileByIndex(index);
             bool subtopic = false;
 
             bool hasTopic = !string.IsNullOrEmpty(topic);
-            bool hasEncode = encoded != JsonTreeViewer.JsonViewContainer.EncodeCase.Both;
+            bool hasEncode = encoded != JsonUtilities.JsonArchiver.EncodeCase.Both;
             bool hasType = !string.IsNullOrEmpty(type);
 
             bool ignoreCommas = !hasTopic && !hasEncode && !hasType;
@@ -303,10 +303,10 @@ namespace Resources.Modals
                                 {
                                     switch (encoded)
                                     {
-                                        case JsonTreeViewer.JsonViewContainer.EncodeCase.Encoded:
+                                        case JsonUtilities.JsonArchiver.EncodeCase.Encoded:
                                             if (splits[1] != "1") goto Continue;
                                             break;
-                                        case JsonTreeViewer.JsonViewContainer.EncodeCase.Decoded:
+                                        case JsonUtilities.JsonArchiver.EncodeCase.Decoded:
                                             if (splits[1] != "2") goto Continue;
                                             break;
                                         default:
@@ -378,7 +378,7 @@ namespace Resources.Modals
         /// <param name="index"></param>
         /// <param name="line"></param>
         /// <returns>true if json was found is not empty</returns>
-        public bool TryReadPrevious(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type, out string line)
+        public bool TryReadPrevious(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type, out string line)
         {
             line = ReadPrevious(index, topic, encoded, type);
             return !string.IsNullOrEmpty(line);
@@ -389,14 +389,14 @@ namespace Resources.Modals
         /// </summary>
         /// <param name="index"></param>
         /// <returns>the archived line, empty if none was found</returns>
-        public string ReadPrevious(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type)
+        public string ReadPrevious(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type)
         {
             string result = "";
             bool first = true;
             string filepath = FindFileByIndex(index);
 
             bool hasTopic = !string.IsNullOrEmpty(topic);
-            bool hasEncode = encoded != JsonTreeViewer.JsonViewContainer.EncodeCase.Both;
+            bool hasEncode = encoded != JsonUtilities.JsonArchiver.EncodeCase.Both;
             bool hasType = !string.IsNullOrEmpty(type);
 
             bool ignoreCommas = !hasTopic && !hasEncode && !hasType;
@@ -453,10 +453,10 @@ namespace Resources.Modals
                                 {
                                     switch (encoded)
                                     {
-                                        case JsonTreeViewer.JsonViewContainer.EncodeCase.Encoded:
+                                        case JsonUtilities.JsonArchiver.EncodeCase.Encoded:
                                             if (splits[1] != "1") goto Continue;
                                             break;
-                                        case JsonTreeViewer.JsonViewContainer.EncodeCase.Decoded:
+                                        case JsonUtilities.JsonArchiver.EncodeCase.Decoded:
                                             if (splits[1] != "2") goto Continue;
                                             break;
                                         default:
@@ -489,12 +489,12 @@ namespace Resources.Modals
         /// <param name="index"></param>
         /// <param name="line"></param>
         /// <returns>true if json was found is not empty</returns>
-        public bool TryReadNext(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type, out string line)
+        public bool TryReadNext(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type, out string line)
         {
             line = ReadNext(index, topic, encoded, type);
             return !string.IsNullOrEmpty(line);
         }
-        public bool TryReadNextContainer(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
+        public bool TryReadNextContainer(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
         {
             if (UseMemoryCache)
             {
@@ -527,7 +527,7 @@ namespace Resources.Modals
         /// </summary>
         /// <param name="index"></param>
         /// <returns>the archived line, null if none was found</returns>
-        public string ReadNext(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type)
+        public string ReadNext(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type)
         {
             if (index < 0)
             {
@@ -535,7 +535,7 @@ namespace Resources.Modals
             }
             string filepath = FindFileByIndex(index);
             bool hasTopic = !string.IsNullOrEmpty(topic);
-            bool hasEncode = encoded != JsonTreeViewer.JsonViewContainer.EncodeCase.Both;
+            bool hasEncode = encoded != JsonUtilities.JsonArchiver.EncodeCase.Both;
             bool hasType = !string.IsNullOrEmpty(type);
 
             bool ignoreCommas = !hasTopic && !hasEncode && !hasType;
@@ -567,7 +567,7 @@ namespace Resources.Modals
                                     }
                                     if (hasEncode)
                                     {
-                                        JsonTreeViewer.JsonViewContainer.EncodeCase lineEncode = (JsonTreeViewer.JsonViewContainer.EncodeCase)Enum.Parse(typeof(JsonTreeViewer.JsonViewContainer.EncodeCase), splits[1]);
+                                        JsonUtilities.JsonArchiver.EncodeCase lineEncode = (JsonUtilities.JsonArchiver.EncodeCase)Enum.Parse(typeof(JsonUtilities.JsonArchiver.EncodeCase), splits[1]);
                                         if (lineEncode != encoded)
                                         {
                                             continue;
@@ -656,7 +656,7 @@ namespace Resources.Modals
         /// <param name="type"></param>
         /// <param name="container"></param>
         /// <returns></returns>
-        public bool TryReadPreviousContainerInMemory(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
+        public bool TryReadPreviousContainerInMemory(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
         {
             container = null;
             if (MemoryCache == null || MemoryCache.Count == 0) return false;
@@ -679,7 +679,7 @@ namespace Resources.Modals
             }
             return container != null;
         }
-        public bool TryReadNextContainerInMemory(long index, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
+        public bool TryReadNextContainerInMemory(long index, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type, out JsonTreeViewer.JsonViewContainer container)
         {
             container = null;
             if (MemoryCache == null || MemoryCache.Count == 0) return false;
@@ -704,7 +704,7 @@ namespace Resources.Modals
         }
         #endregion
 
-        private bool MatchContainers(JsonTreeViewer.JsonViewContainer container, string topic, JsonTreeViewer.JsonViewContainer.EncodeCase encoded, string type)
+        private bool MatchContainers(JsonTreeViewer.JsonViewContainer container, string topic, JsonUtilities.JsonArchiver.EncodeCase encoded, string type)
         {
             if (!container.TargetTopic.Contains(topic))
             {
@@ -735,10 +735,10 @@ namespace Resources.Modals
             Encode:
             switch (encoded)
             {
-                case JsonTreeViewer.JsonViewContainer.EncodeCase.Encoded:
+                case JsonUtilities.JsonArchiver.EncodeCase.Encoded:
                     if (!container.Encoded) return false;
                     break;
-                case JsonTreeViewer.JsonViewContainer.EncodeCase.Decoded:
+                case JsonUtilities.JsonArchiver.EncodeCase.Decoded:
                     if (container.Encoded) return false;
                     break;
             }

@@ -13,7 +13,6 @@ using OpcRcw.Comn;
 using CommonInterfaces.Modals;
 using Opc.Ua;
 using Opc.Ua.Client;
-using Opc.Ua.Client.ComplexTypes;
 using Opc.Ua.Configuration;
 using Opc.Ua.Server;
 using Nevron.Chart;
@@ -49,7 +48,7 @@ namespace Resources.Modals
             string ServerstrName = _item.Server.Computer.BrowsePath;
 
             string strServerName = _item.Server.ProgID;
-            if (_item.Server is CSVServerOLD)
+            if (_item.Server is CSVBundleServer)
             {
                 strServerName = _item.Server.UserFriendlyName;
             }
@@ -71,7 +70,7 @@ namespace Resources.Modals
 
                 // A fresh item gets new settings; a saved item keeps its settings and is re-bound
                 // to the item looked up now, with the item's Tag pointing back to it.
-                trendValue = new TrendValue(UaItem, key);
+                trendValue = new TrendValue(UaItem, pKey);
             }
             else
             {

@@ -1,0 +1,194 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceProcess;
+using System.Threading.Tasks;
+using Debugging;
+using Opc.Ua;
+using Resources;
+
+namespace Expert_Server_Configuration
+{
+    /// <summary>
+    /// Runs the UA server that a <see cref="UAServerCreator"/> describes: starts and stops it as a
+    /// Windows service or as a process of the UA server host, and holds the client-side
+    /// <see cref="UAServer"/> that connects to it.
+    /// </summary>
+    public class UAServerManager : INotifyPropertyChanged
+    {
+        /// <summary>When false, certificates of UA servers are accepted without asking the user.</summary>
+        public static bool PromptCertificateAccepter { get; set; } = true;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>Raised when the server's configuration changed while it runs, so its owner restarts it.</summary>
+        public event Action<UAServerManager> RestartUAManager;
+
+        /// <summary>Raised when the server is to run as a service that is not installed yet: the owner installs it under the account given.</summary>
+        public event Action<UAServerManager, string, string> InstallAsAServiceUAServerManager;
+
+        private Process m_process;
+        private bool m_running;
+
+        public UAServerManager(UAServerCreator creator)
+        {
+            ServerCreator = creator;
+            RunningAsService = creator.RunAsService;
+            creator.PropertyChanged += ServerCreator_PropertyChanged;
+            Server = CreateServer();
+            Server.PropertyChanged += Server_PropertyChanged;
+        }
+
+        /// <summary>
+        /// A manager for a server that is already known as a client object, e.g. read back from the
+        /// server cache. Without a creator one is made from the server's name and URL.
+        /// </summary>
+        public UAServerManager(UAServer server, UAServerCreator creator, string serviceDirectory)
+        {
+            ServerCreator = creator ?? new UAServerCreator(server.Description, server.Url, serviceDirectory, UAServerCreator.ServerType.Custom);
+            RunningAsService = ServerCreator.RunAsService;
+            ServerCreator.PropertyChanged += ServerCreator_PropertyChanged;
+            Server = server;
+            Server.PropertyChanged += Server_PropertyChanged;
+        }
+
+        public UAServerCreator ServerCreator { get; }
+
+        /// <summary>The client for this server, on the local computer.</summary>
+        public UAServer Server { get; private set; }
+
+        public string ServiceName => ServerCreator.ServiceName;
+        public UAServerCreator.ServerType UAServerType
+        {
+            get { return ServerCreator.UAServerType; }
+            set { ServerCreator.UAServerType = value; }
+        }
+
+        public string ServiceDirectory
+        {
+            get { return ServerCreator.ServiceDirectory; }
+            set { ServerCreator.ServiceDirectory = value; }
+        }
+
+        public bool AutoStart
+        {
+            get { return ServerCreator.AutoStart; }
+            set { ServerCreator.AutoStart = value; }
+        }
+
+        public bool RunningAsService { get; set; }
+
+        /// <summary>True while the service runs, or while the host process that this manager started is alive.</summary>
+        public bool Running
+        {
+            get
+            {
+                bool running = RunningAsService ? GetServiceStatus() == ServiceControllerStatus.Running : m_process != null && !m_process.HasExited;
+                if (running != m_running)
+                {
+                    m_running = running;
+                    OnPropertyChanged(nameof(Running));
+                }
+                return running;
+            }
+        }
+
+        private UAServer CreateServer()
+        {
+            var description = new ApplicationDescription
+            {
+                ApplicationName = new LocalizedText(ServerCreator.ServiceName),
+                DiscoveryUrls = new StringCollection { ServerCreator.ServerURL.ToString() },
+            };
+            return new UAServer(new EComputer(null, "localhost"), description)
+            {
+                IsPluginServer = ServerCreator.UAServerType == UAServerCreator.ServerType.Custom,
+            };
+        }
+
+        private ServiceControllerStatus? GetServiceStatus()
+        {
+            using (ServiceController sc = CommonInterfaces.Utilities.GetServiceReference(ServiceName))
+            {
+                return sc?.Status;
+            }
+        }
+
+        /// <summary>
+        /// Starts the server: its service, or the UA server host with this server's .exe.config.
+        /// The files are written first when they are missing.
+        /// </summary>
+        public bool Start()
+        {
+            if (!ServerCreator.Installed && !ServerCreator.Install()) return false;
+            if (RunningAsService)
+            {
+                if (!ServerCreator.ServiceInstalled())
+                {
+                    var credentials = ServerCreator.LoadServiceCredentials();
+                    InstallAsAServiceUAServerManager?.Invoke(this, credentials.Address, credentials.Password);
+                    if (!ServerCreator.ServiceInstalled()) return false;
+                }
+                using (ServiceController sc = CommonInterfaces.Utilities.GetServiceReference(ServiceName))
+                {
+                    if (sc.Status != ServiceControllerStatus.Running)
+                    {
+                        sc.Start();
+                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    }
+                }
+            }
+            else if (!Running)
+            {
+                var info = new ProcessStartInfo(ServerCreator.HostExecutablePath, ServerCreator.GetServiceArguments())
+                {
+                    WorkingDirectory = Path.GetDirectoryName(ServerCreator.HostExecutablePath),
+                    UseShellExecute = false,
+                };
+                m_process = Process.Start(info);
+            }
+            LogTrace.WriteInfo("Started " + ServiceName);
+            return Running;
+        }
+
+        /// <summary>Stops the service or ends the host process, and disconnects the client.</summary>
+        public bool Stop()
+        {
+            if (Server != null && Server.Connected) Server.Disconnect();
+            if (RunningAsService)
+            {
+                using (ServiceController sc = CommonInterfaces.Utilities.GetServiceReference(ServiceName))
+                {
+                    if (sc != null && sc.Status != ServiceControllerStatus.Stopped)
+                    {
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    }
+                }
+            }
+            else if (m_process != null && !m_process.HasExited)
+            {
+                m_process.Kill();
+                m_process.WaitForExit(10000);
+            }
+            LogTrace.WriteInfo("Stopped " + ServiceName);
+            return !Running;
+        }
+
+        public Task<bool> StopAsync() => Task.Run(() => Stop());
+
+        /// <summary>The server's changes (state, reconnect countdown, messages) reach the manager's listeners with the server as sender.</summary>
+        private void Server_PropertyChanged(object sender, PropertyChangedEventArgs e) => PropertyChanged?.Invoke(sender, e);
+
+        private void ServerCreator_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(UAServerCreator.ConfigurationChanged) && ServerCreator.ConfigurationChanged && Running)
+            {
+                RestartUAManager?.Invoke(this);
+            }
+        }
+
+        private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+}
