@@ -118,6 +118,8 @@ namespace CommonInterfaces
             ServerReconnectUrl,
             ServerTheoreticalUrl,
             ServerConnectionType,
+            Computer,
+            Name_on_host,
         }
 
         public struct ServerInfo

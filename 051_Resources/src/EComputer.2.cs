@@ -119,11 +119,11 @@ namespace Resources
                 return;
             switch (Server.InstallType)
             {
-                case ServerConnectionType.Local:
+                case ServerConnectionType.PreInstalled:
                     sinstallType = "Installed by vendor (not a tunnel)";
                     GetPreInstalledInformation(Server, ref sinstallType, ref sFullFilePath, ref filepath, ref smode, ref dcom_name, ref dcom_id, ref sProcessName, ref sProcessID, ref process_port, ref bService);
                     break;
-                case ServerConnectionType.Remote:
+                case ServerConnectionType.OPCEXPERT_REMOTE_SERVER:
                     break;
                 case ServerConnectionType.Tunnel:
                     string localhost = Server.InstallSettings[ServerInstallationKeys.Computer];

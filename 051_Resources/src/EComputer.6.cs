@@ -73,7 +73,7 @@ public partial class EComputer : Resource, IXmlSerializable
         {
             return ExcelStatus.Installed;
         }
-        return ExcelStatus.Running;
+        return ExcelStatus.InstalledAndRunning;
     }
 
     /// <summary>

@@ -90,12 +90,12 @@ namespace Resources
 
             List<EServer> discoveredServers = new List<EServer>();
 
-            // Installed and Licensed are handled the same way. Either status is enough to offer a
+            // Installed and InstalledAndRunning are handled the same way. Either status is enough to offer a
             // server.
             switch (CheckForExcel())
             {
                 case Interfaces.ExcelStatus.Installed:
-                case Interfaces.ExcelStatus.Licensed:
+                case Interfaces.ExcelStatus.InstalledAndRunning:
                     ExcelServer excelServer = new ExcelServer(this,null);
                     excelServer.AutoReconnect = true;
                     excelServer.DiscoverySource = EServer.ServerDiscoveryType.OPCEnum;

@@ -24,6 +24,7 @@ namespace Resources
     /// The browse, diagnosis, registry and install jobs are in the other EComputer pieces.
     /// </summary>
     [Serializable]
+    [XmlRoot(ElementName = "Computer")]
     public partial class EComputer : Resource, IXmlSerializable
     {
         #region Definitions
@@ -569,21 +570,53 @@ namespace Resources
             return null;
         }
 
+        /// <summary>
+        /// Reads &lt;Computer Name="..."&gt; with its &lt;Server Type="..."&gt; elements (each read
+        /// by its own server class).
+        /// </summary>
         public void ReadXml(XmlReader reader)
         {
-            string name = reader.GetAttribute("BrowsePath") ?? reader.GetAttribute("Name");
+            string name = reader.GetAttribute("Name") ?? reader.GetAttribute("BrowsePath");
             string browsetype = reader.GetAttribute("BrowseType");
             if (!string.IsNullOrEmpty(browsetype) && Enum.TryParse(browsetype, true, out BrowseType bt)) DefaultBrowseType = bt;
             if (int.TryParse(reader.GetAttribute("NetworkRespondRate"), out int respond)) NetworkRespondRate = respond;
             if (!string.IsNullOrEmpty(name)) Initialize(name);
-            reader.Skip();
+            if (reader.IsEmptyElement) { reader.Read(); return; }
+            reader.ReadStartElement();
+            while (reader.NodeType != XmlNodeType.EndElement && !reader.EOF)
+            {
+                if (reader.NodeType != XmlNodeType.Element) { reader.Read(); continue; }
+                var element = (System.Xml.Linq.XElement)System.Xml.Linq.XNode.ReadFrom(reader);
+                Type type = element.Name.LocalName == "Server" ? GetServerType((string)element.Attribute("Type")) : null;
+                if (type == null) continue;
+                try
+                {
+                    var server = new XmlSerializer(type).Deserialize(element.CreateReader()) as EServer;
+                    if (server == null) continue;
+                    server.Parent = this;
+                    server.Computer = this;
+                    if (!Servers.Contains(server)) Servers.Add(server);
+                }
+                catch (Exception e)
+                {
+                    LogTrace.WriteError("Could not read the server " + (string)element.Attribute("Name") + " of " + BrowsePath + ": " + e.Message);
+                }
+            }
+            reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
         {
-            writer.WriteAttributeString("BrowsePath", BrowsePath);
+            writer.WriteAttributeString("Name", BrowsePath);
             writer.WriteAttributeString("BrowseType", DefaultBrowseType.ToString());
             writer.WriteAttributeString("NetworkRespondRate", NetworkRespondRate.ToString());
+            var namespaces = new XmlSerializerNamespaces();
+            namespaces.Add("", "");
+            foreach (var server in Servers.ToList())
+            {
+                try { new XmlSerializer(server.GetType()).Serialize(writer, server, namespaces); }
+                catch (Exception e) { LogTrace.WriteError("Could not write the server " + server.UserFriendlyName + " of " + BrowsePath + ": " + e.Message); }
+            }
         }
         #endregion
     }

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using Resources.Extensions;
+using static CommonInterfaces.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -13,6 +13,7 @@ using RpnParser.NewFormulaParser;
 using RpnParser;
 using CommonInterfaces;
 using CommonInterfaces.Modals;
+using static CommonInterfaces.Utilities;
 
 namespace Resources
 {

@@ -286,6 +286,11 @@ namespace Resources
             set => m_reconnectingin = value;
         }
 
+        /// <summary>
+        /// The reconnect countdown under the name its change is raised with ("ReconnectState").
+        /// </summary>
+        public int ReconnectState => ReconnectingIn;
+
         public ServerAction CurrentAction
         {
             get => m_currentaction;

@@ -56,9 +56,10 @@ namespace Resources
         private volatile bool _bReadQuery = false;
         private List<List<string>> _CurrentRead = new List<List<string>>();
         private volatile int _iAffectedRows = 0;
+        // Counts the queries the worker has started, so the abort thread can tell them apart.
+        private volatile int _iQueryNumber = 0;
         private object oWriteLock = new object();
         private object oConnectLock = new object();
-        private object oLiveLock = new object();
         private object BufferedLock = new object();
         private object oWriteLiveLock = new object();
         // Set by the worker when a statement failed because the connection was lost.
@@ -71,12 +72,9 @@ namespace Resources
         [NonSerialized] private Thread _ExecuteAbortThread;
         private volatile bool _ExecuteNonQueryThreadBool = false;
         private volatile bool _ExecuteAbortThreadBool = false;
-        private volatile bool _ForcingAbortFromDisconnect = false;
 
         // Store and forward (IForward).
-        private volatile bool bInitialized = false;
         private Dictionary<EServer, List<EItem>> _InputInformation = new Dictionary<EServer, List<EItem>>();
-        private Dictionary<string, EItem> m_inputitemlookup = new Dictionary<string, EItem>();
         private ItemContainer _GroupContainer;
         [NonSerialized] private dHistoryRequest historyrequest;
         [NonSerialized] private dRealtimeRequest realtimerequest;
@@ -266,14 +264,14 @@ namespace Resources
                         Thread.Sleep(10);
                         continue;
                     }
+                    _iQueryNumber++;
                     RunQuery(query, _CurrentSQLConnection ?? _SQLConnection);
                     _CurrentQuery = "";
                 }
             }
             catch (ThreadAbortException)
             {
-                if (!_ForcingAbortFromDisconnect)
-                    LogTrace.WriteImportantInfo("21081705 - The MySQL query thread was stopped for " + UserFriendlyName);
+                LogTrace.WriteImportantInfo("21081705 - The MySQL query thread was stopped for " + UserFriendlyName);
             }
             finally
             {
@@ -327,7 +325,7 @@ namespace Resources
             _ExecuteAbortThreadBool = true;
             try
             {
-                string watched = null;
+                int watched = -1;
                 DateTime since = DateTime.Now;
                 while (true)
                 {
@@ -335,12 +333,12 @@ namespace Resources
                     string query = _CurrentQuery;
                     if (string.IsNullOrEmpty(query))
                     {
-                        watched = null;
+                        watched = -1;
                         continue;
                     }
-                    if (!ReferenceEquals(query, watched))
+                    if (_iQueryNumber != watched)
                     {
-                        watched = query;
+                        watched = _iQueryNumber;
                         since = DateTime.Now;
                         continue;
                     }
@@ -355,7 +353,7 @@ namespace Resources
                     _bReadQuery = false;
                     _ExecuteNonQueryThread = new Thread(() => ExecuteNonQueryThread()) { IsBackground = true };
                     _ExecuteNonQueryThread.Start();
-                    watched = null;
+                    watched = -1;
                     _CurrentQuery = "";
                 }
             }

@@ -57,6 +57,8 @@ namespace Resources
         private volatile bool _bReadQuery = false;
         private List<List<string>> _CurrentRead = new List<List<string>>();
         private volatile int _iAffectedRows = 0;
+        // Counts the queries the worker has started, so the abort thread can tell them apart.
+        private volatile int _iQueryNumber = 0;
         private object oWriteLock = new object();
         private object oConnectLock = new object();
         private object oLiveLock = new object();
@@ -281,6 +283,7 @@ namespace Resources
                         Thread.Sleep(10);
                         continue;
                     }
+                    _iQueryNumber++;
                     RunQuery(query, _CurrentSQLConnection ?? _SQLConnection);
                     _CurrentQuery = "";
                 }
@@ -340,7 +343,7 @@ namespace Resources
             _ExecuteAbortThreadBool = true;
             try
             {
-                string watched = null;
+                int watched = -1;
                 DateTime since = DateTime.Now;
                 while (true)
                 {
@@ -348,12 +351,12 @@ namespace Resources
                     string query = _CurrentQuery;
                     if (string.IsNullOrEmpty(query))
                     {
-                        watched = null;
+                        watched = -1;
                         continue;
                     }
-                    if (!ReferenceEquals(query, watched))
+                    if (_iQueryNumber != watched)
                     {
-                        watched = query;
+                        watched = _iQueryNumber;
                         since = DateTime.Now;
                         continue;
                     }
@@ -368,7 +371,7 @@ namespace Resources
                     _bReadQuery = false;
                     _ExecuteNonQueryThread = new Thread(() => ExecuteNonQueryThread()) { IsBackground = true };
                     _ExecuteNonQueryThread.Start();
-                    watched = null;
+                    watched = -1;
                     _CurrentQuery = "";
                 }
             }

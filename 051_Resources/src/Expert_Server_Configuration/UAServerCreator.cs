@@ -22,7 +22,7 @@ namespace Expert_Server_Configuration
     /// starts (the UA XML configuration and the .exe.config whose appSettings name the plug-in), and
     /// installs or removes the server as a Windows service and as a COM mimic server.
     /// </summary>
-    public class UAServerCreator : INotifyPropertyChanged
+    public partial class UAServerCreator : INotifyPropertyChanged
     {
         /// <summary>
         /// The kinds of UA server the suite sets up. Custom is a plug-in server.
@@ -44,6 +44,7 @@ namespace Expert_Server_Configuration
             STORE_FORWARD,
             ServiceMonitor,
             UaforwardarchivebridgeServer,
+            UA,
         }
 
         /// <summary>
@@ -56,6 +57,7 @@ namespace Expert_Server_Configuration
         private string m_servicedirectory;
         private Dictionary<string, OptionsConfiguration> m_serveroptions;
         private bool m_configurationchanged;
+        private bool m_installed = true;
 
         public UAServerCreator(string serviceName, string url, string serviceDirectory, ServerType type, bool runAsService = false, string pluginDll = null)
         {
@@ -108,12 +110,24 @@ namespace Expert_Server_Configuration
         public string HostExecutablePath => Path.Combine(DataPool.AssemblyDirectory, HostExecutableName);
         public string ExeConfigurationPath => Path.Combine(ServiceDirectory, ServiceName + ".exe.config");
         public string ConfigurationPath => Path.Combine(ServiceDirectory, ServiceName + ".xml");
-        public string ServerFilePath => Path.Combine(ServiceDirectory, ServiceName + " Items.xml");
+        /// <summary>The original items of the server (the sources and destinations of its virtual items), keyed by alias.</summary>
+        public string ServerCachePath => Path.Combine(ServiceDirectory, "Server Cache.xml");
+        /// <summary>The virtual items of the server, which name their original items by alias.</summary>
+        public string VirtualItemsPath => Path.Combine(ServiceDirectory, "Server Cache - VirtualItems.xml");
+        /// <summary>Where the host's .exe.config of this server is.</summary>
+        public string ExeConfigLocation => ExeConfigurationPath;
         public string CredentialsPath => Path.Combine(ServiceDirectory, "ServiceCredentials.xml");
         public string LogDirectory => Path.Combine(DataPool.AssemblyDirectory, "Log Files", ServiceName);
 
-        /// <summary>True once the .exe.config and the UA configuration are written.</summary>
-        public bool Installed => File.Exists(ExeConfigurationPath) && File.Exists(ConfigurationPath);
+        /// <summary>
+        /// True once the .exe.config and the UA configuration are written. Set to false, the files are
+        /// written again by the next install.
+        /// </summary>
+        public bool Installed
+        {
+            get { return m_installed && File.Exists(ExeConfigurationPath) && File.Exists(ConfigurationPath); }
+            set { m_installed = value; }
+        }
 
         /// <summary>
         /// Sets the COM mimic server that presents this UA server to OPC classic clients.
@@ -125,42 +139,38 @@ namespace Expert_Server_Configuration
         }
 
         /// <summary>
-        /// Loads the UA configuration and the server file when they exist.
+        /// Loads the UA configuration and the server files when they exist. False when the server files
+        /// could not be read.
         /// </summary>
-        public void Initialize()
+        public bool Initialize()
         {
             if (File.Exists(ConfigurationPath))
             {
                 ApplicationConfiguration = ApplicationConfiguration.LoadWithNoValidation(new FileInfo(ConfigurationPath), typeof(ApplicationConfiguration));
             }
-            ReLoadFromFile();
+            try
+            {
+                ReLoadFromFile();
+                return true;
+            }
+            catch (Exception e)
+            {
+                LogTrace.WriteError("An error occurred loading the items of " + ServiceName + ": " + e.ToString());
+                return false;
+            }
         }
 
         /// <summary>
-        /// Reads the server file again: the virtual server with its items.
+        /// Reads the server files again: the virtual server with its items linked to the original items
+        /// by alias, and the store and forwards of the server.
         /// </summary>
         public void ReLoadFromFile()
         {
-            VirtualServer = new DataTransferEngine();
-            // Without a server file the server starts empty under the service name.
-            string empty = "<Server Name=\"" + System.Security.SecurityElement.Escape(ServiceName) + "\" />";
-            using (XmlReader reader = File.Exists(ServerFilePath) ? XmlReader.Create(ServerFilePath) : XmlReader.Create(new StringReader(empty)))
-            {
-                reader.MoveToContent();
-                VirtualServer.ReadXml(reader);
-            }
-        }
-
-        /// <summary>Writes the virtual server with its items to the server file.</summary>
-        public void SaveServerFile()
-        {
-            Directory.CreateDirectory(ServiceDirectory);
-            using (XmlWriter writer = XmlWriter.Create(ServerFilePath, new XmlWriterSettings { Indent = true }))
-            {
-                writer.WriteStartElement("Server");
-                VirtualServer.WriteXml(writer);
-                writer.WriteEndElement();
-            }
+            // Without a virtual items file the server starts empty under the service name.
+            VirtualServer = File.Exists(VirtualItemsPath) ? global::Cache.CacheFileManager.LoadFile(ServerCachePath, VirtualItemsPath) : null;
+            if (VirtualServer == null) VirtualServer = new DataTransferEngine(new EComputer(null, "localhost"), ServiceName);
+            LoadStoreAndForwards();
+            LoadCachedItems();
         }
 
         public List<EVirtualItem> GetVirtualItems()
@@ -254,9 +264,11 @@ namespace Expert_Server_Configuration
                 if (ApplicationConfiguration == null) ApplicationConfiguration = CreateApplicationConfiguration();
                 ApplicationConfiguration.SaveToFile(ConfigurationPath);
                 WriteExeConfiguration();
-                if (VirtualServer != null) SaveServerFile();
+                // Only a server with items of its own gets the server files (their presence marks a bridge or archive setup).
+                if (VirtualServer != null && (GetVirtualItems().Count > 0 || File.Exists(VirtualItemsPath))) SaveSetup();
                 if (ComServerInstall) InstallComServer();
                 ConfigurationChanged = false;
+                m_installed = true;
                 return Installed;
             }
             catch (Exception e)

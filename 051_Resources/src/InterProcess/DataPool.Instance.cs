@@ -288,8 +288,16 @@ namespace Resources.InterProcess
         {
             foreach (var r in resource.EnumerateResources())
             {
-                string path = GetFullyQualifedPath(r);
-                if (!string.IsNullOrEmpty(path)) m_resourceLookup[path] = r;
+                try
+                {
+                    string path = GetFullyQualifedPath(r);
+                    if (!string.IsNullOrEmpty(path)) m_resourceLookup[path] = r;
+                }
+                catch (Exception e)
+                {
+                    // a resource without its server or computer has no path in the pool
+                    LogTrace.WriteWarning("The data pool left out " + r.UserFriendlyName + ": " + e.Message);
+                }
             }
         }
         #endregion
@@ -307,6 +315,11 @@ namespace Resources.InterProcess
         public EItem GetOriginalItem(string id) => GetResourceFromID(id) as EItem;
 
         public bool ItemExists(string id) => GetResourceFromID(id) is EItem;
+
+        /// <summary>The item of an Xi list entry (its local id is the item's path).</summary>
+        public EItem GetItemByTag(Xi.Server.Base.DataListValue value) => GetOriginalItem(value?.InstanceId?.LocalId);
+
+        public bool ItemExistsbyTag(Xi.Server.Base.DataListValue value) => GetItemByTag(value) != null;
 
         /// <summary>
         /// Finds a resource by browsing along its path from the longest known part of it. With
@@ -684,8 +697,12 @@ namespace Resources.InterProcess
             else
                 foreach (var server in m_resourceLookup.Values.OfType<OPCServer>().Distinct().Where(s => s.Computer == null || s.Computer.IsLocal))
                 {
-                    EComputer.GetServerInsatllationInfo(server, out _, out _, out string processname, out _, out _);
-                    if (!string.IsNullOrEmpty(processname)) names.Add(processname);
+                    try
+                    {
+                        EComputer.GetServerInsatllationInfo(server, out _, out _, out string processname, out _, out _);
+                        if (!string.IsNullOrEmpty(processname)) names.Add(processname);
+                    }
+                    catch (Exception e) { LogTrace.WriteWarning("No process found for " + server.UserFriendlyName + ": " + e.Message); }
                 }
             var killed = new List<string>();
             foreach (var name in names.Distinct())

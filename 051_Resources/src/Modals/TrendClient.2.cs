@@ -16,9 +16,7 @@ using Opc.Ua.Client;
 using Opc.Ua.Configuration;
 using Opc.Ua.Server;
 using Nevron.Chart;
-using Nevron.System;
 using Nevron.GraphicsCore;
-using Nevron.Dom;
 using Nevron.SmartShapes;
 
 namespace Resources.Modals

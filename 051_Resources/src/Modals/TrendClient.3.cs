@@ -14,7 +14,6 @@ using Debugging;
 using System.Windows.Forms;
 using Nevron.Chart.WinForm;
 using Nevron.GraphicsCore;
-using UaBrowse;
 using Opc.Ua;
 using Nevron.Chart.Windows;
 using Nevron.Serialization;
@@ -134,7 +133,7 @@ namespace Resources.Modals
                     foreach (KeyValuePair<EServer, List<EItem>> pair in sorted)
                     {
                         //Only do this for UAServers
-                        if (pair.Key is CommonInterfaces.UaBrowse.UAServer)
+                        if (pair.Key is UAServer)
                         {
                             ReadRawModifiedDetails pReadRawModifiedDetails = new ReadRawModifiedDetails();
 
@@ -173,15 +172,15 @@ namespace Resources.Modals
                                 // The end of the range is moved to the current time on every pass,
                                 // so values that arrive during paging are included.
                                 pReadRawModifiedDetails.EndTime = DateTime.Now.ToUniversalTime();
-                                List<CommonInterfaces.Interfaces.EItem> lItems = new List<EItem>();
+                                List<EItem> lItems = new List<EItem>();
 
-                                foreach (CommonInterfaces.Interfaces.EItem pItem in pair.Value)
+                                foreach (EItem pItem in pair.Value)
                                 {
                                     // Each trended item is a virtual item. History is read for its
                                     // first input item, and results are mapped back to the trend
                                     // through values.Item.Tag.
                                     EItem PropertyItem = ((pItem as EVirtualItem).InputItems[0] as EItem);
-                                    lItems.Add(PropertyItem as CommonInterfaces.UaBrowse.UAItem);
+                                    lItems.Add(PropertyItem as UAItem);
                                 }
 
                                 // Cleared before every pass. Only a successfully processed result
@@ -191,7 +190,7 @@ namespace Resources.Modals
                                 List<HistoricalValues> lResults = null;
                                 try
                                 {
-                                    lResults = (pair.Key as CommonInterfaces.UaBrowse.UAServer).HistoryRead(lItems, pReadRawModifiedDetails);
+                                    lResults = (pair.Key as UAServer).HistoryRead(lItems, pReadRawModifiedDetails);
                                 }
                                 catch (Exception ex)
                                 {

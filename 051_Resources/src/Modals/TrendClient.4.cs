@@ -13,7 +13,7 @@ using Nevron.Chart;
 using Nevron.Chart.Windows;
 using Nevron.GraphicsCore;
 using Resources.Extensions;
-using OpcRcw.Ae;
+using Resources.Modals.TrendOptions;
 
 namespace Resources.Modals
 {

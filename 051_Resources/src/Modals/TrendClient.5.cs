@@ -2,10 +2,10 @@ using CommonInterfaces.Modals;
 using Debugging;
 using EasyModbus;
 using Nevron.Chart;
-using Nevron.Dom;
 using Nevron.GraphicsCore;
 using Opc.Ua;
 using Resources.Modals;
+using Resources.Modals.TrendOptions;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -470,7 +470,7 @@ namespace Resources.Modals
                     //Check Virtual Item
                     if (item is EVirtualItem)
                     {
-                        foreach (var eitem in ((EVirtualItem)item).InputItems)
+                        foreach (EItem eitem in ((EVirtualItem)item).InputItems)
                         {
                             if (eitem.Server.MaxUpdateRate > iOriginalRate)
                             {

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using CommonInterfaces.Modals;
 using Nevron.Chart.WinForm;
+using Nevron.Chart.Windows;
 
 namespace Resources.Modals
 {

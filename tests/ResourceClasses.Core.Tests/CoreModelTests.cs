@@ -1,0 +1,57 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Resources;
+using Resources.InterProcess;
+using Xunit;
+
+namespace ResourceClasses.Core.Tests
+{
+    /// <summary>
+    /// The computer's port check (network monitor, PingPort calculation) and the calculation
+    /// engine, called the way 023 and the UA plug-in server (045) call them.
+    /// </summary>
+    public class CoreModelTests
+    {
+        [Fact]
+        public void PingPortCalculation_TellsAnOpenPortFromARefusedOne()
+        {
+            var listener = new TcpListener(IPAddress.Any, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            string formula = "PingPort(\"localhost\", " + port + ")";
+
+            ItemVQT open = new CalculationEngine().Calculate(new Dictionary<string, ItemVQT>(), formula, typeof(double), false);
+            listener.Stop();
+            ItemVQT refused = new CalculationEngine().Calculate(new Dictionary<string, ItemVQT>(), formula, typeof(double), false);
+
+            Assert.Equal(1.0, open.Value);      // connected: CheckPort's 0, plus one
+            Assert.Equal(0.0, refused.Value);   // the computer answered, nothing listens
+        }
+
+        [Theory]
+        [InlineData("2 ** 3", 8)]
+        [InlineData("3 * 2 ** 2", 12)]      // ** binds before *
+        public void Calculation_PowerOperatorRaisesToThePower(string formula, double expected)
+        {
+            ItemVQT result = new CalculationEngine().Calculate(new Dictionary<string, ItemVQT>(), formula, typeof(double), false);
+
+            Assert.Equal(0u, result.StatusCode);
+            Assert.Equal(expected, result.Value);
+        }
+
+        [Fact]
+        public void MonitorAndPingCalculations_AreSlowCalculations()
+        {
+            var computer = new EComputer(null, "localhost");
+            var engine = new CalculationEngine();
+            engine.ItemFormulasLookup["monitor"] = new List<string> { CsvCalculationFile.GetMonitorFormula(computer) };
+            engine.ItemFormulasLookup["ping"] = new List<string> { CsvCalculationFile.GetPingFormula(computer) };
+            engine.ItemFormulasLookup["sum"] = new List<string> { "1 + 2" };
+
+            Assert.True(engine.IsSlowCalculate("monitor"));
+            Assert.True(engine.IsSlowCalculate("ping"));
+            Assert.False(engine.IsSlowCalculate("sum"));
+        }
+    }
+}
