@@ -7,6 +7,7 @@ using System.Configuration;
 using System.Threading;
 using ExpertRTD.Properties;
 using Licensing;
+using LicenseManager = Licensing.LicenseManager;
 using System.Linq;
 using System.ComponentModel;
 using CommonInterfaces;
@@ -416,14 +417,14 @@ namespace ExpertRTD
         switch (sLevel)
         {
             case "none":
-                LogTrace.ChangeLoggingLevel(FilterChoices.None);
+                LogTrace.ChangeLoggingLevel(FilterChoices.Off);
                 break;
             case "error":
             case "low":
                 LogTrace.ChangeLoggingLevel(FilterChoices.Error);
                 break;
             case "medium":
-                LogTrace.ChangeLoggingLevel(FilterChoices.Medium);
+                LogTrace.ChangeLoggingLevel(FilterChoices.Warning);
                 break;
             case "debug":
             case "high":
@@ -906,7 +907,7 @@ namespace ExpertRTD
             if (sGUID == "")
             {
                 LogTrace.WriteInfo("18083001 - Could not find Guid from progID - " + sProgID);
-                List<EServer> allFoundServers = comp.BrowseSpecific(EComputer.BrowseType.DA3);
+                List<EServer> allFoundServers = comp.BrowseSpecific(EComputer.BrowseType.DA);
                 LogTrace.WriteInfo("18083001 - Done browseing - " + comp.BrowsePath);
                 foreach (var t in allFoundServers)
                 {
@@ -1390,7 +1391,7 @@ namespace ExpertRTD
                             // the first one is used for a second try.
                             if (!s.Key.Connected)
                             {
-                                (s.Key as UAServer).DiscoverEndPoints(true, false);
+                                (s.Key as UAServer).DiscoverEndPoints(true);
                                 var allendpoints = (s.Key as UAServer).GetEndpoints();
                                 (s.Key as UAServer).DefaultEndpoint = new ConfiguredEndpoint(null, allendpoints.FirstOrDefault());
 
@@ -3812,7 +3813,7 @@ namespace ExpertRTD
 
         if(!functionReturnValue)
         {
-            functionReturnValue = LicenseManagerStatic.ForceLicenseCheck(ref sMessage, ref bFailure);
+            functionReturnValue = LicenseManagerStatic.ForceLicenseCheck(out sMessage, out bFailure);
         }
 
         if(!functionReturnValue)
@@ -3932,7 +3933,7 @@ namespace ExpertRTD
 
         ActivationInformation = "";
         bool LicenseFailure = false;
-        functionReturnValue = LicenseManagerStatic.ForceLicenseCheck(ref ActivationInformation, ref LicenseFailure);
+        functionReturnValue = LicenseManagerStatic.ForceLicenseCheck(out ActivationInformation, out LicenseFailure);
         LogTrace.WriteImportantInfo("24080680" + functionReturnValue.ToString());
         return functionReturnValue;
     }
@@ -3955,7 +3956,7 @@ namespace ExpertRTD
 
         string FileData = global::ExpertRTD.Properties.Resources.OPC_Server_GUIDs;
 
-        List<ServerInfo> ServerList = LoadKnownOPCServers(FileData);
+        var ServerList = Utilities.LoadKnownOPCServers(FileData, null, false);
 
         foreach (var rt in ServerList)
         {

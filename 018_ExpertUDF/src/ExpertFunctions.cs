@@ -8,6 +8,7 @@ using System.Configuration;
 
 using System.Reflection;
 using Licensing;
+using LicenseManager = Licensing.LicenseManager;
 using CommonInterfaces;
 using Resources;
 using Opc.Ua;
@@ -542,7 +543,7 @@ namespace ExpertUDF
             if (!tempserv.Connected)
             {
                 //Connection unsuccessful. Refresh our endpoints and try again...
-                tempserv.DiscoverEndPoints(true, true);
+                tempserv.DiscoverEndPoints(true);
                 List<EndpointDescription> ade = tempserv.GetEndpoints();
                 if (ade.Count == 0)
                     tempserv.DefaultEndpoint = new ConfiguredEndpoint((ApplicationDescription)null, new EndpointConfiguration());
@@ -923,16 +924,16 @@ namespace ExpertUDF
             switch (sLevel)
             {
                 case "none":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.None);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Off);
                     break;
                 case "low":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.Low);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Error);
                     break;
                 case "medium":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.Medium);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Warning);
                     break;
                 case "high":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.High);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Debug);
                     break;
             }
         }
@@ -1027,7 +1028,7 @@ namespace ExpertUDF
                             else return 1;
                         }
                         // All converted values go to the server in one call.
-                        List<EWriteResult> eWriteResults = _UAServ.WriteItems(lContainers);
+                        List<ItemContainer> eWriteResults = _UAServ.WriteItems(lContainers);
                         if (StatusCode.IsGood(eWriteResults[0].StatusCode)) result = 0;
                         else result = 1;
                     }
@@ -1764,7 +1765,7 @@ namespace ExpertUDF
                 try
                 {
                     //Define our query parameters
-                    HistoryReadDetails d4 = new ReadProcessedDetails();
+                    Opc.Ua.HistoryReadDetails d4 = new ReadProcessedDetails();
                     (d4 as ReadProcessedDetails).StartTime = dtStart;
                     (d4 as ReadProcessedDetails).EndTime = dtEnd;
                     (d4 as ReadProcessedDetails).ProcessingInterval = _Interval;
@@ -2369,9 +2370,9 @@ namespace ExpertUDF
             string sServerGUID = "";
 
             string sGUIDs = Properties.Resources.OPC_Server_GUIDs;
-            List<ServerInfo> knownFenvovoOPCServers = LoadKnownOPCServers(sGUIDs);
+            var knownFenvovoOPCServers = Utilities.LoadKnownOPCServers(sGUIDs, null, false);
 
-            foreach (ServerInfo k in knownFenvovoOPCServers)
+            foreach (var k in knownFenvovoOPCServers)
             {
                 if (k.ProgID == sProgID)
                 {

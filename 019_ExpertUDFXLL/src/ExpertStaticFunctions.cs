@@ -1220,16 +1220,16 @@ HelpTopic = "https://www.help.example")]
             switch (sLevel)
             {
                 case "none":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.none);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Off);
                     break;
                 case "low":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.low);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Error);
                     break;
                 case "medium":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.medium);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Warning);
                     break;
                 case "high":
-                    LogTrace.ChangeLoggingLevel(FilterChoices.high);
+                    LogTrace.ChangeLoggingLevel(FilterChoices.Debug);
                     break;
             }
         }
@@ -2880,7 +2880,7 @@ HelpTopic = "https://www.help.example")]
         {
             string sReturn = "";
             var _Resources = ExpertUDFXLL.Properties.Resources.OPC_Server_GUIDs;
-            var _Servers = LoadKnownOPCServers(_Resources);
+            var _Servers = Utilities.LoadKnownOPCServers(_Resources, null, false);
             foreach (var item in _Servers)
             {
                 if (item.ProgID == sProgID)

@@ -82,6 +82,7 @@ namespace Resources
             ManualPoll = 2,
             Disconnected = 3,
             Fail = 13,
+            Waiting = 14,
         }
 
         /// <summary>

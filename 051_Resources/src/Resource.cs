@@ -55,7 +55,8 @@ namespace Resources
 		    /// <summary>
 		    /// Specifies that the data source is not connected or ready.
 		    /// </summary>
-		    Waiting
+		    Waiting,
+		    Reconnected
 	    }
 
 		private string alias;

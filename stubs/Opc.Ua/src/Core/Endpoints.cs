@@ -46,6 +46,8 @@ namespace Opc.Ua
     {
         public ConfiguredEndpoint() { Description = new EndpointDescription(); Configuration = EndpointConfiguration.Create(); }
         public ConfiguredEndpoint(ConfiguredEndpointCollection collection, EndpointDescription description) : this(collection, description, null) { }
+        public ConfiguredEndpoint(ApplicationDescription server, EndpointConfiguration configuration)
+            : this(null, new EndpointDescription { Server = server ?? new ApplicationDescription(), EndpointUrl = server?.DiscoveryUrls?.FirstOrDefault() }, configuration) { }
         public ConfiguredEndpoint(ConfiguredEndpointCollection collection, EndpointDescription description, EndpointConfiguration configuration)
         {
             Collection = collection;
