@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Resources;
-using Resources.InterProcess.Excelxml.ExcelColumns;
+using static Resources.InterProcess.Excelxml.ExcelColumns;
 
 namespace OPCExpert
 {

@@ -429,7 +429,7 @@ namespace OPCExpert
                                     TSMI_ImportServersViaMQTT.Visible = true;
 
                                 }
-                                else if (RList[0] is CSVServerOLD)
+                                else if (RList[0] is CSVBundleServer)
                                 {
                                     TSMI_CSVPlaybackWindow.Visible = true;
                                     TSMI_CSVPlaybackWindow.Tag = RList[0];

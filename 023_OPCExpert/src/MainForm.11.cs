@@ -7,6 +7,7 @@ using System.Windows.Forms;
 
 using CommonInterfaces;
 using static CommonInterfaces.Utilities;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 using Debugging;
 using Resources;
 using Resources.Extensions;
@@ -17,7 +18,7 @@ namespace OPCExpert
 {
     public partial class MainForm : Form
     {
-        public override bool PreProcessMessage(ref Message msg)
+        public override bool PreProcessMessage(ref System.Windows.Forms.Message msg)
         {
             return base.PreProcessMessage(ref msg);
         }

@@ -336,7 +336,6 @@ namespace OPCExpert
         #endregion
 
         #region Delegate declarations
-        private delegate void delVoidEItem(EItem _item);
 
         #endregion
 

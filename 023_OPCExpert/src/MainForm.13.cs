@@ -478,7 +478,7 @@ namespace OPCExpert
                                     additionalServers.RemoveAll(s => !(s is OpcXmlServer));
                                     break;
                                 case EComputer.BrowseType.CSV:
-                                    additionalServers.RemoveAll(s => !(s is CSVServerOLD));
+                                    additionalServers.RemoveAll(s => !(s is CSVBundleServer));
                                     break;
                                 case EComputer.BrowseType.All:
                                     break;

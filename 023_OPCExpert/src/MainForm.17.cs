@@ -17,10 +17,7 @@ using Opc.Hda;
 using System.Security.Cryptography.X509Certificates;
 using Resources;
 using Resources.Extensions;
-using ResourceClasses;
 using Resources.InterProcess;
-using BridgeTab;
-using CommonInterfaces.Contracts;
 using ConfigurationClasses;
 using Licensing;
 using UAForwardTab;
@@ -72,7 +69,7 @@ namespace OPCExpert
                 dGeneralIconPack[CommonInterfaces.Interfaces.eIconNames.Opc] = 39;
                 dGeneralIconPack[CommonInterfaces.Interfaces.eIconNames.OpcFail] = 39;
             }
-            else if (server is SQLArchiveServer || server is CSVServerOLD)
+            else if (server is SQLArchiveServer || server is CSVBundleServer)
             {
                 dGeneralIconPack[CommonInterfaces.Interfaces.eIconNames.OpcWait] = 48;
                 dGeneralIconPack[CommonInterfaces.Interfaces.eIconNames.OpcAsynchronous] = 45;

@@ -456,7 +456,7 @@ namespace OPCExpert
 			// on disk.
 			if (!File.Exists(Program.ResourceFolder + "/OPC Expert Data Server.exe"))
 			{
-				ExtractResource("OPC_Expert_Data_Server", Program.ResourceFolder + "/OPC Expert Data Server.exe");
+				Program.ExtractResource("OPC_Expert_Data_Server", Program.ResourceFolder + "/OPC Expert Data Server.exe");
 			}
 
 

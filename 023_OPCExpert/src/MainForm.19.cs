@@ -121,7 +121,7 @@ namespace OPCExpert
                             LogTrace.WriteInfo("Attempting to load a bridge server with following information:");
                             LogTrace.WriteInfo(string.Format("Service name: {0},  URL: {1}", f.ServiceName, f.URL));
                             //Based on a user question -  changing the location of the OPC Expert shouldnt start up the archive server but prompt the user instead
-                            if (f.ServerType == UAServerCreator.ServerType.Archive.ToString() && !f.ServiceDirectory.Equals(Path.Combine(ExpertLocation, f.ServiceName)) && Directory.Exists(f.ServiceDirectory))
+                            if (f.ServerType == UAServerCreator.ServerType.Archive.ToString() && !f.ServiceDirectory.Equals(Path.Combine(Program.ExpertLocation, f.ServiceName)) && Directory.Exists(f.ServiceDirectory))
                             {
                                 // This prompt appears only for archive servers whose saved
                                 // directory is not the expected one under ExpertLocation and whose
@@ -167,7 +167,7 @@ namespace OPCExpert
         {
             List<FileName> orphanedServers = new List<FileName>();
             // Only the immediate subdirectories of ExpertLocation are scanned.
-            var servercachedirectories = Directory.GetDirectories(ExpertLocation);
+            var servercachedirectories = Directory.GetDirectories(Program.ExpertLocation);
 
             foreach (var directory in servercachedirectories)
             {

@@ -14,7 +14,6 @@ using Opc.Ua.Configuration;
 using Image = System.Drawing.Image;
 using Application = System.Windows.Forms.Application;
 using Control = System.Windows.Forms.Control;
-using Service = ConfigurationClasses.Service;
 using System.Configuration;
 using System.ServiceModel;
 using DebuggingTools;
@@ -28,9 +27,6 @@ using ExpertModals;
 using Resources;
 using Resources.InterProcess_Resources;
 using Resources.Extensions;
-using Expert_Server_Configuration.ConfigurationClasses;
-using Resources.Utilities;
-using Resources.Utilities.Extensions;
 
 #if DISABLEMDNS
 using System.Net.Sockets;

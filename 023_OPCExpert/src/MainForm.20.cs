@@ -2,15 +2,14 @@ using CommonInterfaces;
 using static CommonInterfaces.Interfaces;
 using CommonInterfaces.Modals;
 using static CommonInterfaces.Utilities;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 using Debugging;
 using Expert_Server_Configuration;
-using OPCExpert.ExpertSettings;
-using OPCExpert.StartUp;
 using Resources;
 using Resources.Extensions;
 using Resources.InterProcess;
-using Resources.InterProcess.ExpertConfiguration;
-using Resources.MQTT;
+using static Resources.InterProcess.ExpertConfiguration;
+using static Resources.MQTT;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -417,7 +416,7 @@ namespace OPCExpert
                 // Parsing the rewritten rows rebuilds the resources, including servers and
                 // computers they refer to. If it fails, an error is posted, the progress bar is
                 // closed and nothing is added.
-                transformedResources = InterProcess.Excelxml.ParseCSVStringList(configurationStrings, network, localComputer);
+                transformedResources = Resources.InterProcess.Excelxml.ParseCSVStringList(configurationStrings, network, localComputer);
             }
             catch (Exception ex)
             {
@@ -650,7 +649,7 @@ namespace OPCExpert
                 serverInfo.Type = ServerType.RestAPI;
                 serverInfo.GUID = FilterComputerName(serverCopy.Url, serverCopy.Computer, selectedCom);
             }
-            else if (serverCopy is CSVServerOLD)
+            else if (serverCopy is CSVBundleServer)
                 serverInfo.Type = ServerType.CSV;
             else
             {

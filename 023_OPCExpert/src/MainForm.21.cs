@@ -658,7 +658,7 @@ namespace OPCExpert
                     var resCsvSettings = new CSVSettings {FilePath = serverInfo.ProgID};
                     // The CSV server is named after the file name without its extension, while the
                     // full path is kept in the settings.
-                    server = new CSVServerOLD(host, Path.GetFileNameWithoutExtension(serverInfo.ProgID),
+                    server = new CSVBundleServer(host, Path.GetFileNameWithoutExtension(serverInfo.ProgID),
                         resCsvSettings);
                     break;
                 case ServerType._ALL:
@@ -746,7 +746,7 @@ namespace OPCExpert
                     ServerView |= EComputer.BrowseType.SQL;
                 TSMI_ShowSQLServers.Checked = true;
             }
-            else if (server is CSVServerOLD)
+            else if (server is CSVBundleServer)
             {
                 if ((ServerView & EComputer.BrowseType.CSV) == 0)
                     ServerView |= EComputer.BrowseType.CSV;

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using static CommonInterfaces.Utilities;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 using Debugging;
 using Expert_Server_Configuration;
 using OPCExpert.Modals;
@@ -464,7 +465,7 @@ public partial class MainForm : Form
 		// fails.
 		if (slaveItems.Count > 0)
 		{
-			if (Resources.InterProcess.Excelxml.ExportToCSVModbusSlave(slaveItems, Path.Combine(ExpertLocation, "OPC Expert Modbus Slave Server", "OPC Expert Modbus Slave items.csv")))
+			if (Resources.InterProcess.Excelxml.ExportToCSVModbusSlave(slaveItems, Path.Combine(Program.ExpertLocation, "OPC Expert Modbus Slave Server", "OPC Expert Modbus Slave items.csv")))
 			{
 				ResourceInfo resourceInfo2 = new ResourceInfo("N/A", Environment.MachineName);
 				ResourceQueue resourceQueue2 = new ResourceQueue();
@@ -481,7 +482,7 @@ public partial class MainForm : Form
 			}
 			if (masterItems.Count() > 0)
 			{
-				Resources.InterProcess.Excelxml.ExportToCSV(masterItems, Path.Combine(ExpertLocation, "OPC Expert Modbus Slave Server", "OPC Expert Modbus Master Items.csv"));
+				Resources.InterProcess.Excelxml.ExportToCSV(masterItems, Path.Combine(Program.ExpertLocation, "OPC Expert Modbus Slave Server", "OPC Expert Modbus Master Items.csv"));
 				ResourceInfo resourceInfo3 = new ResourceInfo("N/A", Environment.MachineName);
 				ResourceQueue resourceQueue3 = new ResourceQueue();
 				resourceInfo3.ErrorCode = 2264924160u;

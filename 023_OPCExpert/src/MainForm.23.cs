@@ -86,7 +86,7 @@ namespace OPCExpert
 						// collections being enumerated.
 						foreach (EComputer c in m_ResourceList.ToList().Where(c => c is EComputer))
 						{
-							foreach (EServer s in c.Servers.ToList().Where(s => s is CSVServerOLD && s.Tag != null && (s.Tag as Interfaces.Nodes).tnLeftTree != null))
+							foreach (EServer s in c.Servers.ToList().Where(s => s is CSVBundleServer && s.Tag != null && (s.Tag as Interfaces.Nodes).tnLeftTree != null))
 							{
 								if ((s.Tag as Interfaces.Nodes).tnLeftTree != null
 									&& (s.Tag as Interfaces.Nodes).tnLeftTree.TreeView == null)
@@ -102,7 +102,7 @@ namespace OPCExpert
 					{
 						foreach (EComputer c in m_ResourceList.Where(c => c is EComputer))
 						{
-							foreach (EServer s in c.Servers.Where(s => s is CSVServerOLD && s.Tag != null && (s.Tag as Interfaces.Nodes).tnLeftTree != null))
+							foreach (EServer s in c.Servers.Where(s => s is CSVBundleServer && s.Tag != null && (s.Tag as Interfaces.Nodes).tnLeftTree != null))
 							{
 								// Remove detaches the node from its parent but keeps it in the
 								// server's Tag, so a later show can add the same node back.

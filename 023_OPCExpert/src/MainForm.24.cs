@@ -24,14 +24,9 @@ namespace OPCExpert
         private System.Windows.Forms.ColumnHeader ComputerName;
         private System.Windows.Forms.ColumnHeader Value;
 
-        private bool bCustomSubscribeFromArguments;
-        EComputer m_localcomputer { get; }
-        ENetwork m_entirenetwork { get; }
-        private Dictionary<Expert_Server_Configuration.ServerTab, VelraVo.VelraVo> m_UAServers;
-        private static bool RunningasService;
-        Dictionary<string, EItem> _CSVItemBuffer;
-        public string sFullSaveFilePath = "";
-        public int _OrderAddedCounter;
+        EComputer m_localcomputer { get; set; }
+        ENetwork m_entirenetwork { get; set; }
+        private bool RunningasService;
         private void ParseCSVFile(string filename, CommonInterfaces.Modals.CustomProgressBar openThreadProgressBar, bool bToArchive)
         {
             // The import needs the local computer to exist. If it doesn't, the user gets a

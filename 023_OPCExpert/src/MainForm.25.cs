@@ -258,10 +258,10 @@ namespace OPCExpert
           worker.Start();
         }
 
-        else if (AutoAddDatabase is Resources.CSVServerOLD)
+        else if (AutoAddDatabase is Resources.CSVBundleServer)
         {
 
-          Resources.CSVServerOLD csvServer = (AutoAddDatabase as Resources.CSVServerOLD);
+          Resources.CSVBundleServer csvServer = (AutoAddDatabase as Resources.CSVBundleServer);
 
           // The legacy CSV server cannot archive in either one-file-per-item header format. This
           // throws on the UI thread before any items are bridged.

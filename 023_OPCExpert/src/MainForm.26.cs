@@ -2,23 +2,14 @@ using Access_Control_Manager;
 using CommonInterfaces;
 using CommonInterfaces.Modals;
 using static CommonInterfaces.Utilities;
-using ComServer.Contracts;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 using ExpertModals;
-using ExpertModals.MODALS;
 using Expert_Server_Configuration;
-using Expert_Server_Configuration.MODALS;
-using LiteInterfaces.Modals;
-using LiteInterfaces.SuperMapper;
-using MessageWindow;
-using MessageWindow.Controls;
 using Nevron.Chart;
-using ObjectPicker.Checking;
 using OPCExpert.Modals;
-using OPCExpertServer.Contracts;
 using Resources;
 using Resources.InterProcess;
 using Resources.Modals;
-using SettingsPersister;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -29,8 +20,6 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
-using Xi.Contract.Constants;
-using Xi.Contract.Constants.Options;
 
 namespace OPCExpert
 {

@@ -722,9 +722,9 @@ namespace OPCExpert
 
             try
             {
-                if (File.Exists(Path.Combine(ExpertSettingsFolder + @"\Dialogs", sXMLFileName)))
+                if (File.Exists(Path.Combine(Program.ExpertSettingsFolder + @"\Dialogs", sXMLFileName)))
                 {
-                    string path = Path.Combine(ExpertSettingsFolder + @"\Dialogs", sXMLFileName);
+                    string path = Path.Combine(Program.ExpertSettingsFolder + @"\Dialogs", sXMLFileName);
                     using (XmlReader reader = XmlReader.Create(path))
                     {
                         return xmlS.Deserialize(reader);
@@ -746,7 +746,7 @@ namespace OPCExpert
         private void SaveModalDetails(object _Modal, string sfilename)
         {
 
-            string folder = Path.Combine(ExpertSettingsFolder, "Dialogs");
+            string folder = Path.Combine(Program.ExpertSettingsFolder, "Dialogs");
             Directory.CreateDirectory(folder);
 
             XmlSerializer xmlS = new XmlSerializer(_Modal.GetType());

@@ -9,7 +9,7 @@ using static CommonInterfaces.Utilities;
 using Expert_Server_Configuration;
 using ExpertModals;
 using Resources;
-using Resources.DataTransferEngine;
+using static Resources.DataTransferEngine;
 using Resources.Extensions;
 
 

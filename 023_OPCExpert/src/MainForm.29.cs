@@ -4,26 +4,20 @@ using System.Linq;
 using System.Xml.Serialization;
 using ExpertModals;
 using Expert_Server_Configuration;
-using Opc_UaCon;
-using Resource_Interaction;
 using Resources;
-using Resources.DataTransferEngine;
+using static Resources.DataTransferEngine;
 using Resources.Drivers;
 using Resources.Extensions;
-using Resources.MessageData;
 using OPCExpert.Properties;
-using HistorianServer.Historian2020;
 using System.Collections.Generic;
-using ServerRedundancy;
 using System.Security.Cryptography.X509Certificates;
-using UAFwdLibrary;
 
 namespace OPCExpert
 {
     partial class MainForm
     {
     /// <summary>
-    /// Builds a CSV archive server from the modal's settings, registers its backing CSVServerOLD on
+    /// Builds a CSV archive server from the modal's settings, registers its backing CSVBundleServer on
     /// the local computer and adds virtual items for the given items to the first Archive-type
     /// server tab. items must hold at least one element, because items[0] is read to choose the AE
     /// header, and an empty list throws there. The call also throws if no Archive tab exists, since
@@ -161,11 +155,11 @@ namespace OPCExpert
             // Creating Real Server Item
             CSVSettings.bItemFileParsing = true;
 
-            // The registration check is by UserFriendlyName alone. If a CSVServerOLD with that
+            // The registration check is by UserFriendlyName alone. If a CSVBundleServer with that
             // name is already registered, this new instance is not added, but the rest of the
             // method still configures and uses it.
-            var newServer = new CSVServerOLD(m_localcomputer, CSVModal.CSVFilename, CSVSettings);
-            if (!m_localcomputer.Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == newServer.UserFriendlyName))
+            var newServer = new CSVBundleServer(m_localcomputer, CSVModal.CSVFilename, CSVSettings);
+            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
                 m_localcomputer.Servers.Add(newServer);
 
             newServer.EnableOnAdd = true;
@@ -174,7 +168,7 @@ namespace OPCExpert
             // After the Add just above, this check is false whenever the server was registered or
             // one of that name already existed, so the handler is attached only if the Add did not
             // take effect.
-            if (!m_localcomputer.Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == newServer.UserFriendlyName))
+            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
             {
                 newServer.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ResourceFormUpdate);
             }
@@ -337,16 +331,16 @@ namespace OPCExpert
 
 
             // Creating Real Server Item
-            var newServer = new CSVServerOLD(m_localcomputer, CSVModal.CSVFilename, CSVSettings);
+            var newServer = new CSVBundleServer(m_localcomputer, CSVModal.CSVFilename, CSVSettings);
             // The duplicate-name check and conditional handler attachment work the same way as in
             // CreateCsvArchive.
-            if (!m_localcomputer.Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == newServer.UserFriendlyName))
+            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
                 m_localcomputer.Servers.Add(newServer);
 
             newServer.EnableOnAdd = true;
             newServer.RecordExpertDisconnections = CSVModal.RecordExpertDisconnections;
 
-            if (!m_localcomputer.Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == newServer.UserFriendlyName))
+            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
             {
                 newServer.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ResourceFormUpdate);
             }
@@ -488,14 +482,14 @@ namespace OPCExpert
 
 
             // Creating Real Server Item
-            var newServer = new CSVServerOLD(m_localcomputer, CSVModal.CSVFilename, CSVSettings);
-            if (!m_localcomputer.Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == newServer.UserFriendlyName))
+            var newServer = new CSVBundleServer(m_localcomputer, CSVModal.CSVFilename, CSVSettings);
+            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
                 m_localcomputer.Servers.Add(newServer);
 
             newServer.EnableOnAdd = true;
             newServer.RecordExpertDisconnections = CSVModal.RecordExpertDisconnections;
 
-            if (!m_localcomputer.Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == newServer.UserFriendlyName))
+            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
             {
                 newServer.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ResourceFormUpdate);
             }
@@ -590,7 +584,7 @@ namespace OPCExpert
         private void SetUpSavedCSVArchive(string sfilename)
         {
             // get sort of the last moment setup of csv
-            CSVSettings CSVSettings = CSVServerOLD.LoadCSVOptions(sfilename);
+            CSVSettings CSVSettings = CSVBundleServer.LoadCSVOptions(sfilename);
             CSVSettings.FilePath = Path.ChangeExtension(sfilename, null);
 
             // Creating Real Server Item
@@ -601,8 +595,8 @@ namespace OPCExpert
                 // plant.
                 var uniqueEServerName = Path.GetFileNameWithoutExtension(sfilename);
 
-                var newServer = new CSVServerOLD(m_localcomputer, uniqueEServerName, CSVSettings);
-                if (!m_localcomputer.Servers.Exists(t => t is CSVServerOLD && (t as CSVServerOLD).UserFriendlyName == newServer.UserFriendlyName))
+                var newServer = new CSVBundleServer(m_localcomputer, uniqueEServerName, CSVSettings);
+                if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
                     m_localcomputer.Servers.Add(newServer);
 
                 // The handler is attached even when a server of that name already exists and this
@@ -613,7 +607,7 @@ namespace OPCExpert
                 newServer.SetatTime = DateTime.Now;
 
                 // Extract File and create virtual items again
-                var cacheitems = CSVServerOLD.LoadCSVItems(sfilename);
+                var cacheitems = CSVBundleServer.LoadCSVItems(sfilename);
                 // Diagnostic items are left out, so only real data items are bridged to the
                 // server.
                 var items = GetOpcResourcesFromCsvHeader(cacheitems).Where(r => r is EItem && !(r is DiagnosticItem)).Cast<EItem>().ToList();

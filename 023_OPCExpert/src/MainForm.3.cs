@@ -7,8 +7,6 @@ using Expert_Server_Configuration;
 using ExpertModals;
 using Licensing;
 using LiteInterfaces;
-using MessageWindow;
-using NevronTest;
 using OPCExpert.Modals;
 using Resources;
 using Resources.Extensions;
@@ -298,7 +296,7 @@ namespace OPCExpert
                 {
                     if (File.Exists(resurrecur) == false)
                     {
-                        ExtractResource("Ionic_Zip_Reduced", resurrecur);
+                        Program.ExtractResource("Ionic_Zip_Reduced", resurrecur);
                     }
                 }
                 catch (Exception error)

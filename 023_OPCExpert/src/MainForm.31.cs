@@ -19,7 +19,7 @@ using ExpertModals;
 using ExpertModals.Modals;
 using Expert_Server_Configuration;
 using Resources;
-using Resources.DataTransferEngine;
+using static Resources.DataTransferEngine;
 using Resources.InterProcess;
 using Resources.Modals;
 using VelraVo;

@@ -31,7 +31,7 @@ namespace OPCExpert
 		/// <summary>
 		/// Pairs an operation kind with the time it started.
 		/// </summary>
-		public struct MethodToPerform
+		public class MethodToPerform
 		{
 			private Method m_method;
 			private DateTime m_starttime;

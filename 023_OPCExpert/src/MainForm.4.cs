@@ -16,6 +16,7 @@ using Resources;
 
 using CommonInterfaces;
 using static CommonInterfaces.Utilities;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 
 using Debugging;
 using LiteInterfaces.WCF;

@@ -40,7 +40,7 @@ namespace OPCExpert
         private object m_default_ua_managers_lock = new object();
         private Dictionary<string, UAServerManager> DefaultUAManagersLookUp { get; set; } = new Dictionary<string, UAServerManager>();
 
-        private Dictionary<IJsonTreeViewer, JsonTreeViewer> JsonTreeViewers { get; set; } = new Dictionary<IJsonTreeViewer, JsonTreeViewer>();
+        private static Dictionary<IJsonTreeViewer, JsonTreeViewer> JsonTreeViewers { get; set; } = new Dictionary<IJsonTreeViewer, JsonTreeViewer>();
 
         private bool AvoidSpamSubscriptions = false;
         private int AvoidSpamSubscriptionsTimeout = 400;
@@ -323,6 +323,37 @@ namespace OPCExpert
         private ushort m_value = 0;
         private Random rdn = new Random();
         public int _OrderAddedCounter = 0;
+        /// <summary>
+        /// Set once the client has shut down and closed its log, so that Program.UIThreadException
+        /// no longer reports (or logs) exceptions raised after that point.
+        /// </summary>
+        public static bool SafeShutdown { get; set; }
+        /// <summary>Set by the "-embedding" argument: the client was started by COM as a local server.</summary>
+        public static bool RunningAsCOMServer = false;
+        private bool EnableGUIServiceOptions = false;
+        /// <summary>Registration cookie of the COM class object (CoRegisterClassObject).</summary>
+        private uint _cookie;
+        /// <summary>The UA plug-in servers this client installed or found, keyed by service name.</summary>
+        private Dictionary<string, UAServerManager> UaServices = new Dictionary<string, UAServerManager>();
+        /// <summary>Servers or items copied by Copy server/item, pasted by Paste.</summary>
+        private List<Resource> _serverClipboard = null;
+        /// <summary>UA servers found by the last discovery/port scan, keyed by identifier.</summary>
+        private Dictionary<string, EServer> _foundServers = new Dictionary<string, EServer>();
+        private List<CommonInterfaces.Utilities.ServerInfo> _KnownServers = null;
+        private ExpertModals.Options ExpertOptions = null;
+        private FileSystemWatcher ConfigFileWatcher = null;
+        private System.Timers.Timer m_last_subscribe_spam = null;
+        /// <summary>This executable's .config file (watched for changes from the constructor).</summary>
+        private System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
+        private LiteInterfaces.WCF.AssistantWcfClient m_system_tray_wcf = null;
+        private System.Windows.Forms.ToolTip m_ToolTip;
+        private UAServerTab.ListViewColumnSorter lvwColumnSorter;
+        /// <summary>The installed client service, when it exists (see MonitorServiceState).</summary>
+        private ServiceController ExpertService = null;
+        private const uint IMAGE_CURSOR = 2;
+        private const uint LR_LOADFROMFILE = 0x10;
+        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
+        private static extern IntPtr LoadImage(IntPtr hinst, string lpszName, uint uType, int cxDesired, int cyDesired, uint fuLoad);
         private System.ComponentModel.IContainer components = null;
 
         public MainForm(string[] args)
@@ -372,7 +403,7 @@ namespace OPCExpert
                     // The cursor is written to disk first because LoadImage with LR_LOADFROMFILE
                     // reads only from a file path. A cursor that is only embedded as a resource
                     // cannot be passed to it directly.
-                    ExtractResource("CursorDrop", CursorPath + "\\CursorDrop.cur");
+                    Program.ExtractResource("CursorDrop", CursorPath + "\\CursorDrop.cur");
 
                     //  
                     // Load the cursor into the register  
@@ -398,7 +429,7 @@ namespace OPCExpert
                 //Another list view will have another entry
                 this.m_Listviews.Add(this.lvRealTimeItems, new List<EItem>());
                 this.m_ListType.Add(this.lvRealTimeItems, ListViewTypes.RealTime);
-                this.lvwColumnSorter = new ListViewColumnSorter();
+                this.lvwColumnSorter = new UAServerTab.ListViewColumnSorter();
                 this.lvRealTimeItems.ListViewItemSorter = this.lvwColumnSorter;
                 // Each tab's Tag holds the list view it shows, so handlers can find the right list
                 // view from the tab alone.
@@ -451,7 +482,7 @@ namespace OPCExpert
                     Debugging.LogTrace.WriteImportantInfo(string.Format("Attempting to load \"{0}\" from {1}", "OPC Expert UA Server", config.FilePath));
                     // Only the first stored server whose ServerType matches DataPool is used. If
                     // there is none, server_data is null and the data pool server is not started.
-                    InterProcess.FileName server_data = LoadUAServers().Where(f => f.ServerType == UAServerCreator.ServerType.DataPool.ToString()).FirstOrDefault();
+                    Resources.InterProcess.FileName server_data = LoadUAServers().Where(f => f.ServerType == UAServerCreator.ServerType.DataPool.ToString()).FirstOrDefault();
                     if (server_data != null)
                     {
                         Debugging.LogTrace.WriteImportantInfo("Successfully loaded \"OPC Expert UA Server\"");
@@ -477,15 +508,15 @@ namespace OPCExpert
                 }
                 
 
-                if (InterProcess.ExpertConfiguration.Options.InitiateCSVLogging == true)
+                if (Resources.InterProcess.ExpertConfiguration.Options.InitiateCSVLogging == true)
                     Debugging.LogTrace.InitializeCSV();
 
                 // The configuration holds the server view as a string, and parsing ignores case. A
                 // null value falls back to DA. A non-null value that is not a BrowseType name
                 // makes Enum.Parse throw, and the outer catch then skips every step after this
                 // one.
-                if (InterProcess.ExpertConfiguration.Options.ServerView != null)
-                    this.ServerView = (EComputer.BrowseType)Enum.Parse(typeof(EComputer.BrowseType), InterProcess.ExpertConfiguration.Options.ServerView, true);
+                if (Resources.InterProcess.ExpertConfiguration.Options.ServerView != null)
+                    this.ServerView = (EComputer.BrowseType)Enum.Parse(typeof(EComputer.BrowseType), Resources.InterProcess.ExpertConfiguration.Options.ServerView, true);
                 else
                     this.ServerView = EComputer.BrowseType.DA;
 

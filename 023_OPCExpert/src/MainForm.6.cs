@@ -332,7 +332,7 @@ namespace OPCExpert
             if (!Path.IsPathRooted(Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName))
             {
                 // it's not a rooted path to the cachefile, add it to the working directory.
-                string cachepath = Path.Combine(ExpertLocation, Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName);
+                string cachepath = Path.Combine(Program.ExpertLocation, Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName);
                 Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName = cachepath;
                 SaveConfigurationFile();
             }
@@ -350,9 +350,9 @@ namespace OPCExpert
 
             // The service directory is always forced to the "OPC Expert UA Server" folder under
             // ExpertLocation, whatever the creator held.
-            if (creator.ServiceDirectory != Path.Combine(ExpertLocation, "OPC Expert UA Server"))
+            if (creator.ServiceDirectory != Path.Combine(Program.ExpertLocation, "OPC Expert UA Server"))
             {
-                creator.ServiceDirectory = Path.Combine(ExpertLocation, "OPC Expert UA Server");
+                creator.ServiceDirectory = Path.Combine(Program.ExpertLocation, "OPC Expert UA Server");
             }
 
             // An existing ExpertServerCreator is reused unchanged, so the URL, directory and

@@ -2,9 +2,7 @@
 #region SYSTEM IMPORTS
 using CommonInterfaces;
 using Expert_Server_Configuration;
-using OPCExpert.ExpertTools;
 using Resources;
-using Resources.ExpertOPCBrowser;
 using Resources.InterProcess;
 using System;
 using System.Collections.Generic;
@@ -25,6 +23,7 @@ using LiteInterfaces;
 using Licensing;
 using Snapshot;
 using static CommonInterfaces.Utilities;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 using static Resources.ConversionTools;
 using static Resources.EComputer;
 using static Resources.Extensions.Extensions;

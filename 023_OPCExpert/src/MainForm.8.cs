@@ -8,26 +8,17 @@ using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
 using CommonInterfaces;
-using CommonInterfaces.TreeTypes;
 using static CommonInterfaces.Interfaces;
-using ComServer;
 using static CommonInterfaces.Utilities;
 using CommonInterfaces.Modals;
-using ExpertServer;
 using Newtonsoft.Json;
 using ExpertModals;
 using Expert_Server_Configuration;
-using Opc.Da.Client;
-using Opc.Da.Common;
-using Opc.Hda.Client;
 using Resources;
 using Resources.Extensions;
 using Xi.Contracts.Data;
-using Xi.Contracts.Enums;
-using OPCExpert.Forms;
 using OPCExpert.Modals;
 using Licensing;
-using BridgingModels;
 
 namespace OPCExpert
 {
@@ -36,8 +27,6 @@ namespace OPCExpert
     using Opc.Ua;
     using System.Runtime.InteropServices;
     using MQTT_Library;
-    using CommonInterfaces.Modals.WaitingIndicator;
-    using WaitingIndicator = CommonInterfaces.Modals.WaitingIndicator.WaitingIndicator;
     using Xi.Contracts;
     using System.ServiceProcess;
 

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using System.IO;
 using CommonInterfaces;
 using System.Threading;
-using MessageWindow;
 using Resources.InterProcess;
 using Expert_Server_Configuration;
 using CommonInterfaces.Modals;
@@ -18,20 +17,11 @@ using static Resources.InterProcess.Excelxml;
 using System.CodeDom;
 using System.Xml.Linq;
 using ConfigurationClasses;
-using BridgeTab;
 using VelraVo;
 using Opc.Ua;
 using UAServerTab;
 using UAForwardTab;
 using Opc.Ua.Client;
-using OPC_Expert.Utilities;
-using OpcNetApi;
-using Resources.OPCNET;
-using Resources.OPCUA;
-using CommonInterfaces.Licensing;
-using Resources.OPCNET.Archiving;
-using Expert_Server_Configuration.Bridging;
-using Expert_Server_Configuration.Common;
 using OPCExpert.Modals;
 using static Resources.EServer;
 
@@ -40,7 +30,6 @@ namespace OPCExpert
 {
     partial class MainForm
     {
-        delegate EVirtualItem delitemResourceResourceBool(EItem rSource, EItem rDestination, bool bSubscribe);
         /// <summary>
         /// Called when the user clicks on a standard bridge item.
         /// </summary>
@@ -293,7 +282,7 @@ namespace OPCExpert
             // tabs of the same kind would clash on the same endpoint.
             UriBuilder serverurl = new UriBuilder("opc.tcp", Environment.MachineName, 57889, "/opcexpertbridgeserver");
             // get the location where we we will copy the PKI's and configuration - we choose a local application settings for that particular user
-            string directory = ExpertLocation;
+            string directory = Program.ExpertLocation;
             // This overwrites ExpertLocation, so the PKI and configuration directory is the
             // relative name "OPC Expert Bridge Server".
             directory = "OPC Expert" + " " + "Bridge Server";
@@ -354,7 +343,7 @@ namespace OPCExpert
             UriBuilder serverurl = new UriBuilder("opc.tcp", Environment.MachineName, 57890, "/opcexpertarchiveserver");
 
             // get the location where we we will copy the PKI's and configuration - we choose a local application settings for that particular user
-            string directory = ExpertLocation;
+            string directory = Program.ExpertLocation;
             string servername = "OPC Expert" + " " + "Archive Server";
 
             directory = "OPC Expert" + " " + "Archive Server";
@@ -396,7 +385,7 @@ namespace OPCExpert
         {
             UriBuilder serverurl = new UriBuilder("opc.tcp", Environment.MachineName, 57890, "/opcexpertarchiveserver");
             // get the location where we we will copy the PKI's and configuration - we choose a local application settings for that particular user
-            string directory = ExpertLocation;
+            string directory = Program.ExpertLocation;
             string servername = "OPC Expert" + " " + "Archive Server";
            
             directory = "OPC Expert" + " " + "Archive Server";

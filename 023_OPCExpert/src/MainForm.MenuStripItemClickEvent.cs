@@ -1,25 +1,17 @@
 using CommonInterfaces;
-using CommonInterfaces.Forms;
 using static CommonInterfaces.Interfaces;
 using CommonInterfaces.Modals;
 using static CommonInterfaces.Utilities;
-using CommonInterfaces.Windows;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 using Debugging;
 using ExpertModals;
 using Expert_Server_Configuration;
 using Ionic.Zip;
 using Licensing;
-using Nevron.Nov;
-using Nevron.Nov.UI;
 using Opc.Ua;
-using OPCExpert.Interfaces;
 using OPCExpert.Modals;
-using OPCExpert.Modals.DataCollector;
-using OPCExpert.Modals.OpcDiscovery;
-using OPCExpert.ModalsNewOptions;
-using OPCExpert.Networking;
 using Resources;
-using Resources.DataTransferEngine;
+using static Resources.DataTransferEngine;
 using Resources.Extensions;
 using Resources.InterProcess;
 using System;
@@ -460,7 +452,7 @@ namespace OPCExpert
 
                     // ExtractResource returns a path, and success is judged only by whether a file
                     // exists there afterwards.
-                    if (File.Exists(ExtractResource("WebView2Loader_x64", path64bit)))
+                    if (File.Exists(Program.ExtractResource("WebView2Loader_x64", path64bit)))
                     {
                         LogTrace.WriteImportantInfo($"Successfully extracted (x64) version of \"{fileName}\"");
                     }
@@ -475,7 +467,7 @@ namespace OPCExpert
                 {
                     LogTrace.WriteImportantInfo($"Attempting to extract (x86) version of \"{fileName}\"");
 
-                    if (File.Exists(ExtractResource("WebView2Loader_x86", path64bit)))
+                    if (File.Exists(Program.ExtractResource("WebView2Loader_x86", path64bit)))
                     {
                         LogTrace.WriteImportantInfo($"Successfully extracted (x86) version of \"{fileName}\"");
                     }
@@ -504,7 +496,7 @@ namespace OPCExpert
             if (!File.Exists(path))
             {
                 LogTrace.WriteImportantInfo($"Attempting to extract resource \"{resource}\"");
-                if (File.Exists(ExtractResource(resource, path)))
+                if (File.Exists(Program.ExtractResource(resource, path)))
                 {
                     LogTrace.WriteImportantInfo($"Successfully extracted resource \"{resource}\"");
                 }

@@ -1,16 +1,13 @@
 using Access_Control_Manager;
 using CommonInterfaces;
 using static CommonInterfaces.Utilities;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 using Debugging;
 using ExpertModals;
-using ExpertOPCServerControl;
-using ExpertServerConfiguration;
 using Expert_Server_Configuration;
 using Licensing;
 using Logging;
-using MessageBoxForms;
 using Newtonsoft.Json;
-using OPCExpertClassicServer;
 using Opc.Ua.Security.Certificates;
 using QRCoder;
 using Resources;

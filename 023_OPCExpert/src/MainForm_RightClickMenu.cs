@@ -6,24 +6,14 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using App_To_OPC_Client;
 using ConfigurationClasses;
 using DebuggingTools;
-using DriverInterfaces;
 using ExpertModals;
-using Express_Archiving_Client;
 using OpcCom;
 using OPCExpert.Modals;
 using OPCExpert.Properties;
 using Opc.Ua;
 using Opc.Ua.Server;
-using OpcPoller;
-using Ping_Client;
-using PropertyBag;
-using SelectableForms;
-using OPCExpert.Forms;
-using Attribute = ConfigurationClasses.Attribute;
-using Subject = DebuggingTools.Debugging.Subject;
 namespace OPCExpert
 {
     partial class MainForm : Form
@@ -992,9 +982,8 @@ namespace OPCExpert
             // 
             this.TSMI_MQTT_SubscribeToSpbVTopic.Name = "TSMI_MQTT_SubscribeToSpbVTopic";
             this.TSMI_MQTT_SubscribeToSpbVTopic.Size = new System.Drawing.Size(197, 22);
-            // The caption is built at run time from the Sparkplug B namespace resource, so
-            // changing that resource changes the caption.
-            this.TSMI_MQTT_SubscribeToSpbVTopic.Text = string.Format("Subscribe to \"{0}\"", Properties.Resources.SparkplugB.Namespace);
+            // The caption is built at run time from the Sparkplug B namespace (SparkplugB.Namespace).
+            this.TSMI_MQTT_SubscribeToSpbVTopic.Text = string.Format("Subscribe to \"{0}\"", Resources.SparkplugB.Namespace);
             this.TSMI_MQTT_SubscribeToSpbVTopic.Click += new System.EventHandler(this.TSMI_MQTT_SubscribeToSpbVTopic_Click);
 
             this.TSMI_MQTT_SubscribeToTopic.DropDownItems.Add(this.TSMI_MQTT_SubscribeToSpbVTopic);

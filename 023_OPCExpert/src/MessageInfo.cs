@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using static CommonInterfaces.Interfaces;
+using Resources;
+using static Resources.ResourceInfo;
 
 namespace OPCExpert
 {

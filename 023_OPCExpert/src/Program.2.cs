@@ -34,7 +34,7 @@ namespace OPCExpert
         public static string SettingsFolder = Path.Combine(ExpertLocation, "Settings");
         public static string OpenSslFolder = Path.Combine(ResourceFolder, "OpenSSL");
         public static string ExpertUserAccountPath = Path.Combine(SettingsFolder, "UserAccounts.xml");
-        static string ExpertSettingsFolder = "Settings";
+        internal static string ExpertSettingsFolder = "Settings";
         /// <summary>
         /// Bit flags passed as dwCapabilities. Each value is a single bit, so they can be combined
         /// with '|'. The member order here does not follow the numeric order.
@@ -173,7 +173,7 @@ namespace OPCExpert
         /// and other escaped characters read correctly. If the executable sits at a drive root, the
         /// root itself is returned instead of null.
         /// </summary>
-        private static string ExpertLocation
+        internal static string ExpertLocation
         {
             get
             {

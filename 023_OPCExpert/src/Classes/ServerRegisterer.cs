@@ -9,13 +9,11 @@ using OpcRcw.Comn;
 using System.IO;
 using System.Diagnostics;
 
-using OpcRcw.Security;
 using OpcRcw.Da;
 using Microsoft.Win32;
 using System.Windows.Forms;
 
 
-using OpcRcw.Ae;
 #endregion
 
 namespace OPCExpert.Classes

@@ -1,5 +1,4 @@
 using Access_Control_Manager;
-using OPCExpert.Utilities;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

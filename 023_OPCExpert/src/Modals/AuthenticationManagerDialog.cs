@@ -28,8 +28,10 @@ using Opc.Ua.Security.Certificates;
 
 using Access_Control_Manager;
 using Expert_Server_Configuration;
+using ServerConfiguration = Opc.Ua.ServerConfiguration;
 
 using Tulpep.ActiveDirectoryObjectPicker;
+using ObjectTypes = Tulpep.ActiveDirectoryObjectPicker.ObjectTypes;
 
 using Debugging;
 

@@ -1,4 +1,4 @@
-namespace TeldeTix
+namespace OPCExpert
 {
 	partial class AddDAServer
 	{

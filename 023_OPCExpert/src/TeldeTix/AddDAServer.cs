@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using TeldeTix;
 using CommonInterfaces;
 using CommonInterfaces.Modals;
 using static CommonInterfaces.Utilities;
@@ -10,7 +9,7 @@ using Debugging;
 using Resources;
 
 
-namespace TeldeTix
+namespace OPCExpert
 {
     public partial class AddDAServer : Form
     {

@@ -1,4 +1,4 @@
-namespace TeldeTix
+namespace OPCExpert
 {
     /// <summary>
     /// Members have implicit values by position; reordering changes stored or compared numbers.

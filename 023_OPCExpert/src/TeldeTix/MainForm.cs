@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace TeldeTix
+namespace OPCExpert
 {
 	public partial class MainForm : System.Windows.Forms.Form
 	{
@@ -14,10 +14,6 @@ namespace TeldeTix
 		private DateTime lastDragDestinationTime;
 		private BufferedTreeView tvRightTree;
 		private BufferedTreeView tvLeftTree;
-		private bool bLoadingFromFile;
-		private bool bExpanding;
-		private System.Windows.Forms.TreeNode SelectedDragNode;
-		private System.Windows.Forms.TreeNode lastDragDestination;
 		#endregion Private Data
 
 		#region ChangeComputerState
