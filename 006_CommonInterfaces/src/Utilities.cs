@@ -133,6 +133,8 @@ namespace CommonInterfaces
             public ServerConnectionType InstallType { get; set; }
             /// <summary>Options a new archive or publisher server is created with.</summary>
             public Dictionary<string, string> NewOptions { get; set; }
+            /// <summary>The same options as "key:value" lines.</summary>
+            public string Options { get; set; }
 
             /// <summary>True once a ProgID has been set.</summary>
             public bool Set { get { return !string.IsNullOrEmpty(ProgID); } }

@@ -317,7 +317,7 @@ namespace Resources
                             ReportBrowsedResource(server);
                             discoveredServers.Add(server);
                         }
-                        else if ((server as UAServer).DiscoverEndPoints(true,false))
+                        else if ((server as UAServer).DiscoverEndPoints(true))
                         {
                             ReportBrowsedResource(server);
                             discoveredServers.Add(server);
@@ -441,7 +441,7 @@ namespace Resources
                     var server = new UAServer(this, description);
 
                     //If port redirects to a real endpoint and not a discovery server it will be the endpoint"
-                    if (server.DiscoverEndPoints(true, false))
+                    if (server.DiscoverEndPoints(true))
                     {
                         server.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
                         discoveredServers.Add(server);
@@ -461,7 +461,7 @@ namespace Resources
                             description.DiscoveryUrls.Add(path);
                             server = new UAServer(this, description);
                             server.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
-                            if (server.DiscoverEndPoints(true, false))
+                            if (server.DiscoverEndPoints(true))
                             {
                                 discoveredServers.Add(server);
                                 ReportBrowsedResource(server);
@@ -580,7 +580,7 @@ namespace Resources
                         server = new UAServer(this, opcexpertDescription) { DiscoverySource = EServer.ServerDiscoveryType.LocalDiscoveryHost };
                         if (IsLocal)
                             discoveredServers.Add(server);
-                        else if ((server as UAServer).DiscoverEndPoints(true, false))
+                        else if ((server as UAServer).DiscoverEndPoints(true))
                         {
                             discoveredServers.Add(server);
                         }
@@ -686,7 +686,7 @@ namespace Resources
                     var server = new UAServer(this, description);
 
                     //If port redirects to a real endpoint and not a discovery server it will be the endpoint"
-                    if (server.DiscoverEndPoints(true, false))
+                    if (server.DiscoverEndPoints(true))
                     {
                         server.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
                         discoveredServers.Add(server);
@@ -705,7 +705,7 @@ namespace Resources
                             server = new UAServer(this, description);
 
                             server.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
-                            if (server.DiscoverEndPoints(true, false))
+                            if (server.DiscoverEndPoints(true))
                             {
                                 discoveredServers.Add(server);
                                 isfound = true;
@@ -865,7 +865,7 @@ namespace Resources
                     var server = new UAServer(this, description);
 
                     //If port redirects to a real endpoint and not a discovery server it will be the endpoint"
-                    if (server.DiscoverEndPoints(true, false))
+                    if (server.DiscoverEndPoints(true))
                     {
                         server.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
                         servers.Add(server);
@@ -883,7 +883,7 @@ namespace Resources
                             server = new UAServer(this, description);
 
                             server.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
-                            if (server.DiscoverEndPoints(true, false))
+                            if (server.DiscoverEndPoints(true))
                             {
                                 servers.Add(server);
                                 ReportBrowsedResource(server);

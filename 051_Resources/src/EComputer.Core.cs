@@ -278,6 +278,16 @@ namespace Resources
         }
 
         /// <summary>
+        /// Probes a TCP port of this computer (or of hostname) and waits at most timeout milliseconds; true when it connected.
+        /// </summary>
+        public bool CheckPort(int PortNumber, int timeout, string hostname = null)
+        {
+            string error = "";
+            CheckPort(PortNumber, timeout, ref error, out bool connected, hostname);
+            return connected;
+        }
+
+        /// <summary>
         /// Explains a socket error met on a port of this computer.
         /// </summary>
         public string CheckSocketException(SocketException ex, int port)

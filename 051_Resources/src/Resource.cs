@@ -712,6 +712,12 @@ namespace Resources
 		/// <summary>
 		/// Diagnoses without queuing or notifying; only logs and returns the text.
 		/// </summary>
+		/// <summary>Logs the caller's message with the exception, then checks the exception as CheckException(e, false) does.</summary>
+		public string CheckException(Exception e, string message)
+		{
+			Debugging.LogTrace.WriteError(message + " " + e.Message);
+			return CheckException(e, false);
+		}
 		public string CheckException(Exception e)
 		{
 			return CheckException(e, false);

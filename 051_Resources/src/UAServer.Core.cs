@@ -754,6 +754,12 @@ namespace Resources
 
     #region Discovery
 
+        /// <summary>Discovers the endpoints on a worker thread; the result is DiscoverEndPoints' result.</summary>
+        public System.Threading.Tasks.Task<bool> DiscoverEndPointsAsync(bool silent)
+        {
+            return System.Threading.Tasks.Task.Run(() => DiscoverEndPoints(silent));
+        }
+
         public bool DiscoverEndPoints(bool silent)  // UAServer
         {
             Uri url = Utils.ParseUri(Url);
