@@ -10,7 +10,7 @@ namespace MQTT_Library
     /// MQTT 3.1.1 encodings and control packets: the fixed header, the remaining length, two-byte
     /// values, the packet builders and the readers that split a received buffer into packets.
     /// </summary>
-    public static class MQTT
+    public class MQTT
     {
         public const string ProtocolName = "MQTT";
         public const byte ProtocolLevel311 = 0x04;
@@ -24,7 +24,6 @@ namespace MQTT_Library
             GenericMQTT,
             OPCExpert,
             SparkplugB,
-            SPARKPLUG_B = SparkplugB,
             MQTTJson,
             MQTTXml,
             JsonOPC,
@@ -43,6 +42,10 @@ namespace MQTT_Library
             Atmost = OnlyOnce,
             AtLeastOnce,
             ExactlyOnce,
+            MQTT_JSON_SUBSCRIBER,
+            WEBSOCKET_MQTT_JSON_SUBSCRIBER,
+            WEBSOCKET_MQTT_TAHU_SUBSCRIBER,
+            EVOSCADA_MQTT_TAHU_SUBSCRIBER,
         }
 
         /// <summary>The control packet types, in the high nibble of the fixed header.</summary>
@@ -223,19 +226,21 @@ namespace MQTT_Library
         /// The packet identifier of a PUBLISH (QoS 1 or 2), SUBSCRIBE, SUBACK, UNSUBSCRIBE or of
         /// an acknowledgement; 0 when the packet carries none.
         /// </summary>
-        public static ushort GetPacketID(byte[] buffer)
+        public static ushort GetPacketID(byte[] buffer) => buffer == null ? (ushort)0 : GetPacketID(new ReadOnlySpan<byte>(buffer));
+
+        public static ushort GetPacketID(ReadOnlySpan<byte> buffer)
         {
-            if (buffer == null || buffer.Length < 4)
+            if (buffer.Length < 4)
                 return 0;
             int type = buffer[0] & 0xF0;
-            ReadRemainingLengthHeader(new ReadOnlySpan<byte>(buffer, 1, buffer.Length - 1), out int count);
+            ReadRemainingLengthHeader(buffer.Slice(1), out int count);
             int start = 1 + count;
             switch (type)
             {
                 case CommandType.PUBLISH:
                     if ((buffer[0] & 0x06) == 0)
                         return 0;
-                    start += 2 + TwoByte.Read(new ReadOnlySpan<byte>(buffer, start, 2));
+                    start += 2 + TwoByte.Read(buffer.Slice(start, 2));
                     break;
                 case CommandType.SUBSCRIBE:
                 case CommandType.SUBACK:
@@ -250,7 +255,7 @@ namespace MQTT_Library
                 default:
                     return 0;
             }
-            return start + 2 <= buffer.Length ? TwoByte.Read(new ReadOnlySpan<byte>(buffer, start, 2)) : (ushort)0;
+            return start + 2 <= buffer.Length ? TwoByte.Read(buffer.Slice(start, 2)) : (ushort)0;
         }
 
         /// <summary>
@@ -303,14 +308,15 @@ namespace MQTT_Library
         /// <summary>
         /// The packet at index among the first max bytes, moving index past it. Index becomes 0
         /// when no packet starts there, and -1 when the packet is cut off at max; the bytes
-        /// from index on are then returned to be completed by the next read.
+        /// from index on are then returned to be completed by the next read, and increment is
+        /// the whole packet's length (so a reader can grow its buffer to hold it).
         /// </summary>
         public static byte[] NextPacket(byte[] buffer, ref int index, int max)
         {
             return NextPacket(buffer.AsSpan(), ref index, max, out _).ToArray();
         }
 
-        public static Span<byte> NextPacket(Span<byte> buffer, ref int index, int max, out int increment)
+        public static Span<byte> NextPacket(Span<byte> buffer, scoped ref int index, int max, out int increment)
         {
             increment = 0;
             max = Math.Min(max, buffer.Length);
@@ -324,7 +330,7 @@ namespace MQTT_Library
             if (length < 0 || length > rest.Length)
             {
                 index = -1;
-                increment = rest.Length;
+                increment = length < 0 ? rest.Length : length;
                 return rest;
             }
             index += length;
@@ -369,6 +375,46 @@ namespace MQTT_Library
 
         public static byte[] WritePublishReleasePacket(byte[] packet_id) => Packet(CommandType.PUBREL | 0x02, packet_id);
 
+        /// <summary>PUBCOMP: the last answer of the QoS 2 exchange, to a PUBREL.</summary>
+        public struct PublishCompletePacket : IBytes
+        {
+            public ushort PacketIdentifier { get; }
+
+            public PublishCompletePacket(ushort packet_id) { PacketIdentifier = packet_id; }
+
+            public byte[] AsBytes() => Packet(CommandType.PUBCOMP, WritePacketID(PacketIdentifier));
+
+            public static explicit operator byte[](PublishCompletePacket packet) => packet.AsBytes();
+        }
+
+        /// <summary>What a received PUBLISH carries, told by the first level of its topic.</summary>
+        public enum TopicType
+        {
+            Generic,
+            Spark,
+            JsonOPC,
+            XmlOPC,
+            XmlAmazon,
+            Expert,
+        }
+
+        public static TopicType GetTopicType(string topic)
+        {
+            if (topic == null)
+                return TopicType.Generic;
+            if (topic.StartsWith("spBv1.0" + TopicSeparator))
+                return TopicType.Spark;
+            if (topic.StartsWith("$CMD" + TopicSeparator))
+                return TopicType.Expert;
+            if (topic.StartsWith("ns=json"))
+                return TopicType.JsonOPC;
+            if (topic.StartsWith("ns=xml"))
+                return TopicType.XmlOPC;
+            if (topic.StartsWith("$aws" + TopicSeparator))
+                return TopicType.XmlAmazon;
+            return TopicType.Generic;
+        }
+
         /// <summary>CONNECT of protocol level 3.1.1.</summary>
         public class ConnectPacket : IBytes
         {
@@ -382,6 +428,18 @@ namespace MQTT_Library
             public bool CleanSession { get; }
             public string WillTopic { get; }
             public byte[] WillPayload { get; }
+
+            /// <summary>A CONNECT with a clean session, no will and a keep-alive of 60 seconds.</summary>
+            public ConnectPacket(string client_id, string username, string password)
+                : this(username, password, client_id, null, false, 0, false, true, null, (byte[])null)
+            {
+            }
+
+            public ConnectPacket(string username, string password, string client_id, byte[] keep_alive, bool will_retain, byte will_quality,
+                bool will_flag, bool clean_session, string will_topic, string will_payload)
+                : this(username, password, client_id, keep_alive, will_retain, will_quality, will_flag, clean_session, will_topic, GetBytes(will_payload))
+            {
+            }
 
             public ConnectPacket(string username, string password, string client_id, byte[] keep_alive, bool will_retain, byte will_quality,
                 bool will_flag, bool clean_session, string will_topic, byte[] will_payload)
@@ -419,6 +477,8 @@ namespace MQTT_Library
                     body.AddRange(EncodedString(Password));
                 return Packet(CommandType.CONNECT, body.ToArray());
             }
+
+            public static explicit operator byte[](ConnectPacket packet) => packet.AsBytes();
         }
 
         /// <summary>A received or built PUBLISH packet.</summary>
@@ -431,17 +491,28 @@ namespace MQTT_Library
 
                 public TopicName(string topic) { m_topic = topic; }
 
-                public static explicit operator string(TopicName topic) => topic.m_topic;
+                public static implicit operator string(TopicName topic) => topic.m_topic;
 
                 public static explicit operator string[](TopicName topic) => topic.m_topic.Split(new[] { TopicSeparator }, StringSplitOptions.None);
+
+                public bool StartsWith(string value) => m_topic.StartsWith(value);
+
+                public bool EndsWith(string value) => m_topic.EndsWith(value);
 
                 public override string ToString() => m_topic;
             }
 
+            /// <summary>The levels of a topic.</summary>
+            public static string[] Split(string topic) => topic.Split(new[] { TopicSeparator }, StringSplitOptions.None);
+
             private readonly byte[] m_bytes;
 
             public TopicName Topic { get; }
-            public byte[] Payload { get; }
+            public TopicType TopicType => GetTopicType(Topic);
+            /// <summary>The whole packet as received; the payload is PayloadLength bytes from PayloadIndex.</summary>
+            public byte[] OriginalPacket => m_bytes;
+            public int PayloadIndex { get; }
+            public int PayloadLength { get; }
             public byte QualityOfService { get; }
             public bool Duplicate { get; }
             public bool Retain { get; }
@@ -449,6 +520,10 @@ namespace MQTT_Library
             public int PacketIdentifier { get; }
 
             /// <summary>Reads a whole PUBLISH packet.</summary>
+            public PublishPacket(ReadOnlySpan<byte> buffer) : this(buffer.ToArray())
+            {
+            }
+
             public PublishPacket(byte[] buffer)
             {
                 if (buffer == null || (buffer[0] & 0xF0) != CommandType.PUBLISH)
@@ -472,8 +547,15 @@ namespace MQTT_Library
                     PacketIdentifier = TwoByte.Read(new ReadOnlySpan<byte>(buffer, index, 2));
                     index += 2;
                 }
-                Payload = new byte[end - index];
-                Array.Copy(buffer, index, Payload, 0, Payload.Length);
+                PayloadIndex = index;
+                PayloadLength = end - index;
+            }
+
+            public byte[] Payload()
+            {
+                byte[] payload = new byte[PayloadLength];
+                Array.Copy(m_bytes, PayloadIndex, payload, 0, PayloadLength);
+                return payload;
             }
 
             /// <summary>Builds a PUBLISH packet; its topic may hold no wildcard.</summary>
@@ -489,7 +571,7 @@ namespace MQTT_Library
                 return Parse(topic, GetBytes(message), duplicate, quality, retain, packet_id);
             }
 
-            public string PayloadAsString() => Encoding.UTF8.GetString(Payload);
+            public string PayloadAsString() => Encoding.UTF8.GetString(m_bytes, PayloadIndex, PayloadLength);
 
             public byte[] AsBytes() => m_bytes;
 

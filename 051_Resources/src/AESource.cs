@@ -120,7 +120,7 @@ namespace Resources
             // Requires the branch to be an EBranch whose server and computer are set; otherwise
             // the cast or the member access throws before the exception is decoded.
             var info = new ResourceInfo(((EBranch)Branch).Server.UserFriendlyName, ((EBranch)Branch).Server.Computer.UserFriendlyName);
-            info.MessageLevel = ResourceInfo.Level.Error;
+            info.MessageLevel = Resources.ResourceInfo.Level.Error;
             info.Source = this.GetType().Name;
             // The HRESULT of the exception becomes the error code, so a COM failure keeps its
             // server-side code.

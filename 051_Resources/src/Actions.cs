@@ -508,7 +508,7 @@ namespace Resources
                 ri.Description = sError;
                 ri.Date = DateTime.Now;
                 if (bError)
-                    ri.MessageLevel = ResourceInfo.Level.CommunicationsError;
+                    ri.MessageLevel = ResourceInfo.Level.Error;
                 else
                     ri.MessageLevel = ResourceInfo.Level.Information;
 

@@ -823,7 +823,7 @@ namespace Resources
 
                 // The listener runs on a thread-pool task. Exceptions from starting it are
                 // swallowed and true is still returned.
-                Task.Run(new Action(ListeningThread)); // enable the listener thread
+                Task.Run(new System.Action(ListeningThread)); // enable the listener thread
             }
             catch (Exception)
             {
@@ -1403,7 +1403,7 @@ namespace Resources
 
         private string[] SplitCSV(string line)
         {
-            return line.SplitLineInformation(5).ToArray();
+            return CommonInterfaces.Interfaces.SplitLineInformation(line, 5).ToArray();
         }
 
         /// <summary>

@@ -121,6 +121,11 @@ namespace Resources
         int m_ItemAliasCount = 1;
 
         /// <summary>
+        /// The MessageID column of the archive rows: counts the rows written, in order.
+        /// </summary>
+        int m_messageid = 0;
+
+        /// <summary>
         /// A timer zone to convert the PC time to UTC.
         /// </summary>
         System.TimeZone localZone = System.TimeZone.CurrentTimeZone;
@@ -746,7 +751,7 @@ namespace Resources
 
             try
             {
-                string filename = m_filemanager.GetCurrentFile();
+                string filename = m_filemanager.GetCurrentFile() ?? m_filemanager.AddNewFile();
                 if (CSVWriteDocument != null)
                     CSVWriteDocument.Close();
                 CSVWriteDocument = new StreamWriter(filename, true);
@@ -1586,12 +1591,14 @@ namespace Resources
                 {
                     if (item.State != EItem.ItemState.Asynchronous)
                         item.State = EItem.ItemState.Asynchronous;
-                    item.Properties.SetQuality(ExpertOpcProperties.GOOD);
+                    item.Properties.SetQuality((uint)Opc.Da.Quality.Good.QualityBits);
                     (item.Tag as EVirtualItem)?.CheckStatus();
                 }
             }
 
             FinishedResubscribing = true;
+            // Items queued while connecting (as the DataTransferEngine queues them) are subscribed now.
+            if (RunStartSequence) InitiateStartSequence();
             LogTrace.WriteError("The CSV Server is done connecting.");
         }
 
@@ -1789,11 +1796,11 @@ namespace Resources
                     //Print seconds at .123 level
                     ftime = utctime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
                     break;
-                case TimeChoice.Microsecond:
+                case TimeChoice.Microseconds:
                     //Print microseconds at .123456 level
                     ftime = utctime.ToString("yyyy-MM-ddTHH:mm:ss.ffffff");
                     break;
-                case TimeChoice.HundredNanoSeconds:
+                case TimeChoice.Nanoseconds:
                     //Print Ticks at .1234567 level.
                     ftime = utctime.ToString("yyyy-MM-ddTHH:mm:ss.fffffff");
                     break;
@@ -1821,11 +1828,11 @@ namespace Resources
                         //Print seconds at .123 level
                         ftime = time.ToString("yyyy-MM-ddTHH:mm:ss.fff");
                         break;
-                    case TimeChoice.Microsecond:
+                    case TimeChoice.Microseconds:
                         //Print microseconds at .123456 level
                         ftime = time.ToString("yyyy-MM-ddTHH:mm:ss.ffffff");
                         break;
-                    case TimeChoice.HundredNanoSeconds:
+                    case TimeChoice.Nanoseconds:
                         //Print Ticks at .1234567 level.
                         ftime = time.ToString("yyyy-MM-ddTHH:mm:ss.fffffff");
                         break;
@@ -2054,7 +2061,7 @@ namespace Resources
                                         // Sometimes we get the first item as an eventnotification.
                                         CSVWriteDocument.WriteLine("*," + liststosavecsv[0].Subscription.Alias +
                                                                    "," +
-                                                                   "," + GetItemTime(Settings, DateTime.Now));
+                                                                   "," + GetItemTime(Settings, DateTime.Now) + "," + ++m_messageid);
                                         foreach (var citem in liststosavecsv)
                                         {
                                             if (citem.Properties.Value is EventNotification)
@@ -2074,7 +2081,7 @@ namespace Resources
                                                         "," +
                                                         evnotification.SourceID + "," + evnotification.ConditionName +
                                                         "," +
-                                                        evnotification.Message + "," + evnotification.AckRequired);
+                                                        evnotification.Message + "," + evnotification.AckRequired + "," + ++m_messageid);
                                                 }
                                                 else
                                                 {
@@ -2088,7 +2095,7 @@ namespace Resources
                                                                                evnotification.SourceID + "," +
                                                                                evnotification.ConditionName + "," +
                                                                                evnotification.Message + "," +
-                                                                               evnotification.AckRequired);
+                                                                               evnotification.AckRequired + "," + ++m_messageid);
                                                 }
                                             }
                                             else
@@ -2108,7 +2115,7 @@ namespace Resources
                                                     CSVWriteDocument.WriteLine(tempstring + "," +
                                                                                citem.Properties.GetQuality() +
                                                                                "," +
-                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp));
+                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp) + "," + ++m_messageid);
                                                 }
                                                 else
                                                 {
@@ -2119,7 +2126,7 @@ namespace Resources
                                                                                tempstring + "," +
                                                                                citem.Properties.GetQuality() +
                                                                                "," +
-                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp));
+                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp) + "," + ++m_messageid);
                                                 }
                                             }
                                         }
@@ -2216,7 +2223,7 @@ namespace Resources
                                         // We need to make sure we have a first item that is an item.
                                         // Sometimes we get the first item as an eventnotification.
                                         CSVWriteDocument.WriteLine("*, " + liststosavecsv[0].Subscription.Alias + ",," +
-                                                                   GetItemTime(Settings, DateTime.Now));
+                                                                   GetItemTime(Settings, DateTime.Now) + "," + ++m_messageid);
                                         foreach (var citem in liststosavecsv)
                                         {
                                             if (citem.Properties.Value is EventNotification)
@@ -2232,7 +2239,7 @@ namespace Resources
                                                         +
                                                         evnotification.SourceID + "," + evnotification.ConditionName +
                                                         "," +
-                                                        evnotification.Message + "," + evnotification.AckRequired);
+                                                        evnotification.Message + "," + evnotification.AckRequired + "," + ++m_messageid);
                                                 }
                                                 else
                                                 {
@@ -2244,7 +2251,7 @@ namespace Resources
                                                                                evnotification.SourceID + "," +
                                                                                evnotification.ConditionName + "," +
                                                                                evnotification.Message + "," +
-                                                                               evnotification.AckRequired);
+                                                                               evnotification.AckRequired + "," + ++m_messageid);
                                                 }
                                             }
                                             else
@@ -2261,7 +2268,7 @@ namespace Resources
                                                     CSVWriteDocument.WriteLine(tempstring + "," +
                                                                                citem.Properties.GetQuality() +
                                                                                "," +
-                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp));
+                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp) + "," + ++m_messageid);
                                                 }
                                                 else
                                                 {
@@ -2269,7 +2276,7 @@ namespace Resources
                                                                                tempstring + "," +
                                                                                citem.Properties.GetQuality() +
                                                                                "," +
-                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp));
+                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp) + "," + ++m_messageid);
                                                 }
                                             }
                                         }
@@ -2332,7 +2339,7 @@ namespace Resources
                                         // We need to make sure we have a first item that is an item.
                                         // Sometimes we get the first item as an eventnotification.
                                         CSVWriteDocument.WriteLine("*, " + liststosavecsv[0].Subscription.Alias + ",," +
-                                                                   GetItemTime(Settings, DateTime.Now));
+                                                                   GetItemTime(Settings, DateTime.Now) + "," + ++m_messageid);
                                         foreach (var citem in liststosavecsv)
                                         {
                                             if (citem.Properties.Value is EventNotification)
@@ -2348,7 +2355,7 @@ namespace Resources
                                                         evnotification.Severity + "," +
                                                         evnotification.SourceID + "," + evnotification.ConditionName +
                                                         "," +
-                                                        evnotification.Message + "," + evnotification.AckRequired);
+                                                        evnotification.Message + "," + evnotification.AckRequired + "," + ++m_messageid);
                                                 }
                                                 else
                                                 {
@@ -2360,7 +2367,7 @@ namespace Resources
                                                                                evnotification.SourceID + "," +
                                                                                evnotification.ConditionName + "," +
                                                                                evnotification.Message + "," +
-                                                                               evnotification.AckRequired);
+                                                                               evnotification.AckRequired + "," + ++m_messageid);
                                                 }
                                             }
                                             else
@@ -2377,7 +2384,7 @@ namespace Resources
                                                     CSVWriteDocument.WriteLine(tempstring + "," +
                                                                                citem.Properties.GetQuality() +
                                                                                "," +
-                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp));
+                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp) + "," + ++m_messageid);
                                                 }
                                                 else
                                                 {
@@ -2385,7 +2392,7 @@ namespace Resources
                                                                                tempstring + "," +
                                                                                citem.Properties.GetQuality() +
                                                                                "," +
-                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp));
+                                                                               GetItemTime(Settings, citem.Properties.SourceTimestamp) + "," + ++m_messageid);
                                                 }
                                             }
                                         }

@@ -88,7 +88,7 @@ namespace Resources
         {
             var info = new ResourceInfo(((EBranch)this.Branch).Server.UserFriendlyName, ((EBranch)this.Branch).Server.Computer.UserFriendlyName);
             info.Source = this.GetType().Name;
-            info.MessageLevel = ResourceInfo.Level.Error;
+            info.MessageLevel = Resources.ResourceInfo.Level.Error;
             info.ErrorCode = (uint)Marshal.GetHRForException(e);
             uint retcode = info.ErrorCode;
 

@@ -73,6 +73,7 @@ namespace Resources
                 DirectoryPath.AddRange(parent.DirectoryPath);
             DirectoryPath.Add(new BrowseObject(GetType(), UserFriendlyName));
             Url = settings.FilePath;
+            ProgID = settings.FilePath;
         }
 
         /// <summary>
@@ -174,7 +175,7 @@ namespace Resources
             }
             catch (Exception ex)
             {
-                Resources.Debugging.LogTrace.WriteError("18010601 - There was an exception trying to Start the snapshot of the archive.");
+                Debugging.LogTrace.WriteError("18010601 - There was an exception trying to Start the snapshot of the archive.");
             }
         }
 
@@ -222,7 +223,7 @@ namespace Resources
                     m_filemanager.CheckForNextFile();
                     // The old file's name is read from the writer before Close, because after
                     // Close the stream can no longer be used.
-                    Resources.Debugging.LogTrace.WriteError("18060103 - Closing the file: " + ((FileStream)CSVWriteDocument.BaseStream).Name);
+                    Debugging.LogTrace.WriteError("18060103 - Closing the file: " + ((FileStream)CSVWriteDocument.BaseStream).Name);
                     CSVWriteDocument?.Close();
                     CSVWriteDocument = new StreamWriter(strLogFile, true);
                 }
@@ -267,7 +268,7 @@ namespace Resources
 
 
 
-                    Resources.Debugging.LogTrace.WriteInfo("Items_CollectionChanged for the csv" + newitems.Count().ToString());
+                    Debugging.LogTrace.WriteInfo("Items_CollectionChanged for the csv" + newitems.Count().ToString());
 
                     if (newitems.Count > 0)
                     {
@@ -428,13 +429,13 @@ namespace Resources
                 ri.DestinationComputerName = null;
                 if (bFirstAsync)
                 {
-                    ri.MessageLevel = ResourceInfo.Level.Information;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                     ri.ErrorCode = 0x87000000;
                     ri.Description = "Subscribed to \"" + rItems[0].UserFriendlyName + "\" from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate + " milliseconds.";
                 }
                 else
                 {
-                    ri.MessageLevel = ResourceInfo.Level.Warning;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     ri.Description = "OPC Expert tried to subscribe to item \"" + rItems[0].UserFriendlyName + "\" from \"" + rItems[0].Server.UserFriendlyName + "\" but failed to receive callbacks." + Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
                 ri.Date = DateTime.Now;
@@ -444,13 +445,13 @@ namespace Resources
                 ri.DestinationComputerName = null;
                 if (bFirstAsync == true && bFirstSync == false)
                 {
-                    ri.MessageLevel = ResourceInfo.Level.Information;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                     ri.ErrorCode = 0x87000000;
                     ri.Description = "Subscribed " + rItems.Count().ToString() + " items from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate + " milliseconds.";
                 }
                 else
                 {
-                    ri.MessageLevel = ResourceInfo.Level.Warning;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     ri.Description = "OPC Expert tried to subscribe " + rItems.Count().ToString() + " items from \"" + rItems[0].Server.UserFriendlyName + "\" but failed to receive callbacks." + Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
                 ri.Date = DateTime.Now;
@@ -786,10 +787,10 @@ namespace Resources
         public override string CheckException(Exception e, bool bSendMessage)
         {
             BState = Resource.BaseState.Fail;
-            Resources.Debugging.LogTrace.WriteError("Caught exception, and currently in server.cs CheckException method. Exception : " + Environment.NewLine + Environment.NewLine + e.ToString());
+            Debugging.LogTrace.WriteError("Caught exception, and currently in server.cs CheckException method. Exception : " + Environment.NewLine + Environment.NewLine + e.ToString());
             ResourceInfo ri = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             ri.Source = this.GetType().Name;
-            ri.MessageLevel = ResourceInfo.Level.Error;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Error;
 
             ri.ErrorCode = (uint)Marshal.GetHRForException(e);
             Console.WriteLine(ri.ErrorCode);
@@ -817,13 +818,13 @@ namespace Resources
         {
             ResourceInfo ri = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             ri.Source = this.GetType().Name;
-            ri.MessageLevel = ResourceInfo.Level.Information;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Information;
             ri.ErrorCode = 0x87000000;
             ri.Description = "Received a disconnection request (shutdown event) from " + UserFriendlyName + " on " + Computer.UserFriendlyName + ".  Server says: \"" + sreason + "\"";
             ResourceInfo.EnqueueIfUnique(ri);
             SendMessage();
 
-            Resources.Debugging.LogTrace.WriteCSV(DateTime.Now.ToString() + ":" + Computer.UserFriendlyName + "- " + UserFriendlyName + ":500:" + ri.Description);
+            Debugging.LogTrace.WriteCSV(DateTime.Now.ToString() + ":" + Computer.UserFriendlyName + "- " + UserFriendlyName + ":500:" + ri.Description);
 
             // Disconnect runs on its own thread but is joined right away, so this method waits for
             // it before sending and changing state.
@@ -912,7 +913,7 @@ namespace Resources
                 }
                 catch (Exception ex)
                 {
-                    Resources.Debugging.LogTrace.WriteError("18071201 - There was a problem trying to sychronize the CSV file. Exception: " + ex.Message);
+                    Debugging.LogTrace.WriteError("18071201 - There was a problem trying to sychronize the CSV file. Exception: " + ex.Message);
 
                 }
 
@@ -1280,7 +1281,7 @@ namespace Resources
             }
             catch (Exception e)
             {
-                Resources.Debugging.LogTrace.WriteError("17061501 - OPC Expert failed saving the archive file \"" + UserFriendlyName + "\".  Error is: " + Environment.NewLine + e.ToString());
+                Debugging.LogTrace.WriteError("17061501 - OPC Expert failed saving the archive file \"" + UserFriendlyName + "\".  Error is: " + Environment.NewLine + e.ToString());
 
             }
 
@@ -1309,7 +1310,7 @@ namespace Resources
             ri.Source = this.GetType().Name;
             ri.Description = "Connected to " + UserFriendlyName + " database";
             ri.ErrorCode = 0x87000000;
-            ri.MessageLevel = ResourceInfo.Level.Information;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Information;
             ResourceInfo.EnqueueIfUnique(ri);
             SendMessage();
             BState = BaseState.None;
@@ -1337,7 +1338,9 @@ namespace Resources
                 }
             }
             FinishedResubscribing = true;
-            Resources.Debugging.LogTrace.WriteError("The CSV Server is done connecting.");
+            // Items queued while connecting (as the DataTransferEngine queues them) are subscribed now.
+            if (RunStartSequence) InitiateStartSequence();
+            Debugging.LogTrace.WriteError("The CSV Server is done connecting.");
         }
         private void MinuteTimer(object oResource)
         {
@@ -1400,7 +1403,7 @@ namespace Resources
             int iTimerMillie = (int)(iDaytimeinMilliseconds - tsLength.TotalMilliseconds);
             if (iTimerMillie < 0)
             {
-                Resources.Debugging.LogTrace.WriteError("17062901 - The time it took to create the new file took longer than it should.");
+                Debugging.LogTrace.WriteError("17062901 - The time it took to create the new file took longer than it should.");
 
             }
             bool bFail = false;
@@ -1495,11 +1498,11 @@ namespace Resources
 
             switch (Settings.ItemTime)
             {
-                case (CommonInterfaces.Interfaces.TimeChoice.DateAndTimeMilliseconds):
+                case (CommonInterfaces.Interfaces.TimeChoice.Milliseconds):
                     return utcTime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
-                case (CommonInterfaces.Interfaces.TimeChoice.DateandTimeMicroseconds):
+                case (CommonInterfaces.Interfaces.TimeChoice.Microseconds):
                     return utcTime.ToString("yyyy-MM-ddTHH:mm:ss.ffffff");
-                case (CommonInterfaces.Interfaces.TimeChoice.DateandTimeNanoseconds):
+                case (CommonInterfaces.Interfaces.TimeChoice.Nanoseconds):
                     return utcTime.ToString("yyyy-MM-ddTHH:mm:ss.fffffff");
                 default:
                     return utcTime.ToString("yyyy-MM-ddTHH:mm:ss");
@@ -1512,11 +1515,11 @@ namespace Resources
             {
                 switch (Settings.ItemTime)
                 {
-                    case (CommonInterfaces.Interfaces.TimeChoice.DateAndTimeMilliseconds):
+                    case (CommonInterfaces.Interfaces.TimeChoice.Milliseconds):
                         return time.ToString("yyyy-MM-ddTHH:mm:ss.fff");
-                    case (CommonInterfaces.Interfaces.TimeChoice.DateandTimeMicroseconds):
+                    case (CommonInterfaces.Interfaces.TimeChoice.Microseconds):
                         return time.ToString("yyyy-MM-ddTHH:mm:ss.ffffff");
-                    case (CommonInterfaces.Interfaces.TimeChoice.DateandTimeNanoseconds):
+                    case (CommonInterfaces.Interfaces.TimeChoice.Nanoseconds):
                         return time.ToString("yyyy-MM-ddTHH:mm:ss.fffffff");
                     default:
                         return time.ToString("yyyy-MM-ddTHH:mm:ss");
@@ -1678,7 +1681,7 @@ namespace Resources
                                             }
                                         }
                                         m_filemanager.CheckForNextFile();
-                                        Resources.Debugging.LogTrace.WriteError("18060103 - Closing the file: " + ((FileStream)CSVWriteDocument.BaseStream).Name);
+                                        Debugging.LogTrace.WriteError("18060103 - Closing the file: " + ((FileStream)CSVWriteDocument.BaseStream).Name);
                                         CSVWriteDocument?.Close();
                                         CSVWriteDocument = new StreamWriter(file, true);
                                     }
@@ -1959,7 +1962,7 @@ namespace Resources
 
                     ResourceInfo ri = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     ri.Source = this.GetType().Name;
-                    ri.MessageLevel = ResourceInfo.Level.Information;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                     ri.ErrorCode = 0x87000000;
                     ri.ComputerName = Computer.UserFriendlyName;
                     ri.Description = " 17021403 - There was an error trying to write to " + UserFriendlyName + ".csv file. Exception: " + ex.Message;
@@ -2162,14 +2165,17 @@ namespace Resources
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// The archive's history of the items, read from its files by a CSVSimulator.
+        /// </summary>
         public List<HistoricalValues> HistoryReadProcessed(List<EItem> Items, HistoryReadDetails details)
         {
-            throw new NotImplementedException();
+            return new CSVSimulator(Settings).HistoryFileRead(Items, details, true);
         }
 
         public List<HistoricalValues> HistoryReadRaw(List<EItem> Items, HistoryReadDetails details)
         {
-            throw new NotImplementedException();
+            return new CSVSimulator(Settings).HistoryFileRead(Items, details, false);
         }
     }
 }

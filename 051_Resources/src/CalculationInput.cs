@@ -12,13 +12,16 @@ namespace Resources
     /// </summary>
     public class CalculationInput : Form
     {
+        /// <summary>The time units in the order of the two time-frame lists.</summary>
+        private enum TimeFrameSetting { Seconds, Minutes, Hours, Days, Months, Years }
+
         public CalculationInput(EItem Item)
         {
             InitializeComponent();
 
             // Item.Server.Pointer must be an Opc.Hda.Server; otherwise the null from "as" makes
             // this line throw.
-            AggregateCollection aggregates = (Item.Server.Pointer as Opc.Hda.Server).Aggregates;
+            var aggregates = (Item.Server.Pointer as Opc.Hda.Server).Aggregates;
             // The designer strings are cleared so that only Aggregate objects are listed. OK casts
             // SelectedItem to Aggregate.
             cb_Calculations.Items.Clear();

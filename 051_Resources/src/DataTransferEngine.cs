@@ -392,7 +392,7 @@ namespace Resources
         /// <returns>True if the destination items should be updated</returns>
         private bool ConfirmNewUpdate(EItem inputitem, EVirtualItem virtualitem)
         {
-            if (virtualitem.ItemType != EVirtualItem.ExpressionType.Bridge)
+            if (virtualitem.ItemType != EVirtualItem.ExpressionType.BridgeNoCalculation)
             {
                 object substitutedExpression = virtualitem.CalculateNew(virtualitem.InputItems);
                 // Calculated items are written only when the new result's text differs from the
@@ -682,7 +682,7 @@ namespace Resources
             ResourceInfo info = new ResourceInfo(this.UserFriendlyName, this.Computer == null ? "N/A" : this.Computer.UserFriendlyName);
             info.Source = this.GetType().Name;
             info.DestinationComputerName = null;
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x87000000;
             info.Description = $"Synchronizing {virtualitems.Count} items...";
             info.Date = DateTime.Now;
@@ -708,7 +708,7 @@ namespace Resources
             info = new ResourceInfo(this.UserFriendlyName, this.Computer == null ? "N/A" : this.Computer.UserFriendlyName);
             info.Source = this.GetType().Name;
             info.DestinationComputerName = null;
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x87000000;
             info.Description = $"Reading {tosend.Count} items...";
             info.Date = DateTime.Now;
@@ -775,7 +775,8 @@ namespace Resources
                     List<EVirtualItem> calculatedValues = update_rate.Value;
                     int rate = update_rate.Key;
                     // Add a new data change event from the server and the scheduled data change event
-                    ISubscription subscription = AddSubscription("Calculations", true, ref rate);
+                    bool exists = false;
+                    ISubscription subscription = AddSubscription("Calculations", true, ref rate, ref exists);
                     subscription.AddItems(calculatedValues.Cast<EItem>().ToList());
                     subscription.EnableItems(true);
                     subscription.DataChanged += Calculation_DataChanged;
@@ -972,7 +973,7 @@ namespace Resources
             }
             else
             {
-                ((Subscription as VirtualSubscriptionBETA).Remove());
+                (Subscription as VirtualSubscriptionBETA).Remove();
                 ISubscription sub;
                 Subscriptions.TryRemove(Subscription.Name, out sub);
                 ActiveItems = ActiveItems.Except(Subscription.Items).ToList();
@@ -1232,7 +1233,7 @@ namespace Resources
                 if (rItems.Count() == 1)
                 {
                     info.DestinationComputerName = null;
-                    info.MessageLevel = ResourceInfo.Level.Information;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Subscribed to \"" + rItems[0].UserFriendlyName + "\" from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                     info.Date = DateTime.Now;
@@ -1240,7 +1241,7 @@ namespace Resources
                 else
                 {
                     info.DestinationComputerName = null;
-                    info.MessageLevel = ResourceInfo.Level.Information;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Subscribed " + rItems.Count().ToString() + " items from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                     info.Date = DateTime.Now;
@@ -1970,7 +1971,7 @@ namespace Resources
         }
         private bool IsBridgeItem(EVirtualItem virtualitem)
         {
-            return virtualitem.ItemType == EVirtualItem.ExpressionType.Bridge || virtualitem.ItemType == EVirtualItem.ExpressionType.BridgeWithCalculation;
+            return virtualitem.ItemType == EVirtualItem.ExpressionType.BridgeNoCalculation || virtualitem.ItemType == EVirtualItem.ExpressionType.BridgeWithCalculation;
         }
 
         public void WriteXml(XmlWriter writer)

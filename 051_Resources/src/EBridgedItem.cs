@@ -84,13 +84,13 @@ namespace Resources
             // originals are kept in OriginalSource and OriginalDestination. Both copies start with
             // Good quality.
             Source = eS.DeepCopy() as EItem;
-            Source.Properties.Quality = (int)Opc.Da.Quality.Good.QualityBits;
+            Source.Properties.Quality = (uint)Opc.Da.Quality.Good.QualityBits;
             // Both inner items report to this bridge. After deserialization these handlers must be
             // re-attached with SetEvents.
             Source.PropertyChanged += OnPropertyChanged;
 
             Destination = eDest.DeepCopy() as EItem;
-            Destination.Properties.Quality = (int)Opc.Da.Quality.Good.QualityBits;
+            Destination.Properties.Quality = (uint)Opc.Da.Quality.Good.QualityBits;
             Destination.PropertyChanged += OnPropertyChanged;
 
             Server = eS.Server;
@@ -299,7 +299,7 @@ namespace Resources
                         // down. Otherwise just this end is marked disconnected.
                         if (State == BridgeState.DestinationDisconnected)
                         {
-                            this.bz = ItemState.Disconnected;
+                            base.State = ItemState.Disconnected;
                             State = BridgeState.BothDisconnected;
                         }
                         else
@@ -338,7 +338,7 @@ namespace Resources
             {
                 if (State == BridgeState.SourceDisconnected)
                 {
-                    this.bz = ItemState.Disconnected;
+                    base.State = ItemState.Disconnected;
                     State = BridgeState.BothDisconnected;
                 }
                 else
@@ -409,6 +409,7 @@ namespace Resources
         public override string CheckException(Exception e, bool bSendMessage)
         {
             LogTrace.WriteError("Caught exception, and currently in the BridgedItem.cs Checkexecption method. Exception : " + System.Environment.NewLine + System.Environment.NewLine + e.ToString());
+            Resources.ResourceInfo ResourceInfo = new Resources.ResourceInfo(UserFriendlyName, "N/A");
 
             if (Source.Server.Computer != null)
                 ResourceInfo.ComputerName = Source.Server.Computer.UserFriendlyName;
@@ -421,7 +422,7 @@ namespace Resources
                 ResourceInfo.DestinationComputerName = "N/A";
             ResourceInfo.Date = DateTime.Now;
 
-            ResourceInfo.MessageLevel = CommonInterfaces.Interfaces.Level.INFORMATIONAL;
+            ResourceInfo.MessageLevel = Resources.ResourceInfo.Level.Information;
 
             ResourceInfo.Description = "";
 
@@ -455,7 +456,10 @@ namespace Resources
                 ResourceInfo.Description = base.CheckException(e, false);
 
             if (bSendMessage)
+            {
+                base.ResourceInfo.EnqueueIfUnique(ResourceInfo);
                 SendMessage();
+            }
             return ResourceInfo.Description;
         }
 
@@ -485,7 +489,7 @@ namespace Resources
 
             // The item is reset to Disconnected before subscribing. Only a BothConnected bridge
             // returns early.
-            this.bz = ItemState.Disconnected;
+            base.State = ItemState.Disconnected;
 
             //if already connected, then we're done
             if (State == BridgeState.BothConnected)
@@ -508,6 +512,7 @@ namespace Resources
                 Active = true;
 
             //update debugging with suceess message
+            Resources.ResourceInfo ResourceInfo = new Resources.ResourceInfo(UserFriendlyName, "N/A");
             if (Source.Server.Computer != null)
                 ResourceInfo.ComputerName = Source.Server.Computer.UserFriendlyName;
             else
@@ -522,7 +527,7 @@ namespace Resources
             // sends a warning that updates arrive synchronously.
             if (Source.Server.State == EServer.ServerState.Asynchronous)
             {
-                ResourceInfo.MessageLevel = CommonInterfaces.Interfaces.Level.DEBUG;
+                ResourceInfo.MessageLevel = Resources.ResourceInfo.Level.Information;
                 ResourceInfo.ErrorCode = 0x87000000;
                 ResourceInfo.Description = "Subscribed to bridged point\"" + UserFriendlyName + "\" from the " + Source.Server.UserFriendlyName + " to "
                     + Destination.Server.UserFriendlyName + " servers on " + ResourceInfo.ComputerName + " and " + ResourceInfo.DestinationComputerName +
@@ -530,8 +535,8 @@ namespace Resources
             }
             else
             {
-                ResourceInfo.MessageLevel = CommonInterfaces.Interfaces.Level.WARNING;
-                ResourceInfo.ErrorCode = Source.Server.ResourceInfo.ErrorCode;
+                ResourceInfo.MessageLevel = Resources.ResourceInfo.Level.Warning;
+                ResourceInfo.ErrorCode = Source.Server.ResourceInfo.Count > 0 ? Source.Server.ResourceInfo.Peek().ErrorCode : 0;
                 ResourceInfo.Description = "OPC Expert tried to subscribe to this bridged item \"" + UserFriendlyName + "\" from \"" +
                     Source.Server.UserFriendlyName + "\" to \"" + Destination.Server.UserFriendlyName +
                     "\" but failed to receive callbacks on the source server.";
@@ -543,6 +548,7 @@ namespace Resources
 
             ResourceInfo.Date = DateTime.Now;
 
+            base.ResourceInfo.EnqueueIfUnique(ResourceInfo);
             this.SendMessage();
             this.Properties.UpdateRate = iUpdateRate;
 
@@ -726,7 +732,7 @@ namespace Resources
             else if ((Source.Server.State == EServer.ServerState.WasConnected || Source.Server.State == EServer.ServerState.Disconnected || Source.Server.State == EServer.ServerState.Fail)
                   && (Destination.Server.State == EServer.ServerState.WasConnected || Destination.Server.State == EServer.ServerState.Disconnected || Destination.Server.State == EServer.ServerState.Fail))
             {
-                this.bz = ItemState.Disconnected;
+                base.State = ItemState.Disconnected;
                 State = BridgeState.BothDisconnected;
             }
             #region Other States
@@ -777,7 +783,7 @@ namespace Resources
         public void SetProperties(ItemValueResult props)
         {
             ItemProperties temp = this.Properties;
-            temp.Quality = (int)props.Quality.QualityBits;
+            temp.Quality = (uint)props.Quality.QualityBits;
             temp.ResultID = props.ResultID;
             temp.Timestamp = props.Timestamp;
             temp.Value = props.Value;
@@ -833,7 +839,7 @@ namespace Resources
             //if a bridged link connects to 2 servers, both local==/=, do not change state
             if (SameServer)
             {
-                this.bz = ItemState.Disconnected;
+                base.State = ItemState.Disconnected;
                 State = BridgeState.BothDisconnected;
             }
             else
@@ -842,7 +848,7 @@ namespace Resources
                 {
                     if (State == BridgeState.SourceDisconnected)
                     {
-                        this.bz = ItemState.Disconnected;
+                        base.State = ItemState.Disconnected;
                         State = BridgeState.BothDisconnected;
                     }
                     else
@@ -852,7 +858,7 @@ namespace Resources
                 {
                     if (State == BridgeState.DestinationDisconnected)
                     {
-                        this.bz = ItemState.Disconnected;
+                        base.State = ItemState.Disconnected;
                         State = BridgeState.BothDisconnected;
                     }
                     else

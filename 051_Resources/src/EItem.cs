@@ -118,6 +118,16 @@ namespace Resources
             return Properties;
         }
 
+        /// <summary>
+        /// Removes the item from its server's subscription; the returned properties carry the result.
+        /// </summary>
+        public virtual ItemProperties Remove()
+        {
+            Server.UnSubscribeToItems(new List<EItem>() { this }, true);
+            Properties.ResultID = 0;
+            return Properties;
+        }
+
         public WatchDog Watchdog { get; protected set; }
 
         public virtual bool EnableOnAdd { get; set; } = true;

@@ -361,6 +361,12 @@ namespace Resources
 
         #region Abstract (IServer)
         public abstract ISubscription AddSubscription(string sName, bool active, ref int iUpdateRate, ref bool bExists);
+        /// <summary>Adds (or finds) the subscription without telling whether it already existed.</summary>
+        public ISubscription AddSubscription(string sName, bool active, ref int iUpdateRate)
+        {
+            bool exists = false;
+            return AddSubscription(sName, active, ref iUpdateRate, ref exists);
+        }
         public abstract List<Resource> Browse(Resource rLevel);
         public abstract bool CheckUpdateRate(ref int rate);
         public abstract void Connect();
@@ -426,6 +432,16 @@ namespace Resources
             UpdateActiveItemDiagnostic();
         }
 
+        /// <summary>
+        /// Bridges one end of a bridged item on this server: the destination is subscribed so the
+        /// bridge can write it, the source so its updates reach the bridge.
+        /// </summary>
+        public virtual bool Bridge(EBridgedItem item, bool bDestination)
+        {
+            int rate = SubscribeRate;
+            return SubscribeToItems(new List<EItem>() { bDestination ? item.Destination : item.Source }, ref rate);
+        }
+
         public virtual void AddItems(ISubscription sSubscription, List<EItem> rItems)
         {
             sSubscription.AddItems(rItems);
@@ -481,12 +497,13 @@ namespace Resources
         }
 
         /// <summary>
-        /// Default data change handler: the values are already in the items; raise "DataChanged".
+        /// Default data change handler: the values are already in the items; raise
+        /// "SubscriptionUpdate" with the changed items as the sender, as its listeners read it.
         /// </summary>
         internal virtual void SubscriptionDataChanged(object sender, List<EItem> ChangedItems)
         {
             GetDiagnosticItem(DiagnosticItem.DefaultDiagnosticItemTypes.LastCallback)?.ForceWrite(DateTime.Now);
-            OnPropertyChanged(this, new PropertyChangedEventArgs("DataChanged"));
+            OnPropertyChanged(ChangedItems, new PropertyChangedEventArgs("SubscriptionUpdate"));
         }
 
         /// <summary>

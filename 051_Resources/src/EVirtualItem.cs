@@ -71,7 +71,7 @@ namespace Resources
             get { return ItemType == ExpressionType.BridgeNoCalculation; }
         }
 
-        private DAggregate _Aggregate = null;
+        private DAggregate _Aggregate;
         public DAggregate Aggregate
         {
             get
@@ -269,7 +269,7 @@ namespace Resources
             PopulateItemInformation();
         }
 
-        public EVirtualItem(Resource parent, List<Resource> SourceItems, string sName, Type datatype, string Expression, string _sFirstValue, EItem _DestinationItem, bool _bCheckQuality, bool _bBridgeServerDisconnection) : base(parent, null)
+        public EVirtualItem(Resource parent, List<Resource> SourceItems, string sName, Type datatype, string Expression, string _sFirstValue, EItem _DestinationItem, bool _bCheckQuality = false, bool _bBridgeServerDisconnection = false) : base(parent, null)
         {
             EnableOnAdd = true;
             bCheckQuality = _bCheckQuality;
@@ -2233,7 +2233,7 @@ namespace Resources
                 {
                     SourceItemStatus = false;
                 }
-                else if (item.Properties.ResultID != ResultID.S_OK)
+                else if (item.Properties.ResultID != Opc.ResultID.S_OK)
                 {
                     SourceItemStatus = false;
                 }
@@ -2250,7 +2250,7 @@ namespace Resources
                 {
                     SourceItemStatus = false;
                 }
-                else if (Properties.ResultID != ResultID.S_OK)
+                else if (Properties.ResultID != Opc.ResultID.S_OK)
                 {
                     SourceItemStatus = false;
                 }

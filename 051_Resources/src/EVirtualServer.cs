@@ -1090,7 +1090,7 @@ namespace Resources
                 if (rItems.Count() == 1)
                 {
                     message.DestinationComputerName = null;
-                    message.MessageLevel = ResourceInfo.Level.Information;
+                    message.MessageLevel = Resources.ResourceInfo.Level.Information;
                     // Both messages carry the same error code.
                     message.ErrorCode = (uint)0x87000000;
                     message.Description = "Subscribed to \"" + rItems[0].UserFriendlyName + "\" from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
@@ -1099,7 +1099,7 @@ namespace Resources
                 else
                 {
                     message.DestinationComputerName = null;
-                    message.MessageLevel = ResourceInfo.Level.Information;
+                    message.MessageLevel = Resources.ResourceInfo.Level.Information;
                     message.ErrorCode = (uint)0x87000000;
                     message.Description = "Subscribed " + rItems.Count().ToString() + " items from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                     message.Date = DateTime.Now;

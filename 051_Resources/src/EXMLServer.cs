@@ -193,7 +193,7 @@ namespace Resources
             try
             {
                 //look if Subscription already exists
-                foreach (XMLSubscription oSubscript in Subscriptions)
+                foreach (XMLSubscription oSubscript in Subscriptions.Values)
                 {
                     // A subscription is reused only when both its name and its rate match.
                     // Otherwise a new one is created, and its accepted rate is returned through
@@ -230,7 +230,7 @@ namespace Resources
 
             if (!bExists)
             {
-                Subscriptions.Add(exml);
+                Subscriptions.TryAdd(exml.Name, exml);
             }
 
             exml.Enable(active);
@@ -245,7 +245,7 @@ namespace Resources
             try
             {
                 Subscription.RemoveItems(Subscription.Items.List);
-                Subscriptions.Remove(Subscription); //removing it from our local list
+                Subscriptions.TryRemove(Subscription.Name, out _); //removing it from our local list
             }
             catch (Exception c)
             {
@@ -357,13 +357,13 @@ namespace Resources
                 info.DestinationComputerName = null; //single destination is null
                 if (asyn)
                 {
-                    info.MessageLevel = ResourceInfo.Level.Connected;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Subscribed to \"" + rItems[0].UserFriendlyName + "\" from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate + " milliseconds.";
                 }
                 else
                 {
-                    info.MessageLevel = ResourceInfo.Level.Connecting;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.Description = "OPC Expert tried to subscribe to item \"" + rItems[0].UserFriendlyName + "\" from \"" + rItems[0].Server.UserFriendlyName + "\" but failed to receive callbacks." + System.Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
                 info.Date = DateTime.Now;
@@ -374,13 +374,13 @@ namespace Resources
                 info.DestinationComputerName = null;
                 if (asyn && !synch)
                 {
-                    info.MessageLevel = ResourceInfo.Level.Connected;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Subscribed " + rItems.Count() + " items from " + rItems[0].Server.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate + " milliseconds.";
                 }
                 else
                 {
-                    info.MessageLevel = ResourceInfo.Level.Connecting;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.Description = "OPC Expert tried to subscribe " + rItems.Count() + " items from \"" + rItems[0].Server.UserFriendlyName + "\" but failed to receive callbacks." + System.Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
                 info.Date = DateTime.Now;
@@ -401,7 +401,7 @@ namespace Resources
 
         public override void Disconnect()
         {
-            foreach (ISubscription sub in Subscriptions)
+            foreach (ISubscription sub in Subscriptions.Values)
             {
                 sub.Enable(false);
                 sub.RemoveItems(sub.Items.List);
@@ -538,7 +538,7 @@ namespace Resources
             ResourceInfo info = new ResourceInfo(this.UserFriendlyName, this.Computer.UserFriendlyName);
 
             info.Source = this.GetType().Name;
-            info.MessageLevel = ResourceInfo.Level.Disconnected;
+            info.MessageLevel = Resources.ResourceInfo.Level.Warning;
             info.ErrorCode = (uint)Marshal.GetHRForException(e);
 
             Console.WriteLine(info.ErrorCode);
@@ -561,7 +561,7 @@ namespace Resources
             ResourceInfo info = new ResourceInfo(this.UserFriendlyName, this.Computer.UserFriendlyName);
 
             info.Source = this.GetType().Name;
-            info.MessageLevel = ResourceInfo.Level.Connected;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x87000000;
             info.Description = "Received a disconnection request (shutdown event) from " + this.UserFriendlyName + " on " + this.Computer.UserFriendlyName + ".  Server says: \"" + sreason + "\"";
             ResourceInfo.EnqueueIfUnique(info);
@@ -620,7 +620,7 @@ namespace Resources
             if ((trigger.Watchdog.Actions.FirstOrDefault(a => a is ExpertAction) as ExpertAction).XMLArchive.Choice == CommonInterfaces.ArchiveChoice.Watchdog)
             {
                 //Disable all item updates for the given trigger item, since we are only going to activate archiving upon an event in the trigger item.
-                foreach (ISubscription sub in Subscriptions)
+                foreach (ISubscription sub in Subscriptions.Values)
                 {
                     if (sub.Items.Contains(trigger)) //The subscription contains the item were looking for
                     {
@@ -1006,7 +1006,7 @@ namespace Resources
 
         public bool TriggerArchive()
         {
-            foreach (ISubscription subscript in Subscriptions)
+            foreach (ISubscription subscript in Subscriptions.Values)
             {
                 (subscript as XMLSubscription).ForceUpdate(triggeritem);
             }
@@ -1024,7 +1024,7 @@ namespace Resources
             }
             else
             {
-                foreach (ISubscription sub in this.Subscriptions)
+                foreach (ISubscription sub in this.Subscriptions.Values)
                 {
                     foreach (XMLItem myitem in sub.Items.Where(i => i is XMLItem))
                         myitem.ReinitializeElement();
@@ -1054,7 +1054,7 @@ namespace Resources
                 }
                 else
                 {
-                    foreach (ISubscription sub in this.Subscriptions)
+                    foreach (ISubscription sub in this.Subscriptions.Values)
                     {
                         foreach (XMLItem myitem in sub.Items.Where(i => i is XMLItem))
                             xmldocument.Root.Add(myitem.ItemElement);
@@ -1219,7 +1219,7 @@ namespace Resources
                 nsg.Source = GetType().Name;
                 nsg.Description = "There was a problem connecting to the database. Exception: " + e.Message;
                 nsg.ErrorCode = (uint)Marshal.GetHRForException(e);
-                nsg.MessageLevel = ResourceInfo.Level.Disconnected;
+                nsg.MessageLevel = Resources.ResourceInfo.Level.Warning;
                 ResourceInfo.EnqueueIfUnique(nsg);
 
                 //toggle server connected status in database to off
@@ -1249,7 +1249,7 @@ namespace Resources
             oResInfo.Source = this.GetType().Name;
             oResInfo.Description = "Connected to " + this.UserFriendlyName + " database";
             oResInfo.ErrorCode = 0x80000007;
-            oResInfo.MessageLevel = ResourceInfo.Level.Connected;
+            oResInfo.MessageLevel = Resources.ResourceInfo.Level.Information;
             ResourceInfo.EnqueueIfUnique(oResInfo);
 
             //toggle server connected status in database to on

@@ -114,6 +114,24 @@ namespace Resources
 
         #region events from excel
         /// <summary>
+        /// Hooks workbook_BeforeClose to the workbook's BeforeClose event.
+        /// </summary>
+        public void SetClosedEvent()
+        {
+            if (workbook != null)
+                workbook.BeforeClose += workbook_BeforeClose;
+        }
+
+        /// <summary>
+        /// Unhooks workbook_BeforeClose from the workbook's BeforeClose event.
+        /// </summary>
+        public void RemoveClosedEvent()
+        {
+            if (workbook != null)
+                workbook.BeforeClose -= workbook_BeforeClose;
+        }
+
+        /// <summary>
         /// Marks the book Fail first, so the next Browse or DeleteFailedSheets call can treat it as
         /// gone, and then queues an informational notice.
         /// </summary>

@@ -775,6 +775,18 @@ namespace Resources
         }
 
         /// <summary>
+        /// Stops listening for a drop: Sheet_Change is unhooked from the active sheet and the drop
+        /// counter is set to refcount.
+        /// </summary>
+        private void StopListenForDrop(int refcount)
+        {
+            idroprefcount = refcount;
+            Worksheet sheet = GetActiveSheet();
+            if (sheet != null)
+                sheet.Change -= Sheet_Change;
+        }
+
+        /// <summary>
         /// this method is fired when the sheet changes
         /// </summary>
         /// <param name="Target"></param>

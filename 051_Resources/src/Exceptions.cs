@@ -13,6 +13,8 @@ namespace Resources
 		#endregion
 
 		public uint InnerHResult { get { return (uint)HResult; } }
+		/// <summary>The HResult of a full archive (ServerErrorCode.ArchiveFull), which stops the archive adding series.</summary>
+		public const uint LICENSE_ERROR_TO_MANY_READ_SERIES = (uint)ServerErrorCode.ArchiveFull;
 		public override string Message { get { return m_message;} }
 		#region Constructors
 

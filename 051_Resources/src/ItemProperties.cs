@@ -318,6 +318,11 @@ namespace Resources
         public string ItemLocation { get; set; }
 
         /// <summary>
+        /// The DDE access name of the item, where its source gives one.
+        /// </summary>
+        public string DDEAccessName { get; set; }
+
+        /// <summary>
         /// The source timestamp under the name the archive writers use.
         /// </summary>
         public DateTime Timestamp

@@ -1,4 +1,5 @@
 using System;
+using Resources.Extensions;
 using System.Xml.Serialization;
 
 using Newtonsoft.Json;

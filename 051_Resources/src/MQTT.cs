@@ -20,7 +20,7 @@ using System.Xml.Serialization;
 
 namespace Resources
 {
-    public class MQTT
+    public class MQTT : MQTT_Library.MQTT
     {
         public static readonly string ProtocolName = "MQTT";
         public static readonly byte ProtocolLevelVer311 = 0x04;
@@ -2336,7 +2336,7 @@ namespace Resources
 
             /* Send to the app to encode.*/
 
-            public static byte[] StringEncode(string message)
+            public static byte[] StringEncode(string message, string topic = "")
             {
                 try
                 {
@@ -2358,7 +2358,7 @@ namespace Resources
                     // Add to Payload
                     payload.AppendChild(metricElement);
 
-                    return MQTT.WCF_Client.Encode(payload);
+                    return MQTT.WCF_Client.Encode(payload, topic);
 
                 }
                 catch (Exception e)
@@ -2367,7 +2367,7 @@ namespace Resources
                 }
             }
 
-            public static byte[] Encode(XmlElement payload)
+            public static byte[] Encode(XmlElement payload, string topic = "")
             {
                 try
                 {
@@ -2386,7 +2386,7 @@ namespace Resources
 
                     DateTime before = DateTime.Now;
                     Console.WriteLine("{0} | Encoding started: {1}", DateTime.Now.ToString(), DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt")); // 10:13:52.997 PM
-                    byte[] encoded = WCF_Client.Encode(payload);
+                    byte[] encoded = WCF_Client.Encode(payload, topic);
                     TimeSpan timeDifference = DateTime.Now - before;
                     Console.WriteLine("{0} | Encoding finished, took {1} milliseconds", DateTime.Now.ToString(), timeDifference.TotalMilliseconds.ToString());
                     Console.WriteLine(Breakline);
@@ -2401,7 +2401,7 @@ namespace Resources
                 }
             }
 
-            public static byte[] Encode(string payload)
+            public static byte[] Encode(string payload, string topic = "")
             {
                 try
                 {
@@ -2419,7 +2419,7 @@ namespace Resources
 
                     DateTime before = DateTime.Now;
                     Console.WriteLine("{0} | Encoding started: {1}", DateTime.Now.ToString(), DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt")); // 10:13:52.997 PM
-                    byte[] encoded = WCF_Client.StringEncode(payload);
+                    byte[] encoded = WCF_Client.StringEncode(payload, topic);
                     TimeSpan timeDifference = DateTime.Now - before;
                     Console.WriteLine("{0} | Encoding finished, took {1} milliseconds", DateTime.Now.ToString(), timeDifference.TotalMilliseconds.ToString());
                     Console.WriteLine(Breakline);
@@ -2432,7 +2432,7 @@ namespace Resources
                 }
             }
 
-            public static XmlElement Decode(byte[] payload)
+            public static XmlElement Decode(byte[] payload, string topic = "")
             {
                 try
                 {
@@ -2447,7 +2447,7 @@ namespace Resources
                         MQTT.RunClient();
                     }
 
-                    XmlElement decode = WCF_Client.Decode(payload);
+                    XmlElement decode = WCF_Client.Decode(payload, topic);
 
                     return decode;
 
@@ -2458,11 +2458,11 @@ namespace Resources
                 }
             }
 
-            public static string StringDecode(byte[] payload)
+            public static string StringDecode(byte[] payload, string topic = "")
             {
                 try
                 {
-                    XmlElement encoded = WCF_Client.Decode(payload);
+                    XmlElement encoded = WCF_Client.Decode(payload, topic);
                     return ((encoded.ChildNodes[0] as XmlElement).GetAttribute("Value"));
                 }
                 catch(Exception e)
@@ -2568,7 +2568,7 @@ namespace Resources
 
         }
 
-        public enum ServiceType
+        public enum ServiceTypeOLD
         {
             Basic = 0,
             SparkplugB = 1,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -50,6 +51,12 @@ namespace Resources
         public string SerialPortName { get; private set; }
         public byte SlaveID { get; private set; } = 1;
 
+        /// <summary>
+        /// The serial port an RTU item was made with, for the item dialog to show its settings.
+        /// </summary>
+        [NonSerialized]
+        public SerialPort serialPort;
+
         public bool UseDecimalType = false;
         public bool ForceString = false;
         public bool ForceBool = false;
@@ -67,18 +74,22 @@ namespace Resources
         public ModbusMasterItem() : base(null, null) { }
 
         /// <summary>
-        /// A TCP slave item. The id names the slave as "host:port", or holds its IPv4 address;
-        /// the port defaults to 502.
+        /// A TCP slave item. The id starts with the slave as "host:port" (the item dialog's
+        /// "host:port Holding Registers 10-11"), or holds its IPv4 address; the port defaults to 502.
         /// </summary>
-        public ModbusMasterItem(Resource parent, string addresses, string backend, string id) : base(parent, null)
+        public ModbusMasterItem(Resource parent, string addresses, string backend, string id) : this(parent, ParseAddresses(addresses), backend, id) { }
+
+        public ModbusMasterItem(Resource parent, int address, string backend, string id) : this(parent, new List<int> { address }, backend, id) { }
+
+        public ModbusMasterItem(Resource parent, List<int> addresses, string backend, string id) : base(parent, null)
         {
             ConnectionType = ModbusConnectionType.TCP;
-            string[] hostport = (id ?? "").Split(':');
+            Match hostport = Regex.Match(id ?? "", @"^\s*([^:\s]+):(\d+)");
             Match ip = Regex.Match(id ?? "", @"\b\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}\b");
-            if (hostport.Length == 2 && int.TryParse(hostport[1], out int port))
+            if (hostport.Success)
             {
-                IPAddress = hostport[0];
-                Port = port;
+                IPAddress = hostport.Groups[1].Value;
+                Port = int.Parse(hostport.Groups[2].Value);
             }
             else if (ip.Success)
                 IPAddress = ip.Value;
@@ -88,7 +99,14 @@ namespace Resources
         /// <summary>
         /// An RTU slave item on a serial port.
         /// </summary>
-        public ModbusMasterItem(Resource parent, string addresses, string backend, string comPort, byte slaveID) : base(parent, null)
+        public ModbusMasterItem(Resource parent, string addresses, string backend, string comPort, byte slaveID) : this(parent, ParseAddresses(addresses), backend, comPort, slaveID) { }
+
+        public ModbusMasterItem(Resource parent, List<int> addresses, string backend, SerialPort port, byte slaveID) : this(parent, addresses, backend, port?.PortName, slaveID)
+        {
+            serialPort = port;
+        }
+
+        public ModbusMasterItem(Resource parent, List<int> addresses, string backend, string comPort, byte slaveID) : base(parent, null)
         {
             ConnectionType = ModbusConnectionType.RTU;
             SerialPortName = comPort;
@@ -96,9 +114,9 @@ namespace Resources
             Initialize(addresses, backend);
         }
 
-        private void Initialize(string addresses, string backend)
+        private void Initialize(List<int> addresses, string backend)
         {
-            Addresses = ParseAddresses(addresses);
+            Addresses = addresses ?? new List<int>();
             BackendInterface = ParseBackend(backend);
             ItemProperties props = Properties;
             // Discrete inputs and input registers are read-only in Modbus.

@@ -430,7 +430,7 @@ namespace Resources
 
                 ResourceInfo ri = new ResourceInfo(this.UserFriendlyName, this.Computer.UserFriendlyName);
                 ri.Source = this.GetType().Name;
-                ri.MessageLevel = ResourceInfo.Level.Information;
+                ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                 ri.ErrorCode = 2264924160;
                 ri.DestinationComputerName = null;
                 ri.Description = "Disconnected from " + this.UserFriendlyName + " successfully.";
@@ -496,7 +496,7 @@ namespace Resources
             else
                 ri.Description = "Polled (Device Read) " + lItems.Count().ToString() + " items from " + this.UserFriendlyName;
 
-            ri.MessageLevel = ResourceInfo.Level.Information;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Information;
             ri.ErrorCode = 2264924160;
             this.ResourceInfo.EnqueueIfUnique(ri);
 
@@ -575,7 +575,7 @@ namespace Resources
             // Every item is assumed to belong to the same server and computer as the first one.
             ri.ComputerName = rItems[0].Server.Computer.UserFriendlyName;
             ri.DestinationComputerName = null;
-            ri.MessageLevel = ResourceInfo.Level.Information;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Information;
             ri.ErrorCode = 2264924160;
             ri.Date = System.DateTime.Now;
             if (rItems.Count() == 1)
@@ -690,7 +690,7 @@ namespace Resources
                 ri.DestinationComputerName = null;
                 if (this.State == ServerState.Asynchronous)
                 {
-                    ri.MessageLevel = ResourceInfo.Level.Information;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                     ri.ErrorCode = 2264924160;
                     ri.Description = "Subscribed to \"" + pitch[0].UserFriendlyName + "\" from " + pitch[0].Server.UserFriendlyName + " on " + pitch[0].Server.Computer.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                 }
@@ -699,7 +699,7 @@ namespace Resources
                     // Only a Synchronous server gets the warning code. In other states the message
                     // keeps the defaults from its constructor.
                     ri.ErrorCode = 2264924164;
-                    ri.MessageLevel = ResourceInfo.Level.Warning;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     ri.Description = "OPC Expert tried to subscribe to item \"" + pitch[0].UserFriendlyName + "\" from \"" + pitch[0].Server.UserFriendlyName + "\" but failed to receive callbacks" + Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
                 ri.Date = System.DateTime.Now;
@@ -710,13 +710,13 @@ namespace Resources
                 ri.DestinationComputerName = null;
                 if (this.State == ServerState.Asynchronous)
                 {
-                    ri.MessageLevel = ResourceInfo.Level.Information;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Information;
                     ri.ErrorCode = 2264924160;
                     ri.Description = "Subscribed " + pitch.Count().ToString() + " items from " + pitch[0].Server.UserFriendlyName + " on " + pitch[0].Server.Computer.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                 }
                 else
                 {
-                    ri.MessageLevel = ResourceInfo.Level.Warning;
+                    ri.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     ri.Description = "OPC Expert tried to subscribe " + pitch.Count().ToString() + " items from \"" + pitch[0].Server.UserFriendlyName + "\" but failed to receive callbacks." + Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
                 ri.Date = System.DateTime.Now;
@@ -761,7 +761,7 @@ namespace Resources
         {
             ResourceInfo ri = new ResourceInfo(this.UserFriendlyName, this.Computer.UserFriendlyName);
             ri.Source = this.GetType().Name;
-            ri.MessageLevel = ResourceInfo.Level.Information;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Information;
             ri.ErrorCode = 2264924160;
             ri.Description = "Received a disconnection request (shutdown event) from " + this.UserFriendlyName + " on " + this.Computer.UserFriendlyName + ".  Server says: \"" + sreason + "\"";
             this.ResourceInfo.EnqueueIfUnique(ri);
@@ -1058,7 +1058,7 @@ namespace Resources
             ri.Source = this.GetType().Name;
             ri.ComputerName = this.Computer.UserFriendlyName;
             ri.DestinationComputerName = null;
-            ri.MessageLevel = ResourceInfo.Level.Information;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Information;
             ri.ErrorCode = 2264924160;
             // This always logs the first connection's receive buffer, whatever the sender.
             // Keys.First throws when no connection exists.
@@ -1074,7 +1074,7 @@ namespace Resources
             ri.Source = this.GetType().Name;
             ri.ComputerName = this.Computer.UserFriendlyName;
             ri.DestinationComputerName = null;
-            ri.MessageLevel = ResourceInfo.Level.Information;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Information;
             ri.ErrorCode = 2264924160;
             // Like the receive log, this shows only the first connection's send buffer.
             ri.Description = "Tx: " + BitConverter.ToString(MasterDictionary[MasterDictionary.Keys.First()].sendData).Replace("-", " ") + Environment.NewLine;

@@ -123,7 +123,7 @@ namespace Resources
                             result = true;
                             if (Server.State == EServer.ServerState.Asynchronous) nodestoadd[index].State = EItem.ItemState.Asynchronous;
                             if (Server.State == EServer.ServerState.Synchronous) nodestoadd[index].State = EItem.ItemState.Synchronous;
-                            nodestoadd[index].BState = BaseState.None;
+                            nodestoadd[index].BState = Resource.BaseState.None;
                             nodestoadd[index].Properties.ResultID = 0;
 
                             Items.Add(nodestoadd[index]);

@@ -80,7 +80,7 @@ namespace Resources
                         {
                             switch (mqttserver.ServiceType)
                             {
-                                case MQTT_Library.MQTT.ServiceType.SPARKPLUG_B:
+                                case MQTT_Library.MQTT.ServiceType.SparkplugB:
                                     MqttBrowseSparkplugB(mqttserver);
                                     break;
                                 // CUSTOM_V1 and any unlisted service type try plain topics first
@@ -288,7 +288,7 @@ namespace Resources
                     server.SubscribeToTopic(subtopic);
 
                     // send birth requests so we can discover the hierarchy more quickly
-                    if (server.ServiceType == MQTT_Library.MQTT.ServiceType.SPARKPLUG_B || server.ServiceType == MQTT_Library.MQTT.ServiceType.CUSTOM_V1)
+                    if (server.ServiceType == MQTT_Library.MQTT.ServiceType.SparkplugB || server.ServiceType == MQTT_Library.MQTT.ServiceType.CUSTOM_V1)
                     {
                         // Rebirth requests go out only for SPARKPLUG_B and CUSTOM_V1. Other
                         // service types reach here from the default case and just wait for births.

@@ -76,14 +76,14 @@ namespace Resources
             {
                 switch (mqttServerPublisher.ServiceType)
                 {
-                    case MQTT.ServiceType.IotHub:
-                    case MQTT.ServiceType.EdgeHub:
+                    case MQTT.ServiceType.AzureIoTHub:
+                    case MQTT.ServiceType.AzureIoTGateway:
                         Topic = mqttServerPublisher.DestinationTopicIotHub();
                         break;
-                    case MQTT.ServiceType.Aws:
+                    case MQTT.ServiceType.AmazonWebServices:
                         Topic = mqttServerPublisher.AmazonDestinationTopic(eItem);
                         break;
-                    case MQTT.ServiceType.MqttJson:
+                    case MQTT.ServiceType.MQTTJson:
                         Topic = mqttServerPublisher.JsonDestinationTopic(eItem);
                         break;
                     case MQTT.ServiceType.SparkplugB:
@@ -204,7 +204,7 @@ namespace Resources
                     topic_names.RemoveAt(topic_names.Count() - 1);
                     path_names = topic_names.ToArray();
                     topic = String.Join(MQTT.TopicSeparator, path_names);
-                    type = MQTT.ServiceType.MqttJson;
+                    type = MQTT.ServiceType.MQTTJson;
                     publish_name = null;
                 }
                 else
@@ -355,7 +355,7 @@ namespace Resources
                 // This tries to convert the text to the declared type first. If that fails, the
                 // raw value is stored as it is. properties.DataType must not be null here, and
                 // that holds for a freshly created ItemProperties too.
-                properties.Value = Interfaces.ConvertValueToType(properties.DataType.Name, vqt.Value.ToString());
+                properties.Value = Interfaces.ConvertValueToType(properties.DataType, vqt.Value.ToString());
             }
             catch (Exception)
             {
@@ -405,7 +405,7 @@ namespace Resources
             if (properties.DataType != typeof(string))
                 try
                 {
-                    properties.Value = Interfaces.ConvertValueToType(properties.DataType.Name, jproperties.Value.ToString());
+                    properties.Value = Interfaces.ConvertValueToType(properties.DataType, jproperties.Value.ToString());
                 }
                 catch (Exception) { }
 

@@ -12,7 +12,7 @@ namespace Resources
     /// Topic helpers for the JSON variant; topics under it start with Namespace followed by
     /// TopicSeparator.
     /// </summary>
-    public class MqttJson : MQTT
+    public class MqttJson : MQTT_Library.MQTT
     {
         public const string _Properties = "_Properties";
 

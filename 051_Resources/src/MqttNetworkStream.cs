@@ -348,8 +348,7 @@ namespace Resources
                 
         }
         /// <summary>
-        /// UDP and plain TCP reads ignore offset and count and fill from index 0 up to the buffer
-        /// length.
+        /// UDP reads ignore offset and count and fill from index 0 up to the buffer length.
         /// </summary>
         public int Read(byte[] buffer, int offset, int count)
         {
@@ -358,7 +357,7 @@ namespace Resources
             else if(TLS)
                 return SslStream.Read(buffer, offset, count);
             else
-                return Socket.ReceiveFrom(buffer, ref RemoteEndPoint);
+                return Socket.ReceiveFrom(buffer, offset, count, SocketFlags.None, ref RemoteEndPoint);
 
         }
         /// <summary>

@@ -263,7 +263,7 @@ namespace Resources
         public string OriginalStringOptions;
         public MQTT_Library.MQTT.ServiceType ServiceType { get; set; } = MQTT_Library.MQTT.ServiceType.SparkplugB;
 
-        public FilterChoices LogFilter { get; set; } = FilterChoices.Medium;
+        public FilterChoices LogFilter { get; set; } = FilterChoices.Warning;
         private string UrlWithoutPort { get; set; }
         public bool IsUDP { get; set; } = false;
         public bool AddTunnelInfo { get; set; } = true;
@@ -2576,8 +2576,8 @@ namespace Resources
                             // if last item topic does not match current item topic, publish the certificate
                             if (current_topic != (item.Item as MqttItem).Topic)
                             {
-                                string packet = bCerts.JsonParse();
-                                if (Publish(current_topic, packet, false, PublishQoS, true))
+                                string topic_packet = bCerts.JsonParse();
+                                if (Publish(current_topic, topic_packet, false, PublishQoS, true))
                                 {
                                     if (!IsUDP)
                                         WriteLog(true, "Successfully published birth certificate to \"{0}\"", current_topic);
@@ -3471,9 +3471,9 @@ namespace Resources
 
                     if (topic.Contains("devicebound"))
                     {
-                        string device_name = topic.CloudTopicDeviceName();
+                        string device_name = AzureIoT.CloudTopicDeviceName(topic);
                         Console.WriteLine($"{DateTime.Now} | Received cloud message from topic \"{topic}\"");
-                        foreach (KeyValuePair<string, string> pair in topic.C2DProperties())
+                        foreach (KeyValuePair<string, string> pair in AzureIoT.C2DProperties(topic))
                         {
                             Console.WriteLine($"{DateTime.Now} | Device \"{device_name}\" property \"{pair.Key}\" : \"{pair.Value}\"");
                         }
@@ -3829,7 +3829,7 @@ namespace Resources
                     {
                         case "Device Control/Rebirth":
                             WriteLog(true, $"Recevied Rebirth Request from \"{ (string)packet.Topic}\"");
-                            var datamessage = metric.GetMetricValue();
+                            var datamessage = SparkplugB.GetMetricValue(metric);
                             // The rebirth runs only when the metric value is the bool true.
                             if (datamessage is bool)
                             {
@@ -3902,9 +3902,9 @@ namespace Resources
                 // A metric matches an item by PublishName or by alias, and the first match wins.
                 if ((target != null && target.PublishName == metric.Name) || item.Value.Alias == alias)
                 {
-                    object value = metric.GetMetricValue();
-                    uint quality = metric.GetMetricQuality();
-                    DateTime timestamp = metric.GetMetricTimestamp();
+                    object value = SparkplugB.GetMetricValue(metric);
+                    uint quality = SparkplugB.GetMetricQuality(metric);
+                    DateTime timestamp = SparkplugB.GetMetricTimestamp(metric);
 
                     container = new ItemContainer(item.Value, value, quality, timestamp);
                     return true;
@@ -5773,7 +5773,7 @@ namespace Resources
                 // When not connected, TCP marks every item bad on a separate task. UDP leaves item
                 // states alone.
                 if (!IsUDP)
-                    Task.Run(new Action(ChangeAllItemsToBad));
+                    Task.Run(new System.Action(ChangeAllItemsToBad));
                 return false;
             }
 

@@ -3102,13 +3102,6 @@ namespace Resources
                         count = ServerNetworkStream.Read(rx_buffer, packet_fragment.Length, rx_buffer.Length - packet_fragment.Length);
 
                         count += packet_fragment.Length;
-
-                        byte[] tmp_buffer = new byte[packet_fragment.Length + rx_buffer.Length];
-
-                        packet_fragment.ToArray().CopyTo(tmp_buffer, 0);
-                        rx_buffer.CopyTo(tmp_buffer, packet_fragment.Length);
-
-                        rx_buffer = tmp_buffer;
                     }
 
                     WriteLog(string.Format("Read {0} byte(s) from network stream", count));
@@ -5448,6 +5441,37 @@ namespace Resources
         public void WriteLog(string format, params object[] obj)
         {
             WriteLog(true, format, obj);
+        }
+
+        /// <summary>
+        /// Writes a line to the subscriber's log file (Log Files\OPC Expert MQTT Server) when log is
+        /// true, and to the console while ConsoleLogging is on.
+        /// </summary>
+        public void WriteLog(bool log, string format, params object[] obj)
+        {
+            try
+            {
+                string message = DateTime.Now.ToString() + " | " + ((obj != null && obj.Length > 0) ? string.Format(format, obj) : format);
+                if (log)
+                {
+                    if (string.IsNullOrEmpty(LogPath))
+                        LogPath = GetLogPath();
+
+                    using (FileStream stream = new FileStream(LogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                    using (StreamWriter writer = new StreamWriter(stream))
+                    {
+                        writer.WriteLine(message);
+                    }
+                }
+                if (ConsoleLogging)
+                {
+                    Console.WriteLine(message);
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("WriteLog: " + e.Message);
+            }
         }
 
         public void WriteEventLog(string message)

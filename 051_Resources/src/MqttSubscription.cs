@@ -106,7 +106,7 @@ namespace Resources
                     }
                 }
 
-                if (not_initial.Any() && publisher.ServiceType == ServiceType.SPARKPLUGB)
+                if (not_initial.Any() && publisher.ServiceType == ServiceType.SparkplugB)
                 {
                     foreach (string topic in not_initial.Select(i => i.Topic).Distinct())
                     {
@@ -195,14 +195,14 @@ namespace Resources
                     {
                         switch (st.Key)
                         {
-                            case ServiceType.SPARKPLUGB:
+                            case ServiceType.SparkplugB:
                                 {
                                     foreach (string topic in st.GetDisticTopics())
                                     {
                                         // Sparkplug B topics are subscribed in wildcard form (see
                                         // SparkplugBSubscribe), so the check and the unsubscribe
                                         // must use that same form.
-                                        string wild_topic = topic.ConvertToWildCardTopic();
+                                        string wild_topic = SparkplugB.ConvertToWildCardTopic(topic);
                                         if (subscriber.SubscribedTopics.Contains(wild_topic))
                                         {
                                             // This scans every subscription on the server, this
@@ -227,7 +227,7 @@ namespace Resources
                                 {
                                     foreach (string topic in st.GetDisticTopics())
                                     {
-                                        string wild_topic = topic.ConvertToWildCardTopic();
+                                        string wild_topic = SparkplugB.ConvertToWildCardTopic(topic);
                                         // These service types subscribe to the exact topic, so the
                                         // exact topic is looked up here.
                                         if (subscriber.SubscribedTopics.Contains(topic))
@@ -277,7 +277,7 @@ namespace Resources
                     // MqttItem elements only.
                     foreach (string topic in items.Select(i => (i as MqttItem).Topic).Distinct())
                     {
-                        if (publisher.ServiceType == ServiceType.SPARKPLUGB)
+                        if (publisher.ServiceType == ServiceType.SparkplugB)
                         {
                             // If there are no active items remaining for this topic, send a Device Death message else republish with "disconnected" quality
                             if (!publisher.Subscriptions.Values.Where(s => s.Items.Where(i => i is MqttItem m && m.MatchDeviceLevel(topic)).Any()).Any())
@@ -423,7 +423,7 @@ namespace Resources
             {
                 if (Server is MqttServerPublisher publisher)
                 {
-                    if (publisher.ServiceType == ServiceType.SPARKPLUGB)
+                    if (publisher.ServiceType == ServiceType.SparkplugB)
                     {
                         try
                         {
@@ -439,13 +439,13 @@ namespace Resources
 
                                 // Both the node-level and device-level command topics are
                                 // subscribed, each only once.
-                                string ncmd_topic = topic.ConvertToNCMDTopic();
+                                string ncmd_topic = SparkplugB.ConvertToNCMDTopic(topic);
                                 if (!publisher.SubscribedTopics.Contains(ncmd_topic))
                                 {
                                     publisher.SubscribeToTopic(ncmd_topic);
                                 }
 
-                                string dcmd_topic = topic.ConvertToDCMDTopic();
+                                string dcmd_topic = SparkplugB.ConvertToDCMDTopic(topic);
                                 if (!publisher.SubscribedTopics.Contains(dcmd_topic))
                                 {
                                     publisher.SubscribeToTopic(dcmd_topic);
@@ -475,7 +475,7 @@ namespace Resources
 
                     switch (subscriber.ServiceType)
                     {
-                        case (ServiceType.SPARKPLUGB):
+                        case (ServiceType.SparkplugB):
                             {
                                 try
                                 {
@@ -693,7 +693,7 @@ namespace Resources
             // rebirth is still requested.
             if (!subscriber.SubscribeToEverything)
             {
-                string spb_tpc = topic.ConvertToWildCardTopic();
+                string spb_tpc = SparkplugB.ConvertToWildCardTopic(topic);
                 subscriber.WriteEventLog("Attempting to subscribe to topic \"{0}\"", spb_tpc);
                 if (!subscriber.SubscribedTopics.Contains(spb_tpc))
                 {
@@ -723,8 +723,8 @@ namespace Resources
             // Now send the rebirth request.
             // First find the node part of the topic, then write up a topic by the rebirth command "NCMD".
 
-            string node_wild_card = topic.ConvertToNodeWildCardTopic();
-            string rebirth_topic = node_wild_card.WriteRebirthTopic();
+            string node_wild_card = SparkplugB.ConvertToNodeWildCardTopic(topic);
+            string rebirth_topic = SparkplugB.WriteRebirthTopic(node_wild_card);
 
             if (subscriber.SendRebirthRequest(rebirth_topic))
             {

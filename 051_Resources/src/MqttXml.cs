@@ -3,7 +3,7 @@ using MQTT_Library;
 
 namespace Resources
 {
-    public class MqttXml : MQTT
+    public class MqttXml : MQTT_Library.MQTT
     {
         public static string Namespace { get; } = "ns=xml";
         public static string Root { get; } = $"{Namespace}{TopicSeparator}";

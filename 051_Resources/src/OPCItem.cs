@@ -114,7 +114,7 @@ namespace Resources
         {
             ResourceInfo ri = new ResourceInfo(Server.UserFriendlyName, Server.Computer.UserFriendlyName);
             ri.Source = GetType().Name;
-            ri.MessageLevel = ResourceInfo.Level.Error;
+            ri.MessageLevel = Resources.ResourceInfo.Level.Error;
             // Server result codes are used directly. Any other exception is mapped to its HRESULT
             // so both kinds can share one switch.
             if (e is ResultIDException)

@@ -93,6 +93,11 @@ namespace Resources
         /// </summary>
         private bool m_server_info_set = false;
         /// <summary>
+        /// The known-server table entry for this ProgID, looked up once by StartMonitoring.
+        /// </summary>
+        [NonSerialized]
+        private Utilities.ServerInfo m_server_info;
+        /// <summary>
         /// Last error code reported by the monitor. The same code is reported only once until a
         /// different code replaces it.
         /// </summary>
@@ -473,7 +478,7 @@ namespace Resources
 
                 ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 info.Source = this.GetType().Name;
-                info.MessageLevel = ResourceInfo.Level.Information;
+                info.MessageLevel = Resources.ResourceInfo.Level.Information;
                 info.ErrorCode = 0x87000000;
                 info.DestinationComputerName = null;
                 info.Description = "Disconnected from " + UserFriendlyName + " successfully.";
@@ -490,6 +495,24 @@ namespace Resources
             CurrentAction = ServerAction.None;
 
             LogTrace.WriteMethodLog(false, "Disconnected the " + UserFriendlyName + " server from the " + Computer.UserFriendlyName + " computer.");
+        }
+
+        /// <summary>What BrowseHierarchy browses: all branches and items below the root.</summary>
+        public enum BrowseReturn { All }
+
+        /// <summary>
+        /// Browses the root and then every branch below it, depth first, so that the whole address
+        /// space is held in Branches and Items at once.
+        /// </summary>
+        private void BrowseHierarchy(BrowseReturn browseReturn)
+        {
+            Stack<Resource> levels = new Stack<Resource>(Browse(this));
+            while (levels.Count > 0)
+            {
+                if (levels.Pop() is EBranch branch)
+                    foreach (Resource child in branch.Browse())
+                        levels.Push(child);
+            }
         }
 
         /// <summary>
@@ -518,7 +541,7 @@ namespace Resources
 
                     ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     info.Source = this.GetType().Name;
-                    info.MessageLevel = ResourceInfo.Level.Error;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Error;
                     info.ErrorCode = 0xFFFFFFFF;
                     info.Description = s;
 
@@ -566,7 +589,7 @@ namespace Resources
             // connection error.
             if (!Connected)
             {
-                while (ResourceInfo.Peek().MessageLevel != ResourceInfo.Level.Error && ResourceInfo.Count > 1)
+                while (ResourceInfo.Peek().MessageLevel != Resources.ResourceInfo.Level.Error && ResourceInfo.Count > 1)
                     ResourceInfo.Dequeue();
 
                 ResourceInfo info = ResourceInfo.Dequeue();
@@ -794,7 +817,7 @@ namespace Resources
 
                     ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     info.Source = this.GetType().Name;
-                    info.MessageLevel = ResourceInfo.Level.Error;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Error;
                     info.ErrorCode = 0xFFFFFFFF;
                     info.Description = s;
 
@@ -839,7 +862,7 @@ namespace Resources
             if (!Connected) Connect();
             if (!Connected)
             {
-                while (ResourceInfo.Peek().MessageLevel != ResourceInfo.Level.Error && ResourceInfo.Count > 1)
+                while (ResourceInfo.Peek().MessageLevel != Resources.ResourceInfo.Level.Error && ResourceInfo.Count > 1)
                     ResourceInfo.Dequeue();
 
                 ResourceInfo info = ResourceInfo.Dequeue();
@@ -954,7 +977,7 @@ namespace Resources
 
                     ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     info.Source = this.GetType().Name;
-                    info.MessageLevel = ResourceInfo.Level.Error;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Error;
                     info.ErrorCode = 0xFFFFFFFF;
                     info.Description = s;
 
@@ -1029,7 +1052,7 @@ namespace Resources
             info.Source = this.GetType().Name;
             info.ComputerName = rItems[0].Server.Computer.UserFriendlyName;
             info.DestinationComputerName = null;
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x87000000;
             info.Date = DateTime.Now;
 
@@ -1146,14 +1169,14 @@ namespace Resources
                 info.DestinationComputerName = null;
                 if (State == ServerState.Asynchronous)
                 {
-                    info.MessageLevel = ResourceInfo.Level.Information;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Subscribed to \"" + temp[0].UserFriendlyName + "\" from " + temp[0].Server.UserFriendlyName + " on " + temp[0].Server.Computer.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                 }
                 else if (State == ServerState.Synchronous)
                 {
                     info.ErrorCode = 0x87000004;
-                    info.MessageLevel = ResourceInfo.Level.Warning;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     info.Description = "OPC Expert tried to subscribe to item \"" + temp[0].UserFriendlyName + "\" from \"" + temp[0].Server.UserFriendlyName + "\" but failed to receive callbacks" +
                             Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
@@ -1166,13 +1189,13 @@ namespace Resources
                 info.DestinationComputerName = null;
                 if (State == ServerState.Asynchronous)
                 {
-                    info.MessageLevel = ResourceInfo.Level.Information;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Subscribed " + temp.Count().ToString() + " items from " + temp[0].Server.UserFriendlyName + " on " + temp[0].Server.Computer.UserFriendlyName + ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() + " milliseconds.";
                 }
                 else
                 {
-                    info.MessageLevel = ResourceInfo.Level.Warning;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     info.Description = "OPC Expert tried to subscribe " + temp.Count().ToString() + " items from \"" + temp[0].Server.UserFriendlyName + "\" but failed to receive callbacks." +
                             Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
                 }
@@ -1758,7 +1781,7 @@ namespace Resources
             else
                 info.Description = "Polled (Device Read) " + lItems.Count().ToString() + " items from " + UserFriendlyName;
 
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x87000000;
             ResourceInfo.EnqueueIfUnique(info);
 
@@ -1870,7 +1893,7 @@ namespace Resources
             else
                 info.Description = "Polled (Cache Read) " + lItems.Count().ToString() + " items from " + UserFriendlyName;
 
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x87000000;
             ResourceInfo.EnqueueIfUnique(info);
 
@@ -1999,7 +2022,7 @@ namespace Resources
 
             ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             info.Source = this.GetType().Name;
-            info.MessageLevel = ResourceInfo.Level.Error;
+            info.MessageLevel = Resources.ResourceInfo.Level.Error;
 
             // The innermost exception carries the COM error, so wrappers are stripped first.
             while (e.InnerException != null)
@@ -2591,7 +2614,7 @@ namespace Resources
         {
             ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             info.Source = this.GetType().Name;
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x87000000;
             info.Description = "Received a disconnection request (shutdown event) from " + UserFriendlyName + " on " + Computer.UserFriendlyName + ".  Server says: \"" + sreason + "\"";
             ResourceInfo.EnqueueIfUnique(info);
@@ -3204,7 +3227,7 @@ namespace Resources
 
                 ResourceInfo ResInfo = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 ResInfo.Source = this.GetType().Name;
-                ResInfo.MessageLevel = ResourceInfo.Level.Error;
+                ResInfo.MessageLevel = Resources.ResourceInfo.Level.Error;
                 ResInfo.ErrorCode = 0x87000012;
                 info = ResInfo;
             }
@@ -3230,7 +3253,7 @@ namespace Resources
 
                     ResourceInfo ResInfo = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     ResInfo.Source = this.GetType().Name;
-                    ResInfo.MessageLevel = ResourceInfo.Level.Error;
+                    ResInfo.MessageLevel = Resources.ResourceInfo.Level.Error;
                     ResInfo.ErrorCode = (uint)ex.ErrorCode;
                     info = ResInfo;
                     return;
@@ -3248,7 +3271,7 @@ namespace Resources
 
                     ResourceInfo ResInfo = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     ResInfo.Source = this.GetType().Name;
-                    ResInfo.MessageLevel = ResourceInfo.Level.Error;
+                    ResInfo.MessageLevel = Resources.ResourceInfo.Level.Error;
                     ResInfo.ErrorCode = (uint)Marshal.GetHRForException(ex);
                     Debugging.LogTrace.WriteError("HRESULT: " + ResInfo.ErrorCode.ToString());
                     info = ResInfo;
@@ -3261,7 +3284,7 @@ namespace Resources
 
                     ResourceInfo ResInfo = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                     ResInfo.Source = this.GetType().Name;
-                    ResInfo.MessageLevel = ResourceInfo.Level.Error;
+                    ResInfo.MessageLevel = Resources.ResourceInfo.Level.Error;
                     ResInfo.ErrorCode = (uint)Marshal.GetHRForLastWin32Error();
                     // An HRESULT with no Win32 code carries no cause, so the exception's own
                     // HRESULT is used instead.
@@ -3311,7 +3334,7 @@ namespace Resources
                 m_AsyncThread.Abort();
                 ResourceInfo ResInfo = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 ResInfo.Source = this.GetType().Name;
-                ResInfo.MessageLevel = ResourceInfo.Level.Error;
+                ResInfo.MessageLevel = Resources.ResourceInfo.Level.Error;
                 ResInfo.ErrorCode = 0x87000006;
                 info = ResInfo;
                 ResponseTime = iTimeout;
@@ -3434,7 +3457,7 @@ namespace Resources
 
                                 ResourceInfo inf = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                                 inf.Source = this.GetType().Name;
-                                inf.MessageLevel = ResourceInfo.Level.Information;
+                                inf.MessageLevel = Resources.ResourceInfo.Level.Information;
                                 inf.ErrorCode = 0x87000000;
                                 inf.ComputerName = Computer.UserFriendlyName;
                                 inf.Description = UserFriendlyName + " is now getting call backs, connected asynchronously.";
@@ -3462,7 +3485,7 @@ namespace Resources
                                     { //print only once, unless server switches state 
                                         lastmonitorerror = info.ErrorCode;
                                         ec.BState = BaseState.None;
-                                        info.MessageLevel = ResourceInfo.Level.Warning;
+                                        info.MessageLevel = Resources.ResourceInfo.Level.Warning;
                                         Debugging.LogTrace.WriteInfo("16090603 - Monitoring errorcode: " + info.ErrorCode.ToString() + ". Stack: " + Environment.StackTrace.ToString());
                                         info.Description = MonitorErrorCheck(info.ErrorCode);
                                         ResourceInfo.EnqueueIfUnique(info);
@@ -3491,7 +3514,7 @@ namespace Resources
                                     if (info != null)
                                     {
                                         Debugging.LogTrace.WriteWarning("16090605 - Monitoring flipped states.");
-                                        info.MessageLevel = ResourceInfo.Level.Warning;
+                                        info.MessageLevel = Resources.ResourceInfo.Level.Warning;
                                         info.Description = MonitorErrorCheck(info.ErrorCode);
                                         ResourceInfo.EnqueueIfUnique(info);
                                         SendMessage();
@@ -3501,7 +3524,7 @@ namespace Resources
                                     {
                                         ResourceInfo inf = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                                         inf.Source = this.GetType().Name;
-                                        inf.MessageLevel = ResourceInfo.Level.Warning;
+                                        inf.MessageLevel = Resources.ResourceInfo.Level.Warning;
                                         Debugging.LogTrace.WriteWarning("16090604 - Monitoring flipped states.");
                                         inf.ErrorCode = 0x87000006;
                                         inf.Description = CheckException(new ExpertException(ServerErrorCode.TimedOut), false);
@@ -3669,7 +3692,7 @@ namespace Resources
             {
                 ResourceInfo info2 = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 info2.Source = this.GetType().Name;
-                info2.MessageLevel = ResourceInfo.Level.Information;
+                info2.MessageLevel = Resources.ResourceInfo.Level.Information;
                 info2.ErrorCode = 0x87000000;
                 info2.Description = "Subscribed to " + ActiveItems.Where(i => i.State != EItem.ItemState.ManualPoll).Count().ToString() + " items on " + UserFriendlyName + " server.";
                 ResourceInfo.EnqueueIfUnique(info2);
@@ -3781,7 +3804,7 @@ namespace Resources
                 if (Options.PollServer)
                 {
                     LogTrace.WriteWarning("The " + UserFriendlyName + " server is set to poll only.  The state will be hard coded to synchronous.");
-                    info.MessageLevel = ResourceInfo.Level.Information;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Connected to \"" + UserFriendlyName + "\", and receiving updates via polling.";
                     ResourceInfo.EnqueueIfUnique(info);
@@ -3820,14 +3843,14 @@ namespace Resources
                 if(bConnect && AppID.ToString().ToLower() != BristolServerGUID.ToString().ToLower())
                 {
                     State = ServerState.Asynchronous;
-                    info.MessageLevel = ResourceInfo.Level.Information;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;
                     info.ErrorCode = 0x87000000;
                     info.Description = "Connected to \"" + UserFriendlyName + "\", and receiving updates (asynchronous callbacks)!";
                 }
                 else
                 {
                     LogTrace.WriteInfo("16090602 - Set server shutdown message. Errorcode: " + COMErrorCode.ToString() + ". bConnect: " + bConnect.ToString() + ". Stack: " + System.Environment.StackTrace.ToString());
-                    info.MessageLevel = ResourceInfo.Level.Warning;
+                    info.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     info.ErrorCode = COMErrorCode;
                     info.Description = MonitorErrorCheck(COMErrorCode);
                     State = ServerState.Synchronous;

@@ -124,7 +124,7 @@ namespace Resources
             // anything else.
             ResourceInfo resInfo = new ResourceInfo(this.Server.UserFriendlyName, this.Server.Computer.UserFriendlyName);
             resInfo.Source = this.GetType().Name;
-            resInfo.MessageLevel = ResourceInfo.Level.Error;
+            resInfo.MessageLevel = Resources.ResourceInfo.Level.Error;
 
             if (e is Opc.ResultIDException)
                 resInfo.ErrorCode = (UInt32)(e as ResultIDException).Result.Code;

@@ -41,6 +41,14 @@ namespace Resources
             return element.Name;
         }
 
+        /// <summary>
+        /// Records a branch found by a browse of this branch.
+        /// </summary>
+        private void BranchCreated(OpcXmlBranch branch)
+        {
+            Debugging.LogTrace.WriteInfo($"Created the {branch.UserFriendlyName} branch (item ID \"{branch.BranchID}\") under the {this.UserFriendlyName} branch.");
+        }
+
         public override List<Resource> Browse()
         {
             OpcXmlServer server = this.Server as OpcXmlServer;
@@ -78,7 +86,7 @@ namespace Resources
                 // For KepServerEx with OPCBrowse20 set, no browse is issued here. branchNodes
                 // stays null, the branch is reported empty, and only properties of items already
                 // held are fetched below.
-                if (server.InstallType != OpcXmlServer.InstallationType.KepServerEx)
+                if (server.InstallType != CommonInterfaces.Utilities.ServerConnectionType.KepServerEx)
                     branchNodes = (Server.Pointer as Opc.Da.Server).Browse(branch, filter, out position);
                 else
                 {

@@ -2292,13 +2292,13 @@ namespace Resources
             List<Opc.ItemIdentifier> itemids;
 
             //If there are no opc items
-            List<OPCItem> opcitems = Items.Where(i => i is OPCItem).Cast<OPCItem>().ToList();
+            List<OpcXmlItem> opcitems = Items.Where(i => i is OpcXmlItem).Cast<OpcXmlItem>().ToList();
             if (opcitems.Count == 0)
                 return true;
 
             itemids = new List<Opc.ItemIdentifier>(Items.Count);
             Opc.Da.ItemPropertyCollection[] results = null;
-            foreach (OPCItem item in opcitems)
+            foreach (OpcXmlItem item in opcitems)
             {
                 //Specifies the ASPs of the OPCItems we will be getting properties on.
                 GetItemID(item);
@@ -2388,7 +2388,7 @@ namespace Resources
             }
 
             //Any OPC items?
-            if (lItems.Where(o => o is OPCItem).Count() == 0)
+            if (lItems.Where(o => o is OpcXmlItem).Count() == 0)
                 return results.Values.ToList();
 
 
@@ -2409,9 +2409,9 @@ namespace Resources
             }   
 
             //All OPC items will be included in the opcitems array (note: diagnostic items are handled manually)
-            Opc.Da.Item[] opcItems = new Opc.Da.Item[lItems.Where(o => o is OPCItem).Count()];
+            Opc.Da.Item[] opcItems = new Opc.Da.Item[lItems.Where(o => o is OpcXmlItem).Count()];
             int i = 0;
-            var actualItems = lItems.Where(ii => ii is OPCItem).ToList();
+            var actualItems = lItems.Where(ii => ii is OpcXmlItem).ToList();
             // Subscription reads are used only when the first OPC item is subscribed. Items with
             // no subscription still get request entries, but only the subscription groups are
             // read.
@@ -2470,7 +2470,7 @@ namespace Resources
                     }
                     else
                         (result.ClientHandle as EItem).CheckException(new Opc.ResultIDException(result.ResultID), false);
-                    (result.ClientHandle as OPCItem).SetProperties(result);
+                    (result.ClientHandle as OpcXmlItem).SetProperties(result);
                 }
             }
             ResourceInfo info = new ResourceInfo(this.UserFriendlyName, Computer.UserFriendlyName) { Source = this.GetType().Name };

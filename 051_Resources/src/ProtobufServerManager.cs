@@ -193,7 +193,7 @@ namespace Resources
                 case nameof(UAServer.ServerState):
                     break;
 
-                case nameof(UAServer.ServerConnection):
+                case "ServerConnection":
                     break;
             }
         }
@@ -388,7 +388,7 @@ namespace Resources
 
             metric.SetAttribute("Name", "bdSeq");
             metric.SetAttribute("Timestamp", SparkplugB.GetTimestamp().ToString());
-            metric.SetAttribute("DataType", ((uint)DataType.UInt64).ToString());
+            metric.SetAttribute("DataType", ((uint)SparkplugB.DataTypes.UInt64).ToString());
             metric.SetAttribute("Value", (SparkplugB.BdSequence++).ToString());
 
             payload.AppendChild(metric);

@@ -100,7 +100,7 @@ namespace Resources
                 if (currentbrowse.Count == 0)
                 {
                     while (CurrentBranch.ResourceInfo.Count > 0)
-                        if (CurrentBranch.ResourceInfo.Dequeue().MessageLevel == ResourceInfo.Level.Error)
+                        if (CurrentBranch.ResourceInfo.Dequeue().MessageLevel == Resources.ResourceInfo.Level.Error)
                             switchover = true;
                 }
             }

@@ -55,7 +55,7 @@ namespace Resources
         private ServerCollection m_servers = new ServerCollection();
 
         private RedundantServer.RedundantServerOptions RedundantOptions = new RedundantServer.RedundantServerOptions();
-        public enum FailOverMode { Hot, Warm, Cold }
+        public enum FailOverMode { Hot, Warm, Cold, Manual }
 
         /// <summary>
         /// Set after the first unrepaired health fault has been logged, so the same fault is not

@@ -351,6 +351,7 @@ namespace Resources
             /// <summary>
             /// Which time to use .. ItemTime or QueryTime
             /// </summary>
+            public enum TimeChoice { ItemTime, QueryTime }
             public TimeChoice ItemTimeChoice { get; set; } = TimeChoice.ItemTime;
 
             /// <summary>

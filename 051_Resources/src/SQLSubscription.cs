@@ -219,7 +219,7 @@ namespace Resources
                                 if (item.Tag is EVirtualItem)
                                 {
                                     p2 = (item.Tag as EVirtualItem).Properties;
-                                    p1 = (item.Tag as EVirtualItem).InputItems[0].Properties;
+                                    p1 = ((item.Tag as EVirtualItem).InputItems[0] as EItem).Properties;
                                 }
                                 // Column 1 is cast straight to string, so a non-text column or a
                                 // NULL throws. The outer catch then drops the whole poll, and no

@@ -11,7 +11,7 @@ using System.Reflection;
 
 namespace Resources
 {
-    public class SparkplugB : MQTT
+    public class SparkplugB : MQTT_Library.MQTT
     {
         #region Sparkplug Structures
 
@@ -1251,7 +1251,7 @@ namespace Resources
                         metric.SetAttribute(SparkplugB.AttributeTypes.StatusCode, item.Properties.StatusCode.Code.ToString());
                     }
 
-                    else if (item.Properties.GetQualityDescription() != Qualities.OPC_QUALITY_GOOD)
+                    else if (item.Properties.GetQualityDescription() != ItemProperties.QualityDescription.Good)
                     {
                         metric.SetAttribute(SparkplugB.AttributeTypes.Quality, item.Properties.GetQuality().ToString());
                     }
@@ -1325,7 +1325,7 @@ namespace Resources
                     if (item.Properties.UseStatusCode)
                         status_code = item.Properties.StatusCode.ToString();
 
-                    else if (item.Properties.GetQualityDescription() != Qualities.OPC_QUALITY_GOOD)
+                    else if (item.Properties.GetQualityDescription() != ItemProperties.QualityDescription.Good)
                         quality = item.Properties.GetQuality().ToString();
 
                     if (item.Properties.SourceTimestamp.Kind == DateTimeKind.Local)
@@ -2106,7 +2106,7 @@ namespace Resources
 
                         else
                         {
-                            if (item.Properties.GetQualityDescription() != Qualities.OPC_QUALITY_GOOD)
+                            if (item.Properties.GetQualityDescription() != ItemProperties.QualityDescription.Good)
                                 SetMetricQuality(metric, item.Properties.GetQuality());
                         }
                     }

@@ -515,7 +515,7 @@ namespace Resources
               if (newValue?.ToString() != LatestValue?.ToString())
               {
                 // This is the item's own properties object, changed in place and then set back.
-                Opc.Da.ItemProperties newProp = ((EVirtualItem)virtualItem).Properties;
+                Resources.ItemProperties newProp = ((EVirtualItem)virtualItem).Properties;
                 newProp.SourceTimestamp = DateTime.Now;
                 newProp.Value = newValue;
                 // 192 is OPC DA Good quality.
@@ -761,7 +761,7 @@ namespace Resources
 
         if (_Raw.Count == 0)
         {
-          Opc.Da.ItemProperties Prop = item.Properties;
+          Resources.ItemProperties Prop = item.Properties;
           if (Prop.GetQuality() != 192u)
             Prop.SetQuality(192u);
 
@@ -790,7 +790,7 @@ namespace Resources
                   if (_Raw[0] == null)
                   {
                     Debugging.LogTrace.WriteWarning("17050101 - The value was null for item " + item.UserFriendlyName);
-                    Opc.Da.ItemProperties Prop = item.Properties;
+                    Resources.ItemProperties Prop = item.Properties;
 
                     if (Prop.GetQuality() != 192u)
                       Prop.SetQuality(192u);
@@ -811,7 +811,7 @@ namespace Resources
                     // Average of int and long yields a double.
                     List<int> dbl_list = _Raw.Cast<int>().ToList();
 
-                    Opc.Da.ItemProperties Prop = item.Properties;
+                    Resources.ItemProperties Prop = item.Properties;
                     Prop.Value = dbl_list.Average();
                     if (Prop.GetQuality() != 192u)
                       Prop.SetQuality(192u);
@@ -825,7 +825,7 @@ namespace Resources
                   else if (_Raw[0].GetType() == typeof(Int16))
                   {
                     List<Int16> dbl_list = _Raw.Cast<Int16>().ToList();
-                    Opc.Da.ItemProperties Prop = item.Properties;
+                    Resources.ItemProperties Prop = item.Properties;
                     // Divided as float. Example: samples 3, 4 and 4 give 11 / 3 = 3.6666667.
                     Prop.Value = (float)dbl_list.Aggregate((a, c) => (Int16)(a + c)) / (float)dbl_list.Count();
                     if (Prop.GetQuality() != 192u)
@@ -840,7 +840,7 @@ namespace Resources
                   else if (_Raw[0].GetType() == typeof(Double))
                   {
                     List<Double> dbl_list = _Raw.Cast<Double>().ToList();
-                    Opc.Da.ItemProperties Prop = item.Properties;
+                    Resources.ItemProperties Prop = item.Properties;
                     Prop.Value = dbl_list.Average();
                     if (Prop.GetQuality() != 192u)
                       Prop.SetQuality(192u);
@@ -854,7 +854,7 @@ namespace Resources
                   else if (_Raw[0].GetType() == typeof(Single))
                   {
                     List<Single> dbl_list = _Raw.Cast<Single>().ToList();
-                    Opc.Da.ItemProperties Prop = item.Properties;
+                    Resources.ItemProperties Prop = item.Properties;
                     Prop.Value = dbl_list.Average();
                     if (Prop.GetQuality() != 192u)
                       Prop.SetQuality(192u);
@@ -868,7 +868,7 @@ namespace Resources
                   else if (_Raw[0].GetType() == typeof(Int64))
                   {
                     List<Int64> dbl_list = _Raw.Cast<Int64>().ToList();
-                    Opc.Da.ItemProperties Prop = item.Properties;
+                    Resources.ItemProperties Prop = item.Properties;
                     Prop.Value = dbl_list.Average();
                     if (Prop.GetQuality() != 192u)
                       Prop.SetQuality(192u);
@@ -882,7 +882,7 @@ namespace Resources
                   else if (_Raw[0].GetType() == typeof(UInt32))
                   {
                     List<UInt32> dbl_list = _Raw.Cast<UInt32>().ToList();
-                    Opc.Da.ItemProperties Prop = item.Properties;
+                    Resources.ItemProperties Prop = item.Properties;
                     Prop.Value = (float)dbl_list.Aggregate((a, c) => (uint)(a + c)) / (float)dbl_list.Count();
                     if (Prop.GetQuality() != 192u)
                       Prop.SetQuality(192u);
@@ -902,7 +902,7 @@ namespace Resources
                 catch (Exception ex)
                 {
                   LogTrace.WriteError("17050102 - There was an exception when trying to update the data for " + item.UserFriendlyName + ". The exception is: " + ex.Message);
-                  Opc.Da.ItemProperties Prop = item.Properties;
+                  Resources.ItemProperties Prop = item.Properties;
 
                   if (Prop.GetQuality() != 192u)
                     Prop.SetQuality(192u);

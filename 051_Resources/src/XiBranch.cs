@@ -1,3 +1,4 @@
+using Resources.Extensions;
 using Debugging;
 using System;
 using System.Collections.Generic;

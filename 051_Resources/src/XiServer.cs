@@ -115,7 +115,7 @@ namespace Resources
             }
 
             CreateCOMServerInfo();
-            EndPoint = CommonInterfaces.Interfaces.EndPointBindings.None;
+            EndPoint = CommonInterfaces.Interfaces.EndPointBindings.Auto;
             MaxUpdateRate = 0;
         }
 
@@ -271,7 +271,7 @@ namespace Resources
             // the context.
             if (this._iContext.ReadEndpoint == null)
             {
-                this.OpenEndPoint(CommonInterfaces.Interfaces.Endpoint.Read);
+                this.OpenEndPoint(CommonInterfaces.Interfaces.Endpoint.READ);
             }
 
             List<IXiDataObject> AddedObjects = new List<IXiDataObject>(lItems.Count);
@@ -326,7 +326,7 @@ namespace Resources
                 Info.Description = "Polled " + lItems[0].UserFriendlyName + " from " + this.UserFriendlyName;
             else
                 Info.Description = "Polled " + lItems.Count().ToString() + " items from " + this.UserFriendlyName;
-            Info.MessageLevel = ResourceInfo.Level.Information;           
+            Info.MessageLevel = Resources.ResourceInfo.Level.Information;           
             // 0x870F0000 is the code used throughout this class for informational success
             // messages.
             Info.ErrorCode = 0x870F0000;        
@@ -473,7 +473,7 @@ namespace Resources
                 info.DestinationComputerName = null;
                 if (bStatus)
                 {
-                    info.MessageLevel = ResourceInfo.Level.Information;                 
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;                 
                     info.ErrorCode = 0x870F0000;
                     info.Description = "Subscribed to \"" + rItems[0].UserFriendlyName +
                                        "\" from " + rItems[0].Server.UserFriendlyName + " on " + rItems[0].Server.Computer.UserFriendlyName +
@@ -482,7 +482,7 @@ namespace Resources
                 }
                 else
                 {
-                    info.MessageLevel = ResourceInfo.Level.Warning;                
+                    info.MessageLevel = Resources.ResourceInfo.Level.Warning;                
                     info.Description = "OPC Expert tried to subscribe to item \"" + rItems[0].UserFriendlyName +
                                        "\" from \"" + rItems[0].Server.UserFriendlyName + "\" but failed to receive callbacks" + Environment.NewLine +
                                        " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";
@@ -496,7 +496,7 @@ namespace Resources
                 info.DestinationComputerName = null;
                 if (bStatus && !bFail)
                 {
-                    info.MessageLevel = ResourceInfo.Level.Information;                  
+                    info.MessageLevel = Resources.ResourceInfo.Level.Information;                  
                     info.ErrorCode = 0x870F0000;
                     info.Description = "Subscribed " + rItems.Count().ToString() + " items from " + rItems[0].Server.UserFriendlyName + " on " + rItems[0].Server.Computer.UserFriendlyName +
                                         ", and receiving updates (asynchronous callbacks) as fast as once every " + iUpdateRate.ToString() +
@@ -504,7 +504,7 @@ namespace Resources
                 }
                 else
                 {
-                    info.MessageLevel = ResourceInfo.Level.Warning;                 
+                    info.MessageLevel = Resources.ResourceInfo.Level.Warning;                 
                     info.Description = "OPC Expert tried to subscribe " + rItems.Count().ToString() + " items from \"" + rItems[0].Server.UserFriendlyName +
                                         "\" but failed to receive callbacks." + Environment.NewLine + " Suggested action: Review the previous connection error to this OPC server, for specific repair instructions.";   
                 }
@@ -810,7 +810,7 @@ namespace Resources
         {
             ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             info.Source = GetType().Name;
-            info.MessageLevel = ResourceInfo.Level.Error;
+            info.MessageLevel = Resources.ResourceInfo.Level.Error;
 
 
             // For a null exception an empty string is returned without any state change or
@@ -981,7 +981,7 @@ namespace Resources
             ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             info.Source = GetType().Name;
 
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x870F0000;
             info.Description = "Received a disconnection request (shutdown event) from " + this.UserFriendlyName + " on " + Computer.UserFriendlyName + ".  Server says: \"" + sreason + "\"";
             ResourceInfo.EnqueueIfUnique(info);
@@ -1111,7 +1111,7 @@ namespace Resources
             {
                 // Pipe and tcp bindings can take server callbacks. The other bindings are polled,
                 // so they use the poll endpoint and a polling timer on the context.
-                if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_named_pipe || EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_tcp)
+                if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Netpipe || EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Tcp)
                 {
                     if (this._iContext.CallbackEndpoint != null)
                         (subscription as XiSubscription).iList.AddListToEndpoint(this._iContext.CallbackEndpoint);
@@ -1264,7 +1264,7 @@ namespace Resources
             {
                 ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 info.Source = GetType().Name;
-                info.MessageLevel = ResourceInfo.Level.Information;
+                info.MessageLevel = Resources.ResourceInfo.Level.Information;
                 info.Description = "Connection to the " + UserFriendlyName + " server was canceled.";
                 ResourceInfo.EnqueueIfUnique(info);
                 return;
@@ -1342,7 +1342,7 @@ namespace Resources
 
             ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             info.Source = GetType().Name;
-            info.MessageLevel = ResourceInfo.Level.Information;
+            info.MessageLevel = Resources.ResourceInfo.Level.Information;
             info.ErrorCode = 0x870F0000;
             info.Description = "Successfully grabbed " + this._iEndpointDiscovery.ResourceManagementServiceEndpoints.Count().ToString() + " endpoints from the " + UserFriendlyName + " server.";
             ResourceInfo.EnqueueIfUnique(info);
@@ -1382,17 +1382,17 @@ namespace Resources
             // again never opens a second endpoint of the same kind.
             switch (endpoint)
             {
-                case CommonInterfaces.Interfaces.Endpoint.Read:
+                case CommonInterfaces.Interfaces.Endpoint.READ:
                     if (this._iContext.ReadEndpoint != null)
                         return this._iContext.ReadEndpoint;
 
-                    if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_named_pipe)
+                    if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Netpipe)
                         surl = this._iEndpointDiscovery.ReadServiceEndpoints.First((t) => t.Binding is NetNamedPipeBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_tcp)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Tcp)
                         surl = this._iEndpointDiscovery.ReadServiceEndpoints.First((t) => t.Binding is NetTcpBinding).Address.Uri.OriginalString;
                     else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.WSHttp)
                         surl = this._iEndpointDiscovery.ReadServiceEndpoints.First((t) => t.Binding is WSHttpBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.http)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.BasicHttp)
                         surl = this._iEndpointDiscovery.ReadServiceEndpoints.First((t) => t.Binding is BasicHttpBinding).Address.Uri.OriginalString;
 
                     // The endpoint is looked up again by contract name and URL because the binding
@@ -1401,27 +1401,27 @@ namespace Resources
                     // binding.
                     ep = this._iEndpointDiscovery.GetServiceEndpointByContractAndUrl(typeof(Xi.Contracts.IRead).Name, surl);
                     break;
-                case CommonInterfaces.Interfaces.Endpoint.Write:
+                case CommonInterfaces.Interfaces.Endpoint.WRITE:
                     if (this._iContext.WriteEndpoint != null)
                         return this._iContext.WriteEndpoint;
-                    if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_named_pipe)
+                    if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Netpipe)
                         surl = this._iEndpointDiscovery.WriteServiceEndpoints.First((t) => t.Binding is NetNamedPipeBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_tcp)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Tcp)
                         surl = this._iEndpointDiscovery.WriteServiceEndpoints.First((t) => t.Binding is NetTcpBinding).Address.Uri.OriginalString;
                     else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.WSHttp)
                         surl = this._iEndpointDiscovery.WriteServiceEndpoints.First((t) => t.Binding is WSHttpBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.http)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.BasicHttp)
                         surl = this._iEndpointDiscovery.WriteServiceEndpoints.First((t) => t.Binding is BasicHttpBinding).Address.Uri.OriginalString;
 
                     ep = this._iEndpointDiscovery.GetServiceEndpointByContractAndUrl(typeof(Xi.Contracts.IWrite).Name, surl);
                     break;
-                case CommonInterfaces.Interfaces.Endpoint.Subscribe:
+                case CommonInterfaces.Interfaces.Endpoint.CALLBACK:
                     if (this._iContext.CallbackEndpoint != null)
                         return this._iContext.CallbackEndpoint;
 
-                    if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_named_pipe)
+                    if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Netpipe)
                         surl = this._iEndpointDiscovery.RegisterForCallbackServiceEndpoints.First((t) => t.Binding is NetNamedPipeBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_tcp)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Tcp)
                         surl = this._iEndpointDiscovery.RegisterForCallbackServiceEndpoints.First((t) => t.Binding is NetTcpBinding).Address.Uri.OriginalString;
                     else
                     {
@@ -1432,17 +1432,17 @@ namespace Resources
 
                     ep = this._iEndpointDiscovery.GetServiceEndpointByContractAndUrl(typeof(Xi.Contracts.IRegisterForCallback).Name, surl);
                     break;
-                case CommonInterfaces.Interfaces.Endpoint.Poll:
+                case CommonInterfaces.Interfaces.Endpoint.POLL:
                     if (this._iContext.PollEndpoint != null)
                         return this._iContext.PollEndpoint;
 
                     if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.WSHttp)
                         surl = this._iEndpointDiscovery.PollServiceEndpoints.First((t) => t.Binding is WSHttpBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_named_pipe)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Netpipe)
                         surl = this._iEndpointDiscovery.PollServiceEndpoints.First((t) => t.Binding is NetTcpBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.net_tcp)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.Tcp)
                         surl = this._iEndpointDiscovery.PollServiceEndpoints.First((t) => t.Binding is NetTcpBinding).Address.Uri.OriginalString;
-                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.http)
+                    else if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.BasicHttp)
                         surl = this._iEndpointDiscovery.PollServiceEndpoints.First((t) => t.Binding is BasicHttpBinding).Address.Uri.OriginalString;
 
 
@@ -1600,34 +1600,34 @@ namespace Resources
 
             switch (EndPoint)
             {
-                case CommonInterfaces.Interfaces.EndPointBindings.net_named_pipe:
+                case CommonInterfaces.Interfaces.EndPointBindings.Netpipe:
                     try
                     {
                         s = sep.First((t) => t.Binding is NetNamedPipeBinding);
                     }
                     catch (Exception)
                     {
-                        throw new ExpertException(ServerErrorCode.EndPointDoesntExist, "The \"" + CommonInterfaces.Interfaces.EndPointBindings.net_named_pipe.ToString() + "\" endpoint is not supported by the " + UserFriendlyName + " server.");
+                        throw new ExpertException(ServerErrorCode.EndPointDoesntExist, "The \"" + CommonInterfaces.Interfaces.EndPointBindings.Netpipe.ToString() + "\" endpoint is not supported by the " + UserFriendlyName + " server.");
                     }
                     break;
-                case CommonInterfaces.Interfaces.EndPointBindings.net_tcp:
+                case CommonInterfaces.Interfaces.EndPointBindings.Tcp:
                     try
                     {
                         s = sep.First((t) => t.Binding is NetTcpBinding);
                     }
                     catch (Exception)
                     {
-                        throw new ExpertException(ServerErrorCode.EndPointDoesntExist, "The \"" + CommonInterfaces.Interfaces.EndPointBindings.net_tcp.ToString() + "\" endpoint is not supported by the " + UserFriendlyName + " server.");
+                        throw new ExpertException(ServerErrorCode.EndPointDoesntExist, "The \"" + CommonInterfaces.Interfaces.EndPointBindings.Tcp.ToString() + "\" endpoint is not supported by the " + UserFriendlyName + " server.");
                     }
                     break;
-                case CommonInterfaces.Interfaces.EndPointBindings.http:
+                case CommonInterfaces.Interfaces.EndPointBindings.BasicHttp:
                     try
                     {
                         s = sep.First((t) => t.Binding is BasicHttpBinding);
                     }
                     catch (Exception)
                     {
-                        throw new ExpertException(ServerErrorCode.EndPointDoesntExist, "The \"" + CommonInterfaces.Interfaces.EndPointBindings.http.ToString() + "\" endpoint is not supported by the " + UserFriendlyName + " server.");
+                        throw new ExpertException(ServerErrorCode.EndPointDoesntExist, "The \"" + CommonInterfaces.Interfaces.EndPointBindings.BasicHttp.ToString() + "\" endpoint is not supported by the " + UserFriendlyName + " server.");
                     }
                     break;
                 case CommonInterfaces.Interfaces.EndPointBindings.WSHttp:
@@ -1641,7 +1641,7 @@ namespace Resources
                     }
                     break;
                 default:
-                case CommonInterfaces.Interfaces.EndPointBindings.None:
+                case CommonInterfaces.Interfaces.EndPointBindings.Auto:
                     // These four bindings are the default bindings in result order. Ultimately we could get more clever here and implement a choice in the gui to allow the user to choose
                     s = sep[0];
                     EndPoint = CommonInterfaces.Interfaces.ReturnEndPointBinding(s.Binding);
@@ -1816,9 +1816,9 @@ namespace Resources
                 {
                     //this is preferable to subscribe over the read endpoint - since we are only polling.
                     if (EndPoint == CommonInterfaces.Interfaces.EndPointBindings.WSHttp)
-                        this.OpenEndPoint(CommonInterfaces.Interfaces.Endpoint.Poll);
+                        this.OpenEndPoint(CommonInterfaces.Interfaces.Endpoint.POLL);
                     else
-                        this.OpenEndPoint(CommonInterfaces.Interfaces.Endpoint.Subscribe);
+                        this.OpenEndPoint(CommonInterfaces.Interfaces.Endpoint.CALLBACK);
                 }
                 catch (Exception e)
                 {
@@ -1859,7 +1859,7 @@ namespace Resources
 
                 ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 info.Source = this.GetType().Name;
-                info.MessageLevel = ResourceInfo.Level.Information;
+                info.MessageLevel = Resources.ResourceInfo.Level.Information;
                 info.ErrorCode = 0x870F0000;
                 info.Description = "Connected to \"" + UserFriendlyName + "\" successfully using the \"" + EndPoint.ToString() + "\" Endpoint";
                 ResourceInfo.EnqueueIfUnique(info);

@@ -56,7 +56,7 @@ public class PacketTests
 
         // 2 + 3 + 20000 = 20005 = 0x25 + 0x1C * 128 + 1 * 16384 -> A5 9C 01
         Assert.Equal(new byte[] { 0xA5, 0x9C, 0x01 }, publish.Skip(1).Take(3).ToArray());
-        Assert.Equal(payload, new MQTT.PublishPacket(publish).Payload);
+        Assert.Equal(payload, new MQTT.PublishPacket(publish).Payload());
         Assert.Equal(-1, new MQTT.PublishPacket(publish).PacketIdentifier);
 
         byte[] cut = publish.Take(1000).ToArray();
@@ -90,5 +90,32 @@ public class PacketTests
         Assert.True(cache.TryGetValue("plant/tank1/x".AsSpan(), out var suffixes));
         Assert.Equal(2, suffixes.Count);
         Assert.Throws<ArgumentException>(() => cache.Set("plant", new byte[] { 4 }));
+    }
+    [Fact]
+    public void ReceivedPublishIsReadInPlaceAndClassifiedByTopic()
+    {
+        byte[] publish = MqttExpert.PublishPacket("spBv1.0/Plant/DDATA/Edge1", new byte[] { 7, 8, 9 }, false, 2, false, 300);
+        byte[] buffer = publish.Concat(MQTT.PublishAcknowledgementPacket(5)).ToArray();
+
+        // The subscriber reads packets off its receive buffer as spans and parses them in place.
+        int index = 0;
+        var read = new MQTT.PublishPacket(MQTT.NextPacket(buffer.AsSpan(), ref index, buffer.Length, out int increment));
+        Assert.Equal(publish.Length, increment);
+        Assert.Equal(300, MQTT.GetPacketID(new ReadOnlySpan<byte>(publish)));
+        Assert.Equal(new byte[] { 7, 8, 9 }, read.OriginalPacket.Skip(read.PayloadIndex).Take(read.PayloadLength).ToArray());
+        Assert.Equal(MQTT.TopicType.Spark, read.TopicType);
+        Assert.EndsWith("/Edge1", read.Topic);
+
+        Assert.Equal(MQTT.TopicType.Expert, MQTT.GetTopicType("$CMD/RespondBrowse"));
+        Assert.Equal(MQTT.TopicType.JsonOPC, MQTT.GetTopicType("ns=json/PC1/Server"));
+        Assert.Equal(MQTT.TopicType.XmlOPC, MQTT.GetTopicType("ns=xml/PC1/Server"));
+        Assert.Equal(MQTT.TopicType.Generic, MQTT.GetTopicType("plant/spBv1.0"));
+
+        // QoS 2 ends with PUBCOMP for the id of the broker's PUBREL.
+        Assert.Equal(new byte[] { 0x70, 0x02, 0x01, 0x2C }, (byte[])new MQTT.PublishCompletePacket(300));
+        // The short CONNECT: client id first, clean session, keep-alive 60 s.
+        byte[] connect = (byte[])new MQTT.ConnectPacket("id-1", null, null);
+        Assert.Equal(0x02, connect[9]);
+        Assert.Equal(60, MQTT.TwoByte.Read(connect.Skip(10).Take(2).ToArray()));
     }
 }

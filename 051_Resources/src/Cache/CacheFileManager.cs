@@ -318,7 +318,7 @@ namespace Cache {
                    delegate (Resource r) {
                        // Only servers installed by browsing are cached; servers added or prepared
                        // another way are left out.
-                       return r is EServer && (r as EServer).InstallType != EInstallType.Browse;
+                       return r is EServer && (r as EServer).DiscoverySource == EServer.ServerDiscoveryType.ManualAdd;
                    }
                 );
                 //filter out Local servers that have no AppID set

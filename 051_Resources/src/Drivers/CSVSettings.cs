@@ -214,9 +214,9 @@ namespace Resources.Drivers
             // together.
             ItemTimestamp = new ItemTimestamp(Timestamp.Subscription); 
 
-            ItemTime = TimeChoice.Source;
+            ItemTime = TimeChoice.Seconds;
 
-            FileTime = TimeChoice.Server; 
+            FileTime = TimeChoice.Seconds; 
 
             m_headerformat = new FileManager.HeaderFormats(FileManager.HeaderFormats.HeaderFormat.MultipleItemsPerFile);
 
@@ -539,8 +539,8 @@ namespace Resources.Drivers
                 this.Mode = Mode.Archive;
 
                 this.ItemTimestamp = new ItemTimestamp(Timestamp.Subscription); 
-                ItemTime = TimeChoice.Source;
-                FileTime = TimeChoice.Server;
+                ItemTime = TimeChoice.Seconds;
+                FileTime = TimeChoice.Seconds;
                 m_headerformat = new FileManager.HeaderFormats(FileManager.HeaderFormats.HeaderFormat.MultipleItemsPerFile);
                 ItemTimeLocal = true;
                 FileNameTimeLocal = true;

@@ -9,6 +9,11 @@ namespace Resources.Drivers
     {
         public partial struct HeaderInformation
         {
+            public int NumberOfItems;
+            public CSVSubscription.SubscriptionUpdate FirstSubscriptionUpdate;
+            public CSVItem.ItemUpdate FirstUpdate;
+            public ServerInfo Serverinfo;
+
             public HeaderInformation(ServerInfo serverinfo, CSVSubscription.SubscriptionUpdate firstupdate, int numberofitems)
             {
                 NumberOfItems = numberofitems;

@@ -52,6 +52,10 @@ namespace Resources.Drivers
         /// </summary>
         public bool Running { get { return m_simulationtimer?.Enabled ?? false; } }
         public bool EndOfArchive { get; private set; } = false;
+        /// <summary>
+        /// The playback archive's server, item count and first update, read in Initialize.
+        /// </summary>
+        public HeaderInformation HeaderInfo;
         public List<EItem> Items { get; private set; } = new List<EItem>();
 
         private object oReadingLock = new object();
@@ -165,7 +169,7 @@ namespace Resources.Drivers
                 if (m_server != null)
                 {
                     m_server.CheckException(e);
-                    m_server.State = CommonInterfaces.EServer.ServerState.Fail;
+                    m_server.State = EServer.ServerState.Fail;
                 }
                 if (filestream != null)
                     filestream.Close();
@@ -785,14 +789,14 @@ namespace Resources.Drivers
             FileStream filestream;
             switch (m_settings.FileChoice)
             {
-                case FileChoices.None:
-                case FileChoices.CSVItemFile:
+                case FileChoices.AppendFile:
+                case FileChoices.OverwriteFile:
+                case FileChoices.UseItemFileSearching:
                     return false;
                     
-                case FileChoices.CSVSubscriptions:
-                case FileChoices.CSVSubscriptionsWithMetaData:
-                case FileChoices.CSVItems:
-                case FileChoices.CSVItemsWithMetaData:
+                case FileChoices.CreateNewEveryTime:
+                case FileChoices.CreateNewTimeLimit:
+                case FileChoices.CreateNewSizeLimit:
                     filestream = m_filemanager.GetNextFile(FileAccess.Read);
                     if (filestream != null)
                     {

@@ -343,6 +343,32 @@ namespace Resources.Drivers
                 t.Start();
             }
         }
+
+        /// <summary>
+        /// After the wait, copies the archive's files into the snapshot folder of that name beside them.
+        /// </summary>
+        private void _StartSnapShot(string sSnapshotname, int iWaitTime)
+        {
+            bInSnapShot = true;
+            try
+            {
+                Thread.Sleep(iWaitTime);
+                string folder = Path.Combine(m_setupfilepath, sSnapshotname);
+                Directory.CreateDirectory(folder);
+                BuildFileTimeReference(false);
+                foreach (FileTime file in Files.ToList())
+                    if (File.Exists(file.File))
+                        File.Copy(file.File, Path.Combine(folder, Path.GetFileName(file.File)), true);
+            }
+            catch (Exception e)
+            {
+                Debugging.LogTrace.WriteError("The snapshot \"" + sSnapshotname + "\" of the archive failed: " + e.Message);
+            }
+            finally
+            {
+                bInSnapShot = false;
+            }
+        }
         #endregion
 
         private void ManageArchiveSize()
@@ -655,7 +681,7 @@ namespace Resources.Drivers
                     break;
                 }
             }
-            lastfivechar = new string(lastfivechar.ToCharArray().Reverse().ToArray());
+            lastfivechar = new string(Enumerable.Reverse(lastfivechar).ToArray());
             int.TryParse(lastfivechar, out result);
             if (result < 0)
                 result = 0;

@@ -69,8 +69,9 @@ namespace Expert_Server_Configuration
         /// <summary>
         /// Names a virtual item the way the server publishes it. A bridge (one input and a destination)
         /// is named after both its ends with their aliases, "bridging A(1) to B(2)", and that name is its
-        /// ID; one that writes to a forward server is published under "Forward item.". Any other item
-        /// is a calculation under "_Calculations--" and keeps its name.
+        /// ID; one that writes to a forward server is published under "Forward item." (the forward items
+        /// of a store and forward take their archive item's ID there). Any other item is a calculation
+        /// under "_Calculations--" and keeps its name.
         /// </summary>
         public static void SetVirtualItemName(EVirtualItem virtualitem, ServerType type)
         {
@@ -417,8 +418,18 @@ namespace Expert_Server_Configuration
             forward.DestinationAlias = target.Alias;
             forward.ItemType = forward.GetExpressionType();
             CopySettings(archiveitem, forward);
-            SetVirtualItemName(forward, UAServerType);
+            NameForwardItem(forward, archiveitem);
             return forward;
+        }
+
+        /// <summary>
+        /// A forward item is named as a bridge, and its ID is its archive item's under "Forward item.",
+        /// so that the ID without the prefix finds the archive item.
+        /// </summary>
+        private void NameForwardItem(EVirtualItem forward, EVirtualItem archiveitem)
+        {
+            SetVirtualItemName(forward, UAServerType);
+            forward.UpdateName(forward.GetOriginalName, ForwardItemPrefix + archiveitem.GetItemIdentifier());
         }
 
         private void Link(EVirtualItem forward, EVirtualItem archiveitem)
@@ -479,7 +490,7 @@ namespace Expert_Server_Configuration
 
                 forward.OriginalExpression = "Alias(\"" + source.Alias + "\")";
                 forward.ItemType = forward.GetExpressionType();
-                SetVirtualItemName(forward, UAServerType);
+                NameForwardItem(forward, archiveitem);
                 VirtualItemlookup[forward] = archiveitem;
                 Link(CreateForwardItem(archiveitem.InputItems.OfType<EItem>().First(), target, archiveitem), archiveitem);
             }
@@ -513,22 +524,72 @@ namespace Expert_Server_Configuration
         #region Server files
 
         /// <summary>
-        /// Writes the original items to the server cache and the virtual items to their file. Each
-        /// original is stored in its server's items, which is how the cache file holds it.
+        /// Writes the original items to the server cache and the virtual items to their file. The cache
+        /// holds, for each computer, a copy of each server of the originals with only those items, so
+        /// that the items browsed beside them are not stored.
         /// </summary>
         public void SaveSetup()
         {
             Directory.CreateDirectory(ServiceDirectory);
-            List<EItem> originals = GetOriginalItems().Where(i => i.Server?.Computer != null && !(i.Server is DataTransferEngine)).ToList();
+            List<EItem> originals = GetOriginalItems().Where(i => i.Server?.Computer != null && !(i.Server is DataTransferEngine) && i.GetItemIdentifier() != null).ToList();
+            if (originals.Count > 0)
+                global::Cache.CacheFileManager.SerializeCacheResources(ServerCachePath, CreateCacheResources(originals), true);
+            global::Cache.CacheFileManager.UpdateItems(VirtualServer, VirtualItemsPath);
+            LoadCachedItems();
+        }
+
+        private static List<Resource> CreateCacheResources(List<EItem> originals)
+        {
+            var computers = new Dictionary<string, EComputer>(StringComparer.OrdinalIgnoreCase);
+            var holders = new Dictionary<EServer, EServer>();
             foreach (EItem original in originals)
             {
-                string id = original.GetItemIdentifier();
-                if (id == null) continue;
-                if (!original.Server.Items.TryGetValue(id, out EItem held) || held.Alias != original.Alias)
-                    original.Server.Items[id] = original;
+                if (!holders.TryGetValue(original.Server, out EServer holder))
+                {
+                    holder = CopyServer(original.Server);
+                    if (holder == null)
+                    {
+                        // A server that cannot be copied is stored as it is, with its computer.
+                        holder = original.Server;
+                        computers[holder.Computer.BrowsePath + "\0" + holders.Count] = holder.Computer;
+                    }
+                    else
+                    {
+                        string name = original.Server.Computer.BrowsePath;
+                        if (!computers.TryGetValue(name, out EComputer computer)) computers[name] = computer = new EComputer(null, name);
+                        holder.Computer = computer;
+                        computer.Servers.Add(holder);
+                    }
+                    holders[original.Server] = holder;
+                }
+                holder.Items[original.GetItemIdentifier()] = original;
             }
-            global::Cache.CacheFileManager.SaveSetup(originals, VirtualServer, ServerCachePath, VirtualItemsPath);
-            LoadCachedItems();
+            return computers.Values.Distinct().Cast<Resource>().ToList();
+        }
+
+        /// <summary>A copy of the server, through its XML form, without items and branches.</summary>
+        private static EServer CopyServer(EServer server)
+        {
+            try
+            {
+                var serializer = new System.Xml.Serialization.XmlSerializer(server.GetType());
+                using (var writer = new StringWriter())
+                {
+                    serializer.Serialize(writer, server);
+                    using (var reader = new StringReader(writer.ToString()))
+                    {
+                        var copy = serializer.Deserialize(reader) as EServer;
+                        copy?.Items.Clear();
+                        copy?.Branches.Clear();
+                        return copy;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                LogTrace.WriteError("Could not copy the server " + server.UserFriendlyName + " for the server cache: " + e.Message);
+                return null;
+            }
         }
 
         /// <summary>Adds servers, branches or items (e.g. a redundant server the plug-in runs) to the server cache.</summary>

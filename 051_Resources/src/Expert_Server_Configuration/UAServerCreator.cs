@@ -261,7 +261,9 @@ namespace Expert_Server_Configuration
             {
                 Directory.CreateDirectory(ServiceDirectory);
                 Directory.CreateDirectory(LogDirectory);
-                if (ApplicationConfiguration == null) ApplicationConfiguration = CreateApplicationConfiguration();
+                // A server installed before keeps its UA configuration (endpoints, security) when installed again.
+                if (ApplicationConfiguration == null)
+                    ApplicationConfiguration = File.Exists(ConfigurationPath) ? ApplicationConfiguration.LoadWithNoValidation(new FileInfo(ConfigurationPath), typeof(ApplicationConfiguration)) : CreateApplicationConfiguration();
                 ApplicationConfiguration.SaveToFile(ConfigurationPath);
                 WriteExeConfiguration();
                 // Only a server with items of its own gets the server files (their presence marks a bridge or archive setup).

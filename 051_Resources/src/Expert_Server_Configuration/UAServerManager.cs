@@ -7,6 +7,9 @@ using System.Threading.Tasks;
 using Debugging;
 using Opc.Ua;
 using Resources;
+using Resources.InterProcess;
+using Resources.ServiceInstallationHelpers;
+using System.Collections.Generic;
 
 namespace Expert_Server_Configuration
 {
@@ -15,7 +18,7 @@ namespace Expert_Server_Configuration
     /// Windows service or as a process of the UA server host, and holds the client-side
     /// <see cref="UAServer"/> that connects to it.
     /// </summary>
-    public class UAServerManager : INotifyPropertyChanged
+    public partial class UAServerManager : INotifyPropertyChanged
     {
         /// <summary>When false, certificates of UA servers are accepted without asking the user.</summary>
         public static bool PromptCertificateAccepter { get; set; } = true;
@@ -178,6 +181,49 @@ namespace Expert_Server_Configuration
 
         public Task<bool> StopAsync() => Task.Run(() => Stop());
 
+        /// <summary>True while the client is connected to the server.</summary>
+        public bool Connected => Server != null && Server.Connected;
+
+        /// <summary>Connects the client to the server.</summary>
+        public void Connect() => Server.Connect();
+
+        public void Disconnect()
+        {
+            if (Server.Connected) Server.Disconnect();
+        }
+
+        /// <summary>The state of the server's Windows service; UNKNOWN when it is not installed.</summary>
+        public ServiceStatus ServiceStatus()
+        {
+            try
+            {
+                ServiceControllerStatus? status = GetServiceStatus();
+                return status.HasValue ? (ServiceStatus)(int)status.Value : Resources.ServiceInstallationHelpers.ServiceStatus.UNKNOWN;
+            }
+            catch (Exception e)
+            {
+                LogTrace.WriteError("Unable to read the service state of " + ServiceName + ": " + e.Message);
+                return Resources.ServiceInstallationHelpers.ServiceStatus.UNKNOWN;
+            }
+        }
+
+        /// <summary>
+        /// Calls a method of an item or branch of the server. A method of a node is its child named
+        /// "<node id>.<method>" in the node's namespace, the way the plug-in server names the children of a node.
+        /// </summary>
+        public IList<object> CallMethod(Resource target, string method, params object[] arguments)
+        {
+            ExpandedNodeId node;
+            switch (target)
+            {
+                case UAItem item: node = item.Item.NodeId; break;
+                case UABranch branch: node = branch.NodeIdentifier.NodeId; break;
+                default: throw new ArgumentException("Only items and branches of the UA server have methods.", nameof(target));
+            }
+            UAItem methoditem = UAServerHelper.CreateItemReference(target, node.Identifier + "." + method, method, node.NamespaceIndex);
+            return Server.CallMethod(target, methoditem, arguments ?? new object[0]);
+        }
+
         /// <summary>The server's changes (state, reconnect countdown, messages) reach the manager's listeners with the server as sender.</summary>
         private void Server_PropertyChanged(object sender, PropertyChangedEventArgs e) => PropertyChanged?.Invoke(sender, e);
 
@@ -190,5 +236,21 @@ namespace Expert_Server_Configuration
         }
 
         private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+}
+
+namespace Resources.ServiceInstallationHelpers
+{
+    /// <summary>The state of a Windows service, numbered as the service control manager reports it.</summary>
+    public enum ServiceStatus
+    {
+        UNKNOWN = 0,
+        STOPPED = 1,
+        START_PENDING = 2,
+        STOP_PENDING = 3,
+        RUNNING = 4,
+        CONTINUE_PENDING = 5,
+        PAUSE_PENDING = 6,
+        PAUSED = 7,
     }
 }

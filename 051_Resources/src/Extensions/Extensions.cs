@@ -13,6 +13,7 @@ using Opc.Ua;
 using Resources.InterProcess;
 using Column = Resources.InterProcess.Excelxml.ExcelColumns.Column;
 using ParameterConstants = Resources.InterProcess.xmlServer.ParameterConstants;
+using ServerType = CommonInterfaces.Utilities.ServerType;
 
 namespace Resources.Extensions
 {
@@ -811,7 +812,7 @@ namespace Resources.Extensions
             X509Certificate2 x509 = null;
             switch (credentials.Type)
             {
-                case ServerCredentials.CredentialType.Username:
+                case ServerCredentials.CredentialType.UsernamePassword:
                     return new UserIdentity(credentials.Address, credentials.Password);
                 case ServerCredentials.CredentialType.Certificate:
                     if (string.IsNullOrEmpty(credentials.PrivateKeyPath))
@@ -843,7 +844,7 @@ namespace Resources.Extensions
 
                     break;
                 default:
-                    if (credentials.HasUsernamePassword()) goto case ServerCredentials.CredentialType.Username;
+                    if (credentials.HasUsernamePassword()) goto case ServerCredentials.CredentialType.UsernamePassword;
                     if (credentials.HasCertificatePaths()) goto case ServerCredentials.CredentialType.Certificate;
                     break;
             }

@@ -682,7 +682,7 @@ namespace Resources.InterProcess
                                 HasHeaderRecord = true
                             };
 
-                            using (CsvReader csv = new CsvReader(reader, config, false))
+                            using (CsvReader csv = new CsvReader(reader, config))
                             {
                                 var firstRecord = false;
                                 while (csv.Read())
@@ -770,7 +770,7 @@ namespace Resources.InterProcess
                 LogTrace.WriteError(message);
                 // A missing mandatory column is fatal and is thrown to the caller. Errors within
                 // individual rows are collected into errorMessages by CheckForCSVErrors instead.
-                throw new MissingFieldException(message);
+                throw new System.MissingFieldException(message);
             }
 
             // Failures while filtering rows are only logged. The caller then gets the unfiltered

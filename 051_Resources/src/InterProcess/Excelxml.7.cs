@@ -57,7 +57,7 @@ namespace Resources.InterProcess
 						Mode = CsvMode.NoEscape,
 
 					};
-					using (var csv = new CsvReader(reader, Configuration, false))
+					using (var csv = new CsvReader(reader, Configuration))
 					{
 						bool firstpass = false;
 						while (csv.Read())
@@ -97,7 +97,7 @@ namespace Resources.InterProcess
 			// exceptions, so a missing file also ends up here.
 			if (CSVtoCSVReturn.Count <= 0)
 			{
-				throw new MissingFieldException("Problem: OPC Expert could not parse CSV file \"" + fname + "\" due to \"" + fname + "\" not having any valid bridge items" + Environment.NewLine + Environment.NewLine + "Suggested Action: Make sure the CSV file has at least one properly formatted bridge item");
+				throw new System.MissingFieldException("Problem: OPC Expert could not parse CSV file \"" + fname + "\" due to \"" + fname + "\" not having any valid bridge items" + Environment.NewLine + Environment.NewLine + "Suggested Action: Make sure the CSV file has at least one properly formatted bridge item");
 			}
 
 
@@ -133,7 +133,7 @@ namespace Resources.InterProcess
 			foreach (var calc in calculations)
 			{
 				
-				foreach (var item in calc.InputItems)
+				foreach (var item in calc.InputItems.OfType<EItem>())
 				{
 					itemsNeeded[item.Alias] = item;
 					itemIDMap[item.Alias] = EVirtualItem.CreateUniqueItemID(item);

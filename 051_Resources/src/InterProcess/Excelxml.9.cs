@@ -570,7 +570,7 @@ namespace Resources.InterProcess
                         ne.NodeId = new Opc.Ua.ExpandedNodeId(Branchstrings[0], 2);
                         ne.DisplayName = new Opc.Ua.LocalizedText(Branchstrings[0]);
                         UABranch expertbranch = new UABranch((eServer as UAServerMimic).TheExpertServer, ne);
-                        currentbranch = new Resources.SharedData.UABranchMimic(eServer, expertbranch);
+                        currentbranch = new Resources.UABranchMimic(eServer, expertbranch);
                     }
                     else if (eServer is MqttServerSubscriber || eServer is MqttServerPublisher)
                     {
@@ -664,10 +664,10 @@ namespace Resources.InterProcess
                         else if (eServer is UAServerMimic)
                         {
                             Opc.Ua.ReferenceDescription ne = new Opc.Ua.ReferenceDescription();
-                            ne.NodeId = new Opc.Ua.ExpandedNodeId((currentbranch as Resources.SharedData.UABranchMimic).expertbranch.BrowsePath + "." + item, 2);
+                            ne.NodeId = new Opc.Ua.ExpandedNodeId((currentbranch as Resources.UABranchMimic).expertbranch.BrowsePath + "." + item, 2);
                             ne.DisplayName = new Opc.Ua.LocalizedText(item);
-                            UABranch expertbranch = new UABranch((currentbranch as Resources.SharedData.UABranchMimic).expertbranch, ne);
-                            found = new Resources.SharedData.UABranchMimic(eServer, expertbranch);
+                            UABranch expertbranch = new UABranch((currentbranch as Resources.UABranchMimic).expertbranch, ne);
+                            found = new Resources.UABranchMimic(eServer, expertbranch);
                         }
                         else if (eServer is MqttServerSubscriber || eServer is MqttServerPublisher)
                         {
@@ -794,7 +794,7 @@ namespace Resources.InterProcess
                             {
                                 prop.Description = "Pin " + pin.ToString();
                             }
-                        target = new Resources.Drivers.ArduinoItem(parent, pin, prop);
+                        target = new Resources.ArduinoItem(parent, pin, prop);
                         break;
                     case "RedundantServer":
                         Resource resource = null;

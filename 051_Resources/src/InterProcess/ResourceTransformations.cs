@@ -14,14 +14,14 @@ using Trigger = Resources.Trigger;
 
 namespace Resources.InterProcess
 {
-    public class ResourceTransformations
+    public static class ResourceTransformations
     {
         /// <summary>
         /// Converteer resources naar xml
         /// </summary>
         /// <param name="resources"></param>
         /// <returns></returns>
-        public static List<xmlComputer> GetCacheItemsFromResources(List<Resource> resources)
+        public static List<xmlComputer> GetCacheItemsFromResources(this List<Resource> resources)
         {
             List<xmlComputer> cacheitems = new List<xmlComputer>();
             xmlComputer cacheitem;
@@ -632,7 +632,7 @@ namespace Resources.InterProcess
         /// </summary>
         /// <param name="xcomputer"></param>
         /// <returns></returns>
-        public static xmlComputer GetXmlComputer(XElement xcomputer)
+        public static xmlComputer GetXmlComputer(this XElement xcomputer)
         {
             xmlComputer c = new xmlComputer();
             string name = xcomputer.Attribute(xmlComputer.ParameterConstants.Name).Value;
@@ -648,7 +648,7 @@ namespace Resources.InterProcess
         /// </summary>
         /// <param name="xserver"></param>
         /// <returns></returns>
-        public static xmlServer GetXmlServer(XElement xserver)
+        public static xmlServer GetXmlServer(this XElement xserver)
         {
             xmlServer serv = null;
             // load the xml servers
@@ -918,7 +918,7 @@ namespace Resources.InterProcess
         /// <param name="localcomputer"></param>
         /// <param name="entirenetwork"></param>
         /// <returns></returns>
-        public static List<Resource> GetResourcesFromCacheResources(List<xmlComputer> cachecomputers, EComputer localcomputer, ENetwork entirenetwork)
+        public static List<Resource> GetResourcesFromCacheResources(this List<xmlComputer> cachecomputers, EComputer localcomputer, ENetwork entirenetwork)
         {
             List<Resource> resources = new List<Resource>();
             foreach (var cachecomputer in cachecomputers)

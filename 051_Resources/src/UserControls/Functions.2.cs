@@ -14,7 +14,7 @@ namespace Resources.UserControls
     /// Static helpers for opening XML or CSV files as XDocuments, building a branch tree from path
     /// records, console logging and numbered-name handling.
     /// </summary>
-    internal class Functions
+    internal static class Functions
     {
         /// <summary>
         /// Directory of the executing assembly, taken from its CodeBase URI; unescaping turns "%20"
@@ -84,7 +84,7 @@ namespace Resources.UserControls
                 }
 
                 if (lines.Any()) {
-                    return GenerateXML.GenerateXDocument(lines);
+                    return CsvClassLibrary.GenerateXML.GenerateXDocument(lines);
                 }
 
             }
@@ -192,7 +192,7 @@ namespace Resources.UserControls
                 Console.WriteLine("WriteLog: " + ex.Message);
             }
         }
-        public static string ReplaceLastOccurrence(string source, string find, string replace)
+        public static string ReplaceLastOccurrence(this string source, string find, string replace)
         {
             // LastIndexOf(string) compares with the current culture.
             int place = source.LastIndexOf(find);
@@ -209,7 +209,7 @@ namespace Resources.UserControls
         /// "report-4". "report-9" gives "report-0", because only the last digit of "00010" is kept.
         /// "123" gives "123-1".
         /// </summary>
-        public static string IncrementString(string file_name, int startPoint = 1, uint padding = 5)
+        public static string IncrementString(this string file_name, int startPoint = 1, uint padding = 5)
         {
             int padding_num = startPoint;
 
