@@ -88,7 +88,7 @@ namespace CommonInterfaces
             Standalone,
             Automation,
             Tunnel,
-            MimicDa,
+            MimicDA,
             MimicHDA,
             MimicAE,
             OPC_UA,
@@ -97,6 +97,10 @@ namespace CommonInterfaces
             OPCEXPERT_SOAP_SERVER,
             OPCEXPERT_HISTORICAL_SERVER,
             OPCEXPERT_COFFEESHOP_SERVER,
+            Local,
+            Dcom,
+            CurrentVersion,
+            KepServerEx,
         }
 
         /// <summary>Names of the values under a server's CLSID key (and of the install arguments).</summary>
@@ -302,7 +306,7 @@ namespace CommonInterfaces
             if (newguid || string.IsNullOrEmpty(mimic.GUID))
                 mimic.GUID = Guid.NewGuid().ToString();
             mimic.InstallType = (server.Type & ServerType.HDA_1_0) != 0 ? ServerConnectionType.MimicHDA
-                : (server.Type & ServerType.AE) != 0 ? ServerConnectionType.MimicAE : ServerConnectionType.MimicDa;
+                : (server.Type & ServerType.AE) != 0 ? ServerConnectionType.MimicAE : ServerConnectionType.MimicDA;
             return mimic;
         }
 
@@ -381,7 +385,7 @@ namespace CommonInterfaces
         }
 
         /// <summary>
-        /// The connection type (MimicDa when it is missing or not a known name) and the mimic
+        /// The connection type (MimicDA when it is missing or not a known name) and the mimic
         /// start values (UAServerUrl, DataSource, SERVER_TYPE, PATH, CLSID, APPID) the key holds.
         /// </summary>
         private static void AddInstallValues(RegistryKey subKey, Dictionary<ServerInstallationKeys, string> args, string fallback, Guid? legacy)
@@ -391,7 +395,7 @@ namespace CommonInterfaces
             {
                 if (legacy != null && !string.IsNullOrWhiteSpace(text))
                     LogTrace.WriteError($"24101701 - Failed to parse connection type of server with GUID {legacy}, flaging server as \"MimicDA\"");
-                connType = ServerConnectionType.MimicDa;
+                connType = ServerConnectionType.MimicDA;
             }
             args.Add(ServerInstallationKeys.ConnectionType, connType.ToString());
             foreach (var key in new[] { ServerInstallationKeys.UAServerUrl, ServerInstallationKeys.DataSource, ServerInstallationKeys.SERVER_TYPE,

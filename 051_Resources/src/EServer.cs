@@ -177,6 +177,8 @@ namespace Resources
                         bool exists = false;
                         int rate = work.Value.Key;
                         ISubscription sub = m_server.AddSubscription(work.Key, true, ref rate, ref exists);
+                        // A new subscription gets the server's data change handler, as the servers' own subscribes do.
+                        if (sub != null && !exists) m_server.AddDataChangedEvent(sub);
                         if (sub != null) m_server.AddItems(sub, batch);
                     }
                     catch (Exception e)

@@ -66,8 +66,8 @@ namespace Microsoft.Office.Interop.Excel
         string Name { get; }
         Range Cells { get; }
         Range UsedRange { get; }
-        [System.Runtime.CompilerServices.IndexerName("Range")]
         Range this[object Cell1, object Cell2 = null] { get; }
+        Range get_Range(object Cell1, object Cell2 = null);
     }
 
     public interface Worksheet : _Worksheet

@@ -11,7 +11,8 @@ namespace OpcCom.Da20
     /// <summary>A Data Access 2.0 server reached through the factory.</summary>
     public class Server : Opc.Da.IServer
     {
-        private readonly Opc.Da.IServer m_server;
+        // Protected, as the COM object of the real wrapper: EServer.GetBrowserInterface reads it by reflection.
+        protected readonly Opc.Da.IServer m_server;
 
         public Server(URL url, Opc.Da.IServer server)
         {

@@ -11,4 +11,10 @@ namespace OpcXml.Da
     {
         public Server(URL url, Opc.Da.IServer server) : base(url, server) { }
     }
+
+    /// <summary>A list of values to write, as an XML-DA write request carries them.</summary>
+    [Serializable]
+    public class ItemValueList : System.Collections.Generic.List<ItemValue>
+    {
+    }
 }

@@ -37,7 +37,7 @@ namespace Xi.Client.Base
         internal bool PendingRemove { get; private set; }
 
         public bool Enabled { get; internal set; }
-        public uint ResultCodeWrite { get; internal set; }
+        public uint ResultCodeWrite { get; set; }
         public XiDataValue DataValue { get; internal set; }
 
         public void PrepWriteValue(XiDataValue value) { PendingWrite = value; }

@@ -60,7 +60,7 @@ namespace Opc.Da
         IEnumerator IEnumerable.GetEnumerator() => m_list.GetEnumerator();
         internal void Add(Subscription s) => m_list.Add(s);
         internal void Remove(Subscription s) => m_list.Remove(s);
-        internal void Clear() => m_list.Clear();
+        public void Clear() => m_list.Clear();
         public Subscription[] ToArray() => m_list.ToArray();
     }
 

@@ -373,6 +373,7 @@ namespace Opc.Hda
         IdentifiedResult[] AdviseProcessed(Time startTime, decimal resampleInterval, int numberOfIntervals, Item[] items, object requestHandle, DataUpdateEventHandler callback, out IRequest request);
         ItemValueCollection[] ReadAtTime(DateTime[] timestamps, ItemIdentifier[] items);
         ItemAttributeCollection ReadAttributes(Time startTime, Time endTime, ItemIdentifier item, int[] attributeIDs);
+        ResultCollection[] Insert(ItemValueCollection[] items, bool replace);
         void CancelRequest(IRequest request);
     }
 
@@ -381,7 +382,6 @@ namespace Opc.Hda
     public class Server : Opc.Server, IServer
     {
         private readonly Dictionary<string, ItemIdentifier> m_items = new Dictionary<string, ItemIdentifier>();
-        private readonly List<Trend> m_trends = new List<Trend>();
         private Attribute[] m_attributes = new Attribute[0];
         private Aggregate[] m_aggregates = new Aggregate[0];
 
@@ -390,7 +390,7 @@ namespace Opc.Hda
         public Attribute[] Attributes => m_attributes;
         public Aggregate[] Aggregates => m_aggregates;
         public ItemIdentifier[] Items => m_items.Values.ToArray();
-        public Trend[] Trends => m_trends.ToArray();
+        public TrendCollection Trends { get; } = new TrendCollection();
 
         private IServer Hda => m_server == null ? throw new NotConnectedException() : (IServer)m_server;
 
@@ -407,8 +407,8 @@ namespace Opc.Hda
             base.Disconnect();
         }
 
-        internal void AddTrend(Trend trend) { if (!m_trends.Contains(trend)) m_trends.Add(trend); }
-        internal void RemoveTrend(Trend trend) => m_trends.Remove(trend);
+        internal void AddTrend(Trend trend) { if (!Trends.Contains(trend)) Trends.Add(trend); }
+        internal void RemoveTrend(Trend trend) => Trends.Remove(trend);
 
         public ServerStatus GetStatus() => Hda.GetStatus();
         public Attribute[] GetAttributes() { m_attributes = Hda.GetAttributes() ?? new Attribute[0]; return m_attributes; }
@@ -445,6 +445,7 @@ namespace Opc.Hda
         public ItemValueCollection[] ReadAtTime(DateTime[] timestamps, ItemIdentifier[] items) => Hda.ReadAtTime(timestamps, ServerItems(items));
         public ItemAttributeCollection ReadAttributes(Time startTime, Time endTime, ItemIdentifier item, int[] attributeIDs)
             => Hda.ReadAttributes(startTime, endTime, item, attributeIDs);
+        public ResultCollection[] Insert(ItemValueCollection[] items, bool replace) => Hda.Insert(items, replace);
         public void CancelRequest(IRequest request) => Hda.CancelRequest(request);
 
         /// <summary>The items with the server handles of the created items filled in.</summary>
@@ -466,11 +467,12 @@ namespace Opc.Hda
     {
         private readonly List<Item> m_items = new List<Item>();
         private IRequest m_subscription;
+        private IRequest m_playback;
 
         public Trend(Server server)
         {
             Server = server ?? throw new ArgumentNullException(nameof(server));
-            Name = "Trend" + server.Trends.Length;
+            Name = "Trend" + server.Trends.Count;
         }
 
         public Server Server { get; }
@@ -484,7 +486,12 @@ namespace Opc.Hda
         public decimal UpdateInterval { get; set; }
         public decimal PlaybackInterval { get; set; }
         public decimal PlaybackDuration { get; set; }
-        public Item[] Items => m_items.ToArray();
+        /// <summary>A copy of the items, so callers may remove items while going through it.</summary>
+        public ItemCollection Items => new ItemCollection(m_items);
+        /// <summary>The times ReadAtTime reads the items at.</summary>
+        public List<DateTime> Timestamps { get; } = new List<DateTime>();
+        public bool SubscriptionActive => m_subscription != null;
+        public bool PlaybackActive => m_playback != null;
 
         public Item AddItem(ItemIdentifier itemID)
         {
@@ -520,13 +527,57 @@ namespace Opc.Hda
             Server.AddTrend(this);
         }
 
-        public void SubscriptionCancel()
+        public void SubscribeCancel()
         {
             if (m_subscription != null) Server.CancelRequest(m_subscription);
             m_subscription = null;
             Server.RemoveTrend(this);
         }
 
+        public void PlaybackCancel()
+        {
+            if (m_playback != null) Server.CancelRequest(m_playback);
+            m_playback = null;
+        }
+
+        public ItemValueCollection[] ReadAtTime() => Server.ReadAtTime(Timestamps.ToArray(), m_items.ToArray());
+
+        public ResultCollection[] Insert(ItemValueCollection[] items, bool replace) => Server.Insert(items, replace);
+
+        /// <summary>Cancels the trend's requests, releases its items on the server and removes it from the server.</summary>
+        public void Delete()
+        {
+            SubscribeCancel();
+            PlaybackCancel();
+            if (m_items.Count > 0) Server.ReleaseItems(m_items.ToArray());
+            m_items.Clear();
+            Server.Trends.Remove(this);
+        }
+
         public virtual object Clone() => MemberwiseClone();
+    }
+
+    /// <summary>The items of a trend.</summary>
+    [Serializable]
+    public class ItemCollection : List<Item>
+    {
+        public ItemCollection() { }
+        public ItemCollection(IEnumerable<Item> items) : base(items) { }
+    }
+
+    /// <summary>The trends of a server; going through it works on a copy, so a trend may remove itself meanwhile.</summary>
+    [Serializable]
+    public class TrendCollection : IEnumerable<Trend>
+    {
+        private readonly List<Trend> m_trends = new List<Trend>();
+        public Trend this[int index] => m_trends[index];
+        public int Count => m_trends.Count;
+        public void Add(Trend trend) => m_trends.Add(trend);
+        public bool Contains(Trend trend) => m_trends.Contains(trend);
+        public bool Remove(Trend trend) => m_trends.Remove(trend);
+        public void Clear() => m_trends.Clear();
+        public Trend[] ToArray() => m_trends.ToArray();
+        public IEnumerator<Trend> GetEnumerator() => ((IEnumerable<Trend>)m_trends.ToArray()).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
