@@ -8,11 +8,11 @@ using Xi.Server.Base;
 using Xi.Contracts;
 using Xi.Contracts.Data;
 using Resources.InterProcess;
-using ServiceBase = Xi.Server.Base.ServerBase<Client, Xi.Server.Base.ListRoot>;
 
 
 namespace OPCExpertServer
 {
+    using ServiceBase = Xi.Server.Base.ServerBase<OPCExpertServer.Client, Xi.Server.Base.ListRoot>;
     /// <summary>
     /// Wraps the Xi server base for this server. The static constructor records which optional
     /// callback contracts the host exposes, and the overrides supply server details, context
@@ -20,7 +20,7 @@ namespace OPCExpertServer
     /// </summary>
     internal class ServerWrapper : ServiceBase
     {
-        private static DataPool DataPool;
+        internal static DataPool DataPool;
 
         /// <summary>
         /// Runs once, before the type is first used. It reads ServerRoot.ServiceHost, so the host
@@ -139,8 +139,11 @@ namespace OPCExpertServer
             // WCF supplies a security context that carries one.
             IIdentity identity = WindowsIdentity.GetCurrent();
 
-            if (ctx.ServiceSecurityContext != null && ctx.ServiceSecurityContext.PrimaryIdentity != null)
-                identity = ctx.ServiceSecurityContext.PrimaryIdentity;
+            // Mono throws instead of returning null when the binding carries no security.
+            ServiceSecurityContext security = null;
+            try { security = ctx.ServiceSecurityContext; } catch (NullReferenceException) { }
+            if (security != null && security.PrimaryIdentity != null)
+                identity = security.PrimaryIdentity;
 
             return identity;
         }
@@ -204,6 +207,7 @@ namespace OPCExpertServer
             // The URL is rewritten in place before the list is added, so the context stores the
             // client-specific address.
             retVal.AddEndpointsToContext(listEndpointDefinitions);
+            ServerMain.ClientCountChanged(1);
             return retVal;
         }
     }
