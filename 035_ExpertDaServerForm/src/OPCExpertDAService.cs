@@ -22,7 +22,7 @@ namespace Expert_Da_Server_Form
         private ServerConnectionType m_installtype;
         private string m_mimicprogid;
         
-        private int _cookie = 0;
+        private uint _cookie = 0;
 
         private List<string> m_args = null;
 

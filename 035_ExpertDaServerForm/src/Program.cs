@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Opc.Ua.Configuration;
+using Resources.ServiceInstallationHelpers;
 using Microsoft.Win32;
 using System.Net.Sockets;
 using System.Reflection;
@@ -190,7 +190,7 @@ namespace Expert_Da_Server_Form
 
             bool runinteractive = true;
             // The install result is ignored.
-            bool result = Opc.Ua.Configuration.ServiceInstaller.InstallService(Application.ExecutablePath, servicename, displayname, description, runtype, ref runinteractive);
+            bool result = Resources.ServiceInstallationHelpers.ServiceInstaller.InstallService(Application.ExecutablePath, servicename, displayname, description, runtype, ref runinteractive);
             return true;
         }
 

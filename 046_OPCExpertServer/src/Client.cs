@@ -73,7 +73,15 @@ namespace OPCExpertServer
         #endregion
 
         #region IXi methods
-        public override void OnReleaseResources() { _expert.OnReleaseResources(); }
+        public override void OnReleaseResources() { _expert.OnReleaseResources(); ServerMain.ClientCountChanged(-1); }
+        public override List<AddDataObjectResult> OnAddDataObjectsToList(DataList list, List<ValueRoot> dataListEntries) { return _expert.OnAddDataObjectsToList(list, dataListEntries); }
+        public override uint OnRemoveDataObjectsFromList(DataList list, List<AliasResult> listAliasResult, List<ValueRoot> dataListEntries) { return _expert.OnRemoveDataObjectsFromList(list, listAliasResult, dataListEntries); }
+        public override List<AliasResult> OnEnableListElementUpdating(DataList list, List<DataListValue> dataValues, bool enableUpdating) { return _expert.OnEnableListElementUpdating(list, dataValues, enableUpdating); }
+        public override bool OnEnableListUpdating(DataList list, bool enableUpdating) { return _expert.OnEnableListUpdating(list, enableUpdating); }
+        public override ModifyListAttrsResult OnModifyListAttributes(DataList list, uint? updateRate, uint? bufferingRate, FilterSet filterSet) { return _expert.OnModifyListAttributes(list, updateRate, bufferingRate, filterSet); }
+        public override DataValueArraysWithAlias OnReadData(DataList list, List<DataListValue> serverAliases) { return _expert.OnReadData(list, serverAliases); }
+        public override List<AliasResult> OnWriteValues(DataList list, Dictionary<DataListValue, object> writeValues) { return _expert.OnWriteValues(writeValues); }
+        public override uint OnTouchList(DataList list) { return _expert.OnTouchList(list); }
 
         /// <summary>
         /// Method for a client to reset the LastSeen time to indicate the client is still active.

@@ -11,14 +11,11 @@ using System.ServiceModel;
 using Xi.Contracts;
 using Xi.Contracts.Constants;
 using Xi.Contracts.Data;
-using Xi.Contracts.Dto;
-using Xi.Contracts.Exception;
-using Xi.Contracts.Service;
 using Xi.Server.Base;
 
-using OPCExpertServer.Resources;
-using OPCExpertServer.Resources.Extensions;
-using OPCExpertServer.Resources.InterProcess;
+using Resources;
+using Resources.Extensions;
+using Resources.InterProcess;
 
 using Debugging;
 using CommonInterfaces;
@@ -261,7 +258,7 @@ namespace OPCExpertServer
                 // This removes the first element from path.Elements itself rather than from a
                 // copy, so the caller's ObjectPath loses its driver element.
                 browsePath.RemoveAt(0);
-                var resource = ExpertDataPool.GetResourceFromPath(browsePath);
+                var resource = ExpertDataPool.GetResourceFromPath(string.Join(DataPool.Separator, browsePath));
                 if (resource == null)
                 {
                     LogTrace.WriteWarning("Unable to find resource with path: ");
@@ -291,7 +288,7 @@ namespace OPCExpertServer
             }
 
             //Remove SampleServers from the browsed list..
-            var sserver = resources.Where(s => s is OPCServer).ToList().FirstOrDefault(s => s.Name.Contains("OPCSample"));
+            var sserver = resources.Where(s => s is OPCServer).ToList().FirstOrDefault(s => s.UserFriendlyName.Contains("OPCSample"));
             if (sserver != null)
                 resources.Remove(sserver);
 
@@ -305,8 +302,10 @@ namespace OPCExpertServer
         }
         private EItem CreateItemFromDataListValue(DataListValue dlv)
         {
-            EItem item = null;
-            throw new NotImplementedException("ExpertDataPool.CreateItem");
+            EItem item = ExpertDataPool.CreateResource(dlv.InstanceId.LocalId) as EItem;
+            if (item != null)
+                item.Tag = dlv;
+            return item;
         }
         private EItem GetItemFromDataListValue(DataListValue dlv)
         {
@@ -332,7 +331,11 @@ namespace OPCExpertServer
                 items.Add(item, kvp.Value);
             }
 
-            throw new NotImplementedException();
+            // Only the entries that failed are answered, with the pool's status code.
+            List<ItemContainer> written = ExpertDataPool.WriteItems(items.Select(kv => new ItemContainer(kv.Key, kv.Value, 0u, DateTime.Now)).ToList());
+            return writevalues.Keys.Select(dlv => new { dlv, c = written.FirstOrDefault(w => w.Item == GetItemFromDataListValue(dlv)) })
+                .Where(x => x.c == null || (x.c.StatusCode.Code & 0x80000000u) != 0)
+                .Select(x => new AliasResult(x.c == null ? 0x80004005u : x.c.StatusCode.Code, x.dlv.ClientAlias, x.dlv.ServerAlias)).ToList();
         }
         /*
          * Driver Method that is used by the server to poll a collection of data from the underlying device.
@@ -819,7 +822,7 @@ namespace OPCExpertServer
             LogTrace.WriteMethodLog(false, "Onfindobjects: " + findCriteria.StartingPath?.ToString());
             return objectAttributesList;
         }
-        public List<TypeAttributes> OnFindTypes(FindCriteria findCriteria, uint numberToReturn)
+        public List<Xi.Contracts.Data.TypeAttributes> OnFindTypes(FindCriteria findCriteria, uint numberToReturn)
         {
             throw new NotImplementedException();
         }

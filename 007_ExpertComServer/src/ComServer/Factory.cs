@@ -191,7 +191,7 @@ namespace ComServer
                 {
                     //Query the username
                     IntPtr iidentity = default, iprivates = default, pServerName = default, pAuthInfo = default, pszUserName = default;
-                    System.Text.StringBuilder sbUserName = new();
+                    IntPtr sbUserName = default;
                     // This value is only a placeholder. CoQueryClientBlanket overwrites it through
                     // the out parameter before anything reads it.
                     IntPtr AccessToken = new IntPtr(4);
@@ -320,6 +320,28 @@ namespace ComServer
             int referenceCount = Marshal.Release(ptr); //release the reference to the managed COM proxy
             System.GC.Collect(); // this will release unmanaged resources retained by managed objects that have already been destroyed.
             
+        }
+
+        private static MyClassFactory s_inprocess;
+
+        /// <summary>
+        /// The factory behind the servers that in-process clients make by ProgID without COM: made once with the
+        /// server's own class id, so that the licensing starts as it does for the COM host.
+        /// </summary>
+        internal static MyClassFactory InProcess(string[] args)
+        {
+            lock (typeof(MyClassFactory))
+                return s_inprocess ?? (s_inprocess = new MyClassFactory(args));
+        }
+
+        /// <summary>Refuses a new server once the demo has expired, as CreateInstance does.</summary>
+        internal void ThrowIfNotLicensed()
+        {
+            if (LicenseExpired)
+            {
+                Debugging.LogTrace.WriteError("The license has expired for the OPC Expert Classic Server. To continue using the server, please contact Fabrikam Automation Group");
+                Marshal.ThrowExceptionForHR(CLASS_E_NOTLICENSED);
+            }
         }
 
         #region IDisposable Members

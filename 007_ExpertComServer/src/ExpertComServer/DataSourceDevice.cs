@@ -28,7 +28,7 @@ using static CommonInterfaces.Utilities;
 using System.Diagnostics;
 using Debugging;
 using Opc.Ua;
-using OpcRcw.Security;
+
 using System.Security.Principal;
 using Xi.Contracts;
 using ISubscription = Resources.ISubscription;
@@ -188,7 +188,7 @@ namespace ExpertComServer
                         }
 
                         break;
-                    case Excelxml.ItemMap.eDescriptor.Postfix:
+                    case Excelxml.ItemMap.eDescriptor.Suffix:
                         if (id.EndsWith(im.Input))
                         {
                             id = id.Remove((id.Length - im.Input.Length), im.Input.Length);
@@ -234,7 +234,7 @@ namespace ExpertComServer
                             itemid = itemid.Insert(0, im.Input);
                         }
                         break;
-                    case Excelxml.ItemMap.eDescriptor.Postfix:
+                    case Excelxml.ItemMap.eDescriptor.Suffix:
                         if (!string.IsNullOrEmpty(im.Output))
                         {
                             if (itemid.EndsWith(im.Output))
@@ -1287,7 +1287,7 @@ namespace ExpertComServer
                 catch (Exception)
                 { }
 
-                TextReplacements = Excelxml.GetTextReplacements(ref columns, ref datasources, mapfile, m_theserver.DirectoryPathSeparator);
+                TextReplacements = Excelxml.GetTextReplacements(out columns, out datasources, mapfile, m_theserver.DirectoryPathSeparator);
                 m_initialized = m_theserver.Connected;
             }
 
@@ -2592,6 +2592,21 @@ namespace ExpertComServer
                 m_logger.WriteMethodLog(false, " ExpertDevice.DeviceRead: Item count:" + (items == null ? "null" : items.Count().ToString()));
                 return results;
             }
+        }
+
+        /// <summary>Writes one value to the item with this id.</summary>
+        public IdentifiedResult Write(string itemID, PropertyID propertyID, Opc.Da.ItemValue value)
+        {
+            value.ItemName = itemID;
+            return Write(null, new List<Opc.Da.ItemValue>() { value }, propertyID).FirstOrDefault();
+        }
+
+        /// <summary>Removes every element this device added from the cache and forgets them.</summary>
+        public void ClearAddressSpace(Cache cache)
+        {
+            foreach (var id in ExpertHierarchy.Keys.ToList())
+                cache.RemoveItemAndLink(id);
+            ExpertHierarchy.Clear();
         }
 
         public ItemValueResult Read(object serverhandle, string itemID, PropertyID propertyID)

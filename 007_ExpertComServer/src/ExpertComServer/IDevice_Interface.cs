@@ -4,7 +4,6 @@ using DebuggingTools;
 using Resources.InterProcess;
 using System.ServiceModel;
 using System.ServiceProcess;
-using ResourceClasses;
 using Opc.Da;
 using Opc;
 using System.ServiceModel.Channels;

@@ -315,7 +315,7 @@ namespace ExpertComServer
 
                 // A clone is returned so that callers cannot change the cache's shared locale
                 // array.
-                return (string[])Opc.Convert.Clone(m_cache.SupportedLocales);
+                return (string[])m_cache.SupportedLocales.Clone();
             }
         }
 
@@ -448,7 +448,7 @@ namespace ExpertComServer
                     // for.
                     m_logger.WriteError("The read operation failed." + resx.ToString());
                     ItemValueResult r = new ItemValueResult();
-                    r.ResultID = resx.ResultID;
+                    r.ResultID = resx.Result;
                     return new ItemValueResult[] { r };
                 }
                 catch (Exception ex)
@@ -620,7 +620,7 @@ namespace ExpertComServer
         /// Returns the identifiers for the children of the current browse position.
         /// </summary>
         /// <param name="filters">The filters to use.</param>
-        public Opc.Da.BrowseElement[] Browse(Opc.ItemIdentifier itemID, Opc.Da.BrowseFilters filters, out BrowsePosition position)
+        public Opc.Da.BrowseElement[] Browse(Opc.ItemIdentifier itemID, Opc.Da.BrowseFilters filters, out Opc.Da.BrowsePosition position)
         {
             position = null;
 
@@ -722,7 +722,7 @@ namespace ExpertComServer
         /// <summary>
         /// Continues browsing children of the current branch after Browse() is called with a very small maxElements value.
         /// </summary>
-        public Opc.Da.BrowseElement[] BrowseNext(ref BrowsePosition position)
+        public Opc.Da.BrowseElement[] BrowseNext(ref Opc.Da.BrowsePosition position)
         {
             if (position == null) throw new ArgumentNullException("position");
 

@@ -8,8 +8,6 @@ using static Resources.JResourceExtensions;
 using static Interface.Implimentations.DataAttribute;
 using static Licensing.LicenseManagerStatic;
 using Licensing;
-using Policy = Licensing.LicenseManager.Policy;
-using LicenseStatus = Licensing.LicenseManager.LicenseStatus;
 using System.Threading;
 using System.IO;
 using Debugging;

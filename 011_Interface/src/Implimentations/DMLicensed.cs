@@ -6,7 +6,6 @@ using PlugIn;
 using Opc.Ua;
 using System.Security.Principal;
 using System.Net.NetworkInformation;
-using Useful;
 using System.Collections.Concurrent;
 
 namespace Interface.Implimentations
@@ -25,6 +24,8 @@ namespace Interface.Implimentations
             set { }
         }
         public string ItemID { get; set; }
+        public string ServerID { get; set; }
+        public uint TypeDefinition { get; set; } = 0;
         public string Name { get; set; }
         public ItemProperties Properties { get; set; } = new ItemProperties();
         public int Refs { get; set; } = 0;
@@ -48,7 +49,7 @@ namespace Interface.Implimentations
             properties.DataType = typeof(string);
             properties.Value = "";
             // Quality 192 is used for every argument.
-            properties.Quality = 192u;
+            properties.StatusCode = 192u;
             properties.Writeable = true;
             properties.Description = "The computer to license";
             DataAttribute attribute;
@@ -66,7 +67,7 @@ namespace Interface.Implimentations
             properties = new ItemProperties();
             properties.DataType = typeof(bool);
             properties.Value = false;
-            properties.Quality = 192u;
+            properties.StatusCode = 192u;
             properties.Writeable = false;
             properties.Description = "True if the we acquired a license.";
             DataAttribute attribute;
@@ -77,7 +78,7 @@ namespace Interface.Implimentations
             properties = new ItemProperties();
             properties.DataType = typeof(int);
             properties.Value = 0;
-            properties.Quality = 192u;
+            properties.StatusCode = 192u;
             properties.Writeable = false;
             properties.Description = "Active Licenses";
             attribute = new DataAttribute("Active Licenses", this.ItemID + ".Active Licenses", DataAttribute.AttributeItems.OutputArgument, properties);
@@ -85,7 +86,7 @@ namespace Interface.Implimentations
             properties = new ItemProperties();
             properties.DataType = typeof(string);
             properties.Value = "";
-            properties.Quality = 192u;
+            properties.StatusCode = 192u;
             properties.Writeable = false;
             properties.Description = "License Message";
             attribute = new DataAttribute("License Message", this.ItemID + ".License Message", DataAttribute.AttributeItems.OutputArgument,properties);
@@ -96,7 +97,8 @@ namespace Interface.Implimentations
         {
             return Children.Values.ToList();
         }
-        public List<IDeviceItem> Call(List<IDeviceItem> inputarguments)
+        public List<object> Call(List<object> inputarguments) => CallItems(inputarguments).Select(a => a.Properties.Value).ToList();
+        private List<IDeviceItem> CallItems(List<object> inputarguments)
         {
             // The outputs are found by display name, so these three strings must match the names
             // given in CreateOutputArguments.
@@ -116,7 +118,7 @@ namespace Interface.Implimentations
                 success.SetValue(false);
                 return o;
             }
-            if (this.m_datapool.SiteLicenseManager.Information.LicenseType != Licensing.LicenseManager.eLicenseType.Site)
+            if (this.m_datapool.SiteLicenseManager.Information.LicenseType != Licensing.LicenseManager.eLicenseType.SiteServer)
             {
                 string msg = string.Format("The computer {0} is not licensed for a site license.  Please contact LORSATO to purchase a Site License.", Environment.MachineName);
                 message.SetValue(msg);
@@ -132,7 +134,7 @@ namespace Interface.Implimentations
             }
             // Value may be null, so the conditional access turns it into a null string that the
             // check below rejects along with an empty one.
-            string computer = inputarguments[0].Properties.Value?.ToString();
+            string computer = inputarguments[0]?.ToString();
             if (string.IsNullOrEmpty(computer))
             {
                 string msg = string.Format("No computer specified.");

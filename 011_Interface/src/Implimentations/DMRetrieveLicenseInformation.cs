@@ -5,7 +5,9 @@ using System.Net;
 
 using Resources;
 using PlugIn;
+using OpcStatusCode = Opc.Ua.StatusCodes;
 using Resources.InterProcess;
+using ItemProperties = PlugIn.ItemProperties;
 using Licensing;
 using Debugging;
 

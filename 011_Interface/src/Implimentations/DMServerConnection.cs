@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using PlugIn;
+using OpcStatusCode = Opc.Ua.StatusCodes;
 using Resources.InterProcess;
 using Licensing;
 

@@ -113,7 +113,7 @@ namespace Interface.Implimentations
             }
             else
             {
-                if (m_datapool.SiteLicenseManager.Information.LicenseType != LicenseManager.eLicenseType.Site)
+                if (m_datapool.SiteLicenseManager.Information.LicenseType != LicenseManager.eLicenseType.SiteServer)
                 {
                     var message = string.Format("The computer {0} is not licensed for a site license.  Please contact LORSATO to purchase a Site License.", Environment.MachineName);
                     licensemessage.SetValue((object)message);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using PlugIn;
+using OpcStatusCode = Opc.Ua.StatusCodes;
 using Resources.InterProcess;
 using Licensing;
 
@@ -130,7 +131,7 @@ namespace Interface.Implimentations
                 }
                 return outputargs;
             }
-            else if (m_datapool.SiteLicenseManager.Information.LicenseType != LicenseManager.eLicenseType.SiteServerLicense)
+            else if (m_datapool.SiteLicenseManager.Information.LicenseType != LicenseManager.eLicenseType.SiteServer)
             {
                 string message = string.Format("The computer {0} is not licensed for a site license.  Please contact LORSATO to purchase a Site License.", Environment.MachineName);
                 message_item.SetValue(message);

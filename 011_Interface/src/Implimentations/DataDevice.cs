@@ -5,7 +5,7 @@ using PlugIn;
 using PlugIn.Interfaces;
 using Resources;
 using Resources.InterProcess;
-using Resources.VirtualBranch;
+using static Resources.VirtualBranch;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -17,6 +17,8 @@ using HistoricalValues = PlugIn.Interfaces.HistoricalValues;
 using HistoryReadDetails = PlugIn.Interfaces.HistoryReadDetails;
 using ItemContainer = PlugIn.ItemContainer;
 using ItemProperties = PlugIn.ItemProperties;
+using IHistorical = PlugIn.Interfaces.IHistorical;
+using IAlarmsConditions = PlugIn.Interfaces.IAlarmsConditions;
 
 namespace Interface.Implimentations
 {

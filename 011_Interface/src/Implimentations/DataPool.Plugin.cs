@@ -1,5 +1,6 @@
 using Licensing;
 using PlugIn;
+using EStatusCode = Opc.Ua.StatusCodes;
 using Resources;
 using Resources.Extensions;
 using Resources.InterProcess;
@@ -85,7 +86,7 @@ namespace Interface.Implimentations
                 // Only a string first argument is used; a missing, null or non-string argument
                 // skips the activation update and just returns the current activation file.
                 var s = arguments.FirstOrDefault() as string;
-                LicenseManager.InformationPack ip = null;
+                LicenseManager.InformationPack ip;
                 // Activation info is applied only when the input parses as an InformationPack;
                 // text that fails to parse is ignored without an error.
                 if (s != null && s.JsonTryParseTo(out ip))
