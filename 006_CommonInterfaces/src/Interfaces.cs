@@ -535,7 +535,9 @@ namespace CommonInterfaces
             RestServerWarning, Modbus, ModbusFail, ModbusOk, ModbusWait, OpcServerXmlDa, OpcServerXmlDaFail, OpcServerXmlDaOk,
             OpcServerXmlWait, CalculationItemAdded, OpcServerHdaMimic, OpcServerHdaMimicFail, OpcServerHdaMimicOk, OpcServerHdaMimicWait,
             OpcServerHdaMimicWarning, OpcServerAeMimic, OpcServerAeMimicFail, OpcServerAeMimicOk, OpcServerAeMimicWait, OpcServerAeMimicWarning,
-            ExpertDianosticBranchClosed, ExpertDianosticBranchOpen
+            ExpertDianosticBranchClosed, ExpertDianosticBranchOpen,
+            Network, NetworkNeighborhood, NetworkSpinner, Computer, ComputerActive, ComputerInactive, ComputerDisconnected,
+            ComputerSearching, ComputerSpinner
         };
 
         public enum ExcelStatus
@@ -1701,7 +1703,8 @@ namespace CommonInterfaces
             Netpipe,
             Tcp,
             BasicHttp,
-            WSHttp
+            WSHttp,
+            Undefined
         }
 
         public enum Endpoint

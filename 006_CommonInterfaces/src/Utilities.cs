@@ -67,6 +67,14 @@ namespace CommonInterfaces
             RTFilter = 1024,
             Redundant = 2048,
             OPCX = 4096,
+            DA1 = DA_1_0,
+            DA2 = DA_2_0,
+            DA3 = DA_3_0,
+            MQTTSubscriber = 8192,
+            CSV = 16384,
+            Modbus = 32768,
+            SQL = 65536,
+            _ALL = DA | AE | HDA | UA | Xi | DAXML | RestAPI | MQTTPublisher | RTFilter | Redundant | OPCX | MQTTSubscriber | CSV | Modbus | SQL,
         }
 
         /// <summary>The flags of <see cref="ServerType"/> under the name some callers use.</summary>
@@ -124,6 +132,11 @@ namespace CommonInterfaces
             ServerConnectionType,
             Computer,
             Name_on_host,
+            ServerName,
+            ServerDescription,
+            TempFolderPath,
+            RemoteMachine,
+            ServerConfiguration,
         }
 
         public struct ServerInfo
@@ -185,6 +198,12 @@ namespace CommonInterfaces
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OPC_Server_GUIDs.csv");
             return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+        }
+
+        /// <summary>The known servers of this computer, unknown entries included.</summary>
+        public static List<ServerInfo> LoadKnownOPCServers()
+        {
+            return LoadKnownOPCServers(Environment.MachineName, true);
         }
 
         public static List<ServerInfo> LoadKnownOPCServers(string computer, bool includeunknown)
@@ -635,6 +654,8 @@ namespace CommonInterfaces
             public const string FailChar = "\u00FB";
             public const string QuestionChar = "\u0073";
             public const string WarningChar = "\u0054";
+            /// <summary>The pointing hand, shown for an item read by manual poll.</summary>
+            public const string HandChar = "\u0046";
         }
 
         /// <summary>A time in milliseconds as "250 ms", "1.5 s", "2 min" or "1 h".</summary>
@@ -710,21 +731,44 @@ namespace CommonInterfaces
             return DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue);
         }
 
-        /// <summary>The operating system's caption and version (WMI Win32_OperatingSystem where it is served).</summary>
-        public static string GetComputerOperatingSystemVersion()
+        /// <summary>The operating system of this computer: its name, version and bitness.</summary>
+        public class OperatingSystemInfo
         {
+            public string sOperatingSystem { get; set; }
+            public string VersionNumber { get; set; }
+            public string sBit { get; set; }
+
+            public override string ToString()
+            {
+                return sOperatingSystem + " " + VersionNumber;
+            }
+        }
+
+        /// <summary>The operating system's caption and version (WMI Win32_OperatingSystem where it is served).</summary>
+        public static OperatingSystemInfo GetComputerOperatingSystemVersion()
+        {
+            OperatingSystemInfo info = new OperatingSystemInfo
+            {
+                sOperatingSystem = Environment.OSVersion.Platform.ToString(),
+                VersionNumber = Environment.OSVersion.Version.ToString(),
+                sBit = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit"
+            };
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT Caption, Version FROM Win32_OperatingSystem"))
                 {
                     foreach (ManagementObject os in searcher.Get())
-                        return os["Caption"] + " " + os["Version"];
+                    {
+                        info.sOperatingSystem = Convert.ToString(os["Caption"]);
+                        info.VersionNumber = Convert.ToString(os["Version"]);
+                        break;
+                    }
                 }
             }
             catch (Exception)
             {
             }
-            return Environment.OSVersion.VersionString;
+            return info;
         }
 
         #endregion

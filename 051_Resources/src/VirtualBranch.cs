@@ -27,7 +27,8 @@ namespace Resources {
 			_ExpertDiagnostics,
 			_Calculations,
 			_SQL,
-			_ExpertSystem
+			_ExpertSystem,
+			Virtual
 		}
 		#endregion
 

@@ -1609,8 +1609,8 @@ namespace ExpertComServer
             Console.WriteLine("Server state changed to: " + m_theserver.State);
             switch (m_theserver.State)
             {
-                case (EServer.ServerState.Normal):
-                case (EServer.ServerState.UnknownItemID):
+                case (EServer.ServerState.Synchronous):
+                case (EServer.ServerState.Asynchronous):
 
                     UpdateSubscriptionReferences();
 
@@ -1624,16 +1624,16 @@ namespace ExpertComServer
                         ForceSubscriptionUpdate();
                         break;
                     }
-                case (EServer.ServerState.RangeMisMatch):
+                case (EServer.ServerState.PartialDisconnect):
                     {
                         break;
                     }
-                case (EServer.ServerState.Unreachable):
+                case (EServer.ServerState.Disconnected):
                     {
                         ForceSubscriptionUpdate();
                         break;
                     }
-                case (EServer.ServerState.FatalError):
+                case (EServer.ServerState.Fail):
                     {
                         break;
                     }
@@ -1755,7 +1755,7 @@ namespace ExpertComServer
                     }
                 }
             }
-            rServer.BState = Resource.BaseState.Running;
+            rServer.BState = Resource.BaseState.None;
             rServer.IsReconnecting = false;
         }
 

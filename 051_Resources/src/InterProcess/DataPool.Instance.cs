@@ -227,6 +227,9 @@ namespace Resources.InterProcess
                 ? Cache.CacheFileManager.ProcessCacheItems(CacheFile, m_localcomputer, m_network)
                 : new List<Resource>();
             if (!m_roots.Contains(m_localcomputer)) m_roots.Add(m_localcomputer);
+            // the pool's own branch, under which the Datapool plug-in hangs its management methods
+            if (!m_roots.Any(r => r is VirtualBranch && r.BrowsePath == VirtualBranch.StandardBranchTypes.Virtual.ToString()))
+                m_roots.Add(new VirtualBranch(null, VirtualBranch.StandardBranchTypes.Virtual));
             foreach (var resource in resources)
             {
                 if (resource is EComputer && !m_roots.Any(r => r.BrowsePath == resource.BrowsePath))

@@ -230,6 +230,49 @@ namespace Opc.Da
         public static readonly PropertyID VALUE_PRECISION = new PropertyID("valuePrecision", 111, NS);
     }
 
+    /// <summary>The name and data type of a well known item property.</summary>
+    [Serializable]
+    public class PropertyDescription
+    {
+        public PropertyDescription(PropertyID id, Type type, string name) { ID = id; Type = type; Name = name; }
+
+        public PropertyID ID { get; }
+        public Type Type { get; }
+        public string Name { get; }
+
+        private static readonly PropertyDescription[] s_all =
+        {
+            new PropertyDescription(Property.DATATYPE, typeof(Type), "Item Canonical DataType"),
+            new PropertyDescription(Property.VALUE, typeof(object), "Item Value"),
+            new PropertyDescription(Property.QUALITY, typeof(Quality), "Item Quality"),
+            new PropertyDescription(Property.TIMESTAMP, typeof(DateTime), "Item Timestamp"),
+            new PropertyDescription(Property.ACCESSRIGHTS, typeof(int), "Item Access Rights"),
+            new PropertyDescription(Property.SCANRATE, typeof(float), "Server Scan Rate"),
+            new PropertyDescription(Property.EUTYPE, typeof(int), "Item EU Type"),
+            new PropertyDescription(Property.EUINFO, typeof(string[]), "Item EU Info"),
+            new PropertyDescription(Property.ENGINEERINGUINTS, typeof(string), "EU Units"),
+            new PropertyDescription(Property.DESCRIPTION, typeof(string), "Item Description"),
+            new PropertyDescription(Property.HIGHEU, typeof(double), "High EU"),
+            new PropertyDescription(Property.LOWEU, typeof(double), "Low EU"),
+            new PropertyDescription(Property.HIGHIR, typeof(double), "High Instrument Range"),
+            new PropertyDescription(Property.LOWIR, typeof(double), "Low Instrument Range"),
+            new PropertyDescription(Property.CLOSELABEL, typeof(string), "Contact Close Label"),
+            new PropertyDescription(Property.OPENLABEL, typeof(string), "Contact Open Label"),
+            new PropertyDescription(Property.TIMEZONE, typeof(int), "Item Timezone"),
+            new PropertyDescription(Property.MINIMUM_VALUE, typeof(object), "Minimum Value"),
+            new PropertyDescription(Property.MAXIMUM_VALUE, typeof(object), "Maximum Value"),
+            new PropertyDescription(Property.VALUE_PRECISION, typeof(object), "Value Precision"),
+        };
+
+        /// <summary>The description of a well known property, or null for any other id.</summary>
+        public static PropertyDescription Find(PropertyID id)
+        {
+            foreach (PropertyDescription description in s_all)
+                if (description.ID == id) return description;
+            return null;
+        }
+    }
+
     /// <summary>A property of an item with its value and result.</summary>
     [Serializable]
     public class ItemProperty : ICloneable, IResult
