@@ -163,6 +163,7 @@ namespace CommonInterfaces
         /// The start arguments of a mimic server: the UA server it reads from, the node it starts
         /// at, its data source and how item ids are prefixed.
         /// </summary>
+        [Serializable]
         public struct StartupParams
         {
             public string UAServerUrl { get; set; }

@@ -2697,13 +2697,13 @@ namespace Resources
         /// <inheritdoc />
         public List<HistoricalValues> HistoryReadProcessed(List<EItem> Items, HistoryReadDetails details)
         {
-            throw new NotImplementedException();
+            return new CSVSimulator(Settings).HistoryFileRead(Items, details, true);
         }
 
         /// <inheritdoc />
         public List<HistoricalValues> HistoryReadRaw(List<EItem> Items, HistoryReadDetails details)
         {
-            throw new NotImplementedException();
+            return new CSVSimulator(Settings).HistoryFileRead(Items, details, false);
         }
 
         #endregion

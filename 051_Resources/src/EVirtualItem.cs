@@ -169,7 +169,7 @@ namespace Resources
 
         public DateTime _timeIntervalStart = default(DateTime);
 
-        Random rdn = new Random();
+        [NonSerialized] Random rdn = new Random();
 
         private readonly object m_previous_lock = new object();
 

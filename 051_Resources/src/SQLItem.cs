@@ -348,10 +348,10 @@ namespace Resources
         [Serializable]
         public class SQLItemSettings
         {
+            public enum TimeChoice { ItemTime, QueryTime }
             /// <summary>
             /// Which time to use .. ItemTime or QueryTime
             /// </summary>
-            public enum TimeChoice { ItemTime, QueryTime }
             public TimeChoice ItemTimeChoice { get; set; } = TimeChoice.ItemTime;
 
             /// <summary>

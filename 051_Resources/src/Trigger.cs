@@ -24,7 +24,7 @@ namespace Resources
         private Timer timer;
         private bool bset = false;
         private object checklock; 
-        private Random rdn = new Random();
+        [NonSerialized] private Random rdn = new Random();
         [XmlIgnore]
         public int iId = -1;
         [XmlIgnore]

@@ -71,7 +71,7 @@ namespace Resources
             }
         }
 
-        private Random rdn = new Random();
+        [NonSerialized] private Random rdn = new Random();
         public int iId = -1;
 
         public WatchDog(List<Trigger> triggers, List<Action> actions)

@@ -148,8 +148,10 @@ namespace Expert_Server_Configuration
             string ida = a is SQLItem ? a.BrowsePath : a.GetItemIdentifier();
             string idb = b is SQLItem ? b.BrowsePath : b.GetItemIdentifier();
             if (ida == null || ida != idb) return false;
-            if (a.Server == null || b.Server == null) return a.Server == b.Server;
-            return string.Equals(a.Server.GetIdentifier(), b.Server.GetIdentifier(), StringComparison.OrdinalIgnoreCase) &&
+            if (ReferenceEquals(a.Server, b.Server)) return true;
+            // Servers are told apart by their URL, as the data transfer engine keys them.
+            if (a.Server == null || b.Server == null || a.Server.GetType() != b.Server.GetType()) return false;
+            return string.Equals(a.Server.Url, b.Server.Url, StringComparison.OrdinalIgnoreCase) &&
                    string.Equals(a.Server.Computer?.BrowsePath, b.Server.Computer?.BrowsePath, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -17,7 +17,9 @@ namespace Resources.InterProcess
     {
         private string sOrginalExpression;
         private double[] assignTo = new double[26];
-        private Random rdn = new Random();
+        // Random is not serializable under Mono, so a clone of the item leaves it out and makes a new one.
+        [NonSerialized] private Random _rdn;
+        private Random rdn => _rdn ?? (_rdn = new Random());
         private string _CurrentValue;
         private string _LastValue;
         private bool ChangeQuality = false;

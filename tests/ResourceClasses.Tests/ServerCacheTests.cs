@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Resources;
+using Xunit;
+
+namespace ResourceClasses.Tests
+{
+    /// <summary>
+    /// The local computer browsing its servers from the "Server Cache.xml" file, as 023 does when
+    /// it opens a computer (computer.BrowseCacheForServers(DataPoolCacheFileName)).
+    /// </summary>
+    public class ServerCacheTests : IDisposable
+    {
+        private readonly string m_directory = Path.Combine(Path.GetTempPath(), "servercache-" + Guid.NewGuid().ToString("N"));
+        private string CacheFile => Path.Combine(m_directory, "Server Cache.xml");
+
+        public ServerCacheTests()
+        {
+            Directory.CreateDirectory(m_directory);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(m_directory)) Directory.Delete(m_directory, true);
+        }
+
+        [Fact]
+        public void BrowseCacheForServers_FindsThisComputersServers()
+        {
+            File.WriteAllText(CacheFile,
+                "<Root>" +
+                "<Computer Name=\"localhost\">" +
+                "<Server Type=\"UAServer\" Name=\"Plant UA Server\" URL=\"opc.tcp://localhost:48010\" />" +
+                "<Server Type=\"UAServer\" Name=\"Line UA Server\" URL=\"opc.tcp://localhost:48020\" />" +
+                "</Computer>" +
+                "<Computer Name=\"otherhost\">" +
+                "<Server Type=\"UAServer\" Name=\"Remote UA Server\" URL=\"opc.tcp://otherhost:4840\" />" +
+                "</Computer>" +
+                "</Root>");
+            var computer = new EComputer(new ENetwork(null, "Entire Network"), "localhost");
+
+            List<EServer> servers = computer.BrowseCacheForServers(CacheFile);
+
+            Assert.Equal(2, servers.Count);
+            Assert.All(servers, s =>
+            {
+                Assert.IsType<UAServer>(s);
+                Assert.Same(computer, s.Computer);
+                Assert.Equal(EServer.ServerDiscoveryType.CacheFile, s.DiscoverySource);
+            });
+            Assert.Contains(servers, s => s.Url.Contains(":48010"));
+            Assert.Contains(servers, s => s.Url.Contains(":48020"));
+        }
+
+        /// <summary>
+        /// A cache that does not parse is kept as "Server Cache.bak" and replaced by an empty cache.
+        /// </summary>
+        [Fact]
+        public void BrowseCacheForServers_BrokenCache_IsBackedUpAndReplaced()
+        {
+            File.WriteAllText(CacheFile, "<Root><Computer Name=\"localhost\">");
+            var computer = new EComputer(new ENetwork(null, "Entire Network"), "localhost");
+
+            List<EServer> servers = computer.BrowseCacheForServers(CacheFile);
+
+            Assert.Empty(servers);
+            Assert.Equal("<Root><Computer Name=\"localhost\">", File.ReadAllText(Path.Combine(m_directory, "Server Cache.bak")));
+            Assert.NotNull(System.Xml.Linq.XDocument.Load(CacheFile).Root);
+        }
+
+        /// <summary>
+        /// A server saved to the cache (as 023 does after adding it) is found by the next browse.
+        /// </summary>
+        [Fact]
+        public void SaveCacheItems_SavedServer_IsFoundByTheNextBrowse()
+        {
+            var computer = new EComputer(new ENetwork(null, "Entire Network"), "localhost");
+            var description = new Opc.Ua.ApplicationDescription { DiscoveryUrls = new Opc.Ua.StringCollection { "opc.tcp://localhost:48030" }, ApplicationName = new Opc.Ua.LocalizedText("Saved UA Server") };
+            var server = new UAServer(computer, description);
+
+            Assert.True(Cache.CacheFileManager.SaveCacheItems(CacheFile, server));
+            List<EServer> servers = new EComputer(new ENetwork(null, "Entire Network"), "localhost").BrowseCacheForServers(CacheFile);
+
+            EServer found = Assert.Single(servers);
+            Assert.Contains(":48030", found.Url);
+        }
+    }
+}
