@@ -159,7 +159,7 @@ namespace Resources
             ProgID = settings.FilePath;
         }
 
-        private CSVBundleServer()
+        protected CSVBundleServer()
             : base(null, null)
         {
         }

@@ -1,3 +1,4 @@
+using System.Xml.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,8 +13,11 @@ namespace Resources
     /// StoreAndForward sends to its forward client.
     /// </summary>
     [Serializable]
+    [XmlRoot(ElementName = "Server")]
     public class CSVSArchiveServer : CSVBundleServer
     {
+        public CSVSArchiveServer() { }
+
         /// <summary>
         /// Flag bits of the bad qualities archived when a source server disconnects or reconnects
         /// (the defaults of DataTransferEngine.ServerConnectionStatus).

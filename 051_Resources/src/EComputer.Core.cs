@@ -601,7 +601,7 @@ namespace Resources
                 if (type == null) continue;
                 try
                 {
-                    var server = new XmlSerializer(type).Deserialize(element.CreateReader()) as EServer;
+                    var server = new XmlSerializer(type).Deserialize(System.Xml.Linq.XElement.Parse(element.ToString()).CreateReader()) as EServer;
                     if (server == null) continue;
                     server.Parent = this;
                     server.Computer = this;

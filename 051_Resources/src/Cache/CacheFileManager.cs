@@ -179,7 +179,7 @@ namespace Cache {
             foreach (EComputer resourcecomputer in resourcecomputers) {
                 foreach (EServer resourceserver in resourcecomputer.Servers) {
                     foreach (KeyValuePair<string, EItem> item in resourceserver.Items)
-                        if (!originalitems.ContainsKey(item.Value.Alias))
+                        if (item.Value.Alias != null && !originalitems.ContainsKey(item.Value.Alias))
                             originalitems.Add(item.Value.Alias, item.Value);
                 }
 

@@ -537,7 +537,7 @@ namespace Resources.Extensions
             if (serv is XiServer xiServer) return xiServer.Url;
             if (serv is ArduinoServer ardServer) return ardServer.ProgID;
             if (serv is RedundantServer) return serv.ProgID;
-            if (serv is CSVBundleServer) return serv.UserFriendlyName;
+            if (serv is CSVBundleServer || serv is CSVReadServer) return serv.UserFriendlyName;
             if (serv is SQLArchiveServer sqlServer) return serv.ProgID.ToString();
             return serv.ProgID.ToString();
         }
