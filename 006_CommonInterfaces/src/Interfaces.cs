@@ -1717,16 +1717,16 @@ namespace CommonInterfaces
 
         public enum DefaultEndPoint
         {
-            AnyBinding,
-            AnyBindingplusDefaults,
-            DesignatedPort,
-            DesignatedPortSecurity
+            None,
+            AnyAvailable,
+            Designated,
+            DesignatedSecureConnection
         }
 
         public enum EndpointScheme
         {
-            Namedpipe,
-            Tcp,
+            Net_Pipe,
+            Net_tcp,
             Http,
             Https
         }
@@ -1735,14 +1735,14 @@ namespace CommonInterfaces
         {
             None,
             Transport,
-            TransportandMessage
+            TransportWithMessageCredential
         }
 
         public enum EndpointClientCredentialType
         {
             None,
             Windows,
-            Certificates
+            X509Certificate
         }
 
         public struct Binding

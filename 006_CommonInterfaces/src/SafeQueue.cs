@@ -45,6 +45,8 @@ namespace CommonInterfaces
 
         public void Clear() { lock (m_lock) m_queue.Clear(); }
 
+        public void CopyTo(T[] array, int index) { lock (m_lock) m_queue.CopyTo(array, index); }
+
         public T[] ToArray() { lock (m_lock) return m_queue.ToArray(); }
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)ToArray()).GetEnumerator();

@@ -447,7 +447,7 @@ namespace ExpertModals
                 // Cancel returns without saving anything.
                 if (TcpPort < 0)
                 {
-                    var result = CustomMessageBox.CustomShowDialog("TCP Port must be a valid intiger between 0 to 65535. MQTT uses port 1883 by default for TCP connections, press \"OK\" if you want to use the default port.", "Invalid TCP port", MessageBoxButtons.OKCancel, MessageBoxIcon.Error, width: 340);
+                    var result = CustomMessageBox.CustomShowDialog("TCP Port must be a valid intiger between 0 to 65535. MQTT uses port 1883 by default for TCP connections, press \"OK\" if you want to use the default port.", "Invalid TCP port", MessageBoxButtons.OKCancel, MessageBoxIcon.Error, maximum_width: 340);
                     if (result == DialogResult.OK)
                         TcpPort = 1883;
                     else
@@ -458,7 +458,7 @@ namespace ExpertModals
                 // document is built.
                 if (TlsPort < 0)
                 {
-                    var result = CustomMessageBox.CustomShowDialog("TLS Port must be a valid intiger between 0 to 65535. MQTT uses port 8883 by default for TCP connections, press \"OK\" if you want to use the default port.", "Invalid TLS port", MessageBoxButtons.OK, MessageBoxIcon.Error, width: 340);
+                    var result = CustomMessageBox.CustomShowDialog("TLS Port must be a valid intiger between 0 to 65535. MQTT uses port 8883 by default for TCP connections, press \"OK\" if you want to use the default port.", "Invalid TLS port", MessageBoxButtons.OK, MessageBoxIcon.Error, maximum_width: 340);
                     if (result == DialogResult.OK)
                         TlsPort = 8883;
                     else

@@ -8,21 +8,12 @@ using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using ResourceClasses;
-using DaInterface.NetInterface;
-using ServerInterface;
 using UaServerConfiguration;
 using CommonInterfaces;
 using Debugging;
-using MQTT;
 using Microsoft.Win32;
-using OPCInterfaces;
 using Opc.Ua.Server;
-using Opc.Ua.Server.OpcUaDataAccess;
-using Opc.Ua.Server.OpcUaHistoricalAccess;
-using Opc.Ua.Server.OpcUaAlarmsAndConditions;
 using System.IO;
-using Microsoft.Web.WebView2.Core;
 
 namespace ExpertModals
 {
@@ -2338,7 +2329,7 @@ namespace ExpertModals
             this.btn_COMConfigureSimServer.Name = "btn_COMConfigureSimServer";
             this.btn_COMConfigureSimServer.Size = new System.Drawing.Size(92, 23);
             this.btn_COMConfigureSimServer.TabIndex = 39;
-            this.btn_COMConfigureSimServer.Tag = ServerConfiguration.WindowType.COMConfiguration;
+            this.btn_COMConfigureSimServer.Tag = ServerConfiguration.WindowType.ComConfiguration;
             this.btn_COMConfigureSimServer.Text = "Configure COM";
             this.btn_COMConfigureSimServer.UseVisualStyleBackColor = true;
             this.btn_COMConfigureSimServer.Visible = false;
@@ -2372,7 +2363,7 @@ namespace ExpertModals
             this.btn_COMConfigurePerfServer.Name = "btn_COMConfigurePerfServer";
             this.btn_COMConfigurePerfServer.Size = new System.Drawing.Size(92, 23);
             this.btn_COMConfigurePerfServer.TabIndex = 41;
-            this.btn_COMConfigurePerfServer.Tag = ServerConfiguration.WindowType.COMConfiguration;
+            this.btn_COMConfigurePerfServer.Tag = ServerConfiguration.WindowType.ComConfiguration;
             this.btn_COMConfigurePerfServer.Text = "Configure COM";
             this.btn_COMConfigurePerfServer.UseVisualStyleBackColor = true;
             this.btn_COMConfigurePerfServer.Visible = false;
@@ -2481,7 +2472,7 @@ namespace ExpertModals
             this.btn_COMConfigureExpertServer.Name = "btn_COMConfigureExpertServer";
             this.btn_COMConfigureExpertServer.Size = new System.Drawing.Size(92, 23);
             this.btn_COMConfigureExpertServer.TabIndex = 29;
-            this.btn_COMConfigureExpertServer.Tag = ServerConfiguration.WindowType.COMConfiguration;
+            this.btn_COMConfigureExpertServer.Tag = ServerConfiguration.WindowType.ComConfiguration;
             this.btn_COMConfigureExpertServer.Text = "Configure COM";
             this.btn_COMConfigureExpertServer.UseVisualStyleBackColor = true;
             this.btn_COMConfigureExpertServer.Click += new System.EventHandler(this.btn_ServerConfigure_Click);

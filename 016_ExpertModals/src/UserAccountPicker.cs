@@ -131,8 +131,8 @@ namespace ExpertModals
         {
             Size scaledSize = new Size(28, 28);
 
-            imageList1.Images.Add("show", new Bitmap(Resources.show_password.ToBitmap(), scaledSize));
-            imageList1.Images.Add("hide", new Bitmap(Resources.hide_password.ToBitmap(), scaledSize));
+            imageList1.Images.Add("show", new Bitmap(Properties.Resources.show_password.ToBitmap(), scaledSize));
+            imageList1.Images.Add("hide", new Bitmap(Properties.Resources.hide_password.ToBitmap(), scaledSize));
 
             btn_showPassword.Image = imageList1.Images["show"];
             btn_showPassword.ImageAlign = ContentAlignment.MiddleCenter;

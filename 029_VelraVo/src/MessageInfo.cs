@@ -74,13 +74,13 @@ namespace VelraVo
             }
             switch (ListOfMessages[iIndex].MessageLevel)
             {
-                case ResourceInfo.Level.Info:
+                case ResourceInfo.Level.Information:
                     // Image indexes follow imageList1: 0 info, 1 warning, 2 error.
                     lbImage.ImageIndex = 0;
                     lbLevel.Text = ListOfMessages[iIndex].MessageLevel.ToString();
                     lb_ErrorCode.Text = "";
                     break;
-                case ResourceInfo.Level.Warn:
+                case ResourceInfo.Level.Warning:
                     lbImage.ImageIndex = 1;
                     lbLevel.Text = ListOfMessages[iIndex].MessageLevel.ToString();
                     // X2 gives at least two uppercase hex digits: 10 shows as 0x0A and 4096 as

@@ -93,9 +93,10 @@ namespace VelraVo
                     break;
                 case BridgePropertyChangedEvents.BridgeMessageQueueUpdate:
                     break;
+                case BridgePropertyChangedEvents.MessageRecieved:
                 case BridgePropertyChangedEvents.Bridge_ResourceLoaded:
-                    // Only a finished resource load moves queued messages into the list. The other
-                    // events are ignored here.
+                    // A received message (the UA server tab's event) or a finished resource load moves
+                    // queued messages into the list. The other events are ignored here.
                     AddMessages(bridge?.BridgeMessageQueue);
                     bridge?.BridgeMessageQueue.Clear();
                     break;
@@ -149,13 +150,13 @@ namespace VelraVo
                 // Levels not listed here keep the item's default image index.
                 switch (message.MessageLevel)
                 {
-                    case ResourceInfo.Level.Critical:
+                    case ResourceInfo.Level.Error:
                         lvi.ImageIndex = 16;
                         break;
                     case ResourceInfo.Level.Warning:
                         lvi.ImageIndex = 30;
                         break;
-                    case ResourceInfo.Level.Event:
+                    case ResourceInfo.Level.Information:
                         lvi.ImageIndex = 8;
                         break;
                 }

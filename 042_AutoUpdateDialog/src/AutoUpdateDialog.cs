@@ -1872,7 +1872,7 @@ namespace Auto_Update_Dialog
                             UpdateStatus(String.Format(@"Reinstalling {0} as {1}", file.ServiceName, reinstall_name));
 
                             bool reinstalled_service = true;
-                            bool install_command_success = ExpertCommandLine.InstallPlugin(service_name, url, dll_path, install_as_service, install_opc_da, custom_da_progid, repair_unsubscribe, username, password, @"");
+                            bool install_command_success = ExpertCommandLine.InstallPlugin(destination, service_name, url, dll_path, install_as_service, install_opc_da, custom_da_progid, repair_unsubscribe, username, password);
                             var service_controller = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == file.ServiceName);
                             // The install counts as done if the command reports success or a
                             // service of that name now exists, whichever holds.

@@ -7,6 +7,7 @@ using System.IO.Pipes;
 using System.Threading;
 using System.Reflection;
 using CommonInterfaces;
+using Resources.InterProcess;
 
 namespace Expert_Server_Configuration
 {
@@ -14,7 +15,7 @@ namespace Expert_Server_Configuration
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private ServerOptionsConfiguration ServerOptionsConfigFile = null;
+        private ExpertServerOptionsConfiguration ServerOptionsConfigFile = null;
 
         private NamedPipeClientStream Server = null;
         private StreamString ServerPipe;
@@ -50,7 +51,7 @@ namespace Expert_Server_Configuration
         }
 
         // Initilaize form and create threads
-        public ServerConfiguration(ServerOptionsConfiguration options)
+        public ServerConfiguration(ExpertServerOptionsConfiguration options)
         {
             InitializeComponent();
 
@@ -385,7 +386,7 @@ namespace Expert_Server_Configuration
             }
         }
 
-        private void LoadSettings(ServerOptionsConfiguration options)
+        private void LoadSettings(ExpertServerOptionsConfiguration options)
         {
             // Check to ensure that variable has been intialized
             if (ServerOptionsConfigFile == null)

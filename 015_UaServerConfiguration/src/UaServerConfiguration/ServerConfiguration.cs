@@ -19,7 +19,7 @@ using Debugging;
 using Resources;
 using Resources.Extensions;
 using Resources.InterProcess;
-using Resources.InterProcess.xmlComputer;
+using static Resources.InterProcess.xmlComputer;
 using Xi.Contracts;
 using Configuration = System.Configuration.Configuration;
 using Xi.Contracts.Data;
@@ -61,7 +61,7 @@ namespace UaServerConfiguration
         static private int iAuthentication = 4;
         static private int iSecurity = 3;
 
-        public ServerOptionsConfiguration ServerOptionsConfigFile;
+        public ExpertServerOptionsConfiguration ServerOptionsConfigFile;
         private WindowType windowtype;
         private CommonInterfaces.Modals.CustomProgressBar m_progressbar;
         private DefaultEndPoint EndpointSelection;
@@ -138,7 +138,7 @@ namespace UaServerConfiguration
         {
         }
 
-        public ServerConfiguration(WindowType Setuptype, ServerOptionsConfiguration options, ServiceModelSectionGroup WCFSettingsConfigFile) 
+        public ServerConfiguration(WindowType Setuptype, ExpertServerOptionsConfiguration options, ServiceModelSectionGroup WCFSettingsConfigFile) 
             : this(Setuptype, options, WCFSettingsConfigFile, null, null, null)
         {
             
@@ -150,7 +150,7 @@ namespace UaServerConfiguration
             
         }
 
-        public ServerConfiguration(WindowType Setuptype, ServerOptionsConfiguration options, string separator)
+        public ServerConfiguration(WindowType Setuptype, ExpertServerOptionsConfiguration options, string separator)
             : this(Setuptype, options, null, null, separator, null)
         {
         }
@@ -158,7 +158,7 @@ namespace UaServerConfiguration
         /// <summary>
         /// All other constructors forward here with nulls for the parts their mode does not use.
         /// </summary>
-        public ServerConfiguration(WindowType Setuptype, ServerOptionsConfiguration options, ServiceModelSectionGroup WCFSettingsConfigFile, Opc.Ua.ApplicationConfiguration uaserversettings, string separator, List<Utilities.ServerInfo> serverlist)
+        public ServerConfiguration(WindowType Setuptype, ExpertServerOptionsConfiguration options, ServiceModelSectionGroup WCFSettingsConfigFile, Opc.Ua.ApplicationConfiguration uaserversettings, string separator, List<Utilities.ServerInfo> serverlist)
         {
             InitializeComponent();
 
@@ -208,7 +208,7 @@ namespace UaServerConfiguration
                     // DataSource is set first so the parsed value exists among the items. The
                     // parse ignores case and throws ArgumentException for a name not in
                     // FilterChoices.
-                    cb_Com_LoggingLevel.SelectedItem = (FilterChoices)Enum.Parse(typeof(FilterChoices), ServerOptionsConfigFile.LoggingLevel, true);
+                    cb_Com_LoggingLevel.SelectedItem = (FilterChoices)Enum.Parse(typeof(FilterChoices), ServerOptionsConfigFile.LoggingLevel.ToString(), true);
                     tb_ComConnectionString.Text = ServerOptionsConfigFile.FullUrl();
                     cb_TreatDeviceReadAsCacheRead.Checked = options.TreatDeviceReadAsCacheRead;
                     cb_Pollitemswhenadding.Checked = options.PollItemsOnAdd;
@@ -655,19 +655,19 @@ namespace UaServerConfiguration
                 rtv.result = strDatapoolTest + i++ + " Com: started=true; succeeded=false";
                 rtv.Starting = true;
                 rtv.Succeeded = false;
-                rtv.Stage = TestingStage.Com;
+                rtv.Stage = TestingStage.ComServer;
                 worker.ReportProgress(i, rtv);
                 Thread.Sleep(timeInterval);
                 rtv.result = strDatapoolTest + i++ + " Com: started=false; succeeded=false";
                 rtv.Starting = false;
                 rtv.Succeeded = false;
-                rtv.Stage = TestingStage.Com;
+                rtv.Stage = TestingStage.ComServer;
                 worker.ReportProgress(i, rtv);
                 Thread.Sleep(timeInterval);
                 rtv.result = strDatapoolTest + i++ + " Com: started=false; succeeded=true";
                 rtv.Starting = false;
                 rtv.Succeeded = true;
-                rtv.Stage = TestingStage.Com;
+                rtv.Stage = TestingStage.ComServer;
                 worker.ReportProgress(i, rtv);
                 Thread.Sleep(timeInterval);
                 rtv.result = strDatapoolTest + i++ + " Network: started=true; succeeded=false";
@@ -2049,7 +2049,7 @@ namespace UaServerConfiguration
 
             switch (update.Stage)
             {
-                case TestingStage.Com:
+                case TestingStage.ComServer:
                     break;
                 case TestingStage.Network:
                     break;

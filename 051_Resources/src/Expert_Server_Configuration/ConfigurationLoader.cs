@@ -27,6 +27,7 @@ namespace Expert_Server_Configuration
         SelectedIndexUpdate,
         SelectedItemsExport,
         DragDropFile,
+        Bridge_Connected, Bridge_Disconnect, BridgeMessageQueueUpdate, Bridge_ResourceLoaded,
     }
 
     

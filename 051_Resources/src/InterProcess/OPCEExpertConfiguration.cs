@@ -324,6 +324,26 @@ namespace Resources.InterProcess
         /// default changes behaviour for every file that lacks the element.
         /// </summary>
         public int SubscriptionItemLimit { get; set; } = 0;
+        /// <summary>
+        /// Address of the server the COM server and the tunnel connect to, in parts: scheme
+        /// (EndPoint), host, port and path (ServerUrl). FullUrl joins them.
+        /// </summary>
+        public string EndPoint { get; set; } = "opc.tcp";
+        public string HostName { get; set; } = "localhost";
+        public int Port { get; set; } = 57888;
+        public string ServerUrl { get; set; } = "/opcexpert";
+        public string FullUrl() => EndPoint + "://" + HostName + ":" + Port + ServerUrl;
+        /// <summary>
+        /// Name of the tunnel's default endpoint choice (CommonInterfaces.Interfaces.DefaultEndPoint).
+        /// </summary>
+        public string Endpoint { get; set; } = "AnyAvailable";
+        /// <summary>
+        /// Caption of the identity the tunnel connects as; CallbackAnonymous lets callbacks come
+        /// in without credentials.
+        /// </summary>
+        public string ConnectAs { get; set; } = "Cu&rrent Identity";
+        public bool CallbackAnonymous { get; set; } = false;
+        public bool NoUpdateIfNoValueChange { get; set; } = false;
 
         public ExpertServerOptionsConfiguration() { }
     }

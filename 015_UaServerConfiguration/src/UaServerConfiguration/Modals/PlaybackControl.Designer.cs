@@ -111,7 +111,7 @@ namespace UaServerConfiguration.Modals
             this.rb_TimestampCurrent.Name = "rb_TimestampCurrent";
             this.rb_TimestampCurrent.Size = new System.Drawing.Size(130, 17);
             this.rb_TimestampCurrent.TabIndex = 7;
-            this.rb_TimestampCurrent.Tag = UaServerConfiguration.Resources.Drivers.Timestamp.Now;
+            this.rb_TimestampCurrent.Tag = Resources.Drivers.Timestamp.Current;
             this.rb_TimestampCurrent.Text = "Use current timestamp";
             this.rb_TimestampCurrent.UseVisualStyleBackColor = true;
             this.rb_TimestampCurrent.CheckedChanged += new System.EventHandler(this.rb_Timestamp_CheckedChanged);
@@ -125,7 +125,7 @@ namespace UaServerConfiguration.Modals
             this.rb_TimestampFile.Size = new System.Drawing.Size(133, 17);
             this.rb_TimestampFile.TabIndex = 8;
             this.rb_TimestampFile.TabStop = true;
-            this.rb_TimestampFile.Tag = UaServerConfiguration.Resources.Drivers.Timestamp.File;
+            this.rb_TimestampFile.Tag = Resources.Drivers.Timestamp.Recorded;
             this.rb_TimestampFile.Text = "Use timestamp from file";
             this.rb_TimestampFile.UseVisualStyleBackColor = true;
             this.rb_TimestampFile.CheckedChanged += new System.EventHandler(this.rb_Timestamp_CheckedChanged);
@@ -149,7 +149,7 @@ namespace UaServerConfiguration.Modals
             this.rb_timestampSubscription.Name = "rb_timestampSubscription";
             this.rb_timestampSubscription.Size = new System.Drawing.Size(148, 17);
             this.rb_timestampSubscription.TabIndex = 9;
-            this.rb_timestampSubscription.Tag = UaServerConfiguration.Resources.Drivers.Timestamp.Subscription;
+            this.rb_timestampSubscription.Tag = Resources.Drivers.Timestamp.Subscription;
             this.rb_timestampSubscription.Text = "Use subcription timestamp";
             this.rb_timestampSubscription.UseVisualStyleBackColor = true;
             // 

@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
-using UaServerConfiguration.Resources;
-using UaServerConfiguration.Resources.Drivers.CSVSimulator;
-using UaServerConfiguration.Resources.Drivers;
+using Resources;
+using static Resources.Drivers.CSVSimulator;
+using Resources.Drivers;
 
 namespace UaServerConfiguration.Modals
 {
@@ -70,20 +70,19 @@ namespace UaServerConfiguration.Modals
             else
                 btn_PlayStop.Text = "Play";
 
-            // None shares the Subscription button; any other value leaves the designer default,
+            // Offset leaves the designer default,
             // File, checked.
             switch ((m_playbackserver as CSVServerOLD).Settings.ItemTimestamp.TimeType)
             {
-                case UaServerConfiguration.Resources.Drivers.Timestamp.Now:
+                case Resources.Drivers.Timestamp.Current:
                     rb_TimestampCurrent.Checked = true;
                     break;
 
-                case UaServerConfiguration.Resources.Drivers.Timestamp.File:
+                case Resources.Drivers.Timestamp.Recorded:
                     rb_TimestampFile.Checked = true;
                     break;
 
-                case UaServerConfiguration.Resources.Drivers.Timestamp.Subscription:
-                case UaServerConfiguration.Resources.Drivers.Timestamp.None:
+                case Resources.Drivers.Timestamp.Subscription:
                     rb_timestampSubscription.Checked = true;
                     break;
             }

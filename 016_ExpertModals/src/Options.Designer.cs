@@ -1,0 +1,226 @@
+namespace ExpertModals
+{
+    partial class Options
+    {
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private System.Windows.Forms.Button btnGeneral;
+        private System.Windows.Forms.Button btnServer;
+        private System.Windows.Forms.Button btnNetwork;
+        private System.Windows.Forms.Panel pGeneral;
+        private System.Windows.Forms.GroupBox gbGeneral;
+        private System.Windows.Forms.CheckBox cb_StartupFileOpen;
+        private System.Windows.Forms.CheckBox cb_StartupWarning;
+        private System.Windows.Forms.CheckBox cb_UseNewArchiving;
+        private System.Windows.Forms.CheckBox cb_UserAccountControl;
+        private System.Windows.Forms.CheckBox cb_UseNewBridging;
+        private System.Windows.Forms.CheckBox cb_WarnDataTypes;
+        private System.Windows.Forms.CheckBox cb_OpcEnumdlls;
+        private System.Windows.Forms.CheckBox cb_CSVLogging;
+        private System.Windows.Forms.NumericUpDown nud_PrevProjects;
+        private System.Windows.Forms.CheckBox cbOpenAutoRecFile;
+        private System.Windows.Forms.CheckBox cbAutoOpenProject;
+        private System.Windows.Forms.Label label6;
+        private System.Windows.Forms.CheckBox cbShowPrevProjects;
+        private System.Windows.Forms.CheckBox cb_IsToolBarVisable;
+        private System.Windows.Forms.GroupBox groupBox2;
+        private System.Windows.Forms.Label label30;
+        private System.Windows.Forms.ComboBox comboBox1;
+        private System.Windows.Forms.Label label29;
+        private System.Windows.Forms.TextBox tb_Decimal;
+        private System.Windows.Forms.Label label28;
+        private System.Windows.Forms.NumericUpDown nud_InterruptWaitTime;
+        private System.Windows.Forms.CheckBox cb_DismissInterrupts;
+        private System.Windows.Forms.Label label7;
+        private System.Windows.Forms.TextBox tb_Separator;
+        private System.Windows.Forms.CheckBox cb_EnableRTDServer;
+        private System.Windows.Forms.CheckBox cb_OnlyValuesExcel;
+        private System.Windows.Forms.CheckBox cb_UseGuiFriendlyName;
+        private System.Windows.Forms.Button btn_OK;
+        private System.Windows.Forms.Button btn_Cancel;
+        private System.Windows.Forms.Button btn_Apply;
+        private System.Windows.Forms.Panel pNetwork;
+        private System.Windows.Forms.GroupBox gbNetwork;
+        private System.Windows.Forms.GroupBox gpNetworkOptions;
+        private System.Windows.Forms.Panel pNetworkOptions;
+        private System.Windows.Forms.NumericUpDown nud_NetworkFailures;
+        private System.Windows.Forms.NumericUpDown nud_NetTimeout;
+        private System.Windows.Forms.NumericUpDown nud_NetCheckRate;
+        private System.Windows.Forms.Label label5;
+        private System.Windows.Forms.Label label4;
+        private System.Windows.Forms.Label label3;
+        private System.Windows.Forms.Label label2;
+        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lblnetavail;
+        private System.Windows.Forms.CheckBox cbNetworkMonitor;
+        private System.Windows.Forms.Panel pOPCClient;
+        private System.Windows.Forms.GroupBox groupBox11;
+        private System.Windows.Forms.CheckBox cb_InitiateCSVLogging;
+        private System.Windows.Forms.Label label27;
+        private System.Windows.Forms.ComboBox cb_UrlHostnameScheme;
+        private System.Windows.Forms.GroupBox groupBox10;
+        private System.Windows.Forms.Label label24;
+        private System.Windows.Forms.CheckBox cb_WriteOnlyToWriteable;
+        private System.Windows.Forms.CheckBox cb_VerifyOnWrite;
+        private System.Windows.Forms.Label label8;
+        private System.Windows.Forms.NumericUpDown nud_VerifyTime;
+        private System.Windows.Forms.GroupBox groupBox9;
+        private System.Windows.Forms.NumericUpDown nud_BadQualityReconnectTries;
+        private System.Windows.Forms.CheckBox cb_RunStartSequence;
+        private System.Windows.Forms.CheckBox cb_InitialSyncRead;
+        private System.Windows.Forms.CheckBox cb_NoBadQuality;
+        private System.Windows.Forms.CheckBox cb_BadQualityReconnectTries;
+        private System.Windows.Forms.CheckBox ch_GroupEnable;
+        private System.Windows.Forms.NumericUpDown mtbSubRate;
+        private System.Windows.Forms.Label lblMilli;
+        private System.Windows.Forms.Label lblDefaultrate;
+        private System.Windows.Forms.GroupBox groupBox8;
+        private System.Windows.Forms.ComboBox cb_AuthenticationLevel;
+        private System.Windows.Forms.Label label26;
+        private System.Windows.Forms.CheckBox cb_SubscriptionRead;
+        private System.Windows.Forms.CheckBox cb_PollServers;
+        private System.Windows.Forms.GroupBox groupBox7;
+        private System.Windows.Forms.GroupBox groupBox12;
+        private System.Windows.Forms.RadioButton rb_Browse100DaElements;
+        private System.Windows.Forms.RadioButton rb_BrowseAllDaElements;
+        private System.Windows.Forms.CheckBox cb_GetItemPropertiesOnBrowse;
+        private System.Windows.Forms.CheckBox cb_OPCBrowse20;
+        private System.Windows.Forms.GroupBox gbTrending;
+        private System.Windows.Forms.CheckBox cb_UAServerUADA;
+        private System.Windows.Forms.CheckBox cb_UAServerUAHA;
+        private System.Windows.Forms.CheckBox cb_RunAsService;
+        private System.Windows.Forms.GroupBox gpRunWindowsService;
+        private System.Windows.Forms.Label lbl_SaveFileText;
+        private System.Windows.Forms.ComboBox cb_SaveFile;
+        private System.Windows.Forms.NumericUpDown nud_ExpertChecksInSeconds;
+        private System.Windows.Forms.Label label16;
+        private System.Windows.Forms.GroupBox gp_UserAccount;
+        private System.Windows.Forms.Label lblStatus;
+        private System.Windows.Forms.Label lblStat;
+        private System.Windows.Forms.Label label11;
+        private System.Windows.Forms.TextBox tb_Password;
+        private System.Windows.Forms.TextBox tb_AccountName;
+        private System.Windows.Forms.RadioButton rbtn_ThisAccount;
+        private System.Windows.Forms.RadioButton rbtn_System;
+        private System.Windows.Forms.CheckBox cb_RestartOpcExpertService;
+        private System.Windows.Forms.GroupBox gb_StartUp;
+        private System.Windows.Forms.CheckBox cb_StartServiceNow;
+        private System.Windows.Forms.CheckBox cb_StartsOnReboot;
+        private System.Windows.Forms.CheckBox cb_ACAlarm;
+        private System.Windows.Forms.GroupBox ACGroupbox;
+        private System.Windows.Forms.TextBox tb_WavLocation;
+        private System.Windows.Forms.RadioButton rbtn_CustomWAV;
+        private System.Windows.Forms.RadioButton rbtn_DefaultWAV;
+        private System.Windows.Forms.Button btn_WAVFile;
+        private System.Windows.Forms.CheckBox cb_ReconnectionCallback;
+        private System.Windows.Forms.GroupBox gb_ReconnectionCallback;
+        private System.Windows.Forms.NumericUpDown nud_Reconnectoncallbacktime;
+        private System.Windows.Forms.Label label25;
+        private System.Windows.Forms.GroupBox groupBox1;
+        private System.Windows.Forms.NumericUpDown nud_ReconnectTime;
+        private System.Windows.Forms.Label label9;
+        private System.Windows.Forms.RadioButton rbManualReconnectServer;
+        private System.Windows.Forms.RadioButton rbAutoReconnectServer;
+        private System.Windows.Forms.CheckBox cbServerMonitor;
+        private System.Windows.Forms.GroupBox gb_ServerMonitor;
+        private System.Windows.Forms.CheckBox cb_CheckHealthEnabled;
+        private System.Windows.Forms.NumericUpDown nud_ServerRespondRate;
+        private System.Windows.Forms.Label label15;
+        private System.Windows.Forms.NumericUpDown nud_ServerSleepRate;
+        private System.Windows.Forms.Label label14;
+        private System.Windows.Forms.Label label12;
+        private System.Windows.Forms.Label label13;
+        private System.Windows.Forms.GroupBox gbx_CheckHealth;
+        private System.Windows.Forms.CheckBox cb_CheckHealthSubscriptionEnabledCheck;
+        private System.Windows.Forms.CheckBox cb_CheckHealthServerConnectionCheck;
+        private System.Windows.Forms.CheckBox cb_CheckHealthItemEnabledCheck;
+        private System.Windows.Forms.CheckBox cb_CheckHealthItemActiveCheck;
+        private System.Windows.Forms.Button btn_Email;
+        private System.Windows.Forms.Panel p_Email;
+        private System.Windows.Forms.Button btn_SaveDefaults;
+        private System.Windows.Forms.CheckBox cb_Credentials;
+        private System.Windows.Forms.CheckBox cb_SSL;
+        private System.Windows.Forms.TextBox tb_EmailPassword;
+        private System.Windows.Forms.Label label23;
+        private System.Windows.Forms.TextBox tb_From;
+        private System.Windows.Forms.Label label22;
+        private System.Windows.Forms.Button btn_Test;
+        private System.Windows.Forms.TextBox tb_cc;
+        private System.Windows.Forms.TextBox tb_To;
+        private System.Windows.Forms.MaskedTextBox mtb_Port;
+        private System.Windows.Forms.Label label10;
+        private System.Windows.Forms.Label label17;
+        private System.Windows.Forms.TextBox tb_ServerHost;
+        private System.Windows.Forms.Label label18;
+        private System.Windows.Forms.Label label19;
+        private System.Windows.Forms.TextBox tb_Message;
+        private System.Windows.Forms.TextBox tb_Subject;
+        private System.Windows.Forms.Label label20;
+        private System.Windows.Forms.Label label21;
+        private System.Windows.Forms.ToolTip tt_ToTip;
+        private System.Windows.Forms.Button btn_NETServer;
+        private System.Windows.Forms.Panel pNETServer;
+        private System.Windows.Forms.GroupBox gb_NetServer;
+        private System.Windows.Forms.GroupBox gb_ConnectMethod;
+        private System.Windows.Forms.RadioButton rb_ConnectHTTPS;
+        private System.Windows.Forms.RadioButton rb_ConnectHTTP;
+        private System.Windows.Forms.RadioButton tb_ConnectTCP;
+        private System.Windows.Forms.RadioButton rb_ConnectNetPipe;
+        private System.Windows.Forms.RadioButton rb_ConnectAutomatic;
+        private System.Windows.Forms.CheckBox cb_RunAsServer;
+        private System.Windows.Forms.Panel pExpertServers;
+        private System.Windows.Forms.Panel p_NewServerwindow;
+        private System.Windows.Forms.GroupBox groupBox6;
+        private System.Windows.Forms.DataGridView uaserversdatagridview;
+        private System.Windows.Forms.DataGridViewTextBoxColumn descriptioncolumn;
+        private System.Windows.Forms.DataGridViewCheckBoxColumn enabledcolumn;
+        private System.Windows.Forms.DataGridViewCheckBoxColumn Servicecolumn;
+        private System.Windows.Forms.DataGridViewCheckBoxColumn DAservercolumn;
+        private System.Windows.Forms.DataGridViewButtonColumn configurecolumn;
+        private System.Windows.Forms.ProgressBar _ServersLoadProgress;
+        private System.Windows.Forms.GroupBox gb_ExpertServers;
+        private System.Windows.Forms.GroupBox groupBox4;
+        private System.Windows.Forms.CheckBox cb_EnableSimulationServer;
+        private System.Windows.Forms.CheckBox cb_Enablesimulationopcdaserver;
+        private System.Windows.Forms.CheckBox cb_SimulationServerRunAsService;
+        private System.Windows.Forms.Button btn_COMConfigureSimServer;
+        private System.Windows.Forms.Button btn_UAConfigureSimServer;
+        private System.Windows.Forms.GroupBox groupBox5;
+        private System.Windows.Forms.Button btn_COMConfigurePerfServer;
+        private System.Windows.Forms.CheckBox cb_Enableperfmonopcdaserver;
+        private System.Windows.Forms.CheckBox cb_PerfMonServerRunAsService;
+        private System.Windows.Forms.CheckBox cb_perfmonserverenabled;
+        private System.Windows.Forms.Button btn_UAConfigurePerfServer;
+        private System.Windows.Forms.GroupBox groupBox3;
+        private System.Windows.Forms.CheckBox cb_EnableExpertcomServer;
+        private System.Windows.Forms.CheckBox cb_RunUAServerAsService;
+        private System.Windows.Forms.Button btn_UAConfigureExpertServer;
+        private System.Windows.Forms.CheckBox cb_EnableUaServer;
+        private System.Windows.Forms.Button btn_COMConfigureExpertServer;
+        private System.Windows.Forms.Button btn_ExpertServer;
+        private System.Windows.Forms.BindingSource filterChoicesBindingSource;
+        private System.Windows.Forms.NumericUpDown nud_MaxAgeMinutes;
+        private System.Windows.Forms.NumericUpDown nud_MaxAgeHours;
+        private System.Windows.Forms.NumericUpDown nud_MaxAgeDays;
+        private System.Windows.Forms.Label lblMaxAgeText;
+        private System.Windows.Forms.CheckBox cbMaxAgeToggle;
+        private System.Drawing.SizeF AutoScaleDimensions;
+        private System.Drawing.Size ClientSize;
+    }
+}
