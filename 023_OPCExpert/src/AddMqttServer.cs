@@ -491,7 +491,7 @@ namespace OPCExpert
 			return "";
 		}
 
-		private ServerInfo GetServerOptions()
+		public ServerInfo GetServerOptions()
 		{			
 			ServerInfo info = new ServerInfo();
 			info.ProgID = cmb_URL.Text;
@@ -588,6 +588,7 @@ namespace OPCExpert
 			// MQTT's 16-bit keep-alive of at most 65,535 seconds.
 			options += "KeepAlive:" + nud_keep_alive.Value.ToString() + Environment.NewLine;
 			info.Options = options;
+			info.NewOptions = OptionsToDictionary(options);
 
 			if(bPublisher)
 				info.Type = ServerType.MQTTPublisher;

@@ -388,7 +388,7 @@ namespace OPCExpert
                             discovery_servers.Add(expertuaserver);
                             expertUaServers++;
                         }
-                        else if (((UAServer)expertuaserver).DiscoverEndPoints(true, false))
+                        else if (((UAServer)expertuaserver).DiscoverEndPoints(true))
                         {
                             discovery_servers.Add(expertuaserver);
                             expertUaServers++;
@@ -513,7 +513,7 @@ namespace OPCExpert
 
                         UAServer tempUAServer = new UAServer(host, discoveryUrl);
 
-                        if (tempUAServer.DiscoverEndPoints())
+                        if (tempUAServer.DiscoverEndPoints(true))
                         {
                             tempUAServer.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
                             discovery_servers.Add(tempUAServer);
@@ -538,7 +538,7 @@ namespace OPCExpert
                                     // bare-URL case above sets it only after success. This makes
                                     // no difference, because only servers that answer are added.
                                     tempUAServer.DiscoverySource = EServer.ServerDiscoveryType.PortScan;
-                                    if (tempUAServer.DiscoverEndPoints())
+                                    if (tempUAServer.DiscoverEndPoints(true))
                                     {
                                         discovery_servers.Add(tempUAServer);
                                         portscantotal++;

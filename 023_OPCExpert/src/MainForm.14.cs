@@ -302,14 +302,13 @@ namespace OPCExpert
                                                 Resources.ResourceInfo.Level.Error;
                                             infoOp.ErrorCode = 0x8700000E;
                                             infoOp.Description = "OPC Expert was unable to browse " +
-                                                                 CommonInterfaces.Utilities.GetResourceTypeString(
-                                                                     resourceResult, false) + " \"" +
+                                                                 resourceResult.GetResourceTypeString(false) + " \"" +
                                                                  resourceResult.UserFriendlyName + "\"";
                                         }
                                         else
                                         {
                                             infoOp.Description =
-                                                $"Done Browsing {CommonInterfaces.Utilities.GetResourceTypeString(resourceResult, false)} \"{resourceResult.UserFriendlyName}\" and found {folders.Count()} folders and {items.Count()} items";
+                                                $"Done Browsing {resourceResult.GetResourceTypeString(false)} \"{resourceResult.UserFriendlyName}\" and found {folders.Count()} folders and {items.Count()} items";
                                         }
 
                                         // For OPC DA servers and branches, the message is passed

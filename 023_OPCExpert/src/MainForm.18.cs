@@ -355,7 +355,7 @@ namespace OPCExpert
 				MqttServerSubscriber mqttservsub = servertab == null ? server as MqttServerSubscriber : null;
 				if (mqttservsub != null)
 				{
-					using (AddMqttServer settingsform = new ExpertModals.AddMqttServer(mqttservsub))
+					using (AddMqttServer settingsform = new AddMqttServer(mqttservsub))
 					{
 						settingsform.Initialize();
 						ServerInfo serverinfo = settingsform.GetServerOptions();

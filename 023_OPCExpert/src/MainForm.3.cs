@@ -642,7 +642,7 @@ namespace OPCExpert
                     #region Remote
                     KeyValuePair<string, LicenseManager.InformationPack> actfile = UAServerSettingsMethodManager.GetExpertActivationFile(server);
                     LicenseManager.InformationPack temppack = actfile.Value;
-                    using (OPCExpert.Modals.Activation Modal = new Activation(actfile.Key, temppack))
+                    using (Activation Modal = new Activation(actfile.Key, temppack))
                     {
                         Modal.Text = server.Description + " (on " + server.Computer.BrowsePath + ") Activation";
                         if (Modal.ShowDialog() == System.Windows.Forms.DialogResult.OK)

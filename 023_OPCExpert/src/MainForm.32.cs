@@ -245,7 +245,7 @@ namespace OPCExpert
         #region MQTTTools
         private void mqttPublisherSetupToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            using (ExpertModals.AddMqttServer addMqttServer = new  ExpertModals.AddMqttServer(m_localcomputer, true, Utilities.LoadKnownOPCServers(m_localcomputer.BrowsePath, true)))
+            using (AddMqttServer addMqttServer = new AddMqttServer(m_localcomputer, true, Utilities.LoadKnownOPCServers(m_localcomputer.BrowsePath, true)))
             {
                 if (addMqttServer.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {

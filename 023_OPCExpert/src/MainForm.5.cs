@@ -237,7 +237,7 @@ namespace OPCExpert
         #region Web Trend Dictionary
 
         private object TrendDictionaryLock = new object();
-        private Dictionary<int, WebTrend> WebTrendDictionary = new Dictionary<int, WebTrend>();
+        private Dictionary<int, BrowserTrend> WebTrendDictionary = new Dictionary<int, BrowserTrend>();
 
         #endregion Web Trend Dictionary
 

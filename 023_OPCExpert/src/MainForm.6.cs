@@ -199,7 +199,7 @@ namespace OPCExpert
                            additionalInfo;
                 }
                 else
-                    Text = "OPC Expert " + string.Format(" v.{0} ", sVersion) + additionalInfo;
+                    Text = "OPC Expert " + string.Format(" v.{0} ", sVersion) + "[Demo] " + additionalInfo;
             }
 
 

@@ -21,11 +21,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using static CommonInterfaces.Colors;
-using static CommonInterfaces.Utilities.OpcUaUtilities;
-using static Resources.ItemConfiguration;
-using static Resources.TagInfo.TagInfoXmlUtilities;
-using static Wow64RedirectionDisabled;
 
 namespace OPCExpert
 {

@@ -223,7 +223,7 @@ namespace OPCExpert
         /// installed service is returned first. Otherwise a default definition is created once and
         /// cached in DefaultUAManagersLookUp. An unknown name returns (null, null).
         /// </summary>
-        private (UAServerManager, UAServerCreator) GetServerOptionsSpecific(string service_name, bool pre_install = true)
+        private (UAServerManager serverManager, UAServerCreator serverCreator) GetServerOptionsSpecific(string service_name, bool pre_install = true)
         {
             service_name = service_name.ToLower();
             if (service_name == "OPC Expert UA Server".ToLower() || service_name == "datapool")

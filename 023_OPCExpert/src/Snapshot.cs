@@ -113,7 +113,7 @@ namespace OPCExpert
       return tn;
     }
 
-    string FormFeedSeparator()
+    internal string FormFeedSeparator()
     {
 
       int nCounter = 60;
@@ -160,7 +160,7 @@ namespace OPCExpert
 
   // Given the text content of a snapshot node, transform it into XML
   //
-    string TextToXml(string csTextNatural)
+    internal string TextToXml(string csTextNatural)
     {
       string rc = "";
       string buffer = "";

@@ -180,7 +180,7 @@ namespace OPCExpert.Modals
 		{
 			try
 			{
-				ServerInfo information = null;
+				ServerInfo information = default;
 
 				// Validate
 				if (string.IsNullOrEmpty(this.cmb_URL.Text))

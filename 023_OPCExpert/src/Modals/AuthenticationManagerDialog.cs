@@ -1289,7 +1289,7 @@ namespace OPCExpert.Modals
                 {
                     if (dlg.ShowDialog() == DialogResult.OK)
                     {
-                        foreach (var certificate in dlg.GetCertificates())
+                        foreach (X509Certificate2 certificate in dlg.GetCertificates())
                         {
                             ListBoxDisplayObject display_object = new ListBoxDisplayObject(certificate);
 

@@ -210,7 +210,7 @@ namespace OPCExpert.Modals
 			BackgroundWorker worker = sender as BackgroundWorker;
 
 			string message = "";
-			message = "Attempting to browse OPC Expert on " + Utilities.GetResourceTypeString(m_host, false) + " " + m_host.BrowsePath + "... ";
+			message = "Attempting to browse OPC Expert on " + m_host.GetResourceTypeString(false) + " " + m_host.BrowsePath + "... ";
 			
 			List<Resources.Resource> rootnodes = m_server.Browse();
 			// Expected path on the remote server: Datapool / _ExpertSystem / Local Server
@@ -258,7 +258,7 @@ namespace OPCExpert.Modals
 		{
 			BackgroundWorker worker = sender as BackgroundWorker;
 			string message = "";
-			message = "Attempting to browse OPC Expert on " + Utilities.GetResourceTypeString(m_host, false) + " " + m_host.BrowsePath + "... ";
+			message = "Attempting to browse OPC Expert on " + m_host.GetResourceTypeString(false) + " " + m_host.BrowsePath + "... ";
 
 
 			List<Resources.Resource> rootnodes = m_server.Browse();

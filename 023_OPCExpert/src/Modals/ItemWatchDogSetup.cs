@@ -366,7 +366,7 @@ namespace OPCExpert.Modals
         if (options.ServerHost != "")
             theEmail.Client.Host = options.ServerHost;
         theEmail.Client.Port = options.EmailPort;
-        theEmail.From = new EmailAddress(options.SendFrom, options.SendFromPass, false);
+        theEmail.From = new ServerCredentials(options.SendFrom, options.SendFromPass, false);
         theEmail.Body = options.MessageBody;
         theEmail.subject = options.Subject;
         theEmail.Authentication = options.Authentication;
@@ -511,7 +511,7 @@ namespace OPCExpert.Modals
                                 MessageBox.Show("The email was not configured correctly. Please try again and send a test email to confirm that everything was set up correctly.");
                                 return;
                             }
-                            EA.MailInfo.From = new EmailAddress(Emailer.EmailFrom, Emailer.EmailFromPass, false);
+                            EA.MailInfo.From = new ServerCredentials(Emailer.EmailFrom, Emailer.EmailFromPass, false);
                             EA.EmailServer = Emailer.EmailServer;
                             EA.PortNumber = Emailer.PortNumber;
                             EA.FromPassword = Emailer.EmailFromPass;
