@@ -165,6 +165,14 @@ namespace Access_Control_Manager
             Write = AccessTypeValues.WriteOperationBits,
             Browse = AccessTypeValues.BrowseOperationBits,
             Connect = AccessTypeValues.ConnectOperationBits,
+            ReadAllowed = AccessTypeValues.AllowRead,
+            ReadDenied = AccessTypeValues.DenyRead,
+            WriteAllowed = AccessTypeValues.AllowWrite,
+            WriteDenied = AccessTypeValues.DenyWrite,
+            BrowseAllowed = AccessTypeValues.AllowBrowse,
+            BrowseDenied = AccessTypeValues.DenyBrowse,
+            ConnectAllowed = AccessTypeValues.AllowConnect,
+            ConnectDenied = AccessTypeValues.DenyConnect,
         }
 
         /// <summary>

@@ -71,6 +71,26 @@ namespace OPCExpert
             SendMessageToListView(info);
         }
 
+        /// <summary>
+        /// The archive bridges of a CSV archive: one CSV item of the archive server a source item, fed
+        /// by a virtual item that archives the source's values (the archive tab hosts them).
+        /// </summary>
+        private List<EVirtualItem> CreateVirtualCSVItems(CSVSArchiveServer server, List<EItem> items)
+        {
+            var result = new List<EVirtualItem>();
+            if (server == null || items == null) return result;
+            foreach (EItem source in items)
+            {
+                EItem destination = CreateDestinationItem(server, source);
+                if (destination == null) continue;
+                EVirtualItem archive = CreateVirtualItem(source, destination);
+                archive.Archiving = true;
+                Expert_Server_Configuration.UAServerCreator.SetVirtualItemName(archive, Expert_Server_Configuration.UAServerCreator.ServerType.Archive);
+                result.Add(archive);
+            }
+            return result;
+        }
+
         /// <summary>The item of an archive or publishing server that receives the values of the source item.</summary>
         private static EItem CreateDestinationItem(EServer server, EItem source)
         {

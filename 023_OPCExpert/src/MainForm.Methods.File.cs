@@ -51,8 +51,6 @@ namespace OPCExpert
                         path = ConfigurationFilePath;
                         Directory.CreateDirectory(Path.GetDirectoryName(path));
                         ExpertConfiguration.Save(path);
-                        // Later saves (also those of the option dialogs) go to this file.
-                        ExpertConfiguration.LoadFromFile(path, true);
                     }
                     LogTrace.WriteInfo("Saved the configuration to \"" + path + "\"");
                 }

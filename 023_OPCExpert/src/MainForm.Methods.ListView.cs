@@ -113,6 +113,30 @@ namespace OPCExpert
             return listview;
         }
 
+        /// <summary>
+        /// A tab listing the calculations of the server's calculation file (the Datapool's CSV cache),
+        /// for the calculation editor; the list is kept with the other lists so that edits reach it.
+        /// </summary>
+        private TabPage GetTabFromDataPoolCSVFile(EVirtualServer server)
+        {
+            ListView listview = new ListView { Name = "lvServerCalculations" };
+            AddListViewProperties(listview);
+            TabPage page = new TabPage("Server Calculations") { Name = "ServerCalculations", Tag = listview };
+            page.Controls.Add(listview);
+
+            List<EItem> calculations = new List<EItem>();
+            if (System.IO.File.Exists(DataPool.CSVCacheFile))
+            {
+                EComputer computer = new EComputer(m_localcomputer.Parent, m_localcomputer.BrowsePath);
+                List<Resource> cached = DataPool.LoadCSVCacheItems(computer, m_entirenetwork) ?? new List<Resource>();
+                calculations.AddRange(cached.OfType<EVirtualItem>());
+            }
+            m_Listviews[listview] = calculations;
+            m_ListType[listview] = ListViewTypes.Calculated;
+            listview.VirtualListSize = calculations.Count;
+            return page;
+        }
+
         /// <summary>Selects the row after the last selected one (the one before it at the end of the list).</summary>
         private void SelectNextItem(ListView listview, int lastselected)
         {

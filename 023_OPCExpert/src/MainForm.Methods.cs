@@ -57,10 +57,14 @@ namespace OPCExpert
         {
             try
             {
-                if (File.Exists(ConfigurationFilePath))
-                    ExpertConfiguration.LoadFromFile(ConfigurationFilePath, true);
-                else
-                    LogTrace.WriteInfo("No configuration file at \"" + ConfigurationFilePath + "\", the defaults are used.");
+                if (!File.Exists(ConfigurationFilePath))
+                {
+                    // The first start writes the defaults, so that every dialog saves to this file.
+                    LogTrace.WriteInfo("No configuration file at \"" + ConfigurationFilePath + "\", it is made with the defaults.");
+                    Directory.CreateDirectory(Path.GetDirectoryName(ConfigurationFilePath));
+                    ExpertConfiguration.Save(ConfigurationFilePath);
+                }
+                ExpertConfiguration.LoadFromFile(ConfigurationFilePath, true);
             }
             catch (Exception ex)
             {

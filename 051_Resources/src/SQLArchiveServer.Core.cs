@@ -41,7 +41,7 @@ namespace Resources
         private int ValueColumnSize = 100;
 
         // Connection.
-        [NonSerialized] internal SqlConnection _SQLConnection;
+        [NonSerialized] public SqlConnection _SQLConnection;
         [NonSerialized] private SqlConnection _CurrentSQLConnection;
         private string sServerConnection = "";
         private string sDatabaseConnection = "";
