@@ -1,7 +1,6 @@
 using Resources;
-using Resources.ConnectionStructures;
 using Resources.InterProcess;
-using Resources.InterProcess.Excelxml;
+using static Resources.InterProcess.Excelxml;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

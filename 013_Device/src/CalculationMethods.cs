@@ -5,11 +5,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Debugging;
 using Resources.InterProcess;
-using Resources.InterProcess.Excelxml;
+using static Resources.InterProcess.Excelxml;
 using System.Xml.Serialization;
-using Resources.ConcurrentCollections;
-using Resources.ConnectionStructures;
-using Resources.Interfaces;
 
 namespace Device
 {

@@ -8,14 +8,19 @@ using System.Threading.Tasks;
 using Access_Control_Manager;
 using Debugging;
 using Device;
-using ExceptionManagement;
 using PlugIn;
 using PlugIn.Interfaces;
+using ItemContainer = PlugIn.ItemContainer;
+using ItemProperties = PlugIn.ItemProperties;
+using DataChange = PlugIn.DataChange;
+using IHistorical = PlugIn.Interfaces.IHistorical;
+using HistoricalValues = PlugIn.Interfaces.HistoricalValues;
+using HistoryReadDetails = PlugIn.Interfaces.HistoryReadDetails;
+using IAlarmsConditions = PlugIn.Interfaces.IAlarmsConditions;
 using Resources;
 using Resources.InterProcess;
 using static Resources.InterProcess.Excelxml;
 using static Resources.InterProcess.ExpertConfiguration;
-using Resources.Licensing;
 using static Licensing.LicenseManager;
 
 namespace Device
@@ -56,7 +61,7 @@ namespace Device
         }
         public bool LicenseExpired { get { return m_licensemanager.LicenseExpired; } }
         public bool Licensed { get { return m_licensemanager.Licensed; } }
-        public SafeDictionary<string, IDeviceItem> DeviceItems
+        public PlugIn.Helpers.SafeDictionary<string, IDeviceItem> DeviceItems
         {
             get { return m_deviceitems; }
         }
@@ -69,10 +74,10 @@ namespace Device
         /// hierarchy tables are locked on themselves instead.
         /// </summary>
         private object m_devicelock = new object();
-        private SafeDictionary<string,IDeviceItem> m_deviceitems = 
-            new SafeDictionary<string, IDeviceItem>();
-        private SafeDictionary<string, IDeviceChild> m_devicehierarchy =
-            new SafeDictionary<string, IDeviceChild>();
+        private PlugIn.Helpers.SafeDictionary<string,IDeviceItem> m_deviceitems = 
+            new PlugIn.Helpers.SafeDictionary<string, IDeviceItem>();
+        private PlugIn.Helpers.SafeDictionary<string, IDeviceChild> m_devicehierarchy =
+            new PlugIn.Helpers.SafeDictionary<string, IDeviceChild>();
         public Dictionary<string,string> ConfigurationSettings
         {
             get { return m_internaldevice.ConfigurationSettings; }
@@ -587,7 +592,7 @@ namespace Device
                 DeviceSubscription existingsub = null;
 
                 var thestartingrate = updateRate;
-                if(ServerOptions.UseUpdateRateAsSubscriptionName && ServerOptions.SubscriptionItemLimit==0)
+                if(ExpertConfiguration.ServerOptions.UseUpdateRateAsSubscriptionName && ExpertConfiguration.ServerOptions.SubscriptionItemLimit==0)
                 {
                     LogTrace.WriteImportantInfo($"23110801 - Using \"{updateRate}\"  as name for subscription.");
                     sName = updateRate.ToString();
@@ -785,7 +790,7 @@ namespace Device
             {
                 switch (map.Descriptor)
                 {
-                    case ItemMap.eDescriptor.Beginning:
+                    case ItemMap.eDescriptor.Prefix:
                         if (!string.IsNullOrEmpty(map.Output) && replacementid.StartsWith(map.Output))
                         {
                             replacementid = replacementid.Remove(0, map.Output.Length);
@@ -797,7 +802,7 @@ namespace Device
                             replacementid = replacementid.Insert(0, map.Input);
                         }
                         break;
-                    case ItemMap.eDescriptor.End:
+                    case ItemMap.eDescriptor.Suffix:
                         if (!string.IsNullOrEmpty(map.Output) && replacementid.EndsWith(map.Output))
                         {
                             replacementid = replacementid.Remove(replacementid.Length - map.Output.Length, map.Output.Length);
@@ -809,8 +814,8 @@ namespace Device
                             replacementid += map.Input;
                         }
                         break;
-                    // Anywhere replaces every occurrence of Output, not only the first.
-                    case ItemMap.eDescriptor.Anywhere:
+                    // Replace replaces every occurrence of Output, not only the first.
+                    case ItemMap.eDescriptor.Replace:
                         replacementid = replacementid.Replace(map.Output, map.Input);
                         break;
                 }
@@ -829,21 +834,21 @@ namespace Device
             {
                 switch (map.Descriptor)
                 {
-                    case ItemMap.eDescriptor.Beginning:
+                    case ItemMap.eDescriptor.Prefix:
                         if (replacementid.StartsWith(map.Input))
                         {
                             replacementid = replacementid.Remove(0, map.Input.Length);
                             replacementid = replacementid.Insert(0, map.Output);
                         }
                         break;
-                    case ItemMap.eDescriptor.End:
+                    case ItemMap.eDescriptor.Suffix:
                         if (replacementid.EndsWith(map.Input))
                         {
                             replacementid = replacementid.Remove(replacementid.Length - map.Input.Length, map.Input.Length);
                             replacementid += map.Output;
                         }
                         break;
-                    case ItemMap.eDescriptor.Anywhere:
+                    case ItemMap.eDescriptor.Replace:
                         replacementid = replacementid.Replace(map.Input, map.Output);
                         break;
                 }
@@ -937,7 +942,7 @@ namespace Device
                         File.Create(configpath)?.Close();
 
                     List<ResourceInfo> firstresources = null, secondresources = null;
-                    TextReplacements = Excelxml.GetTextReplacements(ref firstresources, ref secondresources, configpath, DataPool.Separator);
+                    TextReplacements = Excelxml.GetTextReplacements(out firstresources, out secondresources, configpath, DataPool.Separator);
                 }
 
                 m_logger?.WriteMethodLog(false, "DeviceWrapper.Initialize() DeviceResult= " + connectresult);
@@ -990,7 +995,7 @@ namespace Device
                     {
                         if (bool.TryParse(logTF, out bool tf))
                         {
-                            m_accesscontrolmanager.Logging = tf ? FilterChoices.Error_Warning : FilterChoices.None;
+                            m_accesscontrolmanager.Logging = tf ? FilterChoices.Warning : FilterChoices.Off;
                         }
                     }
 

@@ -2,6 +2,7 @@ using Debugging;
 using Device;
 using Licensing;
 using PlugIn;
+using ItemProperties = PlugIn.ItemProperties;
 using Resources;
 using Resources.InterProcess;
 using System;
@@ -148,7 +149,7 @@ namespace Device
 					new ExeConfigurationFileMap
 					{
 						ExeConfigFilename = m_device.ExecutablePath
-					}, configurationUserLevel: ConfigurationUserLevel.None);
+					}, userLevel: ConfigurationUserLevel.None);
 					if (argument0.JsonTryParseTo(out Dictionary<string, string> values))
 					{
 						foreach (var setting in values)
@@ -194,13 +195,13 @@ namespace Device
 					new ExeConfigurationFileMap
 					{
 						ExeConfigFilename = m_device.ExecutablePath
-					}, configurationUserLevel: ConfigurationUserLevel.None);
+					}, userLevel: ConfigurationUserLevel.None);
 					foreach (KeyValueConfigurationElement setting in exeConfigurationCopy.AppSettings.Settings)
 					{
 						appAppSettings[setting.Key] = setting.Value;
 					}
 					string exeConfigJson = null;
-					if (appAppSettings.TryParseToJson(ref exeConfigJson))
+					if (appAppSettings.TryParseToJson(out exeConfigJson))
 					{
 						results.Add(exeConfigJson);
 						success = true;
@@ -220,7 +221,7 @@ namespace Device
 					}
 					Dictionary<string, string> appAppSettings = m_device.ConfigurationSettings;
 					string appAppSettingsJson = null;
-					if (appAppSettings.TryParseToJson(ref appAppSettingsJson))
+					if (appAppSettings.TryParseToJson(out appAppSettingsJson))
 					{
 						results.Add(appAppSettingsJson);
 						success = true;

@@ -342,6 +342,8 @@ namespace Expert_Server_Configuration
                 settings["PluginPath"] = Path.Combine(ServiceDirectory, Plugindllname);
                 settings["PluginFolder"] = ServiceDirectory;
             }
+            // the host parses LoggingLevel at start; a level set before is kept
+            if (config.AppSettings.Settings["LoggingLevel"] == null) settings["LoggingLevel"] = Debugging.FilterChoices.Error.ToString();
             foreach (KeyValuePair<string, string> argument in Arguments) settings[argument.Key] = argument.Value;
             foreach (KeyValuePair<string, string> setting in settings)
             {

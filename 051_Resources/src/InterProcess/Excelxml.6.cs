@@ -592,7 +592,7 @@ namespace Resources.InterProcess
         /// <param name="warningMessages">(output) All the warnings found</param>
         /// <returns>List of CSVCalculationFiles</returns>
         /// <seealso cref="LoadCsvFile(string, out List{ResourceInfo}, out List{ResourceInfo})" />
-        private static List<CsvCalculationFile> LoadCalculationCsvFile(string path, out List<ResourceInfo> errorMessages,
+        public static List<CsvCalculationFile> LoadCalculationCsvFile(string path, out List<ResourceInfo> errorMessages,
             out List<ResourceInfo> warningMessages)
         {
             List<CsvCalculationFile> returncalculations = new List<CsvCalculationFile>();

@@ -10,11 +10,10 @@ using Opc.Ua;
 using Opc.Ua.Server;
 using Opc.Ua.Configuration;
 using System.Configuration;
-using Opc.Ua.Bindings;
-using CommandHandling;
 using PlugIn;
 using Resources;
 using AlarmsConditions;
+using TeldeTix.UaPluginServer;
 using Resources.ServiceInstallationHelpers;
 #endregion
 

@@ -187,7 +187,8 @@ namespace OPCExpert.UaPluginServer
                   
                 }
             }
-            execonfigpath = Environment.GetCommandLineArgs()[1];
+            // The last argument: under mono-service the service host's own arguments come first.
+            execonfigpath = Environment.GetCommandLineArgs().Last();
              Configuration = LoadConfigurationFile(execonfigpath);
              string mainexepath_name = Configuration.AppSettings.Settings["ConfigurationPath"].Value;
                     

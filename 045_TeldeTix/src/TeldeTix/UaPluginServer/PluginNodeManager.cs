@@ -13,6 +13,13 @@ using Opc.Ua;
 using Opc.Ua.Server;
 using PlugIn;
 using PlugIn.Interfaces;
+using ItemContainer = PlugIn.ItemContainer;
+using ItemProperties = PlugIn.ItemProperties;
+using DataChange = PlugIn.DataChange;
+using IHistorical = PlugIn.Interfaces.IHistorical;
+using HistoricalValues = PlugIn.Interfaces.HistoricalValues;
+using IAlarmsConditions = PlugIn.Interfaces.IAlarmsConditions;
+using TypeInfo = Opc.Ua.TypeInfo;
 using Resources;
 using CsvCalculationFile = Resources.InterProcess.CsvCalculationFile;
 using Excelxml = Resources.InterProcess.Excelxml;
@@ -80,11 +87,11 @@ namespace TeldeTix.UaPluginServer
         public IEventMonitoredItem systemeventitem { get; private set; }
 
         private Device.DeviceWrapper m_TheDevice = null;
-        private Device.SafeDictionary<IDeviceItem, HashSet<uint>> DataItems = new Device.SafeDictionary<IDeviceItem, HashSet<uint>>();
-        private Device.SafeDictionary<IDeviceChild, HashSet<uint>> DataAreas = new Device.SafeDictionary<IDeviceChild, HashSet<uint>>();
-        private Device.SafeDictionary<string, BaseInstanceState> UndefinedItems = new Device.SafeDictionary<string, BaseInstanceState>();
-        private Device.SafeDictionary<string, BaseInstanceState> DefinedItems = new Device.SafeDictionary<string, BaseInstanceState>();
-        private Device.SafeDictionary<uint, DeviceSubscription> subscriptions = new Device.SafeDictionary<uint, DeviceSubscription>();
+        private PlugIn.Helpers.SafeDictionary<IDeviceItem, HashSet<uint>> DataItems = new PlugIn.Helpers.SafeDictionary<IDeviceItem, HashSet<uint>>();
+        private PlugIn.Helpers.SafeDictionary<IDeviceChild, HashSet<uint>> DataAreas = new PlugIn.Helpers.SafeDictionary<IDeviceChild, HashSet<uint>>();
+        private PlugIn.Helpers.SafeDictionary<string, BaseInstanceState> UndefinedItems = new PlugIn.Helpers.SafeDictionary<string, BaseInstanceState>();
+        private PlugIn.Helpers.SafeDictionary<string, BaseInstanceState> DefinedItems = new PlugIn.Helpers.SafeDictionary<string, BaseInstanceState>();
+        private PlugIn.Helpers.SafeDictionary<uint, DeviceSubscription> subscriptions = new PlugIn.Helpers.SafeDictionary<uint, DeviceSubscription>();
         private System.Configuration.Configuration m_execonfiguration = null;
         private ushort ItemNamespaceIndex = 2;
         private Dictionary<int, string> NamespaceIndexes = new Dictionary<int, string>();
@@ -342,6 +349,7 @@ namespace TeldeTix.UaPluginServer
                 if (Server.SessionManager == null) StartSessionManagerCreationTimer();
 
                 InitializeCalculationEngine(externalReferences);
+                InitializeSystemItems(externalReferences);
             }
         }
 
@@ -455,7 +463,7 @@ namespace TeldeTix.UaPluginServer
                 try
                 {
                     List<ResourceInfo> resources, calculations;
-                    records = Excelxml.ParsePluginCalculationCSV(CSVCacheFile, out resources, out calculations);
+                    records = Excelxml.LoadCalculationCsvFile(CSVCacheFile, out resources, out calculations);
                 }
                 catch (Exception theException)
                 {
@@ -509,7 +517,7 @@ namespace TeldeTix.UaPluginServer
         {
             switch (security.GetSessionIdentity())
             {
-                case SecurityIdentityType.UserName:
+                case SecurityIdentityType.UsernamePassword:
                     m_connectionlogger.WriteInfo("Client Username/Password or Windows-User was denied access");
                     return new ServiceResultException(2149515264u, security.GetRejectionClauseDescription());
                 case SecurityIdentityType.Certificate:
@@ -582,7 +590,7 @@ namespace TeldeTix.UaPluginServer
                             continue;
                         }
 
-                        if (!(item is Device.CalculationItem) || !(item is AlarmsConditions.CalculationAlarm))
+                        if (!(item is Device.CalculationItem) && !(item is AlarmsConditions.CalculationAlarm))
                         {
                             continue;
                         }
@@ -3243,9 +3251,9 @@ namespace TeldeTix.UaPluginServer
                 {
                     m_TheDevice?.Disconnect();
                     m_TheDevice = null;
-                    DataItems = new Device.SafeDictionary<IDeviceItem, HashSet<uint>>();
-                    UndefinedItems = new Device.SafeDictionary<string, BaseInstanceState>();
-                    subscriptions = new Device.SafeDictionary<uint, DeviceSubscription>();
+                    DataItems = new PlugIn.Helpers.SafeDictionary<IDeviceItem, HashSet<uint>>();
+                    UndefinedItems = new PlugIn.Helpers.SafeDictionary<string, BaseInstanceState>();
+                    subscriptions = new PlugIn.Helpers.SafeDictionary<uint, DeviceSubscription>();
                     m_applicationconfiguration = null;
                     m_settings = null;
                     m_connectionlogger.UnInitialize();

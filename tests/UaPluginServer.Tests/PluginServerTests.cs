@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Expert_Server_Configuration;
+using Opc.Ua;
+using OPCExpert.UaPluginServer;
+using Xunit;
+
+namespace UaPluginServer.Tests
+{
+    /// <summary>
+    /// The UA plug-in server host (045) with its DeviceWrapper (013), running 054's Simulation Server plug-in from a
+    /// folder. Each server is configured as the client configures it: UAServerCreator (051) writes the .exe.config
+    /// (ConfigurationPath, PluginPath, LoggingPath, DeviceName and extra arguments) and the UA configuration.
+    /// </summary>
+    public class PluginServerTests : IDisposable
+    {
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string PluginDll = Path.Combine(Bin, "SimulationPlugin", "Simulation Server.dll");
+        private const string Url = "opc.tcp://localhost:62541/Simulation";
+        private const ushort ItemNamespace = 2;
+
+        private const string Cache =
+@"<SimulationDevice Name=""Test Simulation"">
+  <Branch Name=""Plant"" ItemID=""Plant"">
+    <Item Name=""Temperature"" ItemID=""Plant.Temperature"" DataType=""System.Double"" Writeable=""True"" Value=""21.5"" />
+    <Branch Name=""Line1"" ItemID=""Plant.Line1"">
+      <Item Name=""Running"" ItemID=""Plant.Line1.Running"" DataType=""System.Boolean"" Writeable=""False"" Value=""True"" />
+    </Branch>
+  </Branch>
+  <Item Name=""Label"" ItemID=""Label"" DataType=""System.String"" Writeable=""True"" Value=""hello"" />
+</SimulationDevice>";
+
+        private readonly string m_directory = Path.Combine(Path.GetTempPath(), "uaplugin-" + Guid.NewGuid().ToString("N"));
+        private ExpertUAPluginServer m_server;
+
+        public void Dispose()
+        {
+            m_server?.Stop();
+            try { Directory.Delete(m_directory, true); } catch (Exception) { }
+        }
+
+        private UAServerCreator Install(Dictionary<string, string> arguments = null)
+        {
+            Directory.CreateDirectory(m_directory);
+            string cache = Path.Combine(m_directory, "SimulationCache.xml");
+            File.WriteAllText(cache, Cache);
+            var creator = new UAServerCreator("Simulation", Url, m_directory, UAServerCreator.ServerType.Custom, false, PluginDll);
+            creator.Arguments["LoggingLevel"] = "Error";
+            creator.Arguments["SimulationCache"] = cache;
+            foreach (KeyValuePair<string, string> argument in arguments ?? new Dictionary<string, string>()) creator.Arguments[argument.Key] = argument.Value;
+            Assert.True(creator.Install());
+            return creator;
+        }
+
+        /// <summary>Program.Main's start of the host (its interactive branch), in this process.</summary>
+        private ExpertUAPluginServer Start(string execonfigpath)
+        {
+            System.Configuration.Configuration configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = execonfigpath }, ConfigurationUserLevel.None);
+            var application = new UAPluginApplicationInstance { ApplicationType = ApplicationType.Server, ConfigSectionName = "OPCExpert.UA.PluginServer" };
+            application.LoadApplicationConfiguration(configuration.AppSettings.Settings["ConfigurationPath"].Value, false).Wait();
+            application.CheckApplicationInstanceCertificate(false, (ushort)CertificateFactory.defaultKeySize).Wait();
+            m_server = new ExpertUAPluginServer(configuration);
+            application.Start(m_server).Wait();
+            return m_server;
+        }
+
+        private static RequestHeader OpenSession(ExpertUAPluginServer server)
+        {
+            server.CreateSession(new RequestHeader(), new ApplicationDescription { ApplicationName = "test client" }, null, Url, "test session", null, null, 60000, 0,
+                out NodeId sessionid, out NodeId token, out double timeout, out byte[] nonce, out byte[] certificate, out EndpointDescriptionCollection endpoints,
+                out SignedSoftwareCertificateCollection softwarecertificates, out SignatureData signature, out uint maxsize);
+            var header = new RequestHeader { AuthenticationToken = token };
+            server.ActivateSession(header, new SignatureData(), new SignedSoftwareCertificateCollection(), new StringCollection(), new ExtensionObject(new AnonymousIdentityToken()), new SignatureData(),
+                out byte[] servernonce, out StatusCodeCollection results, out DiagnosticInfoCollection diagnostics);
+            return header;
+        }
+
+        private static Dictionary<string, NodeId> Browse(ExpertUAPluginServer server, RequestHeader header, NodeId node)
+        {
+            var description = new BrowseDescription { NodeId = node, BrowseDirection = BrowseDirection.Forward, ReferenceTypeId = ReferenceTypeIds.HierarchicalReferences, IncludeSubtypes = true, ResultMask = (uint)BrowseResultMask.All };
+            server.Browse(header, null, 0, new BrowseDescriptionCollection { description }, out BrowseResultCollection results, out DiagnosticInfoCollection diagnostics);
+            return results[0].References.ToDictionary(r => r.DisplayName.Text, r => ExpandedNodeId.ToNodeId(r.NodeId, server.CurrentInstance.NamespaceUris));
+        }
+
+        private static DataValue Read(ExpertUAPluginServer server, RequestHeader header, NodeId node)
+        {
+            server.Read(header, 0, TimestampsToReturn.Both, new ReadValueIdCollection { new ReadValueId { NodeId = node, AttributeId = Attributes.Value } }, out DataValueCollection values, out DiagnosticInfoCollection diagnostics);
+            return values[0];
+        }
+
+        [Fact]
+        public void HostLoadsThePluginFromItsFolderAndServesBrowseReadAndWrite()
+        {
+            UAServerCreator creator = Install();
+            ExpertUAPluginServer server = Start(creator.ExeConfigurationPath);
+            RequestHeader header = OpenSession(server);
+
+            // Browse: the device under Objects (named by the plug-in), then its tree on demand (the wrapper knows only
+            // browsed nodes).
+            Dictionary<string, NodeId> objects = Browse(server, header, ObjectIds.ObjectsFolder);
+            Assert.Contains("_Calculations", objects.Keys);
+            NodeId device = objects["Test Simulation"];
+            Dictionary<string, NodeId> top = Browse(server, header, device);
+            Assert.Equal(new[] { "Label", "Plant" }, top.Keys.OrderBy(k => k));
+            Dictionary<string, NodeId> plant = Browse(server, header, top["Plant"]);
+            Assert.Equal(new[] { "Line1", "Temperature" }, plant.Keys.OrderBy(k => k));
+            Assert.Equal(new NodeId("Plant.Temperature", ItemNamespace), plant["Temperature"]);
+            NodeId running = Browse(server, header, plant["Line1"])["Running"];
+
+            // Read goes to the plug-in.
+            DataValue temperature = Read(server, header, plant["Temperature"]);
+            Assert.True(StatusCode.IsGood(temperature.StatusCode));
+            Assert.Equal(21.5, temperature.Value);
+
+            // Write: a writeable item takes the value; a read-only one is refused with the plug-in's result.
+            var writes = new WriteValueCollection
+            {
+                new WriteValue { NodeId = plant["Temperature"], AttributeId = Attributes.Value, Value = new DataValue(new Variant(42.25)) },
+                new WriteValue { NodeId = running, AttributeId = Attributes.Value, Value = new DataValue(new Variant(false)) },
+            };
+            server.Write(header, writes, out StatusCodeCollection results, out DiagnosticInfoCollection diagnostics);
+            Assert.True(StatusCode.IsGood(results[0]));
+            Assert.Equal(0x80730000u, results[1].Code);
+            Assert.Equal(42.25, Read(server, header, plant["Temperature"]).Value);
+            Assert.Equal(true, Read(server, header, running).Value);
+        }
+
+        [Fact]
+        public void AccessControlFileRefusesAnAnonymousSession()
+        {
+            Directory.CreateDirectory(m_directory);
+            string acl = Path.Combine(m_directory, "AccessControl.xml");
+            // Access control on, nothing allowed by default, no entry for the device.
+            File.WriteAllText(acl, "<UserAccessControl><UserAccountFilePath>" + Path.Combine(m_directory, "UserAccounts.xml") + "</UserAccountFilePath>" +
+                "<Options Enabled=\"true\" AllowAll=\"false\" /><RootResource><Server ID=\"Test Simulation\" /></RootResource></UserAccessControl>");
+            UAServerCreator creator = Install(new Dictionary<string, string> { ["ACLFileLocation"] = acl });
+            ExpertUAPluginServer server = Start(creator.ExeConfigurationPath);
+
+            ServiceResultException refused = Assert.Throws<ServiceResultException>(() => OpenSession(server));
+            Assert.Equal(StatusCodes.BadUserAccessDenied, refused.StatusCode);
+        }
+
+        /// <summary>
+        /// The program itself under mono-service: Main reads the .exe.config named by its last argument and runs the
+        /// server as a service, which loads the plug-in (DeviceWrapper.Initialize writes the Item ID Map beside the UA
+        /// configuration).
+        /// </summary>
+        [Fact]
+        public void HostProgramStartsAsAServiceWithItsExeConfig()
+        {
+            UAServerCreator creator = Install();
+            string lockfile = Path.Combine(m_directory, "host.lock");
+            var start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + lockfile + "\" \"-d:" + Bin + "\" \"" + Path.Combine(Bin, "OPC Expert UA Server.exe") + "\" \"" + creator.ExeConfigurationPath + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (Process host = Process.Start(start))
+            {
+                try
+                {
+                    string map = Path.Combine(m_directory, "Simulation Item ID Map.csv");
+                    for (int i = 0; i < 300 && !File.Exists(map) && !host.HasExited; i++) Thread.Sleep(100);
+                    Assert.True(File.Exists(map), "The host did not load the plug-in.");
+                    Assert.False(host.HasExited);
+                    Assert.NotEmpty(Directory.GetFiles(Path.Combine(m_directory, "pki", "own", "certs")));
+                }
+                finally
+                {
+                    if (!host.HasExited) host.Kill();
+                }
+            }
+        }
+    }
+}
