@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 
 using PlugIn;
 using PlugIn.Interfaces;
-using ResourceClasses;
 
 using Microsoft.Azure.Devices;
 using Microsoft.Azure.Devices.Client;
@@ -151,6 +150,7 @@ namespace IoT_Server_Plugin
 
             this.InitializeMethodItems();
             this.InitializeParsingItems();
+            this.AddAllChildrenToLookUp(Children.Values, new List<IDeviceChild>());
 
             // A new archiver replaces the static one shared by every instance, which also clears
             // FirstContainer for all of them.
@@ -162,6 +162,19 @@ namespace IoT_Server_Plugin
         public bool LoadArguments(NameValueCollection appsettings)
         {
             return true;
+        }
+
+        /// <summary>
+        /// Records every node of the tree under its ItemID, with the nodes above it as its browse path, for GetChildByID.
+        /// </summary>
+        private void AddAllChildrenToLookUp(IEnumerable<IDeviceChild> children, List<IDeviceChild> browsepath)
+        {
+            foreach (IDeviceChild child in children)
+            {
+                ShorcutServerHeirarchy[child.ItemID] = child;
+                ItemPathLookUp[child.ItemID] = browsepath;
+                AddAllChildrenToLookUp(child.Children.Values, new List<IDeviceChild>(browsepath) { child });
+            }
         }
 
         public List<ItemContainer> ReadItems(List<IDeviceItem> items)

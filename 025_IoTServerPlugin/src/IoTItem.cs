@@ -63,7 +63,22 @@ namespace IoT_Server_Plugin
 
         public void SetValue(object value)
         {
-            // -not implemented-
+            // An ItemProperties argument has its value, status and timestamp copied; any other
+            // object becomes the value itself with good status.
+            if (value is ItemProperties properties)
+            {
+                Properties.Value = properties.Value;
+                Properties.StatusCode = properties.StatusCode;
+                Properties.SourceTimestamp = properties.SourceTimestamp;
+            }
+            else
+            {
+                Properties.Value = value;
+                Properties.StatusCode = 0;
+                Properties.SourceTimestamp = DateTime.Now;
+            }
+            Properties.ResultID = 0;
+            Properties.PendingPropertyUpdate = true;
         }
 
         // Interface members

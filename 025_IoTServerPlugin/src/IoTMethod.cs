@@ -284,13 +284,19 @@ namespace IoT_Server_Plugin
         #endregion
 
         #region Logic
+        /// <summary>The text of the named input argument; null when the call lacks it.</summary>
+        private static string Input(List<IDeviceItem> input, string name)
+        {
+            return input.FirstOrDefault(i => i.Name == name)?.Properties.GetValueAsString();
+        }
+
         private List<IDeviceItem> ConnectRegistryManager(List<IDeviceItem> input)
         {
             List<IDeviceItem> outputs = GetOutputArguments();
 
             try
             {
-
+                outputs.First().Properties.Value = AzureClientManager.CreateRegistryManager(Input(input, "ConnectionString")) != null;
             }
             catch (Exception ex)
             {
@@ -306,7 +312,12 @@ namespace IoT_Server_Plugin
 
             try
             {
-
+                string connection_string = Input(input, "ConnectionString");
+                AzureClientManager.ConnectAzureClient(connection_string);
+                AzureClient client = AzureClientManager.Clients[connection_string.GetDeviceID()];
+                if (input.FirstOrDefault(i => i.Name == "ConnectionTimeout")?.Properties.Value is int timeout && timeout > 0)
+                    client.ConnectionTimeout = (uint)timeout;
+                outputs.First().Properties.Value = client.Connect();
             }
             catch (Exception ex)
             {
@@ -322,7 +333,7 @@ namespace IoT_Server_Plugin
 
             try
             {
-
+                outputs.First().Properties.Value = AzureClientManager.SendDeviceTelemetry(Input(input, "DeviceID"), input.FirstOrDefault(i => i.Name == "Payload")?.Properties.Value as XmlElement);
             }
             catch (Exception ex)
             {
@@ -426,7 +437,8 @@ namespace IoT_Server_Plugin
 
             try
             {
-
+                int expiry = input.FirstOrDefault(i => i.Name == "Expiry")?.Properties.Value is int seconds ? seconds : 3600;
+                outputs.First().Properties.Value = AzureClientManager.GenerateSasToken(Input(input, "Uri"), Input(input, "Key"), Input(input, "PolicyName"), expiry);
             }
             catch (Exception ex)
             {
@@ -442,7 +454,7 @@ namespace IoT_Server_Plugin
 
             try
             {
-
+                outputs.First().Properties.Value = AzureClientManager.GetHubDevices(Input(input, "ConnectionString"));
             }
             catch (Exception ex)
             {
@@ -458,7 +470,7 @@ namespace IoT_Server_Plugin
 
             try
             {
-
+                outputs.First().Properties.Value = AzureClientManager.GetHubDevicesWithProperties(Input(input, "ConnectionString"));
             }
             catch (Exception ex)
             {
@@ -474,7 +486,7 @@ namespace IoT_Server_Plugin
 
             try
             {
-
+                outputs.First().Properties.Value = AzureClientManager.GetDevicePrimaryKey(Input(input, "ConnectionString"), Input(input, "DeviceID"));
             }
             catch (Exception ex)
             {
@@ -490,7 +502,7 @@ namespace IoT_Server_Plugin
 
             try
             {
-
+                outputs.First().Properties.Value = AzureClientManager.Clients.TryGetValue(Input(input, "DeviceID"), out AzureClient client) && !client.Disconnect();
             }
             catch (Exception ex)
             {
@@ -502,7 +514,7 @@ namespace IoT_Server_Plugin
 
         /// <summary>
         /// Pages through archived messages: Index is the current position (default -1), Next
-        /// chooses the direction, Topic filters and EncodeCase picks the letter case. The result
+        /// chooses the direction, Topic filters and EncodeCase picks the archived direction (Both, Encoded, Decoded). The result
         /// list is empty unless an output argument exists and Next is a bool.
         /// </summary>
         private List<IDeviceItem> GoTo(List<IDeviceItem> input_items)
@@ -515,7 +527,7 @@ namespace IoT_Server_Plugin
 
                 if (output != null)
                 {
-                    JsonUtilities.JsonArchiver.EncodeCase encode_case = JsonUtilities.JsonArchiver.EncodeCase.format_string_unmodified;
+                    JsonUtilities.JsonArchiver.EncodeCase encode_case = JsonUtilities.JsonArchiver.EncodeCase.Both;
 
                     string topic = "";
 
@@ -532,19 +544,19 @@ namespace IoT_Server_Plugin
                     //EncodeCase
                     IDeviceItem encode_case_item = input_items.FirstOrDefault(i => i.Name == "EncodeCase");
 
-                    // Only 0, 1 and 2 are mapped; any other int keeps the unmodified case.
+                    // Only 0, 1 and 2 are mapped; any other int keeps Both.
                     if ((encode_case_item != null) && (encode_case_item.Properties.Value is int ecp))
                     {
                         switch (ecp)
                         {
                             case 0:
-                                encode_case = JsonUtilities.JsonArchiver.EncodeCase.format_string_unmodified;
+                                encode_case = JsonUtilities.JsonArchiver.EncodeCase.Both;
                                 break;
                             case 1:
-                                encode_case = JsonUtilities.JsonArchiver.EncodeCase.format_string_to_lowercase;
+                                encode_case = JsonUtilities.JsonArchiver.EncodeCase.Encoded;
                                 break;
                             case 2:
-                                encode_case = JsonUtilities.JsonArchiver.EncodeCase.format_string_to_uppercase;
+                                encode_case = JsonUtilities.JsonArchiver.EncodeCase.Decoded;
                                 break;
                         }
                     }

@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 
 using Debugging;
 using JsonUtilities;
-using ResourceClasses;
 
 namespace IoT_Server_Plugin
 {

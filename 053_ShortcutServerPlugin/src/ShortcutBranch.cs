@@ -1,5 +1,6 @@
 using PlugIn;
 using Resources;
+using Resources.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
@@ -164,7 +165,7 @@ namespace Shortcut_Server_Plugin
         /// <summary>Builds a locally unqiue identifier for the shortcutBranch.</summary>
         public static string GetIdentifier(EBranch item, string preffix)
         {
-            string identifier = item.GetLocalizedIdentifier();
+            string identifier = item.GetDatapoolIdentifier();
 
             // A null or empty prefix returns the identifier alone; otherwise the prefix goes in
             // front, so "P_" and "Tag" give "P_Tag".

@@ -1,6 +1,7 @@
 using Opc.Ua;
 using PlugIn;
 using Resources;
+using Resources.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -230,7 +231,7 @@ namespace Shortcut_Server_Plugin
 
         public static string GetIdentifier(EItem item, string preffix)
         {
-            string local_id = item.GetLocalizedIdentifier();
+            string local_id = item.GetDatapoolIdentifier();
 
             // A null or empty prefix returns the localized identifier unchanged.
             if (String.IsNullOrEmpty(preffix))

@@ -1564,7 +1564,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                             if(IPAddress.TryParse(item.SourceComputer, out IPAddress t1))
                             {
                                 newMasterItemClass = t1?.ToString() + ":502";
-                                if (newMasterItemClass != currentMasterLocation && MasterDictionary.ContainsKey(newMasterItemClass))
+                                if (newMasterItemClass != currentMasterLocation && !MasterDictionary.ContainsKey(newMasterItemClass))
                                     MasterDictionary.Add(newMasterItemClass, new ModbusClient(t1.ToString(), 502));
 
                                 currentMasterLocation = newMasterItemClass;

@@ -20,7 +20,6 @@ using CsvHelper.Configuration;
 using PlugIn;
 using EasyModbus;
 using Resources;
-using Resources.Discovery;
 using CommonInterfaces;
 
 using System.Xml.Serialization;
@@ -543,7 +542,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                                     ServerEngine.registerCounter = counter;
                         }
 
-                        container.StatusCode = (uint)UaStatusCodes.Good;
+                        container.StatusCode = (uint)Opc.Ua.StatusCodes.Good;
                     }
                     else
                     {
@@ -2341,7 +2340,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                     if (!LocalDataPool.Connected)
                     {
                         //Most likely the security on the UA Server has been changed, so we need to rediscover the endpoints and connect
-                        LocalDataPool.DiscoverEndPoints(true, false);
+                        LocalDataPool.DiscoverEndPoints(true);
                         var result = LocalDataPool.GetEndpoints();
                         if (LocalDataPool.DefaultEndpoint != null) LocalDataPool.DefaultEndpoint = new ConfiguredEndpoint(null, result.FirstOrDefault());
                         LocalDataPool.Connect();
@@ -2387,7 +2386,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                             if (!LocalDataPool.Connected)
                             {
                                 //Most likely the security on the UA Server has been changed, so we need to rediscover the endpoints and connect
-                                LocalDataPool.DiscoverEndPoints(true, false);
+                                LocalDataPool.DiscoverEndPoints(true);
                                 var result = LocalDataPool.GetEndpoints();
                                 if (LocalDataPool.DefaultEndpoint != null) LocalDataPool.DefaultEndpoint = new ConfiguredEndpoint(null, result.FirstOrDefault());
                                 LocalDataPool.Connect();

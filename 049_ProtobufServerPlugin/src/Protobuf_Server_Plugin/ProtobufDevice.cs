@@ -277,8 +277,7 @@ namespace Protobuf_Server_Plugin
         {
             ChildReference childReference = new ChildReference();
 
-            // Looks up in ChildrenHierarychy and ItemPathLookUp, which this class never fills, so
-            // as shown the result has no child.
+            // Looks up in ChildrenHierarychy and ItemPathLookUp, which Initialize fills.
             ChildrenHierarychy.TryGetValue(Identifier, out IDeviceChild child);
 
             // An unknown identifier returns an empty ChildReference, not null, so callers must
@@ -310,6 +309,8 @@ namespace Protobuf_Server_Plugin
 
             InitializeParsingItems();
 
+            AddAllChildrenToLookUp(Children.Values, new List<IDeviceChild>());
+
             // The archiver is static, so every device instance shares it and the last Initialize
             // replaces it.
             JsonArchiver = new JsonArchiver("Protobuf Server Archive");
@@ -325,6 +326,19 @@ namespace Protobuf_Server_Plugin
         public bool LoadArguments(NameValueCollection appsettings)
         {
             return true;
+        }
+
+        /// <summary>
+        /// Records every node of the tree under its ItemID, with the nodes above it as its browse path, for GetChildByID.
+        /// </summary>
+        private void AddAllChildrenToLookUp(IEnumerable<IDeviceChild> children, List<IDeviceChild> browsepath)
+        {
+            foreach (IDeviceChild child in children)
+            {
+                ChildrenHierarychy[child.ItemID] = child;
+                ItemPathLookUp[child.ItemID] = browsepath;
+                AddAllChildrenToLookUp(child.Children.Values, new List<IDeviceChild>(browsepath) { child });
+            }
         }
 
         /// <summary>
@@ -501,7 +515,7 @@ namespace Protobuf_Server_Plugin
 
                     metric.SetAttribute("Name", "bdSeq");
                     metric.SetAttribute("Timestamp", DateTime.Now.ToString());
-                    metric.SetAttribute("DataType", eSparkplugDataType.Int64.ToString());
+                    metric.SetAttribute("DataType", Utilities.SparkplugDataTypes.Int64.ToString());
                     metric.SetAttribute("Value", DateTime.Now.Ticks.ToString());
 
                     payload.AppendChild(metric);

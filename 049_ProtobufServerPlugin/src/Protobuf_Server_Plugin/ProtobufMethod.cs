@@ -444,7 +444,7 @@ namespace Protobuf_Server_Plugin
                 // missing, an empty list is returned and nothing is paged.
                 if (GetOutputArguments().FirstOrDefault() is ProtobufArgument output)
                 {
-                    var mode = JsonArchiver.EncodeCase.Json;
+                    var mode = JsonArchiver.EncodeCase.Both;
                     // Need topic input for validation checks
                     var topic = "";
                     // A Topic whose value is not a string is ignored and the empty topic is passed
@@ -459,19 +459,19 @@ namespace Protobuf_Server_Plugin
                     if (input_items.FirstOrDefault(i => i.Name == ("EncodeCase")) is IDeviceItem case_input &&
                         case_input.Properties.Value is int case_num)
                     {
-                        // EncodeCase 1 selects Text and 2 selects Compressed; any other int,
-                        // including 0 or negatives, falls back to Json, and a value that is not
-                        // boxed as int leaves Json as well.
+                        // EncodeCase 1 selects Encoded and 2 selects Decoded; any other int,
+                        // including 0 or negatives, falls back to Both, and a value that is not
+                        // boxed as int leaves Both as well.
                         switch (case_num)
                         {
                             case 1:
-                                mode = JsonArchiver.EncodeCase.Text;
+                                mode = JsonArchiver.EncodeCase.Encoded;
                                 break;
                             case 2:
-                                mode = JsonArchiver.EncodeCase.Compressed;
+                                mode = JsonArchiver.EncodeCase.Decoded;
                                 break;
                             default:
-                                mode = JsonArchiver.EncodeCase.Json;
+                                mode = JsonArchiver.EncodeCase.Both;
                                 break;
                         }
                     }
