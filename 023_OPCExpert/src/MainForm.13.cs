@@ -528,7 +528,7 @@ namespace OPCExpert
                                 UAServer uaServer = server as UAServer;
                                 if (uaServer != null)
                                 {
-                                    uaServer.DiscoverEndPoints(false, false);
+                                    uaServer.DiscoverEndPoints(false);
                                 }
                             }
                             SendMessageToListView(server.ResourceInfo);

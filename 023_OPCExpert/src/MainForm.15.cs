@@ -718,7 +718,7 @@ namespace OPCExpert
                     {
                         if (item is EVirtualItem)
                         {
-                            foreach (var citem in (item as EVirtualItem).InputItems)
+                            foreach (EItem citem in (item as EVirtualItem).InputItems.OfType<EItem>())
                             {
                                 if (citem.Server.MaxUpdateRate > iUpdate)
                                 {

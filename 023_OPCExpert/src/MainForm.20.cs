@@ -98,7 +98,7 @@ namespace OPCExpert
                 }
 
                 Resource parentResource = tnNode.Tag as Resource;
-                ResourceInfo info = new ResourceInfo(resourceComputerName: "N/A", resourceDescription: "N/A");
+                ResourceInfo info = new ResourceInfo("N/A", "N/A");
                 info.Source = "OPC Expert";
                 info.MessageLevel = ResourceInfo.Level.Information;
                 info.ErrorCode = 0x87000000;
@@ -245,7 +245,7 @@ namespace OPCExpert
                     }
                 }
 
-                ResourceInfo _info = new ResourceInfo(resourceComputerName: "N/A", resourceDescription: "N/A");
+                ResourceInfo _info = new ResourceInfo("N/A", "N/A");
                 _info.Source = "OPC Expert";
                 _info.MessageLevel = ResourceInfo.Level.Information;
                 _info.Description = string.Format("Sucesfully copied {0} item(s)", _serverClipboard.Count());
@@ -274,7 +274,7 @@ namespace OPCExpert
                 _serverClipboard.Add(tempLeftRightTreeView.SelectedNode.Tag as EItem);
             }
 
-            ResourceInfo info = new ResourceInfo(resourceComputerName: "N/A", resourceDescription: "N/A");
+            ResourceInfo info = new ResourceInfo("N/A", "N/A");
             info.Source = "OPC Expert";
             info.MessageLevel = ResourceInfo.Level.Information;
             info.Description = "Sucesfully copied " + _serverClipboard[0].UserFriendlyName;
@@ -421,7 +421,7 @@ namespace OPCExpert
             catch (Exception ex)
             {
                 string descriptionType = string.Format(ex.Message);
-                ResourceInfo problemI = new ResourceInfo(resourceComputerName: "N/A", resourceDescription: "N/A");
+                ResourceInfo problemI = new ResourceInfo("N/A", "N/A");
                 problemI.Source = "OPC Expert";
                 problemI.MessageLevel = ResourceInfo.Level.Error;
                 problemI.Description = descriptionType;
@@ -599,7 +599,7 @@ namespace OPCExpert
             }
             
             //output the results
-            ResourceInfo informationI = new ResourceInfo(resourceComputerName: "N/A", resourceDescription: "N/A");
+            ResourceInfo informationI = new ResourceInfo("N/A", "N/A");
             informationI.Source = "OPC Expert";
             informationI.MessageLevel = ResourceInfo.Level.Information;
             // The count reported is the number of items copied, not the number of items actually
@@ -679,7 +679,7 @@ namespace OPCExpert
             {
                 ManuallyAddServer(selectedCom, serverCopy);
 
-                ResourceInfo info = new ResourceInfo(resourceComputerName: "N/A", resourceDescription: selectedCom.UserFriendlyName);
+                ResourceInfo info = new ResourceInfo("N/A", selectedCom.UserFriendlyName);
                 info.Source = "OPC Expert";
                 info.MessageLevel = ResourceInfo.Level.Information;
                 info.ErrorCode = 0x87000000;
@@ -756,7 +756,7 @@ namespace OPCExpert
         }
         #endregion
 
-        public EComputer FindProperComputer(string sInput, bool bMQTT, bool UASplit)
+        public EComputer FindProperComputer(string sInput, bool bMQTT, bool UASplit = false)
         {
             EComputer computerToFind = m_localcomputer;
             string sComputerName = "";

@@ -149,7 +149,7 @@ public partial class MainForm : Form
 				SetTitle(Licensing.LicenseManagerStatic.Licensed, Licensing.LicenseManagerStatic.MaintenanceExpired, Licensing.LicenseManagerStatic.LicensedDateExpired, Path.GetFileName(sFullSaveFilePath));
 				// The export runs on a background thread and then calls RestartExpert(false). The
 				// captured list and columns must not be changed after the thread starts.
-				Thread thread = new Thread(delegate
+				Thread thread = new Thread(delegate ()
 				{
 					ExportToCSV(_selectedItems, sFullSaveFilePath, columns);
 					RestartExpert(false);

@@ -121,7 +121,7 @@ namespace OPCExpert
                 UAServer server = UAServerHelper.CreateServerReference(manager);
                 // Endpoints are discovered before connecting so a default endpoint can be picked;
                 // with no endpoints the server keeps whatever default it already had.
-                server.DiscoverEndPoints(true, true);
+                server.DiscoverEndPoints(true);
                 List<Opc.Ua.EndpointDescription> endpoints = server.GetEndpoints();
                 // The first discovered endpoint is taken, with no preference for security mode.
                 if (endpoints.Any()) server.DefaultEndpoint = new Opc.Ua.ConfiguredEndpoint(null, endpoints.FirstOrDefault());

@@ -117,7 +117,7 @@ namespace OPCExpert
 		                // The real-time layout formats quality through
 		                // Utilities.GetStatusCodeString. The Calculated layout builds the quality
 		                // text inline instead.
-		                subItem.Text = Utilities.GetStatusCodeString(eItem);
+		                subItem.Text = GetStatusCodeString(eItem);
 		                subItem.Name = "Quality";
 		                item.SubItems.Add(subItem);
 		                //Update Rate

@@ -519,7 +519,7 @@ namespace OPCExpert
                 columns.Add(ExcelColumns.Column.SourceItemLocation);
                 columns.Add(ExcelColumns.Column.SourceServerType);
                 List<EItem> itemlist = sender as List<EItem>;
-                ExportToCSV(columns, itemlist, csvfilepath);
+                Excelxml.ExportToCSV(columns, itemlist, csvfilepath);
             }
             else
             {
@@ -586,7 +586,7 @@ namespace OPCExpert
                         // The export runs on a background thread, so the success message below is
                         // posted before the file is actually written and even if writing later
                         // fails.
-                        Thread t = new Thread(() => { ExportToCSV(columns, itemlist, filepath); });
+                        Thread t = new Thread(() => { Excelxml.ExportToCSV(columns, itemlist, filepath); });
                         t.IsBackground = true;
                         t.Start();
                     }

@@ -279,6 +279,18 @@ namespace OPCExpert
 
         #endregion
 
+        #region Server creators
+
+        /// <summary>The OPC Expert MQTT UA Broker: the MQTT broker plug-in hosted as an OPC UA server.</summary>
+        private UAServerCreator CreateMqttBrokerServerCreator(bool runAsService)
+        {
+            string url = new UriBuilder("opc.tcp", Environment.MachineName.ToLower(), LiteInterfaces.ExpertMqttBrokerServer.Port, LiteInterfaces.ExpertMqttBrokerServer.EndPathURL).ToString();
+            return new UAServerCreator(LiteInterfaces.ExpertMqttBrokerServer.ServiceName, url, LiteInterfaces.ExpertMqttBrokerServer.Directory,
+                UAServerCreator.ServerType.Custom, runAsService, LiteInterfaces.ExpertMqttBrokerServer.DllName);
+        }
+
+        #endregion
+
         #region Setup and removal
 
         /// <summary>

@@ -287,10 +287,12 @@ namespace OPCExpert
             return node;
         }
 
+        /// <summary>The text of a resource's node: a server's display name, else the resource's name (its alias when it uses one).</summary>
         private static string GetTreeNodeText(Resource resource)
         {
-            string text = resource.ToString();
-            return string.IsNullOrEmpty(text) ? resource.UserFriendlyName : text;
+            string text = (resource as EServer)?.GuiFriendlyName;
+            if (string.IsNullOrEmpty(text)) text = resource.UserFriendlyName;
+            return string.IsNullOrEmpty(text) ? resource.BrowsePath ?? "" : text;
         }
 
         private static void RemovePlaceholderNodes(TreeNode node)

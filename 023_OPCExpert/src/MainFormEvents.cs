@@ -607,7 +607,7 @@ namespace OPCExpert
         /// bOnlyCheckUserfriendlyName.
         /// </summary>
         public bool isCalculationAlreadyInListView(EVirtualServer vserv, string _UserfriendlyName, List<Resource> _inputitems,
-                                                   EItem _DestinationItem, string _Expression, bool bOnlyCheckUserfriendlyName)
+                                                   EItem _DestinationItem, string _Expression, bool bOnlyCheckUserfriendlyName = false)
         {
             bool bExists = false; //Assume Virtual item doesnt already exist
 

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using OPCExpert;
+using Resources;
+using Xunit;
+
+namespace OPCExpert.Tests
+{
+    public class MainFormStartTests
+    {
+        static T Field<T>(object form, string name) where T : class
+        {
+            return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(form) as T;
+        }
+
+        /// <summary>
+        /// The client starts as Main starts it (log, then the main window; "-noprompt" skips the start-up
+        /// prompts for this run, as an unattended start does): the source
+        /// tree holds the entire network with the local computer beneath it, the message log is filling,
+        /// and the unlicensed client says in its title that it runs in demo mode.
+        /// </summary>
+        [Fact]
+        public void MainWindowShowsLocalComputerMessagesAndDemoTitle()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(folder);
+
+            using (MainForm form = new MainForm(new[] { "-noprompt" }))
+            {
+                form.Show();
+                Application.DoEvents();
+
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                TreeNode network = tree.Nodes.Cast<TreeNode>().Single(n => n.Tag is ENetwork);
+                TreeNode local = network.Nodes.Cast<TreeNode>().Single(n => n.Tag is EComputer);
+                Assert.True(((EComputer)local.Tag).IsLocal);
+                Assert.Equal(Environment.MachineName, local.Text, StringComparer.OrdinalIgnoreCase);
+
+                VelraVo.VelraVo messages = Field<VelraVo.VelraVo>(form, "Messages");
+                Assert.NotEmpty(messages.ListView.Items.Cast<ListViewItem>());
+
+                Assert.Contains("[Demo]", form.Text);
+                Assert.DoesNotContain("[Licensed]", form.Text);
+                form.Close();
+            }
+        }
+    }
+}
