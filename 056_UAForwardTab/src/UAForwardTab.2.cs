@@ -210,7 +210,7 @@ namespace UAForwardTab
             string ServerState = "";
             switch (ServerManager?.Server?.State)
             {
-                case EServer.ServerState.CLIENT_CONNECTED:
+                case EServer.ServerState.Asynchronous:
                     ServerState = "Connected and recieving updates from " + ServerCreator.ServiceName;
                     stopToolStripMenuItem.Enabled = true;
                     this.connectToolStripMenuItem.Enabled = false;
@@ -222,16 +222,16 @@ namespace UAForwardTab
                     if (m_itemstocommit == true) { this.btn_Publish.Enabled = true; }
                     break;
 
-                case EServer.ServerState.CLIENT_DISCONNECTED:
-                case EServer.ServerState.EXCEPTION:
-                case EServer.ServerState.NONE:
+                case EServer.ServerState.Disconnected:
+                case EServer.ServerState.Fail:
+                case EServer.ServerState.None:
                     ServerState = "Disconnected from " + ServerCreator.ServiceName;
                     this.btn_Publish.Enabled = false;
                     this.connectToolStripMenuItem.Enabled = true;
                     this.disconnectToolStripMenuItem.Enabled = false;
                     break;
 
-                case EServer.ServerState.CONNECTING:
+                case EServer.ServerState.Connecting:
                     ServerState = "Attempting connection...";
                     oPCServerOptionsToolStripMenuItem.Enabled = false;
                     this.btn_Publish.Enabled = false;
@@ -239,8 +239,6 @@ namespace UAForwardTab
                     disconnectToolStripMenuItem.Enabled = true;
                     break;
 
-                case EServer.ServerState.ERROR:
-                case EServer.ServerState.UNKNOWN:
                 default:
                     break;
             };
@@ -373,7 +371,7 @@ namespace UAForwardTab
                 Source = "UA Server Tab",
                 Date = DateTime.Now,
                 ErrorCode = 604182787,
-                MessageLevel = ResourceInfo.Level.High,
+                MessageLevel = ResourceInfo.Level.Error,
                 Description = $"OPC Expert {(ArchiveSetup() ? "Archive" : "Bridge")} Server failed to return live items for listview display (Server is still running)" +
                 Environment.NewLine + Environment.NewLine + "Suggested Action: " + Environment.NewLine +
                 "- Open up menu option  " + (ArchiveSetup() ? "Archive" : "Bridge") + " Server->View" + Environment.NewLine +

@@ -258,7 +258,7 @@ namespace UAForwardTab
                             break;
                         case "Destination Computer":
                             nsi = new ListViewItem.ListViewSubItem();
-                            if ((eItem as EItem).Server.Computer != null) nsi.Text = ((eItem as EItem).DestinationItem.Server.Computer as Resource).BrowsePath;
+                            if ((eItem as EItem).Server.Computer != null) nsi.Text = ((eItem as EVirtualItem).DestinationItem.Server.Computer as Resource).BrowsePath;
                             else nsi.Text = "N/A";
                             nsi.Name = "DestinationComputerName";
                             temp.SubItems.Add(nsi);
@@ -272,7 +272,7 @@ namespace UAForwardTab
                             break;
                         case "Destination Server":
                             nsi = new ListViewItem.ListViewSubItem();
-                            nsi.Text = (eItem as EItem).DestinationItem.Server.UserFriendlyName;
+                            nsi.Text = (eItem as EVirtualItem).DestinationItem.Server.UserFriendlyName;
                             nsi.Name = "DestinationServerName";
                             temp.SubItems.Add(nsi);
                             break;
@@ -362,7 +362,7 @@ namespace UAForwardTab
 
                 //destination item name
                 nsi = new ListViewItem.ListViewSubItem();
-                nsi.Text = (eItem as EItem)?.DestinationItem?.UserFriendlyName;
+                nsi.Text = (eItem as EVirtualItem)?.DestinationItem?.UserFriendlyName;
                 nsi.Name = "DestinationItem_Name";
                 temp.SubItems.Add(nsi);
 
@@ -400,7 +400,7 @@ namespace UAForwardTab
                 nsi = new ListViewItem.ListViewSubItem();
                 // Only the destination quality is filled at creation time, taken from the item's
                 // status code. The source quality cell starts blank.
-                nsi.Text = CommonInterfaces.Utilities.GetStatusCodeString(eItem as EItem);
+                nsi.Text = CommonInterfaces.Utilities.GetStatusCodeString((eItem as EItem).Properties.Quality.ToString());
                 nsi.Name = "DestinationQuality";
                 temp.SubItems.Add(nsi);
 
@@ -536,7 +536,7 @@ namespace UAForwardTab
             // icon and mark.
             if (string.IsNullOrEmpty(bridgestateinput))
             {
-                bridgestate = EVirtualItem.eBridgeState.BadBad;  //Default when no state is reported
+                bridgestate = EVirtualItem.eBridgeState.BothDisconnected;  //Default when no state is reported
             }
             else bridgestate = (EVirtualItem.eBridgeState)Enum.Parse(typeof(EVirtualItem.eBridgeState), bridgestateinput, true);
 
@@ -546,28 +546,28 @@ namespace UAForwardTab
             // GoodGood gets the check mark.
             switch (bridgestate)
             {
-                case EVirtualItem.eBridgeState.GoodGood:
+                case EVirtualItem.eBridgeState.BothConnected:
                     if (ServerType == UAServerCreator.ServerType.DatabaseServer) lvi.ImageIndex = IconLookup["OpcItem_Database_good_good"];
                     else lvi.ImageIndex = IconLookup["Bridge_2_Items_Good_Good"];
                     lvi.SubItems["BridgeStatus"].Font = CommonInterfaces.Utilities.WingDings.WingDingsFont;
                     lvi.SubItems["BridgeStatus"].Text = CommonInterfaces.Utilities.WingDings.CheckmarkChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = Color.Green;
                     break;
-                case EVirtualItem.eBridgeState.BadGood:
+                case EVirtualItem.eBridgeState.SourceDisconnected:
                     if (ServerType == UAServerCreator.ServerType.DatabaseServer) lvi.ImageIndex = IconLookup["OpcItem_Database_bad_good"];
                     else lvi.ImageIndex = IconLookup["Bridge_2_Items_Bad_Good"];
                     lvi.SubItems["BridgeStatus"].Font = CommonInterfaces.Utilities.WingDings.WingDingsFont;
                     lvi.SubItems["BridgeStatus"].Text = CommonInterfaces.Utilities.WingDings.FailChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = Color.Red;
                     break;
-                case EVirtualItem.eBridgeState.GoodBad:
+                case EVirtualItem.eBridgeState.DestinationDisconnected:
                     if (ServerType == UAServerCreator.ServerType.DatabaseServer) lvi.ImageIndex = IconLookup["OpcItem_Database_good_bad"];
                     else lvi.ImageIndex = IconLookup["Bridge_2_Items_Good_Bad"];
                     lvi.SubItems["BridgeStatus"].Font = CommonInterfaces.Utilities.WingDings.WingDingsFont;
                     lvi.SubItems["BridgeStatus"].Text = CommonInterfaces.Utilities.WingDings.FailChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = Color.Red;
                     break;
-                case EVirtualItem.eBridgeState.BadBad:
+                case EVirtualItem.eBridgeState.BothDisconnected:
                     if (ServerType == UAServerCreator.ServerType.DatabaseServer) lvi.ImageIndex = IconLookup["OpcItem_Database_bad_bad"];
                     else lvi.ImageIndex = IconLookup["Bridge_2_Items_Bad_Bad"];
                     lvi.SubItems["BridgeStatus"].Font = CommonInterfaces.Utilities.WingDings.WingDingsFont;
@@ -589,7 +589,7 @@ namespace UAForwardTab
 
 
             // Change icons based on BridgeStatus - what the bridge does with the data from the source item
-            if (bridgestate == EVirtualItem.eBridgeState.GoodGood)
+            if (bridgestate == EVirtualItem.eBridgeState.BothConnected)
             {
                 switch (bridgestatus)
                 {
@@ -681,7 +681,7 @@ namespace UAForwardTab
                 lvi.SubItems["Direction"].Font = CommonInterfaces.Utilities.WingDings.WingDingsFont;
                 // The direction is compared as text with the cached name of OneWay. One glyph
                 // stands for OneWay, and every other value gets the second glyph.
-                lvi.SubItems["Direction"].Text = iteminformation.Direction == EVirtualItem.Direction.OneWay.ToStringCached() ?
+                lvi.SubItems["Direction"].Text = iteminformation.Direction == EVirtualItem.Direction.NA.ToStringCached() ?
                                                     'ó'.ToString() :
                                                     'ð'.ToString();
                 lvi.SubItems["Direction"].ForeColor = Color.Black;
@@ -787,7 +787,7 @@ namespace UAForwardTab
             switch (e.PropertyName)
             {
                 case "MessageInfo":
-                    SendMessage(TheServer.ResourceInfo as ResourceInfo);
+                    SendMessage(TheServer.ResourceInfo);
                     break;
                 case "BaseState":
                     break;
@@ -796,9 +796,9 @@ namespace UAForwardTab
                     // throws on sr.State.
                     UAServer sr = sender as UAServer;
                     Debug.WriteLine(string.Format("forwardtab prop changed: serverstate: {0}", sr.State));
-                    // Items are loaded only when the server reaches connected. The GUI is
+                    // Items are loaded only when the server reaches connected (Asynchronous). The GUI is
                     // refreshed on every state change.
-                    if (sr.State == EServer.ServerState.connected)
+                    if (sr.State == EServer.ServerState.Asynchronous)
                     {
                         AddItemsFromServer(lv_VirtualBridge);
                     }

@@ -123,7 +123,7 @@ namespace UAForwardTab
             // resource's own ResourceInfo.
             BridgeMessageQueue.EnqueueIfUnique(((Resource)TheServer).ResourceInfo);
 
-            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.LOADMESSAGE.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void AddItemsFromServer(ListView listview)
@@ -210,7 +210,7 @@ namespace UAForwardTab
         {
             BridgeMessageQueue.EnqueueIfUnique(message);
 
-            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.LOADMESSAGE.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void tb_ServiceDirectory_MouseDoubleClick(object sender, MouseEventArgs e)
@@ -464,8 +464,8 @@ namespace UAForwardTab
             // Skips the explicit connect while the server is already reconnecting.
             if(!ServerManager.Server.IsReconnecting)
                 ServerManager.Connect();
-            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.SAVE.ToString()));
-            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.FLYOVER_OPERATIONSTATUS.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.ServerChange.ToString()));
+            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void stopToolStripMenuItem_Click(object sender, EventArgs e)
@@ -475,7 +475,7 @@ namespace UAForwardTab
             // live items have no source once stopped.
             ServerManager.ServerCreator.AutoStart = false;
             ResetItemsToVirtual();
-            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.SAVE.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.ServerChange.ToString()));
             SetGui();
         }
 
@@ -488,7 +488,7 @@ namespace UAForwardTab
             // Sets the virtual size explicitly after the reload, so the view matches the rebuilt
             // backing list.
             lv_VirtualBridge.VirtualListSize = m_virtualItemList.Count;
-            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.FLYOVER_OPERATIONSTATUS.ToString()));
+            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void installAsAWindowsServiceToolStripMenuItem_Click(object sender, EventArgs e)
@@ -549,7 +549,7 @@ namespace UAForwardTab
             message.Description = string.Format("Establishing connection to the {0} service...", ServerCreator.ServiceName);
             SendMessage(message);
             ServerManager.Connect();
-            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.SAVE.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.ServerChange.ToString()));
         }
 
         private void SwitchToService()
@@ -592,7 +592,7 @@ namespace UAForwardTab
                     message.Source = "General";
                     message.Date = DateTime.Now;
                     message.ErrorCode = 0;
-                    message.MessageLevel = ResourceInfo.Level.Verbose;
+                    message.MessageLevel = ResourceInfo.Level.Information;
                     message.Description = string.Format("Service uninstall failed with an error. {0}", ServerCreator.ServiceName);
                     SendMessage(message);
                 }
@@ -606,7 +606,7 @@ namespace UAForwardTab
                 LogTrace.WriteError(message);
                 CustomMessageBox.CustomShowDialog(message, "OPC Expert", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.SAVE.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.ServerChange.ToString()));
             SetGui();
         }
 
@@ -619,7 +619,7 @@ namespace UAForwardTab
                     return;
             DeleteAndUninstall();
             JsonWcf?.Close(); 
-            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.CLOSE.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.Closed.ToString()));
         }
 
         private void connectToolStripMenuItem_Click(object sender, EventArgs e)
@@ -777,7 +777,7 @@ namespace UAForwardTab
                 }
                 // Live item direction is compared as a string, while virtual items below compare
                 // the enum.
-                if (selecteditems.Where(i => i is UAItem).ToList().TrueForAll(v => GetItemInformation(v as UAItem).Direction == EVirtualItem.Direction.Forward.ToStringCached()))
+                if (selecteditems.Where(i => i is UAItem).ToList().TrueForAll(v => GetItemInformation(v as UAItem).Direction == EVirtualItem.Direction.Primary.ToStringCached()))
                     directionToolStripMenuItem.Checked = true;
                 else
                     directionToolStripMenuItem.Checked = false;
@@ -790,7 +790,7 @@ namespace UAForwardTab
                 refreshStatusToolStripMenuItem.Visible = false;
                 pollToolStripMenuItem.Visible = false;
                 editToolStripMenuItem.Visible = true;
-                if (selecteditems.Where(i => i is EVirtualItem).ToList().TrueForAll(v => (v as EVirtualItem).DataDirection == EVirtualItem.Direction.Forward))
+                if (selecteditems.Where(i => i is EVirtualItem).ToList().TrueForAll(v => (v as EVirtualItem).DataDirection == EVirtualItem.Direction.Primary))
                     directionToolStripMenuItem.Checked = true;
                 else
                     directionToolStripMenuItem.Checked = false;

@@ -212,7 +212,7 @@ namespace UAForwardTab
                 // calculation inputs.
                 var n = ServerCreator.GetOriginalItems().Where(i => !(i is CSVItem) && !(i is SQLItem));
 
-                var itemprops = new VirtualItemProperties(null, null, n.Cast<Resource>().ToList(), 1000);
+                var itemprops = new VirtualItemProperties(null, null, n.Cast<Resource>().ToList(), 1000, false);
 
                 itemprops.FormClosing += Calculationinput_FormClosing;
                 itemprops.StartPosition = FormStartPosition.CenterParent;
@@ -294,7 +294,7 @@ namespace UAForwardTab
             if (item is EVirtualItem)
             {
                 var vi = item as EVirtualItem;
-                var itemprops = new VirtualItemProperties(null, vi, vi.InputItems, vi.Properties.UpdateRate)
+                var itemprops = new VirtualItemProperties(null, vi, vi.InputItems, vi.Properties.UpdateRate, false)
                 {
                     StartPosition = FormStartPosition.CenterParent
                 };
@@ -365,7 +365,7 @@ namespace UAForwardTab
                     {
                         var iteminformation = GetItemInformation(b as UAItem);
                         // means it's already a bridge.  xml import likely.
-                        if (iteminformation.Direction == EVirtualItem.Direction.InOut.ToStringCached())
+                        if (iteminformation.Direction == EVirtualItem.Direction.Primary.ToStringCached())
                             continue;
 
                         upcastitems.Add(b as UAItem);
@@ -374,7 +374,7 @@ namespace UAForwardTab
                     {
                         // Items already InOut are skipped, so clicking twice on the same selection
                         // never creates a second reverse bridge.
-                        if ((b as EVirtualItem).DataDirection == EVirtualItem.Direction.InOut)
+                        if ((b as EVirtualItem).DataDirection == EVirtualItem.Direction.Primary)
                             continue;
                         var originaldestitem = (b as EVirtualItem).DestinationItem;
                         var inputitem = (b as EVirtualItem).InputItems.First() as EItem;
@@ -395,9 +395,9 @@ namespace UAForwardTab
                         var bidirectionalvirtualitem = ServerCreator.VirtualServer.FlatItems[k];
                         UAServerCreator.SetVirtualItemName(createvirtualitem, ServerCreator.UAServerType);
                         createvirtualitem.Properties.UpdateRate = b.Properties.UpdateRate;
-                        (b as EVirtualItem).DataDirection = EVirtualItem.Direction.InOut;
-                        bidirectionalvirtualitem.DataDirection = EVirtualItem.Direction.InOut;
-                        createvirtualitem.DataDirection = EVirtualItem.Direction.Out;
+                        (b as EVirtualItem).DataDirection = EVirtualItem.Direction.Primary;
+                        bidirectionalvirtualitem.DataDirection = EVirtualItem.Direction.Primary;
+                        createvirtualitem.DataDirection = EVirtualItem.Direction.Secondary;
                         bitemscurrent.Add(bidirectionalvirtualitem);
                         bitems.Add(createvirtualitem);
                     }
@@ -415,7 +415,7 @@ namespace UAForwardTab
                 {
                     // Only the UA items gathered above are sent here; virtual items built into
                     // bitems are ignored while connected.
-                    ServerManager.ChangeForwardItemDirection(upcastitems, EVirtualItem.Direction.InOut);
+                    ServerManager.ChangeForwardItemDirection(upcastitems, EVirtualItem.Direction.Primary);
                 }
 
             }
@@ -430,14 +430,14 @@ namespace UAForwardTab
                         var iteminformation = GetItemInformation(b as UAItem);
                         // Only items that are currently two-way are switched back; all others are
                         // left as they are.
-                        if (iteminformation.Direction != EVirtualItem.Direction.InOut.ToStringCached())
+                        if (iteminformation.Direction != EVirtualItem.Direction.Primary.ToStringCached())
                             continue;
                         items_trans.Add(b as UAItem);
                     }
                     else
                     {
                        
-                        if (!((b as EVirtualItem).DataDirection == EVirtualItem.Direction.InOut))
+                        if (!((b as EVirtualItem).DataDirection == EVirtualItem.Direction.Primary))
                             continue;
                         
                         // BiDirectionalItems maps a forward item to the identifier of its reverse
@@ -457,7 +457,7 @@ namespace UAForwardTab
                     Delete(items_all);
                 }
                 else
-                    ServerManager.ChangeForwardItemDirection(items_trans, EVirtualItem.Direction.In);
+                    ServerManager.ChangeForwardItemDirection(items_trans, EVirtualItem.Direction.NA);
             }
         }
 
@@ -472,7 +472,7 @@ namespace UAForwardTab
                 Source = "General",
                 Date = DateTime.Now,
                 ErrorCode = 0,
-                MessageLevel = ResourceInfo.Level.Debug,
+                MessageLevel = ResourceInfo.Level.Information,
                 Description = string.Format("Adding {0} items to the listview.", virtualbidirectionalitems.Count)
             };
             SendMessage(ri);
@@ -528,7 +528,7 @@ namespace UAForwardTab
                 Source = "General",
                 Date = DateTime.Now,
                 ErrorCode = 0,
-                MessageLevel = ResourceInfo.Level.Debug,
+                MessageLevel = ResourceInfo.Level.Information,
                 Description = string.Format("Finished adding {0} items to the listview.", virtualbidirectionalitems.Count)
             };
             SendMessage(ri);
@@ -583,7 +583,7 @@ namespace UAForwardTab
                     pi.Add(iteminfo);
                 }
                 TabPropertyUpdate?.Invoke(pi,
-                        new System.ComponentModel.PropertyChangedEventArgs(BridgePropertyChangedEvents.Subscribe.ToString()));
+                        new System.ComponentModel.PropertyChangedEventArgs(BridgePropertyChangedEvents.SourceItemSubscription.ToString()));
             }
             else
             {
@@ -604,7 +604,7 @@ namespace UAForwardTab
                 }
 
                 TabPropertyUpdate?.Invoke(subscribeitems,
-                        new System.ComponentModel.PropertyChangedEventArgs(BridgePropertyChangedEvents.Subscribe.ToString()));
+                        new System.ComponentModel.PropertyChangedEventArgs(BridgePropertyChangedEvents.SourceItemSubscription.ToString()));
             }
 
         }

@@ -65,7 +65,7 @@ namespace UAForwardTab
             // is raised even when no item matched and the list is empty.
             TabPropertyUpdate?.Invoke(reverseBridgeItems,
                 new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents
-                    .AddItems.ToString()));
+                    .BiDirectionalBridgeItems.ToString()));
         }
 
         /// <summary>
@@ -152,8 +152,8 @@ namespace UAForwardTab
                 }
                 // Two events go out in order. StartStop carries this tab as sender, and
                 // VirtualBridgeUpdated follows with an empty-string sender.
-                TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.StartStop.ToString()));
-                TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.VirtualBridgeUpdated.ToString()));
+                TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.ServerChange.ToString()));
+                TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.MessageRecieved.ToString()));
             }
             catch (Exception e)
             {
@@ -187,7 +187,7 @@ namespace UAForwardTab
                     itemInformation.Add(info);
                 }
                 TabPropertyUpdate?.Invoke(itemInformation,
-                    new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.RemoveItems.ToString()));
+                    new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.MessageRecieved.ToString()));
             }
             else
             {
@@ -211,7 +211,7 @@ namespace UAForwardTab
                     possibleRemovableItems.AddRange(selectedOutputs);
                 }
                 TabPropertyUpdate?.Invoke(possibleRemovableItems,
-                    new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.RemoveItems.ToString()));
+                    new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.MessageRecieved.ToString()));
             }
         }
         #region trending

@@ -18,7 +18,7 @@ using Debugging;
 using CommonInterfaces;
 using static CommonInterfaces.Utilities;
 using Resources.Drivers;
-using Resources.Drivers.FileManager;
+using static Resources.Drivers.FileManager;
 using ExpertModals;
 
 namespace UAForwardTab
@@ -168,7 +168,7 @@ namespace UAForwardTab
                         break;
 
                     case SQLiteArchiveServer y: break;
-                    case CSVServerOLD y: break;
+                    case CSVBundleServer y: break;
                     case MYSQLArchiveServer y: break;
                 }
 
@@ -198,7 +198,7 @@ namespace UAForwardTab
                 {
                         /*****   File Type ******/
                         _settings.FilePath = _CSVArchiveDialog.CSVMoveFile ? _CSVArchiveDialog.CSVMoveLocation + "\\" + _CSVArchiveDialog.CSVFilename : Path.GetFullPath("Expert CSV Files") + "\\" + _CSVArchiveDialog.CSVFilename;
-                        _settings.Mode = Mode.CSV;
+                        _settings.Mode = Mode.Archive;
                         _settings.ItemTime = _CSVArchiveDialog.ItemTimeChoice;
                         _settings.FileTime = _CSVArchiveDialog.FileTimeChoice;
 
@@ -206,13 +206,13 @@ namespace UAForwardTab
                         // overrides the XML or JSON choice. With no items, FirstOrDefault gives
                         // null, the test is false, and the dialog's format choice applies.
                         if (CsvArchiveServer.Items.Values.FirstOrDefault() is Resources.AESource) //check if the first one is an AE Source Node
-                            _settings.HeaderFormat = new HeaderFormats(HeaderFormats.HeaderFormat.Event);
+                            _settings.HeaderFormat = new HeaderFormats(HeaderFormats.HeaderFormat.MultipleItemsPerFileAE);
                         else if (_CSVArchiveDialog.bXMLFormat)
                         { _settings.HeaderFormat = new HeaderFormats(HeaderFormats.HeaderFormat.Custom); _settings.HeaderFormat.SetCustomProperties(_CSVArchiveDialog.sSeperator, _CSVArchiveDialog.HeaderFormatList, "xml"); }
                         else if (_CSVArchiveDialog.bJSONFormat)
                         { _settings.HeaderFormat = new HeaderFormats(HeaderFormats.HeaderFormat.Custom); _settings.HeaderFormat.SetCustomProperties(_CSVArchiveDialog.sSeperator, _CSVArchiveDialog.HeaderFormatList, "json"); }
                         else
-                            _settings.HeaderFormat = new HeaderFormats(HeaderFormats.HeaderFormat.Default);
+                            _settings.HeaderFormat = new HeaderFormats(HeaderFormats.HeaderFormat.MultipleItemsPerFile);
 
                         _settings.ExcelFriendlyOutput = _CSVArchiveDialog.bExcelFormat;
                         HeaderFormats _historicalheaderformat = null;
@@ -226,7 +226,7 @@ namespace UAForwardTab
                         _settings.FileNameTimeLocal = _CSVArchiveDialog.CSVFileNameTimeLocal;
 
                         /***** Update Settings ******/
-                        _settings.StartState = Resources.EServer.ServerState.Start;
+                        _settings.StartState = Resources.EServer.ServerState.Asynchronous;
                         // An unchecked asynchronous option means values are polled.
                         _settings.bPollValues = !_CSVArchiveDialog.CSVAsynchronous;
 
@@ -237,15 +237,15 @@ namespace UAForwardTab
                         // The first checked option wins, so the order of these tests sets
                         // precedence; with none checked, the file is overwritten.
                         if (_CSVArchiveDialog.CSVCreateNewFile)
-                            _settings.FileChoice = FileChoices.Continuous;
+                            _settings.FileChoice = FileChoices.CreateNewEveryTime;
                         else if (_CSVArchiveDialog.CSVCreateTimeFrameLimit)
-                            _settings.FileChoice = FileChoices.UpdateTime;
+                            _settings.FileChoice = FileChoices.CreateNewTimeLimit;
                         else if (_CSVArchiveDialog.CSVCreateMaxSizeLimit)
-                            _settings.FileChoice = FileChoices.Limited;
+                            _settings.FileChoice = FileChoices.CreateNewSizeLimit;
                         else if (_CSVArchiveDialog.CSVUsingItemFiles)
-                            _settings.FileChoice = FileChoices.CSVItemFile;
+                            _settings.FileChoice = FileChoices.UseItemFileSearching;
                         else
-                            _settings.FileChoice = FileChoices.Overwrite;
+                            _settings.FileChoice = FileChoices.OverwriteFile;
 
                         _settings.bMultipleFileNamesCounter = _CSVArchiveDialog.MultipleFileNamesCounter;
                         _settings.bSameFileName = _CSVArchiveDialog.ChangeFileName;
@@ -264,11 +264,11 @@ namespace UAForwardTab
                         // Browse path takes precedence over the friendly alias; with neither
                         // chosen, item IDs are used.
                         if (_CSVArchiveDialog.bAliasBrowsePath)
-                            _settings.NameFormat = ItemNameFormat.FullAddress;
+                            _settings.NameFormat = ItemNameFormat.BrowsePath;
                         else if (_CSVArchiveDialog.bAliasUserfriendlyName)
-                            _settings.NameFormat = ItemNameFormat.FullAlias;
+                            _settings.NameFormat = ItemNameFormat.Userfriendly;
                         else
-                            _settings.NameFormat = ItemNameFormat.ID;
+                            _settings.NameFormat = ItemNameFormat.Integer;
 
                         _settings.bArchiveTotalLimit = _CSVArchiveDialog.bArchiveTotalLimit;
                         _settings.iArchiveTotalLimitValue = _CSVArchiveDialog.iArchiveTotalLimitValue;

@@ -8,14 +8,6 @@ using System.Security.Cryptography;
 
 using Expert_Server_Configuration;
 using Resources;
-using Resources.UA;
-using Resources.DA;
-using Resources.AE;
-using Resources.HDA;
-using Resources.Helper;
-using Resources.DataExchange;
-using Resources.Administration;
-using Resources.Licensing;
 using Resources.InterProcess;
 
 namespace UAForwardTab

@@ -138,15 +138,15 @@ namespace UAForwardTab
                     {
                         EItem sourceItem = ((EVirtualItem)currentItem).InputItems.FirstOrDefault() as EItem;
                         EItem destinationItem = ((EVirtualItem)currentItem).DestinationItem;
-                        if ((sourceItem != null) && (sourceItem.State != EItem.ItemState.Ok ||
-                            sourceItem.BState != Resource.BaseState.Good || sourceItem.Server.BState != Resource.BaseState.Good))
+                        if ((sourceItem != null) && (sourceItem.State != EItem.ItemState.Asynchronous ||
+                            sourceItem.BState != Resource.BaseState.None || sourceItem.Server.BState != Resource.BaseState.None))
                         {
                             badSources++;
                             if (!aggregateBadItemAdded) aggregateBadItems++;
                             aggregateBadItemAdded = true;
                         }
-                        if ((destinationItem != null) && (destinationItem.State != EItem.ItemState.Ok ||
-                            destinationItem.BState != Resource.BaseState.Good || destinationItem.Server.BState != Resource.BaseState.Good))
+                        if ((destinationItem != null) && (destinationItem.State != EItem.ItemState.Asynchronous ||
+                            destinationItem.BState != Resource.BaseState.None || destinationItem.Server.BState != Resource.BaseState.None))
                         {
                             badDestinations++;
                             if (!aggregateBadItemAdded) aggregateBadItems++;
@@ -167,25 +167,25 @@ namespace UAForwardTab
                         EVirtualItem.eBridgeState parsedBridgeState;
                         if (string.IsNullOrEmpty(bridgeStateText))
                         {
-                            parsedBridgeState = EVirtualItem.eBridgeState.BadState;
+                            parsedBridgeState = EVirtualItem.eBridgeState.BothDisconnected;
                         }
                         else
                             parsedBridgeState = (EVirtualItem.eBridgeState)Enum.Parse(typeof(EVirtualItem.eBridgeState), bridgeStateText, true);
                         switch (parsedBridgeState)// Process Bridge State
                         {
-                            case EVirtualItem.eBridgeState.Enabled:
+                            case EVirtualItem.eBridgeState.BothConnected:
                                 break;
 
                             // A paused destination is tallied against the source side, and a
                             // paused source against the destination side.
-                            case EVirtualItem.eBridgeState.PausedDestination:
+                            case EVirtualItem.eBridgeState.SourceDisconnected:
                                 if (!sourceBadItemAdded) badSources++;
                                 if (!aggregateBadItemAdded) aggregateBadItems++;
                                 aggregateBadItemAdded = true;
                                 sourceBadItemAdded = true;
                                 break;
 
-                            case EVirtualItem.eBridgeState.PausedSource:
+                            case EVirtualItem.eBridgeState.DestinationDisconnected:
                                 if (!destinationBadItemAdded) badDestinations++;
                                 if (!aggregateBadItemAdded) aggregateBadItems++;
                                 aggregateBadItemAdded = true;
@@ -208,23 +208,23 @@ namespace UAForwardTab
                         EVirtualItem.eBridgeStatus parsedBridgeStatus;
                         if (string.IsNullOrEmpty(currentBridgeStatusState))
                         {
-                            parsedBridgeStatus = EVirtualItem.eBridgeStatus.Unknown;
+                            parsedBridgeStatus = EVirtualItem.eBridgeStatus.BadBad;
                         }
                         else
                             parsedBridgeStatus = (EVirtualItem.eBridgeStatus)Enum.Parse(typeof(EVirtualItem.eBridgeStatus), currentBridgeStatusState, true);
 
                         // Bridge statuses are counted only for enabled items. Paused or bad-state
                         // items were already counted by the state switch above.
-                        if (parsedBridgeState == EVirtualItem.eBridgeState.Enabled) //The item is not paused so we could process a bridge status
+                        if (parsedBridgeState == EVirtualItem.eBridgeState.BothConnected) //The item is not paused so we could process a bridge status
                         {
                             switch (parsedBridgeStatus) //Process bridge Statuses
                             {
-                                case EVirtualItem.eBridgeStatus.Good:
+                                case EVirtualItem.eBridgeStatus.GoodGood:
                                     break;
 
                                 // An Uncertain bridge status is counted as a bad source and as
                                 // source bad quality.
-                                case EVirtualItem.eBridgeStatus.Uncertain:
+                                case EVirtualItem.eBridgeStatus.BadGood:
                                     if (!sourceBadItemAdded) badSources++;
                                     if (!aggregateBadItemAdded) aggregateBadItems++;
                                     aggregateBadItemAdded = true;
@@ -237,7 +237,7 @@ namespace UAForwardTab
 
                                 // A Bad bridge status is counted as a bad destination and as
                                 // destination bad quality.
-                                case EVirtualItem.eBridgeStatus.Bad:
+                                case EVirtualItem.eBridgeStatus.GoodBad:
                                     if (!destinationBadItemAdded) badDestinations++;
                                     if (!aggregateBadItemAdded) aggregateBadItems++;
                                     destinationsWithBadQuality++;
@@ -418,11 +418,11 @@ namespace UAForwardTab
                     // Unlike the newer method, there is no null check on sourceItem or
                     // destinationItem. A virtual item without input or destination items throws
                     // here.
-                    if ((sourceItem.State != EItem.ItemState.Ok ||
-                        sourceItem.BState != Resource.BaseState.Good || sourceItem.Server.BState != Resource.BaseState.Good))
+                    if ((sourceItem.State != EItem.ItemState.Asynchronous ||
+                        sourceItem.BState != Resource.BaseState.None || sourceItem.Server.BState != Resource.BaseState.None))
                         badSources++;
-                    if ((destinationItem.State != EItem.ItemState.Ok ||
-                        destinationItem.BState != Resource.BaseState.Good || destinationItem.Server.BState != Resource.BaseState.Good))
+                    if ((destinationItem.State != EItem.ItemState.Asynchronous ||
+                        destinationItem.BState != Resource.BaseState.None || destinationItem.Server.BState != Resource.BaseState.None))
                         badDestinations++;
                 }
                 else
@@ -434,21 +434,21 @@ namespace UAForwardTab
                     EVirtualItem.eBridgeState parsedBridgeState;
                     if (string.IsNullOrEmpty(bridgeStateText))
                     {
-                        parsedBridgeState = EVirtualItem.eBridgeState.BadState;
+                        parsedBridgeState = EVirtualItem.eBridgeState.BothDisconnected;
                     }
                     else
                         parsedBridgeState = (EVirtualItem.eBridgeState)Enum.Parse(typeof(EVirtualItem.eBridgeState), bridgeStateText, true);
                     switch (parsedBridgeState)// Process Bridge State
                     {
-                        case EVirtualItem.eBridgeState.Enabled:
+                        case EVirtualItem.eBridgeState.BothConnected:
                             break;
 
-                        case EVirtualItem.eBridgeState.PausedDestination:
+                        case EVirtualItem.eBridgeState.SourceDisconnected:
                             if (!sourceBadItemAdded) badSources++;
                             sourceBadItemAdded = true;
                             break;
 
-                        case EVirtualItem.eBridgeState.PausedSource:
+                        case EVirtualItem.eBridgeState.DestinationDisconnected:
                             if (!destinationBadItemAdded) badDestinations++;
                             destinationBadItemAdded = true;
                             break;
@@ -465,25 +465,25 @@ namespace UAForwardTab
                     EVirtualItem.eBridgeStatus parsedBridgeStatus;
                     if (string.IsNullOrEmpty(currentBridgeStatusState))
                     {
-                        parsedBridgeStatus = EVirtualItem.eBridgeStatus.Unknown;
+                        parsedBridgeStatus = EVirtualItem.eBridgeStatus.BadBad;
                     }
                     else
                         parsedBridgeStatus = (EVirtualItem.eBridgeStatus)Enum.Parse(typeof(EVirtualItem.eBridgeStatus), currentBridgeStatusState, true);
 
-                    if (parsedBridgeState == EVirtualItem.eBridgeState.Enabled) //The item is not paused so we could process a bridge status
+                    if (parsedBridgeState == EVirtualItem.eBridgeState.BothConnected) //The item is not paused so we could process a bridge status
                     {
                         switch (parsedBridgeStatus) //Process bridge Statuses
                         {
-                            case EVirtualItem.eBridgeStatus.Good:
+                            case EVirtualItem.eBridgeStatus.GoodGood:
                                 break;
 
-                            case EVirtualItem.eBridgeStatus.Uncertain:
+                            case EVirtualItem.eBridgeStatus.BadGood:
                                 if (!sourceBadItemAdded) badSources++;
                                 sourcesWithBadQuality++;
                                 sourceBadItemAdded = true;
                                 break;
 
-                            case EVirtualItem.eBridgeStatus.Bad:
+                            case EVirtualItem.eBridgeStatus.GoodBad:
                                 if (!destinationBadItemAdded) badDestinations++;
                                 destinationBadItemAdded = true;
                                 break;

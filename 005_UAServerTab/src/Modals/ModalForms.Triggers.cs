@@ -162,7 +162,7 @@ namespace Modals
                     flowLayoutPanelactions.Controls.Add(p);
 
                 }
-                else if (action  is ArchivePollAction)
+                else if (action  is SynchronizeAction)
                 {
 
                     FlowLayoutPanel p = new FlowLayoutPanel();
@@ -353,7 +353,7 @@ namespace Modals
                     {
                         // handled when setting the aactions
                     }
-                    else if (action is ArchivePollAction)
+                    else if (action is SynchronizeAction)
                     {
                         // handled when setting the aactions
                     }
@@ -518,7 +518,7 @@ namespace Modals
                 MessageConfiguration.Client.Host = options.ServerHost;
             MessageConfiguration.Client.Port = options.EmailPort;
 
-            MessageConfiguration.From = new EmailAddress(options.SendFrom, options.SendFromPass, false);
+            MessageConfiguration.From = new ServerCredentials(options.SendFrom, options.SendFromPass, false);
             MessageConfiguration.Body = options.MessageBody;
             MessageConfiguration.subject = options.Subject;
             MessageConfiguration.Authentication = options.Authentication;
@@ -695,7 +695,7 @@ namespace Modals
 
                                     return;
                                 }
-                                ex.MailInfo.From = new EmailAddress(Emailer.EmailFrom, Emailer.EmailFromPass, false);
+                                ex.MailInfo.From = new ServerCredentials(Emailer.EmailFrom, Emailer.EmailFromPass, false);
                                 ex.EmailServer = Emailer.EmailServer;
                                 ex.PortNumber = Emailer.PortNumber;
                                 ex.FromPassword = Emailer.EmailFromPass;

@@ -6,8 +6,9 @@ using System.Linq;
 using System.Windows.Forms;
 using CommonInterfaces;
 using static CommonInterfaces.Utilities;
-using ConfigurationClasses;
+using Resources.InterProcess;
 using Debugging;
+using ExpertModals;
 using Expert_Server_Configuration;
 using Modals;
 using Opc.Ua;
@@ -62,7 +63,7 @@ namespace UAServerTab
             if (string.IsNullOrEmpty(bridgestatestring))
             {
                 // Enum.Parse ignores case but throws on text that names no member of eBridgeState.
-                bridgestate = EVirtualItem.eBridgeState.BothBad;
+                bridgestate = EVirtualItem.eBridgeState.BothDisconnected;
             }
             else
                 bridgestate =
@@ -75,7 +76,7 @@ namespace UAServerTab
             // registered by LoadIcons.
             switch (bridgestate)
             {
-                case EVirtualItem.eBridgeState.BothGood:
+                case EVirtualItem.eBridgeState.BothConnected:
                     if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_good_good"];
                     else
@@ -85,7 +86,7 @@ namespace UAServerTab
                     lvi.SubItems["BridgeStatus"].ForeColor = Color.Green;
 
                     break;
-                case EVirtualItem.eBridgeState.FirstBad:
+                case EVirtualItem.eBridgeState.SourceDisconnected:
                     if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_bad_good"];
                     else
@@ -94,7 +95,7 @@ namespace UAServerTab
                     lvi.SubItems["BridgeStatus"].Text = WingDings.FailChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = Color.Red;
                     break;
-                case EVirtualItem.eBridgeState.SecondBad:
+                case EVirtualItem.eBridgeState.DestinationDisconnected:
                     if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_good_bad"];
                     else
@@ -103,7 +104,7 @@ namespace UAServerTab
                     lvi.SubItems["BridgeStatus"].Text = WingDings.FailChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = Color.Red;
                     break;
-                case EVirtualItem.eBridgeState.BothBad:
+                case EVirtualItem.eBridgeState.BothDisconnected:
                     if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_bad_bad"];
                     else
@@ -122,7 +123,7 @@ namespace UAServerTab
             // bridge state is BothGood.
             if (string.IsNullOrEmpty(bridgestatusstring))
             {
-                bridgestatus = EVirtualItem.eBridgeStatus.BothFailed;
+                bridgestatus = EVirtualItem.eBridgeStatus.BadBad;
             }
             else
                 bridgestatus =
@@ -132,11 +133,11 @@ namespace UAServerTab
             // The status refines the icon only when the state is BothGood. Here it replaces the
             // icon chosen above and also recolours every other sub-item: black when both sides are
             // good, red otherwise.
-            if (bridgestate == EVirtualItem.eBridgeState.BothGood)
+            if (bridgestate == EVirtualItem.eBridgeState.BothConnected)
             {
                 switch (bridgestatus)
                 {
-                    case EVirtualItem.eBridgeStatus.BothGood:
+                    case EVirtualItem.eBridgeStatus.GoodGood:
                         if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                             lvi.ImageIndex = IconLookup["OpcItem_Database_good_good"];
                         else
@@ -151,7 +152,7 @@ namespace UAServerTab
                                 lvi.SubItems[i].ForeColor = Color.Black;
                         }
                         break;
-                    case EVirtualItem.eBridgeStatus.FirstFailed:
+                    case EVirtualItem.eBridgeStatus.BadGood:
                         if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                             lvi.ImageIndex = IconLookup["OpcItem_Database_good_bad"];
                         else
@@ -168,7 +169,7 @@ namespace UAServerTab
                                 lvi.SubItems[i].ForeColor = Color.Red;
                         }
                         break;
-                    case EVirtualItem.eBridgeStatus.SecondFailed:
+                    case EVirtualItem.eBridgeStatus.GoodBad:
                         if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                             lvi.ImageIndex = IconLookup["OpcItem_Database_bad_good"];
                         else
@@ -183,7 +184,7 @@ namespace UAServerTab
                                 lvi.SubItems[i].ForeColor = Color.Red;
                         }
                         break;
-                    case EVirtualItem.eBridgeStatus.BothFailed:
+                    case EVirtualItem.eBridgeStatus.BadBad:
                         if (ServerType == UAServerCreator.ServerType.Database_UA_Server)
                             lvi.ImageIndex = IconLookup["OpcItem_Database_bad_bad"];
                         else
@@ -303,9 +304,9 @@ namespace UAServerTab
                 case "ServerState":
                 {
                     var server = sender as UAServer;
-                    // Items are loaded only when the server reports Running. SetGui runs on every
+                    // Items are loaded only when the server reports it is connected (Asynchronous). SetGui runs on every
                     // state change whatever the state.
-                    if (server.State == EServer.ServerState.Running)
+                    if (server.State == EServer.ServerState.Asynchronous)
                         AddItemsFromServer(lv_VirtualBridge);
 
                         SetGui();
@@ -318,7 +319,7 @@ namespace UAServerTab
                         // name is shown. Otherwise, for example, 5 gives "5 seconds before
                         // reconnecting to <name>".
                         var statustext = server.ReconnectingIn == -1 ? server.UserFriendlyName : server.ReconnectingIn + " seconds before reconnecting to " + server.UserFriendlyName;
-                        Action action = () =>
+                        System.Action action = () =>
                         {
                             lbl_ServerStatus.Text = statustext;
                         };
@@ -327,7 +328,7 @@ namespace UAServerTab
                             // The event may be raised off the UI thread, so the label is updated
                             // through Invoke. Any exception from Invoke, such as one raised after
                             // the control's handle is gone, is ignored.
-                            lbl_ServerStatus.Invoke(new MethodInvoker(action));
+                            Invoke(new MethodInvoker(action));
                         }
                         catch (Exception )
                         {
@@ -391,7 +392,7 @@ namespace UAServerTab
         /// Enqueues the server's current ResourceInfo rather than the argument passed in.
         /// EnqueueIfUnique keeps repeated messages out of the queue.
         /// </summary>
-        private void SendMessage(CommonInterfaces.ResourceQueue resourceInfo)
+        private void SendMessage(ResourceQueue resourceInfo)
         {
             BridgeMessageQueue.EnqueueIfUnique(TheServer.ResourceInfo);
             TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
@@ -717,7 +718,7 @@ namespace UAServerTab
             m_itemlookup.Clear();
             lv_VirtualBridge.VirtualListSize = 0;
             ServerCreator.ReLoadFromFile();
-            m_virtualItemList.AddRange(VirtualServer.Calculations.Items.Values.Cast<EItem>());
+            m_virtualItemList.AddRange(VirtualServer.Calculations.Values.Cast<EItem>());
             m_virtualItemList.AddRange(VirtualServer.FlatItems.Values.Cast<EItem>());
             foreach (var item in m_virtualItemList)
             {
@@ -766,7 +767,7 @@ namespace UAServerTab
             info.Source = "General";
             info.Date = DateTime.Now;
             info.ErrorCode = 0;
-            info.MessageLevel = ResourceInfo.Level.Debug;
+            info.MessageLevel = ResourceInfo.Level.Information;
             info.Description = string.Format("Installing the {0} service...", ServerCreator.ServiceName);
             SendMessage(info);
 
@@ -779,7 +780,7 @@ namespace UAServerTab
             info.Source = "General";
             info.Date = DateTime.Now;
             info.ErrorCode = 0;
-            info.MessageLevel = ResourceInfo.Level.Debug;
+            info.MessageLevel = ResourceInfo.Level.Information;
             info.Description = string.Format("Starting the {0} service...", ServerCreator.ServiceName);
             SendMessage(info);
 
@@ -792,7 +793,7 @@ namespace UAServerTab
             info.Source = "General";
             info.Date = DateTime.Now;
             info.ErrorCode = 0;
-            info.MessageLevel = ResourceInfo.Level.Debug;
+            info.MessageLevel = ResourceInfo.Level.Information;
             info.Description = string.Format("Establishing connection to the {0} service...", ServerCreator.ServiceName);
             SendMessage(info);
             ServerManager.Connect();
@@ -830,7 +831,7 @@ namespace UAServerTab
                     info.Source = "General";
                     info.Date = DateTime.Now;
                     info.ErrorCode = 0;
-                    info.MessageLevel = ResourceInfo.Level.Debug;
+                    info.MessageLevel = ResourceInfo.Level.Information;
                     info.Description = string.Format("Starting the {0} service...", ServerCreator.ServiceName);
                     SendMessage(info);
                 }

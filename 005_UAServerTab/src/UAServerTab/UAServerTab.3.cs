@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Opc.Ua;
 using Resources;
-using Common;
 using UAServerCreator = Expert_Server_Configuration.UAServerCreator;
 
 namespace UAServerTab
@@ -160,7 +159,7 @@ namespace UAServerTab
                 // Edit is offered only for exactly one item that is not a bridge. Reaching this
                 // branch means the selection is not all UAItem, so a single item here is never a
                 // UAItem.
-                if (items.Count == 1 && !((items.First() as EVirtualItem).bBridge))
+                if (items.Count == 1 && !((items.First() as EVirtualItem).IsBridge))
                 {
                     editToolStripMenuItem.Visible = true;
                 }

@@ -8,17 +8,14 @@ using System.Linq;
 using System.Xml.Linq;
 using Resources;
 using Resources.Extensions;
-using ResourceClasses;
 using ConfigurationClasses;
 using Opc.Ua;
 using ServerOptionsViewer;
-using Resources.UAExpert;
 using System.Diagnostics;
 using System.Drawing.Printing;
 using Expert_Server_Configuration;
 using static Expert_Server_Configuration.UAServerCreator;
 using CommonInterfaces;
-using Resources.TriggerResource;
 
 namespace UAServerTab
 {
@@ -181,7 +178,7 @@ namespace UAServerTab
                 UAServer server = ServerManager.Server;
                 // Read the history of the selected items 
 
-                HistoryReadDetails details;
+                Opc.Ua.HistoryReadDetails details;
                 if (hda.bRawData == true)
                 {
                     // Raw history read: NumValuesPerNode 0 means no limit per node in OPC UA, and
@@ -221,7 +218,7 @@ namespace UAServerTab
                     rrinfo.Source = "General";
                     rrinfo.Date = DateTime.Now;
                     rrinfo.ErrorCode = 0;
-                    rrinfo.MessageLevel = ResourceInfo.Level.Info;
+                    rrinfo.MessageLevel = ResourceInfo.Level.Information;
                     rrinfo.Description = string.Format("The history call failed to return any results.");
                     SendMessage(rrinfo);
                     return;
@@ -643,7 +640,7 @@ namespace UAServerTab
             existingtriggers.Add(new QualityTrigger());
 
             actions.AddRange(GetSupportedActions());
-            var configurewatchdogs = new Expert_Server_Configuration.Modals.TriggerForm(item, new EmailSettingsConfiguration(), new List<Resource>(), existingtriggers, actions);
+            var configurewatchdogs = new Modals.TriggerForm(item, new EmailSettingsConfiguration(), new List<Resource>(), existingtriggers, actions);
 
             if (configurewatchdogs.ShowDialog() == DialogResult.OK)
             {
@@ -681,7 +678,7 @@ namespace UAServerTab
             if (ServerType == ServerType.Bridge)
             {
                 actions.Add(new ArchiveAction());
-                actions.Add(new ArchivePollAction());
+                actions.Add(new SynchronizeAction());
 
             }
             else if (ServerType == ServerType.UA) actions.Add(new ExpertAction());
@@ -739,7 +736,7 @@ namespace UAServerTab
                             if (serveractions.RemoveAll(a => a.GetType() == existingaction.GetType()) > 0)
                                 serveractions.Add(existingaction);
                     }
-                    var configurewatchdogs = new Expert_Server_Configuration.Modals.TriggerForm(item, serveractions, new EmailSettingsConfiguration());
+                    var configurewatchdogs = new Modals.TriggerForm(item, serveractions, new EmailSettingsConfiguration());
 
                     if (configurewatchdogs.ShowDialog() == DialogResult.OK)
                     {
@@ -798,7 +795,7 @@ namespace UAServerTab
                         file.Expression, null,null,true,false);
                     var destinationitem = CreateDestinationItem(dservers, newcalc);
                     newcalc.DestinationItem = destinationitem;
-                    newcalc.bBridgewithoutCalculator = false;
+                    if (newcalc.bBridgewithoutCalculator) newcalc.ItemType = EVirtualItem.ExpressionType.BridgeWithCalculation;
                     newcalc.Properties.UpdateRate = file.UpdateRate;
                     newcalc.SetEnabled(true);
                     // The new calculation is enabled but starts paused.
@@ -806,7 +803,7 @@ namespace UAServerTab
                     this.ServerCreator.AddItems(new List<EVirtualItem>() {newcalc});
                     Resources.EItem item = null;
                     // Takes the first entry of the calculations dictionary to show in the list.
-                    foreach (var pair in VirtualServer.Calculations.Items)
+                    foreach (var pair in VirtualServer.Calculations)
                     {
                         item = pair.Value;
                         break;

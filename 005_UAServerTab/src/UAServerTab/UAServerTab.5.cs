@@ -39,7 +39,7 @@ namespace UAServerTab
                     newitem.SetPaused(true);
                     ServerCreator.AddItems(new List<EVirtualItem>() { newitem });
 
-                    EItem test = VirtualServer.Calculations.Items.FirstOrDefault().Value;
+                    EItem test = VirtualServer.Calculations.FirstOrDefault().Value;
                     AddListViewItems(new List<EItem>() { test });
                 }
             }

@@ -9,19 +9,6 @@ namespace UAServerTab
         /// </summary>
         private System.ComponentModel.IContainer components = null;
 
-        /// <summary> 
-        /// Clean up any resources being used.
-        /// </summary>
-        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-
         /// <summary>
         /// Required method for Designer support - do not modify 
         /// the contents of this method with the code editor.
@@ -44,7 +31,7 @@ namespace UAServerTab
             this.cutBridge_MenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.lbl_ServerName = new System.Windows.Forms.Label();
             this.lbl_ServerHeading = new System.Windows.Forms.Label();
-            this.lvw_BridgeItems = new System.Windows.Forms.ListView();
+            this.lv_VirtualBridge = new System.Windows.Forms.ListView();
             this.AlarmColumn = new System.Windows.Forms.ColumnHeader();
             this.SourceAccessResultColumn = new System.Windows.Forms.ColumnHeader();
             this.DestAccessResultColumn = new System.Windows.Forms.ColumnHeader();
@@ -188,7 +175,7 @@ namespace UAServerTab
             // splitBridge.Panel2
             // 
             this.splitBridge.Panel2.Controls.Add(this.menStrpBridgeEditCut);
-            this.splitBridge.Panel2.Controls.Add(this.lvw_BridgeItems);
+            this.splitBridge.Panel2.Controls.Add(this.lv_VirtualBridge);
             this.splitBridge.Size = new System.Drawing.Size(1253, 580);
             this.splitBridge.SplitterDistance = 366;
             this.splitBridge.TabIndex = 5;
@@ -258,10 +245,10 @@ namespace UAServerTab
             this.lbl_ServerHeading.TabIndex = 0;
             this.lbl_ServerHeading.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
-            // lvw_BridgeItems
+            // lv_VirtualBridge
             // 
-            this.lvw_BridgeItems.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
-            this.lvw_BridgeItems.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
+            this.lv_VirtualBridge.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+            this.lv_VirtualBridge.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
             this.AlarmColumn,
             this.SourceAccessResultColumn,
             this.DestAccessResultColumn,
@@ -289,15 +276,15 @@ namespace UAServerTab
             this.SourceAlias,
             this.DestAlias,
             this.ItemType});
-            this.lvw_BridgeItems.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.lvw_BridgeItems.FullRowSelect = true;
-            this.lvw_BridgeItems.GridLines = true;
-            this.lvw_BridgeItems.Location = new System.Drawing.Point(0, 28);
-            this.lvw_BridgeItems.Name = "lvw_BridgeItems";
-            this.lvw_BridgeItems.Size = new System.Drawing.Size(1253, 182);
-            this.lvw_BridgeItems.TabIndex = 3;
-            this.lvw_BridgeItems.UseCompatibleStateImageBehavior = false;
-            this.lvw_BridgeItems.View = System.Windows.Forms.View.Details;
+            this.lv_VirtualBridge.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.lv_VirtualBridge.FullRowSelect = true;
+            this.lv_VirtualBridge.GridLines = true;
+            this.lv_VirtualBridge.Location = new System.Drawing.Point(0, 28);
+            this.lv_VirtualBridge.Name = "lv_VirtualBridge";
+            this.lv_VirtualBridge.Size = new System.Drawing.Size(1253, 182);
+            this.lv_VirtualBridge.TabIndex = 3;
+            this.lv_VirtualBridge.UseCompatibleStateImageBehavior = false;
+            this.lv_VirtualBridge.View = System.Windows.Forms.View.Details;
             // 
             // AlarmColumn
             // 
@@ -526,7 +513,7 @@ namespace UAServerTab
         private System.Windows.Forms.ColumnHeader MarkedForDeletionColumn;
         private System.Windows.Forms.ColumnHeader PausedColumn;
         private System.Windows.Forms.ColumnHeader ExpressionColumn;
-        private System.Windows.Forms.ListView lvw_BridgeItems;
+        private System.Windows.Forms.ListView lv_VirtualBridge;
         private System.Windows.Forms.ColumnHeader SourceAccessResultColumn;
         private System.Windows.Forms.ColumnHeader DestAccessResultColumn;
         private System.Windows.Forms.StatusStrip statusStrip2;

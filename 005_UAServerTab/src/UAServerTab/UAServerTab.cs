@@ -36,7 +36,7 @@ namespace UAServerTab
             // Bridge rows read the first input item and the destination item, so a bridge needs at
             // least one input and a non-null destination. Without them, indexing or casting throws
             // before the row is built.
-            if (eItem.bBridge)
+            if (eItem.IsBridge)
             {
                 lvi.Text = "";
                 // The first new sub-item is replaced on the next line before use. Only the second
@@ -288,7 +288,7 @@ namespace UAServerTab
                 lvsi = new ListViewItem.ListViewSubItem();
                 // A calculation may have no destination. This case gets explicit text, while the
                 // name and archive columns just become null.
-                if (eItem.DestinationItem != null)
+                if (eItem.IsBridge)
                     lvsi.Text = eItem.DestinationItem is UAItem ? (eItem.DestinationItem as UAItem).Item.NodeId.ToString() : eItem.DestinationItem.BrowsePath;
                 else
                     lvsi.Text = "No destination";
@@ -445,14 +445,14 @@ namespace UAServerTab
             // A missing or empty state string counts as BadBad. Otherwise the text is parsed
             // ignoring case, and a name outside the enum throws.
             string s = (attributelist["BridgeState"] as EItem)?.Properties.GetValueAsString();
-            if (String.IsNullOrEmpty(s)) bridgeState = EVirtualItem.eBridgeState.BadBad;
+            if (String.IsNullOrEmpty(s)) bridgeState = EVirtualItem.eBridgeState.BothDisconnected;
             else bridgeState = (EVirtualItem.eBridgeState)Enum.Parse(typeof(EVirtualItem.eBridgeState), s, true);
             // Database servers use their own icon set. Other server types use the two-item bridge
             // icons. In each icon name, the first word is the source and the second is the
             // destination.
             switch (bridgeState)
             {
-                case (EVirtualItem.eBridgeState.Created):
+                case (EVirtualItem.eBridgeState.BothConnected):
                     if (ServerType == UAServerCreator.ServerType.Database)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_good_good"]; //good good icon
                     else
@@ -461,7 +461,7 @@ namespace UAServerTab
                     lvi.SubItems["BridgeStatus"].Text = WingDings.CheckmarkChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = System.Drawing.Color.Green;
                     break;
-                case (EVirtualItem.eBridgeState.SourceValueBad):
+                case (EVirtualItem.eBridgeState.SourceDisconnected):
                     if (ServerType == UAServerCreator.ServerType.Database)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_bad_good"]; //bad good icon
                     else
@@ -470,7 +470,7 @@ namespace UAServerTab
                     lvi.SubItems["BridgeStatus"].Text = WingDings.FailChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = System.Drawing.Color.Red;
                     break;
-                case (EVirtualItem.eBridgeState.DestinationValueBad):
+                case (EVirtualItem.eBridgeState.DestinationDisconnected):
                     if (ServerType == UAServerCreator.ServerType.Database)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_good_bad"];//good bad icon
                     else
@@ -479,7 +479,7 @@ namespace UAServerTab
                     lvi.SubItems["BridgeStatus"].Text = WingDings.FailChar;
                     lvi.SubItems["BridgeStatus"].ForeColor = System.Drawing.Color.Red;
                     break;
-                case (EVirtualItem.eBridgeState.BadBad):
+                case (EVirtualItem.eBridgeState.BothDisconnected):
                     if (ServerType == UAServerCreator.ServerType.Database)
                         lvi.ImageIndex = IconLookup["OpcItem_Database_bad_bad"]; //bad bad icon
                     else
@@ -500,10 +500,10 @@ namespace UAServerTab
 
             // Status only refines a Created bridge. For any other state, the icon and glyph from
             // the state switch stay in place.
-            if (bridgeState == EVirtualItem.eBridgeState.Created)
+            if (bridgeState == EVirtualItem.eBridgeState.BothConnected)
                 switch (bridgeStatus)
                 {
-                    case (EVirtualItem.eBridgeStatus.Success):
+                    case (EVirtualItem.eBridgeStatus.GoodGood):
                         if (ServerType == UAServerCreator.ServerType.Database)
                             lvi.ImageIndex = IconLookup["OpcItem_Database_good_good"]; //good good icon
                         else
@@ -519,7 +519,7 @@ namespace UAServerTab
                         break;
                     // A source type error uses the good_bad icon, and a destination type error
                     // uses bad_good. This is the reverse of the state mapping above.
-                    case (EVirtualItem.eBridgeStatus.SourceDataTypeError):
+                    case (EVirtualItem.eBridgeStatus.BadGood):
                         if (ServerType == UAServerCreator.ServerType.Database)
                             lvi.ImageIndex = IconLookup["OpcItem_Database_good_bad"]; //good bad icon
                         else
@@ -532,7 +532,7 @@ namespace UAServerTab
                         for (int i = 0; i < lvi.SubItems.Count; i++)
                             if (lvi.SubItems[i].Name != "BridgeStatus") lvi.SubItems[i].ForeColor = System.Drawing.Color.Red;
                         break;
-                    case (EVirtualItem.eBridgeStatus.DestinationDataTypeError):
+                    case (EVirtualItem.eBridgeStatus.GoodBad):
                         if (ServerType == UAServerCreator.ServerType.Database)
                             lvi.ImageIndex = IconLookup["OpcItem_Database_bad_good"]; //bad good icon
                         else
