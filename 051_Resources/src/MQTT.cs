@@ -748,7 +748,7 @@ namespace Resources
             try
             {
                 // WCF connectivity 
-                Uri baseAddress = new Uri("net.tcp://localhost");
+                Uri baseAddress = new Uri("net.tcp://localhost:" + WcfClient.Port);
 
                 NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
                 binding.MaxBufferPoolSize = long.MaxValue;

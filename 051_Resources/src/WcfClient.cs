@@ -63,6 +63,10 @@ namespace Resources
 
 			try
 			{
+				IClientCommandsCallback callback = new IClientCommandsCallback(Update) { DeviceDelegate = IoTDeviceConnectionChange, SparkplugBDelegate = SparkplugBPayloadCall };
+				ClientCommand = new ClientCommands(new InstanceContext(callback), new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue }, new EndpointAddress("net.tcp://localhost:" + Port));
+				Client = ClientCommand.ChannelFactory.CreateChannel();
+				Client.Initialize();
 			}
 			catch (EndpointNotFoundException)
 			{
@@ -236,6 +240,8 @@ namespace Resources
 		{
 			try
 			{
+				if (Client == null) InitializeClientCommunication();
+				if (Client == null) RestartSparkplugBServer();
 			}
 			catch (Exception e) { throw e; }
 		}

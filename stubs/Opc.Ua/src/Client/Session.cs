@@ -62,6 +62,9 @@ namespace Opc.Ua.Client
         private readonly object m_lock = new object();
         private readonly List<Subscription> m_subscriptions = new List<Subscription>();
         private Timer m_keepAliveTimer;
+        private Timer m_publishTimer;
+        private NodeId m_authenticationToken = NodeId.Null;
+        private bool m_keepAliveGood;
         private bool m_connected;
         private bool m_disposed;
 
@@ -90,7 +93,7 @@ namespace Opc.Ua.Client
         public double SessionTimeout { get; private set; }
         public int OperationTimeout { get; set; } = 120000;
         public int KeepAliveInterval { get; set; } = 5000;
-        public bool KeepAliveStopped => !m_connected;
+        public bool KeepAliveStopped => !m_connected || !m_keepAliveGood;
         public DateTime LastKeepAliveTime { get; private set; }
         public int OutstandingRequestCount => 0;
         public bool Connected => m_connected;
@@ -138,7 +141,70 @@ namespace Opc.Ua.Client
             SessionTimeout = sessionTimeout;
             Identity = identity ?? new UserIdentity();
             OperationTimeout = ConfiguredEndpoint.Configuration?.OperationTimeout ?? Configuration?.TransportQuotas?.OperationTimeout ?? 120000;
-            UaTransport.Request(ConfiguredEndpoint.EndpointUrl, OperationTimeout, "CreateSession", sessionName);
+            CreateAndActivate();
+            m_keepAliveGood = true;
+            LastKeepAliveTime = DateTime.UtcNow;
+            m_keepAliveTimer = new Timer(_ => OnKeepAlive(), null, KeepAliveInterval, Timeout.Infinite);
+            m_publishTimer = new Timer(_ => OnPublish(), null, 100, Timeout.Infinite);
+        }
+
+        /// <summary>Creates the session on the server and activates it with the user identity.</summary>
+        private void CreateAndActivate()
+        {
+            ApplicationDescription client = new ApplicationDescription { ApplicationName = Configuration?.ApplicationName, ApplicationUri = Configuration?.ApplicationUri, ProductUri = Configuration?.ProductUri, ApplicationType = ApplicationType.Client };
+            object[] created = UaTransport.Call(ConfiguredEndpoint.EndpointUrl, OperationTimeout, "CreateSession", new RequestHeader { Timestamp = DateTime.UtcNow }, client,
+                Endpoint?.Server?.ApplicationUri, ConfiguredEndpoint.EndpointUrl.ToString(), SessionName, Guid.NewGuid().ToByteArray(), ClientCertificate?.RawData, SessionTimeout, 0u);
+            SessionId = (NodeId)created[1];
+            m_authenticationToken = (NodeId)created[2];
+            SessionTimeout = (double)created[3];
+            Invoke("ActivateSession", new SignatureData(), new SignedSoftwareCertificateCollection(), new StringCollection(), new ExtensionObject(Identity.GetIdentityToken()), new SignatureData());
+            m_connected = true;
+        }
+
+        /// <summary>Reads the server's state at the keep-alive interval and reports it.</summary>
+        private void OnKeepAlive()
+        {
+            if (m_disposed || !m_connected) return;
+            try
+            {
+                DataValue state = ReadValue(VariableIds.Server_ServerStatus_State);
+                m_keepAliveGood = true;
+                RaiseKeepAlive(ServiceResult.Good, (ServerState)Convert.ToInt32(state.Value));
+            }
+            catch (ServiceResultException e)
+            {
+                m_keepAliveGood = false;
+                try { KeepAlive?.Invoke(this, new KeepAliveEventArgs(e.Result, ServerState.Unknown, DateTime.UtcNow)); }
+                catch (Exception he) { Utils.Trace(he, "Error in a keep-alive handler."); }
+            }
+            catch (Exception e) { Utils.Trace(e, "Error in a keep-alive handler."); }
+            lock (m_lock) m_keepAliveTimer?.Change(Math.Max(100, KeepAliveInterval), Timeout.Infinite);
+        }
+
+        /// <summary>Collects the messages of the session's subscriptions, as often as the fastest of them publishes.</summary>
+        private void OnPublish()
+        {
+            if (m_disposed || !m_connected) return;
+            Subscription[] subscriptions = Subscriptions.Where(s => s.Created).ToArray();
+            if (subscriptions.Length > 0)
+            {
+                try
+                {
+                    bool more = true;
+                    while (more && m_connected)
+                    {
+                        object[] r = Invoke("Publish");
+                        more = (bool)r[2];
+                        if (!(r[3] is NotificationMessage message)) continue;
+                        // An error in a handler of the notifications is the handler's: publishing goes on.
+                        try { subscriptions.FirstOrDefault(s => s.Id == (uint)r[1])?.SaveMessage(message); }
+                        catch (Exception e) when (!(e is ServiceResultException)) { Utils.Trace(e, "Error in a notification handler."); }
+                    }
+                }
+                catch (ServiceResultException e) { PublishError?.Invoke(this, new PublishErrorEventArgs(e.Result)); }
+            }
+            int period = subscriptions.Length == 0 ? 100 : Math.Max(50, (int)Math.Min(1000, subscriptions.Min(s => s.CurrentPublishingInterval)) / 2);
+            lock (m_lock) m_publishTimer?.Change(period, Timeout.Infinite);
         }
 
         /// <summary>A new session on the template's endpoint, with the same identity and copies of its subscriptions.</summary>
@@ -156,24 +222,42 @@ namespace Opc.Ua.Client
             foreach (Subscription subscription in template.Subscriptions) AddSubscription(new Subscription(subscription, true));
         }
 
-        private object Request(string service, params object[] args)
+        /// <summary>Calls a service of the server for this session: returns its response header and out values.</summary>
+        internal object[] Invoke(string service, params object[] args)
         {
             if (m_disposed) throw new ServiceResultException(StatusCodes.BadSessionClosed, "The session is closed.");
-            return UaTransport.Request(ConfiguredEndpoint?.EndpointUrl, OperationTimeout, service, args);
+            object[] request = new object[] { new RequestHeader { AuthenticationToken = m_authenticationToken, Timestamp = DateTime.UtcNow, TimeoutHint = (uint)Math.Max(0, OperationTimeout) } }.Concat(args).ToArray();
+            return UaTransport.Call(ConfiguredEndpoint?.EndpointUrl, OperationTimeout, service, request);
         }
 
+        /// <summary>Activates the session again; if the server lost it, opens a new one and creates its subscriptions again.</summary>
         public void Reconnect()
         {
-            Request("ActivateSession", SessionId);
+            try { Invoke("ActivateSession", new SignatureData(), new SignedSoftwareCertificateCollection(), new StringCollection(), new ExtensionObject(Identity.GetIdentityToken()), new SignatureData()); }
+            catch (ServiceResultException e) when (e.StatusCode == StatusCodes.BadSessionIdInvalid)
+            {
+                CreateAndActivate();
+                foreach (Subscription subscription in Subscriptions.Where(s => s.Created)) { subscription.Reset(); subscription.Create(); }
+            }
+            m_connected = true;
+            m_keepAliveGood = true;
             SessionDiagnostics.ReconnectCount++;
         }
         public StatusCode Close() => Close(OperationTimeout);
         public StatusCode Close(int timeout)
         {
             SessionClosing?.Invoke(this, EventArgs.Empty);
-            m_keepAliveTimer?.Dispose();
-            m_keepAliveTimer = null;
+            lock (m_lock)
+            {
+                m_keepAliveTimer?.Dispose(); m_keepAliveTimer = null;
+                m_publishTimer?.Dispose(); m_publishTimer = null;
+            }
             bool wasConnected = m_connected;
+            if (wasConnected && !m_disposed)
+            {
+                try { Invoke("CloseSession", DeleteSubscriptionsOnClose); }
+                catch (ServiceResultException) { }
+            }
             m_connected = false;
             lock (m_lock) m_subscriptions.Clear();
             return wasConnected ? StatusCodes.Good : StatusCodes.BadNotConnected;
@@ -210,9 +294,10 @@ namespace Opc.Ua.Client
 
         public ResponseHeader Browse(RequestHeader requestHeader, ViewDescription view, uint requestedMaxReferencesPerNode, BrowseDescriptionCollection nodesToBrowse, out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos)
         {
-            results = (BrowseResultCollection)Request("Browse", view, requestedMaxReferencesPerNode, nodesToBrowse);
-            diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            object[] r = Invoke("Browse", view, requestedMaxReferencesPerNode, nodesToBrowse);
+            results = (BrowseResultCollection)r[1];
+            diagnosticInfos = (DiagnosticInfoCollection)r[2];
+            return (ResponseHeader)r[0];
         }
         public ResponseHeader Browse(RequestHeader requestHeader, ViewDescription view, NodeId nodeToBrowse, uint maxResultsToReturn, BrowseDirection browseDirection, NodeId referenceTypeId, bool includeSubtypes, uint nodeClassMask, out byte[] continuationPoint, out ReferenceDescriptionCollection references)
         {
@@ -225,9 +310,10 @@ namespace Opc.Ua.Client
         }
         public ResponseHeader BrowseNext(RequestHeader requestHeader, bool releaseContinuationPoints, ByteStringCollection continuationPoints, out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos)
         {
-            results = (BrowseResultCollection)Request("BrowseNext", releaseContinuationPoints, continuationPoints);
-            diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            object[] r = Invoke("BrowseNext", releaseContinuationPoints, continuationPoints);
+            results = (BrowseResultCollection)r[1];
+            diagnosticInfos = (DiagnosticInfoCollection)r[2];
+            return (ResponseHeader)r[0];
         }
         public ResponseHeader BrowseNext(RequestHeader requestHeader, bool releaseContinuationPoint, byte[] continuationPoint, out byte[] revisedContinuationPoint, out ReferenceDescriptionCollection references)
         {
@@ -238,9 +324,10 @@ namespace Opc.Ua.Client
         }
         public ResponseHeader Read(RequestHeader requestHeader, double maxAge, TimestampsToReturn timestampsToReturn, ReadValueIdCollection nodesToRead, out DataValueCollection results, out DiagnosticInfoCollection diagnosticInfos)
         {
-            results = (DataValueCollection)Request("Read", maxAge, timestampsToReturn, nodesToRead);
-            diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            object[] r = Invoke("Read", maxAge, timestampsToReturn, nodesToRead);
+            results = (DataValueCollection)r[1];
+            diagnosticInfos = (DiagnosticInfoCollection)r[2];
+            return (ResponseHeader)r[0];
         }
         public DataValue ReadValue(NodeId nodeId)
         {
@@ -262,15 +349,17 @@ namespace Opc.Ua.Client
         }
         public ResponseHeader Write(RequestHeader requestHeader, WriteValueCollection nodesToWrite, out StatusCodeCollection results, out DiagnosticInfoCollection diagnosticInfos)
         {
-            results = (StatusCodeCollection)Request("Write", nodesToWrite);
-            diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            object[] r = Invoke("Write", nodesToWrite);
+            results = (StatusCodeCollection)r[1];
+            diagnosticInfos = (DiagnosticInfoCollection)r[2];
+            return (ResponseHeader)r[0];
         }
         public ResponseHeader Call(RequestHeader requestHeader, CallMethodRequestCollection methodsToCall, out CallMethodResultCollection results, out DiagnosticInfoCollection diagnosticInfos)
         {
-            results = (CallMethodResultCollection)Request("Call", methodsToCall);
-            diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            object[] r = Invoke("Call", methodsToCall);
+            results = (CallMethodResultCollection)r[1];
+            diagnosticInfos = (DiagnosticInfoCollection)r[2];
+            return (ResponseHeader)r[0];
         }
         public IList<object> Call(NodeId objectId, NodeId methodId, params object[] args)
         {
@@ -282,15 +371,17 @@ namespace Opc.Ua.Client
         }
         public ResponseHeader HistoryRead(RequestHeader requestHeader, ExtensionObject historyReadDetails, TimestampsToReturn timestampsToReturn, bool releaseContinuationPoints, HistoryReadValueIdCollection nodesToRead, out HistoryReadResultCollection results, out DiagnosticInfoCollection diagnosticInfos)
         {
-            results = (HistoryReadResultCollection)Request("HistoryRead", historyReadDetails, timestampsToReturn, releaseContinuationPoints, nodesToRead);
-            diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            object[] r = Invoke("HistoryRead", historyReadDetails, timestampsToReturn, releaseContinuationPoints, nodesToRead);
+            results = (HistoryReadResultCollection)r[1];
+            diagnosticInfos = (DiagnosticInfoCollection)r[2];
+            return (ResponseHeader)r[0];
         }
         public ResponseHeader TranslateBrowsePathsToNodeIds(RequestHeader requestHeader, BrowsePathCollection browsePaths, out BrowsePathResultCollection results, out DiagnosticInfoCollection diagnosticInfos)
         {
-            results = (BrowsePathResultCollection)Request("TranslateBrowsePathsToNodeIds", browsePaths);
-            diagnosticInfos = new DiagnosticInfoCollection();
-            return new ResponseHeader { Timestamp = DateTime.UtcNow };
+            object[] r = Invoke("TranslateBrowsePathsToNodeIds", browsePaths);
+            results = (BrowsePathResultCollection)r[1];
+            diagnosticInfos = (DiagnosticInfoCollection)r[2];
+            return (ResponseHeader)r[0];
         }
         public void FetchNamespaceTables()
         {
@@ -354,14 +445,6 @@ namespace Opc.Ua.Client
         public void Clear() { lock (m_nodes) m_nodes.Clear(); }
     }
 
-    /// <summary>A node of a server's address space as a client sees it.</summary>
-    public interface INode
-    {
-        ExpandedNodeId NodeId { get; }
-        NodeClass NodeClass { get; }
-        QualifiedName BrowseName { get; }
-        LocalizedText DisplayName { get; }
-    }
 
     /// <summary>The attributes of a node as read by a client.</summary>
     public class Node : INode

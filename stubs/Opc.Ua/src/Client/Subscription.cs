@@ -119,7 +119,7 @@ namespace Opc.Ua.Client
     {
         private readonly object m_lock = new object();
         private readonly List<MonitoredItem> m_items = new List<MonitoredItem>();
-        private static long s_ids;
+        private readonly List<MonitoredItem> m_deletedItems = new List<MonitoredItem>();
 
         public Subscription() { }
         public Subscription(Subscription template) : this(template, false) { }
@@ -173,7 +173,7 @@ namespace Opc.Ua.Client
         public void AddItems(IEnumerable<MonitoredItem> monitoredItems) { foreach (MonitoredItem m in monitoredItems) AddItem(m); }
         public void RemoveItem(MonitoredItem monitoredItem)
         {
-            lock (m_lock) { if (!m_items.Remove(monitoredItem)) return; monitoredItem.Subscription = null; monitoredItem.Status.Id = 0; }
+            lock (m_lock) { if (!m_items.Remove(monitoredItem)) return; monitoredItem.Subscription = null; if (monitoredItem.Created) m_deletedItems.Add(monitoredItem); }
             StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.ItemsRemoved));
         }
         public void RemoveItems(IEnumerable<MonitoredItem> monitoredItems) { foreach (MonitoredItem m in monitoredItems.ToList()) RemoveItem(m); }
@@ -185,69 +185,113 @@ namespace Opc.Ua.Client
             return Session;
         }
 
-        /// <summary>Creates the subscription on the server through the session's transport.</summary>
+        /// <summary>Creates the subscription on the server, then its items.</summary>
         public void Create()
         {
             Session session = RequireSession();
-            session.ToString();
-            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "CreateSubscription", PublishingInterval, KeepAliveCount, LifetimeCount);
-            Id = (uint)System.Threading.Interlocked.Increment(ref s_ids);
-            CurrentPublishingInterval = PublishingInterval; CurrentKeepAliveCount = KeepAliveCount; CurrentLifetimeCount = LifetimeCount; CurrentPublishingEnabled = PublishingEnabled;
+            object[] r = session.Invoke("CreateSubscription", (double)PublishingInterval, LifetimeCount, KeepAliveCount, MaxNotificationsPerPublish, PublishingEnabled, Priority);
+            Id = (uint)r[1];
+            CurrentPublishingInterval = (double)r[2]; CurrentLifetimeCount = (uint)r[3]; CurrentKeepAliveCount = (uint)r[4]; CurrentPublishingEnabled = PublishingEnabled;
             StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.Created));
             CreateItems();
+        }
+        /// <summary>Forgets the server's ids, for a session that creates the subscription again.</summary>
+        internal void Reset()
+        {
+            Id = 0;
+            lock (m_lock) { foreach (MonitoredItem m in m_items) m.Status.Id = 0; m_deletedItems.Clear(); }
         }
         public void Delete(bool silent)
         {
             if (!Created) return;
-            try { Session session = RequireSession(); UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "DeleteSubscriptions", Id); }
+            try { RequireSession().Invoke("DeleteSubscriptions", new UInt32Collection { Id }); }
             catch (ServiceResultException) when (silent) { }
             finally
             {
                 Id = 0; CurrentPublishingEnabled = false;
-                lock (m_lock) foreach (MonitoredItem m in m_items) m.Status.Id = 0;
+                lock (m_lock) { foreach (MonitoredItem m in m_items) m.Status.Id = 0; m_deletedItems.Clear(); }
                 StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.Deleted));
             }
         }
         public void Modify()
         {
-            Session session = RequireSession();
-            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "ModifySubscription", Id, PublishingInterval);
-            CurrentPublishingInterval = PublishingInterval;
+            object[] r = RequireSession().Invoke("ModifySubscription", Id, (double)PublishingInterval, LifetimeCount, KeepAliveCount, MaxNotificationsPerPublish, Priority);
+            CurrentPublishingInterval = (double)r[1]; CurrentLifetimeCount = (uint)r[2]; CurrentKeepAliveCount = (uint)r[3];
             StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.Modified));
         }
         public void SetPublishingMode(bool enabled)
         {
-            Session session = RequireSession();
-            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "SetPublishingMode", Id, enabled);
+            object[] r = RequireSession().Invoke("SetPublishingMode", enabled, new UInt32Collection { Id });
+            StatusCode result = ((StatusCodeCollection)r[1])[0];
+            if (StatusCode.IsBad(result)) throw new ServiceResultException(result);
             PublishingEnabled = CurrentPublishingEnabled = enabled;
         }
+        /// <summary>Creates on the server the items added since; each item's status tells its id or error.</summary>
         public IList<MonitoredItem> CreateItems()
         {
             List<MonitoredItem> toCreate;
             lock (m_lock) toCreate = m_items.Where(m => !m.Created).ToList();
-            if (toCreate.Count == 0) return toCreate;
-            Session session = RequireSession();
-            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "CreateMonitoredItems", Id, toCreate.Count);
+            if (toCreate.Count == 0 || !Created) return toCreate;
+            MonitoredItemCreateRequestCollection requests = new MonitoredItemCreateRequestCollection(toCreate.Select(m => new MonitoredItemCreateRequest
+            {
+                ItemToMonitor = new ReadValueId { NodeId = m.StartNodeId, AttributeId = m.AttributeId, IndexRange = m.IndexRange, DataEncoding = m.Encoding ?? QualifiedName.Null },
+                MonitoringMode = m.MonitoringMode,
+                RequestedParameters = new MonitoringParameters { ClientHandle = m.ClientHandle, SamplingInterval = m.SamplingInterval, Filter = m.Filter == null ? ExtensionObject.Null : new ExtensionObject(m.Filter), QueueSize = m.QueueSize, DiscardOldest = m.DiscardOldest },
+            }));
+            object[] r = RequireSession().Invoke("CreateMonitoredItems", Id, TimestampsToReturn, requests);
+            MonitoredItemCreateResultCollection results = (MonitoredItemCreateResultCollection)r[1];
+            for (int i = 0; i < toCreate.Count; i++)
+            {
+                MonitoredItemStatus status = toCreate[i].Status;
+                status.Error = StatusCode.IsBad(results[i].StatusCode) ? new ServiceResult(results[i].StatusCode) : null;
+                status.Id = status.Error == null ? results[i].MonitoredItemId : 0;
+                status.SamplingInterval = results[i].RevisedSamplingInterval; status.QueueSize = results[i].RevisedQueueSize;
+                status.MonitoringMode = toCreate[i].MonitoringMode; status.Filter = toCreate[i].Filter;
+            }
+            StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.ItemsCreated));
             return toCreate;
         }
+        /// <summary>Sends the created items' current settings to the server.</summary>
         public IList<MonitoredItem> ModifyItems()
         {
-            Session session = RequireSession();
-            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "ModifyMonitoredItems", Id);
-            return MonitoredItems.ToList();
+            List<MonitoredItem> toModify = MonitoredItems.Where(m => m.Created).ToList();
+            if (toModify.Count == 0) return toModify;
+            MonitoredItemModifyRequestCollection requests = new MonitoredItemModifyRequestCollection(toModify.Select(m => new MonitoredItemModifyRequest
+            {
+                MonitoredItemId = m.Status.Id,
+                RequestedParameters = new MonitoringParameters { ClientHandle = m.ClientHandle, SamplingInterval = m.SamplingInterval, Filter = m.Filter == null ? ExtensionObject.Null : new ExtensionObject(m.Filter), QueueSize = m.QueueSize, DiscardOldest = m.DiscardOldest },
+            }));
+            StatusCodeCollection results = (StatusCodeCollection)RequireSession().Invoke("ModifyMonitoredItems", Id, TimestampsToReturn, requests)[1];
+            for (int i = 0; i < toModify.Count; i++)
+            {
+                toModify[i].Status.Error = StatusCode.IsBad(results[i]) ? new ServiceResult(results[i]) : null;
+                if (toModify[i].Status.Error == null) { toModify[i].Status.SamplingInterval = toModify[i].SamplingInterval; toModify[i].Status.QueueSize = toModify[i].QueueSize; toModify[i].Status.Filter = toModify[i].Filter; }
+            }
+            StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.ItemsModified));
+            return toModify;
         }
+        /// <summary>Deletes on the server the items removed since.</summary>
         public IList<MonitoredItem> DeleteItems()
         {
-            Session session = RequireSession();
-            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "DeleteMonitoredItems", Id);
-            return new List<MonitoredItem>();
+            List<MonitoredItem> deleted;
+            lock (m_lock) { deleted = m_deletedItems.ToList(); m_deletedItems.Clear(); }
+            if (deleted.Count == 0 || !Created) return deleted;
+            RequireSession().Invoke("DeleteMonitoredItems", Id, new UInt32Collection(deleted.Select(m => m.Status.Id)));
+            foreach (MonitoredItem m in deleted) m.Status.Id = 0;
+            StateChanged?.Invoke(this, new SubscriptionStateChangedEventArgs(SubscriptionChangeMask.ItemsDeleted));
+            return deleted;
         }
         public List<ServiceResult> SetMonitoringMode(MonitoringMode monitoringMode, IList<MonitoredItem> monitoredItems)
         {
-            Session session = RequireSession();
-            UaTransport.Request(session.ConfiguredEndpoint?.EndpointUrl, session.OperationTimeout, "SetMonitoringMode", Id, monitoringMode);
-            foreach (MonitoredItem m in monitoredItems) { m.MonitoringMode = monitoringMode; m.Status.MonitoringMode = monitoringMode; }
-            return monitoredItems.Select(m => ServiceResult.Good).ToList();
+            StatusCodeCollection results = (StatusCodeCollection)RequireSession().Invoke("SetMonitoringMode", Id, monitoringMode, new UInt32Collection(monitoredItems.Select(m => m.Status.Id)))[1];
+            List<ServiceResult> errors = new List<ServiceResult>();
+            for (int i = 0; i < monitoredItems.Count; i++)
+            {
+                bool good = !StatusCode.IsBad(results[i]);
+                if (good) { monitoredItems[i].MonitoringMode = monitoringMode; monitoredItems[i].Status.MonitoringMode = monitoringMode; }
+                errors.Add(good ? ServiceResult.Good : new ServiceResult(results[i]));
+            }
+            return errors;
         }
         public void ApplyChanges() { DeleteItems(); ModifyItems(); CreateItems(); }
         public void ConditionRefresh()

@@ -116,7 +116,8 @@ namespace Opc.Ua.Configuration
         protected override void OnStart(string[] args)
         {
             ApplicationInstance application = new ApplicationInstance { ConfigSectionName = m_configSectionName, ApplicationType = m_applicationType, ConfigurationType = m_configurationType, ApplicationName = ServiceName };
-            application.LoadApplicationConfiguration(false).Wait();
+            // The section name may also be the configuration file's own path.
+            application.LoadApplicationConfiguration(File.Exists(m_configSectionName) ? m_configSectionName : null, false).Wait();
             application.Start(m_server).Wait();
         }
         protected override void OnStop() { m_server.Stop(); }
@@ -135,19 +136,11 @@ namespace Opc.Ua
 
         public static X509Certificate2 CreateCertificate(string applicationUri, string applicationName, string subjectName, System.Collections.Generic.IList<string> domainNames, ushort keySize, ushort lifetimeInMonths)
         {
-            using (System.Security.Cryptography.RSA rsa = System.Security.Cryptography.RSA.Create(keySize))
-            {
-                System.Security.Cryptography.X509Certificates.CertificateRequest request = new System.Security.Cryptography.X509Certificates.CertificateRequest(subjectName, rsa, Utils.GetRSAHashAlgorithmName(DefaultHashSize), System.Security.Cryptography.RSASignaturePadding.Pkcs1);
-                SubjectAlternativeNameBuilder san = new SubjectAlternativeNameBuilder();
-                if (!string.IsNullOrEmpty(applicationUri) && Uri.TryCreate(applicationUri, UriKind.Absolute, out Uri uri)) san.AddUri(uri);
-                foreach (string d in domainNames ?? new string[0]) { Uri u = Utils.ParseUri(d); if (u != null) san.AddDnsName(u.DnsSafeHost); }
-                request.CertificateExtensions.Add(san.Build());
-                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
-                request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.DataEncipherment | X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.KeyCertSign, true));
-                DateTimeOffset now = DateTimeOffset.UtcNow.AddDays(-1);
-                using (X509Certificate2 created = request.CreateSelfSigned(now, now.AddMonths(lifetimeInMonths)))
-                    return new X509Certificate2(created.Export(X509ContentType.Pfx), (string)null, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-            }
+            System.Collections.Generic.List<string> hosts = new System.Collections.Generic.List<string>();
+            foreach (string d in domainNames ?? new string[0]) { Uri u = Utils.ParseUri(d); if (u != null) hosts.Add(u.DnsSafeHost); }
+            DateTime now = DateTime.UtcNow.AddDays(-1);
+            return Opc.Ua.Security.Certificates.SelfSignedCertificate.Create(subjectName, keySize, Utils.GetRSAHashAlgorithmName(DefaultHashSize), now, now.AddMonths(lifetimeInMonths),
+                new X509Extension[] { new Opc.Ua.Security.Certificates.X509SubjectAltNameExtension(applicationUri, hosts) }, true);
         }
 
         internal static void SavePfx(string storePath, X509Certificate2 certificate)

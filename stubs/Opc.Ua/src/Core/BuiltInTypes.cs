@@ -335,24 +335,24 @@ namespace Opc.Ua
         public override int GetHashCode() => m_value?.GetHashCode() ?? 0;
         public static bool operator ==(Variant a, Variant b) => a.Equals(b);
         public static bool operator !=(Variant a, Variant b) => !a.Equals(b);
-        public static implicit operator Variant(bool v) => new Variant(v);
-        public static implicit operator Variant(int v) => new Variant(v);
-        public static implicit operator Variant(short v) => new Variant(v);
-        public static implicit operator Variant(ushort v) => new Variant(v);
-        public static implicit operator Variant(byte v) => new Variant(v);
-        public static implicit operator Variant(sbyte v) => new Variant(v);
-        public static implicit operator Variant(ulong v) => new Variant(v);
-        public static implicit operator Variant(uint v) => new Variant(v);
-        public static implicit operator Variant(long v) => new Variant(v);
-        public static implicit operator Variant(double v) => new Variant(v);
-        public static implicit operator Variant(float v) => new Variant(v);
-        public static implicit operator Variant(string v) => new Variant(v);
-        public static implicit operator Variant(DateTime v) => new Variant(v);
-        public static implicit operator Variant(NodeId v) => new Variant(v);
-        public static implicit operator Variant(LocalizedText v) => new Variant(v);
-        public static implicit operator Variant(QualifiedName v) => new Variant(v);
-        public static implicit operator Variant(StatusCode v) => new Variant(v);
-        public static implicit operator Variant(byte[] v) => new Variant(v);
+        public static implicit operator Variant(bool v) => new Variant((object)v);
+        public static implicit operator Variant(int v) => new Variant((object)v);
+        public static implicit operator Variant(short v) => new Variant((object)v);
+        public static implicit operator Variant(ushort v) => new Variant((object)v);
+        public static implicit operator Variant(byte v) => new Variant((object)v);
+        public static implicit operator Variant(sbyte v) => new Variant((object)v);
+        public static implicit operator Variant(ulong v) => new Variant((object)v);
+        public static implicit operator Variant(uint v) => new Variant((object)v);
+        public static implicit operator Variant(long v) => new Variant((object)v);
+        public static implicit operator Variant(double v) => new Variant((object)v);
+        public static implicit operator Variant(float v) => new Variant((object)v);
+        public static implicit operator Variant(string v) => new Variant((object)v);
+        public static implicit operator Variant(DateTime v) => new Variant((object)v);
+        public static implicit operator Variant(NodeId v) => new Variant((object)v);
+        public static implicit operator Variant(LocalizedText v) => new Variant((object)v);
+        public static implicit operator Variant(QualifiedName v) => new Variant((object)v);
+        public static implicit operator Variant(StatusCode v) => new Variant((object)v);
+        public static implicit operator Variant(byte[] v) => new Variant((object)v);
     }
 
     public class VariantCollection : List<Variant>

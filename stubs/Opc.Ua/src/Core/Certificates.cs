@@ -1,9 +1,22 @@
 // Stands in for the OPC UA .NET stack: Opc.Ua.Security.Certificates - a builder of self-signed RSA application
-// certificates and the subject alternative name extension of an application certificate.
+// certificates (made with BouncyCastle) and the subject alternative name extension of an application certificate.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.X509;
+using X509Extension = System.Security.Cryptography.X509Certificates.X509Extension;
+using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 
 namespace Opc.Ua
 {
@@ -28,14 +41,14 @@ namespace Opc.Ua.Security.Certificates
         public List<string> DomainNames { get; }
         private static X509Extension Build(string applicationUri, IEnumerable<string> domainNames)
         {
-            SubjectAlternativeNameBuilder san = new SubjectAlternativeNameBuilder();
-            if (!string.IsNullOrEmpty(applicationUri) && Uri.TryCreate(applicationUri, UriKind.Absolute, out Uri uri)) san.AddUri(uri);
+            List<GeneralName> names = new List<GeneralName>();
+            if (!string.IsNullOrEmpty(applicationUri) && Uri.TryCreate(applicationUri, UriKind.Absolute, out Uri uri)) names.Add(new GeneralName(GeneralName.UniformResourceIdentifier, uri.ToString()));
             foreach (string name in domainNames ?? new string[0])
             {
-                if (System.Net.IPAddress.TryParse(name, out System.Net.IPAddress ip)) san.AddIpAddress(ip);
-                else if (!string.IsNullOrEmpty(name)) san.AddDnsName(name);
+                if (System.Net.IPAddress.TryParse(name, out System.Net.IPAddress ip)) names.Add(new GeneralName(GeneralName.IPAddress, ip.ToString()));
+                else if (!string.IsNullOrEmpty(name)) names.Add(new GeneralName(GeneralName.DnsName, name));
             }
-            return san.Build();
+            return new X509Extension(X509Extensions.SubjectAlternativeName.Id, new GeneralNames(names.ToArray()).GetDerEncoded(), false);
         }
     }
 
@@ -57,16 +70,44 @@ namespace Opc.Ua.Security.Certificates
         public CertificateBuilder SetNotAfter(DateTime notAfter) { m_notAfter = notAfter; return this; }
         public CertificateBuilder SetHashAlgorithm(HashAlgorithmName hashAlgorithmName) { m_hash = hashAlgorithmName; return this; }
         public ICertificateBuilderCreateForRSA SetRSAKeySize(ushort keySize) { m_keySize = keySize; return this; }
-        public X509Certificate2 CreateForRSA()
+        public X509Certificate2 CreateForRSA() => SelfSignedCertificate.Create(m_subjectName, m_keySize, m_hash, m_notBefore, m_notAfter, m_extensions, false);
+    }
+
+    /// <summary>
+    /// Creates a self-signed RSA certificate with its private key (with BouncyCastle, as the stack does on .NET
+    /// Framework): the given extensions, then basic constraints (no CA) and the key usages of an application certificate.
+    /// </summary>
+    internal static class SelfSignedCertificate
+    {
+        public static X509Certificate2 Create(string subjectName, int keySize, HashAlgorithmName hash, DateTime notBefore, DateTime notAfter, IEnumerable<X509Extension> extensions, bool certSign)
         {
-            using (RSA rsa = RSA.Create(m_keySize))
+            SecureRandom random = new SecureRandom();
+            RsaKeyPairGenerator keygenerator = new RsaKeyPairGenerator();
+            keygenerator.Init(new KeyGenerationParameters(random, keySize));
+            AsymmetricCipherKeyPair keys = keygenerator.GenerateKeyPair();
+
+            X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
+            X509Name name = new X509Name(subjectName);
+            generator.SetSerialNumber(BigIntegers.CreateRandomInRange(BigInteger.One, BigInteger.ValueOf(long.MaxValue), random));
+            generator.SetIssuerDN(name);
+            generator.SetSubjectDN(name);
+            generator.SetNotBefore(notBefore.ToUniversalTime());
+            generator.SetNotAfter(notAfter.ToUniversalTime());
+            generator.SetPublicKey(keys.Public);
+            foreach (X509Extension e in extensions ?? new X509Extension[0]) generator.AddExtension(new DerObjectIdentifier(e.Oid.Value), e.Critical, Asn1Object.FromByteArray(e.RawData));
+            generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(false));
+            int usage = KeyUsage.DigitalSignature | KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment | KeyUsage.NonRepudiation | (certSign ? KeyUsage.KeyCertSign : 0);
+            generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(usage));
+            string algorithm = hash == HashAlgorithmName.SHA512 ? "SHA512WITHRSA" : hash == HashAlgorithmName.SHA384 ? "SHA384WITHRSA" : hash == HashAlgorithmName.SHA1 ? "SHA1WITHRSA" : "SHA256WITHRSA";
+            Org.BouncyCastle.X509.X509Certificate certificate = generator.Generate(new Asn1SignatureFactory(algorithm, keys.Private, random));
+
+            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
+            const string password = "pfx";
+            using (MemoryStream stream = new MemoryStream())
             {
-                CertificateRequest request = new CertificateRequest(m_subjectName, rsa, m_hash, RSASignaturePadding.Pkcs1);
-                foreach (X509Extension e in m_extensions) request.CertificateExtensions.Add(e);
-                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
-                request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.DataEncipherment | X509KeyUsageFlags.NonRepudiation, true));
-                using (X509Certificate2 created = request.CreateSelfSigned(m_notBefore, m_notAfter))
-                    return new X509Certificate2(created.Export(X509ContentType.Pfx), (string)null, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                store.Save(stream, password.ToCharArray(), random);
+                return new X509Certificate2(stream.ToArray(), password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
         }
     }

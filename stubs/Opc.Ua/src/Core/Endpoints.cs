@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -162,45 +161,14 @@ namespace Opc.Ua
         public int OperationTimeout { get => m_configuration.OperationTimeout; set => m_configuration.OperationTimeout = value; }
 
         public EndpointDescriptionCollection GetEndpoints(StringCollection profileUris)
-            => (EndpointDescriptionCollection)UaTransport.Request(m_url, m_configuration.OperationTimeout, "GetEndpoints", m_url.ToString());
+            => (EndpointDescriptionCollection)UaTransport.Request(m_url, m_configuration.OperationTimeout, "GetEndpoints");
         public ApplicationDescriptionCollection FindServers(StringCollection serverUris)
-            => (ApplicationDescriptionCollection)UaTransport.Request(m_url, m_configuration.OperationTimeout, "FindServers", m_url.ToString());
+            => (ApplicationDescriptionCollection)UaTransport.Request(m_url, m_configuration.OperationTimeout, "FindServers");
         public System.Threading.Tasks.Task<EndpointDescriptionCollection> GetEndpointsAsync(StringCollection profileUris)
             => System.Threading.Tasks.Task.Run(() => GetEndpoints(profileUris));
         public System.Threading.Tasks.Task<ApplicationDescriptionCollection> FindServersAsync(StringCollection serverUris)
             => System.Threading.Tasks.Task.Run(() => FindServers(serverUris));
         public void Close() { }
         public void Dispose() { }
-    }
-
-    /// <summary>
-    /// The stand-in's transport between clients and servers. This version only reaches the endpoint's host and port:
-    /// with nothing listening the call fails with BadNotConnected, as with an unreachable server.
-    /// </summary>
-    public static class UaTransport
-    {
-        public static object Request(Uri url, int timeout, string service, params object[] args)
-        {
-            if (url == null) throw new ServiceResultException(StatusCodes.BadTcpEndpointUrlInvalid, "No endpoint URL.");
-            int port = url.Port > 0 ? url.Port : 4840;
-            using (TcpClient client = new TcpClient())
-            {
-                try
-                {
-                    System.Threading.Tasks.Task connect = client.ConnectAsync(url.Host, port);
-                    if (!connect.Wait(Math.Max(1000, Math.Min(timeout, 15000))))
-                        throw new ServiceResultException(StatusCodes.BadTimeout, "Timeout connecting to " + url);
-                }
-                catch (AggregateException e) when (e.InnerException is SocketException se)
-                {
-                    throw new ServiceResultException(StatusCodes.BadNotConnected, "Error establishing a connection: " + se.Message, se);
-                }
-                catch (SocketException se)
-                {
-                    throw new ServiceResultException(StatusCodes.BadNotConnected, "Error establishing a connection: " + se.Message, se);
-                }
-            }
-            throw new ServiceResultException(StatusCodes.BadServiceUnsupported, "The server at " + url + " does not answer the " + service + " service over this transport.");
-        }
     }
 }

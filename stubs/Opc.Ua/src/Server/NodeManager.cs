@@ -288,7 +288,7 @@ namespace Opc.Ua.Server
         private readonly NodeIdDictionary<NodeState> m_predefinedNodes = new NodeIdDictionary<NodeState>();
         private readonly List<NodeState> m_rootNotifiers = new List<NodeState>();
         private readonly Dictionary<NodeId, MonitoredNode2> m_monitoredNodes = new Dictionary<NodeId, MonitoredNode2>();
-        private readonly Dictionary<uint, IMonitoredItem> m_monitoredItems = new Dictionary<uint, IMonitoredItem>();
+        private readonly Dictionary<uint, IDataChangeMonitoredItem> m_monitoredItems = new Dictionary<uint, IDataChangeMonitoredItem>();
         private readonly List<IEventMonitoredItem> m_allEventItems = new List<IEventMonitoredItem>();
         private long m_lastUsedId;
 
@@ -310,7 +310,7 @@ namespace Opc.Ua.Server
         protected NodeIdDictionary<NodeState> PredefinedNodes => m_predefinedNodes;
         protected List<NodeState> RootNotifiers => m_rootNotifiers;
         protected Dictionary<NodeId, MonitoredNode2> MonitoredNodes => m_monitoredNodes;
-        protected Dictionary<uint, IMonitoredItem> MonitoredItems => m_monitoredItems;
+        protected Dictionary<uint, IDataChangeMonitoredItem> MonitoredItems => m_monitoredItems;
         public double MaxQueueSize { get; set; } = 1000;
 
         /// <summary>Registers the namespaces of this manager in the server's table and keeps their indexes.</summary>

@@ -12,7 +12,9 @@ namespace Opc.Ua
     public abstract class ServerBase : IDisposable
     {
         public ApplicationConfiguration Configuration { get; private set; }
-        public CertificateValidator CertificateValidator { get; private set; }
+        // A server may put its own validator in this field (by reflection) while it creates its node managers.
+        private CertificateValidator m_certificateValidator;
+        public CertificateValidator CertificateValidator { get => m_certificateValidator; private set => m_certificateValidator = value; }
         public bool IsRunning { get; private set; }
         public IList<EndpointDescription> Endpoints { get; private set; } = new List<EndpointDescription>();
 
@@ -36,12 +38,14 @@ namespace Opc.Ua
             Endpoints = endpoints;
             StartApplication(configuration);
             IsRunning = true;
+            UaListener.Register(this, configuration.ServerConfiguration?.BaseAddresses ?? new StringCollection());
             OnServerStarted(null);
         }
 
         public virtual void Stop()
         {
             if (!IsRunning) return;
+            UaListener.Unregister(this);
             OnServerStopping();
             IsRunning = false;
         }
@@ -51,6 +55,8 @@ namespace Opc.Ua
         protected virtual void OnServerStarted(IServerInternal server) { }
         protected virtual void OnServerStopping() { }
         public virtual EndpointDescriptionCollection GetEndpoints() => new EndpointDescriptionCollection(Endpoints);
+        /// <summary>The description of this server, as a discovery client finds it.</summary>
+        public virtual ApplicationDescriptionCollection FindServers() => new ApplicationDescriptionCollection(Endpoints.Select(e => e.Server).Distinct().Take(1));
         public void Dispose() { Dispose(true); }
         protected virtual void Dispose(bool disposing) { if (disposing) Stop(); }
     }
@@ -114,11 +120,12 @@ namespace Opc.Ua.Server
         {
             ServerProperties = properties; Configuration = configuration;
             NamespaceUris = new NamespaceTable();
+            // Index 1 is the server's own namespace, so the node managers' namespaces start at 2.
+            NamespaceUris.Append(configuration?.ApplicationUri ?? "urn:localhost");
             ServerUris = new StringTable();
             ServerUris.Append(configuration?.ApplicationUri ?? "urn:localhost");
             TypeTree = new TypeTable(NamespaceUris);
             DefaultSystemContext = new ServerSystemContext(this);
-            SessionManager = new SessionManager(this);
             AggregateManager = new AggregateManager(this);
             DiagnosticsNodeManager = new DiagnosticsNodeManager(this);
             CoreNodeManager = new CoreNodeManager(this);
@@ -131,7 +138,8 @@ namespace Opc.Ua.Server
         public MasterNodeManager NodeManager { get; internal set; }
         public CoreNodeManager CoreNodeManager { get; }
         public DiagnosticsNodeManager DiagnosticsNodeManager { get; }
-        public SessionManager SessionManager { get; }
+        // Created once the node managers have started, as in the stack, so they find it null while they start.
+        public SessionManager SessionManager { get; internal set; }
         public AggregateManager AggregateManager { get; }
         public ServerDiagnosticsSummaryDataType ServerDiagnostics { get; }
         public object DiagnosticsLock { get; } = new object();
@@ -266,7 +274,7 @@ namespace Opc.Ua.Server
     }
 
     /// <summary>The standard server: builds the internal state and the node managers, and serves the session services.</summary>
-    public class StandardServer : ServerBase
+    public partial class StandardServer : ServerBase
     {
         private ServerInternalData m_serverInternal;
         public StandardServer() { }
@@ -282,6 +290,7 @@ namespace Opc.Ua.Server
             MasterNodeManager master = CreateMasterNodeManager(m_serverInternal, configuration);
             m_serverInternal.NodeManager = master;
             master.Startup();
+            m_serverInternal.SessionManager = new SessionManager(m_serverInternal);
             OnNodeManagerStarted(m_serverInternal);
             m_serverInternal.CurrentState = ServerState.Running;
         }
@@ -289,7 +298,7 @@ namespace Opc.Ua.Server
         {
             if (m_serverInternal == null) return;
             m_serverInternal.CurrentState = ServerState.Shutdown;
-            foreach (Session s in m_serverInternal.SessionManager.GetSessions()) m_serverInternal.SessionManager.CloseSession(s.AuthenticationToken);
+            foreach (Session s in m_serverInternal.SessionManager?.GetSessions() ?? new List<Session>()) m_serverInternal.SessionManager.CloseSession(s.AuthenticationToken);
             m_serverInternal.NodeManager?.Shutdown();
         }
 
@@ -509,6 +518,15 @@ namespace Opc.Ua.Server
             ns.OnSimpleReadValue = (ISystemContext c, NodeState n, ref object v) => { v = server.NamespaceUris.ToArray(); return ServiceResult.Good; };
             serverObject.AddChild(ns);
             m_nodes[ns.NodeId] = ns;
+            // The server's state and time, which a client's keep-alive reads.
+            PropertyState<int> state = new PropertyState<int>(serverObject) { NodeId = VariableIds.Server_ServerStatus_State, BrowseName = "State", DisplayName = "State" };
+            state.OnSimpleReadValue = (ISystemContext c, NodeState n, ref object v) => { v = (int)server.CurrentState; return ServiceResult.Good; };
+            serverObject.AddChild(state);
+            m_nodes[state.NodeId] = state;
+            PropertyState<DateTime> time = new PropertyState<DateTime>(serverObject) { NodeId = VariableIds.Server_ServerStatus_CurrentTime, BrowseName = "CurrentTime", DisplayName = "CurrentTime" };
+            time.OnSimpleReadValue = (ISystemContext c, NodeState n, ref object v) => { v = DateTime.UtcNow; return ServiceResult.Good; };
+            serverObject.AddChild(time);
+            m_nodes[time.NodeId] = time;
         }
         private FolderState Folder(NodeId id, string name, NodeState parent)
         {
