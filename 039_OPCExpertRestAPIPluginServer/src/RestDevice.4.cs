@@ -204,7 +204,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 
                     if (!LocalDatapoolServer.Connected)
                     {
-                        LocalDatapoolServer.DiscoverEndPoints(true, true);
+                        LocalDatapoolServer.DiscoverEndPoints(true);
                         var endpoints = LocalDatapoolServer.GetEndpoints();
                         LocalDatapoolServer.DefaultEndpoint = new Opc.Ua.ConfiguredEndpoint(null, endpoints.FirstOrDefault());
                         LocalDatapoolServer.Connect();
@@ -653,8 +653,16 @@ namespace OPC_Expert_Rest_API_Plugin_Server
             }
             else
             {
-                var service = ServiceController.GetServices().Where(i => i.ServiceName == "OPC Expert UA Server").FirstOrDefault();
-                return service != null;
+                try
+                {
+                    var service = ServiceController.GetServices().Where(i => i.ServiceName == "OPC Expert UA Server").FirstOrDefault();
+                    return service != null;
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono on Linux has no service control manager, so no service is installed.
+                    return false;
+                }
             }
         }
         private bool HandleHttpRequestContext(HttpRequestContext context, out string identifier)

@@ -23,6 +23,7 @@ using QRCoder;
 using System.Drawing;
 using System.Web.Http.Dispatcher;
 using Newtonsoft.Json;
+using HistoryReadDetails = Opc.Ua.HistoryReadDetails;
 
 
 namespace OPC_Expert_Rest_API_Plugin_Server

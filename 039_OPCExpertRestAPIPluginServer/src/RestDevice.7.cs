@@ -111,7 +111,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
         {
           if (string.IsNullOrEmpty(id) && string.IsNullOrEmpty(path))
           {
-            if (computer.ToLower() == "localhost" || computer.ToLower() == ((Resources.Resource)LocalComputer).BrowsePath.ToLower() || computer.ToLower() == this.DnsHostName.ToLower())
+            if (computer.ToLower() == "localhost" || computer.ToLower() == ((Resources.Resource)LocalComputer).BrowsePath.ToLower() || computer.ToLower() == DnsHostName.ToLower())
             {
               var ut = ((Resources.Resource)LocalDatapoolBranch)?.Browse();
 

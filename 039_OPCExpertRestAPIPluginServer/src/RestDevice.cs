@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Collections.Specialized;
 using System.Security.Cryptography.X509Certificates;
-using OwinStartUp;
 using LiteInterfaces;
 using ItemContainer = PlugIn.ItemContainer;
 
@@ -383,7 +382,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
             {
                 // For an unknown identifier, the reference carries only the browse path if the
                 // lookup table has one; otherwise it is empty.
-                List<string> itempath;
+                List<IDeviceChild> itempath;
 
                 if (ItemPathLookUp.TryGetValue(identifier, out itempath))
                 {
@@ -424,6 +423,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                 LicenseModel.RestDevice = this;
 
                 LicenseModel.Initialize(Path.Combine(dir, "Licensing"), Name, Path.Combine(ConfigurationSettings["ServiceDirectory"], nameof(LicenseModel)));
+                InitializeLicensingChildren();
 
                 Utilities.WriteLog(string.Format("Loaded {0} licensing (target) clients", LicenseModel.Clients.Count));
 

@@ -3,7 +3,7 @@ using MetaDataTags;
 using Newtonsoft.Json;
 using Resources;
 using static Resources.JResourceExtensions;
-using static ResourceClasses.Utilities;
+using static OPC_Expert_Rest_API_Plugin_Server.Utilities;
 using static OPC_Expert_Rest_API_Plugin_Server.RestApiController;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using OPC_Expert_Rest_API_Plugin_Server.Models;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;

@@ -13,7 +13,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server.Controllers
         public object GetFile(string name) => RestDevice.DraftReadRequest(RequestContext, name).WrapMetaData(Request);
 
         [HttpPost]
-        public object SaveFile(string name, [FromBody]dynamic content) => RestDevice.DraftSaveRequest(RequestContext, name, content).WrapMetaData(Request);
+        public object SaveFile(string name, [FromBody]dynamic content) => RestDevice.DraftSaveRequest(RequestContext, name, (object)content).WrapMetaData(Request);
 
         [HttpDelete]
         public object DeleteFile(string name) => RestDevice.DraftDeleteRequest(RequestContext, name).WrapMetaData(Request);

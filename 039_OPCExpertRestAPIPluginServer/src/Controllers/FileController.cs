@@ -14,7 +14,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server.Controllers
         public object GetFile(string name) => RestDevice.FileReadRequest(RequestContext, name).WrapMetaData(Request, true);
 
         [HttpPost]
-        public object SaveFile(string name, [FromBody]dynamic content) => RestDevice.FileSaveRequest(RequestContext, name, content).WrapMetaData(Request, true);
+        public object SaveFile(string name, [FromBody]dynamic content) => RestDevice.FileSaveRequest(RequestContext, name, (object)content).WrapMetaData(Request, true);
 
         [HttpDelete]
         public object DeleteFile(string name) => RestDevice.FileDeleteRequest(RequestContext, name).WrapMetaData(Request, true);

@@ -1,4 +1,3 @@
-using OPC_Expert_Rest_API_Plugin_Server.Models;
 using System.Web.Http;
 using static OPC_Expert_Rest_API_Plugin_Server.RestApiController;
 

@@ -30,6 +30,14 @@ namespace OPC_Expert_Rest_API_Plugin_Server.Licensing
             Type = type;
         }
 
+        /// <summary>
+        /// Prepares this process to reach licence servers and the activation website, which ask for TLS 1.2.
+        /// </summary>
+        public static void Initialize()
+        {
+            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+        }
+
         public bool Send(LicenseContainer container)
         {
             if (Type == LicenseClientType.TeldeTixWebsite)

@@ -54,8 +54,16 @@ namespace Opc.Ua.Security.Certificates
 
     public interface ICertificateBuilderCreateForRSA { X509Certificate2 CreateForRSA(); }
 
+    public interface ICertificateBuilder
+    {
+        CertificateBuilder SetNotBefore(DateTime notBefore);
+        CertificateBuilder SetNotAfter(DateTime notAfter);
+        CertificateBuilder SetHashAlgorithm(HashAlgorithmName hashAlgorithmName);
+        ICertificateBuilderCreateForRSA SetRSAKeySize(ushort keySize);
+    }
+
     /// <summary>Collects subject, validity, hash, key size and extensions, then creates a self-signed RSA certificate.</summary>
-    public class CertificateBuilder : ICertificateBuilderCreateForRSA
+    public class CertificateBuilder : ICertificateBuilder, ICertificateBuilderCreateForRSA
     {
         private readonly string m_subjectName;
         private readonly List<X509Extension> m_extensions = new List<X509Extension>();

@@ -14,6 +14,7 @@ namespace Opc.Ua
 {
     public static partial class Utils
     {
+        public const string UriSchemeOpcTcp = "opc.tcp";
         public static class TraceMasks
         {
             public const int None = 0;
