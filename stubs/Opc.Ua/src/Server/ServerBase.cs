@@ -37,8 +37,8 @@ namespace Opc.Ua
             }
             Endpoints = endpoints;
             StartApplication(configuration);
-            IsRunning = true;
             UaListener.Register(this, configuration.ServerConfiguration?.BaseAddresses ?? new StringCollection());
+            IsRunning = true;
             OnServerStarted(null);
         }
 

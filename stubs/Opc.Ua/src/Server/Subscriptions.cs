@@ -110,6 +110,7 @@ namespace Opc.Ua.Server
                 if (m_subscriptions.Count >= (Server.Configuration?.ServerConfiguration?.MaxSubscriptionCount ?? 100)) throw new ServiceResultException(StatusCodes.BadTooManySubscriptions);
                 ServerSubscription subscription = new ServerSubscription(this, (uint)Interlocked.Increment(ref m_lastId), session);
                 m_subscriptions[subscription.Id] = subscription;
+                lock (Server.DiagnosticsLock) { Server.ServerDiagnostics.CurrentSubscriptionCount = (uint)m_subscriptions.Count; Server.ServerDiagnostics.CumulatedSubscriptionCount++; }
                 lock (m_messages) m_lastPublish[session.Id] = DateTime.UtcNow;
                 return subscription;
             }
@@ -125,7 +126,11 @@ namespace Opc.Ua.Server
         /// <summary>Deletes the subscription's monitored items in the node managers and stops it.</summary>
         public void Delete(ServerSubscription subscription, OperationContext context)
         {
-            lock (m_subscriptions) if (!m_subscriptions.Remove(subscription.Id)) return;
+            lock (m_subscriptions)
+            {
+                if (!m_subscriptions.Remove(subscription.Id)) return;
+                lock (Server.DiagnosticsLock) Server.ServerDiagnostics.CurrentSubscriptionCount = (uint)m_subscriptions.Count;
+            }
             subscription.Dispose();
             IList<IMonitoredItem> items = subscription.Items;
             if (items.Count > 0) Server.NodeManager.DeleteMonitoredItems(context, subscription.Id, items, items.Select(i => (ServiceResult)null).ToList());
@@ -178,7 +183,6 @@ namespace Opc.Ua.Server
             ServerSubscription subscription = SubscriptionManager.Create(context.Session);
             subscription.PublishingEnabled = publishingEnabled;
             subscription.Modify(requestedPublishingInterval, requestedLifetimeCount, requestedMaxKeepAliveCount, maxNotificationsPerPublish, priority);
-            lock (CurrentInstance.DiagnosticsLock) { CurrentInstance.ServerDiagnostics.CurrentSubscriptionCount++; CurrentInstance.ServerDiagnostics.CumulatedSubscriptionCount++; }
             subscriptionId = subscription.Id; revisedPublishingInterval = subscription.PublishingInterval; revisedLifetimeCount = subscription.LifetimeCount; revisedMaxKeepAliveCount = subscription.KeepAliveCount;
             return new ResponseHeader { Timestamp = DateTime.UtcNow };
         }
@@ -214,7 +218,6 @@ namespace Opc.Ua.Server
                 try
                 {
                     SubscriptionManager.Delete(SubscriptionManager.Find(context.Session, id), context);
-                    lock (CurrentInstance.DiagnosticsLock) CurrentInstance.ServerDiagnostics.CurrentSubscriptionCount--;
                     results.Add(StatusCodes.Good);
                 }
                 catch (ServiceResultException e) { results.Add(e.StatusCode); }
