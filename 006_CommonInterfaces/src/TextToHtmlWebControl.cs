@@ -12,6 +12,8 @@ namespace CommonInterfaces
     {
         private Object windowlock = new Object();
         private IContainer components = null;
+        // Mono's WebBrowser has no engine behind it: its ReadyState never leaves Uninitialized.
+        private static readonly bool bNoEngine = Type.GetType("Mono.Runtime") != null;
 
         public TextToHtmlWebControl() 
         {
@@ -187,7 +189,7 @@ namespace CommonInterfaces
             // Pumps window messages until the browser reports Interactive or Complete, polling
             // every 100 ms. This must run on the UI thread, and other handlers can run during
             // DoEvents.
-            while (ReadyState != WebBrowserReadyState.Complete &&
+            while (!bNoEngine && ReadyState != WebBrowserReadyState.Complete &&
                    ReadyState != WebBrowserReadyState.Interactive)
             {
                 Application.DoEvents();
@@ -260,7 +262,7 @@ namespace CommonInterfaces
             // ConvertAndShowHtml does.
             DocumentText = "<html><body></body></html>";
 
-            while (ReadyState != WebBrowserReadyState.Complete &&
+            while (!bNoEngine && ReadyState != WebBrowserReadyState.Complete &&
                    ReadyState != WebBrowserReadyState.Interactive)
             {
                 Application.DoEvents();

@@ -27,7 +27,7 @@ namespace Resources
     /// </summary>
     [Serializable]
     [XmlRoot(ElementName = "Server")]
-    public class CSVBundleServer : EServer, IHistorical, IXmlSerializable
+    public partial class CSVBundleServer : EServer, IHistorical, IXmlSerializable
     {
         /// <summary>
         /// Timer that is used for the process of making a new file.

@@ -77,6 +77,46 @@ namespace MessageWindow.Tests
             Assert.Single(window.ListView.Items);
         }
 
+        static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        [Fact]
+        public void DetailsWindowShowsMessageAndStepsWithTheList()
+        {
+            var window = new VelraVo.VelraVo();
+            window.ListView.SmallImageList = new ImageList();
+            var form = new Form();
+            form.Controls.Add(window);
+            form.Show();
+            window.AddMessage(Message(ResourceInfo.Level.Warning, 0x80AB0000, "Connection lost"));
+            window.AddMessage(Message(ResourceInfo.Level.Error, 10, "Server stopped"));
+
+            // Double-clicking a row opens the details window on that message.
+            window.ListView.Items[0].Selected = true;
+            typeof(VelraVo.VelraVo).GetMethod("lvMessages_DoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { window.ListView, EventArgs.Empty });
+            var details = Field<VelraVo.MessageInfo>(window, "MessageInfoModule");
+            Assert.True(details.Visible);
+            Assert.Equal("Warning", Field<Label>(details, "lbLevel").Text);
+            Assert.Equal("Error code : 0x80AB0000", Field<Label>(details, "lb_ErrorCode").Text);
+            Assert.Equal("Connection lost", Field<TextBox>(details, "textBox1").Text);
+            Assert.False(Field<Button>(details, "btn_Up1").Enabled);
+
+            // Down shows the next message and moves the list's highlight with it.
+            Field<Button>(details, "btn_Down1").PerformClick();
+            Assert.Equal("Error", Field<Label>(details, "lbLevel").Text);
+            Assert.Equal("Server stopped", Field<TextBox>(details, "textBox1").Text);
+            Assert.Equal(System.Drawing.SystemColors.Highlight, window.ListView.Items[1].BackColor);
+            Assert.False(Field<Button>(details, "btn_Down1").Enabled);
+
+            // Closing only hides the window and selects the message shown last.
+            details.Close();
+            Assert.False(details.Visible);
+            Assert.True(window.ListView.Items[1].Selected);
+            form.Dispose();
+        }
+
         [Fact]
         public void ClearingEmptiesListSourcesAndDetails()
         {

@@ -71,17 +71,16 @@ namespace Resources.Drivers
         private int icount = 0;
 
         /// <summary>
-        /// Reuses the server's FileManager when it has one. In that case m_settings is never
-        /// assigned here, while Initialize and the readers dereference m_settings.
+        /// Reuses the server's FileManager when it has one.
         /// </summary>
         public CSVSimulator(CSVBundleServer server)
         {
             m_server = server;
+            m_settings = m_server.Settings;
             if (m_server.FileManager != null)
                 m_filemanager = m_server.FileManager;
             else
             {
-                m_settings = m_server.Settings;
                 m_filemanager = new FileManager(m_settings.FilePath, m_settings);
             }
 
@@ -177,8 +176,6 @@ namespace Resources.Drivers
                 return;
             }
 
-            // This dereferences m_settings, which the server constructor leaves unset when the
-            // server already has a FileManager.
             if (m_settings.Mode == Mode.Playback)
             {
                 List<xmlComputer> computers = CSVBundleServer.LoadCSVItems(m_settings.FilePath);

@@ -39,7 +39,7 @@ namespace Resources.UserControls
     /// <summary>
     /// The editor that hosts an XmlTreeView; Saved is cleared when a node's property changes.
     /// </summary>
-    internal class SimulationTreeEditor : UserControl
+    public partial class SimulationTreeEditor : UserControl
     {
         public bool Saved { get; set; } = true;
     }

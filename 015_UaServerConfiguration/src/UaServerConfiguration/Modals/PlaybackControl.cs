@@ -19,7 +19,7 @@ namespace UaServerConfiguration.Modals
             get
             {
                 DateTime currentpicker = PlaybackStartPicker.Value;
-                HeaderInformation info = (m_playbackserver as CSVServerOLD).HeaderInformation;
+                HeaderInformation info = (m_playbackserver as CSVBundleServer).HeaderInformation;
                 return (currentpicker == info.FirstSubscriptionUpdate.Timestamp);
             }
         }
@@ -47,7 +47,7 @@ namespace UaServerConfiguration.Modals
         public PlaybackControl(EServer Server)
         {
             InitializeComponent();
-            // Members cast this with as, so a server that is not a CSVServerOLD becomes null and
+            // Members cast this with as, so a server that is not a CSVBundleServer becomes null and
             // throws on first use in SetupFormOptions.
             m_playbackserver = Server;
             SetupFormOptions();
@@ -58,21 +58,21 @@ namespace UaServerConfiguration.Modals
         /// </summary>
         private void SetupFormOptions()
         {
-            lbl_Servername.Text = (m_playbackserver as CSVServerOLD).HeaderInformation.Serverinfo.Description;
-            lbl_ServerProgid.Text = (m_playbackserver as CSVServerOLD).HeaderInformation.Serverinfo.ProgID;
-            lbl_NumberofItems.Text = (m_playbackserver as CSVServerOLD).HeaderInformation.NumberOfItems.ToString();
-            lbl_Filestarttime.Text = (m_playbackserver as CSVServerOLD).HeaderInformation.FirstSubscriptionUpdate.Timestamp.ToString();
+            lbl_Servername.Text = (m_playbackserver as CSVBundleServer).HeaderInformation.Serverinfo.Description;
+            lbl_ServerProgid.Text = (m_playbackserver as CSVBundleServer).HeaderInformation.Serverinfo.ProgID;
+            lbl_NumberofItems.Text = (m_playbackserver as CSVBundleServer).HeaderInformation.NumberOfItems.ToString();
+            lbl_Filestarttime.Text = (m_playbackserver as CSVBundleServer).HeaderInformation.FirstSubscriptionUpdate.Timestamp.ToString();
 
             // The button text doubles as the play state: btn_PlayStop_Click compares it to "Play",
             // so these strings must stay in step.
-            if ((m_playbackserver as CSVServerOLD).Running)
+            if ((m_playbackserver as CSVBundleServer).Running)
                 btn_PlayStop.Text = "Stop";
             else
                 btn_PlayStop.Text = "Play";
 
             // Offset leaves the designer default,
             // File, checked.
-            switch ((m_playbackserver as CSVServerOLD).Settings.ItemTimestamp.TimeType)
+            switch ((m_playbackserver as CSVBundleServer).Settings.ItemTimestamp.TimeType)
             {
                 case Resources.Drivers.Timestamp.Current:
                     rb_TimestampCurrent.Checked = true;
@@ -99,11 +99,11 @@ namespace UaServerConfiguration.Modals
         {
             // MinDate is set before Value so the picker cannot go earlier than the file start.
             // This line is outside the try, so a timestamp before 1 January 1753 throws here.
-            PlaybackStartPicker.MinDate = (m_playbackserver as CSVServerOLD).HeaderInformation.FirstSubscriptionUpdate.Timestamp;
+            PlaybackStartPicker.MinDate = (m_playbackserver as CSVBundleServer).HeaderInformation.FirstSubscriptionUpdate.Timestamp;
 
             try
             {
-                PlaybackStartPicker.Value = (m_playbackserver as CSVServerOLD).HeaderInformation.FirstSubscriptionUpdate.Timestamp;
+                PlaybackStartPicker.Value = (m_playbackserver as CSVBundleServer).HeaderInformation.FirstSubscriptionUpdate.Timestamp;
             }
             catch (Exception e)
             {
@@ -125,7 +125,7 @@ namespace UaServerConfiguration.Modals
                 // The chosen timestamp mode is applied before starting so the run uses it; the
                 // existing offset is kept.
                 Timestamp t = (Timestamp)gb_Timestamp.Controls.OfType<RadioButton>().First(b => b.Checked).Tag;
-                (m_playbackserver as CSVServerOLD).Settings.UpdateOptions(t, (m_playbackserver as CSVServerOLD).Settings.ItemTimestamp.Offset);
+                (m_playbackserver as CSVBundleServer).Settings.UpdateOptions(t, (m_playbackserver as CSVBundleServer).Settings.ItemTimestamp.Offset);
 
                 (m_playbackserver as IPlayback).StartSimulation();
                 btn_PlayStop.Text = "Stop";
@@ -160,7 +160,7 @@ namespace UaServerConfiguration.Modals
         private void btn_Apply_Click(object sender, EventArgs e)
         {
             Timestamp t = (Timestamp)gb_Timestamp.Controls.OfType<RadioButton>().First(b => b.Checked).Tag;
-            (m_playbackserver as CSVServerOLD).Settings.UpdateOptions(t, (m_playbackserver as CSVServerOLD).Settings.ItemTimestamp.Offset);
+            (m_playbackserver as CSVBundleServer).Settings.UpdateOptions(t, (m_playbackserver as CSVBundleServer).Settings.ItemTimestamp.Offset);
         }
 
         private void btn_Resetstarttime_Click(object sender, EventArgs e)
