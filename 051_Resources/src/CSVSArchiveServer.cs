@@ -14,7 +14,7 @@ namespace Resources
     /// </summary>
     [Serializable]
     [XmlRoot(ElementName = "Server")]
-    public class CSVSArchiveServer : CSVBundleServer
+    public partial class CSVSArchiveServer : CSVBundleServer
     {
         public CSVSArchiveServer() { }
 

@@ -12,7 +12,7 @@ namespace Resources
     /// its value, which Read takes from the sheet and Write puts into it.
     /// </summary>
     [Serializable]
-    public class ExcelItem : EItem
+    public partial class ExcelItem : EItem
     {
         /// <summary>
         /// Header name to the cell of this row under it, in column order.

@@ -689,7 +689,7 @@ namespace Resources
 				default:
 					MessageInfo.Description += string.Format(Environment.NewLine + "OPC Expert did not categorize this error yet.");
 					MessageInfo.Description += string.Format(Environment.NewLine + "Windows reports error 0x" + MessageInfo.ErrorCode.ToString("X2") + " as: ");
-					MessageInfo.Description += string.Format(Environment.NewLine + "<i>" + e.Message + "</i>");
+					MessageInfo.Description += Environment.NewLine + "<i>" + e.Message + "</i>";
 					MessageInfo.Description += string.Format(Environment.NewLine);
 					MessageInfo.Description += string.Format(Environment.NewLine + "Please contact LORSATO with this information so we can enhance OPC Expert.");
 					break;

@@ -13,7 +13,7 @@ namespace Resources
     /// ItemPathDictionary.
     /// </summary>
     [Serializable]
-    public class RestApiServer : EServer
+    public partial class RestApiServer : EServer
     {
         public enum Type { Subscriber, Publisher, FenvovoPublisher }
 
@@ -87,7 +87,7 @@ namespace Resources
         /// <summary>
         /// True when the URL answers the API's ping with its JSON envelope.
         /// </summary>
-        public static bool Compatible(string url, EComputer computer)
+        public static bool Compatible(string url, object computer)
         {
             if (!IsRestApiUrl(url)) return false;
             try
@@ -96,7 +96,7 @@ namespace Resources
             }
             catch (Exception e)
             {
-                LogTrace.WriteInfo("No REST API server answered at " + url + " on " + computer?.BrowsePath + ": " + e.Message);
+                LogTrace.WriteInfo("No REST API server answered at " + url + " on " + ((computer as EComputer)?.BrowsePath ?? computer) + ": " + e.Message);
                 return false;
             }
         }

@@ -10,6 +10,8 @@ namespace Resources
     [Serializable]
     [XmlInclude(typeof(SQLArchiveServer.SqlArchiveServerOptions))]
     [XmlInclude(typeof(MYSQLArchiveServer.MySqlArchiveServerOptions))]
+    [XmlInclude(typeof(SQLiteArchiveServer.SqlLiteArchiveServerOptions))]
+    [XmlInclude(typeof(MongoDBArchiveServer.MongoDBArchiveServerOptions))]
     public class ServerOptions
     {
         private bool m_pollserver = false;

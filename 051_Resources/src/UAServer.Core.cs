@@ -220,7 +220,7 @@ namespace Resources
       return aggregates;
     }
 
-    internal void SetCredentials(IUserIdentity identitytoken)
+    public void SetCredentials(IUserIdentity identitytoken)
     {
       m_identity = identitytoken;
     }

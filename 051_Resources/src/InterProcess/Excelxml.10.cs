@@ -118,7 +118,7 @@ namespace Resources.InterProcess
                 {
                     serverType = typeof(UAItemMimic).FullName;
                 }
-                else if (parent is SQLArchiveServer || parent is MYSQLArchiveServer)
+                else if (parent is SQLArchiveServer || parent is MYSQLArchiveServer || parent is SQLiteArchiveServer)
                 {
                     serverType = typeof(SQLItem).FullName;
                 }

@@ -122,13 +122,15 @@ namespace Resources.InterProcess
 
         /// <summary>
         /// The serial ports of a serial port file (Com Port, Baud Rate, Parity, Stopbits); without
-        /// a file, this computer's ports with their default settings.
+        /// a file, the ones ExportSerialPorts saved, else this computer's ports with their default
+        /// settings.
         /// </summary>
         public static List<SerialPort> ParseSerialPorts(string filename)
         {
             List<SerialPort> ports = new List<SerialPort>();
             try
             {
+                filename = filename ?? (File.Exists(SerialPortsFileName) ? SerialPortsFileName : null);
                 if (filename == null)
                 {
                     foreach (string name in SerialPort.GetPortNames())
