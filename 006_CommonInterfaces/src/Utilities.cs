@@ -345,7 +345,8 @@ namespace CommonInterfaces
 
         /// <summary>
         /// Reads the install arguments that the setup wrote under a server's CLSID key. An empty
-        /// dictionary means the GUID is in neither registry view; without a ProgId value the
+        /// dictionary means the GUID is in neither registry view. A key with the mimic installer's
+        /// OPCExpert marker is read in the installer's form; otherwise, without a ProgId value, the
         /// legacy (WOW6432Node) form is read instead.
         /// </summary>
         public static Dictionary<ServerInstallationKeys, string> GetServerInstallArguments(Guid serverguid)
@@ -358,7 +359,9 @@ namespace CommonInterfaces
                 regkey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32);
                 subKey = regkey.OpenSubKey(@"CLSID")?.OpenSubKey(serverguid.ToString("B"));
             }
-            if (subKey != null)
+            if (subKey != null && subKey.GetValue("OPCExpert") is string)
+                AddMimicInstallValues(subKey, resultInstallArgs);
+            else if (subKey != null)
             {
                 string progid = subKey.GetValue(ServerInstallationKeys.ProgId.ToString()) as string;
                 if (progid == null)
@@ -426,11 +429,29 @@ namespace CommonInterfaces
             }
         }
 
+        /// <summary>
+        /// The values the mimic installer (EComputer.PopulateServerServiceKeyArray) writes under the CLSID key: the
+        /// description as the default value, the ProgId subkey, DataSource (the start id), Type (the connection type)
+        /// and UAURL, under the names the mimic server (ServerPrimaryUrl … ServerName) and its host read them.
+        /// </summary>
+        private static void AddMimicInstallValues(RegistryKey subKey, Dictionary<ServerInstallationKeys, string> args)
+        {
+            string url = subKey.GetValue("UAURL") as string ?? string.Empty;
+            string startid = subKey.GetValue("DataSource") as string ?? string.Empty;
+            string type = subKey.GetValue("Type") as string ?? ServerConnectionType.MimicDA.ToString();
+            args[ServerInstallationKeys.ProgId] = subKey.OpenSubKey("ProgId")?.GetValue("") as string ?? subKey.GetValue("OPCExpert") as string;
+            args[ServerInstallationKeys.ServerName] = args[ServerInstallationKeys.ServerDescription] = subKey.GetValue("") as string ?? string.Empty;
+            args[ServerInstallationKeys.UAServerUrl] = args[ServerInstallationKeys.ServerPrimaryUrl] = args[ServerInstallationKeys.ServerTheoreticalUrl] = url;
+            // The installer writes no second url; the mimic server hands this value on as its start id.
+            args[ServerInstallationKeys.DataSource] = args[ServerInstallationKeys.ServerReconnectUrl] = startid;
+            args[ServerInstallationKeys.ConnectionType] = args[ServerInstallationKeys.ServerConnectionType] = args[ServerInstallationKeys.ServerConfiguration] = type;
+        }
+
         private static void AddRemoteServer(RegistryKey regkey, Guid serverguid, Dictionary<ServerInstallationKeys, string> args)
         {
             string remoteServer = regkey.OpenSubKey(@"AppID")?.OpenSubKey(serverguid.ToString("B"))?.GetValue("RemoteServerName") as string;
             if (remoteServer != null)
-                args.Add(ServerInstallationKeys.ProgId, remoteServer);
+                args[ServerInstallationKeys.RemoteMachine] = remoteServer;
         }
 
         #endregion

@@ -301,8 +301,8 @@ namespace Expert_Da_Server_Form
                 string guid = Environment.GetCommandLineArgs().ElementAt(1);
                 var dic = ReadRegistrySettings(guid);
 
-                // Throws KeyNotFoundException if the CLSID key has no ProgId value, because
-                // ServerDescription is only added when ProgId is present.
+                // Throws KeyNotFoundException if the CLSID key has no OPCExpert value (the mark the
+                // mimic installer writes), because ServerDescription is only added when it is present.
                 string servicename = dic[ServerInstallationKeys.ServerDescription];
                 logFileLocation = System.IO.Path.Combine(logFileLocation, servicename);
 
@@ -341,7 +341,7 @@ namespace Expert_Da_Server_Form
             // result is not checked.
             RegistryKey RK = reg.OpenSubKey("CLSID").OpenSubKey(clid.ToString("B"));
 
-            string progidvalue = RK.GetValue(ServerInstallationKeys.ProgId.ToString()) as string;
+            string progidvalue = RK.GetValue("OPCExpert") as string;
             if ((progidvalue != null))
             {
                 dic.Add(ServerInstallationKeys.ProgId, progidvalue);
@@ -350,12 +350,12 @@ namespace Expert_Da_Server_Form
                 string remotemachine = RK.GetValue(ServerInstallationKeys.RemoteMachine.ToString()) as string;
                 dic.Add(ServerInstallationKeys.RemoteMachine, remotemachine);
 
-                string registrynameansdtype = RK.GetValue(ServerInstallationKeys.ServerConfiguration.ToString()) as string;
-                string registryansdvalue = RK.GetValue(ServerInstallationKeys.ServerDescription.ToString()) as string;
+                string registrynameansdtype = RK.GetValue("Type") as string;
+                string registryansdvalue = RK.GetValue("") as string;
                 dic.Add(ServerInstallationKeys.ServerDescription, registryansdvalue);
 
                 ServerConnectionType type;
-                // Without a ServerConfiguration value, the ProgId itself must parse as a
+                // Without a Type value, the OPCExpert value itself must parse as a
                 // ServerConnectionType name, otherwise Enum.Parse throws.
                 if (registrynameansdtype==null)
                     type = (ServerConnectionType)Enum.Parse(typeof(ServerConnectionType), progidvalue);

@@ -47,18 +47,12 @@ namespace ExpertComServer.Tests
             Assert.True(creator.Install());
             StartHost(creator.ExeConfigurationPath);
 
-            // The install values of the mimic, under the names the client's mimic installer (051
-            // PopulateServerServiceKeyArray) writes them: description, ProgID, start id, item prefix, type and UA URL.
-            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + Clsid))
-            {
-                key.SetValue("", "Test Mimic");
-                key.SetValue("OPCExpert", "OPC.Expert.Classic.Server");
-                key.SetValue("DataSource", "");
-                key.SetValue("ItemPrefix", "");
-                key.SetValue("Type", "OPC_UA");
-                key.SetValue("UAURL", Url);
-                using (RegistryKey progid = key.CreateSubKey("ProgId")) progid.SetValue("", "OPC.Expert.Classic.Server");
-            }
+            // The mimic as the client installs it (051 EComputer): the Classic Server's CLSID, ProgID and AppID keys,
+            // pointing at the UA server's url.
+            Assert.True(Resources.EComputer.InstallExpertServer(true, Url));
+            // Mono's file registry saves a written key a few seconds later; the client process reads it at once.
+            foreach (string key in new[] { @"CLSID\" + Clsid, @"CLSID\" + Clsid + @"\ProgId" })
+                using (RegistryKey written = Registry.ClassesRoot.OpenSubKey(key)) written.Flush();
 
             // The UA client configuration the data source device loads, beside the install folder's Settings.
             string install = Directory.GetParent(ExpertComServer.Cache.ExpertLocation).FullName;
@@ -80,7 +74,8 @@ namespace ExpertComServer.Tests
         public void Dispose()
         {
             m_host?.Stop();
-            try { Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + Clsid); } catch (Exception) { }
+            foreach (string key in new[] { @"CLSID\" + Clsid, @"APPID\" + Clsid, "OPC.Expert.Classic.Server" })
+                try { Registry.ClassesRoot.DeleteSubKeyTree(key); } catch (Exception) { }
             try { Directory.Delete(m_directory, true); } catch (Exception) { }
         }
 

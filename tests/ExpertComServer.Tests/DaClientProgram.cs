@@ -43,7 +43,8 @@ namespace ExpertComServer.Tests
         {
             BrowseElement[] root = server.Browse(null, new BrowseFilters(), out Opc.Da.BrowsePosition position);
             Console.WriteLine("root=" + string.Join("|", root.Select(e => e.Name)));
-            ItemValueResult heartbeat = Read(server, "_ClassicSystemItems->Heartbeat");
+            // The system items live in the classic server's memory: a cache read (no max age).
+            ItemValueResult heartbeat = server.Read(new Item[] { new Item(new ItemIdentifier("_ClassicSystemItems->Heartbeat")) }).Single();
             Console.WriteLine("heartbeat=" + heartbeat.ResultID.Succeeded() + ":" + heartbeat.Value?.GetType().Name);
             Console.WriteLine("read=" + Read(server, temperature).Value);
             IdentifiedResult written = server.Write(new ItemValue[] { new ItemValue(temperature) { Value = 42.25 } }).Single();
@@ -89,9 +90,10 @@ namespace ExpertComServer.Tests
             return null;
         }
 
+        /// <summary>A device read: max age 0, as a DA client's read from the device asks for.</summary>
         private static ItemValueResult Read(Opc.Da.Server server, string itemID)
         {
-            return server.Read(new Item[] { new Item(new ItemIdentifier(itemID)) }).Single();
+            return server.Read(new Item[] { new Item(new ItemIdentifier(itemID)) { MaxAge = 0, MaxAgeSpecified = true } }).Single();
         }
     }
 }

@@ -22,17 +22,17 @@ namespace ExpertDaServerForm.Tests
         public DataServerProgramTests()
         {
             Registry.ClassesRoot.CreateSubKey("AppID").Dispose();
-            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + Clsid))
-            {
-                key.SetValue("ProgId", "OPC.Expert.Program.Test");
-                key.SetValue("ServerDescription", "Program Test Mimic");
-                key.SetValue("ServerConfiguration", "MimicDA");
-            }
+            // The mimic as the client installs it (051 EComputer.InstallMimicServer).
+            var info = new CommonInterfaces.Utilities.ServerInfo { GUID = Clsid, ProgID = "OPC.Expert.Program.Test", Description = "Program Test Mimic" };
+            Assert.True(Resources.EComputer.InstallMimicServer(true, info, CommonInterfaces.Utilities.ServerConnectionType.MimicDA, "", "", "opc.tcp://localhost:62572/Test"));
+            // Mono's file registry saves a written key a few seconds later; the program reads it at once.
+            using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"CLSID\" + Clsid)) key.Flush();
         }
 
         public void Dispose()
         {
-            try { Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + Clsid); } catch (Exception) { }
+            foreach (string key in new[] { @"CLSID\" + Clsid, @"APPID\" + Clsid, "OPC.Expert.Program.Test" })
+                try { Registry.ClassesRoot.DeleteSubKeyTree(key); } catch (Exception) { }
             try { Directory.Delete(m_logs, true); } catch (Exception) { }
         }
 

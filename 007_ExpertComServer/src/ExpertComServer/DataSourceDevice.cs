@@ -2460,9 +2460,7 @@ namespace ExpertComServer
 
                     EItem DaItem = GetOriginalItemFromPath(item.ItemName);
 
-                    // GetBranchID is called before the null check, so an unknown item throws
-                    // inside GetBranchID rather than reaching the error branch.
-                    ItemValueResult result = new ItemValueResult(new ItemIdentifier(GetBranchID(DaItem)));
+                    ItemValueResult result = new ItemValueResult(new ItemIdentifier(DaItem == null ? item.ItemName : GetBranchID(DaItem)));
 
                     if (DaItem != null)
                     {
