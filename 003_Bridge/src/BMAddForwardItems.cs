@@ -354,7 +354,7 @@ namespace Bridge
 
             // The mapping server from the XML and the alias dictionary together decide which
             // forwarding items are created; a source with no matching alias yields no item.
-            List<EVirtualItem> createdvirtualitems = Cache.CacheFileManager.CreateVirtualCacheItems(newvirtualserver, inputitems);
+            List<EVirtualItem> createdvirtualitems = Cache.CacheFileManager.CreateVirtualCacheItems(newvirtualserver, inputitems).Cast<EVirtualItem>().ToList();
 
             foreach (EVirtualItem virtualitem in createdvirtualitems)
             {

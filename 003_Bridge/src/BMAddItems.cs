@@ -10,9 +10,8 @@ using Expert_Server_Configuration;
 using Opc.Ua;
 using PlugIn;
 using Resources;
+using InterProcess = Resources.InterProcess;
 using Resources.Extensions;
-using Utilities;
-using Utils = Expert_Server_Configuration.Utils;
 using ItemProperties = PlugIn.ItemProperties;
 
 namespace Bridge
@@ -31,7 +30,7 @@ namespace Bridge
         /// </summary>
         public ChildType Type
         {
-            get { return ChildType.METHOD; }
+            get { return ChildType.Method; }
             set { }
         }
         public string ItemID { get; set; }
@@ -242,7 +241,7 @@ namespace Bridge
             int updaterate = 0;
             foreach (EVirtualItem virtualitem in virtualItems)
             {
-                EItem existitem;
+                EVirtualItem existitem;
                 Server.FlatItems.TryGetValue(virtualitem.GetItemIdentifier(), out existitem);
                 // An item already in the namespace is still reported as success; it is only
                 // resubscribed when it is disabled, and an enabled one is left as it is.

@@ -5,12 +5,9 @@ using Resources;
 using Resources.Extensions;
 using PlugIn;
 using Expert_Server_Configuration;
-using UAManagedCore;
 using System.Xml.Serialization;
-using CoreOPCHDA_DotNet;
 using System.Xml.Linq;
 using System.Xml;
-using Client;
 using ItemProperties = PlugIn.ItemProperties;
 
 

@@ -1,10 +1,8 @@
 using Expert_Server_Configuration;
-using Expert_Server_Configuration.Project.ServerProperties;
 using PlugIn;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UaBase;
 
 namespace Bridge
 {

@@ -1,11 +1,9 @@
-using Expert_Server_Configuration.Project.ServerProperties;
 using PlugIn;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using UaBase;
 
 namespace Bridge
 {

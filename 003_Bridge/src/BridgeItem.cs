@@ -8,6 +8,7 @@ using PlugIn;
 using Resources;
 using Resources.Extensions;
 using ItemProperties = PlugIn.ItemProperties;
+using ItemContainer = PlugIn.ItemContainer;
 
 namespace Bridge
 {
@@ -31,7 +32,7 @@ namespace Bridge
 
         public int Refs { get; set; } = 0;
 
-        public ChildType Type { get; set; } = ChildType.Tag;
+        public ChildType Type { get; set; } = ChildType.Variable;
 
         public uint TypeDefinition { get; set; } = 0;
 
@@ -102,7 +103,7 @@ namespace Bridge
                 case "BridgeStatus":
                     // Update the bridgestatus attribute
                     var bsa = GetAttributeItem(BridgeAttribute.AttributeItems.BridgeStatus);
-                    //As Enum values (eBridgeStatus: In, Out, Both, Bypass)
+                    //As Enum values (eBridgeStatus: GoodGood, GoodBad, BadGood, BadBad: input side, then output side)
                     var bspbsa = new ItemProperties();
                     bspbsa.Value = (sender as EVirtualItem).BridgeStatus.ToString();
                     bspbsa.StatusCode = 0;
@@ -112,8 +113,8 @@ namespace Bridge
                     bsa?.SetValue(bspbsa);
 
                     // Update the Updaterate attribute
-                    if ((sender as EVirtualItem).BridgeStatus == EVirtualItem.eBridgeStatus.Both ||
-                        (sender as EVirtualItem).BridgeStatus == EVirtualItem.eBridgeStatus.In)
+                    if ((sender as EVirtualItem).BridgeStatus == EVirtualItem.eBridgeStatus.GoodGood ||
+                        (sender as EVirtualItem).BridgeStatus == EVirtualItem.eBridgeStatus.GoodBad)
                     {
                         var uraubsa = GetAttributeItem(BridgeAttribute.AttributeItems.UpdateRate);
                         var urppbsa = new ItemProperties();
@@ -658,10 +659,10 @@ namespace Bridge
                     case ResourceInfo.Level.Error:
                         Properties.StatusCode = 0x80000000;
                         break;
-                    case ResourceInfo.Level.Warn:
+                    case ResourceInfo.Level.Warning:
                         Properties.StatusCode = 0x80000000;
                         break;
-                    case ResourceInfo.Level.Info:
+                    case ResourceInfo.Level.Information:
                         Properties.StatusCode = 0;
                         break;
                 }
@@ -786,10 +787,10 @@ namespace Bridge
                         // while Info gives 0.
                         msglvl = (0x80 + (0x40 + 0x00 + 0x02));
                         break;
-                    case ResourceInfo.Level.Warn:
+                    case ResourceInfo.Level.Warning:
                         msglvl = (0x80 + (0x40 + 0x00 + 0x01));
                         break;
-                    case ResourceInfo.Level.Info:
+                    case ResourceInfo.Level.Information:
                         msglvl = 0;
                         break;
                 }

@@ -1,5 +1,4 @@
 using PlugIn;
-using Resources.ServerUtils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

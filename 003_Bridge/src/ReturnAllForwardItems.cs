@@ -1,5 +1,4 @@
 using PlugIn;
-using Resources.ServerUtils;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;

@@ -5,8 +5,6 @@ using System.Collections;
 using System.Windows.Forms;
 using PlugIn;
 using Opc.Ua;
-using Opc.Ua.REAL;
-using Utils = Opc.Ua.REAL.Utils;
 
 namespace DirectBridgeServer
 {

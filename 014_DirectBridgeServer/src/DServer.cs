@@ -47,7 +47,7 @@ namespace DirectBridgeServer
         {
             get
             {
-                string strServerLocation = Assembly.GetEntryAssembly().CodeBase;
+                string strServerLocation = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).CodeBase;
                 UriBuilder uri = new UriBuilder(strServerLocation);
                 string path = Uri.UnescapeDataString(uri.Path);
                 if (Path.GetPathRoot(path) == path)
@@ -598,7 +598,7 @@ namespace DirectBridgeServer
                     List<ResourceInfo> infochain = null;
 
                     List<ResourceInfo> ParentChildInfo = null;
-                    List<Resource> FoundResources = Excelxml.ParseCSVFile(RemoteComputer, Node, ItemPath, ref infochain, ref ParentChildInfo, null);
+                    List<Resource> FoundResources = Excelxml.ParseCSVFile(RemoteComputer, Node, ItemPath, out infochain, out ParentChildInfo, null);
                     bInputCSVLoaded = true;
                     foreach (EItem item in FoundResources.Where(t => t is EItem))
                     {
@@ -705,7 +705,7 @@ namespace DirectBridgeServer
                             {
                                 string strOPCItemPath = _item.Server.Computer.BrowsePath + "." + _item.Server.ProgID + "." + _item.GetItemIdentifier();
 
-                                var it = new MqttItem(_destServer, strOPCItemPath, new ItemProperties() { DataType = _item.Properties.DataType }, _item) { Alias = _item.Alias == null ? _item.UserFriendlyName : _item.Alias };
+                                var it = new MqttItem(_destServer, strOPCItemPath, new Resources.ItemProperties() { DataType = _item.Properties.DataType }, _item) { Alias = _item.Alias == null ? _item.UserFriendlyName : _item.Alias };
                                 _destServer.Items.Add(it.BrowsePath, it);
 
                                 EVirtualItem virtualitem = new EVirtualItem(null, new List<Resource>{ _item}, _item.BrowsePath, _item.Properties.DataType, it, true);
@@ -761,12 +761,12 @@ namespace DirectBridgeServer
                     EServer _server = sender as EServer;
                     switch (_server.State)
                     {
-                        case EServer.ServerState.Connected:
+                        case EServer.ServerState.Synchronous:
                             _server.Tag = 0;
                             break;
                         case EServer.ServerState.Connecting:
                             break;
-                        case EServer.ServerState.DataSubscribing:
+                        case EServer.ServerState.Asynchronous:
                             _server.Tag = 0;
                             break;
                         case EServer.ServerState.Disconnected:
@@ -813,10 +813,6 @@ namespace DirectBridgeServer
                             else if (!ExpertConfiguration.ServerOptions.NoBadQualityOnDisconnect)
                                 SendBadQualityUpdate(_server);
                             break;
-                        case EServer.ServerState.Monitoring:
-                            break;
-                        case EServer.ServerState.Monitoring_legacy:
-                            break;
                         default:
                             break;
                     }
@@ -836,7 +832,7 @@ namespace DirectBridgeServer
             {
                 foreach (EItem item in sub.Items)
                 {
-                    item.Properties.StatusCode = ItemProperties.GetStatusCodeFromOPCQuality(20u);
+                    item.Properties.StatusCode = Resources.ItemProperties.GetStatusCodeFromOPCQuality(20u);
                 }
                 bqitem.AddRange(sub.Items.ToList());
             }

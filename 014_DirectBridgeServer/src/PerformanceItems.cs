@@ -1,6 +1,5 @@
 using Opc.Ua;
 using PlugIn;
-using Opc.Ua.REAL;
 using System.Windows.Forms;
 
 namespace DirectBridgeServer

@@ -34,7 +34,7 @@ namespace Resources
         {
             NA = 0,
             Secondary = 1,
-            Primary = 2
+            Primary = 2, In, Out, InOut, OneWay, Input, Output, Forward, Reverse, Stopped, Egress
         }
 
         public enum eBridgeStatus
