@@ -427,10 +427,10 @@ namespace OPCExpert
                     else if (remoteComputerName == "")
                         remoteComputerName = item.Server.Computer.BrowsePath;
                 }
-                // Any server whose InstallType is not Global marks the selection as remote, even
+                // Any server whose InstallType is not Local marks the selection as remote, even
                 // when it sits on the local computer, and this is what triggers the Yes/No prompt
                 // below.
-                if (item.Server.InstallType != InstallType.Global)
+                if (item.Server.InstallType != ServerConnectionType.Local)
                 {
                     remoteServer = true;
                 }

@@ -569,7 +569,7 @@ namespace OPCExpert
                     // Non-DA servers are removed through the registry path. DA servers are removed
                     // from the cache when they are cached, and otherwise only after the user
                     // confirms.
-                    if ((resource as EServer).InstallType != ServerType.DA)
+                    if (!(resource is OPCServer))
                     {
                         TSMI_RemoveServerFromRegistry_Click((resource as EServer), null);
                     }
@@ -596,7 +596,7 @@ namespace OPCExpert
                 }
                 else if (resource is EServer && !(resource as EServer).Computer.IsLocal)
                 {
-                    if ((resource as EServer).InstallType != ServerType.DA)
+                    if (!(resource is OPCServer))
                     {
                         TSMI_RemoveServerFromRegistry_Click((resource as EServer), null);
                     }

@@ -174,7 +174,7 @@ namespace OPCExpert
         }
         private bool AllowCreateDAShortcutServer(Resource resource)
         {
-            return resource is UABranch branch && (branch.Server as UAServer).IsDatapoolServer() && !branch.UserFriendlyName.ToLower().Contains("expertdiagnostics");
+            return resource is UABranch branch && (branch.Server as UAServer).IsDatapool() && !branch.UserFriendlyName.ToLower().Contains("expertdiagnostics");
         }
         private bool AllowCreateShortcutServer(Resource resource)
         {

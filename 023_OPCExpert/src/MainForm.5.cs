@@ -430,7 +430,10 @@ namespace OPCExpert
                 this.m_Listviews.Add(this.lvRealTimeItems, new List<EItem>());
                 this.m_ListType.Add(this.lvRealTimeItems, ListViewTypes.RealTime);
                 this.lvwColumnSorter = new UAServerTab.ListViewColumnSorter();
+                // The list is virtual: the sorter is set with VirtualMode off, as Mono's setter sorts a virtual list and throws.
+                this.lvRealTimeItems.VirtualMode = false;
                 this.lvRealTimeItems.ListViewItemSorter = this.lvwColumnSorter;
+                this.lvRealTimeItems.VirtualMode = true;
                 // Each tab's Tag holds the list view it shows, so handlers can find the right list
                 // view from the tab alone.
                 this.tab_ListViewItems.Tag = this.lvRealTimeItems;

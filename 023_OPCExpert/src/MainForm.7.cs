@@ -24,7 +24,6 @@ using Licensing;
 using Snapshot;
 using static CommonInterfaces.Utilities;
 using ServerType = CommonInterfaces.Utilities.ServerType;
-using static Resources.ConversionTools;
 using static Resources.EComputer;
 using static Resources.Extensions.Extensions;
 #endregion
@@ -372,7 +371,7 @@ namespace OPCExpert
 										bool uninstalled = UninstallMimicServer(true, executeLocationUninstall, UninstallMimicServerInfo, UninstallMimicServerInfo.InstallType);
 										if (uninstalled)
 										{
-											if (item.InstallType != ServerInstallType.OpcEnum)
+											if (item.InstallType != ServerConnectionType.Dcom)
 											{
 												try
 												{

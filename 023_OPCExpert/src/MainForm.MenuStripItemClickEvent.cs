@@ -124,7 +124,7 @@ namespace OPCExpert
                 // The store-and-forward object is built from the CSV archive's name, this
                 // executable's path and the new publisher as the forward target. It is held only
                 // in a local variable.
-                StoreAndForward storeAndForward = new StoreAndForward(csvArchive.GetOriginalName, executablePath, forwardMode);
+                StoreAndForward storeAndForward = new StoreAndForward(csvArchive.GetOriginalName, previousServer.ServerCreator, forwardMode);
             }
             else
                 BridgeArchiveItemsToServer(publisher, items);

@@ -169,7 +169,7 @@ namespace OPCExpert
         public static DateTime StartTime { get; private set; }
 
         /// <summary>
-        /// The folder of the entry executable, taken from its code base URI and unescaped so spaces
+        /// The folder of this executable (also when a test host loads it), taken from its code base URI and unescaped so spaces
         /// and other escaped characters read correctly. If the executable sits at a drive root, the
         /// root itself is returned instead of null.
         /// </summary>
@@ -177,7 +177,7 @@ namespace OPCExpert
         {
             get
             {
-                var codeBase = Assembly.GetEntryAssembly().CodeBase;
+                var codeBase = typeof(Program).Assembly.CodeBase;
                 var uri = new UriBuilder(codeBase);
                 var path = Uri.UnescapeDataString(uri.Path);
                 if (Path.GetPathRoot(path) == path) return path;

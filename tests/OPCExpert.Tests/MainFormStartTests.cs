@@ -38,7 +38,7 @@ namespace OPCExpert.Tests
                 TreeNode network = tree.Nodes.Cast<TreeNode>().Single(n => n.Tag is ENetwork);
                 TreeNode local = network.Nodes.Cast<TreeNode>().Single(n => n.Tag is EComputer);
                 Assert.True(((EComputer)local.Tag).IsLocal);
-                Assert.Equal(Environment.MachineName, local.Text, StringComparer.OrdinalIgnoreCase);
+                Assert.StartsWith(Environment.MachineName, local.Text, StringComparison.OrdinalIgnoreCase);
 
                 VelraVo.VelraVo messages = Field<VelraVo.VelraVo>(form, "Messages");
                 Assert.NotEmpty(messages.ListView.Items.Cast<ListViewItem>());

@@ -601,7 +601,7 @@ namespace OPCExpert.Modals
             {
                 throw new NotImplementedException();
             }
-            else if (newAction is ArchivePollAction)
+            else if (newAction is SynchronizeAction)
                 throw new NotImplementedException();
 
             

@@ -91,6 +91,17 @@ namespace Opc.Ua
         public X509Certificate2 Certificate { get => m_certificate; set => m_certificate = value; }
         public ICertificateStore OpenStore() => new DirectoryCertificateStore(StorePath);
 
+        /// <summary>
+        /// The certificate of the collection with the thumbprint, else the first with the subject name; with
+        /// needPrivateKey only certificates that carry their private key count.
+        /// </summary>
+        public static X509Certificate2 Find(X509Certificate2Collection collection, string thumbprint, string subjectName, bool needPrivateKey)
+        {
+            var candidates = collection.Cast<X509Certificate2>().Where(c => !needPrivateKey || c.HasPrivateKey).ToList();
+            return candidates.FirstOrDefault(c => !string.IsNullOrEmpty(thumbprint) && string.Equals(c.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase))
+                ?? candidates.FirstOrDefault(c => !string.IsNullOrEmpty(subjectName) && (c.Subject == subjectName || c.Subject.Contains("CN=" + subjectName)));
+        }
+
         /// <summary>Finds the certificate in its store by thumbprint or subject name.</summary>
         public Task<X509Certificate2> Find() => Find(false);
         public async Task<X509Certificate2> Find(bool needPrivateKey)
