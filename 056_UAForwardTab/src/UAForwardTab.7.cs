@@ -14,6 +14,7 @@ using Resources;
 using Resources.InterProcess;
 using Opc.Ua;
 using Debugging;
+using OPCExpert;
 
 using CommonInterfaces;
 using static CommonInterfaces.Utilities;

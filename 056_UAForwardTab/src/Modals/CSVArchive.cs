@@ -106,7 +106,6 @@ namespace OPCExpert
 			StartPosition = FormStartPosition.CenterParent;
 			MaximizeBox = MinimizeBox = false;
 			ClientSize = new Size(560, 560);
-			Icon = Properties.Resources.OpcExpert;
 
 			var tabs = new TabControl { Location = new Point(8, 8), Size = new Size(544, 360) };
 			var tp_File = new TabPage("File");

@@ -108,7 +108,6 @@ namespace OPCExpert
 			StartPosition = FormStartPosition.CenterParent;
 			MaximizeBox = MinimizeBox = false;
 			ClientSize = new Size(470, 520);
-			Icon = Properties.Resources.OpcExpert;
 
 			var gb_Server = new GroupBox { Text = "Database Server", Location = new Point(12, 8), Size = new Size(446, 230) };
 			int y = 22;

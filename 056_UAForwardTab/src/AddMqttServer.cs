@@ -8,7 +8,6 @@ using System.Drawing;
 using System.Threading;
 using static CommonInterfaces.Utilities;
 using System.IO;
-using OPCExpert.Modals;
 using System.Xml;
 using System.Reflection;
 using CommonInterfaces.Modals;
@@ -36,7 +35,7 @@ namespace OPCExpert
 			InitializeComponent();
 			_Parent = _Computer;
 			bPublisher = _bPublisher;
-			List<ServerInfo> servers = CommonInterfaces.Utilities.LoadKnownOPCServers(MainForm.GetKnownServers(), _Computer.BrowsePath);
+			List<ServerInfo> servers = CommonInterfaces.Utilities.LoadKnownOPCServers(CommonInterfaces.Utilities.GetKnownServers(), _Computer.BrowsePath);
 			//filter by publisher or subscriber
 			if (_bPublisher)
 				servers = servers.Where(s => s.Type == ServerType.MQTTPublisher).ToList();

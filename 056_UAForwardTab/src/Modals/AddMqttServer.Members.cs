@@ -34,6 +34,24 @@ namespace OPCExpert
 			AddKnownServersToComboBoxes();
 		}
 
+		/// <summary>
+		/// Edits a running server's broker settings (the forward tab's MQTT publisher): the fields
+		/// start from its settings, and the connection test runs on the given computer, or on the
+		/// server's own when none is given.
+		/// </summary>
+		public AddMqttServer(EServer server, EComputer computer) : this(server)
+		{
+			_Parent = computer ?? server?.Computer;
+			if (server is MqttServerPublisher publisher)
+			{
+				cmb_URL.Text = publisher.Url;
+				tb_Password.Text = publisher.Password;
+				tb_Username.Text = publisher.Username;
+				cmb_port.Text = publisher.Port.ToString();
+				cb_TLS.Checked = publisher.TLS;
+			}
+		}
+
 		/// <summary>Sets up the controls as showing the dialog does, so the options can be read without showing it.</summary>
 		public void Initialize()
 		{
