@@ -710,7 +710,7 @@ namespace OPCExpert
         private void ChangeServerTreeNodeItemState(EServer server)
         {
             if (server == null) return;
-            if (tvLeftTree.InvokeRequired)
+            if (InvokeRequired)
             {
                 RunOnWindow(() => ChangeServerTreeNodeItemState(server));
                 return;

@@ -124,7 +124,8 @@ namespace OPCExpert.Dialogs.Tests
         public void Snapshot_TakesComparesAndExports()
         {
             string folder = Path.Combine(Path.GetTempPath(), "snapshot" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            // The client's working folder holds its Settings (the server cache is kept there).
+            Directory.CreateDirectory(Path.Combine(folder, "Settings"));
             string old = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder;
             try

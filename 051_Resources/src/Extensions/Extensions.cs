@@ -286,6 +286,14 @@ namespace Resources.Extensions
                     return "Subscription State";
                 case Column.ServerState:
                     return "Server State";
+                case Column.SourceServerIdentifier:
+                    return "Source Server Identifier";
+                case Column.DestinationServerIdentifier:
+                    return "Destination Server Identifier";
+                case Column.SourceMaxAge:
+                    return "Source Max Age";
+                case Column.DestinationMaxAge:
+                    return "Destination Max Age";
                 default:
                     return me.ToString();
             }

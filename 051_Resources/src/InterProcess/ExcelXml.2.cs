@@ -425,7 +425,7 @@ namespace Resources.InterProcess
                                     PrepareHeaderForMatch = argas => argas.Header.ToLower().Trim(new[] { '\"' }),
                                     Delimiter = delimiter,
                                     TrimOptions =  TrimOptions.InsideQuotes,
-                                    NewLine = "\r\n",
+                                    NewLine = Environment.NewLine,
                                     MissingFieldFound = null,
                                     HasHeaderRecord = true,
                                     Mode = CsvHelper.CsvMode.NoEscape,

@@ -291,6 +291,8 @@ namespace Resources.InterProcess
             public void Trim(char trimChar)
             {
                 this.SourceAppID = SourceAppID?.Trim(trimChar);
+                this.SourceServerIdentifier = SourceServerIdentifier?.Trim(trimChar);
+                this.DestinationServerIdentifier = DestinationServerIdentifier?.Trim(trimChar);
                 this.SourceComputer = SourceComputer?.Trim(trimChar);
                 this.SourceDataType = SourceDataType?.Trim(trimChar);
                 this.SourceItemAlias = SourceItemAlias?.Trim(trimChar);
@@ -686,6 +688,8 @@ namespace Resources.InterProcess
             public void Trim(char trimChar)
             {
                 this.SourceAppID = SourceAppID?.Trim(trimChar);
+                this.SourceServerIdentifier = SourceServerIdentifier?.Trim(trimChar);
+                this.DestinationServerIdentifier = DestinationServerIdentifier?.Trim(trimChar);
                 this.SourceComputer = SourceComputer?.Trim(trimChar);
                 this.SourceDataType = SourceDataType?.Trim(trimChar);
                 this.SourceItemAlias = SourceItemAlias?.Trim(trimChar);

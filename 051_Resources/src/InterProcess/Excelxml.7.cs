@@ -51,7 +51,7 @@ namespace Resources.InterProcess
 						PrepareHeaderForMatch = argas => argas.Header.ToLower().Trim('"'),
 						Delimiter = delimiter,
 						TrimOptions = TrimOptions.InsideQuotes,
-						NewLine = "\r\n",
+						NewLine = Environment.NewLine,
                         MissingFieldFound = null, // ← This disables CsvHelperException,
 						HasHeaderRecord = true, // ← Ensures header is not treated as a record
 						Mode = CsvMode.NoEscape,
