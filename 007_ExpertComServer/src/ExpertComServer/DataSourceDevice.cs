@@ -2420,6 +2420,7 @@ namespace ExpertComServer
                 // items being null throws here, before the null checks further down.
                 var results = new List<ItemValueResult>(items.Count);
                 var Items = new List<EItem>(items.Count);
+                var requested = new List<Opc.Da.Item>(items.Count);
                 if (!m_theserver.Connected)
                 {
                     //Bad results if server is not connected.
@@ -2465,6 +2466,7 @@ namespace ExpertComServer
                     if (DaItem != null)
                     {
                         Items.Add(DaItem);
+                        requested.Add(item);
                     }
                     else
                     {
@@ -2482,13 +2484,11 @@ namespace ExpertComServer
 
                 if (items != null)
                 {
-                    // Items holds only the items that were found, while items[i] indexes the
-                    // request, so handles pair correctly only when every item was found.
                     for (int i = 0; i < Items.Count; i++)
                     {
                         ItemValueResult time = new ItemValueResult(new ItemIdentifier(GetBranchID(Items[i])));
-                        time.ServerHandle = items[i].ServerHandle;
-                        time.ClientHandle = items[i].ClientHandle;
+                        time.ServerHandle = requested[i].ServerHandle;
+                        time.ClientHandle = requested[i].ClientHandle;
                         time.Value = Items[i].Properties.Value;
                         time.Quality = GetDAQualityFromStatusCode(Items[i]);
                         time.QualitySpecified = true;
@@ -2511,6 +2511,7 @@ namespace ExpertComServer
 
                 var results = new List<ItemValueResult>(items.Count);
                 var Items = new List<EItem>(items.Count);
+                var requested = new List<SubscriptionItem>(items.Count);
                 if (!m_theserver.Connected)
                 {
                     //Bad results if server is not connected.
@@ -2556,6 +2557,7 @@ namespace ExpertComServer
                     if (DaItem != null)
                     {
                         Items.Add(DaItem);
+                        requested.Add(item);
                     }
                     else
                     {
@@ -2576,8 +2578,8 @@ namespace ExpertComServer
                     for (int i = 0; i < Items.Count; i++)
                     {
                         ItemValueResult time = new ItemValueResult(new ItemIdentifier(GetBranchID(Items[i])));
-                        time.ServerHandle = items[i].ServerHandle;
-                        time.ClientHandle = items[i].ClientHandle;
+                        time.ServerHandle = requested[i].ServerHandle;
+                        time.ClientHandle = requested[i].ClientHandle;
                         time.Value = Items[i].Properties.Value;
                         time.Quality = GetDAQualityFromStatusCode(Items[i]);
                         time.QualitySpecified = true;
