@@ -115,7 +115,7 @@ namespace MQTT_Broker_Plugin
         /// <summary>
         /// Optional, but for completeness we make sure to create expected server attributes
         /// </summary>
-        private void CreateAttributes()
+        internal void CreateAttributes()
         {
             if (!string.IsNullOrEmpty(this.Topic))
             {
