@@ -121,7 +121,7 @@ namespace Resources
         int m_ItemAliasCount = 1;
 
         /// <summary>
-        /// The MessageID column of the archive rows: counts the rows written, in order.
+        /// The MessageID column of the archive rows: counts the rows written, in order, on from the archive's last row.
         /// </summary>
         int m_messageid = 0;
 
@@ -748,6 +748,10 @@ namespace Resources
             if (m_filemanager == null || m_filemanager.Initialized)
                 m_filemanager = new FileManager(Settings.FilePath, Settings);
             m_filemanager.Initialize(false);
+            // The MessageID goes on from the archive's last row: its readers (CSVSimulator.SeekToUpdate
+            // for the store and forward) seek by it across files and restarts.
+            m_messageid = m_filemanager.Files.AsEnumerable().Reverse().Select(f => File.ReadLines(f.File)
+                .Select(l => int.TryParse(l.Split(',').Last(), out int id) ? id : 0).LastOrDefault(id => id > 0)).FirstOrDefault(id => id > 0);
 
             try
             {
@@ -1510,19 +1514,12 @@ namespace Resources
             string filetext = CreateXMLHeaderText(items);
             try
             {
-                string executableDirectory = DataPool.ExcecutableDirectory;
-
-                executableDirectory = Path.Combine(executableDirectory,
-                                                   "Expert CSV Files");
+                // The header is the archive's path with ".oea" added, where LoadCacheFile and the
+                // archive's readers (playback, 023's saved archive) look for it.
+                string fileLocation = Settings.FilePath.Contains(".oea") ? Settings.FilePath : Settings.FilePath + ".oea";
 
                 //Create the Server Specific folder if it does not exist.
-                executableDirectory = Path.Combine(executableDirectory, UserFriendlyName);
-                if (!Directory.Exists(executableDirectory))
-                    Directory.CreateDirectory(executableDirectory);
-
-                // The header always goes to the application folder as "Expert CSV
-                // Files\<name>\<name>.oea", wherever Settings.FilePath points.
-                string fileLocation = Path.Combine(executableDirectory, UserFriendlyName + ".oea");
+                Directory.CreateDirectory(Path.GetDirectoryName(fileLocation));
                 //Write the text to the file.
                 File.WriteAllText(fileLocation, filetext);
             }

@@ -481,11 +481,9 @@ namespace Resources.Drivers
             if (Files.Count > 0)
             {
                 // The last listed file is the newest because the list is filled in ordinal name
-                // order, so its name carries the highest counter. This reads the five characters
-                // from index 7 of the name without extension, so a name such as "archive00042"
-                // yields 42. A shorter name, or one whose counter sits elsewhere, throws here.
-                string tmpnumber = Path.GetFileNameWithoutExtension(Files[Files.Count - 1].File).Substring(7, 5);
-                FileNameGenerator.FileNameCounter = int.Parse(tmpnumber);
+                // order, so its name carries the highest counter in its last five characters:
+                // "archive00042" yields 42, a name without a counter 0.
+                FileNameGenerator.FileNameCounter = GetTheLastFileCounter();
             }
             string newfilename = FileNameGenerator.GetFileName();
 

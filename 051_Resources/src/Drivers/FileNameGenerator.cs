@@ -96,9 +96,6 @@ namespace Resources.Drivers
 
             //Get the filename without .csv extension.
             string filename = Path.GetFileNameWithoutExtension(folderlocation);
-            // With CreateNewEveryTime the name is just the path's file name without extension,
-            // with no counter or time added.
-            if (csvsettings.FileChoice != FileChoices.CreateNewEveryTime)
             {
                 if (csvsettings.bSameFileName)
                     filename = filename;
