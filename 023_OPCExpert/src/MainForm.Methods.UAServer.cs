@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using CommonInterfaces;
@@ -310,6 +311,7 @@ namespace OPCExpert
                 {
                     File.Copy(source, target);
                     LogTrace.WriteInfo("Copied \"" + source + "\" to \"" + target + "\"");
+                    ExtractReferencedParts(target, Path.GetDirectoryName(creator.HostExecutablePath));
                 }
                 else
                 {
@@ -329,11 +331,13 @@ namespace OPCExpert
         private void CheckForFileExtraction(UAServerCreator creator)
         {
             if (creator == null) return;
-            CheckForPluginDllExtraction(creator);
             try
             {
                 if (!File.Exists(creator.HostExecutablePath))
+                {
                     Program.ExtractResource("OPC_Expert_UA_Server", creator.HostExecutablePath);
+                    ExtractReferencedParts(creator.HostExecutablePath, Path.GetDirectoryName(creator.HostExecutablePath));
+                }
                 switch ((Path.GetFileName(creator.Plugindllname) ?? "").ToLowerInvariant())
                 {
                     case "opc expert file server plugin.dll":
@@ -345,6 +349,25 @@ namespace OPCExpert
             catch (Exception ex)
             {
                 LogTrace.WriteError("The files of " + creator.ServiceName + " could not be written: " + ex.Message);
+            }
+            CheckForPluginDllExtraction(creator);
+        }
+
+        /// <summary>
+        /// The host, and a plug-in it loads, find the libraries they reference in their own folder or the host's (the
+        /// host resolves assemblies from its own folder): those found in neither are written beside the host from the
+        /// embedded parts, named as Program.WriteOutDlls names them (one level deep, as there).
+        /// </summary>
+        private static void ExtractReferencedParts(string assemblypath, string hostfolder)
+        {
+            string folder = Path.GetDirectoryName(assemblypath);
+            AssemblyName name = AssemblyName.GetAssemblyName(assemblypath);
+            Assembly assembly = AppDomain.CurrentDomain.ReflectionOnlyGetAssemblies().FirstOrDefault(a => a.FullName == name.FullName) ?? Assembly.ReflectionOnlyLoadFrom(assemblypath);
+            foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+            {
+                string file = reference.Name + ".dll";
+                if (File.Exists(Path.Combine(folder, file)) || File.Exists(Path.Combine(hostfolder, file))) continue;
+                Program.ExtractResource(reference.Name.Replace(".", "_").Replace(" ", "_"), Path.Combine(hostfolder, file));
             }
         }
 

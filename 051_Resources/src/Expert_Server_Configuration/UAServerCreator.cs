@@ -269,7 +269,7 @@ namespace Expert_Server_Configuration
                 // Only a server with items of its own gets the server files (their presence marks a bridge or archive setup).
                 if (VirtualServer != null && (GetVirtualItems().Count > 0 || File.Exists(VirtualItemsPath))) SaveSetup();
                 if (ComServerInstall) InstallComServer();
-                ConfigurationChanged = false;
+                // ConfigurationChanged stays set: the client's setup and start steps that follow the install run on it.
                 m_installed = true;
                 return Installed;
             }

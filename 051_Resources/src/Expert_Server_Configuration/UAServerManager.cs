@@ -149,6 +149,14 @@ namespace Expert_Server_Configuration
                     WorkingDirectory = Path.GetDirectoryName(ServerCreator.HostExecutablePath),
                     UseShellExecute = false,
                 };
+                // Mono runs a .NET service program only inside mono-service (ServiceBase.Run refuses otherwise), and the host
+                // takes its service branch there; the lock file is the server's own, so that several plug-in servers run at once.
+                if (Type.GetType("Mono.Runtime") != null && ServerCreator.HostExecutablePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                {
+                    info.Arguments = "\"" + Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe") + "\" \"-l:" +
+                        Path.Combine(ServerCreator.ServiceDirectory, ServiceName + ".lock") + "\" \"" + ServerCreator.HostExecutablePath + "\" " + info.Arguments;
+                    info.FileName = "mono";
+                }
                 m_process = Process.Start(info);
             }
             LogTrace.WriteInfo("Started " + ServiceName);

@@ -437,7 +437,7 @@ namespace Resources.Extensions
             if (serv is RedundantServer redServer) return redServer.ProgID;
             if (serv is EVirtualServer virtServer) return virtServer.UserFriendlyName;
             if (serv is DataTransferEngine dteServer) return dteServer.UserFriendlyName;
-            if (serv is CSVBundleServer csv)
+            if (serv is CSVBundleServer csv && !(serv is CSVSArchiveServer))
             {
                 // Ensures the ".oea" extension. "data" becomes "data.oea", while any URL already
                 // containing ".oea" anywhere is kept as it is.
