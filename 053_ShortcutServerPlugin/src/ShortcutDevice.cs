@@ -57,7 +57,8 @@ namespace Shortcut_Server_Plugin
             Source = new UAServer(new EComputer(null, url.Host), description);
             Source.PropertyChanged += Source_PropertyChanged;
 
-            NodeId node = NodeId.Parse(DataSource.Path);
+            // A Datapool path ("ProgID->Branch") is a string identifier in namespace 2, as ShortcutItem takes it.
+            if (!NodeId.TryParse(DataSource.Path, out NodeId node)) node = new NodeId(DataSource.Path, 2);
             var branch = new UABranch(Source, UAServer.CreateReferenceDescription(node.NamespaceIndex, node.Identifier.ToString(), DataSource.Name));
             Root = new ShortcutBranch(this, this, branch, DataSource.Name, DataSource.Path);
             return true;

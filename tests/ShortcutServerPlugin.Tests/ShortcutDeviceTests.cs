@@ -22,8 +22,9 @@ namespace ShortcutServerPlugin.Tests
         {
             string servicedirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Shortcut Service");
             Directory.CreateDirectory(servicedirectory);
+            // The branch path as the client writes it for a Datapool branch (ProgID->Branch).
             File.WriteAllText(Path.Combine(servicedirectory, "ShortcutConfiguration.xml"),
-                "<NodeDataSource Name=\"Line 1\" Path=\"ns=2;s=Plant->Line 1\" Server=\"opc.tcp://127.0.0.1:1/OpcExpert\" />");
+                "<NodeDataSource Name=\"Line 1\" Path=\"Plant->Line 1\" Server=\"opc.tcp://127.0.0.1:1/OpcExpert\" />");
 
             IDevice device = PluginLoader.LoadPlugins(PluginFolder).Single();
             device.ConfigurationSettings["ServiceDirectory"] = servicedirectory;
