@@ -53,8 +53,14 @@ namespace OPCExpert
                     arguments["ItemFileLocation"] = creator.VirtualItemsPath;
                     break;
                 case "selvaro.dll":
-                    arguments["SimulationCache"] = Path.Combine(creator.ServiceDirectory, "Simulation Cache.xml");
-                    arguments["BridgeCache"] = arguments["SimulationCache"];
+                    // The keys SelvaRo's LoadArguments reads; the machine's automation service is looked for on this computer.
+                    arguments["Separator"] = "->";
+                    arguments["HostName"] = "localhost";
+                    arguments["DisplayName"] = creator.ServiceName;
+                    arguments["ArrayAsString"] = "true";
+                    arguments["Delimiter"] = ";";
+                    arguments["AllowWrites"] = "true";
+                    arguments["CoreHeartBeatTimeOut"] = "5000";
                     break;
                 case "mqtt broker plugin.dll":
                     arguments["PluginConfigLocation"] = Path.Combine(creator.ServiceDirectory, "MQTT Broker Configuration.xml");
