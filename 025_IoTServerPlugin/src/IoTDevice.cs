@@ -301,6 +301,10 @@ namespace IoT_Server_Plugin
                     case "DisconnectDeviceClient":
                         return this.GetMethod("DisconnectDeviceClient")?.Call(inputarguments);
 
+                    // GoTo sits in the Parsing branch, not under Methods, so the method passed in is called.
+                    case "GoTo":
+                        return (themethod as IoTMethod)?.Call(inputarguments);
+
                     default:
                         return null;
                 }

@@ -103,9 +103,6 @@ namespace IoT_Server_Plugin
                 case "DisconnectDeviceClient":
                     return DisconnectDeviceClient(inputarguments);
 
-                // GoTo has no case in CreateInputArguments or CreateOutputArguments, so its
-                // argument children have to be added to Children some other way before GoTo can
-                // return anything.
                 case "GoTo":
                     return GoTo(inputarguments);
 
@@ -192,6 +189,12 @@ namespace IoT_Server_Plugin
                     case "DisconnectDeviceClient":
                         CreateInputArgument("DeviceID", typeof(string));
                         break;
+                    case "GoTo":
+                        CreateInputArgument("Next", typeof(bool));
+                        CreateInputArgument("Index", typeof(long));
+                        CreateInputArgument("EncodeCase", typeof(int));
+                        CreateInputArgument("Topic", typeof(string));
+                        break;
                 }
             }
             catch (Exception ex)
@@ -236,6 +239,9 @@ namespace IoT_Server_Plugin
                         break;
                     case "DisconnectDeviceClient":
                         CreateOutputArgument("Connected", typeof(bool));
+                        break;
+                    case "GoTo":
+                        CreateOutputArgument("OutputArgument", typeof(XmlElement));
                         break;
                 }
             }

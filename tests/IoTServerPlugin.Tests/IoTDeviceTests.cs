@@ -68,6 +68,11 @@ namespace IoTServerPlugin.Tests
             // The JSON of the last encode shows on the Parsing items a client subscribes to.
             var encodeditem = (IDeviceItem)device.GetChildByID("Parsing.Encode.Topic", ChildType.Item).TheChild;
             Assert.Equal("plant/telemetry", encodeditem.Properties.Value);
+
+            // The archive viewer pages to the last archived message (Next, from index -1).
+            var goTo = (IDeviceMethod)device.GetChildByID("Parsing.GoTo", ChildType.Method).TheChild;
+            List<object> page = host.CallMethod(goTo, Arguments(goTo, new Dictionary<string, object> { { "Next", true }, { "Index", -1L }, { "EncodeCase", 0 }, { "Topic", "" } }));
+            Assert.Contains("plant/telemetry", Assert.IsAssignableFrom<XmlElement>(page.Single()).OuterXml);
         }
     }
 }
