@@ -252,6 +252,13 @@ namespace OPC_Expert_Rest_API_Plugin_Server
       {
         var variables = new Dictionary<string, Resources.ItemVQT>();
 
+        var items = ReadItems(GetEItems(Resources.EVirtualItem.ReturnItemIDsFromExpression(formula), new List<string>(), "localhost", PathSeparator));
+        foreach (var item in items)
+          variables[item.Key] = new Resources.ItemVQT(item.Value.Properties.Value, item.Value.Properties.GetQuality(), item.Value.Properties.SourceTimestamp, item.Value.Properties.ServerTimestamp);
+
+        if (new Resources.InterProcess.RPNCalculator(formula, variables).TryCalculate(variables, typeof(string), out object value))
+          return value;
+
         return "Expression failed, ensure that the datatype and expression are both correct";
       }
       catch (Exception)

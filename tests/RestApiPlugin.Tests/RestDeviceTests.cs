@@ -150,6 +150,20 @@ namespace RestApiPlugin.Tests
         }
 
         [Fact]
+        public void CalculateEvaluatesAFormulaOverConstantsAndTagsAndAnswersAMalformedOne()
+        {
+            int port = StartDevice();
+
+            Assert.Equal("12", (string)Get(port, "calculate?formula=" + Uri.EscapeDataString("20 - 2 * (3 + 1)"))["data"]);
+            Assert.Equal("1", (string)Get(port, "calculate?expression=" + Uri.EscapeDataString("2 > 1 && !(3 < 3)"))["data"]);
+            // The tag is read through the Datapool, which does not run here: it is handed in with no value, which the
+            // evaluator counts as 0. A tag left out of the variables would be taken as text ("Plant.Line1.Speed1").
+            Assert.Equal("1", (string)Get(port, "calculate?formula=" + Uri.EscapeDataString("Item(\"Plant.Line1.Speed\") + 1"))["data"]);
+            Assert.Equal("Expression failed, ensure that the datatype and expression are both correct",
+                (string)Get(port, "calculate?formula=" + Uri.EscapeDataString("2 +"))["data"]);
+        }
+
+        [Fact]
         public void ClientsWithoutCertificateAreRefusedWhenCertificatesAreNotAcceptedByDefault()
         {
             int port = StartDevice(false);

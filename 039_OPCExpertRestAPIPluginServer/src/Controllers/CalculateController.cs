@@ -18,7 +18,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server.Controllers
     public class CalculateController : RestApiController
     {
         [HttpGet]
-        public object Get([FromUri]string formula, [FromUri]string expression) =>
+        public object Get([FromUri]string formula = null, [FromUri]string expression = null) =>
             !string.IsNullOrEmpty(formula) ?
                 RestDevice?.CalculateRequest(RequestContext, formula).WrapMetaData(Request) :
                 RestDevice?.CalculateRequest(RequestContext, expression).WrapMetaData(Request);
