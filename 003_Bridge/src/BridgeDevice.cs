@@ -43,6 +43,7 @@ namespace Bridge
         private readonly Dictionary<string, IDeviceMethod> m_methods = new Dictionary<string, IDeviceMethod>();
         private readonly List<PollingSubscription> m_subscriptions = new List<PollingSubscription>();
         private readonly object m_lock = new object();
+        private readonly List<StoreAndForward> m_stores = new List<StoreAndForward>();
 
         public Guid UniqueID { get; set; } = Guid.NewGuid();
         public string Name { get; set; }
@@ -191,12 +192,41 @@ namespace Bridge
                         if (!m_engine.Servers.ContainsKey(input.Server.Url.ToLower())) m_engine.AddServer(input.Server, true);
                 }
             }
+            StartStoreAndForwards();
             Connected = true;
             return true;
         }
 
+        /// <summary>
+        /// Starts each store and forward on the engine's CSV archive: the lines it archives go to the
+        /// forward server, and the values sent there to the nodes of its forward items.
+        /// </summary>
+        private void StartStoreAndForwards()
+        {
+            CSVSArchiveServer archive = m_engine.Servers.Values.Select(w => w.Server).OfType<CSVSArchiveServer>().FirstOrDefault();
+            if (archive == null) return;
+            foreach (StoreAndForward store in ServerCreator.GetStoreAndForwards().Values.Where(s => s.ForwardServer != null))
+            {
+                store.LiveUpdate = Store_LiveUpdate;
+                store.Initialize(ServerCreator, archive);
+                m_stores.Add(store);
+            }
+        }
+
+        private void Store_LiveUpdate(StoreAndForward store, List<EItem> items)
+        {
+            lock (m_lock)
+            {
+                if (!storeandforwardpack.TryGetValue(store.Url ?? "", out List<IDeviceChild> nodes)) return;
+                foreach (BridgeItem node in nodes.OfType<BridgeItem>())
+                    if (node.Item is EVirtualItem forward && items.Contains(forward.DestinationItem)) node.SetValue(forward.DestinationItem.Properties);
+            }
+        }
+
         public void Disconnect()
         {
+            m_stores.ForEach(s => s.UninItialize());
+            m_stores.Clear();
             RemoveSubscriptions();
             m_engine?.Disconnect();
             Connected = false;

@@ -108,7 +108,7 @@ namespace Resources
         /// <summary>
         /// A lock to lock the streamwrtier while writing to the file.
         /// </summary>
-        private object CSVWriteDocumentLock = new object();
+        protected object CSVWriteDocumentLock = new object();
 
         /// <summary>
         /// Actual Csv text writing document.
@@ -123,7 +123,7 @@ namespace Resources
         /// <summary>
         /// The MessageID column of the archive rows: counts the rows written, in order, on from the archive's last row.
         /// </summary>
-        int m_messageid = 0;
+        protected int m_messageid = 0;
 
         /// <summary>
         /// A timer zone to convert the PC time to UTC.

@@ -9,8 +9,8 @@ namespace Resources
 {
     /// <summary>
     /// The CSV archive of a store-and-forward server. It archives like CSVBundleServer and hands
-    /// each archived update on as a line (alias, value, quality, time) through LiveLineUpdate, which
-    /// StoreAndForward sends to its forward client.
+    /// the archived rows on as lines (the group row "*", then alias, value, quality, time, MessageID)
+    /// through LiveLineUpdate, which StoreAndForward sends to its forward client.
     /// </summary>
     [Serializable]
     [XmlRoot(ElementName = "Server")]
@@ -39,20 +39,34 @@ namespace Resources
         }
 
         /// <summary>
-        /// One archive line for the update: alias, value, quality, time as the settings format it.
+        /// One archive line for the update: alias, value, quality, time as the settings format it, and
+        /// the MessageID of the last row archived (the update's own row when it was written alone).
         /// </summary>
-        public string ConvertToCsvUpdate(ItemContainer container)
+        public string ConvertToCsvUpdate(ItemContainer container) => ConvertToCsvUpdate(container, m_messageid);
+
+        private string ConvertToCsvUpdate(ItemContainer container, int messageid)
         {
             return string.Join(",", container.Item.Alias, Convert.ToString(container.Value, CultureInfo.InvariantCulture),
-                container.StatusCode.Code, GetItemTime(Settings, container.SourceTimeStamp));
+                container.StatusCode.Code, GetItemTime(Settings, container.SourceTimeStamp), messageid);
         }
 
+        /// <summary>
+        /// Archives the updates and hands on their lines with the MessageIDs of their rows: the base
+        /// numbers the group row ("*") first, then one row per CSV item update.
+        /// </summary>
         public override bool WriteItemsUpdate(List<ItemContainer> ItemValues)
         {
-            bool result = base.WriteItemsUpdate(ItemValues);
-            if (result)
-                LiveLineUpdate?.Invoke(this, ItemValues.Where(c => c.Item != null).Select(ConvertToCsvUpdate).ToList());
-            return result;
+            List<string> lines;
+            lock (CSVWriteDocumentLock)
+            {
+                int group = m_messageid + 1;
+                if (!base.WriteItemsUpdate(ItemValues)) return false;
+                List<ItemContainer> written = ItemValues.Where(c => c.Item is CSVItem).ToList();
+                lines = written.Select((c, i) => ConvertToCsvUpdate(c, group + 1 + i)).ToList();
+                if (written.Count > 0) lines.Insert(0, "*," + (written[0].Item as CSVItem).Subscription?.Alias + ",," + GetItemTime(Settings, DateTime.Now) + "," + group);
+            }
+            LiveLineUpdate?.Invoke(this, lines);
+            return true;
         }
 
         /// <summary>

@@ -15,6 +15,8 @@ using Resources.Drivers;
 using Resources.Extensions;
 using ItemProperties = Resources.ItemProperties;
 using Xunit;
+using Org.Eclipse.Tahu.Protobuf;
+using MQTT = MQTT_Library.MQTT;
 
 namespace Bridge.Tests
 {
@@ -118,9 +120,71 @@ namespace Bridge.Tests
 
             // The archive gets the value, and the bridge node publishes it.
             WaitFor(() => !lines.IsEmpty, "the bridged value");
-            Assert.Equal(7.5, double.Parse(lines.First().Split(',')[1], System.Globalization.CultureInfo.InvariantCulture));
+            string[] columns = lines.First(l => !l.StartsWith("*")).Split(',');
+            Assert.Equal(5, columns.Length);
+            Assert.Equal(7.5, double.Parse(columns[1], System.Globalization.CultureInfo.InvariantCulture));
             var node = (IDeviceItem)device.GetChildByID(bridgeid, ChildType.Item).TheChild;
             WaitFor(() => 7.5.Equals(device.ReadItems(new List<IDeviceItem> { node }).Single().Value), "the bridge node's value");
+        }
+
+        /// <summary>
+        /// A store and forward saved as the forward tab saves it (UAForwardTabTests): a source archived
+        /// in the CSV archive and forwarded to an MQTT publisher's item, here on a loopback broker.
+        /// </summary>
+        [Fact]
+        public void SavedStoreAndForward_ForwardsTheArchivedValueToItsForwardServer()
+        {
+            using (var broker = new LoopbackBroker())
+            {
+                SaveBridge();
+                var creator = new UAServerCreator(ServiceName, "opc.tcp://localhost:57889/bridge", m_directory, UAServerCreator.ServerType.Bridge, false, "Bridge.dll");
+                Assert.True(creator.Initialize());
+                var source = (CSVBundleServer)m_computer.Servers.Single(s => s.UserFriendlyName == "Source");
+                var level = new CSVItem(source, "Level", "localhost.Source.Level", new ItemProperties { DataType = typeof(double) });
+                source.Items[level.GetItemIdentifier()] = level;
+                var options = new Dictionary<string, string> { { "URL", "127.0.0.1" }, { "Port", broker.Port.ToString() }, { "PublishQoS", "1" } };
+                var publisher = new MqttServerPublisher(m_computer, "broker", options);
+                var target = new MqttItem(publisher, "localhost.Source.Level", new ItemProperties { DataType = typeof(double) }, level);
+                var forward = new EVirtualItem(creator.VirtualServer, new List<Resource> { level }, "forward", typeof(double), null, null, target, false, false);
+                forward.DestinationItem = target;
+                forward.Properties.UpdateRate = 100;
+                forward.SetEnabled(true);
+                creator.AddItems(new List<EVirtualItem> { forward }, publisher.Url);
+
+                IDevice device = StartDevice();
+                var engine = (DataTransferEngine)device.GetType().GetField("m_engine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+                EVirtualItem archiving = engine.FlatItems.Values.Single(v => v.DestinationItem.Alias == target.Alias);
+                var input = (EItem)archiving.InputItems.Single();
+                var archive = (CSVSArchiveServer)archiving.DestinationItem.Server;
+                var lines = new ConcurrentQueue<string>();
+                archive.LiveLineUpdate += (sender, update) => update.ForEach(lines.Enqueue);
+                WaitFor(() => input.Subscription != null && archive.Connected, "the source and archive servers");
+                input.Properties.Value = 42.5;
+                input.Properties.SetQuality(192u);
+                (input.Subscription as CSVSubscription).ForceDataChange(null, new List<EItem> { input });
+
+                // The archived line carries its row's MessageID, and the forward server publishes the value.
+                WaitFor(() => lines.Any(l => l.StartsWith(target.Alias + ",")), "the archived line");
+                string[] columns = lines.First(l => l.StartsWith(target.Alias + ",")).Split(',');
+                Assert.Equal(5, columns.Length);
+                string archived = File.ReadLines(Directory.GetFiles(Path.Combine(m_directory, "Archive"), "*.csv", SearchOption.AllDirectories).Single())
+                    .Single(l => l.StartsWith(target.Alias + ","));
+                Assert.Equal(archived.Split(',')[4], columns[4]);
+                DateTime deadline = DateTime.Now.AddSeconds(30);
+                double? published = null;
+                while (published == null && DateTime.Now < deadline && broker.Published.TryTake(out MQTT.PublishPacket packet, TimeSpan.FromSeconds(30)))
+                {
+                    if (!SparkplugB.GetMessageType((string)packet.Topic).EndsWith("DATA")) continue;
+                    var metric = Payload.Parser.ParseFrom(packet.OriginalPacket, packet.PayloadIndex, packet.PayloadLength).Metrics.FirstOrDefault();
+                    if (metric != null) published = Convert.ToDouble(SparkplugB.GetMetricValue(metric));
+                }
+                Assert.Equal(42.5, published);
+
+                // The device's node of the forward item shows the value sent on.
+                var pack = (Dictionary<string, List<IDeviceChild>>)device.GetType().GetField("storeandforwardpack").GetValue(device);
+                var forwardnode = (IDeviceItem)pack[publisher.Url].Single();
+                WaitFor(() => 42.5.Equals(Convert.ToDouble(device.ReadItems(new List<IDeviceItem> { forwardnode }).Single().Value, System.Globalization.CultureInfo.InvariantCulture)), "the forward item's value");
+            }
         }
 
         [Fact]

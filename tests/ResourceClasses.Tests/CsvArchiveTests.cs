@@ -114,10 +114,12 @@ namespace ResourceClasses.Tests
         {
             string archivepath = Path.Combine(m_directory, "Archive");
             DateTime first = DateTime.Now.AddMinutes(-2);
+            var live = new List<string>();
             foreach (double[] values in new[] { new[] { 21.5, 22.5 }, new[] { 23.5 } })
             {
                 // Each pass is one run of the archive: a new instance on the same files.
                 var archive = new CSVSArchiveServer(m_computer, "Archive", new CSVSettings { FilePath = archivepath, FileChoice = FileChoices.AppendFile });
+                archive.LiveLineUpdate += (sender, update) => live.AddRange(update);
                 CSVItem temperature = ArchiveItem(archive, "Temperature", "T1");
                 archive.Connect();
                 int rate = 1000;
@@ -137,6 +139,11 @@ namespace ResourceClasses.Tests
             Assert.Equal(new[] { "*", "T1" }, rows.Select(r => r.Split(',')[0]));
             Assert.Equal(new[] { 5, 6 }, rows.Select(r => r.Split(',')).Select(c => int.Parse(c[c.Length - 2])));
             Assert.StartsWith("T1,23.5,192,", rows[1]);
+
+            // The live lines handed to the store and forward carry the MessageIDs of their rows.
+            Assert.Equal(Enumerable.Range(1, 6), live.Select(l => int.Parse(l.Split(',')[4])));
+            Assert.All(live, l => Assert.Equal(5, l.Split(',').Length));
+            Assert.Equal("T1,23.5,192", string.Join(",", live[5].Split(',').Take(3)));
         }
 
         [Fact]

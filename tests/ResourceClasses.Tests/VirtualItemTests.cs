@@ -75,8 +75,9 @@ namespace ResourceClasses.Tests
             input2.Properties.SetQuality(192u);
             (input1.Subscription as CSVSubscription).ForceDataChange(null, new List<EItem> { input1, input2 });
 
-            WaitFor(() => !lines.IsEmpty, "the archived result");
-            string[] line = lines.First().Split(',');
+            WaitFor(() => lines.Any(l => !l.StartsWith("*")), "the archived result");
+            string[] line = lines.First(l => !l.StartsWith("*")).Split(',');
+            Assert.Equal(5, line.Length);
             Assert.Equal("TOTAL", line[0]);
             Assert.Equal(6.5, double.Parse(line[1], System.Globalization.CultureInfo.InvariantCulture));
         }

@@ -75,7 +75,7 @@ namespace Resources.InterProcess
             }
             ArchiveDirectory = serverCreator.ServiceDirectory;
             var server = serverCreator.GetAllServerOptions().Where(s => s.Key is CSVSArchiveServer).FirstOrDefault().Key; //Get the Csv Archive server;
-            var options = server.Options as Resources.Drivers.CSVSettings;
+            var options = (server as CSVSArchiveServer).Settings; // A CSV server keeps its settings in Settings, not in Options.
             csvreader = new CSVSimulator(options);
 
             HistoryRequest += OnHistoryRequest;
