@@ -119,7 +119,7 @@ namespace OPCExpert
                     thddialogbox.Start();
                 }
                 string path = opener.FileName;
-                Thread thd = new Thread(() => ParseCSVFile(path, openThreadProgressBar, true));
+                Thread thd = new Thread(() => { ParseCSVFile(path, openThreadProgressBar, true); CloseProgressBar(openThreadProgressBar); });
                 thd.IsBackground = true;
                 thd.Start();
             }

@@ -214,7 +214,7 @@ namespace OPCExpert
             try
             {
                 if (e.Data.GetDataPresent(typeof(List<EItem>).ToString(), false))
-                    items.AddRange((List<EItem>)e.Data.GetData(typeof(List<EItem>)));
+                    items.AddRange((List<EItem>)e.Data.GetData(typeof(List<EItem>).ToString()));
                 else if (e.Data.GetDataPresent(typeof(EItem).ToString(), false))
                     items.Add((EItem)e.Data.GetData(typeof(EItem)));
                 else if (e.Data.GetDataPresent(typeof(TreeNode).ToString(), false))

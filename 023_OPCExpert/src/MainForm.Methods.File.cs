@@ -80,6 +80,7 @@ namespace OPCExpert
             foreach (FileName old in files.Take(Math.Max(files.Count - keep, 0)))
                 saved.Remove(old);
             SaveConfigurationFile();
+            RunOnWindow(FillRecentFiles);
         }
 
         #endregion
@@ -164,6 +165,7 @@ namespace OPCExpert
             }
 
             bLoadingFromFile = true;
+            bSaveFileAvailable = true;
             Thread parse = new Thread(() =>
             {
                 try

@@ -417,6 +417,9 @@ namespace OPCExpert
         /// </summary>
         private void UninstallPlugin(string servicename)
         {
+            // The short names "-installplugin" takes (mqtt, broker …) name the same server here.
+            if (!string.IsNullOrEmpty(servicename))
+                servicename = GetServerOptionsSpecific(servicename, false).serverCreator?.ServiceName ?? servicename;
             foreach (FileName saved in LoadUAServers().ToList())
             {
                 bool match = string.IsNullOrEmpty(servicename)

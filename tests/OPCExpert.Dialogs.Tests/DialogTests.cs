@@ -160,6 +160,23 @@ namespace OPCExpert.Dialogs.Tests
             }
         }
 
+        // Write value: an item whose server is not connected is not reported as written.
+        [Fact]
+        public void WriteValue_ToAServerNotConnected_SaysItFailed()
+        {
+            var server = new UAServer(new EComputer(null, "localhost"), "opc.tcp://localhost:48999");
+            var item = new UAItem(server, new Opc.Ua.ReferenceDescription { NodeId = new Opc.Ua.NodeId("Tank1.Level", 2), DisplayName = "Tank1.Level" });
+            item.Properties.DataType = typeof(double);
+            using (var dlg = new WriteValue())
+            {
+                dlg.SetItemInformation(item);
+                dlg.Show();
+                Find<TextBox>(dlg, t => true).Text = "5";
+                ClickOk(dlg, "Write");
+                Assert.Contains("not connected", All(dlg).OfType<Label>().Select(l => l.Text).Last(t => t.StartsWith("The write")));
+            }
+        }
+
         // Max age: an item with none opens at the configured default and OK returns the age
         // chosen; unticking returns "not set".
         [Fact]

@@ -128,10 +128,11 @@ namespace OPCExpert
 			try
 			{
 				Cursor = Cursors.WaitCursor;
-				ItemProperties result = m_item.Write(value);
-				bool ok = result == null || result.ResultID >= 0;
+				// A server that is not connected sends nothing: the write is not tried.
+				ItemProperties result = m_item.Server?.Connected == true ? m_item.Write(value) : null;
+				bool ok = result != null && result.ResultID >= 0;
 				lb_Status.ForeColor = ok ? Color.Green : Color.Red;
-				lb_Status.Text = ok ? "Written at " + DateTime.Now.ToString("HH:mm:ss") : "The write failed (0x" + result.ResultID.ToString("X8") + ")";
+				lb_Status.Text = ok ? "Written at " + DateTime.Now.ToString("HH:mm:ss") : result == null ? "The write failed: the server is not connected" : "The write failed (0x" + result.ResultID.ToString("X8") + ")";
 				bWritten |= ok;
 			}
 			catch (Exception ex)
