@@ -70,11 +70,13 @@ namespace Resources
         }
 
         /// <summary>
-        /// Returns the updates that could not be archived.
+        /// Returns the updates, marked Bad when they could not be archived.
         /// </summary>
         public override List<ItemContainer> WriteItems(List<ItemContainer> itemstowrite)
         {
-            return WriteItemsUpdate(itemstowrite) ? new List<ItemContainer>() : itemstowrite;
+            if (!WriteItemsUpdate(itemstowrite))
+                itemstowrite.ForEach(c => c.StatusCode = Opc.Ua.StatusCodes.Bad);
+            return itemstowrite;
         }
     }
 }

@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using System.Xml.Schema;
 using System.Xml.Serialization;
 using static CommonInterfaces.Interfaces;
 
@@ -19,7 +21,7 @@ namespace Resources
     /// </summary>
     [Serializable]
     [XmlRoot(ElementName = "Server")]
-    public class MongoDBArchiveServer : EServer
+    public class MongoDBArchiveServer : EServer, IXmlSerializable
     {
         [Serializable]
         [XmlRoot(ElementName = "ServerOptions")]
@@ -64,12 +66,18 @@ namespace Resources
             if (!string.IsNullOrEmpty(tableName))
                 TableName = tableName;
             CustomDB = customDB;
+            if (parent != null) DirectoryPath.AddRange(parent.DirectoryPath);
+            SetIdentity();
+        }
+
+        /// <summary>Names, paths and the URL follow from the server and the database.</summary>
+        private void SetIdentity()
+        {
             UserFriendlyName = DatabaseName;
             GuiFriendlyName = DatabaseName;
             ProgID = ServerInstance;
             Url = "mongodb://" + GetHost() + ":" + GetPort() + "/" + Uri.EscapeDataString(DatabaseName ?? "");
             BrowsePath = (Computer != null ? Computer.BrowsePath : GetHost()) + "\\" + DatabaseName;
-            if (parent != null) DirectoryPath.AddRange(parent.DirectoryPath);
             DirectoryPath.Add(new BrowseObject(GetType(), DatabaseName));
         }
 
@@ -108,6 +116,9 @@ namespace Resources
         /// <summary>Connects, checks the server answers, and unless it is the user's own database creates its collections.</summary>
         public override void Connect()
         {
+            string location = (Options as MongoDBArchiveServerOptions)?.CredentialsLocation;
+            if (Credentials == null && !string.IsNullOrEmpty(location) && File.Exists(location) && ServerCredentials.TryParse(location, out ServerCredentials saved) && saved != null)
+                Credentials = saved;
             try
             {
                 var settings = new MongoClientSettings
@@ -206,14 +217,19 @@ namespace Resources
             return Items.Values.Cast<Resource>().ToList();
         }
 
-        /// <summary>Adds each value to the history collection and keeps the item's last value in the Items collection.</summary>
+        /// <summary>
+        /// Adds each value to the history collection and keeps the item's last value in the Items
+        /// collection; returns the containers, those that could not be archived marked Bad.
+        /// </summary>
         public override List<ItemContainer> WriteItems(List<ItemContainer> itemstowrite)
         {
             if (m_database == null)
                 Connect();
             if (m_database == null)
+            {
+                itemstowrite.ForEach(c => c.StatusCode = Opc.Ua.StatusCodes.BadServerNotConnected);
                 return itemstowrite;
-            var failed = new List<ItemContainer>();
+            }
             var history = new List<BsonDocument>();
             var items = m_database.GetCollection<BsonDocument>("Items");
             foreach (ItemContainer container in itemstowrite.Where(c => c.Item != null))
@@ -238,12 +254,12 @@ namespace Resources
                 catch (Exception e)
                 {
                     LogTrace.WriteError("Could not archive a value in " + Url + ": " + e.Message);
-                    failed.Add(container);
+                    container.StatusCode = Opc.Ua.StatusCodes.Bad;
                 }
             }
             if (history.Count > 0)
                 m_database.GetCollection<BsonDocument>(TableName).InsertMany(history);
-            return failed;
+            return itemstowrite;
         }
 
         /// <summary>The last archived value of each item (from the Items collection).</summary>
@@ -270,6 +286,72 @@ namespace Resources
                 result.Add(new ItemContainer(item, Opc.Ua.StatusCodes.Good));
             }
             return result;
+        }
+        #endregion
+        #region XML
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        public void ReadXml(XmlReader reader)
+        {
+            Alias = reader.GetAttribute("Alias");
+            ServerInstance = reader.GetAttribute("ServerInstance");
+            DatabaseName = reader.GetAttribute("DatabaseName");
+            if (!string.IsNullOrEmpty(reader.GetAttribute("TableName"))) TableName = reader.GetAttribute("TableName");
+            ((MongoDBArchiveServerOptions)Options).CredentialsLocation = reader.GetAttribute("CredentialsLocation");
+            bool b;
+            int i;
+            if (bool.TryParse(reader.GetAttribute("CustomDB"), out b)) CustomDB = b;
+            if (bool.TryParse(reader.GetAttribute("RealTimeTable"), out b)) bRealTimeTable = b;
+            if (bool.TryParse(reader.GetAttribute("HistoricalTable"), out b)) bHistoricalTable = b;
+            if (bool.TryParse(reader.GetAttribute("AliasTable"), out b)) bAliasTable = b;
+            if (bool.TryParse(reader.GetAttribute("HistoricalExcelFriendly"), out b)) bHistoricalExcelFriendly = b;
+            if (bool.TryParse(reader.GetAttribute("ReplaceNullValues"), out b)) bReplaceNullValues = b;
+            if (bool.TryParse(reader.GetAttribute("ItemLocalChoice"), out b)) ItemLocalChoice = b;
+            if (int.TryParse(reader.GetAttribute("ValueColumnSize"), out i)) ValueColumnSize = i;
+            if (Enum.TryParse(reader.GetAttribute("ItemTimeChoice"), out TimeChoice choice)) ItemTimeChoice = choice;
+            SetIdentity();
+
+            // The archive's items follow as Item elements.
+            if (reader.IsEmptyElement) return;
+            reader.ReadStartElement();
+            while (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName == "Item")
+            {
+                EItem item = new XmlSerializer(typeof(SQLItem)).Deserialize(reader) as EItem;
+                item.Server = this;
+                item.Parent = this;
+                item.DirectoryPath.AddRange(DirectoryPath);
+                item.DirectoryPath.Add(new BrowseObject(GetType(), item.UserFriendlyName));
+                if (!Items.ContainsKey(item.Alias))
+                    Items.Add(item.Alias, item);
+                reader.ReadStartElement();
+            }
+            HasItems = Items.Count > 0;
+        }
+
+        public void WriteXml(XmlWriter writer)
+        {
+            writer.WriteAttributeString("Type", GetType().Name);
+            writer.WriteAttributeString("Name", UserFriendlyName);
+            writer.WriteAttributeString("Alias", Alias);
+            writer.WriteAttributeString("URL", Url);
+            writer.WriteAttributeString("ServerInstance", ServerInstance);
+            writer.WriteAttributeString("DatabaseName", DatabaseName);
+            writer.WriteAttributeString("TableName", TableName);
+            writer.WriteAttributeString("CredentialsLocation", (Options as MongoDBArchiveServerOptions)?.CredentialsLocation);
+            writer.WriteAttributeString("CustomDB", CustomDB.ToString());
+            writer.WriteAttributeString("RealTimeTable", bRealTimeTable.ToString());
+            writer.WriteAttributeString("HistoricalTable", bHistoricalTable.ToString());
+            writer.WriteAttributeString("AliasTable", bAliasTable.ToString());
+            writer.WriteAttributeString("HistoricalExcelFriendly", bHistoricalExcelFriendly.ToString());
+            writer.WriteAttributeString("ReplaceNullValues", bReplaceNullValues.ToString());
+            writer.WriteAttributeString("ItemTimeChoice", ItemTimeChoice.ToString());
+            writer.WriteAttributeString("ItemLocalChoice", ItemLocalChoice.ToString());
+            writer.WriteAttributeString("ValueColumnSize", ValueColumnSize.ToString());
+            foreach (EItem item in Items.Values.Where(i => i is SQLItem))
+                new XmlSerializer(typeof(SQLItem)).Serialize(writer, item);
         }
         #endregion
     }

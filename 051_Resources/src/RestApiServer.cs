@@ -240,23 +240,26 @@ namespace Resources
         }
 
         /// <summary>
-        /// Writes all values in one request; returns the ones that failed.
+        /// Writes all values in one request; returns the containers, those that failed marked Bad.
         /// </summary>
         public override List<ItemContainer> WriteItems(List<ItemContainer> itemstowrite)
         {
             string query = "write?";
             foreach (ItemContainer container in itemstowrite.Where(c => c.Item is RestApiItem))
                 query = query.AddApiParameter("item", (container.Item as RestApiItem).ApiBrowsePath).AddApiParameter("value", container.Value);
+            bool sent = true;
             try
             {
                 RestWebClient.GetRequest(query, 30000);
-                return itemstowrite.Where(c => !(c.Item is RestApiItem)).ToList();
             }
             catch (Exception e)
             {
                 WriteLog(e);
-                return itemstowrite;
+                sent = false;
             }
+            foreach (ItemContainer container in itemstowrite.Where(c => !sent || !(c.Item is RestApiItem)))
+                container.StatusCode = Opc.Ua.StatusCodes.Bad;
+            return itemstowrite;
         }
 
         /// <summary>

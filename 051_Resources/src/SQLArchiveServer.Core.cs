@@ -183,8 +183,9 @@ namespace Resources
             string host = GetHost(ServerInstance);
             UserFriendlyName = DatabaseName;
             GuiFriendlyName = DatabaseName;
-            ProgID = ServerInstance;
-            Url = "mssql://" + host + "/" + Uri.EscapeDataString(ServerInstance ?? "") + "/" + Uri.EscapeDataString(DatabaseName ?? "");
+            // opc.mssql://host/SERVER/INSTANCE/DB, the form the CSV import readers take.
+            ProgID = "opc.mssql://" + host + "/" + string.Join("/", (ServerInstance ?? "").Split('\\').Select(Uri.EscapeDataString)) + "/" + Uri.EscapeDataString(DatabaseName ?? "");
+            Url = ProgID;
             string computer = Computer != null ? Computer.BrowsePath : host;
             BrowsePath = computer + DirectoryPathSeparator + DatabaseName;
             DirectoryPath.Add(new BrowseObject(GetType(), DatabaseName));

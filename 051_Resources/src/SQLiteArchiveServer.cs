@@ -7,6 +7,8 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using System.Xml.Schema;
 using System.Xml.Serialization;
 using static CommonInterfaces.Interfaces;
 
@@ -19,7 +21,7 @@ namespace Resources
     /// </summary>
     [Serializable]
     [XmlRoot(ElementName = "Server")]
-    public class SQLiteArchiveServer : EServer
+    public class SQLiteArchiveServer : EServer, IXmlSerializable
     {
         [Serializable]
         [XmlRoot(ElementName = "ServerOptions")]
@@ -66,12 +68,18 @@ namespace Resources
             if (!string.IsNullOrEmpty(tableName))
                 TableName = tableName;
             CustomDB = customDB;
-            UserFriendlyName = Path.GetFileNameWithoutExtension(databaseFile ?? serverInstance);
+            if (parent != null) DirectoryPath.AddRange(parent.DirectoryPath);
+            SetIdentity();
+        }
+
+        /// <summary>Names, paths and the URL follow from the database file.</summary>
+        private void SetIdentity()
+        {
+            UserFriendlyName = Path.GetFileNameWithoutExtension(DatabaseName ?? ServerInstance);
             GuiFriendlyName = UserFriendlyName;
             ProgID = ServerInstance;
-            Url = "sqlite:///" + (databaseFile ?? "").Replace('\\', '/');
+            Url = "sqlite:///" + (DatabaseName ?? "").Replace('\\', '/');
             BrowsePath = (Computer != null ? Computer.BrowsePath : Environment.MachineName) + "\\" + UserFriendlyName;
-            if (parent != null) DirectoryPath.AddRange(parent.DirectoryPath);
             DirectoryPath.Add(new BrowseObject(GetType(), UserFriendlyName));
         }
 
@@ -96,6 +104,9 @@ namespace Resources
 
         private string GetConnectionString()
         {
+            string location = (Options as SqlLiteArchiveServerOptions)?.CredentialsLocation;
+            if (Credentials == null && !string.IsNullOrEmpty(location) && File.Exists(location) && ServerCredentials.TryParse(location, out ServerCredentials saved) && saved != null)
+                Credentials = saved;
             var builder = new SQLiteConnectionStringBuilder { DataSource = DatabaseName };
             if (!string.IsNullOrEmpty(Credentials?.Password))
                 builder.Password = Credentials.Password;
@@ -228,14 +239,19 @@ namespace Resources
             return Items.Values.Cast<Resource>().ToList();
         }
 
-        /// <summary>Writes each value to the history table and keeps the item's last value in the Items table.</summary>
+        /// <summary>
+        /// Writes each value to the history table and keeps the item's last value in the Items table;
+        /// returns the containers, those that could not be archived marked Bad.
+        /// </summary>
         public override List<ItemContainer> WriteItems(List<ItemContainer> itemstowrite)
         {
-            var failed = new List<ItemContainer>();
             if (m_connection == null || m_connection.State != ConnectionState.Open)
                 Connect();
             if (!Connected)
+            {
+                itemstowrite.ForEach(c => c.StatusCode = Opc.Ua.StatusCodes.BadServerNotConnected);
                 return itemstowrite;
+            }
             lock (m_lock)
             {
                 using (var transaction = m_connection.BeginTransaction())
@@ -262,13 +278,13 @@ namespace Resources
                         catch (Exception e)
                         {
                             LogTrace.WriteError("Could not archive a value in " + DatabaseName + ": " + e.Message);
-                            failed.Add(container);
+                            container.StatusCode = Opc.Ua.StatusCodes.Bad;
                         }
                     }
                     transaction.Commit();
                 }
             }
-            return failed;
+            return itemstowrite;
         }
 
         /// <summary>The last archived value of each item (from the Items table).</summary>
@@ -306,6 +322,73 @@ namespace Resources
                 result.Add(container);
             }
             return result;
+        }
+        #endregion
+
+        #region XML
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        public void ReadXml(XmlReader reader)
+        {
+            Alias = reader.GetAttribute("Alias");
+            ServerInstance = reader.GetAttribute("ServerInstance");
+            DatabaseName = reader.GetAttribute("DatabaseName");
+            if (!string.IsNullOrEmpty(reader.GetAttribute("TableName"))) TableName = reader.GetAttribute("TableName");
+            ((SqlLiteArchiveServerOptions)Options).CredentialsLocation = reader.GetAttribute("CredentialsLocation");
+            bool b;
+            int i;
+            if (bool.TryParse(reader.GetAttribute("CustomDB"), out b)) CustomDB = b;
+            if (bool.TryParse(reader.GetAttribute("RealTimeTable"), out b)) bRealTimeTable = b;
+            if (bool.TryParse(reader.GetAttribute("HistoricalTable"), out b)) bHistoricalTable = b;
+            if (bool.TryParse(reader.GetAttribute("AliasTable"), out b)) bAliasTable = b;
+            if (bool.TryParse(reader.GetAttribute("HistoricalExcelFriendly"), out b)) bHistoricalExcelFriendly = b;
+            if (bool.TryParse(reader.GetAttribute("ReplaceNullValues"), out b)) bReplaceNullValues = b;
+            if (bool.TryParse(reader.GetAttribute("ItemLocalChoice"), out b)) ItemLocalChoice = b;
+            if (int.TryParse(reader.GetAttribute("ValueColumnSize"), out i)) ValueColumnSize = i;
+            if (Enum.TryParse(reader.GetAttribute("ItemTimeChoice"), out TimeChoice choice)) ItemTimeChoice = choice;
+            SetIdentity();
+
+            // The archive's items follow as Item elements.
+            if (reader.IsEmptyElement) return;
+            reader.ReadStartElement();
+            while (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName == "Item")
+            {
+                EItem item = new XmlSerializer(typeof(SQLItem)).Deserialize(reader) as EItem;
+                item.Server = this;
+                item.Parent = this;
+                item.DirectoryPath.AddRange(DirectoryPath);
+                item.DirectoryPath.Add(new BrowseObject(GetType(), item.UserFriendlyName));
+                if (!Items.ContainsKey(item.Alias))
+                    Items.Add(item.Alias, item);
+                reader.ReadStartElement();
+            }
+            HasItems = Items.Count > 0;
+        }
+
+        public void WriteXml(XmlWriter writer)
+        {
+            writer.WriteAttributeString("Type", GetType().Name);
+            writer.WriteAttributeString("Name", UserFriendlyName);
+            writer.WriteAttributeString("Alias", Alias);
+            writer.WriteAttributeString("URL", Url);
+            writer.WriteAttributeString("ServerInstance", ServerInstance);
+            writer.WriteAttributeString("DatabaseName", DatabaseName);
+            writer.WriteAttributeString("TableName", TableName);
+            writer.WriteAttributeString("CredentialsLocation", (Options as SqlLiteArchiveServerOptions)?.CredentialsLocation);
+            writer.WriteAttributeString("CustomDB", CustomDB.ToString());
+            writer.WriteAttributeString("RealTimeTable", bRealTimeTable.ToString());
+            writer.WriteAttributeString("HistoricalTable", bHistoricalTable.ToString());
+            writer.WriteAttributeString("AliasTable", bAliasTable.ToString());
+            writer.WriteAttributeString("HistoricalExcelFriendly", bHistoricalExcelFriendly.ToString());
+            writer.WriteAttributeString("ReplaceNullValues", bReplaceNullValues.ToString());
+            writer.WriteAttributeString("ItemTimeChoice", ItemTimeChoice.ToString());
+            writer.WriteAttributeString("ItemLocalChoice", ItemLocalChoice.ToString());
+            writer.WriteAttributeString("ValueColumnSize", ValueColumnSize.ToString());
+            foreach (EItem item in Items.Values.Where(i => i is SQLItem))
+                new XmlSerializer(typeof(SQLItem)).Serialize(writer, item);
         }
         #endregion
     }
