@@ -176,10 +176,10 @@ namespace Resources.Modals
 
                                 foreach (EItem pItem in pair.Value)
                                 {
-                                    // Each trended item is a virtual item. History is read for its
-                                    // first input item, and results are mapped back to the trend
+                                    // History is read for the item itself, or for the first input item
+                                    // of a virtual item, and results are mapped back to the trend
                                     // through values.Item.Tag.
-                                    EItem PropertyItem = ((pItem as EVirtualItem).InputItems[0] as EItem);
+                                    EItem PropertyItem = ((pItem as EVirtualItem)?.InputItems[0] as EItem) ?? pItem;
                                     lItems.Add(PropertyItem as UAItem);
                                 }
 
@@ -220,8 +220,8 @@ namespace Resources.Modals
                                         {
                                             // If Updates is empty, First() throws. The item is
                                             // then skipped and paging stops.
-                                            DateTime start = (((ItemContainer)values.Updates.First()).Value as DataValue).SourceTimestamp;
-                                            DateTime end = (((ItemContainer)values.Updates.Last()).Value as DataValue).SourceTimestamp;
+                                            DateTime start = ((ItemContainer)values.Updates.First()).SourceTimeStamp;
+                                            DateTime end = ((ItemContainer)values.Updates.Last()).SourceTimeStamp;
                                             // The next timer tick starts from this item's last
                                             // timestamp.
                                             PollStartTime = end.ToLocalTime();
@@ -246,7 +246,8 @@ namespace Resources.Modals
 
                                         if (bProcessed == true)
                                         {
-                                            pTrendValue.m_Item.Properties.Value = values.Updates;
+                                            foreach (ItemContainer update in values.Updates)
+                                                pTrendValue.liveupdates.Enqueue(update);
 
                                             LineUpdateValue(pTrendValue);
                                         }

@@ -113,13 +113,14 @@ namespace Resources.Modals
                             if (trend == null || values.Updates == null || values.Updates.Count == 0)
                                 continue;
                             bFoundHistoricalData = true;
-                            DateTime last = ((values.Updates.Last() as ItemContainer)?.Value as Opc.Ua.DataValue)?.SourceTimestamp ?? end.ToUniversalTime();
+                            DateTime last = (values.Updates.Last() as ItemContainer)?.SourceTimeStamp ?? end.ToUniversalTime();
                             if (values.Updates.Count >= details.NumValuesPerNode && last < details.EndTime)
                             {
                                 from = last.AddTicks(1);
                                 bFoundMore = true;
                             }
-                            trend.m_Item.Properties.Value = values.Updates;
+                            foreach (ItemContainer update in values.Updates)
+                                trend.liveupdates.Enqueue(update);
                             LineUpdateValue(trend);
                         }
                     } while (bFoundMore);
@@ -327,8 +328,6 @@ namespace Resources.Modals
         private void Trend_Shown(object sender, EventArgs e)
         {
             LastSize = nChartControl1.Size;
-            if (ItemsAdded.Count > 0 && !bLive)
-                LoadConfigStart();
         }
 
         private void Trend_LocationChanged(object sender, EventArgs e)

@@ -20,7 +20,7 @@ namespace Resources.Modals
         private Dictionary<string, TrendValue> ItemsAdded = new Dictionary<string, TrendValue>();
         private Dictionary<string, EItem> InputItems = new Dictionary<string, EItem>();
         private List<Resource> m_Resources = new List<Resource>();
-        private ChartTrend CurrentSelectedChart;
+        private ChartTrend CurrentSelectedChart = new ChartTrend(null, null, null, -1);
         private TrendValue CurrentSelectedTrend;
         private List<DataGridViewRow> preselectedrows = new List<DataGridViewRow>();
         private Random rdn = new Random();

@@ -262,8 +262,8 @@ namespace Resources.Modals
                     {
                         if (idx != -1)
                         {
-                            _trendVal.m_Line.Values.Insert(idx, _value);
-                            _trendVal.m_Line.XValues.Insert(idx, _sourceTimeStamp);
+                            _trendVal.m_Line.Values.Insert(idx + 1, _value);
+                            _trendVal.m_Line.XValues.Insert(idx + 1, _sourceTimeStamp);
                         }
                     }
                 }
