@@ -836,6 +836,12 @@ namespace Resources
                             dictColumns.Add(column, Server?.Url);
                             break;
                         }
+                    case ExcelColumns.Column.SourceMaxAge:
+                        {
+                            // In minutes, as the reader takes it; empty when the item has none.
+                            dictColumns.Add(column, MaxAge.Set ? ((uint)MaxAge.MaxAge.TotalMinutes).ToString() : "");
+                            break;
+                        }
                     case ExcelColumns.Column.UpdateRate: //For now this column is not being used and the dump does not include this.
                         {
                             if (Properties.UpdateRate < 100)
