@@ -46,14 +46,25 @@ namespace Resources.InterProcess
         }
 
         /// <summary>
-        /// Reads a bridge file and builds its network, computers, servers, branches and items.
+        /// Reads a bridge file and builds its network, computers, servers, branches and items, and
+        /// the bridges of its rows.
         /// </summary>
         private static List<Resource> ParseBridgeCSVFile(EComputer localcomputer, ENetwork entirenetwork, string filename, out List<ResourceInfo> ErrorMessages, out List<ResourceInfo> WarningMessages, CommonInterfaces.Modals.CustomProgressBar openThreadProgressBar = null)
         {
             openThreadProgressBar?.SetLabel("Reading the bridge file...");
             List<CsvBridgeFile> bridgeitems = LoadBridgeCsvFile(filename, out ErrorMessages, out WarningMessages);
+            // The reader keeps the quotes of quoted fields.
+            bridgeitems.ForEach(b => b.Trim('\"'));
             openThreadProgressBar?.SetLabel("Creating the bridged items...");
-            return CreateOriginalItems(entirenetwork, localcomputer, bridgeitems);
+            List<Resource> sources = CreateOriginalItems(entirenetwork, localcomputer, bridgeitems);
+            if (sources == null) return null;
+            // One bridge a row on the local computer's virtual server; a row without a calculation
+            // name is named by its line.
+            Dictionary<string, Resource> bridges = new Dictionary<string, Resource>();
+            Dictionary<string, Resource> inputs = new Dictionary<string, Resource> { { localcomputer.BrowsePath.ToLower(), localcomputer }, { entirenetwork.BrowsePath, entirenetwork } };
+            for (int i = 0; i < bridgeitems.Count; i++)
+                CreateVirtualItem(bridgeitems[i], ref bridges, ref inputs, string.IsNullOrWhiteSpace(bridgeitems[i].CalculationName) ? "Bridge " + (i + 1) : bridgeitems[i].CalculationName, entirenetwork, localcomputer);
+            return sources.Concat(bridges.Values).ToList();
         }
 
         /// <summary>
@@ -101,7 +112,8 @@ namespace Resources.InterProcess
 
         private static EItem CheckForItemBridge(Resource parent, CsvBridgeFile bridgeitem, bool updateca)
         {
-            return CheckForItem(parent, GetItemColumns(bridgeitem.GetValueFromRecord, updateca), updateca);
+            // The CsvFile layout reads each server type and data type column from its own field.
+            return CheckForItem(parent, bridgeitem.toCsvFile(), updateca);
         }
 
         /// <summary>

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Resources;
+using Resources.Extensions;
+using Resources.InterProcess;
+using Xunit;
+
+namespace ResourceClasses.Tests
+{
+    /// <summary>
+    /// A list of bridges saved as the client saves it (File > Save when every item is a bridge) and
+    /// opened again as the client opens it: the file comes back as the "Bridge Server" virtual server
+    /// holding the same bridges.
+    /// </summary>
+    public class BridgeFileTests : IDisposable
+    {
+        private readonly string m_file = Path.Combine(Path.GetTempPath(), "bridges-" + Guid.NewGuid().ToString("N") + ".csv");
+
+        public void Dispose()
+        {
+            if (File.Exists(m_file)) File.Delete(m_file);
+        }
+
+        private static UAServer NewServer(EComputer computer, string url, string name)
+        {
+            var description = new Opc.Ua.ApplicationDescription { ApplicationName = new Opc.Ua.LocalizedText(name) };
+            description.DiscoveryUrls.Add(url);
+            return new UAServer(computer, description);
+        }
+
+        private static UAItem NewItem(UAServer server, string id)
+        {
+            var item = new UAItem(server, new Opc.Ua.ReferenceDescription { NodeId = new Opc.Ua.NodeId(id, 2), DisplayName = id });
+            item.Properties.DataType = typeof(double);
+            return item;
+        }
+
+        [Fact]
+        public void SavedBridges_OpenAsTheBridgeServersBridges()
+        {
+            var computer = new EComputer(null, Environment.MachineName);
+            UAServer source = NewServer(computer, "opc.tcp://localhost:48010/Source", "Source");
+            UAServer destination = NewServer(computer, "opc.tcp://localhost:48020/Destination", "Destination");
+            var engine = new DataTransferEngine(new EComputer(null, "localhost"), "Bridge Server");
+            var bridges = new List<EVirtualItem>();
+            foreach (string tag in new[] { "Tank1.Level", "Tank1.Flow" })
+                bridges.Add(new EVirtualItem(engine, new List<Resource> { NewItem(source, tag) }, tag, typeof(double), null, null, NewItem(destination, "Copy." + tag)));
+            Excelxml.ExportToCSVBridge(Excelxml.ExcelColumns.BridgeItemColumnsDefaultSaveConfig, bridges.Cast<EItem>().ToList(), m_file, true);
+
+            List<Resource> resources = Excelxml.ParseCSVFile(new EComputer(null, Environment.MachineName), new ENetwork(null, "Entire Network"), m_file, out var errors, out var warnings);
+
+            Assert.Empty(errors);
+            var bridgeserver = resources.OfType<EVirtualServer>().Single();
+            Assert.Equal("Bridge Server", bridgeserver.UserFriendlyName);
+            List<EVirtualItem> opened = bridgeserver.Items.Values.Cast<EVirtualItem>().ToList();
+            Func<EVirtualItem, string> sourceof = b => { var input = (EItem)b.InputItems.Single(); return input.Server.ProgID + " " + input.GetItemIdentifier(); };
+            Func<EVirtualItem, string> destinationof = b => b.DestinationItem.Server.ProgID + " " + b.DestinationItem.GetItemIdentifier();
+            Assert.Equal(bridges.Select(sourceof), opened.Select(sourceof));
+            Assert.Equal(bridges.Select(destinationof), opened.Select(destinationof));
+            Assert.Equal("opc.tcp://localhost:48010/Source ns=2;s=Tank1.Level", sourceof(opened[0]));
+            Assert.All(opened, b => Assert.IsType<UAItem>(b.DestinationItem));
+        }
+    }
+}
