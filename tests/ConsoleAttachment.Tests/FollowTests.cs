@@ -26,10 +26,11 @@ namespace ConsoleAttachment.Tests
                 process.BeginOutputReadLine();
                 Assert.True(lines.TryTake(out string first, 10000));
                 Assert.Equal("first line", first);
-                System.Threading.Thread.Sleep(1000);   // the watcher starts after the first print
-
                 writer.WriteLine("appended 1");
-                Assert.True(lines.TryTake(out string second, 10000));
+                // The watcher starts after the first print: until it has, the file's time is touched again.
+                string second = null;
+                for (int i = 0; i < 10 && !lines.TryTake(out second, 1000); i++)
+                    File.SetLastWriteTimeUtc(log, DateTime.UtcNow);
                 Assert.Equal("appended 1", second);
                 writer.WriteLine("appended 2");
                 Assert.True(lines.TryTake(out string third, 10000));
