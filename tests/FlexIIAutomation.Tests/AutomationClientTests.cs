@@ -78,6 +78,9 @@ namespace FlexIIAutomation.Tests
                 Assert.Equal("first-key", (string)start.Attribute("V"));
                 Assert.Equal("Line 1", (string)start.Element("Context").Attribute("V"));
                 service.Answer("noise" + STX + "<Session Context=\"Line 1\"><SessionKey V=\"K-42\"/></Session>" + EOT);
+                // One signal a wait: the session's event is taken before the next reply comes.
+                Assert.StartsWith("<Session Context=\"Line 1\">", api.GetEvent(5000));
+                Assert.Equal("K-42", api.SessionKey);
 
                 Assert.True(api.Read("SyncRead", AutomationData.SystemDataObjectType.OPCSystemObjects));
                 XElement read = service.Next();
@@ -89,8 +92,6 @@ namespace FlexIIAutomation.Tests
                 Thread.Sleep(200);
                 service.Answer("DisplayValue=\"12.5\"/></Objects></Event>" + EOT);
 
-                Assert.StartsWith("<Session Context=\"Line 1\">", api.GetEvent(5000));
-                Assert.Equal("K-42", api.SessionKey);
                 string ev = api.GetEvent(5000);
                 Assert.Equal("12.5", (string)XElement.Parse(ev).Element("Objects").Element("Obj").Attribute("DisplayValue"));
                 Assert.Equal(string.Empty, api.GetEvent(100));
