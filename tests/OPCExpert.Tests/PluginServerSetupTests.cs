@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Expert_Server_Configuration;
 using OPCExpert;
 using Resources;
@@ -43,6 +44,9 @@ namespace OPCExpert.Tests
 
             using (MainForm form = new MainForm(new[] { "-noprompt" }))
             {
+                // Shown, as the program shows it, so that the setup's window updates reach the window's thread.
+                form.Show();
+                Application.DoEvents();
                 Call(form, "InstallPlugin", new[] { typeof(string), typeof(bool), typeof(bool), typeof(string), typeof(string) }, "mqtt", false, false, "", "");
                 var (manager, creator) = ((UAServerManager, UAServerCreator))Call(form, "GetServerOptionsSpecific", new[] { typeof(string), typeof(bool) }, "mqtt", false);
                 try
