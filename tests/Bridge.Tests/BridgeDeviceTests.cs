@@ -16,7 +16,6 @@ using Resources.Extensions;
 using ItemProperties = Resources.ItemProperties;
 using Xunit;
 using Org.Eclipse.Tahu.Protobuf;
-using MQTT = MQTT_Library.MQTT;
 
 namespace Bridge.Tests
 {
@@ -134,7 +133,15 @@ namespace Bridge.Tests
         [Fact]
         public void SavedStoreAndForward_ForwardsTheArchivedValueToItsForwardServer()
         {
-            using (var broker = new LoopbackBroker())
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var published_messages = new BlockingCollection<(string topic, byte[] payload)>();
+            var broker = new MqttBroker.Broker(port);
+            broker.MessagePublished += (topic, payload) => published_messages.Add((topic, payload));
+            broker.Start();
+            try
             {
                 SaveBridge();
                 var creator = new UAServerCreator(ServiceName, "opc.tcp://localhost:57889/bridge", m_directory, UAServerCreator.ServerType.Bridge, false, "Bridge.dll");
@@ -142,7 +149,7 @@ namespace Bridge.Tests
                 var source = (CSVBundleServer)m_computer.Servers.Single(s => s.UserFriendlyName == "Source");
                 var level = new CSVItem(source, "Level", "localhost.Source.Level", new ItemProperties { DataType = typeof(double) });
                 source.Items[level.GetItemIdentifier()] = level;
-                var options = new Dictionary<string, string> { { "URL", "127.0.0.1" }, { "Port", broker.Port.ToString() }, { "PublishQoS", "1" } };
+                var options = new Dictionary<string, string> { { "URL", "127.0.0.1" }, { "Port", port.ToString() }, { "PublishQoS", "1" } };
                 var publisher = new MqttServerPublisher(m_computer, "broker", options);
                 var target = new MqttItem(publisher, "localhost.Source.Level", new ItemProperties { DataType = typeof(double) }, level);
                 var forward = new EVirtualItem(creator.VirtualServer, new List<Resource> { level }, "forward", typeof(double), null, null, target, false, false);
@@ -172,10 +179,10 @@ namespace Bridge.Tests
                 Assert.Equal(archived.Split(',')[4], columns[4]);
                 DateTime deadline = DateTime.Now.AddSeconds(30);
                 double? published = null;
-                while (published == null && DateTime.Now < deadline && broker.Published.TryTake(out MQTT.PublishPacket packet, TimeSpan.FromSeconds(30)))
+                while (published == null && DateTime.Now < deadline && published_messages.TryTake(out var message, TimeSpan.FromSeconds(30)))
                 {
-                    if (!SparkplugB.GetMessageType((string)packet.Topic).EndsWith("DATA")) continue;
-                    var metric = Payload.Parser.ParseFrom(packet.OriginalPacket, packet.PayloadIndex, packet.PayloadLength).Metrics.FirstOrDefault();
+                    if (!SparkplugB.GetMessageType(message.topic).EndsWith("DATA")) continue;
+                    var metric = Payload.Parser.ParseFrom(message.payload).Metrics.FirstOrDefault();
                     if (metric != null) published = Convert.ToDouble(SparkplugB.GetMetricValue(metric));
                 }
                 Assert.Equal(42.5, published);
@@ -184,6 +191,10 @@ namespace Bridge.Tests
                 var pack = (Dictionary<string, List<IDeviceChild>>)device.GetType().GetField("storeandforwardpack").GetValue(device);
                 var forwardnode = (IDeviceItem)pack[publisher.Url].Single();
                 WaitFor(() => 42.5.Equals(Convert.ToDouble(device.ReadItems(new List<IDeviceItem> { forwardnode }).Single().Value, System.Globalization.CultureInfo.InvariantCulture)), "the forward item's value");
+            }
+            finally
+            {
+                broker.Stop();
             }
         }
 
