@@ -2525,7 +2525,7 @@ namespace ExpertRTD
                     data[1, index] = item.Value.m_Item.Properties.DataType.ToString();
                 else if (item.Value.bDescription)
                     data[1, index] = item.Value.m_Item.Properties.Description;
-                else if (item.Value.sArgument != null && item.Value.sArgument.Trim() != "")
+                else if (item.Value.sArgument != null && item.Value.sArgument.Trim() != "" && item.Value.sArgument.Trim().ToLower() != "value")
                 {
                     // The argument is a comma list of keywords. For example, "timestamp" or
                     // "cycle(3)". Keywords are matched ignoring case and surrounding spaces.
@@ -3091,7 +3091,7 @@ namespace ExpertRTD
                                 data[1, index] = item.Value.m_Item.Properties.DataType.ToString();
                             else if (item.Value.bDescription)
                                 data[1, index] = item.Value.m_Item.Properties.Description;
-                            else if (item.Value.sArgument != null && item.Value.sArgument.Trim() != "")
+                            else if (item.Value.sArgument != null && item.Value.sArgument.Trim() != "" && item.Value.sArgument.Trim().ToLower() != "value")
                             {
                                 string[] sparameters = item.Value.sArgument.Split(',');
                                 bool btimestamp = false;

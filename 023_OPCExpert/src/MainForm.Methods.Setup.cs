@@ -101,7 +101,7 @@ namespace OPCExpert
                             while (opens.Contains(index == 0 ? "OPEN" : "OPEN" + index, StringComparer.OrdinalIgnoreCase)) index++;
                             name = index == 0 ? "OPEN" : "OPEN" + index;
                         }
-                        options.SetValue(name, "/R \"" + addin + "\"");
+                        options.SetValue(name, "/x \"" + addin + "\"");
                         LogTrace.WriteInfo("Registered the Excel functions add-in for Excel " + version + " (" + name + ")");
                     }
                 }

@@ -85,6 +85,7 @@ namespace Expert_Da_Server_Form
         [STAThread]
         static void Main(string[] args)
         {
+            InitializeLogging(args);
             LogTrace.WriteMethodLog(true, "Static Main");
             LogTrace.WriteInfo("-----------------------");
             LogTrace.WriteInfo("Started with arguments:");
@@ -137,14 +138,13 @@ namespace Expert_Da_Server_Form
 
 
         /// <summary>
-        /// The resolve handler and logging are set up before Main runs. Any assembly loaded later
-        /// that cannot be found is then looked up in the resource folder.
+        /// The resolve handler is set up before Main runs. Any assembly loaded later that cannot be
+        /// found is then looked up in the resource folder.
         /// </summary>
         static Program()
         {
             AppDomain currentdomain = AppDomain.CurrentDomain;
             currentdomain.AssemblyResolve += new ResolveEventHandler(ResolveToExpertLocation);
-            InitializeLogging();
         }
 
         /// <summary>
@@ -282,11 +282,11 @@ namespace Expert_Da_Server_Form
         /// Sets the log trace file path for the server.  The logs are written to the "Log Files/OPC Expert Da Server"
         /// folder under the parent of the executable's folder, in a sub folder per server description and user.
         /// </summary>
-        private static void InitializeLogging()
+        private static void InitializeLogging(string[] args)
         {
 
-            // Runs once per process. It needs a second command-line element (the class id),
-            // because ElementAt(1) throws when the program is started with no arguments.
+            // Runs once per process. It needs Main's first argument (the class id), because
+            // ElementAt(0) throws when the program is started with no arguments.
             if (!LogTrace.Initialized)
             {
                 string username = WindowsIdentity.GetCurrent().Name;
@@ -298,7 +298,7 @@ namespace Expert_Da_Server_Form
                 logFileLocation = System.IO.Path.Combine(logFileLocation, "Log Files");
                 logFileLocation = System.IO.Path.Combine(logFileLocation, "OPC Expert Da Server");
 
-                string guid = Environment.GetCommandLineArgs().ElementAt(1);
+                string guid = args.ElementAt(0);
                 var dic = ReadRegistrySettings(guid);
 
                 // Throws KeyNotFoundException if the CLSID key has no OPCExpert value (the mark the

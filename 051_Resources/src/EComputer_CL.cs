@@ -564,8 +564,16 @@ namespace Resources
                             // token, for example Tag "A" becomes "Tag \"A\"".
                             psi.Arguments = string.Format("description \"{0}\" \"{1}\"", Description.Replace("\"", "\\\""),
                                 (serverinstallationinfo.Description ?? "").Replace("\"", "\\\""));
-                            process.Start();
-                            process.WaitForExit();
+                            // Where there is no "sc", the description stays unset and the failure is
+                            // ignored, as a failed stop is above.
+                            try
+                            {
+                                process.Start();
+                                process.WaitForExit();
+                            }
+                            catch (Exception)
+                            {
+                            }
                         }
 
                     });

@@ -21,7 +21,7 @@ namespace ExcelAddins.Tests
     public class ExcelHostTests
     {
         /// <summary>Excel's side of an RTD session: UpdateNotify asks for a RefreshData.</summary>
-        private class ExcelCallback : IRTDUpdateEvent
+        internal class ExcelCallback : IRTDUpdateEvent
         {
             public readonly AutoResetEvent Updated = new AutoResetEvent(false);
             public bool Disconnected;

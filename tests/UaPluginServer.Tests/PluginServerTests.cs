@@ -100,8 +100,7 @@ namespace UaPluginServer.Tests
             ExpertUAPluginServer server = Start(creator.ExeConfigurationPath);
             RequestHeader header = OpenSession(server);
 
-            // Browse: the device under Objects (named by the plug-in), then its tree on demand (the wrapper knows only
-            // browsed nodes).
+            // Browse: the device under Objects (named by the plug-in), then its tree on demand.
             Dictionary<string, NodeId> objects = Browse(server, header, ObjectIds.ObjectsFolder);
             Assert.Contains("_Calculations", objects.Keys);
             NodeId device = objects["Test Simulation"];
