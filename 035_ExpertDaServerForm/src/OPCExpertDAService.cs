@@ -56,6 +56,12 @@ namespace Expert_Da_Server_Form
                                                 1  /*MULTIPLEUSE*/,
                                                 out _cookie);
             }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // Where there is no DCOM (no ole32), the class object stays unregistered and the
+                // service runs on, as the client does when it cannot revoke it.
+                LogTrace.WriteError("The COM object could not be registered with DCOM: " + e.Message);
+            }
             catch (Exception e)
             {
                 System.Console.WriteLine("An exception occurred registering the COM object with DCOM:" + e.ToString());

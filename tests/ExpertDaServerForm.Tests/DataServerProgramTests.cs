@@ -8,10 +8,10 @@ using Xunit;
 namespace ExpertDaServerForm.Tests
 {
     /// <summary>
-    /// The mimic program (035, "OPC Expert Data Server.exe") started as DCOM would start it, with the class id of an
-    /// installed mimic: before anything else it reads the mimic's description from the CLSID key and logs under
-    /// Log Files\OPC Expert Da Server\description\user beside its folder. (Under Mono, Environment.UserInteractive is
-    /// false, so Main then takes the service branch, which runs under mono-service.)
+    /// The mimic program (035, "OPC Expert Data Server.exe") started as the README starts it, under mono-service with the
+    /// class id of an installed mimic: Main reads the mimic's description from the CLSID key and logs under
+    /// Log Files\OPC Expert Da Server\description\user beside its folder, then runs the service, which makes the
+    /// class factory and runs on where DCOM cannot register it.
     /// </summary>
     public class DataServerProgramTests : IDisposable
     {
@@ -37,10 +37,12 @@ namespace ExpertDaServerForm.Tests
         }
 
         [Fact]
-        public void ProgramStartsForTheClassIdAndLogsUnderItsDescription()
+        public void ServiceStartsForTheClassIdAndLogsUnderItsDescription()
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "OPC Expert Data Server.exe") + "\" " + Clsid)
+            string lockfile = Path.Combine(Path.GetTempPath(), "DataServer-" + Guid.NewGuid().ToString("N") + ".lock");
+            var start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + lockfile + "\" \"OPC Expert Data Server.exe\" " + Clsid)
             {
+                WorkingDirectory = Bin,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -50,13 +52,23 @@ namespace ExpertDaServerForm.Tests
             {
                 try
                 {
-                    for (int i = 0; i < 300 && !Directory.Exists(m_logs) && !program.HasExited; i++) Thread.Sleep(100);
-                    Assert.True(Directory.Exists(m_logs), "The program wrote no log folder for the mimic's description: "
-                        + (program.HasExited ? program.StandardOutput.ReadToEnd() + program.StandardError.ReadToEnd() : "still running"));
+                    // The service's OnStart makes the class factory, which logs its arguments.
+                    string log = "";
+                    for (int i = 0; i < 300 && !log.Contains("Started with arguments: 1") && !program.HasExited; i++)
+                    {
+                        Thread.Sleep(100);
+                        if (Directory.Exists(m_logs))
+                            foreach (string file in Directory.GetFiles(m_logs, "*.txt", SearchOption.AllDirectories))
+                                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) log = reader.ReadToEnd();
+                    }
+                    Assert.True(log.Contains("Started with arguments: 1"), "The service did not start under the mimic's description: "
+                        + (program.HasExited ? program.StandardOutput.ReadToEnd() + program.StandardError.ReadToEnd() : log));
+                    Assert.False(program.WaitForExit(2000), "The service ended after its start.");
                 }
                 finally
                 {
                     if (!program.HasExited) program.Kill();
+                    File.Delete(lockfile);
                 }
             }
         }
