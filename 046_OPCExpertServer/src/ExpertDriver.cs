@@ -230,10 +230,21 @@ namespace OPCExpertServer
                 description = (resource as EItem).Properties.Description;
             return description;
         }
+        /// <summary>
+        /// The resource a path names: after the driver's element, each element is the name a browse
+        /// gave (GetName) one level further down the pool. Null when a level has no such name.
+        /// </summary>
         private Resource GetResourceFromPath(ObjectPath path)
         {
-            string spath = GetPathFromObjectPath(path);
-            return null;
+            Resource resource = null;
+            foreach (string name in path.Elements.Skip(1))
+            {
+                List<Resource> level = resource == null ? ExpertDataPool.Browse() : ExpertDataPool.Browse(resource);
+                resource = level.FirstOrDefault(r => GetName(r) == name);
+                if (resource == null)
+                    break;
+            }
+            return resource;
         }
         private string GetPathFromObjectPath(ObjectPath opath)
         {
@@ -254,11 +265,11 @@ namespace OPCExpertServer
             else
             {
                 //Assume the first element in the path is the driver
+                var resource = GetResourceFromPath(path);
                 List<string> browsePath = path.Elements;
                 // This removes the first element from path.Elements itself rather than from a
                 // copy, so the caller's ObjectPath loses its driver element.
                 browsePath.RemoveAt(0);
-                var resource = ExpertDataPool.GetResourceFromPath(string.Join(DataPool.Separator, browsePath));
                 if (resource == null)
                 {
                     LogTrace.WriteWarning("Unable to find resource with path: ");

@@ -258,7 +258,7 @@ namespace Resources.InterProcess
 
         /// <summary>
         /// The children of a resource; a server is connected first and a resource is browsed
-        /// when it holds no children yet.
+        /// when it has not been browsed yet (a server's diagnostics branch is there before).
         /// </summary>
         public List<Resource> Browse(Resource resource) => Browse(resource, true);
 
@@ -272,9 +272,9 @@ namespace Resources.InterProcess
             {
                 if (resource is EServer server && !server.Connected) server.Connect();
                 List<Resource> children = resource.GetChildResources();
-                if (children.Count == 0 || (refresh && resource is EComputer))
+                if (!resource.Browsed || (refresh && resource is EComputer))
                 {
-                    var browsed = resource is EBranch branch ? branch.Server?.Browse(branch) ?? branch.Browse() : resource.Browse();
+                    var browsed = resource.Browse();
                     children = browsed ?? resource.GetChildResources();
                 }
                 foreach (var child in children) Register(child);
