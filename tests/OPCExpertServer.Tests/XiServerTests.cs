@@ -16,19 +16,21 @@ namespace OPCExpertServer.Tests
     /// <summary>
     /// The Xi server (046) as the program starts it (ServerMain.OnStartDataServer), reached by a WCF client on
     /// loopback: a context is made and closed, its status and the data pool's root are asked for, and the host is
-    /// told the client count.
+    /// told the client count; an item of a UA server in the pool is browsed to, read and subscribed.
     /// </summary>
     public class XiServerTests : IDisposable
     {
         private const string Address = "net.tcp://localhost:58931/XiServices/ServerDiscovery";
         private readonly ServerMain m_server = new ServerMain();
         private readonly string m_directory = Path.Combine(Path.GetTempPath(), "xi-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_poolcache = Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName;
         private ExpertUAPluginServer m_host;
 
         public void Dispose()
         {
             m_server.OnStopDataServer();
             m_host?.Stop();
+            Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName = m_poolcache;
             try { Directory.Delete(m_directory, true); } catch (Exception) { }
         }
 
@@ -93,6 +95,7 @@ namespace OPCExpertServer.Tests
                 factory.Abort();
             }
         }
+
         /// <summary>
         /// An Xi client browses the pool by name from the root down to an item of a UA server in it, puts the item
         /// in a data list, reads it, and polls the list for the change written to the UA server.
