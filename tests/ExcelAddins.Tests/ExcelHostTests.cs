@@ -15,8 +15,8 @@ namespace ExcelAddins.Tests
     /// Plays Excel, the host of the three add-ins: it starts the RTD server through IRtdServer with an
     /// IRTDUpdateEvent of its own and refreshes when told to, calls the automation add-in's worksheet functions on
     /// one instance as Excel does, and registers the Excel-DNA functions by their ExcelFunction attribute. The data
-    /// source is a UA endpoint on a loopback port where no server listens (the Opc.Ua stand-in carries no UA
-    /// traffic); no licence is present, so the demo limits are in force.
+    /// source is a UA endpoint on a loopback port where no server listens (LiveServerTests read a running one); no
+    /// licence is present, so the demo limits are in force.
     /// </summary>
     public class ExcelHostTests
     {
