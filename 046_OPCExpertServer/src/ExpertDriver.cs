@@ -232,15 +232,17 @@ namespace OPCExpertServer
         }
         /// <summary>
         /// The resource a path names: after the driver's element, each element is the name a browse
-        /// gave (GetName) one level further down the pool. Null when a level has no such name.
+        /// gave (GetName) one level further down the pool; a level is browsed again only when the
+        /// name is not among its children. Null when a level has no such name.
         /// </summary>
         private Resource GetResourceFromPath(ObjectPath path)
         {
             Resource resource = null;
             foreach (string name in path.Elements.Skip(1))
             {
-                List<Resource> level = resource == null ? ExpertDataPool.Browse() : ExpertDataPool.Browse(resource);
-                resource = level.FirstOrDefault(r => GetName(r) == name);
+                Resource parent = resource;
+                resource = (parent == null ? ExpertDataPool.Browse() : parent.GetChildResources()).FirstOrDefault(r => GetName(r) == name)
+                    ?? (parent == null ? null : ExpertDataPool.Browse(parent).FirstOrDefault(r => GetName(r) == name));
                 if (resource == null)
                     break;
             }
