@@ -66,7 +66,32 @@ namespace Expert_Server_Configuration
             ServiceDirectory = serviceDirectory ?? serviceName;
             UAServerType = type;
             RunAsService = runAsService;
-            Plugindllname = pluginDll;
+            Plugindllname = pluginDll ?? GetPluginDll(type);
+        }
+
+        /// <summary>
+        /// The plug-in that runs a server of the type when its caller names none: the Datapool, the
+        /// performance monitor, the redundancy plug-in, or the bridge plug-in, which also runs the
+        /// archive, database and store-and-forward servers. A custom server names its own.
+        /// </summary>
+        public static string GetPluginDll(ServerType type)
+        {
+            switch (type)
+            {
+                case ServerType.DataPool: return "DataPool.dll";
+                case ServerType.PerfMon: return "PerformanceMonitor.dll";
+                case ServerType.Redundancy: return "Redundancy.dll";
+                case ServerType.Archive:
+                case ServerType.Bridge:
+                case ServerType.Database:
+                case ServerType.DatabaseServer:
+                case ServerType.Database_UA_Server:
+                case ServerType.OpcDa:
+                case ServerType.Proxy:
+                case ServerType.STORE_FORWARD:
+                case ServerType.UaforwardarchivebridgeServer: return "Bridge.dll";
+                default: return null;
+            }
         }
 
         public string ServiceName { get; set; }
