@@ -255,6 +255,11 @@ namespace OPCExpert
                                 };
                                 SetupDataPoolServer(manager, pre_install, pre_install, pre_install);
                             }
+                            else
+                            {
+                                // Nothing saved yet (a fresh install): the default data pool server at the address of the server options.
+                                SetupDataPoolServer(new UAServerCreator("OPC Expert UA Server", ExpertConfiguration.ServerOptions.FullUrl(), "OPC Expert UA Server", UAServerCreator.ServerType.DataPool), pre_install, pre_install, pre_install);
+                            }
                         }
                         var creator = ExpertServerCreator;
                         creator.SetComServerInfo(new ServerInfo
