@@ -41,7 +41,7 @@ namespace Opc.Ua
         public QualifiedName(QualifiedName value) { if (value != null) { Name = value.Name; NamespaceIndex = value.NamespaceIndex; } }
         public ushort NamespaceIndex { get; private set; }
         public string Name { get; private set; }
-        public static bool IsNull(QualifiedName value) => value == null || (value.NamespaceIndex == 0 && string.IsNullOrEmpty(value.Name));
+        public static bool IsNull(QualifiedName value) => ReferenceEquals(value, null) || (value.NamespaceIndex == 0 && string.IsNullOrEmpty(value.Name));
         public static QualifiedName Parse(string text)
         {
             if (string.IsNullOrEmpty(text)) return Null;
