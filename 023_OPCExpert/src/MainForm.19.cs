@@ -59,7 +59,7 @@ namespace OPCExpert
             else
             {
                 var filename = new FileName();
-                filename.URL = uaservercreator.ServerURL.ToString();
+                filename.URL = saveUrl;
                 filename.ServiceName = uaservercreator.ServiceName;
                 filename.ServiceDirectory = uaservercreator.ServiceDirectory;   
                 filename.InstalledAsService = uaservercreator.RunAsService;
@@ -84,7 +84,8 @@ namespace OPCExpert
             {
                 index++;
                 // This comparison is exact and case-sensitive, unlike the lookup in SaveUAServer.
-                if (f.URL == serverCreator.ServerURL.ToString())
+                // The URL is saved as SaveUAServer saves it (this machine's data pool port under "localhost").
+                if (f.URL == serverCreator.ServerURL.ToString().Replace(Dns.GetHostName().ToLower() + ":57888", "localhost:57888"))
                 {
                     if (serverCreator.UAServerType == UAServerCreator.ServerType.DataPool)
                     {
