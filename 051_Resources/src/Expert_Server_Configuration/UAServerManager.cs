@@ -178,16 +178,35 @@ namespace Expert_Server_Configuration
                     }
                 }
             }
-            else if (m_process != null && !m_process.HasExited)
+            else
             {
-                m_process.Kill();
-                m_process.WaitForExit(10000);
+                // A host that another manager started (a setup before, another run of the client) is the one its mono-service lock file names.
+                string lockfile = Path.Combine(ServerCreator.ServiceDirectory, ServiceName + ".lock");
+                Process process = m_process ?? GetLockedProcess(lockfile);
+                if (process != null && !process.HasExited)
+                {
+                    process.Kill();
+                    process.WaitForExit(10000);
+                    if (File.Exists(lockfile)) File.Delete(lockfile);
+                }
             }
             LogTrace.WriteInfo("Stopped " + ServiceName);
             return !Running;
         }
 
         public Task<bool> StopAsync() => Task.Run(() => Stop());
+
+        private static Process GetLockedProcess(string lockfile)
+        {
+            if (!File.Exists(lockfile) || !int.TryParse(File.ReadAllText(lockfile).Trim(), out int pid)) return null;
+            try
+            {
+                // A process started after the lock was written is not the host that wrote it: the host's id came free and was taken again.
+                Process process = Process.GetProcessById(pid);
+                return process.StartTime <= File.GetLastWriteTime(lockfile) ? process : null;
+            }
+            catch (ArgumentException) { return null; }
+        }
 
         /// <summary>True while the client is connected to the server.</summary>
         public bool Connected => Server != null && Server.Connected;
