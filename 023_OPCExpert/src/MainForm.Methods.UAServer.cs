@@ -32,7 +32,8 @@ namespace OPCExpert
         private void AddArguments(UAServerCreator creator, string plugin)
         {
             if (creator == null) return;
-            if (!string.IsNullOrEmpty(plugin))
+            // File names on Windows ignore case: a name that differs only in case ("Datapool.dll") keeps the creator's file name.
+            if (!string.IsNullOrEmpty(plugin) && !string.Equals(plugin, creator.Plugindllname, StringComparison.OrdinalIgnoreCase))
                 creator.Plugindllname = plugin;
 
             Dictionary<string, string> arguments = creator.Arguments;
@@ -362,18 +363,19 @@ namespace OPCExpert
         /// <summary>
         /// The host, and a plug-in it loads, find the libraries they reference in their own folder or the host's (the
         /// host resolves assemblies from its own folder): those found in neither are written beside the host from the
-        /// embedded parts, named as Program.WriteOutDlls names them (one level deep, as there).
+        /// embedded parts, named as Program.WriteOutDlls names them (one level deep, as there). The resources of the
+        /// parts are read through System.Resources.Extensions, which no reference names.
         /// </summary>
         private static void ExtractReferencedParts(string assemblypath, string hostfolder)
         {
             string folder = Path.GetDirectoryName(assemblypath);
             AssemblyName name = AssemblyName.GetAssemblyName(assemblypath);
             Assembly assembly = AppDomain.CurrentDomain.ReflectionOnlyGetAssemblies().FirstOrDefault(a => a.FullName == name.FullName) ?? Assembly.ReflectionOnlyLoadFrom(assemblypath);
-            foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+            foreach (string reference in assembly.GetReferencedAssemblies().Select(r => r.Name).Concat(new[] { "System.Resources.Extensions" }))
             {
-                string file = reference.Name + ".dll";
+                string file = reference + ".dll";
                 if (File.Exists(Path.Combine(folder, file)) || File.Exists(Path.Combine(hostfolder, file))) continue;
-                Program.ExtractResource(reference.Name.Replace(".", "_").Replace(" ", "_"), Path.Combine(hostfolder, file));
+                Program.ExtractResource(reference.Replace(".", "_").Replace(" ", "_"), Path.Combine(hostfolder, file));
             }
         }
 
@@ -395,6 +397,8 @@ namespace OPCExpert
                 manager?.Stop();
                 creator.UnInstall();
                 DeleteUAServerFromConfig(creator);
+                // SetupServer added it to the server cache, from which the next start reconnects to it.
+                if (manager != null) DeleteServerFromCache(manager.Server);
                 UaServices.Remove(creator.ServiceName);
                 lock (m_default_ua_managers_lock)
                     DefaultUAManagersLookUp.Remove(creator.ServiceName);
