@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +10,7 @@ using System.Windows.Forms;
 using Expert_Server_Configuration;
 using OPCExpert;
 using Resources;
+using Resources.InterProcess;
 using Xunit;
 
 namespace OPCExpert.Tests
@@ -18,6 +20,67 @@ namespace OPCExpert.Tests
         static object Call(MainForm form, string method, Type[] types, params object[] args)
         {
             return typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, types, null).Invoke(form, args);
+        }
+
+        static readonly string Folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+
+        /// <summary>The main window, started and shown as the program shows it, for the check.</summary>
+        static void WithMainForm(Action<MainForm> check)
+        {
+            Debugging.LogTrace.Initialize(Path.Combine(Folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(Folder);
+            using (MainForm form = new MainForm(new[] { "-noprompt" }))
+            {
+                form.Show();
+                Application.DoEvents();
+                check(form);
+                form.Close();
+            }
+        }
+
+        /// <summary>"-installplugin &lt;name&gt; false false" (InstallPlugin) into a server folder made anew.</summary>
+        static (UAServerManager manager, UAServerCreator creator) Install(MainForm form, string name)
+        {
+            var (manager, creator) = ((UAServerManager, UAServerCreator))Call(form, "GetServerOptionsSpecific", new[] { typeof(string), typeof(bool) }, name, false);
+            if (Directory.Exists(creator.ServiceDirectory)) Directory.Delete(creator.ServiceDirectory, true);
+            Call(form, "InstallPlugin", new[] { typeof(string), typeof(bool), typeof(bool), typeof(string), typeof(string) }, name, false, false, "", "");
+            return (manager, creator);
+        }
+
+        static void Remove(MainForm form, UAServerManager manager)
+        {
+            Call(form, "DeleteUAServiceSetup", new[] { typeof(UAServerManager), typeof(UAServerCreator) }, manager, manager.ServerCreator);
+        }
+
+        /// <summary>A UA client connected to the server at the URL once it serves.</summary>
+        static UAServer Connect(Uri url)
+        {
+            var computer = new EComputer(null, "localhost");
+            var server = new UAServer(computer, new UriBuilder(url) { Host = "localhost" }.ToString());
+            computer.Servers.Add(server);
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!server.Connected && watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                try { server.Connect(); } catch (Exception) { }
+                if (!server.Connected) Thread.Sleep(500);
+            }
+            Assert.True(server.Connected, "Nothing serves " + url);
+            return server;
+        }
+
+        /// <summary>What the server holds at the end of the path of names from its top.</summary>
+        static List<Resource> Browse(UAServer server, string path)
+        {
+            List<Resource> level = server.Browse(server);
+            foreach (string name in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+                level = ((UABranch)level.Single(r => r.UserFriendlyName == name)).Browse();
+            return level;
+        }
+
+        static string Read(UAServer server, Resource item)
+        {
+            server.ReadItems(new List<EItem> { (EItem)item });
+            return Convert.ToString(((EItem)item).Properties.Value, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -78,6 +141,130 @@ namespace OPCExpert.Tests
                 Assert.False(manager.Running);
                 form.Close();
             }
+        }
+
+        /// <summary>
+        /// Tools &gt; Servers &amp; Services on a fresh install (nothing saved yet) opens and lists the data pool server,
+        /// which it starts from the default one.
+        /// </summary>
+        [Fact]
+        public void ServersAndServicesOpensOnAFreshInstall()
+        {
+            File.Delete(Path.Combine(Folder, "Settings", "Expert Configuration.xml"));
+            WithMainForm(form =>
+            {
+                List<string> listed = null;
+                var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                timer.Tick += (sender, e) =>
+                {
+                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "ServersSetupDialog");
+                    if (dialog == null) return;
+                    timer.Stop();
+                    listed = ((System.Collections.IDictionary)dialog.GetType().GetProperty("Servers").GetValue(dialog)).Values.Cast<UAServerCreator>().Select(c => c.ServiceName).ToList();
+                    dialog.Close();
+                };
+                timer.Start();
+                ((ToolStripMenuItem)typeof(MainForm).GetField("serversServicesToolStripMenuItem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick();
+                timer.Stop();
+                Assert.NotNull(listed);
+                Assert.Contains("OPC Expert UA Server", listed);
+            });
+        }
+
+        /// <summary>
+        /// Each server "-installplugin" sets up runs its own plug-in (named by UAServerCreator where the client names
+        /// none) and serves its items; the host's own branches browse too.
+        /// </summary>
+        [Theory]
+        [InlineData("datapool", "Datapool/{computer}", null, null)]
+        [InlineData("perfmon", "Performance Monitor/Performance Items/Memory", "Available MBytes", null)]
+        [InlineData("simulation", "OPC Expert Simulation Server", "Add Items", null)]
+        [InlineData("fileserver", "File Server/Plant/Tank1", "Level", "12.5")]
+        public void InstallPluginRunsTheServersPluginAndServesItsItems(string name, string path, string item, string value)
+        {
+            WithMainForm(form =>
+            {
+                var (manager, creator) = Install(form, name);
+                try
+                {
+                    UAServer server = Connect(creator.ServerURL);
+                    List<Resource> found = Browse(server, path.Replace("{computer}", Environment.MachineName.ToLower()));
+                    Assert.NotEmpty(found);
+                    if (item != null) Assert.Contains(found, r => r.UserFriendlyName == item);
+                    if (value != null) Assert.Equal(value, Read(server, found.Single(r => r.UserFriendlyName == item)));
+                    Assert.NotEmpty(Browse(server, "_UASystem"));
+                    server.Disconnect();
+                }
+                finally
+                {
+                    Remove(form, manager);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A redundant server over the File Server, set up as the client sets one up (its creator, the redundant server
+        /// in its server cache, started), runs the Redundancy plug-in, which serves the File Server's items and values.
+        /// </summary>
+        [Fact]
+        public void RedundantServerRunsTheRedundancyPluginOverItsServers()
+        {
+            WithMainForm(form =>
+            {
+                var (manager, creator) = Install(form, "fileserver");
+                UAServerManager redundancy = null;
+                try
+                {
+                    var computer = new EComputer(null, Environment.MachineName.ToLower());
+                    var primary = new UAServer(new EComputer(null, computer.BrowsePath), creator.ServerURL.ToString());
+                    var secondary = new UAServer(new EComputer(null, "localhost"), new UriBuilder(creator.ServerURL) { Host = "localhost" }.ToString());
+                    var redundant = new RedundantServer(computer, "Redundant File Server", new List<EServer> { primary, secondary }, new RedundantServer.RedundantServerOptions());
+                    computer.Servers.Add(redundant);
+                    int port = (int)Call(form, "GetRedundantServerPort", new[] { typeof(int) }, 57896);
+                    var redundantcreator = (UAServerCreator)Call(form, "CreateRedundantServerCreator", new[] { typeof(EServer), typeof(string), typeof(int), typeof(bool), typeof(bool) }, primary, "Redundant File Server", port, false, false);
+                    redundancy = (UAServerManager)Call(form, "CreateRedundantServerManager", new[] { typeof(UAServerCreator) }, redundantcreator);
+                    if (Directory.Exists(redundantcreator.ServiceDirectory)) Directory.Delete(redundantcreator.ServiceDirectory, true);
+                    redundantcreator.Install();
+                    redundantcreator.AddCachedResource(new List<Resource> { redundant });
+                    Assert.True((bool)Call(form, "StartUAServer", new[] { typeof(UAServerManager) }, redundancy));
+
+                    UAServer server = Connect(redundantcreator.ServerURL);
+                    Resource level = Browse(server, "Redundant File Server/File Server/Plant/Tank1").Single(r => r.UserFriendlyName == "Level");
+                    Assert.Equal("12.5", Read(server, level));
+                    server.Disconnect();
+                }
+                finally
+                {
+                    if (redundancy != null) Remove(form, redundancy);
+                    Remove(form, manager);
+                }
+            });
+        }
+
+        /// <summary>
+        /// "-uninstallplugin fileserver" (UninstallPlugin, with a manager of its own) stops the host the setup started
+        /// and forgets the server: neither the saved servers nor the server cache name it any more.
+        /// </summary>
+        [Fact]
+        public void UninstallPluginStopsAndForgetsTheServer()
+        {
+            WithMainForm(form =>
+            {
+                var (manager, creator) = Install(form, "fileserver");
+                try
+                {
+                    Connect(creator.ServerURL).Disconnect();
+                    int host = int.Parse(File.ReadAllText(Path.Combine(creator.ServiceDirectory, creator.ServiceName + ".lock")).Trim());
+                    Call(form, "UninstallPlugin", new[] { typeof(string) }, "fileserver");
+                    Assert.DoesNotContain(Process.GetProcesses(), p => p.Id == host);
+                    Assert.DoesNotContain(ExpertConfiguration.Settings.SaveFiles, f => f.ServiceName == creator.ServiceName);
+                    Assert.DoesNotContain(creator.ServerURL.ToString(), File.ReadAllText(ExpertConfiguration.ServerOptions.DataPoolCacheFileName));
+                }
+                finally
+                {
+                    manager.Stop();
+                }
+            });
         }
     }
 }
