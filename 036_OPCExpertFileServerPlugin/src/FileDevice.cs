@@ -98,6 +98,8 @@ namespace OPC_Expert_File_Server_Plugin
                 m_watcher = new FileSystemWatcher(exact ? Path.GetDirectoryName(file) : open.PathRootCheck(open.Path ?? ""), exact ? Path.GetFileName(file) : "*" + open.Extension);
                 m_watcher.Changed += (sender, e) => ReloadValues();
                 m_watcher.Created += (sender, e) => ReloadValues();
+                // An editor that saves through a new file renames it to the data file's name.
+                m_watcher.Renamed += (sender, e) => ReloadValues();
                 m_watcher.EnableRaisingEvents = true;
             }
             if (open.UseFilePolling && open.FilePollingInterval > 0)
