@@ -33,6 +33,7 @@ namespace DirectBridgeServer
             _ItemID = sItemID;
             _Properties = new ItemProperties();
             _Properties.DataType = _datetype;
+            _Properties.Value = "";
             _Properties.Writeable = false;
             if (_ItemID != "Performance Monitor.Sample Rate" && _ItemID != "Performance Monitor.Duration Period")
             {

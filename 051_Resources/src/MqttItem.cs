@@ -664,6 +664,8 @@ namespace Resources
         }
         public void SetProperties(JToken value, DateTime timestamp)
         {
+            // The subscription's poll passes on only properties with an update pending.
+            UpdatePending = true;
             if (value is JArray array)
             {
                 try

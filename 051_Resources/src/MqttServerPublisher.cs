@@ -1292,9 +1292,9 @@ namespace Resources
                     // AWS always connects under a new GUID, with no will and with a clean session.
                     return MqttConnect((guid3 = Guid.NewGuid()).ToString(), Username, Password, false, 0, false, true);
                 default:
-                    // Without a ClientID the id is the machine name plus the time as HHmmss, so
-                    // each connect uses a fresh id.
-                    string id = string.IsNullOrEmpty(ClientID) ? $"{Environment.MachineName}-{DateTime.Now.ToString("HHmmss")}" : ClientID;
+                    // Without a ClientID the id is the machine name plus the time as HHmmssfff, so
+                    // each connect uses a fresh id, never the one a subscriber of this process took (HHmmss).
+                    string id = string.IsNullOrEmpty(ClientID) ? $"{Environment.MachineName}-{DateTime.Now.ToString("HHmmssfff")}" : ClientID;
                     return MqttConnect(id, Username, Password, false, (byte)MqttQoSLevel.AtMostOnceDelivery, true, true);
             }
         }

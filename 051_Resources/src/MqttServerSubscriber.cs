@@ -4043,7 +4043,11 @@ namespace Resources
             {
                 JToken token = JToken.Parse(json);
 
-                JsonDynamic_CreateBranchItems(parent, token, topic, DateTime.Now);
+                // A bare value (a number, say) has no properties to make items of: it is the topic's value.
+                if (token is JValue)
+                    String_CreateBranchItems(parent, json, topic);
+                else
+                    JsonDynamic_CreateBranchItems(parent, token, topic, DateTime.Now);
             }
             catch (Exception)
             {
