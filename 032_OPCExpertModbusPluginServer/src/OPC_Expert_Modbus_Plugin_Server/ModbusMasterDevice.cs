@@ -1524,7 +1524,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                         BadDataFound = null
                     };
 
-                    using (CsvReader csv = new CsvReader(FileReader, cfg, false))
+                    using (CsvReader csv = new CsvReader(FileReader, cfg))
                     {
                         opcItems = csv.GetRecords<Resources.InterProcess_Resources.CsvModbusSlaveFile>().ToList();
                     }

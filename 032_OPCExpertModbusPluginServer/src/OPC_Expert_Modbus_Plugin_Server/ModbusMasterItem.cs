@@ -25,7 +25,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
 
         /// <summary>
         /// Keys are lower-case full table names; the one-letter keys in LetterMappings are upper
-        /// case.
+        /// case and match either case.
         /// </summary>
         public static Dictionary<string, BackendInterfaceType> Mappings = new Dictionary<string, BackendInterfaceType>() { 
             { "coils", BackendInterfaceType.Coils }, 
@@ -33,7 +33,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
             { "holding registers", BackendInterfaceType.HoldingRegisters }, 
             { "input registers", BackendInterfaceType.InputRegisters } 
         };
-        public static Dictionary<string, BackendInterfaceType> LetterMappings = new Dictionary<string, BackendInterfaceType>() { 
+        public static Dictionary<string, BackendInterfaceType> LetterMappings = new Dictionary<string, BackendInterfaceType>(StringComparer.OrdinalIgnoreCase) { 
             { "C", BackendInterfaceType.Coils }, 
             { "D", BackendInterfaceType.DiscretesInput }, 
             { "H", BackendInterfaceType.HoldingRegisters }, 

@@ -41,9 +41,9 @@ namespace OPC_Expert_Modbus_Plugin_Server
         };
 
         /// <summary>
-        /// Single-letter area codes; keys are uppercase and case-sensitive.
+        /// Single-letter area codes; keys are uppercase and match either case.
         /// </summary>
-        static public Dictionary<string, BackendInterfaceType> LetterMappings = new Dictionary<string, BackendInterfaceType>()
+        static public Dictionary<string, BackendInterfaceType> LetterMappings = new Dictionary<string, BackendInterfaceType>(StringComparer.OrdinalIgnoreCase)
         {
             { "C", BackendInterfaceType.Coils },
             { "D", BackendInterfaceType.DiscretesInput },
