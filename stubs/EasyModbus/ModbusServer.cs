@@ -1,5 +1,5 @@
 // Stands in for the ModbusServer (Modbus TCP slave) of the EasyModbus fork that 033 was built against; no registry
-// serves it. Written from 033's calls: four register tables indexed by the Modbus address (0-65535), Listen and
+// serves it. Written from 033's calls: four register tables indexed as the library keeps them (Modbus address n at index n + 1), Listen and
 // StopListening on Port, the CoilsChanged and HoldingRegistersChanged events after a master writes, the request and
 // response log ModbusLogData (newest first), and the fork's demo mode, in which discreteBool toggles and
 // registerCounter counts up once a second.
@@ -216,6 +216,8 @@ namespace EasyModbus
             request.quantity = (ushort)Math.Max(second, 0);
             response.startingAdress = request.startingAdress;
             response.quantity = request.quantity;
+            // EasyModbus keeps its tables from index 1: address n is at index n + 1, and its events report that index.
+            start++;
 
             switch (functionCode)
             {
@@ -251,7 +253,7 @@ namespace EasyModbus
                 case 5:
                     {
                         if (second != 0x0000 && second != 0xFF00) { exception = 3; return null; }
-                        if (start < 0) { exception = 2; return null; }
+                        if (start < 1) { exception = 2; return null; }
                         coils[start] = second == 0xFF00;
                         request.receiveCoilValues = new ushort[] { (ushort)second };
                         response.receiveCoilValues = request.receiveCoilValues;
@@ -261,7 +263,7 @@ namespace EasyModbus
                     }
                 case 6:
                     {
-                        if (start < 0 || second < 0) { exception = 3; return null; }
+                        if (start < 1 || second < 0) { exception = 3; return null; }
                         holdingRegisters[start] = (short)second;
                         request.receiveRegisterValues = new ushort[] { (ushort)second };
                         response.receiveRegisterValues = request.receiveRegisterValues;
@@ -300,7 +302,7 @@ namespace EasyModbus
                     }
                 case 23:
                     {
-                        int writeStart = Word(2), writeCount = Word(3);
+                        int writeStart = Word(2) + 1, writeCount = Word(3);
                         if (second < 1 || second > 125 || writeCount < 1 || writeCount > 121 || data.Length < 9 || data[8] != writeCount * 2 || data.Length < 9 + data[8]) { exception = 3; return null; }
                         if (start + second > 65536 || writeStart + writeCount > 65536) { exception = 2; return null; }
                         request.startingAddressRead = (ushort)start;

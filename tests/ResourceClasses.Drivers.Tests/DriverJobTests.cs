@@ -177,8 +177,9 @@ namespace ResourceClasses.Drivers.Tests
         {
             int port = FreePort();
             var slave = new EasyModbus.ModbusServer { Port = port };
-            slave.holdingRegisters[10] = 1234;   // low word of the 32-bit value
-            slave.holdingRegisters[11] = 1;      // high word
+            // The slave keeps address n at index n + 1, as EasyModbus does.
+            slave.holdingRegisters[11] = 1234;   // low word of the 32-bit value
+            slave.holdingRegisters[12] = 1;      // high word
             slave.Listen();
             try
             {

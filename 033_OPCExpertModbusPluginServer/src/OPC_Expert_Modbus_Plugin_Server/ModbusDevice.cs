@@ -1801,11 +1801,13 @@ namespace OPC_Expert_Modbus_Plugin_Server
                 // they repeat the path up to that branch.
                 for (int i = 0; i < Branchstrings.Count()-1; i++)
                 {
-                    ModbusBranch childbranch = (ModbusBranch)parentbranch.Children.Values.FirstOrDefault(b => b.Type == ChildType.Branch && b.Name == Branchstrings[i]);
+                    // The first branch sits at the top of the device.
+                    Dictionary<string, IDeviceChild> siblings = parentbranch == null ? Children : parentbranch.Children;
+                    ModbusBranch childbranch = (ModbusBranch)siblings.Values.FirstOrDefault(b => b.Type == ChildType.Branch && b.Name == Branchstrings[i]);
                     if (childbranch == null)
                     {
-                        childbranch = new ModbusBranch(this, parentbranch.ItemID + "->" + Branchstrings[i], Branchstrings[i]);
-                        parentbranch.Children.Add(childbranch.Name, childbranch);
+                        childbranch = new ModbusBranch(this, parentbranch == null ? Branchstrings[i] : parentbranch.ItemID + "->" + Branchstrings[i], Branchstrings[i]);
+                        siblings.Add(childbranch.Name, childbranch);
                     }
 
                     parentbranch = childbranch;
@@ -1935,6 +1937,12 @@ namespace OPC_Expert_Modbus_Plugin_Server
 
         private List<NetstatPortEntry> GetAllProcesses()
         {
+            // There is no netstat.exe off Windows: LiteInterfaces reads the same table there (from /proc/net).
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                using (var table = new LiteInterfaces.NetworkStatistics.IPHelperWrapper())
+                    return table.GetAllConnections().Select(c => new NetstatPortEntry { Protocol = c.Protocol.ToString(), Port = (int)c.LocalPort, PID = (int)c.ProcessID }).ToList();
+            }
           
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = "netstat.exe";
