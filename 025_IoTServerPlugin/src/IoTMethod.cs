@@ -328,6 +328,8 @@ namespace IoT_Server_Plugin
             catch (Exception ex)
             {
                 Utilities.WriteLog(ex);
+                // The hub was not reached: the client is not connected.
+                outputs.First().Properties.Value = false;
             }
 
             return outputs;
@@ -432,6 +434,8 @@ namespace IoT_Server_Plugin
             catch (Exception ex)
             {
                 Utilities.WriteLog(ex);
+                // Bad JSON gives no XML, not the last call's.
+                outputs.First().Properties.Value = null;
             }
 
             return outputs;
