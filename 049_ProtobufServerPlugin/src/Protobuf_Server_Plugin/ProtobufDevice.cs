@@ -160,9 +160,9 @@ namespace Protobuf_Server_Plugin
                 List<EItem> subscribe = new List<EItem>();
                 List<EItem> unsubscribe = new List<EItem>();
 
-                // The cast to EItem throws on any item of another type, and that exception reaches
-                // AddItems, which raised the event.
-                foreach (EItem item in ChangedItems)
+                // Only items of other servers (EItems) are subscribed there; the device's own
+                // Parsing items need nothing more.
+                foreach (EItem item in ChangedItems.OfType<EItem>())
                 {
                     if (item.Enabled)
                     {
