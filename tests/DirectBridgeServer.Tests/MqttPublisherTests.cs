@@ -1,183 +1,105 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
-using MQTT_Library;
-using PlugIn;
-using PlugIn.Interfaces;
+using Expert_Server_Configuration;
+using OPCExpert.UaPluginServer;
+using Org.Eclipse.Tahu.Protobuf;
 using Resources;
 using Xunit;
-using MQTT = MQTT_Library.MQTT;
 
 namespace DirectBridgeServer.Tests
 {
     /// <summary>
-    /// A loopback broker for one client: it answers CONNECT, SUBSCRIBE, PINGREQ and QoS 1 PUBLISH as a broker
-    /// does, collects each PUBLISH it receives, and lets the test publish to the client.
-    /// </summary>
-    sealed class LoopbackBroker : IDisposable
-    {
-        private readonly TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
-        private readonly ManualResetEventSlim m_subscribed = new ManualResetEventSlim();
-        private NetworkStream m_stream;
-
-        public BlockingCollection<MQTT.PublishPacket> Published { get; } = new BlockingCollection<MQTT.PublishPacket>();
-        public int Port => ((IPEndPoint)m_listener.LocalEndpoint).Port;
-
-        public LoopbackBroker()
-        {
-            m_listener.Start();
-            Task.Run(() => Run());
-        }
-
-        private void Run()
-        {
-            try
-            {
-                using (TcpClient client = m_listener.AcceptTcpClient())
-                {
-                    m_stream = client.GetStream();
-                    byte[] packet;
-                    while ((packet = ReadPacket(m_stream)) != null)
-                    {
-                        switch (packet[0] & 0xF0)
-                        {
-                            case MQTT.CommandType.CONNECT:
-                                Send(new byte[] { MQTT.CommandType.CONNACK, 0x02, 0x00, 0x00 });
-                                break;
-                            case MQTT.CommandType.SUBSCRIBE:
-                                byte[] id = MQTT.TwoByte.Write(MQTT.GetPacketID(packet));
-                                Send(new byte[] { MQTT.CommandType.SUBACK, 0x03, id[0], id[1], 0x00 });
-                                m_subscribed.Set();
-                                break;
-                            case MQTT.CommandType.PINGREQ:
-                                Send(new byte[] { MQTT.CommandType.PINGRESP, 0x00 });
-                                break;
-                            case MQTT.CommandType.PUBLISH:
-                                var publish = new MQTT.PublishPacket(packet);
-                                if (publish.QualityOfService == 1)
-                                    Send(MQTT.PublishAcknowledgementPacket((ushort)publish.PacketIdentifier));
-                                Published.Add(publish);
-                                break;
-                            case MQTT.CommandType.DISCONNECT:
-                                return;
-                        }
-                    }
-                }
-            }
-            catch (IOException) { }
-            catch (ObjectDisposedException) { }
-            catch (SocketException) { }
-        }
-
-        public void Send(byte[] bytes)
-        {
-            lock (m_listener)
-                m_stream.Write(bytes, 0, bytes.Length);
-        }
-
-        public void WaitForSubscription() => Assert.True(m_subscribed.Wait(TimeSpan.FromSeconds(30)), "The client subscribed to nothing");
-
-        private static byte[] ReadPacket(Stream stream)
-        {
-            int first = stream.ReadByte();
-            if (first < 0)
-                return null;
-            var packet = new List<byte> { (byte)first };
-            int length = 0, multiplier = 1, digit;
-            do
-            {
-                digit = stream.ReadByte();
-                if (digit < 0)
-                    return null;
-                packet.Add((byte)digit);
-                length += (digit & 0x7F) * multiplier;
-                multiplier *= 128;
-            } while ((digit & 0x80) != 0);
-            byte[] body = new byte[length];
-            for (int read = 0; read < length;)
-            {
-                int count = stream.Read(body, read, length - read);
-                if (count <= 0)
-                    return null;
-                read += count;
-            }
-            packet.AddRange(body);
-            return packet.ToArray();
-        }
-
-        public void Dispose()
-        {
-            m_listener.Stop();
-            m_stream?.Dispose();
-        }
-    }
-
-    /// <summary>
-    /// The MQTT Publisher plug-in (DirectBridgeServer.dll) loaded from a folder as the UA plug-in server host loads
-    /// it: the input items of its item CSV are read on their source (an MQTT broker) and published to the destination
-    /// publisher of its server cache (another broker).
+    /// The MQTT Publisher plug-in (DirectBridgeServer.dll) in the UA plug-in host (045), configured as the client
+    /// configures it: UAServerCreator writes the .exe.config with ServerFileLocation (the destination publisher in the
+    /// server cache) and ItemFileLocation (the input items). Source and destination are one broker (the stand-in), as
+    /// when a broker's topics are republished as Sparkplug B.
     /// </summary>
     public class MqttPublisherTests : IDisposable
     {
-        private static readonly string PluginFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PublisherPlugin");
+        private const string Url = "opc.tcp://localhost:62583/MqttPublisher";
+        private static readonly string PluginDll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PublisherPlugin", "DirectBridgeServer.dll");
         private readonly string m_directory = Path.Combine(Path.GetTempPath(), "mqttpublisher-" + Guid.NewGuid().ToString("N"));
-        private IDevice m_device;
+        private MqttBroker.Broker m_broker;
+        private ExpertUAPluginServer m_host;
+        private UAServer m_client;
 
         public void Dispose()
         {
-            m_device?.Disconnect();
+            try { m_client?.Disconnect(); } catch (Exception) { }
+            m_host?.Stop();
+            m_broker?.Stop();
             try { Directory.Delete(m_directory, true); } catch (Exception) { }
         }
 
-        [Fact]
-        public void InputItemFromOneBroker_IsPublishedToTheDestinationBroker()
+        private void StartHost(string execonfigpath)
         {
-            using (var source = new LoopbackBroker())
-            using (var destination = new LoopbackBroker())
+            System.Configuration.Configuration configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = execonfigpath }, ConfigurationUserLevel.None);
+            var application = new UAPluginApplicationInstance { ApplicationType = Opc.Ua.ApplicationType.Server, ConfigSectionName = "OPCExpert.UA.PluginServer" };
+            application.LoadApplicationConfiguration(configuration.AppSettings.Settings["ConfigurationPath"].Value, false).Wait();
+            application.CheckApplicationInstanceCertificate(false, (ushort)Opc.Ua.CertificateFactory.defaultKeySize).Wait();
+            m_host = new ExpertUAPluginServer(configuration);
+            application.Start(m_host).Wait();
+        }
+
+        [Fact]
+        public void ValuePublishedOnTheSourceArrivesAsDataOfTheDestinationAndTheStatusItemsReport()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var published = new BlockingCollection<(string topic, byte[] payload)>();
+            m_broker = new MqttBroker.Broker(port);
+            m_broker.MessagePublished += (topic, payload) => published.Add((topic, payload));
+            m_broker.Start();
+
+            Directory.CreateDirectory(m_directory);
+            var creator = new UAServerCreator("MQTT Publisher", Url, m_directory, UAServerCreator.ServerType.Custom, false, PluginDll);
+            // The destination: a publisher in the server cache, as the client saves it.
+            var computer = new EComputer((Resource)null, "localhost");
+            var options = new Dictionary<string, string> { { "URL", "127.0.0.1" }, { "Port", port.ToString() }, { "PublishQoS", "1" } };
+            computer.Servers.Add(new MqttServerPublisher(computer, "Destination Broker", options));
+            Cache.CacheFileManager.SerializeCacheResources(creator.ServerCachePath, new List<Resource> { computer }, true);
+            // The input: one topic of the broker.
+            File.WriteAllText(creator.VirtualItemsPath, "Source Computer,Source ProgID,Source Server Type,Source Item ID,Source Item Name,Source DataType,Update Rate\r\n" +
+                "localhost,127.0.0.1:" + port + ",Resources.MqttItem,plant/level,Level,System.Double,1000\r\n");
+            creator.Arguments["LoggingLevel"] = "Error";
+            creator.Arguments["ServerFileLocation"] = creator.ServerCachePath;
+            creator.Arguments["ItemFileLocation"] = creator.VirtualItemsPath;
+            Assert.True(creator.Install());
+            StartHost(creator.ExeConfigurationPath);
+
+            // A UA client subscribes to the status item that tells the input CSV was loaded.
+            m_client = new UAServer(new EComputer(null, "localhost"), Url);
+            m_client.Connect();
+            Resource items = m_client.Browse(m_client).Single(r => r.UserFriendlyName == "MQTT Publisher").Browse().Single(r => r.UserFriendlyName == "Items");
+            EItem loaded = items.Browse().OfType<EItem>().Single(i => i.UserFriendlyName == "InputCSVLoaded");
+            int rate = 200;
+            Assert.True(m_client.SubscribeToItems(new List<EItem> { loaded }, ref rate));
+
+            // A plain number published on the source topic reaches the destination as Sparkplug B data.
+            Payload.Types.Metric level = null;
+            DateTime deadline = DateTime.Now.AddSeconds(90);
+            while (level == null && DateTime.Now < deadline)
             {
-                Directory.CreateDirectory(m_directory);
-                // The destination: a publisher in the server cache, as the client saves it.
-                var computer = new EComputer((Resource)null, "localhost");
-                var options = new Dictionary<string, string> { { "URL", "127.0.0.1" }, { "Port", destination.Port.ToString() }, { "PublishQoS", "1" } };
-                computer.Servers.Add(new MqttServerPublisher(computer, "Destination Broker", options));
-                string servercache = Path.Combine(m_directory, "Server Cache.xml");
-                Cache.CacheFileManager.SerializeCacheResources(servercache, new List<Resource> { computer }, true);
-                // The input: one item of the source broker.
-                string itemfile = Path.Combine(m_directory, "Items.csv");
-                File.WriteAllText(itemfile, "Source Computer,Source ProgID,Source Server Type,Source Item ID,Source Item Name,Source DataType,Update Rate\r\n" +
-                    "localhost,127.0.0.1:" + source.Port + ",Resources.MqttItem,plant/level,Level,System.Double,1000\r\n");
-
-                m_device = PluginLoader.LoadPlugins(PluginFolder).Single();
-                m_device.ConfigurationSettings = new Dictionary<string, string>
+                m_broker.Publish("plant/level", Encoding.UTF8.GetBytes("42.5"), false);
+                while (level == null && published.TryTake(out var message, TimeSpan.FromSeconds(1)))
                 {
-                    ["ServiceDirectory"] = m_directory,
-                    ["ServerFileLocation"] = servercache,
-                    ["ItemFileLocation"] = itemfile,
-                };
-                Assert.True(m_device.LoadArguments(new System.Collections.Specialized.NameValueCollection()));
-                Assert.True(m_device.Initialize());
-                Assert.True(m_device.Connect());
-
-                // The input is subscribed on its source broker, and an update arrives there.
-                source.WaitForSubscription();
-                source.Send(MqttExpert.PublishPacket("plant/level", Encoding.UTF8.GetBytes("42.5")));
-
-                // The destination publishes the input item, mirrored as its own item, starting with its birth certificate.
-                MQTT.PublishPacket published = null;
-                DateTime deadline = DateTime.Now.AddSeconds(90);
-                while (published == null && DateTime.Now < deadline && destination.Published.TryTake(out MQTT.PublishPacket packet, TimeSpan.FromSeconds(90)))
-                {
-                    if (((string)packet.Topic).Contains("/DBIRTH/127.0.0.1:" + source.Port + "/plant")) published = packet;
+                    if (message.topic.Contains("/DDATA/127.0.0.1:" + port + "/plant"))
+                        level = Payload.Parser.ParseFrom(message.payload).Metrics.FirstOrDefault(m => m.DoubleValue == 42.5);
                 }
-                Assert.NotNull(published);
             }
+            Assert.NotNull(level);
+            for (int i = 0; i < 50 && !"True".Equals(Convert.ToString(loaded.Properties.Value)); i++) Thread.Sleep(200);
+            Assert.Equal("True", Convert.ToString(loaded.Properties.Value));
         }
     }
 }
