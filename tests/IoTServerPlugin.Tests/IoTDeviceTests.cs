@@ -1,58 +1,73 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using PlugIn;
-using PlugIn.Interfaces;
+using Expert_Server_Configuration;
+using OPCExpert.UaPluginServer;
+using Resources;
 using Xunit;
 
 namespace IoTServerPlugin.Tests
 {
     /// <summary>
-    /// 025's IoT device, loaded by PluginLoader from a folder; its UA methods called as the host calls them.
+    /// 025's IoT device in the UA plug-in host (045) as UAServerCreator configures it; a UA client calls its methods.
     /// </summary>
-    public class IoTDeviceTests
+    public class IoTDeviceTests : IDisposable
     {
-        private static readonly string PluginFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IoTPlugin");
+        private const string Url = "opc.tcp://localhost:62594/IoTServer";
+        private readonly string m_directory = Path.Combine(Path.GetTempPath(), "iot-" + Guid.NewGuid().ToString("N"));
+        private ExpertUAPluginServer m_host;
+        private UAServer m_client;
 
-        private static List<object> Arguments(IDeviceMethod method, Dictionary<string, object> values)
+        public void Dispose()
         {
-            return method.GetInputArguments().Select(a => values[a.Name]).ToList();
+            try { m_client?.Disconnect(); } catch (Exception) { }
+            m_host?.Stop();
+            try { Directory.Delete(m_directory, true); } catch (Exception) { }
         }
 
         [Fact]
-        public void LoadedDeviceConvertsBetweenXmlAndJson()
+        public void HostedDeviceConvertsBetweenXmlAndJsonAndPagesItsArchive()
         {
-            IDevice device = PluginLoader.LoadPlugins(PluginFolder).Single();
-            Assert.Equal("OPC Expert IoT Server", device.Name);
-            Assert.True(device.LoadArguments(new System.Collections.Specialized.NameValueCollection()));
-            Assert.True(device.Initialize());
-            device.Connect();
+            var creator = new UAServerCreator("IoT", Url, m_directory, UAServerCreator.ServerType.Custom, false, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IoTPlugin", "IoT Server Plugin.dll"));
+            creator.Arguments["LoggingLevel"] = "Error";
+            Assert.True(creator.Install());
+            System.Configuration.Configuration configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = creator.ExeConfigurationPath }, ConfigurationUserLevel.None);
+            var application = new UAPluginApplicationInstance { ApplicationType = Opc.Ua.ApplicationType.Server, ConfigSectionName = "OPCExpert.UA.PluginServer" };
+            application.LoadApplicationConfiguration(configuration.AppSettings.Settings["ConfigurationPath"].Value, false).Wait();
+            application.CheckApplicationInstanceCertificate(false, (ushort)Opc.Ua.CertificateFactory.defaultKeySize).Wait();
+            m_host = new ExpertUAPluginServer(configuration);
+            application.Start(m_host).Wait();
 
-            var encode = (IDeviceMethod)device.GetChildByID("Methods.EncodeToJson", ChildType.Method).TheChild;
-            Assert.Equal("Methods", device.GetChildByID(encode.ItemID, ChildType.Method).BrowsePath.Single().ItemID);
-            IDeviceChild methods = device.Browse().Single(c => c.Name == "Methods");
-            var decode = (IDeviceMethod)device.Browse(methods).Single(c => c.Name == "JsonToXml");
-            var host = (IMethods)device;
+            m_client = new UAServer(new EComputer(null, "localhost"), Url);
+            m_client.Connect();
+            List<Resource> device = m_client.Browse(m_client).Single(r => r.UserFriendlyName == "OPC Expert IoT Server").Browse();
+            Resource methods = device.Single(r => r.UserFriendlyName == "Methods");
+            Resource parsing = device.Single(r => r.UserFriendlyName == "Parsing");
+            List<Resource> methodnodes = methods.Browse().Concat(parsing.Browse()).ToList();
+            Func<string, object[], IList<object>> call = (name, args) =>
+            {
+                var method = (UAItem)methodnodes.Single(m => m.UserFriendlyName == name);
+                return m_client.CallMethod(method.Parent ?? methods, method, args);
+            };
 
             var doc = new XmlDocument();
             doc.LoadXml("<Payload><Metric Name=\"Temperature\" Value=\"21.5\" /><Metric Name=\"Site\" Value=\"North\" /></Payload>");
-            List<object> json = host.CallMethod(encode, Arguments(encode, new Dictionary<string, object> { { "Payload", doc.DocumentElement }, { "Topic", "plant/telemetry" } }));
-            string text = Assert.IsType<string>(json.Single());
-            Assert.Equal("[{\"Name\":\"Temperature\",\"Value\":\"21.5\"},{\"Name\":\"Site\",\"Value\":\"North\"}]", text);
+            Assert.Equal("[{\"Name\":\"Temperature\",\"Value\":\"21.5\"},{\"Name\":\"Site\",\"Value\":\"North\"}]", call("EncodeToJson", new object[] { doc.DocumentElement, "plant/telemetry" }).Single());
 
-            List<object> xml = host.CallMethod(decode, Arguments(decode, new Dictionary<string, object> { { "Payload", Encoding.UTF8.GetBytes("{\"timestamp\":1700000000000,\"values\":[{\"id\":\"Plant.Temperature\",\"v\":21.5},{\"id\":\"Plant.Site\",\"v\":\"North\"}]}") }, { "Topic", "plant/telemetry" } }));
-            var element = Assert.IsAssignableFrom<XmlElement>(xml.Single());
+            var element = Assert.IsAssignableFrom<XmlElement>(call("JsonToXml", new object[] { Encoding.UTF8.GetBytes("{\"timestamp\":1700000000000,\"values\":[{\"id\":\"Plant.Temperature\",\"v\":21.5},{\"id\":\"Plant.Site\",\"v\":\"North\"}]}"), "plant/telemetry" }).Single());
             var metrics = element.GetElementsByTagName("Metric").Cast<XmlElement>().ToList();
             Assert.Equal(new[] { "Plant.Temperature", "Plant.Site" }, metrics.Select(m => m.GetAttribute("ItemID")));
             Assert.Equal(new[] { "21.5", "North" }, metrics.Select(m => m.GetAttribute("Value")));
+            // Bad JSON gives no XML, not the last call's.
+            Assert.Null(call("JsonToXml", new object[] { Encoding.UTF8.GetBytes("{not json"), "plant/telemetry" }).Single());
 
             // A SAS token for the hub: the URI and expiry signed with the key (HMAC-SHA256).
-            var sas = (IDeviceMethod)device.GetChildByID("Methods.GenerateSasToken", ChildType.Method).TheChild;
             string key = Convert.ToBase64String(Encoding.UTF8.GetBytes("0123456789abcdef"));
-            string token = (string)host.CallMethod(sas, Arguments(sas, new Dictionary<string, object> { { "Uri", "hub.example/devices/d1" }, { "Key", key }, { "PolicyName", "device" }, { "Expiry", 60 } })).Single();
+            string token = (string)call("GenerateSasToken", new object[] { "hub.example/devices/d1", key, "device", 60 }).Single();
             var fields = token.Substring("SharedAccessSignature ".Length).Split('&').Select(f => f.Split(new[] { '=' }, 2)).ToDictionary(f => f[0], f => System.Net.WebUtility.UrlDecode(f[1]));
             Assert.Equal("hub.example/devices/d1", fields["sr"]);
             Assert.Equal("device", fields["skn"]);
@@ -60,19 +75,16 @@ namespace IoTServerPlugin.Tests
             using (var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(key)))
                 Assert.Equal(Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(System.Net.WebUtility.UrlEncode("hub.example/devices/d1") + "\n" + fields["se"]))), fields["sig"]);
 
-            // The hub cannot be reached: the device client does not report itself connected.
-            var connect = (IDeviceMethod)device.GetChildByID("Methods.ConnectDeviceClient", ChildType.Method).TheChild;
-            List<object> connected = host.CallMethod(connect, Arguments(connect, new Dictionary<string, object> { { "ConnectionString", "HostName=hub.example;DeviceId=d1;SharedAccessKey=" + key }, { "ConnectionTimeout", 2000 } }));
-            Assert.NotEqual(true, connected.Single());
+            // The hub cannot be reached: the device client reports itself not connected.
+            Assert.Equal(false, call("ConnectDeviceClient", new object[] { "HostName=hub.example;DeviceId=d1;SharedAccessKey=" + key, 2000 }).Single());
 
-            // The JSON of the last encode shows on the Parsing items a client subscribes to.
-            var encodeditem = (IDeviceItem)device.GetChildByID("Parsing.Encode.Topic", ChildType.Item).TheChild;
-            Assert.Equal("plant/telemetry", encodeditem.Properties.Value);
+            // The topic of the last encode shows on the Parsing items a client subscribes to.
+            EItem topic = parsing.Browse().Single(r => r.UserFriendlyName == "Encode").Browse().OfType<EItem>().Single(i => i.UserFriendlyName == "Topic");
+            m_client.ReadItems(new List<EItem> { topic });
+            Assert.Equal("plant/telemetry", topic.Properties.Value);
 
             // The archive viewer pages to the last archived message (Next, from index -1).
-            var goTo = (IDeviceMethod)device.GetChildByID("Parsing.GoTo", ChildType.Method).TheChild;
-            List<object> page = host.CallMethod(goTo, Arguments(goTo, new Dictionary<string, object> { { "Next", true }, { "Index", -1L }, { "EncodeCase", 0 }, { "Topic", "" } }));
-            Assert.Contains("plant/telemetry", Assert.IsAssignableFrom<XmlElement>(page.Single()).OuterXml);
+            Assert.Contains("plant/telemetry", Assert.IsAssignableFrom<XmlElement>(call("GoTo", new object[] { true, -1L, 0, "" }).Single()).OuterXml);
         }
     }
 }
