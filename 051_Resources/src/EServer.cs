@@ -269,7 +269,7 @@ namespace Resources
             {
                 bool changed = m_connected != value;
                 m_connected = value;
-                if (changed) OnPropertyChanged(this, new PropertyChangedEventArgs("ServerConnection"));
+                if (changed) OnPropertyChanged(this, new PropertyChangedEventArgs("Connected"));
             }
         }
 

@@ -495,6 +495,12 @@ namespace Resources
 
                 edata = new PropertyChangedEventArgs("ReconnectState");
             }
+            else if (edata.PropertyName == "Connected")
+            {
+                // A UA server's listeners (the Json Server Reader, the client) read a connection
+                // change as ServerConnection.
+                edata = new PropertyChangedEventArgs("ServerConnection");
+            }
             else if (edata.PropertyName == "ServerState")
             {
                 if (State == EServer.ServerState.Disconnected)
