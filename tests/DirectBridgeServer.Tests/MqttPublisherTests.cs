@@ -24,7 +24,7 @@ namespace DirectBridgeServer.Tests
     /// </summary>
     public class MqttPublisherTests : IDisposable
     {
-        private const string Url = "opc.tcp://localhost:62583/MqttPublisher";
+        private const string Url = "opc.tcp://localhost:62596/MqttPublisher";
         private static readonly string PluginDll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PublisherPlugin", "DirectBridgeServer.dll");
         private readonly string m_directory = Path.Combine(Path.GetTempPath(), "mqttpublisher-" + Guid.NewGuid().ToString("N"));
         private MqttBroker.Broker m_broker;

@@ -75,7 +75,7 @@ namespace ModbusSlavePlugin.Tests
             string servicefolder = Path.Combine(Bin, "OPC Expert Modbus Slave Server");
             Directory.CreateDirectory(servicefolder);
             File.WriteAllText(Path.Combine(servicefolder, "OPC Expert Modbus Slave items.csv"), Items);
-            StartHost("Modbus Slave", "opc.tcp://localhost:62591/ModbusSlave", Path.Combine(Bin, "ModbusSlavePlugin", "OPC Expert Modbus Slave Plugin Server.dll"), new Dictionary<string, string>());
+            StartHost("Modbus Slave", "opc.tcp://localhost:62595/ModbusSlave", Path.Combine(Bin, "ModbusSlavePlugin", "OPC Expert Modbus Slave Plugin Server.dll"), new Dictionary<string, string>());
 
             var master = new ModbusClient("127.0.0.1", 502);
             master.Connect();
