@@ -577,7 +577,8 @@ namespace ExpertModals
 
         /// <summary>
         /// Without a PluginConfigLocation setting the page stays empty, and the form keeps its
-        /// designer title and size.
+        /// designer title and size. Before the file exists (a new setup) the page starts blank and
+        /// its save writes the file.
         /// </summary>
         private void GenerateMQTTTab(System.Configuration.Configuration configfile, TabPage customoptiontab)
         {// Finally tab 4 - MQTT 
@@ -586,7 +587,8 @@ namespace ExpertModals
             {
                 return;
             }  
-            MqttBrokerTabControl mqttoptions = new MqttBrokerTabControl(configfile.AppSettings.Settings["PluginConfigLocation"].Value);
+            string path = configfile.AppSettings.Settings["PluginConfigLocation"].Value;
+            MqttBrokerTabControl mqttoptions = File.Exists(path) ? new MqttBrokerTabControl(path) : new MqttBrokerTabControl();
             mqttoptions.Dock = DockStyle.Fill;
             customoptiontab.Text = "Configuration";
             customoptiontab.Controls.Add(mqttoptions);
@@ -676,8 +678,8 @@ namespace ExpertModals
         /// <summary>
         /// Each case expects its editor to be the first control on TabPages[0]. If the page was
         /// left empty, Controls[0] throws, and SaveSettings turns that into a false result.
-        /// SaveCustomOptionConfig is called for every service, but only the simulation and MQTT
-        /// cases set newxml.
+        /// SaveCustomOptionConfig is called for every service, but only the simulation case sets
+        /// newxml.
         /// </summary>
         private void SaveCustomSettings()
         {
@@ -713,11 +715,13 @@ namespace ExpertModals
                 case "OPC Expert MQTT UA Broker":
                     if (tabpage.Controls[0] is MqttBrokerTabControl mqttoptions)
                     {                       
-                        newxml = mqttoptions.GetXmlConfiguration();
+                        string mqttxml = mqttoptions.GetXmlConfiguration();
                         if (!thecreator.ConfigurationChanged)
-                            thecreator.ConfigurationChanged = !newxml.Equals(mqttoptions.XmlOriginalString);
+                            thecreator.ConfigurationChanged = !mqttxml.Equals(mqttoptions.XmlOriginalString);
 
-                        RequireRestart = !newxml.Equals(mqttoptions.XmlOriginalString);
+                        RequireRestart = !mqttxml.Equals(mqttoptions.XmlOriginalString);
+                        // Saved to the PluginConfigLocation file the page was loaded from, which the broker reads when it starts.
+                        mqttoptions.SaveConfiguration(thecreator.LoadCustomOptionConfiguration().AppSettings.Settings["PluginConfigLocation"].Value);
                     }
                     break;
 

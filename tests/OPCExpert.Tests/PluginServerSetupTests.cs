@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Expert_Server_Configuration;
+using ExpertModals;
 using OPCExpert;
 using Resources;
 using Xunit;
@@ -76,6 +78,78 @@ namespace OPCExpert.Tests
                     Call(form, "DeleteUAServiceSetup", new[] { typeof(UAServerManager), typeof(UAServerCreator) }, manager, creator);
                 }
                 Assert.False(manager.Running);
+                form.Close();
+            }
+        }
+
+        static bool Listening(int port)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; }
+        }
+
+        static void WaitFor(Func<bool> condition)
+        {
+            for (Stopwatch watch = Stopwatch.StartNew(); !condition() && watch.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(100))
+                Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Servers &amp; Services opens the broker's page (ModularServerConfigurator with MqttBrokerTabControl) on the TCP
+        /// port of the broker's PluginConfigLocation file; a new port and OK, then OK on Servers &amp; Services, save it to
+        /// that file and restart the broker, which then listens on the new port.
+        /// </summary>
+        [Fact]
+        public void BrokerPageSavesItsPortWhereTheBrokerReadsIt()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(folder);
+            string service = Path.Combine(folder, LiteInterfaces.ExpertMqttBrokerServer.Directory);
+            if (Directory.Exists(service)) Directory.Delete(service, true);
+            Directory.CreateDirectory(service);
+            string configuration = Path.Combine(service, "MQTT Broker Configuration.xml");
+            File.WriteAllText(configuration, "<MQTTBroker><Configuration><TcpPort Value=\"58942\" /><TlsPort Value=\"8883\" /></Configuration><ExpertConfiguration /></MQTTBroker>");
+
+            using (MainForm form = new MainForm(new[] { "-noprompt" }))
+            {
+                form.Show();
+                Application.DoEvents();
+                Call(form, "InstallPlugin", new[] { typeof(string), typeof(bool), typeof(bool), typeof(string), typeof(string) }, "mqtt", false, false, "", "");
+                var (manager, creator) = ((UAServerManager, UAServerCreator))Call(form, "GetServerOptionsSpecific", new[] { typeof(string), typeof(bool) }, "mqtt", false);
+                try
+                {
+                    WaitFor(() => Listening(58942));
+                    Assert.True(Listening(58942));
+                    using (var setup = new ServersSetupDialog(new Dictionary<UAServerManager, UAServerCreator> { [manager] = creator }))
+                    {
+                        setup.PropertyChanged += (System.ComponentModel.PropertyChangedEventHandler)Delegate.CreateDelegate(typeof(System.ComponentModel.PropertyChangedEventHandler), form, "OptionsUpdate");
+                        setup.Show();
+                        int shown = 0;
+                        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                        timer.Tick += (s, e) =>
+                        {
+                            var page = Application.OpenForms.OfType<ModularServerConfigurator>().FirstOrDefault();
+                            if (page == null) return;
+                            timer.Stop();
+                            var broker = (MqttBrokerTabControl)((TabControl)page.Controls.Find("tabControl", true).Single()).TabPages[0].Controls[0];
+                            shown = broker.TcpPort;
+                            broker.TcpPort = 58943;
+                            ((Button)page.Controls.Find("btn_Apply", true).Single()).PerformClick();
+                        };
+                        timer.Start();
+                        setup.ShowModularServerConfigurator(new KeyValuePair<UAServerManager, UAServerCreator>(manager, creator));
+                        Assert.Equal(58942, shown);
+                        ((Button)setup.Controls.Find("btn_OK", true).Single()).PerformClick();
+                        WaitFor(() => Listening(58943));
+                    }
+                    Assert.Equal("58943", System.Xml.Linq.XDocument.Load(configuration).Root.Element("Configuration").Element("TcpPort").Attribute("Value").Value);
+                    Assert.True(Listening(58943));
+                    Assert.False(Listening(58942));
+                }
+                finally
+                {
+                    Call(form, "DeleteUAServiceSetup", new[] { typeof(UAServerManager), typeof(UAServerCreator) }, manager, creator);
+                }
                 form.Close();
             }
         }
