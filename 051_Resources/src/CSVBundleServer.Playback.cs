@@ -46,11 +46,15 @@ namespace Resources
             }
         }
 
+        /// <summary>
+        /// The server's items, then its subscriptions' items; one that the header lists both under its server and under
+        /// a subscription counts once, as the one the server lists (a browse of it shows).
+        /// </summary>
         private List<EItem> PlaybackItems()
         {
             return EnumerateResources().OfType<EItem>()
                                        .Concat(Subscriptions.Values.SelectMany(s => s.Items))
-                                       .Distinct().ToList();
+                                       .GroupBy(i => new { i.UserFriendlyName, i.Alias, i.BrowsePath }).Select(g => g.First()).ToList();
         }
 
         /// <summary>

@@ -1422,6 +1422,27 @@ namespace Resources
                 }
             }
 
+            // An item that no source subscription lists (an archive's own item, a bridge whose source has none) sits
+            // only under its server or branch: it is listed as well under the archive's subscription that records it,
+            // with the alias its rows carry, as AddSubscriptions lists the others, since playback reads subscriptions.
+            foreach (EItem item in items.Where(i => i.Subscription != null))
+            {
+                string alias = ((item.Tag as EVirtualItem)?.InputItems[0] as EItem ?? item).Alias;
+                List<XElement> listed = XMLCacheDocument.Descendants(xmlItem.ParameterConstants.Item)
+                    .Where(x => (string)x.Attribute(xmlItem.ParameterConstants.Alias) == alias).ToList();
+                if (listed.Count == 0 || listed.Any(x => x.Parent.Name == xmlSubscription.ParameterConstants.Subscription)) continue;
+                XElement owner = listed[0].Ancestors(xmlServer.ParameterConstants.Server).First();
+                XElement sub = owner.Elements(xmlSubscription.ParameterConstants.Subscription)
+                    .FirstOrDefault(x => (string)x.Attribute(xmlSubscription.ParameterConstants.Alias) == item.Subscription.Alias);
+                if (sub == null)
+                    owner.Add(sub = new XElement(xmlSubscription.ParameterConstants.Subscription,
+                        new XAttribute(xmlSubscription.ParameterConstants.Type, item.Subscription.GetType().Name),
+                        new XAttribute(xmlSubscription.ParameterConstants.Name, item.Subscription.Name),
+                        new XAttribute(xmlSubscription.ParameterConstants.Alias, item.Subscription.Alias),
+                        new XAttribute(xmlSubscription.ParameterConstants.UpdateRate, item.Subscription.UpdateRate)));
+                sub.Add(new XElement(listed[0]));
+            }
+
             try
             {
                 // If the document cannot be turned into text, an empty string is returned and

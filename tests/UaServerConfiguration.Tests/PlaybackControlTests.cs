@@ -48,8 +48,7 @@ namespace UaServerConfiguration.Tests
             archive.Connect();
             int rate = 1000;
             bool exists = false;
-            ISubscription subscription = archive.AddSubscription("Archive", true, ref rate, ref exists);
-            subscription.AddItems(items);
+            archive.AddSubscription("Archive", true, ref rate, ref exists).AddItems(items);
             archive.AddItemsToHeader(items);
 
             DateTime first = m_recorded;
@@ -64,17 +63,6 @@ namespace UaServerConfiguration.Tests
                 new ItemContainer(items[1], 1.5, 192u, first.AddMilliseconds(400))
             }));
             archive.Disconnect();
-
-            // The header lists the items under the subscription whose alias the data rows carry, as an
-            // archive's header does for the items it records.
-            string headerfile = Path.Combine(Folder, m_name + ".oea");
-            XDocument header = XDocument.Load(headerfile);
-            XElement server = header.Descendants("Server").First();
-            var recorded = new XElement("Subscription", new XAttribute("Name", "Archive"), new XAttribute("UpdateRate", "1000"), new XAttribute("Alias", subscription.Alias));
-            recorded.Add(server.Elements("Item").ToList());
-            server.Elements("Item").Remove();
-            server.Add(recorded);
-            header.Save(headerfile);
         }
 
         private static void WaitFor(Func<bool> condition)
@@ -102,7 +90,8 @@ namespace UaServerConfiguration.Tests
             Assert.InRange(start, recording, DateTime.Now);
             Assert.Equal("Play", Field<Button>(window, "btn_PlayStop").Text);
 
-            EItem temperature = playback.Subscriptions.Values.SelectMany(s => s.Items).First(i => i.UserFriendlyName == "Temperature");
+            // The item as the server lists it (a browse of it), read from the header as written.
+            EItem temperature = playback.Items.Values.First(i => i.UserFriendlyName == "Temperature");
             Field<Button>(window, "btn_PlayStop").PerformClick();
             Assert.Equal("Stop", Field<Button>(window, "btn_PlayStop").Text);
             Assert.True(playback.Running);
