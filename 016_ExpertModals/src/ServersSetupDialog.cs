@@ -676,8 +676,11 @@ namespace ExpertModals
                 this.servers_grid.Rows.Clear();
                 this.servers_grid.Enabled = false;
 
-                // Fetched once for the whole loop rather than for each server.
-                ServiceController[] services = ServiceController.GetServices();
+                // Fetched once for the whole loop rather than for each server. Where there is no
+                // service manager to ask (Mono), no service is installed, as GetServiceReference finds.
+                ServiceController[] services;
+                try { services = ServiceController.GetServices(); }
+                catch (NotImplementedException) { services = new ServiceController[0]; }
 
                 foreach (var kvp in servers)
                 {
