@@ -716,12 +716,13 @@ namespace ExpertModals
                     if (tabpage.Controls[0] is MqttBrokerTabControl mqttoptions)
                     {                       
                         string mqttxml = mqttoptions.GetXmlConfiguration();
+                        // Saved to the PluginConfigLocation file the page was loaded from, which the broker reads when it
+                        // starts; before the change is flagged, since a running broker restarts on the flag.
+                        mqttoptions.SaveConfiguration(thecreator.LoadCustomOptionConfiguration().AppSettings.Settings["PluginConfigLocation"].Value);
                         if (!thecreator.ConfigurationChanged)
                             thecreator.ConfigurationChanged = !mqttxml.Equals(mqttoptions.XmlOriginalString);
 
                         RequireRestart = !mqttxml.Equals(mqttoptions.XmlOriginalString);
-                        // Saved to the PluginConfigLocation file the page was loaded from, which the broker reads when it starts.
-                        mqttoptions.SaveConfiguration(thecreator.LoadCustomOptionConfiguration().AppSettings.Settings["PluginConfigLocation"].Value);
                     }
                     break;
 
