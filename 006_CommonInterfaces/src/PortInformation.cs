@@ -364,6 +364,22 @@ namespace CommonInterfaces
         }
 
         /// <summary>
+        /// The lines of <c>netstat -aon</c>. Where the machine has no Windows netstat (Mono on Linux), the same
+        /// lines (protocol, local and foreign address, state, PID) are made from its connection table (028).
+        /// </summary>
+        private static string[] NetStatLines()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return NetStat.Run("-aon").Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Func<LiteInterfaces.IPEndpointWrapper, string> address = a => a.Address == null ? "0.0.0.0" : a.Address.Contains(":") ? "[" + a.Address + "]" : a.Address;
+            using (var table = new LiteInterfaces.NetworkStatistics.IPHelperWrapper())
+                return table.GetAllConnections().Select(c => c.Protocol == LiteInterfaces.NetworkStatistics.ProtocolType.TCP
+                    ? String.Format("TCP {0}:{1} {2}:{3} {4} {5}", address(c.LocalIPAddress), c.LocalPort, address(c.RemoteIPAddress), c.RemotePort ?? 0,
+                        c.State == TcpState.Listen ? "LISTENING" : c.State.ToString().ToUpper(), c.ProcessID)
+                    : String.Format("UDP {0}:{1} *:* {2}", address(c.LocalIPAddress), c.LocalPort, c.ProcessID)).ToArray();
+        }
+
+        /// <summary>
         /// Get a list of port information values found via <c>netstat -aon</c>. If a
         /// port is provided, the process list is filtered by the provided port.
         /// </summary>
@@ -378,9 +394,8 @@ namespace CommonInterfaces
             // Entries are grouped by ProcessID, and lines without a PID column share the key -1.
             Dictionary<int, List<PortInformation>> dpidInformation = new Dictionary<int, List<PortInformation>>();
 
-            string output = NetStat.Run("-aon");
             // netstat output is split on the platform newline, and blank lines are dropped.
-            string[] strings = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] strings = NetStatLines();
 
             // A negative port means no filter, and every parsable line is kept.
             bool open = port < 0;
@@ -450,8 +465,7 @@ namespace CommonInterfaces
             // default -1, every entry's Port is -1.
             List<PortInformation> collection = new List<PortInformation>();
 
-            string output = NetStat.Run("-aon");
-            string[] strings = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] strings = NetStatLines();
             for (int i = 0; i < strings.Count(); i++)
             {
                 string line = strings[i];
