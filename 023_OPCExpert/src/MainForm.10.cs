@@ -313,7 +313,7 @@ namespace OPCExpert
                             // The drop-down is cleared first. The disconnected branch below
                             // attaches endpoint or connect-type options only for the server kinds
                             // that have them.
-                            TSMI_Connect.DropDown = null;
+                            TSMI_Connect.DropDownItems.Clear();
 
                             // Registry and cache removal apply only to servers on this machine.
                             if (((EServer)RList[0]).Computer.IsLocal)

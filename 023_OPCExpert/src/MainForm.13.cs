@@ -101,7 +101,8 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<System.Windows.Forms.ListView, List<EItem>> lv in m_Listviews)
                 {
-                    if (lv.Key.Focused)
+                    // The open menu may hold the focus (Mono), so the list it was opened on counts too.
+                    if (lv.Key.Focused || lv.Key == cmsRightClick.SourceControl)
                     {
                         foreach (int index in lv.Key.SelectedIndices)
                         {

@@ -242,12 +242,17 @@ namespace OPCExpert
                                     {
                                         tn.Expand();
                                         tn.EnsureVisible();
-                                        var scrollPosition = GetTreeViewScrollPos(tn.TreeView);
-                                        var newX = scrollPosition.X - 20;
+                                        try
                                         {
+                                            var scrollPosition = GetTreeViewScrollPos(tn.TreeView);
+                                            var newX = scrollPosition.X - 20;
                                             // Move the scroll position to the left
                                             var newPosition = new Point(newX, scrollPosition.Y);
                                             SetTreeViewScrollPos(tn.TreeView, newPosition);
+                                        }
+                                        catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+                                        {
+                                            // No user32 (Mono on Linux): the node stays where EnsureVisible put it.
                                         }
                                     }
                                     else

@@ -288,7 +288,7 @@ namespace OPCExpert
                     }
 
                     // Immediately report
-                    EComputerBrowseReport(browse_server, null);
+                    EComputerBrowseReport(browse_server, new PropertyChangedEventArgs("BrowseReport"));
                 }
             }
             catch (Exception ex) 
@@ -320,7 +320,7 @@ namespace OPCExpert
                 // Immediately report
                 foreach (var server in discovered_servers)
                 {
-                    EComputerBrowseReport(server, null);
+                    EComputerBrowseReport(server, new PropertyChangedEventArgs("BrowseReport"));
                 }
             }
             catch (Exception ex)
@@ -378,14 +378,14 @@ namespace OPCExpert
                 {
                     if (server is EServer eserver)
                     {
-                        EComputerBrowseReport(eserver, null);
+                        servers.Add(eserver);
+                        EComputerBrowseReport(eserver, new PropertyChangedEventArgs("BrowseReport"));
                     }
                 }
             }
             catch (Exception ex) { LogTrace.WriteError(24110821, ex); }
 
-            // The returned list is never filled in, so callers always get an empty list. Results
-            // arrive only through EComputerBrowseReport.
+            // The found servers are returned and each is also reported through EComputerBrowseReport.
             return servers;
         }
 
