@@ -504,7 +504,7 @@ namespace Resources
         {
           LogTrace.WriteImportantInfo(
               "23111015.1 - add item "
-              + area.BrowsePath
+              + area?.BrowsePath
               + ". Server : "
               + Server.Url.ToString());
           add = true;

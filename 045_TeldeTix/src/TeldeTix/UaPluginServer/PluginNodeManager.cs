@@ -1334,7 +1334,8 @@ namespace TeldeTix.UaPluginServer
                 ServerSystemContext systemcontext = SystemContext.Copy(context);
                 for (int index = 0; index < monitoredItems.Count; index++)
                 {
-                    if (monitoredItems[index] == null) continue;
+                    // Items of other node managers (e.g. events of the Server object) are left to them.
+                    if (monitoredItems[index] == null || monitoredItems[index].NodeManager != this) continue;
 
                     processedItems[index] = true;
                     NodeHandle handle = (NodeHandle)monitoredItems[index].ManagerHandle;
@@ -1636,6 +1637,8 @@ namespace TeldeTix.UaPluginServer
                 if (!IsNodeIdInNamespace(nodetoread.NodeId)) continue;
                 if (nodetoread.NodeId.NamespaceIndex != ItemNamespaceIndex) continue;
                 if (nodetoread.NodeId.Identifier.ToString() == CalculationBranch?.ItemID) continue;
+                // A method's argument properties hold their own values (GetInputArgumentsForMethod); no device item backs them.
+                if (Find(nodetoread.NodeId) is PropertyState<Argument[]>) continue;
 
                 if (nodetoread.AttributeId == Attributes.Value)
                 {

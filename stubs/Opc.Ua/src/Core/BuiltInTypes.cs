@@ -312,10 +312,12 @@ namespace Opc.Ua
         private object m_value;
         private TypeInfo m_typeInfo;
         public static readonly Variant Null = new Variant();
-        public Variant(object value) { m_value = value is Variant v ? v.m_value : value; m_typeInfo = value == null ? null : TypeInfo.Construct(m_value); }
+        public Variant(object value) { m_value = value is Variant v ? v.m_value : Wrap(value); m_typeInfo = value == null ? null : TypeInfo.Construct(m_value); }
+        /// <summary>An array of structures is held (and sent) as ExtensionObjects, as the UA encoding makes it.</summary>
+        private static object Wrap(object value) => value is IEncodeable[] a ? Array.ConvertAll(a, e => new ExtensionObject(e)) : value;
         public Variant(object value, TypeInfo typeInfo) { m_value = value; m_typeInfo = typeInfo; }
         public Variant(Variant value) { m_value = value.m_value; m_typeInfo = value.m_typeInfo; }
-        public object Value { get => m_value; set { m_value = value; m_typeInfo = TypeInfo.Construct(value); } }
+        public object Value { get => m_value; set { m_value = Wrap(value); m_typeInfo = TypeInfo.Construct(m_value); } }
         public TypeInfo TypeInfo => m_typeInfo;
         public override string ToString() => ToString(null, null);
         public string ToString(string format, IFormatProvider formatProvider)

@@ -111,7 +111,9 @@ namespace Opc.Ua
         public virtual void GetReferences(ISystemContext context, IList<IReference> references)
         {
             lock (m_references) foreach (IReference r in m_references) references.Add(r);
-            lock (m_children) foreach (BaseInstanceState c in m_children) references.Add(new NodeStateReference(c.ReferenceTypeId ?? ReferenceTypeIds.HasComponent, false, c));
+            List<BaseInstanceState> children = new List<BaseInstanceState>();
+            GetChildren(context, children);
+            foreach (BaseInstanceState c in children) references.Add(new NodeStateReference(c.ReferenceTypeId ?? ReferenceTypeIds.HasComponent, false, c));
             if (this is BaseInstanceState i && !NodeId.IsNull(i.TypeDefinitionId)) references.Add(new NodeStateReference(ReferenceTypeIds.HasTypeDefinition, false, i.TypeDefinitionId));
             lock (m_notifiers) foreach (NodeState n in m_notifiers) references.Add(new NodeStateReference(ReferenceTypeIds.HasNotifier, false, n));
         }
@@ -452,9 +454,9 @@ namespace Opc.Ua
         }
         public override void GetChildren(ISystemContext context, IList<BaseInstanceState> children)
         {
+            if (InputArguments != null) children.Add(InputArguments);
+            if (OutputArguments != null) children.Add(OutputArguments);
             base.GetChildren(context, children);
-            if (InputArguments != null && !children.Contains(InputArguments)) children.Add(InputArguments);
-            if (OutputArguments != null && !children.Contains(OutputArguments)) children.Add(OutputArguments);
         }
         /// <summary>Checks the input arguments against the declared ones and runs the handler.</summary>
         public virtual ServiceResult Call(ISystemContext context, NodeId objectId, IList<Variant> inputArguments, IList<ServiceResult> argumentErrors, IList<Variant> outputArguments)

@@ -382,6 +382,18 @@ namespace Opc.Ua.Server
         {
             OperationContext context = ValidateRequest(requestHeader, RequestType.Call);
             CurrentInstance.NodeManager.Call(context, methodsToCall, out results, out diagnosticInfos);
+            // ConditionRefresh is the server's own: the event items of the given subscription get the current conditions.
+            for (int i = 0; i < methodsToCall.Count; i++)
+            {
+                if (methodsToCall[i].MethodId != MethodIds.ConditionType_ConditionRefresh || methodsToCall[i].InputArguments.Count < 1) continue;
+                try
+                {
+                    ServerSubscription subscription = SubscriptionManager.Find(context.Session, Convert.ToUInt32(methodsToCall[i].InputArguments[0].Value));
+                    CurrentInstance.NodeManager.ConditionRefresh(context, subscription.Items.OfType<IEventMonitoredItem>().ToList());
+                    results[i].StatusCode = StatusCodes.Good;
+                }
+                catch (ServiceResultException e) { results[i].StatusCode = e.StatusCode; }
+            }
             return new ResponseHeader { Timestamp = DateTime.UtcNow };
         }
         public virtual ResponseHeader HistoryRead(RequestHeader requestHeader, ExtensionObject historyReadDetails, TimestampsToReturn timestampsToReturn, bool releaseContinuationPoints, HistoryReadValueIdCollection nodesToRead, out HistoryReadResultCollection results, out DiagnosticInfoCollection diagnosticInfos)
