@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Expert_Server_Configuration;
+using OPCExpert;
+using Resources;
+using Xunit;
+
+namespace OPCExpert.Tests
+{
+    /// <summary>
+    /// A UA plug-in server on this computer, set up as the client sets one up: UAServerCreator writes the host's
+    /// .exe.config for 054's Simulation plug-in on the discovery port the client scans, and the host (045) runs it
+    /// under mono-service, as the README starts it.
+    /// </summary>
+    public sealed class LocalSimulationServer : IDisposable
+    {
+        public const string Url = "opc.tcp://localhost:4840/Simulation";
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly string m_directory = Path.Combine(Path.GetTempPath(), "opcexpert-local-" + Guid.NewGuid().ToString("N"));
+        private readonly Process m_host;
+
+        /// <summary>The host's calculation file (Add Calculation writes it), in the Settings folder beside its own.</summary>
+        private static string Calculations => Path.Combine(Path.GetDirectoryName(Bin.TrimEnd('/')), "Settings", "Simulation Calculations.csv");
+
+        public LocalSimulationServer()
+        {
+            File.Delete(Calculations);
+            Directory.CreateDirectory(m_directory);
+            string cache = Path.Combine(m_directory, "SimulationCache.xml");
+            File.WriteAllText(cache, "<SimulationDevice Name=\"Tank Simulation\"><Branch Name=\"Plant\" ItemID=\"Plant\">" +
+                "<Item Name=\"Temperature\" ItemID=\"Plant.Temperature\" DataType=\"System.Double\" Writeable=\"True\" Value=\"21.5\" /></Branch></SimulationDevice>");
+            var creator = new UAServerCreator("Simulation", Url, m_directory, UAServerCreator.ServerType.Custom, false, Path.Combine(Bin, "SimulationPlugin", "Simulation Server.dll"));
+            creator.Arguments["LoggingLevel"] = "Error";
+            creator.Arguments["SimulationCache"] = cache;
+            Assert.True(creator.Install());
+            m_host = Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + Path.Combine(m_directory, "host.lock") + "\" \"-d:" + Bin + "\" \"" +
+                Path.Combine(Bin, "OPC Expert UA Server.exe") + "\" \"" + creator.ExeConfigurationPath + "\"") { UseShellExecute = false });
+            // Up once it has loaded the plug-in (its Item ID Map is written) and listens.
+            string map = Path.Combine(m_directory, "Simulation Item ID Map.csv");
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!(File.Exists(map) && Listening()) && !m_host.HasExited && watch.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(200);
+            Assert.False(m_host.HasExited, "The UA server host ended.");
+        }
+
+        private static bool Listening()
+        {
+            try { using (new TcpClient("localhost", 4840)) return true; }
+            catch (SocketException) { return false; }
+        }
+
+        public void Dispose()
+        {
+            if (!m_host.HasExited) m_host.Kill();
+            m_host.WaitForExit(10000);
+            File.Delete(Calculations);
+            try { Directory.Delete(m_directory, true); } catch (Exception) { }
+        }
+    }
+
+    /// <summary>
+    /// The client's jobs on a UA server found on this computer, through the main window's menus as a user runs them.
+    /// </summary>
+    public class LocalServerTests : IClassFixture<LocalSimulationServer>
+    {
+        static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        /// <summary>Pumps the window's messages until the condition holds (at most 30 s).</summary>
+        static bool WaitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(30)) { Application.DoEvents(); Thread.Sleep(50); }
+            return condition();
+        }
+
+        static MainForm Start()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(folder);
+            MainForm form = new MainForm(new[] { "-noprompt" });
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        /// <summary>
+        /// Right-clicks the control (on its selected node or row): the control gets the context-menu message a right
+        /// click sends it, and opens its menu; then the menu's entry is clicked.
+        /// </summary>
+        static void RightClick(MainForm form, Control control, string entry)
+        {
+            ContextMenuStrip menu = Field<ContextMenuStrip>(form, "cmsRightClick");
+            control.Focus();
+            Point point = control.PointToScreen(new Point(10, 10));
+            Message message = Message.Create(control.Handle, 0x7B /* WM_CONTEXTMENU */, control.Handle, (IntPtr)((point.Y << 16) | point.X));
+            control.GetType().GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { message });
+            Application.DoEvents();
+            ToolStripMenuItem item = Field<ToolStripMenuItem>(form, entry);
+            Assert.True(item.Visible, entry + " is not on the menu.");
+            // The open menu takes the focus, as clicking on it does.
+            menu.Focus();
+            item.PerformClick();
+            menu.Close();
+            Application.DoEvents();
+        }
+
+        /// <summary>Computer &gt; Rebrowse on this computer: the node of the server it finds.</summary>
+        static TreeNode Rebrowse(MainForm form)
+        {
+            TreeView tree = Field<TreeView>(form, "tvLeftTree");
+            TreeNode computer = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Tag is EComputer c && c.IsLocal);
+            tree.SelectedNode = computer;
+            RightClick(form, tree, "TSMI_Refresh");
+            TreeNode server = null;
+            Assert.True(WaitFor(() => (server = computer.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Tag is UAServer s && s.Url.EndsWith(":4840/Simulation"))) != null),
+                "Rebrowse did not find the server.");
+            // The browse then asks the server for its endpoints and lets it go again.
+            Assert.True(WaitFor(() => Shown(form, "endpoints from the Simulation (")));
+            return server;
+        }
+
+        /// <summary>Expands the node; its child of that name once the browse has put it in the tree.</summary>
+        static TreeNode Expand(TreeNode node, string name)
+        {
+            node.Expand();
+            TreeNode child = null;
+            Assert.True(WaitFor(() => (child = node.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == name)) != null), name + " is not under " + node.Text + ".");
+            return child;
+        }
+
+        /// <summary>Double-clicks the server's Temperature item: its row in the real-time list.</summary>
+        static ListViewItem Subscribe(MainForm form)
+        {
+            TreeView tree = Field<TreeView>(form, "tvLeftTree");
+            tree.SelectedNode = Expand(Expand(Expand(Rebrowse(form), "Tank Simulation"), "Plant"), "Temperature");
+            typeof(MainForm).GetMethod("tvTreeList_MouseDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { tree, new MouseEventArgs(MouseButtons.Left, 2, 10, 10, 0) });
+            ListView list = Field<ListView>(form, "lvRealTimeItems");
+            Assert.True(WaitFor(() => list.VirtualListSize == 1 && Value(list) != ""), "The item is not in the list with its value.");
+            return list.Items[0];
+        }
+
+        /// <summary>A line of the message log that holds the text.</summary>
+        static bool Shown(MainForm form, string text)
+        {
+            return Field<VelraVo.VelraVo>(form, "Messages").ListView.Items.Cast<ListViewItem>().Any(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text.Contains(text)));
+        }
+
+        static string Value(ListView list)
+        {
+            int column = list.Columns.Cast<ColumnHeader>().First(c => c.Text == "Value").Index;
+            return list.Items[0].SubItems[column].Text;
+        }
+
+        [Fact]
+        public void RebrowseFindsTheServerAndExpandingShowsItsBranchesAndItems()
+        {
+            using (MainForm form = Start())
+            {
+                TreeNode server = Rebrowse(form);
+                // The browse hands on what it found.
+                Assert.True(WaitFor(() => Shown(form, "for servers of type UA and found ")));
+                Assert.False(Shown(form, "for servers of type UA and found 0 servers"));
+                TreeNode device = Expand(server, "Tank Simulation");
+                Assert.Contains(server.Nodes.Cast<TreeNode>(), n => n.Text == "_Calculations");
+                Assert.IsAssignableFrom<UAItem>(Expand(Expand(device, "Plant"), "Temperature").Tag);
+                // The browse's end ran on the window too: the trees were let go and the result reported.
+                Assert.True(WaitFor(() => Shown(form, "Done Browsing folder \"Plant\"")));
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void ServerMenuConnectsAndMonitorsAlarmsAndConditions()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = Rebrowse(form);
+                UAServer server = (UAServer)tree.SelectedNode.Tag;
+                // A server an earlier window left connected is connected again: the menu offers Disconnect then.
+                if (server.Connected) RightClick(form, tree, "TSMI_Disconnect");
+                Assert.True(WaitFor(() => !server.Connected));
+                RightClick(form, tree, "TSMI_Connect");
+                Assert.True(WaitFor(() => server.Connected));
+                RightClick(form, tree, "TSMI_MonitorAlarmsAndConditions");
+                // The server's alarm tab, holding the event item the monitor subscribed.
+                TabPage page = Field<TabControl>(form, "tabcrtl_ListviewTabs").TabPages.Cast<TabPage>().Single(t => t.Tag == server);
+                EItem events = Assert.IsAssignableFrom<EItem>(page.Controls.OfType<ListView>().Single().Tag);
+                Assert.Same(server, events.Server);
+                form.Close();
+            }
+        }
+
+        /// <summary>The list follows the server: a value another client writes shows in the subscribed row.</summary>
+        [Fact]
+        public void SubscribedItemShowsTheServersNewValues()
+        {
+            using (MainForm form = Start())
+            {
+                ListView list = Subscribe(form).ListView;
+                var computer = new EComputer(null, "localhost");
+                var other = new UAServer(computer, LocalSimulationServer.Url);
+                computer.Servers.Add(other);
+                other.Connect();
+                Resource plant = other.Browse(other).Single(r => r.UserFriendlyName == "Tank Simulation").Browse().Single(r => r.UserFriendlyName == "Plant");
+                ((EItem)plant.Browse().Single(r => r.UserFriendlyName == "Temperature")).Write(55.5);
+                other.Disconnect();
+                Assert.True(WaitFor(() => Value(list) == "55.5"));
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void CallRunsAMethodOfTheServersCalculations()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = Expand(Expand(Rebrowse(form), "_Calculations"), "Add Calculation");
+                // The call window is modal: it is filled in and its Call clicked from its own message loop.
+                List<string> outputs = null;
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) =>
+                {
+                    Form call = Application.OpenForms.OfType<Modals.UAMethodCall>().FirstOrDefault();
+                    if (call == null) return;
+                    timer.Stop();
+                    Field<DataGridView>(call, "dgv_Inputargs").Rows[0].Cells[2].Value = "<CsvCalculationFile><Name>Doubled</Name><DataType>Double</DataType><Formula>2*3</Formula></CsvCalculationFile>";
+                    call.Controls.OfType<Button>().Single(b => b.Text == "Call").PerformClick();
+                    outputs = Field<ListView>(call, "lv_Outputargs").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToList();
+                    call.Close();
+                };
+                timer.Start();
+                RightClick(form, tree, "TSMI_Call");
+                timer.Dispose();
+                Assert.Equal(new[] { "Method call was successful. No errors occurred.", "True" }, outputs);
+                form.Close();
+            }
+        }
+
+        /// <summary>Right-click on the item's row &gt; Write: the written value comes back into the row.</summary>
+        [Fact]
+        public void WriteFromTheListShowsTheNewValue()
+        {
+            using (MainForm form = Start())
+            {
+                ListViewItem row = Subscribe(form);
+                row.Selected = true;
+                RightClick(form, row.ListView, "TSMI_Write");
+                Form write = Field<Dictionary<EItem, WriteValue>>(form, "WriteWindowsOpen").Values.Single();
+                write.Controls.OfType<TextBox>().Single().Text = "42.25";
+                write.Controls.OfType<Button>().Single(b => b.Text == "Write").PerformClick();
+                Assert.True(WaitFor(() => Value(row.ListView) == "42.25"));
+                write.Close();
+                form.Close();
+            }
+        }
+    }
+}
