@@ -20,13 +20,15 @@ namespace Debugging.Tests
             log.ChangeLoggingLevel(FilterChoices.Error);
             log.WriteInfo("filtered out");
             log.WriteError("connection lost");
+            log.WriteImportantInfo("component started");
             NLog.LogManager.Flush();
             string text = File.ReadAllText(log.sMainFilePath);
             Assert.Contains("|INFO|", text);
-            Assert.Contains("value changed to 4", text);
+            Assert.Contains("|value changed to 42" + Environment.NewLine, text);
             Assert.DoesNotContain("filtered out", text);
             Assert.Contains("|ERROR|", text);
-            Assert.Contains("connection lo", text); // the last character falls to the Windows two-character newline trim
+            Assert.Contains("|connection lost" + Environment.NewLine, text);
+            Assert.Contains("|component started" + Environment.NewLine, text);
         }
 
         [Fact]

@@ -549,9 +549,8 @@ public class LogTracker
 				s += news2;
 				s += Environment.NewLine;
 			}
-			// The loop always runs at least once, even for an empty string. This removes the final
-			// newline, which is two characters on Windows.
-			if (!firstline) s = s.Remove(s.Length - 2, 2); // fix extra newline from each line
+			// The loop always runs at least once, even for an empty string. This removes the final newline.
+			if (!firstline) s = s.Remove(s.Length - Environment.NewLine.Length); // fix extra newline from each line
 
 			try
 			{
@@ -650,7 +649,7 @@ public class LogTracker
 					}
 
 					if (printed)
-						builder = builder.Remove(builder.Length - 2, 2);
+						builder = builder.Remove(builder.Length - Environment.NewLine.Length, Environment.NewLine.Length);
 				}
 				else
 				{
@@ -715,7 +714,7 @@ public class LogTracker
 				s += news2;
 				s += Environment.NewLine;
 			}
-			if (!firstline) s = s.Remove(s.Length - 2, 2); // fix extra newline from each line
+			if (!firstline) s = s.Remove(s.Length - Environment.NewLine.Length); // fix extra newline from each line
 
 			try
 			{
@@ -777,7 +776,7 @@ public class LogTracker
 				s += news2;
 				s += Environment.NewLine;
 			}
-			if (!firstline) s = s.Remove(s.Length - 2, 2); // fix extra newline from each line
+			if (!firstline) s = s.Remove(s.Length - Environment.NewLine.Length); // fix extra newline from each line
 
 			try
 			{
