@@ -784,7 +784,7 @@ namespace OPCExpert
                     }
                     // Parsing runs on a background thread with the full path, so closing the
                     // application does not wait for it. The dialog uses only the file name.
-                    Thread thd = new Thread(new ThreadStart(() => ParseCSVFile(opener.FileName, openThreadProgressBar, false)));
+                    Thread thd = new Thread(new ThreadStart(() => { ParseCSVFile(opener.FileName, openThreadProgressBar, false); CloseProgressBar(openThreadProgressBar); }));
                     thd.IsBackground = true;
                     thd.Start();
                 }

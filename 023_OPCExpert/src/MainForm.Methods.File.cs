@@ -277,7 +277,12 @@ namespace OPCExpert
             if (progress == null || progress.IsDisposed) return;
             try
             {
-                progress.ShowDialog();
+                // Under Mono every window shares one X connection: a second thread's message loop takes the events the
+                // main window waits for while its lists scroll, and both hang. There it is shown on the main window's thread.
+                if (Type.GetType("Mono.Runtime") != null && InvokeRequired)
+                    Invoke(new MethodInvoker(() => progress.ShowDialog()));
+                else
+                    progress.ShowDialog();
             }
             catch (Exception ex)
             {
@@ -306,15 +311,20 @@ namespace OPCExpert
             openThreadProgressBarShowDialog(progress);
         }
 
-        /// <summary>Closes a progress window from any thread.</summary>
+        /// <summary>Closes a progress window from any thread; one not shown yet closes as soon as its window exists.</summary>
         private static void CloseProgressBar(CustomProgressBar progress)
         {
             if (progress == null || progress.IsDisposed) return;
             try
             {
+                if (!progress.IsHandleCreated)
+                {
+                    progress.Shown += (s, e) => progress.Close();
+                    if (!progress.IsHandleCreated) return;
+                }
                 if (progress.InvokeRequired)
                 {
-                    if (progress.IsHandleCreated) progress.BeginInvoke(new MethodInvoker(progress.Close));
+                    progress.BeginInvoke(new MethodInvoker(progress.Close));
                 }
                 else
                 {
