@@ -506,7 +506,7 @@ namespace OPCExpert
                 // Serializer and satellite resource assemblies are probed routinely by the runtime
                 // and have no embedded copy. Returning null lets normal probing or fallback
                 // proceed.
-                if (args_name_short.Contains("XmlSerializers") || args_name_short.ToLower().Contains(".resources"))
+                if (args_name_short.Contains("XmlSerializers") || args_name_short.ToLower().EndsWith(".resources"))
                 {
                     return null; // We don't want to resolve these from the resource manager
                 }
@@ -689,6 +689,14 @@ namespace OPCExpert
         /// </summary>
         [STAThread]
         static void Main(string[] args)
+        {
+            // Mono binds the types a method names when it compiles it, before the static constructor
+            // runs: the body that names the unpacked libraries is compiled only once they are written.
+            Run(args);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void Run(string[] args)
         {
             try
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -47,6 +48,39 @@ namespace OPCExpert.Tests
                 Assert.DoesNotContain("[Licensed]", form.Text);
                 form.Close();
             }
+        }
+
+        /// <summary>
+        /// "OPC Expert.exe" alone in a folder, as the setup installs it, unpacks the libraries it carries into
+        /// "Expert Resources" and opens its main window from them.
+        /// </summary>
+        [Fact]
+        public void ProgramAloneInAFolderUnpacksItsLibrariesAndStarts()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "OPCExpertAlone-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string exe = Path.Combine(folder, "OPC Expert.exe");
+            File.Copy(typeof(MainForm).Assembly.Location, exe);
+            string log = Path.Combine(folder, "Log Files", "OPC Expert Client");
+            string text = "";
+            using (Process program = Process.Start(new ProcessStartInfo(exe, "-noprompt") { UseShellExecute = false, WorkingDirectory = folder }))
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                while (watch.Elapsed < TimeSpan.FromSeconds(120) && !program.HasExited && !text.Contains("started on"))
+                {
+                    System.Threading.Thread.Sleep(500);
+                    if (Directory.Exists(log))
+                        foreach (string file in Directory.GetFiles(log, "OPC Expert Client*.txt"))
+                            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                                text = reader.ReadToEnd();
+                }
+                if (!program.HasExited) program.Kill();
+                program.WaitForExit();
+            }
+            bool unpacked = File.Exists(Path.Combine(folder, "Expert Resources", "ResourceClasses.dll"));
+            Directory.Delete(folder, true);
+            Assert.True(unpacked);
+            Assert.Contains("started on " + Environment.MachineName, text);
         }
     }
 }
