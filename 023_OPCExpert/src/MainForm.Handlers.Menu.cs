@@ -624,7 +624,21 @@ namespace OPCExpert
             using (Activation activation = new Activation())
             {
                 activation._RemoveLicence += RemoveLocalLicence;
-                activation.ShowDialog(this);
+                // As for a remote server: a key entered is stored and checked, a wrong one is refused.
+                if (activation.ShowDialog(this) == DialogResult.OK && activation.HasActivationKey)
+                {
+                    Licensing.LicenseManager.InformationPack pack = LicenseManagerStatic.Information;
+                    pack.Name = activation.NewPack.Name;
+                    pack.Company = activation.NewPack.Company;
+                    pack.Email = activation.NewPack.Email;
+                    pack.Phone = activation.NewPack.Phone;
+                    pack.LicenseKey = activation.NewPack.LicenseKey;
+                    LicenseManagerStatic.SetActivationInfoStatic(pack);
+                    if (LicenseManagerStatic.ForceLicenseCheck(out string reason, out bool reboot))
+                        WriteEventLog("Licensing", "Successfully activated OPC Expert on this computer.");
+                    else
+                        WriteEventError("Licensing", "Did not successfully activate OPC Expert on this computer. {0}", reason);
+                }
             }
             SetTitle(LicenseManagerStatic.Licensed, LicenseManagerStatic.MaintenanceExpired, LicenseManagerStatic.LicensedDateExpired,
                 string.IsNullOrEmpty(sFullSaveFilePath) ? "" : Path.GetFileName(sFullSaveFilePath));

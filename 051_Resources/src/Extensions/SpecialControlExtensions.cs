@@ -19,9 +19,10 @@ public static class SpecialControlExtensions
     /// <param name="check"></param>
     public static void CheckWithoutRaisingEvent(this RadioButton button, bool check)
     {
-        // Reads the private static key under which RadioButton stores its CheckedChanged handlers;
-        // GetField returns null if the field name is not found, and the next line then throws.
-        FieldInfo fi = typeof(RadioButton).GetField("EVENT_CHECKEDCHANGED", BindingFlags.NonPublic | BindingFlags.Static);
+        // Reads the private static key under which RadioButton stores its CheckedChanged handlers
+        // (Mono's Windows Forms names it CheckedChangedEvent).
+        FieldInfo fi = typeof(RadioButton).GetField("EVENT_CHECKEDCHANGED", BindingFlags.NonPublic | BindingFlags.Static) ??
+                       typeof(RadioButton).GetField("CheckedChangedEvent", BindingFlags.NonPublic | BindingFlags.Static);
 
         object eventChecked = fi.GetValue(null);
         PropertyInfo pi = typeof(Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
