@@ -272,14 +272,15 @@ namespace OPCExpert
         /// Shows a progress window modally on its own (calling) thread, so it stays responsive while the
         /// work runs elsewhere. It ends when the window is closed.
         /// </summary>
-        private void openThreadProgressBarShowDialog(CustomProgressBar progress)
+        private void openThreadProgressBarShowDialog(CustomProgressBar progress, bool onThisThread = false)
         {
             if (progress == null || progress.IsDisposed) return;
             try
             {
                 // Under Mono every window shares one X connection: a second thread's message loop takes the events the
-                // main window waits for while its lists scroll, and both hang. There it is shown on the main window's thread.
-                if (Type.GetType("Mono.Runtime") != null && InvokeRequired)
+                // main window waits for while its lists scroll, and both hang. There a window for work that runs
+                // elsewhere is shown on the main window's thread; ProgressBarThread's callers keep that thread busy.
+                if (!onThisThread && Type.GetType("Mono.Runtime") != null && InvokeRequired)
                     Invoke(new MethodInvoker(() => progress.ShowDialog()));
                 else
                     progress.ShowDialog();
@@ -308,7 +309,7 @@ namespace OPCExpert
                 }) { IsBackground = true };
                 watcher.Start();
             }
-            openThreadProgressBarShowDialog(progress);
+            openThreadProgressBarShowDialog(progress, true);
         }
 
         /// <summary>Closes a progress window from any thread; one not shown yet closes as soon as its window exists.</summary>
