@@ -741,22 +741,28 @@ namespace Device
 
             ChildReference result;
             // Event nodes are always resolved by the plug-in. Every other node type is answered
-            // only from the local cache, so it must have been browsed or pre-browsed first.
+            // from the local cache; an id the cache does not know (a node nobody browsed yet) is
+            // resolved by the plug-in, as reads and writes are.
             if (nodetype == ChildType.Event)
             {
                 result = m_internaldevice.GetChildByID(unmatched_org, nodetype);
             }
+            else if (m_devicehierarchy.TryGetValue(unmatched_org, out var thechild))
+            {
+                result = new ChildReference() { TheChild = thechild, BrowsePath = new List<IDeviceChild>() };
+            }
             else
             {
-                if (!m_devicehierarchy.TryGetValue(unmatched_org, out var thechild))
+                result = m_internaldevice.GetChildByID(unmatched_org, nodetype) ?? new ChildReference();
+                if (result.BrowsePath == null) result.BrowsePath = new List<IDeviceChild>();
+                if (result.TheChild == null)
                 {
-                    // An id unknown to the cache still yields a node, marked with a bad status
-                    // code and the requested type, rather than null.
-                    thechild = new UndefinedNode(unmatched_org, unmatched_org,
+                    // An id the plug-in does not know either still yields a node, marked with a
+                    // bad status code and the requested type, rather than null.
+                    result.TheChild = new UndefinedNode(unmatched_org, unmatched_org,
                         new ItemProperties() { StatusCode = 0x80320000 })
                     { Type = nodetype };
                 }
-                result = new ChildReference() { TheChild = thechild, BrowsePath = new List<IDeviceChild>() };
             }
 
             // Whatever was resolved is cached, so later lookups and ReturnBranch can find it.
