@@ -131,6 +131,8 @@ namespace OPCExpert
                 // AddItemsToServerTab has just made sure a Bridge tab exists, so this lookup finds
                 // that tab or an earlier one of the same type.
                 var thebridge = CheckIfServerSetupExists(UAServerCreator.ServerType.Bridge);
+                // A bridge server that does not run yet is started, so that the bridge copies.
+                if (!thebridge.ServerManager.Running) thebridge.Start();
                 // MQTT destinations switch on buffering in the bridge server's options and push
                 // the options back to the server. This affects every item on that bridge, not just
                 // this one.
@@ -295,6 +297,7 @@ namespace OPCExpert
              {
                  //creates plug for expert,pki and configurations which are all needed
                  var UaConfiguration = new UAServerCreator("OPC Expert Bridge Server", serverurl.ToString(), directory, UAServerCreator.ServerType.Bridge);
+                 CheckForFileExtraction(UaConfiguration);
                  newbridgetab = new UAServerTab.UAServerTab(UaConfiguration);
                  newbridgetab.DropCursor = _DropCursor;
                  newbridgetab.TabPropertyUpdate += UAServerTab_PropertyChanged;
