@@ -867,15 +867,20 @@ namespace OPCExpert
         #region Calculations
 
         /// <summary>
-        /// Create Calculation: on the OPC Expert UA Server (Tag is its UAServer) the calculation is
-        /// added to its Calculations branch; otherwise a calculation of the selected items is made
-        /// on the local virtual server and kept in the calculation cache.
+        /// Create Calculation: on a UA server of this client that takes calculations (Tag is its
+        /// UAServer, or it is the one server of the selected items) the calculation is added to its
+        /// Calculations branch; otherwise a calculation of the selected items is made on the local
+        /// virtual server and kept in the calculation cache.
         /// </summary>
         private void TSMI_CreateCalculation_Click(object sender, EventArgs e)
         {
             List<Resource> inputs = (TSMI_CreateCalculation.Tag as List<Resource>) ?? GetAllSelectedItems().Cast<Resource>().ToList();
             int rate = ExpertConfiguration.Options.SubscriptionRate;
-            if (TSMI_CreateCalculation.Tag is UAServer uaServer && sender == TSMI_CreateCalculation)
+            UAServer uaServer = TSMI_CreateCalculation.Tag as UAServer;
+            // Items of one UA server that takes calculations are calculated by it, as one item of it is.
+            if (uaServer == null && inputs.Count > 0 && inputs.All(i => GetResourceServer(i)?.GetIdentifier() == GetResourceServer(inputs[0])?.GetIdentifier()))
+                AllowCreateCalculationDialog(inputs[0], out uaServer);
+            if (uaServer != null && sender == TSMI_CreateCalculation)
             {
                 VirtualItemProperties dialog = new VirtualItemProperties(inputs, rate);
                 dialog.AddCalculation = (items, record) =>

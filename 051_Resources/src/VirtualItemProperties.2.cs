@@ -104,7 +104,8 @@ namespace Resources
             }
             array[3] = new_item.UserFriendlyName;
             array[4] = new_item.BrowsePath;
-            row.CreateCells(dgv_Items, array);
+            // .NET leaves out values past the grid's columns; Mono's DataGridViewRow throws on them.
+            row.CreateCells(dgv_Items, array.Take(dgv_Items.ColumnCount).ToArray());
 
 
             // The Tag holds the stored copy. Code that reads rows back gets the aliased instance,
