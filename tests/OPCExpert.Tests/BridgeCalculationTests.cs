@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Expert_Server_Configuration;
+using OPCExpert;
+using Resources;
+using Resources.InterProcess;
+using Xunit;
+
+namespace OPCExpert.Tests
+{
+    /// <summary>
+    /// Bridges and calculations made in the client on the items of two Simulation plug-in servers (054 in the UA
+    /// host 045, set up by the client's UAServerCreator and UAServerManager), opened into the client's list from a save file.
+    /// </summary>
+    public class BridgeCalculationTests
+    {
+        static readonly string Folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+
+        static object Field(object form, string name) =>
+            typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(form) ??
+            typeof(MainForm).GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(form);
+
+        static object Call(MainForm form, string method, params object[] args) =>
+            typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(form, args);
+
+        static bool WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(seconds)) { Application.DoEvents(); Thread.Sleep(100); }
+            return condition();
+        }
+
+        /// <summary>A Simulation plug-in server set up, shipped and started by the client's own classes.</summary>
+        static UAServerManager StartSimulation(MainForm form, string name, string path, int port, string items)
+        {
+            string directory = Path.Combine(Folder, name);
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+            Directory.CreateDirectory(directory);
+            File.Copy(Path.Combine(Folder, "SimulationPlugin", "Simulation Server.dll"), Path.Combine(directory, "Simulation Server.dll"));
+            string cache = Path.Combine(directory, "SimulationCache.xml");
+            File.WriteAllText(cache, "<SimulationDevice Name=\"" + name + "\">" + items + "</SimulationDevice>");
+            var creator = new UAServerCreator(name, "opc.tcp://localhost:" + port + "/" + path, directory, UAServerCreator.ServerType.Custom, false, "Simulation Server.dll");
+            creator.Arguments["SimulationCache"] = cache;
+            typeof(MainForm).GetMethod("CheckForFileExtraction", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(UAServerCreator) }, null).Invoke(form, new object[] { creator });
+            var manager = new UAServerManager(creator);
+            Assert.True(manager.Start());
+            // The client's own servers, as its install of a plug-in server keeps them.
+            ((Dictionary<string, UAServerManager>)Field(form, "UaServices"))[name] = manager;
+            return manager;
+        }
+
+        static string Double(string name, double value) =>
+            "<Item Name=\"" + name + "\" ItemID=\"" + name + "\" DataType=\"System.Double\" Writeable=\"True\" Value=\"" + value + "\" />";
+
+        /// <summary>
+        /// The client with Temp and Pressure of one Simulation server and Target of another in its list (none of them
+        /// browsed on their servers), and the job run on them.
+        /// </summary>
+        void WithItems(Action<MainForm, Dictionary<string, EItem>> job)
+        {
+            Debugging.LogTrace.Initialize(Path.Combine(Folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(Folder);
+            // A fresh bridge set-up and calculations file: none is saved from an earlier start.
+            if (Directory.Exists(Path.Combine(Folder, "OPC Expert Bridge Server"))) Directory.Delete(Path.Combine(Folder, "OPC Expert Bridge Server"), true);
+            File.Delete(CsvCalculationFile.GetCSVPath("Sim One Calculations"));
+            string save = Path.Combine(Folder, "Bridge-items.csv");
+            File.WriteAllLines(save, new[]
+            {
+                "Source Server Identifier,Source Item ID,Source Server Name,Source Item Name,Source DataType,Source Item Location,Update Rate,Source Max Age",
+                "opc.tcp://localhost:62611/OneSimulation,ns=2;s=Temp,Sim One,Temp,Double,,500,0",
+                "opc.tcp://localhost:62611/OneSimulation,ns=2;s=Pressure,Sim One,Pressure,Double,,500,0",
+                "opc.tcp://localhost:62612/TwoSimulation,ns=2;s=Target,Sim Two,Target,Double,,500,0",
+            });
+            UAServerManager one = null, two = null;
+            MainForm form = new MainForm(new[] { "-noprompt" });
+            try
+            {
+                ExpertConfiguration.Options.AutoOpenProject = false;
+                ExpertConfiguration.Options.WarnDataTypes = false;
+                form.Show();
+                Application.DoEvents();
+                one = StartSimulation(form, "Sim One", "OneSimulation", 62611, Double("Temp", 1) + Double("Pressure", 3));
+                two = StartSimulation(form, "Sim Two", "TwoSimulation", 62612, Double("Target", 0));
+                // Opened unattended, as a service opens it: no progress window of its own.
+                typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
+                Call(form, "LoadFile", save);
+                typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, false);
+                var lists = (Dictionary<ListView, List<EItem>>)Field(form, "m_Listviews");
+                ListView realtime = (ListView)Field(form, "lvRealTimeItems");
+                Assert.True(WaitFor(() => lists[realtime].Count >= 3 && !(bool)Field(form, "bLoadingFromFile")));
+                var items = lists[realtime].ToDictionary(i => i.UserFriendlyName);
+                Assert.True(WaitFor(() => items.Values.All(i => i.Server.Connected)));
+                job(form, items);
+            }
+            finally
+            {
+                foreach (ServerTab tab in ((System.Collections.IDictionary)Field(form, "m_UAServers")).Keys.Cast<ServerTab>().ToList()) tab.Close();
+                form.Close();
+                form.Dispose();
+                one?.Stop();
+                two?.Stop();
+            }
+        }
+
+        static void Write(EItem item, double value) =>
+            Assert.Equal(0u, item.Server.WriteItems(new List<ItemContainer> { new ItemContainer(item, value, 192u, DateTime.UtcNow) }).Single().StatusCode.Code);
+
+        /// <summary>
+        /// A bridge from Temp to Target (BridgeItems, as dropping one item on the other makes it) gets the bridge tab,
+        /// whose server the client ships and starts; each value written to Temp then reaches Target.
+        /// </summary>
+        [Fact]
+        public void BridgeCopiesTheSourceToTheDestination()
+        {
+            WithItems((form, items) =>
+            {
+                EItem temp = items["Temp"], target = items["Target"];
+                Assert.NotNull(Call(form, "BridgeItems", temp, target, false));
+                foreach (double value in new[] { 12.5, 17.25 })
+                {
+                    Write(temp, value);
+                    Assert.True(WaitFor(() => { target.Server.ReadItems(new List<EItem> { target }); return value.Equals(target.Properties.Value); }), "Target did not follow " + value);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Create Calculation on Temp and Pressure in the list: the dialog's formula Temp*2+Pressure becomes a
+        /// calculation of their server (Add Calculation of its host), whose value follows what is written to Temp.
+        /// </summary>
+        [Fact]
+        public void CalculationOfListItemsComputesItsFormula()
+        {
+            WithItems((form, items) =>
+            {
+                EItem temp = items["Temp"], pressure = items["Pressure"];
+                var menu = (ToolStripMenuItem)Field(form, "TSMI_CreateCalculation");
+                menu.Tag = new List<Resource> { temp, pressure };
+                // The dialog is modal: filled in and confirmed once it shows, as a user does.
+                EventHandler fill = null;
+                fill = (sender, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<VirtualItemProperties>().FirstOrDefault(f => f.Visible);
+                    if (dialog == null) return;
+                    Application.Idle -= fill;
+                    dialog.ItemName = "Temp twice plus pressure";
+                    dialog.DataType = typeof(double);
+                    dialog.Expression = "Item(\"" + CsvCalculationFile.GetCalculationIdentifier(temp) + "\")*2+Item(\"" + CsvCalculationFile.GetCalculationIdentifier(pressure) + "\")";
+                    var ok = (Button)typeof(VirtualItemProperties).GetField("btn_ok", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                    ok.PerformClick();
+                };
+                Application.Idle += fill;
+                Call(form, "TSMI_CreateCalculation_Click", menu, EventArgs.Empty);
+                Application.Idle -= fill;
+
+                // The calculation is on the items' own server, computed by its host: read from there as the client subscribes it.
+                UAItem calculation = CsvCalculationFile.CreateCalculationReference(temp.Server, "Temp twice plus pressure");
+                calculation.Properties.UpdateRate = 500;
+                Call(form, "SubscribeItem", calculation);
+                foreach (double value in new[] { 5.0, 8.5 })
+                {
+                    Write(temp, value);
+                    Assert.True(WaitFor(() => (value * 2 + 3).Equals(calculation.Properties.Value)), "The calculation is " + calculation.Properties.Value + ", not " + (value * 2 + 3));
+                }
+            });
+        }
+    }
+}
