@@ -135,8 +135,11 @@ namespace Device
                 if (inputarguments.FirstOrDefault() is string inputarg)
                 {
                     m_connectionlogger?.WriteImportantInfo($"MethodCall: {Name}: Input argument is \"{inputarg}\"");
-                    // Parse or write failures throw into the catch, leaving success false.
+                    // Parse or write failures throw into the catch, leaving success false. The
+                    // formula is parsed as the server parses it when it adds the calculation, before
+                    // the row is written, so a formula that does not parse leaves no row.
                     var input = CsvCalculationFile.ParseXml(inputarg);
+                    Resources.EVirtualItem.ReturnItemIDsFromExpression(input.Formula);
                     CsvCalculationFile.WriteToCSV(filepath, input);
                     m_connectionlogger?.WriteImportantInfo($"MethodCall: {Name}: Successfully added \"{input.Name}\" to \"{filepath}\"");
 

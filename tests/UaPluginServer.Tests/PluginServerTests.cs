@@ -130,6 +130,37 @@ namespace UaPluginServer.Tests
             Assert.Equal(true, Read(server, header, running).Value);
         }
 
+        /// <summary>
+        /// The host's Add Calculation method: a formula that does not parse is refused and leaves no row, and a
+        /// calculation added after it runs (its node reads the formula of the item's value).
+        /// </summary>
+        [Fact]
+        public void AddCalculationRefusesABadFormulaAndAddsTheNextOne()
+        {
+            string csv = Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations");
+            File.Delete(csv);
+            ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
+            RequestHeader header = OpenSession(server);
+            Func<string, string, CallMethodResult> add = (name, formula) =>
+            {
+                var request = new CallMethodRequest { ObjectId = new NodeId("_Calculations", ItemNamespace), MethodId = new NodeId("_Calculations.Add Calculation", ItemNamespace),
+                    InputArguments = new VariantCollection { new Variant(Resources.InterProcess.CsvCalculationFile.Create(name, formula, typeof(double), 500).SerializeToXml()) } };
+                server.Call(header, new CallMethodRequestCollection { request }, out CallMethodResultCollection results, out DiagnosticInfoCollection diagnostics);
+                return results[0];
+            };
+
+            CallMethodResult bad = add("Bad", "Item(\"Plant.Temperature\"");
+            Assert.Equal(false, bad.OutputArguments.Last().Value);
+            Assert.False(File.Exists(csv) && File.ReadAllText(csv).Contains("Bad"));
+
+            CallMethodResult good = add("Twice", "Item(\"Plant.Temperature\")*2");
+            Assert.True(StatusCode.IsGood(good.StatusCode));
+            Assert.Equal(true, good.OutputArguments.Last().Value);
+            Dictionary<string, NodeId> calculations = Browse(server, header, new NodeId("_Calculations", ItemNamespace));
+            Assert.Contains("Twice", calculations.Keys);
+            File.Delete(csv);
+        }
+
         [Fact]
         public void AccessControlFileRefusesAnAnonymousSession()
         {
