@@ -161,6 +161,33 @@ namespace UaPluginServer.Tests
             File.Delete(csv);
         }
 
+        /// <summary>
+        /// The Shortcut plug-in (053) mirroring a branch of a freshly started server, which nobody browsed: the
+        /// host resolves the branch through its plug-in, and the mirror shows the branch's children.
+        /// </summary>
+        [Fact]
+        public void ShortcutMirrorsABranchOfAFreshServer()
+        {
+            File.Delete(Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations"));
+            Start(Install().ExeConfigurationPath);
+            string service = Path.Combine(m_directory, "Shortcut");
+            Directory.CreateDirectory(service);
+            File.WriteAllText(Path.Combine(service, "ShortcutConfiguration.xml"), "<NodeDataSource Name=\"Plant mirror\" Path=\"Plant\" Server=\"" + Url + "\" />");
+            PlugIn.IDevice mirror = PlugIn.Interfaces.PluginLoader.LoadPlugins(Path.Combine(Bin, "ShortcutPlugin", "Shortcut Server Plugin.dll")).Single();
+            mirror.ConfigurationSettings["ServiceDirectory"] = service;
+            Assert.True(mirror.LoadArguments(new System.Collections.Specialized.NameValueCollection()));
+            Assert.True(mirror.Initialize());
+            for (int i = 0; i < 100 && !mirror.Connect(); i++) Thread.Sleep(100);
+            try
+            {
+                Assert.Equal(new[] { "Line1", "Temperature" }, mirror.Browse().Select(c => c.Name).OrderBy(n => n));
+            }
+            finally
+            {
+                mirror.Disconnect();
+            }
+        }
+
         [Fact]
         public void AccessControlFileRefusesAnAnonymousSession()
         {
