@@ -581,8 +581,8 @@ namespace Resources
         }
 
         /// <summary>
-        /// Reads &lt;Computer Name="..."&gt; with its server elements (each read by the server class
-        /// its Type names; WriteXml writes them under each class's own element name, e.g. &lt;Server&gt; or &lt;UAServer&gt;).
+        /// Reads &lt;Computer Name="..."&gt; with its &lt;Server Type="..."&gt; elements (each read
+        /// by its own server class).
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
@@ -597,7 +597,7 @@ namespace Resources
             {
                 if (reader.NodeType != XmlNodeType.Element) { reader.Read(); continue; }
                 var element = (System.Xml.Linq.XElement)System.Xml.Linq.XNode.ReadFrom(reader);
-                Type type = GetServerType((string)element.Attribute("Type"));
+                Type type = element.Name.LocalName == "Server" ? GetServerType((string)element.Attribute("Type")) : null;
                 if (type == null) continue;
                 try
                 {
