@@ -362,7 +362,7 @@ namespace OPCExpert
         /// <summary>
         /// The host, and a plug-in it loads, find the libraries they reference in their own folder or the host's (the
         /// host resolves assemblies from its own folder): those found in neither are written beside the host from the
-        /// embedded parts, named as Program.WriteOutDlls names them (one level deep, as there).
+        /// embedded parts, named as Program.WriteOutDlls names them, and so are the libraries those parts reference.
         /// </summary>
         private static void ExtractReferencedParts(string assemblypath, string hostfolder)
         {
@@ -373,7 +373,8 @@ namespace OPCExpert
             {
                 string file = reference.Name + ".dll";
                 if (File.Exists(Path.Combine(folder, file)) || File.Exists(Path.Combine(hostfolder, file))) continue;
-                Program.ExtractResource(reference.Name.Replace(".", "_").Replace(" ", "_"), Path.Combine(hostfolder, file));
+                string written = Program.ExtractResource(reference.Name.Replace(".", "_").Replace(" ", "_"), Path.Combine(hostfolder, file));
+                if (written != null) ExtractReferencedParts(written, hostfolder);
             }
         }
 

@@ -393,6 +393,7 @@ namespace OPCExpert
             ExtractResource("MQTT_Broker_Plugin", Path.Combine(ResourceFolder, "MQTT Broker Plugin.dll"), false);
             ExtractResource("ActiveDirectoryObjectPicker", Path.Combine(ResourceFolder, "ActiveDirectoryObjectPicker.dll"), false);
             ExtractResource("Shortcut_Server_Plugin", Path.Combine(ResourceFolder, "Shortcut Server Plugin.dll"), false);
+            ExtractResource("OPC_Expert_Rest_API_Plugin", Path.Combine(ResourceFolder, "OPC Expert Rest API Plugin.dll"), false);
 
             ExtractResource("Access_Control_Manager", Path.Combine(ResourceFolder, "Access Control Manager.dll"), false);
 
