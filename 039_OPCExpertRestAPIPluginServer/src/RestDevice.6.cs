@@ -115,6 +115,11 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 
                     tokens[1] = id;    // add the whole string back into the 'id' collection
                 }
+                else if (tokens.Length < 2)
+                {
+                    // With a server given, an id without a separator is the path on that server.
+                    tokens = new string[] { eserver, id };
+                }
                 else if (tokens.Length > 2)    // In case the id has a separator contained in it, more than 2 chunks will form.  The next if check tries to decipher whether this is a valid opc expert id or not. 
                 {
                     // A remote opc.tcp url in the first chunk, or a node id in the second, means
@@ -141,12 +146,11 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                 if (eserver.ToLower().StartsWith("opc.tcp://") && Interfaces.IsExpertURL(eserver))
                 {
                     // Expert server paths that are not already node ids become string node ids in
-                    // namespace 2, prefixed with computer and server. Example: computer "pc1",
-                    // server url U, path "Tag1" gives "ns=2;s=pc1.U.Tag1". Diagnostics ids (hit)
-                    // are left as they are.
+                    // namespace 2, where the plug-in host keeps its items: path "Tag1" gives
+                    // "ns=2;s=Tag1". Diagnostics ids (hit) are left as they are.
                     if (!hit && !path.StartsWith("ns=2;s="))
                     {
-                        path = "ns=2;s=" + computer + "." + eserver + "." + path;
+                        path = "ns=2;s=" + path;
                     }
                 }
 
