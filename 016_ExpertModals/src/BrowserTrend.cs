@@ -29,6 +29,12 @@ namespace ExpertModals
         public static string WebServerEndpoint { get; set; } = "https://localhost:57443";
 
         /// <summary>
+        /// Set by the main window: the web endpoint of its Rest API server, which it sets up and
+        /// starts when it does not run.
+        /// </summary>
+        public static Func<string> GetWebServerEndpoint { get; set; }
+
+        /// <summary>
         /// Set by a UA forward tab: returns the items selected in it.
         /// </summary>
         public static Func<List<EItem>> GetItemsFromUAForwardTab { get; set; }
@@ -37,6 +43,7 @@ namespace ExpertModals
         private static int m_trend_count = 0;
 
         private readonly WebBrowser m_browser = new WebBrowser();
+        private readonly string m_endpoint;
 
         /// <summary>
         /// The items this window trends.
@@ -55,6 +62,7 @@ namespace ExpertModals
             Group.AddRange(group);
             FormClosed += (s, e) => m_open_trends.Remove(this);
             m_open_trends.Add(this);
+            m_endpoint = GetWebServerEndpoint?.Invoke() ?? WebServerEndpoint;
             Navigate();
         }
 
@@ -65,8 +73,8 @@ namespace ExpertModals
         {
             get
             {
-                string items = string.Join(",", Group.Select(i => Uri.EscapeDataString(i.ItemID)));
-                return WebServerEndpoint.TrimEnd('/') + "/trend?items=" + items;
+                string items = string.Join(",", Group.Select(i => Uri.EscapeDataString(i.EItem != null ? BrowserTrendItem.GetApiItemID(i.EItem) : i.ItemID)));
+                return m_endpoint.TrimEnd('/') + "/trend?items=" + items;
             }
         }
 
@@ -149,14 +157,16 @@ namespace ExpertModals
 
         /// <summary>
         /// Click of a Trend menu entry: opens a new trend window, or adds to the open one the entry
-        /// names, with the items kept by the parent menu (or those of the UA forward tab).
+        /// names, with the items kept by the parent menu or by the Trend entry itself (or those of
+        /// the UA forward tab).
         /// </summary>
         public static void TrendClickEvent(object sender, EventArgs e)
         {
             var entry = sender as ToolStripMenuItem;
             try
             {
-                var menu = entry?.OwnerItem as ToolStripMenuItem;
+                // The Trend entry clicked itself keeps the items, as the parent of its sub-items does.
+                var menu = entry?.OwnerItem as ToolStripMenuItem ?? entry;
                 List<EItem> items = menu?.Tag as List<EItem>;
                 // A tab (not a form) owns the menu: the tab hands over its selected items itself.
                 var owner = menu?.DropDownItems.Count > 0 ? menu.DropDownItems[0].Tag as Control : null;

@@ -636,6 +636,12 @@ namespace OPCExpert
 
             var configuration = GetUAServerManagerConfigurationFile(manager);
             port = GetRestApiServerPort(configuration, out ssl);
+            if (!secure && ssl)
+            {
+                // The insecure endpoint is the HTTP one: HttpPort, 57080 by default.
+                ssl = false;
+                port = ushort.TryParse(configuration.AppSettings.Settings["HttpPort"]?.Value, out ushort http) ? http : (ushort)57080;
+            }
             url = $"{(ssl ? "https" : "http")}://{manager.ServerCreator.ServerURL.Host}";
             if (port != 80 && port != 443)
             {
@@ -643,6 +649,17 @@ namespace OPCExpert
             }
 
             return url;
+        }
+        /// <summary>
+        /// The web endpoint of the client's Rest API server, which the trend page is read from: set up
+        /// and started as "-installplugin rest" does when it does not run. Under Mono the server serves
+        /// HTTP only (its HTTPS binding needs Windows), so there the endpoint is the HTTP one.
+        /// </summary>
+        private string GetTrendWebServerEndpoint()
+        {
+            var (manager, creator) = GetServerOptionsSpecific("OPC Expert Rest API UA Server", true);
+            if (!manager.Running) InstallPlugin("rest", false, false);
+            return GetRestApiWebServerEndpoint(manager, Type.GetType("Mono.Runtime") == null);
         }
         private void RestApiWebServerCheck(UAServerManager manager)
         {

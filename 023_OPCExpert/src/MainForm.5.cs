@@ -624,6 +624,7 @@ namespace OPCExpert
                 ExpertOptions.PropertyChanged += this.OptionsUpdate;
                 this.ExpertOptions.ServerSetupDialogHandler += this.serversServicesToolStripMenuItem_Click;
                 ExpertModals.BrowserTrend.WriteEventError += WriteEventLog;
+                ExpertModals.BrowserTrend.GetWebServerEndpoint = GetTrendWebServerEndpoint;
                 Debugging.LogTrace.WriteInfo("Finished initializing options menu");
 
 
