@@ -66,8 +66,9 @@ namespace OPCExpert.Tests
         {
             Debugging.LogTrace.Initialize(Path.Combine(Folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
             Directory.SetCurrentDirectory(Folder);
-            // A fresh bridge set-up and calculations file: none is saved from an earlier start.
-            if (Directory.Exists(Path.Combine(Folder, "OPC Expert Bridge Server"))) Directory.Delete(Path.Combine(Folder, "OPC Expert Bridge Server"), true);
+            // Fresh bridge and Rest API set-ups and calculations file: none is saved from an earlier start.
+            foreach (string setup in new[] { "OPC Expert Bridge Server", "OPC Expert Rest API Server" })
+                if (Directory.Exists(Path.Combine(Folder, setup))) Directory.Delete(Path.Combine(Folder, setup), true);
             File.Delete(CsvCalculationFile.GetCSVPath("Sim One Calculations"));
             string save = Path.Combine(Folder, "Bridge-items.csv");
             File.WriteAllLines(save, new[]
@@ -167,6 +168,54 @@ namespace OPCExpert.Tests
                 {
                     Write(temp, value);
                     Assert.True(WaitFor(() => (value * 2 + 3).Equals(calculation.Properties.Value)), "The calculation is " + calculation.Properties.Value + ", not " + (value * 2 + 3));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Right-click Trend on Temp opens a trend window on the client's Rest API server, which the client sets
+        /// up and starts for it: the window's page is served, and the read it makes gives Temp's value.
+        /// </summary>
+        [Fact]
+        public void TrendOpensTheRestApiTrendPageWithTheItemsValue()
+        {
+            WithItems((form, items) =>
+            {
+                EItem temp = items["Temp"];
+                Write(temp, 4.25);
+                var menu = (ToolStripMenuItem)Field(form, "TSMI_Trend");
+                ExpertModals.BrowserTrend.EnableTrendToolStripMenuItem(menu, new List<EItem> { temp });
+                var (manager, creator) = ((UAServerManager, UAServerCreator))typeof(MainForm).GetMethod("GetServerOptionsSpecific", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(bool) }, null)
+                    .Invoke(form, new object[] { "rest", false });
+                try
+                {
+                    menu.PerformClick();
+                    var trend = Application.OpenForms.OfType<ExpertModals.BrowserTrend>().Single();
+                    Assert.True(manager.Running);
+                    using (var client = new System.Net.WebClient())
+                    {
+                        string page = null;
+                        Assert.True(WaitFor(() => { try { page = client.DownloadString(trend.TrendUrl); return true; } catch (System.Net.WebException) { return false; } }));
+                        Assert.Contains("read?item=", page);
+                        string id = Uri.UnescapeDataString(trend.TrendUrl.Substring(trend.TrendUrl.IndexOf("items=") + 6));
+                        // The page reads each item on its server once a second, as here: the first read subscribes it.
+                        int separator = id.IndexOf("->");
+                        string read = trend.TrendUrl.Substring(0, trend.TrendUrl.IndexOf("/trend")) + "/read?item=" + Uri.EscapeDataString(id.Substring(separator + 2)) +
+                            "&server=" + Uri.EscapeDataString(id.Substring(0, separator));
+                        object value = null;
+                        Assert.True(WaitFor(() =>
+                        {
+                            client.Headers[System.Net.HttpRequestHeader.Accept] = "application/json";
+                            value = Newtonsoft.Json.Linq.JObject.Parse(client.DownloadString(read))["data"][0]["Properties"]["Value"].ToString();
+                            return "4.25".Equals(value);
+                        }), "The trend page's read gives " + value);
+                    }
+                    trend.Close();
+                }
+                finally
+                {
+                    typeof(MainForm).GetMethod("DeleteUAServiceSetup", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(UAServerManager), typeof(UAServerCreator) }, null)
+                        .Invoke(form, new object[] { manager, creator });
                 }
             });
         }
