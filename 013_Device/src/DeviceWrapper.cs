@@ -752,7 +752,7 @@ namespace Device
             }
             else
             {
-                result = m_internaldevice.GetChildByID(unmatched_org, nodetype);
+                result = m_internaldevice.GetChildByID(unmatched_org, nodetype) ?? new ChildReference();
                 // An id unknown to the plug-in too still yields a node, marked with a bad status
                 // code and the requested type, rather than null.
                 if (result.TheChild == null)

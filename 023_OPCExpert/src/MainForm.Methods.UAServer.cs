@@ -363,8 +363,8 @@ namespace OPCExpert
         /// <summary>
         /// The host, and a plug-in it loads, find the libraries they reference in their own folder or the host's (the
         /// host resolves assemblies from its own folder): those found in neither are written beside the host from the
-        /// embedded parts, named as Program.WriteOutDlls names them (one level deep, as there). The resources of the
-        /// parts are read through System.Resources.Extensions, which no reference names.
+        /// embedded parts, named as Program.WriteOutDlls names them, and so are the libraries those parts reference.
+        /// The resources of the parts are read through System.Resources.Extensions, which no reference names.
         /// </summary>
         private static void ExtractReferencedParts(string assemblypath, string hostfolder)
         {
@@ -375,7 +375,8 @@ namespace OPCExpert
             {
                 string file = reference + ".dll";
                 if (File.Exists(Path.Combine(folder, file)) || File.Exists(Path.Combine(hostfolder, file))) continue;
-                Program.ExtractResource(reference.Replace(".", "_").Replace(" ", "_"), Path.Combine(hostfolder, file));
+                string written = Program.ExtractResource(reference.Replace(".", "_").Replace(" ", "_"), Path.Combine(hostfolder, file));
+                if (written != null) ExtractReferencedParts(written, hostfolder);
             }
         }
 
