@@ -434,6 +434,8 @@ namespace OPCExpert
 
             ExtractResource("EasyModbus", Path.Combine(ResourceFolder, "EasyModbus.dll"), false);
             ExtractResource("OPC_Expert_Modbus_Slave_Plugin_Server", Path.Combine(ResourceFolder, "OPC Expert Modbus Slave Plugin Server.dll"), false);
+            ExtractResource("OPC_Expert_Modbus_Master_Plugin_Server", Path.Combine(ResourceFolder, "OPC Expert Modbus Master Plugin Server.dll"), false);
+            ExtractResource("SelvaRo", Path.Combine(ResourceFolder, "SelvaRo.dll"), false);
 
             ExtractResource("ExpertRTD", Path.Combine(ResourceFolder, "ExpertRTD.dll"), false);
             ExtractResource("ExpertAddin", Path.Combine(ResourceFolder, "ExpertAddin.dll"), false);

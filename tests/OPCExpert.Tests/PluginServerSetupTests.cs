@@ -174,6 +174,34 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Starts what the server of that name works with where it is used, and gives back how to stop it: SelvaRo's
+        /// server connects to the FlexII automation service on this computer, the Modbus master polls the slave of its
+        /// sample items at this computer's address, and the Modbus slave serves items of the client's data pool server.
+        /// </summary>
+        static System.Action StartPeer(MainForm form, string name)
+        {
+            switch (name)
+            {
+                case "selvaro":
+                    var flex = new SelvaRoDeviceDriver.Tests.AutomationService("127.0.0.1");
+                    flex.Objects["OPCSystemCommands"] = "<OPCSystemCommands />";
+                    flex.Objects["OPCSystemObjects"] = "<OPCSystemObjects><Process><Temperature DisplayName=\"Temperature\" DisplayValue=\"V\" DataType=\"Double\"/></Process></OPCSystemObjects>";
+                    flex.Objects["Process"] = "<Process><Temperature V=\"23.25\"/></Process>";
+                    return flex.Dispose;
+                case "OPC Expert Modbus Master UA Server":
+                    // EasyModbus keeps address n at index n + 1.
+                    var slave = new EasyModbus.ModbusServer { Port = 502 };
+                    slave.holdingRegisters[2] = 1234;
+                    slave.Listen();
+                    return slave.StopListening;
+                case "modbus":
+                    UAServerManager pool = Install(form, "datapool").manager;
+                    return () => Remove(form, pool);
+            }
+            return () => { };
+        }
+
+        /// <summary>
         /// Each server "-installplugin" sets up runs its own plug-in (named by UAServerCreator where the client names
         /// none) and serves its items; the host's own branches browse too.
         /// </summary>
@@ -182,10 +210,15 @@ namespace OPCExpert.Tests
         [InlineData("perfmon", "Performance Monitor/Performance Items/Memory", "Available MBytes", null)]
         [InlineData("simulation", "OPC Expert Simulation Server", "Add Items", null)]
         [InlineData("fileserver", "File Server/Plant/Tank1", "Level", "12.5")]
+        [InlineData("OPC Expert Modbus Master UA Server", "OPC Expert Modbus Master Server/Holding Registers", "Holding Registers Example", "1234")]
+        [InlineData("modbus", "OPC Expert Modbus Slave Server/Holding Registers", "Holding Registers Example", null)]
+        [InlineData("rest", "OPC Expert Rest API Server", null, null)]
+        [InlineData("selvaro", "SelvaRo OPC UA Server/OPCSystemObjects/Process", "Temperature", "23.25")]
         public void InstallPluginRunsTheServersPluginAndServesItsItems(string name, string path, string item, string value)
         {
             WithMainForm(form =>
             {
+                System.Action stop = StartPeer(form, name);
                 var (manager, creator) = Install(form, name);
                 try
                 {
@@ -200,6 +233,7 @@ namespace OPCExpert.Tests
                 finally
                 {
                     Remove(form, manager);
+                    stop();
                 }
             });
         }
