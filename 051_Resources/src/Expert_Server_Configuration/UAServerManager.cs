@@ -158,9 +158,23 @@ namespace Expert_Server_Configuration
                     info.FileName = "mono";
                 }
                 m_process = Process.Start(info);
+                // As a service's start waits until it runs (its host serves the plug-in), the host is waited for until it
+                // takes connections on the server's address, so that what follows a start (a redundant server over it) finds it.
+                for (Stopwatch watch = Stopwatch.StartNew(); !m_process.HasExited && !Listening() && watch.Elapsed < TimeSpan.FromSeconds(30); )
+                    System.Threading.Thread.Sleep(100);
             }
             LogTrace.WriteInfo("Started " + ServiceName);
             return Running;
+        }
+
+        /// <summary>True when the server's address takes connections.</summary>
+        private bool Listening()
+        {
+            try
+            {
+                using (new System.Net.Sockets.TcpClient(ServerCreator.ServerURL.Host, ServerCreator.ServerURL.Port)) return true;
+            }
+            catch (System.Net.Sockets.SocketException) { return false; }
         }
 
         /// <summary>Stops the service or ends the host process, and disconnects the client.</summary>
