@@ -213,6 +213,7 @@ namespace OPCExpert.Tests
         [InlineData("OPC Expert Modbus Master UA Server", "OPC Expert Modbus Master Server/Holding Registers", "Holding Registers Example", "1234")]
         [InlineData("modbus", "OPC Expert Modbus Slave Server/Holding Registers", "Holding Registers Example", null)]
         [InlineData("rest", "OPC Expert Rest API Server", null, null)]
+        [InlineData("publisher", "MQTT Publisher", null, null)]
         [InlineData("selvaro", "SelvaRo OPC UA Server/OPCSystemObjects/Process", "Temperature", "23.25")]
         public void InstallPluginRunsTheServersPluginAndServesItsItems(string name, string path, string item, string value)
         {
