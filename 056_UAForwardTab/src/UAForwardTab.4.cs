@@ -465,7 +465,7 @@ namespace UAForwardTab
             if(!ServerManager.Server.IsReconnecting)
                 ServerManager.Connect();
             TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.ServerChange.ToString()));
-            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void stopToolStripMenuItem_Click(object sender, EventArgs e)
@@ -488,7 +488,7 @@ namespace UAForwardTab
             // Sets the virtual size explicitly after the reload, so the view matches the rebuilt
             // backing list.
             lv_VirtualBridge.VirtualListSize = m_virtualItemList.Count;
-            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void installAsAWindowsServiceToolStripMenuItem_Click(object sender, EventArgs e)

@@ -150,10 +150,9 @@ namespace UAForwardTab
                 {
                     ServerManager.Connect();
                 }
-                // Two events go out in order. StartStop carries this tab as sender, and
-                // VirtualBridgeUpdated follows with an empty-string sender.
+                // Two events go out in order, both with this tab as sender.
                 TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.ServerChange.ToString()));
-                TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.MessageRecieved.ToString()));
+                TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(Expert_Server_Configuration.BridgePropertyChangedEvents.MessageRecieved.ToString()));
             }
             catch (Exception e)
             {
