@@ -626,9 +626,7 @@ namespace OPCExpert
                         if (ExpertConfiguration.Options.UseNewArchiving)
                         {
                             progress_bar?.SetLabel("Setting up new SQL Archive Server...");
-                            // The returned tab is discarded, so the shared code after the switch
-                            // does not start a SQLite archive.
-                            SetUpSQLArchiveNEW(dlgSQLArchive, items, progress_bar);
+                            myTab = SetUpSQLArchiveNEW(dlgSQLArchive, items, progress_bar);
                             bCancelled = false;
                         }
                         else

@@ -502,6 +502,8 @@ namespace OPCExpert
             var executablePath = "OPC Expert Archive Server";
 
             var server = new UAServerCreator(ServerProgID, url.ToString(), executablePath, UAServerCreator.ServerType.Archive);
+            // The tab starts the host itself: the host and the plug-in are written where it looks for them.
+            CheckForFileExtraction(server);
             // The CSV file lives in the server's service directory under the archive's
             // user-friendly name, e.g. <ServiceDirectory>\History.
             csvarchiveserver.UpdateFilePath(Path.Combine(server.ServiceDirectory, csvarchiveserver.UserFriendlyName));

@@ -348,6 +348,8 @@ namespace OPCExpert
 
             directory = "OPC Expert" + " " + "Archive Server";
             UAServerCreator UaConfiguration = new UAServerCreator(servername,serverurl.ToString(), directory, UAServerCreator.ServerType.Archive);
+            // The tab starts the host itself: the host and the plug-in are written where it looks for them.
+            CheckForFileExtraction(UaConfiguration);
             UAServerTab.UAServerTab newarchivetab = new UAServerTab.UAServerTab(UaConfiguration);
             newarchivetab.DropCursor = _DropCursor;
 
