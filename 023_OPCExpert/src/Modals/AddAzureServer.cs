@@ -61,7 +61,10 @@ namespace OPCExpert
 			btn_Test.Click += (s, e) =>
 			{
 				Cursor = Cursors.WaitCursor;
-				bool connected = AzureIoT.Connect(tb_Primary.Text.Trim(), 10000);
+				bool connected;
+				// The hub's client throws when it can't open the connection: that is a failed test.
+				try { connected = AzureIoT.Connect(tb_Primary.Text.Trim(), 10000); }
+				catch (Exception) { connected = false; }
 				Cursor = Cursors.Default;
 				CustomMessageBox.CustomShowDialog(connected ? "Connected to the IoT hub." : "Could not connect to the IoT hub with this connection string.");
 			};
