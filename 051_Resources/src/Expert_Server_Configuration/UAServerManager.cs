@@ -158,9 +158,33 @@ namespace Expert_Server_Configuration
                     info.FileName = "mono";
                 }
                 m_process = Process.Start(info);
+                WaitForHost();
             }
-            LogTrace.WriteInfo("Started " + ServiceName);
+            if (Running) LogTrace.WriteInfo("Started " + ServiceName);
+            else LogTrace.WriteError(ServiceName + " did not start: its host ended.");
             return Running;
+        }
+
+        /// <summary>
+        /// Waits, as the service start waits for the running state, until the host listens on the server's
+        /// port, so that a client connects once Start returns; a host that ends first (no plug-in, a bad
+        /// configuration) does not serve.
+        /// </summary>
+        private void WaitForHost()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!m_process.HasExited && watch.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                try
+                {
+                    using (var client = new System.Net.Sockets.TcpClient())
+                    {
+                        client.Connect(ServerCreator.ServerURL.Host, ServerCreator.ServerURL.Port);
+                        return;
+                    }
+                }
+                catch (System.Net.Sockets.SocketException) { System.Threading.Thread.Sleep(250); }
+            }
         }
 
         /// <summary>Stops the service or ends the host process, and disconnects the client.</summary>
