@@ -48,12 +48,13 @@ namespace UAForwardTab
                 // _VisableItems is rebuilt from scratch on every call, so it only ever holds the
                 // rows found by this pass.
                 _VisableItems.Clear(); 
+                try
+                {
+            // An empty list has no top row: the lookups below then end in the catch.
             GetTopBottomVisible(lv_VirtualBridge, out top, out bottom);
             // The top index is recorded before the loops, so it is skipped when the invisible set
             // is built even if that row is not a UAItem.
             visableindices.Add(top.Index);
-                try
-                {
                     // When top and bottom are the same row, or bottom comes before top, this
                     // branch is skipped and the else branch scans from top to the end of the list
                     // instead.
