@@ -1066,12 +1066,12 @@ namespace Resources
                         // add the server to the server subscription map if not added
                         if (!serverResultMap.ContainsKey(item.DestinationItem.Server)) serverResultMap.Add(item.DestinationItem.Server, new List<EItem>());
                         // add the item if the item is not already added
-                        if (!serverResultMap[item.DestinationItem.Server].Contains(item.DestinationItem) && !item.DestinationItem.Server.Items[item.DestinationItem.GetItemIdentifier()].Enabled) serverResultMap[item.DestinationItem.Server].Add(item.DestinationItem);
+                        if (!serverResultMap[item.DestinationItem.Server].Contains(item.DestinationItem) && !item.DestinationItem.Enabled) serverResultMap[item.DestinationItem.Server].Add(item.DestinationItem);
 
                         // add the server to the server read/write map if not added
                         if (!serverReadMap.ContainsKey(item.DestinationItem.Server)) serverReadMap.Add(item.DestinationItem.Server, new List<EItem>());
                         // add the item if the item is not already added
-                        if (!serverReadMap[item.DestinationItem.Server].Contains(item.DestinationItem) && !item.DestinationItem.Server.Items[item.DestinationItem.GetItemIdentifier()].Enabled) serverReadMap[item.DestinationItem.Server].Add(item.DestinationItem);
+                        if (!serverReadMap[item.DestinationItem.Server].Contains(item.DestinationItem) && !item.DestinationItem.Enabled) serverReadMap[item.DestinationItem.Server].Add(item.DestinationItem);
 
                     }
                     foreach (EItem inputitem in item.InputItems.Where(t => t is EItem))
