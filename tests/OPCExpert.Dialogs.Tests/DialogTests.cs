@@ -118,6 +118,32 @@ namespace OPCExpert.Dialogs.Tests
             }
         }
 
+        // Azure IoT Hub: Test with a hub that can't be reached (the hub's client throws) answers with
+        // the dialog's own message instead of letting the exception out of the click.
+        [Fact]
+        public void AzureTest_UnreachableHubSaysItCouldNotConnect()
+        {
+            using (var dlg = new AddAzureServer(new EComputer(null, "localhost"), true))
+            {
+                dlg.Show();
+                Find<TextBox>(dlg, t => true).Text = "HostName=hub.azure-devices.net;DeviceId=press1;SharedAccessKey=c2VjcmV0";
+                string answer = null;
+                using (var timer = new Timer { Interval = 200 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != dlg && f.Modal);
+                        if (box == null) return;
+                        answer = string.Join(" ", All(box).Select(c => c.Text));
+                        box.Close();
+                    };
+                    timer.Start();
+                    ClickOk(dlg, "Test");
+                }
+                Assert.Contains("Could not connect to the IoT hub", answer);
+            }
+        }
+
         // Command-line snapshot: the report for a host becomes well-formed XML, a later run
         // compared with it lists what differs, and the baseline and HTML files are written.
         [Fact]
