@@ -130,6 +130,64 @@ namespace UaPluginServer.Tests
             Assert.Equal(true, Read(server, header, running).Value);
         }
 
+        /// <summary>
+        /// The host's Add Calculation method: a formula that does not parse is refused and leaves no row, and a
+        /// calculation added after it runs (its node reads the formula of the item's value).
+        /// </summary>
+        [Fact]
+        public void AddCalculationRefusesABadFormulaAndAddsTheNextOne()
+        {
+            string csv = Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations");
+            File.Delete(csv);
+            ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
+            RequestHeader header = OpenSession(server);
+            Func<string, string, CallMethodResult> add = (name, formula) =>
+            {
+                var request = new CallMethodRequest { ObjectId = new NodeId("_Calculations", ItemNamespace), MethodId = new NodeId("_Calculations.Add Calculation", ItemNamespace),
+                    InputArguments = new VariantCollection { new Variant(Resources.InterProcess.CsvCalculationFile.Create(name, formula, typeof(double), 500).SerializeToXml()) } };
+                server.Call(header, new CallMethodRequestCollection { request }, out CallMethodResultCollection results, out DiagnosticInfoCollection diagnostics);
+                return results[0];
+            };
+
+            CallMethodResult bad = add("Bad", "Item(\"Plant.Temperature\"");
+            Assert.Equal(false, bad.OutputArguments.Last().Value);
+            Assert.False(File.Exists(csv) && File.ReadAllText(csv).Contains("Bad"));
+
+            CallMethodResult good = add("Twice", "Item(\"Plant.Temperature\")*2");
+            Assert.True(StatusCode.IsGood(good.StatusCode));
+            Assert.Equal(true, good.OutputArguments.Last().Value);
+            Dictionary<string, NodeId> calculations = Browse(server, header, new NodeId("_Calculations", ItemNamespace));
+            Assert.Contains("Twice", calculations.Keys);
+            File.Delete(csv);
+        }
+
+        /// <summary>
+        /// The Shortcut plug-in (053) mirroring a branch of a freshly started server, which nobody browsed: the
+        /// host resolves the branch through its plug-in, and the mirror shows the branch's children.
+        /// </summary>
+        [Fact]
+        public void ShortcutMirrorsABranchOfAFreshServer()
+        {
+            File.Delete(Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations"));
+            Start(Install().ExeConfigurationPath);
+            string service = Path.Combine(m_directory, "Shortcut");
+            Directory.CreateDirectory(service);
+            File.WriteAllText(Path.Combine(service, "ShortcutConfiguration.xml"), "<NodeDataSource Name=\"Plant mirror\" Path=\"Plant\" Server=\"" + Url + "\" />");
+            PlugIn.IDevice mirror = PlugIn.Interfaces.PluginLoader.LoadPlugins(Path.Combine(Bin, "ShortcutPlugin", "Shortcut Server Plugin.dll")).Single();
+            mirror.ConfigurationSettings["ServiceDirectory"] = service;
+            Assert.True(mirror.LoadArguments(new System.Collections.Specialized.NameValueCollection()));
+            Assert.True(mirror.Initialize());
+            for (int i = 0; i < 100 && !mirror.Connect(); i++) Thread.Sleep(100);
+            try
+            {
+                Assert.Equal(new[] { "Line1", "Temperature" }, mirror.Browse().Select(c => c.Name).OrderBy(n => n));
+            }
+            finally
+            {
+                mirror.Disconnect();
+            }
+        }
+
         [Fact]
         public void AccessControlFileRefusesAnAnonymousSession()
         {
