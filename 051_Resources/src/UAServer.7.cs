@@ -288,11 +288,12 @@ namespace Resources
             writer.WriteAttributeString("URL", Url);
             writer.WriteAttributeString("Description", Description);
 
-            // Diagnostic and virtual branches are left out of the file.
+            // Diagnostic and virtual branches are left out of the file, and so are the browsed UA branches: ReadXml
+            // reads no branches back (they are browsed again from the server), and UABranch has no XML form.
             foreach (var item in Branches)
             {
                 //If a branch is virtual we do not output it
-                if (item.Value is DiagnosticBranch || item.Value is VirtualBranch)
+                if (item.Value is DiagnosticBranch || item.Value is VirtualBranch || item.Value is UABranch)
                 {
                     continue;
                 }
