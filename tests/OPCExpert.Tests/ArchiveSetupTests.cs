@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Expert_Server_Configuration;
+using OPCExpert;
+using Org.Eclipse.Tahu.Protobuf;
+using Resources;
+using Xunit;
+
+namespace OPCExpert.Tests
+{
+    /// <summary>
+    /// Archiving from the client, as an operator does it: the two items of a Simulation plug-in server subscribed into
+    /// the client's list, right-click Archive on them (TSMI_Archive_Click: the archive choice, then the target's
+    /// dialog), then new values written to the items through the client. The archive server's UA host, started by
+    /// the archive tab, stores them; the client reads them back through its archive server.
+    /// </summary>
+    public class ArchiveSetupTests
+    {
+        const string SimulationUrl = "opc.tcp://localhost:62593/Simulation";
+        const string SimulationCache =
+@"<SimulationDevice Name=""Archive Simulation"">
+  <Branch Name=""Plant"" ItemID=""Plant"">
+    <Item Name=""Temp"" ItemID=""Plant.Temp"" DataType=""System.Double"" Writeable=""True"" Value=""1.5"" />
+    <Item Name=""Pressure"" ItemID=""Plant.Pressure"" DataType=""System.Double"" Writeable=""True"" Value=""2.5"" />
+  </Branch>
+</SimulationDevice>";
+        static readonly string Folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+
+        static object Call(MainForm form, string method, params object[] args) =>
+            typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(form, args);
+
+        static T Field<T>(object owner, string name) where T : class =>
+            (owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(owner) ??
+             owner.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(owner)) as T;
+
+        static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(seconds))
+            {
+                Application.DoEvents();
+                Thread.Sleep(200);
+            }
+            return condition();
+        }
+
+        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        static void Click(Form form, string text) => All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// A fresh client archives the two Simulation items to the chosen target, the dialog of which answer fills in;
+        /// 42.25 is written to both, and check gets the client, the archive tab and the client's Simulation server.
+        /// </summary>
+        static void Archive(string choice, Action<Form> answer, Action<MainForm, ServerTab, UAServer, List<EItem>> check)
+        {
+            Debugging.LogTrace.Initialize(Path.Combine(Folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(Folder);
+            foreach (string file in new[] { "Settings/Expert Configuration.xml", "Settings/Server Cache.xml" }) File.Delete(Path.Combine(Folder, file));
+            string simfolder = Path.Combine(Folder, "Archive Simulation");
+            foreach (string folder in new[] { Path.Combine(Folder, "OPC Expert Archive Server"), simfolder }) if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Directory.CreateDirectory(simfolder);
+            File.WriteAllText(Path.Combine(simfolder, "SimulationCache.xml"), SimulationCache);
+
+            using (MainForm form = new MainForm(new[] { "-noprompt" }))
+            {
+                form.Show();
+                Application.DoEvents();
+                var sim = new UAServerCreator("Archive Simulation", SimulationUrl, simfolder, UAServerCreator.ServerType.Custom, false, Path.Combine(Folder, "SimulationPlugin", "Simulation Server.dll"));
+                sim.Arguments["SimulationCache"] = Path.Combine(simfolder, "SimulationCache.xml");
+                typeof(MainForm).GetMethod("CheckForFileExtraction", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(UAServerCreator) }, null).Invoke(form, new object[] { sim });
+                var simmanager = new UAServerManager(sim);
+                ServerTab tab = null;
+                try
+                {
+                    Assert.True(simmanager.Start());
+                    Assert.True(WaitFor(() => Field<EComputer>(form, "m_localcomputer") != null, 30));
+                    EComputer local = Field<EComputer>(form, "m_localcomputer");
+                    var server = new UAServer(local, SimulationUrl);
+                    local.Servers.Add(server);
+                    server.Connect();
+                    Resource plant = server.Browse(server).SelectMany(r => r.Browse()).First(r => r.UserFriendlyName == "Plant");
+                    List<EItem> items = plant.Browse().OfType<EItem>().ToList();
+                    Call(form, "SubscribeItemsAndAddToListView", items, Resources.InterProcess.ExpertConfiguration.Options.SubscriptionRate, true);
+                    ListView list = Field<ListView>(form, "lvRealTimeItems");
+                    Assert.True(WaitFor(() => list.VirtualListSize == 2, 10));
+                    list.SelectedIndices.Add(0);
+                    list.SelectedIndices.Add(1);
+                    // The set-up's progress window runs on a second UI thread; under Mono's X11 driver that thread can take the
+                    // expose event a scrolling tree on the window's own thread waits for (ScrollWindow), which then waits for
+                    // ever. The client runs the set-up without it when it runs as a service, and so does the test.
+                    typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
+                    FieldInfo focused = typeof(MainForm).GetField("LastFocused");
+                    focused.SetValue(form, Enum.Parse(focused.FieldType, "ItemListView"));
+
+                    // The operator's answers, given while each modal dialog is open.
+                    using (var timer = new System.Windows.Forms.Timer { Interval = 300 })
+                    {
+                        timer.Tick += (s, e) =>
+                        {
+                            foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList())
+                            {
+                                if (!(open is ArchiveChoice)) answer(open);
+                                else
+                                {
+                                    Field<ListBox>(open, "listBox1").SelectedItem = choice;
+                                    Click(open, "Next");
+                                }
+                            }
+                        };
+                        timer.Start();
+                        Call(form, "TSMI_Archive_Click", form, EventArgs.Empty);
+                    }
+
+                    tab = Field<System.Collections.IDictionary>(form, "m_UAServers").Keys.Cast<ServerTab>().Single();
+                    Assert.True(tab.ServerManager.Connected, "The client is not connected to the archive server its tab started");
+                    server.WriteItems(items.Select(i => new ItemContainer(i, 42.25, 0u, DateTime.UtcNow)).ToList());
+                    check(form, tab, server, items);
+                }
+                finally
+                {
+                    tab?.ServerManager?.Stop();
+                    simmanager.Stop();
+                }
+                form.Close();
+            }
+        }
+
+        /// <summary>The archive tab's destination items (the archive's items) read back through their archive server.</summary>
+        static IEnumerable<object> ReadBack(ServerTab tab, Func<EServer, List<EItem>, IEnumerable<object>> read) =>
+            tab.ServerCreator.GetVirtualItems().Select(v => v.DestinationItem).GroupBy(d => d.Server).SelectMany(g => read(g.Key, g.ToList()));
+
+        [Fact]
+        public void CsvArchive_FileFillsWithTheValuesWritten_AndItsHistoryReadsBack()
+        {
+            Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
+            {
+                string archive = Path.Combine(Folder, "OPC Expert Archive Server", "History");
+                Assert.True(WaitFor(() => Directory.Exists(archive) && Directory.GetFiles(archive, "*.csv").Any(f => File.ReadLines(f).Count(l => l.Contains(",42.25,")) == 2), 60),
+                    "The archive file does not hold the two values written");
+                var details = new HistoryReadDetails { StartTime = DateTime.Now.AddHours(-1), EndTime = DateTime.Now.AddMinutes(1) };
+                IEnumerable<object> history = ReadBack(tab, (archiveserver, archived) =>
+                    ((IHistorical)archiveserver).HistoryReadRaw(archived, details).SelectMany(h => h.Updates).Select(u => u.Value));
+                Assert.Equal(new[] { 42.25, 42.25 }, history.Select(Convert.ToDouble));
+            });
+        }
+
+        [Fact]
+        public void SqliteArchive_GetsItsRows_AndReadsThemBack()
+        {
+            string database = Path.Combine(Path.GetTempPath(), "archive-" + Guid.NewGuid().ToString("N") + ".db");
+            try
+            {
+                Archive("SQLite", dialog =>
+                {
+                    Field<TextBox>(dialog, "tb_File").Text = database;
+                    Click(dialog, "OK");
+                }, (form, tab, server, items) =>
+                {
+                    List<object> values = null;
+                    Assert.True(WaitFor(() => (values = ReadBack(tab, (archiveserver, archived) => archiveserver.ReadItems(archived).Select(c => c.Item.Properties.Value)).ToList())
+                        .Count(v => "42.25".Equals(Convert.ToString(v))) == 2, 60), "The archive holds " + string.Join(", ", values));
+                });
+            }
+            finally
+            {
+                File.Delete(database);
+            }
+        }
+
+        [Fact]
+        public void MySqlArchive_GetsItsRows()
+        {
+            int port = FreePort();
+            string folder = Path.Combine(Path.GetTempPath(), "mariadb-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            // A MariaDB server of the test's own on a free loopback port (Debian's mariadb-server); any login is let in.
+            Process.Start(new ProcessStartInfo("mariadb-install-db", $"--no-defaults --datadir=\"{folder}/data\" --user=root --skip-test-db") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit(60000);
+            Process mariadb = Process.Start(new ProcessStartInfo("/usr/sbin/mariadbd", $"--no-defaults --datadir=\"{folder}/data\" --port={port} --bind-address=127.0.0.1 " +
+                $"--socket=\"{folder}/socket\" --pid-file=\"{folder}/pid\" --user=root --skip-grant-tables") { UseShellExecute = false, RedirectStandardError = true });
+            mariadb.BeginErrorReadLine();
+            string Query(string sql)
+            {
+                using (Process query = Process.Start(new ProcessStartInfo("mariadb", $"--protocol=tcp -h127.0.0.1 -P{port} -uroot -N -e \"{sql}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+                {
+                    string output = query.StandardOutput.ReadToEnd();
+                    query.WaitForExit();
+                    return output;
+                }
+            }
+            try
+            {
+                Assert.True(WaitFor(() => Query("select 1").Trim() == "1", 30), "MariaDB did not start");
+                Archive("MySQL", dialog =>
+                {
+                    Field<ComboBox>(dialog, "cmb_Server").Text = "127.0.0.1";
+                    Field<TextBox>(dialog, "tb_Port").Text = port.ToString();
+                    Field<TextBox>(dialog, "tb_Username").Text = "root";
+                    Field<TextBox>(dialog, "tb_Password").Text = "archive";
+                    Click(dialog, "OK");
+                }, (form, tab, server, items) =>
+                {
+                    Assert.True(WaitFor(() => Query("select Value from OPCExpert.History").Split('\n').Count(v => v == "42.25") == 2, 60),
+                        "The History table holds " + Query("select * from OPCExpert.History"));
+                });
+            }
+            finally
+            {
+                mariadb.Kill();
+                mariadb.WaitForExit(10000);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void MqttStoreAndForward_DeliversTheArchivedValueToTheBroker()
+        {
+            int port = FreePort();
+            var published = new ConcurrentQueue<(string topic, byte[] payload)>();
+            var broker = new MqttBroker.Broker(port);
+            broker.MessagePublished += (topic, payload) => published.Enqueue((topic, payload));
+            broker.Start();
+            IEnumerable<double> Published(string type) => published.Where(m => m.topic.StartsWith("spBv1.0") && SparkplugB.GetMessageType(m.topic).EndsWith(type))
+                .SelectMany(m => Payload.Parser.ParseFrom(m.payload).Metrics).Select(m => SparkplugB.GetMetricValue(m)).Where(v => v != null && !"".Equals(v)).Select(Convert.ToDouble);
+            try
+            {
+                Archive("MQTT Broker", dialog =>
+                {
+                    Field<ComboBox>(dialog, "cmb_URL").Text = "127.0.0.1";
+                    Field<ComboBox>(dialog, "cmb_port").Text = port.ToString();
+                    Click(dialog, "OK");
+                }, (form, tab, server, items) =>
+                {
+                    // Once the archive server's publisher has announced its items on the broker, the values written go on to it.
+                    Assert.True(WaitFor(() => published.Any(m => m.topic.Contains("/DBIRTH/")), 60), "The publisher did not announce its items");
+                    server.WriteItems(items.Select(i => new ItemContainer(i, 43.5, 0u, DateTime.UtcNow)).ToList());
+                    Assert.True(WaitFor(() => Published("DDATA").Count(v => v == 43.5) == 2, 60), "The broker got " + string.Join(", ", Published("DDATA")));
+                });
+            }
+            finally
+            {
+                broker.Stop();
+            }
+        }
+    }
+}
