@@ -74,13 +74,21 @@ namespace OPCExpert.Tests
         {
             Debugging.LogTrace.Initialize(Path.Combine(Folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
             Directory.SetCurrentDirectory(Folder);
-            foreach (string file in new[] { "Settings/Expert Configuration.xml", "Settings/Server Cache.xml" }) File.Delete(Path.Combine(Folder, file));
             string simfolder = Path.Combine(Folder, "Archive Simulation");
-            foreach (string folder in new[] { Path.Combine(Folder, "OPC Expert Archive Server"), simfolder }) if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            // A fresh client, and none left behind: no saved servers or archive set-up of another run.
+            System.Action clean = () =>
+            {
+                foreach (string file in new[] { "Settings/Expert Configuration.xml", "Settings/Server Cache.xml" }) File.Delete(Path.Combine(Folder, file));
+                // The configuration a client of this process loaded before stays when it has no file.
+                Resources.InterProcess.ExpertConfiguration.Settings.SaveFiles?.Clear();
+                foreach (string folder in new[] { Path.Combine(Folder, "OPC Expert Archive Server"), simfolder }) if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            };
+            clean();
             Directory.CreateDirectory(simfolder);
             File.WriteAllText(Path.Combine(simfolder, "SimulationCache.xml"), SimulationCache);
 
-            using (MainForm form = new MainForm(new[] { "-noprompt" }))
+            // "-newfile": the client opens no save file of another run.
+            using (MainForm form = new MainForm(new[] { "-noprompt", "-newfile" }))
             {
                 form.Show();
                 Application.DoEvents();
@@ -89,12 +97,13 @@ namespace OPCExpert.Tests
                 typeof(MainForm).GetMethod("CheckForFileExtraction", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(UAServerCreator) }, null).Invoke(form, new object[] { sim });
                 var simmanager = new UAServerManager(sim);
                 ServerTab tab = null;
+                UAServer server = null;
                 try
                 {
                     Assert.True(simmanager.Start());
                     Assert.True(WaitFor(() => Field<EComputer>(form, "m_localcomputer") != null, 30));
                     EComputer local = Field<EComputer>(form, "m_localcomputer");
-                    var server = new UAServer(local, SimulationUrl);
+                    server = new UAServer(local, SimulationUrl);
                     local.Servers.Add(server);
                     server.Connect();
                     Resource plant = server.Browse(server).SelectMany(r => r.Browse()).First(r => r.UserFriendlyName == "Plant");
@@ -130,7 +139,7 @@ namespace OPCExpert.Tests
                         Call(form, "TSMI_Archive_Click", form, EventArgs.Empty);
                     }
 
-                    tab = Field<System.Collections.IDictionary>(form, "m_UAServers").Keys.Cast<ServerTab>().Single();
+                    tab = Field<System.Collections.IDictionary>(form, "m_UAServers").Keys.Cast<ServerTab>().Single(t => t.ArchiveSetup());
                     Assert.True(tab.ServerManager.Connected, "The client is not connected to the archive server its tab started");
                     server.WriteItems(items.Select(i => new ItemContainer(i, 42.25, 0u, DateTime.UtcNow)).ToList());
                     check(form, tab, server, items);
@@ -138,9 +147,11 @@ namespace OPCExpert.Tests
                 finally
                 {
                     tab?.ServerManager?.Stop();
+                    if (server != null && server.Connected) server.Disconnect();
                     simmanager.Stop();
+                    form.Close();
+                    clean();
                 }
-                form.Close();
             }
         }
 
@@ -201,7 +212,7 @@ namespace OPCExpert.Tests
             {
                 using (Process query = Process.Start(new ProcessStartInfo("mariadb", $"--protocol=tcp -h127.0.0.1 -P{port} -uroot -N -e \"{sql}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
                 {
-                    string output = query.StandardOutput.ReadToEnd();
+                    string output = query.StandardOutput.ReadToEnd() + query.StandardError.ReadToEnd();
                     query.WaitForExit();
                     return output;
                 }
