@@ -48,12 +48,13 @@ namespace UAForwardTab
                 // _VisableItems is rebuilt from scratch on every call, so it only ever holds the
                 // rows found by this pass.
                 _VisableItems.Clear(); 
+                try
+                {
+            // An empty list has no top row: the lookups below then end in the catch.
             GetTopBottomVisible(lv_VirtualBridge, out top, out bottom);
             // The top index is recorded before the loops, so it is skipped when the invisible set
             // is built even if that row is not a UAItem.
             visableindices.Add(top.Index);
-                try
-                {
                     // When top and bottom are the same row, or bottom comes before top, this
                     // branch is skipped and the else branch scans from top to the end of the list
                     // instead.
@@ -465,7 +466,7 @@ namespace UAForwardTab
             if(!ServerManager.Server.IsReconnecting)
                 ServerManager.Connect();
             TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.ServerChange.ToString()));
-            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void stopToolStripMenuItem_Click(object sender, EventArgs e)
@@ -488,7 +489,7 @@ namespace UAForwardTab
             // Sets the virtual size explicitly after the reload, so the view matches the rebuilt
             // backing list.
             lv_VirtualBridge.VirtualListSize = m_virtualItemList.Count;
-            TabPropertyUpdate?.Invoke("", new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
+            TabPropertyUpdate?.Invoke(this, new PropertyChangedEventArgs(BridgePropertyChangedEvents.MessageRecieved.ToString()));
         }
 
         private void installAsAWindowsServiceToolStripMenuItem_Click(object sender, EventArgs e)

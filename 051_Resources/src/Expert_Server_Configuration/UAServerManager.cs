@@ -163,7 +163,8 @@ namespace Expert_Server_Configuration
                 for (Stopwatch watch = Stopwatch.StartNew(); !m_process.HasExited && !Listening() && watch.Elapsed < TimeSpan.FromSeconds(30); )
                     System.Threading.Thread.Sleep(100);
             }
-            LogTrace.WriteInfo("Started " + ServiceName);
+            if (Running) LogTrace.WriteInfo("Started " + ServiceName);
+            else LogTrace.WriteError(ServiceName + " did not start: its host ended.");
             return Running;
         }
 
