@@ -20,6 +20,8 @@ namespace RestApiPlugin.Tests
     /// host's settings, initialized, and asked over HTTP on a loopback port. No OPC Expert UA Server (Datapool)
     /// runs here, so browse answers that it cannot be reached and a read gives the item with a bad status.
     /// </summary>
+    // One Rest API device answers per process (RestApiController.RestDevice): the two classes run one after the other.
+    [Collection("RestDevice")]
     public class RestDeviceTests : IDisposable
     {
         private static readonly string PluginFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RestApiPlugin");

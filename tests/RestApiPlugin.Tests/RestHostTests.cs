@@ -16,6 +16,7 @@ namespace RestApiPlugin.Tests
     /// 039's Rest API in the UA plug-in host (045) as UAServerCreator configures it, reading a tag of another UA
     /// server of the product (054's Simulation Server in a second host) named by its url.
     /// </summary>
+    [Collection("RestDevice")]
     public class RestHostTests : IDisposable
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
