@@ -335,6 +335,9 @@ namespace OPCExpert
                         // Enum.Parse throws on a null or unknown type name. The catch below
                         // reports that as a failed setup and no tab is added.
                         uaservermanager.UAServerType = (UAServerCreator.ServerType)Enum.Parse(typeof(UAServerCreator.ServerType), serverinfo.ServerType);
+                        // The saved type names the plug-in the server was set up with (the bridge plug-in for bridge and archive servers).
+                        uaservermanager.ServerCreator.Plugindllname = UAServerCreator.GetPluginDll(uaservermanager.UAServerType);
+                        CheckForFileExtraction(uaservermanager.ServerCreator);
                         uaservermanager.ServerCreator.AutoStart = serverinfo.AutoStart;
                         // When the store-and-forward file is present, the forward tab is used
                         // instead of the normal server tab.

@@ -101,20 +101,30 @@ namespace OPCExpert.Tests
             }
             finally
             {
-                foreach (ServerTab tab in ((System.Collections.IDictionary)Field(form, "m_UAServers")).Keys.Cast<ServerTab>().ToList()) tab.Close();
-                form.Close();
-                form.Dispose();
+                CloseClient(form);
                 one?.Stop();
                 two?.Stop();
             }
         }
+
+        static void CloseClient(MainForm form)
+        {
+            if (form.IsDisposed) return;
+            foreach (ServerTab tab in ((System.Collections.IDictionary)Field(form, "m_UAServers")).Keys.Cast<ServerTab>().ToList()) tab.Close();
+            form.Close();
+            form.Dispose();
+        }
+
+        static ServerTab BridgeTab(MainForm form) => ((System.Collections.IDictionary)Field(form, "m_UAServers")).Keys.Cast<ServerTab>()
+            .Single(t => t.ServerCreator.UAServerType == UAServerCreator.ServerType.Bridge);
 
         static void Write(EItem item, double value) =>
             Assert.Equal(0u, item.Server.WriteItems(new List<ItemContainer> { new ItemContainer(item, value, 192u, DateTime.UtcNow) }).Single().StatusCode.Code);
 
         /// <summary>
         /// A bridge from Temp to Target (BridgeItems, as dropping one item on the other makes it) gets the bridge tab,
-        /// whose server the client ships and starts; each value written to Temp then reaches Target.
+        /// whose server the client ships and starts; each value written to Temp then reaches Target. After the client
+        /// is closed and started again, the saved bridge tab's Start runs the bridge again.
         /// </summary>
         [Fact]
         public void BridgeCopiesTheSourceToTheDestination()
@@ -123,10 +133,35 @@ namespace OPCExpert.Tests
             {
                 EItem temp = items["Temp"], target = items["Target"];
                 Assert.NotNull(Call(form, "BridgeItems", temp, target, false));
-                foreach (double value in new[] { 12.5, 17.25 })
+                Action<double[]> follows = values =>
                 {
-                    Write(temp, value);
-                    Assert.True(WaitFor(() => { target.Server.ReadItems(new List<EItem> { target }); return value.Equals(target.Properties.Value); }), "Target did not follow " + value);
+                    foreach (double value in values)
+                    {
+                        Write(temp, value);
+                        Assert.True(WaitFor(() => { target.Server.ReadItems(new List<EItem> { target }); return value.Equals(target.Properties.Value); }), "Target did not follow " + value);
+                    }
+                };
+                follows(new[] { 12.5, 17.25 });
+                ServerTab bridge = BridgeTab(form);
+                form.Close();
+                form.Dispose();
+                // Its host gone, and the host's .exe.config with it: the restored tab writes the set-up again from what was saved.
+                bridge.ServerManager.Stop();
+                File.Delete(bridge.ServerCreator.ExeConfigurationPath);
+                MainForm second = new MainForm(new[] { "-noprompt" });
+                try
+                {
+                    second.Show();
+                    Application.DoEvents();
+                    ((UAServerTab.UAServerTab)BridgeTab(second)).Start();
+                    temp.Server.Connect();
+                    target.Server.Connect();
+                    Assert.True(WaitFor(() => temp.Server.Connected && target.Server.Connected));
+                    follows(new[] { 21.5, 23.75 });
+                }
+                finally
+                {
+                    CloseClient(second);
                 }
             });
         }
