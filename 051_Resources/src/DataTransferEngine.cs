@@ -525,6 +525,8 @@ namespace Resources
                     break;
                 case "CalculationServerInputConnected":
                     break;
+                // Servers other than UA (the SQL archives) raise their connection change as Connected.
+                case "Connected":
                 case "ServerConnection":
                     List<EVirtualItem> outputvalues = new List<EVirtualItem>();
                     EServer is_enabled = sender as EServer;
