@@ -797,8 +797,9 @@ namespace Resources
         }
 
         /// <summary>
-        /// No database read takes place: every item is returned with a Good status code. The
-        /// subscription dictionary is filled but never used for the result.
+        /// Reads each item's last value, quality and time by its alias from the history table the
+        /// archive writes its rows to (the Items table without one); an item without a row comes
+        /// back Bad. The subscription dictionary is filled but never used for the result.
         /// </summary>
         public override List<ItemContainer> ReadItems(List<EItem> Items)
         {
@@ -806,17 +807,51 @@ namespace Resources
 
             Dictionary<EItem, ItemContainer> containers = new Dictionary<EItem, ItemContainer>();
 
+            if (_SQLConnection == null || _SQLConnection.State != ConnectionState.Open) Connect();
+            string query = bHistoricalTable && !bHistoricalExcelFriendly
+                ? "SELECT Value, Quality, TimeStamp FROM " + UserFriendlyName + "." + TableName + " WHERE ID = @id ORDER BY TimeStamp DESC LIMIT 1"
+                : "SELECT Value, Quality, TimeStamp FROM " + UserFriendlyName + ".Items WHERE ID = @id";
             foreach (EItem _item in Items)
             {
+                ItemContainer container = new ItemContainer(_item, Opc.Ua.StatusCodes.Bad);
+                // The query worker only uses the connection for a caller that holds oWriteLock.
+                if (Connected)
+                    lock (oWriteLock)
+                    {
+                        try
+                        {
+                            using (var command = new MySqlConnector.MySqlCommand(query, _SQLConnection))
+                            {
+                                command.Parameters.AddWithValue("@id", _item.Alias);
+                                using (var reader = command.ExecuteReader())
+                                {
+                                    if (reader.Read())
+                                    {
+                                        ItemProperties props = _item.Properties;
+                                        props.Value = reader.IsDBNull(0) ? null : reader.GetValue(0);
+                                        props.SetQuality(uint.TryParse(Convert.ToString(reader.GetValue(1)), out uint quality) ? quality : 192u);
+                                        if (!reader.IsDBNull(2)) props.SourceTimestamp = reader.GetDateTime(2);
+                                        _item.SetProperties(props);
+                                        container = new ItemContainer(_item, Opc.Ua.StatusCodes.Good);
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            LogTrace.WriteError("The read of " + _item.Alias + " from " + UserFriendlyName + " failed. Exception: " + e.Message);
+                        }
+                    }
                 // Dictionary.Add throws on a duplicate item, so Items must not contain the same
                 // item twice.
-                containers.Add(_item, new ItemContainer(_item, Opc.Ua.StatusCodes.Good));
+                containers.Add(_item, container);
             }
             
 
             foreach (EItem _item in Items)
             {
-                if (!Subscriptions.ContainsKey(_item.Subscription))
+                // An item read without a subscription (from the client) has none to note.
+                if (_item.Subscription != null && !Subscriptions.ContainsKey(_item.Subscription))
                 {
                     Subscriptions.Add(_item.Subscription, _item.Subscription);
                 }

@@ -198,7 +198,7 @@ namespace OPCExpert.Tests
         }
 
         [Fact]
-        public void MySqlArchive_GetsItsRows()
+        public void MySqlArchive_GetsItsRows_AndReadsThemBack()
         {
             int port = FreePort();
             string folder = Path.Combine(Path.GetTempPath(), "mariadb-" + Guid.NewGuid().ToString("N"));
@@ -231,6 +231,8 @@ namespace OPCExpert.Tests
                 {
                     Assert.True(WaitFor(() => Query("select Value from OPCExpert.History").Split('\n').Count(v => v == "42.25") == 2, 60),
                         "The History table holds " + Query("select * from OPCExpert.History"));
+                    List<object> values = ReadBack(tab, (archiveserver, archived) => archiveserver.ReadItems(archived).Where(c => Opc.Ua.StatusCode.IsGood(c.StatusCode)).Select(c => c.Item.Properties.Value)).ToList();
+                    Assert.True(values.Count(v => "42.25".Equals(Convert.ToString(v))) == 2, "The archive reads back " + string.Join(", ", values));
                 });
             }
             finally
