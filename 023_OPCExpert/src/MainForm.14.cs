@@ -188,6 +188,8 @@ namespace OPCExpert
 
                     switch (work.Method)
                     {
+                        // The worker has disconnected the server and sent its messages; the server's state change redraws its node.
+                        case Method.DisconnectServer:
                         case Method.Write:
                             break;
                         case Method.Read:

@@ -198,6 +198,11 @@ namespace OPCExpert.Tests
                 TabPage page = Field<TabControl>(form, "tabcrtl_ListviewTabs").TabPages.Cast<TabPage>().Single(t => t.Tag == server);
                 EItem events = Assert.IsAssignableFrom<EItem>(page.Controls.OfType<ListView>().Single().Tag);
                 Assert.Same(server, events.Server);
+                // Disconnect: the server lets go, its branches grey, and the worker's end takes the job.
+                RightClick(form, tree, "TSMI_Disconnect");
+                Assert.True(WaitFor(() => !server.Connected && tree.SelectedNode.Nodes.Cast<TreeNode>().All(n => n.ForeColor == SystemColors.GrayText)));
+                Assert.True(WaitFor(() => Shown(form, "Disconnected from Simulation")));
+                Assert.False(Shown(form, "is not implemented"));
                 form.Close();
             }
         }
