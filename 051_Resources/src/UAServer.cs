@@ -20,6 +20,7 @@ namespace Resources
     /// <summary>
     /// This class is used to wrap information to/from an OPC UA Server
     /// </summary>
+    [Serializable]
     [XmlRoot("Server")]
     public partial class UAServer : EServer, System.Xml.Serialization.IXmlSerializable, IHistorical, IAlarmsConditions
     {

@@ -40,6 +40,7 @@ namespace Opc
     /// its ProgId attribute or its full name equals the ProgID in the URL path, or its Guid attribute equals the CLSID
     /// in the path, and it implements the interface the caller needs.
     /// </summary>
+    [Serializable]
     public class Factory : IFactory, ICloneable
     {
         public Factory() { }
