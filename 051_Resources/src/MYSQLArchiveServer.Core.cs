@@ -411,6 +411,7 @@ namespace Resources
             if (!string.IsNullOrEmpty(reader.GetAttribute("Port"))) Port = reader.GetAttribute("Port");
             DatabaseName = reader.GetAttribute("DatabaseName") ?? reader.GetAttribute("Name");
             if (!string.IsNullOrEmpty(reader.GetAttribute("TableName"))) TableName = reader.GetAttribute("TableName");
+            ((MySqlArchiveServerOptions)Options).CredentialsLocation = reader.GetAttribute("CredentialsLocation");
             bool b;
             int i;
             if (bool.TryParse(reader.GetAttribute("CustomDB"), out b)) CustomDB = b;
@@ -455,6 +456,7 @@ namespace Resources
             writer.WriteAttributeString("Port", Port);
             writer.WriteAttributeString("DatabaseName", DatabaseName);
             writer.WriteAttributeString("TableName", TableName);
+            writer.WriteAttributeString("CredentialsLocation", (Options as MySqlArchiveServerOptions)?.CredentialsLocation);
             writer.WriteAttributeString("CustomDB", CustomDB.ToString());
             writer.WriteAttributeString("RealTimeTable", bRealTimeTable.ToString());
             writer.WriteAttributeString("HistoricalTable", bHistoricalTable.ToString());

@@ -203,14 +203,14 @@ namespace OPCExpert.Tests
             int port = FreePort();
             string folder = Path.Combine(Path.GetTempPath(), "mariadb-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            // A MariaDB server of the test's own on a free loopback port (Debian's mariadb-server); any login is let in.
+            // A MariaDB server of the test's own on a free loopback port (Debian's mariadb-server); the archive logs in as a user with a password.
             Process.Start(new ProcessStartInfo("mariadb-install-db", $"--no-defaults --datadir=\"{folder}/data\" --user=root --skip-test-db") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit(60000);
             Process mariadb = Process.Start(new ProcessStartInfo("/usr/sbin/mariadbd", $"--no-defaults --datadir=\"{folder}/data\" --port={port} --bind-address=127.0.0.1 " +
-                $"--socket=\"{folder}/socket\" --pid-file=\"{folder}/pid\" --user=root --skip-grant-tables") { UseShellExecute = false, RedirectStandardError = true });
+                $"--socket=\"{folder}/socket\" --pid-file=\"{folder}/pid\" --user=root") { UseShellExecute = false, RedirectStandardError = true });
             mariadb.BeginErrorReadLine();
             string Query(string sql)
             {
-                using (Process query = Process.Start(new ProcessStartInfo("mariadb", $"--protocol=tcp -h127.0.0.1 -P{port} -uroot -N -e \"{sql}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+                using (Process query = Process.Start(new ProcessStartInfo("mariadb", $"--socket=\"{folder}/socket\" -uroot -N -e \"{sql}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
                 {
                     string output = query.StandardOutput.ReadToEnd() + query.StandardError.ReadToEnd();
                     query.WaitForExit();
@@ -220,12 +220,13 @@ namespace OPCExpert.Tests
             try
             {
                 Assert.True(WaitFor(() => Query("select 1").Trim() == "1", 30), "MariaDB did not start");
+                Query("create user 'archiver'@'%' identified by 'archive-pw'; grant all on *.* to 'archiver'@'%'");
                 Archive("MySQL", dialog =>
                 {
                     Field<ComboBox>(dialog, "cmb_Server").Text = "127.0.0.1";
                     Field<TextBox>(dialog, "tb_Port").Text = port.ToString();
-                    Field<TextBox>(dialog, "tb_Username").Text = "root";
-                    Field<TextBox>(dialog, "tb_Password").Text = "archive";
+                    Field<TextBox>(dialog, "tb_Username").Text = "archiver";
+                    Field<TextBox>(dialog, "tb_Password").Text = "archive-pw";
                     Click(dialog, "OK");
                 }, (form, tab, server, items) =>
                 {
