@@ -764,11 +764,8 @@ namespace OPCExpert
             {
                 switch (t)
                 {
+                    // CSV finds the archives recorded on this computer, which it plays back.
                     case EComputer.BrowseType.CSV:
-                        // Every enum value, including CSV, is walked whether or not it is
-                        // selected, and CSV takes one off the count on each call.
-                        computer.BrowseCount -= 1;
-                        break;
                     case EComputer.BrowseType.DA:
                     case EComputer.BrowseType.AE:
                     case EComputer.BrowseType.Xi:

@@ -27,12 +27,13 @@ namespace OPCExpert
         {
             // When the file is not moved, the path is resolved against the process's current
             // directory by Path.GetFullPath. For example, a current directory of C:\App and a file
-            // name of data.csv give C:\App\OPC Expert Archive Server\data.csv.
+            // name of data gives C:\App\Expert CSV Files\data\data: its header data.oea sits in the
+            // archive's own folder, where the computer's browse for CSV servers finds it for playback.
             CSVSettings CSVSettings = new CSVSettings
             {
                 FilePath = CSVModal.CSVMoveFile
                         ? $"{CSVModal.CSVMoveLocation}\\{CSVModal.CSVFilename}"
-                        : $"{Path.GetFullPath("OPC Expert Archive Server")}\\{CSVModal.CSVFilename}",
+                        : $"{Path.GetFullPath("Expert CSV Files")}\\{CSVModal.CSVFilename}\\{CSVModal.CSVFilename}",
                 Mode = Mode.Archive,
                 ItemTime = CSVModal.ItemTimeChoice,
                 FileTime = CSVModal.FileTimeChoice

@@ -238,6 +238,11 @@ namespace Resources
                     // The dictionary key is the name alone, so a same-named subscription with a
                     // different rate is not added. The new one is still returned and enabled.
                     Subscriptions.TryAdd(sub.Name, sub);
+                    // The header lists the bridged items the archive records as they join it, as CSVReadServer's subscriptions do.
+                    sub.Items.CollectionChanged += (sender, e) =>
+                    {
+                        if (e.NewItems.OfType<EItem>().Any(i => i.Tag is EVirtualItem)) AddItemsToHeader(e.NewItems.OfType<EItem>().ToList());
+                    };
                 }
 
                 sub.Enable(active);
@@ -742,6 +747,15 @@ namespace Resources
         public override void Connect()
         {
             Connected = false;
+            // A playback server reads its archive's header (its settings and items) and opens no file to write: its
+            // simulator reads the archive's files (CSVBundleServer.Playback).
+            if (Settings.Mode == Mode.Playback)
+            {
+                LoadCacheFile();
+                Settings.Mode = Mode.Playback;
+                DoneConnect();
+                return;
+            }
 
             // A new FileManager is created when there is none or when the current one is already
             // initialized, so each reconnect starts with a fresh one.
@@ -837,8 +851,8 @@ namespace Resources
                                                          item.Parameters[xmlItem.ParameterConstants.ID], itemProperties);
                         returnItem.Alias = item.Parameters[xmlItem.ParameterConstants.Alias];
 
-                        // Items.Add throws on a duplicate identifier, so a header that lists the
-                        // same top-level item twice stops the load.
+                        // An item loaded before (the header is read again as items join the archive) stays.
+                        if (Items.ContainsKey(returnItem.GetItemIdentifier())) continue;
                         Items.Add(returnItem.GetItemIdentifier(), returnItem);
                         alreadyAddedResources.Add(returnItem);
                     }
@@ -1207,6 +1221,9 @@ namespace Resources
 
             List<Resource> alreadyAddedResources = new List<Resource>();
             List<EVirtualItem> AlreadyCached = new List<EVirtualItem>();
+            // The bridged items' inputs take the archive's aliases only while the header is built: the bridge finds them by their own.
+            Dictionary<EItem, string> inputaliases = EnumerateResources().OfType<EItem>().Concat(items).Select(i => (i.Tag as EVirtualItem)?.InputItems[0] as EItem)
+                .Where(i => i != null).GroupBy(i => i).ToDictionary(g => g.Key, g => g.Key.Alias);
 
             // Before adding new items, scan every existing item to find the highest numeric alias
             // so new aliases continue after it. This applies only when names are integers.
@@ -1249,10 +1266,12 @@ namespace Resources
                     alreadyAddedResources.Add(itemtoadd);
                 }
 
-                SetAlias(itemtoadd);
+                // A bridged item keeps the alias the bridge gave it, which its archive rows carry.
+                if (!(item.Tag is EVirtualItem)) SetAlias(itemtoadd);
             }
 
             List<xmlComputer> ComputerStructure = ResourceTransformations.GetCacheItemsFromResources(alreadyAddedResources);
+            foreach (var input in inputaliases) input.Key.Alias = input.Value;
 
             foreach (var computer in ComputerStructure)
             {
@@ -1427,7 +1446,7 @@ namespace Resources
             // with the alias its rows carry, as AddSubscriptions lists the others, since playback reads subscriptions.
             foreach (EItem item in items.Where(i => i.Subscription != null))
             {
-                string alias = ((item.Tag as EVirtualItem)?.InputItems[0] as EItem ?? item).Alias;
+                string alias = item.Alias;
                 List<XElement> listed = XMLCacheDocument.Descendants(xmlItem.ParameterConstants.Item)
                     .Where(x => (string)x.Attribute(xmlItem.ParameterConstants.Alias) == alias).ToList();
                 if (listed.Count == 0 || listed.Any(x => x.Parent.Name == xmlSubscription.ParameterConstants.Subscription)) continue;

@@ -643,6 +643,7 @@ namespace Resources
                             {
                                 CSVSettings s = new CSVSettings();
                                 s.FilePath = subdirfiles[0];
+                                s.Mode = Drivers.Mode.Playback;
                                 csv = new CSVBundleServer(this, sName, s);
                             }
                             else

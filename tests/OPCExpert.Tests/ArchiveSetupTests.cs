@@ -81,7 +81,7 @@ namespace OPCExpert.Tests
                 foreach (string file in new[] { "Settings/Expert Configuration.xml", "Settings/Server Cache.xml" }) File.Delete(Path.Combine(Folder, file));
                 // The configuration a client of this process loaded before stays when it has no file.
                 Resources.InterProcess.ExpertConfiguration.Settings.SaveFiles?.Clear();
-                foreach (string folder in new[] { Path.Combine(Folder, "OPC Expert Archive Server"), simfolder }) if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                foreach (string folder in new[] { Path.Combine(Folder, "OPC Expert Archive Server"), Path.Combine(Folder, "Expert CSV Files", "History"), simfolder }) if (Directory.Exists(folder)) Directory.Delete(folder, true);
             };
             clean();
             Directory.CreateDirectory(simfolder);
@@ -159,18 +159,55 @@ namespace OPCExpert.Tests
         static IEnumerable<object> ReadBack(ServerTab tab, Func<EServer, List<EItem>, IEnumerable<object>> read) =>
             tab.ServerCreator.GetVirtualItems().Select(v => v.DestinationItem).GroupBy(d => d.Server).SelectMany(g => read(g.Key, g.ToList()));
 
+        /// <summary>A data file of the client's CSV archive "History" holds two rows of the value.</summary>
+        static bool Recorded(double value)
+        {
+            string archive = Path.Combine(Folder, "Expert CSV Files", "History", "History");
+            return Directory.Exists(archive) && Directory.GetFiles(archive, "*.csv").Any(f => File.ReadLines(f).Count(l => l.Contains("," + value + ",")) == 2);
+        }
+
         [Fact]
         public void CsvArchive_FileFillsWithTheValuesWritten_AndItsHistoryReadsBack()
         {
             Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
             {
-                string archive = Path.Combine(Folder, "OPC Expert Archive Server", "History");
-                Assert.True(WaitFor(() => Directory.Exists(archive) && Directory.GetFiles(archive, "*.csv").Any(f => File.ReadLines(f).Count(l => l.Contains(",42.25,")) == 2), 60),
-                    "The archive file does not hold the two values written");
+                Assert.True(WaitFor(() => Recorded(42.25), 60), "The archive file does not hold the two values written");
                 var details = new HistoryReadDetails { StartTime = DateTime.Now.AddHours(-1), EndTime = DateTime.Now.AddMinutes(1) };
                 IEnumerable<object> history = ReadBack(tab, (archiveserver, archived) =>
                     ((IHistorical)archiveserver).HistoryReadRaw(archived, details).SelectMany(h => h.Updates).Select(u => u.Value));
                 Assert.Equal(new[] { 42.25, 42.25 }, history.Select(Convert.ToDouble));
+            });
+        }
+
+        /// <summary>
+        /// The recorded archive played back from the client: a refresh of this computer in the tree finds the archive's
+        /// header as a CSV server, right-click Playback Controls opens the playback window, Play replays the rows.
+        /// </summary>
+        [Fact]
+        public void CsvArchive_PlaysBackFromTheClient()
+        {
+            Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
+            {
+                Assert.True(WaitFor(() => Recorded(42.25), 60), "The archive file does not hold the two values written");
+                // The operator (the client shows its trees again once the set-up is done) refreshes this computer in the
+                // tree (F5): its browse finds the archive as a CSV server.
+                typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, false);
+                EComputer local = Field<EComputer>(form, "m_localcomputer");
+                Assert.True(WaitFor(() => local.BState != Resource.BaseState.Waiting, 30));
+                Call(form, "RefreshNode", (local.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree);
+                CSVBundleServer playback = null;
+                Assert.True(WaitFor(() => (playback = local.Servers.OfType<CSVBundleServer>().FirstOrDefault(s => s.Settings.Mode == Resources.Drivers.Mode.Playback && (s.Tag as CommonInterfaces.Interfaces.Nodes)?.tnLeftTree != null)) != null, 30),
+                    "The client found no archive to play back");
+                // Opening the archive's node connects it (its items from its header); right-click, Playback Controls.
+                (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree.Expand();
+                Assert.True(WaitFor(() => playback.Connected, 30), "The archive did not open");
+                form.UpdateToolStripAndRightClick(new List<Resource> { playback });
+                Field<ToolStripMenuItem>(form, "TSMI_CSVPlaybackWindow").PerformClick();
+                Form window = Field<System.Collections.IDictionary>(form, "m_Playbackcontrols").Values.Cast<Form>().Single();
+                Assert.Equal("2", Field<Label>(window, "lbl_NumberofItems").Text);
+                Click(window, "Play");
+                Assert.True(WaitFor(() => playback.Items.Values.Count(i => "42.25".Equals(Convert.ToString(i.Properties.Value))) == 2, 30),
+                    "The archive's items hold " + string.Join(", ", playback.Items.Values.Select(i => i.UserFriendlyName + "=" + i.Properties.Value)));
             });
         }
 

@@ -158,10 +158,10 @@ namespace Resources.InterProcess
         {
             lock (_padlock)
             {
-                _list.AddRange(collection);
-                // The collection is enumerated a second time to build the event list, so a
-                // one-shot sequence would give an empty event payload.
-                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, collection.ToList()));
+                // The collection is enumerated once, so a lazy one (items.Except(list)) still lists what it added.
+                List<T> added = collection.ToList();
+                _list.AddRange(added);
+                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, added));
             }
         }
 
