@@ -205,6 +205,8 @@ namespace Resources.Drivers
                                 subscription.Items.Add(eitem);
                             }
                             
+                            // The server tells its listeners (the client's lists) of the replayed values, as of its own subscriptions'.
+                            m_server?.AddDataChangedEvent(subscription);
                             m_subscriptions.Add(subscription);
                         }
                     }
