@@ -194,10 +194,14 @@ namespace OPCExpert.Tests
                 typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, false);
                 EComputer local = Field<EComputer>(form, "m_localcomputer");
                 Assert.True(WaitFor(() => local.BState != Resource.BaseState.Waiting, 30));
-                Call(form, "RefreshNode", (local.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree);
+                // The archive's host may be rewriting the header as the browse reads it; the operator refreshes again.
                 CSVBundleServer playback = null;
-                Assert.True(WaitFor(() => (playback = local.Servers.OfType<CSVBundleServer>().FirstOrDefault(s => s.Settings.Mode == Resources.Drivers.Mode.Playback && (s.Tag as CommonInterfaces.Interfaces.Nodes)?.tnLeftTree != null)) != null, 30),
-                    "The client found no archive to play back");
+                for (int refresh = 0; refresh < 3 && playback == null; refresh++)
+                {
+                    Call(form, "RefreshNode", (local.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree);
+                    WaitFor(() => (playback = local.Servers.OfType<CSVBundleServer>().FirstOrDefault(s => s.Settings.Mode == Resources.Drivers.Mode.Playback && (s.Tag as CommonInterfaces.Interfaces.Nodes)?.tnLeftTree != null)) != null, 10);
+                }
+                Assert.True(playback != null, "The client found no archive to play back");
                 // Opening the archive's node connects it (its items from its header); right-click, Playback Controls.
                 (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree.Expand();
                 Assert.True(WaitFor(() => playback.Connected, 30), "The archive did not open");
