@@ -241,7 +241,18 @@ namespace Resources
                     // The header lists the bridged items the archive records as they join it, as CSVReadServer's subscriptions do.
                     sub.Items.CollectionChanged += (sender, e) =>
                     {
-                        if (e.NewItems.OfType<EItem>().Any(i => i.Tag is EVirtualItem)) AddItemsToHeader(e.NewItems.OfType<EItem>().ToList());
+                        List<EItem> joined = e.NewItems.OfType<EItem>().ToList();
+                        if (!joined.Any(i => i.Tag is EVirtualItem)) return;
+                        // A header that can't be built (an alias that is no integer under integer names) is logged, and the
+                        // bridge's inputs keep their own aliases, which it finds them by.
+                        Dictionary<EItem, string> inputs = EnumerateResources().OfType<EItem>().Concat(joined).Select(i => (i.Tag as EVirtualItem)?.InputItems[0] as EItem)
+                            .Where(i => i != null).Distinct().ToDictionary(i => i, i => i.Alias);
+                        try { AddItemsToHeader(joined); }
+                        catch (Exception x)
+                        {
+                            LogTrace.WriteError("Could not add the items to the header of " + UserFriendlyName + ", exception: " + x.Message);
+                            foreach (var input in inputs) input.Key.Alias = input.Value;
+                        }
                     };
                 }
 
