@@ -245,8 +245,7 @@ namespace Resources
                         if (!joined.Any(i => i.Tag is EVirtualItem)) return;
                         // A header that can't be built (an alias that is no integer under integer names) is logged, and the
                         // bridge's inputs keep their own aliases, which it finds them by.
-                        Dictionary<EItem, string> inputs = EnumerateResources().OfType<EItem>().Concat(joined).Select(i => (i.Tag as EVirtualItem)?.InputItems[0] as EItem)
-                            .Where(i => i != null).Distinct().ToDictionary(i => i, i => i.Alias);
+                        Dictionary<EItem, string> inputs = InputAliases(joined);
                         try { AddItemsToHeader(joined); }
                         catch (Exception x)
                         {
@@ -279,6 +278,10 @@ namespace Resources
                     "18010601 - There was an exception trying to Start the snapshot of the archive.");
             }
         }
+
+        /// <summary>The first inputs of the bridged items (this archive's and those given) with their own aliases.</summary>
+        private Dictionary<EItem, string> InputAliases(List<EItem> items) => EnumerateResources().OfType<EItem>().Concat(items)
+            .Select(i => (i.Tag as EVirtualItem)?.InputItems[0] as EItem).Where(i => i != null).Distinct().ToDictionary(i => i, i => i.Alias);
 
         /// <summary>
         /// Adds items to the header on the oea file.
@@ -1233,8 +1236,7 @@ namespace Resources
             List<Resource> alreadyAddedResources = new List<Resource>();
             List<EVirtualItem> AlreadyCached = new List<EVirtualItem>();
             // The bridged items' inputs take the archive's aliases only while the header is built: the bridge finds them by their own.
-            Dictionary<EItem, string> inputaliases = EnumerateResources().OfType<EItem>().Concat(items).Select(i => (i.Tag as EVirtualItem)?.InputItems[0] as EItem)
-                .Where(i => i != null).GroupBy(i => i).ToDictionary(g => g.Key, g => g.Key.Alias);
+            Dictionary<EItem, string> inputaliases = InputAliases(items);
 
             // Before adding new items, scan every existing item to find the highest numeric alias
             // so new aliases continue after it. This applies only when names are integers.
