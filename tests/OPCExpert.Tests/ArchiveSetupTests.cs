@@ -271,7 +271,8 @@ namespace OPCExpert.Tests
                     Click(dialog, "OK");
                 }, (form, tab, server, items) =>
                 {
-                    Assert.True(WaitFor(() => Query("select Value from OPCExpert.History").Split('\n').Count(v => v == "42.25") == 2, 60),
+                    // The archive may get a value both as it connects and from the subscription: each item needs its row.
+                    Assert.True(WaitFor(() => Query("select count(distinct ID) from OPCExpert.History where Value = 42.25").Trim() == "2", 60),
                         "The History table holds " + Query("select * from OPCExpert.History"));
                     List<object> values = ReadBack(tab, (archiveserver, archived) => archiveserver.ReadItems(archived).Where(c => Opc.Ua.StatusCode.IsGood(c.StatusCode)).Select(c => c.Item.Properties.Value)).ToList();
                     Assert.True(values.Count(v => "42.25".Equals(Convert.ToString(v))) == 2, "The archive reads back " + string.Join(", ", values));
