@@ -517,6 +517,7 @@ namespace Resources
             ServerInstance = reader.GetAttribute("ServerInstance");
             DatabaseName = reader.GetAttribute("DatabaseName") ?? reader.GetAttribute("Name");
             if (!string.IsNullOrEmpty(reader.GetAttribute("TableName"))) TableName = reader.GetAttribute("TableName");
+            ((SqlArchiveServerOptions)Options).CredentialsLocation = reader.GetAttribute("CredentialsLocation");
             bool b;
             int i;
             if (bool.TryParse(reader.GetAttribute("CustomDB"), out b)) CustomDB = b;
@@ -561,6 +562,7 @@ namespace Resources
             writer.WriteAttributeString("ServerInstance", ServerInstance);
             writer.WriteAttributeString("DatabaseName", DatabaseName);
             writer.WriteAttributeString("TableName", TableName);
+            writer.WriteAttributeString("CredentialsLocation", (Options as SqlArchiveServerOptions)?.CredentialsLocation);
             writer.WriteAttributeString("CustomDB", CustomDB.ToString());
             writer.WriteAttributeString("RealTimeTable", bRealTimeTable.ToString());
             writer.WriteAttributeString("HistoricalTable", bHistoricalTable.ToString());
