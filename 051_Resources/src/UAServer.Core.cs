@@ -750,6 +750,19 @@ namespace Resources
         _State = ServerState.Fail;
       }
     }
+
+    /// <summary>Pointer holds the live session (m_session is NonSerialized): cleared before serializing, put back after.</summary>
+    [System.Runtime.Serialization.OnSerializing]
+    private void CleanObject(System.Runtime.Serialization.StreamingContext context)
+    {
+      Pointer = null;
+    }
+
+    [System.Runtime.Serialization.OnSerialized]
+    private void RestoreObject(System.Runtime.Serialization.StreamingContext context)
+    {
+      Pointer = m_session;
+    }
     #endregion
 
     #region Discovery

@@ -207,6 +207,58 @@ namespace OPCExpert.Tests
             }
         }
 
+        /// <summary>
+        /// A server dropped on another one: the Redundancy window (run by the host process here, not as a Windows service)
+        /// sets up a redundant server that runs the Redundancy plug-in and serves the first server's items.
+        /// </summary>
+        [Fact]
+        public void ServerDroppedOnAnotherSetsUpARedundantServerServingIt()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                // The server is connected, with an item subscribed: its live session goes into no clone.
+                Subscribe(form);
+                TreeNode simulation = tree.SelectedNode.Parent.Parent.Parent;
+                tree.SelectedNode = simulation.Parent.Nodes.Cast<TreeNode>().First(n => n.Tag is UAServer s && s.Url.Contains(":57888/"));
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) =>
+                {
+                    Form window = Application.OpenForms.OfType<Modals.Redundancy>().FirstOrDefault();
+                    if (window == null) return;
+                    timer.Stop();
+                    Field<TextBox>(window, "tb_RedundantServerName").Text = "Redundant Simulation";
+                    foreach (string box in new[] { "cb_RunRedundancyasService", "cb_Enableredundancydaserver", "cb_UseTunneledRedundancy" })
+                        Field<CheckBox>(window, box).Checked = false;
+                    Field<Button>(window, "btn_Apply").PerformClick();
+                };
+                timer.Start();
+                var drop = new DragEventArgs(new DataObject(typeof(TreeNode).ToString(), simulation), 0, 10, 10, DragDropEffects.Copy, DragDropEffects.Copy);
+                typeof(MainForm).GetMethod("tvTreeList_DragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { tree, drop });
+                timer.Dispose();
+                try
+                {
+                    Assert.True(WaitFor(() => Shown(form, "Started \"Redundant Simulation\"")));
+                    string url = Resources.InterProcess.ExpertConfiguration.Settings.SaveFiles.Single(f => f.ServiceName == "Redundant Simulation").URL;
+                    var computer = new EComputer(null, "localhost");
+                    var redundant = new UAServer(computer, new UriBuilder(url) { Host = "localhost" }.ToString());
+                    computer.Servers.Add(redundant);
+                    redundant.Connect();
+                    Resource plant = redundant.Browse(redundant).Single(r => r.UserFriendlyName == "Redundant Simulation").Browse()
+                        .Single(r => r.UserFriendlyName == "Tank Simulation").Browse().Single(r => r.UserFriendlyName == "Plant");
+                    var temperature = (EItem)plant.Browse().Single(r => r.UserFriendlyName == "Temperature");
+                    redundant.ReadItems(new List<EItem> { temperature });
+                    Assert.NotNull(temperature.Properties.Value);
+                    redundant.Disconnect();
+                }
+                finally
+                {
+                    typeof(MainForm).GetMethod("UninstallPlugin", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { "Redundant Simulation" });
+                }
+                form.Close();
+            }
+        }
+
         /// <summary>The list follows the server: a value another client writes shows in the subscribed row.</summary>
         [Fact]
         public void SubscribedItemShowsTheServersNewValues()
