@@ -858,6 +858,7 @@ namespace Resources
                     {
                         ItemProperties itemProperties = new ItemProperties();
                         itemProperties.DataType = Type.GetType(item.Parameters[xmlItem.ParameterConstants.DataType]);
+                        itemProperties.UseStatusCode = item.Parameters.ContainsKey(xmlItem.ParameterConstants.UseStatusCode) && bool.Parse(item.Parameters[xmlItem.ParameterConstants.UseStatusCode]);
                         itemProperties.Validated = true;
                         itemProperties.Writeable = false;
 
@@ -888,6 +889,7 @@ namespace Resources
                         {
                             ItemProperties itemProperties = new ItemProperties();
                             itemProperties.DataType = Type.GetType(item.Parameters[xmlItem.ParameterConstants.DataType]);
+                            itemProperties.UseStatusCode = item.Parameters.ContainsKey(xmlItem.ParameterConstants.UseStatusCode) && bool.Parse(item.Parameters[xmlItem.ParameterConstants.UseStatusCode]);
                             itemProperties.Validated = true;
                             itemProperties.Writeable = false;
 
@@ -1453,6 +1455,12 @@ namespace Resources
                     }
                 }
             }
+
+            // The rows carry each item's quality as its archive item gives it (GetQuality): a UA status code where the
+            // item uses status codes, else a classic quality. The header says which, so that playback reads them so.
+            foreach (EItem item in EnumerateResources().OfType<EItem>().Concat(items))
+                foreach (XElement listed in XMLCacheDocument.Descendants(xmlItem.ParameterConstants.Item).Where(x => (string)x.Attribute(xmlItem.ParameterConstants.Alias) == item.Alias))
+                    listed.SetAttributeValue(xmlItem.ParameterConstants.UseStatusCode, item.Properties.UseStatusCode);
 
             // An item that no source subscription lists (an archive's own item, a bridge whose source has none) sits
             // only under its server or branch: it is listed as well under the archive's subscription that records it,

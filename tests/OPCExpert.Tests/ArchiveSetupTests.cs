@@ -210,8 +210,9 @@ namespace OPCExpert.Tests
                 Form window = Field<System.Collections.IDictionary>(form, "m_Playbackcontrols").Values.Cast<Form>().Single();
                 Assert.Equal("2", Field<Label>(window, "lbl_NumberofItems").Text);
                 Click(window, "Play");
-                Assert.True(WaitFor(() => playback.Items.Values.Count(i => "42.25".Equals(Convert.ToString(i.Properties.Value))) == 2, 30),
-                    "The archive's items hold " + string.Join(", ", playback.Items.Values.Select(i => i.UserFriendlyName + "=" + i.Properties.Value)));
+                // The values recorded Good (UA status code 0) play back Good.
+                Assert.True(WaitFor(() => playback.Items.Values.Count(i => "42.25".Equals(Convert.ToString(i.Properties.Value)) && i.Properties.GetQualityDescription() == ItemProperties.QualityDescription.Good) == 2, 30),
+                    "The archive's items hold " + string.Join(", ", playback.Items.Values.Select(i => i.UserFriendlyName + "=" + i.Properties.Value + " (" + i.Properties.StatusCode + ")")));
             });
         }
 

@@ -884,6 +884,7 @@ namespace Resources.InterProcess
                     item.Properties.DataType = Type.GetType(citem.Parameters[xmlItem.ParameterConstants.DataType]);
                 else
                     item.Properties.DataType = typeof(string);
+                item.Properties.UseStatusCode = citem.Parameters.ContainsKey(xmlItem.ParameterConstants.UseStatusCode) && bool.Parse(citem.Parameters[xmlItem.ParameterConstants.UseStatusCode]);
 
                 eBranch.Items.Add(item.GetItemIdentifier(), item);
                 resources.Add(item);

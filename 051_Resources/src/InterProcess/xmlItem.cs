@@ -44,6 +44,7 @@ namespace Resources.InterProcess
 			public static string BrowsePathAlias = "BrowsePathAlias";
 			public static string DataType = "DataType";
 			public static string Writeable = "Writeable";
+			public static string UseStatusCode = "UseStatusCode";
 			public static string WatchDog = "WatchDog";
 			public static string Trigger = "Trigger";
 			public static string Action = "Action";
