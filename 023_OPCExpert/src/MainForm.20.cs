@@ -618,7 +618,8 @@ namespace OPCExpert
         {
             ServerInfo serverInfo = new ServerInfo();
             //filter the description from the copied server for any computer names
-            serverInfo.Description = FilterComputerName(serverCopy.Description, serverCopy.Computer, selectedCom);
+            // A CSV server has no description.
+            serverInfo.Description = FilterComputerName(serverCopy.Description ?? "", serverCopy.Computer, selectedCom);
             serverInfo.ProgID = FilterComputerName(serverCopy.ProgID, serverCopy.Computer, selectedCom);
 
             // By default the AppID in brace format identifies the server. Xi, UA and REST servers
@@ -665,7 +666,10 @@ namespace OPCExpert
             else
                 tvLeftTree.SelectedNode.EnsureVisible();
 
+            // A CSV server keeps the copied one's mode (a browsed archive is a playback server).
+            Resources.Drivers.Mode? csvmode = (serverCopy as CSVBundleServer)?.Settings.Mode;
             serverCopy = CreateServerFromServerInfo(selectedCom, serverInfo);
+            if (serverCopy is CSVBundleServer csv) csv.Settings.Mode = csvmode.Value;
 
             serverCopy.DiscoverySource = EServer.ServerDiscoveryType.ManualAdd;
             // The rebuilt server is compared by identifier with the destination's existing
