@@ -364,7 +364,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> kvp in m_Listviews)
                 {
-                    if (kvp.Key.Focused)
+                    if (IsListInUse(kvp.Key))
                     {
                         foreach (int nIndex in kvp.Key.SelectedIndices)
                         {
@@ -387,7 +387,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> kvp in m_Listviews)
                 {
-                    if (kvp.Key.Focused)
+                    if (IsListInUse(kvp.Key))
                     {
                         foreach (int nIndex in kvp.Key.SelectedIndices)
                         {
@@ -559,7 +559,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> kvp in m_Listviews)
                 {
-                    if (kvp.Key.Focused)
+                    if (IsListInUse(kvp.Key))
                     {
                         foreach (int nIndex in kvp.Key.SelectedIndices)
                         {
@@ -582,7 +582,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> kvp in m_Listviews)
                 {
-                    if (kvp.Key.Focused)
+                    if (IsListInUse(kvp.Key))
                     {
                         foreach (int nIndex in kvp.Key.SelectedIndices)
                         {

@@ -29,7 +29,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                 {
-                    if (pair.Key.Focused)
+                    if (IsListInUse(pair.Key))
                     {
                         foreach (int index in pair.Key.SelectedIndices)
                         {
@@ -222,7 +222,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                 {
-                    if (pair.Key.Focused)
+                    if (IsListInUse(pair.Key))
                     {
                         foreach (int index in pair.Key.SelectedIndices)
                         {
@@ -432,7 +432,7 @@ namespace OPCExpert
                 {
                     foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                     {
-                        if (pair.Key.Focused)
+                        if (IsListInUse(pair.Key))
                         {
                             foreach (int index in pair.Key.SelectedIndices)
                             {
@@ -563,7 +563,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                 {
-                    if (pair.Key.Focused)
+                    if (IsListInUse(pair.Key))
                     {
                         SelectedListView = pair.Key;
                         foreach (int index in pair.Key.SelectedIndices)
@@ -694,7 +694,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                 {
-                    if (pair.Key.Focused)
+                    if (IsListInUse(pair.Key))
                     {
                         foreach (int index in pair.Key.SelectedIndices)
                         {
@@ -728,7 +728,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                 {
-                    if (pair.Key.Focused)
+                    if (IsListInUse(pair.Key))
                     {
                         foreach (int index in pair.Key.SelectedIndices)
                         {
@@ -781,7 +781,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                 {
-                    if (pair.Key.Focused)
+                    if (IsListInUse(pair.Key))
                     {
                         foreach (int index in pair.Key.SelectedIndices)
                         {
@@ -816,7 +816,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<ListView, List<EItem>> pair in m_Listviews)
                 {
-                    if (pair.Key.Focused)
+                    if (IsListInUse(pair.Key))
                     {
                         foreach (int index in pair.Key.SelectedIndices)
                         {

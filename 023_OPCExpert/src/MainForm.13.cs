@@ -30,7 +30,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<System.Windows.Forms.ListView, List<EItem>> lv in m_Listviews)
                 {
-                    if (lv.Key.Focused)
+                    if (IsListInUse(lv.Key))
                     {
                         foreach (int index in lv.Key.SelectedIndices)
                         {
@@ -101,8 +101,7 @@ namespace OPCExpert
             {
                 foreach (KeyValuePair<System.Windows.Forms.ListView, List<EItem>> lv in m_Listviews)
                 {
-                    // The open menu may hold the focus (Mono), so the list it was opened on counts too.
-                    if (lv.Key.Focused || lv.Key == cmsRightClick.SourceControl)
+                    if (IsListInUse(lv.Key))
                     {
                         foreach (int index in lv.Key.SelectedIndices)
                         {

@@ -236,7 +236,7 @@ namespace OPCExpert
             {
                 foreach (var lvType in m_Listviews)
                 {
-                    if (lvType.Key.Focused == true)
+                    if (IsListInUse(lvType.Key))
                     {
                         foreach (int selectedIndex in lvType.Key.SelectedIndices)
                         {

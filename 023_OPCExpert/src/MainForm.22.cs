@@ -84,7 +84,7 @@ public partial class MainForm : Form
 		// Only the list view that currently has focus is inverted.
 		foreach (KeyValuePair<ListView, List<EItem>> current in m_Listviews)
 		{
-			if (!current.Key.Focused)
+			if (!IsListInUse(current.Key))
 			{
 				continue;
 			}
@@ -106,7 +106,7 @@ public partial class MainForm : Form
 			{
 				foreach (KeyValuePair<ListView, List<EItem>> m_Listview in m_Listviews)
 				{
-					if (!m_Listview.Key.Focused)
+					if (!IsListInUse(m_Listview.Key))
 					{
 						continue;
 					}
@@ -231,7 +231,7 @@ public partial class MainForm : Form
 			{
 				foreach (KeyValuePair<ListView, List<EItem>> m_Listview in m_Listviews)
 				{
-					if (!m_Listview.Key.Focused)
+					if (!IsListInUse(m_Listview.Key))
 					{
 						continue;
 					}

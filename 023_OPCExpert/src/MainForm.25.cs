@@ -195,7 +195,7 @@ namespace OPCExpert
       {
         foreach (KeyValuePair<ListView, List<Resources.EItem>> lv in m_Listviews)
         {
-          if (lv.Key.Focused)
+          if (IsListInUse(lv.Key))
           {
             // The items are gathered only from the list view that currently has focus.
             // SelectedIndices indexes the item list that is paired with that view.

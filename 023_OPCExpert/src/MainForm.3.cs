@@ -234,6 +234,12 @@ namespace OPCExpert
 
         private System.Collections.Generic.List<EItem> GetSelectedItems() { return GetSelectedItems(LastFocused); }
         /// <summary>
+        /// The item list a command acts on: the focused one, or, while no list has the focus (the open menu may hold
+        /// it under Mono), the list the menu was opened on.
+        /// </summary>
+        private bool IsListInUse(ListView list) => list.Focused ||
+            LastFocused == eFocused.ItemListView && list == cmsRightClick.SourceControl && !m_Listviews.Keys.Any(l => l.Focused);
+        /// <summary>
         /// With ItemListView focus, only rows whose Active flag matches the active argument are
         /// returned; the tree cases ignore that argument and return at most the single selected
         /// node.
@@ -247,9 +253,9 @@ namespace OPCExpert
                 case eFocused.ItemListView:
                     foreach (KeyValuePair<ListView, System.Collections.Generic.List<EItem>> lists in m_Listviews)
                     {
-                        // Only the list view that has focus adds items, so a selection in an
-                        // unfocused list is ignored.
-                        if (!lists.Key.Focused) continue;
+                        // Only the list view in use adds items, so a selection in another list
+                        // is ignored.
+                        if (!IsListInUse(lists.Key)) continue;
                         foreach (int i in lists.Key.SelectedIndices)
                         {
                             // This assumes each ListView index lines up with the position in its

@@ -107,6 +107,8 @@ namespace OPCExpert.Tests
             control.GetType().GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { message });
             Application.DoEvents();
             ToolStripMenuItem item = Field<ToolStripMenuItem>(form, entry);
+            // An entry of a submenu (More...) shows once its submenu opens.
+            (item.OwnerItem as ToolStripMenuItem)?.ShowDropDown();
             Assert.True(item.Visible, entry + " is not on the menu.");
             // The open menu takes the focus, as clicking on it does.
             menu.Focus();
@@ -320,6 +322,22 @@ namespace OPCExpert.Tests
                 write.Controls.OfType<Button>().Single(b => b.Text == "Write").PerformClick();
                 Assert.True(WaitFor(() => Value(row.ListView) == "42.25"));
                 write.Close();
+                form.Close();
+            }
+        }
+
+        /// <summary>Right-click on the item's row &gt; More... &gt; Delete: the row leaves the list.</summary>
+        [Fact]
+        public void DeleteFromTheListRemovesTheRow()
+        {
+            using (MainForm form = Start())
+            {
+                ListViewItem row = Subscribe(form);
+                ListView list = row.ListView;
+                row.Selected = true;
+                RightClick(form, list, "TSMI_Delete");
+                Assert.Equal(0, list.VirtualListSize);
+                Assert.True(WaitFor(() => Shown(form, "Removed 1 item(s) from the list; 0 item(s) remain.")));
                 form.Close();
             }
         }
