@@ -49,6 +49,8 @@ namespace Redundancy
 
         public bool Connect()
         {
+            // a cache without a redundant server (Initialize failed) leaves nothing to connect
+            if (Server == null) return false;
             if (!Server.Connected) Server.Connect();
             Connected = Server.Connected;
             return Connected;

@@ -187,6 +187,107 @@ namespace UaPluginServer.Tests
             }
         }
 
+        private const string DataPoolUrl = "opc.tcp://localhost:62542/DataPool";
+
+        /// <summary>
+        /// The Datapool server set up as the client sets it up (its configuration names the data pool's cache file) and its
+        /// host started under mono-service as README starts it, from this test's folder as working folder (mono-service
+        /// makes it the base folder of the host's domain); a UA client connected to it.
+        /// </summary>
+        private Process StartDataPoolHost(string cachefile, out Resources.UAServer server)
+        {
+            Directory.CreateDirectory(Path.Combine(m_directory, "Settings"));
+            string configuration = Path.Combine(m_directory, "Settings", "Expert Configuration.xml");
+            File.WriteAllText(configuration, "<ExpertConfiguration><ServerOptions><DataPoolCacheFileName>" + cachefile + "</DataPoolCacheFileName></ServerOptions></ExpertConfiguration>");
+            var creator = new UAServerCreator("DataPool", DataPoolUrl, m_directory, UAServerCreator.ServerType.DataPool, false, Path.Combine(Bin, "DataPoolPlugin", "DataPool.dll"));
+            creator.Arguments["LoggingLevel"] = "Error";
+            creator.Arguments["LogFolder"] = m_directory;
+            creator.Arguments["PluginConfigLocation"] = configuration;
+            Assert.True(creator.Install());
+            Process host = Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + Path.Combine(m_directory, "host.lock") + "\" \"" +
+                Path.Combine(Bin, "OPC Expert UA Server.exe") + "\" \"" + creator.ExeConfigurationPath + "\"") { UseShellExecute = false, WorkingDirectory = m_directory });
+            var computer = new Resources.EComputer(null, "localhost");
+            server = new Resources.UAServer(computer, DataPoolUrl);
+            computer.Servers.Add(server);
+            for (int i = 0; i < 60 && !server.Connected && !host.HasExited; i++)
+            {
+                try { server.Connect(); } catch (Exception) { }
+                if (!server.Connected) Thread.Sleep(500);
+            }
+            return host;
+        }
+
+        /// <summary>The Datapool's branch of this computer.</summary>
+        private static Resources.UABranch DataPoolComputer(Resources.UAServer server)
+        {
+            var datapool = (Resources.UABranch)server.Browse(server).Single(r => r.UserFriendlyName == "Datapool");
+            return (Resources.UABranch)datapool.Browse().Single(r => string.Equals(r.UserFriendlyName, Environment.MachineName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>The host started elsewhere serves the Datapool, whose computer branch lists the servers of this computer.</summary>
+        [Fact]
+        public void DataPoolHostStartedElsewhereBrowsesItsComputer()
+        {
+            using (Process host = StartDataPoolHost(Path.Combine(m_directory, "Settings", "Server Cache.xml"), out Resources.UAServer server))
+            {
+                try
+                {
+                    Assert.True(server.Connected, "The host did not serve the Datapool.");
+                    Assert.NotEmpty(DataPoolComputer(server).Browse());
+                    server.Disconnect();
+                }
+                finally
+                {
+                    if (!host.HasExited) host.Kill();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A data pool cache file that cannot be made in the working folder: the computer browse ends the host, which logs
+        /// why (a service shows no window, nor opens one off a UI thread).
+        /// </summary>
+        [Fact]
+        public void DataPoolCacheThatCannotBeMadeEndsTheHostWithItsReason()
+        {
+            using (Process host = StartDataPoolHost(Path.Combine("Missing", "Server Cache.xml"), out Resources.UAServer server))
+            {
+                try
+                {
+                    Assert.True(server.Connected, "The host did not serve the Datapool.");
+                    System.Threading.Tasks.Task.Run(() => DataPoolComputer(server).Browse());
+                    Assert.True(host.WaitForExit(60000), "The host did not end.");
+                    string log = string.Concat(Directory.GetFiles(m_directory, "Datapool Client*").Select(File.ReadAllText));
+                    Assert.Contains("could not create \"" + Path.Combine("Missing", "Server Cache.xml") + "\" and must close now", log);
+                }
+                finally
+                {
+                    if (!host.HasExited) host.Kill();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A Redundancy server whose server cache holds no redundant server: the host reports that the plug-in could not
+        /// be initialized and ends its start, as for a plug-in it cannot connect.
+        /// </summary>
+        [Fact]
+        public void RedundancyOnACacheWithoutItsServerIsReportedAndEndsTheStart()
+        {
+            Directory.CreateDirectory(m_directory);
+            var creator = new UAServerCreator("Redundancy", "opc.tcp://localhost:62543/Redundancy", m_directory, UAServerCreator.ServerType.Redundancy, false, Path.Combine(Bin, "RedundancyPlugin", "Redundancy.dll"));
+            creator.Arguments["LoggingLevel"] = "Error";
+            creator.Arguments["LoggingPath"] = m_directory;
+            File.WriteAllText(creator.ServerCachePath, "<Root />");
+            Assert.True(creator.Install());
+
+            Exception failure = Assert.ThrowsAny<Exception>(() => Start(creator.ExeConfigurationPath));
+            Assert.Equal(StatusCodes.BadNotConnected, ((ServiceResultException)failure.GetBaseException()).StatusCode);
+            string log = string.Concat(Directory.GetFiles(m_directory, "*UA Plugin Logging*").Select(File.ReadAllText));
+            Assert.Contains("The plugin Redundancy could not be initialized", log);
+            Assert.DoesNotContain("NullReferenceException", log);
+        }
+
         [Fact]
         public void AccessControlFileRefusesAnAnonymousSession()
         {

@@ -90,8 +90,8 @@ namespace Cache {
         /// <summary>
         /// Loads the server cache, creating an empty one if missing. A file that fails to parse is
         /// copied to .bak and replaced by an empty Root document, so its contents are dropped but
-        /// loading continues. If the file cannot be created, a dialog is shown and the process
-        /// exits.
+        /// loading continues. If the file cannot be created, a dialog is shown (logged where no user
+        /// is there to answer it) and the process exits.
         /// </summary>
         private static List<xmlComputer> LoadCacheItems(string cachefilelocation) {
             List<xmlComputer> computers = new List<xmlComputer>();
@@ -121,7 +121,9 @@ namespace Cache {
                     try {
                         xmldoc = CreateCacheFile(cachefilelocation);
                     } catch (Exception fnfe) {
-                        CommonInterfaces.Modals.CustomMessageBox.CustomShowDialog("OPC Expert could not create file \"Server Cache.xml\" " + Environment.NewLine + Environment.NewLine +
+                        // A service (the UA server host) has no user to answer a window, nor a UI thread to show one on: it logs why it ends.
+                        if (!Environment.UserInteractive) LogTrace.WriteError("OPC Expert could not create \"" + cachefilelocation + "\" and must close now: " + fnfe.Message);
+                        else CommonInterfaces.Modals.CustomMessageBox.CustomShowDialog("OPC Expert could not create file \"Server Cache.xml\" " + Environment.NewLine + Environment.NewLine +
                             "Windows says:" + Environment.NewLine + fnfe.Message + Environment.NewLine + Environment.NewLine + "OPC Expert must be able to create \"Server Cache.xml\" to execute properly." + Environment.NewLine +
                             "Ensure OPC Expert has proper read/write access to the \"" + Assembly.GetExecutingAssembly().Location.Replace("\\OPC Expert.exe", "") + "\" folder." + Environment.NewLine +
                                "OPC Expert must close now.", "OPC Expert", MessageBoxButtons.OK, MessageBoxIcon.Error, null, null, 340);

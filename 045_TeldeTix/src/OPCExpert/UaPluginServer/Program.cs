@@ -353,7 +353,7 @@ namespace OPCExpert.UaPluginServer
             lock (m_resolvelock)
             {
                 dllName = args.Name.Contains(",") ? args.Name.Substring(0, args.Name.IndexOf(',')) : args.Name.Replace(".dll", "");
-                if (dllName.Contains("XmlSerializers") || dllName.ToLower().Contains(".resources")) return null;
+                if (dllName.Contains("XmlSerializers") || dllName.ToLower().EndsWith(".resources")) return null;
 
 
                 string filename = "";

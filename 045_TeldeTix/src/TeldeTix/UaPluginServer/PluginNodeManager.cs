@@ -259,7 +259,8 @@ namespace TeldeTix.UaPluginServer
                     m_connectionlogger.WriteInfo("Initializing the plugin");
                     try
                     {
-                        m_TheDevice.Initialize();
+                        // A plug-in that could not initialize is reported; the host goes on as for every plug-in and connects it.
+                        if (!m_TheDevice.Initialize()) m_connectionlogger.WriteError("The plugin " + m_TheDevice.Name + " could not be initialized");
                     }
                     catch (Exception theException)
                     {
