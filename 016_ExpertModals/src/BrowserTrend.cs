@@ -141,11 +141,13 @@ namespace ExpertModals
         }
 
         /// <summary>
-        /// Enables the Trend menu for the selected items, which it keeps for its sub-items. Only
-        /// items with a server can be trended.
+        /// Shows and enables the Trend menu (and its sub-items) for the selected items, which it keeps
+        /// for its sub-items. Only items with a server can be trended.
         /// </summary>
         public static void EnableTrendToolStripMenuItem(ToolStripMenuItem menu, List<EItem> items)
         {
+            menu.Visible = true;
+            foreach (ToolStripItem stripitem in menu.DropDownItems) stripitem.Visible = true;
             menu.Tag = items;
             menu.Enabled = items != null && items.Count > 0 && items.All(i => i.Server != null);
         }

@@ -652,11 +652,13 @@ namespace OPCExpert
         }
         /// <summary>
         /// The web endpoint of the client's Rest API server, which the trend page is read from: set up
-        /// and started as "-installplugin rest" does when it does not run. Under Mono the server serves
+        /// and started as "-installplugin rest" does when it does not run, after the data pool server
+        /// it reads every item through ("-installplugin datapool"). Under Mono the server serves
         /// HTTP only (its HTTPS binding needs Windows), so there the endpoint is the HTTP one.
         /// </summary>
         private string GetTrendWebServerEndpoint()
         {
+            if (!GetServerOptionsSpecific("datapool", true).serverManager.Running) InstallPlugin("datapool", false, false);
             var (manager, creator) = GetServerOptionsSpecific("OPC Expert Rest API UA Server", true);
             if (!manager.Running) InstallPlugin("rest", false, false);
             return GetRestApiWebServerEndpoint(manager, Type.GetType("Mono.Runtime") == null);

@@ -208,49 +208,61 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
-        /// Right-click Trend on Temp opens a trend window on the client's Rest API server, which the client sets
-        /// up and starts for it: the window's page is served, and the read it makes gives Temp's value.
+        /// Right-click &gt; Trend on Temp and Pressure in the list (the entry and its New Trend shown) opens a trend
+        /// window on the client's Rest API server, which the client sets up and starts for it with the data pool
+        /// server the Rest API reads through (neither set up before): the window's page is served, and the reads it
+        /// makes give both items' values, Good, Temp's following what is written to it.
         /// </summary>
         [Fact]
-        public void TrendOpensTheRestApiTrendPageWithTheItemsValue()
+        public void TrendOpensTheRestApiTrendPageWithTheItemsValues()
         {
+            foreach (string setup in new[] { "OPC Expert UA Server", "OPC Expert Rest API Server" })
+                if (Directory.Exists(Path.Combine(Folder, setup))) Directory.Delete(Path.Combine(Folder, setup), true);
             WithItems((form, items) =>
             {
                 EItem temp = items["Temp"];
                 Write(temp, 4.25);
                 var menu = (ToolStripMenuItem)Field(form, "TSMI_Trend");
-                ExpertModals.BrowserTrend.EnableTrendToolStripMenuItem(menu, new List<EItem> { temp });
-                var (manager, creator) = ((UAServerManager, UAServerCreator))typeof(MainForm).GetMethod("GetServerOptionsSpecific", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(bool) }, null)
-                    .Invoke(form, new object[] { "rest", false });
+                ListView list = (ListView)Field(form, "lvRealTimeItems");
+                var rows = ((Dictionary<ListView, List<EItem>>)Field(form, "m_Listviews"))[list];
+                list.Items[rows.IndexOf(temp)].Selected = true;
+                list.Items[rows.IndexOf(items["Pressure"])].Selected = true;
+                Func<string, (UAServerManager, UAServerCreator)> server = name => ((UAServerManager, UAServerCreator))typeof(MainForm)
+                    .GetMethod("GetServerOptionsSpecific", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(bool) }, null).Invoke(form, new object[] { name, false });
                 try
                 {
-                    menu.PerformClick();
+                    LocalServerTests.RightClick(form, list, "TSMI_Trend");
+                    Assert.True(menu.DropDownItems[0].Available, "New Trend is not on the menu.");
                     var trend = Application.OpenForms.OfType<ExpertModals.BrowserTrend>().Single();
-                    Assert.True(manager.Running);
                     using (var client = new System.Net.WebClient())
                     {
                         string page = null;
                         Assert.True(WaitFor(() => { try { page = client.DownloadString(trend.TrendUrl); return true; } catch (System.Net.WebException) { return false; } }));
-                        Assert.Contains("read?item=", page);
-                        string id = Uri.UnescapeDataString(trend.TrendUrl.Substring(trend.TrendUrl.IndexOf("items=") + 6));
-                        // The page reads each item on its server once a second, as here: the first read subscribes it.
-                        int separator = id.IndexOf("->");
-                        string read = trend.TrendUrl.Substring(0, trend.TrendUrl.IndexOf("/trend")) + "/read?item=" + Uri.EscapeDataString(id.Substring(separator + 2)) +
-                            "&server=" + Uri.EscapeDataString(id.Substring(0, separator));
-                        object value = null;
-                        Assert.True(WaitFor(() =>
+                        Assert.Contains("read?", page);
+                        // The page reads its items together once a second, as here: the first read subscribes them.
+                        string[] ids = Uri.UnescapeDataString(trend.TrendUrl.Substring(trend.TrendUrl.IndexOf("items=") + 6)).Split(',');
+                        string read = trend.TrendUrl.Substring(0, trend.TrendUrl.IndexOf("/trend")) + "/read?" + string.Join("&", ids.Select(id => "item=" + Uri.EscapeDataString(id)));
+                        string values = null;
+                        Func<string, bool> reads = expected =>
                         {
                             client.Headers[System.Net.HttpRequestHeader.Accept] = "application/json";
-                            value = Newtonsoft.Json.Linq.JObject.Parse(client.DownloadString(read))["data"][0]["Properties"]["Value"].ToString();
-                            return "4.25".Equals(value);
-                        }), "The trend page's read gives " + value);
+                            values = string.Join(", ", Newtonsoft.Json.Linq.JObject.Parse(client.DownloadString(read))["data"].Select(i => i["ID"] + " " + i["Properties"]["Value"] + " " + i["Properties"]["StatusCodeDescription"]));
+                            return values == expected;
+                        };
+                        Assert.True(WaitFor(() => reads(ids[0] + " 4.25 Good, " + ids[1] + " 3 Good")), "The trend page's read gives " + values);
+                        Write(temp, 6.5);
+                        Assert.True(WaitFor(() => reads(ids[0] + " 6.5 Good, " + ids[1] + " 3 Good")), "The trend page's read gives " + values);
                     }
                     trend.Close();
                 }
                 finally
                 {
-                    typeof(MainForm).GetMethod("DeleteUAServiceSetup", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(UAServerManager), typeof(UAServerCreator) }, null)
-                        .Invoke(form, new object[] { manager, creator });
+                    foreach (string name in new[] { "rest", "datapool" })
+                    {
+                        var (manager, creator) = server(name);
+                        typeof(MainForm).GetMethod("DeleteUAServiceSetup", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(UAServerManager), typeof(UAServerCreator) }, null)
+                            .Invoke(form, new object[] { manager, creator });
+                    }
                 }
             });
         }

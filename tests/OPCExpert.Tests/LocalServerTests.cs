@@ -98,7 +98,7 @@ namespace OPCExpert.Tests
         /// Right-clicks the control (on its selected node or row): the control gets the context-menu message a right
         /// click sends it, and opens its menu; then the menu's entry is clicked.
         /// </summary>
-        static void RightClick(MainForm form, Control control, string entry)
+        internal static void RightClick(MainForm form, Control control, string entry)
         {
             ContextMenuStrip menu = Field<ContextMenuStrip>(form, "cmsRightClick");
             control.Focus();
