@@ -29,7 +29,7 @@ namespace OPCExpert.Tests
         static object Call(MainForm form, string method, params object[] args) =>
             typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(form, args);
 
-        static bool WaitFor(Func<bool> condition, int seconds = 30)
+        internal static bool WaitFor(Func<bool> condition, int seconds = 30)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(seconds)) { Application.DoEvents(); Thread.Sleep(100); }
@@ -59,10 +59,10 @@ namespace OPCExpert.Tests
             "<Item Name=\"" + name + "\" ItemID=\"" + name + "\" DataType=\"System.Double\" Writeable=\"True\" Value=\"" + value + "\" />";
 
         /// <summary>
-        /// The client with Temp and Pressure of one Simulation server and Target of another in its list (none of them
+        /// The client with Temp and Pressure of one Simulation server and Target and Flow of another in its list (none of them
         /// browsed on their servers), and the job run on them.
         /// </summary>
-        void WithItems(Action<MainForm, Dictionary<string, EItem>> job)
+        internal void WithItems(Action<MainForm, Dictionary<string, EItem>> job)
         {
             Debugging.LogTrace.Initialize(Path.Combine(Folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
             Directory.SetCurrentDirectory(Folder);
@@ -77,6 +77,7 @@ namespace OPCExpert.Tests
                 "opc.tcp://localhost:62611/OneSimulation,ns=2;s=Temp,Sim One,Temp,Double,,500,0",
                 "opc.tcp://localhost:62611/OneSimulation,ns=2;s=Pressure,Sim One,Pressure,Double,,500,0",
                 "opc.tcp://localhost:62612/TwoSimulation,ns=2;s=Target,Sim Two,Target,Double,,500,0",
+                "opc.tcp://localhost:62612/TwoSimulation,ns=2;s=Flow,Sim Two,Flow,Double,,500,0",
             });
             UAServerManager one = null, two = null;
             MainForm form = new MainForm(new[] { "-noprompt" });
@@ -87,14 +88,14 @@ namespace OPCExpert.Tests
                 form.Show();
                 Application.DoEvents();
                 one = StartSimulation(form, "Sim One", "OneSimulation", 62611, Double("Temp", 1) + Double("Pressure", 3));
-                two = StartSimulation(form, "Sim Two", "TwoSimulation", 62612, Double("Target", 0));
+                two = StartSimulation(form, "Sim Two", "TwoSimulation", 62612, Double("Target", 0) + Double("Flow", 7));
                 // Opened unattended, as a service opens it: no progress window of its own.
                 typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
                 Call(form, "LoadFile", save);
                 typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, false);
                 var lists = (Dictionary<ListView, List<EItem>>)Field(form, "m_Listviews");
                 ListView realtime = (ListView)Field(form, "lvRealTimeItems");
-                Assert.True(WaitFor(() => lists[realtime].Count >= 3 && !(bool)Field(form, "bLoadingFromFile")));
+                Assert.True(WaitFor(() => lists[realtime].Count >= 4 && !(bool)Field(form, "bLoadingFromFile")));
                 var items = lists[realtime].ToDictionary(i => i.UserFriendlyName);
                 Assert.True(WaitFor(() => items.Values.All(i => i.Server.Connected)));
                 job(form, items);
@@ -118,7 +119,7 @@ namespace OPCExpert.Tests
         static ServerTab BridgeTab(MainForm form) => ((System.Collections.IDictionary)Field(form, "m_UAServers")).Keys.Cast<ServerTab>()
             .Single(t => t.ServerCreator.UAServerType == UAServerCreator.ServerType.Bridge);
 
-        static void Write(EItem item, double value) =>
+        internal static void Write(EItem item, double value) =>
             Assert.Equal(0u, item.Server.WriteItems(new List<ItemContainer> { new ItemContainer(item, value, 192u, DateTime.UtcNow) }).Single().StatusCode.Code);
 
         /// <summary>
@@ -162,6 +163,28 @@ namespace OPCExpert.Tests
                 finally
                 {
                     CloseClient(second);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A second bridge between the same two servers, Pressure to Flow after Temp to Target (the first one reloaded
+        /// by the bridge tab from its files): the bridge server's cache holds each server once with the items of both
+        /// bridges, so once the server restarts with the second bridge, Target still follows Temp and Flow follows Pressure.
+        /// </summary>
+        [Fact]
+        public void SecondBridgeOfTheSameServersKeepsTheFirst()
+        {
+            WithItems((form, items) =>
+            {
+                Assert.NotNull(Call(form, "BridgeItems", items["Temp"], items["Target"], false));
+                Assert.True(WaitFor(() => BridgeTab(form).ServerManager.Connected));
+                Assert.NotNull(Call(form, "BridgeItems", items["Pressure"], items["Flow"], false));
+                foreach (var (source, destination, value) in new[] { ("Temp", "Target", 12.5), ("Pressure", "Flow", 6.75) })
+                {
+                    EItem target = items[destination];
+                    Write(items[source], value);
+                    Assert.True(WaitFor(() => { target.Server.ReadItems(new List<EItem> { target }); return value.Equals(target.Properties.Value); }), destination + " did not follow " + source);
                 }
             });
         }

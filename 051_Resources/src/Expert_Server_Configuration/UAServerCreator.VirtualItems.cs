@@ -543,10 +543,12 @@ namespace Expert_Server_Configuration
         private static List<Resource> CreateCacheResources(List<EItem> originals)
         {
             var computers = new Dictionary<string, EComputer>(StringComparer.OrdinalIgnoreCase);
-            var holders = new Dictionary<EServer, EServer>();
+            var holders = new Dictionary<string, EServer>(StringComparer.OrdinalIgnoreCase);
             foreach (EItem original in originals)
             {
-                if (!holders.TryGetValue(original.Server, out EServer holder))
+                // One holder per server, whichever object of it an item holds (the reloaded bridges hold the cache's).
+                string server = original.Server.Computer.BrowsePath + "\0" + original.Server.GetIdentifier();
+                if (!holders.TryGetValue(server, out EServer holder))
                 {
                     holder = CopyServer(original.Server);
                     if (holder == null)
@@ -562,7 +564,7 @@ namespace Expert_Server_Configuration
                         holder.Computer = computer;
                         computer.Servers.Add(holder);
                     }
-                    holders[original.Server] = holder;
+                    holders[server] = holder;
                 }
                 holder.Items[original.GetItemIdentifier()] = original;
             }

@@ -688,7 +688,7 @@ namespace Resources.InterProcess
 
 			Resource firstMatch = null;
 			foundresources.TryGetValue(computer.ToLower() + "->" + progid.Split(new string[] { "->" }, StringSplitOptions.None).First().ToLower(), out firstMatch);
-			EServer localserver = null;
+			EServer localserver = FindEServer(localcomputer, null, progid);
 			if (firstMatch != null)
 				localserver = (EServer)firstMatch;
 
