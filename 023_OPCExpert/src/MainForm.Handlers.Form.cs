@@ -55,8 +55,10 @@ namespace OPCExpert
                     file_to_open = GetRecentFiles().FirstOrDefault(File.Exists);
                 if (!string.IsNullOrEmpty(file_to_open))
                 {
+                    // Opened once the window shows: under Mono, a window that a modal progress window disabled before it
+                    // showed takes no input after.
                     if (File.Exists(file_to_open))
-                        LoadFile(file_to_open);
+                        Shown += (s, a) => LoadFile(file_to_open);
                     else
                         WriteEventError("OPC Expert", "The save file \"{0}\" does not exist.", file_to_open);
                 }
