@@ -78,21 +78,27 @@ namespace OPCExpert
 					cmd = cmd.Remove(0, 1);
 					argumentValues.Add(cmd, new List<string>());
 
-					// All arguments after the first are kept in order as the values of the single
-					// command, so only one command is handled per run. "-hosts a b" gives
-					// argumentValues["hosts"] = { "a", "b" }.
+					// A later word starting with '-' or '/' begins the next command (a '/' word naming an existing
+					// file or folder stays a value: a path under Mono); the other words are kept in order as the
+					// values of the command before them. "-hosts a b -baseline" gives argumentValues["hosts"] = { "a", "b" } and
+					// argumentValues["baseline"] = { }.
 					List<string> commands = args.ToList();
 					commands.RemoveAt(0);
 
 					foreach (string arg in commands)
 					{
-						argumentValues[cmd].Add(arg);
+						if (arg.StartsWith("-") || (arg.StartsWith("/") && !File.Exists(arg) && !Directory.Exists(arg)))
+							argumentValues[cmd = arg.Remove(0, 1).ToLower()] = new List<string>();
+						else
+							argumentValues[cmd].Add(arg);
 					}
 				}
 			}
 
-			if (bValidCommand)
+			// Each command is handled in turn, in the order given.
+			foreach (string command in bValidCommand ? argumentValues.Keys.ToList() : new List<string>())
 			{
+				cmd = processedCommand = command;
 				try
 				{
 					switch (cmd)
@@ -294,8 +300,7 @@ namespace OPCExpert
 							if (argumentValues[cmd].Count == 1)
 							{
 								// This only records the path. The comparison happens only if
-								// computers were also given, which a single command cannot do
-								// here.
+								// computers were also given (-hosts or -hostfile).
 								comparexml = true; comparepath = argumentValues[cmd][0];
 							}
 							else

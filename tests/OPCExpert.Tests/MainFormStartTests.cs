@@ -51,6 +51,35 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// The snapshot commands of the program's help given together, after "-noprompt" ("-hosts localhost 127.0.0.1
+        /// -baseline -exporthtml"): ProcessArguments takes the snapshot of both hosts, which the user closes, saves it as
+        /// the baseline and writes its HTML report.
+        /// </summary>
+        [Fact]
+        public void SnapshotCommandsTogetherWriteTheBaselineAndTheHtml()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(folder);
+            string baseline = Path.Combine(folder, Snapshot.DisplaySnapShot.BaselineFileName);
+            File.Delete(baseline);
+            foreach (string old in Directory.GetFiles(folder, "OPC Snapshot *.html")) File.Delete(old);
+            using (var user = new Timer { Interval = 300 })
+            {
+                user.Tick += (s, e) =>
+                {
+                    foreach (Form shown in Application.OpenForms.OfType<Snapshot.DisplaySnapShot>().Where(f => f.Visible).ToList())
+                        shown.Controls.OfType<Button>().Single(b => b.Text == "Close").PerformClick();
+                };
+                user.Start();
+                new MainForm(new[] { "-noprompt", "-hosts", "localhost", "127.0.0.1", "-baseline", "-exporthtml" }).Dispose();
+            }
+            Assert.True(File.Exists(baseline), "No baseline was saved.");
+            Assert.Contains("127.0.0.1", File.ReadAllText(baseline));
+            Assert.Single(Directory.GetFiles(folder, "OPC Snapshot *.html"));
+        }
+
+        /// <summary>
         /// "OPC Expert.exe" alone in a folder, as the setup installs it, unpacks the libraries it carries into
         /// "Expert Resources" and opens its main window from them.
         /// </summary>
