@@ -38,6 +38,16 @@ namespace OPCExpert
                 this.Nodes.Add(m_servernode);
         }
 
+        protected override void WndProc(ref Message m) {
+            // A right click's menu (WM_CONTEXTMENU at the click's screen point, -1 from the keyboard) is the clicked
+            // node's: under Mono it comes as the button is released, before the click selects that node.
+            if (m.Msg == 0x7B && m.LParam != (IntPtr)(-1)) {
+                TreeNode clicked = GetNodeAt(PointToClient(new System.Drawing.Point((short)m.LParam.ToInt64(), (short)(m.LParam.ToInt64() >> 16))));
+                if (clicked != null) SelectedNode = clicked;
+            }
+            base.WndProc(ref m);
+        }
+
         protected override void OnHandleCreated(EventArgs e) {
             // The wParam is the mask of extended styles to change and the lParam their new values,
             // so only double buffering is turned on. This runs on every handle creation because a

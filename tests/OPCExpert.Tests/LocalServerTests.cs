@@ -95,14 +95,15 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
-        /// Right-clicks the control (on its selected node or row): the control gets the context-menu message a right
-        /// click sends it, and opens its menu; then the menu's entry is clicked.
+        /// Right-clicks the control (on the node given, else its selected node or row): the control gets the context-menu
+        /// message a right click sends it, and opens its menu; then the menu's entry is clicked.
         /// </summary>
-        static void RightClick(MainForm form, Control control, string entry)
+        static void RightClick(MainForm form, Control control, string entry, TreeNode node = null)
         {
             ContextMenuStrip menu = Field<ContextMenuStrip>(form, "cmsRightClick");
             control.Focus();
-            Point point = control.PointToScreen(new Point(10, 10));
+            node = node ?? (control as TreeView)?.SelectedNode;
+            Point point = control.PointToScreen(node != null ? node.Bounds.Location + new Size(2, 2) : new Point(10, 10));
             Message message = Message.Create(control.Handle, 0x7B /* WM_CONTEXTMENU */, control.Handle, (IntPtr)((point.Y << 16) | point.X));
             control.GetType().GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { message });
             Application.DoEvents();
@@ -178,6 +179,25 @@ namespace OPCExpert.Tests
                 Assert.IsAssignableFrom<UAItem>(Expand(Expand(device, "Plant"), "Temperature").Tag);
                 // The browse's end ran on the window too: the trees were let go and the result reported.
                 Assert.True(WaitFor(() => Shown(form, "Done Browsing folder \"Plant\"")));
+                form.Close();
+            }
+        }
+
+        /// <summary>Right-click on this computer while its server is selected &gt; Add OPC Server: the computer's menu and dialog.</summary>
+        [Fact]
+        public void RightClickOnAnotherNodeGivesThatNodesMenu()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = Rebrowse(form);
+                Form dialog = null;
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) => (dialog = dialog ?? Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))?.Close();
+                timer.Start();
+                RightClick(form, tree, "TSMI_AddServer", tree.SelectedNode.Parent);
+                timer.Dispose();
+                Assert.NotNull(dialog);
                 form.Close();
             }
         }
