@@ -98,11 +98,7 @@ namespace OPCExpert.Tests
         /// Right-clicks the control (on the node given, else its selected node or row): the control gets the context-menu
         /// message a right click sends it, and opens its menu; then the menu's entry is clicked.
         /// </summary>
-<<<<<<< HEAD
-        internal static void RightClick(MainForm form, Control control, string entry)
-=======
-        static void RightClick(MainForm form, Control control, string entry, TreeNode node = null)
->>>>>>> i30a
+        internal static void RightClick(MainForm form, Control control, string entry, TreeNode node = null)
         {
             ContextMenuStrip menu = Field<ContextMenuStrip>(form, "cmsRightClick");
             control.Focus();
