@@ -896,6 +896,11 @@ namespace Resources
         /// </summary>
         private CommonInterfaces.Modals.CustomProgressBar CreateProgressBar(out System.Threading.Thread thread)
         {
+            // Under Mono every window shares one X connection: a second thread's message loop takes the events this
+            // thread waits for while a list scrolls (the main window's messages), and both hang. There the work runs
+            // without a progress window.
+            thread = null;
+            if (Type.GetType("Mono.Runtime") != null) return null;
             CommonInterfaces.Modals.CustomProgressBar progress_bar = new CommonInterfaces.Modals.CustomProgressBar();
 
             progress_bar.StatusText = "Creating Calculation Item...";
