@@ -867,49 +867,36 @@ namespace OPCExpert
         #region Calculations
 
         /// <summary>
-        /// Create Calculation: on a UA server of this client that takes calculations (Tag is its
-        /// UAServer, or it is the one server of the selected items) the calculation is added to its
-        /// Calculations branch; otherwise a calculation of the selected items is made on the local
-        /// virtual server and kept in the calculation cache.
+        /// Create Calculation: the calculation is added to the Calculations branch of the UA server that finds
+        /// its inputs. The formula names the items of one of the client's plug-in servers by their own IDs, which
+        /// its host finds (Tag is that UAServer, or it is the one server of the selected items), and the items of
+        /// any other server "ProgID->id" (CsvCalculationFile.GetCalculationIdentifier), which the client's data
+        /// pool server reaches; on OK that one is set up and started as "-installplugin datapool" does when it
+        /// does not run.
         /// </summary>
         private void TSMI_CreateCalculation_Click(object sender, EventArgs e)
         {
             List<Resource> inputs = (TSMI_CreateCalculation.Tag as List<Resource>) ?? GetAllSelectedItems().Cast<Resource>().ToList();
             int rate = ExpertConfiguration.Options.SubscriptionRate;
             UAServer uaServer = TSMI_CreateCalculation.Tag as UAServer;
-            // Items of one UA server that takes calculations are calculated by it, as one item of it is.
             if (uaServer == null && inputs.Count > 0 && inputs.All(i => GetResourceServer(i)?.GetIdentifier() == GetResourceServer(inputs[0])?.GetIdentifier()))
                 AllowCreateCalculationDialog(inputs[0], out uaServer);
-            if (uaServer != null && sender == TSMI_CreateCalculation)
+            bool datapool = uaServer == null || !CommonInterfaces.Interfaces.IsExpertURL(uaServer.Url);
+            VirtualItemProperties dialog = new VirtualItemProperties(inputs, rate);
+            dialog.AddCalculation = (items, record) =>
             {
-                VirtualItemProperties dialog = new VirtualItemProperties(inputs, rate);
-                dialog.AddCalculation = (items, record) =>
+                if (datapool && !GetServerOptionsSpecific("datapool", true).serverManager.Running) InstallPlugin("datapool", false, false);
+                if (datapool) uaServer = GetDatapoolServer(Environment.MachineName);
+                if (UAServerCalculationManager.TryAddCalculation(uaServer, record, out IList<object> result))
                 {
-                    if (UAServerCalculationManager.TryAddCalculation(uaServer, record, out IList<object> result))
-                    {
-                        WriteEventLog(uaServer.UserFriendlyName, "Calculation \"{0}\" added to {1}.", record.Name, uaServer.UserFriendlyName);
-                        if (uaServer.Tag is Nodes nodes) RefreshNode(nodes.tnLeftTree);
-                    }
-                    else
-                        WriteEventError(uaServer.UserFriendlyName, "Calculation \"{0}\" could not be added to {1}.", record.Name, uaServer.UserFriendlyName);
-                };
-                dialog.StartPosition = FormStartPosition.CenterParent;
-                dialog.ShowDialog(this);
-                return;
-            }
-
-            EVirtualServer virtualServer = m_localcomputer?.Servers.OfType<EVirtualServer>().FirstOrDefault();
-            using (VirtualItemProperties dialog = new VirtualItemProperties(virtualServer, null, inputs, rate, false))
-            {
-                dialog.delCreateVirtualItem = CreateVirtualItem;
-                dialog.delisCalculationAlreadyInListView = isCalculationAlreadyInListView;
-                dialog.delSubscribeItem = SubscribeItem;
-                dialog.delCheckWindowsException = CheckWindowsException;
-                dialog.StartPosition = FormStartPosition.CenterParent;
-                dialog.ShowDialog(this);
-                if (dialog.CurrentItemInForm != null)
-                    AddNewCalculationItemsToCache(new List<EItem> { dialog.CurrentItemInForm }, false);
-            }
+                    WriteEventLog(uaServer.UserFriendlyName, "Calculation \"{0}\" added to {1}.", record.Name, uaServer.UserFriendlyName);
+                    if (uaServer.Tag is Nodes nodes) RefreshNode(nodes.tnLeftTree);
+                }
+                else
+                    WriteEventError(uaServer.UserFriendlyName, "Calculation \"{0}\" could not be added to {1}.", record.Name, uaServer.UserFriendlyName);
+            };
+            dialog.StartPosition = FormStartPosition.CenterParent;
+            dialog.ShowDialog(this);
         }
 
         /// <summary>Tools &gt; Create Calculation: a new calculation with no inputs chosen yet.</summary>

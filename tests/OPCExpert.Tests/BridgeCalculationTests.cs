@@ -60,23 +60,25 @@ namespace OPCExpert.Tests
 
         /// <summary>
         /// The client with Temp and Pressure of one Simulation server and Target of another in its list (none of them
-        /// browsed on their servers), and the job run on them.
+        /// browsed on their servers), and the job run on them. The servers' URLs end in their kind, as the client's own
+        /// Simulation servers' do, or in another name, as those of other servers may.
         /// </summary>
-        void WithItems(Action<MainForm, Dictionary<string, EItem>> job)
+        void WithItems(Action<MainForm, Dictionary<string, EItem>> job, string kind = "Simulation")
         {
             Debugging.LogTrace.Initialize(Path.Combine(Folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
             Directory.SetCurrentDirectory(Folder);
             // Fresh bridge and Rest API set-ups and calculations file: none is saved from an earlier start.
             foreach (string setup in new[] { "OPC Expert Bridge Server", "OPC Expert Rest API Server" })
                 if (Directory.Exists(Path.Combine(Folder, setup))) Directory.Delete(Path.Combine(Folder, setup), true);
-            File.Delete(CsvCalculationFile.GetCSVPath("Sim One Calculations"));
+            foreach (string server in new[] { "Sim One", "OPC Expert UA Server" })
+                File.Delete(CsvCalculationFile.GetCSVPath(server + " Calculations"));
             string save = Path.Combine(Folder, "Bridge-items.csv");
             File.WriteAllLines(save, new[]
             {
                 "Source Server Identifier,Source Item ID,Source Server Name,Source Item Name,Source DataType,Source Item Location,Update Rate,Source Max Age",
-                "opc.tcp://localhost:62611/OneSimulation,ns=2;s=Temp,Sim One,Temp,Double,,500,0",
-                "opc.tcp://localhost:62611/OneSimulation,ns=2;s=Pressure,Sim One,Pressure,Double,,500,0",
-                "opc.tcp://localhost:62612/TwoSimulation,ns=2;s=Target,Sim Two,Target,Double,,500,0",
+                "opc.tcp://localhost:62611/One" + kind + ",ns=2;s=Temp,Sim One,Temp,Double,,500,0",
+                "opc.tcp://localhost:62611/One" + kind + ",ns=2;s=Pressure,Sim One,Pressure,Double,,500,0",
+                "opc.tcp://localhost:62612/Two" + kind + ",ns=2;s=Target,Sim Two,Target,Double,,500,0",
             });
             UAServerManager one = null, two = null;
             MainForm form = new MainForm(new[] { "-noprompt" });
@@ -86,8 +88,8 @@ namespace OPCExpert.Tests
                 ExpertConfiguration.Options.WarnDataTypes = false;
                 form.Show();
                 Application.DoEvents();
-                one = StartSimulation(form, "Sim One", "OneSimulation", 62611, Double("Temp", 1) + Double("Pressure", 3));
-                two = StartSimulation(form, "Sim Two", "TwoSimulation", 62612, Double("Target", 0));
+                one = StartSimulation(form, "Sim One", "One" + kind, 62611, Double("Temp", 1) + Double("Pressure", 3));
+                two = StartSimulation(form, "Sim Two", "Two" + kind, 62612, Double("Target", 0));
                 // Opened unattended, as a service opens it: no progress window of its own.
                 typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
                 Call(form, "LoadFile", save);
@@ -167,43 +169,105 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
-        /// Create Calculation on Temp and Pressure in the list: the dialog's formula Temp*2+Pressure becomes a
-        /// calculation of their server (Add Calculation of its host), whose value follows what is written to Temp.
+        /// Create Calculation on the items in the list: the dialog shows, is filled in as a user does and OK is
+        /// clicked; the error box a refused formula shows is closed, as a user does. True when the dialog stayed open.
+        /// </summary>
+        static bool CreateCalculation(MainForm form, List<Resource> inputs, string name, string expression)
+        {
+            var menu = (ToolStripMenuItem)Field(form, "TSMI_CreateCalculation");
+            menu.Tag = inputs;
+            bool open = false;
+            EventHandler refused = (sender, e) => Application.OpenForms.OfType<CommonInterfaces.Modals.CustomMessageBox>().FirstOrDefault()?.Close();
+            EventHandler fill = null;
+            fill = (sender, e) =>
+            {
+                var dialog = Application.OpenForms.OfType<VirtualItemProperties>().FirstOrDefault(f => f.Visible);
+                if (dialog == null) return;
+                Application.Idle -= fill;
+                dialog.ItemName = name;
+                dialog.DataType = typeof(double);
+                dialog.Expression = expression;
+                Application.Idle += refused;
+                ((Button)typeof(VirtualItemProperties).GetField("btn_ok", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
+                Application.Idle -= refused;
+                open = dialog.Visible;
+                dialog.Close();
+            };
+            Application.Idle += fill;
+            Call(form, "TSMI_CreateCalculation_Click", menu, EventArgs.Empty);
+            Application.Idle -= fill;
+            return open;
+        }
+
+        static string Input(EItem item) => "Item(\"" + CsvCalculationFile.GetCalculationIdentifier(item) + "\")";
+
+        /// <summary>
+        /// Create Calculation on Temp and the other item makes Temp*2+other on the server (the client's data pool server
+        /// when none is given), named Calc and the other item's name; subscribed into the list, its value follows what is
+        /// written to Temp.
+        /// </summary>
+        static UAItem Computes(MainForm form, EItem temp, EItem other, EServer server)
+        {
+            Write(other, 3);
+            string name = "Calc" + other.UserFriendlyName;
+            Assert.False(CreateCalculation(form, new List<Resource> { temp, other }, name, Input(temp) + "*2+" + Input(other)));
+            UAItem calculation = CsvCalculationFile.CreateCalculationReference(server ?? (EServer)Call(form, "GetDatapoolServer", Environment.MachineName), name);
+            calculation.Properties.UpdateRate = 500;
+            Call(form, "SubscribeItem", calculation);
+            Assert.True(WaitFor(() => ((Dictionary<ListView, List<EItem>>)Field(form, "m_Listviews"))[(ListView)Field(form, "lvRealTimeItems")].Contains(calculation)));
+            foreach (double value in new[] { 5.0, 8.5 })
+            {
+                Write(temp, value);
+                Assert.True(WaitFor(() => (value * 2 + 3).Equals(calculation.Properties.Value)), "The calculation is " + calculation.Properties.Value + ", not " + (value * 2 + 3));
+            }
+            return calculation;
+        }
+
+        /// <summary>
+        /// Create Calculation on Temp and Pressure in the list, items of one of the client's Simulation servers, which the
+        /// formula names by their own IDs: the calculation is made on their server (Add Calculation of its host).
         /// </summary>
         [Fact]
         public void CalculationOfListItemsComputesItsFormula()
         {
+            WithItems((form, items) => Computes(form, items["Temp"], items["Pressure"], items["Temp"].Server));
+        }
+
+        /// <summary>
+        /// Create Calculation on Temp and Pressure, items of one server, and then on Temp and Target, items of two, servers
+        /// whose items the formula names "ProgID->id": each calculation is made on the client's data pool server, which
+        /// the client starts for the first and which reaches those items. Both run in one client, as the client's data
+        /// pool server objects outlive it in this process.
+        /// </summary>
+        [Fact]
+        public void CalculationsOfOtherServersItemsAreMadeOnTheDataPoolServer()
+        {
             WithItems((form, items) =>
             {
-                EItem temp = items["Temp"], pressure = items["Pressure"];
-                var menu = (ToolStripMenuItem)Field(form, "TSMI_CreateCalculation");
-                menu.Tag = new List<Resource> { temp, pressure };
-                // The dialog is modal: filled in and confirmed once it shows, as a user does.
-                EventHandler fill = null;
-                fill = (sender, e) =>
+                var (manager, creator) = ((UAServerManager, UAServerCreator))typeof(MainForm).GetMethod("GetServerOptionsSpecific", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(bool) }, null)
+                    .Invoke(form, new object[] { "datapool", false });
+                var calculations = new List<EItem>();
+                try
                 {
-                    var dialog = Application.OpenForms.OfType<VirtualItemProperties>().FirstOrDefault(f => f.Visible);
-                    if (dialog == null) return;
-                    Application.Idle -= fill;
-                    dialog.ItemName = "Temp twice plus pressure";
-                    dialog.DataType = typeof(double);
-                    dialog.Expression = "Item(\"" + CsvCalculationFile.GetCalculationIdentifier(temp) + "\")*2+Item(\"" + CsvCalculationFile.GetCalculationIdentifier(pressure) + "\")";
-                    var ok = (Button)typeof(VirtualItemProperties).GetField("btn_ok", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-                    ok.PerformClick();
-                };
-                Application.Idle += fill;
-                Call(form, "TSMI_CreateCalculation_Click", menu, EventArgs.Empty);
-                Application.Idle -= fill;
-
-                // The calculation is on the items' own server, computed by its host: read from there as the client subscribes it.
-                UAItem calculation = CsvCalculationFile.CreateCalculationReference(temp.Server, "Temp twice plus pressure");
-                calculation.Properties.UpdateRate = 500;
-                Call(form, "SubscribeItem", calculation);
-                foreach (double value in new[] { 5.0, 8.5 })
-                {
-                    Write(temp, value);
-                    Assert.True(WaitFor(() => (value * 2 + 3).Equals(calculation.Properties.Value)), "The calculation is " + calculation.Properties.Value + ", not " + (value * 2 + 3));
+                    foreach (string other in new[] { "Pressure", "Target" })
+                        calculations.Add(Computes(form, items["Temp"], items[other], null));
                 }
+                finally
+                {
+                    // What it subscribed there does not follow it to the next client's data pool server.
+                    foreach (EItem calculation in calculations) calculation.Server.UnSubscribeToItems(new List<EItem> { calculation }, true);
+                    Call(form, "DeleteUAServiceSetup", manager, creator);
+                }
+            }, "Sim");
+        }
+
+        /// <summary>A formula that does not parse is refused: the dialog stays open for it to be mended.</summary>
+        [Fact]
+        public void CalculationWithABadFormulaIsRefused()
+        {
+            WithItems((form, items) =>
+            {
+                Assert.True(CreateCalculation(form, new List<Resource> { items["Temp"] }, "Calc1", Input(items["Temp"]) + "*(2+"));
             });
         }
 
