@@ -51,7 +51,8 @@ namespace ExpertModals
         public string XmlOriginalString { get; set; }
         /// <summary>
         /// Returns -1 for anything that does not parse as an int, including an empty box.
-        /// SaveConfiguration treats a negative value as its signal to offer the default port.
+        /// SaveConfiguration treats a negative value as its signal to offer the default port (the TLS
+        /// port's only while TLS is on).
         /// </summary>
         public int TcpPort { get { int result; if (int.TryParse(cmb_tcp_port.Text, out result)) { return result; } else return -1; } set { cmb_tcp_port.Text = value.ToString(); } }      
         public int TlsPort { get { int result; if (int.TryParse(cmb_tls_port.Text, out result)) { return result; } else return -1; } set { cmb_tls_port.Text = value.ToString(); } }      
@@ -453,10 +454,9 @@ namespace ExpertModals
                     else
                         return;
                 }
-                // An empty TLS port also lands here, because TlsPort reads empty text as -1.
-                // Choosing OK writes 8883 into the box, which also makes TLS read true before the
-                // document is built.
-                if (TlsPort < 0)
+                // The TLS port is checked only while TLS is on: TLS off is an empty TLS port box,
+                // which TlsPort reads as -1 and the document keeps with TLS False.
+                if (TLS && TlsPort < 0)
                 {
                     var result = CustomMessageBox.CustomShowDialog("TLS Port must be a valid intiger between 0 to 65535. MQTT uses port 8883 by default for TCP connections, press \"OK\" if you want to use the default port.", "Invalid TLS port", MessageBoxButtons.OK, MessageBoxIcon.Error, maximum_width: 340);
                     if (result == DialogResult.OK)

@@ -549,7 +549,12 @@ namespace OPCExpert
                     progress_bar.SetLocation(this);
                     progress_bar.ButtonsVisible(false);
 
+                    // The dialog below sets the window's label and closes it from this thread, which hands those calls to
+                    // the window's own thread only once the window is shown there; before, they would touch it here.
+                    var shown = new ManualResetEventSlim();
+                    progress_bar.Shown += (s, a) => shown.Set();
                     new Thread(() => { ProgressBarThread(progress_bar); }) { IsBackground = true }.Start();
+                    shown.Wait(TimeSpan.FromSeconds(30));
                 }
 
                 var options = GetServerOptions();

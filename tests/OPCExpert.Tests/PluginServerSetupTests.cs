@@ -316,9 +316,12 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
-        /// Servers &amp; Services opens the broker's page (ModularServerConfigurator with MqttBrokerTabControl) on the TCP
-        /// port of the broker's PluginConfigLocation file; a new port and OK, then OK on Servers &amp; Services, save it to
-        /// that file and restart the broker, which then listens on the new port.
+        /// Tools &gt; Servers &amp; Services (its loading window on a thread of its own) opens the broker's page
+        /// (ModularServerConfigurator with MqttBrokerTabControl) on the TCP port of the broker's PluginConfigLocation
+        /// file; a new port with TLS off and OK, then OK on Servers &amp; Services, save it to that file with TLS off and
+        /// no TLS port message, and restart the broker, which then listens on the new port; the restart's messages
+        /// reach the client's message list. The loading window is gone once the dialog has loaded: under Mono its
+        /// thread's message loop takes the X events the client's window waits for as its message list scrolls.
         /// </summary>
         [Fact]
         public void BrokerPageSavesItsPortWhereTheBrokerReadsIt()
@@ -329,37 +332,54 @@ namespace OPCExpert.Tests
                 if (Directory.Exists(creator.ServiceDirectory)) Directory.Delete(creator.ServiceDirectory, true);
                 Directory.CreateDirectory(creator.ServiceDirectory);
                 string configuration = Path.Combine(creator.ServiceDirectory, "MQTT Broker Configuration.xml");
-                File.WriteAllText(configuration, "<MQTTBroker><Configuration><TcpPort Value=\"58942\" /><TlsPort Value=\"8883\" /></Configuration><ExpertConfiguration /></MQTTBroker>");
+                File.WriteAllText(configuration, "<MQTTBroker><Configuration><TcpPort Value=\"58942\" /><TLS Value=\"False\" /></Configuration><ExpertConfiguration /></MQTTBroker>");
                 Call(form, "InstallPlugin", new[] { typeof(string), typeof(bool), typeof(bool), typeof(string), typeof(string) }, "mqtt", false, false, "", "");
+                var messages = ((VelraVo.VelraVo)typeof(MainForm).GetField("Messages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).ListView;
+                Func<int> started = () => messages.Items.Cast<ListViewItem>().Count(i => i.SubItems[5].Text == "Started \"" + creator.ServiceName + "\"");
                 try
                 {
                     WaitFor(() => Listening(58942));
                     Assert.True(Listening(58942));
-                    using (var setup = new ServersSetupDialog(new Dictionary<UAServerManager, UAServerCreator> { [manager] = creator }))
+                    int before = started();
+                    int shown = 0, loading = -1;
+                    var boxes = new List<string>();
+                    var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                    timer.Tick += (s, e) =>
                     {
-                        setup.PropertyChanged += (System.ComponentModel.PropertyChangedEventHandler)Delegate.CreateDelegate(typeof(System.ComponentModel.PropertyChangedEventHandler), form, "OptionsUpdate");
-                        setup.Show();
-                        int shown = 0;
-                        var timer = new System.Windows.Forms.Timer { Interval = 200 };
-                        timer.Tick += (s, e) =>
+                        foreach (var box in Application.OpenForms.OfType<CommonInterfaces.Modals.CustomMessageBox>().ToList()) { boxes.Add(box.Text); box.Close(); }
+                        var setup = Application.OpenForms.OfType<ServersSetupDialog>().FirstOrDefault();
+                        var page = Application.OpenForms.OfType<ModularServerConfigurator>().FirstOrDefault();
+                        if (page != null && shown == 0)
                         {
-                            var page = Application.OpenForms.OfType<ModularServerConfigurator>().FirstOrDefault();
-                            if (page == null) return;
-                            timer.Stop();
                             var broker = (MqttBrokerTabControl)((TabControl)page.Controls.Find("tabControl", true).Single()).TabPages[0].Controls[0];
                             shown = broker.TcpPort;
                             broker.TcpPort = 58943;
-                            ((Button)page.Controls.Find("btn_Apply", true).Single()).PerformClick();
-                        };
-                        timer.Start();
-                        setup.ShowModularServerConfigurator(new KeyValuePair<UAServerManager, UAServerCreator>(manager, creator));
-                        Assert.Equal(58942, shown);
-                        ((Button)setup.Controls.Find("btn_OK", true).Single()).PerformClick();
-                        WaitFor(() => Listening(58943));
-                    }
-                    Assert.Equal("58943", System.Xml.Linq.XDocument.Load(configuration).Root.Element("Configuration").Element("TcpPort").Attribute("Value").Value);
+                            // Clicked once this tick has returned, so that the tick can answer a message box the click opens.
+                            page.BeginInvoke(new System.Action(((Button)page.Controls.Find("btn_Apply", true).Single()).PerformClick));
+                        }
+                        else if (setup != null && loading < 0)
+                        {
+                            // The broker's Configuration button; a loading window still open cancels the dialog.
+                            loading = Application.OpenForms.OfType<CommonInterfaces.Modals.CustomProgressBar>().Count();
+                            if (loading == 0) setup.BeginInvoke(new System.Action(() => setup.ShowModularServerConfigurator(setup.Servers.Single(k => k.Value.ServiceName == creator.ServiceName))));
+                            else ((Button)setup.Controls.Find("btn_Cancel", true).Single()).PerformClick();
+                        }
+                        else if (setup != null && page == null && shown != 0)
+                            ((Button)setup.Controls.Find("btn_OK", true).Single()).PerformClick();
+                    };
+                    timer.Start();
+                    ((ToolStripMenuItem)typeof(MainForm).GetField("serversServicesToolStripMenuItem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick();
+                    timer.Stop();
+                    Assert.Equal(0, loading);
+                    Assert.Equal(58942, shown);
+                    Assert.Empty(boxes);
+                    WaitFor(() => Listening(58943));
+                    var saved = System.Xml.Linq.XDocument.Load(configuration).Root.Element("Configuration");
+                    Assert.Equal("58943", saved.Element("TcpPort").Attribute("Value").Value);
+                    Assert.Equal("False", saved.Element("TLS").Attribute("Value").Value);
                     Assert.True(Listening(58943));
                     Assert.False(Listening(58942));
+                    Assert.True(started() > before, "The restart's messages did not reach the message list");
                 }
                 finally
                 {

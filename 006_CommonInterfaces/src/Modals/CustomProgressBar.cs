@@ -110,6 +110,10 @@ namespace CommonInterfaces.Modals
 
         public void SetStyle(ProgressBarStyle style)
         {
+            // A marquee bar moves on a timer of the thread that sets its style, so the style is set on the window's
+            // thread: a window not shown yet (often shown on a thread of its own) takes it as it loads.
+            if (!IsHandleCreated) { Load += (s, e) => pBar.Style = style; return; }
+            if (InvokeRequired) { Invoke(new MethodInvoker(() => SetStyle(style))); return; }
             pBar.Style = style;
         }
 
@@ -125,6 +129,12 @@ namespace CommonInterfaces.Modals
                 {
                     dv = new delvoidvoid(Close);
                     pBar.Invoke(dv);
+                }
+                // A modal window ends with a result: under Mono a window disabled by another thread's modal dialog
+                // (ServersSetupDialog closes its loading window as it loads) ignores the close message.
+                else if (Modal)
+                {
+                    DialogResult = DialogResult.Cancel;
                 }
                 else
                 {
