@@ -111,6 +111,9 @@ namespace OPCExpert.Tests
                     Call(form, "SubscribeItemsAndAddToListView", items, Resources.InterProcess.ExpertConfiguration.Options.SubscriptionRate, true);
                     ListView list = Field<ListView>(form, "lvRealTimeItems");
                     Assert.True(WaitFor(() => list.VirtualListSize == 2, 10));
+                    // The operator archives items the list shows with their values, whose data type the archive's header
+                    // then names (a CSV archive's header is as the client writes it).
+                    Assert.True(WaitFor(() => items.All(i => i.Properties.DataType == typeof(double)), 10));
                     list.SelectedIndices.Add(0);
                     list.SelectedIndices.Add(1);
                     // The set-up's progress window runs on a second UI thread; under Mono's X11 driver that thread can take the

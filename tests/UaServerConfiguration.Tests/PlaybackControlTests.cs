@@ -114,5 +114,26 @@ namespace UaServerConfiguration.Tests
             Assert.Equal(new DateTime(itemtime.Year, itemtime.Month, itemtime.Day, itemtime.Hour, itemtime.Minute, itemtime.Second), temperature.Properties.Timestamp);
             window.Close();
         }
+
+        /// <summary>
+        /// A playback server connected while its header was there, whose header is gone when the window opens (the
+        /// client offers the window on a connected server): the server fails as on an archive file it can't read, and
+        /// the window opens.
+        /// </summary>
+        [Fact]
+        public void AMissingHeaderFailsTheServerAsAnUnreadableFileDoes()
+        {
+            var computer = new EComputer(null, "localhost");
+            RecordArchive(computer);
+            string header = Path.Combine(Folder, m_name + ".oea");
+            var playback = new CSVBundleServer(computer, m_name, new CSVSettings { FilePath = header, Mode = Mode.Playback });
+            playback.Connect();
+            File.Delete(header);
+
+            var window = new PlaybackControl(playback);
+            Assert.Equal(EServer.ServerState.Fail, playback.State);
+            Assert.Equal("0", Field<Label>(window, "lbl_NumberofItems").Text);
+            window.Close();
+        }
     }
 }

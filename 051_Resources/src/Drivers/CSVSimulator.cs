@@ -154,6 +154,7 @@ namespace Resources.Drivers
         public void Initialize(List<EItem> items)
         {
             FileStream filestream = null;
+            List<xmlComputer> computers = null;
             try
             {
                 Debugging.LogTrace.WriteInfo(this.GetType().Namespace + "." + System.Reflection.MethodBase.GetCurrentMethod().Name + ": Initialize the CSV File attached to the CSV Server and also initialize all items that will be part of the simulation simulation");
@@ -162,6 +163,9 @@ namespace Resources.Drivers
                 filestream = m_filemanager.GetCurrentFile(FileAccess.Read);
                 if (filestream != null)
                     CSVReadDocument = new StreamReader(filestream);
+                // The archive's header is read here too, so that one that can't be read is reported as its files are.
+                if (m_settings.Mode == Mode.Playback)
+                    computers = CSVBundleServer.LoadCSVItems(m_settings.FilePath);
             }
             catch (Exception e)
             {
@@ -178,7 +182,6 @@ namespace Resources.Drivers
 
             if (m_settings.Mode == Mode.Playback)
             {
-                List<xmlComputer> computers = CSVBundleServer.LoadCSVItems(m_settings.FilePath);
 
                 
                 HeaderInfo.NumberOfItems = items.Count;
