@@ -112,7 +112,7 @@ namespace Bridge.Tests
             var archive = (CSVSArchiveServer)running.DestinationItem.Server;
             var lines = new ConcurrentQueue<string>();
             archive.LiveLineUpdate += (sender, update) => update.ForEach(lines.Enqueue);
-            WaitFor(() => input.Subscription != null && archive.Connected, "the source and archive servers");
+            WaitFor(() => input.Subscription != null && running.DestinationItem.Subscription != null && archive.Connected, "the source and archive servers");
             input.Properties.Value = 7.5;
             input.Properties.SetQuality(192u);
             (input.Subscription as CSVSubscription).ForceDataChange(null, new List<EItem> { input });
@@ -165,7 +165,7 @@ namespace Bridge.Tests
                 var archive = (CSVSArchiveServer)archiving.DestinationItem.Server;
                 var lines = new ConcurrentQueue<string>();
                 archive.LiveLineUpdate += (sender, update) => update.ForEach(lines.Enqueue);
-                WaitFor(() => input.Subscription != null && archive.Connected, "the source and archive servers");
+                WaitFor(() => input.Subscription != null && archiving.DestinationItem.Subscription != null && archive.Connected, "the source and archive servers");
                 input.Properties.Value = 42.5;
                 input.Properties.SetQuality(192u);
                 (input.Subscription as CSVSubscription).ForceDataChange(null, new List<EItem> { input });
