@@ -577,7 +577,7 @@ namespace Resources
             {
                 foreach (CSVItem item in subscription.Items)
                 {
-                    if (item.Tag == null)
+                    if (!(item.Tag is EVirtualItem))
                     {
                         continue;
                     }
@@ -625,7 +625,7 @@ namespace Resources
 
             foreach (CSVItem item in _items)
             {
-                if (item.Tag == null)
+                if (!(item.Tag is EVirtualItem))
                 {
                     continue;
                 }

@@ -216,6 +216,16 @@ namespace OPCExpert.Tests
                 // The values recorded Good (UA status code 0) play back Good.
                 Assert.True(WaitFor(() => playback.Items.Values.Count(i => "42.25".Equals(Convert.ToString(i.Properties.Value)) && i.Properties.GetQualityDescription() == ItemProperties.QualityDescription.Good) == 2, 30),
                     "The archive's items hold " + string.Join(", ", playback.Items.Values.Select(i => i.UserFriendlyName + "=" + i.Properties.Value + " (" + i.Properties.StatusCode + ")")));
+                // The played-back items in the list, then right-click Reconnect on the archive's node: it closes its archive and
+                // opens it again.
+                Call(form, "SubscribeItemsAndAddToListView", playback.Items.Values.ToList(), Resources.InterProcess.ExpertConfiguration.Options.SubscriptionRate, true);
+                var states = new System.Collections.Concurrent.ConcurrentQueue<EServer.ServerState>();
+                playback.PropertyChanged += (s, e) => states.Enqueue(playback.State);
+                (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree.TreeView.SelectedNode = (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree;
+                typeof(MainForm).GetField("LastFocused").SetValue(form, Enum.Parse(typeof(MainForm).GetField("LastFocused").FieldType, "LeftTree"));
+                form.UpdateToolStripAndRightClick(new List<Resource> { playback });
+                Field<ToolStripMenuItem>(form, "TSMI_Reconnect").PerformClick();
+                Assert.True(WaitFor(() => states.Contains(EServer.ServerState.Reconnecting) && playback.Connected, 30), "The archive did not open again: " + string.Join(", ", states));
             });
         }
 
