@@ -617,7 +617,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                 foreach (var group in items.GroupBy(i => i.Value.Server))
                 {
                     // Connect is called here when the server has no connection yet.
-                    if (!group.Key.Connected) { group.Key.Connect(); } //in the case that this {EServer} hasnt itemreferences from the current client
+                    lock (group.Key) if (!group.Key.Connected) { group.Key.Connect(); } //in the case that this {EServer} hasnt itemreferences from the current client
 
                     var grouplist = group.ConcreteSelectValuesToList();
 

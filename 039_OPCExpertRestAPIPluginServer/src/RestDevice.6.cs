@@ -763,7 +763,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                 {
                     // One failing server aborts the remaining groups through the outer catch, but
                     // the items are still returned.
-                    if (!group.Key.Connected) group.Key.Connect();
+                    lock (group.Key) if (!group.Key.Connected) group.Key.Connect();
 
                     List<EItem> server_items = group.ConcreteSelectValuesToList();
 
