@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using OPCExpert;
 using Resources;
 using Xunit;
@@ -53,7 +55,8 @@ namespace OPCExpert.Tests
         /// <summary>
         /// The snapshot commands of the program's help given together, after "-noprompt" ("-hosts localhost 127.0.0.1
         /// -baseline -exporthtml"): ProcessArguments takes the snapshot of both hosts, which the user closes, saves it as
-        /// the baseline and writes its HTML report.
+        /// the baseline and writes its HTML report. The local computer's last restart is its boot time (/proc/uptime), so a
+        /// later -comparexml finds it unchanged.
         /// </summary>
         [Fact]
         public void SnapshotCommandsTogetherWriteTheBaselineAndTheHtml()
@@ -77,6 +80,9 @@ namespace OPCExpert.Tests
             Assert.True(File.Exists(baseline), "No baseline was saved.");
             Assert.Contains("127.0.0.1", File.ReadAllText(baseline));
             Assert.Single(Directory.GetFiles(folder, "OPC Snapshot *.html"));
+            string restart = Snapshot.DisplaySnapShot.Paths(XDocument.Load(baseline)).Single(p => p.StartsWith("Computer: localhost / Last restart: ")).Substring(36);
+            DateTime boot = DateTime.Now.AddSeconds(-double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], CultureInfo.InvariantCulture));
+            Assert.InRange((DateTime.ParseExact(restart, "yyyy-MM-dd HH.mm", CultureInfo.InvariantCulture) - boot).TotalMinutes, -1, 1);
         }
 
         /// <summary>

@@ -123,7 +123,7 @@ namespace Snapshot
 				{
 					Line(sb, 2, "Operating system: " + Environment.OSVersion.VersionString);
 					// To the minute, so that runs compare equal until the computer restarts.
-					try { Line(sb, 2, "Last restart: " + new DateTime((DateTime.Now - helper.UpTime).AddSeconds(30).Ticks / TimeSpan.TicksPerMinute * TimeSpan.TicksPerMinute).ToString("yyyy-MM-dd HH.mm")); }
+					try { Line(sb, 2, "Last restart: " + new DateTime(CommonInterfaces.Utilities.GetComputerUpTime().AddSeconds(30).Ticks / TimeSpan.TicksPerMinute * TimeSpan.TicksPerMinute).ToString("yyyy-MM-dd HH.mm")); }
 					catch (Exception ex) { Line(sb, 2, "Last restart: " + ex.Message); }
 				}
 				Line(sb, 2, "OPC servers");
