@@ -98,7 +98,8 @@ namespace OPCExpert
 			// Each command is handled in turn, in the order given.
 			foreach (string command in bValidCommand ? argumentValues.Keys.ToList() : new List<string>())
 			{
-				cmd = processedCommand = command;
+				cmd = command;
+				processedCommand = args.FirstOrDefault(a => (a.StartsWith("-") || a.StartsWith("/")) && a.Remove(0, 1).ToLower() == command) ?? command;
 				try
 				{
 					switch (cmd)

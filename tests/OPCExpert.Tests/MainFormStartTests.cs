@@ -86,6 +86,34 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// "OPC Expert.exe" of the folder run with the arguments until a log it writes says what is waited for (at most
+        /// 120 s), then ended: its log.
+        /// </summary>
+        static string RunUntilLogged(string folder, string arguments, string waitfor)
+        {
+            string log = Path.Combine(folder, "Log Files", "OPC Expert Client");
+            string[] before = Directory.Exists(log) ? Directory.GetFiles(log) : new string[0];
+            string text = "";
+            using (Process program = Process.Start(new ProcessStartInfo(Path.Combine(folder, "OPC Expert.exe"), arguments) { UseShellExecute = false, WorkingDirectory = folder }))
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                while (watch.Elapsed < TimeSpan.FromSeconds(120) && !program.HasExited && !text.Contains(waitfor))
+                {
+                    System.Threading.Thread.Sleep(500);
+                    if (Directory.Exists(log))
+                        text = string.Concat(Directory.GetFiles(log, "OPC Expert Client*.txt").Except(before).Select(file =>
+                        {
+                            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                                return reader.ReadToEnd();
+                        }));
+                }
+                if (!program.HasExited) program.Kill();
+                program.WaitForExit();
+            }
+            return text;
+        }
+
+        /// <summary>
         /// "OPC Expert.exe" alone in a folder, as the setup installs it, unpacks the libraries it carries into
         /// "Expert Resources" and opens its main window from them.
         /// </summary>
@@ -94,28 +122,20 @@ namespace OPCExpert.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "OPCExpertAlone-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            string exe = Path.Combine(folder, "OPC Expert.exe");
-            File.Copy(typeof(MainForm).Assembly.Location, exe);
-            string log = Path.Combine(folder, "Log Files", "OPC Expert Client");
-            string text = "";
-            using (Process program = Process.Start(new ProcessStartInfo(exe, "-noprompt") { UseShellExecute = false, WorkingDirectory = folder }))
-            {
-                Stopwatch watch = Stopwatch.StartNew();
-                while (watch.Elapsed < TimeSpan.FromSeconds(120) && !program.HasExited && !text.Contains("started on"))
-                {
-                    System.Threading.Thread.Sleep(500);
-                    if (Directory.Exists(log))
-                        foreach (string file in Directory.GetFiles(log, "OPC Expert Client*.txt"))
-                            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                                text = reader.ReadToEnd();
-                }
-                if (!program.HasExited) program.Kill();
-                program.WaitForExit();
-            }
+            File.Copy(typeof(MainForm).Assembly.Location, Path.Combine(folder, "OPC Expert.exe"));
+            string text = RunUntilLogged(folder, "-noprompt", "started on");
             bool unpacked = File.Exists(Path.Combine(folder, "Expert Resources", "ResourceClasses.dll"));
             Directory.Delete(folder, true);
             Assert.True(unpacked);
             Assert.Contains("started on " + Environment.MachineName, text);
+        }
+
+        /// <summary>An option the client does not know is reported as it was typed ("-nosuchoption").</summary>
+        [Fact]
+        public void UnknownOptionIsReportedAsTyped()
+        {
+            string text = RunUntilLogged(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "-nosuchoption", "Could not recognize");
+            Assert.Contains("Could not recognize the command: \"-nosuchoption\"", text);
         }
     }
 }
