@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using CommonInterfaces;
@@ -46,11 +49,54 @@ namespace OPCExpert.Tests
         }
     }
 
-    /// <summary>The client that adds a mimic (MainForm.InstallMimicServer, after the mimic dialog) and says whether it still runs.</summary>
+    /// <summary>
+    /// The client that adds a mimic (MainForm.InstallMimicServer, after the mimic dialog) and says whether it still runs;
+    /// or, beside a lone "OPC Expert.exe", the client that sets up an archive server ("archive") or starts again
+    /// ("restart") and says what it asked and where its archive is.
+    /// </summary>
     public static class Program
     {
         [STAThread]
         public static void Main(string[] args)
+        {
+            if (args[0] == "archive" || args[0] == "restart")
+            {
+                // As the program starts: Program unpacks the libraries into "Expert Resources" and finds them there.
+                RuntimeHelpers.RunClassConstructor(Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OPC Expert.exe")).GetType("OPCExpert.Program").TypeHandle);
+                StartWithArchive(args[0] == "archive");
+            }
+            else
+                AddMimic(args);
+        }
+
+        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        static void StartWithArchive(bool setup)
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(folder);
+            var user = new System.Windows.Forms.Timer { Interval = 300 };
+            user.Tick += (s, e) =>
+            {
+                foreach (Form asked in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList())
+                {
+                    Console.WriteLine("asked: " + string.Join(" ", All(asked).Select(c => c.Text)));
+                    asked.DialogResult = DialogResult.No;
+                }
+            };
+            user.Start();
+            MainForm form = new MainForm(new[] { "-noprompt" });
+            form.Show();
+            Application.DoEvents();
+            if (setup)
+                typeof(MainForm).GetMethod("CreateArchiveControl", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+            foreach (var saved in Resources.InterProcess.ExpertConfiguration.Settings.SaveFiles.Where(f => f.ServerType == "Archive"))
+                Console.WriteLine("archive=" + saved.ServiceDirectory);
+            Environment.Exit(0);
+        }
+
+        static void AddMimic(string[] args)
         {
             string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
             Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");

@@ -137,5 +137,44 @@ namespace OPCExpert.Tests
             string text = RunUntilLogged(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "-nosuchoption", "Could not recognize");
             Assert.Contains("Could not recognize the command: \"-nosuchoption\"", text);
         }
+
+        /// <summary>
+        /// A client alone in its folder (its libraries in "Expert Resources") sets up an archive server; started again,
+        /// it finds the archive where it looks for it and does not ask whether it was moved (Program.Main of the tests,
+        /// the client of AddMimicTests, answers No to any question and says what was asked).
+        /// </summary>
+        [Fact]
+        public void ArchiveSetUpIsNotTakenForAMoveAtTheNextStart()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "OPCExpertArchive-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.Copy(typeof(MainForm).Assembly.Location, Path.Combine(folder, "OPC Expert.exe"));
+            File.Copy(typeof(Program).Assembly.Location, Path.Combine(folder, "OPCExpert.Tests.exe"));
+            string Run(string step)
+            {
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "OPCExpert.Tests.exe") + "\" " + step) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = folder };
+                start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                using (Process client = Process.Start(start))
+                {
+                    string output = client.StandardOutput.ReadToEnd();
+                    Assert.True(client.WaitForExit(120000), "The client did not end.");
+                    return output;
+                }
+            }
+            try
+            {
+                Assert.Contains("archive=", Run("archive"));
+                string restart = Run("restart");
+                Assert.Contains("archive=" + Path.Combine(folder, "OPC Expert Archive Server"), restart);
+                Assert.DoesNotContain("Did you move", restart);
+            }
+            finally
+            {
+                // The archive server's hosts that the clients started (mono-service's lock files hold their ids).
+                foreach (string host in Directory.GetFiles(folder, "*.lock", SearchOption.AllDirectories))
+                    try { Process.GetProcessById(int.Parse(File.ReadAllText(host).Trim())).Kill(); } catch (Exception) { }
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }

@@ -102,12 +102,12 @@ namespace Expert_Server_Configuration
         public string Plugindllname { get; set; }
 
         /// <summary>
-        /// The folder that holds this server's files. A relative name is taken beside this assembly.
+        /// The folder that holds this server's files. A relative name is taken in the folder of the running program.
         /// </summary>
         public string ServiceDirectory
         {
             get { return m_servicedirectory; }
-            set { m_servicedirectory = Path.IsPathRooted(value) ? value : Path.Combine(DataPool.AssemblyDirectory, value); }
+            set { m_servicedirectory = Path.IsPathRooted(value) ? value : Path.Combine(DataPool.ExcecutableDirectory, value); }
         }
 
         /// <summary>
