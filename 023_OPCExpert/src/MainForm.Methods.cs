@@ -625,6 +625,7 @@ namespace OPCExpert
                     BaseStateChange(resource);
                     break;
                 case "State":
+                case "ServerState":
                 case "NetworkGood":
                     if (resource is EComputer computer)
                     {

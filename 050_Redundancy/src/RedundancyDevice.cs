@@ -146,12 +146,16 @@ namespace Redundancy
             return m_subscriptions.Remove((uint)Subscription.UpdateRate);
         }
 
-        /// <summary>A device read reads the items at the redundant server.</summary>
+        /// <summary>A device read reads the items at the redundant server; each item takes the read's status.</summary>
         public List<ItemContainer> ReadItems(List<IDeviceItem> items)
         {
             List<RedundancyItem> nodes = items.OfType<RedundancyItem>().ToList();
-            Server.ReadItems(nodes.Select(i => i.EItem).ToList());
-            foreach (RedundancyItem node in nodes) node.SetValue(node.EItem.Properties);
+            List<Resources.ItemContainer> results = Server.ReadItems(nodes.Select(i => i.EItem).ToList());
+            for (int i = 0; i < nodes.Count; i++)
+            {
+                nodes[i].SetValue(nodes[i].EItem.Properties);
+                nodes[i].Properties.StatusCode = results[i].StatusCode.Code;
+            }
             return items.Select(i => new ItemContainer(i, i.Properties.StatusCode)).ToList();
         }
 

@@ -658,7 +658,7 @@ namespace Resources
             if (changed)
             {
                 GetDiagnosticItem(DiagnosticItem.DefaultDiagnosticItemTypes.ServerState)?.ForceWrite(state.ToString());
-                OnPropertyChanged(this, new PropertyChangedEventArgs("State"));
+                OnPropertyChanged(this, new PropertyChangedEventArgs("ServerState"));
             }
         }
 

@@ -44,12 +44,12 @@ namespace UaPluginServer.Tests
             try { Directory.Delete(m_directory, true); } catch (Exception) { }
         }
 
-        private UAServerCreator Install(Dictionary<string, string> arguments = null)
+        private UAServerCreator Install(Dictionary<string, string> arguments = null, string name = "Simulation", string url = Url)
         {
             Directory.CreateDirectory(m_directory);
-            string cache = Path.Combine(m_directory, "SimulationCache.xml");
-            File.WriteAllText(cache, Cache);
-            var creator = new UAServerCreator("Simulation", Url, m_directory, UAServerCreator.ServerType.Custom, false, PluginDll);
+            string cache = Path.Combine(m_directory, name + "Cache.xml");
+            File.WriteAllText(cache, Cache.Replace("hello", name));
+            var creator = new UAServerCreator(name, url, m_directory, UAServerCreator.ServerType.Custom, false, PluginDll);
             creator.Arguments["LoggingLevel"] = "Error";
             creator.Arguments["SimulationCache"] = cache;
             foreach (KeyValuePair<string, string> argument in arguments ?? new Dictionary<string, string>()) creator.Arguments[argument.Key] = argument.Value;
@@ -204,17 +204,30 @@ namespace UaPluginServer.Tests
             creator.Arguments["LogFolder"] = m_directory;
             creator.Arguments["PluginConfigLocation"] = configuration;
             Assert.True(creator.Install());
-            Process host = Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + Path.Combine(m_directory, "host.lock") + "\" \"" +
+            Process host = StartHost(creator);
+            server = Connect(DataPoolUrl, host);
+            return host;
+        }
+
+        /// <summary>The host program of the server under mono-service, as README starts it, from this test's folder.</summary>
+        private Process StartHost(UAServerCreator creator)
+        {
+            return Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe \"-l:" + Path.Combine(m_directory, creator.ServiceName + ".lock") + "\" \"" +
                 Path.Combine(Bin, "OPC Expert UA Server.exe") + "\" \"" + creator.ExeConfigurationPath + "\"") { UseShellExecute = false, WorkingDirectory = m_directory });
+        }
+
+        /// <summary>A UA client connected to the URL once the host serves it (or has ended).</summary>
+        private static Resources.UAServer Connect(string url, Process host)
+        {
             var computer = new Resources.EComputer(null, "localhost");
-            server = new Resources.UAServer(computer, DataPoolUrl);
+            var server = new Resources.UAServer(computer, url);
             computer.Servers.Add(server);
             for (int i = 0; i < 60 && !server.Connected && !host.HasExited; i++)
             {
                 try { server.Connect(); } catch (Exception) { }
                 if (!server.Connected) Thread.Sleep(500);
             }
-            return host;
+            return server;
         }
 
         /// <summary>The Datapool's branch of this computer.</summary>
@@ -286,6 +299,49 @@ namespace UaPluginServer.Tests
             string log = string.Concat(Directory.GetFiles(m_directory, "*UA Plugin Logging*").Select(File.ReadAllText));
             Assert.Contains("The plugin Redundancy could not be initialized", log);
             Assert.DoesNotContain("NullReferenceException", log);
+        }
+
+        /// <summary>
+        /// A Redundancy server over two Simulation servers, each host started as README starts it, with the redundant
+        /// server the client saves (Redundancy window defaults: hot failover, promote to primary): reads give the primary's
+        /// value; once the primary stops, the secondary's after the failover wait (10 s); once neither answers, a failure.
+        /// </summary>
+        [Fact]
+        public void RedundancyFailsOverWhenThePrimaryStopsAndReportsAReadNobodyAnswers()
+        {
+            UAServerCreator primary = Install(null, "Primary"), secondary = Install(null, "Secondary", "opc.tcp://127.0.0.1:62544/Simulation");
+            var computer = new Resources.EComputer(null, "localhost");
+            var servers = new List<Resources.EServer> { new Resources.UAServer(new Resources.EComputer(null, "localhost"), Url), new Resources.UAServer(new Resources.EComputer(null, "127.0.0.1"), secondary.ServerURL.ToString()) };
+            computer.Servers.Add(new Resources.RedundantServer(computer, "Redundant", servers, new Resources.RedundantServer.RedundantServerOptions()));
+            var creator = new UAServerCreator("Redundancy", "opc.tcp://localhost:62543/Redundancy", m_directory, UAServerCreator.ServerType.Redundancy, false, Path.Combine(Bin, "RedundancyPlugin", "Redundancy.dll"));
+            Assert.True(creator.Install());
+            creator.AddCachedResource(computer.Servers.Cast<Resources.Resource>().ToList());
+            var hosts = new List<Process> { StartHost(primary), StartHost(secondary) };
+            try
+            {
+                Assert.True(Connect(Url, hosts[0]).Connected && Connect(secondary.ServerURL.ToString(), hosts[1]).Connected);
+                hosts.Add(StartHost(creator));
+                Resources.UAServer server = Connect(creator.ServerURL.ToString(), hosts[2]);
+                var device = server.Browse(server).OfType<Resources.UABranch>().Single(b => b.UserFriendlyName == "Redundant");
+                var label = (Resources.EItem)device.Browse().OfType<Resources.UABranch>().Single(b => b.UserFriendlyName == "Test Simulation").Browse().Single(r => r.UserFriendlyName == "Label");
+                // A read's value, or "Bad" when the read reports a failure.
+                Func<string> read = () => StatusCode.IsGood(server.ReadItems(new List<Resources.EItem> { label }).Single().StatusCode) ? (string)label.Properties.Value : "Bad";
+                Func<string, int, bool> readsWithin = (value, seconds) =>
+                {
+                    for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < seconds; Thread.Sleep(500))
+                        if (read() == value) return true;
+                    return false;
+                };
+                Assert.Equal("Primary", read());
+                hosts[0].Kill();
+                Assert.True(readsWithin("Secondary", 15), "The secondary's value was not read after the primary stopped.");
+                hosts[1].Kill();
+                Assert.True(readsWithin("Bad", 5), "A read that neither server answered was reported good.");
+            }
+            finally
+            {
+                foreach (Process host in hosts.Where(h => !h.HasExited)) host.Kill();
+            }
         }
 
         [Fact]
