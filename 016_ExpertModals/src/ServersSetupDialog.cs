@@ -39,8 +39,10 @@ namespace ExpertModals
                 this.CenterToParent();
 
                 // Closed only after the grid loads, because LoadDataGridView reports each server's
-                // name through it.
+                // name through it; the reloads after Apply report through none (a closed window's
+                // SetLabel throws under Mono).
                 this.Progress?.Close();
+                this.Progress = null;
 
                 this.DoubleBuffered = true;
                 this.SetStyle(ControlStyles.OptimizedDoubleBuffer, true);

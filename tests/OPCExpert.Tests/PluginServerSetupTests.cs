@@ -173,6 +173,68 @@ namespace OPCExpert.Tests
             });
         }
 
+        /// <summary>Tools &gt; Servers &amp; Services, its dialog handed to the step every 200 ms once loaded, until the step closes it.</summary>
+        static void ServersAndServices(MainForm form, Action<ServersSetupDialog> step)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                var setup = Application.OpenForms.OfType<ServersSetupDialog>().FirstOrDefault(f => f.Visible);
+                if (setup != null && !Application.OpenForms.OfType<CommonInterfaces.Modals.CustomProgressBar>().Any()) step(setup);
+            };
+            timer.Start();
+            ((ToolStripMenuItem)typeof(MainForm).GetField("serversServicesToolStripMenuItem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick();
+            timer.Stop();
+        }
+
+        static DataGridViewRow Row(ServersSetupDialog setup, string service) => ((DataGridView)setup.Controls.Find("servers_grid", true).Single()).Rows
+            .Cast<DataGridViewRow>().Single(r => ((KeyValuePair<UAServerManager, UAServerCreator>)r.Tag).Value.ServiceName == service);
+
+        /// <summary>
+        /// Tools &gt; Servers &amp; Services: Enabled ticked for the MQTT broker (its DA box ticked, no service) and Apply set
+        /// up and start the broker; its DA server, which installs only as a service, is reported as not set up, and Apply
+        /// ends with the servers listed again, the broker as running.
+        /// </summary>
+        [Fact]
+        public void ApplyStartsTheBrokerAndReportsItsDaServerNotSetUp()
+        {
+            WithMainForm(form =>
+            {
+                var (manager, creator) = ((UAServerManager, UAServerCreator))Call(form, "GetServerOptionsSpecific", new[] { typeof(string), typeof(bool) }, "mqtt", false);
+                if (Directory.Exists(creator.ServiceDirectory)) Directory.Delete(creator.ServiceDirectory, true);
+                Directory.CreateDirectory(creator.ServiceDirectory);
+                File.WriteAllText(Path.Combine(creator.ServiceDirectory, "MQTT Broker Configuration.xml"), "<MQTTBroker><Configuration><TcpPort Value=\"58944\" /><TLS Value=\"False\" /></Configuration><ExpertConfiguration /></MQTTBroker>");
+                var messages = ((VelraVo.VelraVo)typeof(MainForm).GetField("Messages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).ListView;
+                DataGridViewRow ticked = null;
+                Stopwatch watch = null;
+                bool? running = null;
+                try
+                {
+                    ServersAndServices(form, setup =>
+                    {
+                        if (ticked == null)
+                        {
+                            (ticked = Row(setup, creator.ServiceName)).Cells[1].Value = true;
+                            watch = Stopwatch.StartNew();
+                            setup.BeginInvoke(new System.Action(((Button)setup.Controls.Find("btn_apply", true).Single()).PerformClick));
+                        }
+                        // The grid lists the servers anew once Apply has ended.
+                        else if (ticked.DataGridView == null && ((DataGridView)setup.Controls.Find("servers_grid", true).Single()).Rows.Count > 0 || watch.Elapsed > TimeSpan.FromSeconds(90))
+                        {
+                            if (ticked.DataGridView == null) running = (bool)Row(setup, creator.ServiceName).Cells[1].Value;
+                            setup.Close();
+                        }
+                    });
+                    Assert.True(running, "Apply did not end with the servers listed again");
+                    Assert.Contains(messages.Items.Cast<ListViewItem>(), i => i.SubItems[5].Text == "Could not successfully setup OPC Expert MQTT DA Broker");
+                }
+                finally
+                {
+                    Remove(form, manager);
+                }
+            });
+        }
+
         /// <summary>
         /// Starts what the server of that name works with where it is used, and gives back how to stop it: SelvaRo's
         /// server connects to the FlexII automation service on this computer, the Modbus master polls the slave of its

@@ -407,7 +407,9 @@ namespace Expert_Server_Configuration
         public bool InstallComServer()
         {
             if (!ComServerInfo.Set) return false;
-            return EComputer.InstallMimicServer(RunAsService, ComServerInfo, ServerConnectionType.OPC_UA, "", "", ServerURL.ToString());
+            // EComputer installs a mimic only as a service and throws otherwise: that is a failed install.
+            try { return EComputer.InstallMimicServer(RunAsService, ComServerInfo, ServerConnectionType.OPC_UA, "", "", ServerURL.ToString()); }
+            catch (NotSupportedException e) { LogTrace.WriteError("Could not install the COM server of " + ServiceName + ": " + e.Message); return false; }
         }
 
         public bool UnInstallComServer()
