@@ -236,6 +236,37 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// The broker that an earlier client set up ("-installplugin mqtt") and left running is listed as running by the
+        /// Tools &gt; Servers &amp; Services of a later client: Enabled ticked, its Configuration button usable.
+        /// </summary>
+        [Fact]
+        public void ALaterClientListsTheBrokerAnEarlierOneStartedAsRunning()
+        {
+            UAServerManager earlier = null;
+            WithMainForm(form => earlier = Install(form, "mqtt").manager);
+            try
+            {
+                WithMainForm(form =>
+                {
+                    bool enabled = false, configurable = false;
+                    ServersAndServices(form, setup =>
+                    {
+                        DataGridViewRow row = Row(setup, earlier.ServiceName);
+                        enabled = (bool)row.Cells[1].Value;
+                        configurable = !row.Cells[4].ReadOnly;
+                        setup.Close();
+                    });
+                    Assert.True(enabled);
+                    Assert.True(configurable);
+                });
+            }
+            finally
+            {
+                earlier.Stop();
+            }
+        }
+
+        /// <summary>
         /// Starts what the server of that name works with where it is used, and gives back how to stop it: SelvaRo's
         /// server connects to the FlexII automation service on this computer, the Modbus master polls the slave of its
         /// sample items at this computer's address, and the Modbus slave serves items of the client's data pool server.

@@ -82,12 +82,12 @@ namespace Expert_Server_Configuration
 
         public bool RunningAsService { get; set; }
 
-        /// <summary>True while the service runs, or while the host process that this manager started is alive.</summary>
+        /// <summary>True while the service runs, or while the host process that this manager started, or the one its lock file names (started by an earlier run of the client), is alive.</summary>
         public bool Running
         {
             get
             {
-                bool running = RunningAsService ? GetServiceStatus() == ServiceControllerStatus.Running : m_process != null && !m_process.HasExited;
+                bool running = RunningAsService ? GetServiceStatus() == ServiceControllerStatus.Running : (m_process ?? GetLockedProcess(Path.Combine(ServerCreator.ServiceDirectory, ServiceName + ".lock")))?.HasExited == false;
                 if (running != m_running)
                 {
                     m_running = running;
