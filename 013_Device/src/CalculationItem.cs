@@ -10,8 +10,7 @@ namespace Device
 {
     /// <summary>
     /// A calculation published as a browsable item. Its attributes are built once in the
-    /// constructor and are not rebuilt when the record changes, so an edited calculation needs a
-    /// new item.
+    /// constructor and are not rebuilt when the record changes; an edit sets their values.
     /// </summary>
     public class CalculationItem : PlugIn.IDeviceItem
     {

@@ -921,8 +921,7 @@ namespace OPCExpert
             {
                 CsvCalculationFile record = CsvCalculationFile.Create(dialog.ItemName, dialog.Expression, dialog.DataType, dialog.UpdateRate, null);
                 UAServer server = item.Server as UAServer;
-                if (UAServerCalculationManager.TryRemoveCalculation(item, out IList<object> removed) &&
-                    UAServerCalculationManager.TryAddCalculation(server, record, out IList<object> added))
+                if (UAServerCalculationManager.TryEditCalculation(item, record, out IList<object> result))
                     WriteEventLog(server.UserFriendlyName, "Calculation \"{0}\" updated.", record.Name);
                 else
                     WriteEventError(server.UserFriendlyName, "Calculation \"{0}\" could not be updated.", record.Name);

@@ -128,7 +128,7 @@ namespace Resources
             _ParentServer = item.Server as UAServer;
             _UAItemEditMode = item;
             this.Text = "Edit Calculation";
-            tb_Name.Text = item.UserFriendlyName + " Calculation";
+            tb_Name.Text = item.UserFriendlyName;
             // This overrides the String default set above with the item's own data type.
             cmb_Type.SelectedItem = KnownDataTypes.GetKnownDataType(item.Properties.DataType);
             DialogMode = CalculationDialogMode.EditMode;

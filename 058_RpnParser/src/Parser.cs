@@ -14,7 +14,8 @@ namespace RpnParser
         /// <param name="names">Input names: a bare name in this list becomes an
         /// <see cref="ElementType.Identifier"/>, any other bare name a <see cref="ElementType.Variable"/></param>
         /// <exception cref="System.FormatException">The formula holds an unknown character, an unclosed text,
-        /// unbalanced parentheses, a stray comma, a missing function argument or an unpaired '?' or ':'.</exception>
+        /// unbalanced parentheses, a stray comma, a missing function argument, an unpaired '?' or ':', or an
+        /// end or ')' where an operand is due.</exception>
         public static List<RpnElement> ParseExpression(ITokeniser tokeniser, string expression, IEnumerable<string> names)
         {
             if (string.IsNullOrWhiteSpace(expression))

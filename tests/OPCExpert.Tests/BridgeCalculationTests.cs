@@ -70,7 +70,7 @@ namespace OPCExpert.Tests
             // Fresh bridge and Rest API set-ups and calculations file: none is saved from an earlier start.
             foreach (string setup in new[] { "OPC Expert Bridge Server", "OPC Expert Rest API Server" })
                 if (Directory.Exists(Path.Combine(Folder, setup))) Directory.Delete(Path.Combine(Folder, setup), true);
-            foreach (string server in new[] { "Sim One", "OPC Expert UA Server" })
+            foreach (string server in new[] { "Sim One", "Sim Two", "OPC Expert UA Server" })
                 File.Delete(CsvCalculationFile.GetCSVPath(server + " Calculations"));
             string save = Path.Combine(Folder, "Bridge-items.csv");
             File.WriteAllLines(save, new[]
@@ -172,7 +172,8 @@ namespace OPCExpert.Tests
         /// <summary>
         /// A second bridge between the same two servers, Pressure to Flow after Temp to Target (the first one reloaded
         /// by the bridge tab from its files): the bridge server's cache holds each server once with the items of both
-        /// bridges, so once the server restarts with the second bridge, Target still follows Temp and Flow follows Pressure.
+        /// bridges, so once the server restarts with the second bridge, Target still follows Temp and Flow follows Pressure;
+        /// the bridge tab lists both.
         /// </summary>
         [Fact]
         public void SecondBridgeOfTheSameServersKeepsTheFirst()
@@ -188,16 +189,20 @@ namespace OPCExpert.Tests
                     Write(items[source], value);
                     Assert.True(WaitFor(() => { target.Server.ReadItems(new List<EItem> { target }); return value.Equals(target.Properties.Value); }), destination + " did not follow " + source);
                 }
+                // The bridge tab lists both bridges (source and destination names).
+                var rows = (ListView)typeof(UAServerTab.UAServerTab).GetField("lv_VirtualBridge", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(BridgeTab(form));
+                Assert.Equal(new[] { "Pressure>Flow", "Temp>Target" }, Enumerable.Range(0, rows.VirtualListSize).Select(r => rows.Items[r].SubItems[9].Text + ">" + rows.Items[r].SubItems[10].Text).OrderBy(r => r));
             });
         }
 
         /// <summary>
-        /// Create Calculation on the items in the list: the dialog shows, is filled in as a user does and OK is
-        /// clicked; the error box a refused formula shows is closed, as a user does. True when the dialog stayed open.
+        /// Create Calculation on the items in the list (or the menu given on its tag): the dialog shows, is filled in as a
+        /// user does (a null name keeps the one shown) and OK is clicked; the error box a refused formula shows is closed,
+        /// as a user does. True when the dialog stayed open.
         /// </summary>
-        static bool CreateCalculation(MainForm form, List<Resource> inputs, string name, string expression)
+        static bool CreateCalculation(MainForm form, object inputs, string name, string expression, string entry = "TSMI_CreateCalculation")
         {
-            var menu = (ToolStripMenuItem)Field(form, "TSMI_CreateCalculation");
+            var menu = (ToolStripMenuItem)Field(form, entry);
             menu.Tag = inputs;
             bool open = false;
             EventHandler refused = (sender, e) => Application.OpenForms.OfType<CommonInterfaces.Modals.CustomMessageBox>().FirstOrDefault()?.Close();
@@ -207,7 +212,7 @@ namespace OPCExpert.Tests
                 var dialog = Application.OpenForms.OfType<VirtualItemProperties>().FirstOrDefault(f => f.Visible);
                 if (dialog == null) return;
                 Application.Idle -= fill;
-                dialog.ItemName = name;
+                dialog.ItemName = name ?? dialog.ItemName;
                 dialog.DataType = typeof(double);
                 dialog.Expression = expression;
                 Application.Idle += refused;
@@ -217,7 +222,7 @@ namespace OPCExpert.Tests
                 dialog.Close();
             };
             Application.Idle += fill;
-            Call(form, "TSMI_CreateCalculation_Click", menu, EventArgs.Empty);
+            Call(form, entry + "_Click", menu, EventArgs.Empty);
             Application.Idle -= fill;
             return open;
         }
@@ -257,6 +262,39 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Right-click &gt; Edit Calculation on the calculation Target*2+Flow of the Calculations branch of its server (Sim Two:
+        /// the client's calculation methods of a server outlive the client in this process), with Target*3+Flow typed in and
+        /// OK: the calculation keeps its name and its one node, which gives the new formula (as the next Edit shows it), and
+        /// its row in the list follows that formula, a Double as it was.
+        /// </summary>
+        [Fact]
+        public void EditCalculationChangesTheFormulaOfTheCalculation()
+        {
+            WithItems((form, items) =>
+            {
+                EItem target = items["Target"], flow = items["Flow"];
+                UAItem row = Computes(form, target, flow, target.Server);
+                var server = (UAServer)target.Server;
+                Func<List<UAItem>> calculations = () => UAServerCalculationManager.GetCalculationsBranch(server).Browse().OfType<UAItem>().Where(i => i.BrowsePath.StartsWith("Calculation.")).ToList();
+                UAItem calculation = calculations().Single();
+                // Its properties read, as the tree reads those of the items it shows.
+                server.GetItemProperties(new List<EItem> { calculation }, true);
+                string formula = Input(target) + "*3+" + Input(flow);
+                Assert.False(CreateCalculation(form, calculation, null, formula, "TSMI_EditCalculation"));
+                UAItem edited = calculations().Single();
+                Assert.Equal("CalcFlow", edited.UserFriendlyName);
+                Assert.Equal(formula, edited.HasFormula(true));
+                foreach (double value in new[] { 4.0, 6.0 })
+                {
+                    Write(target, value);
+                    Assert.True(WaitFor(() => (value * 3 + 3).Equals(row.Properties.Value)), "The calculation is " + row.Properties.Value + ", not " + (value * 3 + 3));
+                }
+                // Nor does its timer's calculation turn it to text later.
+                Assert.False(WaitFor(() => row.Properties.Value is string, 3), "The calculation is text: " + row.Properties.Value);
+            });
+        }
+
+        /// <summary>
         /// Create Calculation on Temp and Pressure, items of one server, and then on Temp and Target, items of two, servers
         /// whose items the formula names "ProgID->id": each calculation is made on the client's data pool server, which
         /// the client starts for the first and which reaches those items. Both run in one client, as the client's data
@@ -284,13 +322,14 @@ namespace OPCExpert.Tests
             }, "Sim");
         }
 
-        /// <summary>A formula that does not parse is refused: the dialog stays open for it to be mended.</summary>
+        /// <summary>A formula that does not parse (a parenthesis not closed, an operand missing) is refused: the dialog stays open for it to be mended.</summary>
         [Fact]
         public void CalculationWithABadFormulaIsRefused()
         {
             WithItems((form, items) =>
             {
-                Assert.True(CreateCalculation(form, new List<Resource> { items["Temp"] }, "Calc1", Input(items["Temp"]) + "*(2+"));
+                foreach (string end in new[] { "*(2+", "*+" })
+                    Assert.True(CreateCalculation(form, new List<Resource> { items["Temp"] }, "Calc1", Input(items["Temp"]) + end), end);
             });
         }
 

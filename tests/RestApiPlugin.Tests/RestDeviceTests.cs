@@ -162,7 +162,7 @@ namespace RestApiPlugin.Tests
             // evaluator counts as 0. A tag left out of the variables would be taken as text ("Plant.Line1.Speed1").
             Assert.Equal("1", (string)Get(port, "calculate?formula=" + Uri.EscapeDataString("Item(\"Plant.Line1.Speed\") + 1"))["data"]);
             Assert.Equal("Expression failed, ensure that the datatype and expression are both correct",
-                (string)Get(port, "calculate?formula=" + Uri.EscapeDataString("2 +"))["data"]);
+                (string)Get(port, "calculate?formula=" + Uri.EscapeDataString("2 3"))["data"]);
         }
 
         [Fact]

@@ -97,12 +97,12 @@ namespace RpnParser.Tests
         [Fact]
         public void MalformedFormula_GivesTheErrorTheCallersHandle()
         {
-            // A missing operand or operator shows when the formula is evaluated: bad quality.
-            Assert.Equal(Bad, Calculate("2 +", typeof(double)).StatusCode);
+            // A missing operator shows when the formula is evaluated: bad quality.
             Assert.Equal(Bad, Calculate("2 3", typeof(double)).StatusCode);
             Assert.Null(new RPNCalculator("Max(1)(2)", NoInputs).Calculate());
 
-            // Unbalanced parentheses are found when the formula is parsed: the record is left out.
+            // Unbalanced parentheses, and an end or ')' where an operand is due, are found when the formula is parsed: the
+            // record is left out.
             CsvCalculationFile broken = CsvCalculationFile.Create("Broken", "Item(\"A\") * (2 + 3", typeof(double));
             CsvCalculationFile fine = CsvCalculationFile.Create("Fine", "Item(\"A\") * 2", typeof(double));
             CalculationEngine engine = new CalculationEngine();
@@ -110,7 +110,8 @@ namespace RpnParser.Tests
 
             Assert.False(engine.ItemFormulasLookup.ContainsKey(CsvCalculationFile.GetCalculationIdentifier(broken)));
             Assert.Equal(new List<string> { fine.Formula }, engine.ItemFormulasLookup["A"]);
-            Assert.Throws<FormatException>(() => new RPNCalculator(broken.Formula, NoInputs));
+            foreach (string formula in new[] { broken.Formula, "2 +", "Max(1, 2 *)", "(2 + -)" })
+                Assert.Throws<FormatException>(() => new RPNCalculator(formula, NoInputs));
         }
     }
 }

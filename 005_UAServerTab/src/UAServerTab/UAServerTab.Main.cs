@@ -155,8 +155,7 @@ namespace UAServerTab
                 m_itemstocommit = true;
                 LivePublish();
             }
-            else
-                ResetItemsToVirtual();
+            ResetItemsToVirtual();
             SetGui();
         }
 

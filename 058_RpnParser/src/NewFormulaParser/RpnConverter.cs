@@ -8,8 +8,8 @@ namespace RpnParser.NewFormulaParser
     /// Turns the pieces of a formula into reverse Polish order (shunting yard). Operands go to the
     /// output as they come; operators wait on a stack until an operator that binds less tightly,
     /// a closing parenthesis, a comma or the end of the formula; a function follows its arguments.
-    /// Only the structure is checked here (parentheses, commas, "? :"); a missing operand or
-    /// operator shows when the list is evaluated.
+    /// Only the structure is checked here (parentheses, commas, "? :", an end or ')' where an
+    /// operand is due); another missing operand or operator shows when the list is evaluated.
     /// </summary>
     internal class RpnConverter
     {
@@ -95,6 +95,8 @@ namespace RpnParser.NewFormulaParser
                         break;
                 }
             }
+            if (expectOperand)
+                throw MathParser.Error(_lexemes[_lexemes.Count - 1].Position, "the formula ends where an operand is due");
 
             return _output;
         }
@@ -111,6 +113,8 @@ namespace RpnParser.NewFormulaParser
                 case ")":
                     {
                         Frame frame = PopUntilOpen(lexeme, "')' has no '('");
+                        if (expectOperand && !(frame.Kind == FrameKind.Call && index == frame.ArgStart))
+                            throw MathParser.Error(lexeme.Position, "')' closes where an operand is due");
                         if (frame.Kind == FrameKind.Call)
                         {
                             // f() has no arguments; any other empty argument is an error.

@@ -3075,7 +3075,7 @@ namespace TeldeTix.UaPluginServer
             if (m_TheDevice.DeviceItems.TryGetValue(item.ItemID + ".Formula", out formulaentry))
             {
                 previousformula = formulaentry.Properties.GetValueAsString();
-                (formulaentry as Device.CalculationAttribute).Properties.Value = record.SerializeToXml();
+                (formulaentry as Device.CalculationAttribute).Properties.Value = record.Formula;
             }
             else
             {
@@ -3083,7 +3083,7 @@ namespace TeldeTix.UaPluginServer
                 if (calculationitem.Children.TryGetValue(item.ItemID + ".Formula", out formulachild))
                 {
                     previousformula = (formulachild as Device.CalculationAttribute).Properties.GetValueAsString();
-                    (formulachild as Device.CalculationAttribute).Properties.Value = record.SerializeToXml();
+                    (formulachild as Device.CalculationAttribute).Properties.Value = record.Formula;
                 }
             }
 
@@ -3142,6 +3142,7 @@ namespace TeldeTix.UaPluginServer
             int recordindex = CalculationEngine.Records.FindIndex(x => x.Name == record.Name);
             if (recordindex >= 0) CalculationEngine.Records[recordindex] = record;
             else CalculationEngine.Records.Add(record);
+            CalculationEngine.FormulaCsvLookUp[record.Formula] = record;
 
             Calculate(calculationitem);
             QueueValue(calculationitem);
