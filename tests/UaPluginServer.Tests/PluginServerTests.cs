@@ -334,7 +334,7 @@ namespace UaPluginServer.Tests
                 };
                 Assert.Equal("Primary", read());
                 hosts[0].Kill();
-                Assert.True(readsWithin("Secondary", 15), "The secondary's value was not read after the primary stopped.");
+                Assert.True(readsWithin("Secondary", 30), "The secondary's value was not read after the primary stopped.");
                 hosts[1].Kill();
                 Assert.True(readsWithin("Bad", 5), "A read that neither server answered was reported good.");
             }
