@@ -57,6 +57,10 @@ namespace OPCExpert
             // its width and height.
             progress_bar.SetLocation(Location.X + (Width / 2), Location.Y + (Height / 2));
             progress_bar?.SetStyle(ProgressBarStyle.Marquee);
+            // Under Mono every window shares one X connection: the window's message loop on a thread of its own takes the X
+            // events of the main window, which this thread works in ('Collection was modified' in Hwnd.AddInvalidArea, or a
+            // hang as a list scrolls). There the set-up runs without it, as when it runs as a service.
+            bool bNoProgressWindow = RunningasService || Type.GetType("Mono.Runtime") != null;
 
             switch (choice)
             {
@@ -70,7 +74,7 @@ namespace OPCExpert
                         dlgAddMqttServer.DataDiodeMode = true;
                         if (dlgAddMqttServer.ShowDialog() == DialogResult.OK)
                         {
-                            if (!RunningasService)
+                            if (!bNoProgressWindow)
                             {
                                 // ShowDialog blocks its calling thread, so the progress window
                                 // runs on its own thread while the setup work continues here. The
@@ -156,7 +160,7 @@ namespace OPCExpert
                         if (dlgAddMqttServer.ShowDialog() == DialogResult.OK)
                         {
                             ////if the program isn't running as a service then create the progress bar
-                            if (!RunningasService)
+                            if (!bNoProgressWindow)
                             {
                                 var thr = new Thread(() => { if (!progress_bar.IsDisposed)progress_bar.ShowDialog(); });
                                 thr.Start();
@@ -194,7 +198,7 @@ namespace OPCExpert
                         if (dlgAddAzureServer.ShowDialog() == DialogResult.OK)
                         {
                             //if the program isn't running as a service then create the progress bar
-                            if (!RunningasService)
+                            if (!bNoProgressWindow)
                             {
                                 var thr = new Thread(() => { if (!progress_bar.IsDisposed) progress_bar.ShowDialog(); });
                                 thr.Start();
@@ -234,7 +238,7 @@ namespace OPCExpert
                         if (dlgAddAmazonServer.ShowDialog() == DialogResult.OK)
                         {
                             //if the program isn't running as a service then create the progress bar
-                            if (!RunningasService)
+                            if (!bNoProgressWindow)
                             {
                                 var thr = new Thread(() => { if (!progress_bar.IsDisposed)progress_bar.ShowDialog(); });
                                 thr.Start();
@@ -268,7 +272,7 @@ namespace OPCExpert
                         dlgAddRestAPIServer.DefaultEndPoint = GetDefaultRestApiEndpoint();
                         if (dlgAddRestAPIServer.ShowDialog() == DialogResult.OK)
                         {
-                            if (!RunningasService)
+                            if (!bNoProgressWindow)
                             {
                                 var thr = new Thread(() => { if (!progress_bar.IsDisposed) progress_bar.ShowDialog(); });
                                 thr.Start();
@@ -339,7 +343,7 @@ namespace OPCExpert
                             bCancelled = false;
 
                             //if the program isn't running as a service then create the progress bar
-                            if (!RunningasService)
+                            if (!bNoProgressWindow)
                             {
                                 var thr = new Thread(() => { if (!progress_bar.IsDisposed)progress_bar.ShowDialog(); });
                                 thr.Start();
@@ -413,7 +417,7 @@ namespace OPCExpert
                     System.Windows.Forms.DialogResult res = dlgSQLArchive.ShowDialog();
                     if (res == DialogResult.OK)
                     {
-                        if (!RunningasService)
+                        if (!bNoProgressWindow)
                         {
                             var thr = new Thread(() => { if (!progress_bar.IsDisposed)progress_bar.ShowDialog(); });
                             thr.Start();
@@ -486,7 +490,7 @@ namespace OPCExpert
                     System.Windows.Forms.DialogResult res = dlgSQLArchive.ShowDialog();
                     if (res == DialogResult.OK)
                     {
-                        if (!RunningasService)
+                        if (!bNoProgressWindow)
                         {
                             var thr = new Thread(() => { if (!progress_bar.IsDisposed)progress_bar.ShowDialog(); });
                             thr.Start();
@@ -551,7 +555,7 @@ namespace OPCExpert
 
                         if (res == DialogResult.OK)
                         {
-                            if (!RunningasService)
+                            if (!bNoProgressWindow)
                             {
                                 var thr = new Thread(() => { if (!progress_bar.IsDisposed) progress_bar.ShowDialog(); });
                                 thr.Start();
@@ -617,7 +621,7 @@ namespace OPCExpert
                     System.Windows.Forms.DialogResult res = dlgSQLArchive.ShowDialog();
                     if (res == DialogResult.OK)
                     {
-                        if (!RunningasService)
+                        if (!bNoProgressWindow)
                         {
                             var thr = new Thread(() => { if (!progress_bar.IsDisposed)progress_bar.ShowDialog(); });
                             thr.Start();

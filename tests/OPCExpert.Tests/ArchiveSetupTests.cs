@@ -116,10 +116,6 @@ namespace OPCExpert.Tests
                     Assert.True(WaitFor(() => items.All(i => i.Properties.DataType == typeof(double)), 10));
                     list.SelectedIndices.Add(0);
                     list.SelectedIndices.Add(1);
-                    // The set-up's progress window runs on a second UI thread; under Mono's X11 driver that thread can take the
-                    // expose event a scrolling tree on the window's own thread waits for (ScrollWindow), which then waits for
-                    // ever. The client runs the set-up without it when it runs as a service, and so does the test.
-                    typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
                     FieldInfo focused = typeof(MainForm).GetField("LastFocused");
                     focused.SetValue(form, Enum.Parse(focused.FieldType, "ItemListView"));
 
@@ -139,7 +135,12 @@ namespace OPCExpert.Tests
                             }
                         };
                         timer.Start();
-                        Call(form, "TSMI_Archive_Click", form, EventArgs.Empty);
+                        // The set-up works on the window's thread; a progress window on a thread of its own would run a second
+                        // message loop on Mono's one X connection (a crash in Hwnd.AddInvalidArea, or a hang as a list scrolls).
+                        bool progress = false;
+                        using (new System.Threading.Timer(_ => { try { progress |= Application.OpenForms.OfType<CommonInterfaces.Modals.CustomProgressBar>().Any(f => f.Visible); } catch (InvalidOperationException) { } }, null, 0, 50))
+                            Call(form, "TSMI_Archive_Click", form, EventArgs.Empty);
+                        Assert.False(progress, "The set-up showed its progress window on a thread of its own");
                     }
 
                     tab = Field<System.Collections.IDictionary>(form, "m_UAServers").Keys.Cast<ServerTab>().Single(t => t.ArchiveSetup());
@@ -192,9 +193,7 @@ namespace OPCExpert.Tests
             Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
             {
                 Assert.True(WaitFor(() => Recorded(42.25), 60), "The archive file does not hold the two values written");
-                // The operator (the client shows its trees again once the set-up is done) refreshes this computer in the
-                // tree (F5): its browse finds the archive as a CSV server.
-                typeof(MainForm).GetField("RunningasService", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, false);
+                // The operator refreshes this computer in the tree (F5): its browse finds the archive as a CSV server.
                 EComputer local = Field<EComputer>(form, "m_localcomputer");
                 Assert.True(WaitFor(() => local.BState != Resource.BaseState.Waiting, 30));
                 // The archive's host may be rewriting the header as the browse reads it; the operator refreshes again.
