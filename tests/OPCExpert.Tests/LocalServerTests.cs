@@ -130,6 +130,8 @@ namespace OPCExpert.Tests
                 "Rebrowse did not find the server.");
             // The browse then asks the server for its endpoints and lets it go again.
             Assert.True(WaitFor(() => Shown(form, "endpoints from the Simulation (")));
+            // The computer's other browses (DA, MQTT, REST...) may still run: until the last ends, its menu offers only Stop Browsing.
+            Assert.True(WaitFor(() => ((EComputer)computer.Tag).BState != Resources.Resource.BaseState.Waiting), "The computer's browse did not end.");
             return server;
         }
 
@@ -192,11 +194,13 @@ namespace OPCExpert.Tests
                 TreeView tree = Field<TreeView>(form, "tvLeftTree");
                 tree.SelectedNode = Rebrowse(form);
                 Form dialog = null;
-                var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (s, e) => (dialog = dialog ?? Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))?.Close();
-                timer.Start();
-                RightClick(form, tree, "TSMI_AddServer", tree.SelectedNode.Parent);
-                timer.Dispose();
+                // Disposed even when the menu fails, so that it closes no modal window of a later test (File > New's question).
+                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    timer.Tick += (s, e) => (dialog = dialog ?? Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))?.Close();
+                    timer.Start();
+                    RightClick(form, tree, "TSMI_AddServer", tree.SelectedNode.Parent);
+                }
                 Assert.NotNull(dialog);
                 form.Close();
             }
