@@ -435,6 +435,7 @@ namespace OPCExpert.Tests
                     Assert.True(Listening(58942));
                     int before = started();
                     int shown = 0, loading = -1;
+                    bool ok = false;
                     var boxes = new List<string>();
                     var timer = new System.Windows.Forms.Timer { Interval = 200 };
                     timer.Tick += (s, e) =>
@@ -457,8 +458,13 @@ namespace OPCExpert.Tests
                             if (loading == 0) setup.BeginInvoke(new System.Action(() => setup.ShowModularServerConfigurator(setup.Servers.Single(k => k.Value.ServiceName == creator.ServiceName))));
                             else ((Button)setup.Controls.Find("btn_Cancel", true).Single()).PerformClick();
                         }
-                        else if (setup != null && page == null && shown != 0)
+                        // OK is clicked once, as a user does: it is usable again for a moment after the update, before the
+                        // dialog closes, and a second click there ran the update (and the broker's restart) once more.
+                        else if (setup != null && page == null && shown != 0 && !ok && ((Button)setup.Controls.Find("btn_OK", true).Single()).CanSelect)
+                        {
+                            ok = true;
                             ((Button)setup.Controls.Find("btn_OK", true).Single()).PerformClick();
+                        }
                     };
                     timer.Start();
                     ((ToolStripMenuItem)typeof(MainForm).GetField("serversServicesToolStripMenuItem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick();
