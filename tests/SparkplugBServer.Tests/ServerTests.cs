@@ -33,6 +33,11 @@ namespace SparkplugBServer.Tests
 
         static Process StartServer(int parent, int port)
         {
+            // The writer archives to "SparkplugB Server Archive" beside its assembly, in a file named by the second it
+            // starts in, and appends to that file when it is there: a server started in the same second by the test
+            // before would share it. Each test's server starts with no archive.
+            string archive = Path.Combine(Path.GetDirectoryName(Exe), "SparkplugB Server Archive");
+            if (Directory.Exists(archive)) Directory.Delete(archive, true);
             string args = "processid:" + parent + "\nport:" + port + "\nrunaswriter:\n";
             var info = new ProcessStartInfo("mono", "\"" + Exe + "\" \"" + args + "\"") { UseShellExecute = false, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(Exe) };
             Process server = Process.Start(info);
