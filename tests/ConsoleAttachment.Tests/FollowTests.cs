@@ -37,7 +37,9 @@ namespace ConsoleAttachment.Tests
                 Assert.Equal("appended 2", third);
 
                 process.StandardInput.WriteLine();   // any input ends it
-                Assert.True(process.WaitForExit(10000));
+                // Main returns at once, but Mono's shutdown can wait for an idle thread-pool worker until its idle
+                // wait (up to a minute) runs out: seen in 3 of 60 runs, the process then ended 20 to 45 s later.
+                Assert.True(process.WaitForExit(90000));
             }
             File.Delete(log);
         }
