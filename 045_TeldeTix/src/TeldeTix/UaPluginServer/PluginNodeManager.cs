@@ -752,7 +752,10 @@ namespace TeldeTix.UaPluginServer
             {
                 if (!CalculationEngine.IsSlowCalculate(item.ItemID))
                 {
-                    Calculate(item);
+                    lock (CalculationEngine)
+                    {
+                        Calculate(item);
+                    }
                 }
             }
 
