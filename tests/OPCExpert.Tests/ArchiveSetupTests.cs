@@ -204,11 +204,15 @@ namespace OPCExpert.Tests
                     WaitFor(() => (playback = local.Servers.OfType<CSVBundleServer>().FirstOrDefault(s => s.Settings.Mode == Resources.Drivers.Mode.Playback && (s.Tag as CommonInterfaces.Interfaces.Nodes)?.tnLeftTree != null)) != null, 10);
                 }
                 Assert.True(playback != null, "The client found no archive to play back");
-                // Opening the archive's node connects it (its items from its header); right-click, Playback Controls.
-                (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree.Expand();
-                Assert.True(WaitFor(() => playback.Connected, 30), "The archive did not open");
+                // Opening the archive's node connects it and browses it: its items from its header come under the node in
+                // place of the placeholder. Then right-click, Playback Controls.
+                TreeNode archive = (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree;
+                archive.Expand();
+                Assert.True(WaitFor(() => playback.Connected && archive.Nodes.Cast<TreeNode>().Any(n => n.Tag is EItem), 30), "The archive did not open");
                 form.UpdateToolStripAndRightClick(new List<Resource> { playback });
-                Field<ToolStripMenuItem>(form, "TSMI_CSVPlaybackWindow").PerformClick();
+                ToolStripMenuItem controls = Field<ToolStripMenuItem>(form, "TSMI_CSVPlaybackWindow");
+                Assert.True(controls.Available, "The archive's right-click menu has no Playback Controls");
+                controls.PerformClick();
                 Form window = Field<System.Collections.IDictionary>(form, "m_Playbackcontrols").Values.Cast<Form>().Single();
                 Assert.Equal("2", Field<Label>(window, "lbl_NumberofItems").Text);
                 Click(window, "Play");
