@@ -295,6 +295,45 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Right-click &gt; Delete Calculation on Calc1, one of two calculations of Sim Two, and Yes to its question: the
+        /// server's Calculations branch no longer lists Calc1 and still lists Calc2.
+        /// </summary>
+        [Fact]
+        public void DeleteCalculationTakesItFromTheCalculationsBranch()
+        {
+            WithItems((form, items) =>
+            {
+                EItem target = items["Target"], flow = items["Flow"];
+                foreach (string name in new[] { "Calc1", "Calc2" })
+                    Assert.False(CreateCalculation(form, new List<Resource> { target, flow }, name, Input(target) + "+" + Input(flow)));
+                var server = (UAServer)target.Server;
+                UAItem calc1 = UAServerCalculationManager.GetCalculationsBranch(server).Browse().OfType<UAItem>().Single(i => i.BrowsePath == "Calculation.Calc1");
+                // Its properties read, as the tree reads those of the items it shows.
+                server.GetItemProperties(new List<EItem> { calc1 }, true);
+                form.UpdateToolStripAndRightClick(new List<Resource> { calc1 });
+                EventHandler yes = null;
+                yes = (sender, e) =>
+                {
+                    var box = Application.OpenForms.OfType<CommonInterfaces.Modals.CustomMessageBox>().FirstOrDefault(f => f.Visible);
+                    if (box == null) return;
+                    Application.Idle -= yes;
+                    ((Button)typeof(CommonInterfaces.Modals.CustomMessageBox).GetField("btn_ok", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box)).PerformClick();
+                };
+                Application.Idle += yes;
+                ((ToolStripMenuItem)Field(form, "TSMI_RemoveCalculation")).PerformClick();
+                Application.Idle -= yes;
+                Assert.True(WaitFor(() => ((VelraVo.VelraVo)Field(form, "Messages")).ListView.Items.Cast<ListViewItem>().Any(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(t => t.Text.Contains("\"Calc1\" deleted")))));
+                // The branch as another client browses it: this client's branch keeps what it has browsed.
+                var computer = new EComputer(null, "localhost");
+                var other = new UAServer(computer, server.Url);
+                computer.Servers.Add(other);
+                other.Connect();
+                Assert.Equal(new[] { "Calc2" }, UAServerCalculationManager.GetCalculationsBranch(other).Browse().OfType<UAItem>().Where(i => i.BrowsePath.StartsWith("Calculation.")).Select(i => i.UserFriendlyName));
+                other.Disconnect();
+            });
+        }
+
+        /// <summary>
         /// Create Calculation on Temp and Pressure, items of one server, and then on Temp and Target, items of two, servers
         /// whose items the formula names "ProgID->id": each calculation is made on the client's data pool server, which
         /// the client starts for the first and which reaches those items. Both run in one client, as the client's data

@@ -362,6 +362,7 @@ namespace Opc.Ua.Server
                 List<BaseInstanceState> children = new List<BaseInstanceState>();
                 node.GetChildren(context, children);
                 foreach (BaseInstanceState child in children) RemovePredefinedNode(context, child, referencesToRemove);
+                if (node is BaseInstanceState instance && instance.Parent != null) instance.Parent.RemoveChild(instance);
             }
             node.Delete(context);
         }
