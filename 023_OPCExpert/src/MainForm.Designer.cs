@@ -528,6 +528,7 @@ namespace OPCExpert
       this.severityallToolStripMenuItem.CheckState = System.Windows.Forms.CheckState.Checked;
       this.severityallToolStripMenuItem.Name = "severityallToolStripMenuItem";
       this.severityallToolStripMenuItem.Size = new System.Drawing.Size(119, 22);
+      this.severityallToolStripMenuItem.Tag = Opc.Ua.EventSeverity.Min;
       this.severityallToolStripMenuItem.Text = "All";
       this.severityallToolStripMenuItem.Click += new System.EventHandler(this.SeverityToolStripMenuItem_Click);
       // 
@@ -535,6 +536,7 @@ namespace OPCExpert
       // 
       this.severityhighToolStripMenuItem.Name = "severityhighToolStripMenuItem";
       this.severityhighToolStripMenuItem.Size = new System.Drawing.Size(119, 22);
+      this.severityhighToolStripMenuItem.Tag = Opc.Ua.EventSeverity.High;
       this.severityhighToolStripMenuItem.Text = "High";
       this.severityhighToolStripMenuItem.Click += new System.EventHandler(this.SeverityToolStripMenuItem_Click);
       // 
@@ -542,6 +544,7 @@ namespace OPCExpert
       // 
       this.severitymediumToolStripMenuItem.Name = "severitymediumToolStripMenuItem";
       this.severitymediumToolStripMenuItem.Size = new System.Drawing.Size(119, 22);
+      this.severitymediumToolStripMenuItem.Tag = Opc.Ua.EventSeverity.Medium;
       this.severitymediumToolStripMenuItem.Text = "Medium";
       this.severitymediumToolStripMenuItem.Click += new System.EventHandler(this.SeverityToolStripMenuItem_Click);
       // 
@@ -549,6 +552,7 @@ namespace OPCExpert
       // 
       this.severitylowToolStripMenuItem.Name = "severitylowToolStripMenuItem";
       this.severitylowToolStripMenuItem.Size = new System.Drawing.Size(119, 22);
+      this.severitylowToolStripMenuItem.Tag = Opc.Ua.EventSeverity.Low;
       this.severitylowToolStripMenuItem.Text = "Low";
       this.severitylowToolStripMenuItem.Click += new System.EventHandler(this.SeverityToolStripMenuItem_Click);
       // 

@@ -1756,9 +1756,9 @@ namespace Resources
       foreach (UAItem item in itemstoupdate)
       {
         if (item.MonitoredItem == null) continue;
-        // Only items whose monitored mode differs from CurrentMode are sent. Items without a
+        // Only items whose monitored mode differs from the mode asked for are sent. Items without a
         // monitored item are left out.
-        if (item.MonitoredItem.MonitoringMode != item.CurrentMode)
+        if (item.MonitoredItem.MonitoringMode != mode)
           monitoredItemsToUpdate.Add(item.MonitoredItem);
 
       }

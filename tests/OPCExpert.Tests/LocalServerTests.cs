@@ -234,6 +234,32 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Right-click &gt; Severity &gt; High on the server's Alarms &amp; Conditions tab: its event item's filter takes High
+        /// and the filter is updated on the server.
+        /// </summary>
+        [Fact]
+        public void SeverityHighOnTheAlarmTabSetsHighOnItsFilter()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = Rebrowse(form);
+                UAServer server = (UAServer)tree.SelectedNode.Tag;
+                if (!server.Connected) RightClick(form, tree, "TSMI_Connect");
+                Assert.True(WaitFor(() => server.Connected));
+                RightClick(form, tree, "TSMI_MonitorAlarmsAndConditions");
+                ListView alarms = Field<TabControl>(form, "tabcrtl_ListviewTabs").TabPages.Cast<TabPage>().Single(t => t.Tag == server).Controls.OfType<ListView>().Single();
+                UAItem events = Assert.IsAssignableFrom<UAItem>(alarms.Tag);
+                alarms.ContextMenuStrip.Show(alarms, new Point(10, 10));
+                Field<ToolStripMenuItem>(form, "severityToolStripMenuItem").ShowDropDown();
+                Field<ToolStripMenuItem>(form, "severityhighToolStripMenuItem").PerformClick();
+                alarms.ContextMenuStrip.Close();
+                Assert.Equal(Opc.Ua.EventSeverity.High, events.FilterDefinition.Severity);
+                form.Close();
+            }
+        }
+
+        /// <summary>
         /// A server dropped on another one: the Redundancy window (run by the host process here, not as a Windows service)
         /// sets up a redundant server that runs the Redundancy plug-in and serves the first server's items.
         /// </summary>
@@ -300,6 +326,36 @@ namespace OPCExpert.Tests
                 ((EItem)plant.Browse().Single(r => r.UserFriendlyName == "Temperature")).Write(55.5);
                 other.Disconnect();
                 Assert.True(WaitFor(() => Value(list) == "55.5"));
+                form.Close();
+            }
+        }
+
+        /// <summary>
+        /// Right-click on the item's row &gt; Sampling: a value another client writes stays out of the row; then Reporting:
+        /// the row follows the server again.
+        /// </summary>
+        [Fact]
+        public void ReportingAfterSamplingMakesTheRowFollowTheServerAgain()
+        {
+            using (MainForm form = Start())
+            {
+                ListViewItem row = Subscribe(form);
+                ListView list = row.ListView;
+                var computer = new EComputer(null, "localhost");
+                var other = new UAServer(computer, LocalSimulationServer.Url);
+                computer.Servers.Add(other);
+                other.Connect();
+                Resource plant = other.Browse(other).Single(r => r.UserFriendlyName == "Tank Simulation").Browse().Single(r => r.UserFriendlyName == "Plant");
+                var temperature = (EItem)plant.Browse().Single(r => r.UserFriendlyName == "Temperature");
+                row.Selected = true;
+                RightClick(form, list, "TSMI_Sampling");
+                temperature.Write(50.0);
+                Assert.False(BridgeCalculationTests.WaitFor(() => Value(list) == "50", 5), "The row follows the server while Sampling.");
+                row.Selected = true;
+                RightClick(form, list, "TSMI_Reporting");
+                temperature.Write(51.0);
+                Assert.True(WaitFor(() => Value(list) == "51"), "The row is " + Value(list) + ", not 51.");
+                other.Disconnect();
                 form.Close();
             }
         }

@@ -86,6 +86,52 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Tools &gt; A&amp;C File Converter Test on a JSON file of two alarms, A100 and A200, saved as CSV, then on that CSV,
+        /// saved as JSON (each file dialog answered as a user does: the file's path typed in, Open or Save clicked): the
+        /// JSON made from the CSV keeps both alarm ids.
+        /// </summary>
+        [Fact]
+        public void ACFileConverterKeepsTheAlarmIdsThroughCsvAndBack()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(folder);
+            string json = Path.Combine(folder, "Alarms.json"), csv = Path.Combine(folder, "Alarms-converted.csv"), back = Path.Combine(folder, "Alarms-back.json");
+            File.Delete(csv);
+            File.Delete(back);
+            File.WriteAllText(json, "[" + string.Join(",", new[] { ("A100", "80"), ("A200", "90") }.Select(a =>
+                "{\"Name\":\"Alarm " + a.Item1 + "\",\"AlarmID\":\"" + a.Item1 + "\",\"ItemID\":\"Plant.Temperature\",\"Severity\":\"High\",\"Mode\":\">\",\"Threshold\":\"" + a.Item2 + "\",\"UpdateRate\":1000,\"DataType\":\"System.Double\"}")) + "]");
+            using (MainForm form = new MainForm(new[] { "-noprompt" }))
+            {
+                form.Show();
+                Application.DoEvents();
+                var menu = Field<ToolStripMenuItem>(form, "aCFileConverterTestToolStripMenuItem");
+                Type dialogForm = typeof(CommonDialog).GetNestedType("DialogForm", BindingFlags.NonPublic);
+                foreach (var (open, save) in new[] { (json, csv), (csv, back) })
+                {
+                    var paths = new System.Collections.Generic.Queue<string>(new[] { open, save });
+                    Form answered = null;
+                    EventHandler user = (s, e) =>
+                    {
+                        Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && dialogForm.IsInstanceOfType(f) && f != answered);
+                        if (dialog == null || paths.Count == 0) return;
+                        answered = dialog;
+                        var owner = (FileDialog)dialogForm.GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                        ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).Text = paths.Dequeue();
+                        ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).PerformClick();
+                    };
+                    Application.Idle += user;
+                    menu.PerformClick();
+                    Application.Idle -= user;
+                    Assert.True(File.Exists(save), save + " was not saved.");
+                }
+                form.Close();
+            }
+            var alarms = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(back));
+            Assert.Equal(new[] { "A100", "A200" }, alarms.Select(a => (string)a["AlarmID"]));
+        }
+
+        /// <summary>
         /// "OPC Expert.exe" of the folder run with the arguments until a log it writes says what is waited for (at most
         /// 120 s), then ended: its log.
         /// </summary>

@@ -20,6 +20,9 @@ namespace Resources.InterProcess
             string sGUID = "";
             // Without a source item ID there is nothing to create, so the row is skipped.
             if(set.ItemColumns.ContainsKey(ExcelColumns.Column.SourceItemID) == false) return null;
+            // A row of the save columns names its server by its identifier, which gives the ProgID.
+            if(!set.ItemColumns.ContainsKey(ExcelColumns.Column.SourceProgID) && set.ItemColumns.TryGetValue(ExcelColumns.Column.SourceServerIdentifier, out string identifier))
+                set.ItemColumns[ExcelColumns.Column.SourceProgID] = GetProgIDFromUrl(identifier);
             if(set.ItemColumns.ContainsKey(ExcelColumns.Column.SourceServerType) == false && set.ItemColumns.ContainsKey(ExcelColumns.Column.SourceProgID))
             {
                 if(set.ItemColumns[ExcelColumns.Column.SourceProgID].Contains<char>(':'))

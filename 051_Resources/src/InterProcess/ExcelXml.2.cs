@@ -679,8 +679,8 @@ namespace Resources.InterProcess
 
         /// <summary>
         /// Builds items from lines already in memory, which contain data only and no header. The
-        /// columns default to RegularItemColumnsDefaultSaveConfig. Duplicate browse paths make
-        /// Dictionary.Add throw.
+        /// columns default to RegularItemColumnsDefaultSaveConfig. Computers and servers already
+        /// in the table (the local ones, listed again with the network) are skipped.
         /// </summary>
         public static List<Resource> ParseCSVStringList(List<string> cvLines, ENetwork entirenetwork, EComputer localcomputer, List<ExcelColumns.Column> excelColumns = null)
         {
@@ -700,10 +700,11 @@ namespace Resources.InterProcess
 
             foreach (EComputer computer in entirenetwork.Computers)
             {
-                LocationToResource.Add(computer.BrowsePath, computer as Resource);
+                if (!LocationToResource.ContainsKey(computer.BrowsePath))
+                    LocationToResource.Add(computer.BrowsePath, computer as Resource);
                 foreach (EServer Server in computer.Servers)
                 {
-                    if (!(Server is EVirtualServer))
+                    if (!(Server is EVirtualServer) && !LocationToResource.ContainsKey(Server.BrowsePath))
                         LocationToResource.Add(Server.BrowsePath, Server as Resource);
                 }
             }

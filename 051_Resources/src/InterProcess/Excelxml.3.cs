@@ -287,8 +287,8 @@ namespace Resources.InterProcess
                 else
                 {
                     // Reads the cell under the first column with that label. Relabelled duplicates
-                    // are therefore never read here.
-                    Func<ExcelColumns.Column, string> cell = column => row[columns.IndexOf(column)];
+                    // are therefore never read here; a column the rows do not have reads as null.
+                    Func<ExcelColumns.Column, string> cell = column => columns.Contains(column) ? row[columns.IndexOf(column)] : null;
                     string separator = sepKey.ToString();
 
                     // The duplicate key joins the identifying cells with the file's separator.

@@ -11,7 +11,7 @@ namespace Resources.InterProcess_Resources
     {
         /// <summary>
         /// Prefix and suffix wrap every generated formula; GetJSONItem strips exactly these
-        /// strings, with the quotes already removed, so changing them breaks the reverse
+        /// strings, before it removes the quotes, so changing them breaks the reverse
         /// conversion.
         /// </summary>
         private static string DefaultResolvePrefix = "ifError(ifNull(";
@@ -175,9 +175,9 @@ namespace Resources.InterProcess_Resources
             resulted_item.Name = record.Name;
             resulted_item.UpdateRate = record.UpdateRate;
             resulted_item.Enabled = true;
-            // Once quotes and the wrapper are removed, the formula is split on commas, so an item
+            // Once the wrapper and quotes are removed, the formula is split on commas, so an item
             // id or threshold that contains a comma breaks the parse.
-            string Formula = record.Formula.Replace("\"", string.Empty).Replace(DefaultResolvePrefix, string.Empty).Replace(DefaultResolveSufix, string.Empty);
+            string Formula = record.Formula.Replace(DefaultResolvePrefix, string.Empty).Replace(DefaultResolveSufix, string.Empty).Replace("\"", string.Empty);
             // Matches a comparison operator bounded by whitespace or a quote; the longer operators
             // are listed first so "<=" is not read as "<".
             string RegexPattern = @"[\s\""](?><=|>=|<|>|<>|==|=|!=)[\s\""]";
