@@ -62,11 +62,13 @@ namespace OPCExpert
         }
 
         /// <summary>
-        /// Enables what the selected items allow: writing only when every item is writeable, URLs and
-        /// snippets only when a REST API endpoint is known.
+        /// Shows the entries (the menu's reset hides those of every drop-down) and enables what the selected
+        /// items allow: writing only when every item is writeable, URLs and snippets only when a REST API
+        /// endpoint is known.
         /// </summary>
         private void Enable_RestApiCommandMenuItems(List<EItem> items)
         {
+            foreach (ToolStripItem entry in TSMI_RestApiCommand_MainMenu.DropDownItems) entry.Visible = true;
             bool endpoint = RestApiEndpoints.Any();
             bool writeable = items.Count > 0 && items.All(i => i.Properties.Writeable);
             TSMI_RestApi_Url_MainMenu.Enabled = endpoint;

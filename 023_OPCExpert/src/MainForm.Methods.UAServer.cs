@@ -82,7 +82,7 @@ namespace OPCExpert
 
         #region Start and restart
 
-        /// <summary>Starts a plug-in server (its service or its host process) and connects to it.</summary>
+        /// <summary>Starts a plug-in server (its service or its host process) and connects to it; the Rest API server's web endpoints are then known, if none are yet.</summary>
         private bool StartUAServer(UAServerManager manager)
         {
             if (manager == null) return false;
@@ -95,6 +95,7 @@ namespace OPCExpert
                 if (started)
                 {
                     WriteEventLog(manager.ServiceName, "Started \"{0}\"", manager.ServiceName);
+                    if (manager.ServiceName == "OPC Expert Rest API UA Server" && !RestApiEndpoints.Any()) RestApiWebServerCheck(manager);
                     ReconnectServer(manager.Server);
                 }
                 else

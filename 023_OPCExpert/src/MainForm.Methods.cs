@@ -370,8 +370,8 @@ namespace OPCExpert
 
         /// <summary>
         /// Sets up the bridge, archive and forward servers that this client installed (the UA plug-in
-        /// servers saved in the configuration) with their tabs. The Datapool server is set up by the
-        /// constructor.
+        /// servers saved in the configuration) with their tabs, and records the installed plug-in servers
+        /// in UaServices. The Datapool server is set up by the constructor.
         /// </summary>
         private void ShowUAServers()
         {
@@ -396,6 +396,13 @@ namespace OPCExpert
                         {
                             LogTrace.WriteError("The " + type + " server \"" + saved.ServiceName + "\" could not be shown: " + ex);
                         }
+                        break;
+                    // A plug-in server set up before is one this client installed: its manager is built from its saved entry.
+                    case Expert_Server_Configuration.UAServerCreator.ServerType.Custom:
+                        var creator = new Expert_Server_Configuration.UAServerCreator(saved.ServiceName, saved.URL, saved.ServiceDirectory, type, saved.InstalledAsService);
+                        if (!creator.Installed) break;
+                        UaServices[saved.ServiceName] = new Expert_Server_Configuration.UAServerManager(creator);
+                        if (saved.ServiceName == "OPC Expert Rest API UA Server") RestApiWebServerCheck(UaServices[saved.ServiceName]);
                         break;
                 }
             }

@@ -682,6 +682,7 @@ namespace OPCExpert
                 manager.InstallAsAServiceUAServerManager += InstallUAServerManagerAsService;
 
                 SaveUAServer(creator, manager);
+                UaServices[creator.ServiceName] = manager;
 
                 try
                 {

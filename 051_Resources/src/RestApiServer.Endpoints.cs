@@ -19,8 +19,8 @@ namespace Resources
         };
 
         /// <summary>
-        /// One server for each listener the service's configuration turns on (a port number or
-        /// "Any"; "None" turns it off), on the host of the service's UA server URL.
+        /// One server for each listener the service's configuration turns on (a port number, "Any"
+        /// or no setting; "None" turns it off), on the host of the service's UA server URL.
         /// </summary>
         public static List<RestApiServer> GetRestApiServerFromConfiguration(System.Configuration.Configuration configuration, UAServerManager manager)
         {
@@ -29,9 +29,8 @@ namespace Resources
             EComputer computer = null;
             foreach (var setting in ConfigurationPorts)
             {
-                if (!configuration.AppSettings.Settings.AllKeys.Contains(setting.Key))
-                    continue;
-                string value = configuration.AppSettings.Settings[setting.Key].Value;
+                // Without the setting the plug-in listens on its default port, as with "Any".
+                string value = configuration.AppSettings.Settings[setting.Key]?.Value ?? "Any";
                 ushort port;
                 if (value == "Any")
                     port = setting.Value.Value;

@@ -12,6 +12,7 @@ using Expert_Server_Configuration;
 using ExpertModals;
 using OPCExpert;
 using Resources;
+using Resources.Extensions;
 using Resources.InterProcess;
 using Xunit;
 
@@ -264,6 +265,72 @@ namespace OPCExpert.Tests
             {
                 earlier.Stop();
             }
+        }
+
+        static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+
+        /// <summary>
+        /// After "-installplugin rest", two items selected: right-click REST API &gt; Url &gt; Read and its entry for the Rest
+        /// API server's HTTP endpoint put that server's read URL for both items on the clipboard.
+        /// </summary>
+        [Fact]
+        public void RestApiUrlReadGivesTheInstalledServersReadUrlForTheSelectedItems()
+        {
+            WithMainForm(form =>
+            {
+                var (manager, creator) = Install(form, "rest");
+                try
+                {
+                    UAServer server = Connect(creator.ServerURL);
+                    List<EItem> items = Browse(server, "Server").OfType<EItem>().Take(2).ToList();
+                    Assert.Equal(2, items.Count);
+                    form.UpdateToolStripAndRightClick(items.Cast<Resource>().ToList());
+                    Assert.True(Field<ToolStripMenuItem>(form, "TSMI_RestApiCommand_MainMenu").Available, "The right-click menu has no REST API");
+                    Assert.True(Field<ToolStripMenuItem>(form, "TSMI_RestApi_Url_MainMenu").Available);
+                    string endpoint = "http://" + creator.ServerURL.Host + ":57080";
+                    Field<ToolStripMenuItem>(form, "TSMI_RestApi_Url_ReadMenu").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text.StartsWith(endpoint + "/")).PerformClick();
+                    Assert.Equal(endpoint + "/read?item=" + Uri.EscapeDataString(items[0].GetDatapoolIdentifier()) + "&item=" + Uri.EscapeDataString(items[1].GetDatapoolIdentifier()), Clipboard.GetText());
+                    server.Disconnect();
+                }
+                finally
+                {
+                    Remove(form, manager);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A client started again after "-installplugin rest" offers Restart Server on the Rest API server's node, which
+        /// the server cache shows under this computer; clicked, it ends the host the earlier client started and starts it anew.
+        /// </summary>
+        [Fact]
+        public void ALaterClientRestartsTheRestApiServerItsNodeShows()
+        {
+            UAServerCreator creator = null;
+            WithMainForm(form => creator = Install(form, "rest").creator);
+            string lockfile = Path.Combine(creator.ServiceDirectory, creator.ServiceName + ".lock");
+            string host = File.ReadAllText(lockfile).Trim();
+            WithMainForm(form =>
+            {
+                try
+                {
+                    EComputer local = (EComputer)typeof(MainForm).GetProperty("m_localcomputer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                    UAServer server = null;
+                    WaitFor(() => (server = local.Servers.OfType<UAServer>().FirstOrDefault(s => s.Description == creator.ServiceName && s.BState != Resource.BaseState.Waiting)) != null);
+                    Assert.NotNull(server);
+                    form.UpdateToolStripAndRightClick(new List<Resource> { server });
+                    ToolStripMenuItem restart = Field<ToolStripMenuItem>(form, "TSMI_RestartUAServer");
+                    Assert.True(restart.Available, "The Rest API server's node offers no Restart Server");
+                    restart.PerformClick();
+                    WaitFor(() => File.Exists(lockfile) && File.ReadAllText(lockfile).Trim() != host && Listening(creator.ServerURL.Port));
+                    Assert.DoesNotContain(Process.GetProcesses(), p => p.Id == int.Parse(host));
+                    Assert.True(Listening(creator.ServerURL.Port), "The restarted host does not serve");
+                }
+                finally
+                {
+                    Call(form, "UninstallPlugin", new[] { typeof(string) }, "rest");
+                }
+            });
         }
 
         /// <summary>

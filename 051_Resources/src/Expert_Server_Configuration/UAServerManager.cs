@@ -82,12 +82,12 @@ namespace Expert_Server_Configuration
 
         public bool RunningAsService { get; set; }
 
-        /// <summary>True while the service runs, or while the host process that this manager started, or the one its lock file names (started by an earlier run of the client), is alive.</summary>
+        /// <summary>True while the service runs, or while the host process that this manager started, or the one its lock file names (under Mono the host that serves, as the launcher this manager started ends; or one an earlier run of the client started), is alive.</summary>
         public bool Running
         {
             get
             {
-                bool running = RunningAsService ? GetServiceStatus() == ServiceControllerStatus.Running : (m_process ?? GetLockedProcess(Path.Combine(ServerCreator.ServiceDirectory, ServiceName + ".lock")))?.HasExited == false;
+                bool running = RunningAsService ? GetServiceStatus() == ServiceControllerStatus.Running : m_process?.HasExited == false || GetLockedProcess(Path.Combine(ServerCreator.ServiceDirectory, ServiceName + ".lock"))?.HasExited == false;
                 if (running != m_running)
                 {
                     m_running = running;
