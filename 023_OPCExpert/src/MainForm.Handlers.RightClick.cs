@@ -798,19 +798,20 @@ namespace OPCExpert
             return new List<Resources.Action> { new ExpertAction() };
         }
 
-        /// <summary>Create Trigger / Edit Trigger: the trigger dialog sets up the item's watchdog.</summary>
+        /// <summary>
+        /// Create Trigger / Edit Trigger: the trigger dialog sets up the item's watchdog. It is shown beside the window,
+        /// not modal, so that the output item of its Write action can be dropped on it from the window's tree or list.
+        /// </summary>
         private void TSMI_AddTrigger_Click(object sender, EventArgs e)
         {
             EItem item = GetSelectedResource(sender) as EItem;
             if (item == null) return;
             List<Resource> csvServers = m_ResourceList.Where(r => r is CSVBundleServer).ToList();
-            using (ItemWatchDogSetup dialog = new ItemWatchDogSetup(item, ToEmailSection(ExpertConfiguration.EmailSettings), csvServers, SupportedTriggerActions(item)))
-            {
-                dialog.OKClick += (s, a) => WriteEventLog(item.UserFriendlyName, "Trigger set on \"{0}\".", item.UserFriendlyName);
-                dialog.CancelClick += (s, a) => { };
-                dialog.DefaultEmailClick += (s, a) => SaveConfigurationFile();
-                dialog.ShowDialog();
-            }
+            ItemWatchDogSetup dialog = new ItemWatchDogSetup(item, ToEmailSection(ExpertConfiguration.EmailSettings), csvServers, SupportedTriggerActions(item));
+            dialog.OKClick += (s, a) => WriteEventLog(item.UserFriendlyName, "Trigger set on \"{0}\".", item.UserFriendlyName);
+            dialog.CancelClick += (s, a) => { };
+            dialog.DefaultEmailClick += (s, a) => SaveConfigurationFile();
+            dialog.Show(this);
         }
 
         /// <summary>The e-mail settings of the configuration in the form the trigger dialog takes.</summary>

@@ -548,6 +548,7 @@ namespace Resources
                             proc.StartInfo.FileName = FileName;
                             proc.Start();
                             bStarting = false;
+                            proc.WaitForExit();
                             int iResult = proc.ExitCode;
                             if (iResult != 0)
                             {

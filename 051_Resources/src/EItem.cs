@@ -419,8 +419,11 @@ namespace Resources
                 LogTrace.WriteError("16100309 - There was an exception: " + ex.Message);
             }
             // A single ResourceInfo from the watchdog is merged into the item's queue. A whole
-            // ResourceQueue replaces the queue. In both cases a message is then sent.
-            if(sender is ResourceInfo)
+            // ResourceQueue replaces the queue. In both cases a message is then sent. The
+            // write-output action's WriteValue, as its output item's data type, is written to that item.
+            if (sender is ExpertAction action && e?.PropertyName == "WriteValue")
+                action.OutputItem.Write(System.ComponentModel.TypeDescriptor.GetConverter(action.OutputItem.Properties.DataType).ConvertFrom(action.WriteValue));
+            else if(sender is ResourceInfo)
             {
                 ResourceInfo.EnqueueIfUnique((ResourceInfo)sender);
                 SendMessage();

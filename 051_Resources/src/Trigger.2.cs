@@ -51,8 +51,9 @@ namespace Resources
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        /// Fault events pass to subscribers only when TriggerTrue is set, and Good only when
-        /// TriggerFalse is set. Any other property name is dropped.
+        /// Fault events (the short names and the TriggerTriggeredBecause... names the triggers
+        /// raise) pass to subscribers only when TriggerTrue is set, and Good or TriggerCleared
+        /// only when TriggerFalse is set. Any other property name is dropped.
         /// </summary>
         protected virtual void OnPropertyChanged(object sender, PropertyChangedEventArgs edata)
         {
@@ -66,10 +67,18 @@ namespace Resources
                 case "Disconnected":
                 case "BadQuality":
                 case "UncertainQuality":
+                case "TriggerTriggeredBecauseItemWentDisconnected":
+                case "TriggerTriggeredBecauseValueChanged":
+                case "TriggerTriggeredBecauseValueEqualCriteria":
+                case "TriggerTriggeredBecauseValueMatchingSpecifiedInequalityChanged":
+                case "TriggerTriggeredBecauseValueMatchingSpecifiedQualityBecameTrue":
+                case "TriggerTriggeredBecauseValueMatchingSpecifiedQualityBecameUncertain":
+                case "TriggerTriggeredBecauseValueRemainedUnchangedForSpecifiedNumberOfSeconds":
                     if (TriggerTrue) PropertyChanged?.Invoke(sender, edata);
                     break;
 
                 case "Good":
+                case "TriggerCleared":
                     if (TriggerFalse) PropertyChanged?.Invoke(sender, edata);
                     break;
             }

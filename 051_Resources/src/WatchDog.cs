@@ -165,33 +165,46 @@ namespace Resources
         {
             Trigger trigger = sender as Trigger;
 
-            // Unknown names fall back to NoValueChange.
+            // Unknown names fall back to NoValueChange. The TriggerTriggeredBecause... names are
+            // taken as the events the actions handle; value criteria as ValueChangeEqTo.
             TriggerEvent triggerevent = TriggerEvent.NoValueChange;
             switch (e.PropertyName)
             {
                 case "NoValueChange":
+                case "TriggerTriggeredBecauseValueRemainedUnchangedForSpecifiedNumberOfSeconds":
                     triggerevent = TriggerEvent.NoValueChange;
                     break;
                 case "ValueEqualTo":
                     triggerevent = TriggerEvent.ValueEqualTo;
                     break;
                 case "ValueChange":
+                case "TriggerTriggeredBecauseValueChanged":
+                case "TriggerTriggeredBecauseValueMatchingSpecifiedInequalityChanged":
                     triggerevent = TriggerEvent.ValueChange;
                     break;
                 case "ValueOutOfRange":
                     triggerevent = TriggerEvent.ValueOutOfRange;
                     break;
                 case "Disconnected":
+                case "TriggerTriggeredBecauseItemWentDisconnected":
                     triggerevent = TriggerEvent.Disconnected;
                     break;
                 case "BadQuality":
+                case "TriggerTriggeredBecauseValueMatchingSpecifiedQualityBecameTrue":
                     triggerevent = TriggerEvent.BadQuality;
                     break;
                 case "UncertainQuality":
+                case "TriggerTriggeredBecauseValueMatchingSpecifiedQualityBecameUncertain":
                     triggerevent = TriggerEvent.UncertainQuality;
                     break;
                 case "Good":
                     triggerevent = TriggerEvent.Good;
+                    break;
+                case "TriggerTriggeredBecauseValueEqualCriteria":
+                    triggerevent = TriggerEvent.ValueChangeEqTo;
+                    break;
+                case "TriggerCleared":
+                    triggerevent = TriggerEvent.TriggerCleared;
                     break;
             }
             // Every action receives every event, tagged with the sender trigger.

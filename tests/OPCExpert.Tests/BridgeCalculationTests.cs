@@ -322,6 +322,49 @@ namespace OPCExpert.Tests
             }, "Sim");
         }
 
+        /// <summary>
+        /// Right-click &gt; Create Trigger on Temp in the list: Value specific &gt; 50, with Write 99 to Pressure (dropped on
+        /// the output box) as its action, and Trigger &gt; Enable: a write of 40 to Temp leaves Pressure as it was, one of 60
+        /// makes it 99. After Trigger &gt; Disable, a further 40 and 60 do not.
+        /// </summary>
+        [Fact]
+        public void TriggerWritesTheOutputItemUntilDisabled()
+        {
+            WithItems((form, items) =>
+            {
+                EItem temp = items["Temp"], pressure = items["Pressure"];
+                ListView list = (ListView)Field(form, "lvRealTimeItems");
+                list.Items[((Dictionary<ListView, List<EItem>>)Field(form, "m_Listviews"))[list].IndexOf(temp)].Selected = true;
+                // The dialog stays open beside the window, where the output item is dropped on it.
+                LocalServerTests.RightClick(form, list, "TSMI_CreateTrigger");
+                var dialog = Application.OpenForms.OfType<Modals.ItemWatchDogSetup>().Single(f => f.Visible);
+                Func<string, object> control = name => typeof(Modals.ItemWatchDogSetup).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                ((CheckBox)control("cb_ValueTrigger")).Checked = true;
+                ((RadioButton)control("rb_ValueSpecific")).Checked = true;
+                ((ComboBox)control("cmb_OperandsOne")).SelectedIndex = 3;
+                ((TextBox)control("tb_EqualToOperandOne")).Text = "50";
+                ((CheckBox)control("cb_PlaySound")).Checked = false;
+                ((CheckBox)control("cb_OutputItem")).Checked = true;
+                typeof(Modals.ItemWatchDogSetup).GetMethod("tb_OutputItem_DragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { control("tb_OutputItem"),
+                    new DragEventArgs(new DataObject(typeof(EItem).ToString(), pressure), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+                ((TextBox)control("tb_WriteValue")).Text = "99";
+                ((Button)control("btn_Ok")).PerformClick();
+                LocalServerTests.RightClick(form, list, "TSMI_EnableTrigger");
+                Func<double, int, bool> pressureIs = (value, seconds) => WaitFor(() => { pressure.Server.ReadItems(new List<EItem> { pressure }); return value.Equals(pressure.Properties.Value); }, seconds);
+                Action<double> write = value => { Write(temp, value); Assert.True(WaitFor(() => value.Equals(temp.Properties.Value))); };
+                write(40);
+                Assert.False(pressureIs(99, 3), "Pressure was written on 40.");
+                write(60);
+                Assert.True(pressureIs(99, 10), "Pressure was not written on 60.");
+                LocalServerTests.RightClick(form, list, "TSMI_DisableTrigger");
+                Write(pressure, 3);
+                Assert.True(pressureIs(3, 10));
+                write(40);
+                write(60);
+                Assert.False(pressureIs(99, 3), "Pressure was written after Disable.");
+            });
+        }
+
         /// <summary>A formula that does not parse (a parenthesis not closed, an operand missing) is refused: the dialog stays open for it to be mended.</summary>
         [Fact]
         public void CalculationWithABadFormulaIsRefused()

@@ -471,6 +471,8 @@ namespace OPCExpert.Modals
         trigger.Disconnected = cb_Disconnected.Checked;
         trigger.WaitForGoodStatus = cb_CheckForGoodStatus.Checked;
         trigger.DontTriggerWhenNull = cb_DontFireWhenNull.Checked;
+        // The trigger's start events reach the actions, and so does its return to good.
+        trigger.TriggerTrue = trigger.TriggerFalse = true;
         if (cb_WaitTime.Checked)
             trigger.WaitToTrigger = (int)nud_WaitTime.Value;
         else
