@@ -382,8 +382,8 @@ namespace OPCExpert
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
             {
-                // The text entered becomes the comment argument of the method. The other condition
-                // actions below pass it the same way.
+                // The text entered becomes the comment argument of the method. Acknowledge and Confirm
+                // below pass it the same way; Enable and Disable take no arguments.
                 CallMethodResultCollection results = Theserver.CallACMethod(Opc.Ua.MethodIds.ConditionType_AddComment,TheConditions, strInput.sInput);
             }
         }
@@ -465,7 +465,7 @@ namespace OPCExpert
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
             {
-                CallMethodResultCollection results = Theserver.CallACMethod(Opc.Ua.MethodIds.ConditionType_Enable, TheConditions, strInput.sInput);
+                CallMethodResultCollection results = Theserver.CallACMethod(Opc.Ua.MethodIds.ConditionType_Enable, TheConditions, null);
             }
         }
 
@@ -480,7 +480,7 @@ namespace OPCExpert
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
             {
-                CallMethodResultCollection results = Theserver.CallACMethod(Opc.Ua.MethodIds.ConditionType_Disable, TheConditions, strInput.sInput);
+                CallMethodResultCollection results = Theserver.CallACMethod(Opc.Ua.MethodIds.ConditionType_Disable, TheConditions, null);
             }
         }
 

@@ -189,6 +189,8 @@ namespace Resources
       int updaterate = 1000;
       bool exists = false;
       var subscription = AddSubscription("AC event monitor", true, ref updaterate, ref exists) as UASubscription;
+      // A new subscription hands its events' conditions on to the server's listeners, as SubscribeToItems' does.
+      if (subscription != null && !exists) AddDataChangedEvent(subscription);
       EItem item = subscription?.AddACItems(new List<EBranch> { area }).FirstOrDefault();
       if (item == null)
         return null;

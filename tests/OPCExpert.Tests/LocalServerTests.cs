@@ -33,10 +33,13 @@ namespace OPCExpert.Tests
         public LocalSimulationServer()
         {
             File.Delete(Calculations);
+            // An alarm calculation, whose condition the host publishes from its start: active while Plant.Trip is 1.
+            Resources.InterProcess.CsvCalculationFile.WriteToCSV(Calculations, "TripAlarm", "Alarm(Item(\"Plant.Trip\"))", typeof(bool), 500);
             Directory.CreateDirectory(m_directory);
             string cache = Path.Combine(m_directory, "SimulationCache.xml");
             File.WriteAllText(cache, "<SimulationDevice Name=\"Tank Simulation\"><Branch Name=\"Plant\" ItemID=\"Plant\">" +
-                "<Item Name=\"Temperature\" ItemID=\"Plant.Temperature\" DataType=\"System.Double\" Writeable=\"True\" Value=\"21.5\" /></Branch></SimulationDevice>");
+                "<Item Name=\"Temperature\" ItemID=\"Plant.Temperature\" DataType=\"System.Double\" Writeable=\"True\" Value=\"21.5\" />" +
+                "<Item Name=\"Trip\" ItemID=\"Plant.Trip\" DataType=\"System.Int32\" Writeable=\"True\" Value=\"0\" /></Branch></SimulationDevice>");
             var creator = new UAServerCreator("Simulation", Url, m_directory, UAServerCreator.ServerType.Custom, false, Path.Combine(Bin, "SimulationPlugin", "Simulation Server.dll"));
             creator.Arguments["LoggingLevel"] = "Error";
             creator.Arguments["SimulationCache"] = cache;
@@ -161,10 +164,10 @@ namespace OPCExpert.Tests
             return Field<VelraVo.VelraVo>(form, "Messages").ListView.Items.Cast<ListViewItem>().Any(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text.Contains(text)));
         }
 
-        static string Value(ListView list)
+        static string Value(ListView list, string column = "Value")
         {
-            int column = list.Columns.Cast<ColumnHeader>().First(c => c.Text == "Value").Index;
-            return list.Items[0].SubItems[column].Text;
+            int index = list.Columns.Cast<ColumnHeader>().First(c => c.Text == column).Index;
+            return list.Items[0].SubItems[index].Text;
         }
 
         [Fact]
@@ -229,6 +232,54 @@ namespace OPCExpert.Tests
                 Assert.True(WaitFor(() => !server.Connected && tree.SelectedNode.Nodes.Cast<TreeNode>().All(n => n.ForeColor == SystemColors.GrayText)));
                 Assert.True(WaitFor(() => Shown(form, "Disconnected from Simulation")));
                 Assert.False(Shown(form, "is not implemented"));
+                form.Close();
+            }
+        }
+
+        /// <summary>
+        /// Right-click on the server &gt; Monitor OPC UA A&amp;C, then its alarm calculation goes active: the condition's row
+        /// shows on the alarm tab; right-click on the row &gt; Acknowledge, with a comment: the row shows it acknowledged.
+        /// </summary>
+        [Fact]
+        public void AlarmShowsOnTheAlarmTabAndAcknowledgeTurnsItAcknowledged()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = Rebrowse(form);
+                UAServer server = (UAServer)tree.SelectedNode.Tag;
+                if (!server.Connected) RightClick(form, tree, "TSMI_Connect");
+                Assert.True(WaitFor(() => server.Connected));
+                RightClick(form, tree, "TSMI_MonitorAlarmsAndConditions");
+                ListView list = Field<TabControl>(form, "tabcrtl_ListviewTabs").TabPages.Cast<TabPage>().Single(t => t.Tag == server).Controls.OfType<ListView>().Single();
+                // Another client writes the alarm's input and reads it back, and the host calculates the alarm.
+                var computer = new EComputer(null, "localhost");
+                var other = new UAServer(computer, LocalSimulationServer.Url);
+                computer.Servers.Add(other);
+                other.Connect();
+                Resource plant = other.Browse(other).Single(r => r.UserFriendlyName == "Tank Simulation").Browse().Single(r => r.UserFriendlyName == "Plant");
+                var trip = (EItem)plant.Browse().Single(r => r.UserFriendlyName == "Trip");
+                trip.Write(1);
+                other.ReadItems(new List<EItem> { trip });
+                other.Disconnect();
+                Assert.True(WaitFor(() => list.Items.Count == 1 && Value(list, "Active") == "True"), "The alarm's row is not on the tab.");
+                Assert.Equal("TripAlarm", Value(list, "Condition"));
+                Assert.Equal("False", Value(list, "Acknowledged"));
+                list.Items[0].Selected = true;
+                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        Form comment = Application.OpenForms.OfType<Modals.StringInput>().FirstOrDefault();
+                        if (comment == null) return;
+                        timer.Stop();
+                        comment.Controls.OfType<TextBox>().Single().Text = "Trip seen";
+                        ((Button)comment.AcceptButton).PerformClick();
+                    };
+                    timer.Start();
+                    RightClick(form, list, "acknowledgeToolStripMenuItem");
+                }
+                Assert.True(WaitFor(() => Value(list, "Acknowledged") == "True" && Value(list, "Comment") == "Trip seen"), "The row does not show the acknowledgement.");
                 form.Close();
             }
         }

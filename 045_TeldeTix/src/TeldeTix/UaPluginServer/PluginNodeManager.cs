@@ -2835,7 +2835,8 @@ namespace TeldeTix.UaPluginServer
             {
                 string methodid = GetServerID(methodtocall.MethodId);
                 IDeviceMethod devicemethod = m_TheDevice.ReturnItem(methodid) as IDeviceMethod;
-                if (methodid != "3875" && devicemethod == null)
+                // A method of another namespace (a condition's Acknowledge, Confirm...) is not the plug-in's.
+                if (methodid != "3875" && devicemethod == null && IsNodeIdInNamespace(methodtocall.MethodId))
                 {
                     CreateNodesAndAddToCache(methodid, ChildType.Method);
                 }

@@ -298,6 +298,12 @@ namespace Opc.Ua
         public override NodeId GetDefaultTypeDefinitionId(NamespaceTable namespaceUris) => ObjectTypeIds.FolderType;
     }
 
+    /// <summary>An object type: its supertype is a HasSubtype reference, the declarations of its instances' fields its children.</summary>
+    public class BaseObjectTypeState : NodeState
+    {
+        public BaseObjectTypeState() : base(NodeClass.ObjectType) { }
+    }
+
     /// <summary>A variable node: value, status, timestamp, data type, rank and access levels.</summary>
     public class BaseVariableState : BaseInstanceState
     {
@@ -599,7 +605,43 @@ namespace Opc.Ua
             Enable = Add(new MethodState(this) { NodeId = MethodIds.ConditionType_Enable }, "Enable");
             Disable = Add(new MethodState(this) { NodeId = MethodIds.ConditionType_Disable }, "Disable");
             AddComment = Add(new MethodState(this) { NodeId = MethodIds.ConditionType_AddComment }, "AddComment");
+            AddComment.InputArguments = CommentArguments(AddComment);
+            Enable.OnCallMethod = (context, method, inputs, outputs) => OnEnableDisable(context, true);
+            Disable.OnCallMethod = (context, method, inputs, outputs) => OnEnableDisable(context, false);
+            AddComment.OnCallMethod = (context, method, inputs, outputs) => OnCommentedCall(context, inputs, () => ServiceResult.Good);
         }
+        /// <summary>The input arguments of AddComment, Acknowledge and Confirm: the id of the event they answer and the comment.</summary>
+        protected static PropertyState<Argument[]> CommentArguments(MethodState method) => new PropertyState<Argument[]>(method)
+        {
+            BrowseName = BrowseNames.InputArguments, DisplayName = BrowseNames.InputArguments,
+            Value = new[] { new Argument { Name = "EventId", DataType = DataTypeIds.ByteString }, new Argument { Name = "Comment", DataType = DataTypeIds.LocalizedText } },
+        };
+        /// <summary>Enable and Disable: the state changes and is reported, the disabling too.</summary>
+        private ServiceResult OnEnableDisable(ISystemContext context, bool enabled)
+        {
+            if (Enabled == enabled) return enabled ? StatusCodes.BadConditionAlreadyEnabled : StatusCodes.BadConditionAlreadyDisabled;
+            EnabledState.SetState(enabled);
+            UpdateRetain();
+            ReportStateChange(context, true);
+            return ServiceResult.Good;
+        }
+        /// <summary>
+        /// A method with an event id and a comment, on an enabled condition and its last event: the change is made, the
+        /// comment and the user who made it are kept, and the new state is reported.
+        /// </summary>
+        protected ServiceResult OnCommentedCall(ISystemContext context, IList<object> inputs, Func<ServiceResult> change)
+        {
+            if (!Enabled) return StatusCodes.BadConditionDisabled;
+            if (!Utils.IsEqual(inputs[0], EventId.Value)) return StatusCodes.BadEventIdUnknown;
+            ServiceResult result = change();
+            if (ServiceResult.IsBad(result)) return result;
+            SetComments(context, inputs[1] as LocalizedText, context?.UserIdentity?.DisplayName);
+            UpdateRetain();
+            ReportStateChange(context, false);
+            return ServiceResult.Good;
+        }
+        /// <summary>A disabled condition is not retained.</summary>
+        protected virtual void UpdateRetain() { if (!Enabled) Retain.Value = false; }
         public PropertyState<NodeId[]> ConditionSubClassId { get; set; }
         public PropertyState<LocalizedText[]> ConditionSubClassName { get; set; }
         public MethodState Enable { get; set; }
@@ -662,9 +704,29 @@ namespace Opc.Ua
         {
             AckedState = Add(new TwoStateVariableState(this) { TrueState = "Acknowledged", FalseState = "Unacknowledged" }, "AckedState");
             ConfirmedState = Add(new TwoStateVariableState(this) { TrueState = "Confirmed", FalseState = "Unconfirmed" }, "ConfirmedState");
+            Acknowledge = Add(new MethodState(this) { NodeId = MethodIds.AcknowledgeableConditionType_Acknowledge }, "Acknowledge");
+            Confirm = Add(new MethodState(this) { NodeId = MethodIds.AcknowledgeableConditionType_Confirm }, "Confirm");
+            Acknowledge.InputArguments = CommentArguments(Acknowledge);
+            Confirm.InputArguments = CommentArguments(Confirm);
+            Acknowledge.OnCallMethod = (context, method, inputs, outputs) => OnCommentedCall(context, inputs, () =>
+            {
+                if (AckedState.Id.Value) return StatusCodes.BadConditionBranchAlreadyAcked;
+                AckedState.SetState(true);
+                // What is acknowledged waits for its confirmation.
+                ConfirmedState.SetState(false);
+                return ServiceResult.Good;
+            });
+            Confirm.OnCallMethod = (context, method, inputs, outputs) => OnCommentedCall(context, inputs, () =>
+            {
+                if (ConfirmedState.Id.Value) return StatusCodes.BadConditionBranchAlreadyConfirmed;
+                ConfirmedState.SetState(true);
+                return ServiceResult.Good;
+            });
         }
         public TwoStateVariableState AckedState { get; set; }
         public TwoStateVariableState ConfirmedState { get; set; }
+        public MethodState Acknowledge { get; set; }
+        public MethodState Confirm { get; set; }
         public override NodeId GetDefaultTypeDefinitionId(NamespaceTable namespaceUris) => ObjectTypeIds.AcknowledgeableConditionType;
         public virtual void SetAcknowledgedState(ISystemContext context, bool acknowledged) { AckedState.SetState(acknowledged); UpdateEffectiveState(context); }
         public virtual void SetConfirmedState(ISystemContext context, bool confirmed) { ConfirmedState.SetState(confirmed); UpdateEffectiveState(context); }
@@ -688,9 +750,11 @@ namespace Opc.Ua
         {
             ActiveState.SetState(active);
             if (active) AckedState.SetState(false);
-            Retain.Value = active || AckedState.Id.Value == false;
+            UpdateRetain();
             UpdateEffectiveState(context);
         }
+        /// <summary>An enabled alarm is retained while it is active or not acknowledged.</summary>
+        protected override void UpdateRetain() => Retain.Value = Enabled && (ActiveState.Id.Value || AckedState.Id.Value == false);
         public virtual void SetSuppressedState(ISystemContext context, bool suppressed) { SuppressedState.SetState(suppressed); SuppressedOrShelved.Value = suppressed; UpdateEffectiveState(context); }
     }
 

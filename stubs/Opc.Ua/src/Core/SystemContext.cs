@@ -43,6 +43,7 @@ namespace Opc.Ua
             Add(ReferenceTypeIds.HasCondition, ReferenceTypeIds.NonHierarchicalReferences);
             Add(ReferenceTypeIds.HasHistoricalConfiguration, ReferenceTypeIds.Aggregates);
             Add(ObjectTypeIds.FolderType, ObjectTypeIds.BaseObjectType);
+            Add(ObjectTypeIds.BaseEventType, ObjectTypeIds.BaseObjectType);
             Add(ObjectTypeIds.AuditEventType, ObjectTypeIds.BaseEventType);
             Add(ObjectTypeIds.AuditUpdateMethodEventType, ObjectTypeIds.AuditEventType);
             Add(ObjectTypeIds.SystemEventType, ObjectTypeIds.BaseEventType);

@@ -93,6 +93,7 @@ namespace Opc.Ua.Server
                     foreach (IReference r in refs.Where(r => MatchesDirection(r, d.BrowseDirection) && MatchesType(r.ReferenceTypeId, d.ReferenceTypeId, d.IncludeSubtypes)))
                     {
                         NodeState target = (r as NodeStateReference)?.Target ?? Server.CoreNodeManager.Find(ExpandedNodeId.ToNodeId(r.TargetId, Server.NamespaceUris));
+                        if (target != null && d.NodeClassMask != 0 && ((uint)target.NodeClass & d.NodeClassMask) == 0) continue;
                         INodeManager owner = null;
                         object handle = target == null ? GetManagerHandle(ExpandedNodeId.ToNodeId(r.TargetId, Server.NamespaceUris), out owner) : null;
                         NodeMetadata md = owner?.GetNodeMetadata(context, handle, BrowseResultMask.All);
@@ -529,7 +530,8 @@ namespace Opc.Ua.Server
                 request.Processed = true;
                 NodeState source = ValidateNode(systemContext, handle, null);
                 if (source == null) { errors[i] = StatusCodes.BadNodeIdUnknown; continue; }
-                MethodState method = Find(request.MethodId) as MethodState ?? source.FindChild(systemContext, Find(request.MethodId)?.BrowseName) as MethodState;
+                // The object's own method first: a condition's are called by the id of their declaration, which all share.
+                MethodState method = source.FindChild(systemContext, Find(request.MethodId)?.BrowseName) as MethodState ?? Find(request.MethodId) as MethodState;
                 if (method == null) { errors[i] = StatusCodes.BadMethodInvalid; continue; }
                 errors[i] = Call(systemContext, request, method, results[i]);
             }

@@ -513,7 +513,7 @@ namespace Opc.Ua.Server
         }
     }
 
-    /// <summary>Holds the standard nodes of namespace 0 (Root, Objects, Types, Views, Server).</summary>
+    /// <summary>Holds the standard nodes of namespace 0 (Root, Objects, Types, Views, Server, the event and condition types).</summary>
     public class CoreNodeManager
     {
         private readonly Dictionary<NodeId, NodeState> m_nodes = new Dictionary<NodeId, NodeState>();
@@ -521,7 +521,14 @@ namespace Opc.Ua.Server
         {
             FolderState root = Folder(ObjectIds.RootFolder, "Root", null);
             FolderState objects = Folder(ObjectIds.ObjectsFolder, "Objects", root);
-            Folder(ObjectIds.TypesFolder, "Types", root);
+            FolderState types = Folder(ObjectIds.TypesFolder, "Types", root);
+            // The event and condition types, whose fields a client browses to choose those its events bring.
+            BaseObjectTypeState baseObjectType = new BaseObjectTypeState { NodeId = ObjectTypeIds.BaseObjectType, BrowseName = "BaseObjectType", DisplayName = "BaseObjectType" };
+            Folder(ObjectIds.ObjectTypesFolder, "ObjectTypes", types).AddReference(ReferenceTypeIds.Organizes, false, baseObjectType.NodeId);
+            m_nodes[baseObjectType.NodeId] = baseObjectType;
+            foreach (BaseEventState instance in new[] { new BaseEventState(null), new ConditionState(null), new DialogConditionState(null), new AcknowledgeableConditionState(null), new AlarmConditionState(null),
+                new LimitAlarmState(null), new ExclusiveLimitAlarmState(null), new NonExclusiveLimitAlarmState(null), new DiscreteAlarmState(null) })
+                AddEventType(server.TypeTree, instance);
             Folder(ObjectIds.ViewsFolder, "Views", root);
             BaseObjectState serverObject = new BaseObjectState(objects) { NodeId = ObjectIds.Server, BrowseName = "Server", DisplayName = "Server", EventNotifier = EventNotifiers.SubscribeToEvents, ReferenceTypeId = ReferenceTypeIds.Organizes };
             objects.AddChild(serverObject);
@@ -539,6 +546,40 @@ namespace Opc.Ua.Server
             time.OnSimpleReadValue = (ISystemContext c, NodeState n, ref object v) => { v = DateTime.UtcNow; return ServiceResult.Good; };
             serverObject.AddChild(time);
             m_nodes[time.NodeId] = time;
+        }
+        /// <summary>
+        /// The type of the events like this one, a subtype of its supertype in the type tree: it declares the fields of
+        /// the event that no supertype declares.
+        /// </summary>
+        private void AddEventType(TypeTable typeTree, BaseEventState instance)
+        {
+            NodeId typeId = instance.GetDefaultTypeDefinitionId(null);
+            string name = instance.GetType().Name.Replace("State", "Type");
+            BaseObjectTypeState type = new BaseObjectTypeState { NodeId = typeId, BrowseName = name, DisplayName = name };
+            type.AddReference(ReferenceTypeIds.HasSubtype, true, typeTree.FindSuperType(typeId));
+            Find(typeTree.FindSuperType(typeId)).AddReference(ReferenceTypeIds.HasSubtype, false, typeId);
+            List<BaseInstanceState> fields = new List<BaseInstanceState>();
+            instance.GetChildren(null, fields);
+            foreach (BaseInstanceState field in fields)
+            {
+                bool inherited = false;
+                for (NodeId super = typeTree.FindSuperType(typeId); super != null && !inherited; super = typeTree.FindSuperType(super)) inherited = Find(super)?.FindChild(null, field.BrowseName) != null;
+                if (inherited) continue;
+                field.Parent = type;
+                type.AddChild(field);
+                AddDeclaration(name, field);
+            }
+            m_nodes[typeId] = type;
+        }
+        /// <summary>A field's declaration and those below it, named by the path from their type where they have no id of their own.</summary>
+        private void AddDeclaration(string path, BaseInstanceState declaration)
+        {
+            path += "_" + declaration.BrowseName.Name;
+            if (NodeId.IsNull(declaration.NodeId)) declaration.NodeId = new NodeId(path, 0);
+            m_nodes[declaration.NodeId] = declaration;
+            List<BaseInstanceState> children = new List<BaseInstanceState>();
+            declaration.GetChildren(null, children);
+            foreach (BaseInstanceState child in children) AddDeclaration(path, child);
         }
         private FolderState Folder(NodeId id, string name, NodeState parent)
         {
