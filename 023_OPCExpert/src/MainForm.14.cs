@@ -228,10 +228,16 @@ namespace OPCExpert
                                     tvRightTree.BeginUpdate();
                                     // A copy of the list is iterated, and resources filtered out
                                     // by ShouldDisplayResource are skipped before anything is
-                                    // added.
+                                    // added; a node they still had (a UA method shown before
+                                    // Methods was unticked) leaves the trees.
                                     foreach (var res in children.ToList())
                                     {
-                                        if (!ShouldDisplayResource(res)) continue;
+                                        if (!ShouldDisplayResource(res))
+                                        {
+                                            (res.Tag as CommonInterfaces.Interfaces.Nodes)?.tnLeftTree?.Remove();
+                                            (res.Tag as CommonInterfaces.Interfaces.Nodes)?.tnRightTree?.Remove();
+                                            continue;
+                                        }
                                         AddResourceNode(res);
 
                                         AddTreeNode(res);

@@ -74,8 +74,8 @@ namespace OPCExpert
 							&& (o as ToolStripMenuItem).Name != TSMI_ViewAll.Name)
 							(o as ToolStripMenuItem).Checked = true;
 					// UA methods is not in the server drop-down loop above, so it is ticked
-					// separately.
-					TSMI_ShowUAMethods.Checked = true;
+					// separately, as its own flag says (All does not hold it).
+					TSMI_ShowUAMethods.Checked = (type & EComputer.BrowseType.UAMethods) == EComputer.BrowseType.UAMethods;
 				}
 				else
 				{

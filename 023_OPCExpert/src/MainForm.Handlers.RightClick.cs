@@ -133,15 +133,17 @@ namespace OPCExpert
             WriteEventLog(resource.UserFriendlyName, "Browsing of \"{0}\" was stopped.", resource.UserFriendlyName);
         }
 
-        /// <summary>Pings the computer once and reports the result and its statistics.</summary>
+        /// <summary>Pings the computer once and reports the result (an answer adds to its statistics), or why there was none.</summary>
         private void TSMI_Diagnostics_Click(object sender, EventArgs e)
         {
             EComputer computer = GetSelectedResource(sender) as EComputer;
             if (computer == null) return;
             new Thread(() =>
             {
-                bool succeeded = false;
-                string result = computer.DiagnoseConnection(EComputer.Diagnosis.Ping, ref succeeded);
+                string result = "";
+                System.Net.NetworkInformation.PingReply reply = EComputer.Ping(computer.BrowsePath, ref result);
+                bool succeeded = reply?.Status == System.Net.NetworkInformation.IPStatus.Success;
+                if (succeeded) computer.PingStats.Add(reply.RoundtripTime);
                 WriteEventLog(succeeded ? ResourceInfo.Level.Information : ResourceInfo.Level.Error, computer.UserFriendlyName,
                     "Ping {0}: {1}", computer.BrowsePath, result);
             }) { IsBackground = true }.Start();
@@ -306,12 +308,14 @@ namespace OPCExpert
                 TSB_Connect_Click(null, e);
         }
 
-        /// <summary>Fetches the endpoints of the UA server again.</summary>
+        /// <summary>Fetches the endpoints of the UA server again (as ManuallyAddServer does: the worker's end has nothing to do).</summary>
         private void TS_EndPointRefresh_Click(object sender, EventArgs e)
         {
             EServer server = (sender as ToolStripItem)?.Tag as EServer ?? GetSelectedResource() as EServer;
             if (server == null) return;
-            RunWorker(new MethodToPerform(Method.DiscoverEndPoints), server);
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += BackgroundThread_Work;
+            worker.RunWorkerAsync(new List<object> { new MethodToPerform(Method.DiscoverEndPoints), server });
         }
 
         /// <summary>Offers every endpoint of the UA server; the chosen one is used to connect.</summary>
@@ -402,6 +406,9 @@ namespace OPCExpert
             RemoveServerFromAutoBrowseFile(server);
             if (server is OPCServer)
                 HideDAServerFromRegistry(server);
+            // A UA server this client set up (its saved servers) is stopped and its setup undone, so it does not come back at the next start.
+            else if (ExpertConfiguration.Settings.SaveFiles.FirstOrDefault(f => f.URL != null && f.URL.ToLower() == server.Url?.ToLower() && !string.IsNullOrEmpty(f.ServiceName)) is FileName saved)
+                UninstallPlugin(saved.ServiceName);
             WriteEventLog(server.UserFriendlyName, "Removed \"{0}\" from {1}.", server.UserFriendlyName, server.Computer?.UserFriendlyName);
         }
 

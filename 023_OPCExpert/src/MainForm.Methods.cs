@@ -429,11 +429,12 @@ namespace OPCExpert
         }
 
         /// <summary>
-        /// Only the kinds of server chosen under View > Servers are shown when a computer is browsed;
-        /// other resources always are.
+        /// Only the kinds of server chosen under View > Servers are shown when a computer is browsed,
+        /// and a UA server's methods only with View > Servers > OPC UA > Methods; other resources always are.
         /// </summary>
         private bool ShouldDisplayResource(Resource resource)
         {
+            if (resource is UAItem method && method.Item.NodeClass == Opc.Ua.NodeClass.Method) return (ServerView & EComputer.BrowseType.UAMethods) != 0;
             if (!(resource is EServer)) return true;
             EComputer.BrowseType kind;
             switch (resource)

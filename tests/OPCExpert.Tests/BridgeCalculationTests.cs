@@ -170,6 +170,28 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Right-click &gt; Remove Server from Computer on the bridge server (in the tree under this computer) that the bridge
+        /// of Temp to Target set up: its host stops and it leaves the saved servers, so the next start does not show it again.
+        /// </summary>
+        [Fact]
+        public void RemoveServerFromComputerUndoesTheBridgeServer()
+        {
+            WithItems((form, items) =>
+            {
+                Assert.NotNull(Call(form, "BridgeItems", items["Temp"], items["Target"], false));
+                ServerTab bridge = BridgeTab(form);
+                Assert.Contains(ExpertConfiguration.Settings.SaveFiles, f => f.ServiceName == bridge.ServerCreator.ServiceName);
+                TreeView tree = (TreeView)Field(form, "tvLeftTree");
+                TreeNode node = ((CommonInterfaces.Interfaces.Nodes)bridge.ServerManager.Server.Tag).tnLeftTree;
+                node.EnsureVisible();
+                tree.SelectedNode = node;
+                LocalServerTests.RightClick(form, tree, "TSMI_RemoveServerFromRegistry");
+                Assert.DoesNotContain(ExpertConfiguration.Settings.SaveFiles, f => f.ServiceName == bridge.ServerCreator.ServiceName);
+                Assert.False(bridge.ServerManager.Running, "The bridge server's host still runs.");
+            });
+        }
+
+        /// <summary>
         /// A second bridge between the same two servers, Pressure to Flow after Temp to Target (the first one reloaded
         /// by the bridge tab from its files): the bridge server's cache holds each server once with the items of both
         /// bridges, so once the server restarts with the second bridge, Target still follows Temp and Flow follows Pressure;

@@ -30,14 +30,17 @@ namespace OPCExpert.Tests
         /// <summary>The host's calculation file (Add Calculation writes it), in the Settings folder beside its own.</summary>
         private static string Calculations => Path.Combine(Path.GetDirectoryName(Bin.TrimEnd('/')), "Settings", "Simulation Calculations.csv");
 
-        public LocalSimulationServer()
+        public LocalSimulationServer() : this(Url) { }
+
+        /// <summary>The server on the URL given (its port is waited for).</summary>
+        internal LocalSimulationServer(string url)
         {
             File.Delete(Calculations);
             Directory.CreateDirectory(m_directory);
             string cache = Path.Combine(m_directory, "SimulationCache.xml");
             File.WriteAllText(cache, "<SimulationDevice Name=\"Tank Simulation\"><Branch Name=\"Plant\" ItemID=\"Plant\">" +
                 "<Item Name=\"Temperature\" ItemID=\"Plant.Temperature\" DataType=\"System.Double\" Writeable=\"True\" Value=\"21.5\" /></Branch></SimulationDevice>");
-            var creator = new UAServerCreator("Simulation", Url, m_directory, UAServerCreator.ServerType.Custom, false, Path.Combine(Bin, "SimulationPlugin", "Simulation Server.dll"));
+            var creator = new UAServerCreator("Simulation", url, m_directory, UAServerCreator.ServerType.Custom, false, Path.Combine(Bin, "SimulationPlugin", "Simulation Server.dll"));
             creator.Arguments["LoggingLevel"] = "Error";
             creator.Arguments["SimulationCache"] = cache;
             Assert.True(creator.Install());
@@ -46,13 +49,13 @@ namespace OPCExpert.Tests
             // Up once it has loaded the plug-in (its Item ID Map is written) and listens.
             string map = Path.Combine(m_directory, "Simulation Item ID Map.csv");
             Stopwatch watch = Stopwatch.StartNew();
-            while (!(File.Exists(map) && Listening()) && !m_host.HasExited && watch.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(200);
+            while (!(File.Exists(map) && Listening(new Uri(url).Port)) && !m_host.HasExited && watch.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(200);
             Assert.False(m_host.HasExited, "The UA server host ended.");
         }
 
-        private static bool Listening()
+        private static bool Listening(int port)
         {
-            try { using (new TcpClient("localhost", 4840)) return true; }
+            try { using (new TcpClient("localhost", port)) return true; }
             catch (SocketException) { return false; }
         }
 
@@ -96,9 +99,10 @@ namespace OPCExpert.Tests
 
         /// <summary>
         /// Right-clicks the control (on the node given, else its selected node or row): the control gets the context-menu
-        /// message a right click sends it, and opens its menu; then the menu's entry is clicked.
+        /// message a right click sends it, and opens its menu; then the menu's entry is clicked (or the choice of that
+        /// name on the entry's drop-down, as Connect &gt; Refresh).
         /// </summary>
-        internal static void RightClick(MainForm form, Control control, string entry, TreeNode node = null)
+        internal static void RightClick(MainForm form, Control control, string entry, TreeNode node = null, string choice = null)
         {
             ContextMenuStrip menu = Field<ContextMenuStrip>(form, "cmsRightClick");
             control.Focus();
@@ -111,6 +115,12 @@ namespace OPCExpert.Tests
             // An entry of a submenu (More...) shows once its submenu opens.
             (item.OwnerItem as ToolStripMenuItem)?.ShowDropDown();
             Assert.True(item.Visible, entry + " is not on the menu.");
+            if (choice != null)
+            {
+                item.ShowDropDown();
+                item = item.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == choice);
+                Assert.True(item.Available, choice + " is not on the menu of " + entry + ".");
+            }
             // The open menu takes the focus, as clicking on it does.
             menu.Focus();
             item.PerformClick();
@@ -304,11 +314,118 @@ namespace OPCExpert.Tests
             }
         }
 
+        /// <summary>View &gt; Servers &gt; OPC UA &gt; Methods, ticked if it is not.</summary>
+        static void ShowMethods(MainForm form, bool show)
+        {
+            ToolStripMenuItem methods = Field<ToolStripMenuItem>(form, "TSMI_ShowUAMethods");
+            if (methods.Checked != show) methods.PerformClick();
+            Assert.Equal(show, methods.Checked);
+        }
+
+        /// <summary>With View &gt; Servers &gt; OPC UA &gt; Methods unticked, expanding the calculations branch shows no method.</summary>
+        [Fact]
+        public void MethodsUntickedHidesTheServersMethods()
+        {
+            using (MainForm form = Start())
+            {
+                ShowMethods(form, false);
+                TreeNode calculations = Expand(Rebrowse(form), "_Calculations");
+                calculations.Expand();
+                Assert.True(WaitFor(() => Shown(form, "Done Browsing folder \"_Calculations\"")));
+                Assert.DoesNotContain(calculations.Nodes.Cast<TreeNode>(), n => n.Text == "Add Calculation");
+                form.Close();
+            }
+        }
+
+        /// <summary>
+        /// Connect &gt; Refresh on a server added by hand while its host was not running yet (so its endpoints are not known),
+        /// once the host runs: the endpoints are fetched, and no error is logged.
+        /// </summary>
+        [Fact]
+        public void RefreshFetchesTheEndpointsWithNoError()
+        {
+            const string url = "opc.tcp://localhost:62613/Simulation";
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                TreeNode computer = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Tag is EComputer c && c.IsLocal);
+                // Added as Add OPC Server's UA dialog adds a server (its URL for its name, then ManuallyAddServer); its endpoints are asked for in vain.
+                var server = new UAServer((EComputer)computer.Tag, new Opc.Ua.ApplicationDescription { ApplicationName = new Opc.Ua.LocalizedText(url), DiscoveryUrls = new Opc.Ua.StringCollection { url } });
+                typeof(MainForm).GetMethod("ManuallyAddServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { computer.Tag, server });
+                Assert.True(WaitFor(() => Shown(form, "Attempting to get endpoints") && server.BState != Resource.BaseState.Waiting));
+                TreeNode node = ((CommonInterfaces.Interfaces.Nodes)server.Tag).tnLeftTree;
+                node.EnsureVisible();
+                tree.SelectedNode = node;
+                try
+                {
+                    // It is tried again and again until Stop Reconnecting, which offers Connect.
+                    if (server.IsReconnecting) RightClick(form, tree, "TSMI_Disconnect");
+                    Assert.True(WaitFor(() => !server.IsReconnecting));
+                    using (new LocalSimulationServer(url))
+                    {
+                        RightClick(form, tree, "TSMI_Connect", null, "Refresh");
+                        Assert.True(WaitFor(() => server.GetEndpoints().Count > 0 && Shown(form, "Successfully grabbed")));
+                        Assert.False(BridgeCalculationTests.WaitFor(() => Shown(form, "An error occurred during a method operation"), 3));
+                    }
+                }
+                finally
+                {
+                    // Out of the server cache, where the add put it.
+                    RightClick(form, tree, "TSMI_RemoveServerFromCache", node);
+                }
+                form.Close();
+            }
+        }
+
+        /// <summary>Ping on a computer added by hand whose address does not answer: an error that says why.</summary>
+        [Fact]
+        public void PingOfAnUnansweredAddressLogsAnErrorWithItsReason()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                // Add Computer on the network, its address typed in (a reserved one, which no computer has).
+                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        Form input = Application.OpenForms.OfType<Modals.RequestStringInput>().FirstOrDefault(f => f.Visible);
+                        if (input == null) return;
+                        Field<TextBox>(input, "tb_UserInput").Text = "240.0.0.1";
+                        Field<Button>(input, "btn_ok").PerformClick();
+                    };
+                    timer.Start();
+                    RightClick(form, tree, "TSMI_AddComputer", tree.Nodes.Cast<TreeNode>().Single(n => n.Tag is ENetwork));
+                }
+                TreeNode computer = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Text == "240.0.0.1");
+                tree.SelectedNode = computer;
+                try
+                {
+                    RightClick(form, tree, "TSMI_Diagnostics");
+                    ListView log = Field<VelraVo.VelraVo>(form, "Messages").ListView;
+                    ListViewItem line = null;
+                    Assert.True(WaitFor(() => (line = log.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(t => t.Text.StartsWith("Ping 240.0.0.1: ")))) != null));
+                    string text = line.SubItems.Cast<ListViewItem.ListViewSubItem>().Single(t => t.Text.StartsWith("Ping 240.0.0.1: ")).Text;
+                    // The reason the ping gives (no reply, or no route here).
+                    string reason = "";
+                    EComputer.Ping("240.0.0.1", ref reason);
+                    Assert.Equal("Error", line.SubItems[0].Text);
+                    Assert.Equal("Ping 240.0.0.1: " + reason, text);
+                }
+                finally
+                {
+                    RightClick(form, tree, "TSMI_DeleteComputer", computer);
+                }
+                form.Close();
+            }
+        }
+
         [Fact]
         public void CallRunsAMethodOfTheServersCalculations()
         {
             using (MainForm form = Start())
             {
+                ShowMethods(form, true);
                 TreeView tree = Field<TreeView>(form, "tvLeftTree");
                 tree.SelectedNode = Expand(Expand(Rebrowse(form), "_Calculations"), "Add Calculation");
                 // The call window is modal: it is filled in and its Call clicked from its own message loop.

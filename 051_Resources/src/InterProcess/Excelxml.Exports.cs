@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 
 namespace Resources.InterProcess
 {
@@ -16,12 +17,20 @@ namespace Resources.InterProcess
         /// <summary>The serial port file ParseSerialPorts reads: in the program's folder.</summary>
         public static string SerialPortsFileName => Path.Combine(DataPool.ExcecutableDirectory, "Serial Ports.csv");
 
-        /// <summary>Writes item records with their column names as the header.</summary>
+        /// <summary>
+        /// Writes item records with their column names as the header. Columns no record fills are left out: with the
+        /// destination and calculation ones the file would be read as bridges and calculations (IsVirtualItems).
+        /// </summary>
         public static void ExportToCSV(List<CsvFile> records, string filename)
         {
             using (StreamWriter writer = new StreamWriter(filename))
             using (CsvWriter csv = new CsvWriter(writer, CultureInfo.InvariantCulture))
             {
+                var map = new CsvHelper.Configuration.DefaultClassMap<CsvFile>();
+                map.AutoMap(CultureInfo.InvariantCulture);
+                foreach (var property in typeof(CsvFile).GetProperties().Where(p => records.TrueForAll(r => p.GetValue(r) == null)))
+                    map.Map(typeof(CsvFile), property).Ignore();
+                csv.Context.RegisterClassMap(map);
                 csv.WriteRecords(records);
             }
         }
