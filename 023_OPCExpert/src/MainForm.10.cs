@@ -355,8 +355,12 @@ namespace OPCExpert
                                 // when no Windows service is named after the server's Description.
                                 TSMI_EditMimic.Tag = RList[0];
                                 TSMI_EditMimic.Visible = true;
-                                // This enumerates every installed service on each menu build.
-                                if (ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == eserver.Description) == null)
+                                // This enumerates every installed service on each menu build; where
+                                // there is no service manager to ask (Mono), no such service is installed.
+                                ServiceController[] services;
+                                try { services = ServiceController.GetServices(); }
+                                catch (NotImplementedException) { services = new ServiceController[0]; }
+                                if (services.FirstOrDefault(s => s.ServiceName == eserver.Description) == null)
                                 {
                                     TSMI_FixMimic.Tag = RList[0];
                                     TSMI_FixMimic.Visible = true;

@@ -608,6 +608,12 @@ namespace Resources
                         server.InstallSettings.Add(argument.Key, argument.Value);
                     }
 
+                    // The type the install arguments give (the mimic installer's under ConnectionType), else
+                    // PreInstalled: a server this client did not install.
+                    if (!server.InstallSettings.TryGetValue(Utilities.ServerInstallationKeys.SERVER_TYPE, out string installtype))
+                        server.InstallSettings.TryGetValue(Utilities.ServerInstallationKeys.ConnectionType, out installtype);
+                    server.InstallType = Enum.TryParse(installtype, out Utilities.ServerConnectionType given) ? given : Utilities.ServerConnectionType.PreInstalled;
+
                     //process the server connection mode
                     if (server.InstallSettings.ContainsKey(Utilities.ServerInstallationKeys.SERVER_TYPE))
                     {

@@ -135,6 +135,77 @@ namespace OPCExpert.Tests
             return server;
         }
 
+        /// <summary>Computer &gt; Rebrowse on this computer: the node of the DA server of that ProgID it finds.</summary>
+        static TreeNode RebrowseDa(MainForm form, string progid)
+        {
+            return Rebrowse(form).Parent.Nodes.Cast<TreeNode>().Single(n => n.Tag is OPCServer s && s.ProgID == progid);
+        }
+
+        /// <summary>Right-clicks the tree's selected node and clicks the entry: the modal window that opened, closed.</summary>
+        static Form RightClickOpens(MainForm form, TreeView tree, string entry)
+        {
+            Form dialog = null;
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) => (dialog = dialog ?? Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))?.Close();
+                timer.Start();
+                RightClick(form, tree, entry);
+            }
+            return dialog;
+        }
+
+        /// <summary>
+        /// A DA server found on this computer with nothing of this client's under its class id is one this client did not
+        /// install (pre-installed): its menu offers Add Redundant Server, and Add Mimic, which opens the mimic window.
+        /// </summary>
+        [Fact]
+        public void FoundDaServerIsPreInstalledAndOffersAddMimic()
+        {
+            using (MainForm form = Start())
+            {
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = RebrowseDa(form, ResourceClasses.Drivers.Tests.TestDaServer.ProgID);
+                Assert.Equal(CommonInterfaces.Utilities.ServerConnectionType.PreInstalled, ((EServer)tree.SelectedNode.Tag).InstallType);
+                Assert.NotNull(RightClickOpens(form, tree, "TSMI_AddMimic"));
+                Assert.True(Field<ToolStripMenuItem>(form, "TSMI_AddRedundantServer").Available);
+                form.Close();
+            }
+        }
+
+        /// <summary>
+        /// A DA server found on this computer whose class id holds the values the client's mimic installer writes is that
+        /// mimic: its menu offers Edit Mimic, which opens the mimic window, and not Add Mimic.
+        /// </summary>
+        [Fact]
+        public void FoundDaServerWithMimicValuesOffersEditMimic()
+        {
+            string key = @"CLSID\" + new Guid(ResourceClasses.Drivers.Tests.TestDaServerB.Clsid).ToString("B");
+            using (Microsoft.Win32.RegistryKey clsid = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(key))
+            {
+                clsid.SetValue("", "Test DA Server B (mimic)");
+                clsid.SetValue("OPCExpert", ResourceClasses.Drivers.Tests.TestDaServerB.ProgID);
+                clsid.SetValue("DataSource", "Plant");
+                clsid.SetValue("Type", "MimicDA");
+                clsid.SetValue("UAURL", "opc.tcp://localhost:57888/OpcExpert");
+            }
+            try
+            {
+                using (MainForm form = Start())
+                {
+                    TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                    tree.SelectedNode = RebrowseDa(form, ResourceClasses.Drivers.Tests.TestDaServerB.ProgID);
+                    Assert.Equal(CommonInterfaces.Utilities.ServerConnectionType.MimicDA, ((EServer)tree.SelectedNode.Tag).InstallType);
+                    Assert.NotNull(RightClickOpens(form, tree, "TSMI_EditMimic"));
+                    Assert.False(Field<ToolStripMenuItem>(form, "TSMI_AddMimic").Available);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(key);
+            }
+        }
+
         /// <summary>Expands the node; its child of that name once the browse has put it in the tree.</summary>
         static TreeNode Expand(TreeNode node, string name)
         {
