@@ -503,6 +503,8 @@ namespace OPCExpert
                     else
                     {
                         Debugging.LogTrace.WriteImportantInfo("Unable to load \"OPC Expert UA Server\" from " + config.FilePath);
+                        // Nothing saved yet (a fresh install): the default data pool server, neither installed nor saved here.
+                        GetServerOptionsSpecific("OPC Expert UA Server", false);
                     }
                 }
                 catch (Exception ex)

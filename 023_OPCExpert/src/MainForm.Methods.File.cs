@@ -301,7 +301,9 @@ namespace OPCExpert
 
         /// <summary>
         /// Shows a progress window on this thread; when a worker is given, the window closes as soon as
-        /// the worker ends.
+        /// the worker ends, and under Mono it shows on the main window's thread, which the work leaves free
+        /// (on a thread of its own its message loop took the X event that the main window waits for as the
+        /// work's messages scroll its list, and the client hung in XIfEvent).
         /// </summary>
         private void ProgressBarThread(CustomProgressBar progress, Thread worker = null)
         {
@@ -317,7 +319,7 @@ namespace OPCExpert
                 }) { IsBackground = true };
                 watcher.Start();
             }
-            openThreadProgressBarShowDialog(progress, true);
+            openThreadProgressBarShowDialog(progress, worker == null);
         }
 
         /// <summary>Closes a progress window from any thread; one not shown yet closes as soon as its window exists.</summary>

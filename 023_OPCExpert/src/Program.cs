@@ -153,7 +153,9 @@ namespace OPCExpert
 
         private bool ServiceIsInstalled(string name)
         {
-            return ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == name) != null;
+            // Where there is no service manager to ask (Mono), no such service is installed.
+            try { return ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == name) != null; }
+            catch (NotImplementedException) { return false; }
         }
 
         private bool ServiceIsRunning(string name)

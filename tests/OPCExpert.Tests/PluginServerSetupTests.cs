@@ -173,6 +173,40 @@ namespace OPCExpert.Tests
             });
         }
 
+        /// <summary>
+        /// Tools &gt; Recommended Setup on a fresh install (nothing saved yet) opens with Run and its servers ticked; Run with
+        /// the Simulation server alone ticked (its progress window shown meanwhile) installs and starts it and logs its end.
+        /// </summary>
+        [Fact]
+        public void RecommendedSetupOnAFreshInstallRunsTheTickedServer()
+        {
+            File.Delete(Path.Combine(Folder, "Settings", "Expert Configuration.xml"));
+            WithMainForm(form =>
+            {
+                ToolStripMenuItem Entry(string name) => (ToolStripMenuItem)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                var (manager, creator) = ((UAServerManager, UAServerCreator))Call(form, "GetServerOptionsSpecific", new[] { typeof(string), typeof(bool) }, "simulation", false);
+                if (Directory.Exists(creator.ServiceDirectory)) Directory.Delete(creator.ServiceDirectory, true);
+                var messages = ((VelraVo.VelraVo)typeof(MainForm).GetField("Messages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).ListView;
+                try
+                {
+                    Entry("TSMI_recommended_setup").PerformClick();
+                    Assert.True(Entry("runToolStripMenuItem").Visible);
+                    foreach (string other in new[] { "TSMI_install_mqtt_broker", "TSMI_install_perfmon_server", "TSMI_install_ua_server", "TSMI_install_system_tray" })
+                        Entry(other).PerformClick();
+                    Assert.True(Entry("TSMI_install_simulation_server").Checked);
+                    Entry("runToolStripMenuItem").PerformClick();
+                    WaitFor(() => messages.Items.Cast<ListViewItem>().Any(i => i.SubItems[5].Text.StartsWith("Recommended setup finished")));
+                    Assert.Contains(messages.Items.Cast<ListViewItem>(), i => i.SubItems[5].Text == "Recommended setup finished (1 server(s))");
+                    Assert.True(creator.Installed);
+                    Assert.True(manager.Running);
+                }
+                finally
+                {
+                    Remove(form, manager);
+                }
+            });
+        }
+
         /// <summary>Tools &gt; Servers &amp; Services, its dialog handed to the step every 200 ms once loaded, until the step closes it.</summary>
         static void ServersAndServices(MainForm form, Action<ServersSetupDialog> step)
         {
