@@ -608,11 +608,13 @@ namespace Resources
                         server.InstallSettings.Add(argument.Key, argument.Value);
                     }
 
-                    // The type the install arguments give (the mimic installer's under ConnectionType), else
-                    // PreInstalled: a server this client did not install.
+                    // A classic server takes the type its install arguments give (the mimic installer's under
+                    // ConnectionType), else PreInstalled: a server this client did not install. UA and other
+                    // servers keep theirs.
                     if (!server.InstallSettings.TryGetValue(Utilities.ServerInstallationKeys.SERVER_TYPE, out string installtype))
                         server.InstallSettings.TryGetValue(Utilities.ServerInstallationKeys.ConnectionType, out installtype);
-                    server.InstallType = Enum.TryParse(installtype, out Utilities.ServerConnectionType given) ? given : Utilities.ServerConnectionType.PreInstalled;
+                    if (server is OPCServer || server is HDAServer || server is AEServer)
+                        server.InstallType = Enum.TryParse(installtype, out Utilities.ServerConnectionType given) ? given : Utilities.ServerConnectionType.PreInstalled;
 
                     //process the server connection mode
                     if (server.InstallSettings.ContainsKey(Utilities.ServerInstallationKeys.SERVER_TYPE))
