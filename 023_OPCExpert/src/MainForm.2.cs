@@ -17,6 +17,7 @@ using Control = System.Windows.Forms.Control;
 using System.Configuration;
 using System.ServiceModel;
 using DebuggingTools;
+using Debugging;
 using System.Collections.Concurrent;
 using Task = System.Threading.Tasks.Task;
 using Expert_Server_Configuration;
@@ -240,6 +241,10 @@ namespace OPCExpert
                             progress_bar.SetStyle(ProgressBarStyle.Marquee);
                             progress_bar.SetLocation(Location.X + Width / 2, Location.Y + Height / 2);
                             progress_bar.ButtonsVisible(false);
+                            // Under Mono every window shares one X connection: the progress window's message loop on its own
+                            // thread takes the events this window waits for while its message list scrolls (the set-up's
+                            // messages), and both hang. There the set-up runs without a progress window.
+                            if (Type.GetType("Mono.Runtime") != null) { progress_bar.Dispose(); progress_bar = null; }
 
                             Thread thread = new Thread(() => { CreateShortcutServerThread(dialog, resource, progress_bar); })
                             {
@@ -460,7 +465,8 @@ namespace OPCExpert
                     to_be_installed.Add(i.Key, i.Value);
                 }
                 
-                InstallUAServer(to_be_installed, progressbar);
+                // The install waits for the servers, and its refresh for this (the window's) thread: it runs on a thread of its own.
+                Task.Run(() => InstallUAServer(to_be_installed, progressbar)).LogTraceException();
             }
             catch (Exception error)
             {

@@ -468,6 +468,11 @@ namespace OPCExpert
                             // The value returned by the set call is read back to confirm the level
                             // was applied, rather than trusting the request.
                             configuration = UAServerSettingsMethodManager.SetApplicationSettings(server, configuration);
+                            // The host ends before it answers, to take the new settings (013 ServerSettingsInterface), and what
+                            // runs it starts it again: the level is read back from it once it serves again.
+                            if (configuration["LoggingLevel"] == null && server.Connected) server.Disconnect();
+                            for (var watch = System.Diagnostics.Stopwatch.StartNew(); configuration["LoggingLevel"] == null && watch.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(1000))
+                                configuration = UAServerSettingsMethodManager.GetApplicationSettings(server);
                             if (Enum.TryParse<FilterChoices>(configuration["LoggingLevel"], out FilterChoices result)
                                 && result == choice)
                             {

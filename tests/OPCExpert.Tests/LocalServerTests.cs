@@ -350,6 +350,70 @@ namespace OPCExpert.Tests
             }
         }
 
+        /// <summary>
+        /// Right-click on the server's Plant branch &gt; Create OPC UA Server, the dialog's defaults (but no service) and OK: the window answers
+        /// while the new server is set up, and the new server serves the branch's item with the value written to it.
+        /// </summary>
+        [Fact]
+        public void CreateOpcUaServerOnABranchServesItsItemsWhileTheWindowAnswers()
+        {
+            using (MainForm form = Start())
+            {
+                // The new server reads the branch through the data pool server ("-installplugin datapool false false").
+                MethodInfo install = typeof(MainForm).GetMethod("InstallPlugin", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(bool), typeof(bool), typeof(string), typeof(string) }, null);
+                install.Invoke(form, new object[] { "datapool", false, false, "", "" });
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = Expand(Expand(Rebrowse(form), "Tank Simulation"), "Plant");
+                string service = null;
+                bool answered = false;
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) =>
+                {
+                    Form dialog = Application.OpenForms.OfType<Modals.AddShortcutServerDialog>().FirstOrDefault();
+                    if (dialog == null) return;
+                    timer.Stop();
+                    service = ((Modals.AddShortcutServerDialog)dialog).ServiceName;
+                    // Run by the host process here, not as a Windows service.
+                    Field<CheckBox>(dialog, "cb_run_as_service").Checked = false;
+                    Field<Button>(dialog, "btn_ok").PerformClick();
+                    // Run by the window once the dialog has closed and the set-up has begun.
+                    form.BeginInvoke(new System.Action(() => answered = true));
+                };
+                timer.Start();
+                RightClick(form, tree, "TSMI_AddToShortcutServer");
+                timer.Dispose();
+                try
+                {
+                    Assert.True(WaitFor(() => answered), "The window did not answer during the set-up.");
+                    var manager = Field<Dictionary<string, UAServerManager>>(form, "UaServices")[service];
+                    Assert.True(WaitFor(() => manager.Running));
+                    var computer = new EComputer(null, "localhost");
+                    var source = new UAServer(computer, LocalSimulationServer.Url);
+                    var shortcut = new UAServer(computer, new UriBuilder(manager.ServerCreator.ServerURL) { Host = "localhost" }.ToString());
+                    computer.Servers.Add(source);
+                    computer.Servers.Add(shortcut);
+                    source.Connect();
+                    ((EItem)source.Browse(source).Single(r => r.UserFriendlyName == "Tank Simulation").Browse().Single(r => r.UserFriendlyName == "Plant").Browse()
+                        .Single(r => r.UserFriendlyName == "Temperature")).Write(33.25);
+                    source.Disconnect();
+                    Assert.True(WaitFor(() => { try { shortcut.Connect(); } catch (Exception) { } return shortcut.Connected; }), "Nothing serves " + manager.ServerCreator.ServerURL);
+                    List<Resource> level = shortcut.Browse(shortcut);
+                    while (!level.Any(r => r.UserFriendlyName == "Temperature")) level = ((EBranch)level.First(r => r is EBranch && !r.UserFriendlyName.StartsWith("_"))).Browse();
+                    var temperature = (EItem)level.Single(r => r.UserFriendlyName == "Temperature");
+                    Assert.True(WaitFor(() => { shortcut.ReadItems(new List<EItem> { temperature }); return Equals(temperature.Properties.Value, 33.25); }),
+                        "The new server reads " + temperature.Properties.Value + " (" + temperature.Properties.StatusCode + ")");
+                    shortcut.Disconnect();
+                }
+                finally
+                {
+                    MethodInfo uninstall = typeof(MainForm).GetMethod("UninstallPlugin", BindingFlags.Instance | BindingFlags.NonPublic);
+                    if (service != null) uninstall.Invoke(form, new object[] { service });
+                    uninstall.Invoke(form, new object[] { "datapool" });
+                }
+                form.Close();
+            }
+        }
+
         /// <summary>Right-click on the item's row &gt; More... &gt; Delete: the row leaves the list.</summary>
         [Fact]
         public void DeleteFromTheListRemovesTheRow()

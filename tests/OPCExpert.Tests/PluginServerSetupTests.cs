@@ -333,6 +333,69 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// "-installplugin datapool": the data pool server's method nodes read as methods, so it reports its server-settings
+        /// method (the menu's Logging Level, Run As a Service, Activate License).
+        /// </summary>
+        [Fact]
+        public void DataPoolServerReportsItsSettingsMethod()
+        {
+            WithMainForm(form =>
+            {
+                var (manager, creator) = Install(form, "datapool");
+                try
+                {
+                    UAServer server = Connect(creator.ServerURL);
+                    Assert.True(server.HasServerSettingsMethod);
+                    server.Disconnect();
+                }
+                finally
+                {
+                    Remove(form, manager);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Right-click on the Simulation server the client runs ("-installplugin simulation"), Connect, then Logging Level &gt;
+        /// Debug: the host takes the level and ends, its manager starts it again, and the level read back from it is reported.
+        /// </summary>
+        [Fact]
+        public void LoggingLevelLeavesTheHostServingWithTheNewLevel()
+        {
+            WithMainForm(form =>
+            {
+                var (manager, creator) = Install(form, "simulation");
+                try
+                {
+                    TreeView tree = (TreeView)typeof(MainForm).GetField("tvLeftTree", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                    TreeNode computer = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Tag is EComputer c && c.IsLocal);
+                    tree.SelectedNode = computer;
+                    LocalServerTests.RightClick(form, tree, "TSMI_Refresh");
+                    TreeNode node = null;
+                    WaitFor(() => (node = computer.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Tag is UAServer s && s.Url.Contains(":" + creator.ServerURL.Port + "/"))) != null
+                        && ((EComputer)computer.Tag).BState != Resource.BaseState.Waiting);
+                    Assert.NotNull(node);
+                    tree.SelectedNode = node;
+                    var server = (UAServer)node.Tag;
+                    if (!server.Connected) LocalServerTests.RightClick(form, tree, "TSMI_Connect");
+                    WaitFor(() => server.Connected && server.BState != Resource.BaseState.Waiting);
+                    int host = int.Parse(File.ReadAllText(Path.Combine(creator.ServiceDirectory, creator.ServiceName + ".lock")).Trim());
+                    LocalServerTests.RightClick(form, tree, "TSMI_LoggingLevel_Debug");
+                    var messages = ((VelraVo.VelraVo)typeof(MainForm).GetField("Messages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).ListView;
+                    Assert.Contains(messages.Items.Cast<ListViewItem>(), i => i.SubItems[5].Text == "Successfully set logging level to \"Debug\" for \"" + server.Description + "\"");
+                    Assert.True(manager.Running);
+                    Assert.DoesNotContain(Process.GetProcesses(), p => p.Id == host);
+                    Assert.Equal("Debug", creator.LoadCustomOptionConfiguration().AppSettings.Settings["LoggingLevel"].Value);
+                    Connect(creator.ServerURL).Disconnect();
+                }
+                finally
+                {
+                    Remove(form, manager);
+                }
+            });
+        }
+
+        /// <summary>
         /// A redundant server over the File Server, set up as the client sets one up (its creator, the redundant server
         /// in its server cache, started), runs the Redundancy plug-in, which serves the File Server's items and values.
         /// </summary>

@@ -536,6 +536,8 @@ namespace Interface.Implimentations
                     continue;
                 }
                 EItem original = m_datapool.GetOriginalItem(item.ItemID);//need to get the datapool item for the call so the datapool doesnt have to find it again
+                // A node the data pool does not hold (the host's methods under _Calculations and _UASystem) keeps its own value, as the Simulation device leaves it.
+                if (original == null) { continue; }
                 ordereditems.Add(DataPool.GetFullyQualifedPath(original), new ItemContainer(item, 0));
 
 

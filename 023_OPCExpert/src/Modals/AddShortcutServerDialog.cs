@@ -419,7 +419,10 @@ namespace OPCExpert.Modals
             {
                 // Installed Windows services are checked only when the shortcut server will run as
                 // a service, and the name must match exactly.
-                var service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == tb_server_name.Text);
+                ServiceController service = null;
+                // Mono lists no services (NotImplementedException): the name is checked against the client's servers below.
+                try { service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == tb_server_name.Text); }
+                catch (NotImplementedException) { }
                 if (service != null)
                 {
                     tb_server_name.Select();

@@ -158,6 +158,10 @@ namespace Expert_Server_Configuration
                     info.FileName = "mono";
                 }
                 m_process = Process.Start(info);
+                // The host ends itself (exit code 0) to take new settings or to restart (013 ServerSettingsInterface); as a
+                // service's manager would, it is started again then. Stop lets it go first.
+                m_process.EnableRaisingEvents = true;
+                m_process.Exited += Host_Exited;
                 // As a service's start waits until it runs (its host serves the plug-in), the host is waited for until it
                 // takes connections on the server's address, so that what follows a start (a redundant server over it) finds it.
                 for (Stopwatch watch = Stopwatch.StartNew(); !m_process.HasExited && !Listening() && watch.Elapsed < TimeSpan.FromSeconds(30); )
@@ -166,6 +170,16 @@ namespace Expert_Server_Configuration
             if (Running) LogTrace.WriteInfo("Started " + ServiceName);
             else LogTrace.WriteError(ServiceName + " did not start: its host ended.");
             return Running;
+        }
+
+        private void Host_Exited(object sender, EventArgs e)
+        {
+            if (sender != m_process || m_process.ExitCode != 0) return;
+            LogTrace.WriteInfo(ServiceName + " ended: starting it again");
+            // mono-service leaves its lock file behind when the host ends itself, and starts no host while it is there.
+            string lockfile = Path.Combine(ServerCreator.ServiceDirectory, ServiceName + ".lock");
+            if (File.Exists(lockfile)) File.Delete(lockfile);
+            Start();
         }
 
         /// <summary>True when the server's address takes connections.</summary>
@@ -200,6 +214,7 @@ namespace Expert_Server_Configuration
                 Process process = m_process ?? GetLockedProcess(lockfile);
                 if (process != null && !process.HasExited)
                 {
+                    process.Exited -= Host_Exited;
                     process.Kill();
                     process.WaitForExit(10000);
                     if (File.Exists(lockfile)) File.Delete(lockfile);

@@ -12,11 +12,23 @@ namespace Resources.ServiceInstallationHelpers
     {
         private const uint ScManagerAllAccess = 0xF003F;
         private const int ServiceConfigDescription = 1;
+        private const int ServiceConfigFailureActions = 2;
+        private const int ScActionRestart = 1;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct SERVICE_DESCRIPTION
         {
             public string lpDescription;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct SERVICE_FAILURE_ACTIONS
+        {
+            public int dwResetPeriod;
+            public string lpRebootMsg;
+            public string lpCommand;
+            public int cActions;
+            public IntPtr lpsaActions;
         }
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -32,6 +44,9 @@ namespace Resources.ServiceInstallationHelpers
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool ChangeServiceConfig2(IntPtr service, int infoLevel, ref SERVICE_DESCRIPTION info);
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool ChangeServiceConfig2(IntPtr service, int infoLevel, ref SERVICE_FAILURE_ACTIONS info);
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool StartService(IntPtr service, int numArgs, string[] args);
@@ -78,6 +93,17 @@ namespace Resources.ServiceInstallationHelpers
                         var info = new SERVICE_DESCRIPTION { lpDescription = description };
                         ChangeServiceConfig2(service, ServiceConfigDescription, ref info);
                     }
+                    // The host ends itself to take new settings or to restart (013 ServerSettingsInterface): the service
+                    // manager starts it again (an SC_ACTION of type restart, 1 s after; the count is reset after a day).
+                    IntPtr actions = Marshal.AllocHGlobal(8);
+                    try
+                    {
+                        Marshal.WriteInt32(actions, 0, ScActionRestart);
+                        Marshal.WriteInt32(actions, 4, 1000);
+                        var failure = new SERVICE_FAILURE_ACTIONS { dwResetPeriod = 86400, cActions = 1, lpsaActions = actions };
+                        ChangeServiceConfig2(service, ServiceConfigFailureActions, ref failure);
+                    }
+                    finally { Marshal.FreeHGlobal(actions); }
                     if (start) start = StartService(service, 0, null);
                     return true;
                 }
