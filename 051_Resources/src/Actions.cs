@@ -638,7 +638,8 @@ namespace Resources
                 case Trig.BadQuality:
                 case Trig.UncertainQuality:
                     // These actions do no work themselves. They only raise a named property change
-                    // for a listener, and on TriggerCleared they raise "ItemOkay".
+                    // for a listener (the item's watchdog handler, EItem.Watchdog_PropertyChanged,
+                    // does the work), and on TriggerCleared they raise "ItemOkay".
                     OnPropertyChanged(this, new PropertyChangedEventArgs("CSVSnapshot"));
                     break;
                 case Trig.TriggerCleared:

@@ -421,8 +421,17 @@ namespace Resources
             // A single ResourceInfo from the watchdog is merged into the item's queue. A whole
             // ResourceQueue replaces the queue. In both cases a message is then sent. The
             // write-output action's WriteValue, as its output item's data type, is written to that item.
+            // ReconnectServer reconnects the item's server as its Reconnect command does; CSVSync
+            // synchronizes the chosen archive; CSVSnapshot copies the archive of a calculation's
+            // destination into a folder named by the time, after the action's wait.
             if (sender is ExpertAction action && e?.PropertyName == "WriteValue")
                 action.OutputItem.Write(System.ComponentModel.TypeDescriptor.GetConverter(action.OutputItem.Properties.DataType).ConvertFrom(action.WriteValue));
+            else if (e?.PropertyName == "ReconnectServer")
+                new System.Threading.Thread(() => { Server.Disconnect(); Server.StartReconnect(0); }) { IsBackground = true }.Start();
+            else if (sender is ExpertAction sync && e?.PropertyName == "CSVSync")
+                (sync.CSVServer as CSVBundleServer).Synchronize();
+            else if (sender is ExpertAction snapshot && e?.PropertyName == "CSVSnapshot")
+                ((this as EVirtualItem).DestinationItem.Server as CSVBundleServer).StartSnapShot(GetFileTime(), snapshot.iCSVSnapshotWaitAfter);
             else if(sender is ResourceInfo)
             {
                 ResourceInfo.EnqueueIfUnique((ResourceInfo)sender);

@@ -395,16 +395,7 @@ namespace OPCExpert.Tests
             {
                 EItem temp = items["Temp"], pressure = items["Pressure"];
                 ListView list = (ListView)Field(form, "lvRealTimeItems");
-                list.Items[((Dictionary<ListView, List<EItem>>)Field(form, "m_Listviews"))[list].IndexOf(temp)].Selected = true;
-                // The dialog stays open beside the window, where the output item is dropped on it.
-                LocalServerTests.RightClick(form, list, "TSMI_CreateTrigger");
-                var dialog = Application.OpenForms.OfType<Modals.ItemWatchDogSetup>().Single(f => f.Visible);
-                Func<string, object> control = name => typeof(Modals.ItemWatchDogSetup).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-                ((CheckBox)control("cb_ValueTrigger")).Checked = true;
-                ((RadioButton)control("rb_ValueSpecific")).Checked = true;
-                ((ComboBox)control("cmb_OperandsOne")).SelectedIndex = 3;
-                ((TextBox)control("tb_EqualToOperandOne")).Text = "50";
-                ((CheckBox)control("cb_PlaySound")).Checked = false;
+                var dialog = CreateTrigger(form, temp, out Func<string, object> control);
                 ((CheckBox)control("cb_OutputItem")).Checked = true;
                 typeof(Modals.ItemWatchDogSetup).GetMethod("tb_OutputItem_DragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { control("tb_OutputItem"),
                     new DragEventArgs(new DataObject(typeof(EItem).ToString(), pressure), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
@@ -423,6 +414,51 @@ namespace OPCExpert.Tests
                 write(40);
                 write(60);
                 Assert.False(pressureIs(99, 3), "Pressure was written after Disable.");
+            });
+        }
+
+        /// <summary>
+        /// Right-click &gt; Create Trigger on the item in the list, with Value specific &gt; 50 as its condition and no sound;
+        /// the dialog stays open beside the window (where an output item is dropped on it), its controls got by name.
+        /// </summary>
+        static Modals.ItemWatchDogSetup CreateTrigger(MainForm form, EItem item, out Func<string, object> control)
+        {
+            ListView list = (ListView)Field(form, "lvRealTimeItems");
+            list.Items[((Dictionary<ListView, List<EItem>>)Field(form, "m_Listviews"))[list].IndexOf(item)].Selected = true;
+            LocalServerTests.RightClick(form, list, "TSMI_CreateTrigger");
+            var dialog = Application.OpenForms.OfType<Modals.ItemWatchDogSetup>().Single(f => f.Visible);
+            control = name => typeof(Modals.ItemWatchDogSetup).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+            ((CheckBox)control("cb_ValueTrigger")).Checked = true;
+            ((RadioButton)control("rb_ValueSpecific")).Checked = true;
+            ((ComboBox)control("cmb_OperandsOne")).SelectedIndex = 3;
+            ((TextBox)control("tb_EqualToOperandOne")).Text = "50";
+            ((CheckBox)control("cb_PlaySound")).Checked = false;
+            return dialog;
+        }
+
+        /// <summary>
+        /// A trigger Value specific &gt; 50 on Temp with "Reconnect to the OPC server" as its action, enabled: a write of
+        /// 60 to Temp makes Temp's server reconnect, and after it Temp's updates arrive again.
+        /// </summary>
+        [Fact]
+        public void TriggerReconnectsTheItemsServer()
+        {
+            WithItems((form, items) =>
+            {
+                EItem temp = items["Temp"];
+                ListView list = (ListView)Field(form, "lvRealTimeItems");
+                CreateTrigger(form, temp, out Func<string, object> control);
+                ((CheckBox)control("cb_ReconnectServer")).Checked = true;
+                ((Button)control("btn_Ok")).PerformClick();
+                LocalServerTests.RightClick(form, list, "TSMI_EnableTrigger");
+                bool reconnecting = false;
+                temp.Server.PropertyChanged += (s, a) => reconnecting |= a.PropertyName == "ReconnectState";
+                Write(temp, 60);
+                Assert.True(WaitFor(() => reconnecting, 10), "The server did not reconnect on 60.");
+                LocalServerTests.RightClick(form, list, "TSMI_DisableTrigger");
+                Assert.True(WaitFor(() => temp.Server.Connected && !temp.Server.IsReconnecting));
+                Write(temp, 40);
+                Assert.True(WaitFor(() => 40.0.Equals(temp.Properties.Value)), "Temp's updates did not arrive after the reconnect.");
             });
         }
 

@@ -345,14 +345,14 @@ namespace Resources.Drivers
         }
 
         /// <summary>
-        /// After the wait, copies the archive's files into the snapshot folder of that name beside them.
+        /// After the wait (in minutes, as the trigger dialog gives it), copies the archive's files into the snapshot folder of that name beside them.
         /// </summary>
         private void _StartSnapShot(string sSnapshotname, int iWaitTime)
         {
             bInSnapShot = true;
             try
             {
-                Thread.Sleep(iWaitTime);
+                Thread.Sleep(TimeSpan.FromMinutes(iWaitTime));
                 string folder = Path.Combine(m_setupfilepath, sSnapshotname);
                 Directory.CreateDirectory(folder);
                 BuildFileTimeReference(false);
