@@ -477,7 +477,8 @@ namespace OPCExpert
                 foreach (EItem item in LItems)
                 {
                     string serverComputer = item.Server.Computer.BrowsePath;
-                    string serverProgID = item.Server.GetIdentifier();
+                    // The data pool names a server of its own computer as GetDatapoolIdentifier does (a CSV archive by its name, not its file).
+                    string serverProgID = item.Server.Computer.IsLocal ? item.Server.GetProgIDIdentifier() : item.Server.GetIdentifier();
                     string serverItemID = item.GetItemIdentifier();
 
                     string nodeID, expertItemID;

@@ -184,6 +184,29 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// The operator refreshes this computer in the tree (F5), whose browse finds the archive as a CSV server, and opens
+        /// the archive's node: it connects and browses, and its items from its header come under the node in place of the
+        /// placeholder.
+        /// </summary>
+        static CSVBundleServer OpenArchive(MainForm form)
+        {
+            EComputer local = Field<EComputer>(form, "m_localcomputer");
+            Assert.True(WaitFor(() => local.BState != Resource.BaseState.Waiting, 30));
+            // The archive's host may be rewriting the header as the browse reads it; the operator refreshes again.
+            CSVBundleServer playback = null;
+            for (int refresh = 0; refresh < 3 && playback == null; refresh++)
+            {
+                Call(form, "RefreshNode", (local.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree);
+                WaitFor(() => (playback = local.Servers.OfType<CSVBundleServer>().FirstOrDefault(s => s.Settings.Mode == Resources.Drivers.Mode.Playback && (s.Tag as CommonInterfaces.Interfaces.Nodes)?.tnLeftTree != null)) != null, 10);
+            }
+            Assert.True(playback != null, "The client found no archive to play back");
+            TreeNode archive = (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree;
+            archive.Expand();
+            Assert.True(WaitFor(() => playback.Connected && archive.Nodes.Cast<TreeNode>().Any(n => n.Tag is EItem), 30), "The archive did not open");
+            return playback;
+        }
+
+        /// <summary>
         /// The recorded archive played back from the client: a refresh of this computer in the tree finds the archive's
         /// header as a CSV server, right-click Playback Controls opens the playback window, Play replays the rows.
         /// </summary>
@@ -193,22 +216,8 @@ namespace OPCExpert.Tests
             Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
             {
                 Assert.True(WaitFor(() => Recorded(42.25), 60), "The archive file does not hold the two values written");
-                // The operator refreshes this computer in the tree (F5): its browse finds the archive as a CSV server.
-                EComputer local = Field<EComputer>(form, "m_localcomputer");
-                Assert.True(WaitFor(() => local.BState != Resource.BaseState.Waiting, 30));
-                // The archive's host may be rewriting the header as the browse reads it; the operator refreshes again.
-                CSVBundleServer playback = null;
-                for (int refresh = 0; refresh < 3 && playback == null; refresh++)
-                {
-                    Call(form, "RefreshNode", (local.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree);
-                    WaitFor(() => (playback = local.Servers.OfType<CSVBundleServer>().FirstOrDefault(s => s.Settings.Mode == Resources.Drivers.Mode.Playback && (s.Tag as CommonInterfaces.Interfaces.Nodes)?.tnLeftTree != null)) != null, 10);
-                }
-                Assert.True(playback != null, "The client found no archive to play back");
-                // Opening the archive's node connects it and browses it: its items from its header come under the node in
-                // place of the placeholder. Then right-click, Playback Controls.
-                TreeNode archive = (playback.Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree;
-                archive.Expand();
-                Assert.True(WaitFor(() => playback.Connected && archive.Nodes.Cast<TreeNode>().Any(n => n.Tag is EItem), 30), "The archive did not open");
+                CSVBundleServer playback = OpenArchive(form);
+                // Right-click on it, Playback Controls.
                 form.UpdateToolStripAndRightClick(new List<Resource> { playback });
                 ToolStripMenuItem controls = Field<ToolStripMenuItem>(form, "TSMI_CSVPlaybackWindow");
                 Assert.True(controls.Available, "The archive's right-click menu has no Playback Controls");
@@ -229,6 +238,81 @@ namespace OPCExpert.Tests
                 form.UpdateToolStripAndRightClick(new List<Resource> { playback });
                 Field<ToolStripMenuItem>(form, "TSMI_Reconnect").PerformClick();
                 Assert.True(WaitFor(() => states.Contains(EServer.ServerState.Reconnecting) && playback.Connected, 30), "The archive did not open again: " + string.Join(", ", states));
+            });
+        }
+
+        /// <summary>
+        /// Read History on an archived item: the operator opens the archive in the tree, right-clicks its Temp, subscribes
+        /// it directly to the data pool UA server (whose Datapool reads the history of its items from their own servers),
+        /// then right-clicks that row in the list, Read History, 1 hour, a file: the file holds Temp's archived values.
+        /// </summary>
+        [Fact]
+        public void CsvArchive_ReadHistoryThroughTheDataPool_WritesTheArchivedValues()
+        {
+            Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
+            {
+                Assert.True(WaitFor(() => Recorded(42.25), 60), "The archive file does not hold the two values written");
+                server.WriteItems(new List<ItemContainer> { new ItemContainer(items.Single(i => i.UserFriendlyName == "Temp"), 11.5, 0u, DateTime.UtcNow) });
+                Assert.True(WaitFor(() => Directory.GetFiles(Path.Combine(Folder, "Expert CSV Files", "History", "History"), "*.csv")
+                    .Any(f => File.ReadAllText(f).Contains(",11.5,")), 60), "The archive file does not hold 11.5");
+                var (manager, creator) = ((UAServerManager, UAServerCreator))typeof(MainForm).GetMethod("GetServerOptionsSpecific", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(bool) }, null)
+                    .Invoke(form, new object[] { "datapool", false });
+                string file = Path.Combine(Path.GetTempPath(), "history-" + Guid.NewGuid().ToString("N") + ".csv");
+                try
+                {
+                    // The operator's answers: No to connecting to a remote data pool, 1 hour, and the file to write.
+                    using (var timer = new System.Windows.Forms.Timer { Interval = 300 })
+                    {
+                        timer.Tick += (s, e) =>
+                        {
+                            foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList())
+                            {
+                                if (open is CommonInterfaces.Modals.CustomMessageBox) Click(open, "No");
+                                else if (open is Modals.RequestStringInput)
+                                {
+                                    Field<TextBox>(open, "tb_UserInput").Text = "1";
+                                    Click(open, "OK");
+                                }
+                                else if (open.GetType().Namespace == "System.Windows.Forms")
+                                {
+                                    All(open).OfType<ComboBox>().First(c => c.Text == "History.csv").Text = file;
+                                    Click(open, "Save");
+                                }
+                            }
+                        };
+                        timer.Start();
+                        // The data pool UA server set up afresh and started, as "-installplugin datapool" does.
+                        if (Directory.Exists(Path.Combine(Folder, "OPC Expert UA Server"))) Directory.Delete(Path.Combine(Folder, "OPC Expert UA Server"), true);
+                        typeof(MainForm).GetMethod("InstallPlugin", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(bool), typeof(bool), typeof(string), typeof(string) }, null)
+                            .Invoke(form, new object[] { "datapool", false, false, "", "" });
+                        Assert.True(manager.Running, "The data pool UA server did not start");
+                        TreeNode temp = (OpenArchive(form).Tag as CommonInterfaces.Interfaces.Nodes).tnLeftTree.Nodes.Cast<TreeNode>().Single(n => (n.Tag as EItem)?.UserFriendlyName == "Temp");
+                        TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                        tree.SelectedNode = temp;
+                        FieldInfo focused = typeof(MainForm).GetField("LastFocused");
+                        focused.SetValue(form, Enum.Parse(focused.FieldType, "LeftTree"));
+                        form.UpdateToolStripAndRightClick(new List<Resource> { (EItem)temp.Tag });
+                        Field<ToolStripMenuItem>(form, "TSMI_SubscribeToExpertServer").PerformClick();
+                        ListView list = Field<ListView>(form, "lvRealTimeItems");
+                        List<EItem> rows = Field<Dictionary<ListView, List<EItem>>>(form, "m_Listviews")[list];
+                        EItem row = null;
+                        Assert.True(WaitFor(() => (row = rows.FirstOrDefault(i => i.Server != server && i.UserFriendlyName == "Temp")) != null && list.VirtualListSize == rows.Count, 30), "Temp is not in the list through the data pool");
+                        list.SelectedIndices.Clear();
+                        list.Items[rows.IndexOf(row)].Selected = true;
+                        focused.SetValue(form, Enum.Parse(focused.FieldType, "ItemListView"));
+                        LocalServerTests.RightClick(form, list, "TSMI_ExportData");
+                        Assert.True(WaitFor(() => File.Exists(file), 60), "Read History wrote no file");
+                        // Item, Timestamp, Value, Status: the values written, each with the time it was archived.
+                        string[][] values = File.ReadAllLines(file).Skip(1).Select(l => l.Split(',').Select(f => f.Trim('"')).ToArray()).ToArray();
+                        Assert.True(new[] { "42.25", "11.5" }.All(v => values.Any(r => r[2] == v && DateTime.Parse(r[1]) > DateTime.Now.AddHours(-1))), "Read History wrote " + string.Join(", ", values.Select(r => r[1] + " " + r[2])));
+                    }
+                }
+                finally
+                {
+                    File.Delete(file);
+                    typeof(MainForm).GetMethod("DeleteUAServiceSetup", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(UAServerManager), typeof(UAServerCreator) }, null)
+                        .Invoke(form, new object[] { manager, creator });
+                }
             });
         }
 

@@ -37,16 +37,16 @@ namespace Interface.Helpers
             {
                 thechild = new DataItem(datapool, resource as EItem);
                 // The checks run in order and the last match wins: a historized UA item is typed
-                // Item even when its parent is a UA item, and CSV, SQL and HDA items are always
-                // Item.
+                // HistoricalItem even when its parent is a UA item, and CSV, SQL and HDA items are
+                // always HistoricalItem (the host lets a client read the history of these alone).
                 if (resource is UAItem && resource.Parent is UAItem)//scalars
                     thechild.Type = ChildType.VariableType;
                 if (resource is UAItem && (resource as UAItem).HasHistoricalData())
                 {
-                    thechild.Type = ChildType.Item;
+                    thechild.Type = ChildType.HistoricalItem;
                 }
                 if (resource is CSVItem || resource is SQLItem || resource is HDAItem)
-                    thechild.Type = ChildType.Item;
+                    thechild.Type = ChildType.HistoricalItem;
             }
             else
                 throw new NotImplementedException($"The resource type of {resource.GetType().Name} is not supported.");

@@ -99,7 +99,8 @@ namespace Resources.Drivers
         public CSVSimulator(CSVSettings settings)
         {
             m_settings = settings;
-            m_filemanager = new FileManager(m_settings.FilePath, m_settings);
+            // A played-back archive's files are in the folder named as its header (FilePath) without ".oea".
+            m_filemanager = new FileManager(m_settings.Mode == Mode.Playback ? Path.ChangeExtension(m_settings.FilePath, null) : m_settings.FilePath, m_settings);
         }
 
         /// <summary>
