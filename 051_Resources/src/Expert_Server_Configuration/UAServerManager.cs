@@ -82,7 +82,7 @@ namespace Expert_Server_Configuration
 
         public bool RunningAsService { get; set; }
 
-        /// <summary>True while the service runs, or while the host process that this manager started, or the one its lock file names (under Mono the host that serves, as the launcher this manager started ends; or one an earlier run of the client started), is alive.</summary>
+        /// <summary>True while the service runs, or while the host process that this manager started, or the one its lock file names (started by another manager of the server or by an earlier run of the client), is alive.</summary>
         public bool Running
         {
             get
