@@ -582,13 +582,15 @@ namespace OPCExpert.Tests
                     RightClick(form, tree, "TSMI_Diagnostics");
                     ListView log = Field<VelraVo.VelraVo>(form, "Messages").ListView;
                     ListViewItem line = null;
-                    Assert.True(WaitFor(() => (line = log.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(t => t.Text.StartsWith("Ping 240.0.0.1: ")))) != null));
+                    // The address is browsed as it is added, and the ping waits for its reply's time-out where a network is up.
+                    Assert.True(BridgeCalculationTests.WaitFor(() => (line = log.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(t => t.Text.StartsWith("Ping 240.0.0.1: ")))) != null, 90));
                     string text = line.SubItems.Cast<ListViewItem.ListViewSubItem>().Single(t => t.Text.StartsWith("Ping 240.0.0.1: ")).Text;
                     // The reason the ping gives (no reply, or no route here).
                     string reason = "";
                     EComputer.Ping("240.0.0.1", ref reason);
                     Assert.Equal("Error", line.SubItems[0].Text);
-                    Assert.Equal("Ping 240.0.0.1: " + reason, text);
+                    // The list shows each line break of the message as spaces.
+                    Assert.Equal(System.Text.RegularExpressions.Regex.Replace("Ping 240.0.0.1: " + reason, @"\s+", " "), System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " "));
                 }
                 finally
                 {
