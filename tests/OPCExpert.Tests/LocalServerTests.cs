@@ -562,35 +562,36 @@ namespace OPCExpert.Tests
             using (MainForm form = Start())
             {
                 TreeView tree = Field<TreeView>(form, "tvLeftTree");
-                // Add Computer on the network, its address typed in (a reserved one, which no computer has).
+                // Add Computer on the network, its name typed in (one of the reserved .invalid domain, which no computer has; an
+                // unanswered IP address is not used: where a network is up, Mono's ping of one waited past its time-out in 2 of 3 .ci/run).
                 using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
                 {
                     timer.Tick += (s, e) =>
                     {
                         Form input = Application.OpenForms.OfType<Modals.RequestStringInput>().FirstOrDefault(f => f.Visible);
                         if (input == null) return;
-                        Field<TextBox>(input, "tb_UserInput").Text = "240.0.0.1";
+                        Field<TextBox>(input, "tb_UserInput").Text = "unanswered.invalid";
                         Field<Button>(input, "btn_ok").PerformClick();
                     };
                     timer.Start();
                     RightClick(form, tree, "TSMI_AddComputer", tree.Nodes.Cast<TreeNode>().Single(n => n.Tag is ENetwork));
                 }
-                TreeNode computer = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Text == "240.0.0.1");
+                TreeNode computer = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Single(n => n.Tag is EComputer c && string.Equals(c.BrowsePath, "unanswered.invalid", StringComparison.OrdinalIgnoreCase));
+                string address = ((EComputer)computer.Tag).BrowsePath;
                 tree.SelectedNode = computer;
                 try
                 {
                     RightClick(form, tree, "TSMI_Diagnostics");
                     ListView log = Field<VelraVo.VelraVo>(form, "Messages").ListView;
                     ListViewItem line = null;
-                    // The address is browsed as it is added, and the ping waits for its reply's time-out where a network is up.
-                    Assert.True(BridgeCalculationTests.WaitFor(() => (line = log.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(t => t.Text.StartsWith("Ping 240.0.0.1: ")))) != null, 90));
-                    string text = line.SubItems.Cast<ListViewItem.ListViewSubItem>().Single(t => t.Text.StartsWith("Ping 240.0.0.1: ")).Text;
-                    // The reason the ping gives (no reply, or no route here).
+                    Assert.True(WaitFor(() => (line = log.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(t => t.Text.StartsWith("Ping " + address + ": ")))) != null));
+                    string text = line.SubItems.Cast<ListViewItem.ListViewSubItem>().Single(t => t.Text.StartsWith("Ping " + address + ": ")).Text;
+                    // The reason the ping gives (the name does not resolve).
                     string reason = "";
-                    EComputer.Ping("240.0.0.1", ref reason);
+                    EComputer.Ping(address, ref reason);
                     Assert.Equal("Error", line.SubItems[0].Text);
                     // The list shows each line break of the message as spaces.
-                    Assert.Equal(System.Text.RegularExpressions.Regex.Replace("Ping 240.0.0.1: " + reason, @"\s+", " "), System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " "));
+                    Assert.Equal(System.Text.RegularExpressions.Regex.Replace("Ping " + address + ": " + reason, @"\s+", " "), System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " "));
                 }
                 finally
                 {
