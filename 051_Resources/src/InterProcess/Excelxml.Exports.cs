@@ -19,12 +19,13 @@ namespace Resources.InterProcess
 
         /// <summary>
         /// Writes item records with their column names as the header. Columns no record fills are left out: with the
-        /// destination and calculation ones the file would be read as bridges and calculations (IsVirtualItems).
+        /// destination and calculation ones the file would be read as bridges and calculations (IsVirtualItems). Lines end
+        /// as LoadFile's reader (ParseCSVFile) expects them.
         /// </summary>
         public static void ExportToCSV(List<CsvFile> records, string filename)
         {
             using (StreamWriter writer = new StreamWriter(filename))
-            using (CsvWriter csv = new CsvWriter(writer, CultureInfo.InvariantCulture))
+            using (CsvWriter csv = new CsvWriter(writer, new CsvHelper.Configuration.CsvConfiguration(CultureInfo.InvariantCulture) { NewLine = System.Environment.NewLine }))
             {
                 var map = new CsvHelper.Configuration.DefaultClassMap<CsvFile>();
                 map.AutoMap(CultureInfo.InvariantCulture);
