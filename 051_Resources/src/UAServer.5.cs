@@ -515,6 +515,9 @@ namespace Resources
 
                     m_countdowntimer?.Dispose();
                 }
+                // Its items' states do not follow the server's, so their watchdogs check its change as a state change of theirs.
+                foreach (EItem item in ActiveItems.ToList())
+                    if (item.Watchdog != null && item.Watchdog.Active) item.Watchdog.Check(false);
             }
 
             base.OnPropertyChanged(sender, edata);

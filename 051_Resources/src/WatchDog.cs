@@ -233,6 +233,8 @@ namespace Resources
             foreach (Trigger t in this.triggers)
             {
                 t.Check();
+                // A state change (not new properties) also checks the server's connection.
+                if (!bItemPropertiesChanged) (t as ExpertTrigger)?.CheckServerDisconnection();
             }
         }
 

@@ -418,6 +418,33 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Create Trigger on Temp with "Disconnected from OPC server" as its condition and Write 99 to Flow (of the other
+        /// server) as its action, enabled: when Temp's host is stopped, Flow becomes 99.
+        /// </summary>
+        [Fact]
+        public void TriggerOnDisconnectionWritesTheOutputItem()
+        {
+            WithItems((form, items) =>
+            {
+                EItem flow = items["Flow"];
+                var dialog = CreateTrigger(form, items["Temp"], out Func<string, object> control);
+                ((CheckBox)control("cb_ValueTrigger")).Checked = false;
+                ((CheckBox)control("cb_Disconnected")).Checked = true;
+                ((CheckBox)control("cb_OutputItem")).Checked = true;
+                typeof(Modals.ItemWatchDogSetup).GetMethod("tb_OutputItem_DragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { control("tb_OutputItem"),
+                    new DragEventArgs(new DataObject(typeof(EItem).ToString(), flow), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+                ((TextBox)control("tb_WriteValue")).Text = "99";
+                ((Button)control("btn_Ok")).PerformClick();
+                LocalServerTests.RightClick(form, (ListView)Field(form, "lvRealTimeItems"), "TSMI_EnableTrigger");
+                // A value of Temp's has come (the trigger waits for one).
+                Write(items["Temp"], 40);
+                Assert.True(WaitFor(() => 40.0.Equals(items["Temp"].Properties.Value)));
+                ((Dictionary<string, UAServerManager>)Field(form, "UaServices"))["Sim One"].Stop();
+                Assert.True(WaitFor(() => { flow.Server.ReadItems(new List<EItem> { flow }); return 99.0.Equals(flow.Properties.Value); }), "Flow was not written when Temp's server went away.");
+            });
+        }
+
+        /// <summary>
         /// Right-click &gt; Create Trigger on the item in the list, with Value specific &gt; 50 as its condition and no sound;
         /// the dialog stays open beside the window (where an output item is dropped on it), its controls got by name.
         /// </summary>
