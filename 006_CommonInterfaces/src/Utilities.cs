@@ -90,8 +90,8 @@ namespace CommonInterfaces
         /// <summary>How a server is installed on this computer; written as text to its registry key.</summary>
         public enum ServerConnectionType
         {
-            Unknown,
             PreInstalled,
+            Unknown,
             Native,
             Standalone,
             Automation,
