@@ -186,6 +186,30 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// A file opened with an item of a DA server of this computer that this client did not install (pre-installed) writes
+        /// that server to the server cache, from which the data pool server lists the computer's servers.
+        /// </summary>
+        [Fact]
+        public void OpenedPreInstalledDaServerIsWrittenToTheServerCache()
+        {
+            using (MainForm form = Start())
+            {
+                string cache = File.Exists(EComputer.CacheFileName) ? File.ReadAllText(EComputer.CacheFileName) : null, file = Path.GetFullPath("Da-item.csv");
+                File.WriteAllLines(file, new[] { "Source Computer,Source ProgID,Source AppID,Source Item ID", "localhost," + ResourceClasses.Drivers.Tests.TestDaServer.ProgID + ",{" + ResourceClasses.Drivers.Tests.TestDaServer.Clsid + "},Tank1.Level" });
+                try
+                {
+                    typeof(MainForm).GetMethod("LoadFile", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { file });
+                    Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return File.Exists(EComputer.CacheFileName) && File.ReadAllText(EComputer.CacheFileName).Contains(ResourceClasses.Drivers.Tests.TestDaServer.ProgID); }, 30000));
+                }
+                finally
+                {
+                    if (cache == null) File.Delete(EComputer.CacheFileName); else File.WriteAllText(EComputer.CacheFileName, cache);
+                }
+                form.Close();
+            }
+        }
+
+        /// <summary>
         /// A DA server found on this computer whose class id holds the values the client's mimic installer writes is that
         /// mimic: its menu offers Edit Mimic, which opens the mimic window, and not Add Mimic.
         /// </summary>
