@@ -129,6 +129,15 @@ namespace UaPluginServer.Tests
             Assert.Equal(true, Read(server, header, running).Value);
         }
 
+        /// <summary>The host's Add Calculation method called as the client calls it (UAServerCalculationManager.TryAddCalculation).</summary>
+        private static CallMethodResult AddCalculation(ExpertUAPluginServer server, RequestHeader header, string name, string formula)
+        {
+            var request = new CallMethodRequest { ObjectId = new NodeId("_Calculations", ItemNamespace), MethodId = new NodeId("_Calculations.Add Calculation", ItemNamespace),
+                InputArguments = new VariantCollection { new Variant(Resources.InterProcess.CsvCalculationFile.Create(name, formula, typeof(double), 500).SerializeToXml()) } };
+            server.Call(header, new CallMethodRequestCollection { request }, out CallMethodResultCollection results, out DiagnosticInfoCollection diagnostics);
+            return results[0];
+        }
+
         /// <summary>
         /// The host's Add Calculation method: a formula that does not parse is refused and leaves no row, and a
         /// calculation added after it runs (its node reads the formula of the item's value).
@@ -140,13 +149,7 @@ namespace UaPluginServer.Tests
             File.Delete(csv);
             ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
             RequestHeader header = OpenSession(server);
-            Func<string, string, CallMethodResult> add = (name, formula) =>
-            {
-                var request = new CallMethodRequest { ObjectId = new NodeId("_Calculations", ItemNamespace), MethodId = new NodeId("_Calculations.Add Calculation", ItemNamespace),
-                    InputArguments = new VariantCollection { new Variant(Resources.InterProcess.CsvCalculationFile.Create(name, formula, typeof(double), 500).SerializeToXml()) } };
-                server.Call(header, new CallMethodRequestCollection { request }, out CallMethodResultCollection results, out DiagnosticInfoCollection diagnostics);
-                return results[0];
-            };
+            Func<string, string, CallMethodResult> add = (name, formula) => AddCalculation(server, header, name, formula);
 
             CallMethodResult bad = add("Bad", "Item(\"Plant.Temperature\"");
             Assert.Equal(false, bad.OutputArguments.Last().Value);
@@ -158,6 +161,25 @@ namespace UaPluginServer.Tests
             Dictionary<string, NodeId> calculations = Browse(server, header, new NodeId("_Calculations", ItemNamespace));
             Assert.Contains("Twice", calculations.Keys);
             File.Delete(csv);
+        }
+
+        /// <summary>Two calculations added on one input: once the input is written, a read of the second one gives its value.</summary>
+        [Fact]
+        public void SecondCalculationOfAnInputReadsItsValue()
+        {
+            string csv = Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations");
+            File.Delete(csv);
+            ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
+            RequestHeader header = OpenSession(server);
+            AddCalculation(server, header, "Tripled", "Item(\"Plant.Temperature\")*3");
+            AddCalculation(server, header, "Doubled", "Item(\"Plant.Temperature\")*2");
+            var write = new WriteValue { NodeId = new NodeId("Plant.Temperature", ItemNamespace), AttributeId = Attributes.Value, Value = new DataValue(new Variant(5.0)) };
+            server.Write(header, new WriteValueCollection { write }, out StatusCodeCollection results, out DiagnosticInfoCollection diagnostics);
+
+            DataValue doubled = Read(server, header, Browse(server, header, new NodeId("_Calculations", ItemNamespace))["Doubled"]);
+            File.Delete(csv);
+            Assert.True(StatusCode.IsGood(doubled.StatusCode));
+            Assert.Equal(10.0, doubled.Value);
         }
 
         /// <summary>

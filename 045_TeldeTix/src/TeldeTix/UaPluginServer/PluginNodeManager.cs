@@ -1610,7 +1610,7 @@ namespace TeldeTix.UaPluginServer
                 IDeviceItem deviceitem = m_TheDevice.ReturnItem(GetServerID(nodetoread.NodeId));
                 if (deviceitem is Device.CalculationItem || deviceitem is AlarmsConditions.CalculationAlarm)
                 {
-                    string inputid = CalculationEngine.CalculationIDLookup.FirstOrDefault(cal => cal.Value.First() == deviceitem.ItemID).Key;
+                    string inputid = CalculationEngine.CalculationIDLookup.FirstOrDefault(cal => cal.Value.Contains(deviceitem.ItemID)).Key;
                     deviceitem = m_TheDevice.ReturnItem(inputid);
                 }
                 else if (deviceitem is Device.CalculationAttribute)
@@ -1680,7 +1680,7 @@ namespace TeldeTix.UaPluginServer
                     }
                     else if (deviceitem is Device.CalculationItem || deviceitem is AlarmsConditions.CalculationAlarm)
                     {
-                        string inputid = CalculationEngine.CalculationIDLookup.FirstOrDefault(cal => cal.Value.First() == deviceitem.ItemID).Key;
+                        string inputid = CalculationEngine.CalculationIDLookup.FirstOrDefault(cal => cal.Value.Contains(deviceitem.ItemID)).Key;
                         if (inputid != null)
                         {
                             IDeviceItem input = m_TheDevice.ReturnItem(inputid);

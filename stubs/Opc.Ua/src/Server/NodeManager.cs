@@ -475,6 +475,7 @@ namespace Opc.Ua.Server
                 if (!handle.Validated) { nodesToValidate.Add(handle); continue; }
                 errors[i] = handle.Node.ReadAttribute(systemContext, n.AttributeId, n.ParsedIndexRange, n.DataEncoding, values[i]);
             }
+            if (nodesToValidate.Count == 0) return;
             Read(systemContext, nodesToRead, values, errors, nodesToValidate, cache);
         }
         protected virtual void Read(ServerSystemContext context, IList<ReadValueId> nodesToRead, IList<DataValue> values, IList<ServiceResult> errors, List<NodeHandle> nodesToValidate, IDictionary<NodeId, NodeState> cache)
