@@ -279,7 +279,8 @@ namespace OPCExpert
             {
                 // Under Mono every window shares one X connection: a second thread's message loop takes the events the
                 // main window waits for while its lists scroll, and both hang. There a window for work that runs
-                // elsewhere is shown on the main window's thread; ProgressBarThread's callers keep that thread busy.
+                // elsewhere is shown on the main window's thread; ProgressBarThread's callers keep that thread busy (there
+                // CustomProgressBar.ShowDialog shows none on this thread).
                 // Once it closes, the main window's control that had the keyboard focus takes it again: Mono's X driver
                 // hands it back only through a window manager, and without one no window took keys after an open.
                 if (!onThisThread && Type.GetType("Mono.Runtime") != null && InvokeRequired)

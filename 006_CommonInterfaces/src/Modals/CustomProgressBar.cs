@@ -257,6 +257,20 @@ namespace CommonInterfaces.Modals
             }
         }
 
+        /// <summary>
+        /// Under Mono every window shares one X connection: a progress window's message loop on a thread other than the main
+        /// window's takes the X event that window waits for as its lists scroll (XIfEvent in ScrollWindow), and the client
+        /// hangs. There such a window is not shown (whoever waits for it to show goes on): the work runs without it, as when
+        /// the client runs as a service.
+        /// </summary>
+        public new DialogResult ShowDialog()
+        {
+            if (Type.GetType("Mono.Runtime") == null || Application.OpenForms.Count == 0 || !Application.OpenForms[0].InvokeRequired)
+                return base.ShowDialog();
+            OnShown(EventArgs.Empty);
+            return DialogResult.None;
+        }
+
         public static void ProgressBarThread(CustomProgressBar progress_bar, Thread main_thread = null)
         {
             if (progress_bar.InvokeRequired)
