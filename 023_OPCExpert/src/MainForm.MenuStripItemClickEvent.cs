@@ -302,10 +302,14 @@ namespace OPCExpert
                     creator.Arguments["UnsubscribeAfterTimeout"] = "true";
                 }
                 // The server runs as a Windows service except under a debugger, where it runs
-                // in-process so it can be debugged.
-                creator.RunAsService = !Debugger.IsAttached;
+                // in-process so it can be debugged. Mono has no service manager to install it in (the install fails and
+                // the server never starts): there its host runs it.
+                creator.RunAsService = !Debugger.IsAttached && Type.GetType("Mono.Runtime") == null;
 
-                InstallUAServer(options.serverManager);
+                // The install waits for the servers, and its refresh for this (the window's) thread: it runs on a thread of
+                // its own, and the window answers until it ends.
+                var install = System.Threading.Tasks.Task.Run(() => InstallUAServer(options.serverManager));
+                while (!install.IsCompleted) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
             }
 
             if (UaServices.TryGetValue(options.serverManager.ServiceName, out UAServerManager manager))

@@ -712,6 +712,44 @@ namespace OPCExpert.Tests
             }
         }
 
+        /// <summary>
+        /// Right-click on the item's row &gt; HMI on a client with no Rest API server: the Rest API server is set up and runs, and
+        /// the window answers. The window runs on a thread of its own here, so that a window that hangs fails the test.
+        /// </summary>
+        [Fact]
+        public void HmiOnARowSetsUpTheRestApiServerWhileTheWindowAnswers()
+        {
+            MainForm form = null;
+            Exception error = null;
+            bool clicked = false;
+            new Thread(() =>
+            {
+                try
+                {
+                    form = Start();
+                    ListViewItem row = Subscribe(form);
+                    row.Selected = true;
+                    clicked = true;
+                    RightClick(form, row.ListView, "TSMI_HMI");
+                    Application.Run(form);
+                }
+                catch (Exception ex) { error = ex; form?.Close(); }
+            }) { IsBackground = true }.Start();
+            // Until the click, this thread answers what the windows of earlier tests (made on it) are asked; then the window is
+            // asked every half second: it answers once the Rest API server has started.
+            while (error == null && !clicked) { Application.DoEvents(); Thread.Sleep(50); }
+            bool started = false;
+            for (Stopwatch watch = Stopwatch.StartNew(); error == null && !started && watch.Elapsed < TimeSpan.FromSeconds(120); Thread.Sleep(500))
+                form?.BeginInvoke(new System.Action(() => started = Shown(form, "Started \"OPC Expert Rest API UA Server\"")));
+            Assert.True(error == null, error?.ToString());
+            Assert.True(started, "The Rest API server did not start, or the window did not answer.");
+            form.Invoke(new System.Action(() =>
+            {
+                typeof(MainForm).GetMethod("UninstallPlugin", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { "OPC Expert Rest API UA Server" });
+                form.Close();
+            }));
+        }
+
         /// <summary>Right-click on the item's row &gt; More... &gt; Delete: the row leaves the list.</summary>
         [Fact]
         public void DeleteFromTheListRemovesTheRow()
