@@ -192,20 +192,25 @@ namespace OPCExpert.Tests
         [Fact]
         public void OpenedPreInstalledDaServerIsWrittenToTheServerCache()
         {
-            using (MainForm form = Start())
+            string cache = File.Exists(EComputer.CacheFileName) ? File.ReadAllText(EComputer.CacheFileName) : null, file = Path.GetFullPath("Da-item.csv");
+            File.WriteAllLines(file, new[] { "Source Computer,Source ProgID,Source AppID,Source Item ID", "localhost," + ResourceClasses.Drivers.Tests.TestDaServer.ProgID + ",{" + ResourceClasses.Drivers.Tests.TestDaServer.Clsid + "},Tank1.Level" });
+            try
             {
-                string cache = File.Exists(EComputer.CacheFileName) ? File.ReadAllText(EComputer.CacheFileName) : null, file = Path.GetFullPath("Da-item.csv");
-                File.WriteAllLines(file, new[] { "Source Computer,Source ProgID,Source AppID,Source Item ID", "localhost," + ResourceClasses.Drivers.Tests.TestDaServer.ProgID + ",{" + ResourceClasses.Drivers.Tests.TestDaServer.Clsid + "},Tank1.Level" });
-                try
+                using (MainForm form = Start())
                 {
+                    Resources.InterProcess.ExpertConfiguration.Options.AutoOpenProject = false;
                     typeof(MainForm).GetMethod("LoadFile", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { file });
-                    Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return File.Exists(EComputer.CacheFileName) && File.ReadAllText(EComputer.CacheFileName).Contains(ResourceClasses.Drivers.Tests.TestDaServer.ProgID); }, 30000));
+                    // The file's servers are cached before its "Successfully opened" line.
+                    Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return Shown(form, "Successfully opened file \"Da-item.csv\""); }, 30000));
+                    Assert.Contains(ResourceClasses.Drivers.Tests.TestDaServer.ProgID, File.ReadAllText(EComputer.CacheFileName));
+                    form.Close();
                 }
-                finally
-                {
-                    if (cache == null) File.Delete(EComputer.CacheFileName); else File.WriteAllText(EComputer.CacheFileName, cache);
-                }
-                form.Close();
+            }
+            finally
+            {
+                // The next tests' clients neither open the file (the last one opened) nor find its server cached.
+                File.Delete(file);
+                if (cache == null) File.Delete(EComputer.CacheFileName); else File.WriteAllText(EComputer.CacheFileName, cache);
             }
         }
 
