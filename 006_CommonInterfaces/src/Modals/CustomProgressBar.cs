@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using System.Threading;
 
@@ -260,12 +261,12 @@ namespace CommonInterfaces.Modals
         /// <summary>
         /// Under Mono every window shares one X connection: a progress window's message loop on a thread other than the main
         /// window's takes the X event that window waits for as its lists scroll (XIfEvent in ScrollWindow), and the client
-        /// hangs. There such a window is not shown (whoever waits for it to show goes on): the work runs without it, as when
-        /// the client runs as a service.
+        /// hangs. There a window asked for on a thread that owns none of the open windows is not shown (whoever waits for it
+        /// to show goes on): the work runs without it, as when the client runs as a service.
         /// </summary>
         public new DialogResult ShowDialog()
         {
-            if (Type.GetType("Mono.Runtime") == null || Application.OpenForms.Count == 0 || !Application.OpenForms[0].InvokeRequired)
+            if (Type.GetType("Mono.Runtime") == null || Application.OpenForms.Count == 0 || Application.OpenForms.Cast<Form>().Any(f => !f.InvokeRequired))
                 return base.ShowDialog();
             OnShown(EventArgs.Empty);
             return DialogResult.None;
