@@ -96,6 +96,8 @@ namespace OPCExpert.Tests
             string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
             Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
             Directory.SetCurrentDirectory(folder);
+            // Mono's file dialog opens where it was last used, else on the desktop, and refuses any name while that is missing.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             string json = Path.Combine(folder, "Alarms.json"), csv = Path.Combine(folder, "Alarms-converted.csv"), back = Path.Combine(folder, "Alarms-back.json");
             File.Delete(csv);
             File.Delete(back);
