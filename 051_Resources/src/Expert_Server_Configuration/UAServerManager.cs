@@ -182,12 +182,13 @@ namespace Expert_Server_Configuration
             Start();
         }
 
-        /// <summary>True when the server's address takes connections.</summary>
+        /// <summary>True when the server's address takes connections (not a connection of the port to itself, which a port of this computer that nothing listens on can make).</summary>
         private bool Listening()
         {
             try
             {
-                using (new System.Net.Sockets.TcpClient(ServerCreator.ServerURL.Host, ServerCreator.ServerURL.Port)) return true;
+                using (var client = new System.Net.Sockets.TcpClient(ServerCreator.ServerURL.Host, ServerCreator.ServerURL.Port))
+                    return !client.Client.LocalEndPoint.Equals(client.Client.RemoteEndPoint);
             }
             catch (System.Net.Sockets.SocketException) { return false; }
         }

@@ -77,6 +77,13 @@ namespace Opc.Ua
                     client.Close();
                     throw new ServiceResultException(StatusCodes.BadTimeout, "Timeout connecting to opc.tcp://" + host + ":" + port);
                 }
+                // A port of this computer that nothing listens on can be taken as the connection's own local port: the socket
+                // is then connected to itself, reads its own requests back and keeps the server from listening there.
+                if (client.Client.LocalEndPoint.Equals(client.Client.RemoteEndPoint))
+                {
+                    client.Close();
+                    throw new SocketException((int)SocketError.ConnectionRefused);
+                }
                 return client;
             }
             catch (AggregateException e) when (e.InnerException is SocketException se)
