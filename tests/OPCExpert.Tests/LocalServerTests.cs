@@ -712,8 +712,10 @@ namespace OPCExpert.Tests
                 try
                 {
                     Assert.True(WaitFor(() => answered), "The window did not answer during the set-up.");
-                    var manager = Field<Dictionary<string, UAServerManager>>(form, "UaServices")[service];
-                    Assert.True(WaitFor(() => manager.Running));
+                    // The set-up records the server's manager while the window answers.
+                    var services = Field<Dictionary<string, UAServerManager>>(form, "UaServices");
+                    Assert.True(WaitFor(() => services.ContainsKey(service) && services[service].Running));
+                    var manager = services[service];
                     var computer = new EComputer(null, "localhost");
                     var source = new UAServer(computer, LocalSimulationServer.Url);
                     var shortcut = new UAServer(computer, new UriBuilder(manager.ServerCreator.ServerURL) { Host = "localhost" }.ToString());
