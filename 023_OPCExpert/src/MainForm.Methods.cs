@@ -397,10 +397,13 @@ namespace OPCExpert
                             LogTrace.WriteError("The " + type + " server \"" + saved.ServiceName + "\" could not be shown: " + ex);
                         }
                         break;
-                    // A plug-in server set up before is one this client installed: its manager is built from its saved entry.
+                    // A plug-in server set up before is one this client installed: its manager is built from its saved entry and its files.
                     case Expert_Server_Configuration.UAServerCreator.ServerType.Custom:
+                    case Expert_Server_Configuration.UAServerCreator.ServerType.PerfMon:
+                    case Expert_Server_Configuration.UAServerCreator.ServerType.Redundancy:
                         var creator = new Expert_Server_Configuration.UAServerCreator(saved.ServiceName, saved.URL, saved.ServiceDirectory, type, saved.InstalledAsService);
                         if (!creator.Installed) break;
+                        creator.Initialize();
                         UaServices[saved.ServiceName] = new Expert_Server_Configuration.UAServerManager(creator);
                         if (saved.ServiceName == "OPC Expert Rest API UA Server") RestApiWebServerCheck(UaServices[saved.ServiceName]);
                         break;

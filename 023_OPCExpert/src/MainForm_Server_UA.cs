@@ -184,8 +184,8 @@ namespace OPCExpert
 			{
 				bool valuesDifferent = false;
 				// A service's config sits next to its installed executable; otherwise it is the
-				// exe config beside the server's directory.
-				string config_file_location = server.RunningAsService ? GetPluginConfigurationFile(server.ServiceName) : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(server.ServiceDirectory), server.ServiceName + ".exe.config");
+				// exe config the server's creator writes in the server's directory.
+				string config_file_location = server.RunningAsService ? GetPluginConfigurationFile(server.ServiceName) : server.ServerCreator.ExeConfigLocation;
 				System.Configuration.Configuration loaded_config = LoadCustomOptionConfiguration(config_file_location);
 				if (server.ServiceName == "OPC Expert File UA Server")
 				{
@@ -248,7 +248,8 @@ namespace OPCExpert
 							if (valuesDifferent)
 							{
 								WriteEventLog(server.ServiceName, "Configuration settings successfully saved");
-								RestartService(server.ServiceName);
+								if (server.RunningAsService) RestartService(server.ServiceName);
+								else RestartUAServerAsync(server).LogTraceException(24101003U);
 							}
 						}
 					}
@@ -274,9 +275,10 @@ namespace OPCExpert
 		private System.Configuration.Configuration LoadCustomOptionConfiguration(string config_file_location)
 		{
 			// OpenExeConfiguration takes the executable path and appends ".config" itself, so the
-			// suffix is stripped first. Every occurrence is removed, not just a trailing one.
+			// suffix is stripped first. Every occurrence is removed, not just a trailing one. A server
+			// the host runs has no executable of its own: its file is opened as it is.
 			string filename = config_file_location.Replace(".config", "");
-			System.Configuration.Configuration configuration = System.Configuration.ConfigurationManager.OpenExeConfiguration(filename);
+			System.Configuration.Configuration configuration = File.Exists(filename) ? System.Configuration.ConfigurationManager.OpenExeConfiguration(filename) : System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = config_file_location }, System.Configuration.ConfigurationUserLevel.None);
 			// A non-empty PluginConfigLocation redirects to a second config file; if that file
 			// cannot be opened, the first configuration is returned unchanged.
 			if (configuration.AppSettings.Settings["PluginConfigLocation"] == null || string.IsNullOrEmpty(configuration.AppSettings.Settings["PluginConfigLocation"].Value))

@@ -457,6 +457,48 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// A client started again after "-installplugin perfmon", which the host runs: right-click &gt; Configuration on
+        /// the server's node opens its page (ModularServerConfigurator) with the server's settings.
+        /// </summary>
+        [Fact]
+        public void ConfigurationOnAServerTheClientSetUpOpensItsPage()
+        {
+            UAServerCreator creator = null;
+            WithMainForm(form => creator = Install(form, "perfmon").creator);
+            WithMainForm(form =>
+            {
+                try
+                {
+                    EComputer local = (EComputer)typeof(MainForm).GetProperty("m_localcomputer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                    UAServer server = null;
+                    WaitFor(() => (server = local.Servers.OfType<UAServer>().FirstOrDefault(s => s.Description == creator.ServiceName && s.BState != Resource.BaseState.Waiting)) != null);
+                    Assert.NotNull(server);
+                    form.UpdateToolStripAndRightClick(new List<Resource> { server });
+                    ToolStripMenuItem configuration = Field<ToolStripMenuItem>(form, "TSMI_ServerConfiguration");
+                    Assert.True(configuration.Available, "The server's node offers no Configuration");
+                    int settings = -1;
+                    var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                    timer.Tick += (s, e) =>
+                    {
+                        var page = Application.OpenForms.OfType<ModularServerConfigurator>().FirstOrDefault();
+                        if (page == null) return;
+                        timer.Stop();
+                        settings = ((DataGridView)page.Controls.Find("datagrid_Client", true).Single()).Rows.Count;
+                        page.Close();
+                    };
+                    timer.Start();
+                    configuration.PerformClick();
+                    timer.Stop();
+                    Assert.True(settings > 0, settings < 0 ? "No page opened" : "The page shows no settings");
+                }
+                finally
+                {
+                    Call(form, "UninstallPlugin", new[] { typeof(string) }, "perfmon");
+                }
+            });
+        }
+
+        /// <summary>
         /// Right-click on the Simulation server the client runs ("-installplugin simulation"), Connect, then Logging Level &gt;
         /// Debug: the host takes the level and ends, its manager starts it again, and the level read back from it is reported.
         /// </summary>

@@ -182,6 +182,27 @@ namespace UaPluginServer.Tests
             Assert.Equal(10.0, doubled.Value);
         }
 
+        /// <summary>One read of the input and two calculations on it answers every position with its own value.</summary>
+        [Fact]
+        public void InputAndItsCalculationsReadInOneRequest()
+        {
+            string csv = Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations");
+            File.Delete(csv);
+            ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
+            RequestHeader header = OpenSession(server);
+            AddCalculation(server, header, "Tripled", "Item(\"Plant.Temperature\")*3");
+            AddCalculation(server, header, "Doubled", "Item(\"Plant.Temperature\")*2");
+            var write = new WriteValue { NodeId = new NodeId("Plant.Temperature", ItemNamespace), AttributeId = Attributes.Value, Value = new DataValue(new Variant(5.0)) };
+            server.Write(header, new WriteValueCollection { write }, out StatusCodeCollection results, out DiagnosticInfoCollection diagnostics);
+
+            Dictionary<string, NodeId> calculations = Browse(server, header, new NodeId("_Calculations", ItemNamespace));
+            var nodes = new ReadValueIdCollection(new[] { new NodeId("Plant.Temperature", ItemNamespace), calculations["Tripled"], calculations["Doubled"] }
+                .Select(node => new ReadValueId { NodeId = node, AttributeId = Attributes.Value }));
+            server.Read(header, 0, TimestampsToReturn.Both, nodes, out DataValueCollection values, out diagnostics);
+            File.Delete(csv);
+            Assert.Equal(new object[] { 5.0, 15.0, 10.0 }, values.Select(value => value.Value));
+        }
+
         /// <summary>
         /// The Shortcut plug-in (053) mirroring a branch of a freshly started server, which nobody browsed: the
         /// host resolves the branch through its plug-in, and the mirror shows the branch's children.

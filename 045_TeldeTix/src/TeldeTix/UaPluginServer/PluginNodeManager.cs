@@ -1632,7 +1632,7 @@ namespace TeldeTix.UaPluginServer
         {
             m_communication_logger?.Read(context, maxAge, nodesToRead, values, errors);
 
-            Dictionary<IDeviceItem, int> valueitems = new Dictionary<IDeviceItem, int>();
+            Dictionary<IDeviceItem, List<int>> valueitems = new Dictionary<IDeviceItem, List<int>>();
             Dictionary<IDeviceItem, int> datatypeitems = new Dictionary<IDeviceItem, int>();
 
             for (int index = 0; index < nodesToRead.Count; index++)
@@ -1676,7 +1676,7 @@ namespace TeldeTix.UaPluginServer
                             continue;
                         }
                         m_connectionlogger?.WriteWarning("Item was successfully found in the device.");
-                        valueitems.Add(deviceitem, index);
+                        valueitems.Add(deviceitem, new List<int> { index });
                     }
                     else if (deviceitem is Device.CalculationItem || deviceitem is AlarmsConditions.CalculationAlarm)
                     {
@@ -1684,7 +1684,8 @@ namespace TeldeTix.UaPluginServer
                         if (inputid != null)
                         {
                             IDeviceItem input = m_TheDevice.ReturnItem(inputid);
-                            valueitems[input] = index;
+                            if (!valueitems.ContainsKey(input)) valueitems[input] = new List<int>();
+                            valueitems[input].Add(index);
                         }
                     }
                     else if (deviceitem is Device.CalculationAttribute)
@@ -1693,7 +1694,8 @@ namespace TeldeTix.UaPluginServer
                     }
                     else
                     {
-                        valueitems[deviceitem] = index;
+                        if (!valueitems.ContainsKey(deviceitem)) valueitems[deviceitem] = new List<int>();
+                        valueitems[deviceitem].Add(index);
                     }
 
                     nodetoread.Processed = true;
@@ -1753,19 +1755,20 @@ namespace TeldeTix.UaPluginServer
                     IDeviceItem readitem = readitems[index];
                     if (readitem == null) continue;
 
-                    DataValue datavalue = GetDataValueFromItemValue(readitem);
-                    int position = valueitems[readitem];
-                    if (nodesToRead[position].AttributeId == Attributes.Value)
-                    {
-                        values[position] = datavalue;
-                    }
-
                     List<IDeviceItem> calculateditems = CalculateCalculations(readitem);
-                    foreach (IDeviceItem calculateditem in calculateditems)
+                    foreach (int position in valueitems[readitem])
                     {
-                        if (GetServerID(nodesToRead[position].NodeId) == calculateditem.ItemID && nodesToRead[position].AttributeId == Attributes.Value)
+                        if (nodesToRead[position].AttributeId == Attributes.Value)
                         {
-                            values[position] = GetDataValueFromItemValue(calculateditem);
+                            values[position] = GetDataValueFromItemValue(readitem);
+                        }
+
+                        foreach (IDeviceItem calculateditem in calculateditems)
+                        {
+                            if (GetServerID(nodesToRead[position].NodeId) == calculateditem.ItemID && nodesToRead[position].AttributeId == Attributes.Value)
+                            {
+                                values[position] = GetDataValueFromItemValue(calculateditem);
+                            }
                         }
                     }
 
