@@ -296,7 +296,8 @@ namespace OPCExpert.Tests
                         ListView list = Field<ListView>(form, "lvRealTimeItems");
                         List<EItem> rows = Field<Dictionary<ListView, List<EItem>>>(form, "m_Listviews")[list];
                         EItem row = null;
-                        Assert.True(WaitFor(() => (row = rows.FirstOrDefault(i => i.Server != server && i.UserFriendlyName == "Temp")) != null && list.VirtualListSize == rows.Count, 30), "Temp is not in the list through the data pool");
+                        // The operator reads its history once the row shows a value: the data pool serves the item by then.
+                        Assert.True(WaitFor(() => (row = rows.FirstOrDefault(i => i.Server != server && i.UserFriendlyName == "Temp")) != null && list.VirtualListSize == rows.Count && row.Properties.Value != null, 30), "Temp is not in the list through the data pool");
                         list.SelectedIndices.Clear();
                         list.Items[rows.IndexOf(row)].Selected = true;
                         focused.SetValue(form, Enum.Parse(focused.FieldType, "ItemListView"));
