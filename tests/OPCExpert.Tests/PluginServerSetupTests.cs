@@ -333,6 +333,17 @@ namespace OPCExpert.Tests
             });
         }
 
+        /// <summary>The entry of the right-click menu on the server's node, once the server cache has put it under this computer.</summary>
+        static ToolStripMenuItem RightClickServer(MainForm form, UAServerCreator creator, string entry)
+        {
+            EComputer local = (EComputer)typeof(MainForm).GetProperty("m_localcomputer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            UAServer server = null;
+            WaitFor(() => (server = local.Servers.OfType<UAServer>().FirstOrDefault(s => s.Description == creator.ServiceName && s.BState != Resource.BaseState.Waiting)) != null);
+            Assert.NotNull(server);
+            form.UpdateToolStripAndRightClick(new List<Resource> { server });
+            return Field<ToolStripMenuItem>(form, entry);
+        }
+
         /// <summary>
         /// A client started again after "-installplugin rest" offers Restart Server on the Rest API server's node, which
         /// the server cache shows under this computer; clicked, it ends the host the earlier client started and starts it anew.
@@ -348,12 +359,7 @@ namespace OPCExpert.Tests
             {
                 try
                 {
-                    EComputer local = (EComputer)typeof(MainForm).GetProperty("m_localcomputer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-                    UAServer server = null;
-                    WaitFor(() => (server = local.Servers.OfType<UAServer>().FirstOrDefault(s => s.Description == creator.ServiceName && s.BState != Resource.BaseState.Waiting)) != null);
-                    Assert.NotNull(server);
-                    form.UpdateToolStripAndRightClick(new List<Resource> { server });
-                    ToolStripMenuItem restart = Field<ToolStripMenuItem>(form, "TSMI_RestartUAServer");
+                    ToolStripMenuItem restart = RightClickServer(form, creator, "TSMI_RestartUAServer");
                     Assert.True(restart.Available, "The Rest API server's node offers no Restart Server");
                     restart.PerformClick();
                     WaitFor(() => File.Exists(lockfile) && File.ReadAllText(lockfile).Trim() != host && Listening(creator.ServerURL.Port));
@@ -469,12 +475,7 @@ namespace OPCExpert.Tests
             {
                 try
                 {
-                    EComputer local = (EComputer)typeof(MainForm).GetProperty("m_localcomputer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-                    UAServer server = null;
-                    WaitFor(() => (server = local.Servers.OfType<UAServer>().FirstOrDefault(s => s.Description == creator.ServiceName && s.BState != Resource.BaseState.Waiting)) != null);
-                    Assert.NotNull(server);
-                    form.UpdateToolStripAndRightClick(new List<Resource> { server });
-                    ToolStripMenuItem configuration = Field<ToolStripMenuItem>(form, "TSMI_ServerConfiguration");
+                    ToolStripMenuItem configuration = RightClickServer(form, creator, "TSMI_ServerConfiguration");
                     Assert.True(configuration.Available, "The server's node offers no Configuration");
                     int settings = -1;
                     var timer = new System.Windows.Forms.Timer { Interval = 200 };

@@ -163,18 +163,25 @@ namespace UaPluginServer.Tests
             File.Delete(csv);
         }
 
+        /// <summary>The host with Tripled and Doubled added on Plant.Temperature through its Add Calculation, and 5 written to the input.</summary>
+        private ExpertUAPluginServer StartWithTwoCalculations(string csv, out RequestHeader header)
+        {
+            File.Delete(csv);
+            ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
+            header = OpenSession(server);
+            AddCalculation(server, header, "Tripled", "Item(\"Plant.Temperature\")*3");
+            AddCalculation(server, header, "Doubled", "Item(\"Plant.Temperature\")*2");
+            var write = new WriteValue { NodeId = new NodeId("Plant.Temperature", ItemNamespace), AttributeId = Attributes.Value, Value = new DataValue(new Variant(5.0)) };
+            server.Write(header, new WriteValueCollection { write }, out StatusCodeCollection results, out DiagnosticInfoCollection diagnostics);
+            return server;
+        }
+
         /// <summary>Two calculations added on one input: once the input is written, a read of the second one gives its value.</summary>
         [Fact]
         public void SecondCalculationOfAnInputReadsItsValue()
         {
             string csv = Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations");
-            File.Delete(csv);
-            ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
-            RequestHeader header = OpenSession(server);
-            AddCalculation(server, header, "Tripled", "Item(\"Plant.Temperature\")*3");
-            AddCalculation(server, header, "Doubled", "Item(\"Plant.Temperature\")*2");
-            var write = new WriteValue { NodeId = new NodeId("Plant.Temperature", ItemNamespace), AttributeId = Attributes.Value, Value = new DataValue(new Variant(5.0)) };
-            server.Write(header, new WriteValueCollection { write }, out StatusCodeCollection results, out DiagnosticInfoCollection diagnostics);
+            ExpertUAPluginServer server = StartWithTwoCalculations(csv, out RequestHeader header);
 
             DataValue doubled = Read(server, header, Browse(server, header, new NodeId("_Calculations", ItemNamespace))["Doubled"]);
             File.Delete(csv);
@@ -187,18 +194,12 @@ namespace UaPluginServer.Tests
         public void InputAndItsCalculationsReadInOneRequest()
         {
             string csv = Resources.InterProcess.CsvCalculationFile.GetCSVPath("Simulation Calculations");
-            File.Delete(csv);
-            ExpertUAPluginServer server = Start(Install().ExeConfigurationPath);
-            RequestHeader header = OpenSession(server);
-            AddCalculation(server, header, "Tripled", "Item(\"Plant.Temperature\")*3");
-            AddCalculation(server, header, "Doubled", "Item(\"Plant.Temperature\")*2");
-            var write = new WriteValue { NodeId = new NodeId("Plant.Temperature", ItemNamespace), AttributeId = Attributes.Value, Value = new DataValue(new Variant(5.0)) };
-            server.Write(header, new WriteValueCollection { write }, out StatusCodeCollection results, out DiagnosticInfoCollection diagnostics);
+            ExpertUAPluginServer server = StartWithTwoCalculations(csv, out RequestHeader header);
 
             Dictionary<string, NodeId> calculations = Browse(server, header, new NodeId("_Calculations", ItemNamespace));
             var nodes = new ReadValueIdCollection(new[] { new NodeId("Plant.Temperature", ItemNamespace), calculations["Tripled"], calculations["Doubled"] }
                 .Select(node => new ReadValueId { NodeId = node, AttributeId = Attributes.Value }));
-            server.Read(header, 0, TimestampsToReturn.Both, nodes, out DataValueCollection values, out diagnostics);
+            server.Read(header, 0, TimestampsToReturn.Both, nodes, out DataValueCollection values, out DiagnosticInfoCollection diagnostics);
             File.Delete(csv);
             Assert.Equal(new object[] { 5.0, 15.0, 10.0 }, values.Select(value => value.Value));
         }
