@@ -240,9 +240,7 @@ namespace UaPluginServer.Tests
         /// </summary>
         private Process StartDataPoolHost(string cachefile, out Resources.UAServer server)
         {
-            Directory.CreateDirectory(Path.Combine(m_directory, "Settings"));
-            string configuration = Path.Combine(m_directory, "Settings", "Expert Configuration.xml");
-            File.WriteAllText(configuration, "<ExpertConfiguration><ServerOptions><DataPoolCacheFileName>" + cachefile + "</DataPoolCacheFileName></ServerOptions></ExpertConfiguration>");
+            string configuration = DataPoolConfiguration(cachefile);
             var creator = new UAServerCreator("DataPool", DataPoolUrl, m_directory, UAServerCreator.ServerType.DataPool, false, Path.Combine(Bin, "DataPoolPlugin", "DataPool.dll"));
             creator.Arguments["LoggingLevel"] = "Error";
             creator.Arguments["LogFolder"] = m_directory;
@@ -251,6 +249,15 @@ namespace UaPluginServer.Tests
             Process host = StartHost(creator);
             server = Connect(DataPoolUrl, host);
             return host;
+        }
+
+        /// <summary>The product's settings file as the client writes it, naming the data pool's cache file.</summary>
+        private string DataPoolConfiguration(string cachefile)
+        {
+            Directory.CreateDirectory(Path.Combine(m_directory, "Settings"));
+            string configuration = Path.Combine(m_directory, "Settings", "Expert Configuration.xml");
+            File.WriteAllText(configuration, "<ExpertConfiguration><ServerOptions><DataPoolCacheFileName>" + cachefile + "</DataPoolCacheFileName></ServerOptions></ExpertConfiguration>");
+            return configuration;
         }
 
         /// <summary>The host program of the server under mono-service, as README starts it, from this test's folder.</summary>
@@ -322,6 +329,37 @@ namespace UaPluginServer.Tests
                     if (!host.HasExited) host.Kill();
                 }
             }
+        }
+
+        /// <summary>
+        /// Requests that come together at a fresh Datapool plug-in, whose data pool cache names a running Simulation server
+        /// the pool has not browsed yet, each for another item of that server (a thread a request, as the host asks the
+        /// plug-in for an item a client reads or subscribes): every request finds its item and the pool logs no failed
+        /// browse. Repeated on fresh plug-ins, as the requests do not collide every time.
+        /// </summary>
+        [Fact]
+        public void DataPoolFindsTheItemsOfRequestsThatComeTogether()
+        {
+            Start(Install().ExeConfigurationPath);
+            var computer = new Resources.EComputer(null, "localhost");
+            computer.Servers.Add(new Resources.UAServer(computer, Url));
+            string cache = Path.Combine(m_directory, "Server Cache.xml"), configuration = DataPoolConfiguration(cache);
+            global::Cache.CacheFileManager.SerializeCacheResources(cache, computer.Servers.Cast<Resources.Resource>().ToList(), false);
+            string[] items = { "Label", "Plant.Temperature", "Plant.Line1.Running" };
+            for (int round = 0; round < 10; round++)
+            {
+                var device = new Interface.Implimentations.DataDevice();
+                device.ConfigurationSettings["PluginConfigLocation"] = configuration;
+                device.ConfigurationSettings["LogFolder"] = m_directory;
+                device.ConfigurationSettings["LoggingLevel"] = "Error";
+                Assert.True(device.Initialize());
+                device.Connect();
+                var together = new ManualResetEventSlim();
+                var requests = items.Select(item => System.Threading.Tasks.Task.Run(() => { together.Wait(); return device.GetChildByID(Url + "->ns=2;s=" + item, PlugIn.ChildType.Item); })).ToList();
+                together.Set();
+                Assert.All(requests, request => Assert.NotNull(request.Result.TheChild));
+            }
+            Assert.DoesNotContain("could not browse", File.ReadAllText(Debugging.LogTrace.sMainFilePath));
         }
 
         /// <summary>

@@ -268,22 +268,26 @@ namespace Resources.InterProcess
         private List<Resource> Browse(Resource resource, bool refresh)
         {
             if (resource == null) return Browse();
-            try
+            // requests that come together (a thread each) connect and browse one after the other
+            lock (m_lock)
             {
-                if (resource is EServer server && !server.Connected) server.Connect();
-                List<Resource> children = resource.GetChildResources();
-                if (!resource.Browsed || (refresh && resource is EComputer))
+                try
                 {
-                    var browsed = resource.Browse();
-                    children = browsed ?? resource.GetChildResources();
+                    if (resource is EServer server && !server.Connected) server.Connect();
+                    List<Resource> children = resource.GetChildResources();
+                    if (!resource.Browsed || (refresh && resource is EComputer))
+                    {
+                        var browsed = resource.Browse();
+                        children = browsed ?? resource.GetChildResources();
+                    }
+                    foreach (var child in children) Register(child);
+                    return children;
                 }
-                foreach (var child in children) Register(child);
-                return children;
-            }
-            catch (Exception e)
-            {
-                LogTrace.WriteError("The data pool could not browse " + GetFullyQualifedPath(resource) + ": " + e.Message);
-                return new List<Resource>();
+                catch (Exception e)
+                {
+                    LogTrace.WriteError("The data pool could not browse " + GetFullyQualifedPath(resource) + ": " + e.Message);
+                    return new List<Resource>();
+                }
             }
         }
 
@@ -330,28 +334,31 @@ namespace Resources.InterProcess
         /// </summary>
         public Resource CreateResource(string id, bool createchildren = false)
         {
-            Connect();
-            Resource found = GetResourceFromID(id);
-            var parts = SplitServerPath(id, Separator);
-            int known = parts.Count;
-            Resource start = found;
-            while (start == null && --known > 0)
-                start = GetResourceFromID(string.Join(Separator, parts.Take(known)));
-            var level = start == null ? m_roots.ToList() : new List<Resource> { start };
-            while (found == null && level.Count > 0)
+            lock (m_lock)
             {
-                var next = new List<Resource>();
-                foreach (var r in level)
+                Connect();
+                Resource found = GetResourceFromID(id);
+                var parts = SplitServerPath(id, Separator);
+                int known = parts.Count;
+                Resource start = found;
+                while (start == null && --known > 0)
+                    start = GetResourceFromID(string.Join(Separator, parts.Take(known)));
+                var level = start == null ? m_roots.ToList() : new List<Resource> { start };
+                while (found == null && level.Count > 0)
                 {
-                    string path = GetFullyQualifedPath(r);
-                    if (string.Equals(path, id, StringComparison.OrdinalIgnoreCase)) { found = r; break; }
-                    if (MayHold(r, path, id)) next.AddRange(Browse(r, false));
+                    var next = new List<Resource>();
+                    foreach (var r in level)
+                    {
+                        string path = GetFullyQualifedPath(r);
+                        if (string.Equals(path, id, StringComparison.OrdinalIgnoreCase)) { found = r; break; }
+                        if (MayHold(r, path, id)) next.AddRange(Browse(r, false));
+                    }
+                    level = next;
                 }
-                level = next;
+                if (found != null && createchildren && !(found is EItem)) Browse(found);
+                if (found == null) LogTrace.WriteWarning("The data pool could not find " + id);
+                return found;
             }
-            if (found != null && createchildren && !(found is EItem)) Browse(found);
-            if (found == null) LogTrace.WriteWarning("The data pool could not find " + id);
-            return found;
         }
 
         /// <summary>
