@@ -260,8 +260,8 @@ namespace Access_Control_Manager
                 {
                     manager = (UserAccountManager)xml.Deserialize(xmlReader);
                     manager.FilePath = path;
-                    // Every successful parse starts its own watcher. A manager produced by a
-                    // reload therefore watches the file as well.
+                    // Every successful parse starts its own watcher. FileChanged disposes the
+                    // watcher of the manager a reload produces.
                     manager.InitializeFileWatcher();
                 }
             }
@@ -301,6 +301,7 @@ namespace Access_Control_Manager
                 // any exception is swallowed so a half-written file cannot break the watcher
                 // thread.
                 UserAccountManager managerInfo = UserAccountManager.Parse(e.FullPath);
+                managerInfo?.CacheFileWatcher?.Dispose();
                 if (managerInfo != null)
                 {
                     if (managerInfo != null)
