@@ -871,8 +871,8 @@ namespace Access_Control_Manager
         }
 
         /// <summary>
-        /// Replaces UserAccessControl wholesale; a failed parse leaves it null, which Enabled
-        /// reports as disabled.
+        /// Replaces UserAccessControl wholesale; a failed parse keeps the previous value, which is
+        /// null, reported by Enabled as disabled, when nothing was read before.
         /// </summary>
         private void ReadCacheFile()
         {
@@ -883,7 +883,7 @@ namespace Access_Control_Manager
                     InitializeServerCachePath();
                 }
 
-                UserAccessControl = ParseUserAccessControl(ServerCachePath);
+                UserAccessControl = ParseUserAccessControl(ServerCachePath) ?? UserAccessControl;
             }
             catch (Exception ex)
             {
@@ -1086,6 +1086,8 @@ namespace Access_Control_Manager
         /// </summary>
         private bool SaveCertificate(string path, X509IdentityToken token, string password)
         {
+            if (string.IsNullOrEmpty(path)) return false;
+
             if (!path.EndsWith("certs"))
             {
                 path = Path.Combine(path, "certs");
@@ -1095,7 +1097,7 @@ namespace Access_Control_Manager
             {
                 string type = token.Certificate.HasPrivateKey ? "pfx" : "der";
                 string filename = token.Certificate?.GetNameInfo(X509NameType.SimpleName, false) + " [" + token.Certificate.SerialNumber + "]." + type;
-                path = Path.Combine(path, filename);
+                path = Path.Combine(path, Path.GetFileName(filename));
 
                 if (File.Exists(path))
                 {
