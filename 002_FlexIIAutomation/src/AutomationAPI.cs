@@ -73,12 +73,12 @@ namespace FlexIIAutomation
             // across two reads.
             m_receiveBuffer += Encoding.UTF8.GetString(socket.RawBuffer, 0, byteCount);
             // Trailing NUL characters are removed before the first character is checked. If a
-            // chunk is nothing but NULs the buffer is empty, and indexing it throws.
+            // chunk is nothing but NULs the buffer is empty, and no first character is checked.
             m_receiveBuffer = m_receiveBuffer.TrimEnd((char)0x00);		// trim it if need
 
 			// A chunk that begins with STX always starts a new message, even in the middle of
 			// extracting.
-			if (m_receiveBuffer[0] == stx)
+			if (m_receiveBuffer.Length > 0 && m_receiveBuffer[0] == stx)
 				m_state = PADState.Synch;
 			
 			// The loop runs until every complete message is handled; anything after the last EOT
@@ -164,9 +164,11 @@ namespace FlexIIAutomation
                     else
                     {
                         FlexIIAutomationUtility.GeneralTrace("Message received and queued:");
-                        // Enqueue happens without the queue lock, while ClearQueue and GetEvent do
-                        // take it.
-                        eventQueue.Enqueue(m_messageBuffer);
+                        // Enqueue takes the queue lock, as ClearQueue and GetEvent do.
+                        lock (eventQueue)
+                        {
+                            eventQueue.Enqueue(m_messageBuffer);
+                        }
 
                         //Here is the event
                         queueEvent.Set();
@@ -346,10 +348,10 @@ namespace FlexIIAutomation
             if (clientSocket.IsConnected)
             {
                 Stop();
-                // A Stop and a new socket object are needed here, because a disposed or closed
-                // socket cannot be connected again.
-                clientSocket = new AutomationClientSocket(new AutomationClientSocket.ReceiveHandler(OnReceive), new AutomationClientSocket.CloseHandler(OnClose), new AutomationClientSocket.ErrorHandler(OnError));
             }
+            // A new socket object is needed here, because a disposed or closed
+            // socket cannot be connected again.
+            clientSocket = new AutomationClientSocket(new AutomationClientSocket.ReceiveHandler(OnReceive), new AutomationClientSocket.CloseHandler(OnClose), new AutomationClientSocket.ErrorHandler(OnError));
 
             FlexIIAutomationUtility.SystemTrace("Starting! Connecting to server at " + ipAddress);
             FlexIIAutomationUtility.SystemTrace("Session = " + sessionName + ":" + sessionKey);
@@ -466,7 +468,7 @@ namespace FlexIIAutomation
         public string GetEvent(long timeoutMs)
         {
             // The event is auto-reset, so a signal can stand for several queued messages; each
-            // later call takes at most one message and then waits for a new signal.
+            // call takes at most one message and signals again while more remain.
             if (queueEvent.WaitOne(TimeSpan.FromMilliseconds(timeoutMs)) == true)
             {
                 lock (eventQueue)
@@ -474,6 +476,8 @@ namespace FlexIIAutomation
                     if (eventQueue.Count > 0)
                     {
                         string result = eventQueue.Dequeue();
+                        if (eventQueue.Count > 0)
+                            queueEvent.Set();
                         FlexIIAutomationUtility.GeneralTrace("Event Dequeued: " + result);
                         return result;
                     }

@@ -108,6 +108,23 @@ namespace FlexIIAutomation.Tests
         }
 
         [Fact]
+        public void TwoPolledEventsInOneWriteAreBothTaken()
+        {
+            string logs = Path.Combine(Path.GetTempPath(), "flexlogs-" + Guid.NewGuid().ToString("N"));
+            using (var service = new AutomationListener())
+            {
+                var api = new AutomationAPI(logs);
+                Assert.True(api.Start("127.0.0.1"));
+
+                service.Answer(STX + "<Event Context=\"Temp\"><V>20</V></Event>" + EOT + STX + "<Event Context=\"Temp\"><V>21</V></Event>" + EOT);
+                Thread.Sleep(200);
+                Assert.Contains("<V>20</V>", api.GetEvent(5000));
+                Assert.Contains("<V>21</V>", api.GetEvent(1000));
+                api.Stop();
+            }
+        }
+
+        [Fact]
         public void SubscriptionEventsReachTheCallbackAndExecuteSendsRawXml()
         {
             string logs = Path.Combine(Path.GetTempPath(), "flexlogs-" + Guid.NewGuid().ToString("N"));
