@@ -208,7 +208,7 @@ namespace Bridge
             bool success = true;
             string errormessageoutput = "";
             List<EVirtualItem> itemstosubscribeto = new List<EVirtualItem>();
-            int minuppdatetime = 0;
+            int minuppdatetime = int.MaxValue;
             foreach (EVirtualItem virtualitem in createditems)
             {
                 // The indexer throws if the created item has no entry in the lookup, so AddItems
@@ -226,7 +226,7 @@ namespace Bridge
                     errormessageoutput += System.Environment.NewLine;
                     if (!item.Enabled)
                     {
-                        minuppdatetime = virtualcsvitem.Properties.UpdateRate;
+                        minuppdatetime = Math.Min(minuppdatetime, virtualcsvitem.Properties.UpdateRate);
                         virtualcsvitem.InputItems.ForEach(i => i.Tag = virtualcsvitem);
                         virtualcsvitem.DestinationItem.Tag = virtualcsvitem;
                         virtualcsvitem.Properties.Writeable = false;
@@ -255,9 +255,9 @@ namespace Bridge
                     if(!thewserver.Server.Items.ContainsKey(virtualcsvitem.DestinationItem.GetItemIdentifier()))
                         virtualcsvitem.DestinationItem.Server.Items.Add(virtualcsvitem.DestinationItem.GetItemIdentifier(), virtualcsvitem.DestinationItem);
                 }
-                // Only the last item's UpdateRate survives the loop, so SubscribeToItems receives
-                // the rate of the final subscribed item, not a minimum across items.
-                minuppdatetime = virtualcsvitem.Properties.UpdateRate;
+                // The smallest UpdateRate across the subscribed items is kept, so SubscribeToItems
+                // receives the minimum rate.
+                minuppdatetime = Math.Min(minuppdatetime, virtualcsvitem.Properties.UpdateRate);
                 // Tagging the inputs and the destination with the virtual item links value changes
                 // on either end back to the forwarding item.
                 virtualcsvitem.InputItems.ForEach(i => i.Tag = virtualcsvitem);
