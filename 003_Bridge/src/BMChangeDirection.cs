@@ -214,8 +214,7 @@ namespace Bridge
             // both select Output. An unknown name throws ArgumentException.
             EVirtualItem.Direction direction = (EVirtualItem.Direction)Enum.Parse(typeof(EVirtualItem.Direction), dir.ToString(), true);
 
-            // Nothing in this method sets this to true, so the result argument always reports
-            // false.
+            // Set to true once the switch has completed; any failure throws before that point.
             bool success = false;
 
             if (direction == EVirtualItem.Direction.Output)
@@ -284,6 +283,8 @@ namespace Bridge
 
                 ServerCreator.RemoveItems(itemstoremove);
             }
+
+            success = true;
 
             // The first output argument is the result flag, because it is the only output argument
             // created.
