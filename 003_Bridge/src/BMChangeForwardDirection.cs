@@ -189,7 +189,7 @@ namespace Bridge
             // Parsed case-insensitively by name or number, so "forward" and "Forward" both start
             // bridging; an unknown value throws.
             EVirtualItem.Direction dir = (EVirtualItem.Direction)Enum.Parse(typeof(EVirtualItem.Direction),direction.ToString(),true);
-            // Never set to true in this method, so the Result output always returns false.
+            // Set to true once the requested direction change has been applied.
             bool success = false;
             //Start of bridging direction
             if (dir == EVirtualItem.Direction.Forward)
@@ -273,6 +273,7 @@ namespace Bridge
                 // paused and the originals marked Stopped.
                 ServerCreator.RemoveItems(originalbidirectionaloutputs);
             }
+            success = true;
             // At least one output argument is required because it is indexed directly.
             outputarguments[0].SetValue(success);
             List<object> returnvalues = new List<object>();
