@@ -199,9 +199,11 @@ namespace Bridge
                 {
                     var theitemstatuses = ProtoBuf.Serializer.Deserialize(typeof(List<ItemInformationStatus>), statusstream) as List<ItemInformationStatus>;
                     // Statuses are paired with IDs by position, so the counts must match;
-                    // otherwise nothing is applied and the result output is not updated.
-                    if (IDs.Count == theitemstatuses.Count)
+                    // otherwise nothing is applied and the result output is set to false.
+                    bool countsmatch = IDs.Count == theitemstatuses.Count;
+                    if (countsmatch)
                         Device.EnableItemInformationUpdates(IDs, theitemstatuses);
+                    outputargs.FirstOrDefault()?.SetValue(countsmatch);
                 }
             }
 
@@ -209,8 +211,7 @@ namespace Bridge
             //Parse out List<object> response consisting of currently only values...
             foreach (var arg in outputargs)
             {
-                // Returns the output values in child order; after the protobuf path this is the
-                // previous call's result.
+                // Returns the output values in child order.
                 objs.Add(arg.Properties.Value);
             }
             return objs;
