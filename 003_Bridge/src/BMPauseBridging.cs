@@ -138,9 +138,9 @@ namespace Bridge
 
             properties = new ItemProperties();
             properties.DataType = typeof(bool);
-            // The declared type is bool but the default value is the integer 0. Call parses this
-            // argument through ToString, so "0" would fail there.
-            properties.Value = 0;
+            // The declared type is bool and the default value is false. Call parses this
+            // argument through ToString, so the default parses there.
+            properties.Value = false;
             Properties.StatusCode = 0;
             properties.Writeable = true;
             properties.Description = "true if starting, false if stopping";
