@@ -195,12 +195,12 @@ namespace Bridge
 
             // The direction goes through as text, with no check against allowed values.
             string direction = dir.ToString();
-            // This stays false, so the result argument never reports success, whatever
-            // ReadSourceItems does.
+            // This becomes true once ReadSourceItems has returned without an exception.
             bool success = false;
 
             // An empty list is still passed on when none of the IDs are known.
             VirtualServer.ReadSourceItems(this.OriginalItems.Cast<EItem>().ToList(), direction);
+            success = true;
 
             outputarguments[0].SetValue(success);
             List<object> results = new List<object>();
