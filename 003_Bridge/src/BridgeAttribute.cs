@@ -231,9 +231,9 @@ namespace Bridge
                     iteminfo.SourceTimeStamp = Properties.SourceTimestamp.ToLocalTime().ToLongTimeString();
                     iteminfo.SourceQuality = Properties.StatusCode.ToString();
                     // With an unknown or missing data type, the type is taken from the first input
-                    // item of the virtual item; virtualitem is not null-checked here.
+                    // item of the virtual item, and is null when there is no virtual item.
                     if (Properties.DataType == typeof(EItem.UnknownType) || Properties.DataType == null)
-                        iteminfo.SourceDatatype = (virtualitem.InputItems.FirstOrDefault() as EItem)?.Properties.DataType?.ToString();
+                        iteminfo.SourceDatatype = (virtualitem?.InputItems.FirstOrDefault() as EItem)?.Properties.DataType?.ToString();
                     else if (Properties.DataType != null)
                         iteminfo.SourceDatatype = Properties.DataType?.ToString();
 
@@ -264,9 +264,9 @@ namespace Bridge
                     iteminfo.DestinationQuality = Properties.StatusCode.ToString();
                     iteminfo.DestinationTimeStamp = Properties.SourceTimestamp.ToLocalTime().ToLongTimeString();
                     // With an unknown or missing data type, the type comes from the destination
-                    // item of the virtual item, which must be set.
+                    // item of the virtual item, and is null when there is no virtual item.
                     if (Properties.DataType == typeof(EItem.UnknownType) || Properties.DataType == null)
-                        iteminfo.DestinationDatatype = virtualitem.DestinationItem?.Properties.DataType?.ToString();
+                        iteminfo.DestinationDatatype = virtualitem?.DestinationItem?.Properties.DataType?.ToString();
                     else if (Properties.DataType != null)
                         iteminfo.DestinationDatatype = Properties.DataType?.ToString();
 
