@@ -795,9 +795,8 @@ namespace Bridge
                         break;
                 }
                 var id = new ItemContainer(this, val, msglvl, DateTime.Now);
-                // The queued entry's status is reset to 0 after construction, so the level
-                // computed above is passed only through the constructor argument.
-                id.StatusCode = 0;
+                // The queued entry's status is set to the level computed above.
+                id.StatusCode = msglvl;
                 Properties.PendingPropertyUpdate = true;
                 Properties.BufferedValues.Enqueue(id);
 
