@@ -541,9 +541,17 @@ namespace CalreLor.BridgeMasterControlPanel
                         {
                             BMGlobal.serviceControllers[i].Start();
                             StatusLabel.Text = BMGlobal.serviceControllers[i].Status.ToString();
-                            // No timeout is given, so the UI thread blocks here until the service
-                            // reports Running.
-                            BMGlobal.serviceControllers[i].WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);
+                            // The UI thread waits here until the service reports Running or falls
+                            // back to Stopped, which counts as a failed start.
+                            BMGlobal.serviceControllers[i].Refresh();
+                            while (!BMGlobal.serviceControllers[i].Status.Equals(System.ServiceProcess.ServiceControllerStatus.Running) &&
+                                   !BMGlobal.serviceControllers[i].Status.Equals(System.ServiceProcess.ServiceControllerStatus.Stopped))
+                            {
+                                System.Threading.Thread.Sleep(1);
+                                BMGlobal.serviceControllers[i].Refresh();
+                            }
+                            if (BMGlobal.serviceControllers[i].Status.Equals(System.ServiceProcess.ServiceControllerStatus.Stopped))
+                                throw new InvalidOperationException("Service stopped during startup.");
                             DelayTimer = System.DateTime.Now;
                             milliDelta = 0;
                             // After the service is Running, this busy-waits Delay milliseconds on
