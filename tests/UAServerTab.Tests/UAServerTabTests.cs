@@ -156,5 +156,30 @@ namespace UAServerTab.Tests
             Assert.Equal(27, reopened.Columns.Count);
             Assert.All(reopened.Columns.Cast<ColumnHeader>(), c => Assert.Equal(60, c.Width));
         }
+
+        /// <summary>
+        /// A trigger set up on an item keeps its expert action (a sound on bad quality), and the
+        /// item's trigger opens again for editing with the default email settings.
+        /// </summary>
+        [Fact]
+        public void TriggerForm_KeepsTheExpertAction_AndOpensItAgain()
+        {
+            var item = new CSVItem(m_sourceserver, "Flow", "Flow", new ItemProperties { DataType = typeof(double) });
+            var actions = new List<Resources.Action> { new ExpertAction(), new EmailAction() };
+            using (var form = new Modals.TriggerForm(item, new ConfigurationClasses.EmailSettingsConfiguration(), new List<Resource>(), new List<Trigger> { new QualityTrigger() }, actions))
+            {
+                form.Show();
+                Application.DoEvents();
+                ((CheckBox)form.Controls.Find("cb_Badquality", true).Single()).Checked = true;
+                ((CheckBox)form.Controls.Find("cb_PlaySound", true).Single()).Checked = true;
+                ((Button)form.Controls.Find("btn_Ok", true).Single()).PerformClick();
+            }
+
+            Assert.True(item.Watchdog.Actions.OfType<ExpertAction>().Single().PlaySound);
+            using (var edit = new Modals.TriggerForm(item, actions, new ConfigurationClasses.EmailSettingsConfiguration()))
+            {
+                Assert.True(((CheckBox)edit.Controls.Find("cb_PlaySound", true).Single()).Checked);
+            }
+        }
     }
 }

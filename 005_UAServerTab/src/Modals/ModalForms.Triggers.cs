@@ -156,7 +156,7 @@ namespace Modals
                     c.AutoSize = true;
                     // The row is checked only when the current watchdog already holds an
                     // ArchiveAction. "== true" turns a null Actions list into unchecked.
-                    c.Checked = triggers.Actions?.OfType<ArchiveAction>().Any() == true;
+                    c.Checked = triggers?.Actions?.OfType<ArchiveAction>().Any() == true;
                     c.Tag = action;
                     p.Controls.Add(c);
                     flowLayoutPanelactions.Controls.Add(p);
@@ -196,7 +196,7 @@ namespace Modals
                     p.Text = "Archive";
                     CheckBox c = new CheckBox();
                     c.Text = "Play sound";
-                    c.Checked = triggers.Actions?.OfType<PlaySoundAction>().Any() == true;
+                    c.Checked = triggers?.Actions?.OfType<PlaySoundAction>().Any() == true;
                     c.Tag = action;
                     p.Controls.Add(c);
                     flowLayoutPanelactions.Controls.Add(p);
@@ -461,14 +461,17 @@ namespace Modals
         #region functions
 
         /// <summary>
-        /// This replaces the Emailer built in SetupForm with a new instance. The new one has none
-        /// of the DefaultClick, OKClick or CancelClick handlers or the items added there. btn_Ok
+        /// This replaces the Emailer built in SetupForm with a new instance. The new one gets the
+        /// same DefaultClick, OKClick and CancelClick handlers but not the items added there. btn_Ok
         /// reads the email fields from whichever instance Emailer holds when OK is pressed.
         /// </summary>
         private void Emailconfigure_Click(object sender, EventArgs e)
         {
             EmailAction errr = supportedactions.FirstOrDefault(d => d is EmailAction) as EmailAction;
             Emailer = new Email_Configuration(errr);
+            Emailer.DefaultClick += SetEmailDefaults;
+            Emailer.OKClick += Emailer_OKClick;
+            Emailer.CancelClick += Emailer_CancelClick;
             Emailer.ShowDialog();
             errr = Emailer.Action;
 
@@ -527,7 +530,7 @@ namespace Modals
             MessageConfiguration.To = new List<MailAddress>();
             string[] recipients = options.SendTo.Split(new char[] { ',' });
 
-            foreach (string recipient in recipients) MessageConfiguration.To.Add(new MailAddress(recipient));
+            foreach (string recipient in recipients) if (recipient.Trim() != "") MessageConfiguration.To.Add(new MailAddress(recipient));
             return MessageConfiguration;
         }
 
@@ -674,6 +677,7 @@ namespace Modals
                     // Items from the email form are attached only when email is enabled.
                     if (cb_SendEmail.Checked) ex = new ExpertAction(Emailer.ItemInputs,s);
                     else ex = new ExpertAction(new List<EItem>(),s);
+                    ac = ex;
 
                     // For XML items p_Regular is hidden, so the ExpertAction is added with only
                     // its constructor defaults.
@@ -747,7 +751,7 @@ namespace Modals
                         {
                             // The server is found by display name; the first match wins if names
                             // repeat. With no match, CSVServer is left unset.
-                            int n = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_CSVArchives.SelectedItem.ToString());
+                            int n = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_CSVArchives.SelectedItem?.ToString());
                             if (n >= 0)
                             {
                                 ex.CSVServer = m_CSVServers[n] as EServer;
@@ -757,7 +761,7 @@ namespace Modals
                         // are checked, the alternate server wins because it is assigned last.
                         if (ex.AlternateServerConnection)
                         {
-                            int n = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_AlternateServer.SelectedItem.ToString());
+                            int n = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_AlternateServer.SelectedItem?.ToString());
                             if (n >= 0)
                             {
                                 ex.CSVServer = m_CSVServers[n] as EServer;
@@ -884,7 +888,7 @@ namespace Modals
              cmb_OperandsRelationship.SelectedIndex != -1)))) &&
              ((cb_ExecuteFile.Checked && tb_File.Text != "") ||
              cb_PlaySound.Checked || cb_SendEmail.Checked || cb_RedundantSwitchover.Checked || cb_ReconnectServer.Checked ||
-             (cb_FlipConnection.Checked && cmb_CSVArchives.Text != "") ||
+             (cb_FlipConnection.Checked && cmb_AlternateServer.Text != "") ||
              cb_CSVSnapShot.Checked || (cb_SyncCSV.Checked && cmb_CSVArchives.Text != "") || (tb_OutputItem.Tag != null && tb_WriteValue.Text.Trim() != "" && cb_OutputItem.Checked)));
         }
 
@@ -1084,9 +1088,11 @@ namespace Modals
                         e.Effect = DragDropEffects.Copy;
                     }
                 }
-
-                this.Cursor = Cursors.No;
-                e.Effect = DragDropEffects.None;
+                else
+                {
+                    this.Cursor = Cursors.No;
+                    e.Effect = DragDropEffects.None;
+                }
             }
         }
 
