@@ -752,7 +752,7 @@ namespace UAServerTab
             }
 
             // now update some items.
-            if (Uri.IsWellFormedUriString(tb_url.Text, UriKind.RelativeOrAbsolute))
+            if (Uri.IsWellFormedUriString(tb_url.Text, UriKind.Absolute))
                 ServerCreator.ServerURL = new Uri(tb_url.Text);
             else
                 MessageBox.Show("The uri is not in the correct format." + tb_url.Text);
