@@ -42,8 +42,8 @@ namespace UAServerTab
         }
 
         /// <summary>
-        /// Unlike enable, resume gathers UAItems and virtual items into one list. The whole list
-        /// then goes to the connected server, or to ServerCreator when offline.
+        /// Unlike enable, resume gathers UAItems and virtual items into one list. Its UAItems then
+        /// go to the connected server, or the whole list goes to ServerCreator when offline.
         /// </summary>
         private void unpauseToolStripMenuItem_Click(object sender, EventArgs e)
         {
@@ -60,11 +60,11 @@ namespace UAServerTab
                     remoteVirtualItems.Add(i as EVirtualItem);
                 }
             }
-            // When connected, the whole mixed list is cast to UAItem for ChangePauseStatus. When
+            // When connected, the UAItems of the mixed list go to ChangePauseStatus. When
             // offline, the same list is cast to EVirtualItem for ServerCreator.
             if (ServerManager.Connected)
             {
-                ServerManager.ChangePauseStatus(remoteVirtualItems.Cast<UAItem>().ToList(), false);
+                ServerManager.ChangePauseStatus(remoteVirtualItems.OfType<UAItem>().ToList(), false);
             }
             else
                 ServerCreator.UpdateItems(remoteVirtualItems.Cast<EVirtualItem>().ToList());
@@ -91,7 +91,7 @@ namespace UAServerTab
             }
             if (ServerManager.Connected)
             {
-                ServerManager.ChangePauseStatus(remoteVirtualItems.Cast<UAItem>().ToList(), true);
+                ServerManager.ChangePauseStatus(remoteVirtualItems.OfType<UAItem>().ToList(), true);
             }
             else
                 ServerCreator.UpdateItems(remoteVirtualItems.Cast<EVirtualItem>().ToList());
@@ -136,6 +136,8 @@ namespace UAServerTab
             if (items.TrueForAll(i => i is UAItem))
             {
                 editToolStripMenuItem.Visible = false;
+                synchronizeToolStripMenuItem.Visible = true;
+                refreshStatusToolStripMenuItem.Visible = true;
 
                 foreach (EItem i in items)
                 {
