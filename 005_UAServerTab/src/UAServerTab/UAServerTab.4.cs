@@ -323,6 +323,8 @@ namespace UAServerTab
                         }
                         // The combined file puts every item side by side in one sheet. The row
                         // count comes from the item with the most updates.
+                        try
+                        {
                         using (StreamWriter writer = new StreamWriter(new FileStream(serverpath, FileMode.Create, FileAccess.Write, FileShare.Read)))
                         {
                             var longestupdatescount = 0;
@@ -386,6 +388,11 @@ namespace UAServerTab
 
                                 j++;
                             }
+                        }
+                        }
+                        catch (IOException)
+                        {
+                            MessageBox.Show("The file is already in use, please change the filename or close the open file.", "Error", MessageBoxButtons.OK);
                         }
 
                     }
@@ -613,6 +620,7 @@ namespace UAServerTab
                         mqttitem.Alias = original.Alias != null ? original.Alias : original.UserFriendlyName;
                         destination = mqttitem;
                     }
+                    if (destination == null) return;
                     // For example, "Temp(T1) bridging to Temp(T1)" for an item with display name
                     // Temp and alias T1.
                     var calcname = original.UserFriendlyName + "(" + original.Alias + ") bridging to " + destination.UserFriendlyName + "(" + destination.Alias + ")";
@@ -695,8 +703,9 @@ namespace UAServerTab
         private void removeTriggerToolStripMenuItem_Click(object sender, EventArgs e)
         {
             var selecteditems = this.GetSelectedItems();
-            // Uses the first selected item. First throws if nothing is selected.
-            var item = selecteditems.First();
+            // Uses the first selected item.
+            var item = selecteditems.FirstOrDefault();
+            if (item == null) return;
             if (item is UAItem)
             {
                 DialogResult result1 = System.Windows.Forms.MessageBox.Show("Do the following to add or edit triggers:" +
@@ -717,7 +726,8 @@ namespace UAServerTab
         {
 
             var selecteditems = this.GetSelectedItems();
-            var item = selecteditems.First();
+            var item = selecteditems.FirstOrDefault();
+            if (item == null) return;
             if (item is UAItem)
             {
                 DialogResult result1 = System.Windows.Forms.MessageBox.Show("Do the following to add or edit triggers:" +
@@ -801,14 +811,7 @@ namespace UAServerTab
                     // The new calculation is enabled but starts paused.
                     newcalc.SetPaused(true);
                     this.ServerCreator.AddItems(new List<EVirtualItem>() {newcalc});
-                    Resources.EItem item = null;
-                    // Takes the first entry of the calculations dictionary to show in the list.
-                    foreach (var pair in VirtualServer.Calculations)
-                    {
-                        item = pair.Value;
-                        break;
-                    }
-                    AddListViewItems(new List<Resources.EItem>() { item });
+                    AddListViewItems(new List<Resources.EItem>() { newcalc });
                 
                 }
             }
