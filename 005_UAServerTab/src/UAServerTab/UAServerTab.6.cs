@@ -83,7 +83,12 @@ namespace UAServerTab
                         value = temp.ToLongTimeString();
                     }
                     else if (prop.ToLower() == "quality")
-                        value = UAServer.GetQualityCode((short.Parse(value.ToString()))).ToString() + " (" + value + ")";
+                    {
+                        Int16 qualval;
+                        if (Int16.TryParse(value?.ToString(), out qualval))
+                            value = UAServer.GetQualityCode(qualval).ToString() + " (" + value + ")";
+                        else value = value?.ToString() + " (" + value + ")";
+                    }
                 }
                 else
                 {
