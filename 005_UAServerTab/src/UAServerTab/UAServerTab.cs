@@ -44,7 +44,7 @@ namespace UAServerTab
                 ListViewItem.ListViewSubItem lvsi = new ListViewItem.ListViewSubItem();
                 lvsi = new ListViewItem.ListViewSubItem();
                 lvsi.Text = "";
-                lvsi.Name = "Status";
+                lvsi.Name = "BridgeStatus";
                 lvi.SubItems.Add(lvsi);
 
                 lvsi = new ListViewItem.ListViewSubItem();
@@ -58,14 +58,13 @@ namespace UAServerTab
                 }
                 else
                     lvsi.Text = "";
-                lvsi.Name = "Alarm";
+                lvsi.Name = "Trigger";
                 lvi.SubItems.Add(lvsi);
 
                 lvsi = new ListViewItem.ListViewSubItem();
-                // This checks the bridge item's own server for a computer, but the text comes from
-                // the first input item's server. If the two servers differ, the check does not
-                // guard the value that is read.
-                if ((eItem as EItem).Server.Computer != null)
+                // This checks the first input item's server for a computer, and the text comes
+                // from that same computer.
+                if ((eItem.InputItems[0] as EItem).Server.Computer != null)
                     lvsi.Text = (((eItem.InputItems[0] as EItem).Server).Computer as Resource).BrowsePath;
                 else
                     lvsi.Text = "N/A";
@@ -73,9 +72,9 @@ namespace UAServerTab
                 lvi.SubItems.Add(lvsi);
 
                 lvsi = new ListViewItem.ListViewSubItem();
-                // This uses the same check on the bridge item's own server, while the text comes
-                // from the destination server's computer.
-                if ((eItem as EItem).Server.Computer != null)
+                // This checks the destination item's server for a computer, and the text comes
+                // from that same computer.
+                if (eItem.DestinationItem.Server.Computer != null)
                     lvsi.Text = (eItem.DestinationItem.Server.Computer as Resource).BrowsePath;
                 else
                     lvsi.Text = "N/A";
@@ -235,7 +234,7 @@ namespace UAServerTab
                 ListViewItem.ListViewSubItem lvsi = new ListViewItem.ListViewSubItem();
                 lvsi = new ListViewItem.ListViewSubItem();
                 lvsi.Text = "";
-                lvsi.Name = "Status";
+                lvsi.Name = "BridgeStatus";
                 lvi.SubItems.Add(lvsi);
 
                 lvsi = new ListViewItem.ListViewSubItem();
@@ -247,7 +246,7 @@ namespace UAServerTab
                 }
                 else
                     lvsi.Text = "";
-                lvsi.Name = "Alarm";
+                lvsi.Name = "Trigger";
                 lvi.SubItems.Add(lvsi);
 
                 lvsi = new ListViewItem.ListViewSubItem();
