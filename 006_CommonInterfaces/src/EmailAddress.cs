@@ -29,14 +29,13 @@ namespace CommonInterfaces
         }
 
         /// <summary>
-        /// Read-only, so the XmlSerializer writes this attribute but cannot set it when reading
-        /// back.
+        /// The XmlSerializer writes this attribute and sets it again when reading back.
         /// </summary>
         [XmlAttribute()]
-        public string EncryptedPassword { get { return this.encryptedpassword; } }
+        public string EncryptedPassword { get { return this.encryptedpassword; } set { this.encryptedpassword = value; } }
 
         [XmlAttribute()]
-        public string EncryptedAddress { get { return this.encryptedaddress; } }
+        public string EncryptedAddress { get { return this.encryptedaddress; } set { this.encryptedaddress = value; } }
 
         /// <summary>
         /// When Encrypted is true both strings are stored as given and must already be in encrypted
