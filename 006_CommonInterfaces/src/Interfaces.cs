@@ -447,7 +447,7 @@ namespace CommonInterfaces
                     if (writer != null)
                         writer.WriteAttributeString(child.Name, (child as NumericUpDown).Value.ToString());
                     else
-                        (child as NumericUpDown).Value = int.Parse(reader.GetAttribute(child.Name));
+                        (child as NumericUpDown).Value = decimal.Parse(reader.GetAttribute(child.Name));
                 }
                 else if (child is ComboBox && child.Name != "")
                 {
@@ -1357,10 +1357,12 @@ namespace CommonInterfaces
             string builder = "";
             foreach (var each in lineToParse)
             {
-                // After a doubled quote is seen, every following character is skipped while the
-                // quote flag stays set, which drops the second quote of the pair.
-                if (bdoublequote && bquote)
+                // After a doubled quote is seen, one following quote is skipped and the flags are
+                // cleared; any other character is handled normally.
+                if (bdoublequote && bquote && each == '"')
                 {
+                    bdoublequote = false;
+                    bquote = false;
                     continue;
                 }
                 if (each == '"')
