@@ -620,8 +620,9 @@ namespace OPCExpert
 								SaveConfigurationFile();
 							}
 							// The process is shut down only after a service install. A non-service
-							// install goes on into the UI.
+							// install goes on into the UI, where message boxes show again.
 							if (InstallAsService) ShutdownThread();
+							else Environment.SetEnvironmentVariable("RunningInCommandLine", null);
 							break;
 
 						case "uninstallplugin":

@@ -525,6 +525,12 @@ namespace CommonInterfaces.Modals
                 return (DialogResult)form.Invoke(new Func<DialogResult>(() => { return CustomShowDialog(message, title, buttons, message_icon, form, icon, maximum_width); }));
             }
 
+            if (bool.TryParse(Environment.GetEnvironmentVariable("RunningInCommandLine"), out bool running_in_cmd) && running_in_cmd)
+            {
+                LogTrace.WriteImportantInfo($"OPC Expert not running in UserInteractive mode, this is the logging for {typeof(CustomMessageBox).Name} {title} - {message}");
+                return DialogResult.None;
+            }
+
             // This CenterParent is replaced by Manual in Load once CenterToLocation runs.
             using (CustomMessageBox message_box = new CustomMessageBox(title, message, buttons, message_icon) { ParentForm = form, MaximumWidth = maximum_width, StartPosition = FormStartPosition.CenterParent })
             {
