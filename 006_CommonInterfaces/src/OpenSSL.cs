@@ -113,7 +113,7 @@ namespace CommonInterfaces
             {
                 output_path += ".pem";
             }
-            string arguments = @"rsa -in """ + EscapeArgument(pfx) + @""" -outform PEM -out """ + EscapeArgument(output_path) + @"""";
+            string arguments = @"pkcs12 -in """ + EscapeArgument(pfx) + @""" -nocerts -nodes -out """ + EscapeArgument(output_path) + @"""";
 
             if (File.Exists(open_ssl))
             {
