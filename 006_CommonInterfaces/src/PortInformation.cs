@@ -109,7 +109,8 @@ namespace CommonInterfaces
             {
                 try
                 {
-                    string local_a = LocalAddress.Split(':').FirstOrDefault();
+                    int port_colon = LocalAddress.LastIndexOf(':');
+                    string local_a = (port_colon < 0 ? LocalAddress : LocalAddress.Substring(0, port_colon)).Trim('[', ']');
                     IPAddress = IPAddress ?? IPAddress.Parse(local_a);
                 }
                 catch (Exception e)
@@ -482,7 +483,8 @@ namespace CommonInterfaces
                     // Port is less than one so it considers to include all registered open ports.
                     // The port is a valid ushort so that the port can appropreately be found
                     // in the result processing.
-                    if (port < 1 || line.Contains(String.Format(":{0}", port)))
+                    if (port < 1 || line.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries)
+                        .Skip(1).Take(2).Any(a => a.EndsWith(String.Format(":{0}", port))))
                     {
                         // Lines that fail to parse, such as headers in an unexpected position, are
                         // silently dropped.
@@ -526,7 +528,7 @@ namespace CommonInterfaces
                     return false;
                 // An entry whose local address has the port and whose PID is above zero also
                 // counts as taken. Entries with PID 0 or -1 do not.
-                if (information.LocalAddress.Contains(String.Format(":{0}", port)) &&
+                if (information.LocalAddress.EndsWith(String.Format(":{0}", port)) &&
                     information.ProcessID > 0)
                 {
                     return false;
@@ -581,7 +583,7 @@ namespace CommonInterfaces
                     if (process_found == process_name)
                         return true;
                 }
-                else if (process_found.Contains(process_name))
+                else if (process_found != null && process_found.Contains(process_name))
                     return true;
             }
 
@@ -589,8 +591,8 @@ namespace CommonInterfaces
         }
 
         /// <summary>
-        /// Matches by PID across all entries returned for the port, including those matched only by
-        /// the substring test.
+        /// Matches by PID across all entries returned for the port, including those whose port
+        /// appears only on the foreign address.
         /// </summary>
         public static bool ApplicationRunning(int port, int process_id)
         {
