@@ -188,7 +188,7 @@ namespace CommonInterfaces
                 return false;
             }
 
-            return true;
+            return credentials != null;
         }
 
         public static ServerCredentials Parse(string path)
