@@ -184,7 +184,10 @@ namespace CommonInterfaces
             string shtml = ConvertTextWithDocumentTags(stext);
 
             //add to document
-            Document.Write(shtml);
+            if (Document == null)
+                DocumentText = shtml;
+            else
+                Document.Write(shtml);
 
             // Pumps window messages until the browser reports Interactive or Complete, polling
             // every 100 ms. This must run on the UI thread, and other handlers can run during
