@@ -151,6 +151,10 @@ namespace CommonInterfaces
                         uac.Credentials.Password = password;
                         uac.SaveXml(path);
                     }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception)
