@@ -169,8 +169,11 @@ namespace ExpertComServer
 				try
 				{
 					// Duplicate browse paths keep the first DeviceItem.
-					if (!m_items.ContainsKey(v.BrowsePath))
-						m_items.Add(v.BrowsePath, new DeviceItem(v.BrowsePath, (Resources.EItem)v));
+					lock (this)
+					{
+						if (!m_items.ContainsKey(v.BrowsePath))
+							m_items.Add(v.BrowsePath, new DeviceItem(v.BrowsePath, (Resources.EItem)v));
+					}
 					
 					// The item is still linked in the cache even when it is a duplicate.
 					m_cache.AddItemAndLink(this,  v.UserFriendlyName, v.BrowsePath, v.BrowsePath);
@@ -210,9 +213,11 @@ namespace ExpertComServer
 				}
 				#endregion
 
-				// FirstOrDefault returns null for an unknown element, and the next loop would then
-				// throw.
+				// FirstOrDefault returns null for an unknown element, which has nothing to browse.
 				var currentBranch = Resources.InterProcess.SystemSimulationDriver.SystemBranches.FirstOrDefault(b => b.BrowsePath == element);
+
+				if (currentBranch == null)
+					return;
 
 				foreach(var branch in currentBranch.Branches)
 					cache.AddBranchAndLink(branch.Value.BrowsePath);
