@@ -55,10 +55,9 @@ namespace ConsoleAttachment
         /// <param name="path">Path of file</param>
         private static void InitializeLogFileWatcher(string path)
         {
-            var direcory = Path.GetDirectoryName(path);
+            var direcory = Path.GetDirectoryName(Path.GetFullPath(path));
 
-            // A bare file name has no directory part, so no watcher is created and appended text
-            // is never shown.
+            // The path is made absolute first, so a bare file name still yields its directory.
             if (!string.IsNullOrEmpty(direcory))
             {
                 m_file_watcher = new FileSystemWatcher(direcory);
@@ -88,8 +87,10 @@ namespace ConsoleAttachment
                     using (var sr = new StreamReader(fs, Encoding.Default))
                     {
                         // Resumes where the last read stopped, so each call prints only bytes
-                        // appended since then. If the file was truncated below m_index, Seek still
-                        // lands past the end and nothing is printed.
+                        // appended since then. If the file was truncated below m_index, reading
+                        // starts again from offset zero.
+                        if (m_index > fs.Length)
+                            m_index = 0;
                         m_index = sr.BaseStream.Seek(m_index, SeekOrigin.Begin);
                         string output = sr.ReadToEnd();
                         Console.Write(output);

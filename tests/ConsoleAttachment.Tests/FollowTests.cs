@@ -43,5 +43,36 @@ namespace ConsoleAttachment.Tests
             }
             File.Delete(log);
         }
+
+        [Fact]
+        public void FollowsAFileNamedWithoutItsFolder()
+        {
+            string log = Path.Combine(Path.GetTempPath(), "attach-" + Guid.NewGuid().ToString("N") + ".log");
+            File.WriteAllText(log, "first line\n");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConsoleAttachment.exe");
+            // Started in the file's folder with the bare file name.
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + Path.GetFileName(log) + "\"")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.GetDirectoryName(log)
+            };
+            var lines = new BlockingCollection<string>();
+            using (var process = Process.Start(start))
+            using (var writer = new StreamWriter(new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true })
+            {
+                process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+                process.BeginOutputReadLine();
+                Assert.True(lines.TryTake(out string first, 10000));
+                Assert.Equal("first line", first);
+                writer.WriteLine("appended 1");
+                string second = null;
+                for (int i = 0; i < 10 && !lines.TryTake(out second, 1000); i++)
+                    File.SetLastWriteTimeUtc(log, DateTime.UtcNow);
+                Assert.Equal("appended 1", second);
+
+                process.StandardInput.WriteLine();
+                Assert.True(process.WaitForExit(90000));
+            }
+            File.Delete(log);
+        }
     }
 }
