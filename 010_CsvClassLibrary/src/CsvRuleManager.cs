@@ -119,18 +119,11 @@ namespace CsvClassLibrary
             // Read the file
             List<List<string>> sample = new List<List<string>>();
 
-            // Check if the file exists
-            if (!File.Exists(path))
-            {
-                return sample;
-            }
-
             // Check if the path is relative
             try
             {
                 // A relative path is resolved against the folder holding this assembly, not the
-                // working directory. The File.Exists check above still tests the unresolved path,
-                // so it is checked against the working directory.
+                // working directory. The File.Exists check below tests the resolved path.
                 if (!Path.IsPathRooted(path))
                 {
                     // First use dll plus relative path
@@ -139,6 +132,12 @@ namespace CsvClassLibrary
                     string assembly = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
                     assembly += "\\";
                     path = Path.Combine(assembly, path);
+                }
+
+                // Check if the file exists
+                if (!File.Exists(path))
+                {
+                    return sample;
                 }
 
                 // Open the file
@@ -411,8 +410,8 @@ namespace CsvClassLibrary
         // This function searches and replaces the rows
         private static List<List<string>> RowSAR(List<List<string>> data, Range range, string search, string replace, bool sensitive)
         {
-            // Range.From is one-based, and it is decremented in place on the shared Range object,
-            // so applying the same rule again shifts the start by one more. With From=2, To=4,
+            // Range.From is one-based. Range is a struct, so the decrement changes only this
+            // copy and not the rule's Range. With From=2, To=4,
             // data rows 1 through 3 (zero-based) are searched.
             range.From--;
             int final_row;
@@ -440,13 +439,14 @@ namespace CsvClassLibrary
         {
             range.From--;
             int final_row;
-            // The column limit comes from the first data row only; a shorter later row makes
-            // data[i][j] throw, and the catch returns the sample without its header row.
-            final_row = range.To > data.FirstOrDefault().Count ? data.FirstOrDefault().Count : range.To;
+            // The column limit comes from the first data row only; a shorter later row is
+            // searched up to its own length.
+            int first_count = data.Count > 0 ? data[0].Count : 0;
+            final_row = range.To > first_count ? first_count : range.To;
 
             for (int i = 0; i < data.Count; i++)
             {
-                for (int j = range.From; j < final_row; j++)
+                for (int j = range.From; j < final_row && j < data[i].Count; j++)
                 {
                     if (sensitive && data[i][j] == search)
                     {
@@ -515,7 +515,8 @@ namespace CsvClassLibrary
         // This function selects a column
         private static List<List<string>> SelectColumns(List<List<string>> sample, Range range, bool keep)
         {
-            // This decrement also changes the rule's shared Range. With From=2 and To=3, keep
+            // Range is a struct, so this decrement changes only this copy and not the rule's
+            // Range. With From=2 and To=3, keep
             // returns columns 1 and 2 (zero-based) of every row, header included.
             range.From--;
 
@@ -554,9 +555,9 @@ namespace CsvClassLibrary
 
                 if (last)
                 {
-                    // When keeping before the last line, the length depends on To and the row
+                    // When keeping before the last line, the length depends on the start and the row
                     // count instead of a fixed span.
-                    length = sample.Count - 1 - range.To - 1;
+                    length = sample.Count - 1 - start - 1;
                 }
 
                 // Remove the header row from the data
@@ -868,14 +869,15 @@ namespace CsvClassLibrary
             result.Add(new List<string>() { AttributeTypes.Timestamp, AttributeTypes.Name, AttributeTypes.Value });
 
             Dictionary<int, string> headerCellColumns = new Dictionary<int, string>();
-            // This dictionary is not cleared between rows, so a row with fewer cells emits the
-            // values left over from earlier rows under those names.
+            // This dictionary is cleared at the start of each row, so a row with fewer cells
+            // emits only its own values.
             Dictionary<string, string> dataCellColumns = new Dictionary<string, string>();
 
             for (int r = 0; r < sample.Count; r++)
             {
                 List<string> row = sample[r];
                 string timestampCell = systemTime?.ToString();
+                dataCellColumns.Clear();
 
                 for (int c = 0; c < row.Count; c++)
                 {

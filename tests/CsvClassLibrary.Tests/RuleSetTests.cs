@@ -49,6 +49,20 @@ public class RuleSetTests
     }
 
     [Fact]
+    public void ColumnSearchAndReplaceKeepsTheHeaderWhenARowIsShort()
+    {
+        string path = WriteCsv("name,value\nTank1,10\nTank2\n");
+        var rules = new List<Rule> { new OpenSourceRule(path), new SetDelimiterRule(","), new SetHeaderRowRule(1), new SearchAndReplaceRule(Axis.Column, new Range { From = 1, To = 2 }, "Tank2", "T-2", true) };
+
+        List<List<string>> rows = CsvRuleManager.ApplyRuleCollection(rules);
+
+        Assert.Equal(3, rows.Count);
+        Assert.Equal(new[] { "name", "value" }, rows[0]);
+        Assert.Equal(new[] { "Tank1", "10" }, rows[1]);
+        Assert.Equal("T-2", rows[2][0]);
+    }
+
+    [Fact]
     public void NewestMatchingFileOfFolderIsOpened()
     {
         string path = WriteCsv("a,b\n1,2\n");
