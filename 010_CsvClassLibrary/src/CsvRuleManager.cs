@@ -188,7 +188,7 @@ namespace CsvClassLibrary
             // Exact file name given: combine folder, name and extension
             if(rule.Filter == OpenSourceRule.FilterType.Exact && !string.IsNullOrEmpty(rule.FilterString) && !string.IsNullOrEmpty(rule.Extension))
             {
-                path = Path.Combine(path, rule.FilterString + rule.Extension);
+                path = Path.Combine(path, rule.GetExactFileName());
             }
             else
             {
@@ -234,6 +234,7 @@ namespace CsvClassLibrary
                 }
 
                 bool includeExtension = !string.IsNullOrEmpty(rule.Extension);
+                string extension = includeExtension && !rule.Extension.StartsWith(".") ? "." + rule.Extension : rule.Extension;
 
                 // The Exact filter lands here with no predicate: it matches the name without its
                 // extension, and the extension is checked only when one is given.
@@ -255,7 +256,7 @@ namespace CsvClassLibrary
                                 break;
                             }
 
-                            if (files[i].Extension != rule.Extension)
+                            if (files[i].Extension != extension)
                             {
                                 continue;
                             }
@@ -277,11 +278,11 @@ namespace CsvClassLibrary
                         // Get the file
                         FileInfo file = files[i];
 
-                        // The extension is compared exactly, including the leading dot and letter
-                        // case.
+                        // The extension, given with or without its dot, is compared exactly,
+                        // letter case included.
                         if (includeExtension)
                         {
-                            if (rule.Extension != file.Extension)
+                            if (extension != file.Extension)
                             {
                                 continue;
                             }

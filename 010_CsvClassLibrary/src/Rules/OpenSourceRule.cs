@@ -149,7 +149,7 @@ namespace CsvClassLibrary.Rules
 
 			if(check_ext)
 			{
-				return ext == Extension;
+				return ext == (Extension.StartsWith(".") ? Extension : "." + Extension);
 			}
 
 			return true;
