@@ -44,9 +44,9 @@ namespace CsvClassLibrary.Rules
 		}
 
 		/// <summary>
-		/// This constructor does not set Axis, Type or Range, so the type key stays unset.
+		/// This constructor sets Axis, Type and Range as the default constructor does.
 		/// </summary>
-		public SetExcelFormatRule(string name, Timestamp timestamp, Timezone zone)
+		public SetExcelFormatRule(string name, Timestamp timestamp, Timezone zone) : this()
 		{
 			Name = name;
 			TimeType = timestamp;
