@@ -272,9 +272,9 @@ namespace Interface.Implimentations
             return browsepath;
         }
         /// <summary>
-        /// The result is not aligned with Identifiers. Virtual-branch hits come first, then one
-        /// entry per created resource. Identifiers that already exist in the datapool add nothing,
-        /// and a null creation adds an empty ChildReference. Unlike GetChildByID, this throws if
+        /// The result is not aligned with Identifiers. Virtual-branch hits and identifiers that
+        /// already exist in the datapool come first, in request order, then one entry per created
+        /// resource. A null creation adds an empty ChildReference. Unlike GetChildByID, this throws if
         /// there is no virtual branch.
         /// </summary>
         public List<ChildReference> GetChildrenByID(List<string> Identifiers, ChildType nodetype)
@@ -297,6 +297,17 @@ namespace Interface.Implimentations
                         continue;
                     }
                     identifiersToCreate.Add(Identifier);
+                }
+                else
+                {
+                    var existing = thechild;
+                    while (existing.Parent != null)
+                    {
+                        existing = existing.Parent;
+                        browsepath.BrowsePath.Insert(0, StaticHelpers.CreateDeviceChild(m_datapool, existing));
+                    }
+                    browsepath.TheChild = StaticHelpers.CreateDeviceChild(m_datapool, thechild);
+                    children.Add(browsepath);
                 }
             }
 
