@@ -588,7 +588,8 @@ namespace Interface.Implimentations
             foreach (var item in items)
             {
                 EItem el = m_pool.GetOriginalItem(item.ItemID);
-
+                if (el == null)
+                    continue;
                 passedItems.Add(el, item);
             }
             var returnedItems = m_pool.ReadItems(passedItems.Keys.ToList(), false);
