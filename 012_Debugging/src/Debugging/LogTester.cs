@@ -192,6 +192,8 @@ namespace Debugging
 				return;
 			}
 			LoggingLevel = FilterChoices.Debug;
+			if (m_logger == null)
+				m_logger = NLog.LogManager.GetLogger(typeof(LogTester).FullName);
 			m_initialized = true;
 		}
 		public void ReInitialize()
@@ -277,7 +279,7 @@ namespace Debugging
 				foreach (object o in list)
 				{
 					// Every argument is followed by ", ", e.g. (1, 2) gives "1, 2, ".
-					s.Append(o.ToString() + ", ");
+					s.Append(o?.ToString() + ", ");
 				}
 			}
 			WriteMethodLog(entering, s.ToString());
@@ -312,7 +314,7 @@ namespace Debugging
 			if (list != null)
 			{
 				foreach (object o in list)
-					s.Append(o.ToString() + ", ");
+					s.Append(o?.ToString() + ", ");
 			}
 			// Resolves to the (string, string) overload, so the joined list follows message
 			// directly.

@@ -509,8 +509,8 @@ public class LogTracker
 			for (int i = 0; i < objects.Length; i++)
 			{
 				// The values are joined with commas, and the trailing comma is removed below. A
-				// null element throws here.
-				writeString += objects[i].ToString() + ",";
+				// null element writes nothing.
+				writeString += objects[i]?.ToString() + ",";
 			}
 
 			if (writeString.EndsWith(","))
@@ -574,7 +574,7 @@ public class LogTracker
 			if (list != null)
 			{
 				foreach (var entry in list)
-					builder.Append(entry.ToString() + ", ");
+					builder.Append(entry?.ToString() + ", ");
 			}
 
 			// This calls the (string, string) overload. The values are joined with ", ", including
@@ -616,7 +616,7 @@ public class LogTracker
 			if (list != null)
 			{
 				foreach (var entry in list)
-					builder.Append(entry.ToString() + ", ");
+					builder.Append(entry?.ToString() + ", ");
 			}
 
 			WriteMethodLog(entering, builder.ToString());
