@@ -218,7 +218,14 @@ namespace Debugging
                         // archive. Every other match is deleted on each pass.
                         if (file.Name != justFilename + ".txt" && file.Name != (justFilename + ".0.txt") && file.Name != (justFilename + "." + mostrecentday.ToString() + ".txt"))
                         {
-                            file.Delete();
+                            try
+                            {
+                                file.Delete();
+                            }
+                            catch (IOException)
+                            {
+                                // The file is in use; it is tried again on the next pass.
+                            }
                         }
                         else
                         {
@@ -241,17 +248,24 @@ namespace Debugging
                         // deleted first.
                         listoffilesSorted.Sort();
                         bool fileSizeValid = false;
-                        // Deletes one file per iteration until the folder is at or under 50 MB.
-                        // This can remove the active log itself, or fail on an empty list once
-                        // every file is gone.
+                        // Deletes one file per iteration until the folder is at or under 50 MB
+                        // or every listed file has been tried. This can remove the active log
+                        // itself.
                         do
                         {
                             string tobedeleted = d.FullName + "\\" + listoffilesSorted[0];
                             string deleteWithoutPath = listoffilesSorted[0];
-                            System.IO.File.Delete(tobedeleted);
+                            try
+                            {
+                                System.IO.File.Delete(tobedeleted);
+                            }
+                            catch (IOException)
+                            {
+                                // The file is in use; skip it and move on to the next one.
+                            }
                             bool filerems = listoffilesSorted.Remove(deleteWithoutPath);
                             fileSizeValid = CheckLogFileDirSize(d);
-                        } while (fileSizeValid);
+                        } while (fileSizeValid && listoffilesSorted.Count > 0);
                     }
 
 
