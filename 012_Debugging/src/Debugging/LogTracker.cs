@@ -246,6 +246,7 @@ public class LogTracker
 				WriteError("There was a problem in Initialize() in LogTrace.cs, exception: " + exceptionpparam.Message);
 			}
 
+			m_logger = LogManager.GetLogger(nameof(LogTracker));
 			m_initialized = true;
 		}
 
@@ -447,8 +448,8 @@ public class LogTracker
 							if (File.Exists(folder_files[0]))
 							{
 								File.Delete(folder_files[0]);
-								folder_files.RemoveAt(0); //remove file name from list
 							}
+							folder_files.RemoveAt(0); //remove file name from list
 
 							// The folder is measured again after each deletion, so deleting stops
 							// as soon as it is back under the limit.
