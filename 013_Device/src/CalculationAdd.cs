@@ -130,8 +130,8 @@ namespace Device
             try
             {
                 m_connectionlogger?.WriteImportantInfo($"MethodCall: {Name}: Attempting to add a new calculation item to \"{filepath}\"");
-                // A missing, null or non-string first argument skips the write but still reaches
-                // success = true below.
+                // A missing, null or non-string first argument skips the write and leaves success
+                // false.
                 if (inputarguments.FirstOrDefault() is string inputarg)
                 {
                     m_connectionlogger?.WriteImportantInfo($"MethodCall: {Name}: Input argument is \"{inputarg}\"");
@@ -142,14 +142,13 @@ namespace Device
                     Resources.EVirtualItem.ReturnItemIDsFromExpression(input.Formula);
                     CsvCalculationFile.WriteToCSV(filepath, input);
                     m_connectionlogger?.WriteImportantInfo($"MethodCall: {Name}: Successfully added \"{input.Name}\" to \"{filepath}\"");
-
+                    success = true;
                 }
                 else
                 {
                     m_connectionlogger?.WriteImportantInfo($"MethodCall: {Name}: Input arguments did not contain the appropriate object type");
+                    results.Add("Input arguments did not contain the appropriate object type");
                 }
-
-                success = true;
             }
             catch (Exception e)
             {
