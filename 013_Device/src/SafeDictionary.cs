@@ -16,7 +16,7 @@ namespace Device
 			{
 				lock (_padlock)
 				{
-					return _dictionary.Keys;
+					return new Dictionary<TKey, TValue>(_dictionary).Keys;
 				}
 			}
 		}
@@ -27,7 +27,7 @@ namespace Device
 			{
 				lock (_padlock)
 				{
-					return _dictionary.Values;
+					return new Dictionary<TKey, TValue>(_dictionary).Values;
 				}
 			}
 		}
@@ -113,14 +113,14 @@ namespace Device
 		{
 			lock (_padlock)
 			{
-				return _dictionary.GetEnumerator();
+				return new List<KeyValuePair<TKey, TValue>>(_dictionary).GetEnumerator();
 			}
 		}
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
 			lock (_padlock)
 			{
-				return _dictionary.GetEnumerator();
+				return new List<KeyValuePair<TKey, TValue>>(_dictionary).GetEnumerator();
 			}
 		}
 	}

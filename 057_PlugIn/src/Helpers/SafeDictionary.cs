@@ -18,7 +18,7 @@ namespace PlugIn.Helpers
 			{
 				lock (_padlock)
 				{
-					return _dictionary.Keys;
+					return new Dictionary<TKey, TValue>(_dictionary).Keys;
 				}
 			}
 		}
@@ -29,7 +29,7 @@ namespace PlugIn.Helpers
 			{
 				lock (_padlock)
 				{
-					return _dictionary.Values;
+					return new Dictionary<TKey, TValue>(_dictionary).Values;
 				}
 			}
 		}
@@ -115,7 +115,7 @@ namespace PlugIn.Helpers
 		{
 			lock (_padlock)
 			{
-				return _dictionary.GetEnumerator();
+				return new List<KeyValuePair<TKey, TValue>>(_dictionary).GetEnumerator();
 			}
 		}
 
@@ -123,7 +123,7 @@ namespace PlugIn.Helpers
 		{
 			lock (_padlock)
 			{
-				return _dictionary.GetEnumerator();
+				return new List<KeyValuePair<TKey, TValue>>(_dictionary).GetEnumerator();
 			}
 		}
 	}
