@@ -431,12 +431,15 @@ namespace Device
 					{
 						case 1:
 							Restart();
+							success = true;
 							break;
 						case 3:
 							Start();
+							success = true;
 							break;
 						case 2:
 							Stop();
+							success = true;
 							break;
 						case 4:
 							results = ApplicationsSettingsEditCall(arguments, out success);
