@@ -23,6 +23,10 @@ namespace Expert_Server_Configuration
         /// Set when OK is pressed and read by the worker just before it disconnects.
         /// </summary>
         private bool brestartrequired = false;
+        /// <summary>
+        /// Set when OK is pressed while the worker is busy, so the disconnect run starts once it finishes.
+        /// </summary>
+        private bool bdisconnectpending = false;
 
         private BackgroundWorker Worker = new BackgroundWorker();
         /// <summary>
@@ -193,7 +197,7 @@ namespace Expert_Server_Configuration
         // Thread finished so update the UI to reflect that
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Result is NamedPipeClientStream)
+            if (e.Error == null && e.Result is NamedPipeClientStream)
             {
                 NamedPipeClientStream temp = e.Result as NamedPipeClientStream;
 
@@ -218,6 +222,12 @@ namespace Expert_Server_Configuration
             {
                 btn_Test.Enabled = true;
             }
+
+            if (bdisconnectpending && !Worker.IsBusy)
+            {
+                bdisconnectpending = false;
+                Worker.RunWorkerAsync(Server);
+            }
         }
 
         private bool CheckArguments()
@@ -230,7 +240,8 @@ namespace Expert_Server_Configuration
             }
             // The mask allows up to five digits, so values from 65536 to 99999 get past the mask
             // and are rejected here.
-            if (int.Parse(mtb_PortNumber.Text) < 0 || int.Parse(mtb_PortNumber.Text) > 65535)
+            int port;
+            if (!int.TryParse(mtb_PortNumber.Text, out port) || port < 0 || port > 65535)
             {
                 MessageBox.Show("Port number is out of range.");
                 mtb_PortNumber.Focus();
@@ -289,6 +300,7 @@ namespace Expert_Server_Configuration
                 if (Worker.IsBusy)
                 {
                     Worker.CancelAsync();
+                    bdisconnectpending = true;
                 }
                 else
                 {
