@@ -69,11 +69,14 @@ namespace UaServerConfiguration.Modals
         {
             int index = 0;
             this.datagrid_Client.DataError += new DataGridViewDataErrorEventHandler(this.Datagrid_DataError);
+            this.datagrid_Client.CellParsing += new DataGridViewCellParsingEventHandler(this.Datagrid_CellParsing);
             // ColumnCount creates plain text columns. They are named so cells can be reached by
             // "Value" here and in FormClosing, so renaming a column breaks both places.
             this.datagrid_Client.ColumnCount = 2;
             this.datagrid_Client.Columns[0].Name = "Setting";
             this.datagrid_Client.Columns[1].Name = "Value";
+            if (this.m_configuration.ClientConfiguration == null)
+                return;
             object[] values = (object[])null;
             values = new object[2]
             {
@@ -110,6 +113,7 @@ namespace UaServerConfiguration.Modals
         {
             int index = 0;
             this.datagrid_Server.DataError += new DataGridViewDataErrorEventHandler(this.Datagrid_DataError);
+            this.datagrid_Server.CellParsing += new DataGridViewCellParsingEventHandler(this.Datagrid_CellParsing);
             this.datagrid_Server.ColumnCount = 2;
             this.datagrid_Server.Columns[0].Name = "Setting";
             this.datagrid_Server.Columns[1].Name = "Value";
@@ -372,6 +376,7 @@ namespace UaServerConfiguration.Modals
             int index = 0;
             object[] values = (object[])null;
             this.datagrid_Trace.DataError += new DataGridViewDataErrorEventHandler(this.Datagrid_DataError);
+            this.datagrid_Trace.CellParsing += new DataGridViewCellParsingEventHandler(this.Datagrid_CellParsing);
             this.datagrid_Trace.ColumnCount = 2;
             this.datagrid_Trace.Columns[0].Name = "Setting";
             this.datagrid_Trace.Columns[1].Name = "Value";
@@ -382,7 +387,7 @@ namespace UaServerConfiguration.Modals
             };
             this.datagrid_Trace.Rows.Add(values);
             this.datagrid_Trace.Rows[index].Tag = (object)this.m_configuration.TraceConfiguration.OutputFilePath;
-            this.datagrid_Trace.Rows[index].Cells["Value"].ValueType = this.m_configuration.TraceConfiguration.OutputFilePath.GetType();
+            this.datagrid_Trace.Rows[index].Cells["Value"].ValueType = typeof(string);
             this.m_tracelookup.Add("OutputFilePath", index);
             ++index;
             values = new object[2]
@@ -422,6 +427,19 @@ namespace UaServerConfiguration.Modals
         }
 
         /// <summary>
+        /// An emptied value-type cell keeps the value it was loaded with, held in the row Tag; an
+        /// emptied text cell holds an empty string.
+        /// </summary>
+        private void Datagrid_CellParsing(object sender, DataGridViewCellParsingEventArgs e)
+        {
+            if (e.DesiredType != null && string.Empty.Equals(e.Value))
+            {
+                e.Value = e.DesiredType.IsValueType ? ((DataGridView)sender).Rows[e.RowIndex].Tag : string.Empty;
+                e.ParsingApplied = true;
+            }
+        }
+
+        /// <summary>
         /// Copies the grid values back into m_configuration and saves them. FormClosing fires for
         /// every close, including Cancel, Escape and the title-bar button.
         /// </summary>
@@ -431,21 +449,24 @@ namespace UaServerConfiguration.Modals
             // configuration untouched.
             if (this.DialogResult == DialogResult.OK)
             {
-                int key1 = this.m_clientlookup["DefaultSessionTimeout"];
-                // A direct unbox works only while the cell holds a boxed int. The ValueType set
-                // during setup ensures edited text is converted to int first.
-                this.m_configuration.ClientConfiguration.DefaultSessionTimeout = (int)this.datagrid_Client.Rows[key1].Cells["Value"].Value;
-                int key2 = this.m_clientlookup["ClientConfiguration.MinSubscriptionLifetime"];
-                this.m_configuration.ClientConfiguration.MinSubscriptionLifetime = (int)this.datagrid_Client.Rows[key2].Cells["Value"].Value;
-                // Only the first address row is read back. If its text is already in the list, the
-                // list is left as it is. Otherwise the whole list is replaced by that single
-                // entry, so for example an edited first address turns ["a", "b"] into just the new
-                // value.
-                int key3 = this.m_serverlookup["BaseAddresses"];
-                if (!this.m_configuration.ServerConfiguration.BaseAddresses.Contains((string)this.datagrid_Server.Rows[key3].Cells["Value"].Value))
+                if (this.m_configuration.ClientConfiguration != null)
+                {
+                    int key1 = this.m_clientlookup["DefaultSessionTimeout"];
+                    // A direct unbox works only while the cell holds a boxed int. The ValueType set
+                    // during setup ensures edited text is converted to int first.
+                    this.m_configuration.ClientConfiguration.DefaultSessionTimeout = (int)this.datagrid_Client.Rows[key1].Cells["Value"].Value;
+                    int key2 = this.m_clientlookup["ClientConfiguration.MinSubscriptionLifetime"];
+                    this.m_configuration.ClientConfiguration.MinSubscriptionLifetime = (int)this.datagrid_Client.Rows[key2].Cells["Value"].Value;
+                }
+                // Every address row, from the first one up to MinRequestThreadCount, is read back
+                // in grid order and replaces the list. With no address rows the list is left as
+                // it is.
+                int key3;
+                if (this.m_serverlookup.TryGetValue("BaseAddresses", out key3))
                 {
                     this.m_configuration.ServerConfiguration.BaseAddresses.Clear();
-                    this.m_configuration.ServerConfiguration.BaseAddresses.Add((string)this.datagrid_Server.Rows[key3].Cells["Value"].Value);
+                    for (int row = key3; row < this.m_serverlookup["MinRequestThreadCount"]; ++row)
+                        this.m_configuration.ServerConfiguration.BaseAddresses.Add((string)this.datagrid_Server.Rows[row].Cells["Value"].Value);
                 }
                 int key4 = this.m_serverlookup["MinRequestThreadCount"];
                 this.m_configuration.ServerConfiguration.MinRequestThreadCount = (int)this.datagrid_Server.Rows[key4].Cells["Value"].Value;
