@@ -751,8 +751,8 @@ namespace UaServerConfiguration
                     }
                     break;
                 case WindowType.ComConfiguration:
-                    // RelativeOrAbsolute accepts both absolute and relative strings at this check.
-                    if (!Uri.IsWellFormedUriString(tb_ComConnectionString.Text, UriKind.RelativeOrAbsolute))
+                    // Only absolute strings are accepted, as SaveSettings builds an absolute Uri.
+                    if (!Uri.IsWellFormedUriString(tb_ComConnectionString.Text, UriKind.Absolute))
                     {
                         MessageBox.Show("The connection string entered is not a valid connection string." + Environment.NewLine + "The string must be in the format: scheme://hostname:portnumber/url" + Environment.NewLine + "Example:" + Environment.NewLine + "net.tcp://localhost:58888/XiServices/ServerDiscovery");
                         return false;
@@ -1048,7 +1048,10 @@ namespace UaServerConfiguration
             {
                 case WindowType.Tunnel:
                     if (ServerOptionsConfigFile == null)
+                    {
                         MessageBox.Show("Could not find configuration file");
+                        break;
+                    }
                     LoadBrowseTypes(ServerOptionsConfigFile.DatapoolComputerBrowseType);
                     cb_usestaticcache.Checked = ServerOptionsConfigFile.UseStaticCache;
                     cb_AddItemReconnect.Checked = ServerOptionsConfigFile.ReconnectFailtoAdd;
@@ -1077,7 +1080,10 @@ namespace UaServerConfiguration
                     break;
                 case WindowType.XiConfiguration:
                     if (WCFSettingsConfigFile == null)
+                    {
                         MessageBox.Show("Could not find configuration file");
+                        break;
+                    }
                     SetupGrid(WCFSettingsConfigFile);
                     LoadBrowseTypes(ServerOptionsConfigFile.DatapoolComputerBrowseType);
                     
@@ -2081,6 +2087,7 @@ namespace UaServerConfiguration
             }
 
             cb_UAWrappedServerProgid.Items.Clear();
+            cb_UAWrappedServerGuid.Items.Clear();
             this.Cursor= Cursors.WaitCursor;
             var comp = new EComputer(null, tb_UAWrappedServerComputer.Text);
             List<EServer> da_comServers = comp.Browse(EComputer.BrowseType.DA).Cast<EServer>().ToList();
@@ -2093,8 +2100,11 @@ namespace UaServerConfiguration
                 cb_UAWrappedServerGuid.Items.Add(da_comServer.AppID);
             }
             // Setting the index fires cb_SelectedIndexChanged, which mirrors it to the other box.
-            cb_UAWrappedServerProgid.SelectedIndex = 0;
-            cb_UAWrappedServerGuid.SelectedIndex = 0;
+            if (da_comServers.Count > 0)
+            {
+                cb_UAWrappedServerProgid.SelectedIndex = 0;
+                cb_UAWrappedServerGuid.SelectedIndex = 0;
+            }
             this.Cursor = this.DefaultCursor;
         }
 
