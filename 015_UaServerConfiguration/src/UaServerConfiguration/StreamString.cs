@@ -44,7 +44,16 @@ namespace UaServerConfiguration
             len = stream.ReadByte() * 256;
             len += stream.ReadByte();
             var inBuffer = new byte[len];
-            stream.Read(inBuffer, 0, len);
+            int total = 0;
+            while (total < len)
+            {
+                int got = stream.Read(inBuffer, total, len - total);
+                if (got == 0)
+                {
+                    break;
+                }
+                total += got;
+            }
 
             return encoding.GetString(inBuffer);
         }
@@ -88,6 +97,8 @@ namespace UaServerConfiguration
                 len = (int)UInt16.MaxValue;
             }
 
+            stream.WriteByte((byte)(len / 256));
+            stream.WriteByte((byte)(len & 255));
             stream.BeginWrite(outBuffer, 0, len, new AsyncCallback(asynccallback), null);
 
             stream.Flush();
@@ -106,7 +117,8 @@ namespace UaServerConfiguration
             len = stream.ReadByte() * 256;
             len += stream.ReadByte();
             var inBuffer = new byte[len];
-            stream.BeginRead(inBuffer, 0, len, new AsyncCallback(readcallback), null);
+            IAsyncResult readResult = stream.BeginRead(inBuffer, 0, len, new AsyncCallback(readcallback), null);
+            stream.EndRead(readResult);
 
             return encoding.GetString(inBuffer);
         }

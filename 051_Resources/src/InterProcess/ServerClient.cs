@@ -252,7 +252,16 @@ namespace Resources.InterProcess
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             byte[] inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            int total = 0;
+            while (total < len)
+            {
+                int got = ioStream.Read(inBuffer, total, len - total);
+                if (got == 0)
+                {
+                    break;
+                }
+                total += got;
+            }
 
             return streamEncoding.GetString(inBuffer);
         }
