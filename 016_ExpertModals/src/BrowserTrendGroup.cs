@@ -33,11 +33,19 @@ namespace ExpertModals
 
         public void ReadXml(XmlReader reader)
         {
-            // Stops at the first node that is not a start element, such as the group's closing
-            // tag. Start elements with any other name are passed over.
-            while (reader.Read() && reader.IsStartElement())
+            bool isEmpty = reader.IsEmptyElement;
+            reader.ReadStartElement();
+            if (isEmpty)
             {
-                if (reader.Name == "BrowserTrendItem")
+                return;
+            }
+
+            // Reads up to the group's closing tag and consumes it. Start elements with any other
+            // name are passed over.
+            reader.MoveToContent();
+            while (reader.NodeType != XmlNodeType.EndElement && !reader.EOF)
+            {
+                if (reader.NodeType == XmlNodeType.Element && reader.Name == "BrowserTrendItem")
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(BrowserTrendItem));
 
@@ -47,6 +55,15 @@ namespace ExpertModals
                         Add(p);
                     }
                 }
+                else
+                {
+                    reader.Skip();
+                }
+                reader.MoveToContent();
+            }
+            if (reader.NodeType == XmlNodeType.EndElement)
+            {
+                reader.ReadEndElement();
             }
         }
 
