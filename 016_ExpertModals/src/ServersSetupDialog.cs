@@ -731,6 +731,8 @@ namespace ExpertModals
             catch (Exception error)
             {
                 Debugging.LogTrace.WriteError(error);
+                this.Loading = false;
+                this.servers_grid.Enabled = true;
                 return false;
             }
 
