@@ -97,8 +97,8 @@ namespace ExpertModals
                 if (string.IsNullOrEmpty(tb_Username.Text) || (string.IsNullOrEmpty(tb_Password.Text) && string.IsNullOrEmpty(ServicePassword)))
                 {
                     tt_tippy.SetToolTip(tb_Password, "Must enter a user name and password");
-                    // Missing name or password makes the dialog return Cancel instead of OK.
-                    DialogResult = DialogResult.Cancel;
+                    // Missing name or password keeps the dialog open instead of returning OK.
+                    DialogResult = DialogResult.None;
                 }
                 else if (!(UserName.StartsWith(".\\")) && !(UserName.Contains("\\")))
                 {
