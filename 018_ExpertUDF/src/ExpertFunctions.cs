@@ -215,13 +215,14 @@ namespace ExpertUDF
                                 Sat = true;
                                 sValue = "";
                             }
-                            else
+                            else if (sValue.Trim() == "t")
                             {
                                 Today = true;
                                 needTime = true;
                             }
                             continue;
                         case 'y':
+                            if (YetToHit || sValue.Trim() != "") break;
                             Yesterday = true;
                             needTime = true;
                             continue;
@@ -768,7 +769,7 @@ namespace ExpertUDF
                     }
                     catch (Exception ex)
                     {
-                        return new object[] { "Connection to OPC Expert failed. Exception: " + ex.Message, 8, _UAItem.Properties.SourceTimestamp.ToLongTimeString() };
+                        return new object[] { "Connection to OPC Expert failed. Exception: " + ex.Message, 8, (_UAItem != null ? _UAItem.Properties.SourceTimestamp.ToLongTimeString() : DateTime.Now.ToLongTimeString()) };
                     }
                 }
                 else
@@ -1029,7 +1030,7 @@ namespace ExpertUDF
                         }
                         // All converted values go to the server in one call.
                         List<ItemContainer> eWriteResults = _UAServ.WriteItems(lContainers);
-                        if (StatusCode.IsGood(eWriteResults[0].StatusCode)) result = 0;
+                        if (eWriteResults.Count > 0 && eWriteResults.All(r => StatusCode.IsGood(r.StatusCode))) result = 0;
                         else result = 1;
                     }
                     catch (Exception)

@@ -1043,7 +1043,7 @@ HelpTopic = "https://www.help.example")]
                         {
                             // _UAItem was set by GetUniqueID before any failure, so its timestamp
                             // can be reused here. If GetUniqueID itself throws, _UAItem is still
-                            // null and the handler below throws again.
+                            // null and the handler below gives the current time instead.
                             return new object[] { "Connection to OPC Expert failed.", 8, _UAItem.Properties.SourceTimestamp.ToLongTimeString() };
 
                         }
@@ -1052,7 +1052,7 @@ HelpTopic = "https://www.help.example")]
                     }
                     catch (Exception Exe)
                     {
-                        return new object[] { "Connection to OPC Expert failed. Exception: " + Exe.Message, 8, _UAItem.Properties.SourceTimestamp.ToLongTimeString() };
+                        return new object[] { "Connection to OPC Expert failed. Exception: " + Exe.Message, 8, (_UAItem != null ? _UAItem.Properties.SourceTimestamp.ToLongTimeString() : DateTime.Now.ToLongTimeString()) };
                     }
 
                 }

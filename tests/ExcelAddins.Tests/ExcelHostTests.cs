@@ -135,6 +135,13 @@ namespace ExcelAddins.Tests
             Assert.Equal(DateTime.Today.AddDays(-1).AddHours(6), functions.ParseTime("y+6h", false));
         }
 
+        /// <summary>=ParseTime("yesterday") is midnight yesterday: the t inside the word does not make it today.</summary>
+        [Fact]
+        public void Udf_ParseTime_YesterdayWord()
+        {
+            Assert.Equal(DateTime.Today.AddDays(-1), new ExpertUDF.ExpertFunctions().ParseTime("yesterday", false));
+        }
+
         /// <summary>
         /// =ExpertRead(...) on a server that does not answer gives the failure text; without a licence a second read
         /// within a second is refused.
