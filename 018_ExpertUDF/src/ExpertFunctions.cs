@@ -231,10 +231,12 @@ namespace ExpertUDF
                         case '+':
                             YetToHit = true;
                             bMeasurement = true;
+                            sValue = "";
                             continue;
                         case '-':
                             YetToHit = true;
                             bMeasurement = false;
+                            sValue = "";
                             continue;
                         // A comma leaves the switch and is appended to sValue like any other
                         // character.
@@ -565,8 +567,8 @@ namespace ExpertUDF
             bool bLocal;
             bLocal = sHost.ToLower() == "localhost" || sHost.ToLower() == Environment.MachineName;
 
-            sHost = Environment.MachineName;
             string sInputComputer = sHost;
+            sHost = Environment.MachineName;
             if (bLocal)
             {
                 sInputComputer = Environment.MachineName;

@@ -219,10 +219,11 @@ HelpTopic = "https://www.help.example")]
 
                             continue;
                         case 'y':
-                            // Any "y" sets yesterday, including the one inside "yesterday" and
-                            // "today".
-                            _flag_relative_Yesterday = true;
-                            continue;
+                            // A "y" on its own before any sign sets yesterday. It is also kept in
+                            // the text, so "yesterday", "today" and the full weekday names are
+                            // matched as whole words.
+                            if (!_flag_relative_Quantity_Set && Temp.Trim() == "") _flag_relative_Yesterday = true;
+                            break;
                         // A sign starts the relative part. Digits after it build the quantity, and
                         // the first character that makes Temp non-numeric fixes the unit. For
                         // example, "+2h" reads 2 and then "h", giving "+2/hours/". Later
@@ -230,10 +231,12 @@ HelpTopic = "https://www.help.example")]
                         case '+':
                             _flag_relative_Plus = true;
                             _flag_relative_Quantity_Set = true;
+                            Temp = "";
                             continue;
                         case '-':
                             _flag_relative_Plus = false;
                             _flag_relative_Quantity_Set = true;
+                            Temp = "";
                             continue;
                         case ',':
                             break;
@@ -568,8 +571,7 @@ HelpTopic = "https://www.help.example")]
         }
 
         /// <summary>
-        /// The argument is combined with Settings\Expert Configuration.xml once more, so callers
-        /// passing a full file path get the name appended a second time.
+        /// The argument is a directory; Settings\Expert Configuration.xml is added here.
         /// </summary>
         private static OptionsConfiguration LoadOptionsConfiguration(string filename)
         {
@@ -617,9 +619,9 @@ HelpTopic = "https://www.help.example")]
             // computer browse paths.
             bool bLocalHost = (Host.ToLower() == "localhost" || Host.ToLower() == Environment.MachineName);
 
-            Host = Environment.MachineName;
-
             var sInputComputer = Host;
+
+            Host = Environment.MachineName;
 
             if (bLocalHost)
             {
@@ -1200,7 +1202,7 @@ HelpTopic = "https://www.help.example")]
                 // stays null, so licensing falls back to the registry alone.
                 if (oConfiguration.HasFile)
                 {
-                    OptionsConfigFile = LoadOptionsConfiguration(sOfficial + "\\Settings\\Expert Configuration.xml");
+                    OptionsConfigFile = LoadOptionsConfiguration(sOfficial);
 
                     CriticalSettingsConfigFile = OpenConfigurationFile(sOfficial);
 
@@ -1338,7 +1340,7 @@ HelpTopic = "https://www.help.example")]
                         // OPCReadItems.
                         List<ItemContainer> _returner = _UAserver.WriteItems(lItemContainersWrite);
                        
-                        if (Opc.Ua.StatusCode.IsGood(_returner[0].StatusCode))
+                        if (_returner.All(x => Opc.Ua.StatusCode.IsGood(x.StatusCode)))
                             iError = 0;
                         else
                             iError = 1;

@@ -173,5 +173,12 @@ namespace ExcelAddins.Tests
             Assert.Equal("OPC Expert Functions", registered["OPCParseTime"].GetCustomAttribute<ExcelFunctionAttribute>().Category);
             Assert.Equal(DateTime.Today.AddDays(-1).AddHours(6), registered["OPCParseTime"].Invoke(null, new object[] { "y+6h", false }));
         }
+
+        /// <summary>=OPCParseTime("yesterday") is midnight yesterday, not midnight today.</summary>
+        [Fact]
+        public void Xll_OPCParseTime_YesterdayWord()
+        {
+            Assert.Equal(DateTime.Today.AddDays(-1), ExpertUDFXLL.ExpertStaticFunctions.OPCParseTime("yesterday", false));
+        }
     }
 }
