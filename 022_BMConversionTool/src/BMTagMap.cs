@@ -1,6 +1,7 @@
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 
@@ -77,7 +78,7 @@ namespace BMConversionTool
 					{
 						str += "1,";
 					}
-					str = string.Concat(str, TagA.ItemDeadband.ToString("#0.000000"), ",");
+					str = string.Concat(str, TagA.ItemDeadband.ToString("#0.000000", CultureInfo.InvariantCulture), ",");
 					if (Operators.CompareString(Strings.Mid(TagB.ItemID, 1, 1), "\"", false) != 0)
 					{
 						str = string.Concat(str, "\"", TagB.ItemID, "\",");
@@ -102,7 +103,7 @@ namespace BMConversionTool
 					{
 						str += "1,";
 					}
-					str = string.Concat(str, TagB.ItemDeadband.ToString("#0.000000"), ",");
+					str = string.Concat(str, TagB.ItemDeadband.ToString("#0.000000", CultureInfo.InvariantCulture), ",");
 					// This adds a second comma, leaving an empty field before the DataMaster flag,
 					// which ends the row without a trailing comma.
 					str = string.Concat(str, ",");

@@ -2,6 +2,7 @@ using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 
@@ -75,7 +76,7 @@ namespace BMConversionTool
 					str += "1,";
 				}
 				// Deadband always has six decimals, for example 0.5 is written as 0.500000.
-				str = string.Concat(str, GroupA.Deadband.ToString("#0.000000"), ",");
+				str = string.Concat(str, GroupA.Deadband.ToString("#0.000000", CultureInfo.InvariantCulture), ",");
 				str = string.Concat(str, GroupA.UpdateRate.ToString("#0"), ",");
 				str = string.Concat(str, GroupA.TimeBias.ToString("#0"), ",");
 				str = string.Concat(str, GroupA.LCID.ToString("#0"), ",");
@@ -97,7 +98,7 @@ namespace BMConversionTool
 				{
 					str += "1,";
 				}
-				str = string.Concat(str, GroupB.Deadband.ToString("#0.000000"), ",");
+				str = string.Concat(str, GroupB.Deadband.ToString("#0.000000", CultureInfo.InvariantCulture), ",");
 				str = string.Concat(str, GroupB.UpdateRate.ToString("#0"), ",");
 				str = string.Concat(str, GroupB.TimeBias.ToString("#0"), ",");
 				str = string.Concat(str, GroupB.LCID.ToString("#0"), ",");

@@ -99,5 +99,26 @@ AI,FIC101,Flow again,OPC,OPC1;Fast;Channel1.Dev1.FIC101
             Assert.Contains("Skipped Import iFIX OPC Power Tool Database...", File.ReadAllText(Path.Combine(dir, "bridgemaster.log")));
             Directory.Delete(dir, true);
         }
+
+        /// <summary>On a machine whose decimal mark is a comma, deadbands are still written with a point, so the record keeps its fields.</summary>
+        [Fact]
+        public void DeadbandsKeepAPointOnACommaDecimalMachine()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "bmconv-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                string csv = File.ReadAllText(Convert(dir, false));
+                Assert.Contains("GROUPMAP,Fast,\"\",1,1,0.000000,3000,", csv);
+                Assert.Contains("TAGMAP,FIC101,\"Flow line 1\",\"SCADA1.FIC101.F_CV\",\"\",0,0.000000,\"Channel1.Dev1.FIC101\"", csv);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Directory.Delete(dir, true);
+        }
     }
 }
