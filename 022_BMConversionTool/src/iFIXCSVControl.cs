@@ -1118,8 +1118,10 @@ namespace BMConversionTool
 									}
 									//shift everything up, since we moved 2 fields to 1
 									ExtraCommasCounter += 1;
+									lastPos -= 1;
 									pos -= 1;
 								}
+								i = firstquote;
 							}
 							firstquote = -1;
 							secondquote = -1;
@@ -1292,8 +1294,9 @@ namespace BMConversionTool
 						strFld = ParseLine(ref wholeline);
 						int lastFld = strFld.Length - 1;
 						// Data rows rely on an I/O DEVICE column in the current header, because
-						// strFld[IODevIdx] is read for every row with three or more fields.
-						if (lastFld < 2) {
+						// strFld[IODevIdx] is read for every row with three or more fields; rows
+						// under a header without it are skipped.
+						if (lastFld < 2 || IODevIdx == -1) {
 							//we need at least 3 entries...lets say Block Type, Block Name, and I/O Device Type
 							strLine = "Skipping Invalid Line #" + Convert.ToString(LineNumber) + " in IFIX DB CSV File";
 							logger.WriteLine(strLine);
