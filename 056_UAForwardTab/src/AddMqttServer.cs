@@ -175,7 +175,6 @@ namespace OPCExpert
 				gb_item_property.Enabled = !bPublisher;
 				cmb_URL.Select();
 				cb_enable_buffer.Enabled = false;
-				cb_TLS.Checked = false;
 				tb_preffix.Text = "spBv1.0";
 
 				//QoS setup
@@ -763,6 +762,8 @@ namespace OPCExpert
 						}
 					}
 				}
+				while (!progress_bar.IsHandleCreated)
+					Thread.Sleep(100);
 				progress_bar.bCanceled = false;
 				_progress_bar_cancelled = false;
 				progress_bar.Close();

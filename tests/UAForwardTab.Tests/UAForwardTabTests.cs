@@ -128,5 +128,20 @@ namespace UAForwardTab.Tests
             EVirtualItem reverse = Assert.Single(reloaded.GetVirtualItems().Skip(saved));
             Assert.Equal("Setpoint", reverse.DestinationItem.GetOriginalName);
         }
+
+        /// <summary>
+        /// Editing the forward server's MQTT broker (Edit settings) starts from its settings, TLS
+        /// included, so accepting the dialog unchanged keeps TLS on.
+        /// </summary>
+        [Fact]
+        public void EditSettings_KeepsTheBrokersTls()
+        {
+            var publisher = new MqttServerPublisher(m_computer, "broker", new Dictionary<string, string> { ["Port"] = "8883", ["TLS"] = "true" });
+            using (var dialog = new OPCExpert.AddMqttServer(publisher, null))
+            {
+                dialog.Initialize();
+                Assert.Contains("TLS:true", dialog.GetServerOptions().Options);
+            }
+        }
     }
 }
