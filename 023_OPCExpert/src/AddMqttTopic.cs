@@ -205,9 +205,11 @@ namespace OPCExpert
                         e.Effect = DragDropEffects.Copy;
                     }
                 }
-
-                Cursor = Cursors.No;
-                e.Effect = DragDropEffects.None;
+                else
+                {
+                    Cursor = Cursors.Hand;
+                    e.Effect = DragDropEffects.Copy;
+                }
             }
         }
 
