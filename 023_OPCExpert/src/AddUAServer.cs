@@ -809,8 +809,8 @@ namespace OPCExpert
 
         /// <summary>
         /// Returns null for anonymous. It also returns null when the certificate path is empty or
-        /// loading throws, and TestingEndpoints then saves the connection without certificate
-        /// paths. Without a private key path the certificate file is loaded alone. With one,
+        /// loading throws, and TestingEndpoints then stops the test with a message.
+        /// Without a private key path the certificate file is loaded alone. With one,
         /// TryLoadPfx gets the certificate path and the key path.
         /// </summary>
         private IUserIdentity GetAuthenticationToken()
@@ -960,6 +960,12 @@ namespace OPCExpert
             EndpointDescription ep = m_endpoints[lb_Endpoints.SelectedIndex];
             m_server.DefaultEndpoint = new ConfiguredEndpoint(null, ep);
             IUserIdentity token = GetAuthenticationToken();
+            if (token == null && rb_Cert.Checked)
+            {
+                m_server = null;
+                UpdateProgress("Test aborted: the certificate could not be loaded", true, "The selected certificate could not be loaded.");
+                return;
+            }
             m_server.SetCredentials(token);
             UpdateProgress("Created authentication token using endpoint " + ep.EndpointUrl);
             //save test information first
@@ -1306,7 +1312,7 @@ namespace OPCExpert
                             if (response == null)
                                 CustomMessageBox.CustomShowDialog("Problem: OPC Expert could not find OPC UA server endpoints\r\n\r\nCause: OPC Expert was unable to connect to " + tb_Computer.Text + "\r\n\r\nSuggested action: Use a different computer or port number, or ensure " + tb_Computer.Text + " is running", "Endpoint Connection Test",  MessageBoxIcon.Hand);
                             else 
-                                if (response.Status == IPStatus.Success)
+                                if (response.Status != IPStatus.Success)
                                 CustomMessageBox.CustomShowDialog("Problem: OPC Expert could not find OPC UA server endpoints\r\n\r\nCause: OPC Expert was not able to connect to " + tb_Computer.Text + "\r\n\r\nSuggested action: Use a different computer or verify " + tb_Computer.Text + " is reachable", "Endpoint Connection Test",  MessageBoxIcon.Hand);
                             else
                                 CustomMessageBox.CustomShowDialog("Problem: OPC Expert could not find OPC UA server endpoints\r\n\r\nCause: OPC Expert was able to connect to " + tb_Computer.Text + " but port "+tb_Port.Text+" was block due to a firewall\r\n\r\nSuggested action: Use a different computer or port number, or allow the specified port though the firewall", "Endpoint Connection Test",  MessageBoxIcon.Hand);
