@@ -113,6 +113,7 @@ namespace OPCExpert
                     break;
                 case Keys.D:
                     listBox1.SelectedIndex = 4;
+                    e.SuppressKeyPress = true;
                     break;
                 case Keys.B:
                     listBox1.SelectedIndex = 5;
