@@ -835,7 +835,7 @@ namespace OPCExpert
                             TSMI_SetAlias.Visible = true;
                             //Trigger
                             if (((EItem)RList[0]).Server.Url
-                                .EndsWith(@"/Redundancy".ToLower()))
+                                .EndsWith(@"/Redundancy", StringComparison.OrdinalIgnoreCase))
                             {
                                 // On redundancy servers the trigger state comes from the remote
                                 // watchdog, not the item's own watchdog.

@@ -114,7 +114,7 @@ namespace OPCExpert
             // On a redundancy server the watchdog column reflects only the remote watchdog of UA
             // items. Other item types leave the column blank here, even if they have local
             // watchdog triggers.
-            if (item.Server.Url.EndsWith("/redundancy"))
+            if (item.Server.Url.EndsWith("/redundancy", StringComparison.OrdinalIgnoreCase))
             {
                 if ((item as UAItem)?.RemoteWatchdog.Active ?? false)
                 {
