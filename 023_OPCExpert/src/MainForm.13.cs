@@ -114,6 +114,11 @@ namespace OPCExpert
                 selectedItem.Add(tvLeftTree.SelectedNode.Tag as EItem);
             else
                 selectedItem.Add(tvRightTree.SelectedNode.Tag as EItem);
+            if (selectedItem.Count == 0)
+            {
+                Debugging.LogTrace.WriteImportantInfo("Exiting TSB_Write_Click");
+                return;
+            }
             LogTrace.WriteInfo("Passing in item with ID of " + selectedItem[0]);
             // Only the first selected item gets a write window.
             ShowWriteMenu(selectedItem[0]);
