@@ -226,6 +226,8 @@ namespace OPCExpert
                                     // repainted once rather than once for each node.
                                     tvLeftTree.BeginUpdate();
                                     tvRightTree.BeginUpdate();
+                                    try
+                                    {
                                     // A copy of the list is iterated, and resources filtered out
                                     // by ShouldDisplayResource are skipped before anything is
                                     // added; a node they still had (a UA method shown before
@@ -270,8 +272,12 @@ namespace OPCExpert
                                         bExpanding = false;
                                     }
 
-                                    tvLeftTree.EndUpdate();
-                                    tvRightTree.EndUpdate();
+                                    }
+                                    finally
+                                    {
+                                        tvLeftTree.EndUpdate();
+                                        tvRightTree.EndUpdate();
+                                    }
                                     // An empty network browse shows a tooltip pointing to adding a
                                     // computer manually.
                                     if (children.Count == 0)
