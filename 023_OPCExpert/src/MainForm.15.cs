@@ -269,15 +269,16 @@ namespace OPCExpert
                     foundServer = computer.BrowseForUASingle(_foundServers);
                     if (foundServer != null)
                     {
-                        // The ContainsKey check sits outside the lock, so a port-scan thread can
-                        // add the same key in between. Add would then throw into the catch block
-                        // and stop discovery.
-                        if (!_foundServers.ContainsKey(foundServer.GetIdentifier()))
+                        // The ContainsKey check and the Add run under the same lock that the
+                        // port-scan threads use.
+                        bool isNew;
+                        lock (_foundServersLock)
                         {
-                            lock (_foundServersLock)
-                            {
-                                _foundServers.Add(foundServer.GetIdentifier(), foundServer);
-                            }
+                            isNew = !_foundServers.ContainsKey(foundServer.GetIdentifier());
+                            if (isNew) _foundServers.Add(foundServer.GetIdentifier(), foundServer);
+                        }
+                        if (isNew)
+                        {
                             // add the new server 
 
                             Task.Run(() => AddServerToListView(computer, foundServer));
@@ -329,18 +330,25 @@ namespace OPCExpert
             {
                 // PortScanForUA is given a snapshot of the servers found so far, taken when the
                 // call starts.
-                List<EServer> foundServers = computer.PortScanForUA(_foundServers.Values.ToList(), givenInfo);
+                List<EServer> knownServers;
+                lock (_foundServersLock)
+                {
+                    knownServers = _foundServers.Values.ToList();
+                }
+                List<EServer> foundServers = computer.PortScanForUA(knownServers, givenInfo);
                 // The filter is evaluated lazily, once per item. Keys added by another thread
                 // while the loop runs are still seen by the check inside.
-                foreach (EServer server in foundServers.Where(x => !_foundServers.ContainsKey(x.GetIdentifier())))
+                foreach (EServer server in foundServers.Where(x => { lock (_foundServersLock) { return !_foundServers.ContainsKey(x.GetIdentifier()); } }))
                 {
 
-                    if( !_foundServers.ContainsKey(server.GetIdentifier()) )
+                    bool isNew;
+                    lock (_foundServersLock)
+                    {
+                        isNew = !_foundServers.ContainsKey(server.GetIdentifier());
+                        if (isNew) _foundServers.Add(server.GetIdentifier(), server);
+                    }
+                    if( isNew )
                     { 
-                        lock (_foundServersLock)
-                        {
-                            _foundServers.Add(server.GetIdentifier(), server);
-                        }
                         AddServerToListView(computer, server);
                     }
                 }
@@ -581,7 +589,7 @@ namespace OPCExpert
                 (theThis as XiServer).EndPoint = ExpertOptions.NetConnectionEndpoint;
             else if (sender is Opc.Ua.EndpointDescription)
             {
-                (theThis as UAServer).DefaultEndpoint = (Opc.Ua.ConfiguredEndpoint)sender;
+                (theThis as UAServer).DefaultEndpoint = new Opc.Ua.ConfiguredEndpoint(null, (Opc.Ua.EndpointDescription)sender);
             }
            
 
