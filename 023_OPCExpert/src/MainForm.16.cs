@@ -52,6 +52,7 @@ namespace OPCExpert
                 else if (item is DiagnosticItem)
                 {
                     DiagnosticItem diagItem = item as DiagnosticItem;
+                    bIsDiag = true;
                     switch (diagItem.DiagnosticType)
                     {
                         case DiagnosticItem.DefaultDiagnosticItemTypes.Host:
