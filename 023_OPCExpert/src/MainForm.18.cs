@@ -232,10 +232,10 @@ namespace OPCExpert
 						CreateModbusItemDialog(destresource as UABranch, sourceresource as EItem);
 					} 
 					// item-to-item
-					else
+					else if (sourceresource as EItem != null && destresource as EItem != null)
 					{
-						// Any other pair is cast straight to EItem, so a combination not matched
-						// above throws an InvalidCastException here.
+						// Any other pair is bridged only when both ends are items; a combination
+						// not matched above is ignored.
 						BridgeItems((EItem) sourceresource, (EItem) destresource, true);
 					}
 				}
@@ -258,7 +258,7 @@ namespace OPCExpert
 				// Find out the target item
 				var sourceresource = tnSource as EItem;
 				var destresource = tvTreeList.SelectedNode.Tag as Resource;
-				if ((sourceresource != null) && (destresource != null))
+				if ((sourceresource != null) && (destresource as EItem != null))
 				{
 					//item-to-item
 					BridgeItems((EItem)sourceresource, (EItem)destresource, true);
