@@ -44,9 +44,9 @@ public partial class MainForm : Form
 
 	private void ts_AEProperties_Click(object sender, EventArgs e)
 	{
-		// SelectedItems[0] throws when nothing is selected. The null check after it never catches
-		// the empty case.
-		ListViewItem listViewItem = lvAEItems.SelectedItems[0];
+		// SelectedItems[0] throws when nothing is selected, so the empty case yields null and the
+		// null check after it skips the dialog.
+		ListViewItem listViewItem = (lvAEItems.SelectedItems.Count > 0) ? lvAEItems.SelectedItems[0] : null;
 		if (listViewItem != null)
 		{
 			AandEItemProperties aandEItemProperties = new AandEItemProperties(listViewItem.Tag as Opc.Ae.EventNotification);
@@ -274,15 +274,18 @@ public partial class MainForm : Form
 		LogTrace.WriteInfo("Entering CreateModbusSlaveCSV");
 		string backendInterfaceSubstring;
 		int startAddress;
-		// The heartbeat sample rows are added before any user item, but they carry fixed address 1
-		// and do not advance the counters. With the option on, the first user item in an area
-		// therefore also starts at the default start address.
+		// The heartbeat sample rows are added before any user item and carry fixed address 1. With
+		// the option on, the counters are moved past the addresses the sample rows occupy.
 		if (ExpertConfiguration.Options.ModbusSlaveAddHeartbeatItems)
 		{
 			List<CsvFile> masterRecords;
 			List<CsvModbusSlaveFile> modbusSlaveSampleItems = GetModbusSlaveSampleItems(out masterRecords);
 			slaveItems.AddRange(modbusSlaveSampleItems);
 			masterItems.AddRange(masterRecords);
+			coilAddress = Math.Max(coilAddress, 2);
+			discreteInputAddress = Math.Max(discreteInputAddress, 2);
+			holdingRegisterAddress = Math.Max(holdingRegisterAddress, 2);
+			inputRegisterAddress = Math.Max(inputRegisterAddress, 3);
 		}
 		foreach (EItem item in items)
 		{

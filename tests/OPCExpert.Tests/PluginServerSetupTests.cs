@@ -579,6 +579,37 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Right-click > Convert to Modbus Slave Server (CreateModbusSlaveCSV) on Temp with the heartbeat samples on and
+        /// start address 1: Temp's registers follow the samples' in the slave items file, no two rows of an area share one.
+        /// </summary>
+        [Fact]
+        public void ModbusSlaveItemsFollowTheHeartbeatSamples()
+        {
+            new BridgeCalculationTests().WithItems((form, items) =>
+            {
+                ushort start = ExpertConfiguration.Options.ModbusSlaveDefaultStartAddress;
+                bool heartbeat = ExpertConfiguration.Options.ModbusSlaveAddHeartbeatItems;
+                try
+                {
+                    ExpertConfiguration.Options.ModbusSlaveDefaultStartAddress = 1;
+                    ExpertConfiguration.Options.ModbusSlaveAddHeartbeatItems = true;
+                    string slave = Path.Combine(Folder, "OPC Expert Modbus Slave Server");
+                    Directory.CreateDirectory(slave);
+                    File.Delete(Path.Combine(slave, "OPC Expert Modbus Slave items.csv"));
+                    Call(form, "CreateModbusSlaveCSV", new[] { typeof(List<EItem>) }, new List<EItem> { items["Temp"] });
+                    var rows = Resources.InterProcess_Resources.CsvModbusSlaveFile.Load(Path.Combine(slave, "OPC Expert Modbus Slave items.csv"));
+                    Assert.Equal(5, rows.Count);
+                    Assert.All(rows.GroupBy(r => r.BackendInterface), area => Assert.Equal(area.Count(), area.Select(r => r.AddressRange).Distinct().Count()));
+                }
+                finally
+                {
+                    ExpertConfiguration.Options.ModbusSlaveDefaultStartAddress = start;
+                    ExpertConfiguration.Options.ModbusSlaveAddHeartbeatItems = heartbeat;
+                }
+            });
+        }
+
+        /// <summary>
         /// "-uninstallplugin fileserver" (UninstallPlugin, with a manager of its own) stops the host the setup started
         /// and forgets the server: neither the saved servers nor the server cache name it any more.
         /// </summary>
