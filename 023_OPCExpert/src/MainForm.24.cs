@@ -34,10 +34,10 @@ namespace OPCExpert
             // or changed.
             if (m_localcomputer == null)
             {
-                string errorDescription = string.Format("Problem: OPC Expert is unable to process file " + filename +
+                string errorDescription = "Problem: OPC Expert is unable to process file " + filename +
                                Environment.NewLine + "Cause: OPC Expert was not fully initialized" + Environment.NewLine +
                                "Suggested Action: Wait for OPC Expert to finish setting up any " +
-                               "Bridge/Archive servers, then try again");
+                               "Bridge/Archive servers, then try again";
                 var message = new ResourceInfo("N/A", "N/A");
                 message.Source = "OPC Expert";
                 message.MessageLevel = ResourceInfo.Level.Error;
@@ -93,7 +93,7 @@ namespace OPCExpert
             }
             catch (MissingFieldException ex)
             {
-                string errorDescription = string.Format(ex.Message);
+                string errorDescription = ex.Message;
                 var errMessage = new ResourceInfo("N/A", "N/A");
                 errMessage.Source = "OPC Expert";
                 errMessage.MessageLevel = ResourceInfo.Level.Error;
@@ -123,11 +123,11 @@ namespace OPCExpert
             }
             catch (ArgumentException ex)
             {
-                string errorDescription = string.Format("Problem: OPC Expert is unable to process file " + filename +
+                string errorDescription = "Problem: OPC Expert is unable to process file " + filename +
                                Environment.NewLine + "Cause: " + filename +
                                " is unable to be processed due to an unsuported encoding type" +
                                Environment.NewLine +
-                               "Suggested Action: Ensure the file is saved with encoding UTF-8 without BOM");
+                               "Suggested Action: Ensure the file is saved with encoding UTF-8 without BOM";
                 var errMessage = new ResourceInfo("N/A", "N/A");
                 errMessage.Source = "OPC Expert";
                 errMessage.MessageLevel = ResourceInfo.Level.Error;
@@ -249,8 +249,8 @@ namespace OPCExpert
                 }
                 if (infolist.Count() > 0)
                 {
-                    string errorDescription = string.Format("Failed to parse " + infolist.Count().ToString() +
-                                                       " items from the csv file: " + filename);
+                    string errorDescription = "Failed to parse " + infolist.Count().ToString() +
+                                                       " items from the csv file: " + filename;
                     var errMessage = new ResourceInfo("N/A", "N/A");
                     errMessage.Source = "OPC Expert";
                     errMessage.MessageLevel = ResourceInfo.Level.Error;
@@ -442,8 +442,8 @@ namespace OPCExpert
                 }
                 if (infolist.Count() > 0)
                 {
-                    string errorDescription = string.Format("Failed to parse " + infolist.Count().ToString() +
-                                                       " items from the csv file: " + filename);
+                    string errorDescription = "Failed to parse " + infolist.Count().ToString() +
+                                                       " items from the csv file: " + filename;
                     var errMessage = new ResourceInfo("N/A", "N/A");
                     errMessage.Source = "OPC Expert";
                     errMessage.MessageLevel = ResourceInfo.Level.Error;
@@ -460,11 +460,11 @@ namespace OPCExpert
                 message3.MessageLevel = ResourceInfo.Level.Information;
                 message3.ErrorCode = 2264924160;
                 message3.ComputerName = m_localcomputer.UserFriendlyName;
-                message3.Description = string.Format("Successfully opened file \"" + Path.GetFileName(filename) + 
+                message3.Description = "Successfully opened file \"" + Path.GetFileName(filename) + 
                                                     "\" and imported " + iItemCount.ToString() + " items from csv file" +
                                                     Environment.NewLine + Environment.NewLine + 
                                                     string.Format("{0}  lines found in CSV file" , iItemCount + infolist.Count + 1) +
-                                                    Environment.NewLine + "1 header line" + Environment.NewLine);
+                                                    Environment.NewLine + "1 header line" + Environment.NewLine;
                 // The singular or plural wording is picked from the number of failed lines.
                 // Nothing is added when there are none.
                 if (infolist.Count > 0)
