@@ -369,9 +369,9 @@ namespace OPCExpert
 		        item.SubItems.Add(subItem);
 		        //Source Computer Name
 		        subItem = new ListViewItem.ListViewSubItem();
-		        // The test is on the virtual item's own server, while the text comes from the
-		        // first input's server. When the own server has no computer, the cell shows "N/A".
-		        if (eItem.Server.Computer != null)
+		        // The test and the text both use the first input's server. When that server has
+		        // no computer, the cell shows "N/A".
+		        if ((eItem.InputItems[0] as Resources.EItem).Server.Computer != null)
 		            subItem.Text = (eItem.InputItems[0] as Resources.EItem).Server.Computer.UserFriendlyName;
 		        else
 		            subItem.Text = "N/A";
@@ -379,7 +379,7 @@ namespace OPCExpert
 		        item.SubItems.Add(subItem);
 		        //Destination Computer Name
 		        subItem = new ListViewItem.ListViewSubItem();
-		        if (eItem.Server.Computer != null)
+		        if (eItem.DestinationItem.Server.Computer != null)
 		            subItem.Text = eItem.DestinationItem.Server.Computer.UserFriendlyName;
 		        else
 		            subItem.Text = "N/A";
@@ -534,7 +534,7 @@ namespace OPCExpert
 		            if (vi.InputItems[0] is Resources.EServer)
 		            {
 		                subItem.Text = (vi.InputItems[0] as Resources.EServer).Computer.UserFriendlyName + " --> " +
-		                               vi.DestinationItem.Server.Computer.UserFriendlyName;
+		                               (vi.DestinationItem.Server.Computer != null ? vi.DestinationItem.Server.Computer.UserFriendlyName : "N/A");
 		            }
 		            else
 		            {
@@ -554,11 +554,11 @@ namespace OPCExpert
 		            // branch below is only reached when DestinationItem is null.
 		            if (vi.DestinationItem != null)
 		            {
-		                subItem.Text = "<Calculation> -- > " + vi.DestinationItem.Server.Computer.UserFriendlyName;
+		                subItem.Text = "<Calculation> -- > " + (vi.DestinationItem.Server.Computer != null ? vi.DestinationItem.Server.Computer.UserFriendlyName : "N/A");
 		            }
 		            else if (vi.Archiving)
 		            {
-		                subItem.Text = "<Calculation> -- > " + vi.DestinationItem.Server.Computer.UserFriendlyName;
+		                subItem.Text = "<Calculation> -- > " + "N/A";
 		            }
 		            else if (vi.InputItems.Count() == 1)
 		            {
