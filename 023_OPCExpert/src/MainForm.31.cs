@@ -458,7 +458,8 @@ namespace OPCExpert
                 }
             }
 
-            // Column 2 is refreshed for every virtual item, whichever branch ran above.
+            // Column 2 is refreshed for every virtual item that has a row, whichever branch ran above.
+            if (lvi == null) return;
             if (item.Watchdog.Triggers != null || item.Watchdog.Actions != null)
             {
                 if (item.Watchdog.Active)
@@ -487,7 +488,7 @@ namespace OPCExpert
         private void lv_SearchForCSVCacheVirtualListViewItem(object sender, SearchForVirtualItemEventArgs e)
         {
             string searchtext = e.Text.ToLower();
-            List<EItem> items = m_Listviews[lvRealTimeItems];
+            List<EItem> items = m_Listviews[sender as ListView];
             // The search is case-insensitive, matches any part of the name and starts at the index
             // the list view asks for. When nothing matches, e.Index is left unchanged, which the
             // list view treats as no match.
@@ -538,7 +539,7 @@ namespace OPCExpert
         {
             // This looks for the first virtual server in the resource list. The calculations tab
             // is built from that server's cached CSV file.
-            EVirtualServer vserver = m_ResourceList.First(t => t is EVirtualServer) as EVirtualServer;
+            EVirtualServer vserver = m_ResourceList.FirstOrDefault(t => t is EVirtualServer) as EVirtualServer;
             if (vserver != null)
             {
                 TabPage csvTab = GetTabFromDataPoolCSVFile(vserver);
@@ -594,6 +595,7 @@ namespace OPCExpert
         {
             TabPage selectedtab = tabcrtl_ListviewTabs.SelectedTab;
             ServerTab currenttab = m_UAServers.Keys.ToList().FirstOrDefault(b => b.TabPage == selectedtab);
+            if (currenttab == null) return;
             // The tab is closed before its server is removed from the configuration, and both
             // steps use the same ServerTab found from the selected tab.
             CloseUAServerTab(currenttab);
