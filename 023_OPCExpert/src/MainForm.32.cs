@@ -293,6 +293,7 @@ namespace OPCExpert
                     }
                     catch (Exception ex)
                     {
+                        LogTrace.WriteError(ex);
                     }
                 }
             }
@@ -378,6 +379,8 @@ namespace OPCExpert
             List<ConditionState> TheConditions = null;
 
             GetSelectedConditions(out Theserver, out TheConditions);
+            if (Theserver == null)
+                return;
 
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
@@ -431,6 +434,8 @@ namespace OPCExpert
             List<ConditionState> TheConditions = null;
 
             GetSelectedConditions(out Theserver, out TheConditions);
+            if (Theserver == null || TheConditions.Count == 0)
+                return;
 
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
@@ -446,6 +451,8 @@ namespace OPCExpert
             List<ConditionState> TheConditions = null;
 
             GetSelectedConditions(out Theserver, out TheConditions);
+            if (Theserver == null || TheConditions.Count == 0)
+                return;
 
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
@@ -461,6 +468,8 @@ namespace OPCExpert
             List<ConditionState> TheConditions = null;
 
             GetSelectedConditions(out Theserver, out TheConditions);
+            if (Theserver == null || TheConditions.Count == 0)
+                return;
 
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
@@ -476,6 +485,8 @@ namespace OPCExpert
             List<ConditionState> TheConditions = null;
 
             GetSelectedConditions(out Theserver, out TheConditions);
+            if (Theserver == null || TheConditions.Count == 0)
+                return;
 
             StringInput strInput = new StringInput();
             if (strInput.ShowDialog() == DialogResult.OK)
