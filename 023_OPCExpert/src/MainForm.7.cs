@@ -915,12 +915,11 @@ namespace OPCExpert
 			if (installasservice)
 				serverCreator.InstallService();
 
-			if (installdaserver)
+			if (installdaserver && !String.IsNullOrEmpty(daserverprogid))
 			{
 
 				List<ServerInfo> servers = LoadKnownOPCServers(Environment.MachineName, true);
-				// If no ProgID matches, or daserverprogid is null, info is default or this throws,
-				// and the mimic install receives that value.
+				// If no ProgID matches, info is default, and the mimic install receives that value.
 				ServerInfo info = servers.FirstOrDefault(s => s.ProgID.ToLower() == daserverprogid.ToLower());
 				InstallMimicServer("localhost", info, ServerConnectionType.MimicDA, "", "", serverCreator.ServerURL.ToString());
 			}
