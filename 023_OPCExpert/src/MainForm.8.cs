@@ -59,6 +59,7 @@ namespace OPCExpert
             }
             catch (Exception ex)
             {
+                Debugging.LogTrace.WriteError(ex);
             }
 
         }
@@ -505,7 +506,7 @@ namespace OPCExpert
                     string itemprefix = selectedserver.InstallSettings[ServerInstallationKeys.DataSource];
                     // This strips the namespace-2 string prefix that the import path writes, so
                     // "ns=2;s=Plant.Tag" is shown in the dialog as "Plant.Tag".
-                    if (itemprefix.StartsWith("ns=2;s="))
+                    if (itemprefix != null && itemprefix.StartsWith("ns=2;s="))
                     {
                         itemprefix = itemprefix.Remove(0, "ns=2;s=".Length);
                     }
