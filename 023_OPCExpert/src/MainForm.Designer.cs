@@ -305,7 +305,7 @@ namespace OPCExpert
       this.tvLeftTree.AfterExpand += (obj, ev) => this.tvTreeList_AfterExpand(obj, ev);
       this.tvLeftTree.ItemDrag += (obj, ev) => this.tvTreeList_ItemDrag(obj, ev);
       this.tvLeftTree.BeforeSelect += (obj, ev) => this.tvTreeList_BeforeSelect(obj, ev);
-      this.tvLeftTree.AfterSelect += (obj, ev) => this.tvTreeList_AfterExpand(obj, ev);
+      this.tvLeftTree.AfterSelect += (obj, ev) => this.tvTreeList_AfterSelect(obj, ev);
       this.tvLeftTree.NodeMouseClick += (obj, ev) => this.tvTreeList_NodeMouseClick(obj, ev);
       this.tvLeftTree.DragDrop += (obj, ev) => this.tvTreeList_DragDrop(obj, ev);
       this.tvLeftTree.DragOver += (obj, ev) => this.tvTreeList_DragOver(obj, ev);
