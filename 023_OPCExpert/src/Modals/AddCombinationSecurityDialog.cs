@@ -190,6 +190,7 @@ namespace OPCExpert.Modals
             if (File.Exists(id))
             {
                 lv_certificates.Items.Add(new UserAccessControlCertificateDialog.CertificateListViewItem(id));
+                lv_certificates.SelectedItems.Clear();
                 // The new certificate is selected so that GetCertificateSerialNumber returns it
                 // rather than the item chosen before.
                 lv_certificates.Items[lv_certificates.Items.Count - 1].Selected = true;
@@ -297,6 +298,7 @@ namespace OPCExpert.Modals
 
                                 lb_expert_user.Items.RemoveAt(index);
                                 lb_expert_user.Items.Insert(index, new ListBoxItem(account.Username, account.ID) { Tag = account });
+                                lb_expert_user.SelectedIndex = index;
                             }
                         }
                     }
