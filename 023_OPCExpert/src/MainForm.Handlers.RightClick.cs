@@ -668,10 +668,14 @@ namespace OPCExpert
                 ModbusMasterItem sample = (parent is EServer s ? s.Items.Values : (parent as EBranch).Items.Values).OfType<ModbusMasterItem>().FirstOrDefault();
                 if (sample != null)
                 {
+                    bool sampleOnServer = sample.Server.Items.ContainsKey(sample.BrowsePath);
                     using (AddModbusMasterItem dialog = new AddModbusMasterItem(sample))
                     {
                         dialog.Text = "Add Modbus Item";
-                        if (dialog.ShowDialog() == DialogResult.OK && parent.Tag is Nodes modbusNodes) RefreshNode(modbusNodes.tnLeftTree);
+                        if (dialog.ShowDialog() != DialogResult.OK) return;
+                        // The dialog replaces the item it is given; an added item keeps its sample.
+                        if (sampleOnServer && !sample.Server.Items.ContainsKey(sample.BrowsePath)) sample.Server.Items.Add(sample.BrowsePath, sample);
+                        if (parent.Tag is Nodes modbusNodes) RefreshNode(modbusNodes.tnLeftTree);
                     }
                     return;
                 }

@@ -260,6 +260,28 @@ namespace OPCExpert.Dialogs.Tests
             }
         }
 
+        // Edit Modbus Item: a register read as Int widened to a range becomes one item per
+        // register pair in place of the item edited.
+        [Fact]
+        public void ModbusItemEdit_IntRangeReplacesTheItemWithAnItemPerRegisterPair()
+        {
+            var server = new ModbusMasterServer(new EComputer(null, "localhost"), "Modbus Master");
+            var item = new ModbusMasterItem(server, 10, "Holding Registers", "10.0.0.5:502 Holding Registers 10");
+            server.Items.Add(item.BrowsePath, item);
+            using (var dlg = new OPCExpert.Modals.AddModbusMasterItem(item))
+            {
+                dlg.Show();
+                Find<ComboBox>(dlg, c => c.Items.Contains("Int")).SelectedItem = "Int";
+                Find<NumericUpDown>(dlg, n => n.Name == "nud_StartAddress").Value = 10;
+                Find<NumericUpDown>(dlg, n => n.Name == "nud_EndAddress").Value = 13;
+                ClickOk(dlg, "&OK");
+
+                Assert.Equal(DialogResult.OK, dlg.DialogResult);
+                Assert.Equal(new[] { "10.0.0.5:502 Holding Registers 10-11", "10.0.0.5:502 Holding Registers 12-13" },
+                    server.Items.Keys.OrderBy(k => k).ToArray());
+            }
+        }
+
         // Import a custom file: the columns are matched by their names, quoted fields keep their
         // delimiters, rows without an item id are skipped, and one server stands for every row.
         [Fact]

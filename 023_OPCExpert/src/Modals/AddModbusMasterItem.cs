@@ -125,7 +125,7 @@ namespace OPCExpert.Modals
                         cbx_Stopbit.SelectedIndex = 1;
                         break;
                     case StopBits.Two:
-                        cbx_Stopbit.SelectedIndex = 0;
+                        cbx_Stopbit.SelectedIndex = 2;
                         break;
                     default:
                         cbx_Stopbit.SelectedIndex = 0;
@@ -245,6 +245,10 @@ namespace OPCExpert.Modals
                         if (addresses.Count == 1) browsePath = url + " " + backendInterface + " " + nud_StartAddress.Value.ToString();
                         else browsePath = url + " " + backendInterface + " " + nud_StartAddress.Value.ToString() + "-" + nud_EndAddress.Value.ToString();
                         newItem = new ModbusMasterItem(_refmasterItem.Server, addresses, backendInterface, browsePath);
+                        if (_refmasterItem.Server.Items.ContainsKey(_refmasterItem.BrowsePath))
+                            _refmasterItem.Server.Items.Remove(_refmasterItem.BrowsePath);
+                        if (!_refmasterItem.Server.Items.ContainsKey(browsePath))
+                            _refmasterItem.Server.Items.Add(browsePath, newItem);
                     }
                     else if ((backendInterface == "Holding Registers" || backendInterface == "Input Registers"))
                     {
@@ -267,6 +271,8 @@ namespace OPCExpert.Modals
                             {
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString() + "-" + addresses[ii + 3].ToString();
                                 newItem = new ModbusMasterItem(_refmasterItem.Server, new List<int> { addresses[ii], addresses[ii + 1], addresses[ii + 2], addresses[ii + 3] }, backendInterface, browsePath);
+                                if (!_refmasterItem.Server.Items.ContainsKey(browsePath))
+                                    _refmasterItem.Server.Items.Add(browsePath, newItem);
                             }
                         }
                         else if (objectType == typeof(double))
@@ -276,6 +282,8 @@ namespace OPCExpert.Modals
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString() + "-" + addresses[ii + 3].ToString();
                                 newItem = new ModbusMasterItem(_refmasterItem.Server, new List<int> { addresses[ii], addresses[ii + 1], addresses[ii + 2], addresses[ii + 3] }, backendInterface, browsePath);
                                 newItem.UseDecimalType = true;
+                                if (!_refmasterItem.Server.Items.ContainsKey(browsePath))
+                                    _refmasterItem.Server.Items.Add(browsePath, newItem);
                             }
                         }
                         else if (objectType == typeof(int))
@@ -287,6 +295,8 @@ namespace OPCExpert.Modals
                             {
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString() + "-" + addresses[ii + 1].ToString();
                                 newItem = new ModbusMasterItem(_refmasterItem.Server, new List<int> { addresses[ii], addresses[ii + 1] }, backendInterface, browsePath);
+                                if (!_refmasterItem.Server.Items.ContainsKey(browsePath))
+                                    _refmasterItem.Server.Items.Add(browsePath, newItem);
                             }
                         }
                         else if (objectType == typeof(float))
@@ -296,16 +306,20 @@ namespace OPCExpert.Modals
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString() + "-" + addresses[ii + 1].ToString();
                                 newItem = new ModbusMasterItem(_refmasterItem.Server, new List<int> { addresses[ii], addresses[ii + 1] }, backendInterface, browsePath);
                                 newItem.UseDecimalType = true;
+                                if (!_refmasterItem.Server.Items.ContainsKey(browsePath))
+                                    _refmasterItem.Server.Items.Add(browsePath, newItem);
                             }
                         }
                         // bit addressing special cases
-                        if (objectType == typeof(bool))
+                        else if (objectType == typeof(bool))
                         {
                             for (int ii = 0; ii < addresses.Count; ii++)
                             {
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString();
                                 newItem = new ModbusMasterItem(_refmasterItem.Server, addresses[ii], backendInterface, browsePath);
                                 newItem.ForceBool = true;
+                                if (!_refmasterItem.Server.Items.ContainsKey(browsePath))
+                                    _refmasterItem.Server.Items.Add(browsePath, newItem);
                             }
                         }
                         else 
@@ -314,6 +328,8 @@ namespace OPCExpert.Modals
                             {
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString();
                                 newItem = new ModbusMasterItem(_refmasterItem.Server, addresses[ii], backendInterface, browsePath);
+                                if (!_refmasterItem.Server.Items.ContainsKey(browsePath))
+                                    _refmasterItem.Server.Items.Add(browsePath, newItem);
                             }
                         }
                         // Add is skipped when the path is already a key, so Dictionary.Add cannot
@@ -349,6 +365,9 @@ namespace OPCExpert.Modals
                         // In the RTU branch a duplicate key makes Items.Add throw, and the outer
                         // catch reports it.
                         modbusServer.Items.Add(browsePath, newItem);
+
+                        if (_refmasterItem.Server.Items.ContainsKey(_refmasterItem.BrowsePath))
+                            _refmasterItem.Server.Items.Remove(_refmasterItem.BrowsePath);
                     }
 
                     else if ((backendInterface == "Holding Registers" || backendInterface == "Input Registers"))
@@ -369,6 +388,8 @@ namespace OPCExpert.Modals
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString() + "-" + addresses[ii + 3].ToString();
                                 newItem = new ModbusMasterItem(modbusServer, new List<int> { addresses[ii], addresses[ii + 1], addresses[ii + 2], addresses[ii + 3] }, backendInterface, KnownComPorts[comPort], slaveID);
                                 newItem.UpdateName(browsePath);
+                                if (ii + 4 < addresses.Count)
+                                    modbusServer.Items.Add(browsePath + " " + slaveID.ToString(), newItem);
                             }
                         }
                         else if (objectType == typeof(double))
@@ -379,6 +400,8 @@ namespace OPCExpert.Modals
                                 newItem = new ModbusMasterItem(modbusServer, new List<int> { addresses[ii], addresses[ii + 1], addresses[ii + 2], addresses[ii + 3] }, backendInterface, KnownComPorts[comPort], slaveID);
                                 newItem.UpdateName(browsePath);
                                 newItem.UseDecimalType = true;
+                                if (ii + 4 < addresses.Count)
+                                    modbusServer.Items.Add(browsePath + " " + slaveID.ToString(), newItem);
                             }
                         }
                         else if (objectType == typeof(int))
@@ -388,6 +411,8 @@ namespace OPCExpert.Modals
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString() + "-" + addresses[ii + 1].ToString();
                                 newItem = new ModbusMasterItem(modbusServer, new List<int> { addresses[ii], addresses[ii + 1] }, backendInterface, KnownComPorts[comPort], slaveID);
                                 newItem.UpdateName(browsePath);
+                                if (ii + 2 < addresses.Count)
+                                    modbusServer.Items.Add(browsePath + " " + slaveID.ToString(), newItem);
                             }
                         }
                         else if (objectType == typeof(float))
@@ -398,10 +423,12 @@ namespace OPCExpert.Modals
                                 newItem = new ModbusMasterItem(modbusServer, new List<int> { addresses[ii], addresses[ii + 1] }, backendInterface, KnownComPorts[comPort], slaveID);
                                 newItem.UpdateName(browsePath);
                                 newItem.UseDecimalType = true;
+                                if (ii + 2 < addresses.Count)
+                                    modbusServer.Items.Add(browsePath + " " + slaveID.ToString(), newItem);
                             }
                         }
                         // bit addressing special cases
-                        if (objectType == typeof(bool))
+                        else if (objectType == typeof(bool))
                         {
                             for (int ii = 0; ii < addresses.Count; ii++)
                             {
@@ -409,6 +436,8 @@ namespace OPCExpert.Modals
                                 newItem = new ModbusMasterItem(modbusServer, new List<int> { addresses[ii] }, backendInterface, KnownComPorts[comPort], slaveID);
                                 newItem.UpdateName(browsePath);
                                 newItem.ForceBool = true;
+                                if (ii + 1 < addresses.Count)
+                                    modbusServer.Items.Add(browsePath + " " + slaveID.ToString(), newItem);
                             }
                         }
                         else
@@ -418,6 +447,8 @@ namespace OPCExpert.Modals
                                 browsePath = url + " " + backendInterface + " " + addresses[ii].ToString();
                                 newItem = new ModbusMasterItem(modbusServer, new List<int> { addresses[ii] }, backendInterface, KnownComPorts[comPort], slaveID);
                                 newItem.UpdateName(browsePath);
+                                if (ii + 1 < addresses.Count)
+                                    modbusServer.Items.Add(browsePath + " " + slaveID.ToString(), newItem);
                             }
                         }
                          // RTU keys get the slave ID appended, e.g. "COM3:1 Holding Registers 5
@@ -841,6 +872,10 @@ namespace OPCExpert.Modals
             if (!Int32.TryParse(tbx_BaudRate.Text, out baudRate))
             {
                 this._progress_bar_cancelled = true;
+                while (!progress_bar.IsHandleCreated)
+                {
+                    Thread.Sleep(100);
+                }
                 progress_bar.Close();
                 Setlbl_TestResultText("Invalid baud rate");
                 return;
@@ -855,6 +890,10 @@ namespace OPCExpert.Modals
             {
                 LogTrace.WriteInfo("Modbus test - Serial port " + comPort + " was busy or missing");
                 this._progress_bar_cancelled = true;
+                while (!progress_bar.IsHandleCreated)
+                {
+                    Thread.Sleep(100);
+                }
                 progress_bar.Close();
                 Setlbl_TestResultText("OPC Expert could not find serial port " + comPort + " because this port does not exist.");
                 return;
