@@ -315,5 +315,26 @@ namespace OPCExpert.Dialogs.Tests
                 File.Delete(file);
             }
         }
+
+        // Add Modbus Master: a range of holding registers read as Int becomes one item per
+        // register pair, all of them in the pack's branch of the server the main window makes.
+        [Fact]
+        public void ModbusMaster_IntRangeGivesAnItemPerRegisterPair()
+        {
+            using (var dlg = new OPCExpert.Modals.AddModbusMasterServer(new List<string>(), System.Net.IPAddress.Loopback))
+            {
+                dlg.Show();
+                Find<ComboBox>(dlg, c => c.Items.Contains("Int")).SelectedItem = "Int";
+                Find<NumericUpDown>(dlg, n => n.Name == "nud_StartAddress").Value = 10;
+                Find<NumericUpDown>(dlg, n => n.Name == "nud_EndAddress").Value = 15;
+                ClickOk(dlg, "&Add");
+
+                var server = new ModbusMasterServer(new EComputer(null, "localhost"), "Modbus Master");
+                dlg.PopulateModbusMasterServer(ref server);
+                var branch = server.Branches.Values.Single(b => b.UserFriendlyName == "Holding Register");
+                Assert.Equal(new[] { "127.0.0.1:502 Holding Registers 10-11", "127.0.0.1:502 Holding Registers 12-13", "127.0.0.1:502 Holding Registers 14-15" },
+                    branch.Items.Keys.OrderBy(k => k).ToArray());
+            }
+        }
     }
 }

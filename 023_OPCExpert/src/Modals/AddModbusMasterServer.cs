@@ -238,7 +238,11 @@ namespace OPCExpert.Modals
                 packet.ComPort = cbx_ComPort.Text;
                 packet.SlaveID = (int)nud_SlaveID.Value;
                 int baud;
-                Int32.TryParse(tbx_BaudRate.Text, out baud);
+                if (!Int32.TryParse(tbx_BaudRate.Text, out baud) || baud <= 0)
+                {
+                    CustomMessageBox.CustomShowDialog("Unable to create item: Please enter a valid Baud Rate", "OPC Expert", MessageBoxIcon.Warning);
+                    return;
+                }
                 SerialPort port = new SerialPort(packet.ComPort, baud, GetParity(), 8, GetStopBits());
                 // The last settings entered for a port apply to every pack on that port.
                 // PopulateModbusMasterServer looks the port up here by name.
@@ -283,6 +287,9 @@ namespace OPCExpert.Modals
                         break;
                     case "single (float)":
                         packet.objectType = typeof(Single);
+                        break;
+                    case "double":
+                        packet.objectType = typeof(Double);
                         break;
                     case "string":
                         packet.objectType = typeof(string);
@@ -399,7 +406,7 @@ namespace OPCExpert.Modals
                 if (rbn_TCP.Checked)
                     ConnectionTCPTest(ProgressBar, tbx_IPAddress.Text, (int)nud_Port.Value);
                 else
-                    ConnectionRTUTest(ProgressBar, cbx_ComPort.SelectedItem.ToString(), (byte)nud_SlaveID.Value);
+                    ConnectionRTUTest(ProgressBar, cbx_ComPort.Text, (byte)nud_SlaveID.Value);
             }
             catch (Exception) { }
         }
@@ -1050,6 +1057,35 @@ namespace OPCExpert.Modals
             return ret;
 
         }
+        private void AddPackItem(ModbusMasterServer masterServer, List<ModbusMasterBranch> branches, Type objectType, string key, ModbusMasterItem item)
+        {
+            if (objectType == typeof(Single) || objectType == typeof(double))
+                item.UseDecimalType = true;
+            if (branches != null && branches.Count() > 0)
+            {
+                branches.Last().Items.Add(key, item);
+                branches.Last().HasItems = true;
+            }
+            else
+                masterServer.Items.Add(key, item);
+        }
+        private void AddRTUItem(ref ModbusMasterServer masterServer, ModbusRTUPacks pack, string key, ModbusMasterItem item)
+        {
+            if (pack.objectType == typeof(Single) || pack.objectType == typeof(double))
+                item.UseDecimalType = true;
+            try
+            {
+                List<ModbusMasterBranch> branches = String.IsNullOrWhiteSpace(pack.BranchGroup) ? null : GetModbusBranches(pack.BranchGroup, ref masterServer);
+                if (branches != null && branches.Count() > 0)
+                {
+                    branches.Last().Items.Add(key, item);
+                    branches.Last().HasItems = true;
+                }
+                else if (!masterServer.Items.ContainsKey(key))
+                    masterServer.Items.Add(key, item);
+            }
+            catch (Exception) { }
+        }
         List<ModbusMasterBranch> GetModbusBranches(string itemID, ref ModbusMasterServer master)
         {
 
@@ -1175,6 +1211,8 @@ namespace OPCExpert.Modals
                                 item = new ModbusMasterItem(branches.Last(), new List<int>() { addressRange[i], addressRange[i + 1], addressRange[i + 2], addressRange[i + 3] }, pack.InterfaceType, key);
                             else
                                 item = new ModbusMasterItem(masterServer, new List<int>() { addressRange[i], addressRange[i + 1], addressRange[i + 2], addressRange[i + 3] }, pack.InterfaceType, key);
+                            if (i + 4 < addressRange.Count)
+                                AddPackItem(masterServer, branches, pack.objectType, key, item);
                         }
                     }
                     else if (pack.objectType == typeof(int) || pack.objectType == typeof(Single))
@@ -1189,6 +1227,8 @@ namespace OPCExpert.Modals
                                 item = new ModbusMasterItem(branches.Last(), new List<int>() { addressRange[i], addressRange[i + 1] }, pack.InterfaceType, key);
                             else
                                 item = new ModbusMasterItem(masterServer, new List<int>() { addressRange[i], addressRange[i + 1] }, pack.InterfaceType, key);
+                            if (i + 2 < addressRange.Count)
+                                AddPackItem(masterServer, branches, pack.objectType, key, item);
                         }
 
                     }
@@ -1213,6 +1253,8 @@ namespace OPCExpert.Modals
                                 item = new ModbusMasterItem(branches.Last(), addressRange[i], pack.InterfaceType, key);
                             else
                                 item = new ModbusMasterItem(masterServer, addressRange[i], pack.InterfaceType, key);
+                            if (i + 1 < addressRange.Count)
+                                AddPackItem(masterServer, branches, pack.objectType, key, item);
                         }
                     }
                 }
@@ -1249,7 +1291,8 @@ namespace OPCExpert.Modals
                     // KeyNotFoundException.
                     item = new ModbusMasterItem(masterServer, addressRange, pack.InterfaceType, KnownComPorts[pack.ComPort], (byte)pack.SlaveID);
                     item.UpdateName(key);
-                    masterServer.Items.Add(key, item);
+                    if (String.IsNullOrWhiteSpace(pack.BranchGroup))
+                        masterServer.Items.Add(key, item);
                 }
                 else if (pack.InterfaceType == "Holding Registers" || pack.InterfaceType == "Input Registers")
                 {
@@ -1266,7 +1309,7 @@ namespace OPCExpert.Modals
                         item.UpdateName(key);
                         item.ForceString = true;
                     }
-                    else if (pack.objectType == typeof(Int64))
+                    else if (pack.objectType == typeof(Int64) || pack.objectType == typeof(double))
                     {
 
                         for (int i = 0; i < addressRange.Count; i = i + 4)
@@ -1274,10 +1317,12 @@ namespace OPCExpert.Modals
                             key = pack.SlaveKey + " " + pack.InterfaceType + " " + addressRange[i] + "-" + addressRange[i + 3];
                             item = new ModbusMasterItem(masterServer, new List<int>() { addressRange[i], addressRange[i + 1], addressRange[i + 2], addressRange[i + 3] }, pack.InterfaceType, KnownComPorts[pack.ComPort], (byte)pack.SlaveID);
                             item.UpdateName(key);
+                            if (i + 4 < addressRange.Count)
+                                AddRTUItem(ref masterServer, pack, key + " " + pack.SlaveID, item);
 
                         }
                     }
-                    else if (pack.objectType == typeof(int) || pack.objectType == typeof(Int16))
+                    else if (pack.objectType == typeof(int) || pack.objectType == typeof(Single))
                     {
 
                         for (int i = 0; i < addressRange.Count; i = i + 2)
@@ -1285,6 +1330,8 @@ namespace OPCExpert.Modals
                             key = pack.SlaveKey + " " + pack.InterfaceType + " " + addressRange[i] + "-" + addressRange[i + 1];
                             item = new ModbusMasterItem(masterServer, new List<int>() { addressRange[i], addressRange[i + 1] }, pack.InterfaceType, KnownComPorts[pack.ComPort], (byte)pack.SlaveID);
                             item.UpdateName(key);
+                            if (i + 2 < addressRange.Count)
+                                AddRTUItem(ref masterServer, pack, key + " " + pack.SlaveID, item);
 
                         }
 
@@ -1299,6 +1346,8 @@ namespace OPCExpert.Modals
                             item.UpdateName(key);
                             item.UpdateName(key);
                             item.ForceBool = true;
+                            if (i + 2 < addressRange.Count)
+                                AddRTUItem(ref masterServer, pack, key + " " + pack.SlaveID, item);
                         }
                     }
                     else
@@ -1309,6 +1358,8 @@ namespace OPCExpert.Modals
                             key = pack.SlaveKey + " " + pack.InterfaceType + " " + addressRange[i];
                             item = new ModbusMasterItem(masterServer, new List<int>() { addressRange[i] }, pack.InterfaceType, KnownComPorts[pack.ComPort], (byte)pack.SlaveID);
                             item.UpdateName(key);
+                            if (i + 1 < addressRange.Count)
+                                AddRTUItem(ref masterServer, pack, key + " " + pack.SlaveID, item);
 
                         }
                     }
