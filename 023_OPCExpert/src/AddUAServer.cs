@@ -628,8 +628,7 @@ namespace OPCExpert
         /// <summary>
         /// Returns 0 when the port is enabled, otherwise the host's MonitorPortResult. A
         /// SocketException maps to 1 for error code 10061 (the refused case) and to 2 for any other
-        /// socket error. Exceptions other than SocketException leave ret at 0, which callers read
-        /// as listening.
+        /// socket error; any other exception also gives 2.
         /// </summary>
         private int CheckPort(string targetComputer, int testPort)
         {
@@ -665,6 +664,7 @@ namespace OPCExpert
                     }
 
                 }
+                else ret = 2;
 
             }
 

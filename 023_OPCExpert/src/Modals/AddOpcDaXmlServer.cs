@@ -128,9 +128,9 @@ namespace OPCExpert.Modals
             progressBar.SetStyle(ProgressBarStyle.Marquee);
             progressBar.SetLocation(this.Location.X + this.Width / 2, this.Location.Y + this.Height / 2);
             progressBar.BringToFront();
-            // The progress bar is shown from a separate thread because CheckPort below runs
-            // synchronously on this one.
-            var thread = new System.Threading.Thread(() =>
+            // The progress bar is shown and painted on this thread before CheckPort below runs
+            // synchronously on it.
+            var thread = new System.Action(() =>
             {
                 if (progressBar.IsDisposed) return;
 
@@ -138,9 +138,10 @@ namespace OPCExpert.Modals
                 {
                     progressBar.Show();
                     progressBar.BringToFront();
+                    progressBar.Refresh();
                 }
             });
-            thread.Start();
+            thread();
             int retVal = CheckPort(TargetComputer, testPort);
             // CheckPort codes: 0 means listening, 1 means refused, and any other value means no
             // response.
@@ -232,6 +233,7 @@ namespace OPCExpert.Modals
                         retVal = 1;
                     else retVal = 2;
                 }
+                else retVal = 2;
             }
             return retVal;
         }
