@@ -398,6 +398,7 @@ namespace OPCExpert.Modals
 
 		private void RestApiConnectionTestThread(CustomProgressBar progress_bar, ServerInfo server_info)
 		{
+			bool progress_closed = false;
 			try
 			{
 				string message = server_info.ProgID;
@@ -428,6 +429,7 @@ namespace OPCExpert.Modals
 				progress_bar.SetMax();
 				while (!progress_bar.IsHandleCreated) Thread.Sleep(100);
 				progress_bar.Close();
+				progress_closed = true;
 				progress_bar.bCanceled = false;
 				progress_bar.DialogResult = DialogResult.OK;
 
@@ -435,8 +437,23 @@ namespace OPCExpert.Modals
 
 				CustomMessageBox.CustomShowDialog(message, "Connection test", this);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				LogTrace.WriteError(ex);
+				try
+				{
+					if (!progress_closed)
+					{
+						while (!progress_bar.IsHandleCreated) Thread.Sleep(100);
+						progress_bar.Close();
+					}
+
+					CustomMessageBox.CustomShowDialog(ex.Message, "Connection test", this);
+				}
+				catch (Exception inner)
+				{
+					LogTrace.WriteError(inner);
+				}
 			}
 		}
 
