@@ -1363,7 +1363,8 @@ namespace OPCExpert.Modals
                         // An SID already listed is skipped silently.
                         if (!AccessControlEntries.ContainsKey(display_object.SID))
                         {
-                            AddDisplayObjectToAccessControlEntries(display_object);
+                            new_acls.Add(display_object.SID, entry);
+                            AccessControlEntries[display_object.SID] = entry;
                             AddAccessControlEntryToListBox(display_object);
                         }
 
