@@ -91,8 +91,8 @@ namespace OPCExpert.Modals
         {
             try
             {
-                // The path is recorded before loading, so the title and later saves use it even if
-                // the load below fails and is logged.
+                // The path is recorded before loading, so the title and later saves use it. If the
+                // load below fails, it is logged and the path goes back to "Untitled.csv".
                 _filepath = path;
 
                 // Display the Loading Progress dialog
@@ -163,6 +163,9 @@ namespace OPCExpert.Modals
             catch (Exception error)
             {
                 LogTrace.WriteError($"An error occurred when loading {Path.GetFileName(path)}. Error: {error}");
+                _filepath = "Untitled.csv";
+                HasChanges = true;
+                SetTitle();
             }
         }
 
@@ -206,9 +209,8 @@ namespace OPCExpert.Modals
             else
             {
                 Save(_filepath);
-                // Save(string) catches and logs its own errors, so this line runs whether or not
-                // the write succeeded.
-                HasChanges = false;
+                // Save(string) catches and logs its own errors, and clears HasChanges only when
+                // the write succeeds.
                 SetTitle();
             }
         }
@@ -222,6 +224,7 @@ namespace OPCExpert.Modals
                     return;
 
                 dataGridView1.SaveCSV(path);
+                HasChanges = false;
             }
             catch (Exception error)
             {
@@ -447,6 +450,11 @@ namespace OPCExpert.Modals
                 {
                     // Keep headers at the top
                     e.SortResult = dg.SortOrder == SortOrder.Ascending ? -1 : 1;
+                }
+                else if (e.RowIndex2 == 0)
+                {
+                    // Keep headers at the top
+                    e.SortResult = dg.SortOrder == SortOrder.Ascending ? 1 : -1;
                 }
                 else 
                 {
@@ -1145,7 +1153,7 @@ namespace OPCExpert.Modals
         {
             try
             {
-                string[] s = Clipboard.GetText().Split('\n');
+                string[] s = Clipboard.GetText().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
                 int selectedcol = dataGridView1.CurrentCell.ColumnIndex;
                 for (int i = 0; i < dataGridView1.RowCount; i++)
                 {
