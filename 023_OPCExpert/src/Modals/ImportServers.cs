@@ -102,6 +102,7 @@ namespace OPCExpert.Modals
 			pb_Progress.MarqueeAnimationSpeed = 10;
 			pb_Progress.BringToFront();
 			btn_SelectAll.Enabled = false;
+			btn_Retry.Enabled = false;
 
 			m_worker = new BackgroundWorker();
 			m_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.ConnectToRemoteComputerCompleted);
@@ -187,7 +188,11 @@ namespace OPCExpert.Modals
 
 		void BrowseToServersCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			List<Utilities.ServerInfo> serverinfos = e.Result as List<Utilities.ServerInfo>;
+			List<Utilities.ServerInfo> serverinfos = null;
+			if (e.Error != null)
+				web_HtmlMessage.AddToWindow("The browse failed with error: " + e.Error.Message);
+			else
+				serverinfos = e.Result as List<Utilities.ServerInfo>;
 
 			if (serverinfos != null)
 			{
@@ -420,7 +425,7 @@ namespace OPCExpert.Modals
 			{
 				foreach (var item in computer_node.Browse())
 				{
-					serverinfos.AddRange(ParseLocalServerInformationviaMQTT(uaserver, item, isSparkPlug, serverinfos));
+					serverinfos = ParseLocalServerInformationviaMQTT(uaserver, item, isSparkPlug, serverinfos);
 				}
 				return serverinfos;
 			}
