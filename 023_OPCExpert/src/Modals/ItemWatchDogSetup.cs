@@ -568,7 +568,7 @@ namespace OPCExpert.Modals
                     {
                         // Servers are matched by display name. No match leaves EA.CSVServer
                         // unchanged, and a resource that is not an EServer stores null.
-                        var index = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_CSVArchives.SelectedItem.ToString());
+                        var index = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_CSVArchives.SelectedItem?.ToString());
                         if (index >= 0)
                         {
                             EA.CSVServer = m_CSVServers[index] as EServer;
@@ -578,7 +578,7 @@ namespace OPCExpert.Modals
                     {
                         // This runs after the archive match, so this choice replaces EA.CSVServer
                         // when both CSV sync and the alternate connection are on.
-                        var index = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_AlternateServer.SelectedItem.ToString());
+                        var index = m_CSVServers.FindIndex(t => t.UserFriendlyName == cmb_AlternateServer.SelectedItem?.ToString());
                         if (index >= 0)
                         {
                             EA.CSVServer = m_CSVServers[index] as EServer;
