@@ -180,6 +180,7 @@ namespace OPCExpert.Modals
           config.AppSettings.Settings.Add("ServiceDirectory", serviceDirectory);
 
 
+          config.AppSettings.Settings.Remove("ConfigurationPath");
           config.AppSettings.Settings.Add("ConfigurationPath", configurationFile);
 
           // Joined with commas and the trailing comma trimmed. The single entry gives "OpcExpert".
