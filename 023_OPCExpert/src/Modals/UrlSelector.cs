@@ -38,7 +38,11 @@ namespace OPCExpert.Modals
             theuri = new UriBuilder(url);
 
             tb_url.Text = url;
-            nud_port.Value = theuri.Port;
+            // Port is -1 when the scheme has no known default port, so it is not copied.
+            if (theuri.Port > 0)
+            {
+                nud_port.Value = theuri.Port;
+            }
         }
 
         private void btn_Okay_Click(object sender, EventArgs e)
