@@ -20,8 +20,8 @@ namespace OPCExpert.Modals
         {
             InitializeComponent();
             // CertificateFolder is static, so the most recently constructed dialog sets it for
-            // all. Imports are copied straight into this directory, while loading reads from the
-            // CertificateStores subfolders under it.
+            // all. Imports are copied into, and loading reads from, the CertificateStores
+            // subfolders under it.
             CertificateFolder = service_directory;
         }
         private void UserAccessControlCertificateDialog_Load(object sender, EventArgs e)
@@ -124,11 +124,17 @@ namespace OPCExpert.Modals
             {
                 for (int i = 0; i < lv_certificates.SelectedItems.Count; i++)
                 {
-                    // Rows without a Path are skipped. AddCertificate uses the certificate
-                    // constructor, which leaves Path null.
-                    if (lv_certificates.SelectedItems[i] is CertificateListViewItem lv_certificate && !string.IsNullOrEmpty(lv_certificate.Path))
+                    // Rows without a Path get one from a temporary copy of their certificate.
+                    // AddCertificate uses the certificate constructor, which leaves Path null.
+                    if (lv_certificates.SelectedItems[i] is CertificateListViewItem lv_certificate)
                     {
-                        OpenCertificate(lv_certificate.Path);
+                        if (string.IsNullOrEmpty(lv_certificate.Path) && lv_certificate.Tag is X509Certificate2 certificate)
+                        {
+                            lv_certificate.Path = Path.Combine(Path.GetTempPath(), certificate.Thumbprint + ".cer");
+                            File.WriteAllBytes(lv_certificate.Path, certificate.RawData);
+                        }
+                        if (!string.IsNullOrEmpty(lv_certificate.Path))
+                            OpenCertificate(lv_certificate.Path);
                     }
                 }
             }
@@ -200,12 +206,13 @@ namespace OPCExpert.Modals
 
         private void ImportCertificate(string path)
         {
-            string certificateFileName = Path.Combine(CertificateFolder, Path.GetFileName(path));
+            string certificateFileName = Path.Combine(CertificateFolder, "CertificateStores", "UA Applications", "certs", Path.GetFileName(path));
             
             // When a file with the same name already exists, the import is skipped and nothing is
             // copied or listed.
             if (!File.Exists(certificateFileName))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(certificateFileName));
                 File.Copy(path, certificateFileName);
 
                 if (File.Exists(certificateFileName))
@@ -279,9 +286,14 @@ namespace OPCExpert.Modals
                 // ".cert".
                 if (file.Name.Contains(".cert") || file.Name.Contains(".cer") || file.Name.Contains(".der"))
                 {
-                    // A file that X509Certificate2 cannot parse throws here, and nothing from this
-                    // directory is added.
-                    certificates.Add(new X509Certificate2(file.FullName));
+                    // A file that X509Certificate2 cannot parse is skipped.
+                    try
+                    {
+                        certificates.Add(new X509Certificate2(file.FullName));
+                    }
+                    catch (System.Security.Cryptography.CryptographicException)
+                    {
+                    }
                 }
             }
 
