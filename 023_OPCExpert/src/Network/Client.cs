@@ -295,7 +295,7 @@ namespace Network
 					lBytesReceived += server.Receive(ReceiveData);
 					lock (valslock)
 						vals.Enqueue(Encoding.ASCII.GetString(ReceiveData, 0, ReceiveData.Length));
-					Thread.Sleep(1);
+					Thread.Sleep(0);
 					
 				}
 			}
@@ -841,7 +841,8 @@ namespace Network
 		}
 		/// <summary>
 		/// Chooses among the resolved addresses by count: index 2 when there are four, index 0 when
-		/// there is one, index 1 otherwise. If resolution fails, a dialog is shown and ipep is left
+		/// there is one, index 1 otherwise, and a non-IPv4 choice gives way to the first IPv4
+		/// address if there is one. If resolution fails, a dialog is shown and ipep is left
 		/// as it was.
 		/// </summary>
 		void Getipep()
@@ -864,14 +865,22 @@ namespace Network
 				}
 				else if (ipAddress.Length == 4)
 				{
-					ipep = new IPEndPoint(ipAddress[2], port);
+					ipep = new IPEndPoint(PreferIPv4(ipAddress, 2), port);
 				}
 				else if (ipAddress.Length == 1)
 				{
-					ipep = new IPEndPoint(ipAddress[0], port);
+					ipep = new IPEndPoint(PreferIPv4(ipAddress, 0), port);
 				}
 				else
-					ipep = new IPEndPoint(ipAddress[1], port);
+					ipep = new IPEndPoint(PreferIPv4(ipAddress, 1), port);
+		}
+
+		private static IPAddress PreferIPv4(IPAddress[] addresses, int index)
+		{
+			IPAddress chosen = addresses[index];
+			if (chosen.AddressFamily != AddressFamily.InterNetwork)
+				chosen = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? chosen;
+			return chosen;
 		}
 
 		protected override void Dispose(bool disposing)
