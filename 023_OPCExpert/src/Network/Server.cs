@@ -231,7 +231,13 @@ namespace Network
 				// Fallback so the socket is still closed if the state message failed to send.
 				try
 				{
-					newsock.Shutdown(SocketShutdown.Both);
+					try
+					{
+						newsock.Shutdown(SocketShutdown.Both);
+					}
+					catch
+					{
+					}
 					newsock.Close();
 				}
 				catch
@@ -449,7 +455,7 @@ namespace Network
 					// match.
 					string receive = System.Text.Encoding.ASCII.GetString(ReceivingData, 0, ReceivingData.Length);
 					receive = receive.Replace("\0", string.Empty);
-					if (ParseMessage(receive))
+					if (ParseMessage(receive) && ConnectionState != ConnectionStates.Connected)
 					{
 						ConnectToClient();
 					}
