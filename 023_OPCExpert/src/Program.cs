@@ -301,7 +301,7 @@ namespace OPCExpert
 
                                                     try
                                                     {
-                                                        entry.Extract(setup_file);
+                                                        entry.Extract(setup_file, ExtractExistingFileAction.OverwriteSilently);
                                                     }
                                                     catch (Exception)
                                                     {
