@@ -512,7 +512,7 @@ namespace OPCExpert
                 string sTablesQuery = "SELECT c.name \r\n" +
                                         "FROM sys.tables t \r\n" +
                                         "JOIN sys.columns c ON t.object_id = c.object_id\r\n" +
-                                        "JOIN sys.types y ON y.system_type_id = c.system_type_id\r\n" +
+                                        "JOIN sys.types y ON y.user_type_id = c.user_type_id\r\n" +
                                         "WHERE t.name = '" + lb_Tables.SelectedItem.ToString().Replace("'", "''") + "'";
 
                 List<List<string>> returnTables = _DB.ExecuteReader(sTablesQuery, _DB._SQLConnection);
