@@ -213,6 +213,8 @@ namespace OPCExpert
       // Preprocessing.Count One White space
       while (csProcessed[i + 1 + k] == ' ')
         k += 1;
+      if (k == 0)
+        k = 1;
 
       // The loop ends at the footer, which marks the end of the report; the scan runs on the
       // lowercased copy, but titles are cut from the original text.
@@ -258,8 +260,10 @@ namespace OPCExpert
 
 
       }
-      // Closes only the last item; parents that are still open get no closing tag here.
+      // Closes the last item, then every parent that is still open.
       rc += "\"/>";
+      for (int s = 0; s < level; s++)
+        rc += closingAndMore;
       rc += "\n</Items>\n</XML>";
       return rc;
     }
