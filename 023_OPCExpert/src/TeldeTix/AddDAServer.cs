@@ -280,6 +280,8 @@ namespace OPCExpert
                 LogTrace.WriteInfo("Set ClassIDs");
                 cmb_Descriptions.SelectedItem = serv;
                 LogTrace.WriteInfo("Set Description");
+                cmb_ProgID.SelectedItem = serv;
+                LogTrace.WriteInfo("Set Server ProgIDs");
                 bupdating = false;
                 LogTrace.WriteInfo("Exiting select ProgID change method");
             }
