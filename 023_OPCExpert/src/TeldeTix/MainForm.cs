@@ -29,8 +29,11 @@ namespace OPCExpert
 							if( Server.State == Resources.EServer.ServerState.Disconnected )
 								ChangeServerTreeNodeItemState( Server );
 
-							( Server.Tag as CommonInterfaces.Interfaces.Nodes ).tnLeftTree.ForeColor = SystemColors.GrayText;
-							( Server.Tag as CommonInterfaces.Interfaces.Nodes ).tnRightTree.ForeColor = SystemColors.GrayText;
+							if( Server.Tag != null )
+							{
+								( Server.Tag as CommonInterfaces.Interfaces.Nodes ).tnLeftTree.ForeColor = SystemColors.GrayText;
+								( Server.Tag as CommonInterfaces.Interfaces.Nodes ).tnRightTree.ForeColor = SystemColors.GrayText;
+							}
 						}
 
 						LookingForNetwork( Computer );
@@ -646,7 +649,7 @@ namespace OPCExpert
 									CheckWindowsException( exception , "OPC Expert error 12100599 - OPC Expert failed to perform drag drop function" , false );
 									return;
 								}
-								if( ItemList.FindAll( i => i.Server.Computer != Destination as Resources.EComputer ).Count() > 0 )
+								if( ItemList.FindAll( i => i.Server.Computer != ( Destination as Resources.EServer ).Computer ).Count() > 0 )
 								{
 									this.Cursor = _DropCursor;
 									e.Effect = System.Windows.Forms.DragDropEffects.Copy;
@@ -656,7 +659,7 @@ namespace OPCExpert
 							else
 							{
 								System.Windows.Forms.TreeNode tempNode = (System.Windows.Forms.TreeNode)e.Data.GetData( typeof( System.Windows.Forms.TreeNode ) );
-								Resources.Resource resource = (Resources.Resource)tempNode.Tag;
+								Resources.Resource resource = tempNode != null ? (Resources.Resource)tempNode.Tag : ( e.Data.GetData( typeof( Resources.EItem ) ) ?? e.Data.GetData( typeof( Resources.EServer ) ) ) as Resources.Resource;
 
 								// Server configuration can be copied onto any other server. A
 								// single item is accepted only by an MQTT subscriber, and
