@@ -50,6 +50,8 @@ namespace OPCExpert
                     // Groups items by server so each server gets one HistoryRead call for all of
                     // its nodes rather than one per item.
                     Dictionary<EServer, List<EItem>> resourceToUpdate = new Dictionary<EServer, List<EItem>>();
+                    // Last sample time read for each node during this tick.
+                    Dictionary<object, DateTime> nodeEnds = new Dictionary<object, DateTime>();
 
                     foreach (KeyValuePair<string, TrendValue> item in this.ItemsAdded)
                     {
@@ -149,17 +151,16 @@ namespace OPCExpert
                                         // not change the line.
                                         DateTime first = ((data.Updates.First().Value as Opc.Ua.DataValue).SourceTimestamp);
                                         DateTime end = ((data.Updates.Last().Value as Opc.Ua.DataValue).SourceTimestamp);
-                                        // PollStartTime is shared by every node and server and is
-                                        // set from the last sample of each node in turn. The next
-                                        // tick starts from whichever node was processed last.
-                                        PollStartTime = end.ToLocalTime();
+                                        // The last sample of each node is recorded. The next
+                                        // tick starts from the earliest of these.
+                                        nodeEnds[data.Item] = end;
                                         updated = true;
                                         // If the last sample is within one second of the requested
                                         // end, the node has caught up. Otherwise the next page
                                         // starts one second after it. Example: end at 12:00:05 and
                                         // a request end of 12:00:30 gives a next start of
                                         // 12:00:06.
-                                        if (end - (myModifedDetails.EndTime) < TimeSpan.FromSeconds(1))
+                                        if ((myModifedDetails.EndTime) - end < TimeSpan.FromSeconds(1))
                                             moreData = false;
                                         else
                                         {
@@ -184,6 +185,8 @@ namespace OPCExpert
                             } while (moreData);
                         }
                     }
+                    if (nodeEnds.Count > 0)
+                        PollStartTime = nodeEnds.Values.Min().ToLocalTime();
                     // One-shot re-arm: the next tick fires iUpdateTimer ms after this read
                     // finishes, not on a fixed period.
                     ReadTimer?.Change(iUpdateTimer, Timeout.Infinite);
@@ -201,7 +204,7 @@ namespace OPCExpert
             try
             {
 
-                nChartControl1.Serializer.SaveControlStateToFile("C:\\Users\\sample.user\\Desktop\\OPC Expert\\OPCExpert\\bin\\Debug\\ChartState.cncx",
+                nChartControl1.Serializer.SaveControlStateToFile(System.IO.Path.Combine(Application.StartupPath, "ChartState.cncx"),
                     PersistencyFormat.CustomXML, null);
             }
             catch (Exception ex)
