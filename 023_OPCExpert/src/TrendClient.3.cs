@@ -498,6 +498,7 @@ namespace OPCExpert
                 pStartBar = null;
                 MessageBox.Show("The was a problem subscribing to the item. Exception: " + tExp.Message);
                 shutdown();
+                return;
             }
             // A dropped connection is handled like a failed subscribe: the start bar is closed, a
             // message is shown and the window shuts down.
