@@ -522,7 +522,7 @@ namespace OPCExpert
                 int iWidth = ItemDataGridView.Rows.GetRowsHeight(DataGridViewElementStates.None);
                 // The splitter leaves room for all row heights plus 125 pixels of fixed space. For
                 // example, a height of 600 with 3 rows of 22 gives 600-(125+66)=409.
-                splitContainer1.SplitterDistance = (this.Height - (125 + iWidth));
+                splitContainer1.SplitterDistance = Math.Max(splitContainer1.Panel1MinSize, this.Height - (125 + iWidth));
             }
         }
         /// <summary>
@@ -631,6 +631,8 @@ namespace OPCExpert
                 {
                     bConnected = false;
                 }
+                else
+                    Thread.Sleep(100);
             } while (bConnected == true);
 
             if (bLiveStart)
