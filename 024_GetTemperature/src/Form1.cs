@@ -739,7 +739,7 @@ namespace GetTemperature
                 // tick will then resend that earlier value.
                 if (nodes.Count > 0)
                 {
-                    float tempF = float.Parse(nodes.Item(0).InnerText);
+                    float tempF = float.Parse(nodes.Item(0).InnerText, CultureInfo.InvariantCulture);
                     Temperature.Text = tempF.ToString();
                 }
                 this.GetDiff();
@@ -809,7 +809,7 @@ namespace GetTemperature
 
                 if (nodes.Count > 0)
                 {
-                    float tempF = float.Parse(nodes.Item(0).InnerText);
+                    float tempF = float.Parse(nodes.Item(0).InnerText, CultureInfo.InvariantCulture);
                     Temperature2.Text = tempF.ToString();
                 }
                 this.GetDiff();

@@ -127,6 +127,33 @@ namespace GetTemperature.Tests
             }
         }
 
+        /// <summary>On a machine whose decimal mark is a comma, the feed's "-2.0" is still -2 degrees, not -20.</summary>
+        [Fact]
+        public void AFeedValueWithADecimalPointReadsTheSameOnACommaDecimalMachine()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var server = new StationServer())
+                {
+                    UseStationServer(server);
+                    using (var form = new Form1())
+                    {
+                        form.Show();
+                        Field<Button>(form, "button1").PerformClick();
+                        Field<Button>(form, "button2").PerformClick();
+                        Assert.Equal((-2.0f).ToString(), Field<TextBox>(form, "Temperature").Text);
+                        Assert.Equal((-45.0f).ToString(), Field<TextBox>(form, "Temperature2").Text);
+                    }
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public void AnUnreachableStationLeavesTheTemperatureEmptyAndSaysSo()
         {
