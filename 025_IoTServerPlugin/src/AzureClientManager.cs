@@ -131,7 +131,7 @@ namespace IoT_Server_Plugin {
                     // The desired-property key is the runtime type name of the dictionary; for
                     // Dictionary<string, string> that is "Dictionary`2".
                     twin.Properties.Desired[properties.GetType().Name] = properties;
-                    Clients[device_id].RegistryManager.UpdateTwinAsync(twin.DeviceId, twin, twin.ETag);
+                    Clients[device_id].RegistryManager.UpdateTwinAsync(twin.DeviceId, twin, twin.ETag).GetAwaiter().GetResult();
                     return true;
                 }
                 else
