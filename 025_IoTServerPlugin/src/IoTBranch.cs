@@ -50,6 +50,10 @@ namespace IoT_Server_Plugin {
             this.Name = reader.GetAttribute("Name");
             this.ItemID = reader.GetAttribute("ItemID");
 
+            // A self-closing element has no children; the caller moves past it.
+            if (reader.IsEmptyElement)
+                return;
+
             reader.ReadStartElement();
 
             // Returns when no child element follows.
@@ -57,7 +61,7 @@ namespace IoT_Server_Plugin {
                 return;
 
             string branchRootString = (typeof(IoTBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute).ElementName;
-            string itemRootString = (typeof(IoTBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute).ElementName;
+            string itemRootString = (typeof(IoTItem).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute).ElementName;
             // Stops at the first non-element node, such as the closing tag. Children are keyed by
             // ItemID, and a duplicate ID throws from Dictionary.Add.
             while (reader.MoveToContent() == XmlNodeType.Element)
