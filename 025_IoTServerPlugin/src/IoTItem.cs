@@ -136,7 +136,7 @@ namespace IoT_Server_Plugin
             writer.WriteAttributeString("ItemID", this.ItemID);
             // DataType.ToString gives the full type name, which is what ReadXml hands back to
             // Type.GetType.
-            writer.WriteAttributeString("DataType", this.Properties.DataType.ToString());
+            writer.WriteAttributeString("DataType", this.Properties.DataType?.ToString());
             writer.WriteAttributeString("Writeable", this.Properties.Writeable.ToString());
             // -1 marks "no update rate", so the attribute is left out and ReadXml keeps the
             // default.
