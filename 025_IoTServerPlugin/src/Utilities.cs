@@ -200,8 +200,8 @@ namespace IoT_Server_Plugin
         }
 
         /// <summary>
-        /// Any exception stops the walk silently, so elements already appended stay and the rest
-        /// are lost without a log entry.
+        /// Any exception stops the walk and is logged, so elements already appended stay and the rest
+        /// are lost.
         /// </summary>
         private static void ParseDynamic(XmlElement parent, dynamic data)
         {
@@ -241,7 +241,7 @@ namespace IoT_Server_Plugin
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { WriteLog(ex); }
         }
 
 
