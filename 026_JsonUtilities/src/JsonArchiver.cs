@@ -276,7 +276,8 @@ namespace JsonUtilities
                                     return ParseCSVLine(result);
                                 }   
                             }
-                            result = line;
+                            if (TopicMatch(split[3], topic))
+                                result = line;
                         }
                     }
                 }
@@ -298,16 +299,15 @@ namespace JsonUtilities
                     using (var stream_reader = new StreamReader(file_stream))
                     {
                         string line = "";
-                        // Skips the header plus message_count lines. This counts physical lines,
-                        // so length lines are included in the count.
-                        for (int i = 0; i < message_count + 1; i++)
+                        // Skips the header line.
+                        for (int i = 0; i < 1; i++)
                         {
                             stream_reader.ReadLine();
                         }
                         line = stream_reader.ReadLine();
-                        // The line after the skip is checked on its own. A null line there throws
-                        // from Split, since this method has no catch.
-                        if (JsonViewContainerMatch(line, encode_case, topic))
+                        // The line after the skip is checked on its own, including its count.
+                        if (line != null && JsonViewContainerMatch(line, encode_case, topic) &&
+                            MessageCountNext(line.Split(new char[] { ',' }, 5), message_count))
                         {
                             return ParseCSVLine(line);
                         }
@@ -740,15 +740,15 @@ namespace JsonUtilities
                     while (next_index < file_max)
                     {
                         string count_check_line = stream_reader.ReadLine();
-                        // Keeps next_index in step by adding the characters read plus the newline
+                        // Keeps next_index in step by adding the bytes read plus the newline
                         // width, since the reader's buffering hides its true position.
-                        next_index += count_check_line == null ? 0 : count_check_line.Count() + _new_line_count;
+                        next_index += count_check_line == null ? 0 : Encoding.UTF8.GetByteCount(count_check_line) + _new_line_count;
                         int temp;
                         // A length line is skipped so that the record line after it is examined.
                         if (int.TryParse(count_check_line, out temp))
                         {
                             count_check_line = stream_reader.ReadLine();
-                            next_index += count_check_line == null ? 0 : count_check_line.Count() + _new_line_count;
+                            next_index += count_check_line == null ? 0 : Encoding.UTF8.GetByteCount(count_check_line) + _new_line_count;
                         }
                         if (!string.IsNullOrEmpty(count_check_line) && 
                             count_check_line.Count() > _minimum_csv_length)
@@ -780,12 +780,12 @@ namespace JsonUtilities
                 using (var stream_reader = new StreamReader(file_stream))
                 {
 					// Finds where the last matching record ends by walking backward from end of
-					// file, then reads forward from there. If the backward search fails, -1 is
-					// passed as the start position.
+					// file, then reads forward from there. If the backward search fails, reading
+					// starts from the beginning of the file.
 					return GetNextPayloadByIndexCount(
 						path,
 						encode_case,
-						GetPreviousPayloadIndexCount(path, encode_case, stream_reader.BaseStream.Length, topic),
+						Math.Max(0L, GetPreviousPayloadIndexCount(path, encode_case, stream_reader.BaseStream.Length, topic)),
 						topic);
                 }
             }

@@ -73,5 +73,29 @@ namespace JsonUtilities.Tests
                 Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(archiver.ArchiveFilePath)), true);
             }
         }
+
+        [Fact]
+        public void PagingPastTheLastPayloadEndsAtTheEndOfAFileWithNonAsciiText()
+        {
+            // Payloads carry units such as "°C", two bytes in UTF-8.
+            var archiver = new JsonArchiver("Test Archive " + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var time = new DateTime(2024, 5, 6, 7, 8, 9);
+                archiver.WriteToArchive(1, false, time, "plant/line1", "{\"unit\":\"°C\",\"value\":21}");
+                long last = archiver.WriteToArchive(2, false, time, "plant/line2", "{\"unit\":\"°C\",\"value\":22}");
+
+                var first = archiver.GetNextPayloadByIndexCount(JsonArchiver.EncodeCase.Both, 0, "line1");
+                Assert.Equal(1UL, first.MessageCount);
+                var paging = System.Threading.Tasks.Task.Run(() => archiver.GetNextPayloadByIndexCount(JsonArchiver.EncodeCase.Both, first.ByteFileIndex, "line1"));
+                Assert.True(paging.Wait(10000), "paging forward past the last payload of the topic did not end");
+                Assert.Null(paging.Result.TargetTopic);
+                Assert.Equal(last, paging.Result.ByteFileIndex);
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(archiver.ArchiveFilePath)), true);
+            }
+        }
     }
 }
