@@ -169,10 +169,16 @@ namespace LiteInterfaces.Controls
               }
               break;
             }
-          // Handled regardless of isString: every comma ends the pending value and clears the
-          // string flag.
+          // Outside a string, a comma ends the pending value and clears the string flag. Inside a
+          // string, it is kept as text.
           case ',':
             {
+              if (isString == true)
+              {
+                lastSeperator += cur;
+                currentText += cur;
+                break;
+              }
               if (string.IsNullOrEmpty(currentText) == false)
               {
                 PrintPrettyValue(currentText);
@@ -437,6 +443,13 @@ namespace LiteInterfaces.Controls
             }
           case ',':
             {
+              if (isString == true)
+              {
+                value += cur;
+                lastSeperator += cur;
+                currentText += cur;
+                break;
+              }
               if (string.IsNullOrEmpty(value) == false)
               {
                 PrintPrettySparkplugB(value, last_type);
@@ -571,10 +584,13 @@ namespace LiteInterfaces.Controls
           rtb.Clear();
           rtb.Text = json;
         }
-        ControlHelper.ResumeDrawing(rtb);
       }
       catch (Exception)
       {
+      }
+      finally
+      {
+        ControlHelper.ResumeDrawing(rtb);
       }
     }
     public void SetText(string text, Color color)
