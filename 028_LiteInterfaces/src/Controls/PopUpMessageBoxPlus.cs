@@ -20,7 +20,8 @@ namespace LiteInterfaces.Controls
     public bool CloseOnClick { get; set; } = true;
     public int ClosingTimeout { get; set; } = 1000;
 
-    private static System.Timers.Timer m_closing_timer;
+    private System.Timers.Timer m_closing_timer;
+    private bool m_slide_down_done;
     public const int DockingFlushConstant = 8;
 
     public PopUpMessageBox(string title, string message) : base()
@@ -31,6 +32,7 @@ namespace LiteInterfaces.Controls
 
       Size = new Size(label1.Size.Width + 16, label1.Size.Height + 39);
       label1.Dock = DockStyle.Fill;
+      label1.MouseClick += PopUpMessageBox_MouseClick;
     }
     public void SlideUp()
     {
@@ -168,13 +170,22 @@ namespace LiteInterfaces.Controls
     {
       try
       {
-        // Closing is always cancelled. The form is slid below the working area instead of being
+        if (m_slide_down_done)
+        {
+          return;
+        }
+        // The first close is cancelled. The form is slid below the working area and then
         // closed.
         e.Cancel = true;
         Task.Run(() =>
         {
           Task.Delay(Delay).Wait();
           SlideDown();
+          Invoke((MethodInvoker)(() =>
+          {
+            m_slide_down_done = true;
+            Close();
+          }));
         });
       }
       catch (Exception)
