@@ -16,11 +16,14 @@ namespace LiteInterfaces.Controls
 
         private void copyToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            // SubItems[0] is the item's own text, which is the displayed property name, not the
-            // value. MultiSelect is off, so at most one item is copied.
+            // SubItems[1] holds the value; SubItems[0] is the displayed property name.
+            // MultiSelect is off, so at most one item is copied. An empty value is not copied,
+            // since SetText refuses empty text.
             foreach (var selected_item in listview.SelectedItems)
             {
-                Clipboard.SetText(((ListViewItem)selected_item).SubItems[0].Text);
+                string value = ((ListViewItem)selected_item).SubItems[1].Text;
+                if (!string.IsNullOrEmpty(value))
+                    Clipboard.SetText(value);
             }
         }
 
