@@ -111,8 +111,8 @@ namespace LiteInterfaces
         }
 
         /// <summary>
-        /// Returns true and replaces the address with the loopback text for loopback, wildcard,
-        /// compressed IPv6 or machine-owned addresses; otherwise the address keeps its own text.
+        /// Returns true and replaces the address with the loopback text for loopback, wildcard
+        /// or machine-owned addresses; otherwise the address keeps its own text.
         /// </summary>
         private static bool IsLocalAddress(IPAddress ip, out string address)
         {
@@ -123,9 +123,9 @@ namespace LiteInterfaces
                 address = m_loopback;
                 return true;
             }
-            // Any IPv6 text holding "::" counts as local, which covers "::" itself but also every
-            // other address written with a zero run.
-            if (address.Contains("::"))
+            // The IPv6 wildcard "::" counts as local; other addresses written with a zero run
+            // do not.
+            if (address == "::")
             {
                 if (ip.AddressFamily == AddressFamily.InterNetworkV6) {
                     address = m_loopback;
