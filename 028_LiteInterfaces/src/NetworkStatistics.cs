@@ -180,7 +180,7 @@ namespace LiteInterfaces
         [StructLayout(LayoutKind.Sequential)]
         public struct MIB_UDPROW_OWNER_PID : INetworkStatisticRow
         {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
             public byte[] localAddr;
 
             /// <summary>
@@ -1002,16 +1002,15 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = null;
 
                 this.m_local_address_uint = connection.localAddr;
-                // Passing the network-order uint through ConvertUInt swaps only the low two bytes
-                // of the little-endian representation, so the byte array is not the plain
-                // dotted-quad order.
-                this.m_local_address_byte = IPHelperWrapper.ConvertUInt(this.m_local_address_uint);
+                // The network-order uint is copied byte for byte, so the byte array holds the
+                // plain dotted-quad order.
+                this.m_local_address_byte = BitConverter.GetBytes(this.m_local_address_uint);
                 this.m_local_port_byte = connection.localPort;
                 // This call also rewrites connection.localPort in place, because both fields refer
                 // to the same array.
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_uint = connection.remoteAddr;
-                this.m_remote_address_byte = IPHelperWrapper.ConvertUInt(this.m_remote_address_uint.Value);
+                this.m_remote_address_byte = BitConverter.GetBytes(this.m_remote_address_uint.Value);
                 this.m_remote_port_byte = connection.remotePort;
                 this.m_remote_port_uint = IPHelperWrapper.ConvertByte(this.m_remote_port_byte);
                 
@@ -1049,11 +1048,11 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = null;
 
                 this.m_local_address_byte = connection.localAddr;
-                this.m_local_address_uint = IPHelperWrapper.ConvertByte(this.m_local_address_byte);
+                this.m_local_address_uint = IPHelperWrapper.ConvertByte((byte[])this.m_local_address_byte.Clone());
                 this.m_local_port_byte = connection.localPort;
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_byte = connection.remoteAddr;
-                this.m_remote_address_uint = IPHelperWrapper.ConvertByte(this.m_remote_address_byte);
+                this.m_remote_address_uint = IPHelperWrapper.ConvertByte((byte[])this.m_remote_address_byte.Clone());
                 this.m_remote_port_byte = connection.remotePort;
                 this.m_remote_port_uint = IPHelperWrapper.ConvertByte(this.m_remote_port_byte);
 
@@ -1085,7 +1084,7 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = null;
 
                 this.m_local_address_byte = connection.localAddr;
-                this.m_local_address_uint = IPHelperWrapper.ConvertByte(this.m_local_address_byte);
+                this.m_local_address_uint = IPHelperWrapper.ConvertByte((byte[])this.m_local_address_byte.Clone());
                 this.m_local_port_byte = connection.localPort;
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_byte = null;
@@ -1123,7 +1122,7 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = null;
 
                 this.m_local_address_byte = connection.localAddr;
-                this.m_local_address_uint = IPHelperWrapper.ConvertByte(this.m_local_address_byte);
+                this.m_local_address_uint = IPHelperWrapper.ConvertByte((byte[])this.m_local_address_byte.Clone());
                 this.m_local_port_byte = connection.localPort;
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_uint = null;
@@ -1159,11 +1158,11 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = null;
 
                 this.m_local_address_uint = connection.localAddr;
-                this.m_local_address_byte = IPHelperWrapper.ConvertUInt(this.m_local_address_uint);
+                this.m_local_address_byte = BitConverter.GetBytes(this.m_local_address_uint);
                 this.m_local_port_byte = connection.localPort;
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_uint = connection.remoteAddr;
-                this.m_remote_address_byte = IPHelperWrapper.ConvertUInt(this.m_remote_address_uint.Value);
+                this.m_remote_address_byte = BitConverter.GetBytes(this.m_remote_address_uint.Value);
                 this.m_remote_port_byte = connection.remotePort;
                 this.m_remote_port_uint = IPHelperWrapper.ConvertByte(this.m_remote_port_byte);
 
@@ -1195,11 +1194,11 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = null;
 
                 this.m_local_address_byte = connection.localAddr;
-                this.m_local_address_uint = IPHelperWrapper.ConvertByte(this.m_local_address_byte);
+                this.m_local_address_uint = IPHelperWrapper.ConvertByte((byte[])this.m_local_address_byte.Clone());
                 this.m_local_port_byte = connection.localPort;
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_byte = connection.remoteAddr;
-                this.m_remote_address_uint = IPHelperWrapper.ConvertByte(this.m_remote_address_byte);
+                this.m_remote_address_uint = IPHelperWrapper.ConvertByte((byte[])this.m_remote_address_byte.Clone());
                 this.m_remote_port_byte = connection.remotePort;
                 this.m_remote_port_uint = IPHelperWrapper.ConvertByte(this.m_remote_port_byte);
 
@@ -1233,7 +1232,7 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = (connection.SpecificPortBind != 0);
 
                 this.m_local_address_uint = connection.localAddr;
-                this.m_local_address_byte = IPHelperWrapper.ConvertUInt(this.m_local_address_uint);
+                this.m_local_address_byte = BitConverter.GetBytes(this.m_local_address_uint);
                 this.m_local_port_byte = connection.localPort;
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_byte = null;
@@ -1269,7 +1268,7 @@ namespace LiteInterfaces
                 this.m_specific_port_bind = (connection.SpecificPortBind != 0);
 
                 this.m_local_address_byte = connection.localAddr;
-                this.m_local_address_uint = IPHelperWrapper.ConvertByte(this.m_local_address_byte);
+                this.m_local_address_uint = IPHelperWrapper.ConvertByte((byte[])this.m_local_address_byte.Clone());
                 this.m_local_port_byte = connection.localPort;
                 this.m_local_port_uint = IPHelperWrapper.ConvertByte(this.m_local_port_byte);
                 this.m_remote_address_uint = null;
@@ -1299,9 +1298,9 @@ namespace LiteInterfaces
             {
                 if (string.IsNullOrEmpty(this.m_local_ipaddress_userfriendly))
                 {
-                    // Any address text containing "::" is shown as "<family> Loopback", for
+                    // The IPv6 loopback address text "::1" is shown as "<family> Loopback", for
                     // example "IPv6 Loopback".
-                    if (this.LocalIPAddress.Address.Contains("::"))
+                    if (this.LocalIPAddress.Address == "::1")
                     {
                         this.m_local_ipaddress_userfriendly = $"{this.Interface} Loopback";
                     }
@@ -1318,7 +1317,7 @@ namespace LiteInterfaces
             {
                 if (string.IsNullOrEmpty(this.m_remote_ipaddress_userfriendly))
                 {
-                    if (this.RemoteIPAddress.Address.Contains("::"))
+                    if (this.RemoteIPAddress.Address == "::1")
                     {
                         this.m_remote_ipaddress_userfriendly = $"{this.Interface} Loopback";
                     }
@@ -1345,7 +1344,7 @@ namespace LiteInterfaces
             /// </summary>
             public static INetworkConnectionType DetermineConnectionType(ProtocolType protocol, IPEndpointWrapper local, IPEndpointWrapper remote)
             {
-                if (protocol == ProtocolType.UDP && remote.IsSet)
+                if (protocol == ProtocolType.UDP && !remote.IsSet)
                 {
                     // UDP Listeners
                     return INetworkConnectionType.UdpListener;
@@ -1375,7 +1374,7 @@ namespace LiteInterfaces
                     }
                 }
 
-                // Reached for UDP rows whose remote endpoint is not set.
+                // Reached for UDP rows whose remote endpoint is set.
                 return INetworkConnectionType.Unknown;
             }
 

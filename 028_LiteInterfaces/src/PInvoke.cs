@@ -150,7 +150,7 @@ namespace LiteInterfaces
             }
             else
             {
-                table = rows.Select(r => (object)new MIB_UDPROW_OWNER_PID { localAddr = r.Local.Concat(new byte[12]).ToArray(), localPort = PortBytes(r.LocalPort), dwOwningPid = r.Pid }).ToArray();
+                table = rows.Select(r => (object)new MIB_UDPROW_OWNER_PID { localAddr = r.Local, localPort = PortBytes(r.LocalPort), dwOwningPid = r.Pid }).ToArray();
                 tabletype = typeof(MIB_UDPTABLE_OWNER_PID);
             }
             int size = pUdpTable == IntPtr.Zero ? 0 : s_udp_size;
