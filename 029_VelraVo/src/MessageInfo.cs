@@ -63,6 +63,7 @@ namespace VelraVo
             {
                 web_HtmlMessage.ResetText();
                 web_HtmlMessage.AddToWindow(ListOfMessages[iIndex].Description);
+                web_HtmlMessage.BringToFront();
                 // Without a browser engine (Mono) there is no document: the text box shows the message.
                 if (web_HtmlMessage.Document == null) throw new FormatException();
                 web_HtmlMessage.Document.Window.ScrollTo(0, 0);
