@@ -167,15 +167,16 @@ namespace MQTT_Broker_Plugin
         {
             ItemProperties properties = new ItemProperties();
             properties.Value = vqt.Value;
-            // Both branches read StatusCode.Value, so a missing StatusCode throws whatever
-            // UseStatusCode holds. SourceTimestamp and ServerTimestamp must also be present.
+            // With UseStatusCode set, StatusCode must be present or reading .Value throws;
+            // otherwise a missing StatusCode gives 0xC0. SourceTimestamp and ServerTimestamp
+            // must be present.
             if (vqt.UseStatusCode.HasValue && vqt.UseStatusCode.Value)
             {
                 properties.StatusCode = vqt.StatusCode.Value;
             }
             else
             {
-                properties.StatusCode = vqt.StatusCode.Value;
+                properties.StatusCode = vqt.StatusCode ?? 0xC0;
             }
             properties.SourceTimestamp = vqt.SourceTimestamp.Value;
             properties.ServerTimestamp = vqt.ServerTimestamp.Value;
@@ -230,7 +231,7 @@ namespace MQTT_Broker_Plugin
 
             // The datatype is written to the live Properties before the value is parsed, so it
             // changes even when parsing fails.
-            Properties.DataType = SparkplugB.GetMetricDataType(metric.Datatype);
+            Properties.DataType = properties.DataType = SparkplugB.GetMetricDataType(metric.Datatype);
             try
             {
                 properties.Value = SparkplugB.GetMetricValue(metric);

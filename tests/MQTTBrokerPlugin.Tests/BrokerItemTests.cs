@@ -31,5 +31,17 @@ namespace MQTTBrokerPlugin.Tests
             Assert.Equal(new[] { "a", "b" }, tag.Properties.Value);
             Assert.Equal(t0.AddSeconds(1), tag.Properties.SourceTimestamp);
         }
+
+        [Fact]
+        public void BirthMetricGivesTheTagItsDataType()
+        {
+            // A Sparkplug B birth (DBIRTH) names the metric's type; no data message has come yet.
+            var tag = new BrokerItem("spBv1.0/G1/N1/D1/Temperature", "Temperature");
+            var birth = new Org.Eclipse.Tahu.Protobuf.Payload.Types.Metric { Name = "Temperature", Timestamp = 1767268800000, Datatype = 10, DoubleValue = 20.0 };
+
+            tag.SetProperties(birth, true);
+            Assert.Equal(20.0, tag.Properties.Value);
+            Assert.Equal(typeof(double), tag.Properties.DataType);
+        }
     }
 }
