@@ -91,7 +91,11 @@ namespace MQTT_Broker_Plugin {
                 } else {
                     // The full file is left as it is, and the line goes to a fresh name through
                     // the recursive call.
-                    FilePath = IncrementSuffix();
+                    var next = IncrementSuffix();
+                    while(File.Exists(next)) {
+                        next = IncrementSuffix(next);
+                    }
+                    FilePath = next;
                     Write(line);
                 }
             }
