@@ -52,9 +52,9 @@ namespace MQTT_Library
         }
         public static void AcceptCertificate(X509Certificate certificate, string path)
         {
-            // When a path is given, combining it with the absolute certificate directory returns
-            // the second path, so the result matches the null case.
-            string acceptedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Accepted") : Path.Combine(path, Path.Combine(GetMqttCertificatesDirectory(), "Accepted"));
+            // When a path is given, the Accepted folder is placed under that path instead of the
+            // certificate directory.
+            string acceptedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Accepted") : Path.Combine(path, "Accepted");
             Directory.CreateDirectory(acceptedPath);
 
             // Naming the file by its hash means accepting the same certificate twice overwrites
@@ -79,7 +79,7 @@ namespace MQTT_Library
         /// </summary>
         public static string RejectCertificate(X509Certificate certificate, string path)
         {
-            string rejectedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Rejected") : Path.Combine(path, Path.Combine(GetMqttCertificatesDirectory(), "Rejected"));
+            string rejectedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Rejected") : Path.Combine(path, "Rejected");
             Directory.CreateDirectory(rejectedPath);
 
             string fileName = certificate.GetCertHashString() + ".der";
@@ -104,7 +104,7 @@ namespace MQTT_Library
         {
             try
             {
-                string rejectedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Rejected") : Path.Combine(path, Path.Combine(GetMqttCertificatesDirectory(), "Rejected"));
+                string rejectedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Rejected") : Path.Combine(path, "Rejected");
                 Directory.CreateDirectory(rejectedPath);
                 // Only .der and .cer files are loaded. Any other file in the folder is ignored.
                 IEnumerable<FileInfo> fileInfos = new DirectoryInfo(rejectedPath).GetFiles().Where(i => i.Extension == ".der" || i.Extension == ".cer");
@@ -135,7 +135,7 @@ namespace MQTT_Library
         {
             try
             {
-                string acceptedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Accepted") : Path.Combine(path, Path.Combine(GetMqttCertificatesDirectory(), "Accepted"));
+                string acceptedPath = string.IsNullOrEmpty(path) ? Path.Combine(GetMqttCertificatesDirectory(), "Accepted") : Path.Combine(path, "Accepted");
                 Directory.CreateDirectory(acceptedPath);
                 IEnumerable<FileInfo> fileInfos = new DirectoryInfo(acceptedPath).GetFiles().Where(i => i.Extension == ".der" || i.Extension == ".cer");
 
