@@ -253,10 +253,9 @@ namespace MQTT_Library
 
                 if (MQTT.TopicHasSuffix(key, out var prefix, out var suffix))
                 {
-                    // Indexes the base directly, so a prefix that has never been stored throws
-                    // instead of returning false.
-                    value = base[prefix.ToString()];
-                    return true;
+                    // Looks up the prefix in the base, so a prefix that has never been stored
+                    // returns false.
+                    return base.TryGetValue(prefix.ToString(), out value);
                 }
 
                 return false;
