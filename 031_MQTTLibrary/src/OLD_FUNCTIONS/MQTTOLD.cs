@@ -24,11 +24,11 @@ namespace MQTT_Library.OLD_FUNCTIONS
         /// </summary>
         public static byte[] ConnectPacket(string username, string password)
         {
-            // The default Guid is all zeros, so every call to this overload sends the same client
+            // A new Guid is made on every call, so each call to this overload sends its own client
             // ID.
             string username1 = username;
             string password2 = password;
-            Guid client_id = default(Guid);
+            Guid client_id = Guid.NewGuid();
             // The keep-alive bytes 0x01, 0x2C are big-endian 300 seconds.
             return ConnectPacket(username1, password2, client_id.ToString(), new byte[] { 0x01, 0x2C }, false, (byte)0, false, true, null, string.Empty);
         }
