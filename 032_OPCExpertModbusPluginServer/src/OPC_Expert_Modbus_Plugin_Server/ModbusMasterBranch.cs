@@ -63,7 +63,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
             // The tag name comes from the XmlRoot attribute on this class ("Branch"), so renaming
             // it there changes what is recognised here.
             string branchName = (typeof(ModbusMasterBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute).ElementName;
-            string itemName = (typeof(ModbusMasterBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute).ElementName;
+            string itemName = (typeof(ModbusMasterItem).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute)?.ElementName ?? nameof(ModbusMasterItem);
             while (reader.MoveToContent() == XmlNodeType.Element)
             {
                 if (reader.LocalName == branchName)
@@ -85,13 +85,21 @@ namespace OPC_Expert_Modbus_Plugin_Server
         }
 
         /// <summary>
-        /// Only the Name and ItemID attributes are written. Children are not emitted by this
-        /// method.
+        /// The Name and ItemID attributes are written, followed by one element for each child.
         /// </summary>
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteAttributeString("Name", Name);
             writer.WriteAttributeString("ItemID", ItemID);
+            // Each child writes itself inside an element named by its XmlRoot attribute, as
+            // ReadXml expects; an XmlSerializer cannot be made for these types, which have no
+            // parameterless constructor.
+            foreach (IXmlSerializable child in Children.Values.OfType<IXmlSerializable>())
+            {
+                writer.WriteStartElement((child.GetType().GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute)?.ElementName ?? child.GetType().Name);
+                child.WriteXml(writer);
+                writer.WriteEndElement();
+            }
         }
 
 
