@@ -77,13 +77,16 @@ namespace Bridge
                         // A pending item whose ID was registered through an UndefinedNode is
                         // reported as that placeholder, after copying the real item's properties
                         // into it, so listeners receive the object they subscribed with.
-                        if (Undefinedlookup.ContainsKey(i.ItemID))
+                        lock (Undefinedlookup)
                         {
-                            Undefinedlookup[i.ItemID].SetValue(i.Properties);
-                            changeditems.Add(Undefinedlookup[i.ItemID]);
+                            if (Undefinedlookup.ContainsKey(i.ItemID))
+                            {
+                                Undefinedlookup[i.ItemID].SetValue(i.Properties);
+                                changeditems.Add(Undefinedlookup[i.ItemID]);
+                            }
+                            else
+                                changeditems.Add(i);
                         }
-                        else
-                            changeditems.Add(i);
                     }
                 }
             return changeditems;
@@ -107,7 +110,8 @@ namespace Bridge
                     actualitem = x.TheChild as IDeviceItem;
                     // Keyed by the placeholder's ItemID, which is also the ID looked up on the
                     // device, so ReadCache can map the real item back to this placeholder.
-                    Undefinedlookup[item.ItemID] = item;
+                    lock (Undefinedlookup)
+                        Undefinedlookup[item.ItemID] = item;
                 }
                 else
                 {

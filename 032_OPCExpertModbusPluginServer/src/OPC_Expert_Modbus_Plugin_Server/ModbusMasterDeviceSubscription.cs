@@ -69,13 +69,16 @@ namespace OPC_Expert_Modbus_Plugin_Server
                     // When the item was added as an UndefinedNode, the new value is copied into
                     // that node and the node is reported, so subscribers see the object they
                     // passed to AddItems.
-                    if (Undefinedlookup.ContainsKey(item.ItemID))
+                    lock (Undefinedlookup)
                     {
-                        Undefinedlookup[item.ItemID].SetValue(item.Properties);
-                        itemList.Add(Undefinedlookup[item.ItemID]);
+                        if (Undefinedlookup.ContainsKey(item.ItemID))
+                        {
+                            Undefinedlookup[item.ItemID].SetValue(item.Properties);
+                            itemList.Add(Undefinedlookup[item.ItemID]);
+                        }
+                        else
+                            itemList.Add(item);
                     }
-                    else
-                        itemList.Add(item);
                 }
             }
             return itemList;
@@ -99,7 +102,8 @@ namespace OPC_Expert_Modbus_Plugin_Server
                     // keeps the node so later reads can be reported through it.
                     var cr = Server.GetChildByID(pollItem.ItemID, ChildType.Item);
                     item = cr.TheChild as IDeviceItem;
-                    Undefinedlookup[item.ItemID] = pollItem;
+                    lock (Undefinedlookup)
+                        Undefinedlookup[item.ItemID] = pollItem;
                 }
                 else
                     item = pollItem;
@@ -107,9 +111,9 @@ namespace OPC_Expert_Modbus_Plugin_Server
                 if (!Items.ContainsKey(item.ItemID))
                 {
                     Items.Add(item.ItemID, item);
-                    // Only a newly added item is enabled, and the flag is set on the passed
-                    // object, which for an UndefinedNode is the node and not the resolved item.
-                    pollItem.Enabled = true;
+                    // Only a newly added item is enabled, and the flag is set on the stored
+                    // object, which for an UndefinedNode is the resolved item.
+                    item.Enabled = true;
                 }
                 itemList.Add(item);
             }

@@ -90,15 +90,18 @@ namespace OPC_Expert_Modbus_Plugin_Server
                 // pending item is reported again on each later tick.
                 if (item.Properties.PendingPropertyUpdate)
                 {
-                    if (Undefinedlookup.ContainsKey(item.ItemID))
+                    lock (Undefinedlookup)
                     {
-                        // Copy the new properties onto the placeholder so the client sees the
-                        // value on the object it subscribed with.
-                        Undefinedlookup[item.ItemID].SetValue(item.Properties);
-                        changed.Add(Undefinedlookup[item.ItemID]);
+                        if (Undefinedlookup.ContainsKey(item.ItemID))
+                        {
+                            // Copy the new properties onto the placeholder so the client sees the
+                            // value on the object it subscribed with.
+                            Undefinedlookup[item.ItemID].SetValue(item.Properties);
+                            changed.Add(Undefinedlookup[item.ItemID]);
+                        }
+                        else
+                            changed.Add(item);
                     }
-                    else
-                        changed.Add(item);
                 }
             }
             return changed;
@@ -131,7 +134,8 @@ namespace OPC_Expert_Modbus_Plugin_Server
                 {
                     var newchild = this.Server.GetChildByID(item.ItemID, ChildType.Leaf);
                     nitem = newchild.TheChild as IDeviceItem;
-                    Undefinedlookup[item.ItemID] = item;                    
+                    lock (Undefinedlookup)
+                        Undefinedlookup[item.ItemID] = item;
                 }
                 else
                     nitem = item;
