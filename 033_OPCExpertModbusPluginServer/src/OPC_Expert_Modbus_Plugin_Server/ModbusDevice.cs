@@ -171,7 +171,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
             {
                 // Any failure during start-up is reported as a port failure and makes Initialize
                 // return false.
-                Utilities.WriteError($"Failed to connect to port {ServerEngine.Port}: {e}");
+                Utilities.WriteError($"Failed to connect to port {ServerEngine?.Port}: {e}");
                 return false;
             }
             return true;
@@ -1075,9 +1075,9 @@ namespace OPC_Expert_Modbus_Plugin_Server
                 else if (modbusItem.PreferedItemType == typeof(bool))
                 {
                     short boolValue = 0;
-                    // A numeric text that parses as a short also counts as true here. Only text
-                    // that is neither "true" nor a short leaves the register at 0.
-                    if (inputvalue.ToLower() == "true" || short.TryParse(inputvalue.ToString(), out boolValue))
+                    // A nonzero numeric text that parses as a short also counts as true here. Any
+                    // other text that is not "true" leaves the register at 0.
+                    if (inputvalue.ToLower() == "true" || (short.TryParse(inputvalue.ToString(), out boolValue) && boolValue != 0))
                     {
                         boolValue = 1;
                     }
@@ -1177,7 +1177,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                 {
                     // This path is used when the preferred type did not match. The value is split
                     // into two registers, with the higher part first.
-                    List<short> NewRegisters = new List<short>() { (short)((rawvalue >> 16) & 0xFF), (short)(rawvalue & 0xFF) };
+                    List<short> NewRegisters = new List<short>() { (short)((rawvalue >> 16) & 0xFFFF), (short)(rawvalue & 0xFFFF) };
 
                     for (int i = 0; i < NewRegisters.Count; i++)
                         if (modbusItem.BackendInterface == ModbusItem.BackendInterfaceType.HoldingRegisters)
@@ -1188,7 +1188,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                 }
                 else if (long.TryParse(inputvalue.ToString(), out long rawvalue2) && modbusItem.Addresses.Count() >= 4)
                 {
-                    List<short> NewRegisters = new List<short>() { (short)((rawvalue & 0xFF)), (short)(rawvalue & 0xFF), (short)((rawvalue >> 16) & 0xFF), (short)(rawvalue & 0xFF) };
+                    List<short> NewRegisters = new List<short>() { (short)((rawvalue2 >> 48) & 0xFFFF), (short)((rawvalue2 >> 32) & 0xFFFF), (short)((rawvalue2 >> 16) & 0xFFFF), (short)(rawvalue2 & 0xFFFF) };
 
                     for (int i = 0; i < NewRegisters.Count; i++)
                         if (modbusItem.BackendInterface == ModbusItem.BackendInterfaceType.HoldingRegisters)
@@ -1561,7 +1561,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                         }
 
                         //Skip items that already exist
-                        if (Children.ContainsKey(record.ItemID))
+                        if (Children.ContainsKey(record.ItemID) || ChildExists(Children.Values, record.ItemID))
                         {
                             continue;
                         }
@@ -1757,6 +1757,18 @@ namespace OPC_Expert_Modbus_Plugin_Server
             Utilities.WriteLog("Loading item addresses from file configeration compleated");
             Utilities.WriteLog("Leaving ReadCSVConfig");
 
+        }
+
+        private static bool ChildExists(IEnumerable<IDeviceChild> children, string itemID)
+        {
+            foreach (IDeviceChild child in children)
+            {
+                if (child.Children == null)
+                    continue;
+                if (child.Children.ContainsKey(itemID) || ChildExists(child.Children.Values, itemID))
+                    return true;
+            }
+            return false;
         }
 
         /// <summary>
@@ -1958,6 +1970,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
             p.Start();
             StreamReader stdOutput = p.StandardOutput;
             string strOutput = stdOutput.ReadToEnd();
+            p.WaitForExit();
 
             if (p.ExitCode != 0)
                 throw new Exception("somethign broke");
