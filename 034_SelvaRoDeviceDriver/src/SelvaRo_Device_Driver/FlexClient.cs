@@ -959,6 +959,9 @@ namespace SelvaRo_Device_Driver
                     }
                 } while (((theevent == null) || (theevent.Context != context)) && ((DateTime.Now - start).TotalMilliseconds < timeout));
 
+                if ((theevent != null) && (theevent.Context != context))
+                    theevent = null;
+
                 if (theevent == null)
                 {
                     m_connectionlogger.WriteInfo($"Timed out checking for event: {context}, Timeout: {timeout}");
@@ -1070,9 +1073,10 @@ namespace SelvaRo_Device_Driver
 
                 SubscribeToAllItems();
 
-                // This fixed 5000 ms tracker runs in addition to the one SubscribeToAllItems may
-                // start. Only the last one created stays referenced.
-                StartCoreHeartBeatTracker(5000);
+                // This fixed 5000 ms tracker starts only when SubscribeToAllItems did not
+                // start one.
+                if (m_coreheartbeattimer == null)
+                    StartCoreHeartBeatTracker(5000);
             }
             catch (Exception e)
             {
@@ -1217,7 +1221,7 @@ namespace SelvaRo_Device_Driver
         {
             try
             {
-                m_connectionlogger.WriteImportantInfo("Attempting to restart " + this.AutomationService.ServiceName);
+                m_connectionlogger.WriteImportantInfo("Attempting to restart " + m_automation);
                 Process[] processes = Process.GetProcessesByName(m_automation, m_hostname);
                 if (processes.Any())
                 {
@@ -1251,7 +1255,7 @@ namespace SelvaRo_Device_Driver
                 m_connectionlogger.WriteError(e.ToString());
             }
 
-            return AutomationService.Status == ServiceControllerStatus.Running;
+            return AutomationService?.Status == ServiceControllerStatus.Running;
         }
 
         private void StartCoreHeartBeatTracker(int coreheartbeattimeout)
@@ -1290,8 +1294,8 @@ namespace SelvaRo_Device_Driver
 
         /// <summary>
         /// Timer callback for the heartbeat. It runs once per arm, and every completed pass re-arms
-        /// it at the end. The shown code re-arms only when no exception escapes first, because the
-        /// catch below swallows exceptions without re-arming. It checks two values that should keep
+        /// it at the end. The catch below logs an exception and re-arms the timer as well. It
+        /// checks two values that should keep
         /// moving: the UpTime item and the DateTime item. If either reads the same on two
         /// consecutive passes, the connection is stopped and the host process may exit.
         /// </summary>
@@ -1355,7 +1359,7 @@ namespace SelvaRo_Device_Driver
                 }
 
                 // This cast assumes the DateTime item holds a boxed DateTime. A null item or a
-                // different value type throws here and ends the pass before the timer is re-armed.
+                // different value type throws here and ends the pass; the catch then re-arms the timer.
                 long currentdatetimeticks = ((DateTime)m_datetime.Properties.Value).Ticks;
 
                 // Zero ticks marks the first pass, the same way the "Not Set" string does for
@@ -1396,12 +1400,14 @@ namespace SelvaRo_Device_Driver
                 }
 
                 // The timer is one-shot (period Infinite), so this Change is what schedules the
-                // next check. Any return or exception before this line stops further heartbeat
+                // next check. Any return before this line stops further heartbeat
                 // checks.
                 m_coreheartbeattimer.Change((int)m_coreheartbeattimeout, Timeout.Infinite);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                m_connectionlogger?.WriteError(e.ToString());
+                m_coreheartbeattimer?.Change((int)m_coreheartbeattimeout, Timeout.Infinite);
             }
         }
 
@@ -1516,9 +1522,8 @@ namespace SelvaRo_Device_Driver
                 {
                     m_connectionlogger.WriteImportantInfo($"Found UpTime item: {m_uptime.ItemID}");
                     m_connectionlogger.WriteImportantInfo($"Starting heartbeat tracker with a timeout of {m_coreheartbeattimeout} milliseconds");
-                    // The heartbeat timer is created here with the configured timeout, and
-                    // Initialize also starts one at a fixed 5000 ms. Each call overwrites
-                    // m_coreheartbeattimer.
+                    // The heartbeat timer is created here with the configured timeout;
+                    // Initialize starts one at a fixed 5000 ms only when this did not.
                     StartCoreHeartBeatTracker(m_coreheartbeattimeout);
                 }
             }
