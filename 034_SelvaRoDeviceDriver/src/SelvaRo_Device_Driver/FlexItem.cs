@@ -90,7 +90,7 @@ Type = type.Type;
 
             // Reads the array flag from the incoming properties before DataType may be replaced
             // with string below. IsArray therefore keeps reflecting the configured array type.
-            m_isarray = properties.DataType.IsArray;
+            m_isarray = properties?.DataType.IsArray == true;
             if(m_arrayasstring == true && m_isarray == true)
             {
                 // An array shown as a string is reported as one delimited string, so the exposed
@@ -292,13 +292,10 @@ Type = type.Type;
 
 					if (ItemID.Contains("OPCSystemObjects->DateTime->DateTime") == true)
 					{
-						// Compares only the minute fields of the clock and the value. Minute 0 of
-						// the current hour counts as 60 so a value from the previous hour's end
-						// still gives a positive gap: at 11:00 against 10:58 the result is 60 - 58
-						// = 2. At 10:05 against 10:02 it is 3, which reaches the 2 minute
-						// threshold.
-						int now_minutes = DateTime.Now.Minute == 0 ? 60 : DateTime.Now.Minute;
-						int runtime_minutes = now_minutes - now_datetime.Minute;
+						// Compares the full clock and value, both in UTC, and takes the whole
+						// minutes between them: at 11:00 against 10:58 the result is 2. At 10:05
+						// against 10:02 it is 3, which reaches the 2 minute threshold.
+						int runtime_minutes = (int)(DateTime.UtcNow - now_datetime.ToUniversalTime()).TotalMinutes;
                         // TimeSpan.Minutes is the minutes component, here 2. It is not the total
                         // minutes.
                         if(runtime_minutes >= m_datetime_threashold.Minutes)
@@ -331,7 +328,7 @@ Type = type.Type;
 						new_val = value;
 					}
 				}
-				catch (FormatException fex)
+				catch (Exception fex) when (fex is FormatException || fex is OverflowException || fex is InvalidCastException)
 				{
 					m_connectionlogger?.WriteInfo(string.Format("ParseValueToType: ParsedValue: {0}, ParseType: {1}, FormatException - {2}", value, Properties.DataType, fex.Message));
 					new_val = null;
