@@ -49,12 +49,12 @@ namespace Expert_Da_Server_Form
                 // The whole argument list is passed on, including the class id in the first
                 // position.
                 var classfactory = new MyClassFactory(m_args.ToArray());
-                // The returned HRESULT is never checked, so a failed registration leaves _cookie
-                // unset and the service still reports that it started.
+                // A failing HRESULT is turned into an exception so the start fails.
                 uint hr = ComAPI.CoRegisterClassObject(ref clsid, classfactory,
                                                 4  /*CLSCTX_LOCAL_SERVER*/,
                                                 1  /*MULTIPLEUSE*/,
                                                 out _cookie);
+                System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(unchecked((int)hr));
             }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
             {
