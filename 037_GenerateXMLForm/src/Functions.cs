@@ -151,9 +151,8 @@ namespace GenerateXMLForm
 
         static public bool DocumentHasIDAttribute(XDocument document)
         {
-            // DescendantNodes can include text or comment nodes, and the cast in the foreach then
-            // throws.
-            foreach (XElement element in document.DescendantNodes())
+            // Descendants yields only elements, so text or comment nodes are skipped.
+            foreach (XElement element in document.Descendants())
             {
                 if ((element.Name == ElementTypes.Item && element.Attribute(AttributeTypes.ID)?.Value != null)
                     || element.Attribute(AttributeTypes.ItemID)?.Value != null)
@@ -199,7 +198,7 @@ namespace GenerateXMLForm
 
         static public void FixNodeID(string delimiter, string newPath, XElement element)
         {
-            foreach (XElement node in element.Nodes())
+            foreach (XElement node in element.Elements())
             {
                 string oldID = FetchItemID(node);
                 // The new ID is newPath, the delimiter, then the old ID, e.g. "Area" + "." +
@@ -272,7 +271,7 @@ namespace GenerateXMLForm
 
         static public void ReplaceAllIDDelimiter(string oldDelimiter, string newDelimiter, XElement element)
         {
-            foreach (XElement node in element.Nodes())
+            foreach (XElement node in element.Elements())
             {
                 if (node.Attribute(AttributeTypes.ItemID)?.Value != null)
                 {
@@ -288,10 +287,9 @@ namespace GenerateXMLForm
 
         static public XDocument ReplaceOPC_ID(bool USE_SOURCE_NAME, string delimiter, XDocument document)
         {
-            foreach (var branch in document.Root.Nodes())
+            foreach (var branch in document.Root.Elements())
             {
-                // Only direct children of the root are rewritten; each branch must be an element
-                // or the cast throws.
+                // Only direct child elements of the root are rewritten.
                 string itemID = SourceItemID((XElement)branch, delimiter, USE_SOURCE_NAME);
                 ((XElement)branch).SetAttributeValue(AttributeTypes.ItemID, itemID);
             }
