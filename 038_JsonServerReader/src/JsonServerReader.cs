@@ -917,15 +917,15 @@ namespace Json_Server_Reader
             // JSON unchanged.
             try
             {
-                if (this.JsonTreeView.SelectedNode.Tag is IEnumerable<Org.Eclipse.Tahu.Protobuf.Payload.Types.Metric> metrics)
+                if (this.JsonTreeView.SelectedNode.Tag is TagProperties branch_properties && branch_properties.Payload is IEnumerable<Org.Eclipse.Tahu.Protobuf.Payload.Types.Metric> metrics)
                 {
                     string path = this.GetMetricPath(this.JsonTreeView.SelectedNode.Name);
 
                     Payload payload = Payload.Parser.ParseJson(json);
-                    return payload?.Metrics.Where(m => m.Name.Contains(path)).OrderByDescending(m => m.Timestamp)?.ToString();
+                    return this.MetricCollectionToJson(payload.Metrics.Where(m => m.Name.Contains(path)).OrderByDescending(m => m.Timestamp));
                 }
 
-                if (this.JsonTreeView.SelectedNode.Tag is Org.Eclipse.Tahu.Protobuf.Payload.Types.Metric)
+                if (this.JsonTreeView.SelectedNode.Tag is TagProperties leaf_properties && leaf_properties.Payload is Org.Eclipse.Tahu.Protobuf.Payload.Types.Metric)
                 {
                     string path = this.GetMetricPath(this.JsonTreeView.SelectedNode.Name);
 
@@ -1378,9 +1378,10 @@ namespace Json_Server_Reader
             {
                 this.DisconnectProtobufServer();
                 this.cmb_host.Enabled = true;
-                // This removes tree nodes only. TreeViewNodes, Metrics, TopicPayloads and
-                // SubTopicMetrics keep their entries.
+                // This removes tree nodes and their TreeViewNodes entries. Metrics, TopicPayloads
+                // and SubTopicMetrics keep their entries.
                 this.JsonTreeView.Nodes.Clear();
+                this.TreeViewNodes.Clear();
             }
         }
 

@@ -73,7 +73,8 @@ namespace JsonServerReader.Tests
                 var document = new XmlDocument();
                 document.LoadXml("<Payload Timestamp=\"1700000000000\" Sequence=\"5\"><Metric Name=\"Motor/Speed\" DataType=\"10\" Value=\"12.5\" />" +
                     "<Metric Name=\"Recipe\" DataType=\"12\" Value=\"{&quot;step&quot;:2}\" /></Payload>");
-                m_client.CallMethod(methods, (UAItem)methods.Browse().Single(r => r.UserFriendlyName == "Encode"), document.DocumentElement, "spBv1.0/Plant/DDATA/Line1");
+                System.Action encode = () => m_client.CallMethod(methods, (UAItem)methods.Browse().Single(r => r.UserFriendlyName == "Encode"), document.DocumentElement, "spBv1.0/Plant/DDATA/Line1");
+                encode();
 
                 TreeView tree = Field<TreeView>(form, "JsonTreeView");
                 PumpUntil(() => tree.Nodes.Find("spBv1.0/Plant/DDATA/Line1/Motor/Speed", true).Any(), "the message did not reach the tree");
@@ -101,6 +102,15 @@ namespace JsonServerReader.Tests
                 json.Text = "";
                 Field<ToolStripMenuItem>(form, "tsm_last_json").PerformClick();
                 PumpUntil(() => json.Text.Contains("Motor/Speed"), "Last showed no message");
+
+                // Disconnected and connected again, the reader builds the tree anew from the next message.
+                connect.PerformClick();
+                PumpUntil(() => connect.Text == "&Connect", "the reader did not disconnect");
+                connect.PerformClick();
+                PumpUntil(() => connect.Text == "&Disconnect", "the reader did not connect again");
+                PumpUntil(() => form.ProtobufServer.Subscriptions.Values.Any(s => s.Items.Count == 2), "the reader did not subscribe again");
+                encode();
+                PumpUntil(() => tree.Nodes.Find("spBv1.0/Plant/DDATA/Line1/Motor/Speed", true).Any(), "the message did not reach the new tree");
             }
         }
     }
