@@ -20,10 +20,12 @@ namespace OPC_Expert_Rest_API_Plugin_Server.Controllers
         [HttpGet]
         public object ReadItem(string id)
         {
-            if (Items.TryGetValue(id, out ItemVQT r))
-                return new JItemVQT(r).WrapMetaData(Request);
-            else
-                return RestDevice?.ArchiveRead(RequestContext, new List<string> { id }).WrapMetaData(Request);
+            lock (Items)
+            {
+                if (Items.TryGetValue(id, out ItemVQT r))
+                    return new JItemVQT(r).WrapMetaData(Request);
+            }
+            return RestDevice?.ArchiveRead(RequestContext, new List<string> { id }).WrapMetaData(Request);
         }
 
         [HttpGet]
@@ -97,6 +99,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server.Controllers
         {
             if (fenvovo == null) return;
 
+            lock (Items)
             foreach (var vqt in fenvovo.Values)
             {
                 if (string.IsNullOrEmpty(vqt.ID))
@@ -123,6 +126,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server.Controllers
         {
             if (vqts == null) return;
 
+            lock (Items)
             foreach (var vqt in vqts)
             {
                 if (string.IsNullOrEmpty(vqt.ID))
