@@ -108,7 +108,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                             Utilities.WriteError("Could not delete existing certificate binding on port {0}", port);
                         }
                     }
-                    else if (items.TryGetValue("CertificateHash", out string existing_hash) && existing_hash.ToUpper() != certificate?.GetCertHashString().ToUpper())
+                    else if (certificate != null && items.TryGetValue("CertificateHash", out string existing_hash) && existing_hash.ToUpper() != certificate.GetCertHashString().ToUpper())
                     {
                         if (DeleteCertificateBindOnPort(port))
                         {
