@@ -278,9 +278,9 @@ namespace OPC_Expert_Rest_API_Plugin_Server
         {
             System.Text.RegularExpressions.Regex pattern = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape($"<script src=\"{target}\"></script>"));
             string replacement = $"<script>{content}</script>";
-            // The count of 1 replaces only the first match. The content is used as a regex
-            // replacement string, so "$" sequences in it are read as substitutions.
-            return pattern.Replace(page, replacement, 1);
+            // The count of 1 replaces only the first match. The content is returned from an
+            // evaluator, so "$" sequences in it are kept as written.
+            return pattern.Replace(page, m => replacement, 1);
         }
     }
 }
