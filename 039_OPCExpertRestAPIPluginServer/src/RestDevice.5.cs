@@ -209,8 +209,8 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                     };
                     Utilities.WriteLog("Appended child \"{0}\" to root", branch.BrowsePath);
 
-                    foreach (var child in branch.Branches) { AddToChildrenHierarychy(Children[branch.BrowsePath], child.Value); }
-                    foreach (var child in branch.Items) { AddToChildrenHierarychy(Children[branch.BrowsePath], child.Value); }
+                    foreach (var child in branch.Branches) { AddToChildrenHierarychy(Children[key], child.Value); }
+                    foreach (var child in branch.Items) { AddToChildrenHierarychy(Children[key], child.Value); }
                 }
                 else if (resource is EItem item)
                 {
