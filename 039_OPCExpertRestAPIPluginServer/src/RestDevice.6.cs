@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using PlugIn;
 using Opc.Ua;
 using System.Security.Cryptography.X509Certificates;
@@ -111,7 +112,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                     // This split is done only so that tokens has a second slot. The next line
                     // overwrites that slot with the full id, so tokens[0] (the text before the
                     // marker) becomes the server and the whole id becomes the path.
-                    tokens = id.Split(new string[] { "._expertdiagnostics" }, 3, StringSplitOptions.None);
+                    tokens = Regex.Split(id, Regex.Escape("._expertdiagnostics"), RegexOptions.IgnoreCase);
 
                     tokens[1] = id;    // add the whole string back into the 'id' collection
                 }
@@ -139,7 +140,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 
                 // current_index is 0 when no computer prefix was found and 1 when one was, so the
                 // server and path are read relative to that offset.
-                eserver = tokens[current_index++];
+                eserver = tokens.Length > 1 ? tokens[current_index++] : eserver;
 
                 String path = tokens[current_index];
 
