@@ -345,7 +345,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
               StartTime = DateTime.Now.AddYears(-30).ToUniversalTime(),
               IsReadModified = false
             };
-            details.EndTime = details.StartTime;
+            details.EndTime = DateTime.UtcNow;
             details.NumValuesPerNode = 1;
 
             var _items = server_items.ConcreteSelectValuesToList();
