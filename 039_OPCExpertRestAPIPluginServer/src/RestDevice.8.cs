@@ -263,10 +263,13 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 									resource_info = c.Item.Server.ResourceInfo.Dequeue();
 								}
 
-								// If both queues are empty, resource_info stays null here and the
-								// exception goes to the catch below.
-								jvqt.ErrorCode = resource_info.ErrorCode;
-								jvqt.ErrorMessage = resource_info.Description;
+								// If both queues are empty, resource_info stays null here and no
+								// error detail is attached.
+								if (resource_info != null)
+								{
+									jvqt.ErrorCode = resource_info.ErrorCode;
+									jvqt.ErrorMessage = resource_info.Description;
+								}
 							}
 
 							return_list.Add(jvqt);
