@@ -362,8 +362,8 @@ namespace OPC_Expert_Rest_API_Plugin_Server
             else
             {
                 // An item that is not cached yet is wrapped in a RestItem and stored in both
-                // ChildrenHierarchy and Children, so later lookups hit the cache. Its type is not
-                // compared here, and the reference returned on this call carries no TheChild.
+                // ChildrenHierarchy and Children, so later lookups hit the cache. Its type is
+                // compared as for a cached child, and TheChild is set when the type matches.
                 if (AllExpertServerItems.TryGetValue(identifier, out EItem item))
                 {
                     ChildrenHierarchy[identifier] = new RestItem(this, item, item.BrowsePath , item.UserFriendlyName);
@@ -371,6 +371,11 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                     Children[identifier] = ChildrenHierarchy[identifier];
 
                     child = Children[identifier];
+
+                    if (type == child.Type)
+                    {
+                        cr.TheChild = child;
+                    }
                 }
             }
 
