@@ -182,6 +182,7 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 					Properties.SourceTimestamp = result;
 				}
 			}
+			reader.Skip();
 		}
 
 		public void WriteXml(XmlWriter writer)
