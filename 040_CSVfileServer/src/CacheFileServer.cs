@@ -48,7 +48,7 @@ namespace CSVfileServer
         /// <param name="reference_path"></param>
         /// <param name="output_path"></param>
         private static void ProcessWithoutConfig(string reference_path, string output_path) {
-            File.Copy(reference_path, output_path);
+            File.Copy(reference_path, output_path, true);
         }
         /// <summary>
         /// Process Xml output with input file. Ignores the reference file.
