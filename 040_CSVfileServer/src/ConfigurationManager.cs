@@ -280,7 +280,10 @@ namespace CSVfileServer
                     {
                         int column_index = pair.Value;
                         if (column_index < 0)
-                            return;
+                        {
+                            line += ",";
+                            continue;
+                        }
 
                         string value = row_item[column_index];
 

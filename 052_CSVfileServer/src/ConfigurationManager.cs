@@ -245,7 +245,11 @@ namespace CSVfileServer
                     foreach (KeyValuePair<String, int> record in dictionary)
                     {
                         int index = record.Value;
-                        if (index < 0) return;
+                        if (index < 0)
+                        {
+                            row += ",";
+                            continue;
+                        }
                         String value = query[index];
                         if (record.Key == "DataType")
                         {

@@ -19,14 +19,14 @@ public class CacheFileTests
     }
 
     // A config made the way the tool writes one: rows 2-3 of the file, ';' delimiter, four columns.
-    static string Setup(string dir)
+    static string Setup(string dir, int description = 1)
     {
         File.WriteAllText(Path.Combine(dir, "plant.csv"), "Tag;Text;Type;Reading\nTank1;tank one;INT;5\nTank2;tank two;DOUBLE;2.5\nEND;;;\n");
         object reader = Activator.CreateInstance(Tool.GetType("CSVfileServer.CsvFileReader"), Path.Combine(dir, "plant.csv"));
         reader.GetType().GetProperty("Delimiter").SetValue(reader, ";");
         reader.GetType().GetMethod("SetStartPosition").Invoke(reader, new object[] { 2 });
         reader.GetType().GetMethod("SetEndPosition").Invoke(reader, new object[] { 3 });
-        var columns = new Dictionary<string, int> { { "ItemID", 0 }, { "Description", 1 }, { "DataType", 2 }, { "Value", 3 } };
+        var columns = new Dictionary<string, int> { { "ItemID", 0 }, { "Description", description }, { "DataType", 2 }, { "Value", 3 } };
         string config = Path.Combine(dir, "plant.config");
         Call("ConfigurationManager", "WriteConfigFile", config, reader, columns);
         return config;
@@ -56,6 +56,21 @@ public class CacheFileTests
         Assert.Equal("System.Int32", (string)items[0].Attribute("DataType"));
         Assert.Equal("2.5", (string)items[1].Attribute("Value"));
         Assert.Equal("tank two", (string)items[1].Attribute("Description"));
+    }
+
+    // A column left unmapped (-1) stays empty in every row instead of ending the file after its header.
+    [Fact]
+    public void UnmappedColumnKeepsTheRows()
+    {
+        string dir = NewDir();
+        string config = Setup(dir, -1);
+        string output = Path.Combine(dir, "cache.xml");
+
+        Call("CacheFileServer", "ProcessOutput", (object)new[] { "ConfigFile:" + config, "InputFile:" + Path.Combine(dir, "plant.csv"), "OutputFile:" + output });
+
+        var items = XDocument.Load(output).Root.Elements("Item").ToList();
+        Assert.Equal(new[] { "Tank1", "Tank2" }, items.Select(i => (string)i.Attribute("ItemID")));
+        Assert.Equal("2.5", (string)items[1].Attribute("Value"));
     }
 
     [Fact]
