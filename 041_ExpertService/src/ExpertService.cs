@@ -242,9 +242,14 @@ namespace Expert_Service
 						LogTrace.WriteInfo("Started OPC Expert service: " + System.DateTime.Now.ToString());
 						LogTrace.WriteInfo("Running as: " + System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToString());
 						LoadConfigurationFile();
+						if (ServiceConfig == null) {
+								LogTrace.WriteError("The service configuration could not be loaded.  The service will now stop");
+								Stop();
+								return;
+						}
 
 						//check our arguments
-						if (args != null && args.Length != 0) {
+						if (args != null && args.Length >= 3) {
 								//use our custom constructor path
 								LogTrace.WriteInfo("Onstart Called with these arguments: ");
 								foreach (string s in args) {
@@ -378,6 +383,8 @@ namespace Expert_Service
 
 										LogTrace.WriteError("Expert has exited");
 										pExpert_Exited(null, null);
+										if (!bRestartExpert)
+												return;
 								}
 								catch (Exception ex) {
 										LogTrace.WriteError("An exception occurred:" + ex.ToString());
