@@ -27,7 +27,7 @@ namespace Auto_Update_Dialog
 
         public AdjustableMessageBox(Control parent, String title, String text, MessageBoxButtons buttons) : this(title, text, buttons)
         {
-            this.Parent = parent;
+            this.Owner = parent != null ? parent.FindForm() : null;
             Initialize();
         }
 
