@@ -37,6 +37,7 @@ namespace Auto_Update_Dialog
         bool OpenExpertOnCompleteInstall { get; set; } = true;
         bool CompleteAutoInstall { get; set; } = true;
         bool ExtractedExpertSource { get; set; } = false;
+        Thread UnzipThread { get; set; }
 
         static string LogPath { get; set; } = null;
 
@@ -70,6 +71,10 @@ namespace Auto_Update_Dialog
             {
                 String resourceName = new AssemblyName(args.Name).Name + ".dll";
                 string resource = Array.Find(GetType().Assembly.GetManifestResourceNames(), element => element.EndsWith(resourceName));
+                if (resource == null)
+                {
+                    return null;
+                }
 
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
                 {
@@ -428,7 +433,8 @@ namespace Auto_Update_Dialog
         void RunUpdate()
         {
             // In automatic mode the version prompt is skipped, so a same-version or older source
-            // is installed without asking.
+            // is installed without asking. A running extraction is awaited first.
+            UnzipThread?.Join();
             if (CompleteAutoInstall || CheckVersion())
             {
                 var checked_files = GetCheckedFiles();
@@ -1152,9 +1158,9 @@ namespace Auto_Update_Dialog
                 {
                     foreach (var item in lv_files.Items.OfType<ListViewItem>())
                     {
-                        if (item.Tag != null && PreviousCheckedFiles.Contains(item.Tag.ToString()))
+                        if (item.Tag != null && PreviousCheckedFiles.Any())
                         {
-                            item.Checked = true;
+                            item.Checked = PreviousCheckedFiles.Contains(item.Tag.ToString());
                         }
                     }
                     PreviousCheckedFiles.Clear();
@@ -1169,9 +1175,12 @@ namespace Auto_Update_Dialog
         {
             lv_files.Invoke((MethodInvoker)(() =>
             {
-                // Checked paths are saved before the list is cleared, so
+                // Checked paths are saved before the list is cleared while it still shows files, so
                 // DisplaySavedCheckedListViewFiles can restore them after repopulating.
-                SaveCheckedListViewFiles();
+                if (lv_files.CheckBoxes)
+                {
+                    SaveCheckedListViewFiles();
+                }
                 lv_files.Items.Clear();
 
                 lv_files.ListViewItemSorter = null;
@@ -1191,7 +1200,10 @@ namespace Auto_Update_Dialog
             {
                 lv_files.Invoke((MethodInvoker)(() =>
                 {
-                    SaveCheckedListViewFiles();
+                    if (lv_files.CheckBoxes)
+                    {
+                        SaveCheckedListViewFiles();
+                    }
                     lv_files.Items.Clear();
 
                     lv_files.ListViewItemSorter = null;
@@ -2971,6 +2983,18 @@ namespace Auto_Update_Dialog
 
         bool StartUnZipFile()
         {
+            // Extraction reports through the form, so it starts once the form's handle exists.
+            if (!IsHandleCreated)
+            {
+                EventHandler on_handle_created = null;
+                on_handle_created = (sender, e) =>
+                {
+                    HandleCreated -= on_handle_created;
+                    StartUnZipFile();
+                };
+                HandleCreated += on_handle_created;
+                return false;
+            }
             // Extraction runs on a background thread so the form stays responsive. Being a
             // background thread, it does not keep the process alive, and the return value is
             // always false.
@@ -2978,6 +3002,7 @@ namespace Auto_Update_Dialog
             {
                 IsBackground = true
             };
+            UnzipThread = unzip_thread;
             unzip_thread.Start();
             return false;
         }
