@@ -739,7 +739,7 @@ namespace OPC_Expert_Service_Assistant
                 || item.ServiceWatcher.Disposed
                 || item.ServiceWatcher.Uninstalling)
             {
-                return;
+                continue;
             }
 
             ServiceListViewItem.UpdateProcessColumnsSafe(item);
@@ -869,7 +869,11 @@ namespace OPC_Expert_Service_Assistant
         var firewall = e.Argument as LiteInterfaces.FirewallSettings;
         if (firewall != null)
         {
-            UpdateFirewallStatus(firewall.Enabled());
+            var enabled = firewall.Enabled();
+            Invoke(new MethodInvoker(() =>
+            {
+                UpdateFirewallStatus(enabled);
+            }));
             return;
         }
 
@@ -1098,7 +1102,7 @@ namespace OPC_Expert_Service_Assistant
                 {
                     if (process.Id == id)
                     {
-                        AddChildProcess(process);
+                        AddChildProcess(Process.GetProcessById(process.Id));
                     }
                 }
             }
@@ -1879,7 +1883,10 @@ namespace OPC_Expert_Service_Assistant
     private void fitColumnsToolStripMenuItem_Click_1(object sender, EventArgs e)
     {
         FitListViewColumns();
-        SetDock(sender as ToolStripMenuItem, DockModeLocation);
+        if (DockMode)
+        {
+            MoveToLocation(DockModeLocation);
+        }
     }
 
     private void clearToolStripMenuItem_Click(object sender, EventArgs e)
@@ -2061,6 +2068,7 @@ namespace OPC_Expert_Service_Assistant
                 modulesToolStripMenuItem.Enabled = true;
                 modulesToolStripMenuItem.Visible = true;
                 modulesToolStripMenuItem.Text = "Hide &Modules";
+                servicesContextMenuStrip1.Tag = new List<ServiceListViewItem> { (ServiceListViewItem)details_item.Parent };
                 if (details_item.Bounds.Contains(e.Location))
                 {
                     servicesContextMenuStrip1.Show(Cursor.Position);
