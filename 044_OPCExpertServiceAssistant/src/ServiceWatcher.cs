@@ -772,7 +772,7 @@ namespace OPC_Expert_Service_Assistant
                     return;
                 }
 
-                m_console = Process.Start(
+                Console = Process.Start(
                     console,
                     $"\"{log_path}\"");
             }
