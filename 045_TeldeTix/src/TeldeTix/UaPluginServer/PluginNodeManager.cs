@@ -1125,6 +1125,8 @@ namespace TeldeTix.UaPluginServer
                 Dictionary<IDeviceItem, List<IDeviceItem>> calculationinputs = new Dictionary<IDeviceItem, List<IDeviceItem>>();
                 List<IMonitoredItem> itemstoenable = new List<IMonitoredItem>();
                 IList<bool> processeditems = new List<bool>();
+                IList<ServiceResult> enablederrors = new List<ServiceResult>();
+                List<int> enabledindexes = new List<int>();
                 List<string> requestedids = new List<string>();
 
                 foreach (MonitoredItemCreateRequest request in itemsToCreate)
@@ -1267,6 +1269,8 @@ namespace TeldeTix.UaPluginServer
                                 {
                                     itemstoenable.Add(monitoreditem);
                                     processeditems.Add(false);
+                                    enablederrors.Add(null);
+                                    enabledindexes.Add(requestindexes[deviceitem]);
                                 }
                             }
                         }
@@ -1275,7 +1279,8 @@ namespace TeldeTix.UaPluginServer
 
                 if (itemstoenable.Count > 0)
                 {
-                    SetMonitoringMode(context, MonitoringMode.Reporting, itemstoenable, processeditems, errors);
+                    SetMonitoringMode(context, MonitoringMode.Reporting, itemstoenable, processeditems, enablederrors);
+                    for (int index = 0; index < enabledindexes.Count; index++) errors[enabledindexes[index]] = enablederrors[index];
                 }
 
                 m_connectionlogger?.WriteMethodLog(false, "CreateMonitoredItems");
@@ -2001,17 +2006,18 @@ namespace TeldeTix.UaPluginServer
             if (!m_TheDevice.SupportsInterface(typeof(IHistorical))) return;
 
             List<IDeviceItem> deviceitems = new List<IDeviceItem>(nodesToProcess.Count);
+            List<int> readindexes = new List<int>(nodesToProcess.Count);
             for (int index = 0; index < nodesToProcess.Count; index++)
             {
-                if (details.AggregateType.Count <= index || !Server.AggregateManager.IsSupported(details.AggregateType[index]))
+                if (details.AggregateType.Count <= nodesToProcess[index].Index || !Server.AggregateManager.IsSupported(details.AggregateType[nodesToProcess[index].Index]))
                 {
                     errors[nodesToProcess[index].Index] = new ServiceResult(2161442816u);
                     continue;
                 }
 
-                if (nodesToRead[index].ContinuationPoint != null)
+                if (nodesToRead[nodesToProcess[index].Index].ContinuationPoint != null)
                 {
-                    HistoryReadRequest request = LoadContinuationPoint(context, nodesToRead[index].ContinuationPoint);
+                    HistoryReadRequest request = LoadContinuationPoint(context, nodesToRead[nodesToProcess[index].Index].ContinuationPoint);
                     if (request == null)
                     {
                         errors[nodesToProcess[index].Index] = new ServiceResult(2152333312u);
@@ -2021,6 +2027,7 @@ namespace TeldeTix.UaPluginServer
 
                 IDeviceItem deviceitem = m_TheDevice.ReturnItem(GetServerID(nodesToProcess[index].NodeId));
                 deviceitems.Add(deviceitem);
+                readindexes.Add(nodesToProcess[index].Index);
             }
 
             PlugIn.Interfaces.HistoryReadDetails readdetails = default(PlugIn.Interfaces.HistoryReadDetails);
@@ -2054,15 +2061,16 @@ namespace TeldeTix.UaPluginServer
 
             for (int index = 0; index < historicalvalues.Count; index++)
             {
+                int requestindex = readindexes[index];
                 HistoryReadResult result = new HistoryReadResult();
                 result.StatusCode = 10878976u;
                 HistoryData historydata = new HistoryData();
-                errors[index] = new ServiceResult(10878976u);
+                errors[requestindex] = new ServiceResult(10878976u);
 
                 bool passthrough = m_TheDevice.Name != "OPC Expert Archive Server";
                 if (historicalvalues[index].Updates.Count == 0)
                 {
-                    errors[index] = new ServiceResult(10813440u);
+                    errors[requestindex] = new ServiceResult(10813440u);
                     result.StatusCode = 10813440u;
                 }
                 else if (passthrough)
@@ -2075,12 +2083,12 @@ namespace TeldeTix.UaPluginServer
                 }
                 else
                 {
-                    LinkedList<DataValue> processedvalues = RunThroughAggregates(details, nodesToRead[index], details.AggregateType[index], historicalvalues[index]);
+                    LinkedList<DataValue> processedvalues = RunThroughAggregates(details, nodesToRead[requestindex], details.AggregateType[requestindex], historicalvalues[index]);
                     historydata.DataValues.AddRange(processedvalues);
                 }
 
                 if (historydata != null) result.HistoryData = new ExtensionObject(historydata);
-                results[index] = result;
+                results[requestindex] = result;
             }
         }
 
@@ -2272,14 +2280,15 @@ namespace TeldeTix.UaPluginServer
             List<HistoricalValues> historicalvalues = m_TheDevice.HistoryRead(deviceitems, readdetails);
             for (int index = 0; index < historicalvalues.Count; index++)
             {
+                int requestindex = nodesToProcess[index].Index;
                 HistoryReadResult result = new HistoryReadResult();
                 result.StatusCode = 0u;
                 HistoryData historydata = new HistoryData();
-                errors[index] = new ServiceResult(10878976u);
+                errors[requestindex] = new ServiceResult(10878976u);
 
                 if (historicalvalues[index].Updates.Count == 0)
                 {
-                    errors[index] = new ServiceResult(10813440u);
+                    errors[requestindex] = new ServiceResult(10813440u);
                     result.StatusCode = 10813440u;
                 }
                 else
@@ -2301,7 +2310,7 @@ namespace TeldeTix.UaPluginServer
                 }
 
                 if (historydata != null) result.HistoryData = new ExtensionObject(historydata);
-                results[index] = result;
+                results[requestindex] = result;
             }
         }
 
@@ -2380,6 +2389,8 @@ namespace TeldeTix.UaPluginServer
 
             for (int index = 0; index < nodesToWrite.Count; index++)
             {
+                if (!IsNodeIdInNamespace(nodesToWrite[index].NodeId)) continue;
+
                 ItemContainer container;
                 if (!writecontainers.TryGetValue(nodesToWrite[index], out container))
                 {

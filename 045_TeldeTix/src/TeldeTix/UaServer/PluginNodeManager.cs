@@ -83,6 +83,7 @@ namespace TeldeTix.UaServer
         {
             if (disposing)
             {
+                m_maxsessioncount?.Dispose();
             }
         }
         #endregion
@@ -681,6 +682,12 @@ namespace TeldeTix.UaServer
                     var removeditems = new Dictionary<DeviceSubscription, List<IDeviceItem>>();
                     for (var i = 0; i < monitoredItems.Count; i++)
                     {
+                        if (processedItems[i])
+                            continue;
+                        var handle = IsHandleInNamespace(monitoredItems[i].ManagerHandle);
+                        if (handle == null)
+                            continue;
+
                         subscriptions.TryGetValue(monitoredItems[i].SubscriptionId, out var _subscription);
 
                         if (!removeditems.ContainsKey(_subscription))
@@ -701,6 +708,7 @@ namespace TeldeTix.UaServer
                         // add the item to the list
                         if (!removeditems[_subscription].Contains(item)) removeditems[_subscription].Add(item);
 
+                        errors[i] = base.DeleteMonitoredItem(SystemContext.Copy(context), monitoredItems[i], handle);
                         processedItems[i] = true;
 
                     }
@@ -773,12 +781,17 @@ namespace TeldeTix.UaServer
                 var deviceitems = new List<IDeviceItem>();
                 var enableditems = new List<Opc.Ua.Server.IMonitoredItem>();
                 IList<bool> processedlist = new List<bool>();
+                IList<ServiceResult> enablederrors = new List<ServiceResult>();
+                var enabledindexes = new List<int>();
 
                 // gather the device items for all of the items to create
                 for (var i = 0; i < itemsToCreate.Count; i++)
                 {
                     if (!IsNodeIdInNamespace(itemsToCreate[i].ItemToMonitor.NodeId))
+                    {
+                        deviceitems.Add(null);
                         continue;
+                    }
 
                     // for each item to create, find it in the Device,  if it doesn't exist create it for monitoring
                     var itemid = itemsToCreate[i].ItemToMonitor.NodeId.Identifier?.ToString();
@@ -890,6 +903,8 @@ namespace TeldeTix.UaServer
                         {
                             enableditems.Add(monitoredItems[i]);
                             processedlist.Add(false);
+                            enablederrors.Add(null);
+                            enabledindexes.Add(i);
                         }
 
                     }
@@ -900,7 +915,10 @@ namespace TeldeTix.UaServer
                         Opc.Ua.MonitoringMode.Reporting,
                         enableditems,
                         processedlist,
-                        errors);
+                        enablederrors);
+
+                    for (var j = 0; j < enabledindexes.Count; j++)
+                        errors[enabledindexes[j]] = enablederrors[j];
                 }
 
                 m_connectionlogger?.WriteMethodLog(false, "CreateMonitoredItems");
@@ -1337,6 +1355,7 @@ namespace TeldeTix.UaServer
 
 
             var itemstoread = new List<IDeviceItem>(nodesToProcess.Count);
+            var readindexes = new List<int>(nodesToProcess.Count);
             for (var i = 0; i < nodesToProcess.Count; i++)
             {
                 // validate the aggregate type
@@ -1363,6 +1382,7 @@ namespace TeldeTix.UaServer
                 // items the device doesn't know are passed on as null
                 var item = m_TheDevice.ReturnItem(nodesToProcess[i].NodeId.Identifier?.ToString());
                 itemstoread.Add(item);
+                readindexes.Add(nodesToProcess[i].Index);
             }
 
             var detailsx = new PlugIn.Interfaces.HistoryReadDetails();
@@ -1404,20 +1424,21 @@ namespace TeldeTix.UaServer
 
                 for (var i = 0; i < historicalValues.Count; i++)
                 {
+                    var idx = readindexes[i];
                     var item = new HistoryReadResult();
                     item.StatusCode = StatusCodes.GoodMoreData;
                     var data = new HistoryData();
-                    errors[i] = StatusCodes.GoodMoreData;
+                    errors[idx] = StatusCodes.GoodMoreData;
 
                     if (historicalValues[i].Updates.Count == 0)
                     {
-                        errors[i] = StatusCodes.GoodNoData;
+                        errors[idx] = StatusCodes.GoodNoData;
                         item.StatusCode = StatusCodes.GoodNoData;
                     }
                     else
                     {
                         // run the values through the aggregate
-                        var dvlist = RunThroughAggregates(details, nodesToRead[i], details.AggregateType[i], historicalValues[i]);
+                        var dvlist = RunThroughAggregates(details, nodesToRead[idx], details.AggregateType[idx], historicalValues[i]);
                         data.DataValues.AddRange(dvlist);
 
                     }
@@ -1425,7 +1446,7 @@ namespace TeldeTix.UaServer
                     if (data != null)
                         item.HistoryData = new ExtensionObject(data);
 
-                    results[i] = item;
+                    results[idx] = item;
                 }
             }
             catch (Exception)
@@ -1572,7 +1593,7 @@ namespace TeldeTix.UaServer
                         dataEncoding,
                         ref v);
 
-                    if (ServiceResult.IsBad(result))
+                    if (!ServiceResult.IsBad(result))
                     {
                         pvalue.Value = v;
                     }
@@ -1655,14 +1676,15 @@ namespace TeldeTix.UaServer
 
                 for (var i = 0; i < DataList.Count; i++)
                 {
+                    var idx = nodesToProcess[i].Index;
                     var item = new HistoryReadResult();
                     item.StatusCode = StatusCodes.Good;
                     var data = new HistoryData();
-                    errors[i] = StatusCodes.GoodMoreData;
+                    errors[idx] = StatusCodes.GoodMoreData;
 
                     if (DataList[i].Updates.Count == 0)
                     {
-                        errors[i] = StatusCodes.GoodNoData;
+                        errors[idx] = StatusCodes.GoodNoData;
                         item.StatusCode = StatusCodes.GoodNoData;
                     }
                     else
@@ -1684,7 +1706,7 @@ namespace TeldeTix.UaServer
                     if (data != null)
                         item.HistoryData = new ExtensionObject(data);
 
-                    results[i] = item;
+                    results[idx] = item;
                 }
             }
             catch (Exception)
@@ -1768,6 +1790,9 @@ namespace TeldeTix.UaServer
             {
                 dic.TryGetValue(nodesToWrite[i], out var item);
 
+                if (!IsNodeIdInNamespace(nodesToWrite[i].NodeId))
+                    continue;
+
                 if (item == null)
                 {
                     nodesToWrite[i].Processed = true;
@@ -1790,7 +1815,7 @@ namespace TeldeTix.UaServer
             {
                 dic.TryGetValue(nodesToWrite[i], out var item);
                 // a type mismatch in the base write is ignored when the device accepted the value
-                if (errors[i].StatusCode == StatusCodes.BadTypeMismatch && item.Properties.ResultID == 0)
+                if (item != null && errors[i].StatusCode == StatusCodes.BadTypeMismatch && item.Properties.ResultID == 0)
                 {
                     errors[i] = StatusCodes.Good;
                 }
@@ -2161,6 +2186,7 @@ namespace TeldeTix.UaServer
                     DataItems = new SafeDictionary<IDeviceItem, HashSet<uint>>();
                     UndefinedItems = new SafeDictionary<string, BaseInstanceState>();
                     subscriptions = new SafeDictionary<uint, DeviceSubscription>();
+                    m_maxsessioncount?.Dispose();
                     m_applicationconfiguration = null;
                     m_settings = null;
 
