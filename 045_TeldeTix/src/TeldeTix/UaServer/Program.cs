@@ -241,9 +241,10 @@ namespace TeldeTix.UaServer
                 }
                     catch (Exception ex)
                     {
-                        // A write failure is shown to the user but not rethrown, so the caller
-                        // still goes on to restart.
+                        // A write failure is shown to the user and then rethrown, so the caller
+                        // does not go on to restart.
                         MessageBox.Show("OPC Expert UA Server could not create a configuration file." + Environment.NewLine + Environment.NewLine + "Windows says:" + Environment.NewLine + ex.Message + Environment.NewLine + Environment.NewLine + @"OPC Expert UA Server must be able to create a configuration file to execute properly." + Environment.NewLine + @"Ensure OPC Expert UA Server has proper read/write access to the """ + Assembly.GetExecutingAssembly().Location.Replace(@"\OPC Expert UA Server.exe", "") + @""" folder.", "OPC Expert UA Server", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        throw;
                     }
             }
 
