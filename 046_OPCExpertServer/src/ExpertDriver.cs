@@ -114,13 +114,10 @@ namespace OPCExpertServer
                             lists.Add(kvp.Key);
                 }
 
-                // One array sized to Items.Count is shared by all the collected lists. Slot r
-                // always belongs to Items[r], so slots for skipped items keep whatever an earlier
-                // list wrote or stay unset.
-                var dataValues = new DataValueArraysWithAlias(0, 0, Items.Count);
-
+                // Each list gets its own array that holds only the entries belonging to that list.
                 foreach (var dlb in lists)
                 {
+                    var changed = new List<DataListValue>();
                     for (int r = 0; r < Items.Count; r++)
                     {
                         var dlv = GetDataListValueFromItem(subscription, Items[r]);
@@ -138,8 +135,13 @@ namespace OPCExpertServer
                         // The entry's own cached value is updated first, and the array is then
                         // filled from that entry so both agree.
                         dlv.OnDataChangeObject(dlv.StatusCode, Items[r].Properties.SourceTimestamp, itemValue);
-                        dataValues.SetObject(r, dlv.ServerAlias, dlv.StatusCode, dlv.TimeStamp, dlv.Value);
+                        changed.Add(dlv);
                     }
+                    if (changed.Count == 0)
+                        continue;
+                    var dataValues = new DataValueArraysWithAlias(0, 0, changed.Count);
+                    for (int c = 0; c < changed.Count; c++)
+                        dataValues.SetObject(c, changed[c].ServerAlias, changed[c].StatusCode, changed[c].TimeStamp, changed[c].Value);
                     //remove nulls (ie failed reads)
                     (dataValues.ObjectValues).ToList().RemoveAll(d => d == null);
 
@@ -454,7 +456,7 @@ namespace OPCExpertServer
             {
                 var result = new ModifyListAttrsResult();
                 //Quick escape if no change is required
-                if (updateRate.HasValue && (list.UpdateRate == updateRate)) return result;
+                if (!updateRate.HasValue || (list.UpdateRate == updateRate)) return result;
 
                 //Get the subscription that's currently in the dictionary for this list
                 subscriptions.TryGetValue(list, out SimulationSubscription sub);
@@ -465,12 +467,17 @@ namespace OPCExpertServer
                 var subscription = ExpertDataPool.GetSubscription(list.ServerId, updateRate.ToString(), ur);
 
                 //Allow the callback to continue
-                subscription.DataChanged += SubscriptionChanged;
+                if (list.Enabled)
+                {
+                    subscription.DataChanged -= SubscriptionChanged;
+                    subscription.DataChanged += SubscriptionChanged;
+                }
                 subscriptions[list] = subscription;
 
                 //Add all the items from the old subscription to the new.
                 var items = sub.Items.ToList();
-                ExpertDataPool.RemoveSubscription(sub);
+                if (!subscriptions.ContainsValue(sub))
+                    ExpertDataPool.RemoveSubscription(sub);
                 ExpertDataPool.AddItems(subscription, items);
                 // Only items that were enabled before are re-enabled. The subscription takes the
                 // list's enabled state.
@@ -508,13 +515,15 @@ namespace OPCExpertServer
                 if (subscriptions.TryGetValue(list, out s))
                 {
                     subs.Add(s);
-                    // Each subscription is removed from the pool before its list entry is dropped.
-                    ExpertDataPool.RemoveSubscription(s);
                 }
             }
             // Every requested list is removed from the map, including lists that had no
             // subscription.
             removedLists.ForEach(l => subscriptions.Remove(l as DataList));
+            // A subscription is removed from the pool once no remaining list uses it.
+            foreach (SimulationSubscription rs in subs.Distinct().Cast<SimulationSubscription>())
+                if (!subscriptions.ContainsValue(rs))
+                    ExpertDataPool.RemoveSubscription(rs);
 
             LogTrace.WriteMethodLog(false, "RemoveListsFromContext: " + ulist);
             return true;
@@ -688,6 +697,9 @@ namespace OPCExpertServer
                     if (subscription.Enabled == enableUpdating)
                         return false;
 
+                    // A subscription that still feeds another enabled list stays enabled.
+                    if (!enableUpdating && subscriptions.Keys.Cast<DataList>().Any(l => l != list && subscriptions[l] == subscription && l.Enabled))
+                        return true;
                     ExpertDataPool.EnableSubscription(subscription, enableUpdating);
                     // The handler is attached on enable and detached on disable, so a disabled
                     // list gets no change callbacks.
