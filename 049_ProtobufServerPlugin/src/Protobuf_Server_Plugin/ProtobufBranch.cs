@@ -54,13 +54,14 @@ namespace Protobuf_Server_Plugin
             Name = reader.GetAttribute("Name");
             ItemID = reader.GetAttribute("ItemID");
 
+            var isEmptyElement = reader.IsEmptyElement;
             reader.ReadStartElement();
             // A branch with no child elements stops here with Children left empty.
-            if (!reader.IsStartElement())
+            if (isEmptyElement || !reader.IsStartElement())
                 return;
 
             var branchname = (typeof(ProtobufBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute).ElementName;
-            var itemname = (typeof(ProtobufBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute).ElementName;
+            var itemname = (typeof(ProtobufItem).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute)?.ElementName ?? nameof(ProtobufItem);
             // Stops at the first node after content that is not an element start.
             while (reader.MoveToContent() == XmlNodeType.Element)
             {
@@ -79,6 +80,10 @@ namespace Protobuf_Server_Plugin
                     var item = serializer.Deserialize(reader) as ProtobufItem;
                     Children.Add(item.ItemID, item);
                     reader.Read();
+                }
+                else
+                {
+                    reader.Skip();
                 }
             }
 
