@@ -79,7 +79,6 @@ namespace Protobuf_Server_Plugin
                     var serializer = new XmlSerializer(typeof(ProtobufItem));
                     var item = serializer.Deserialize(reader) as ProtobufItem;
                     Children.Add(item.ItemID, item);
-                    reader.Read();
                 }
                 else
                 {

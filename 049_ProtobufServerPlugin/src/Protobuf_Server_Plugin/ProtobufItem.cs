@@ -153,6 +153,8 @@ namespace Protobuf_Server_Plugin
                     Properties.SourceTimestamp = timestamp;
                 }
             }
+
+            reader.Skip();
         }
 
         public void WriteXml(XmlWriter writer)
