@@ -505,10 +505,9 @@ namespace Resources
                                     // throw is caught by the catch below and logged.
                                     ResourceInfo info = loneItem.First().ResourceInfo.Dequeue();
                                     ResourceInfo.EnqueueIfUnique(info);
-                                    // Returning here skips the remaining subscriptions, the
-                                    // re-adding of errored subscriptions, and setting
-                                    // FinishedResubscribing to true.
-                                    return;
+                                    // Continuing here skips enabling this item and moves on to
+                                    // the next one.
+                                    continue;
                                 }
                             }
                             LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + loneItem.Count().ToString());
@@ -531,7 +530,7 @@ namespace Resources
                                 // TrueForAll is true for it and the Dequeue happens first.
                                 ResourceInfo info = sub.Value?.First().ResourceInfo.Dequeue();
                                 ResourceInfo.EnqueueIfUnique(info);
-                                return;
+                                continue;
                             }
                         }
                         LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + sub.Value.Count().ToString());
@@ -550,8 +549,7 @@ namespace Resources
             }
             // only set these after recreating the subscriptions and adding the items back,
             FinishedResubscribing = true;
-            // Listeners are notified only after every subscription has been processed, unless an
-            // early return above skipped this.
+            // Listeners are notified only after every subscription has been processed.
             OnPropertyChanged(this, new PropertyChangedEventArgs("CalculationServerInputConnected"));
             LogTrace.WriteMethodLog(false, "ReSubscribeItems on Server: " + UserFriendlyName);
         }

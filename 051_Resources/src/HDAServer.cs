@@ -1865,12 +1865,12 @@ namespace Resources
                         ActiveItems.RemoveAll(e => e.State == EItem.ItemState.Fail);
 
                         // When every item in a subscription failed, the first item's error is
-                        // shown and resubscription stops. FinishedResubscribing then stays false.
+                        // shown and the next subscription is tried.
                         if (subscription.Value.TrueForAll(i => i.State == EItem.ItemState.Fail))
                         {
                             ResourceInfo u = subscription.Value?.First().ResourceInfo.Dequeue();
                             this.ResourceInfo.EnqueueIfUnique(u);
-                            return;
+                            continue;
                         }
                     }
 

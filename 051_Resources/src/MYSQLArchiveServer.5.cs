@@ -23,9 +23,8 @@ namespace Resources
     public partial class MYSQLArchiveServer : EServer, IBufferedWrite, IForward, IXmlSerializable
     {
         /// <summary>
-        /// Rebuilds every subscription from a snapshot of its items. FinishedResubscribing stays
-        /// false on the early-return paths below, so it reads true only after every subscription
-        /// was handled.
+        /// Rebuilds every subscription from a snapshot of its items. FinishedResubscribing reads
+        /// true only after every subscription was handled.
         /// </summary>
         internal override void ReSubscribeItems()
         {
@@ -103,13 +102,12 @@ namespace Resources
                                 ActiveItems.RemoveAll(e => e.State == EItem.ItemState.Fail);
                                 // If every item in the attempt failed, the first item's
                                 // ResourceInfo queue is rotated: its head is dequeued and queued
-                                // again if unique. Resubscribing then stops for all remaining
-                                // subscriptions, and FinishedResubscribing is left false.
+                                // again if unique, and the next item is tried.
                                 if (list.TrueForAll(i => i.State == EItem.ItemState.Fail))
                                 {
                                     ResourceInfo replacedRedundant = list.First().ResourceInfo.Dequeue();
                                     ResourceInfo.EnqueueIfUnique(replacedRedundant);
-                                    return;
+                                    continue;
                                 }
                             }
                             LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + list.Count().ToString());
@@ -135,7 +133,7 @@ namespace Resources
                                 // item of the group.
                                 ResourceInfo replacedRedundant = pair.Value?.First().ResourceInfo.Dequeue();
                                 ResourceInfo.EnqueueIfUnique(replacedRedundant);
-                                return;
+                                continue;
                             }
                         }
                         LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + pair.Value.Count().ToString());

@@ -859,10 +859,9 @@ namespace Resources
                                 {
                                     ResourceInfo rifail = eitems.First().ResourceInfo.Dequeue();
                                     this.ResourceInfo.EnqueueIfUnique(rifail);
-                                    // An item whose add fails completely ends the whole
-                                    // resubscribe here. Later subscriptions are not processed and
-                                    // FinishedResubscribing stays false.
-                                    return;
+                                    // An item whose add fails completely is skipped and the
+                                    // next one is tried.
+                                    continue;
                                 }
                             }
                             Debugging.LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + eitems.Count.ToString());
@@ -887,7 +886,7 @@ namespace Resources
                                 // non-empty and First is safe here.
                                 ResourceInfo rifail = kvp.Value?.First().ResourceInfo.Dequeue();
                                 this.ResourceInfo.EnqueueIfUnique(rifail);
-                                return;
+                                continue;
                             }
                         }
                         Debugging.LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + kvp.Value.Count.ToString());

@@ -972,7 +972,7 @@ namespace Resources
                                     ResourceInfo ri = itemAdd.First().ResourceInfo.Dequeue();
                                     ResourceInfo.EnqueueIfUnique(ri);
 
-                                    return;
+                                    continue;
                                 }
                             }
                             LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + itemAdd.Count().ToString());
@@ -996,7 +996,7 @@ namespace Resources
                                 ResourceInfo ri = kvp.Value.First().ResourceInfo.Dequeue();
                                 ResourceInfo.EnqueueIfUnique(ri);
 
-                                return;
+                                continue;
                             }
                         }
                         LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + kvp.Value.Count().ToString());

@@ -2724,9 +2724,7 @@ namespace Resources
                                 {
                                     ResourceInfo newinfo = ritems.First().ResourceInfo.Dequeue();
                                     ResourceInfo.EnqueueIfUnique(newinfo);
-                                    // If every item failed, the method returns early, and
-                                    // FinishedResubscribing stays false.
-                                    return;
+                                    continue;
                                 }
                             }
                             Debugging.LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + ritems.Count().ToString());
@@ -2746,7 +2744,7 @@ namespace Resources
                             {
                                 ResourceInfo newinfo = subp.Value?.First().ResourceInfo.Dequeue();
                                 ResourceInfo.EnqueueIfUnique(newinfo);
-                                return;
+                                continue;
                             }
                         }
                         Debugging.LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + subp.Value.Count().ToString());

@@ -2820,8 +2820,8 @@ namespace Resources
                                 {
                                     ResourceInfo info = lsingle.First().ResourceInfo.Dequeue();
                                     ResourceInfo.EnqueueIfUnique(info);
-                                    //There are no items left that we are subscribed to we return.
-                                    return;
+                                    //There are no items left that we are subscribed to we go on.
+                                    continue;
                                 }
                             }
                             LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + lsingle.Count);
@@ -2844,8 +2844,8 @@ namespace Resources
                             {
                                 ResourceInfo info = kvp.Value?.First().ResourceInfo.Dequeue();
                                 ResourceInfo.EnqueueIfUnique(info);
-                                //There are no items left that we are subscribed to we return.
-                                return;
+                                //There are no items left that we are subscribed to we go on.
+                                continue;
                             }
                         }
                         LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + kvp.Value.Count);

@@ -102,11 +102,9 @@ namespace Resources
                                     if (items.TrueForAll(i => i.State == EItem.ItemState.Fail))
                                     {
                                         // When every item failed, one ResourceInfo entry is moved
-                                        // onto the server. The method then returns, which leaves
-                                        // FinishedResubscribing false and skips restoring the bad
-                                        // subscriptions below.
+                                        // onto the server, and the next item is tried.
                                         this.ResourceInfo.EnqueueIfUnique(items.First().ResourceInfo.Dequeue());
-                                        return;
+                                        continue;
                                     }
                                 }
 
@@ -128,10 +126,10 @@ namespace Resources
                                 this.ActiveItems.RemoveAll(e => e.State == EItem.ItemState.Fail);
                                 if (kvp.Value.TrueForAll(i => i.State == EItem.ItemState.Fail))
                                 {
-                                    // As in the ungrouped branch, this returns out of the whole
-                                    // method when every item in the group failed.
+                                    // When every item in the group failed, the next
+                                    // subscription is tried.
                                     this.ResourceInfo.EnqueueIfUnique(kvp.Value?.First().ResourceInfo.Dequeue());
-                                    return;
+                                    continue;
                                 }
                             }
 

@@ -686,8 +686,7 @@ namespace Resources
                                 {
                                     var x = key.Value.First().ResourceInfo.Dequeue();
                                     ResourceInfo.EnqueueIfUnique(x);
-                                    this.FinishedResubscribing = true;
-                                    return;
+                                    continue;
                                 }
 
                             }

@@ -1040,11 +1040,10 @@ namespace Resources
                     if (pair.Value.TrueForAll(i => i.State == EItem.ItemState.Fail))
                     {
                         // When every item in a subscription failed, the first item's message is
-                        // moved up to the server. The remaining subscriptions are then skipped
-                        // because the method returns.
+                        // moved up to the server, and the next subscription is tried.
                         ResourceInfo info = pair.Value.First().ResourceInfo.Dequeue();
                         ResourceInfo.EnqueueIfUnique(info);
-                        return;
+                        continue;
                     }
                     else
                     {
