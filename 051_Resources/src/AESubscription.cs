@@ -50,10 +50,14 @@ namespace Resources
             Name = name;
 
             if (items != null) //Reconstruct Subscription 
+            {
+                Items = new SafeList<EItem>();
+                Items.AddRange(items);
                 foreach (EItem item in items)
                 {
-
+                    item.Subscription = this;
                 }
+            }
             else
                 Items = new SafeList<EItem>(); //add
         }
