@@ -250,11 +250,11 @@ namespace Resources
             try
             {
                 // This method will make sure to not introduce any duplicate items
-                ActiveItems.AddRange(rItems.Except(ActiveItems));
+                ActiveItems.AddRange(lOriginalItems.Except(ActiveItems));
             }
             catch (InvalidOperationException)
             {
-                ActiveItems.AddRange(rItems.Except(ActiveItems));
+                ActiveItems.AddRange(lOriginalItems.Except(ActiveItems));
             }
             // Provide user feedback here about subscription Failures (if all items failed to subscribe)
             ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
@@ -561,6 +561,7 @@ namespace Resources
                     port.DiscardInBuffer();
                 // The data handler is attached only after the startup replies have been discarded.
                 // Attached earlier, it would parse them as returns.
+                port.DataReceived -= new SerialDataReceivedEventHandler(port_DataReceived);
                 port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
 
             }
@@ -811,13 +812,13 @@ namespace Resources
             char[] sSeparator = { ' ', ',', '.', ':', '\t' };
             string[] sTokenized = data.Split(sSeparator);
 
-            // Fewer than five tokens, or a token that is not a number, throws here. Empty tokens
-            // from two separators in a row count as tokens.
-            int rCode = Convert.ToInt16(sTokenized[0]);
-            int pin = Convert.ToInt16(sTokenized[1]);
-            int val = Convert.ToInt16(sTokenized[2]);
-            int msb = Convert.ToInt16(sTokenized[3]);
-            int lsb = Convert.ToInt16(sTokenized[4]);
+            // A missing token, or a token that is not a number, gives -1 for that field. Empty
+            // tokens from two separators in a row count as tokens.
+            int rCode = ParseErrorToken(sTokenized, 0);
+            int pin = ParseErrorToken(sTokenized, 1);
+            int val = ParseErrorToken(sTokenized, 2);
+            int msb = ParseErrorToken(sTokenized, 3);
+            int lsb = ParseErrorToken(sTokenized, 4);
 
             data = "Arduino Error #" + rCode + ": ";
             switch (rCode)
@@ -918,6 +919,12 @@ namespace Resources
             }
             return data;
 
+        }
+
+        private static int ParseErrorToken(string[] tokens, int index)
+        {
+            short v;
+            return (index < tokens.Length && short.TryParse(tokens[index], out v)) ? v : -1;
         }
 
         /// <summary>
