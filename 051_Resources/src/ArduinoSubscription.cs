@@ -131,6 +131,7 @@ namespace Resources
                 int a = UpdateRate / 128;
                 int b = UpdateRate - (a * 128);
                 (Server.Pointer as SerialPort).Write("\n" + ((char)(enable ? 1 : 0)).ToString() + ((char)a).ToString() + ((char)b).ToString());
+                Enabled = enable;
             }
             catch (Exception ex)
             {
