@@ -234,7 +234,7 @@ namespace Resources
         public static string GenerateSasToken(
             string host_name, string device_id, string device_key)
         {
-            return GenerateSasToken(host_name, device_key, null);
+            return GenerateSasToken(GenerateDeviceUrl(host_name, "devices/" + device_id), device_key, null, 3600);
         }
         /// <summary>
         /// Res - encoded address string
@@ -293,10 +293,6 @@ namespace Resources
                 if (!string.IsNullOrEmpty(policyName))
                 {
                     packedToken += "&skn=" + policyName;
-                }
-                else
-                {
-                    packedToken += "&skn=iothubowner";
                 }
                 return packedToken;
             }
@@ -581,6 +577,9 @@ namespace Resources
                 deviceClient = DeviceClient.CreateFromConnectionString(connection_string);
                 deviceClient.OperationTimeoutInMilliseconds = timeout;
                 deviceClient.OpenAsync().GetAwaiter().GetResult();
+                connectionStatus = ConnectionStatus.Connected;
+                deviceClient.CloseAsync().GetAwaiter().GetResult();
+                deviceClient.Dispose();
             }
             catch (Exception e)
             {
@@ -640,7 +639,7 @@ namespace Resources
             {
                 Dictionary<string, Dictionary<string, string>> dict = new Dictionary<string, Dictionary<string, string>>();
                 var devices = GetRegManagerDevices(connection_string);
-                // GetRegManagerDevices returns null on any failure, which makes this loop throw.
+                // GetRegManagerDevices logs and rethrows any failure.
                 // That exception is logged and rethrown.
                 foreach (var d in devices)
                 {
@@ -682,8 +681,10 @@ namespace Resources
                     .GetDevicesAsync(int.MaxValue).GetAwaiter().GetResult();
                 return result;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                WriteLog(e);
+                throw;
             }
             return null;
         }

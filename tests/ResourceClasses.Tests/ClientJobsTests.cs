@@ -139,5 +139,14 @@ namespace ResourceClasses.Tests
             Assert.Equal(typeof(Opc.Ua.ConditionState), item.Properties.DataType);
             Assert.Equal(Opc.Ua.ObjectIds.Server, (Opc.Ua.NodeId)((UAItem)item).Item.NodeId);
         }
+
+        [Fact]
+        public void AzureDeviceConnectionString_GivesATokenForThatDevice()
+        {
+            string token = AzureIoT.GenerateSasToken("HostName=hub.azure-devices.net;DeviceId=press1;SharedAccessKey=c2VjcmV0");
+
+            Assert.StartsWith("SharedAccessSignature sr=hub.azure-devices.net%2Fdevices%2Fpress1&sig=", token);
+            Assert.DoesNotContain("&skn=", token);
+        }
     }
 }
