@@ -1004,9 +1004,9 @@ namespace Resources
                                     ResourceInfo first = additems.First().ResourceInfo.Dequeue();
                                     ResourceInfo.EnqueueIfUnique(first);
 
-                                    // Returns early when every item failed. FinishedResubscribing
-                                    // then stays false and later subscriptions are not rebuilt.
-                                    return;
+                                    // When every item failed, that item is skipped and the
+                                    // remaining items and subscriptions are still rebuilt.
+                                    continue;
                                 }                                    
                             }
                             LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + additems.Count().ToString());
@@ -1029,7 +1029,7 @@ namespace Resources
                             {                                
                                 ResourceInfo first = kvPair.Value?.First().ResourceInfo.Dequeue();
                                 ResourceInfo.EnqueueIfUnique(first);
-                                return;
+                                continue;
                             }                                
                         }
                         LogTrace.WriteInfo("17060211 - Finished adding the items to the subscription : " + kvPair.Value.Count().ToString());
