@@ -33,6 +33,7 @@ namespace Resources
 
             Name = _name;
             UpdateRate = _updateRate;
+            Items = new SafeList<EItem>();
 
         }
 
@@ -41,7 +42,6 @@ namespace Resources
         {
 
 
-            // Items is created on the first add.
             Items = Items ?? new SafeList<EItem>();
             List<EItem> additional_items = new List<EItem>();
 
