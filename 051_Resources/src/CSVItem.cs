@@ -119,21 +119,18 @@ namespace Resources
         public override void Delete()
         {
             ItemProperties props = new ItemProperties();
-            // Items that were never subscribed are not removed from the server's item table
-            // either.
-            if (Subscription == null)
-                return;
+            // Items that were never subscribed have no subscription to remove them from.
             props.ResultID = 0;
             try
             {
                 // Removal errors are ignored so the item is still dropped from the server and
                 // deleted.
-                Subscription.RemoveItems(new System.Collections.Generic.List<EItem>() { this });
+                Subscription?.RemoveItems(new System.Collections.Generic.List<EItem>() { this });
             }
             catch
             {
             }
-            Server.Items.Remove(this.GetItemIdentifier());
+            Server?.Items.Remove(this.GetItemIdentifier());
             base.Delete();
         }
 
