@@ -86,5 +86,28 @@ namespace ResourceClasses.Tests
             EServer found = Assert.Single(servers);
             Assert.Contains(":48030", found.Url);
         }
+
+        /// <summary>
+        /// Two CSV servers saved together are each written to the cache with their own items.
+        /// </summary>
+        [Fact]
+        public void SaveCacheItems_TwoCsvServers_EachKeepsItsOwnItems()
+        {
+            var computer = new EComputer(new ENetwork(null, "Entire Network"), "localhost");
+            var saved = new List<Resource>();
+            foreach (string name in new[] { "Flow", "Level" })
+            {
+                string path = Path.Combine(m_directory, name + ".csv");
+                var server = new CSVBundleServer(computer, name, new Resources.Drivers.CSVSettings { FilePath = path });
+                server.Items[name] = new CSVItem(server, name, name, new ItemProperties { DataType = typeof(double) });
+                saved.Add(server);
+            }
+
+            Assert.True(Cache.CacheFileManager.SaveCacheItems(CacheFile, saved));
+
+            var xservers = System.Xml.Linq.XDocument.Load(CacheFile).Descendants("Server").ToList();
+            foreach (string name in new[] { "Flow", "Level" })
+                Assert.Equal(new[] { name }, xservers.Single(x => x.Attribute("URL").Value.EndsWith(name + ".csv")).Elements("Item").Select(i => i.Attribute("ID").Value));
+        }
     }
 }

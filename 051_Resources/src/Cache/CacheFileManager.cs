@@ -379,11 +379,11 @@ namespace Cache {
                                 server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVBundleServer).Name ||
                                 server.Parameters[xmlServer.ParameterConstants.Type] == typeof(CSVSArchiveServer).Name) {
                                //csv servers are saved as a whole
-                               EServer csvserver = resources.FirstOrDefault(r => r.GetType().Name == server.Parameters[xmlServer.ParameterConstants.Type]) as EServer;
+                               EServer csvserver = resources.FirstOrDefault(r => r is EServer && r.GetType().Name == server.Parameters[xmlServer.ParameterConstants.Type] && (r as EServer).GetIdentifier().ToLower() == server.GetIdentifier.ToLower()) as EServer;
                                // When the list holds only items of the CSV server and not the
-                               // server itself, the server is taken from the first CSVItem.
+                               // server itself, the server is taken from its first CSVItem.
                                if (csvserver == null) {
-                                  CSVItem csvitem = resources.FirstOrDefault(r => r is CSVItem) as CSVItem;
+                                  CSVItem csvitem = resources.FirstOrDefault(r => r is CSVItem && (r as CSVItem).Server.GetIdentifier().ToLower() == server.GetIdentifier.ToLower()) as CSVItem;
                                   csvserver = csvitem.Server;
                                }
                                XDocument serverdoc = new XDocument();
@@ -506,7 +506,7 @@ namespace Cache {
                     }
                 }
                 //save the list
-                XDocument doc = CreateCacheFile(filelocation);
+                XDocument doc = new XDocument(new XElement("Root"));
                 foreach (EComputer branch in cachecomputers) {
                     XDocument doc2 = new XDocument();
                     // Each computer is serialized with its runtime type, so derived computer types
@@ -628,8 +628,6 @@ namespace Cache {
             XDocument xdoc = null;
             try {
                 xdoc = new XDocument();
-                //Delete this old file first
-                File.WriteAllText(bridgefilelocation, string.Empty);
                 lock (xdoc) {
                     XDocument doc2 = new XDocument();
                     // Serialized with the runtime type so a derived engine keeps its own members.
@@ -637,6 +635,8 @@ namespace Cache {
                     using (XmlWriter writer = doc2.CreateWriter()) {
                         serializer2.Serialize(writer, virtualserver);
                     }
+                    //Delete this old file before saving
+                    File.WriteAllText(bridgefilelocation, string.Empty);
                     doc2.Save(bridgefilelocation);
                 }
                 return true;
