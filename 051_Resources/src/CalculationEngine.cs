@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading;
 using Debugging;
 using Resources.InterProcess;
@@ -14,11 +15,16 @@ namespace Resources
         public Dictionary<string, List<string>> CalculationIDLookup { get; set; } = new Dictionary<string, List<string>>();
         public Dictionary<string, List<string>> InputItemLookup { get; set; } = new Dictionary<string, List<string>>();
         /// <summary>
-        /// The timers are not serialized. After deserialization this property holds whatever the
-        /// serializer leaves in it, not the initializer's value.
+        /// The timers are not serialized. After deserialization this property is set to a new,
+        /// empty dictionary.
         /// </summary>
         [field: NonSerialized]
         public Dictionary<int, Timer> CalculationTimers { get; set; } = new Dictionary<int, Timer>();
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            CalculationTimers = new Dictionary<int, Timer>();
+        }
         public Dictionary<int, List<string>> TimerFormulaLookup { get; set; } = new Dictionary<int, List<string>>();
         public Dictionary<string, CsvCalculationFile> FormulaCsvLookUp { get; private set; } = new Dictionary<string, CsvCalculationFile>();
         public Dictionary<string, CsvCalculationFile> IdentifierCsvLookUp { get; private set; } = new Dictionary<string, CsvCalculationFile>();
@@ -112,7 +118,7 @@ namespace Resources
                     {
                         lock (CalculationTimers)
                         {
-                            CalculationTimers[timer].Dispose();
+                            if (CalculationTimers.TryGetValue(timer, out Timer deadtimer)) deadtimer.Dispose();
                             CalculationTimers.Remove(timer);
                         }
 
@@ -125,12 +131,16 @@ namespace Resources
                     Records.Remove(record);
                 }
             }
-            // Every key that the removed formulas map to is dropped, including input item IDs.
-            // Other formulas that share those inputs also lose their entry.
+            // The removed formulas are taken out of every key they map to, including input item
+            // IDs. A key is dropped only once no formula remains under it.
             Dictionary<string, List<string>> formulas = GetFormulas(records);
             foreach (var kvp in formulas)
             {
-                ItemFormulasLookup.Remove(kvp.Key);
+                if (ItemFormulasLookup.TryGetValue(kvp.Key, out List<string> remaining))
+                {
+                    kvp.Value.ForEach(f => remaining.Remove(f));
+                    if (remaining.Count == 0) ItemFormulasLookup.Remove(kvp.Key);
+                }
             }
         }
         public CalculationEngine(Dictionary<string, List<string>> formulas)
@@ -294,12 +304,16 @@ namespace Resources
         {
             // One calculator is cached per formula text. Later inputs are passed to TryCalculate,
             // not to a new calculator.
-            if (!m_calculators.ContainsKey(formula))
+            RPNCalculator calculator;
+            lock (m_calculators)
             {
-                m_calculators[formula] = new RPNCalculator(formula, inputs);
-            }
+                if (!m_calculators.ContainsKey(formula))
+                {
+                    m_calculators[formula] = new RPNCalculator(formula, inputs);
+                }
 
-            RPNCalculator calculator = m_calculators[formula];
+                calculator = m_calculators[formula];
+            }
 
             // The result is three-state: true gives good quality, false is logged and gives bad
             // quality, and null gives the not-updated status with whatever result was returned.

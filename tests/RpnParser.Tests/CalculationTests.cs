@@ -113,5 +113,18 @@ namespace RpnParser.Tests
             foreach (string formula in new[] { broken.Formula, "2 +", "Max(1, 2 *)", "(2 + -)" })
                 Assert.Throws<FormatException>(() => new RPNCalculator(formula, NoInputs));
         }
+
+        [Fact]
+        public void RemovedRecord_LeavesTheFormulasThatShareItsInput()
+        {
+            CsvCalculationFile doubled = CsvCalculationFile.Create("Doubled", "Item(\"Line1.Flow\") * 2", typeof(double));
+            CsvCalculationFile tripled = CsvCalculationFile.Create("Tripled", "Item(\"Line1.Flow\") * 3", typeof(double));
+            CalculationEngine engine = new CalculationEngine();
+            engine.AddRecords(new List<CsvCalculationFile> { doubled, tripled });
+
+            engine.RemoveRecords(new List<CsvCalculationFile> { doubled });
+
+            Assert.Equal(new List<string> { tripled.Formula }, engine.ItemFormulasLookup["Line1.Flow"]);
+        }
     }
 }
