@@ -85,6 +85,9 @@ namespace Resources
                         if (ie == mIe)
                         {
                             Items.Remove(ie);
+                            ISISItem isisItem = ie as ISISItem;
+                            if (isisItem != null)
+                                isisItem.DataChanged -= OnDataChanged;
                             removed = true;
                         }
 
