@@ -1295,7 +1295,7 @@ namespace Resources
             Dictionary<EServer, List<EItem>> serverwriteitems = new Dictionary<EServer, List<EItem>>();
             foreach (EVirtualItem item in rItems)
             {
-                foreach (EItem resource in item.InputItems)
+                foreach (EItem resource in item.InputItems.OfType<EItem>())
                 {
                     if (!serverreaditems.ContainsKey(resource.Server))
                     {
@@ -1473,9 +1473,8 @@ namespace Resources
             var oldValue = item.Properties.Value;
             foreach (EItem it in item.InputItems.OfType<EItem>())
             {
-                // A calculation is recalculated only when every input value is an empty string;
-                // any non-empty input returns false without calculating.
-                if (it.Properties.Value.ToString() != "")
+                // A calculation is skipped while any input value is null or an empty string.
+                if (string.IsNullOrEmpty(it.Properties.Value?.ToString()))
                 {
                     return false;
                 }

@@ -911,7 +911,7 @@ namespace Resources
             Dictionary<EServer, List<EItem>> outputDictionary = new Dictionary<EServer, List<EItem>>();
             foreach (EVirtualItem vitem in rItems)
             {
-                foreach (Resource r in vitem.InputItems)
+                foreach (Resource r in vitem.InputItems.OfType<EItem>())
                 {
                     if (!inputDictionary.ContainsKey((r as EItem).Server))
                     {

@@ -50,7 +50,7 @@ namespace Resources
       //  include input and output
       foreach (EVirtualItem item in Items.Where(t => t is EVirtualItem))
       {
-        foreach (EItem inputitem in item.InputItems)
+        foreach (EItem inputitem in item.InputItems.OfType<EItem>())
         {
           inputitem.Subscription.RemoveItems(new List<EItem> { inputitem });
         }

@@ -92,7 +92,7 @@ namespace Resources
       //These are for the AGG archiving.
       foreach (var item in Items.Where(t => t is EVirtualItem))
       {
-        foreach (EItem input in ((EVirtualItem)item).InputItems)
+        foreach (EItem input in ((EVirtualItem)item).InputItems.OfType<EItem>())
         {
           input.Subscription.RemoveItems(new List<EItem> { input });
         }
@@ -502,9 +502,9 @@ namespace Resources
               bool DontCalculate = false;
               foreach (var input in ((EVirtualItem)virtualItem).InputItems)
               {
-                // An input holding an empty string, such as an aggregate interval with no samples,
-                // prevents the calculation.
-                if (input is EItem && ((EItem)input).Properties.Value.ToString() == "")
+                // An input holding no value or an empty string, such as an aggregate interval with
+                // no samples, prevents the calculation.
+                if (input is EItem && string.IsNullOrEmpty(((EItem)input).Properties.Value?.ToString()))
                   DontCalculate = true;
               }
               if (DontCalculate)

@@ -81,5 +81,20 @@ namespace ResourceClasses.Tests
             Assert.Equal("TOTAL", line[0]);
             Assert.Equal(6.5, double.Parse(line[1], System.Globalization.CultureInfo.InvariantCulture));
         }
+
+        [Fact]
+        public void TimedCalculation_OfInputsWithValues_IsCalculated()
+        {
+            var source = new CSVBundleServer(m_computer, "Source", new CSVSettings { FilePath = Path.Combine(m_directory, "Source"), FileChoice = FileChoices.AppendFile });
+            var engine = new DataTransferEngine(m_computer, "Calculations");
+            var calculation = new EVirtualItem(engine, new List<Resource> { NewItem(source, "Flow 1", "F1"), NewItem(source, "Flow 2", "F2") }, "Total Flow", typeof(double),
+                "Alias(\"F1\") + Alias(\"F2\")", null, null);
+            Assert.Equal(EVirtualItem.ExpressionType.CalculationWithTimer, calculation.ItemType);
+            ((EItem)calculation.InputItems[0]).Properties.Value = 2.5;
+            ((EItem)calculation.InputItems[1]).Properties.Value = 4.0;
+
+            Assert.True(engine.EVirtualItemCalculate(calculation));
+            Assert.Equal(6.5, Convert.ToDouble(calculation.Properties.Value));
+        }
     }
 }
