@@ -48,7 +48,11 @@ namespace Resources
                 if (!bExists)
                 {
                     Sub = new SimulationSubscription(this, sName, iUpdateRate);
-                    Subscriptions.TryAdd(Sub.Name, Sub);
+                    if (!Subscriptions.TryAdd(Sub.Name, Sub))
+                    {
+                        LogTrace.WriteError("Could not add subscription " + sName + " to " + UserFriendlyName + "; the name is already in use with another update rate.");
+                        return null;
+                    }
                 }
             }
             catch (Exception e)
