@@ -143,7 +143,7 @@ namespace Resources.Drivers
             #endregion
             #region Private Methods
             /// <summary>
-            /// The AE formats are given the non-AE title and column count, and Custom clears both.
+            /// The AE formats are given the AE title and column count, and Custom clears both.
             /// </summary>
             private void SetMembers(HeaderFormat format)
             {
@@ -158,12 +158,12 @@ namespace Resources.Drivers
                         m_columnnumber = MultipleItemsPerFileColumnLength;
                         break;
                     case HeaderFormat.OneFilePerItemAE:
-                        m_headertitle = OneFilePerItem;
-                        m_columnnumber = OneFilePerItemColumnLength;
+                        m_headertitle = OneFilePerItemAE;
+                        m_columnnumber = OneFilePerItemAEColumnLength;
                         break;
                     case HeaderFormat.MultipleItemsPerFileAE:
-                        m_headertitle = MultipleItemsPerFile;
-                        m_columnnumber = MultipleItemsPerFileColumnLength;
+                        m_headertitle = MultipleItemsPerFileAE;
+                        m_columnnumber = MultipleItemsPerFileAEColumnLength;
                         break;
                     default:
                         m_headertitle = null;
@@ -731,15 +731,17 @@ namespace Resources.Drivers
         public bool RemoveFileReference(string sFile)
         {
             // The matches are collected before the lock, and the index moves back once per removed
-            // entry to keep pointing at the same file. It can fall to -1, which GetCurrentFile()
+            // entry at or before it to keep pointing at the same file. It can fall to -1, which GetCurrentFile()
             // resets to 0.
             var removeentries = m_files.Where(t => t.File == sFile).ToArray();
             lock (m_currentfileindexlock)
             {
                 foreach (FileTime removeentry in removeentries)
                 {
+                    int removeindex = m_files.IndexOf(removeentry);
                     m_files.Remove(removeentry);
-                    m_currentfileindex--;
+                    if (removeindex >= 0 && removeindex <= m_currentfileindex)
+                        m_currentfileindex--;
                 }
             }
             bool bResult = true;
@@ -791,6 +793,13 @@ namespace Resources.Drivers
                 ReBuildFileTimeReference();
                 if (m_files.Count == 0)
                     return null;
+            }
+            lock (m_currentfileindexlock)
+            {
+                if (m_currentfileindex >= m_files.Count)
+                    m_currentfileindex = m_files.Count - 1;
+                if (m_currentfileindex < 0)
+                    m_currentfileindex = 0;
             }
             string sFile = m_files[m_currentfileindex].File;
 
@@ -877,6 +886,8 @@ namespace Resources.Drivers
             {
                 lock (m_currentfileindexlock)
                 {
+                    if (m_currentfileindex >= m_files.Count)
+                        m_currentfileindex = m_files.Count - 1;
                     if (m_currentfileindex < 0)
                         m_currentfileindex = 0;
                 }
