@@ -721,8 +721,8 @@ namespace Resources
             #region state BothConnected
 
             //both servers are connected and not disconnected
-            if (     (Source.Server.State == EServer.ServerState.Created || Source.Server.State == EServer.ServerState.Synchronous)
-                &&   (Destination.Server.State == EServer.ServerState.Created || Destination.Server.State == EServer.ServerState.Synchronous))
+            if (     (Source.Server.State == EServer.ServerState.Created || Source.Server.State == EServer.ServerState.Synchronous || Source.Server.State == EServer.ServerState.Asynchronous)
+                &&   (Destination.Server.State == EServer.ServerState.Created || Destination.Server.State == EServer.ServerState.Synchronous || Destination.Server.State == EServer.ServerState.Asynchronous))
             {
                 //if before we were disconnected or one disconnected
                 if (State != BridgeState.BothConnected)
@@ -875,9 +875,9 @@ namespace Resources
         {
             bool bCS = true;
 
-            // Compares the values as object references, so two boxed values that are equal but
-            // distinct objects count as mismatched.
-            if (Source.Properties.Value != Destination.Properties.Value)
+            // Compares the values with object equality, so two boxed values that are equal count
+            // as matched even when they are distinct objects.
+            if (!object.Equals(Source.Properties.Value, Destination.Properties.Value))
                 bCS = false;
 
             return bCS;
