@@ -158,10 +158,9 @@ namespace Resources
             var listeners = ipGlobalProperties.GetActiveTcpListeners();
             var foo = ipGlobalProperties.GetActiveTcpConnections();
             foreach (TcpConnectionInformation tcpinfo in foo)
-                Console.WriteLine("Local: {0}:{1}\nRemote: {2}:{3}\nState: {4}\n",
+                LogTrace.WriteInfo(string.Format("Local: {0}:{1}\nRemote: {2}:{3}\nState: {4}\n",
                     tcpinfo.LocalEndPoint.Address, tcpinfo.LocalEndPoint.Port,
-                    tcpinfo.RemoteEndPoint.Address, tcpinfo.RemoteEndPoint.Port, tcpinfo.State.ToString());
-            Console.ReadLine();
+                    tcpinfo.RemoteEndPoint.Address, tcpinfo.RemoteEndPoint.Port, tcpinfo.State.ToString()));
 
 
             install_type = "Installed by vendor (not a tunnel)";
