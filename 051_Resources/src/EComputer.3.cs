@@ -30,9 +30,9 @@ namespace Resources
 			string classID = "";
 
 
-			// Built from the process working directory, not the executable's folder, so the path
-			// depends on where the tool was started from.
-			string proxy = System.IO.Directory.GetCurrentDirectory();
+			// Built from the executable's folder, so the path does not depend on where the tool
+			// was started from.
+			string proxy = System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
 			proxy += "\\General OPC Files\\" + "opcproxy.dll";
 
 			string proxyX64 = System.IO.Directory.GetCurrentDirectory();
@@ -396,8 +396,8 @@ namespace Resources
 			string classID = "";
 
 
-			// Also resolved against the current working directory.
-			string proxy = System.IO.Directory.GetCurrentDirectory();
+			// Also resolved against the executable's folder.
+			string proxy = System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
 			proxy += "\\General OPC Files\\" + "opccomn_ps.dll";
 
 			string proxyX64 = System.IO.Directory.GetCurrentDirectory();
