@@ -155,11 +155,16 @@ namespace Resources
 		public bool UnRegisterOPCInterfaces()
 		{
 			bool ret = true;
-			// This deletes the same key list that RegisterOPCInterfaces writes, but without the
-			// Wow6432Node prefix, so on 64-bit machines it targets the un-redirected paths.
+			// This deletes the same key list that RegisterOPCInterfaces writes, with the same
+			// Wow6432Node prefix on 64-bit machines.
 			string[,] node1 = SetupInterfaceArray((ArrayType.OPCInterfaces), true, null);
+			string addKey = "";
+			if (Is64BitLocal())
+			{
+				addKey = @"Wow6432Node\";
+			}
 			for (int i = 0; i < (node1.GetLength(0)); i++)
-				if (EComputer.DeleteRegistryKey(Microsoft.Win32.Registry.ClassesRoot, node1[i, 0], false) == false)
+				if (EComputer.DeleteRegistryKey(Microsoft.Win32.Registry.ClassesRoot, addKey + node1[i, 0], false) == false)
 					ret = false;
 
 			// The two 64-bit proxy CLSIDs are removed from the native view, mirroring the
@@ -236,9 +241,9 @@ namespace Resources
 				else
 				{
 					string kValue = "";
-					// A missing value name makes GetValue return null, and calling ToString on it
-					// throws here instead of counting an error.
-					if ((kValue = (key.GetValue(node1[icurrent, 1]).ToString())) != ((string)(node1[icurrent, 2])))
+					// A missing value name makes GetValue return null, which is read as an empty
+					// string and counted as an error.
+					if ((kValue = Convert.ToString(key.GetValue(node1[icurrent, 1]))) != ((string)(node1[icurrent, 2])))
 					{
 						// A mismatch is tolerated when the value still names one of the known OPC
 						// binaries, so paths that differ only in folder are not reported as
