@@ -48,7 +48,10 @@ namespace Resources
                 try
                 {
                     portSuccess = CheckPort(port);
-                    retMsg = "OPC Expert was able to establish a connection to port " + port.ToString() + " on the " + UserFriendlyName + " computer.";
+                    if (portSuccess == true)
+                    {
+                        retMsg = "OPC Expert was able to establish a connection to port " + port.ToString() + " on the " + UserFriendlyName + " computer.";
+                    }
                 }
                 catch (System.Net.Sockets.SocketException ex)
                 {
@@ -99,7 +102,8 @@ namespace Resources
                     catch (System.Exception ex)
                     {
                         pingSuccess = false;
-                        retMsg = CheckException(ex, false);
+                        retMsg += System.Environment.NewLine;
+                        retMsg += CheckException(ex, false);
                     }
 
                 }
@@ -631,6 +635,7 @@ namespace Resources
                             "->");
                     }
 
+                    returnValue = true;
                 }
                 catch (Exception)
                 {
