@@ -542,8 +542,8 @@ namespace Resources
         }
 
         /// <summary>
-        /// There is no try block around each key, so the first bad registry entry throws out of the
-        /// whole browse and loses the servers found so far.
+        /// A key that fails is logged and skipped, so one bad registry entry does not stop the rest
+        /// of the browse.
         /// </summary>
         private List<EServer> BrowseForAEManually()
         {
@@ -552,6 +552,8 @@ namespace Resources
             List<EServer> liAEServers = new List<EServer>();
             foreach (RegistryKey regKey in registryKeyList)
             {
+                try
+                {
                 string progID = "";
                 Guid gClsid;
                 gClsid = new Guid();
@@ -589,6 +591,11 @@ namespace Resources
                 prop.DiscoverySource = EServer.ServerDiscoveryType.Registry;
                 ExpertServerRegistryCheck(prop);
                 liAEServers.Add(prop);
+                }
+                catch (Exception e)
+                {
+                    LogTrace.WriteError("There was a problem trying to do a manual AE browse on " + this.UserFriendlyName + ". Exception: " + e?.ToString());
+                }
             }
 
             return liAEServers;
