@@ -530,10 +530,9 @@ namespace Resources
                         }
                     }
 
-                    // The executable path depends on the process working directory, not on the
-                    // application's folder. Starting from another directory registers a path that
-                    // may not exist.
-                    string command = Directory.GetCurrentDirectory();
+                    // The executable path is built from the application's folder, so it does not
+                    // depend on the process working directory.
+                    string command = Application.StartupPath;
                     command += @"\Expert Resources\" + "OPC Expert Data Server.exe";
                     // Registers the service under the cleaned description, using the GUID, before
                     // its controller is looked up by that same name.
