@@ -118,10 +118,10 @@ namespace Resources
                             ItemColumnName = myReader.GetString(1).Trim();
                             ItemTableName = myReader.GetString(0).Trim();
 
-                            OPCTagPrefix = myReader.GetString(2).Trim();
-                            OPCTagSuffix = myReader.GetString(3).Trim();
-                            OPCTagDelimiter = myReader.GetString(4).Trim();
-                            ExtendedMethod = myReader.GetBoolean(5);
+                            OPCTagPrefix = myReader.IsDBNull(2) ? "" : myReader.GetString(2).Trim();
+                            OPCTagSuffix = myReader.IsDBNull(3) ? "" : myReader.GetString(3).Trim();
+                            OPCTagDelimiter = myReader.IsDBNull(4) ? "" : myReader.GetString(4).Trim();
+                            ExtendedMethod = myReader.GetBoolean(6);
                         }
                         else
                             bReadMStatus = false;
@@ -230,6 +230,12 @@ namespace Resources
                     }
                     catch (Exception ex)
                     {                        
+                        SqlException sqlEx = ex as SqlException;
+                        if (sqlEx == null || (sqlEx.Number != 2627 && sqlEx.Number != 2601))
+                        {
+                            LogTrace.WriteError("Caught an exception in the CreateSetUpTable(). Exception: " + ex.ToString());
+                            return;
+                        }
                         i++;
                         item.Server.Alias = item.Server.UserFriendlyName+" "+i;                        
                         LogTrace.WriteError("Caught an exception in the CreateSetUpTable(). Exception: " + ex.ToString());
@@ -258,6 +264,12 @@ namespace Resources
                 }
                 catch (Exception ex)
                 {
+                    SqlException sqlEx = ex as SqlException;
+                    if (sqlEx == null || (sqlEx.Number != 2627 && sqlEx.Number != 2601))
+                    {
+                        LogTrace.WriteError("Caught an exception in the CreateSetUpTable(). Exception: " + ex.ToString());
+                        return;
+                    }
                     i++;
                     item.Alias = item.UserFriendlyName+" "+i;
                     LogTrace.WriteError("Caught an exception in the CreateSetUpTable(). Exception: " + ex.ToString());
