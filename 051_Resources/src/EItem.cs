@@ -308,7 +308,7 @@ namespace Resources
                  + "\" on server: \""
                  + Server.GetServerInfo()
                  + "\" on computer: \""
-                 + Server.Computer.BrowsePath
+                 + Server.Computer?.BrowsePath
                  + "\" CheckException method. Exception : "
                  + Environment.NewLine
                  + e.ToString()
@@ -335,7 +335,7 @@ namespace Resources
             switch (info.ErrorCode)
             {
                 case 0x80070005:
-                    info.Description += Server.Computer.CheckException(e, false);
+                    info.Description += Server.Computer?.CheckException(e, false);
                     break;
                 case 0x800706BA:
                     info.Description += string.Format(
