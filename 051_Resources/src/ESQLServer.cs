@@ -619,6 +619,7 @@ WHERE database_id > 4 AND NOT name Like 'ReportServer%'";
 					List<ISubscription> subscriptions = Subscriptions.ToList();
 					foreach (var item in subscriptions)
 					{
+						bool bShared = item.Items.Any(i => i.Branch.UserFriendlyName != db);
 						// The items are also copied, because ei.Remove() can change the
 						// subscription's item list during the loop.
 						foreach (EItem ei in item.Items.ToList())
@@ -626,7 +627,8 @@ WHERE database_id > 4 AND NOT name Like 'ReportServer%'";
 							if (ei.Branch.UserFriendlyName == db)
 							{
 								ei.Remove();
-								RemoveSubscription(item);
+								if (!bShared)
+									RemoveSubscription(item);
 							}
 						}
 					}
@@ -642,10 +644,8 @@ WHERE database_id > 4 AND NOT name Like 'ReportServer%'";
 				SqlCommand myCommand = new SqlCommand(sCommand, MainDBConnection);
 				int iReturn = myCommand.ExecuteNonQuery();
 
-				// Returns false whenever ExecuteNonQuery reports zero rows, even if the database
-				// was dropped; callers cannot rely on false meaning the drop failed.
-				if (iReturn > 0)
-					return true;
+				// Schema statements report minus one rows; a failed drop throws and returns false.
+				return true;
 
 			}
 			catch (Exception)
