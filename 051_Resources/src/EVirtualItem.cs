@@ -1465,14 +1465,14 @@ namespace Resources
                             uint iFinalQuality = 0;
 
                             bool IsValidQuality = true;
-                            // The loop reads each input's quality into testquality but decides on
-                            // this item's own quality description. After the loop testquality
+                            // The loop reads each input's quality into testquality and decides on
+                            // that input's quality description. After the loop testquality
                             // holds the last input's quality, or the failing one if it broke
                             // early.
                             foreach (EItem item in InputItems.Where(t => t is EItem))
                             {
                                 testquality = item.Properties.GetQuality();
-                                if ((uint)this.Properties.GetQualityDescription() != (uint)ItemProperties.QualityDescription.Good)
+                                if ((uint)item.Properties.GetQualityDescription() != (uint)ItemProperties.QualityDescription.Good)
                                 {
                                     IsValidQuality = false;
                                     break;
@@ -1888,7 +1888,7 @@ namespace Resources
 
             uint testquality = 0;
             bool IsValidQuality = true;
-            // Unlike CheckQuality, this loop tests each input's own quality; the first non-good
+            // Like CheckQuality, this loop tests each input's own quality; the first non-good
             // input stops it.
             foreach (EItem item in InputItems.Where(t => t is EItem))
             {
@@ -2172,8 +2172,8 @@ namespace Resources
 
         /// <summary>
         /// Works out the quality to publish into iFinalQuality and reports whether the calculation
-        /// may run. The loop tests this item's own quality once per input, so it returns true with
-        /// no inputs and otherwise follows this item's current quality.
+        /// may run. The loop tests each input's quality, so it returns true with no inputs and
+        /// otherwise only when every input is good.
         /// </summary>
         public bool CheckQuality(ref uint iFinalQuality)
         {
@@ -2183,7 +2183,7 @@ namespace Resources
             foreach (EItem item in InputItems.Where(t => t is EItem))
             {
                 testquality = item.Properties.GetQuality();
-                if ((uint)this.Properties.GetQualityDescription() != (uint)ItemProperties.QualityDescription.Good)
+                if ((uint)item.Properties.GetQualityDescription() != (uint)ItemProperties.QualityDescription.Good)
                 {
                     retbool = false;
                     break;
@@ -2964,6 +2964,7 @@ namespace Resources
             writer.WriteAttributeString("Writeable", Properties.Writeable ? "True" : "False");
             writer.WriteAttributeString("Paused", Paused ? "True" : "False");
             writer.WriteAttributeString("Enabled", Enabled ? "True" : "False");
+            writer.WriteAttributeString("DataDirection", DataDirection.ToString());
             if (!string.IsNullOrEmpty(BidrectionalID))
                 writer.WriteAttributeString("BidrectionalID", BidrectionalID);
             // WriteAttributeString omits the attribute when the expression is null, and ReadXml
@@ -2976,11 +2977,13 @@ namespace Resources
             writer.WriteAttributeString("UpdateRate", this.Properties.UpdateRate.ToString());
 
             if (!string.IsNullOrEmpty(StartValue)) writer.WriteAttributeString("StartValue", StartValue);
-            // Max and Min are written together only when a maximum is set; a minimum on its own is
-            // not saved.
+            // Max and Min are each written only when that bound is set.
             if (WriteLimit.MaxSet)
             {
                 writer.WriteAttributeString("Max", WriteLimit.Max.ToString());
+            }
+            if (WriteLimit.MinSet)
+            {
                 writer.WriteAttributeString("Min", WriteLimit.Min.ToString());
             }
 

@@ -96,5 +96,17 @@ namespace ResourceClasses.Tests
             Assert.True(engine.EVirtualItemCalculate(calculation));
             Assert.Equal(6.5, Convert.ToDouble(calculation.Properties.Value));
         }
+
+        [Fact]
+        public void QualityCheckedCalculation_OfGoodInputs_MayRun()
+        {
+            var source = new CSVBundleServer(m_computer, "Source", new CSVSettings { FilePath = Path.Combine(m_directory, "Source"), FileChoice = FileChoices.AppendFile });
+            var calculation = new EVirtualItem(new DataTransferEngine(m_computer, "Calculations"), new List<Resource> { NewItem(source, "Flow 1", "F1"), NewItem(source, "Flow 2", "F2") },
+                "Total Flow", typeof(double), "Alias(\"F1\") + Alias(\"F2\")", null, null, true);
+            foreach (EItem input in calculation.InputItems) input.Properties.SetQuality(192u);
+
+            uint quality = 0;
+            Assert.True(calculation.CheckQuality(ref quality));
+        }
     }
 }
