@@ -327,15 +327,12 @@ namespace Resources
                         foreach (KeyValuePair<string, EVirtualItem> kvp in FlatItems)
                         {
                             kvp.Value.CheckStatus();
-                            // Add throws if two virtual items share one CSV destination
-                            // identifier.
-                            if (kvp.Value.DestinationItem is CSVItem) csvemptyitems.Add(kvp.Value.DestinationItem.GetItemIdentifier(), kvp.Value.DestinationItem);
+                            if (kvp.Value.DestinationItem is CSVItem) csvemptyitems[kvp.Value.DestinationItem.GetItemIdentifier()] = kvp.Value.DestinationItem;
                         }
                         List<EVirtualItem> vValues = new List<EVirtualItem>();
                         foreach (KeyValuePair<string, EItem> kvp in tempserver.Items)
                         {
-                            // A server item with a null Alias makes TryGetValue throw.
-                            if (VirtualItemLookup.TryGetValue(kvp.Value.Alias, out List<EVirtualItem> valueList))
+                            if (kvp.Value.Alias != null && VirtualItemLookup.TryGetValue(kvp.Value.Alias, out List<EVirtualItem> valueList))
                             {
                                 foreach (EVirtualItem value in valueList)
                                 {
@@ -1305,12 +1302,11 @@ namespace Resources
                     if (VirtualItemLookup.ContainsKey(resource.Alias))
                         VirtualItemLookup[resource.Alias].Remove(item);
                 }
-                // Assumes each item has a destination; a null destination throws here.
-                if (!serverwriteitems.ContainsKey(item.DestinationItem.Server))
+                if (item.DestinationItem != null && !serverwriteitems.ContainsKey(item.DestinationItem.Server))
                 {
                     serverwriteitems.Add(item.DestinationItem.Server, new List<EItem>());
                 }
-                serverwriteitems[item.DestinationItem.Server].Add(item.DestinationItem);
+                if (item.DestinationItem != null) serverwriteitems[item.DestinationItem.Server].Add(item.DestinationItem);
                 ActiveItems.Remove(item);
                 item.Enabled = false;
             }
@@ -1524,6 +1520,7 @@ namespace Resources
                     LogTrace.WriteInfo($"Calculated item {witem.GetOriginalName} is paused.  Values will be buffered but no write operation will take place.");
                     continue;
                 }
+                if ((witem as EVirtualItem).DestinationItem == null) continue;
                 (witem as EVirtualItem).DestinationItem.BufferedValues.Clear();
                 int countertemp = 0;
                 lock (witem.BufferedValues)
@@ -1560,7 +1557,8 @@ namespace Resources
             foreach (KeyValuePair<string, HashSet<EItem>> kvp in servermap)
             {
                 // The key comes from the destination URL lowered the same way AddServer stores it;
-                // a destination whose server was never wrapped has no entry here.
+                // a destination whose server was never wrapped has no entry here and is skipped.
+                if (!Servers.ContainsKey(kvp.Key)) continue;
                 EServer s = Servers[kvp.Key].Server;
                 if (s is IBufferedWrite write)
                     (s as IBufferedWrite)?.WriteItemsBuffered(kvp.Value.ToList());

@@ -187,7 +187,7 @@ namespace Resources
                     {
                         vitem.Value.CheckStatus();
                         if (vitem.Value.DestinationItem is CSVItem)
-                            writeItems.Add((vitem.Value.DestinationItem).GetItemIdentifier(), vitem.Value.DestinationItem);
+                            writeItems[(vitem.Value.DestinationItem).GetItemIdentifier()] = vitem.Value.DestinationItem;
                     }
 
                     if (VirtualOptions.ServerConnectionStatus.SendServerConnectionStatus)
@@ -195,7 +195,7 @@ namespace Resources
                         List<EVirtualItem> eitems = new List<EVirtualItem>();
                         foreach (KeyValuePair<string, EItem> pair in eserver.Items)
                         {
-                            if (VirtualItemLookup.TryGetValue(pair.Value.Alias, out List<EVirtualItem> veitem))
+                            if (pair.Value.Alias != null && VirtualItemLookup.TryGetValue(pair.Value.Alias, out List<EVirtualItem> veitem))
                             {
                                 foreach (EVirtualItem ve in veitem)
                                 {
@@ -413,6 +413,7 @@ namespace Resources
             // Do a blank item mimic with the timestamp and the current status of the first item in the list.
             foreach (EVirtualItem vitem in virtualitems)
             {
+                if (!vitem.Enabled || vitem.Paused || vitem.DestinationItem == null) continue;
                 EItem firstitem = vitem.InputItems[0] as EItem;
 
                 ItemProperties newprops = vitem.DestinationItem.Properties;
@@ -922,11 +923,11 @@ namespace Resources
                     if (VirtualItemLookup.ContainsKey(r.Alias))
                         VirtualItemLookup[r.Alias].Remove(vitem);
                 }
-                if (!outputDictionary.ContainsKey(vitem.DestinationItem.Server))
+                if (vitem.DestinationItem != null && !outputDictionary.ContainsKey(vitem.DestinationItem.Server))
                 {
                     outputDictionary.Add(vitem.DestinationItem.Server, new List<EItem>());
                 }
-                outputDictionary[vitem.DestinationItem.Server].Add(vitem.DestinationItem);
+                if (vitem.DestinationItem != null) outputDictionary[vitem.DestinationItem.Server].Add(vitem.DestinationItem);
                 ActiveItems.Remove(vitem);
             }
 
@@ -991,6 +992,7 @@ namespace Resources
                     continue;
                 }
 
+                if (((EVirtualItem)item3).DestinationItem == null) continue;
                 ((EVirtualItem)item3).DestinationItem.BufferedValues.Clear();
                 int count = 0;
                 lock (item3.BufferedValues)
@@ -1026,6 +1028,7 @@ namespace Resources
 
             foreach (KeyValuePair<string, HashSet<EItem>> pair in servers)
             {
+                if (!Servers.ContainsKey(pair.Key)) continue;
                 EServer server = Servers[pair.Key].Server;
                 (server as IBufferedWrite)?.WriteItemsBuffered(pair.Value.ToList());
                 foreach (var item in pair.Value)
