@@ -128,7 +128,7 @@ namespace Resources
 
                 if (ret == 0)
                 {
-                    for (int i = 0; i < totalEntries; i++)
+                    for (int i = 0; i < entriesRead; i++)
                     {
                         // Entries lie back to back, one struct size apart. On 64-bit the struct is
                         // 16 bytes (int, 4 bytes padding, pointer), so entry i = 2 starts at
