@@ -1367,9 +1367,9 @@ namespace Resources
 
                     // Expects the grouping root built by ReInitializeDocument, which has a
                     // startTime child. A document without one, such as the "Setup" root, makes
-                    // root null, and AddAfterSelf then throws.
+                    // root null, and no stopTime is added.
                     XElement root = xmldocument.Root.Element("startTime");
-                    root.AddAfterSelf(new XElement("stopTime", timeStamp));
+                    root?.AddAfterSelf(new XElement("stopTime", timeStamp));
 
                     //save current document
                     xmldocument.Save(filepath + this.UserFriendlyName + " " + filepathtime + ".xml");
@@ -1436,18 +1436,18 @@ namespace Resources
 
             private void ConvertXML()
             {
-            // The transform runs on a background thread and reads xmldocument when that thread
-            // runs. In CreateNewEveryTime, ReInitializeDocument may already have replaced the
-            // document by then.
+            // The transform runs on a background thread on a copy taken here, under the caller's
+            // lock, so later changes or a replaced document do not reach it.
             if (transformedto != null && transformedto != "")
             {
-                Thread orthdfy = new Thread(() => ConvertToXSLT());
+                XDocument copy = new XDocument(xmldocument);
+                Thread orthdfy = new Thread(() => ConvertToXSLT(copy));
                 orthdfy.IsBackground = true;
                 orthdfy.Start();
             }
         }
 
-        private void ConvertToXSLT()
+        private void ConvertToXSLT(XDocument source)
         {
             try
             {
@@ -1456,7 +1456,7 @@ namespace Resources
                 using (XmlWriter writer = doc.CreateWriter())
                 {
                     // Transform the file.
-                    xslt.Transform(xmldocument.CreateReader(), writer);
+                    xslt.Transform(source.CreateReader(), writer);
                 }
 
                 // The name uses the time of the transform, and GetFileNameTime also resets
