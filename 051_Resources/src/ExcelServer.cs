@@ -173,8 +173,10 @@ namespace Resources
 
             // Collecting and waiting for finalizers lets any COM wrappers that are no longer
             // referenced release their Excel references right away.
+            m_excel = null;
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Connected = false;
             State = ServerState.Disconnected;
             info = new Resources.ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
             info.Source = GetType().Name;
@@ -309,13 +311,13 @@ namespace Resources
             ISubscription subscription = AddSubscription(iUpdateRate.ToString(), true, ref iUpdateRate, ref bExists);
             // A polling thread is started only for a subscription that is new; an existing one
             // already has a thread running.
-            if (!bExists)
-                AddDataChangedEvent(subscription);
             if (subscription != null)
             {
                 subscription.Enable(true);
                 subscription.AddItems(rItems);
                 subscription.EnableItems(rItems, true);
+                if (!bExists)
+                    AddDataChangedEvent(subscription);
                 // Items added to an existing subscription are read right away, which gives them a
                 // value before the next poll.
                 if (bExists)
