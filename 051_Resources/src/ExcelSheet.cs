@@ -234,7 +234,7 @@ namespace Resources
         #region table browse overrides
         /// <summary>
         /// Looks through every workbook-level name, not just this sheet's, and makes a table for
-        /// each name containing ID.
+        /// each name containing ID that resolves on this sheet.
         /// </summary>
         private List<Resource> BrowseExpertID(string ID) // searching table by ExpertID
         {
@@ -270,8 +270,18 @@ namespace Resources
                     if (name.Contains(ID))
                     {
                         string tablename = name;
+                        sLocation location;
+                        try
+                        {
+                            location = new sLocation(sheet[name].Row, sheet[name].Column);
+                        }
+                        catch
+                        {
+                            // The name does not resolve on this sheet, so it belongs elsewhere.
+                            continue;
+                        }
                         iTableId++;
-                        ExcelTable tabresource = new ExcelTable(this, tablename, CreateUserFriendlyTableName(tablename, iTableId.ToString()), new sLocation(sheet[name].Row, sheet[name].Column));
+                        ExcelTable tabresource = new ExcelTable(this, tablename, CreateUserFriendlyTableName(tablename, iTableId.ToString()), location);
                         // The counter is rolled back when the table already exists, so repeated
                         // browses do not skip numbers.
                         if (!BranchExists(tabresource.GetIdentifier()))
