@@ -161,6 +161,7 @@ namespace ExpertModals.Modals
             btn_continue.TabIndex = 2;
             btn_continue.Text = "C&ontinue";
             btn_continue.UseVisualStyleBackColor = true;
+            btn_continue.DialogResult = DialogResult.OK;
             // 
             // btn_cancel
             // 
@@ -170,6 +171,7 @@ namespace ExpertModals.Modals
             btn_cancel.TabIndex = 3;
             btn_cancel.Text = "&Cancel";
             btn_cancel.UseVisualStyleBackColor = true;
+            btn_cancel.DialogResult = DialogResult.Cancel;
             // 
             // ValidateCertificateDialog
             // 
@@ -243,7 +245,7 @@ namespace ExpertModals.Modals
                 IssuerCommonName = certificate.GetNameInfo(X509NameType.SimpleName, true);
                 // When the subject has no match, Groups[1] is empty, so Organization is an empty
                 // string.
-                Organization = Regex.Match(certificate.Subject, @"O\s?=(.*)\s").Groups[1].ToString();
+                Organization = Regex.Match(certificate.Subject, @"\bO\s?=\s?(""[^""]*""|[^,]*)").Groups[1].ToString().Trim();
                 // The date string is parsed back with the current culture and reformatted into a
                 // fixed weekday, month, day, time and year layout.
                 ValidFrom = DateTime.Parse(certificate.GetEffectiveDateString()).ToString("ddd MMM dd HH:mm:ss yyyy");
