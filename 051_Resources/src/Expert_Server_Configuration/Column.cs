@@ -67,20 +67,23 @@ namespace Expert_Server_Configuration
                 }
 
                 //the datatype returned does not match with the original Data Type
-                if (property.ToLower() == "sourcetimestamp")                 
+                if (property.ToLower() == "sourcetimestamp" && value != null)                 
                 {
                     // Timestamps are shown as local long time text. The cast throws if the value
-                    // is null or not a DateTime.
+                    // is not a DateTime.
                     DateTime ts = (DateTime)value;
                     ts = ts.ToLocalTime();
                     value = ts.ToLongTimeString();
 
                 }
-                else if (property.ToLower() == "quality")
+                else if (property.ToLower() == "quality" && value != null)
                 {
                     // Quality is shown as the code from GetQualityCode followed by the raw number
-                    // in parentheses. Here a value that does not parse as Int16 throws.
-                    value = (UAServer.GetQualityCode(Int16.Parse(value.ToString())).ToString()) + " (" + value?.ToString() + ")";
+                    // in parentheses. A value that does not parse as Int16 is shown as the raw text twice.
+                    if (Int16.TryParse(value.ToString(), out short calcvalue))
+                        value = (UAServer.GetQualityCode(calcvalue).ToString()) + " (" + value?.ToString() + ")";
+                    else
+                        value = value.ToString() + " (" + value?.ToString() + ")";
                 }
             }
             else
@@ -89,14 +92,14 @@ namespace Expert_Server_Configuration
                 value = item != null ? item.Properties.GetType().GetProperty(property).GetValue(item.Properties, null) : null;
 
                 //the datatype returned does not match with the original Data Type
-                if (property.ToLower() == "sourcetimestamp")
+                if (property.ToLower() == "sourcetimestamp" && value != null)
                 {
                     DateTime ts = (DateTime)value;
                     ts = ts.ToLocalTime();
                     value = ts.ToLongTimeString();
 
                 }
-                else if (property.ToLower() == "quality")
+                else if (property.ToLower() == "quality" && value != null)
                 {
                     // On this path, a quality that does not parse as Int16 is shown as the raw
                     // text twice instead of throwing.
@@ -183,7 +186,7 @@ namespace Expert_Server_Configuration
 
                 // PropertyInfo.ToString gives the type and name, for example "System.String
                 // SourceDatatype", so this matches any property whose name contains "datatype".
-                if (iteminfo.GetType().GetProperty(ItemID).ToString().ToLower().Contains("datatype"))
+                if (value != null && iteminfo.GetType().GetProperty(ItemID).ToString().ToLower().Contains("datatype"))
                 {                      
                     // The value keeps only its last dotted part, so "System.Int32" becomes
                     // "Int32". Split always returns at least one element.
