@@ -130,6 +130,17 @@ namespace ResourceClasses.Tests
         }
 
         [Fact]
+        public void ColumnsSwitchedOff_StayOffWhenSentToTheBridge()
+        {
+            var stream = new MemoryStream();
+            ProtoBuf.Serializer.Serialize(stream, new List<ItemInformationStatus> { new ItemInformationStatus { SourceValue = false, SourceTimeStamp = false } });
+            stream.Position = 0;
+
+            var status = ProtoBuf.Serializer.Deserialize<List<ItemInformationStatus>>(stream).Single();
+            Assert.Equal((false, false, true), (status.SourceValue, status.SourceTimeStamp, status.SourceQuality));
+        }
+
+        [Fact]
         public void AlarmArea_BecomesAnEventItemOfTheArea()
         {
             var server = new UAServer(new EComputer(null, "localhost"), "opc.tcp://localhost:48010");

@@ -11,11 +11,10 @@ namespace Expert_Server_Configuration
     {
         /// <summary>
         /// protobuf-net does not write a member whose value equals its DefaultValue. On read, a
-        /// missing member keeps the initialiser value, not the DefaultValue. So SourceValue saved
-        /// as false is omitted and loads back as true. Changing either the attribute or the
-        /// initialiser changes how existing stored data decodes.
+        /// missing member keeps the initialiser value, not the DefaultValue, so the two must
+        /// match. Changing the initialiser changes how existing stored data decodes.
         /// </summary>
-        [System.ComponentModel.DefaultValue(false)]
+        [System.ComponentModel.DefaultValue(true)]
         [ProtoMember(1)]
         public bool SourceValue { get; set; } = true;
 
@@ -27,7 +26,7 @@ namespace Expert_Server_Configuration
         [ProtoMember(2)]
         public bool DestinationValue { get; set; } = true;
 
-        [System.ComponentModel.DefaultValue(false)]
+        [System.ComponentModel.DefaultValue(true)]
         [ProtoMember(3)]
         public bool BridgeState { get; set; } = true;
 
@@ -36,7 +35,7 @@ namespace Expert_Server_Configuration
         [ProtoMember(4)]
         public bool BridgeStatus { get; set; } = true;
 
-        [System.ComponentModel.DefaultValue(false)]
+        [System.ComponentModel.DefaultValue(true)]
         [ProtoMember(5)]
         public bool CalculationValue { get; set; } = true;
 
@@ -44,7 +43,7 @@ namespace Expert_Server_Configuration
         [ProtoMember(6)]
         public bool CalculationDataType { get; set; } = true;
 
-        [System.ComponentModel.DefaultValue(false)]
+        [System.ComponentModel.DefaultValue(true)]
         [ProtoMember(7)]
         public bool CalculationTimeStamp { get; set; } = true;
 
@@ -86,7 +85,7 @@ namespace Expert_Server_Configuration
         public bool SourceQuality { get; set; } = true;
 
 
-        [System.ComponentModel.DefaultValue(false)]
+        [System.ComponentModel.DefaultValue(true)]
         [ProtoMember(17)]
         public bool SourceTimeStamp { get; set; } = true;
 
@@ -130,7 +129,7 @@ namespace Expert_Server_Configuration
         public bool DestinationQuality { get; set; } = true;
 
 
-        [System.ComponentModel.DefaultValue(false)]
+        [System.ComponentModel.DefaultValue(true)]
         [ProtoMember(27)]
         public bool DestinationTimeStamp { get; set; } = true;
 
