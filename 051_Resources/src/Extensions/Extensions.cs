@@ -75,7 +75,7 @@ namespace Resources.Extensions
                     // Datapool branches and items are already addressed by their own browse path,
                     // so no server or computer prefix is added.
                     if (branch.Server.IsDatapool()) return branch.BrowsePath;
-                    return branch.Server.GetDatapoolIdentifier(localized) + separator + branch.GetIdentifier();
+                    return branch.Server.GetDatapoolIdentifier(localized, separator) + separator + branch.GetIdentifier();
                 case EItem item:
                     // Bridging items keep their browse path without the "Forward item." text. For
                     // example, "ns=3;s=Forward item.bridging.X" becomes "ns=3;s=bridging.X". This
@@ -90,7 +90,7 @@ namespace Resources.Extensions
                             return ((RestApiItem) item).ApiBrowsePath;
                         default:
                             if (item.Server.IsDatapool()) return item.BrowsePath;
-                            return item.Server.GetDatapoolIdentifier(localized) + separator + item.GetItemIdentifier();
+                            return item.Server.GetDatapoolIdentifier(localized, separator) + separator + item.GetItemIdentifier();
                     }
 
                 default:
