@@ -45,7 +45,8 @@ public static class SpecialControlExtensions
     public static void EnableWithoutRaisingEvent(this Control control, bool enabled)
     {
         // Same technique as CheckWithoutRaisingEvent, but for the EnabledChanged key on Control.
-        FieldInfo fi = typeof(Control).GetField("EVENT_ENABLEDCHANGED", BindingFlags.NonPublic | BindingFlags.Static);
+        FieldInfo fi = typeof(Control).GetField("EventEnabled", BindingFlags.NonPublic | BindingFlags.Static)
+            ?? typeof(Control).GetField("EnabledChangedEvent", BindingFlags.NonPublic | BindingFlags.Static);
 
         object eventChecked = fi.GetValue(null);
         PropertyInfo pi = typeof(Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
