@@ -370,10 +370,14 @@ namespace Resources {
         private string FindSeparator(string browsepath) {
             // Only the first branch entry is stripped: it is assumed to prefix the item name, and
             // the next character is taken as the separator.
+            bool stripped = false;
             foreach (BrowseObject stub in  DirectoryPath.Where(b => b.ResourceType == typeof(OPCBranch))) {
                 browsepath = browsepath.Remove(0, stub.Name.Length);
+                stripped = true;
                 break;
             }
+            if (!stripped)
+                return Server.DirectoryPathSeparator;
 
             // Throws when the remaining path is empty, e.g. an item name equal to the branch name.
             string retval = Char.ToString(browsepath[0]);
