@@ -358,7 +358,9 @@ namespace Resources {
                         if (moredata) {
                             //refine better
                             HDASub.StartTime = new Opc.Hda.Time(ItemValues[0][ItemValues[0].Count - 1].Timestamp);
-                            ((Opc.Hda.ItemValueCollection)Items[0].Properties.Value).RemoveAt(((Opc.Hda.ItemValueCollection)Items[0].Properties.Value).Count - 1);
+                            Opc.Hda.ItemValueCollection lastValues = Items[0].Properties.Value as Opc.Hda.ItemValueCollection;
+                            if (lastValues != null && lastValues.Count > 0)
+                                lastValues.RemoveAt(lastValues.Count - 1);
 
                         }
                     }
@@ -423,6 +425,7 @@ namespace Resources {
 
             HDASub.StartTime = new Opc.Hda.Time();
             HDASub.EndTime = new Opc.Hda.Time();
+            HDASub.Timestamps.Clear();
             // ResampleIntervalSeconds must be positive whenever StartTime is before EndTime, or
             // this loop never ends. For example, 0 to 10 s at 2.5 s adds 0, 2.5, 5 and 7.5, and
             // EndTime itself is excluded.
