@@ -508,9 +508,8 @@ namespace Resources.InterProcess
 
                 // Read existing .csv file into the list
                 List<CsvCalculationFile> csvs = new List<CsvCalculationFile>();
-                // If reading the file fails, the error is ignored and the file is then rewritten
-                // from whatever rows were read. A file that cannot be parsed can therefore come
-                // out empty.
+                // If reading the file fails, the method returns false and the file is left as it
+                // is.
                 try
                 {
                     using (var streamReader = new StreamReader(path))
@@ -523,6 +522,7 @@ namespace Resources.InterProcess
                 }
                 catch (Exception)
                 {
+                    return false;
                 }
 
                 // Rows are matched on the raw Name field. A leading "Calculation." is removed
@@ -613,8 +613,8 @@ namespace Resources.InterProcess
                 List<CsvCalculationFile> csvs = new List<CsvCalculationFile>();
                 if (File.Exists(path))
                 {
-                    // As in the other methods, a read failure is ignored and the file is rewritten
-                    // from the rows read so far.
+                    // As in the other methods, a read failure returns false and leaves the file as
+                    // it is.
                     try
                     {
                         using (var streamReader = new StreamReader(path))
@@ -627,6 +627,7 @@ namespace Resources.InterProcess
                     }
                     catch (Exception)
                     {
+                        return false;
                     }
                 }
 
@@ -646,10 +647,10 @@ namespace Resources.InterProcess
                 foreach (CsvCalculationFile entry in csvs)
                 {
                     // Entries are matched by their prefixed identifier ("Calculation." + Name),
-                    // not by the raw Name. Every matching entry is overwritten, not only the
+                    // and original is prefixed the same way. Every matching entry is overwritten, not only the
                     // first. Example: an original of "ns=2;s=Calculation.Tank1" is cut to
                     // "Calculation.Tank1" above, and it then matches a row whose Name is "Tank1".
-                    if (GetCalculationIdentifier(entry) == original)
+                    if (GetCalculationIdentifier(entry) == GetCalculationIdentifier(original))
                     {
                         entry.Name = name;
                         entry.Formula = expression;
@@ -748,8 +749,7 @@ namespace Resources.InterProcess
             }
 
             // This call sits outside the try, so an invalid path or an IO error here reaches the
-            // caller. Any failure inside the try is swallowed, and the identifiers are returned
-            // even though nothing was written.
+            // caller, and so does any failure inside the try.
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             try
             {
@@ -757,10 +757,8 @@ namespace Resources.InterProcess
                 List<CsvCalculationFile> csvs = new List<CsvCalculationFile>();
                 if (File.Exists(path))
                 {
-                    // If the existing file cannot be read, or cannot be read in full, the error is
-                    // ignored and the rows gathered so far are kept. The rewrite below then
-                    // replaces the file with only those rows plus the new items, so unreadable
-                    // rows are lost.
+                    // If the existing file cannot be read, or cannot be read in full, the error
+                    // reaches the caller and the file is left as it is.
                     try
                     {
                         using (var streamReader = new StreamReader(path))
@@ -773,6 +771,7 @@ namespace Resources.InterProcess
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
 
@@ -802,6 +801,7 @@ namespace Resources.InterProcess
             }
             catch (Exception)
             {
+                throw;
             }
             return ids;
         }
@@ -1309,10 +1309,9 @@ namespace Resources.InterProcess
         /// <returns>Instance of an UAItem that can be used to issue UAServer/UAWriter/UABranch methods.</returns>
         public static UAItem GetGetCSVDataItem(UAServer server)
         {
-            // The cache key is the constant method name alone, not the server. After the first
-            // call, every server gets the item that was made for the first server's Setup
-            // Information branch.
-            var methodId = CsvMethods.Get;
+            // The cache key is built from the computer path, server description and method name,
+            // so each server keeps its own method item.
+            var methodId = server.Computer.BrowsePath + "." + server.Description + "." + CsvMethods.Get;
             if (!m_bridge_methods.ContainsKey(methodId))
             {
                 var setup = GetSetupInformationBranch(server);
