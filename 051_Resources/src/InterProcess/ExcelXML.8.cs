@@ -187,9 +187,12 @@ namespace Resources.InterProcess
                 if(serverType == "0")
                     newitem.Enabled = false;
             }
-            // Add throws if an item with the same browse path was already registered, for example
-            // when the same source row appears twice.
-            foundresources.Add(newitem.BrowsePath, newitem);
+            // If an item with the same browse path was already registered, for example when the
+            // same source row appears twice, the registered item is returned.
+            if(!foundresources.ContainsKey(newitem.BrowsePath))
+                foundresources.Add(newitem.BrowsePath, newitem);
+            else
+                return foundresources[newitem.BrowsePath] as EItem;
             return newitem;
 
         }
@@ -240,6 +243,8 @@ namespace Resources.InterProcess
             if (server == null)
             {
                 server = CreateServerOld(comp, set.ItemColumns, false);
+                if(server == null)
+                    return null;
                 if(server is EVirtualServer == false)
                 {
                     if(comp.State != EComputer.ComputerState.ServerArePresent) comp.State = EComputer.ComputerState.ServerArePresent;
@@ -269,9 +274,12 @@ namespace Resources.InterProcess
             if(EnableOnAdd == null) EnableOnAdd = "true";
             GUID = GUID == null ? "" : GUID;
             var newitem = CheckForItem(parent, set.ItemColumns, false);
-            // Add throws on a duplicate browse path. The CSV overload below returns the existing
-            // item instead.
-            foundresources.Add(newitem.BrowsePath, newitem);
+            // An item already registered under the same browse path is returned, as in the CSV
+            // overload below.
+            if(!foundresources.ContainsKey(newitem.BrowsePath))
+                foundresources.Add(newitem.BrowsePath, newitem);
+            else
+                return foundresources[newitem.BrowsePath] as EItem;
             return newitem;
 
         }
@@ -356,6 +364,8 @@ namespace Resources.InterProcess
             if(server == null)
             {
                 server = CreateServer(comp, bridgeitem, false);
+                if(server == null)
+                    return null;
                 if(server is EVirtualServer == false)
                 {
                     if(comp.State != EComputer.ComputerState.ServerArePresent) comp.State = EComputer.ComputerState.ServerArePresent;
@@ -522,10 +532,10 @@ namespace Resources.InterProcess
                 }
                 else if (GUID == "")
                 {
-                    // This assumes the ProgID is at least 7 characters long, otherwise Substring
-                    // throws. Classic COM ProgIDs default to the OPC DA type and get their CLSID
+                    // ProgIDs that do not start with opc.tcp are taken as classic COM ProgIDs.
+                    // Classic COM ProgIDs default to the OPC DA type and get their CLSID
                     // from the registry, with the known-servers list as a fallback.
-                    if (progID.Substring(0, 7).ToLower() != "opc.tcp")
+                    if (!progID.StartsWith("opc.tcp", StringComparison.OrdinalIgnoreCase))
                     {
                         if(String.IsNullOrEmpty(server_type_str)) server_type_str = "resources.opcitem";
                         try{
@@ -558,7 +568,7 @@ namespace Resources.InterProcess
                     {
                         server_type_str = typeof(RestApiItem).FullName.ToLower();
                     }
-                    else if (progID.Substring(0, 7).ToLower() != "opc.tcp")
+                    else if (!progID.StartsWith("opc.tcp", StringComparison.OrdinalIgnoreCase))
                     {
                         server_type_str = "resources.opcitem";
                     }
@@ -613,8 +623,8 @@ namespace Resources.InterProcess
                         string progid = "";
                         string servername2 = "";
                         // A name of the form "X via Y" gives the endpoint Y and the mimicked
-                        // server name X. Without "via", the ProgID is split on the characters '-'
-                        // and '>', and the opc.uamimic scheme is swapped for opc.tcp.
+                        // server name X. Without "via", the ProgID is split on the string "->",
+                        // and the opc.uamimic scheme is swapped for opc.tcp.
                         if(servername.IndexOf("via") != -1)
                         {
                             progid = servername.Substring(servername.IndexOf("via") + 3).Trim();
@@ -622,7 +632,7 @@ namespace Resources.InterProcess
                         }
                         else
                         {
-                            var server_tmp_strings = progID.Split("->".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                            var server_tmp_strings = progID.Split(new string[] { "->" }, StringSplitOptions.RemoveEmptyEntries);
                             progid = server_tmp_strings[0].Replace("opc.uamimic", "opc.tcp");
                             servername2 = server_tmp_strings[1];
                         }                            
