@@ -482,9 +482,10 @@ namespace Resources.InterProcess
             }
             
 
-            // The temporary file is deleted once its contents are in memory. This comparison is
+            // The temporary file is deleted once its contents are in memory, unless it holds bridge
+            // columns, since the bridge parser rereads it from disk. This comparison is
             // case-sensitive, and a failed delete is only logged.
-            if (friendlyFileName == "tempcsvfile.csv")
+            if (friendlyFileName == "tempcsvfile.csv" && !IsVirtualItems(GetColumns(Headerrow)))
             {
                 try
                 {

@@ -311,9 +311,9 @@ namespace Resources.InterProcess
                 throw ex;
             }
 
-            // A file named tempcsvfile.csv is deleted once its lines are in memory, so it cannot
-            // be parsed a second time. A failed delete is only logged.
-            if (Path.GetFileName(filename) == "tempcsvfile.csv")
+            // A file named tempcsvfile.csv is deleted once its lines are in memory, unless it holds
+            // bridge columns, since the bridge parser rereads it. A failed delete is only logged.
+            if (Path.GetFileName(filename) == "tempcsvfile.csv" && !IsVirtualItems(GetColumns(FileHeaders)))
             {
                 try
                 {
@@ -342,8 +342,7 @@ namespace Resources.InterProcess
                 entirenetwork = new ENetwork(null, "Entire Network");
 
                 LogTrace.WriteInfo("Found bridge parameters");
-                // The bridge parser reopens the file by name, after the tempcsvfile.csv deletion
-                // above has already run.
+                // The bridge parser reopens the file by name.
                 return ParseBridgeCSVFile(localcomputer, entirenetwork, filename, out ErrorMessages, out WarningMessages);
             }
 
