@@ -34,7 +34,7 @@ namespace Resources.InterProcess
             // own text line, with referenceRows[0] being the header. It also feeds the line
             // numbers in the messages.
             int headerOffset = 0;
-            // Holds at most one warning per row. Once a warning or error is set, later blank
+            // Holds at most one warning per row. Once an error is set, later blank
             // fields in the same row are not checked, and both strings are reset after each row.
             string WarningString = "";
             string ErrorString = "";
@@ -203,7 +203,7 @@ namespace Resources.InterProcess
                         else
                             totalLineLocation = 1;
 
-                        if (WarningString == "" && ErrorString == "")
+                        if (ErrorString == "")
                         {
                             // This test can never be true, because such columns were already
                             // skipped above.
@@ -212,7 +212,6 @@ namespace Resources.InterProcess
                             else if (columns[j] != ExcelColumns.Column.SourceItemID &&
                                         columns[j] != ExcelColumns.Column.SourceServerIdentifier &&
                                         columns[j] != ExcelColumns.Column.DestinationItemID &&
-                                        columns[j] != ExcelColumns.Column.DestinationProgID &&
                                         columns[j] != ExcelColumns.Column.DestinationServerIdentifier
                                         )
                             {
@@ -234,7 +233,7 @@ namespace Resources.InterProcess
                                         continue;
 
                                 if (columns[j] == ExcelColumns.Column.DestinationProgID)
-                                    if (String.IsNullOrEmpty(record.DestinationServerIdentifier))
+                                    if (String.IsNullOrEmpty(record.DestinationServerIdentifier) && String.IsNullOrEmpty(record.DestinationAppID))
                                     {
                                         ErrorString = String.Format("Problem: Import file \"<friendlyFileName>\" includes a record with a blank field" + Environment.NewLine + Environment.NewLine
                                             + String.Format("Cause: Field \"{0}\" (line {1} and character {2}) is empty. ", columns[j].ToFriendlyString(), headerOffset + 1, totalLineLocation)
@@ -257,7 +256,8 @@ namespace Resources.InterProcess
                                     columns[j] != ExcelColumns.Column.Value &&
                                     columns[j] != ExcelColumns.Column.ModbusBackendInterfacee &&
                                     columns[j] != ExcelColumns.Column.ModbusAddress &&
-                                    columns[j] != ExcelColumns.Column.Port
+                                    columns[j] != ExcelColumns.Column.Port &&
+                                    WarningString == ""
                                             )
                                 {
                                     WarningString = String.Format("Problem: Import file \"<friendlyFileName>\" includes a record with a blank field" + Environment.NewLine + Environment.NewLine
@@ -499,9 +499,9 @@ namespace Resources.InterProcess
                         else
                             totalLineLocation = 1;
 
-                        // Only the first problem in a row is recorded. After that, blank fields
-                        // are skipped without any message.
-                        if (!itemSetup.WarningOccurred && !itemSetup.ErrorOccurred)
+                        // Only the first warning and the first error in a row are recorded. After
+                        // an error, blank fields are skipped without any message.
+                        if (!itemSetup.ErrorOccurred)
                         {
                             // In this method the mandatory fields are the source and destination
                             // ItemID and ProgID, and no alternative fields are accepted in their
@@ -519,7 +519,8 @@ namespace Resources.InterProcess
                                     columns[j] != ExcelColumns.Column.Value &&
                                     columns[j] != ExcelColumns.Column.ModbusBackendInterfacee &&
                                     columns[j] != ExcelColumns.Column.ModbusAddress &&
-                                    columns[j] != ExcelColumns.Column.Port
+                                    columns[j] != ExcelColumns.Column.Port &&
+                                    !itemSetup.WarningOccurred
                                             )
                                 {
                                     itemSetup.WarningOccurred = true;
