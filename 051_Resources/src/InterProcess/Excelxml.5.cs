@@ -187,18 +187,18 @@ namespace Resources.InterProcess
                         {
                           errorPosition = 1;
                         }
-                        // Blank-field messages are added only while the item has no warning or
-                        // error yet. After the first problem on a row, further blank fields are
-                        // not reported, and a blank mandatory field is not flagged as an error
-                        // either.
-                        if (!item.WarningOccurred && !item.ErrorOccurred)
+                        // Blank-field messages are added only while the item has no error yet.
+                        // After the first problem on a row, further blank optional fields are
+                        // not reported, but a blank mandatory field is still flagged as an error
+                        // unless the row already has one.
+                        if (!item.ErrorOccurred)
                         if (columns[i] != ExcelColumns.Column.SourceItemID && columns[i] != ExcelColumns.Column.SourceProgID
                             && columns[i] != ExcelColumns.Column.DestinationItemID && columns[i] != ExcelColumns.Column.DestinationProgID)
                         {
                             // AppIDs, the source item location and Value may be blank without any
                             // message. All other known optional fields get a warning that a
                             // default will be used.
-                            if(columns[i] != ExcelColumns.Column.SourceAppID && columns[i] != ExcelColumns.Column.SourceItemLocation
+                            if(!item.WarningOccurred && columns[i] != ExcelColumns.Column.SourceAppID && columns[i] != ExcelColumns.Column.SourceItemLocation
                                 && columns[i] != ExcelColumns.Column.DestinationAppID && columns[i] != ExcelColumns.Column.Value)
                             {
                                 item.WarningOccurred = true;
