@@ -455,7 +455,7 @@ namespace Resources.InterProcess
                         data.SetAttributeValue(ss + "Type", "String");
                         if (item is EVirtualItem)
                         {
-                            if (((item as EVirtualItem).InputItems).Count() > 0)
+                            if (((item as EVirtualItem).InputItems).Count() > 0 && (item as EVirtualItem).InputItems[0] is EItem)
                                 SetxData(data, ((item as EVirtualItem).InputItems[0] as EItem).Alias);
                             else
                                 SetxData(data, "N/A");
@@ -498,7 +498,7 @@ namespace Resources.InterProcess
                             if ((item as EVirtualItem).OriginalExpression == "" || (item as EVirtualItem).InputItems.Count == 0)
                                 SetxData(data, "");
                             else
-                                SetxData(data, ((item as EVirtualItem).InputItems[0] as EItem).GetType().ToString());
+                                SetxData(data, (item as EVirtualItem).InputItems[0].GetType().ToString());
                         }
                         else
                             SetxData(data, item.GetType().ToString());
