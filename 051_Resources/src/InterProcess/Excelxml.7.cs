@@ -15,6 +15,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace Resources.InterProcess
@@ -152,15 +153,13 @@ namespace Resources.InterProcess
 			foreach(var calcP in altered)
 			{
 				List<string> ResultAliases = EVirtualItem.ReturnAliasesFromExpression(calcP.OriginalExpression);
-				foreach(string arl in ResultAliases)
-				{
-					// Every alias in an expression must have been gathered from an input or
-					// destination item, or the indexer throws KeyNotFoundException.
-					string nextitemexpression =itemIDMap[arl];
-					// Replace is a plain substring replace, so an alias that is part of a longer
-					// alias can also be replaced inside it.
-					calcP.OriginalExpression = calcP.OriginalExpression.Replace(arl, nextitemexpression);
-				}
+				if (ResultAliases.Count == 0) continue;
+				// Longer aliases come first in the pattern and the expression is scanned once, so an
+				// alias inside a longer alias or inside replaced text is not replaced again.
+				string aliasPattern = string.Join("|", ResultAliases.OrderByDescending(a => a.Length).Select(Regex.Escape));
+				// Every alias in an expression must have been gathered from an input or
+				// destination item, or the indexer throws KeyNotFoundException.
+				calcP.OriginalExpression = Regex.Replace(calcP.OriginalExpression, aliasPattern, m => itemIDMap[m.Value]);
 			}
 
 			List<ExcelColumns.Column> chosenfields = new List<ExcelColumns.Column>();
