@@ -100,7 +100,7 @@ namespace Resources.InterProcess
                 {
 
                 }
-                else if (serverType.ToLower() == typeof(OpcXmlServer).FullName.ToLower()) { }
+                else if (serverType.ToLower() == typeof(OpcXmlServer).FullName.ToLower()) { serverType = "resources.opcxmlitem"; }
                 else if (string.IsNullOrEmpty(serverType) && !string.IsNullOrEmpty(progID) && progID.Contains("->"))
                 {
                     serverType = typeof(UAItemMimic).FullName;
@@ -119,9 +119,9 @@ namespace Resources.InterProcess
                 }
                 else if (appID == "")
                 {
-                    // Substring(0, 7) throws when progID is shorter than 7 characters. Only IDs
+                    // IDs shorter than 7 characters are treated as DA IDs. Only IDs
                     // that do not start with "opc.tcp" get a DA type and a class GUID lookup.
-                    if (progID.Substring(0, 7).ToLower() != "opc.tcp")
+                    if (progID.Length < 7 || progID.Substring(0, 7).ToLower() != "opc.tcp")
                     {
                         if (string.IsNullOrEmpty(serverType)) serverType = "resources.opcitem";
 
@@ -161,7 +161,7 @@ namespace Resources.InterProcess
                         //if item is pointing to a url with 443 it is more likely opc ua then rest
                         serverType = typeof(RestApiItem).FullName.ToLower();
                     }
-                    else if (progID.Substring(0, 7).ToLower() != "opc.tcp")
+                    else if (progID.Length < 7 || progID.Substring(0, 7).ToLower() != "opc.tcp")
                     {
                         serverType = "resources.opcitem";
                     }
@@ -214,11 +214,10 @@ namespace Resources.InterProcess
                         target = new UAServer(comp, appdesc);
                         break;
                     case "resources.uaitemmimic":
-                        // Split on characters treats "-" and ">" each as a separator, so
-                        // "urlA->urlB" gives ["urlA", "urlB"]. The first part is the discovery URL
-                        // and the last part is the name of the source being mimicked. A URL that
-                        // itself contains "-" is split further.
-                        string[] surls = progID.Split("->".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                        // Splitting on the "->" string gives ["urlA", "urlB"] for
+                        // "urlA->urlB". The first part is the discovery URL
+                        // and the last part is the name of the source being mimicked.
+                        string[] surls = progID.Split(new string[] { "->" }, StringSplitOptions.RemoveEmptyEntries);
                         Opc.Ua.ApplicationDescription appmdesc;
                         appmdesc = new Opc.Ua.ApplicationDescription();
                         appmdesc.DiscoveryUrls.Add(surls.FirstOrDefault());
@@ -386,7 +385,7 @@ namespace Resources.InterProcess
                         //if item is pointing to a url with 443 it is more likely opc ua then rest
                         serverType = typeof(RestApiItem).FullName.ToLower();
                     }
-                    else if (ItemColumns.ContainsKey(Excelxml.ExcelColumns.Column.SourceServerAlias) && ItemColumns[Excelxml.ExcelColumns.Column.SourceServerAlias].Contains(" via "))
+                    else if (ItemColumns.ContainsKey(bSourceServer ? Excelxml.ExcelColumns.Column.SourceServerAlias : Excelxml.ExcelColumns.Column.DestinationServerAlias) && ItemColumns[bSourceServer ? Excelxml.ExcelColumns.Column.SourceServerAlias : Excelxml.ExcelColumns.Column.DestinationServerAlias].Contains(" via "))
                     {
                         serverType = typeof(UAItemMimic).FullName.ToLower();
                     }
@@ -527,7 +526,7 @@ namespace Resources.InterProcess
         private static List<EBranch> CheckForBranches(EServer eServer, string itemlocation, bool NSprifix)
         {
             List<string> Branchstrings = new List<string>();
-            if (eServer == null || itemlocation.ToLower() == "n\u0007" || itemlocation.ToLower() == "" || itemlocation == "<root>") return new List<EBranch>();
+            if (eServer == null || itemlocation.ToLower() == "n/a" || itemlocation.ToLower() == "" || itemlocation == "<root>") return new List<EBranch>();
             List<EBranch> brances = new List<EBranch>();
             bool isSparkplug = false;
             bool isUaDataPool = false;
@@ -599,9 +598,9 @@ namespace Resources.InterProcess
                     else
                     {
                         LogTrace.WriteError("18011003 - This branch is not being handled for importing. Branchtype: " + eServer.GetType().ToString());
+                        return brances;
                     }
-                    // In the unhandled-type case currentbranch is still null, so this line throws
-                    // NullReferenceException.
+                    // The unhandled-type case returns above, so currentbranch is set here.
                     eServer.Branches.Add(currentbranch.GetIdentifier(), currentbranch);
 
                 }
@@ -698,7 +697,8 @@ namespace Resources.InterProcess
                         {
                             found = new ModbusMasterBranch(currentbranch, item);
                         }
-                        // For a server type not handled above, found is null and this line throws.
+                        // For a server type not handled above, found is null and the branches found so far are returned.
+                        if (found == null) return brances;
                         currentbranch.Branches.Add(found.GetIdentifier(), found);
                     }
                     currentbranch = found;
