@@ -239,6 +239,7 @@ namespace Resources.InterProcess
 
                 m_configuration = Load(path);
                 m_previous_path = path;
+                Initialized = true;
                 
                 LogTrace.WriteImportantInfo(typeof(ExpertConfiguration).Name + " was successfully loaded from \"" + m_previous_path + "\"");
             }
