@@ -129,9 +129,8 @@ namespace Resources.InterProcess
             {
                 foreach (var x in Values)
                 {
-                    // Compares by reference because both are object, so boxed values that are
-                    // equal do not match.
-                    if (x == value)
+                    // Compares by value equality, so boxed values that are equal match.
+                    if (object.Equals(x, value))
                     {
                         return true;
                     }
@@ -143,9 +142,8 @@ namespace Resources.InterProcess
         {
             lock (m_lock)
             {
-                // Casts every value to T, so a value of another type throws InvalidCastException
-                // instead of being skipped.
-                foreach (T x in Values)
+                // Tests only the values of type T; a value of another type is skipped.
+                foreach (T x in Values.OfType<T>())
                 {
                     if (match(x))
                     {
