@@ -40,6 +40,9 @@ namespace Resources.InterProcess
         public static string WriteName;
         public static string ReadName;
         public static string CallbackName;
+        private string writeName;
+        private string readName;
+        private string callbackName;
         private StreamString WriteStream;
         private StreamString ReadStream;
         private StreamString CallBackStream;
@@ -49,7 +52,8 @@ namespace Resources.InterProcess
         NamedPipeServerStream WritePipe = null;
         public bool Connected { get; private set; }
         object callbacklock = new object();
-        bool waitingformessage = false;
+        object writelock = new object();
+        volatile bool waitingformessage = false;
         Queue<ProcessMessage> RecievedMessageQueue = new Queue<ProcessMessage>();
         public ServerClient(string writepipe, string readpipe, string callbackpipe)
             : this(writepipe, readpipe, callbackpipe, (uint)new Random().Next(0, 100000))
@@ -61,21 +65,24 @@ namespace Resources.InterProcess
             ServerClient.WriteName = writepipe;
             ServerClient.ReadName = readpipe;
             ServerClient.CallbackName = callbackpipe;
+            this.writeName = writepipe;
+            this.readName = readpipe;
+            this.callbackName = callbackpipe;
             this.Handle = handle;
         }
        
         public void InitiateConnect()
         {
             //Open pipe read thread
-            ReadPipe = new NamedPipeClientStream(".", ReadName, PipeDirection.In);
+            ReadPipe = new NamedPipeClientStream(".", readName, PipeDirection.In);
             Thread ReadThreadProcess = new Thread(this.ReadThread);
             ReadThreadProcess.Start();
             //Connect and open write pipe
-            WritePipe = new NamedPipeServerStream(WriteName, PipeDirection.Out, 50);
+            WritePipe = new NamedPipeServerStream(writeName, PipeDirection.Out, 50);
             WritePipe.WaitForConnection();
             WriteStream = new StreamString(WritePipe);
             //Open Callback Thread
-            ReadCallBackPipe = new NamedPipeClientStream(".", CallbackName, PipeDirection.In);
+            ReadCallBackPipe = new NamedPipeClientStream(".", callbackName, PipeDirection.In);
             Thread ReadCallbackThreadProcess = new Thread(this.ReadCallBackThread);
             ReadCallbackThreadProcess.Start();
             Connected = true;
@@ -84,9 +91,9 @@ namespace Resources.InterProcess
         }
         public void FinishConnect()
         {
-            ReadPipe = new NamedPipeClientStream(".", ReadName, PipeDirection.In);
-            WritePipe = new NamedPipeServerStream(WriteName, PipeDirection.Out,50);
-            SendCallBackPipe = new NamedPipeServerStream(CallbackName, PipeDirection.Out,50);
+            ReadPipe = new NamedPipeClientStream(".", readName, PipeDirection.In);
+            WritePipe = new NamedPipeServerStream(writeName, PipeDirection.Out,50);
+            SendCallBackPipe = new NamedPipeServerStream(callbackName, PipeDirection.Out,50);
             WriteStream = new StreamString(WritePipe);
             CallBackStream = new StreamString(SendCallBackPipe);
             WritePipe.WaitForConnection();
@@ -168,10 +175,18 @@ namespace Resources.InterProcess
         public ProcessMessage WaitForMessageRecieved()
         {
             waitingformessage = true;
-            while (RecievedMessageQueue.Count == 0)
+            while (true)
+            {
+                lock (RecievedMessageQueue)
+                {
+                    if (RecievedMessageQueue.Count > 0)
+                    {
+                        waitingformessage = false;
+                        return RecievedMessageQueue.Dequeue();
+                    }
+                }
                 Thread.Sleep(100);
-            waitingformessage = false;
-            return RecievedMessageQueue.Dequeue();
+            }
         }
         #region ReadThreads
         private void ReadThread()
@@ -185,7 +200,8 @@ namespace Resources.InterProcess
                 {
                     OnMessageRecieved(message);
                     if (waitingformessage)
-                        RecievedMessageQueue.Enqueue(message);
+                        lock (RecievedMessageQueue)
+                            RecievedMessageQueue.Enqueue(message);
 
                 }
             }
@@ -223,8 +239,11 @@ namespace Resources.InterProcess
         {
             if (WritePipe != null && WritePipe.IsConnected)
             {
-                WritePipe.WaitForPipeDrain();
-                WriteStream.WriteObject(message);
+                lock (writelock)
+                {
+                    WritePipe.WaitForPipeDrain();
+                    WriteStream.WriteObject(message);
+                }
             }
         }
         private void OnMessageRecieved(ProcessMessage message)
