@@ -357,6 +357,8 @@ namespace Resources.InterProcess
 
             m_storelist = LoadFromFile(System.IO.Path.Combine(m_servercreator.ServiceDirectory, StoreAndForward.Filename));
             StoreAndForward storeandforward = m_storelist.FirstOrDefault(s => s.ForwardServer.Url == ForwardServer.Url);
+            if (storeandforward == null)
+                return;
             //Reload Forwardclient with newly added items.
             Dictionary<EItem, EItem> newitemsdictionary = new Dictionary<EItem, EItem>();
             foreach (var item in storeandforward.ForwardServer.Items)
