@@ -94,9 +94,8 @@ namespace Resources.InterProcess_Resources
         }
 
         /// <summary>
-        /// Reads with the invariant culture and a header row. Any read or parse error is swallowed
-        /// and yields the rows collected so far, which may be none, so an empty list does not prove
-        /// the file was empty.
+        /// Reads with the invariant culture and a header row. Any read or parse error is passed on
+        /// to the caller, so no partial list is returned.
         /// </summary>
         public static List<CsvModbusSlaveFile> Load (string path)
         {
@@ -117,6 +116,7 @@ namespace Resources.InterProcess_Resources
             }
             catch (Exception)
             {
+                throw;
             }
             return ret;
         }
