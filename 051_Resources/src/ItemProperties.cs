@@ -77,9 +77,8 @@ namespace Resources
             Value = (properties.Value == null) ? "" : properties.Value;
             SourceTimestamp = properties.SourceTimestamp;
             UseStatusCode = properties.UseStatusCode;
-            // The status code is only copied when UseStatusCode is set; otherwise the copy gets a
-            // fresh status code and loses the source's classic quality.
-            StatusCode = properties.UseStatusCode ? properties.StatusCode : new Opc.Ua.StatusCode(1u);
+            // The status code is copied in both modes, so classic quality in the flag bits is kept.
+            StatusCode = properties.StatusCode;
             DataType = (properties.DataType == null) ? null : properties.DataType;
             Description = (properties.Description == null) ? "" : properties.Description;
             // A copy is always marked validated, whatever the source's state.
