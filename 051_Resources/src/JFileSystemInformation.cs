@@ -31,9 +31,9 @@ namespace Resources
 
 		public JFileSystemInformation(FileSystemInfo file)
 		{
-			// Exact equality, so a directory that has any other attribute flag set is reported as
-			// File.
-			Type = file.Attributes == FileAttributes.Directory ? JFileSystemInformationType.Directory : JFileSystemInformationType.File;
+			// Tests only the directory flag, so a directory that has any other attribute flag set is
+			// still reported as Directory.
+			Type = (file.Attributes & FileAttributes.Directory) == FileAttributes.Directory ? JFileSystemInformationType.Directory : JFileSystemInformationType.File;
 			LastWriteTime = file.LastWriteTime;
 			Name = file.Name;
 			Path = file.FullName;
