@@ -316,11 +316,11 @@ namespace Resources
             item.SetQuality(source.StatusCode ?? 0);
             item.ResultID = source.ResultID ?? 0;
             item.Value = source.Value;
-            // The timestamps and UseStatusCode are read with .Value, so they must be present or an
+            // The timestamps are read with .Value, so they must be present or an
             // exception is thrown.
             item.SourceTimestamp = source.SourceTimestamp.Value;
             item.ServerTimestamp = source.ServerTimestamp.Value;
-            item.UseStatusCode = source.UseStatusCode.Value;
+            item.UseStatusCode = source.UseStatusCode ?? false;
 
             // The OPC UA status code is built only when UseStatusCode is true; the quality is
             // always set from the code or 0.
