@@ -92,9 +92,6 @@ namespace Resources
             ReportByException = false;
             UpdateRate = null;
             LastReadTimestamp = null;
-            // This overwrites the creation time set a few lines above, so TimeCreated always
-            // starts out null.
-            TimeCreated = null;
             Tag = null;
             _subscribe_jitems = new List<JItem>();
             _items = new Dictionary<string, EItem>();
