@@ -389,6 +389,10 @@ namespace Resources
             start_position += length_remaining_sum;// Start the remaining length here [1(or 2)].....
             start_position += 2; // this is the topic length bytes [1(or 2)][16][17] <- assume no Package ID [18] -.....
             start_position += topic_length; // Begin the next read after the topic
+            if (MQTT.IsBitSet(buffer[0], 1) || MQTT.IsBitSet(buffer[0], 2)) // 2 , 1 
+            {
+                start_position += 2;
+            }
             for (int i = length_remaining_sum + length_remaining, j = start_position; j <= i; j++)
             {
                 message += Encoding.UTF8.GetString(new byte[] { buffer[j] });
@@ -581,7 +585,7 @@ namespace Resources
                     {
                         break;
                     }
-                    else if (buffer[0] <= MQTT.CommandType.CONNECT)
+                    else if (buffer[0] < MQTT.CommandType.CONNECT)
                     {
                         throw new Exception("Packet fixed header can never be zero. ");
                     }
@@ -997,7 +1001,7 @@ namespace Resources
                 metric.SetAttribute("Name", "bdSeq");
                 metric.SetAttribute("Timestamp", MQTT.SparkplugB.GetTimestamp().ToString());
                 metric.SetAttribute("DataType", MQTT.SparkplugB.DataTypes.UInt64.ToString());
-                metric.SetAttribute("Value", MQTT.SparkplugB.BdSequence++.ToString());
+                metric.SetAttribute("Value", MQTT.SparkplugB.BdSequence.ToString());
                 // Create 
                 payload.AppendChild(metric);
                 // Just encode
@@ -1051,6 +1055,11 @@ namespace Resources
                 start_position += length_remaining_sum;// Start the remaining length here [1(or 2)].....
                 start_position += 2; // this is the topic length bytes [1(or 2)][16][17] <- assume no Package ID [18] -.....
                 start_position += topic_length; // Begin the next read after the topic
+
+                if (MQTT.IsBitSet(buffer[0], 1) || MQTT.IsBitSet(buffer[0], 2)) // 2 , 1 
+                {
+                    start_position += 2;
+                }
 
                 int end_position = length_remaining_sum + remaining_length;
                 List<byte> payload = new List<byte>();
@@ -1707,7 +1716,7 @@ namespace Resources
                     XmlElement metric = doc.CreateElement("Metric");
                     EItem source = null;
                     // Are we a poll item  
-                    if (poll && (item.Tag as EVirtualItem).InputItems[0]  is EItem)
+                    if (poll && item.Tag is EVirtualItem && (item.Tag as EVirtualItem).InputItems[0]  is EItem)
                     {
                         // Get source item if this is a virtual item
                         source = ((item.Tag as EVirtualItem).InputItems[0] as EItem);

@@ -372,8 +372,8 @@ namespace Resources
             metric.SetAttribute("Name", SparkplugB.BdSequenceName);
             metric.SetAttribute(AttributeTypes.Timestamp, GetTimestamp().ToString());
             metric.SetAttribute(AttributeTypes.DataType, SparkplugB.DataTypes.UInt64.ToString());
-            // The death payload carries the current bdSeq and then advances it.
-            metric.SetAttribute(AttributeTypes.Value, SparkplugB.BdSequence++.ToString());
+            // The death payload carries the current bdSeq; the birth that follows carries the same.
+            metric.SetAttribute(AttributeTypes.Value, SparkplugB.BdSequence.ToString());
 
             payload.AppendChild(metric);
 
@@ -1216,10 +1216,9 @@ namespace Resources
             {
                 metric = doc.CreateElement("Metric");
 
-                // With poll set, the item's Tag must be an EVirtualItem with at least one input;
-                // otherwise the cast or index throws, the error is logged and rethrown to the
-                // caller.
-                if (poll && ((item.Tag as EVirtualItem).InputItems[0] as EItem) != null)
+                // With poll set, an item whose Tag is an EVirtualItem takes its first input's
+                // value; any other item takes its own.
+                if (poll && item.Tag is EVirtualItem && ((item.Tag as EVirtualItem).InputItems[0] as EItem) != null)
                 {
                     EItem item_item = (item.Tag as EVirtualItem).InputItems[0] as EItem;
 
