@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Xml.Serialization;
@@ -406,6 +407,7 @@ namespace Resources
                     }
                     if (!bExists)
                     {
+                        if (_in.Alias == null || _in.Alias == "") _in.Alias = _in.UserFriendlyName;
                         newServersToTable.Add(_in);
 
                         // Adding the new server to the working list too means a later server with
@@ -495,7 +497,7 @@ namespace Resources
 
             foreach (KeyValuePair<EItem, EItem> _pack in newitempack)
             {
-                EItem _in = _pack.Key;
+                EItem _in = _pack.Value;
 
                 bool bExists = false;
                 foreach (ItemTable it in ItemTables)
@@ -903,9 +905,9 @@ namespace Resources
         }
 
         /// <summary>
-        /// Turns a value into SQL literal text. Signed integers, byte, single, double and decimal
-        /// go in bare unless bForceQuotes is set; everything else, arrays included, is escaped and
-        /// put in single quotes.
+        /// Turns a value into SQL literal text. Signed integers, byte, finite single and double, and decimal
+        /// go in bare (numbers with a point) unless bForceQuotes is set; everything else, arrays
+        /// included, is escaped and put in single quotes.
         /// </summary>
         public string GetValueAsString(object Value, bool bForceQuotes)
         {
@@ -1053,11 +1055,11 @@ namespace Resources
                             break;
 
                         case "single":
-                            bQuote = false;
+                            bQuote = float.IsNaN((float)Value) || float.IsInfinity((float)Value);
                             break;
 
                         case "double":
-                            bQuote = false;
+                            bQuote = double.IsNaN((double)Value) || double.IsInfinity((double)Value);
                             break;
 
                         case "char":
@@ -1095,6 +1097,8 @@ namespace Resources
                 _strValue = "'" + SqlEscape(_strValue) + "'";
             else if (bForceQuotes)
                 _strValue = "'" + SqlEscape(_strValue) + "'";
+            else if (Value is double || Value is float || Value is decimal)
+                _strValue = Convert.ToString(Value, CultureInfo.InvariantCulture);
 
             return _strValue;
         }
