@@ -88,7 +88,7 @@ namespace Resources
                                     {
                                         Debugging.LogTrace.WriteInfo("21062124 - " + (vqt.Value as Opc.Ae.EventNotification[]).Length.ToString());
                                         Opc.Ae.EventNotification en = (vqt.Value as Opc.Ae.EventNotification[])[0];
-                                        sbQueries.Append("Insert INTO " + UserFriendlyName + "." + TableName + " ([Event Time], Severity, Source, Condition, Message, [Ack Req]) Values('" + en.Time.ToString() + "', '" + en.Severity.ToString() + "', '" + MySqlHelper.EscapeString(en.SourceID.ToString()) + "', '" + MySqlHelper.EscapeString(en.ConditionName.ToString()) + "', '" + MySqlHelper.EscapeString(en.Message ?? "") + "', '" + en.AckRequired.ToString() + "'); ");
+                                        sbQueries.Append("Insert INTO " + UserFriendlyName + "." + TableName + " (`Event Time`, Severity, Source, Condition, Message, `Ack Req`) Values('" + en.Time.ToString() + "', '" + en.Severity.ToString() + "', '" + MySqlHelper.EscapeString(en.SourceID.ToString()) + "', '" + MySqlHelper.EscapeString(en.ConditionName.ToString()) + "', '" + MySqlHelper.EscapeString(en.Message ?? "") + "', '" + en.AckRequired.ToString() + "'); ");
                                     }
                                 }
                             }
@@ -124,9 +124,9 @@ namespace Resources
                                                 dHValues.Add(ic.Item.Alias, "");
                                             if (!dHUpdates.ContainsKey(ic.Item.Alias))
                                                 dHUpdates.Add(ic.Item.Alias, "");
-                                            dHColumns[ic.Item.Alias] = "[" + ic.Item.Alias + "],";
+                                            dHColumns[ic.Item.Alias] = "`" + ic.Item.Alias + "`,";
                                             dHValues[ic.Item.Alias] = GetValueAsString(ic.Value, false) + ",";
-                                            dHUpdates[ic.Item.Alias] = "[" + ic.Item.Alias + "] = " + GetValueAsString(ic.Value, false) + ",";
+                                            dHUpdates[ic.Item.Alias] = "`" + ic.Item.Alias + "` = " + GetValueAsString(ic.Value, false) + ",";
                                         }
 
                                     }
@@ -138,9 +138,9 @@ namespace Resources
                                             dHValues.Add(ic.Item.Alias, "");
                                         if (!dHUpdates.ContainsKey(ic.Item.Alias))
                                             dHUpdates.Add(ic.Item.Alias, "");
-                                        dHColumns[ic.Item.Alias] = "[" + ic.Item.Alias + "],";
+                                        dHColumns[ic.Item.Alias] = "`" + ic.Item.Alias + "`,";
                                         dHValues[ic.Item.Alias] = GetValueAsString(ic.Value, false) + ",";
-                                        dHUpdates[ic.Item.Alias] = "[" + ic.Item.Alias + "] = " + GetValueAsString(ic.Value, false) + ",";
+                                        dHUpdates[ic.Item.Alias] = "`" + ic.Item.Alias + "` = " + GetValueAsString(ic.Value, false) + ",";
                                     }
                                     if (bAliasTable)
                                     {
@@ -272,9 +272,9 @@ namespace Resources
                                                 dHValues.Add(ic.Item.Alias, "");
                                             if (!dHUpdates.ContainsKey(ic.Item.Alias))
                                                 dHUpdates.Add(ic.Item.Alias, "");
-                                            dHColumns[ic.Item.Alias] = "[" + ic.Item.Alias + "],";
+                                            dHColumns[ic.Item.Alias] = "`" + ic.Item.Alias + "`,";
                                             dHValues[ic.Item.Alias] = GetValueAsString(ic.Value, false) + ",";
-                                            dHUpdates[ic.Item.Alias] = "[" + ic.Item.Alias + "] = " + GetValueAsString(ic.Value, false) + ",";
+                                            dHUpdates[ic.Item.Alias] = "`" + ic.Item.Alias + "` = " + GetValueAsString(ic.Value, false) + ",";
                                         }
 
                                     }
@@ -286,9 +286,9 @@ namespace Resources
                                             dHValues.Add(ic.Item.Alias, "");
                                         if (!dHUpdates.ContainsKey(ic.Item.Alias))
                                             dHUpdates.Add(ic.Item.Alias, "");
-                                        dHColumns[ic.Item.Alias] = "[" + ic.Item.Alias + "],";
+                                        dHColumns[ic.Item.Alias] = "`" + ic.Item.Alias + "`,";
                                         dHValues[ic.Item.Alias] = GetValueAsString(ic.Value, false) + ",";
-                                        dHUpdates[ic.Item.Alias] = "[" + ic.Item.Alias + "] = " + GetValueAsString(ic.Value, false) + ",";
+                                        dHUpdates[ic.Item.Alias] = "`" + ic.Item.Alias + "` = " + GetValueAsString(ic.Value, false) + ",";
                                     }
                                     if (bAliasTable)
                                     {
@@ -433,7 +433,7 @@ namespace Resources
                                         string sActval = GetValueAsString(i.Properties.Value, false);
                                         Debugging.LogTrace.WriteError("22040502 - " + sActval);
                                         ssValues = ssValues + sActval + ",";
-                                        ssColumns = ssColumns + "[" + i.Alias + "],";
+                                        ssColumns = ssColumns + "`" + i.Alias + "`,";
                                     }
                                 }
                             }

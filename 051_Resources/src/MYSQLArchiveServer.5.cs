@@ -168,12 +168,12 @@ namespace Resources
         }
 
         /// <summary>
-        /// Wraps a name in brackets and doubles any closing bracket inside it. For example, "a]b"
-        /// becomes "[a]]b]".
+        /// Wraps a name in backticks and doubles any backtick inside it. For example, "a`b"
+        /// becomes "`a``b`".
         /// </summary>
         private static string QuoteIdentifier(string name)
         {
-            return "[" + name.Replace("]", "]]") + "]";
+            return "`" + name.Replace("`", "``") + "`";
         }
 
         /// <summary>

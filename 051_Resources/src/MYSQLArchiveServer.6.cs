@@ -158,9 +158,9 @@ namespace Resources
                     if (!RealTimeTableItems.ContainsKey(Container.Item.Alias)) RealTimeTableItems.Add(Container.Item.Alias, "");
                     if (!RealTimeTableValues.ContainsKey(Container.Item.Alias)) RealTimeTableValues.Add(Container.Item.Alias, "");
                     if (!RealTimeTableSets.ContainsKey(Container.Item.Alias)) RealTimeTableSets.Add(Container.Item.Alias, "");
-                    RealTimeTableItems[Container.Item.Alias] = "[" + Container.Item.Alias + "],";
+                    RealTimeTableItems[Container.Item.Alias] = "`" + Container.Item.Alias + "`,";
                     RealTimeTableValues[Container.Item.Alias] = GetValueAsString(Container.Value, false) + ",";
-                    RealTimeTableSets[Container.Item.Alias] = "[" + Container.Item.Alias + "] = " + GetValueAsString(Container.Value, false) + ",";
+                    RealTimeTableSets[Container.Item.Alias] = "`" + Container.Item.Alias + "` = " + GetValueAsString(Container.Value, false) + ",";
                 }
             }
 
@@ -277,9 +277,9 @@ namespace Resources
                     if (!RealTimeTableItems.ContainsKey(Container.DestinationAlias)) RealTimeTableItems.Add(Container.DestinationAlias, "");
                     if (!RealTimeTableValues.ContainsKey(Container.DestinationAlias)) RealTimeTableValues.Add(Container.DestinationAlias, "");
                     if (!RealTimeTableSets.ContainsKey(Container.DestinationAlias)) RealTimeTableSets.Add(Container.DestinationAlias, "");
-                    RealTimeTableItems[Container.DestinationAlias] = "[" + Container.DestinationAlias + "],";
+                    RealTimeTableItems[Container.DestinationAlias] = "`" + Container.DestinationAlias + "`,";
                     RealTimeTableValues[Container.DestinationAlias] = GetValueAsString(Container.SourceValue, false) + ",";
-                    RealTimeTableSets[Container.DestinationAlias] = "[" + Container.DestinationAlias + "] = " + GetValueAsString(Container.SourceValue, false) + ",";
+                    RealTimeTableSets[Container.DestinationAlias] = "`" + Container.DestinationAlias + "` = " + GetValueAsString(Container.SourceValue, false) + ",";
                 }
             }
 
@@ -421,7 +421,7 @@ namespace Resources
                             if (Container.GetQuality() == 0x80000037) continue;
                             if (!HistoricalTableItems.ContainsKey(Container.Item.Alias)) HistoricalTableItems.Add(Container.Item.Alias, "");
                             if (!HistoricalTableValues.ContainsKey(Container.Item.Alias)) HistoricalTableValues.Add(Container.Item.Alias, "");
-                            HistoricalTableItems[Container.Item.Alias] = "[" + Container.Item.Alias + "],";
+                            HistoricalTableItems[Container.Item.Alias] = "`" + Container.Item.Alias + "`,";
                             HistoricalTableValues[Container.Item.Alias] = GetValueAsString(Container.Value, false) + ",";                            
                         }
                         else if (Container.Item.Alias == null)
@@ -563,9 +563,9 @@ namespace Resources
                     if (!RealTimeTableItems.ContainsKey(Container.Alias)) RealTimeTableItems.Add(Container.Alias, "");
                     if (!RealTimeTableValues.ContainsKey(Container.Alias)) RealTimeTableValues.Add(Container.Alias, "");
                     if (!RealTimeTableSets.ContainsKey(Container.Alias)) RealTimeTableSets.Add(Container.Alias, "");
-                    RealTimeTableItems[Container.Alias] = "[" + Container.Alias + "],";
+                    RealTimeTableItems[Container.Alias] = "`" + Container.Alias + "`,";
                     RealTimeTableValues[Container.Alias] = GetValueAsString(Container.Properties.Value, false) + ",";
-                    RealTimeTableSets[Container.Alias] = "[" + Container.Alias + "] = " + GetValueAsString(Container.Properties.Value, false) + ",";
+                    RealTimeTableSets[Container.Alias] = "`" + Container.Alias + "` = " + GetValueAsString(Container.Properties.Value, false) + ",";
                 }
             }
 
