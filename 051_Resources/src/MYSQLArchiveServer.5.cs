@@ -452,7 +452,7 @@ namespace Resources
                                 case "int32":
                                     insert += column + " INT" + " NULL,";
                                     break;
-                                // Unsigned types share the signed INT column type.
+                                // Smaller unsigned types share the signed INT column type.
                                 case "uint32":
                                     // now allow nulls
                                     insert += column + " INT" + " NULL,";
@@ -465,11 +465,11 @@ namespace Resources
                                     insert += column + " INT" + " NULL,";
                                     break;
                                 case "int64":
-                                    insert += column + " INT" + " NULL,";
+                                    insert += column + " BIGINT" + " NULL,";
                                     break;
                                 case "uint64":
                                     // now allow nulls
-                                    insert += column + " INT" + " NULL,";
+                                    insert += column + " BIGINT UNSIGNED" + " NULL,";
                                     break;
                                 // Single and double both map to FLOAT(38).
                                 case "single":
@@ -557,11 +557,11 @@ namespace Resources
                                 insert += column + " INT" + " NULL,";
                                 break;
                             case "int64":
-                                insert += column + " INT" + " NULL,";
+                                insert += column + " BIGINT" + " NULL,";
                                 break;
                             case "uint64":
                                 // now allow nulls
-                                insert += column + " INT" + " NULL,";
+                                insert += column + " BIGINT UNSIGNED" + " NULL,";
                                 break;
                             case "single":
                             case "double":
@@ -684,10 +684,10 @@ namespace Resources
                                     insert += column + " INT" + " NULL,";
                                     break;
                                 case "int64":
-                                    insert += column + " INT" + " NULL,";
+                                    insert += column + " BIGINT" + " NULL,";
                                     break;
                                 case "uint64":
-                                    insert += column + " INT" + " NULL,";
+                                    insert += column + " BIGINT UNSIGNED" + " NULL,";
                                     break;
                                 case "single":
                                 case "double":
@@ -766,10 +766,10 @@ namespace Resources
                                 insert += column + " INT" + " NULL,";
                                 break;
                             case "int64":
-                                insert += column + " INT" + " NULL,";
+                                insert += column + " BIGINT" + " NULL,";
                                 break;
                             case "uint64":
-                                insert += column + " INT" + " NULL,";
+                                insert += column + " BIGINT UNSIGNED" + " NULL,";
                                 break;
                             case "single":
                             case "double":

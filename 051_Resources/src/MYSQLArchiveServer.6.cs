@@ -203,7 +203,7 @@ namespace Resources
                     sRealTimeQuery += sSetString;
                 }
                 sRealTimeQuery = sRealTimeQuery.Remove(sRealTimeQuery.Length - 1);
-                sCompleteQuery += "Update " + UserFriendlyName + ".dbo.RealTimeData Set " + sRealTimeQuery + ",TimeStamp = '" + GetItemTime(DateTime.Now, ItemLocalChoice, ItemTimeChoice) + "'; ";
+                sCompleteQuery += "Update " + UserFriendlyName + ".RealTimeData Set " + sRealTimeQuery + ",TimeStamp = '" + GetItemTime(DateTime.Now, ItemLocalChoice, ItemTimeChoice) + "'; ";
             }
             lock (oWriteLock)
             {
@@ -300,7 +300,7 @@ namespace Resources
                     sAliasStringAliasBuilder += sAliasAlias + ",";
                 sAliasStringAliasBuilder = sAliasStringAliasBuilder.Remove(sAliasStringAliasBuilder.Length - 1, 1);
 
-                sCompleteQuery = @"UPDATE " + UserFriendlyName + ".dbo.Items SET Value = CASE" + sValueStringAliasBuilder + @"
+                sCompleteQuery = @"UPDATE " + UserFriendlyName + ".Items SET Value = CASE" + sValueStringAliasBuilder + @"
                                        ELSE ID
                                        END
 " + "                        , Quality = CASE" + sQualityStringAliasBuilder + @"
@@ -322,7 +322,7 @@ namespace Resources
                     sRealTimeQuery += sSetString;
                 }
                 sRealTimeQuery = sRealTimeQuery.Remove(sRealTimeQuery.Length - 1);
-                sCompleteQuery += "Update " + UserFriendlyName + ".dbo.RealTimeData Set " + sRealTimeQuery + ",TimeStamp = '" + GetItemTime(DateTime.Now, ItemLocalChoice, ItemTimeChoice) + "'; ";
+                sCompleteQuery += "Update " + UserFriendlyName + ".RealTimeData Set " + sRealTimeQuery + ",TimeStamp = '" + GetItemTime(DateTime.Now, ItemLocalChoice, ItemTimeChoice) + "'; ";
             }
             lock (oWriteLock)
             {

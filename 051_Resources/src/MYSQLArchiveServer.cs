@@ -90,6 +90,7 @@ namespace Resources
                         {
                             LogTrace.WriteInfo("The item trying to be added to the alias table was already there. Item: " + item.BrowsePath);
                             newAliasName = sID;
+                            item.Alias = sID;
                             return;
                         }
                         LogTrace.WriteInfo("21081302 - The item was not found in the sql database.");
@@ -226,7 +227,7 @@ namespace Resources
 
                             if (bAESource)
                             {
-                                sQuery = "use " + UserFriendlyName + "\r\n                            create table\t" + TableName + "\r\n                            (\r\n                                `Event Time`  varchar(100) NOT NULL,\r\n                                `Severity`  varchar(100) NOT NULL,\r\n                                `Source`  varchar(100) NOT NULL,\r\n                                `Condition`  varchar(100) NOT NULL,\r\n                                `Message`  varchar(" + valuecolumnsize.ToString() + ") NOT NULL,\r\n                                `Ack Req`  varchar(100) NOT NULL\r\n                            )";
+                                sQuery = "use " + UserFriendlyName + ";\r\n                            create table\t" + TableName + "\r\n                            (\r\n                                `Event Time`  varchar(100) NOT NULL,\r\n                                `Severity`  varchar(100) NOT NULL,\r\n                                `Source`  varchar(100) NOT NULL,\r\n                                `Condition`  varchar(100) NOT NULL,\r\n                                `Message`  varchar(" + valuecolumnsize.ToString() + ") NOT NULL,\r\n                                `Ack Req`  varchar(100) NOT NULL\r\n                            )";
                             }
                             else
                             {
@@ -268,10 +269,10 @@ namespace Resources
                                                         s = s + "`" + sColumn + "` INT NULL,";
                                                         break;
                                                     case "int64":
-                                                        s = s + "`" + sColumn + "` INT NULL,";
+                                                        s = s + "`" + sColumn + "` BIGINT NULL,";
                                                         break;
                                                     case "uint64":
-                                                        s = s + "`" + sColumn + "` INT NULL,";
+                                                        s = s + "`" + sColumn + "` BIGINT UNSIGNED NULL,";
                                                         break;
                                                     case "single":
                                                         s = s + "`" + sColumn + "` varchar(" + valuecolumnsize.ToString() + ") NULL,";
@@ -363,8 +364,8 @@ namespace Resources
                         if (CheckIfTableExists(tableName)) LogTrace.WriteError("21031801 - There was a problem trying to delete the table: " + tableName);
                     }
 
-                    if (tableName.Trim()[0] != '[')
-                        tableName = "[" + tableName + "]";
+                    if (tableName.Trim()[0] != '`')
+                        tableName = "`" + tableName + "`";
                     string sQuery = "";
                     if (item != null)
                         if (item is AESource)
@@ -383,62 +384,62 @@ namespace Resources
                                 switch (sItem.Properties.DataType.Name.ToLower())
                                 {
                                     case "datetime":
-                                        s = s + "[" + sItem.Alias + "] DATETIME NULL,";
+                                        s = s + "`" + sItem.Alias + "` DATETIME NULL,";
                                         break;
                                     case "byte":
-                                        s = s + "[" + sItem.Alias + "] varchar(" + iValColSize.ToString() + ") NULL,";
+                                        s = s + "`" + sItem.Alias + "` varchar(" + iValColSize.ToString() + ") NULL,";
                                         break;
                                     case "sbyte":
-                                        s = s + "[" + sItem.Alias + "] varchar(" + iValColSize.ToString() + ") NULL,";
+                                        s = s + "`" + sItem.Alias + "` varchar(" + iValColSize.ToString() + ") NULL,";
                                         break;
                                     case "int32":
-                                        s = s + "[" + sItem.Alias + "] INT NULL,";
+                                        s = s + "`" + sItem.Alias + "` INT NULL,";
                                         break;
                                     case "uint32":
-                                        s = s + "[" + sItem.Alias + "] INT NULL,";
+                                        s = s + "`" + sItem.Alias + "` INT NULL,";
                                         break;
                                     case "int16":
-                                        s = s + "[" + sItem.Alias + "] INT NULL,";
+                                        s = s + "`" + sItem.Alias + "` INT NULL,";
                                         break;
                                     case "uint16":
-                                        s = s + "[" + sItem.Alias + "] INT NULL,";
+                                        s = s + "`" + sItem.Alias + "` INT NULL,";
                                         break;
                                     case "int64":
-                                        s = s + "[" + sItem.Alias + "] INT NULL,";
+                                        s = s + "`" + sItem.Alias + "` BIGINT NULL,";
                                         break;
                                     case "uint64":
-                                        s = s + "[" + sItem.Alias + "] INT NULL,";
+                                        s = s + "`" + sItem.Alias + "` BIGINT UNSIGNED NULL,";
                                         break;
                                     case "single":
                                     case "double":
-                                        s = s + "[" + sItem.Alias + "] FLOAT(38) NULL,";
+                                        s = s + "`" + sItem.Alias + "` FLOAT(38) NULL,";
                                         break;
                                     case "char":
-                                        s = s + "[" + sItem.Alias + "] CHAR(" + iValColSize.ToString() + ") NULL,";
+                                        s = s + "`" + sItem.Alias + "` CHAR(" + iValColSize.ToString() + ") NULL,";
                                         break;
                                     case "boolean":
                                     case "bool":
-                                        s = s + "[" + sItem.Alias + "] BIT NULL,";
+                                        s = s + "`" + sItem.Alias + "` BIT NULL,";
                                         break;
                                     case "object":
-                                        s = s + "[" + sItem.Alias + "] varchar(" + iValColSize.ToString() + ") NULL,";
+                                        s = s + "`" + sItem.Alias + "` varchar(" + iValColSize.ToString() + ") NULL,";
                                         break;
                                     case "eventnotification":
-                                        s = s + "[" + sItem.Alias + "] varchar(" + iValColSize.ToString() + ") NULL,";
+                                        s = s + "`" + sItem.Alias + "` varchar(" + iValColSize.ToString() + ") NULL,";
                                         break;
                                     case "string":
-                                        s = s + "[" + sItem.Alias + "] varchar(" + iValColSize.ToString() + ") NULL,";
+                                        s = s + "`" + sItem.Alias + "` varchar(" + iValColSize.ToString() + ") NULL,";
                                         break;
                                     case "decimal":
-                                        s = s + "[" + sItem.Alias + "] DECIMAL(38) NULL,";
+                                        s = s + "`" + sItem.Alias + "` DECIMAL(38) NULL,";
                                         break;
                                     default:
-                                        s = s + "[" + sItem.Alias + "] varchar(" + iValColSize.ToString() + ") NULL,";
+                                        s = s + "`" + sItem.Alias + "` varchar(" + iValColSize.ToString() + ") NULL,";
                                         break;
                                 }
                             }
 
-                            sQuery = "use " + UserFriendlyName + "\r\n                            create table\t" + tableName + "(" + s + "TimeStamp datetime NOT NULL)";
+                            sQuery = "use " + UserFriendlyName + ";\r\n                            create table\t" + tableName + "(" + s + "TimeStamp datetime NOT NULL)";
                         }
 
 
@@ -462,7 +463,7 @@ namespace Resources
                         string sQueryVals = "";
                         foreach (var sItem in _items)
                         {
-                            sQueryCols = sQueryCols + "[" + sItem.Alias + "],";
+                            sQueryCols = sQueryCols + "`" + sItem.Alias + "`,";
                             if (sItem.Properties.DataType == typeof(decimal))
                                 sQueryVals += "'0',";
                             else
@@ -755,7 +756,7 @@ namespace Resources
                     }
                 }
 
-                var sQuery = "alter database " + db + " set single_user with rollback immediate\r\n                                      alter database " + db + " set multi_user with rollback immediate\r\n                                      drop database " + db;
+                var sQuery = "drop database " + db;
 
                 lock (oWriteLock)
                 {
@@ -1013,7 +1014,7 @@ namespace Resources
                             var sPath = assetAttributes[2];
 
                             var testItem = new SQLItem(this, sAlias);
-                            testItem.Query = "select Value, TimeStamp, Quality, DataType from Items where Name = '" + EscapeSqlValue(sAlias) + "'";
+                            testItem.Query = "select Value, TimeStamp, Quality, DataType from Items where ID = '" + EscapeSqlValue(sAlias) + "'";
                             testItem.bExpertSQLItem = true;
                             testItem.Alias = sAlias;
                             if (!Items.ContainsKey(testItem.GetItemIdentifier()))
