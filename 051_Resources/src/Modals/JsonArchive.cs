@@ -283,7 +283,7 @@ namespace Resources.Modals
                     string line = reader.ReadLine();
                     if (ignoreCommas)
                     {
-                        if (line.StartsWith(index.ToString()))
+                        if (line.StartsWith(index.ToString() + ","))
                         {
                             return ParseLineToContainer(line);
                         }
@@ -307,7 +307,7 @@ namespace Resources.Modals
                                             if (splits[1] != "1") goto Continue;
                                             break;
                                         case JsonUtilities.JsonArchiver.EncodeCase.Decoded:
-                                            if (splits[1] != "2") goto Continue;
+                                            if (splits[1] != "0") goto Continue;
                                             break;
                                         default:
                                             //EncodeCase.Both
@@ -319,7 +319,7 @@ namespace Resources.Modals
                                     if (splits[2] != type)
                                         goto Continue;
                                 }
-                                fileStream.Close();
+                                if (!subtopic) fileStream.Close();
                                 string[] lineSplits = line.Split(new char[] { ',' }, 5);
                                 if (lineSplits[2] == "Protobuf")
                                 {
@@ -334,6 +334,7 @@ namespace Resources.Modals
                                         {
                                             if (metric.Name == subtopicStr)
                                             {
+                                                fileStream.Close();
                                                 return new JsonTreeViewer.JsonViewContainer(payload, lineSplits[3], lineSplits[1] == "1", long.Parse(lineSplits[0]));
                                             }
                                         }
@@ -353,6 +354,7 @@ namespace Resources.Modals
                                             string id = (string)j["ID"];
                                             if (id == subtopicStr)
                                             {
+                                                fileStream.Close();
                                                 return new JsonTreeViewer.JsonViewContainer(lineSplits[4], lineSplits[3], lineSplits[1] == "1", long.Parse(lineSplits[0]));
                                             }
                                         }
@@ -433,7 +435,7 @@ namespace Resources.Modals
                     string line = reader.ReadLine();
                     if (ignoreCommas)
                     {
-                        if (line.StartsWith(index.ToString()))
+                        if (line.StartsWith(index.ToString() + ","))
                         {
                             return line;
                         }
@@ -457,7 +459,7 @@ namespace Resources.Modals
                                             if (splits[1] != "1") goto Continue;
                                             break;
                                         case JsonUtilities.JsonArchiver.EncodeCase.Decoded:
-                                            if (splits[1] != "2") goto Continue;
+                                            if (splits[1] != "0") goto Continue;
                                             break;
                                         default:
                                             //EncodeCase.Both
@@ -567,7 +569,7 @@ namespace Resources.Modals
                                     }
                                     if (hasEncode)
                                     {
-                                        JsonUtilities.JsonArchiver.EncodeCase lineEncode = (JsonUtilities.JsonArchiver.EncodeCase)Enum.Parse(typeof(JsonUtilities.JsonArchiver.EncodeCase), splits[1]);
+                                        JsonUtilities.JsonArchiver.EncodeCase lineEncode = splits[1] == "1" ? JsonUtilities.JsonArchiver.EncodeCase.Encoded : JsonUtilities.JsonArchiver.EncodeCase.Decoded;
                                         if (lineEncode != encoded)
                                         {
                                             continue;
