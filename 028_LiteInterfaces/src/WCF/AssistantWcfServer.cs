@@ -58,13 +58,13 @@ namespace LiteInterfaces.WCF
             var serviceDebug = host.Description.Behaviors.Find<System.ServiceModel.Description.ServiceDebugBehavior>();
             if (serviceDebug == null)
             {
-                host.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceDebugBehavior() { IncludeExceptionDetailInFaults = true });
+                host.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceDebugBehavior() { IncludeExceptionDetailInFaults = false });
             }
             else
             {
-                if (!serviceDebug.IncludeExceptionDetailInFaults)
+                if (serviceDebug.IncludeExceptionDetailInFaults)
                 {
-                    serviceDebug.IncludeExceptionDetailInFaults = true;
+                    serviceDebug.IncludeExceptionDetailInFaults = false;
                 }
             }
 

@@ -76,13 +76,13 @@ namespace Resources.Modals
             var debugBehavior = serviceHost.Description.Behaviors.Find<System.ServiceModel.Description.ServiceDebugBehavior>();
             if (debugBehavior == null)
             {
-                serviceHost.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceDebugBehavior() { IncludeExceptionDetailInFaults = true });
+                serviceHost.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceDebugBehavior() { IncludeExceptionDetailInFaults = false });
             }
             else
             {
-                if (!debugBehavior.IncludeExceptionDetailInFaults)
+                if (debugBehavior.IncludeExceptionDetailInFaults)
                 {
-                    debugBehavior.IncludeExceptionDetailInFaults = true;
+                    debugBehavior.IncludeExceptionDetailInFaults = false;
                 }
             }
 
