@@ -216,7 +216,7 @@ namespace Resources.Modals
             if (trendValue.m_Item.Properties.Value is Opc.Hda.ItemValueCollection)
             {
                 if ((trendValue.m_Item.Properties.Value as Opc.Hda.ItemValueCollection).Count > 0)
-                    myobject[2] = ((trendValue.m_Item.Properties.Value as Opc.Hda.ItemValueCollection)[(trendValue.m_Item.Properties.Value as Opc.Hda.ItemValueCollection).Count - 1].Value as object).ToString(); 
+                    myobject[2] = ((trendValue.m_Item.Properties.Value as Opc.Hda.ItemValueCollection)[(trendValue.m_Item.Properties.Value as Opc.Hda.ItemValueCollection).Count - 1].Value as object)?.ToString() ?? "N/A"; 
                 else
                     myobject[2] = "N/A";
 
