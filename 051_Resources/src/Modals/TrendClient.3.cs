@@ -269,7 +269,7 @@ namespace Resources.Modals
         {
             try
             {
-                this.nChartControl1.Serializer.SaveControlStateToFile(@"C:\Users\jdoe\Desktop\OPC Expert\OPCExpert\bin\Debug\ChartState.cncx", PersistencyFormat.CustomXML);
+                this.nChartControl1.Serializer.SaveControlStateToFile(System.IO.Path.Combine(Application.StartupPath, "ChartState.cncx"), PersistencyFormat.CustomXML);
             }
             catch (Exception ex)
             {
