@@ -120,7 +120,7 @@ namespace OPCExpert
         /// </summary>
         private void ItemDataGridView_CellClick(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.ColumnIndex == 0)
+            if (e.ColumnIndex == 0 && e.RowIndex >= 0)
             {
                 ColorDialog FDialog = new ColorDialog();
                 if (FDialog.ShowDialog() == DialogResult.OK)

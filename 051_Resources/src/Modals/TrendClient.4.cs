@@ -750,7 +750,7 @@ else
         /// </summary>
         private void ItemDataGridView_CellClick(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.ColumnIndex == 0)
+            if (e.ColumnIndex == 0 && e.RowIndex >= 0)
             {
                 ColorDialog colorPalette = new ColorDialog();
                 if (colorPalette.ShowDialog() == DialogResult.OK)
@@ -779,7 +779,8 @@ else
 
                     scale.MajorGridStyle.SetShowAtWall(ChartWallType.Back, true);
                     scale.MajorGridStyle.LineStyle.Color = Color.LightGray;
-                    ((NAxisBase)MainList[0].LineDictionary[((TrendValue)ItemDataGridView.Rows[e.RowIndex].Tag).m_Item].m_Axis).ScaleConfigurator = scale;
+                    if (((TrendValue)ItemDataGridView.Rows[e.RowIndex].Tag).m_Item != null)
+                        ((NAxisBase)MainList[0].LineDictionary[((TrendValue)ItemDataGridView.Rows[e.RowIndex].Tag).m_Item].m_Axis).ScaleConfigurator = scale;
                 }
             }
         }
