@@ -533,6 +533,7 @@ namespace OPCExpert
             {
                 if (ItemDataGridView.Rows[i].Selected) Index = i;
             }
+            if (Index == -1) return;
             // The unsubscribe call runs on a background thread so the UI does not wait on the
             // server, and it does not keep the process alive. The row index is captured when the
             // menu is clicked.

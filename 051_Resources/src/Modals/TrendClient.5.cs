@@ -382,12 +382,15 @@ namespace Resources.Modals
             // nothing.
             if (Items[0].Server.Connected == false)
             {
-                pStartBar.SetMax();
-                while (!pStartBar.IsHandleCreated)
-                    Thread.Sleep(100);
-                pStartBar.bforceClose = true;
-                pStartBar.Close();
-                pStartBar = null;
+                if (pStartBar != null)
+                {
+                    pStartBar.SetMax();
+                    while (!pStartBar.IsHandleCreated)
+                        Thread.Sleep(100);
+                    pStartBar.bforceClose = true;
+                    pStartBar.Close();
+                    pStartBar = null;
+                }
                 ShowMessage("The was a problem connecting to the Expert UA Server.", false);
             }
         }
@@ -430,6 +433,8 @@ namespace Resources.Modals
                     Index = i;
                 }
             }
+            if (Index == -1)
+                return;
             // Unsubscribing runs on a background thread so the UI stays responsive and the thread
             // does not keep the process alive.
             var newThread = new Thread(() =>
