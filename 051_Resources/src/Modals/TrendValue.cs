@@ -251,6 +251,7 @@ namespace Resources.Modals
                 // An empty element has no children, so reading further would move past it.
                 if (reader.IsEmptyElement)
                 {
+                    reader.Read();
                     return;
                 }
 
@@ -267,11 +268,13 @@ namespace Resources.Modals
                         subReader.Read();
                         XmlSerializer _TVSSerializer = new XmlSerializer(typeof(TrendValueSettings));
                         var setting = _TVSSerializer.Deserialize(subReader) as TrendValueSettings;
+                        subReader.Close();
                         Settings = setting;
                     }
 
                 }
 
+                reader.ReadEndElement();
                 return;
             }
             catch (Exception ex)
