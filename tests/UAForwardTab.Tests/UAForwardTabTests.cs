@@ -130,6 +130,32 @@ namespace UAForwardTab.Tests
         }
 
         /// <summary>
+        /// A saved trigger on two compared values, firing on every change, opened again (Edit
+        /// trigger) and accepted unchanged keeps its second operand, its relationship and on-change.
+        /// </summary>
+        [Fact]
+        public void TriggerForm_AcceptedUnchanged_KeepsTheSecondOperandAndOnChange()
+        {
+            var item = new CSVItem(m_sourceserver, "Flow", "Flow", new ItemProperties { DataType = typeof(double) });
+            var comparison = new ValueComparisonTrigger { OperandRelationship = "1", TriggerTrue = true, TriggerFalse = true };
+            comparison.ValueOperandOne = new ValueOperand { Enabled = true, Operand = "2", Value = "10" };
+            comparison.ValueOperandTwo = new ValueOperand { Enabled = true, Operand = "3", Value = "90" };
+            item.CreateWatchdog(new List<Trigger> { comparison }, new List<Resources.Action> { new ArchiveAction() });
+            var actions = new List<Resources.Action> { new ArchiveAction(), new EmailAction() };
+            using (var form = new Resources.Modals.TriggerForm(item, actions, new Resources.InterProcess.EmailSettingsConfiguration()))
+            {
+                form.Show();
+                Application.DoEvents();
+                ((Button)form.Controls.Find("btn_Ok", true).Single()).PerformClick();
+            }
+
+            var saved = Assert.Single(item.Watchdog.Triggers.OfType<ValueComparisonTrigger>());
+            Assert.True(saved.ValueOperandTwo.Enabled);
+            Assert.Equal("1", saved.OperandRelationship);
+            Assert.True(saved.TriggerTrue && saved.TriggerFalse);
+        }
+
+        /// <summary>
         /// Editing the forward server's MQTT broker (Edit settings) starts from its settings, TLS
         /// included, so accepting the dialog unchanged keeps TLS on.
         /// </summary>

@@ -124,8 +124,8 @@ namespace Resources.Modals
 
                     // An existing EmailAction seeds the email dialog. Otherwise the site-level
                     // options do.
-                    cbEmail.Checked = currentwatchdog.Actions?.OfType<EmailAction>().Any() ?? false;
-                    if (currentwatchdog.Actions?.OfType<EmailAction>().Any() ?? false)
+                    cbEmail.Checked = currentwatchdog?.Actions?.OfType<EmailAction>().Any() ?? false;
+                    if (currentwatchdog?.Actions?.OfType<EmailAction>().Any() ?? false)
                     {
                         EmailAction ea = currentwatchdog.Actions?.OfType<EmailAction>().First();
                         Emailer = new Email_Configuration(ea);
@@ -237,6 +237,8 @@ namespace Resources.Modals
                         {
                             cmb_OperandsTwo.SelectedIndex = int.Parse(t5.ValueOperandTwo.Operand);
                             tb_EqualToOperandTwo.Text = t5.ValueOperandTwo.Value?.ToString();
+                            cmb_OperandsRelationship.SelectedIndex = int.Parse(t5.OperandRelationship);
+                            cb_SecondOperand.Checked = true;
                         }
                         nud_ChangeTime1.Enabled = true;
                     }
@@ -250,7 +252,7 @@ namespace Resources.Modals
                     // hold at least one trigger, since indexing an empty list throws.
                     if (currentwatchdog.Triggers[0].TriggerTrue && currentwatchdog.Triggers[0].TriggerFalse)
                         rbtn_OnChange.Checked = true;
-                    if (currentwatchdog.Triggers[0].TriggerTrue)
+                    else if (currentwatchdog.Triggers[0].TriggerTrue)
                         rbtn_True.Checked = true;
                     else
                         rbtn_False.Checked = true;
