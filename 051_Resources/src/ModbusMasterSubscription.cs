@@ -211,16 +211,15 @@ namespace Resources
                 }
 
                 // Items that do not belong to this subscription are dropped. The enable flag is
-                // applied only to diagnostic items; these items are always activated and the
-                // subscription enabled.
+                // applied to these items and to the subscription.
                 items = Items.Intersect(items).Cast<EItem>().ToList();
                 items.ForEach(t => 
                 { 
-                    t.Active = true;
-                    t.Enabled = true;
+                    t.Active = enable;
+                    t.Enabled = enable;
                     t.State = EItem.ItemState.Asynchronous;
                 });                
-                Enable(true);
+                Enable(enable);
                 LogTrace.WriteMethodLog(false, "EnableItems: " + this.Name + " enabled= " + Enabled.ToString() + " Updaterate= " + UpdateRate.ToString() + " Item Count: " + items.Count.ToString());    // Capture the ItemCount
                 Server.UpdateActiveItemDiagnostic();
             }
