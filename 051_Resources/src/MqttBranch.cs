@@ -59,7 +59,7 @@ namespace Resources
             {
                 // Runs before browsing so the wildcard node already registered on the subscriber
                 // is replaced by this branch, with its children, before more are collected.
-                if (!m_done_override_subbranch && this.Parent is MqttServerSubscriber sub)
+                if (!m_done_override_subbranch && this.Server is MqttServerSubscriber sub)
                 {
                     OverrideExistingSubranch(sub);
                 }
