@@ -141,9 +141,8 @@ namespace Resources
 
         public int GetItemAge()
         {
-            // The subtraction is LastUpdate minus now, so the result is zero or negative. Minutes
-            // is only the minutes part of the TimeSpan (0 to 59 in size), not the total minutes.
-            return (LastUpdate - DateTime.Now).Minutes;
+            // The age is the total number of whole minutes elapsed since LastUpdate.
+            return (int)(DateTime.Now - LastUpdate).TotalMinutes;
         }
         public void SetLastUpdate()
         {
@@ -285,7 +284,7 @@ namespace Resources
         public static ItemProperties DynamicArrayItemProperties(JToken value, DateTime timestamp)
         {
             if (value is JProperty property)
-                return DynamicArrayItemProperties(property, timestamp, property.Name);
+                return DynamicItemProperties(property, timestamp, typeof(string[]));
 
             return DynamicItemProperties(value, timestamp, typeof(string[]));
         }
@@ -375,10 +374,9 @@ namespace Resources
                 properties.SetQuality((uint)vqt.StatusCode);
             }
 
-            // Both timestamps are read with .Value and no null check. A VQT message without
-            // timestamps throws here, while SetProperties(object) falls back to DateTime.Now.
-            properties.SourceTimestamp = vqt.SourceTimestamp.Value;
-            properties.ServerTimestamp = vqt.ServerTimestamp.Value;
+            // A missing timestamp falls back to DateTime.Now, as in SetProperties(object).
+            properties.SourceTimestamp = vqt.SourceTimestamp == null ? DateTime.Now : vqt.SourceTimestamp.Value;
+            properties.ServerTimestamp = vqt.ServerTimestamp == null ? DateTime.Now : vqt.ServerTimestamp.Value;
             return properties;
         }
         public static ItemProperties SetItemProperties(JItemProperties jproperties, ItemProperties properties = null)
@@ -596,9 +594,8 @@ namespace Resources
             }
             catch (Exception)
             {
-                // Exceptions are rethrown, so this method never returns false because of a parse
-                // error. It only returns false when Deserialize returns null.
-                throw;
+                // A parse error makes this method return false.
+                return false;
             }
             return item != null;
         }
