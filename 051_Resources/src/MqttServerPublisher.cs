@@ -616,7 +616,6 @@ namespace Resources
                 {
                     PingTimer.Enabled = false;
                     PingTimer.Stop();
-                    Items.Clear();
                     PingTimer = null;
                 }
                 if (BirthTimer != null)
@@ -1342,14 +1341,14 @@ namespace Resources
                             }
                             else
                             {
-                                // Example of the JSON will topic: "a/b" gives "a/b/NDEATH", and
-                                // "a/b/c/d" gives "a/b/NDEATH/d".
+                                // Example of the JSON will topic: "a/b" and "a/b/c" give "a/b/NDEATH",
+                                // and "a/b/c/d" gives "a/b/NDEATH/d".
                                 string[] split = DefaultTopic.Split('/');
-                                if (split.Count() == 2)
+                                if (split.Count() == 2 || split.Count() == 3)
                                 {
                                     willTopic = string.Format("{0}/{1}/{2}", split[0], split[1], "NDEATH");
                                 }
-                                else if (split.Count() > 2)
+                                else if (split.Count() > 3)
                                 {
                                     willTopic = string.Format("{0}/{1}/{2}/{3}", split[0], split[1], "NDEATH", split[3]);
                                 }
@@ -1681,18 +1680,24 @@ namespace Resources
                             }
                             ping_response = false;
                             ping_request_sent = true;
-                            ServerNetworkStream.Write(ping);
-                            // The connection is marked for reconnection only if nothing has been
-                            // read for LastContactTimeout and no PINGRESP arrives within
-                            // PingRequestTimeout. The PINGRESP itself sets ping_response on the
-                            // listener thread.
-                            if (last_read_time.ElapsedMilliseconds > LastContactTimeout && !WaitForSignOfLife())
+                            try
                             {
-                                State = ServerState.Reconnecting;
-                                WriteLog(true, "Ping request timed-out, state set to reconnecting...");
+                                ServerNetworkStream.Write(ping);
+                                // The connection is marked for reconnection only if nothing has been
+                                // read for LastContactTimeout and no PINGRESP arrives within
+                                // PingRequestTimeout. The PINGRESP itself sets ping_response on the
+                                // listener thread.
+                                if (last_read_time.ElapsedMilliseconds > LastContactTimeout && !WaitForSignOfLife())
+                                {
+                                    State = ServerState.Reconnecting;
+                                    WriteLog(true, "Ping request timed-out, state set to reconnecting...");
+                                }
+                                Console.WriteLine(MQTT_Library.MQTT.Breakline);
                             }
-                            Console.WriteLine(MQTT_Library.MQTT.Breakline);
-                            ping_request_sent = false;
+                            finally
+                            {
+                                ping_request_sent = false;
+                            }
                         }
                     }
                     catch (NullReferenceException exc)
@@ -1921,6 +1926,7 @@ namespace Resources
             Payload sparkplugb_payload;
             if (IsUDP)
             {
+                sparkplugb_topic = SparkplugB.ConvertToDataCommandTypeTopic(topic);
                 List<EItem> udp_package = new List<EItem>();
                 foreach (var item in items)
                 {
@@ -1946,7 +1952,7 @@ namespace Resources
                 if (udp_package.Count() > 0)
                 {
                     if (_QueuedMaxAgeItems.Count > 0)
-                        while (_QueuedMaxAgeItems.Count() > 0 || udp_package.Count() >= UDPPackageCutoff)
+                        while (_QueuedMaxAgeItems.Count() > 0 && udp_package.Count() < UDPPackageCutoff)
                         {
                             udp_package.Add(_QueuedMaxAgeItems.First().Item);
                             _QueuedMaxAgeItems.RemoveAt(0);
@@ -1998,7 +2004,7 @@ namespace Resources
                 if (udp_package.Count() > 0)
                 {
                     if (_QueuedMaxAgeItems.Count > 0)
-                        while (_QueuedMaxAgeItems.Count() > 0 || udp_package.Count() >= UDPPackageCutoff)
+                        while (_QueuedMaxAgeItems.Count() > 0 && udp_package.Count() < UDPPackageCutoff)
                         {
                             udp_package.Add(_QueuedMaxAgeItems.First());
                             _QueuedMaxAgeItems.RemoveAt(0);
@@ -3360,6 +3366,11 @@ namespace Resources
                     PublishReceived(mqtt_packet);
                     break;
 
+                // Publish release
+                case 0x60:
+                    PUBREL_ID = MQTT_Library.MQTT.GetPacketID(mqtt_packet);
+                    break;
+
                 // Publish complete
                 case 0x70:
                     PublishComplete(mqtt_packet);
@@ -3712,9 +3723,9 @@ namespace Resources
         private bool SendPublishReceive(ushort packet_id)
         {
             byte[] packet = MQTT_Library.MQTT.PublishReceivedPacket(packet_id);
-            if (WriteToNetworkStream(packet))
+            if (WriteToNetworkStream(packet) && WaitForPublishRelease(packet_id))
             {
-                return WaitForPublishRelease(packet_id);
+                return WriteToNetworkStream((byte[])new MQTT_Library.MQTT.PublishCompletePacket(packet_id));
             }
             return false;
         }
@@ -4692,6 +4703,10 @@ namespace Resources
                 else if (service_type == MQTT_Library.MQTT.ServiceType.MQTTXml.ToString())
                 {
                     ServiceType = MQTT_Library.MQTT.ServiceType.MQTTXml;
+                }
+                else if (service_type == MQTT_Library.MQTT.ServiceType.GenericMQTT.ToString())
+                {
+                    ServiceType = MQTT_Library.MQTT.ServiceType.GenericMQTT;
                 }
                 else
                 {

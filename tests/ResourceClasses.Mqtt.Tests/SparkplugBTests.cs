@@ -184,6 +184,35 @@ public class SparkplugBTests
         }
     }
 
+    /// <summary>A publisher whose monitoring stops, as on Disconnect, keeps its configured items.</summary>
+    [Fact]
+    public void PublisherKeepsItsItemsWhenMonitoringStops()
+    {
+        var publisher = new MqttServerPublisher(new EComputer((Resource)null, "localhost"), "Test Broker", new Dictionary<string, string> { { "URL", "127.0.0.1" } });
+        var item = new MqttItem(publisher, "Level", new ItemProperties { DataType = typeof(double) }) { Alias = "Level" };
+        publisher.Items["Level"] = item;
+        publisher.StartMonitoring();
+        publisher.StopMonitoring();
+        Assert.Same(item, Assert.Single(publisher.Items.Values));
+    }
+
+    /// <summary>A saved publisher of XML (GenericMQTT) is read back, as the computer reads its servers, with that type and its items.</summary>
+    [Fact]
+    public void SavedGenericPublisherIsReadBackWithItsTypeAndItems()
+    {
+        var options = new Dictionary<string, string> { { "URL", "127.0.0.1" }, { "ServiceType", "GenericMQTT" } };
+        var publisher = new MqttServerPublisher(new EComputer((Resource)null, "localhost"), "Test Broker", options);
+        foreach (string name in new[] { "Level", "Flow" })
+            publisher.Items[name] = new MqttItem(publisher, "localhost." + name, new ItemProperties { DataType = typeof(double) }) { Alias = name };
+        var xml = new StringWriter();
+        new System.Xml.Serialization.XmlSerializer(typeof(MqttServerPublisher)).Serialize(xml, publisher);
+
+        var read = (MqttServerPublisher)new System.Xml.Serialization.XmlSerializer(typeof(MqttServerPublisher)).Deserialize(System.Xml.Linq.XElement.Parse(xml.ToString()).CreateReader());
+
+        Assert.Equal(MQTT.ServiceType.GenericMQTT, read.ServiceType);
+        Assert.Equal(new[] { "Flow", "Level" }, read.Items.Keys.OrderBy(k => k));
+    }
+
     [Fact]
     public void SubscriberReadsSparkplugDataThatArrivesInTwoReads()
     {
