@@ -46,6 +46,7 @@ namespace Resources
             this.Name = reader.GetAttribute("Name");
             this.Path = reader.GetAttribute("Path");
             this.Server = reader.GetAttribute("Server");
+            reader.Skip();
         }
 
         public void WriteXml(System.Xml.XmlWriter writer)
