@@ -453,14 +453,14 @@ public class OLDACTION
 						Process process = new Process();
 						process.StartInfo.FileName = FileName;
 						process.Start();
-						startSucceed = false;
-						// ExitCode is read straight after Start without waiting for the process to
-						// end. A non-zero code sets retry, which starts the program again; an
+						startSucceed = true;
+						// ExitCode is read only when the process has already ended, without waiting
+						// for it. A non-zero code is logged and the program is not started again; an
 						// exception ends the loop after one log entry.
-						int exitCode = process.ExitCode;
+						int exitCode = process.HasExited ? process.ExitCode : 0;
 						if (exitCode != 0)
 						{
-							retry = true;
+							retry = false;
 							LogTrace.WriteError("16062101 - There was a problem trying to start the process. Exception: " + exitCode);
 						}
 						else
@@ -700,8 +700,9 @@ public class OLDACTION
 		/// </summary>
 		public void ReadXml(XmlReader reader)
 		{
+			bool isEmpty = reader.IsEmptyElement;
 			reader.Read();
-			if (reader.IsEmptyElement)
+			if (isEmpty)
 			{
 				return;
 			}
