@@ -46,10 +46,12 @@ namespace Resources
             Server = server;
             UpdateRate = updaterate;
             Name = name;
+            Items = new SafeList<EItem>();
             if (items != null)
             {
                 foreach (EItem i in items)
                 {
+                    Items.Add(i);
                 }
             }
             else            
@@ -83,7 +85,7 @@ namespace Resources
             {
                 iV[j] = new ItemValue((Opc.ItemIdentifier)(i.Item as OPCItem).Handle);
                 iV[j].Value = i.Value;
-                iV[j].ClientHandle = i;
+                iV[j].ClientHandle = i.Item;
                 ++j;
             }
             try
@@ -117,7 +119,8 @@ namespace Resources
         {
             bool results = false;
             btemp = true;
-            
+            try
+            {
             bool x = Write(ItemValues);
             // Only items whose ResultID is 0 after the write are read back. Items the server
             // rejected were given a non-zero ResultID by Write and are left out.
@@ -154,6 +157,11 @@ namespace Resources
             }
             btemp = false;
             return results;
+            }
+            finally
+            {
+                btemp = false;
+            }
         }
         public bool AddItems(List<EItem> items)
         {
@@ -643,7 +651,10 @@ namespace Resources
                     }
                 }
                 else
+                {
+                    Enabled = enable;
                     StartSyncReadThread();
+                }
                 // Enabled changes only after the server calls succeed. On failure it keeps its old
                 // value and the exception is rethrown.
                 Enabled = enable;
