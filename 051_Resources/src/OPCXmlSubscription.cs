@@ -19,7 +19,12 @@ namespace Resources {
   /// </summary>
   [System.Serializable]
   public class OPCXmlSubscription : ISubscription {
-    [System.NonSerialized] private readonly object m_subscriptionlock = new object();
+    [System.NonSerialized] private object m_subscriptionlock = new object();
+
+    [System.Runtime.Serialization.OnDeserialized]
+    private void RestoreSubscriptionLock(System.Runtime.Serialization.StreamingContext context) {
+      m_subscriptionlock = new object();
+    }
 
     [System.NonSerialized] private Timer m_synctimer;
     /// <summary>
@@ -41,8 +46,10 @@ namespace Resources {
       Server = server;
       UpdateRate = updaterate;
       Name = name;
+      Items = new InterProcess.SafeList<EItem>();
       if (items != null) {
         foreach (EItem item in items) {
+          Items.Add(item);
         }
       } else {
         Items = new InterProcess.SafeList<EItem>();
@@ -120,6 +127,7 @@ namespace Resources {
       List<EItem> readresults;
       bool results = false;
       btemp = true;
+      try {
       bool writeresults = Write(ItemValues);
 
       // Only items whose ResultID is still 0 are read back. Write sets a non-zero ResultID on
@@ -156,6 +164,9 @@ namespace Resources {
       }
       btemp = false;
       return results;
+      } finally {
+        btemp = false;
+      }
     }
 
     /// <summary>
@@ -248,7 +259,6 @@ namespace Resources {
                   "Error adding item to subscription");
                 iitems[i].CheckException(rex);
                 bRetryAdd = true;
-                results = false;
                 // With bReconnectFailtoAdd set, a failed item is still kept in Items.
                 // add_to_failed then puts the server into Reconnecting after the loop.
                 if (Server.bReconnectFailtoAdd) {
@@ -324,7 +334,7 @@ namespace Resources {
         }
       }
 
-      List<EItem> iitems = items.Where(i => i is OpcXmlItem && !Items.Contains(i)).ToList();
+      List<EItem> iitems = items.Where(i => i is OpcXmlItem && Items.Contains(i)).ToList();
       Opc.Da.Item[] iitemArray = new Opc.Da.Item[iitems.Count];
       for (int i = 0; i < iitems.Count; i++) {
         iitemArray[i] = new Opc.Da.Item((Opc.Da.Item)((OpcXmlItem)iitems[i]).Handle);
@@ -561,6 +571,7 @@ namespace Resources {
         }
         else {
           // In any state other than Asynchronous, the poll timer is started instead.
+          Enabled = enable;
           StartSyncReadThread();
         }
 
