@@ -95,6 +95,14 @@ namespace Resources
                         branchNodes = (Server.Pointer as Opc.Da.Server).Browse(branch, filter, out position);
                     }
                 }
+
+                // Follow the continuation position until the server has returned every element.
+                while (branchNodes != null && position != null)
+                {
+                    Opc.Da.BrowseElement[] moreNodes = (Server.Pointer as Opc.Da.Server).BrowseNext(ref position);
+                    if (moreNodes != null)
+                        branchNodes = branchNodes.Concat(moreNodes).ToArray();
+                }
                     
             }
             catch (Exception ex)
