@@ -39,7 +39,7 @@ namespace Resources
                 // Same split as the other redundant item: "A/B/C/D" becomes "B/C".
                 List<string> browsepath = CurrentItem.BrowsePath.Split(new string[] { CurrentItem.Server.DirectoryPathSeparator }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 browsepath.RemoveAt(0);
-                BrowsePath = browsepath[0] + Server.DirectoryPathSeparator + browsepath[1];
+                BrowsePath = browsepath.Count > 1 ? browsepath[0] + Server.DirectoryPathSeparator + browsepath[1] : browsepath[0];
             }
             else
                 BrowsePath = CurrentItem.GetItemIdentifier();
@@ -56,11 +56,15 @@ namespace Resources
             List<Resource> browsedlist = CurrentItem.Browse();
             foreach (Resource browsed in browsedlist)
             {
+                // An inner item that is already wrapped keeps its wrapper, as in the redundant
+                // branch, so a repeated browse does not recreate it.
+                if (Attributes.Values.Any(a => ((RedundantItemBETA)a).Contains(browsed as EItem)))
+                    continue;
                 var wrappeditems = ((RedundantServer)Server).CreateWrappedItems(browsed as EItem);
                 var newItem = new RedundantItemBETA(this, wrappeditems);
-                // Entries are keyed by item identifier, and Add throws ArgumentException on a
-                // duplicate key.
-                Attributes.Add(newItem.GetItemIdentifier(), newItem);
+                // Entries are keyed by item identifier, and a repeated browse replaces the
+                // existing entry.
+                Attributes[newItem.GetItemIdentifier()] = newItem;
             }
             return Attributes.Values.Cast<Resource>().ToList();
         }
