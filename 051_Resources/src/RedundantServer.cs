@@ -166,8 +166,8 @@ namespace Resources
                 switch (mode)
                 {
                     case FailOverMode.Hot:
-                        // Skip(1) assumes the first entry in the collection is the active one.
-                        foreach (EServer s in Servers.Skip(1))
+                        // Every server other than the current one is a backup.
+                        foreach (EServer s in Servers.Where(x => x != CurrentServer))
                         {
                             foreach (ISubscription sub in s.Subscriptions.Values)
                             {
@@ -177,7 +177,7 @@ namespace Resources
                         }
                         break;
                     case FailOverMode.Warm:
-                        foreach (EServer s in Servers.Skip(1))
+                        foreach (EServer s in Servers.Where(x => x != CurrentServer))
                         {
                             foreach (ISubscription sub in s.Subscriptions.Values)
                             {
@@ -197,8 +197,8 @@ namespace Resources
         /// <summary>
         /// The old server is disconnected on a separate thread so this call does not block on it.
         /// Cold mode takes the next server whether or not it is connected, because it will be
-        /// started; the other modes take only an available one. This method always returns true,
-        /// whatever the inner switch returns.
+        /// started; the other modes take only an available one. This method returns the result of
+        /// the inner switch.
         /// </summary>
         public bool InitiateSwitchOver()
         {
@@ -218,7 +218,7 @@ namespace Resources
                 else
                     newserver = Servers.NextAvailable();
                 var result = InitiateSwitchOver(newserver);
-                return true;
+                return result;
             }
         }
 
@@ -828,7 +828,7 @@ namespace Resources
                             innersecondaryanditempair.Item2.SetProperties(innersecondaryanditempair.Item1.Properties);
                             // This pairing relies on the backup read returning results in the same
                             // order and count as the items that were requested.
-                            results[index]=(FillItemResultContainer(listofinnerprimaryanditems[index].Item2, innerbackupitemresults[index]));
+                            results[items.IndexOf(listofinnerprimaryanditems[index].Item2)]=(FillItemResultContainer(listofinnerprimaryanditems[index].Item2, innerbackupitemresults[index]));
                             ResourceInfo ri = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                             ri.Source = GetType().Name;
                             if (items.Count() == 1)
@@ -851,7 +851,7 @@ namespace Resources
             for (int i = 0; i < listofinnerprimaryanditems.Count; i++)
             {
                 listofinnerprimaryanditems[i].Item2.SetProperties(listofinnerprimaryanditems[i].Item1.Properties);
-                results[i]=FillItemResultContainer(listofinnerprimaryanditems[i].Item2, innercurrentitemresults[i]);
+                results[items.IndexOf(listofinnerprimaryanditems[i].Item2)]=FillItemResultContainer(listofinnerprimaryanditems[i].Item2, innercurrentitemresults[i]);
                 ResourceInfo ri = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 ri.Source = GetType().Name;
                 if (items.Count() == 1)
@@ -1183,7 +1183,7 @@ namespace Resources
 
                         break;
                     case FailOverMode.Cold:
-                        Servers.CurrentServer.RemoveSubscription((subscription as RedundantSubscription).CurrentSubscription);
+                        Servers.CurrentServer.RemoveDataChangedEvent((subscription as RedundantSubscription).CurrentSubscription);
                         (subscription as RedundantSubscription).CurrentSubscription.DataChanged -= (subscription as RedundantSubscription).OnDataChange;
                         break;
                     default:
