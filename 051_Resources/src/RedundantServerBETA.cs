@@ -124,14 +124,14 @@ namespace Resources
                 switch (mode)
                 {
                     case RedundantServerBETA.FailOverMode.Hot:
-                        // Skip(1) leaves the first server in the collection as it is and toggles
-                        // only the servers after it. Hot enables their items, warm disables them.
-                        foreach (EServer server in Servers.Skip(1))
+                        // Every server other than the current one is a backup. Hot enables their
+                        // items, warm disables them.
+                        foreach (EServer server in Servers.Where(x => x != CurrentServer))
                             foreach (ISubscription s in server.Subscriptions)
                                 s.EnableItems(true);
                         break;
                     case RedundantServerBETA.FailOverMode.Warm:
-                        foreach (EServer server in Servers.Skip(1))
+                        foreach (EServer server in Servers.Where(x => x != CurrentServer))
                             foreach (ISubscription s in server.Subscriptions)
                                 s.EnableItems(false);
                         break;
@@ -157,10 +157,10 @@ namespace Resources
                        ).Start();
                }
                // NextAvailable can return null. The inner overload then logs and reports failure,
-               // but this method still returns true.
+               // which this method returns.
                EServer newserver = Servers.NextAvailable();
                bool success = InitiateSwitchOver(newserver);
-               return true;
+               return success;
            }
        }
        public override bool GetItemProperties(List<EItem> items)
@@ -805,7 +805,7 @@ namespace Resources
                         break;
                     case FailOverMode.Cold:
                         //only the current server gets the data changed event
-                        Servers.CurrentServer.RemoveSubscription((subscription as RedundantSubscription).CurrentSubscription);
+                        Servers.CurrentServer.RemoveDataChangedEvent((subscription as RedundantSubscription).CurrentSubscription);
                         (subscription as RedundantSubscription).CurrentSubscription.DataChanged -= (subscription as RedundantSubscription).OnDataChange;
                         break;
                 }
