@@ -133,7 +133,7 @@ namespace Resources
 
 		/// <summary>
 		/// Switching between Hot and Warm while connected enables or disables items on every member
-		/// but the first in the collection, not on the non-current ones. The new mode is stored
+		/// other than the current one. The new mode is stored
 		/// only after the switch succeeds.
 		/// </summary>
 		public void UpdateMode(RedundantServerOLD.FailOverMode mode)
@@ -146,14 +146,14 @@ namespace Resources
 				switch (mode)
 				{
 					case FailOverMode.Hot:
-						foreach (EServer s in Servers.Skip(1))
+						foreach (EServer s in Servers.Where(m => m != CurrentServer))
 						{
 							foreach (ISubscription sub in s.Subscriptions)
 								sub.EnableItems(true);
 						}
 						break;
 					case FailOverMode.Warm:
-                        foreach (EServer s in Servers.Skip(1))
+                        foreach (EServer s in Servers.Where(m => m != CurrentServer))
 						{
 							foreach (ISubscription sub in s.Subscriptions)
 								sub.EnableItems(false);
@@ -169,7 +169,7 @@ namespace Resources
 
 		/// <summary>
 		/// Manual failover: drops the current member (it will be reconnected as a backup) and moves
-		/// to the next available one. Always returns true, even when no member could take over.
+		/// to the next available one. Returns false when no member could take over.
 		/// </summary>
 		public bool InitiateSwitchOver()
 		{
@@ -193,7 +193,7 @@ namespace Resources
 
 				bool success = InitiateSwitchOver(newserver);
 
-				return true;
+				return success;
 			}
 		}
 
@@ -400,7 +400,7 @@ namespace Resources
 		/// <summary>
 		/// Returns an existing redundant subscription with the same name and rate, or builds one
 		/// from an inner subscription on each connected member. Returns null if no member accepted
-		/// it or the first member revised the rate.
+		/// it or a member revised the rate.
 		/// </summary>
 		public override ISubscription AddSubscription(String sName, bool active, ref int iUpdateRate, ref bool bExists)
 		{
@@ -437,7 +437,9 @@ namespace Resources
 											continue;
 										}
 
-										sub = server.AddSubscription(sName, active, ref iUpdateRate, ref bExists);
+										int innerrate = iUpdateRate;
+										bool innerexists = false;
+										sub = server.AddSubscription(sName, active, ref innerrate, ref innerexists);
 									}
 									catch (Exception e)
 									{
@@ -450,7 +452,9 @@ namespace Resources
 								}
 								break;
 							case FailOverMode.Cold:
-								ISubscription currentsub = Servers.CurrentServer.AddSubscription(sName, active, ref iUpdateRate, ref bExists);
+								int currentrate = iUpdateRate;
+								bool currentexists = false;
+								ISubscription currentsub = Servers.CurrentServer.AddSubscription(sName, active, ref currentrate, ref currentexists);
 								addedsubscriptions.Add(currentsub);
 								break;
 						}
@@ -461,9 +465,9 @@ namespace Resources
 						return null;
 					}
 
-					// All members must run at the requested rate. If the first one revised it,
+					// All members must run at the requested rate. If any one revised it,
 					// every inner subscription just created is rolled back.
-					if (addedsubscriptions.FirstOrDefault() == null || addedsubscriptions.FirstOrDefault().UpdateRate != iUpdateRate)
+					if (addedsubscriptions.FirstOrDefault() == null || addedsubscriptions.Any(a => a != null && a.UpdateRate != iUpdateRate))
 					{
 						ISubscription revised = addedsubscriptions.FirstOrDefault();
 						LogTrace.WriteWarning("Revised update rate is different than the update rate requested: " + iUpdateRate.ToString() + " Revised:" + (revised == null ? "none" : revised.UpdateRate.ToString()));
@@ -628,15 +632,16 @@ namespace Resources
 		{
 			List<EItem> readitems = null;
 
-			// Items whose current inner item is on another member are dropped, so indexes line up
-			// only when all items are on CurrentServer.
+			// Items whose current inner item is on another member are dropped, and the matching
+			// outer items are kept alongside so indexes line up.
 			readitems = lItems.Select(i => (i as RedundantItem).CurrentItem).Where(ii => ii.Server == CurrentServer).ToList();
+			List<EItem> readsources = lItems.Where(i => (i as RedundantItem).CurrentItem.Server == CurrentServer).ToList();
 
 			CurrentServer.ReadItems(readitems);
 
 			for (int i = 0; i < readitems.Count; i++)
 			{
-				lItems[i].SetProperties(readitems[i].Properties);
+				readsources[i].SetProperties(readitems[i].Properties);
                 ResourceInfo info = new ResourceInfo(UserFriendlyName, Computer.UserFriendlyName);
                 info.Source = GetType().Name;
                 if (lItems.Count() == 1)
@@ -645,7 +650,7 @@ namespace Resources
                     info.Description = "Polled " + lItems.Count().ToString() + " items from " + UserFriendlyName;
                 info.MessageLevel = ResourceInfo.Level.Information;
                 info.ErrorCode = (UInt32)ServerErrorCode.Normal;
-                lItems[i].ResourceInfo.EnqueueIfUnique(info);
+                readsources[i].ResourceInfo.EnqueueIfUnique(info);
 			}
 		}
 
@@ -894,7 +899,7 @@ namespace Resources
 
 						break;
 					case FailOverMode.Cold:
-						Servers.CurrentServer.RemoveSubscription((subscription as RedundantSubscription).CurrentSubscription);
+						Servers.CurrentServer.RemoveDataChangedEvent((subscription as RedundantSubscription).CurrentSubscription);
 						(subscription as RedundantSubscription).CurrentSubscription.DataChanged -= new DataChange((subscription as RedundantSubscription).OnDataChange);
 						break;
 				}
@@ -1767,14 +1772,16 @@ namespace Resources
 
 			LogTrace.WriteMethodLog(true, "ReconnectThread: " + reconnectserver.BrowsePath);
 
+			bool reconnected = false;
+
             if (!reconnectserver.IsReconnecting)
             {
                 
 				uint previouserrorcode = 0;
 
 				// Retries only while the member's computer reports its servers as present. If the
-				// computer drops to another state, the loop ends without a connection and the
-				// recovery notification at the end still fires.
+				// computer drops to another state, the loop ends without a connection and no
+				// recovery notification is sent.
 				while (!reconnectserver.Connected && reconnectserver.Computer.State == EComputer.ComputerState.ServerArePresent)
 				{
 					reconnectserver.IsReconnecting = true;
@@ -1853,11 +1860,12 @@ namespace Resources
 				}
 
 				BState = Resource.BaseState.None;
+				reconnected = reconnectserver.Connected;
                 reconnectserver.IsReconnecting = false;
 			}
 
 			//if a redundancy server is acting as a server for this redundancy, continue
-			if (reconnectserver.GetType() != typeof(RedundantServerOLD))
+			if (reconnected && reconnectserver.GetType() != typeof(RedundantServerOLD))
 				Server_PropertyChanged(reconnectserver, new PropertyChangedEventArgs("RedundantServerConnected"));
 
 			LogTrace.WriteMethodLog(false, "ReconnectThread: " + reconnectserver.BrowsePath);
