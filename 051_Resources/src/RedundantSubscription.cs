@@ -188,7 +188,8 @@ namespace Resources
                                     // to the wrapper.
                                     rItem.SetProperties(item.Properties);
                                 }
-                                Items.Add(rItem);
+                                if (!Items.Exists(i => i == rItem))
+                                    Items.Add(rItem);
                                 rItem.Subscription = this;
                                 rItem.Active = true;
                                 rItem.Properties.UpdateRate = UpdateRate;
@@ -334,7 +335,7 @@ namespace Resources
 					{
 						foreach (ISubscription sub in m_subscriptions)
 						{
-							sub.Enable(enable);
+							sub.EnableItems(enable);
 						}
 						break;
 					}
