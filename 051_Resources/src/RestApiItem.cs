@@ -156,8 +156,6 @@ namespace Resources
         {
             ItemProperties prop = Properties;
             prop.Value = vqt.Value;
-            prop.SourceTimestamp = vqt.SourceTimestamp.Value;
-            prop.ServerTimestamp = vqt.ServerTimestamp.Value;
             if (vqt.UseStatusCode.HasValue)
             {
                 prop.UseStatusCode = vqt.UseStatusCode.Value;
@@ -186,7 +184,7 @@ namespace Resources
             // A reading with DA quality badLastKnownValue whose source timestamp is older than the
             // stored one is rejected with false and nothing is stored, so an out-of-date value
             // cannot overwrite a fresher one.
-            int ServerTimecompare = DateTime.Compare(prop.SourceTimestamp, Properties.SourceTimestamp);
+            int ServerTimecompare = DateTime.Compare(vqt.SourceTimestamp.Value, Properties.SourceTimestamp);
             if (!prop.UseStatusCode && prop.GetQuality() == (uint)Opc.Da.qualityBits.badLastKnownValue && ServerTimecompare < 0)              
             {
                 return false;// Server time may have updated... we want the latest from device by urgency of alarm
@@ -204,6 +202,8 @@ namespace Resources
                 }
             }
 
+            prop.SourceTimestamp = vqt.SourceTimestamp.Value;
+            prop.ServerTimestamp = vqt.ServerTimestamp.Value;
             base.SetProperties(prop);
             return true;
         }
