@@ -158,7 +158,7 @@ namespace Resources
                     if ((item.Tag as EVirtualItem).DestinationItem is CSVItem)
                         tempEItem = (item.Tag as EVirtualItem).DestinationItem as CSVItem;
                     else
-                        tempEItem = (item.Tag as EVirtualItem).DestinationItem as CSVItem;
+                        tempEItem = (item.Tag as EVirtualItem).DestinationItem as SQLItem;
 
                     EItem realitem = Items[tempEItem.Alias];
 
@@ -249,9 +249,8 @@ namespace Resources
 
                 _bWaitingForResponse = false;
             }
-            // lCheckItems collects the pairs with no matching row, but the insert loop below walks
-            // the full newitempack. Every SQLItem key therefore gets an INSERT, including ones
-            // whose path and server pair already exists.
+            // lCheckItems collects the pairs with no matching row, and the insert loop below walks
+            // only those. Every SQLItem key whose path and server pair is missing gets an INSERT.
             lCheckItems = new Dictionary<EItem, EItem>();
 
             foreach (KeyValuePair<EItem, EItem> item in newitempack)
@@ -274,7 +273,7 @@ namespace Resources
 
             sQuery = "";
 
-            foreach (KeyValuePair<EItem, EItem> item in newitempack)
+            foreach (KeyValuePair<EItem, EItem> item in lCheckItems)
             {
                 if (item.Key is SQLItem)
                 {
@@ -755,10 +754,9 @@ namespace Resources
                             case "eventnotification":
                                 break;
                             case "string":
-                                // Strings have their quotes doubled here and then again when
-                                // quoted below, so a single quote in the input ends up as four.
-                                // For example, a'b becomes 'a''''b'.
-                                sReturn = sReturn.Replace("'", "''");
+                                // Strings have their quotes doubled once when quoted below.
+                                // For example, a'b becomes 'a''b'.
+                                bAdd = true;
                                 break;
                             case "decimal":
                                 bAdd = false;
