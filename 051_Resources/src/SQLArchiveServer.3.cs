@@ -144,11 +144,12 @@ namespace Resources
                                 if (bAliasTable)
                                 {
                                     EItem hell = ic.Item;
+                                    DateTime aliasTime = hell.Properties.SourceTimestamp;
                                     if (ic.SourceTimeStamp.Second > 50)
                                     {
-                                        hell.Properties.SourceTimestamp = new DateTime();
+                                        aliasTime = new DateTime();
                                     }
-                                    string cThis = "Update " + ic.Item.Server.UserFriendlyName + ".dbo.Items Set Value = " + GetValueAsString(hell.Properties.Value, true) + ", Quality = '" + hell.Properties.GetQuality().ToString() + @"', TimeStamp = '" + GetItemTime(hell.Properties.SourceTimestamp, ItemLocalChoice, ItemTimeChoice) + @"' Where ID = '" + ic.Item.Alias + "';";
+                                    string cThis = "Update " + ic.Item.Server.UserFriendlyName + ".dbo.Items Set Value = " + GetValueAsString(hell.Properties.Value, true) + ", Quality = '" + hell.Properties.GetQuality().ToString() + @"', TimeStamp = '" + GetItemTime(aliasTime, ItemLocalChoice, ItemTimeChoice) + @"' Where ID = '" + ic.Item.Alias + "';";
                                     if (!updateQuery.ContainsKey(ic.Item.Alias))
                                         updateQuery.Add(ic.Item.Alias, cThis);
                                     else
@@ -186,7 +187,7 @@ namespace Resources
                                             queryNamesValues += name;
                                         }
                                         queryNamesValues = queryNamesValues.Remove(queryNamesValues.Length - 1);
-                                        realTimeQuery.Append(@"Update " + UserFriendlyName + ".dbo.RealTimeData Set " + queryNamesValues + ",TimeStamp = '" + GetItemTime(first.SourceTimeStamp, ItemLocalChoice, ItemTimeChoice) + "'; ");
+                                        resultQuery.Append(@"Update " + UserFriendlyName + ".dbo.RealTimeData Set " + queryNamesValues + ",TimeStamp = '" + GetItemTime(first.SourceTimeStamp, ItemLocalChoice, ItemTimeChoice) + "'; ");
                                     }
 
                                     if (bHistoricalTable && bHistoricalExcelFriendly)
@@ -318,11 +319,12 @@ namespace Resources
                                 if (bAliasTable)
                                 {
                                     EItem hell = cd.Item;
+                                    DateTime aliasTime = hell.Properties.SourceTimestamp;
                                     if (cd.SourceTimeStamp.Second > 50)
                                     {
-                                        hell.Properties.SourceTimestamp = new DateTime();
+                                        aliasTime = new DateTime();
                                     }
-                                    string cThis = "Update " + cd.Item.Server.UserFriendlyName + ".dbo.Items Set Value = " + GetValueAsString(hell.Properties.Value, true) + ", Quality = '" + hell.Properties.GetQuality().ToString() + @"', TimeStamp = '" + GetItemTime(hell.Properties.SourceTimestamp, ItemLocalChoice, ItemTimeChoice) + @"' Where ID = '" + cd.Item.Alias + "';";
+                                    string cThis = "Update " + cd.Item.Server.UserFriendlyName + ".dbo.Items Set Value = " + GetValueAsString(hell.Properties.Value, true) + ", Quality = '" + hell.Properties.GetQuality().ToString() + @"', TimeStamp = '" + GetItemTime(aliasTime, ItemLocalChoice, ItemTimeChoice) + @"' Where ID = '" + cd.Item.Alias + "';";
                                     if (!updateQuery.ContainsKey(cd.Item.Alias))
                                         updateQuery.Add(cd.Item.Alias, cThis);
                                     else
@@ -360,7 +362,7 @@ namespace Resources
                                             queryNamesValues += name;
                                         }
                                         queryNamesValues = queryNamesValues.Remove(queryNamesValues.Length - 1);
-                                        realTimeQuery.Append(@"Update " + UserFriendlyName + ".dbo.RealTimeData Set " + queryNamesValues + ",TimeStamp = '" + GetItemTime(first.SourceTimeStamp, ItemLocalChoice, ItemTimeChoice) + "'; ");
+                                        resultQuery.Append(@"Update " + UserFriendlyName + ".dbo.RealTimeData Set " + queryNamesValues + ",TimeStamp = '" + GetItemTime(first.SourceTimeStamp, ItemLocalChoice, ItemTimeChoice) + "'; ");
                                     }
 
                                     if (bHistoricalTable && bHistoricalExcelFriendly)
@@ -588,6 +590,7 @@ namespace Resources
                 if (con.State == System.Data.ConnectionState.Open)
                 {
                     Debugging.LogTrace.WriteError("21081217 - There was an exception writeitems. Exception: " + k.Message);
+                    ItemValues.ForEach(iv => iv.StatusCode = StatusCodes.Bad);
                 }
                 else
                 {
