@@ -37,7 +37,7 @@ namespace Resources
                     SQLItem _NewSQLItem = new SQLItem(this, item_info.SourceName, item_info.SourceItemID, (Items.ElementAt(0).Value as SQLItem).Settings.TableName, item.Properties);
                     _NewSQLItem.Alias = item_info.DestinationAlias;
                     if (!ListNewItems.ContainsKey(item.Server)) ListNewItems.Add(item.Server, new List<EItem>());
-                    ListNewItems[item.Server].Add(item);
+                    ListNewItems[item.Server].Add(_NewSQLItem);
                 }
             }
 
@@ -300,8 +300,7 @@ namespace Resources
                                 }
                                 if (!bError && _Values.Count > 0)
                                 {
-                                    WriteHistory(_Values);
-                                    if (_Connected)
+                                    if (WriteHistory(_Values) && _Connected)
                                     {
                                         //Succeeded
                                         startmessage = _Values[_Values.Count - 1].MessageID;
@@ -325,8 +324,10 @@ namespace Resources
                     }
                     Thread.Sleep(100);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LogTrace.WriteError("There was an error trying to catch up History. Exception: " + ex.Message);
+                    Thread.Sleep(1000);
                     continue;
                 }
             }
@@ -899,6 +900,7 @@ namespace Resources
                 _bWaitingForResponse = true;
                 _CurrentQuery = sbHistory.ToString();
                 while (_CurrentQuery != "") Thread.Sleep(100);
+                if (sbHistory.Length > 0 && _iAffectedRows == -1) bAllSucceeded = false;
                 _bWaitingForResponse = false;
             }
             return bAllSucceeded;
