@@ -647,13 +647,15 @@ namespace Resources
                     }
                     while (reader.NextResult());
 
+                    reader.Close();
+
                     //=========================
                     // Get ServerID to ComputerList
                     //=========================
 
                     Dictionary<string, List<string>> sServerComputers = new Dictionary<string, List<string>>();
 
-                    string sSQLReturnString2 = "SELECT ServerID, Computer, ProgID  FROM [History].[dbo].[Servers];";
+                    string sSQLReturnString2 = "SELECT ServerID, Computer, ProgID  FROM [" + sDataBaseName.Replace("]", "]]") + "].[dbo].[Servers];";
                     sqlCmd = new SqlCommand(sSQLReturnString2, sqlConn);
                     reader = sqlCmd.ExecuteReader();
 
