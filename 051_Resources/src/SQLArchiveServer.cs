@@ -199,10 +199,9 @@ namespace Resources
                     _CurrentQuery = deleteDatabaseQuery;
                     while (_CurrentQuery != "")
                         System.Threading.Thread.Sleep(100);
-                    // Success is judged only by the affected-row count the worker leaves in
-                    // _iAffectedRows. If the DDL reports no rows, this returns false even when the
-                    // drop succeeded.
-                    if (_iAffectedRows > 0)
+                    // DDL reports no affected rows, so success is judged by the worker's failure
+                    // marker: -1 in _iAffectedRows means the drop failed.
+                    if (_iAffectedRows != -1)
                     {
                         _bWaitingForResponse = false;
                         return true;
@@ -472,7 +471,7 @@ namespace Resources
                 // Not make sure not to have two names that are the same.
                 if (!blFound)
                 {
-                    bool blAlreadyAdded = false;
+                    bool blAlreadyAdded = true;
                     int iAliasPlusOne = 1;
                     if ((kvp.Value as SQLItem).Settings.DatabaseAlias == null || (kvp.Value as SQLItem).Settings.DatabaseAlias == "")
                         (kvp.Value as SQLItem).Settings.DatabaseAlias = kvp.Value.UserFriendlyName;
@@ -487,12 +486,16 @@ namespace Resources
                         }
                         if (alreadyThere)
                         {
-                            input.Alias = input.UserFriendlyName + " " + iAliasPlusOne.ToString();
+                            (kvp.Value as SQLItem).Settings.DatabaseAlias = kvp.Value.UserFriendlyName + " " + iAliasPlusOne.ToString();
+                            iAliasPlusOne++;
                             blAlreadyAdded = true;
                         }
                         else
                             blAlreadyAdded = false;
                     }
+                    ItemTable iNew = new ItemTable();
+                    iNew.sItemID = (kvp.Value as SQLItem).Settings.DatabaseAlias;
+                    TableEntries.Add(iNew);
                     // Only the last dot-separated segment of the type name is kept. For example,
                     // System.Int32 becomes Int32.
                     string sDataType = input.Properties.DataType?.ToString();
@@ -536,9 +539,10 @@ namespace Resources
             List<List<String>> AllResults = new List<List<string>>();
             try
             {
-                SqlCommand command = new SqlCommand(sQuery, Conn);
                 Debugging.LogTrace.WriteInfo("17050301 - Sending a query to SQL. " + sQuery);
-                var reader = command.ExecuteReader();
+                using (SqlCommand command = new SqlCommand(sQuery, Conn))
+                using (var reader = command.ExecuteReader())
+                {
 
                 do
                 {
@@ -556,6 +560,7 @@ namespace Resources
                     }
 
                 } while (reader.NextResult());
+                }
             }
             catch (Exception e)
             {
