@@ -195,7 +195,7 @@ namespace Resources
             {
                 // A read started while another is running waits here until the earlier one clears
                 // the flag.
-                while (bReadingBuys) { }
+                Monitor.Enter(this);
                 bReadingBuys = true;
                 using (SqlDataReader reader = EventCommand.ExecuteReader())
                 {
@@ -217,7 +217,7 @@ namespace Resources
                             }
                             prop.Value = val;
                             prop.SetQuality((uint)Opc.Da.qualityBits.good);
-                            prop.DataType = val is string ? typeof(string) : typeof(int);
+                            prop.DataType = val == null || val is DBNull ? typeof(int) : val.GetType();
                             SetProperties(prop);
                             break;// the new values are now available, so the events of this item is finished. The next event might have the relevant value to a new query however
                         }
@@ -234,6 +234,7 @@ namespace Resources
                 resultstring = ex.Message;
             }
             bReadingBuys = false;
+            Monitor.Exit(this);
         }
 
 
