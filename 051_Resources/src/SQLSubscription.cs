@@ -37,6 +37,7 @@ namespace Resources
         [NonSerialized]
         private Thread ReadTableThread;
         private bool bReadingBuys = false;
+        private static readonly object ReadingBuysLock = new object();
         private bool bNewItemsforFirstRead = false;
         private bool bsuccessfulwrite = false;
 
@@ -221,10 +222,8 @@ namespace Resources
                                     p2 = (item.Tag as EVirtualItem).Properties;
                                     p1 = ((item.Tag as EVirtualItem).InputItems[0] as EItem).Properties;
                                 }
-                                // Column 1 is cast straight to string, so a non-text column or a
-                                // NULL throws. The outer catch then drops the whole poll, and no
-                                // DataChanged is raised for that cycle.
-                                newvalue = (string)reader[1];
+                                // Column 1 is read as text, and a NULL becomes an empty string.
+                                newvalue = Convert.ToString(reader[1]);
                                 if (reader.FieldCount > 2)
                                     newtimestamp = (DateTime)reader[2];
                                 if (reader.FieldCount > 3)
@@ -247,7 +246,7 @@ namespace Resources
                                 {
                                     bchanged = true;
                                 }
-                                else if (newvalue.ToString() != properties.Value.ToString() && (newvalue.ToString() != p1.Value.ToString() && (item.Tag as EVirtualItem).BufferedValues.Count < 2))
+                                else if (newvalue.ToString() != properties.Value.ToString() && (newvalue.ToString() != p1.Value.ToString() && (!(item.Tag is EVirtualItem) || (item.Tag as EVirtualItem).BufferedValues.Count < 2)))
                                 {
                                     bchanged = true;
                                 }
@@ -457,11 +456,11 @@ namespace Resources
         private void GetEvents()
         {
             string result = "";
+            Monitor.Enter(ReadingBuysLock);
             try
             {
-                while (bReadingBuys) ;
-                // GetEvents spins while another call holds this flag, then takes it for its own
-                // read.
+                // GetEvents waits while another call holds the lock, then sets this flag for its
+                // own read.
                 bReadingBuys = true;
                 using (SqlDataReader reader = EventCommand.ExecuteReader())
                 {
@@ -512,6 +511,7 @@ namespace Resources
             }
             // The flag is released even after an error, because the catch above does not rethrow.
             bReadingBuys = false;
+            Monitor.Exit(ReadingBuysLock);
         }
 
         /// <summary>
