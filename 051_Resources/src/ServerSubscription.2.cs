@@ -39,6 +39,8 @@ namespace Resources
 
         // To lock the access to the data.
         private object methodlock = new Object();
+        // To lock the access to the queue of changes.
+        private object queuelock = new Object();
 
         /// <summary>
         /// Forces an update and locks other datachanges, by filtering and binding all possible datachanges to a new (temporal) datachange event.
@@ -59,16 +61,17 @@ namespace Resources
                 if (itemstoupdate.Count > 0)
                 {
                     // Update all items if they are present in the itemchangedlist.
-                    ForceDataChange(null, ItemsChanged.Intersect(itemstoupdate).ToList());
+                    List<CommonInterfaces.Interfaces.EItem> forced = ItemsChanged.Intersect(itemstoupdate).ToList();
+                    ForceDataChange(null, forced);
                     //Remove the items we already forced an update on from the itemstoupdate
-                    itemstoupdate = itemstoupdate.Except(ItemsChanged).ToList();
+                    itemstoupdate = itemstoupdate.Except(forced).ToList();
                     //Remove the forced items; so they are not enqueued.
-                    ItemsChanged = ItemsChanged.Except(itemstoupdate).ToList();
+                    ItemsChanged = ItemsChanged.Except(forced).ToList();
                 }
 
                 // Union keeps each item once by EItem equality, so an item that changes several
                 // times between passes is sent once. Queue {A,B} plus changes {B,C} gives {A,B,C}.
-                lock (queueditemchanges)
+                lock (queuelock)
                 {
                     // Do not use AddRange, since the changes must be filtered for duplicates.
                     queueditemchanges = queueditemchanges.Union(ItemsChanged).ToList();
@@ -111,19 +114,15 @@ namespace Resources
                         //If there are items in the queue, send them to the deadbanding server
                         // Lock.
                         List<CommonInterfaces.Interfaces.EItem> chitems;
-                        lock (queueditemchanges)
+                        lock (queuelock)
                         {
                             // The snapshot is taken under the lock and the event is raised outside
                             // it, so handlers work on their own copy and do not block
                             // OnDataChange.
                             chitems = queueditemchanges.ToList();
+                            queueditemchanges.Clear();
                         }
                         DataChanged(this, chitems);
-                    }
-                    // Lock.
-                    lock (queueditemchanges)
-                    {
-                        queueditemchanges.Clear();
                     }
                 }
                 // UpdateRate is in milliseconds and is the pause between passes. With 1000, at
@@ -213,7 +212,7 @@ namespace Resources
         public bool RemoveItems(List<CommonInterfaces.Interfaces.EItem> items)
         {
             Items = Items.Except(items).ToList();
-            lock (queueditemchanges)
+            lock (queuelock)
             {
                 // Pending changes of removed items are purged so they are not delivered on the
                 // next pass.
@@ -248,7 +247,7 @@ namespace Resources
             items.ForEach(i => i.Enabled = enabled);
             // Check if we need to delete the oldest values of the items in the queue.
             if (!enabled)
-                lock (queueditemchanges)
+                lock (queuelock)
                 {
                     queueditemchanges = queueditemchanges.Except(items).ToList();
                 }
@@ -273,6 +272,7 @@ namespace Resources
                     else
                     {
                         SubscriptionThread = new Thread(new ThreadStart(SubscriptionTimer));
+                        SubscriptionThread.IsBackground = true;
                         SubscriptionThread.Start();
                     }
                 }
