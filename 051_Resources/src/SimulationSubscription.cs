@@ -140,7 +140,7 @@ namespace Resources
                 Items.AddRange(items.Except(Items));
                 items.ForEach(i => i.Subscription = this);
                 itemstoupdate.AddRange(items);
-                ItemsChanged(items, true);
+                ItemsChanged?.Invoke(items, true);
                 return true;
             }
         }
@@ -157,7 +157,7 @@ namespace Resources
                 Items = new InterProcess.SafeList<EItem>(Items.Except(items));
                 queueditemchanges = new InterProcess.SafeList<EItem>(queueditemchanges.Except(items));
                 itemstoupdate = new InterProcess.SafeList<EItem>(itemstoupdate.Except(items));
-                ItemsChanged(items, false);
+                ItemsChanged?.Invoke(items, false);
                 return true;
             }
         }
