@@ -2049,7 +2049,7 @@ namespace Resources
             metric.Name = SparkplugB.BdSequenceName;
             metric.Timestamp = GetTimestamp();
             metric.Datatype = DataTypes.UInt64;
-            metric.LongValue = SparkplugB.Sequence++;
+            metric.LongValue = SparkplugB.BdSequence++;
 
             payload.Metrics.Add(metric);
 
