@@ -133,6 +133,7 @@ namespace Resources
                 }
                 else
                 {
+                    string sPrevValue = m_oldvalue;
                     if (QualityBad == true)
                     {
                         if (Item.Properties.GetQualityDescription() == ItemProperties.QualityDescription.Bad)
@@ -224,7 +225,15 @@ namespace Resources
 
                         if (!bSkipEvaluation)
                         {
-                            bEval = CompareValues(Item.Properties.Value, vcompare, ValueChange.ValueOperandOne.Operand);
+                            try
+                            {
+                                bEval = CompareValues(Item.Properties.Value, vcompare, ValueChange.ValueOperandOne.Operand);
+                            }
+                            catch (System.Exception Err)
+                            {
+                                LogTrace.WriteError(string.Format("Windows error: {0}", Err.ToString()));
+                                bEval = false;
+                            }
 
                             if (ValueChange.ValueOperandTwo.Enabled)
                             {
@@ -379,7 +388,7 @@ namespace Resources
                     // change at second 20, the timer fires at second 50 instead of 30.
                     if (ValueChange.ValNoChange.Enabled & (!bFromTimer))
                     {
-                        if (m_oldvalue != Item.Properties.GetValueAsString())
+                        if (sPrevValue != Item.Properties.GetValueAsString())
                         {
                             m_oldvalue = Item.Properties.GetValueAsString();
                             // timer exists only if Set ran with ValNoChange enabled; Set must be
