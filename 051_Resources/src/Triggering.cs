@@ -104,12 +104,12 @@ namespace Resources
                     MailInfo.CC = new List<MailAddress>();
 
                     if (Recipients.Length > 0) if (Recipients.Substring(Recipients.Length - 1, 1) == ",") Recipients = Recipients.Remove(Recipients.Length - 1);
-                    if (CC.Length > 0) if (CC.Substring(CC.Length - 1, 1) == ",") CC = CC.Remove(CC.Length - 1);
+                    if (!string.IsNullOrEmpty(CC)) if (CC.Substring(CC.Length - 1, 1) == ",") CC = CC.Remove(CC.Length - 1);
                     foreach (String s in Recipients.Split(';'))
                     {
                         if (s != null && s != "") MailInfo.To.Add(new MailAddress(s));
                     }
-                    foreach (String s in CC.Split(';'))
+                    foreach (String s in (CC ?? "").Split(';'))
                     {
                         if (s != null && s != "") MailInfo.CC.Add(new MailAddress(s));
                     }
