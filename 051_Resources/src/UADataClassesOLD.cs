@@ -532,7 +532,8 @@ namespace Resources
                     CheckException(e);
                     return this.Properties;
                 }
-                SetProperties(varnode);
+                if (varnode != null)
+                    SetProperties(varnode);
             }
             return this.Properties;
         }
@@ -862,6 +863,7 @@ namespace Resources
             BrowsePathAlias = UAServerMimic.TrimID(UAItemOLD, Server.DirectoryPathSeparator);
             // Initialize runs after the backing item is attached, so the mimic's directory path
             // and node id are taken from the source item's reference description.
+            DirectoryPath.Clear();
             Initialize(UAItemOLD.Item);
         }
 
@@ -943,26 +945,25 @@ namespace Resources
 
             UAItemOLD UAItem = new UAItemOLD(null, item);
 
-            if (reader.ReadToDescendant(typeof(WatchDog).Name))
-            {
-                XmlSerializer serializer = new XmlSerializer(typeof(WatchDog));
-                Watchdog = serializer.Deserialize(reader) as WatchDog;
-                reader.Read();
-            }
-
             // The backing item must be assigned before Properties is set below, because the
             // Properties setter writes through to it and would throw on a null backing item.
             expertitem = UAItem;
 
             //Redundant with UAItem implementation - simplify later
             Properties = new ItemProperties();
-            // This reads attributes after ReadToDescendant may have moved the reader onto the
-            // WatchDog element, so DataType, Writeable and UpdateRate come from whichever element
-            // the reader is on at this point.
+            // This reads attributes before ReadToDescendant can move the reader onto the
+            // WatchDog element, so DataType, Writeable and UpdateRate come from the item element.
             Properties.DataType = Type.GetType(reader.GetAttribute("DataType"));
             Properties.Writeable = Boolean.Parse(reader.GetAttribute("Writeable"));
             if (!String.IsNullOrEmpty(reader.GetAttribute("UpdateRate")))
                 Properties.UpdateRate = int.Parse(reader.GetAttribute("UpdateRate"));
+
+            if (reader.ReadToDescendant(typeof(WatchDog).Name))
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(WatchDog));
+                Watchdog = serializer.Deserialize(reader) as WatchDog;
+                reader.Read();
+            }
 
             expertitem.Tag = this;
 
