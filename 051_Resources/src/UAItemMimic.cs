@@ -105,7 +105,11 @@ namespace Resources
 					Attributes.Add(mimic.GetItemIdentifier(), mimic);
 				}
 				else
+				{
+					(uaitem as UAItem).PropertyChanged -= mimic.Expertitem_PropertyChanged;
+					(uaitem as UAItem).Tag = Attributes[mimic.GetItemIdentifier()];
 					(Attributes[mimic.GetItemIdentifier()] as UAItemMimic).UpdateName(uaitem.UserFriendlyName);
+				}
 			}
 			// Returns every mirror collected so far, including children from earlier browses that
 			// this browse did not return.
@@ -180,27 +184,27 @@ namespace Resources
 			reference.DisplayName = new LocalizedText(this.UserFriendlyName);
 			UAItem item = new UAItem(null, reference);
 
-			if (reader.ReadToDescendant(typeof(WatchDog).Name))
-			{
-				XmlSerializer ws = new XmlSerializer(typeof(WatchDog));
-				this.Watchdog = ws.Deserialize(reader) as WatchDog;
-				reader.Read();
-			}
-
 			// Must be set before Properties is assigned, because that setter writes through to the
 			// wrapped item.
 			expertitem = item;
 
 			this.Properties = new ItemProperties();
 
-			// DataType, Writeable and UpdateRate are read after the WatchDog child element, so the
-			// reader's position at that point decides which attributes are seen.
+			// DataType, Writeable and UpdateRate are read from the item element before its WatchDog
+			// child element is read.
 			this.Properties.DataType = Type.GetType(reader.GetAttribute("DataType"));
 			// Throws if the Writeable attribute is absent or is not a boolean.
 			this.Properties.Writeable = bool.Parse(reader.GetAttribute("Writeable"));
 
 			if (!string.IsNullOrEmpty(reader.GetAttribute("UpdateRate")))
 				this.Properties.UpdateRate = int.Parse(reader.GetAttribute("UpdateRate"));
+
+			if (reader.ReadToDescendant(typeof(WatchDog).Name))
+			{
+				XmlSerializer ws = new XmlSerializer(typeof(WatchDog));
+				this.Watchdog = ws.Deserialize(reader) as WatchDog;
+				reader.Read();
+			}
 
 			expertitem.Tag = this;
 			expertitem.PropertyChanged += Expertitem_PropertyChanged;
