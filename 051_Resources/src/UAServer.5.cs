@@ -72,7 +72,7 @@ namespace Resources
                         while (true && !this.Connected)
                         {
                             // The countdown is skipped when BState is already Waiting, so a retry
-                            // that follows a failed attempt goes straight back to connecting
+                            // that follows a failed port check goes straight back to connecting
                             // without waiting again.
                             if (!(this.BState == Resource.BaseState.Waiting))
                             {
@@ -143,10 +143,15 @@ namespace Resources
                                 catch (ServiceResultException ex)
                                 {
                                     this.UpdateFailedConnections();
-                                    // A false answer from the dialog returns at once without
-                                    // putting back IsReconnecting or the saved resubscribe value.
+                                    // A false answer from the dialog returns at once after
+                                    // putting back IsReconnecting and the saved resubscribe value.
                                     if (!this.PrompConnectionDialog(ex))
+                                    {
+                                        ResubscribeOnConnect = savedresubscribevalue;
+                                        this.IsReconnecting = false;
+                                        this.CurrentAction = ServerAction.None;
                                         return;
+                                    }
                                 }
                                 catch (AggregateException aex)
                                 {
@@ -155,7 +160,12 @@ namespace Resources
                                     if (sre != null)
                                     {
                                         if (!this.PrompConnectionDialog(sre))
+                                        {
+                                            ResubscribeOnConnect = savedresubscribevalue;
+                                            this.IsReconnecting = false;
+                                            this.CurrentAction = ServerAction.None;
                                             return;
+                                        }
                                     }
 
                                 }
@@ -176,6 +186,7 @@ namespace Resources
                                 if (m_session == null)
                                 {
                                     t = this.ReconnectTime;
+                                    this.BState = Resource.BaseState.None;
                                     continue;
                                 }
                             }
@@ -336,6 +347,8 @@ namespace Resources
                     this.CurrentAction = ServerAction.None;
                     LogTrace.WriteInfo("Finished shutting down the reconnecting of " + this.UserFriendlyName + " server from the " + Computer.UserFriendlyName + " computer...");
                     LogTrace.WriteInfo("16062004 Reconnect Server: " + this.UserFriendlyName + ". Connected: " + this.Connected.ToString() + ". Computer State: " + this.Computer.State.ToString());
+                    ResubscribeOnConnect = savedresubscribevalue;
+                    break;
 
                 }
                 catch (ThreadAbortException)
@@ -349,7 +362,7 @@ namespace Resources
                 {
                     LogTrace.WriteInfo("Finished shutting down the reconnecting of " + this.UserFriendlyName + " server from the " + Computer.UserFriendlyName + " computer...");
                     LogTrace.WriteInfo("16062006 Reconnect Server: " + this.UserFriendlyName + ". Connected: " + this.Connected.ToString() + ". Computer State: " + this.Computer.State.ToString());
-                    // Only general exceptions add to the try count; a thread interrupt or abort
+                    // Only general exceptions add to the try count; a thread abort
                     // still falls through to the Connected check.
                     count++;
                 }
