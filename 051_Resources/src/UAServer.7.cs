@@ -271,7 +271,8 @@ namespace Resources
                     }
 
                     this.Items.Add(q.GetItemIdentifier(), q);
-                    reader.ReadStartElement();
+                    reader.MoveToContent();
+                    reader.Read();
                 }
             }
         }
