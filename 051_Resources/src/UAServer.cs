@@ -355,7 +355,7 @@ namespace Resources
             UASubscription ua_subscription;
             // An existing subscription is reused only when both the name and the rate match. A
             // subscription with the same name but a different rate falls through and is created
-            // anew, and TryAdd then keeps the older entry under that name.
+            // anew, and then replaces the older entry under that name.
             foreach (ISubscription subscription in Subscriptions.Values)
             {
                 if (subscription.Name == sName && subscription.UpdateRate == iUpdateRate)
@@ -433,7 +433,7 @@ namespace Resources
                 iUpdateRate = (int)innersubscription.CurrentPublishingInterval;
                 //Setup the subscription within CSM.
                 ua_subscription = new UASubscription(this, innersubscription, sName, iUpdateRate);
-                Subscriptions.TryAdd(ua_subscription.Name, ua_subscription);
+                Subscriptions[ua_subscription.Name] = ua_subscription;
                 if (active)
                     ua_subscription.Enable(active);
 
@@ -469,7 +469,8 @@ namespace Resources
                 // The wrapper is found by the identity of its inner subscription. FirstOrDefault
                 // can yield null if the subscription has already been removed.
                 ISubscription subscription = Subscriptions.Values.FirstOrDefault(s => (s as UASubscription).InnerSubscription == sender);
-                ReEnableSubscription(subscription);
+                if (subscription != null)
+                    ReEnableSubscription(subscription);
             }
         }
         private void ReEnableSubscription(ISubscription expertsub)
