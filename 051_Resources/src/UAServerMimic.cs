@@ -1341,8 +1341,8 @@ namespace Resources
 
         /// <summary>
         /// Builds a user-facing description of a connection error and queues it, if not already
-        /// queued, as an error ResourceInfo. The code comes from the innermost exception: an
-        /// ExpertException's server code, the status code of a ServiceResultException, or the
+        /// queued, as an error ResourceInfo. The code is an ExpertException's server code, or else
+        /// comes from the innermost exception: the status code of a ServiceResultException, or the
         /// HRESULT otherwise. Unknown codes are delegated to the base class and are not queued
         /// here.
         /// </summary>
@@ -1363,7 +1363,7 @@ namespace Resources
             }
 
             if (e is ExpertException)
-                r.ErrorCode = (uint)(innermosterror as ExpertException).ServerCode;
+                r.ErrorCode = (uint)(e as ExpertException).ServerCode;
             else
                 //UA returns neative HResult errors when the same HResult is positive originating on the client side?
                 r.ErrorCode = (uint)(innermosterror is ServiceResultException ? (int)(innermosterror as ServiceResultException).Result.StatusCode.Code : Marshal.GetHRForException(innermosterror));
@@ -2302,13 +2302,19 @@ namespace Resources
             try
             {
                 var serverCertificate = Utils.ParseCertificateBlob(servercertificate);
-                CertificateTrustList applicationTrustList = new CertificateTrustList();
-                // The certificate is parsed but not added. The validator is updated with an empty
-                // trust list, and any failure is ignored.
+                CertificateTrustList applicationTrustList = m_configuration.SecurityConfiguration.TrustedPeerCertificates;
+                // The certificate is deleted from the trusted peer store, and the validator is
+                // updated with that trust list. Any failure is logged.
+                using (ICertificateStore store = applicationTrustList.OpenStore())
+                {
+                    store.Delete(serverCertificate.Thumbprint).Wait();
+                }
                 m_configuration.CertificateValidator.Update(null, applicationTrustList, null);
             }
-            catch (Exception)
-            { }
+            catch (Exception w)
+            {
+                Debugging.LogTrace.WriteError("An error occurred removing the certificate from the trust list: " + w.Message);
+            }
         }
 
         /// <summary>
@@ -2512,19 +2518,7 @@ namespace Resources
         public void LoadConnectionInfo()
         {
             var savedcredentials = GetSavedCredentials();
-            if(m_identity != null)
-            {
-                var token = m_identity.GetIdentityToken();
-                var usertoken = token as UserNameIdentityToken;
-                if(usertoken!=null)
-                {
-                    SaveCredentials(new ServerCredentials(usertoken.UserName, usertoken.DecryptedPassword,false));
-                }
-            }
-            else
-            {
-                SaveCredentials();
-            }
+            m_identity = savedcredentials.GetUserIdentity();
         }
 
         #endregion
@@ -2843,7 +2837,8 @@ namespace Resources
                         Items.Add(mimicitem.GetItemIdentifier(), mimicitem);
                         LookupTable[(mimicitem as UAItemMimic).ExpertItem.GetItemIdentifier()] = mimicitem as UAItemMimic;
                     }
-                    reader.ReadStartElement();
+                    reader.MoveToContent();
+                    reader.Read();
                 }
             }
         }
