@@ -623,7 +623,7 @@ namespace Resources
 
         private void CertificateValidator_CertificateValidation(CertificateValidator sender, CertificateValidationEventArgs e)
         {
-            e.Accept = true;
+            e.Accept = false;
             Debugging.LogTrace.WriteError(string.Format("An error occurred validating the certificate for the {0} server. The error was: ", UserFriendlyName));
             Debugging.LogTrace.WriteError("StatusCode: " + e.Error.StatusCode.ToString());
             Debugging.LogTrace.WriteError("AdditionalInfo: " + e.Error.AdditionalInfo);
@@ -669,6 +669,8 @@ namespace Resources
                 DiscoverEndPoints(false);
 
             EndpointDescription temp = m_endpoints.FirstOrDefault(e => new ConfiguredEndpoint(null, e).ToString() == endpoint);
+            if (temp == null)
+                return null;
 
             ConfiguredEndpoint ee = new ConfiguredEndpoint(null, temp);
             return ee;
@@ -988,7 +990,7 @@ namespace Resources
             Exception ex = e;
             while (ex.InnerException != null) { ex = ex.InnerException; }
             if (e is ExpertException)
-                r.ErrorCode = unchecked((uint)((ExpertException)ex).ServerCode);
+                r.ErrorCode = unchecked((uint)((ExpertException)e).ServerCode);
             else
                 r.ErrorCode = (uint)((ex is Opc.Uaold.ServiceResultException) ? (int)((Opc.Uaold.ServiceResultException)ex).Result.StatusCode.Code : Marshal.GetHRForException(ex));
 
@@ -1233,7 +1235,13 @@ namespace Resources
             {
                 ReconnectingIn--;
                 OnPropertyChanged(this, new PropertyChangedEventArgs("ReconnectState"));
-                m_countdowntimer.Change(1000, Timeout.Infinite);
+                try
+                {
+                    m_countdowntimer.Change(1000, Timeout.Infinite);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 
@@ -1310,8 +1318,12 @@ namespace Resources
             List<Resource> browsed = new List<Resource>();
             while (browsed.Count == 0)
             {
+                if (!TheExpertServer.Connected)
+                    return;
                 Debug.WriteLine("Browsing the diagnostic branch...");
                 browsed = serverdiagnosticbranch.Browse();
+                if (browsed.Count == 0)
+                    Thread.Sleep(ServerSleepRate);
             }
             List<EItem> diagnosticitems = browsed.Where(m => m is EItem).Cast<EItem>().ToList();
             int updaterate = 1000;
@@ -1394,7 +1406,11 @@ namespace Resources
             try
             {
                 X509Certificate2 certificate = Utils.ParseCertificateBlob(servercertificate);
-                CertificateTrustList trustlist = new CertificateTrustList();
+                CertificateTrustList trustlist = m_configuration.SecurityConfiguration.TrustedPeerCertificates;
+                using (ICertificateStore store = trustlist.OpenStore())
+                {
+                    store.Delete(certificate.Thumbprint);
+                }
                 m_configuration.CertificateValidator.Update(null, trustlist, null);
             }
             catch (Exception)
@@ -1420,8 +1436,7 @@ namespace Resources
                 CommonInterfaces.ServerCredentials credentials = new CommonInterfaces.ServerCredentials(dialog.UserName, dialog.Password, false);
                 if (dialog.SaveCredentials)
                     SaveCredentials(credentials);
-                else
-                    m_identity = new UserIdentity(dialog.UserName, dialog.Password);
+                m_identity = new UserIdentity(dialog.UserName, dialog.Password);
                 return true;
             }
             return false;
@@ -1522,16 +1537,10 @@ namespace Resources
         public void LoadConnectionInfo()
         {
             CommonInterfaces.ServerCredentials saved = GetSavedCredentials();
-            if (m_identity != null)
-            {
-                UserNameIdentityToken token = m_identity.GetIdentityToken() as UserNameIdentityToken;
-                if (token != null)
-                    SaveCredentials(new CommonInterfaces.ServerCredentials(token.UserName, token.DecryptedPassword, false));
-                else
-                    SaveCredentials();
-            }
+            if (string.IsNullOrEmpty(saved.Address))
+                m_identity = new UserIdentity();
             else
-                SaveCredentials();
+                m_identity = new UserIdentity(saved.Address, saved.Password);
         }
 
         public override bool CheckUpdateRate(ref int rate)
