@@ -285,7 +285,7 @@ namespace Resources
                 Debugging.LogTrace.WriteInfo("Condition is null!");
                 return;
             }
-            Debugging.LogTrace.WriteInfo(string.Format("SourceName: {0}, ConditionName: {1}, Type: {2}", condition.SourceName.Value, condition.ConditionName.Value, (Pointer as Opc.Uaold.Client.Session).NodeCache.Find(condition.TypeDefinitionId).ToString()));
+            Debugging.LogTrace.WriteInfo(string.Format("SourceName: {0}, ConditionName: {1}, Type: {2}", condition.SourceName.Value, condition.ConditionName.Value, (Pointer as Opc.Uaold.Client.Session).NodeCache.Find(condition.TypeDefinitionId)?.ToString()));
             if (AlarmsandEvents != null)
             {
                 this.AlarmsandEvents.SetProperties(condition);
