@@ -678,6 +678,8 @@ namespace Resources
                     // good codes, is passed to the item as an exception.
                     if (results[ctr].Code != Opc.Uaold.StatusCodes.Good)
                         itemstowrite[ctr].Item.CheckException(new Opc.ResultIDException(new Opc.ResultID((long)results[ctr].Code)));
+                    else
+                        failed.Remove(itemstowrite[ctr].Item);
                 }
 
                 //If we get here, we are ok!
