@@ -128,7 +128,7 @@ namespace Resources
 
 				if (pItems.Count == 0) return false;
 
-				bool OPCAsyncState = true;
+				bool OPCAsyncState = false;
 
 				foreach (EItem pItem in pItems)
 				{
@@ -492,7 +492,7 @@ namespace Resources
 			}
 
 			if (e as ExpertException != null)
-				pResourceDescription.ErrorCode = (uint)(ine as ExpertException).ServerCode;
+				pResourceDescription.ErrorCode = (uint)((ine as ExpertException) ?? (ExpertException)e).ServerCode;
 			else
 				pResourceDescription.ErrorCode = (uint)(ine is Opc.Uaold.ServiceResultException ? (int)(ine as Opc.Uaold.ServiceResultException).Result.StatusCode.Code : Marshal.GetHRForException(ine));
 
