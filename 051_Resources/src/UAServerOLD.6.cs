@@ -253,6 +253,10 @@ namespace Resources
                 LogTrace.WriteInfo("Finished shutting down the reconnecting of " + UserFriendlyName + " server from the "
                     + this.Computer.UserFriendlyName + " computer...");
                 LogTrace.WriteInfo("16062004 Reconnect Server: " + UserFriendlyName + ". Connected: " + Connected.ToString() + ". Computer State: " + Computer.State.ToString());
+                ResubscribeOnConnect = savesettingresubscribeonconnect;
+                this.IsReconnecting = false;
+                LogTrace.WriteMethodLog(false, "Reconnect(): " + UserFriendlyName);
+                return;
             }
             catch (System.Threading.ThreadAbortException)
             {
@@ -806,14 +810,10 @@ namespace Resources
         {
             CommonInterfaces.ServerCredentials creds = this.GetSavedCredentials();
 
-            if (m_identity != null)
-            {
-                var userNameToken = m_identity.GetIdentityToken() as UserNameIdentityToken;
-                if (userNameToken != null)
-                    this.SaveCredentials(new CommonInterfaces.ServerCredentials(userNameToken.UserName, userNameToken.DecryptedPassword, false));
-            }
+            if (String.IsNullOrEmpty(creds.Address))
+                m_identity = new UserIdentity();
             else
-                this.SaveCredentials();
+                m_identity = new UserIdentity(creds.Address, creds.Password);
         }
 
         #region Session Creation
