@@ -211,6 +211,7 @@ namespace Resources
         }
 
         readAgain = false;
+        DateTime nextStart = DateTime.MaxValue;
 
         itemlist = new List<Opc.Uaold.NodeId>();
 
@@ -358,6 +359,8 @@ namespace Resources
                     lastItem.SourceTimeStamp == newdata.SourceTimeStamp)
                   bDupTest = true;
               }
+              if (returnvalues[items[jj]].Updates[returnvalues[items[jj]].Updates.Count() - 1].SourceTimeStamp > newdata.SourceTimeStamp)
+                bDupTest = true; // read again from another item's earlier last time
             }
             
             if (!bDupTest)
@@ -386,15 +389,15 @@ namespace Resources
                   {
                     if ((details as Opc.Uaold.ReadProcessedDetails).StartTime == lastTime)
                       readagain_testlastdatatime = true;
-                    else
-                      (details as Opc.Uaold.ReadProcessedDetails).StartTime = lastTime;
+                    else if (lastTime < nextStart)
+                      (details as Opc.Uaold.ReadProcessedDetails).StartTime = nextStart = lastTime;
                   }
                   else
                   {
                     if ((details as Opc.Uaold.ReadRawModifiedDetails).StartTime == lastTime)
                       readagain_testlastdatatime = true;
-                    else
-                      (details as Opc.Uaold.ReadRawModifiedDetails).StartTime = lastTime;
+                    else if (lastTime < nextStart)
+                      (details as Opc.Uaold.ReadRawModifiedDetails).StartTime = nextStart = lastTime;
                   }
 
                   if(readagain_testlastdatatime == false)
@@ -616,6 +619,9 @@ namespace Resources
         return null;
 
       EndpointDescription e = m_endpoints.FirstOrDefault(e2 => new Opc.Uaold.ConfiguredEndpoint(null, e2).ToString() == endpoint);
+
+      if (e == null)
+        return null;
 
       Opc.Uaold.ConfiguredEndpoint endp = new Opc.Uaold.ConfiguredEndpoint(null, e);
 
