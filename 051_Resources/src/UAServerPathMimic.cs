@@ -91,7 +91,7 @@ namespace Resources
             if (ShorcutResource == null)
                 BrowseShortcutResources(TrimmedShortcutPath);
 
-            return ShorcutResource.Browse();
+            return ShorcutResource?.Browse() ?? new List<Resource>();
         }
 
         private string TrimComputerLevel(string shortcut_path)
