@@ -64,15 +64,12 @@ namespace Resources
                  ).Any())
          {
             port++;
-            if (PortInformation.CheckPortAvailability(port, out information))
+            if (!PortInformation.CheckPortAvailability(port, out information))
             {
                foreach (var info in information)
                {
                }
-            }
-            else
-            {
-               return port;
+               port = GetShortcutServerPort(port);
             }
          }
          return port;
