@@ -29,6 +29,7 @@ namespace Resources.UserControls
             }
             catch (Exception)
             {
+                throw;
             }
             InitializeComponent();
             SetupForm();
@@ -49,6 +50,9 @@ namespace Resources.UserControls
             cb_killprocessbeforeconnect.Checked = serveroptions.KillProcessBeforeConnect;
             cb_killprocessondisconnect.Checked = serveroptions.KillProcessOnDisconnect;
             cb_fullyqualifiedpaths.Checked = serveroptions.UseFullyQualifiedPath;
+            cb_NoBadQuality.Checked = serveroptions.NoBadQualityOnDisconnect;
+            cb_BadQualityReconnectTries.Checked = serveroptions.NoBadQualityOnDisconnectRetry;
+            nud_BadQualityReconnectTries.Value = serveroptions.NoBadQualityOnDisconnectRetryCount;
             cb_UseRateForSubName.Checked = serveroptions.UseUpdateRateAsSubscriptionName;
             // Zero stores "no limit". Setting Checked to false on the unchecked box raises no
             // CheckedChanged, so the two loaded boxes above keep their stored values.
