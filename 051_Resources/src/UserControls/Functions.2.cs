@@ -31,7 +31,7 @@ namespace Resources.UserControls
             }
         }
         /// <summary>
-        /// Returns null for an empty or missing path. Only a lowercase ".csv" extension takes the
+        /// Returns null for an empty or missing path. Only a ".csv" extension, in any case, takes the
         /// CSV route; every other file is parsed as XML.
         /// </summary>
         public static XDocument OpenDocument(string path)
@@ -40,7 +40,7 @@ namespace Resources.UserControls
             {
                 return null;
             }
-            else if (Path.GetExtension(path) == ".csv")
+            else if (string.Equals(Path.GetExtension(path), ".csv", StringComparison.OrdinalIgnoreCase))
             {
                 return LoadFromCsv(path);
             }
@@ -54,7 +54,7 @@ namespace Resources.UserControls
         {
             try
             {
-                return LoadFromCsv(File.Open(path, FileMode.Open));
+                return LoadFromCsv(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             }
             catch (Exception ex)
             {
@@ -204,9 +204,9 @@ namespace Resources.UserControls
         }
 
         /// <summary>
-        /// The loop always breaks on its first pass, so only the last character is examined, and a
+        /// The loop always breaks on its first pass, so only the last character picks the branch, and a
         /// one-character name comes back unchanged. "report" gives "report-00001". "report-3" gives
-        /// "report-4". "report-9" gives "report-0", because only the last digit of "00010" is kept.
+        /// "report-4". "report-9" gives "report-10", as the trailing digits are incremented together.
         /// "123" gives "123-1".
         /// </summary>
         public static string IncrementString(this string file_name, int startPoint = 1, uint padding = 5)
@@ -221,11 +221,12 @@ namespace Resources.UserControls
                 {
                     padding_num = file_ending;
 
-                    file_ending++;
-
-                    var sb = new StringBuilder(file_name);
-                    sb[i] = file_ending.ToString(string.Format("D{0}", padding)).Last();
-                    file_name = sb.ToString();
+                    int start = i;
+                    while (start > 0 && file_name[start - 1] >= '0' && file_name[start - 1] <= '9')
+                        start--;
+                    string digits = file_name.Substring(start, i - start + 1);
+                    long next = long.Parse(digits) + 1;
+                    file_name = file_name.Substring(0, start) + next.ToString(string.Format("D{0}", digits.Length));
 
                     break;
                 }
