@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using System.IO;
+using System.Globalization;
 using System.Xml;
 using System.Windows.Forms;
 using System.Drawing;
@@ -131,6 +132,16 @@ namespace Resources.UserControls
                 {
                     time = System.DateTime.Now.ToString(format);
                 }
+                else
+                {
+                    time = value is DateTime dateValue ? dateValue.ToString(format)
+                        : DateTime.TryParse(value.ToString(), out DateTime textValue) ? textValue.ToString(format) : value.ToString();
+                }
+                if (DateTime.TryParseExact(time, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedTime)
+                    && parsedTime >= picker.MinDate && parsedTime <= picker.MaxDate)
+                {
+                    picker.Value = parsedTime;
+                }
                 // Blocks until the drop-down closes. The picker's value is then returned as a
                 // string in the fixed format above.
                 editorService.DropDownControl(picker);
@@ -210,6 +221,8 @@ namespace Resources.UserControls
             }
         }
         private string[] _header;
+        private char _columnDelimiter = ',';
+        private string _itemDelimiter = "->";
 
         public ItemXML(string[] header, string line)
         {
@@ -224,14 +237,21 @@ namespace Resources.UserControls
         {
             Type = type;
         }
+        public ItemXML(string[] header, string line, char columnDelimiter, string itemDelimiter)
+        {
+            _header = header;
+            _columnDelimiter = columnDelimiter;
+            _itemDelimiter = itemDelimiter;
+            ProcessAttributes(line);
+        }
 
         private void ProcessAttributes(string line)
         {
             try
             {
-                // Cells are split on ',' and outer quotes are trimmed. A comma inside a quoted
-                // cell still splits it, so later values shift one column.
-                var values = line.Split(',').ToList().Select(item => item.Trim('"')).ToArray();
+                // Cells are split on the column delimiter and outer quotes are trimmed. A
+                // delimiter inside a quoted cell still splits it, so later values shift one column.
+                var values = line.Split(_columnDelimiter).ToList().Select(item => item.Trim('"')).ToArray();
                 for (int i = 0; i < _header.Length; i++)
                 {
                     switch (_header[i])
@@ -305,7 +325,8 @@ namespace Resources.UserControls
         }
 
         /// <summary>
-        /// Builds "Computer-&gt;ProgID-&gt;Path" from whichever columns exist. For example Computer
+        /// Builds "Computer-&gt;ProgID-&gt;Path" from whichever columns exist, joined by the item
+        /// delimiter ("-&gt;" by default). For example Computer
         /// "PC1", ProgID "Sim.1" and Path "A.B" give "PC1-&gt;Sim.1-&gt;A.B". With no Computer
         /// column the path starts with "-&gt;".
         /// </summary>
@@ -321,12 +342,12 @@ namespace Resources.UserControls
             if (Attributes.ContainsKey("ProgID"))
             {
                 ProgID = Attributes["ProgID"];
-                _path += String.Format("->{0}", Attributes["ProgID"]);
+                _path += String.Format("{0}{1}", _itemDelimiter, Attributes["ProgID"]);
             }
 
             if (Attributes.ContainsKey("Path"))
             {
-                _path += String.Format("->{0}", Attributes["Path"]);
+                _path += String.Format("{0}{1}", _itemDelimiter, Attributes["Path"]);
             }
             Path = _path;
         }
@@ -525,7 +546,7 @@ namespace Resources.UserControls
 
                 while(reader.ReadLine() is String line)
                 {
-                    _list.Add(new ItemXML(header, line));
+                    _list.Add(new ItemXML(header, line, _columnDelimiter, _itemDelimiter));
                 }
             }
 
@@ -576,7 +597,7 @@ namespace Resources.UserControls
                             searchNode += "/" + _branchElement;
                         }
 
-                        searchNode += "[@Name='" + curBranch[x] + "']";
+                        searchNode += "[@UserFriendlyName='" + curBranch[x] + "']";
                         current = sim.SelectSingleNode(searchNode);
                     }
                     else
