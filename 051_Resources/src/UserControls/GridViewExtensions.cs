@@ -51,11 +51,12 @@ namespace Resources.UserControls
         #region Asynchronous
 
         /// <summary>
-        /// Runs AddItem on a thread-pool thread; the grid is touched from that thread.
+        /// Runs AddItem from a thread-pool thread; the grid update is marshalled back to the UI
+        /// thread through Invoke.
         /// </summary>
         public static async Task AddItemAsync(this DataGridView grid, EItem item)
         {
-            await Task.Run(delegate { grid.AddItem(item); });
+            await Task.Run(delegate { grid.Invoke(new MethodInvoker(() => grid.AddItem(item))); });
         }
 
         /// <summary>
@@ -250,7 +251,7 @@ namespace Resources.UserControls
             {
                 CsvHelper.Configuration.CsvConfiguration config = new CsvHelper.Configuration.CsvConfiguration(CultureInfo.InvariantCulture)
                 {
-                    Delimiter = grid.Tag as string ?? ","
+                    Delimiter = grid.Tag as string ?? (grid.Tag as CsvGridViewOptionsTag)?.Delimiter ?? ","
                 };
                 using (var csv = new CsvWriter(writer, config))
                 {
@@ -494,7 +495,7 @@ namespace Resources.UserControls
             int shiftIndex = 0;
             if (leftShift)
             {
-                if (grid.Columns.Count < baseIndex + 1) return;
+                if (grid.Columns.Count < baseIndex + 2) return;
                 shiftIndex = baseIndex + 1;
             }
             else
