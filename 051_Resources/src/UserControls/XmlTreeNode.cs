@@ -278,7 +278,7 @@ namespace Resources.UserControls
                 int itemsadded = 0;
                 int branchesadded = 0;
 
-                foreach (XElement child in element.Nodes())
+                foreach (XElement child in element.Elements())
                 {
                     if (child.Name == "Item")
                     {
