@@ -537,8 +537,8 @@ namespace Resources.UserControls
                 Computer = properties.Computer;
             if (!string.IsNullOrEmpty(properties.Server))
                 Server = properties.Server;
-            if (!(properties.Timestamp is null))
-                Timestamp = properties.Timestamp;
+            if (!(properties.Timestamp is null) && DateTime.TryParse(properties.Timestamp.ToString(), out DateTime timestamp))
+                Timestamp = timestamp;
             Writeable = properties.Writeable;
             if (!string.IsNullOrEmpty(properties.Path))
                 Path = properties.Path;
@@ -1004,7 +1004,15 @@ namespace Resources.UserControls
             {
                 // The `as` cast gives null for a plain EItem, so the copy fails and null is
                 // returned.
-                EVirtualItem new_item = CopyEVirutalItem(parent, resource as EVirtualItem, new_name);
+                EVirtualItem old_item = resource as EVirtualItem;
+                EVirtualItem new_item = CopyEVirutalItem(parent, old_item, new_name);
+                new_item.DataDirection = old_item.DataDirection;
+                new_item.Alias = old_item.Alias;
+                new_item.Aggregate = old_item.Aggregate;
+                new_item.Active = old_item.Active;
+                new_item.Tag = old_item.Tag;
+                new_item.ResourceInfo = old_item.ResourceInfo;
+                new_item.SetPaused(old_item.Paused);
 
                 if (resource.Parent is EServer server)
                 {
