@@ -38,7 +38,7 @@ namespace Resources
             // Get the Operand Type (=, !=, etc)
             // Apply View Model switch for specific datatype
 
-            if (Item.Properties.Value.GetType() != Item.Properties.DataType)
+            if (Item.Properties.Value?.GetType() != Item.Properties.DataType)
             {
                 Debugging.LogTrace.WriteError(
                     $"Trigger check will not take place.  Value of item is not the same as the datatype specified. Datatype:{Item.Properties.DataType.Name}, Value:{Item.Properties.Value?.ToString()}, Valuetype:{Item.Properties.Value?.GetType().Name}");
@@ -55,9 +55,10 @@ namespace Resources
                 // Int32 of 42. Only NotSupportedException is handled here, and any other exception
                 // from ConvertFrom leaves Check.
                 var tc = TypeDescriptor.GetConverter(Item.Properties.DataType);
-                valueOpOne = tc.ConvertFrom(ValueOperandOne.Value);
-                // Operand one is always converted, but operand two only when it is enabled, so a
-                // disabled second operand is never parsed.
+                if (ValueOperandOne.Enabled)
+                    valueOpOne = tc.ConvertFrom(ValueOperandOne.Value);
+                // Each operand is converted only when it is enabled, so a disabled operand is
+                // never parsed.
                 if (ValueOperandTwo.Enabled)
                     valueOpTwo = tc.ConvertFrom(ValueOperandTwo.Value);
             }
