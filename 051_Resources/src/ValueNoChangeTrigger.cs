@@ -116,6 +116,13 @@ namespace Resources
 
         public override void Stop()
         {
+            if (timer != null)
+            {
+                timer.Stop();
+                timer.Elapsed -= timer_Elapsed;
+                timer.Dispose();
+                timer = null;
+            }
         }
     }
 }
