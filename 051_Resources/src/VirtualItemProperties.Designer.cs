@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CommonInterfaces;
@@ -609,7 +610,7 @@ namespace Resources
                                 {
                                     VirtualDictionary.Add(e.Value.ToString(), res);
                                     VirtualDictionary.Remove(res.Alias);
-                                    tb_Expression.Text = tb_Expression.Text.Replace(res.Alias, e.Value.ToString());
+                                    tb_Expression.Text = Regex.Replace(tb_Expression.Text, @"(?<![\w.])" + Regex.Escape(res.Alias) + @"(?![\w.])", e.Value.ToString().Replace("$", "$$"));
                                     res.Alias = e.Value.ToString();
                                     e.ParsingApplied = true;
                                 }
