@@ -180,14 +180,13 @@ namespace Resources
                 }
             }
 
-            // This uses inputs even though a null inputs was allowed through above, so a null list
-            // throws here.
-            EItem _singleItem = inputs.FirstOrDefault() as EItem;
+            // A null inputs was allowed through above, so it gives no single item here.
+            EItem _singleItem = inputs?.FirstOrDefault() as EItem;
 
             // With exactly one input item, its properties are fetched so that the name and type
             // can be taken from it. A failure to connect or read is ignored, and the finally block
             // still fills both fields from whatever properties the item already has.
-            if (inputs.Count == 1 && _singleItem != null)
+            if (_singleItem != null && inputs.Count == 1)
             {
                 try
                 {
@@ -523,7 +522,7 @@ namespace Resources
                 // An identifier starting with this prefix is passed whole to ExpandedNodeId; any
                 // other identifier is used as a string identifier in namespace index 2. The
                 // comparison is on the lowered text, so the prefix match ignores case.
-                if (item.ToLower().StartsWith("ns=3;s;")) { res = new ReferenceDescription() { NodeId = new ExpandedNodeId(item), BrowseName = new QualifiedName(item), DisplayName = new LocalizedText(item), }; }
+                if (item.ToLower().StartsWith("ns=3;s=")) { res = new ReferenceDescription() { NodeId = new ExpandedNodeId(item), BrowseName = new QualifiedName(item), DisplayName = new LocalizedText(item), }; }
                 else { res = new ReferenceDescription() { NodeId = new ExpandedNodeId(item, 2), BrowseName = new QualifiedName(item), DisplayName = new LocalizedText(item), }; }
 
                 // The parent server is found once from the first identifier and then reused for
@@ -548,6 +547,7 @@ namespace Resources
             else
             {
                 CustomProgressBar progress_bar = null;
+                ManualResetEvent progress_shown = null;
                 try
                 {
                     bool items_added = false;
@@ -580,12 +580,14 @@ namespace Resources
                             // The progress dialog runs modally on its own STA thread so that the
                             // UI thread stays free to create item references, connect and read
                             // while the marquee animates.
+                            progress_bar.Shown += (s, args) => progress_shown.Set();
                             System.Threading.Thread _thread = new System.Threading.Thread(() => {
-                                progress_bar.ShowDialog();
+                                try { progress_bar.ShowDialog(); } finally { progress_shown.Set(); }
                             });
                             // Windows Forms dialogs need a single-threaded apartment, so the
                             // thread must be set to STA before Start.
                             _thread.SetApartmentState(System.Threading.ApartmentState.STA);
+                            progress_shown = new ManualResetEvent(false);
                             _thread.Start();
                         }
 
@@ -636,7 +638,7 @@ namespace Resources
                             }
                         }
 
-                    progress_bar?.Close();
+                    CloseProgressBar(ref progress_bar, progress_shown);
                     if (items_added)
                     {
                         // The grid is refreshed off the UI thread, but AddItemToGridView marshals
@@ -672,9 +674,22 @@ namespace Resources
                     // values read so far are used.
                     RunCalculation();
                     btn_Validate.Enabled = true;
-                    progress_bar?.Close();
+                    CloseProgressBar(ref progress_bar, progress_shown);
                 }
             }
+        }
+        private static void CloseProgressBar(ref CustomProgressBar progress_bar, ManualResetEvent progress_shown)
+        {
+            if (progress_bar != null && progress_shown != null)
+            {
+                // The dialog belongs to its own thread, so it is closed there once it is shown.
+                progress_shown.WaitOne();
+                if (progress_bar.IsHandleCreated)
+                {
+                    progress_bar.Invoke(new MethodInvoker(progress_bar.Close));
+                }
+            }
+            progress_bar = null;
         }
         /// <summary>
         /// Evaluates the expression once against the current values of the input items and reports
