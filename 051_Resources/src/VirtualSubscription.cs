@@ -1274,8 +1274,8 @@ namespace Resources
       foreach (EVirtualItem item in Items)
       {
         List<object> safelist;
-        // Every value this pass produces, averaged or not, gets this quality.
-        uint quality = 192;//bad
+        // Every averaged value this pass produces gets this quality.
+        uint quality = 192;//good
         lock (item._RawValues)
         {
           safelist = item._RawValues.ToList();
@@ -1285,8 +1285,8 @@ namespace Resources
         {// here we might want to write bad to the tag
           ItemProperties newItemProperties = item.Properties;
 
-          if (newItemProperties.GetQuality() != quality)
-            newItemProperties.SetQuality(quality);
+          if (newItemProperties.GetQuality() != Opc.Ua.StatusCodes.Bad)
+            newItemProperties.SetQuality(Opc.Ua.StatusCodes.Bad);
 
           newItemProperties.SourceTimestamp = _time;
           // With no samples, the interval start comes from GetPreviousCorrectTime instead of the
@@ -1314,8 +1314,8 @@ namespace Resources
                   Debugging.LogTrace.WriteWarning("17050101 - The value was null for item " + item.UserFriendlyName);
                   ItemProperties newItemProperties2 = item.Properties;
 
-                  if (newItemProperties2.GetQuality() != quality)
-                    newItemProperties2.SetQuality(quality);
+                  if (newItemProperties2.GetQuality() != Opc.Ua.StatusCodes.Bad)
+                    newItemProperties2.SetQuality(Opc.Ua.StatusCodes.Bad);
 
                   item._timeIntervalStart = newItemProperties2.SourceTimestamp;
                   newItemProperties2.SourceTimestamp = _time;
@@ -1343,9 +1343,9 @@ namespace Resources
                   List<short> shortsafelist = safelist.Cast<short>().ToList();
 
                   ItemProperties newItemProperties2 = item.Properties;
-                  // The running sum stays a short, so in the default unchecked context it wraps
-                  // past 32767. Three samples of 20000 sum to -5536 and average to about -1845.3.
-                  short totalvalue = shortsafelist.Aggregate((a, c) => (short)(a + c));
+                  // The running sum is kept as an int, so it does not wrap past 32767. Three
+                  // samples of 20000 sum to 60000 and average to 20000.
+                  int totalvalue = shortsafelist.Aggregate(0, (a, c) => a + c);
                   newItemProperties2.Value = (float)totalvalue / shortsafelist.Count();
 
                   if (newItemProperties2.GetQuality() != quality)
@@ -1396,8 +1396,8 @@ namespace Resources
                   List<uint> uintsafelist = safelist.Cast<uint>().ToList();
 
                   ItemProperties newItemProperties2 = item.Properties;
-                  // As with short, the sum stays a uint and wraps past 4294967295 before the
-                  // division. The result is a float.
+                  // The sum stays a uint and wraps past 4294967295 before the division. The
+                  // result is a float.
                   uint totalvalue = uintsafelist.Aggregate((a, c) => (uint)(a + c));
                   newItemProperties2.Value = (float)totalvalue / uintsafelist.Count();
 
@@ -1417,8 +1417,8 @@ namespace Resources
                 LogTrace.WriteError("17050102 - There was an exception when trying to update the data for " + item.UserFriendlyName + ". The exception is: " + ex.Message);
                 ItemProperties newItemProperties3 = item.Properties;
 
-                if (newItemProperties3.GetQuality() != quality)
-                  newItemProperties3.SetQuality(192);
+                if (newItemProperties3.GetQuality() != Opc.Ua.StatusCodes.Bad)
+                  newItemProperties3.SetQuality(Opc.Ua.StatusCodes.Bad);
 
                 item._timeIntervalStart = newItemProperties3.SourceTimestamp;
                 newItemProperties3.Value = "null";
