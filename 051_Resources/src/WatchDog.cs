@@ -158,7 +158,7 @@ namespace Resources
                 Debugging.LogTrace.WriteError("16100310 - There was an exception: " + ex.Message);
             }
 
-            PropertyChanged(sender, e);
+            PropertyChanged?.Invoke(sender, e);
         }
 
         public void Trigger_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -288,8 +288,8 @@ namespace Resources
             triggers = new List<Trigger>();
 
             // Child elements are matched by name, Trigger or Action, and reading stops at the
-            // first node that is not a start element. Triggers are read from a subtree reader,
-            // while actions are read from the main reader.
+            // first node that is not a start element. Triggers and actions are each read from a
+            // subtree reader.
             while (reader.Read() && reader.IsStartElement())
             {
                 if (reader.Name == typeof(Trigger).Name)
@@ -303,7 +303,7 @@ namespace Resources
                     XmlSerializer actionserializer = new XmlSerializer(typeof(Action));
 
 
-                    object o = actionserializer.Deserialize(reader);
+                    object o = actionserializer.Deserialize(reader.ReadSubtree());
                     Action a = o as Action;
                     actions.Add(a);
                 }
