@@ -189,7 +189,7 @@ namespace Resources
 			{
 				// Looks the service up only while no controller is cached; once found it is
 				// reused.
-				ServiceController[] scServices = ServiceController.GetServices("OPC Expert JSON Server");
+				ServiceController[] scServices = ServiceController.GetServices().Where(s => s.ServiceName == "OPC Expert JSON Server" || s.DisplayName == "OPC Expert JSON Server").ToArray();
 				if (!scServices.Any())
 				{
 					// Installs the JSON server plugin through the main executable and waits for it
@@ -205,7 +205,7 @@ namespace Resources
 							// the newly installed service.
 							Client = null;
 						}
-						scServices = ServiceController.GetServices("OPC Expert JSON Server");
+						scServices = ServiceController.GetServices().Where(s => s.ServiceName == "OPC Expert JSON Server" || s.DisplayName == "OPC Expert JSON Server").ToArray();
 					}
 				}
 				if (scServices.Any())
@@ -223,6 +223,7 @@ namespace Resources
 					// Each wait gives up after 5 seconds with a timeout exception, which is not
 					// caught here.
 					JSONServerService?.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(5000));
+					JSONServerService?.Start();
 					JSONServerService?.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(5000));
 					if (Client != null)
 					{
