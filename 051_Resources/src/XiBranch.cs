@@ -39,7 +39,7 @@ namespace Resources
             // This prevents the server from being null in situations where this is called without having been connected.
             if (!Server.Connected) Server.Connect();
 
-            List<Xi.Contracts.Data.ObjectAttributes> response = null;
+            List<Xi.Contracts.Data.ObjectAttributes> response = new List<Xi.Contracts.Data.ObjectAttributes>();
             IEnumerable<Xi.Contracts.Data.ObjectAttributes> enumResult = null;
             Xi.Contracts.Data.FindCriteria findCriteria = new Xi.Contracts.Data.FindCriteria();
             findCriteria.StartingPath = new Xi.Contracts.Data.ObjectPath(true);
@@ -63,7 +63,7 @@ namespace Resources
 
             if (enumResult != null)
             {
-                // If FindObjects returns null, response stays null and the loop below throws.
+                // If FindObjects returns null, response stays empty and nothing is added.
                 response = enumResult.ToList();
             }
 
@@ -132,7 +132,7 @@ namespace Resources
         /// <summary>
         /// Xi faults take their error code and text from the XiFault detail and are queued on this
         /// branch; all other exceptions go to the base handler. A FaultException without that
-        /// XiFault detail type makes the cast return null and throw.
+        /// XiFault detail type also goes to the base handler.
         /// </summary>
         public override String CheckException(System.Exception e, bool bSendMessage)
         {
@@ -140,7 +140,7 @@ namespace Resources
             ResourceInfo resInfo = new ResourceInfo(this.Server.UserFriendlyName, this.Server.Computer.UserFriendlyName);
             resInfo.Source = this.GetType().Name;
             resInfo.MessageLevel = Resources.ResourceInfo.Level.Error;
-            if (e is System.ServiceModel.FaultException)
+            if (e is System.ServiceModel.FaultException<Xi.Contracts.Data.XiFault>)
             {
                 resInfo.ErrorCode = (e as System.ServiceModel.FaultException<Xi.Contracts.Data.XiFault>).Detail.ErrorCode;
                 resInfo.Description = (e as System.ServiceModel.FaultException<Xi.Contracts.Data.XiFault>).Detail.ErrorText;
