@@ -136,10 +136,11 @@ namespace Resources
                 IXiDataList Test = this._iContext.NewDataList((uint)rate, 0, null);
                 // The server may answer with an update rate other than the one asked for. In that
                 // case the nearest supported rate is handed back through the ref argument and
-                // false is returned. Test is not disposed on this path.
+                // false is returned. Test is disposed on this path as well.
                 if (((IXiDataList)Test).DataList.ListAttributes.UpdateRate != rate)
                 {
                     rate = (int)((IXiDataList)Test).DataList.ListAttributes.UpdateRate;
+                    ((IDisposable)Test).Dispose();
                     return false;
                 }
 
@@ -225,9 +226,16 @@ namespace Resources
 
                 Subscription = new XiSubscription(this, Test, sName, iUpdateRate, null);
 
-                // The Subscriptions dictionary is keyed on name, so TryAdd silently drops a second
-                // subscription with an existing name.
-                this.Subscriptions.TryAdd(Subscription.Name, Subscription);
+                // The Subscriptions dictionary is keyed on name, so a second subscription with an
+                // existing name is not added; its list is released and the existing one returned.
+                if (!this.Subscriptions.TryAdd(Subscription.Name, Subscription))
+                {
+                    ((IDisposable)Test).Dispose();
+                    Subscription = this.Subscriptions[Subscription.Name] as XiSubscription;
+                    iUpdateRate = Subscription.UpdateRate;
+                    bExists = true;
+                    return Subscription;
+                }
 
                 if(active)
                     Subscription.Enable(active);
@@ -1028,9 +1036,11 @@ namespace Resources
                 }
 
                 bool status = false;
-                // s is null when the server refuses the list. The AddDataChangedEvent and AddItems
-                // calls below then throw.
+                // s is null when the server refuses the list. That subscription is then skipped.
                 ISubscription s = AddSubscription(pair.Key, ref status);
+
+                if (s == null)
+                    continue;
 
                 if (!status)
                     AddDataChangedEvent(s);
@@ -1192,8 +1202,8 @@ namespace Resources
 
             Debugging.LogTrace.WriteInfo("Connecting to the xi server " + this.UserFriendlyName);
 
-            // Credentials from the settings are used unless a saved credentials file is found
-            // below, which replaces them.
+            // Credentials from the settings are used when given. Otherwise a saved credentials
+            // file found below is used.
             if (!String.IsNullOrEmpty(Settings.User))
             {
                 XiEncode encode = XiContext.GetXiEncode();
@@ -1232,7 +1242,7 @@ namespace Resources
                 }
 
                 CommonInterfaces.ServerCredentials creds = GetSavedCredentials();
-                if (!String.IsNullOrEmpty(creds.Address))
+                if (credentials == null && !String.IsNullOrEmpty(creds.Address))
                 {
                     XiEncode encode = XiContext.GetXiEncode();
                     credentials = new XiUserInfo(encode.Encode, creds.Address, creds.Password);
