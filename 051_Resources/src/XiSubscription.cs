@@ -62,8 +62,8 @@ namespace Resources
         #region Write Item Methods
         public bool Write(List<ItemContainer> ItemValues)
         {
-            WriteItems(ItemValues, false);
-            return true;
+            List<EItem> result = WriteItems(ItemValues, false);
+            return ItemValues == null || ItemValues.Count == 0 || (result != null && result.Count > 0);
         }
         #endregion
         #region Add Items Methods
@@ -182,8 +182,10 @@ namespace Resources
                 throw new NotImplementedException("WriteItems: async");
 			}
 			else {//synchronous
+				List<ItemContainer> written = new List<ItemContainer>();
 				foreach(ItemContainer ic in items) {
                     if (!Items.Contains(ic.Item)) continue;//as we always use subscription write
+                    written.Add(ic);
 
 					TypeId typeid = new TypeId(ic.Item.Properties.DataType);
 					XiDataValue value;
@@ -201,8 +203,11 @@ namespace Resources
                     List<IXiDataObject> list = ilist.CommitDataObjectWrites().ToList();
                     for (int i = 0; i < list.Count; i++)
                     {
-                        if (list[i].ResultCodeWrite != 0) items[i].Item.CheckException(new ResultIDException(new ResultID(list[i].ResultCodeWrite)));
-                        (items[i].Item as XiItem).SetProperties((XiDataObject)list[i]);
+                        // The commit returns the list's objects in list order, so each is matched to its item.
+                        ItemContainer ic = written.FirstOrDefault(c => (c.Item as XiItem).DataObject == list[i]);
+                        if (ic == null) continue;
+                        if (list[i].ResultCodeWrite != 0) ic.Item.CheckException(new ResultIDException(new ResultID(list[i].ResultCodeWrite)));
+                        (ic.Item as XiItem).SetProperties((XiDataObject)list[i]);
                     }
                 }catch(Exception e)
                 {
