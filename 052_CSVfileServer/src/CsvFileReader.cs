@@ -78,7 +78,7 @@ namespace CSVfileServer
             if (_fileLines == null) throw new Exception("");
             foreach (var line in _fileLines)
             {
-                var count = line.Count(d => d.ToString() == value);
+                var count = line.Split(new String[] { value }, StringSplitOptions.None).Length - 1;
                 if (count == 0)
                 {
                     return false;
