@@ -1005,8 +1005,8 @@ namespace CSVfileServer
         {
             btnDeleteRule.Enabled = (listBoxRules.Items.Count != 0) ? true : false;
             // Move up is disabled on the first rule and move down on the last.
-            btnMoveUp.Enabled = (listBoxRules.SelectedIndex != 0) ? true : false;
-            btnMoveDown.Enabled = (listBoxRules.SelectedIndex == listBoxRules.Items.Count - 1) ? false : true;
+            btnMoveUp.Enabled = (listBoxRules.SelectedIndex > 0) ? true : false;
+            btnMoveDown.Enabled = (listBoxRules.SelectedIndex < 0 || listBoxRules.SelectedIndex == listBoxRules.Items.Count - 1) ? false : true;
             tbDescription.Text = ((Rule)listBoxRules.SelectedItem)?.Description();
             int number = listBoxRules.SelectedIndex + 1;
             // The preview shows the output of the rules up to and including the selected one.
@@ -1035,6 +1035,7 @@ namespace CSVfileServer
             }
             // The reordered list replaces _rules, and both views are rebuilt from it.
             _rules = _rules.MoveUp(rule);
+            ToggleUnsaved(true);
             PopulateListView(_rules);
             PopulateListBox(_rules);
             // Reselect the moved rule by reference, since both views were rebuilt from the
@@ -1050,6 +1051,7 @@ namespace CSVfileServer
                 return;
             }
             _rules = _rules.MoveDown(rule);
+            ToggleUnsaved(true);
             PopulateListView(_rules);
             PopulateListBox(_rules);
             listBoxRules.SelectedItem = rule;
@@ -1282,7 +1284,10 @@ namespace CSVfileServer
                 // Errors thrown by SetAsActiveConfigurationFile show the error box. Errors inside
                 // Save are logged there and do not reach this catch.
                 SaveFile();
-                SetAsActiveConfigurationFile();
+                if (!string.IsNullOrEmpty(SavedPath) && Path.GetExtension(SavedPath) != ".config")
+                {
+                    SetAsActiveConfigurationFile();
+                }
             }
             catch (Exception ex)
             {
@@ -1464,6 +1469,7 @@ namespace CSVfileServer
             // file from the text box. Otherwise the current rules are saved and activated.
             if (_rules.Count == 0)
             {
+                if (string.IsNullOrEmpty(tbReference.Text)) return;
                 CsvConfigurationManager.WriteActiveConfiguration("", tbReference.Text);
                 UpdateStatus(string.Format(@"Active reference file is set as ""{0}""", tbReference.Text));
                 MessageBox.Show(string.Format(@"Active reference file is set as ""{0}""", tbReference.Text));
