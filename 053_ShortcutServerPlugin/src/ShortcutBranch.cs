@@ -114,13 +114,15 @@ namespace Shortcut_Server_Plugin
             Name = reader.GetAttribute("Name");
             ItemID = reader.GetAttribute("ItemID");
 
+            bool isempty = reader.IsEmptyElement;
             reader.ReadStartElement();
 
             // For an empty element, or one with no child elements, only Name and ItemID are set.
-            if (reader.IsStartElement() == false) return;
+            if (isempty) return;
+            if (reader.IsStartElement() == false) { reader.ReadEndElement(); return; }
 
             string branchelementname = (typeof(ShortcutBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute)?.ElementName;
-            string itemelementname = (typeof(ShortcutBranch).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute)?.ElementName;
+            string itemelementname = (typeof(ShortcutItem).GetCustomAttributes(typeof(XmlRootAttribute), true).FirstOrDefault() as XmlRootAttribute)?.ElementName;
 
             // The loop ends at the first node that is not an element, such as the parent's end
             // tag.
@@ -132,7 +134,6 @@ namespace Shortcut_Server_Plugin
                     var child = serializer.Deserialize(reader) as ShortcutBranch;
                     // Dictionary.Add throws if two children share an ItemID.
                     Children.Add(child.ItemID, child);
-                    reader.Read();
                     continue;
                 }
 
@@ -148,6 +149,8 @@ namespace Shortcut_Server_Plugin
                 // Elements of any other name are skipped along with their content.
                 reader.Skip();
             }
+
+            reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
