@@ -141,12 +141,12 @@ namespace Shortcut_Server_Plugin
         }
 
         /// <summary>
-        /// The conversion is cached on first call, so later changes to Properties are not seen in
-        /// the returned object.
+        /// The conversion is rebuilt on each call, so the returned object reflects the current
+        /// Properties.
         /// </summary>
         public Resources.ItemProperties ConvertProperties()
         {
-            m_resource_properties ??= new Resources.ItemProperties() { DataType = Properties.DataType, Value = Properties.Value, SourceTimestamp = Properties.SourceTimestamp, ResultID = 0, StatusCode = (Opc.Ua.StatusCode)Properties.StatusCode };
+            m_resource_properties = new Resources.ItemProperties() { DataType = Properties.DataType, Value = Properties.Value, SourceTimestamp = Properties.SourceTimestamp, ResultID = 0, StatusCode = (Opc.Ua.StatusCode)Properties.StatusCode };
 
             return m_resource_properties;
         }
