@@ -78,6 +78,10 @@ namespace Simulation_Server
 
                     reader.Read();
                 }
+                else
+                {
+                    reader.Skip();
+                }
 
             }
 
