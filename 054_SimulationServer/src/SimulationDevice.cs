@@ -340,6 +340,10 @@ namespace Simulation_Server
 
                     reader.Read();
                 }
+                else
+                {
+                    reader.Skip();
+                }
 
             }
         }
