@@ -97,6 +97,10 @@ namespace Simulation_Server
             writer.WriteAttributeString("ItemID", ItemID);
             writer.WriteAttributeString("DataType", Properties.DataType.ToString());
             writer.WriteAttributeString("Writeable", Properties.Writeable.ToString());
+            if (Properties.Value != null)
+                writer.WriteAttributeString("Value", Convert.ToString(Properties.Value));
+            if (Properties.Description != null)
+                writer.WriteAttributeString("Description", Properties.Description);
             // An UpdateRate of -1 is not written, so it reads back as the ItemProperties default.
             if (Properties.UpdateRate != -1)
                 writer.WriteAttributeString("UpdateRate", Properties.UpdateRate.ToString());
