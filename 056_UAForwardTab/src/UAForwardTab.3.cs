@@ -247,18 +247,18 @@ namespace UAForwardTab
                         case "Computer":
                         case "Source Computer":
                             nsi = new ListViewItem.ListViewSubItem();
-                            // The null test is made on the bridge's own server computer, but the
-                            // text shown is the browse path of the first input item's computer.
+                            // The null test and the text both use the first input item's server
+                            // computer, shown by its browse path.
                             // When the computer is not a Resource, the as-cast gives null and
                             // BrowsePath throws.
-                            if ((eItem as EItem).Server.Computer != null) nsi.Text = ((eItem.InputItems[0] as EItem).Server.Computer as Resource).BrowsePath;
+                            if ((eItem.InputItems[0] as EItem).Server.Computer != null) nsi.Text = ((eItem.InputItems[0] as EItem).Server.Computer as Resource).BrowsePath;
                             else nsi.Text = "N/A";
                             nsi.Name = "SourceComputerName";
                             temp.SubItems.Add(nsi);
                             break;
                         case "Destination Computer":
                             nsi = new ListViewItem.ListViewSubItem();
-                            if ((eItem as EItem).Server.Computer != null) nsi.Text = ((eItem as EVirtualItem).DestinationItem.Server.Computer as Resource).BrowsePath;
+                            if ((eItem as EVirtualItem).DestinationItem.Server.Computer != null) nsi.Text = ((eItem as EVirtualItem).DestinationItem.Server.Computer as Resource).BrowsePath;
                             else nsi.Text = "N/A";
                             nsi.Name = "DestinationComputerName";
                             temp.SubItems.Add(nsi);
