@@ -695,13 +695,12 @@ namespace UAForwardTab
             }
             if (ServerManager.Connected)
             {
-                // This cast assumes every selected item is a UAItem when connected, and the
-                // offline branch assumes every item is an EVirtualItem. A mixed selection throws
-                // InvalidCastException.
-                ServerManager.ChangePauseStatus(itemstochange.Cast<UAItem>().ToList(), false);
+                // Only the UAItems in the selection are sent to the server when connected, and
+                // only the EVirtualItems are saved through the creator when offline.
+                ServerManager.ChangePauseStatus(itemstochange.OfType<UAItem>().ToList(), false);
             }
             else
-                ServerCreator.UpdateItems(itemstochange.Cast<EVirtualItem>().ToList());
+                ServerCreator.UpdateItems(itemstochange.OfType<EVirtualItem>().ToList());
             updaterecieved = true;
         }
 
@@ -729,10 +728,10 @@ namespace UAForwardTab
             }
             if (ServerManager.Connected)
             {
-                ServerManager.ChangePauseStatus(itemstochange.Cast<UAItem>().ToList(), true);
+                ServerManager.ChangePauseStatus(itemstochange.OfType<UAItem>().ToList(), true);
             }
             else
-                ServerCreator.UpdateItems(itemstochange.Cast<EVirtualItem>().ToList());
+                ServerCreator.UpdateItems(itemstochange.OfType<EVirtualItem>().ToList());
             updaterecieved = true;
         }
 
@@ -765,6 +764,9 @@ namespace UAForwardTab
             {
                 editToolStripMenuItem.Visible = false;
                 pollToolStripMenuItem.Visible = true;
+                synchronizeToolStripMenuItem.Visible = true;
+                refreshStatusToolStripMenuItem.Visible = true;
+                readHistoryToolStripMenuItem.Visible = false;
                 var browserform = BrowserTrend.GetItemInformationPairs(ServerManager, selecteditems.Cast<UAItem>().ToList());
                 BrowserTrend.EnableTrendToolStripMenuItem(this.trendToolStripMenuItem, browserform);
                 foreach(var item in selecteditems)
