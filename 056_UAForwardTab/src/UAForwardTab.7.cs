@@ -222,6 +222,7 @@ namespace UAForwardTab
                         {
                             _historicalheaderformat = new HeaderFormats(HeaderFormats.HeaderFormat.Custom);
                             _historicalheaderformat.SetCustomProperties(_CSVArchiveDialog.sSeperator, _CSVArchiveDialog.HeaderFormatList, _CSVArchiveDialog.bOneRowForAllItems ? "One row for all items" : "One table per item");
+                            CsvArchiveServer.ExcelHeaderFormat = _historicalheaderformat;
                         }
                         _settings.ItemTimeLocal = _CSVArchiveDialog.CSVItemTimeLocal;
                         _settings.FileNameTimeLocal = _CSVArchiveDialog.CSVFileNameTimeLocal;
