@@ -91,13 +91,14 @@ namespace UAForwardTab
         /// </summary>
         private void UpdateSummaryItems()
         {
-            // When called from another thread, only CheckServerConnectionStatus is marshalled to
-            // the UI thread. The counters are not recomputed on that call.
+            // When called from another thread, CheckServerConnectionStatus and the recount are
+            // marshalled to the UI thread.
             if (lv_SummaryList.InvokeRequired)
             {
                 lv_SummaryList.Invoke((MethodInvoker)(delegate ()
                 {
                     CheckServerConnectionStatus();
+                    UpdateSummaryItems();
                 }));
             }
             else
