@@ -116,7 +116,7 @@ namespace CSVfileServer
             }
 
             foreach (string line in _fileLines) {
-                if (line.Count(d => d.ToString() == value) == 0) {
+                if (line.Split(new string[] { value }, StringSplitOptions.None).Length == 1) {
                     return false;
                 }
             }
