@@ -144,6 +144,18 @@ public class RulesEditorTests
     }
 
     [Fact]
+    public void MoveButtonsAreDisabledOnceTheLastRuleIsDeleted()
+    {
+        using (var form = Open(NewCsv()))
+        {
+            ListBox box = (ListBox)form.Controls.Find("listBoxRules", true).Single();
+            while (box.Items.Count > 0) Call(form, "RemoveRule", box.Items[0]);
+            Assert.False(form.Controls.Find("btnMoveUp", true).Single().Enabled);
+            Assert.False(form.Controls.Find("btnMoveDown", true).Single().Enabled);
+        }
+    }
+
+    [Fact]
     public void TreeViewShowsBranchesAndItems()
     {
         using (var form = OpenShaped(NewCsv()))
