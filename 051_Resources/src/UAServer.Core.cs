@@ -270,6 +270,7 @@ namespace Resources
         }
 
         readAgain = false;
+        DateTime nextStart = DateTime.MaxValue;
 
         itemlist = new List<NodeId>();
 
@@ -417,6 +418,8 @@ namespace Resources
                     lastItem.SourceTimeStamp == newdata.SourceTimeStamp)
                   bDupTest = true;
               }
+              if (returnvalues[items[jj]].Updates[returnvalues[items[jj]].Updates.Count() - 1].SourceTimeStamp > newdata.SourceTimeStamp)
+                bDupTest = true; // read again from another item's earlier last time
             }
             
             if (!bDupTest)
@@ -445,15 +448,15 @@ namespace Resources
                   {
                     if ((details as ReadProcessedDetails).StartTime == lastTime)
                       readagain_testlastdatatime = true;
-                    else
-                      (details as ReadProcessedDetails).StartTime = lastTime;
+                    else if (lastTime < nextStart)
+                      (details as ReadProcessedDetails).StartTime = nextStart = lastTime;
                   }
                   else
                   {
                     if ((details as ReadRawModifiedDetails).StartTime == lastTime)
                       readagain_testlastdatatime = true;
-                    else
-                      (details as ReadRawModifiedDetails).StartTime = lastTime;
+                    else if (lastTime < nextStart)
+                      (details as ReadRawModifiedDetails).StartTime = nextStart = lastTime;
                   }
 
                   if(readagain_testlastdatatime == false)
@@ -687,6 +690,9 @@ namespace Resources
         return null;
 
       EndpointDescription e = m_endpoints.FirstOrDefault(e2 => new ConfiguredEndpoint(null, e2).ToString() == endpoint);
+
+      if (e == null)
+        return null;
 
       ConfiguredEndpoint endp = new ConfiguredEndpoint(null, e);
 
