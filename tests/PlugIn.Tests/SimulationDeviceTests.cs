@@ -109,6 +109,18 @@ namespace PlugIn.Tests
         }
 
         [Fact]
+        public void ElementsThatAreNeitherBranchNorItemArePassedOver()
+        {
+            File.WriteAllText(Path.Combine(PluginFolder, "NoteCache.xml"), Cache.Replace("<Branch Name=\"Line1\"", "<Note />\n    <Branch Name=\"Line1\"").Replace("<Item Name=\"Label\"", "<Note />\n  <Item Name=\"Label\""));
+            IDevice device = PluginLoader.LoadPlugins(PluginFolder).Single();
+            device.ConfigurationSettings["SimulationCache"] = "NoteCache.xml";
+            Assert.True(device.LoadArguments(new System.Collections.Specialized.NameValueCollection()));
+            Assert.True(System.Threading.Tasks.Task.Run(() => device.Initialize()).Wait(10000));
+            Assert.NotNull(device.GetChildByID("Plant.Line1.Running", ChildType.Item).TheChild);
+            Assert.NotNull(device.GetChildByID("Label", ChildType.Item).TheChild);
+        }
+
+        [Fact]
         public void WritesOfTheWrongTypeOrToReadOnlyItemsAreRefused()
         {
             IDevice device = LoadDevice("RefusalCache.xml");
