@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Xml;
+using System.Xml.Serialization;
 using Resources;
 using Resources.InterProcess;
 using Xunit;
@@ -52,6 +55,20 @@ namespace ResourceClasses.Core.Tests
             Assert.True(engine.IsSlowCalculate("monitor"));
             Assert.True(engine.IsSlowCalculate("ping"));
             Assert.False(engine.IsSlowCalculate("sum"));
+        }
+
+        [Fact]
+        public void WatchDog_WrittenWithoutIndentation_ReadsBackEveryAction()
+        {
+            var watchdog = new WatchDog(new List<Trigger> { new QualityTrigger() }, new List<Action> { new PlaySoundAction(), new ReconnectAction() });
+            var xml = new StringBuilder();
+            using (var writer = XmlWriter.Create(xml))
+                new XmlSerializer(typeof(WatchDog)).Serialize(writer, watchdog);
+
+            WatchDog read = WatchDog.DeserializeWatchDog(xml.ToString());
+
+            Assert.Single(read.Triggers);
+            Assert.Equal(2, read.Actions.Count);
         }
     }
 }
