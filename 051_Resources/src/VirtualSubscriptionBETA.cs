@@ -762,15 +762,15 @@ namespace Resources
         if (_Raw.Count == 0)
         {
           Resources.ItemProperties Prop = item.Properties;
-          if (Prop.GetQuality() != 192u)
-            Prop.SetQuality(192u);
+          if (Prop.GetQuality() != Opc.Ua.StatusCodes.Bad)
+            Prop.SetQuality(Opc.Ua.StatusCodes.Bad);
 
           Prop.SourceTimestamp = dt;
           // With no samples, the interval start is computed from dt rather than taken from the
           // previous timestamp.
           item._timeIntervalStart = _CalStartTime;
 
-          // No samples publishes an empty string with Good quality.
+          // No samples publishes an empty string with Bad quality.
           Prop.Value = "";
 
           ((EItem)item).SetProperties(Prop);
@@ -792,8 +792,8 @@ namespace Resources
                     Debugging.LogTrace.WriteWarning("17050101 - The value was null for item " + item.UserFriendlyName);
                     Resources.ItemProperties Prop = item.Properties;
 
-                    if (Prop.GetQuality() != 192u)
-                      Prop.SetQuality(192u);
+                    if (Prop.GetQuality() != Opc.Ua.StatusCodes.Bad)
+                      Prop.SetQuality(Opc.Ua.StatusCodes.Bad);
 
                     // The previous timestamp must be read before it is overwritten. It becomes the
                     // start of this interval.
@@ -827,7 +827,7 @@ namespace Resources
                     List<Int16> dbl_list = _Raw.Cast<Int16>().ToList();
                     Resources.ItemProperties Prop = item.Properties;
                     // Divided as float. Example: samples 3, 4 and 4 give 11 / 3 = 3.6666667.
-                    Prop.Value = (float)dbl_list.Aggregate((a, c) => (Int16)(a + c)) / (float)dbl_list.Count();
+                    Prop.Value = (float)dbl_list.Aggregate(0, (a, c) => a + c) / (float)dbl_list.Count();
                     if (Prop.GetQuality() != 192u)
                       Prop.SetQuality(192u);
 
@@ -904,8 +904,8 @@ namespace Resources
                   LogTrace.WriteError("17050102 - There was an exception when trying to update the data for " + item.UserFriendlyName + ". The exception is: " + ex.Message);
                   Resources.ItemProperties Prop = item.Properties;
 
-                  if (Prop.GetQuality() != 192u)
-                    Prop.SetQuality(192u);
+                  if (Prop.GetQuality() != Opc.Ua.StatusCodes.Bad)
+                    Prop.SetQuality(Opc.Ua.StatusCodes.Bad);
 
                   item._timeIntervalStart = Prop.SourceTimestamp;
 
