@@ -336,5 +336,30 @@ namespace OPCExpert.Dialogs.Tests
                     branch.Items.Keys.OrderBy(k => k).ToArray());
             }
         }
+
+        // CSV Editor: a semicolon file opened and saved again keeps its semicolons.
+        [Fact]
+        public void CsvEditor_SavesWithTheDelimiterItOpened()
+        {
+            string input = Path.GetTempFileName(), output = Path.GetTempFileName();
+            File.WriteAllText(input, "Name;Value\r\nTank;1\r\n");
+            try
+            {
+                using (var editor = new OPCExpert.Modals.CsvEditorDialog())
+                {
+                    editor.Show();
+                    var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                    var open = (System.Threading.Tasks.Task)editor.GetType().GetMethod("Open", flags, null, new[] { typeof(string) }, null).Invoke(editor, new object[] { input });
+                    while (!open.IsCompleted) Application.DoEvents();
+                    editor.GetType().GetMethod("Save", flags, null, new[] { typeof(string) }, null).Invoke(editor, new object[] { output });
+                }
+                Assert.StartsWith("Name;Value", File.ReadAllText(output));
+            }
+            finally
+            {
+                File.Delete(input);
+                File.Delete(output);
+            }
+        }
     }
 }
