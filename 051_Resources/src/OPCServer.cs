@@ -304,7 +304,7 @@ namespace Resources
                             }
                         }
 
-                        break;
+                        throw;
                     }
                     catch (Exception ex)
                     {
@@ -318,7 +318,7 @@ namespace Resources
                             }
                         }
 
-                        break;
+                        throw;
                     }
                 }
 
@@ -366,8 +366,8 @@ namespace Resources
                 throw ex;
             }
 
-            // ScanRate is never left faster than what the server allows. -1 means it was never
-            // set.
+            // ScanRate is pulled down to the server's fastest rate, as in OpcXmlServer. -1 means it
+            // was never set.
             if (ScanRate == -1 || ScanRate > MaxUpdateRate)
                 ScanRate = MaxUpdateRate;
 
@@ -1861,9 +1861,9 @@ namespace Resources
                 {
                     foreach (KeyValuePair<OPCSubscription, List<Opc.Da.Item>> kvp in SubItems)
                     {
-                        // Reads each subscription in turn. Results keeps only the last group's
-                        // values for the loop below.
-                        Results = kvp.Key.OPCSub.Read(kvp.Value.ToArray());
+                        // Reads each subscription in turn and collects every group's values for
+                        // the loop below.
+                        Results = (Results ?? new Opc.Da.ItemValueResult[0]).Concat(kvp.Key.OPCSub.Read(kvp.Value.ToArray())).ToArray();
                     }
                 }
             }
@@ -1873,6 +1873,9 @@ namespace Resources
                 if (CheckForDisconnection(ex)) State = ServerState.Reconnecting;
                 return;
             }
+
+            if (Results == null)
+                return;
 
             foreach (Opc.Da.ItemValueResult ir in Results)
             {
@@ -3233,11 +3236,12 @@ namespace Resources
             {
                 try
                 {
-                    MonitorSubscription.DataChanged += new Opc.Da.DataChangedEventHandler(
+                    Opc.Da.DataChangedEventHandler probeHandler = new Opc.Da.DataChangedEventHandler(
                             delegate (object subscriptionHandle, object requestHandle, Opc.Da.ItemValueResult[] values) { });
 
-                    MonitorSubscription.DataChanged -= new Opc.Da.DataChangedEventHandler(
-                        delegate (object subscriptionHandle, object requestHandle, Opc.Da.ItemValueResult[] values) { });
+                    MonitorSubscription.DataChanged += probeHandler;
+
+                    MonitorSubscription.DataChanged -= probeHandler;
                     iSuccessMonitorCounter++;
                     // While synchronous, three consecutive successes are required before callbacks
                     // are reported as working again. This avoids flapping between the two modes.
@@ -3319,7 +3323,7 @@ namespace Resources
             // second one.
             if (m_AsyncThread.IsAlive)
             {
-                m_AsyncThread.Join();
+                m_AsyncThread.Join(iTimeout);
             }
             else
             {
@@ -4135,7 +4139,7 @@ namespace Resources
                 {
                     if (!(AppID.ToString().ToLower() == DeltaV.ToString().ToLower()))
                     {
-                        return ((Pointer as Opc.Server).iServer as OpcCom.Da20.Server).ElementisValid(BrowsePath);
+                        return ((Pointer as Opc.Server).iServer as OpcCom.Da20.Server).ElementisValid(item.BrowsePath);
                     }
                 }
             }
