@@ -229,8 +229,12 @@ namespace Resources
                     RemoveSubscription(subscription);
                 }
                 else
+                {
+                    var groupresults = new List<Opc.Da.ItemValueResult>();
                     foreach (var v in subscriptionitems)
-                        results = v.Key.OpcSubscription.Read(v.Value.ToArray());
+                        groupresults.AddRange(v.Key.OpcSubscription.Read(v.Value.ToArray()));
+                    results = groupresults.ToArray();
+                }
                
             }
             catch (Exception ex)
@@ -244,6 +248,8 @@ namespace Resources
                 return;
             }
 
+            if (results == null)
+                return;
             // Each result updates its own item through the client handle set above. Failed results
             // are reported on the item, and SetProperties is still called for them too.
             foreach (Opc.Da.ItemValueResult result in results)
@@ -1005,11 +1011,15 @@ namespace Resources
                     if (!bConnect && CheckForDisconnection(COMErrorCode))
                         return false;
                     LogTrace.WriteInfo("16090602 - Set server shutdown message. Errorcode: " + COMErrorCode + ". bConnect: " + bConnect + ". Stack: " + Environment.StackTrace);
+                    if (bConnect)
+                    {
+                        State = ServerState.Asynchronous;
+                        return true;
+                    }
                     //This should be the only remaining option
                     info.MessageLevel = Resources.ResourceInfo.Level.Warning;
                     info.ErrorCode = COMErrorCode;
-                    // When the hook succeeded, COMErrorCode is still 0x87000000, so
-                    // MonitorErrorCheck produces the text that applies to that code.
+                    // MonitorErrorCheck produces the text that applies to COMErrorCode.
                     info.Description = MonitorErrorCheck(COMErrorCode);
                     State = ServerState.Asynchronous;
                     ResourceInfo.EnqueueIfUnique(info);
@@ -1829,6 +1839,9 @@ namespace Resources
                     elements = m_Pointer.Browse(item,filters,out position);
                 else
                     elements = m_Pointer.Browse(item, filters, out position);
+                // Follow the continuation position until the server has returned every element.
+                while (elements != null && position != null)
+                    elements = elements.Concat(m_Pointer.BrowseNext(ref position) ?? new Opc.Da.BrowseElement[0]).ToArray();
             }
             catch (Exception ex)
             {
@@ -2170,7 +2183,7 @@ namespace Resources
                     {
                         // For this exception type the inner exception carries the server's result
                         // code, and that is what gets classified.
-                        CheckException(ex.InnerException, true);
+                        CheckException(ex.InnerException ?? ex, true);
                         State = ServerState.Fail;
                         DoneConnect();
                         return;
