@@ -88,6 +88,30 @@ namespace ResourceClasses.Drivers.Tests
         }
 
         [Fact]
+        public void OpcXmlServer_SubscriptionRead_ReadsTheSubscribedItem()
+        {
+            var computer = new EComputer(null, "localhost");
+            var server = new OpcXmlServer(computer, "http://localhost/" + TestDaServer.ProgID);
+            server.Connect();
+            EBranch plant = server.Browse().OfType<EBranch>().Single(b => b.UserFriendlyName == "Plant");
+            EItem count = plant.Browse().OfType<EItem>().Single(i => i.UserFriendlyName == "Count");
+            // A slow rate, so that only the read below can bring the new value.
+            int rate = 60000;
+            Assert.True(server.SubscribeToItems(new List<EItem> { count }, ref rate));
+            server.Options.SubscriptionRead = true;
+            try
+            {
+                TestDaServer.Values["Plant.Count"] = 8;
+                server.ReadItems(new List<EItem> { count });
+                Assert.Equal(8, Convert.ToInt32(count.Properties.Value));
+            }
+            finally
+            {
+                TestDaServer.Values["Plant.Count"] = 7;
+            }
+        }
+
+        [Fact]
         public void RedundantServer_ReadsFromTheCurrentServer_AndFromThePartnerAfterSwitchOver()
         {
             var computer = new EComputer(null, "localhost");
