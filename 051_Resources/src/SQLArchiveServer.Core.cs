@@ -318,7 +318,8 @@ namespace Resources
                 using (SqlCommand command = new SqlCommand(query, connection))
                 {
                     command.CommandTimeout = QueryTimeout;
-                    _iAffectedRows = command.ExecuteNonQuery();
+                    // A statement that reports no row count (DDL) gives -1, which is kept for a failure.
+                    _iAffectedRows = Math.Max(command.ExecuteNonQuery(), 0);
                 }
             }
             catch (ThreadAbortException)

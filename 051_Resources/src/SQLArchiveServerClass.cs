@@ -510,8 +510,8 @@ namespace Resources
                         _bWaitingForResponse = true;
                         _CurrentQuery = query.ToString();
                         while (_CurrentQuery != "") Thread.Sleep(100);
-                        // A -1 row count is what ExecuteNonQuery reports for DDL statements, so it
-                        // is used here to tell that the ALTER went through.
+                        // A -1 row count is what the query worker reports for a failed statement,
+                        // so result marks that the ALTER failed.
                         if (_iAffectedRows == -1)
                         {
                             _bWaitingForResponse = false;
@@ -679,7 +679,7 @@ namespace Resources
                         _bWaitingForResponse = true;
                         _CurrentQuery = query.ToString();
                         while (_CurrentQuery != "") Thread.Sleep(100);
-                        // A -1 row count is what ExecuteNonQuery reports for DDL statements.
+                        // A -1 row count is what the query worker reports for a failed statement.
                         if (_iAffectedRows == -1)
                         {
                             _bWaitingForResponse = false;
