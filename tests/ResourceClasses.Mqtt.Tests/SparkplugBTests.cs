@@ -184,6 +184,18 @@ public class SparkplugBTests
         }
     }
 
+    /// <summary>A device death, as the publisher builds it, carries the bdSeq number and takes one sequence number.</summary>
+    [Fact]
+    public void DeviceDeathCarriesBdSeqAndTakesOneSequenceNumber()
+    {
+        SparkplugB.Sequence = 10;
+        SparkplugB.BdSequence = 3;
+        Payload death = SparkplugB.InProcEncodeDDeathPayload();
+        Assert.Equal(10ul, death.Seq);
+        Assert.Equal(3ul, Assert.Single(death.Metrics, m => m.Name == SparkplugB.BdSequenceName).LongValue);
+        Assert.Equal(11ul, SparkplugB.Sequence);
+    }
+
     /// <summary>A publisher whose monitoring stops, as on Disconnect, keeps its configured items.</summary>
     [Fact]
     public void PublisherKeepsItsItemsWhenMonitoringStops()
