@@ -88,6 +88,35 @@ namespace ResourceClasses.Tests
         }
 
         /// <summary>
+        /// A UA item with a watchdog, saved with its computer ahead of a plain item (as the
+        /// ServerSetup.xml files are), reads back with the item that follows it.
+        /// </summary>
+        [Fact]
+        public void SavedComputer_UaItemWithWatchdog_KeepsTheItemAfterIt()
+        {
+            var computer = new EComputer(new ENetwork(null, "Entire Network"), "localhost");
+            var description = new Opc.Ua.ApplicationDescription { DiscoveryUrls = new Opc.Ua.StringCollection { "opc.tcp://localhost:48040" }, ApplicationName = new Opc.Ua.LocalizedText("Watched UA Server") };
+            var server = new UAServer(computer, description);
+            computer.Servers.Add(server);
+            foreach (string id in new[] { "Level", "Flow" })
+            {
+                var item = new UAItem(server, new Opc.Ua.ReferenceDescription { NodeId = new Opc.Ua.NodeId(id, 2), DisplayName = id });
+                item.Properties.DataType = typeof(double);
+                server.Items[id] = item;
+            }
+            server.Items["Level"].CreateWatchdog(new List<Trigger> { new ValueChangesTrigger() }, new List<Resources.Action> { new PlaySoundAction() });
+
+            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(EComputer));
+            var text = new StringWriter();
+            serializer.Serialize(text, computer);
+            var read = (EComputer)serializer.Deserialize(new StringReader(text.ToString()));
+
+            EServer readserver = Assert.Single(read.Servers);
+            Assert.Equal(new[] { "Flow", "Level" }, readserver.Items.Values.Select(i => i.UserFriendlyName).OrderBy(n => n));
+            Assert.True(readserver.Items.Values.Single(i => i.UserFriendlyName == "Level").Watchdog.Configured);
+        }
+
+        /// <summary>
         /// Two CSV servers saved together are each written to the cache with their own items.
         /// </summary>
         [Fact]
