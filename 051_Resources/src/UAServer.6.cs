@@ -482,7 +482,7 @@ namespace Resources
             }
             else
             {
-                SaveCredentials();
+                m_identity = CR.GetUserIdentity();
             }
         }
         private Session CreateConfiguration()
