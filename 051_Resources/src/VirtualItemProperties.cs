@@ -682,12 +682,10 @@ namespace Resources
         {
             if (progress_bar != null && progress_shown != null)
             {
-                // The dialog belongs to its own thread, so it is closed there once it is shown.
+                // The dialog belongs to its own thread; it is closed once it is shown, and its
+                // Close marshals to that thread.
                 progress_shown.WaitOne();
-                if (progress_bar.IsHandleCreated)
-                {
-                    progress_bar.Invoke(new MethodInvoker(progress_bar.Close));
-                }
+                progress_bar.Close();
             }
             progress_bar = null;
         }
