@@ -66,7 +66,7 @@ namespace ResourceClasses.Tests
             // The calculation holds its own copies of the inputs; the source server subscribes those.
             var input1 = (EItem)calculation.InputItems[0];
             var input2 = (EItem)calculation.InputItems[1];
-            WaitFor(() => input1.Subscription != null && input2.Subscription != null && archive.Connected, "the input and archive servers");
+            WaitFor(() => input1.Subscription != null && input2.Subscription != null && calculation.DestinationItem.Subscription != null && archive.Connected, "the input and archive servers");
 
             // The source's subscription delivers new values for both inputs, as a playback does.
             input1.Properties.Value = 2.5;
