@@ -6,7 +6,7 @@ namespace Resources.Modals
 {
     /// <summary>
     /// The designer field block of the trend window: the controls that InitializeComponent
-    /// (TrendClient.6.cs) creates and lays out.
+    /// (TrendClient.Layout.cs) creates and lays out.
     /// </summary>
     public partial class TrendClient
     {
