@@ -17,7 +17,7 @@ namespace MessageWindow.Tests
         public ResourceQueue BridgeMessageQueue { get; set; } = new ResourceQueue();
         public PropertyChangedEventHandler TabPropertyUpdate { get; set; }
 
-        /// <summary>Queues a message and raises the event a UA server tab raises (005 UAServerTab.2.cs:442).</summary>
+        /// <summary>Queues a message and raises the event a UA server tab raises (005 UAServerTab.Server.cs:442).</summary>
         public void Send(ResourceInfo message)
         {
             BridgeMessageQueue.EnqueueIfUnique(message);
