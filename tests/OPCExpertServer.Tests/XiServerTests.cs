@@ -55,7 +55,7 @@ namespace OPCExpertServer.Tests
             m_host = new ExpertUAPluginServer(configuration);
             application.Start(m_host).Wait();
 
-            // The client makes the cache file's path absolute (MainForm.6.cs) before the Xi server starts.
+            // The client makes the cache file's path absolute (MainForm.Methods.Startup.cs) before the Xi server starts.
             Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName = Path.Combine(m_directory, "Server Cache.xml");
             Assert.True(Cache.CacheFileManager.SaveCacheItems(Resources.InterProcess.ExpertConfiguration.ServerOptions.DataPoolCacheFileName,
                 new Resources.UAServer(new Resources.EComputer(null, Environment.MachineName), url)));
