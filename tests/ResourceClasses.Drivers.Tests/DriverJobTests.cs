@@ -11,7 +11,7 @@ using Xunit;
 namespace ResourceClasses.Drivers.Tests
 {
     /// <summary>
-    /// The client drivers run the way 023 runs them: an OPCServer made for an opcda:// URL (MainForm.21.cs) and a
+    /// The client drivers run the way 023 runs them: an OPCServer made for an opcda:// URL (MainForm.Methods.AddServer.cs) and a
     /// ModbusMasterServer whose items are made by the Add Modbus dialog (AddModbusMasterServer.cs).
     /// </summary>
     public class DriverJobTests
@@ -27,7 +27,7 @@ namespace ResourceClasses.Drivers.Tests
             return condition();
         }
 
-        /// <summary>An OPCServer for a DA server of this machine, made as MainForm.21.cs makes it.</summary>
+        /// <summary>An OPCServer for a DA server of this machine, made as MainForm.Methods.AddServer.cs makes it.</summary>
         private static OPCServer DaServer(EComputer computer, string progID, string clsid)
         {
             var url = new Opc.URL("opcda://localhost/" + progID + "/{" + clsid + "}");

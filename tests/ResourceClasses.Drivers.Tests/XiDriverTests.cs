@@ -8,7 +8,7 @@ using Xunit;
 namespace ResourceClasses.Drivers.Tests
 {
     /// <summary>
-    /// The Xi client (XiServer) made as MainForm.21.cs SetupXiServer makes it, connected on loopback to the program's
+    /// The Xi client (XiServer) made as MainForm.Methods.AddServer.cs SetupXiServer makes it, connected on loopback to the program's
     /// own Xi server (046, started as ServerMain.OnStartDataServer starts it).
     /// </summary>
     public class XiDriverTests : IDisposable
