@@ -14,7 +14,7 @@ using Xunit;
 namespace UaServerConfiguration.Tests
 {
     /// <summary>
-    /// The playback window 023 opens on a CSV server (MainForm.9.cs), replaying an archive that a CSV
+    /// The playback window 023 opens on a CSV server (MainForm.Handlers.MqttImport.cs), replaying an archive that a CSV
     /// server recorded: its header "Expert CSV Files\&lt;name&gt;\&lt;name&gt;.oea" and its data files in the folder
     /// named as the header without ".oea".
     /// </summary>
