@@ -59,7 +59,7 @@ namespace Resources
         /// </summary>
         static Guid BristolServerGUID = new Guid("7087D7E2-72FE-11D1-9921-0020AF87D5A6");
         static Guid RockwellServerGUID = new Guid("a05bb6d5-2f8a-11d1-9bb0-080009d01446");
-        static string TopkakiProgID = "Areal.Topkapi.Data.Server.OpcDa20Server.1";
+        static string TopkapiProgID = "Areal.Topkapi.Data.Server.OpcDa20Server.1";
         static string WoodWardProgID1 = "Woodward.ServLinkOpcDa.1";
         static string WoodWardProgID2 = "Woodward.ServLinkOpcDa.2";
 
@@ -1678,9 +1678,9 @@ namespace Resources
             }
 
             // For this server no device read takes place, and the items keep their last values.
-            if (ProgID?.ToString().ToLower() == TopkakiProgID.ToLower())
+            if (ProgID?.ToString().ToLower() == TopkapiProgID.ToLower())
             {
-                Debugging.LogTrace.WriteWarning(string.Format("Server is identified as {0}.  No read will take place.  Returning cached values.", TopkakiProgID));
+                Debugging.LogTrace.WriteWarning(string.Format("Server is identified as {0}.  No read will take place.  Returning cached values.", TopkapiProgID));
                 return ics;
             }
 

@@ -64,7 +64,7 @@ namespace Resources
         /// </summary>
         static Guid BristolServerGUID = new Guid("7087D7E2-72FE-11D1-9921-0020AF87D5A6");
         static Guid RockwellServerGUID = new Guid("a05bb6d5-2f8a-11d1-9bb0-080009d01446");
-        static string TopkakiProgID = "Areal.Topkapi.Data.Server.OpcDa20Server.1";
+        static string TopkapiProgID = "Areal.Topkapi.Data.Server.OpcDa20Server.1";
 
         internal static Guid Opto22 = new Guid("16910d06-9c44-11d3-a606-0800090e8da8");
         internal static Guid DeltaV = new Guid("c3b72ab1-6b33-11d0-9007-0020afb6cf9f");
@@ -2407,9 +2407,9 @@ namespace Resources
 
             // This ProgID is never read. The cached values are returned without calling the
             // server.
-            if (ProgID?.ToString().ToLower() == TopkakiProgID.ToLower())
+            if (ProgID?.ToString().ToLower() == TopkapiProgID.ToLower())
             {
-                LogTrace.WriteWarning(string.Format("Server is identified as {0}.  No read will take place.  Returning cached values.", TopkakiProgID));
+                LogTrace.WriteWarning(string.Format("Server is identified as {0}.  No read will take place.  Returning cached values.", TopkapiProgID));
                 return results.Values.ToList();
             }
 
