@@ -480,7 +480,7 @@ namespace Resources
         void Initialize(string browsepath)
         {
             if (this.Parent is EWorkGroup)
-                this.Workgroup = (EWorkGroup)this.Parent as EWorkGroup;
+                this.Workgroup = (EWorkGroup)this.Parent;
             else
                 this.Workgroup = null;
 

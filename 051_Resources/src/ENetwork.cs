@@ -126,7 +126,7 @@ namespace Resources
                         // returned list still holds every child found so far.
                         if (!ComputerExists(deEntry.Name))
                         {
-                            Resource s = new EComputer((Resource)this, deEntry.Name) as Resource;
+                            Resource s = new EComputer((Resource)this, deEntry.Name);
                             Computers.Add(s as EComputer);
                         }
                     }

@@ -133,7 +133,7 @@ namespace Resources
                                 m_curr = new UABranch(this, nextdescription);
                                 // Keyed by GetIdentifier, while BranchExists is given the node id
                                 // string; the two must match or Add throws on a repeated browse.
-                                Branches.Add(((EBranch)m_curr as EBranch).GetIdentifier(), (EBranch)m_curr as EBranch);
+                                Branches.Add(((EBranch)m_curr).GetIdentifier(), (EBranch)m_curr);
                             }
                             break;
                         case "Variable":
