@@ -59,6 +59,7 @@ namespace CSVfileServer
                         return null;
 
                     IFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = new ConfigurationBinder();
 
                     var result = (Configuration)formatter.Deserialize(stream);
 
@@ -85,6 +86,7 @@ namespace CSVfileServer
                         return null;
 
                     IFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = new ConfigurationBinder();
 
                     var result = (Configuration)formatter.Deserialize(stream);
 
@@ -191,6 +193,7 @@ namespace CSVfileServer
                     return;
 
                 IFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new ConfigurationBinder();
 
                 var result = (Configuration)formatter.Deserialize(stream);
 
@@ -390,6 +393,32 @@ namespace CSVfileServer
         private static void Log(string message) {
             using (StreamWriter sw = new StreamWriter(_logFile, true)) {
                 sw.WriteLine($"{DateTime.Now.ToString()}:{message}");
+            }
+        }
+        /// <summary>
+        /// Restricts deserialization to the types that a Configuration and its
+        /// Dictionary&lt;string,int&gt; contain. Any other type throws SerializationException.
+        /// </summary>
+        private sealed class ConfigurationBinder : SerializationBinder
+        {
+            private static readonly Type[] _allowedTypes =
+            {
+                typeof(Configuration),
+                typeof(string),
+                typeof(Dictionary<string, int>),
+                typeof(KeyValuePair<string, int>),
+                typeof(KeyValuePair<string, int>[]),
+                EqualityComparer<string>.Default.GetType()
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType($"{typeName}, {assemblyName}");
+                if (type == null || !_allowedTypes.Contains(type))
+                {
+                    throw new SerializationException($"Type {typeName} is not allowed in a configuration file.");
+                }
+                return type;
             }
         }
     }

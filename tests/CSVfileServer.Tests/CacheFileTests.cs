@@ -88,4 +88,16 @@ public class CacheFileTests
         Assert.Equal(new[] { "Tank1", "Tank2", "Pump" }, items.Select(i => (string)i.Attribute("ItemID")));
         Assert.Equal("5", (string)items[0].Attribute("Value"));
     }
+
+    // A .config holding any type but the Configuration the tool writes is refused before it is built.
+    [Fact]
+    public void ConfigOfAnotherTypeIsRefused()
+    {
+        string config = Path.Combine(NewDir(), "other.config");
+        using (var stream = File.Create(config))
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, new Version(1, 2));
+
+        var e = Assert.Throws<TargetInvocationException>(() => Call("ConfigurationManager", "GenerateCacheFile", config));
+        Assert.IsType<System.Runtime.Serialization.SerializationException>(e.InnerException);
+    }
 }
