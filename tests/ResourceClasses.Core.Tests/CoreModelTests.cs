@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -69,6 +70,27 @@ namespace ResourceClasses.Core.Tests
 
             Assert.Single(read.Triggers);
             Assert.Equal(2, read.Actions.Count);
+        }
+
+        // The pipe reader reads back the messages ServerClient writes and refuses a message carrying any other type.
+        [Fact]
+        public void ProcessMessage_ReadsBackWhatIsWrittenAndRefusesOtherTypes()
+        {
+            var stream = new MemoryStream();
+            var pipe = new StreamString(stream);
+            pipe.WriteObject(new ProcessMessage(7, Message.PipeDisconnect));
+            pipe.WriteObject(new ProcessMessage(8, Message.Read, "tag", 5));
+            pipe.WriteObject(new ProcessMessage(9, Message.Read, new System.Version(1, 2)));
+            stream.Position = 0;
+
+            ProcessMessage disconnect = pipe.ReadObject();
+            ProcessMessage read = pipe.ReadObject();
+
+            Assert.Equal(7u, disconnect.ClientHandle);
+            Assert.Equal(Message.PipeDisconnect, disconnect.Message);
+            Assert.Equal("tag", read.Tag);
+            Assert.Equal(5, read.Parameters);
+            Assert.Null(pipe.ReadObject());
         }
     }
 }

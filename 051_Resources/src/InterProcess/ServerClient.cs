@@ -287,6 +287,7 @@ namespace Resources.InterProcess
         public ProcessMessage ReadObject()
         {
             var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            formatter.Binder = new ProcessMessageBinder();
             ProcessMessage returnobject = null;
             try
             {
@@ -333,6 +334,21 @@ namespace Resources.InterProcess
             var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
             formatter.Serialize(ioStream, obo);
             return 1;
+        }
+
+        /// <summary>
+        /// Admits only the types ServerClient writes: ProcessMessage and its Message. Primitive and
+        /// string values in Tag and Parameters need no binding; any other type throws SerializationException.
+        /// </summary>
+        private sealed class ProcessMessageBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType($"{typeName}, {assemblyName}");
+                if (type != typeof(ProcessMessage) && type != typeof(Message))
+                    throw new System.Runtime.Serialization.SerializationException($"Type {typeName} is not allowed in a process message.");
+                return type;
+            }
         }
     }
 }
