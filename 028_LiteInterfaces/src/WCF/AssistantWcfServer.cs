@@ -27,7 +27,7 @@ namespace LiteInterfaces.WCF
         public static AssistantWcfClient CreateClient(Uri uri, int send_timeout)
         {
 
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None)
+            NetTcpBinding binding = new NetTcpBinding()
             {
                 MaxBufferPoolSize = long.MaxValue,
                 MaxBufferSize = int.MaxValue,
@@ -50,9 +50,7 @@ namespace LiteInterfaces.WCF
         {
             var host = new ServiceHost(this, Uri);
             var address = EndPoint;
-            var binding = new NetTcpBinding(SecurityMode.None) { MaxBufferSize = int.MaxValue, MaxBufferPoolSize = long.MaxValue, MaxReceivedMessageSize = 2147483647 };
-            var dictionaryReaderQuotas = new XmlDictionaryReaderQuotas() { MaxStringContentLength = int.MaxValue, MaxDepth = int.MaxValue, MaxArrayLength = int.MaxValue, MaxBytesPerRead = int.MaxValue, MaxNameTableCharCount = int.MaxValue };
-            binding.GetType().GetProperty("ReaderQuotas").SetValue(binding, dictionaryReaderQuotas, null);
+            var binding = new NetTcpBinding();
 
             host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
             var serviceDebug = host.Description.Behaviors.Find<System.ServiceModel.Description.ServiceDebugBehavior>();
