@@ -1887,14 +1887,14 @@ namespace ExpertRTD
                 if (bFoundServer)
                 {
                     LogTrace.WriteInfo("Creating the UA item");
-                    // Only UA items receive the unique id as their Tag. UpdateItem finds an item's
-                    // topics through that Tag.
+                    // UA and DA items receive the unique id as their Tag. UpdateItem finds an
+                    // item's topics through that Tag.
                     item = CreateUAResource(serv as UAServer, sItemPath, bwasnodeid, uniqueID) as EItem;
                 }
                 else
                 {
                     LogTrace.WriteInfo("Creating the DA item");
-                    item = CreateDAResource(serv as OPCServer, sItemPath) as EItem;
+                    item = CreateDAResource(serv as OPCServer, sItemPath, uniqueID) as EItem;
                 }
 
                 if (item != null)
@@ -4126,9 +4126,9 @@ namespace ExpertRTD
 
     /// <summary>
     /// Builds a DA item, a leaf with no children, whose item name is the given id. Returns null for
-    /// a null or empty id. No Tag is set here.
+    /// a null or empty id. The item's Tag is set to the unique id, as for UA items.
     /// </summary>
-    internal Resource CreateDAResource(EServer xParent, String ItemID)
+    internal Resource CreateDAResource(EServer xParent, String ItemID, string sUniqueID)
     {
         LogTrace.WriteMethodLog(true, " CreateDAResource: " + ItemID);
         if (ItemID == null || ItemID.Length == 0)
@@ -4142,6 +4142,7 @@ namespace ExpertRTD
         _ItemInformation.Name = ItemID;
         
         _Item = new OPCItem(xParent, _ItemInformation);
+        _Item.Tag = sUniqueID;
         LogTrace.WriteMethodLog(false, " CreateDAResource: " + ItemID);
         return _Item;
     }
