@@ -66,10 +66,6 @@ namespace ExpertComServer
             //Set the new timeout to 3 updat intervals
             TimeOut = updaterate * 3;
 
-            // This assignment overwrites the one above, so TimeOut ends up equal to updaterate.
-            // With a rate of 1000 it is 1000, not 3000.
-            TimeOut = updaterate;
-
             return true;
         }
 
