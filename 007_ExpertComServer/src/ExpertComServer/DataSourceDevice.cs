@@ -1738,6 +1738,8 @@ namespace ExpertComServer
                     m_logger.WriteError("Server Message:" + m?.Description);
                 }
 
+                // The device lock is taken before the queue lock, in the order AddItems takes them.
+                lock (this)
                 lock (itemsqueuedforaddition)
                 {
                     if (itemsqueuedforaddition.Count > 0)
