@@ -853,7 +853,7 @@ namespace Access_Control_Manager
                 {
                     DeviceResource = new SecurityBranch(RootResource.Children[0].Children[0], identifier);
 
-                    RootResource.UpdateParent(RootResource.Children[0].Children[0]);
+                    DeviceResource.UpdateParent(RootResource.Children[0].Children[0]);
 
                     if (DeviceResource.Parent != null)
                     {
