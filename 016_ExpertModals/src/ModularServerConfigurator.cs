@@ -131,15 +131,17 @@ namespace ExpertModals
             object[] myrow = null;
 
             // Each base address gets its own row named BaseAddresses. Every one of these rows is
-            // tagged with the whole collection, not the single entry. After the loop, index equals
-            // the number of base address rows, so the next setting row follows them.
+            // tagged with the whole collection, not the single entry. The lookup keeps the first
+            // row, the one SaveUASettings reads. After the loop, index equals the number of base
+            // address rows, so the next setting row follows them.
             foreach (var i in thecreator.ApplicationConfiguration.ServerConfiguration.BaseAddresses)
             {
                 myrow = new Object[] { "BaseAddresses", i };
                 datagrid_Server.Rows.Add(myrow);
                 datagrid_Server.Rows[index].Tag = thecreator.ApplicationConfiguration.ServerConfiguration.BaseAddresses;
                 datagrid_Server.Rows[index].Cells["Value"].ValueType = i.GetType();
-                m_serverlookup.Add("BaseAddresses", index);
+                if (!m_serverlookup.ContainsKey("BaseAddresses"))
+                    m_serverlookup.Add("BaseAddresses", index);
                 index++;
             }
             index--;

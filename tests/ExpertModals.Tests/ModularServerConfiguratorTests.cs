@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Expert_Server_Configuration;
+using Opc.Ua;
+using Xunit;
+
+namespace ExpertModals.Tests
+{
+    public class ModularServerConfiguratorTests : IDisposable
+    {
+        readonly string m_directory = Path.Combine(Path.GetTempPath(), "modular-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            try { Directory.Delete(m_directory, true); } catch (Exception) { }
+        }
+
+        /// <summary>
+        /// A server that listens on two base addresses, as the authentication manager can set them up: the dialog
+        /// fills its trace grid and saves an edited server setting into the UA configuration file.
+        /// </summary>
+        [Fact]
+        public void TwoBaseAddresses_DialogOpensFullyAndSaves()
+        {
+            var creator = new UAServerCreator("Simulation", "opc.tcp://localhost:62595/Simulation", m_directory, UAServerCreator.ServerType.Custom);
+            Assert.True(creator.Install());
+            creator.ApplicationConfiguration.ServerConfiguration.BaseAddresses.Add("https://localhost:62596/Simulation");
+            creator.ApplicationConfiguration.SaveToFile(creator.ConfigurationPath);
+            creator.Initialize();
+
+            using (var configurator = new ModularServerConfigurator(creator))
+            {
+                var trace = (DataGridView)typeof(ModularServerConfigurator).GetField("datagrid_Trace", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator);
+                Assert.Equal(3, trace.Rows.Count - (trace.AllowUserToAddRows ? 1 : 0));
+
+                var server = (DataGridView)typeof(ModularServerConfigurator).GetField("datagrid_Server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator);
+                foreach (DataGridViewRow row in server.Rows)
+                    if ((string)row.Cells[0].Value == "MaxSessionCount") row.Cells[1].Value = 42;
+                Assert.True(configurator.SaveSettings());
+            }
+
+            var saved = ApplicationConfiguration.LoadWithNoValidation(new FileInfo(creator.ConfigurationPath), typeof(ApplicationConfiguration));
+            Assert.Equal(42, saved.ServerConfiguration.MaxSessionCount);
+            Assert.Equal(2, saved.ServerConfiguration.BaseAddresses.Count);
+        }
+    }
+}
