@@ -145,7 +145,7 @@ namespace UaServerConfiguration
         }
 
         public ServerConfiguration(WindowType Setuptype, Opc.Ua.ApplicationConfiguration uaserversettings)
-            : this(Setuptype, null, null, uaserversettings, null, null)
+            : this(Setuptype, ExpertConfiguration.ServerOptions, null, uaserversettings, null, null)
         {
             
         }
