@@ -963,11 +963,8 @@ namespace UaServerConfiguration
                     break;
             }
             // A save always raises PropertyChanged with this form as sender and the name
-            // "ServerConfigurationChange". With no subscriber it throws instead, so the owner must
-            // subscribe before the user clicks OK.
-            if (PropertyChanged == null)
-                throw new ArgumentNullException("PropertyChanged");
-            PropertyChanged(this, new PropertyChangedEventArgs("ServerConfigurationChange"));
+            // "ServerConfigurationChange", for an owner that subscribed to it.
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("ServerConfigurationChange"));
 
             return bRvalue;
         }
