@@ -24,13 +24,13 @@ namespace MQTT_Library
             {
                 return int_Value;
             }
-            else if (double.TryParse(obj, out double double_value))
-            {
-                return double_value;
-            }
             else if (long.TryParse(obj, out long long_value))
             {
                 return long_value;
+            }
+            else if (double.TryParse(obj, out double double_value))
+            {
+                return double_value;
             }
             else if (DateTime.TryParse(obj, out DateTime dateTime))
             {

@@ -118,4 +118,12 @@ public class PacketTests
         Assert.Equal(0x02, connect[9]);
         Assert.Equal(60, MQTT.TwoByte.Read(connect.Skip(10).Take(2).ToArray()));
     }
+
+    [Fact]
+    public void PayloadWholeNumberBeyondIntIsParsedAsLong()
+    {
+        Assert.Equal(9007199254740993L, ObjectParser.Parser("9007199254740993"));
+        Assert.Equal(42, ObjectParser.Parser("42"));
+        Assert.Equal(42.5, ObjectParser.Parser("42.5"));
+    }
 }
