@@ -138,12 +138,12 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                 {
                     Utilities.WriteLog("No certificate binded on port {0}, attempting to load plugin certificate", port);
 
-                    // LoadPluginCertificate does not assign the local parameter, so when the
-                    // certificate is null this second check stays true and the method returns
-                    // false.
+                    // LoadPluginCertificate sets PlugInCertificate, which is taken into the local
+                    // parameter; only when none could be loaded does the method return false.
                     if (certificate == null)
                     {
                         LoadPluginCertificate();
+                        certificate = PlugInCertificate;
 
                         if (certificate == null)
                         {
