@@ -146,6 +146,11 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 					grouping.Key.Connect();
 				}
 				var mappedItems = grouping.Select(i => i.EItem).ToList();
+				if (!enable)
+				{
+					grouping.Key.UnSubscribeToItems(mappedItems, false);
+					continue;
+				}
 				Utilities.WriteLog("Attempting to subscribe to {0} item(s) from \"{1}\"", mappedItems.Count, grouping.Key.UserFriendlyName);
 				if (grouping.Key.SubscribeToItems(mappedItems, ref updateRate))
 				{
