@@ -172,29 +172,23 @@ namespace Protobuf_Server_Plugin
                     {
                         unsubscribe.Add(item);
                     }
+                }
 
-                    // This runs inside the loop, so the growing subscribe list is sent again on
-                    // each pass. With three enabled items the server sees calls with 1, 2 and 3
-                    // items.
-                    if (subscribe.Any())
+                // Each list is sent once, in one call per server its items come from.
+                foreach (var group in subscribe.GroupBy(i => i.Server))
+                {
+                    if (group.Key.SubscribeToItems(group.ToList(), ref updateRate))
                     {
-                        // item.Server is taken from the current item, so each call goes to that
-                        // item's server even when the list holds items from an earlier one.
-                        if (item.Server.SubscribeToItems(subscribe, ref updateRate))
-                        {
-                            Utilities.WriteLog("Successfully subscribe to {0} item(s) from \"{1}\"",
-                                subscribe.Count, item.Server.UserFriendlyName);
-                        }
+                        Utilities.WriteLog("Successfully subscribe to {0} item(s) from \"{1}\"",
+                            group.Count(), group.Key.UserFriendlyName);
                     }
-                    // Likewise the unsubscribe list is sent again on every pass, so an item can be
-                    // unsubscribed more than once.
-                    if (unsubscribe.Any())
-                    {
-                        item.Server.UnSubscribeToItems(unsubscribe, false);
+                }
+                foreach (var group in unsubscribe.GroupBy(i => i.Server))
+                {
+                    group.Key.UnSubscribeToItems(group.ToList(), false);
 
-                        Utilities.WriteLog("Unsubscribed from {0} item(s) from \"{1}\"",
-                            unsubscribe.Count, item.Server.UserFriendlyName);
-                    }
+                    Utilities.WriteLog("Unsubscribed from {0} item(s) from \"{1}\"",
+                        group.Count(), group.Key.UserFriendlyName);
                 }
             }
         }
