@@ -84,6 +84,26 @@ namespace ResourceClassesUA.Tests
         }
 
         /// <summary>
+        /// A calculation whose input was since deleted from the server cache is read back with the
+        /// inputs that are left, and the server's other items with it.
+        /// </summary>
+        [Fact]
+        public void Calculation_WithADeletedInput_IsReadBackWithTheOthers()
+        {
+            var creator = NewCreator();
+            CSVItem pump = SourceItem("Pump"), valve = SourceItem("Valve");
+            pump.Alias = "Pump alias";
+            valve.Alias = "Valve alias";
+            creator.AddItems(new List<EVirtualItem> { new EVirtualItem(creator.VirtualServer, new List<Resource> { pump, valve }, "Total", typeof(double), "Alias(\"Pump alias\") + Alias(\"Valve alias\")", null, null, false, false) });
+            var cache = System.Xml.Linq.XDocument.Load(creator.ServerCachePath);
+            cache.Descendants("Item").Single(i => (string)i.Attribute("Name") == "Valve").Remove();
+            cache.Save(creator.ServerCachePath);
+
+            EVirtualItem total = Assert.Single(NewCreator().VirtualServer.Calculations.Values);
+            Assert.Equal("Pump", Assert.IsAssignableFrom<EItem>(Assert.Single(total.InputItems)).GetOriginalName);
+        }
+
+        /// <summary>
         /// New items get aliases no other item of the server holds; the same item of the same server
         /// keeps one alias; after SetAliasStart the numbering goes on from the given alias.
         /// </summary>

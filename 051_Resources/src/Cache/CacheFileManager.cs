@@ -850,8 +850,7 @@ namespace Cache {
         /// Links each engine item to the original items by alias, then returns what is left of
         /// FlatItems. A null engine gives an empty list. Flat items whose input or non-null
         /// destination is missing are logged and removed after both loops. Calculations are never
-        /// removed, so every calculation input alias must be a key in originalitems or the
-        /// dictionary indexer throws KeyNotFoundException.
+        /// removed; a calculation input alias that is not a key in originalitems is left out.
         /// </summary>
         public static List<Resource> CreateVirtualCacheItems(DataTransferEngine thevirtualserver, Dictionary<string, EItem> originalitems)
         {
@@ -901,7 +900,8 @@ namespace Cache {
 
                 foreach (string inputitem in calculationitem.InputAliases)
                 {
-                    EItem theeitem = originalitems[inputitem];
+                    if (!originalitems.TryGetValue(inputitem, out EItem theeitem))
+                        continue;
                     calculationitem.AddInputItem(theeitem);
                     theeitem.Tag = calculationitem;
                 }
