@@ -83,7 +83,7 @@ namespace Resources
                 if (String.IsNullOrEmpty(sdatabaseName))
                     return false;
                     
-                string connstring = string.Format("{0}; database={1}; UID={2}; password={3}", sDatabaseHost, sdatabaseName, sDatabaseUsername, sDatabasePassword);
+                string connstring = string.Format("server={0}; database={1}; UID={2}; password={3}", sDatabaseHost, sdatabaseName, sDatabaseUsername, sDatabasePassword);
                 connection = new MySqlConnection(connstring);
                 connection.Open();
             }
