@@ -141,6 +141,15 @@ namespace ResourceClasses.Tests
         }
 
         [Fact]
+        public void ItemInformationFromTheBridge_KeepsItsUpdatesFlag()
+        {
+            var information = new ItemInformation();
+            information.UpdateItemInformation(new ItemInformation { UpdatesEnabled = true, UpdateRate = 500 }.SerializeToXml());
+
+            Assert.Equal((true, 500), (information.UpdatesEnabled, information.UpdateRate));
+        }
+
+        [Fact]
         public void AlarmArea_BecomesAnEventItemOfTheArea()
         {
             var server = new UAServer(new EComputer(null, "localhost"), "opc.tcp://localhost:48010");

@@ -35,8 +35,8 @@ namespace Expert_Server_Configuration
 
         #region Updates
         /// <summary>
-        /// Field 38 sits outside the 1–37 run used by the text, CSV and copy routines, so only the
-        /// binary and XML forms carry it.
+        /// Field 38 sits outside the 1–37 run used by the text and CSV routines, so only the
+        /// binary and XML forms and the copy carry it.
         /// </summary>
         [ProtoMember(38)]
         [DefaultValue(false)]
@@ -442,6 +442,7 @@ namespace Expert_Server_Configuration
         private void Populate(ItemInformation iteminfo)
         {
             EnabledMembers = iteminfo.EnabledMembers;
+            UpdatesEnabled = iteminfo.UpdatesEnabled;
             SourceValue = iteminfo.SourceValue;
             DestinationValue = iteminfo.DestinationValue;
             BridgeState = iteminfo.BridgeState;
