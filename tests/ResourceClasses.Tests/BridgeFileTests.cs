@@ -62,5 +62,33 @@ namespace ResourceClasses.Tests
             Assert.Equal("opc.tcp://localhost:48010/Source ns=2;s=Tank1.Level", sourceof(opened[0]));
             Assert.All(opened, b => Assert.IsType<UAItem>(b.DestinationItem));
         }
+
+        /// <summary>
+        /// Bridges to a CSV archive saved with the destination item alias column open with those aliases,
+        /// and a bridge row gives each alias column its own field.
+        /// </summary>
+        [Fact]
+        public void SavedBridgesToACsvArchive_OpenWithTheirItemAliases()
+        {
+            var computer = new EComputer(null, Environment.MachineName);
+            UAServer source = NewServer(computer, "opc.tcp://localhost:48010/Source", "Source");
+            var archive = new CSVSArchiveServer(computer, "Archive.csv", new Resources.Drivers.CSVSettings { FilePath = "Archive.csv" });
+            var engine = new DataTransferEngine(new EComputer(null, "localhost"), "Bridge Server");
+            var bridges = new List<EVirtualItem>();
+            foreach (string tag in new[] { "Tank1.Level", "Tank1.Flow" })
+                bridges.Add(new EVirtualItem(engine, new List<Resource> { NewItem(source, tag) }, tag, typeof(double), null, null,
+                    new CSVItem(archive, "Archived " + tag, "Archived " + tag, new ItemProperties { DataType = typeof(double) }) { Alias = "Item " + tag }));
+            var columns = Excelxml.ExcelColumns.BridgeItemColumnsDefaultSaveConfig;
+            columns.Add(Excelxml.ExcelColumns.Column.DestinationItemAlias);
+            Excelxml.ExportToCSVBridge(columns, bridges.Cast<EItem>().ToList(), m_file, true);
+
+            List<Resource> resources = Excelxml.ParseCSVFile(new EComputer(null, Environment.MachineName), new ENetwork(null, "Entire Network"), m_file, out var errors, out var warnings);
+
+            Assert.Empty(errors);
+            var opened = resources.OfType<EVirtualServer>().Single().Items.Values.Cast<EVirtualItem>();
+            Assert.Equal(new[] { "Item Tank1.Level", "Item Tank1.Flow" }, opened.Select(b => b.DestinationItem.Alias));
+            var row = new Excelxml.CsvBridgeFile { SourceServer = "Source", SourceItemAlias = "Item 1", DestinationServer = "Archive", DestinationItemAlias = "Item 2" };
+            Assert.Equal(("Item 1", "Item 2"), (row.GetValueFromRecord(Excelxml.ExcelColumns.Column.SourceItemAlias), row.GetValueFromRecord(Excelxml.ExcelColumns.Column.DestinationItemAlias)));
+        }
     }
 }

@@ -194,7 +194,7 @@ namespace Resources.InterProcess
                         return SourceItemName;
 
                     case ExcelColumns.Column.SourceItemAlias:
-                        return SourceServer;
+                        return SourceItemAlias;
 
                     case ExcelColumns.Column.SourceItemID:
                         return SourceItemID;
@@ -546,9 +546,8 @@ namespace Resources.InterProcess
                     case ExcelColumns.Column.SourceItemName:
                         return SourceItemName;
 
-                    // The alias columns return other fields: SourceItemAlias returns
-                    // SourceItemName, and DestinationItemAlias returns DestinationServer. What a
-                    // caller receives depends on this mapping, not on the column name.
+                    // The source alias column returns SourceItemName. What a caller receives
+                    // depends on this mapping, not on the column name.
                     case ExcelColumns.Column.SourceItemAlias:
                         return SourceItemName;
 
@@ -587,7 +586,7 @@ namespace Resources.InterProcess
                         return DestinationItemName;
 
                     case ExcelColumns.Column.DestinationItemAlias:
-                        return DestinationServer;
+                        return DestinationItemAlias;
 
                     case ExcelColumns.Column.DestinationItemID:
                         return DestinationItemID;
