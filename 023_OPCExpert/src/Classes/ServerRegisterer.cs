@@ -71,7 +71,7 @@ namespace OPCExpert.Classes
             RegisterWrapper(wrapperclsid);
 
             // Combine the two and register so their is a marguee server based on our .NET technology
-            System.Guid combinedclsid = new System.Guid("{1437DC7F-D66E-4AA3-BA79-2CD0A4A6F344}");
+            System.Guid combinedclsid = new System.Guid("{D1347DFA-835D-4323-9713-57AC904440F2}");
             CombineAndRegister(combinedclsid);
         }
 
