@@ -198,9 +198,6 @@ namespace OPCExpert
                 }
 
             }
-            // The rate resolved above is replaced with -1 before it is handed to the background
-            // worker, so the worker receives -1 rather than the item or configured rate.
-            iUpdateRate = -1;
             BackgroundWorker bgw = new BackgroundWorker();
             bgw.DoWork += new DoWorkEventHandler(BackgroundThread_Work);
             bgw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundThread_RunWorkerCompleted);
@@ -317,7 +314,6 @@ namespace OPCExpert
 
                 LItems.Add(Itm);
             }
-            iUpdateRate = -1;
             BackgroundWorker bgw = new BackgroundWorker();
             bgw.DoWork += new DoWorkEventHandler(BackgroundThread_Work);
             bgw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundThread_RunWorkerCompleted);

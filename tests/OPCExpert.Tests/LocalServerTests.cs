@@ -781,6 +781,42 @@ namespace OPCExpert.Tests
             }));
         }
 
+        /// <summary>
+        /// Subscribe to Mimic Source on an item of a mimic this computer's OPC Expert UA Server serves (its item the data
+        /// pool's path of the source's item): the source's item comes into the list at the configured rate.
+        /// </summary>
+        [Fact]
+        public void SubscribeToMimicSourcePutsTheSourceItemInTheList()
+        {
+            using (MainForm form = Start())
+            {
+                const string Datapool = "opc.tcp://localhost:57888/OpcExpert";
+                EComputer local = null;
+                Assert.True(WaitFor(() => (local = (EComputer)typeof(MainForm).GetProperty("m_localcomputer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)) != null));
+                var mimic = new UAServer(local, Datapool) { InstallType = CommonInterfaces.Utilities.ServerConnectionType.MimicDA };
+                mimic.InstallSettings[CommonInterfaces.Utilities.ServerInstallationKeys.UAServerUrl] = Datapool;
+                mimic.InstallSettings[CommonInterfaces.Utilities.ServerInstallationKeys.DataSource] = "";
+                var item = new UAItem(mimic, new Opc.Ua.ReferenceDescription { NodeId = new Opc.Ua.ExpandedNodeId(LocalSimulationServer.Url + "->ns=2;s=Plant.Temperature", 2), DisplayName = new Opc.Ua.LocalizedText("Temperature") });
+                TreeView tree = Field<TreeView>(form, "tvLeftTree");
+                tree.SelectedNode = tree.Nodes[tree.Nodes.Add(new TreeNode("Temperature") { Tag = item })];
+                FieldInfo focused = typeof(MainForm).GetField("LastFocused");
+                focused.SetValue(form, Enum.Parse(focused.FieldType, "LeftTree"));
+                ListView list = Field<ListView>(form, "lvRealTimeItems");
+                // A question about the rate is answered No.
+                bool asked = false;
+                using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+                {
+                    timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList().ForEach(f => { asked = true; f.DialogResult = DialogResult.No; });
+                    timer.Start();
+                    typeof(MainForm).GetMethod("TSB_SubcribeFromLocalMimic_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { form, EventArgs.Empty });
+                    Assert.True(WaitFor(() => list.VirtualListSize == 1 && Value(list) != "" || asked), "The source's item is not in the list with its value.");
+                }
+                Assert.False(asked, "The client asked about the rate it subscribes at.");
+                Assert.Equal(LocalSimulationServer.Url, Field<Dictionary<ListView, List<EItem>>>(form, "m_Listviews")[list].Single().Server.Url);
+                form.Close();
+            }
+        }
+
         /// <summary>Right-click on the item's row &gt; More... &gt; Delete: the row leaves the list.</summary>
         [Fact]
         public void DeleteFromTheListRemovesTheRow()
