@@ -166,10 +166,9 @@ namespace OPCExpert
             newServer.EnableOnAdd = true;
             newServer.RecordExpertDisconnections = CSVModal.RecordExpertDisconnections;
 
-            // After the Add just above, this check is false whenever the server was registered or
-            // one of that name already existed, so the handler is attached only if the Add did not
-            // take effect.
-            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
+            // After the Add just above, this check holds whether the server was registered or one
+            // of that name already existed, so the handler is attached in both cases.
+            if (m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
             {
                 newServer.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ResourceFormUpdate);
             }
@@ -341,7 +340,7 @@ namespace OPCExpert
             newServer.EnableOnAdd = true;
             newServer.RecordExpertDisconnections = CSVModal.RecordExpertDisconnections;
 
-            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
+            if (m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
             {
                 newServer.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ResourceFormUpdate);
             }
@@ -490,7 +489,7 @@ namespace OPCExpert
             newServer.EnableOnAdd = true;
             newServer.RecordExpertDisconnections = CSVModal.RecordExpertDisconnections;
 
-            if (!m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
+            if (m_localcomputer.Servers.Exists(t => t is CSVBundleServer && (t as CSVBundleServer).UserFriendlyName == newServer.UserFriendlyName))
             {
                 newServer.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(ResourceFormUpdate);
             }

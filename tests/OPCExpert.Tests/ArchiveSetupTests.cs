@@ -183,6 +183,20 @@ namespace OPCExpert.Tests
             });
         }
 
+        /// <summary>A message of the CSV server the archive set up (the one further items are archived to) shows in the message log.</summary>
+        [Fact]
+        public void CsvArchive_ServerMessagesShowInTheMessageLog()
+        {
+            Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
+            {
+                var csv = typeof(MainForm).GetField("AutoAddDatabase", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form) as CSVBundleServer;
+                csv.CheckException(new Exception("CSV archive test message"), true);
+                ListView log = Field<VelraVo.VelraVo>(form, "Messages").ListView;
+                Assert.True(WaitFor(() => log.Items.Cast<ListViewItem>().Any(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text.Contains("CSV archive test message"))), 10),
+                    "The CSV archive server's message is not in the message log");
+            });
+        }
+
         /// <summary>
         /// The operator refreshes this computer in the tree (F5), whose browse finds the archive as a CSV server, and opens
         /// the archive's node: it connects and browses, and its items from its header come under the node in place of the
