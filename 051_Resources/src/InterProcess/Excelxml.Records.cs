@@ -203,15 +203,13 @@ namespace Resources.InterProcess
                         return SourceItemLocation;
 
 
-                    // The ServerType and DataType columns here are read from the opposite
-                    // properties, in both the source and destination groups. This is the reverse
-                    // of the pairing in CsvFile. Change one class only together with the callers
-                    // of both.
+                    // The ServerType columns are held in the ItemType properties, as the
+                    // constructor fills them.
                     case ExcelColumns.Column.SourceServerType:
-                        return SourceDataType;
+                        return SourceItemType;
 
                     case ExcelColumns.Column.SourceDataType:
-                        return SourceItemType;
+                        return SourceDataType;
 
                     case ExcelColumns.Column.SourceMaxAge:
                         return SourceMaxAge;
@@ -241,10 +239,10 @@ namespace Resources.InterProcess
                         return DestinationItemLocation;
 
                     case ExcelColumns.Column.DestinationServerType:
-                        return DestinationDataType;
+                        return DestinationItemType;
 
                     case ExcelColumns.Column.DestinationDataType:
-                        return DestinationItemType;
+                        return DestinationDataType;
 
                     case ExcelColumns.Column.DestinationMaxAge:
                         return DestinationMaxAge;
