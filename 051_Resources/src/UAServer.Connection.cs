@@ -130,7 +130,8 @@ namespace Resources
 
                                 LogTrace.WriteInfo("Attempting to create a session object....");
 
-                                this.CreateConfiguration();
+                                // under Connect's lock, so a Connect that comes at the same time does not find the endpoints half discovered
+                                lock (this) this.CreateConfiguration();
                                 try
                                 {
                                     m_session = UASession.Create(this, m_configuration, m_defaultendpoint, false, m_sessioname, (uint)m_configuration.ClientConfiguration.DefaultSessionTimeout, m_identity, null).Result;
