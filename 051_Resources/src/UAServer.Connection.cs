@@ -130,8 +130,7 @@ namespace Resources
 
                                 LogTrace.WriteInfo("Attempting to create a session object....");
 
-                                // under Connect's lock, so a Connect that comes at the same time does not find the endpoints half discovered
-                                lock (this) this.CreateConfiguration();
+                                this.CreateConfiguration();
                                 try
                                 {
                                     m_session = UASession.Create(this, m_configuration, m_defaultendpoint, false, m_sessioname, (uint)m_configuration.ClientConfiguration.DefaultSessionTimeout, m_identity, null).Result;

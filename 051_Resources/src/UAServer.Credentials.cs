@@ -495,7 +495,8 @@ namespace Resources
             if (m_defaultendpoint == null)
             {
                 LogTrace.WriteInfo("17091101 - The default end point was empty.");
-                if (m_endpoints == null || m_endpoints.Count == 0)
+                // a discovery under way on another thread (the reconnect) may have filled the endpoints and not yet chosen the default one
+                if (m_endpoints == null || m_endpoints.Count == 0 || m_defaultendpoint == null)
                 {
                     LogTrace.WriteInfo("17091102 - The end point was empty.");
                     if (!DiscoverEndPoints(false))
