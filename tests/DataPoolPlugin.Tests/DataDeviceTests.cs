@@ -49,5 +49,17 @@ namespace DataPoolPlugin.Tests
             Assert.Equal(false, outputs[success]);
             Assert.Contains("is not licensed", (string)outputs[message]);
         }
+
+        [Fact]
+        public void ReloadCacheReportsItsSuccess()
+        {
+            DataDevice device = Connect();
+            IDeviceChild virtualbranch = device.Browse().Single(c => c.Name == "Virtual");
+            var method = (IDeviceMethod)virtualbranch.Children[virtualbranch.ItemID + ".ReloadCache"];
+
+            List<object> outputs = device.CallMethod(method, new List<object>());
+
+            Assert.Equal(true, outputs[method.GetOutputArguments().FindIndex(a => a.Name == "Success")]);
+        }
     }
 }

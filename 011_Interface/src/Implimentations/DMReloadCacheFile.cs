@@ -74,9 +74,11 @@ namespace Interface.Implimentations
 
         public List<object> Call(List<object> inputarguments)
         {
-            m_datapool.ReloadCache();
+            int found = m_datapool.ReloadCache();
 
             var outargs = GetOutputArguments();
+            outargs.First(a => a.Name == "Success").SetValue(true);
+            outargs.First(a => a.Name == "Items found").SetValue(found);
             var callresults = new List<object>();
             foreach (var arg in outargs)
             {
