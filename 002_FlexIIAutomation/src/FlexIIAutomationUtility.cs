@@ -211,11 +211,6 @@ namespace FlexIIAutomation
             
             try
             {
-                string startingDirectory = Directory.GetCurrentDirectory();
-                // The working directory is a setting for the whole process, so other threads see
-                // it change while the purge runs.
-                Directory.SetCurrentDirectory(LogPath);
-
                 foreach (string fileName in Directory.GetFileSystemEntries(LogPath))
                 {
                     // Have to go all the way to 2 dates to get now and CreateTime int the same units
@@ -237,7 +232,6 @@ namespace FlexIIAutomation
                         { }
                     }
                 }
-                Directory.SetCurrentDirectory(startingDirectory);
             }
             catch (Exception)
             { }

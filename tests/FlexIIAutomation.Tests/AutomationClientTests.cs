@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -166,6 +167,35 @@ namespace FlexIIAutomation.Tests
                 Assert.True(api.UnSubscribe("Temp"));
                 Assert.Equal("Unsubscribe", (string)service.Next().Attribute("V"));
                 api.Stop();
+            }
+        }
+
+        /// <summary>A new log file in a relative log folder purges the folder and leaves the process's working directory where it was.</summary>
+        [Fact]
+        public void NewLogFileInARelativeFolderKeepsTheWorkingDirectory()
+        {
+            string work = Path.Combine(Path.GetTempPath(), "flexwork-" + Guid.NewGuid().ToString("N")), start = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(Path.Combine(work, "logs"));
+            File.WriteAllText(Path.Combine(work, "logs", "earlier.Log"), "");
+            object instance = typeof(FlexIIAutomationUtility).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            FieldInfo name = typeof(FlexIIAutomationUtility).GetField("m_currentLogFileName", BindingFlags.NonPublic | BindingFlags.Instance);
+            PropertyInfo path = typeof(FlexIIAutomationUtility).GetProperty("LogPath", BindingFlags.NonPublic | BindingFlags.Static);
+            object oldname = name.GetValue(instance), oldpath = path.GetValue(null);
+            try
+            {
+                Directory.SetCurrentDirectory(work);
+                var api = new AutomationAPI("logs");
+                name.SetValue(instance, "");
+                api.SetTraceFlags(true, true, true, false);
+                Assert.Equal(work, Directory.GetCurrentDirectory());
+                Assert.Single(Directory.GetFiles(Path.Combine(work, "logs"), "FlexII_Automation_*.Log"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(start);
+                name.SetValue(instance, oldname);
+                path.SetValue(null, oldpath);
+                Directory.Delete(work, true);
             }
         }
     }
