@@ -136,11 +136,15 @@ namespace UAForwardTab
             ClearListiew();
             AddListViewItems(setupItems.Cast<EItem>().ToList());
             Dictionary<UAItem, List<UAItem>> forwardtab;
-            // Keeps polling until the server returns at least one setup item. An empty answer
-            // makes this loop spin with no delay or limit and blocks the calling thread.
+            // Polls every 500 ms for up to 5 s until the server returns at least one setup item;
+            // a server with none is then loaded without them.
+            int waited = 0;
             do
+            {
                 forwardtab = ServerManager.GetSetupItems();
-            while ( forwardtab.Count() == 0);
+                if (forwardtab.Count() == 0) Thread.Sleep(500);
+            }
+            while ( forwardtab.Count() == 0 && (waited += 500) < 5000);
             foreach (var item in forwardtab)
             {
                 // Keyed by browse path. A later entry with the same path replaces the earlier one

@@ -105,6 +105,21 @@ namespace UAForwardTab.Tests
         }
 
         /// <summary>
+        /// The server reaching the connected state with no setup items to report (here no forward
+        /// server answers) lets the thread that reports the state go on.
+        /// </summary>
+        [Fact]
+        public void ServerConnectedWithoutSetupItems_DoesNotHoldTheReportingThread()
+        {
+            var tab = OpenTab(NewCreator());
+
+            var report = System.Threading.Tasks.Task.Run(() => tab.ServerManager.Server.State = EServer.ServerState.Asynchronous);
+            for (int i = 0; i < 600 && !report.IsCompleted; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+
+            Assert.True(report.IsCompleted);
+        }
+
+        /// <summary>
         /// Making a forward item two-way (the Direction menu, offline) adds its reverse bridge, from
         /// the forward server's item back to the source, to the list and to the saved server.
         /// </summary>
