@@ -791,7 +791,12 @@ namespace ExpertComServer
                 }
                 foreach (var newupdate in updates)
                 {
-                    subscriptions[newupdate.Key] = newupdate.Value;
+                    // A subscription not found on the new connection is dropped, so the next
+                    // AddItems creates it again there instead of using null.
+                    if (newupdate.Value == null)
+                        subscriptions.Remove(newupdate.Key);
+                    else
+                        subscriptions[newupdate.Key] = newupdate.Value;
                 }
             }
         }
