@@ -511,7 +511,8 @@ namespace Device
         /// The cache is keyed by server (translated) id. New device items go into m_deviceitems
         /// with their reference count reset to 0. Anything else, including an item whose server id
         /// is already known, goes into the hierarchy. The first entry for a key wins, and later
-        /// duplicates are ignored.
+        /// duplicates are ignored, except that a device item replaces the bad-status placeholder
+        /// GetChildByID cached for a node the plug-in did not have yet.
         /// </summary>
         private void AddToInternalList(List<IDeviceChild> children)
         {
@@ -526,9 +527,9 @@ namespace Device
                     child.ServerID = serverid;
 
                     var sourceAsDeviceItem = child as IDeviceItem;
-                    if (sourceAsDeviceItem != null && !m_deviceitems.ContainsKey(serverid))
+                    if (sourceAsDeviceItem != null && (!m_deviceitems.ContainsKey(serverid) || m_deviceitems[serverid] is UndefinedNode))
                     {
-                        m_deviceitems.Add(serverid, sourceAsDeviceItem);
+                        m_deviceitems[serverid] = sourceAsDeviceItem;
                         sourceAsDeviceItem.Refs = 0;
                     }
                     else
