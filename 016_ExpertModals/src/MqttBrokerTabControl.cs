@@ -341,6 +341,8 @@ namespace ExpertModals
                         case "Enabled": { bool enabled; if (bool.TryParse(value, out enabled)) { } break; }
                         case "CertificatePath": CertificatePath = value; break;
                         case "PasswordRequired": { bool val2; if (bool.TryParse(value, out val2)) PasswordRequired = val2; break; }
+                        case "Username": Username = value; break;
+                        case "Password": Password = value; break;
                         case "QualityOfServiceTimeout": { int val2; if (int.TryParse(value, out val2)) QualityOfServiceSTimeout = val2; break; }
                         case "RetainPacketsToDisk": { bool val2; if (bool.TryParse(value, out val2)) RetainPacketsToDisk = val2; break; }
                         case "StreamReadTimeout": { int val2; if (int.TryParse(value, out val2)) StreamReadTimeout = val2; break; }
@@ -594,13 +596,15 @@ namespace ExpertModals
             try
             {
                 // Booleans are written as "True" or "False" by ToString, which bool.TryParse reads
-                // back on load. Username and Password are not written; only PasswordRequired is,
-                // and it is derived from them.
+                // back on load. PasswordRequired is derived from Username and Password, which are
+                // written after it so that loading it as False does not clear them.
                 properties["TcpPort"] = TcpPort.ToString();
                 properties["TlsPort"] = TlsPort.ToString();
                 properties["QualityOfServiceTimeout"] = QualityOfServiceSTimeout.ToString();
                 properties["TLS"] = TLS.ToString();
                 properties["PasswordRequired"] = PasswordRequired.ToString();
+                properties["Username"] = Username;
+                properties["Password"] = Password;
                 properties["RetainPacketsToDisk"] = RetainPacketsToDisk.ToString();
                 // PublishDiagnostics is a plain property not tied to any control, so this writes
                 // whatever a caller set, false by default. ApplyConfiguration has no case for it.

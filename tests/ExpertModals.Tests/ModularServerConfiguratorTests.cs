@@ -45,5 +45,26 @@ namespace ExpertModals.Tests
             Assert.Equal(42, saved.ServerConfiguration.MaxSessionCount);
             Assert.Equal(2, saved.ServerConfiguration.BaseAddresses.Count);
         }
+
+        /// <summary>
+        /// The broker's page given a username and password and saved, then opened and saved again: the broker still
+        /// requires them.
+        /// </summary>
+        [Fact]
+        public void MqttBroker_CredentialsSurviveASecondSave()
+        {
+            string path = Path.Combine(m_directory, "Broker.xml");
+            var creator = new UAServerCreator("OPC Expert MQTT UA Broker", "opc.tcp://localhost:62597/Broker", m_directory, UAServerCreator.ServerType.Custom);
+            creator.Arguments["PluginConfigLocation"] = path;
+            Assert.True(creator.Install());
+            for (int save = 0; save < 2; save++)
+                using (var configurator = new ModularServerConfigurator(creator))
+                {
+                    var broker = (MqttBrokerTabControl)((TabControl)typeof(ModularServerConfigurator).GetField("tabControl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator)).TabPages[0].Controls[0];
+                    if (save == 0) { broker.TcpPort = 1883; broker.Username = "operator"; broker.Password = "secret"; }
+                    configurator.SaveSettings();
+                }
+            Assert.Contains("<PasswordRequired Value=\"True\"", File.ReadAllText(path));
+        }
     }
 }
