@@ -1270,7 +1270,7 @@ namespace ExpertRTD
                 // text can be converted to the right type.
                 if (foundItem.Properties.DataType == typeof(EItem.UnknownType))
                 {
-                    bool bGotProperties = (foundItem.Server as UAServer).GetItemProperties(new List<EItem>() { foundItem }, true);
+                    bool bGotProperties = foundItem.Server.GetItemProperties(new List<EItem>() { foundItem }, true);
                     if (!bGotProperties)
                     {
                         LogTrace.WriteError("20061603 - There was a problem trying to get the properties for: " + foundItem.BrowsePath);
