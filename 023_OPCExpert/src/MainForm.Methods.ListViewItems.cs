@@ -709,8 +709,8 @@ namespace OPCExpert
 		        //Data Type
 		        subItem = new ListViewItem.ListViewSubItem();
 		        // The full type name is shown here, with no shortening and no marker-type texts.
-		        // Unlike the other layouts, there is no null check on DataType.
-		        subItem.Text = vi.Properties.DataType.ToString();
+		        // A null DataType means the first data callback has not arrived yet.
+		        subItem.Text = vi.Properties.DataType?.ToString() ?? sWaitingforCallback;
 		        subItem.Name = "Data_Type";
 		        item.SubItems.Add(subItem);
 		        //Update Count
