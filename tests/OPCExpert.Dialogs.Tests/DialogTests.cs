@@ -361,5 +361,26 @@ namespace OPCExpert.Dialogs.Tests
                 File.Delete(output);
             }
         }
+
+        // Translate Config Files on a UA server's configuration from another computer: its base
+        // address becomes localhost and keeps its port and path.
+        [Fact]
+        public void TranslateConfigFile_BaseAddressKeepsItsPortAndPath()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "translate-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var creator = new Expert_Server_Configuration.UAServerCreator("OPC Expert Simulation Server", "opc.tcp://OLDPC:62598/Simulation", dir, Expert_Server_Configuration.UAServerCreator.ServerType.Custom);
+                Assert.True(creator.Install());
+                using (var dlg = new OPCExpert.Modals.TranslateRemoteConfigFiles())
+                    Assert.True((bool)dlg.GetType().GetMethod("UpdateXMLFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(dlg, new object[] { creator.ConfigurationPath }));
+                var saved = Opc.Ua.ApplicationConfiguration.LoadWithNoValidation(new FileInfo(creator.ConfigurationPath), typeof(Opc.Ua.ApplicationConfiguration));
+                Assert.Equal("opc.tcp://localhost:62598/Simulation", saved.ServerConfiguration.BaseAddresses.Single());
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); } catch (Exception) { }
+            }
+        }
     }
 }

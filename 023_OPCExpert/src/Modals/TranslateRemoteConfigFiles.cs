@@ -122,8 +122,8 @@ namespace OPCExpert.Modals
 
 
       /// <summary>
-      /// Every address keeps its scheme, but host, port and path are taken from a default
-      /// UriBuilder: host "localhost", port -1 and path "/".
+      /// Every address keeps its scheme, port and path, but the host is taken from a default
+      /// UriBuilder: host "localhost".
       /// </summary>
       private void UpdateBaseAddresses(StringCollection baseAddresses)
       {
@@ -136,8 +136,6 @@ namespace OPCExpert.Modals
         {
             var uri = new UriBuilder(item);
             uri.Host = oldvalues.Host;
-            uri.Port = oldvalues.Port;
-            uri.Path = oldvalues.Path;
 
             baseAddresses.Remove(item);
             baseAddresses.Add(uri.ToString());
