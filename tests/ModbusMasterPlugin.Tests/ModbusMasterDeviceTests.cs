@@ -29,7 +29,8 @@ namespace ModbusMasterPlugin.Tests
 "Name,ItemID,Address,Length,Backend Interface,Data Type,Scan Rate,Source Computer\r\n" +
 "Setpoint,Plant->Setpoint,10,1,H,Short,500,127.0.0.1\r\n" +
 "Pump,Plant->Pump,3,1,Coils,Bool,500,127.0.0.1\r\n" +
-"Level,Plant->Level,20,1,Input Registers,Short,500,127.0.0.1\r\n";
+"Level,Plant->Level,20,1,Input Registers,Short,500,127.0.0.1\r\n" +
+"Other,Plant->Other,20,1,Input Registers,Short,500,127.0.0.2\r\n";
 
         public void Dispose()
         {
@@ -63,12 +64,12 @@ namespace ModbusMasterPlugin.Tests
                 m_host = new ExpertUAPluginServer(configuration);
                 application.Start(m_host).Wait();
 
-                // The CSV builds a branch "Plant" holding the three items.
+                // The CSV builds a branch "Plant" holding the four items, one of them from a second slave address.
                 m_client = new UAServer(new EComputer(null, "localhost"), Url);
                 m_client.Connect();
                 Resource plant = m_client.Browse(m_client).Single(r => r.UserFriendlyName == "OPC Expert Modbus Master Server").Browse().Single(r => r.UserFriendlyName == "Plant");
                 Dictionary<string, EItem> items = plant.Browse().OfType<EItem>().ToDictionary(i => i.UserFriendlyName);
-                Assert.Equal(new[] { "Level", "Pump", "Setpoint" }, items.Keys.OrderBy(n => n));
+                Assert.Equal(new[] { "Level", "Other", "Pump", "Setpoint" }, items.Keys.OrderBy(n => n));
 
                 // A read fetches the registers from the slave.
                 m_client.ReadItems(new List<EItem> { items["Setpoint"], items["Level"] });

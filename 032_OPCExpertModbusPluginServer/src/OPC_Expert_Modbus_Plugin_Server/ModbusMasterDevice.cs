@@ -1565,7 +1565,7 @@ namespace OPC_Expert_Modbus_Plugin_Server
                             {
                                 newMasterItemClass = t1?.ToString() + ":502";
                                 if (newMasterItemClass != currentMasterLocation && !MasterDictionary.ContainsKey(newMasterItemClass))
-                                    MasterDictionary.Add(newMasterItemClass, new ModbusClient(t1.ToString(), 502));
+                                    CreateSlaveConnection(t1.ToString(), 502);
 
                                 currentMasterLocation = newMasterItemClass;
                             }
