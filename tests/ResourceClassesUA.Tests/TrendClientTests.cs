@@ -105,6 +105,22 @@ namespace ResourceClassesUA.Tests
             Assert.Equal(Enumerable.Range(0, 1500).Select(i => (double)i), line.m_Line.Values.Cast<object>().Take(1500).Select(Convert.ToDouble));
         }
 
+        /// <summary>"Start Updates" with an item whose server cannot be reached gives up after the server's reconnect time.</summary>
+        [Fact]
+        public void StartTrending_ServerUnreachable_Returns()
+        {
+            var thread = new Thread(() =>
+            {
+                var trend = new TrendClient();
+                trend.AddItem("localhost", "opc.tcp://localhost:62599/none", "Tank.Level");
+                ((TrendValue)((DataGridView)Field(trend, "ItemDataGridView")).Rows[0].Tag).m_Item.Server.ReconnectTime = 1;
+                trend.StartTrending();
+            }) { IsBackground = true };
+            thread.Start();
+
+            Assert.True(thread.Join(15000));
+        }
+
         /// <summary>
         /// A saved trend (File - Save writes its lines) imported as the client does it (ReadXml, Show,
         /// LoadConfigStart) reads the saved window's history and plots it.

@@ -564,8 +564,8 @@ namespace Resources.Modals
             if (Min == new DateTime())
                 Min = DateTime.Now;
 
-            // Spins with no delay and no timeout until the first item's server reaches the
-            // Asynchronous state. It throws if ItemsAdded is empty.
+            // Spins with no delay until the first item's server reaches the Asynchronous state,
+            // or stops when its connect fails. It throws if ItemsAdded is empty.
             bool bTimeout = true;
             do
             {
@@ -576,7 +576,7 @@ namespace Resources.Modals
                 {
                     bTimeout = false;
                 }
-            } while (bTimeout);
+            } while (bTimeout && ItemsAdded.First().Value.m_Item.Server.Connected);
             ///We now have our max and min start
             if (bSavedLive)
             {
@@ -648,9 +648,9 @@ namespace Resources.Modals
                 if (item.Server.Connected == false)
                 {
                     item.Server.StartReconnect(new object[] { 0 });
-                    // This wait runs on the UI thread, so the form freezes until every server is
-                    // connected.
-                    while (item.Server.Connected == false)
+                    // This wait runs on the UI thread, so it waits at most one reconnect period per
+                    // server; a server still down is reported by SubscribeItems.
+                    for (int wait = 0; item.Server.Connected == false && wait < item.Server.ReconnectTime * 10; wait++)
                     {
                         System.Threading.Thread.Sleep(100);
                     }
