@@ -992,6 +992,7 @@ namespace Resources
         {
             BState = BaseState.Waiting;
             bool retval = TheExpertServer.DiscoverEndPoints(silent);
+            m_endpoints = new Opc.Ua.EndpointDescriptionCollection(TheExpertServer.GetEndpoints());
             BState = BaseState.None;
             return retval;
         }

@@ -90,6 +90,22 @@ namespace ResourceClasses.UAClient.Tests
             Assert.Equal(42.25, temperature.Properties.Value);
         }
 
+        /// <summary>A mimic of the server loads saved credentials whose file holds a default endpoint, and takes that endpoint.</summary>
+        [Fact]
+        public void Mimic_LoadSavedCredentials_RestoresTheDefaultEndpoint()
+        {
+            var description = new Opc.Ua.ApplicationDescription { DiscoveryUrls = new Opc.Ua.StringCollection { Url }, ApplicationName = new Opc.Ua.LocalizedText("Simulation") };
+            var mimic = new UAServerMimic(new EComputer(null, "localhost"), description, "Simulation");
+            string file = Path.Combine(Bin, "UACredentials-" + mimic.Computer.BrowsePath + "-62581.txt");
+            Assert.True(m_server.DiscoverEndPoints(true));
+            string endpoint = new Opc.Ua.ConfiguredEndpoint(null, m_server.GetEndpoints().First()).ToString();
+            new CommonInterfaces.UACredentials(new CommonInterfaces.ServerCredentials(), endpoint, "", "").SaveXml(file);
+            try { mimic.LoadSavedCredentials(); }
+            finally { File.Delete(file); }
+
+            Assert.Equal(endpoint, mimic.DefaultEndpoint.ToString());
+        }
+
         /// <summary>A subscription delivers the item's current value, then the change a write makes, as data changes.</summary>
         [Fact]
         public void SubscriptionReceivesTheValueAndItsChange()
