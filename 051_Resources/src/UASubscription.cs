@@ -1366,16 +1366,18 @@ namespace Resources
           }
         }
 
+        // mitems holds one entry per UA item, in the order of the UA items in the list.
+        var uaitems = items.OfType<UAItem>().ToList();
         for (int i = 0; i < mitems.Count; i++)
         {
           if (mitems[i] == null) continue;//Some items may not have been found when the subscription was lost
 
-          items[i].Watchdog.Stop();
-          items[i].Active = false;
-          items[i].Enabled = false;
-          items[i].Subscription = null;
-          Server.ActiveItems.Remove(items[i]);
-          items[i].State = EItem.ItemState.Disconnected;
+          uaitems[i].Watchdog.Stop();
+          uaitems[i].Active = false;
+          uaitems[i].Enabled = false;
+          uaitems[i].Subscription = null;
+          Server.ActiveItems.Remove(uaitems[i]);
+          uaitems[i].State = EItem.ItemState.Disconnected;
 
           FastItems.Remove(mitems[i].ClientHandle);
         }

@@ -90,6 +90,24 @@ namespace ResourceClasses.UAClient.Tests
             Assert.Equal(42.25, temperature.Properties.Value);
         }
 
+        /// <summary>Unsubscribing a diagnostic item together with a UA item disconnects the UA item from its subscription.</summary>
+        [Fact]
+        public void UnsubscribeDiagnosticAndUaItem_DisconnectsTheUaItem()
+        {
+            var server = new UAServer(new EComputer(null, "localhost"), new Opc.Ua.ApplicationDescription { DiscoveryUrls = new Opc.Ua.StringCollection { Url }, ApplicationName = new Opc.Ua.LocalizedText("Simulation") });
+            server.Connect();
+            EItem temperature = Find(server, "Temperature", 4);
+            DiagnosticItem state = server.GetDiagnosticItem(DiagnosticItem.DefaultDiagnosticItemTypes.ServerState);
+            int rate = 100;
+            Assert.True(server.SubscribeToItems(new List<EItem> { temperature, state }, ref rate));
+
+            server.UnSubscribeToItems(new List<EItem> { state, temperature }, false);
+
+            Assert.Null(temperature.Subscription);
+            Assert.Equal(EItem.ItemState.Disconnected, temperature.State);
+            server.Disconnect();
+        }
+
         /// <summary>A mimic of the server loads saved credentials whose file holds a default endpoint, and takes that endpoint.</summary>
         [Fact]
         public void Mimic_LoadSavedCredentials_RestoresTheDefaultEndpoint()
