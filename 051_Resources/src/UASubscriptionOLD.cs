@@ -598,9 +598,9 @@ namespace Resources
             foreach (UAItemOLD item in itemstoupdate)
             {
                 if (item.MonitoredItem == null) continue;
-                // Items whose monitored item already has the mode recorded in CurrentMode, and
-                // items with no monitored item, are not sent.
-                if (item.MonitoredItem.MonitoringMode == item.CurrentMode) continue;
+                // Items whose monitored item already has the mode asked for, and items with no
+                // monitored item, are not sent.
+                if (item.MonitoredItem.MonitoringMode == mode) continue;
                 temp.Add(item.MonitoredItem);
             }
             try
