@@ -477,9 +477,11 @@ namespace Resources
     /// </summary>
     public List<EItem> EnableItems(List<EItem> items, Boolean enabled)
     {
-      // While EnableOnAdd is false nothing changes and the list comes back as given.
+      // The call that follows an add with EnableOnAdd false changes nothing and turns the flag
+      // back on, so the user's later enable, disable or remove take effect.
       if (!EnableOnAdd)
       {
+        EnableOnAdd = true;
         return items;
       }
       #region EnableVirtualItemsVirtualThreads

@@ -82,6 +82,30 @@ namespace ResourceClasses.Tests
             Assert.Equal(6.5, double.Parse(line[1], System.Globalization.CultureInfo.InvariantCulture));
         }
 
+        /// <summary>A bridge of the bridge server added with EnableOnAdd off forwards its input once the user enables it.</summary>
+        [Fact]
+        public void BridgeAddedDisabled_OnceEnabled_ForwardsItsInput()
+        {
+            var source = new CSVBundleServer(m_computer, "Source", new CSVSettings { FilePath = Path.Combine(m_directory, "Source"), FileChoice = FileChoices.AppendFile });
+            var archive = new CSVSArchiveServer(m_computer, "Archive", new CSVSettings { FilePath = Path.Combine(m_directory, "Archive"), FileChoice = FileChoices.AppendFile });
+            var lines = new ConcurrentQueue<string>();
+            archive.LiveLineUpdate += (sender, update) => update.ForEach(lines.Enqueue);
+            var bridgeserver = new EVirtualServer(m_computer, "Bridge Server");
+            var bridge = new EVirtualItem(bridgeserver, new List<Resource> { NewItem(source, "Flow 1", "F1") }, "Flow bridge", typeof(double), null, null, NewItem(archive, "Flow copy", "COPY")) { EnableOnAdd = false };
+            bridgeserver.Connect();
+            int rate = 100;
+            bridgeserver.SubscribeToItems(new List<EItem> { bridge }, ref rate);
+
+            bridge.Subscription.EnableItems(new List<EItem> { bridge }, true);
+            var input = (EItem)bridge.InputItems[0];
+            WaitFor(() => input.Subscription != null && archive.Connected, "the input and archive servers");
+            input.Properties.Value = 2.5;
+            input.Properties.SetQuality(192u);
+            (input.Subscription as CSVSubscription).ForceDataChange(null, new List<EItem> { input });
+
+            WaitFor(() => lines.Any(l => l.StartsWith("COPY,")), "the bridged value");
+        }
+
         [Fact]
         public void TimedCalculation_OfInputsWithValues_IsCalculated()
         {
