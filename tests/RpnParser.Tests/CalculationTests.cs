@@ -115,6 +115,15 @@ namespace RpnParser.Tests
         }
 
         [Fact]
+        public void GeneratorFormula_GivesTheSameResultOnEveryCalculation()
+        {
+            // One step past the end: Ramp stays on its start, 5. The engine keeps one calculator per formula.
+            CalculationEngine engine = new CalculationEngine();
+            Assert.Equal(105.0, engine.Calculate(NoInputs, "Ramp(1000, 5, 6, 10) + 100", typeof(double), false).Value);
+            Assert.Equal(105.0, engine.Calculate(NoInputs, "Ramp(1000, 5, 6, 10) + 100", typeof(double), false).Value);
+        }
+
+        [Fact]
         public void RemovedRecord_LeavesTheFormulasThatShareItsInput()
         {
             CsvCalculationFile doubled = CsvCalculationFile.Create("Doubled", "Item(\"Line1.Flow\") * 2", typeof(double));

@@ -1412,13 +1412,9 @@ namespace Resources.InterProcess
                             RpnElement[] Arr = new RpnElement[listoftoken.Count];
                             listoftoken.CopyTo(Arr);
 
-                            // Tokens is the instance's expression, and it is overwritten here with
-                            // the generated expression. Later calls on this instance therefore
-                            // evaluate the generated tokens, not the expression parsed in the
-                            // constructor.
-                            Tokens = Arr.ToList();
-
-                            RpnOperand d2 = RpnEval(Tokens, null);
+                            // The generated tokens are evaluated on their own; the instance's
+                            // Tokens keep the expression parsed in the constructor.
+                            RpnOperand d2 = RpnEval(Arr.ToList(), null);
 
                             d = d2.NumValue;
                         }
@@ -1720,11 +1716,8 @@ namespace Resources.InterProcess
                             var listoftoken = Parser.ParseExpression(tokeniser, expr, inputs);
                             RpnElement[] Arr = new RpnElement[listoftoken.Count];
                             listoftoken.CopyTo(Arr);
-                            // As with Ramp, this replaces the instance's Tokens with the generated
-                            // expression before evaluating it.
-                            Tokens = Arr.ToList();
-
-                            var test = RpnEval(Tokens, null);
+                            // As with Ramp, the generated expression is evaluated on its own.
+                            var test = RpnEval(Arr.ToList(), null);
                             str = test.StrValue;
 
                             break;
@@ -1761,11 +1754,8 @@ namespace Resources.InterProcess
                             RpnElement[] Arr2 = new RpnElement[listoftoken2.Count];
                             listoftoken2.CopyTo(Arr2);
 
-                            // As with Ramp, this replaces the instance's Tokens with the generated
-                            // expression before evaluating it.
-                            Tokens = Arr2.ToList();
-
-                            d = RpnEval(Tokens, null).NumValue;
+                            // As with Ramp, the generated expression is evaluated on its own.
+                            d = RpnEval(Arr2.ToList(), null).NumValue;
                         }
 
                         break;
@@ -1799,11 +1789,8 @@ namespace Resources.InterProcess
                             RpnElement[] Arr2 = new RpnElement[listoftoken2.Count];
                             listoftoken2.CopyTo(Arr2);
 
-                            // As with Ramp, this replaces the instance's Tokens with the generated
-                            // expression before evaluating it.
-                            Tokens = Arr2.ToList();
-
-                            d = RpnEval(Tokens, null).NumValue;
+                            // As with Ramp, the generated expression is evaluated on its own.
+                            d = RpnEval(Arr2.ToList(), null).NumValue;
 
                         }
 
@@ -1875,11 +1862,8 @@ namespace Resources.InterProcess
                             RpnElement[] Arr2 = new RpnElement[listoftoken2.Count];
                             listoftoken2.CopyTo(Arr2);
 
-                            // As with Ramp, this replaces the instance's Tokens with the generated
-                            // expression before evaluating it.
-                            Tokens = Arr2.ToList();
-
-                            d = RpnEval(Tokens, null).NumValue;
+                            // As with Ramp, the generated expression is evaluated on its own.
+                            d = RpnEval(Arr2.ToList(), null).NumValue;
                         }
                         break;
                     case "calc":
