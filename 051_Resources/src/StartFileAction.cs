@@ -72,8 +72,7 @@ namespace Resources
             bool start = true;
             bool StartSucceed = false;
 
-            // A non-zero exit code starts the process again, so a program that keeps failing is
-            // relaunched without end; an exception stops the loop.
+            // A non-zero exit code is logged; the process is not started again.
             while (start)
             {
                 start = false;
@@ -87,7 +86,6 @@ namespace Resources
                     var exitCode = proc.ExitCode;
                     if(exitCode != 0)
                     {
-                        start = true;
                         LogTrace.WriteError("16062101 - There was a problem trying to start the process. Exception: " + exitCode);
                     }
                     else

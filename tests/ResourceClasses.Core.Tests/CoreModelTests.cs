@@ -72,6 +72,16 @@ namespace ResourceClasses.Core.Tests
             Assert.Equal(2, read.Actions.Count);
         }
 
+        [Fact]
+        public void StartFileAction_ProgramThatFails_IsStartedOnce()
+        {
+            var trigger = new QualityTrigger();
+            var watchdog = new WatchDog(new List<Trigger> { trigger }, new List<Action> { new StartFileAction("/bin/false") });
+            var run = System.Threading.Tasks.Task.Run(() => watchdog.Trigger_PropertyChanged(trigger, new System.ComponentModel.PropertyChangedEventArgs("BadQuality")));
+
+            Assert.True(run.Wait(10000), "the action started the failing program again and again");
+        }
+
         // The pipe reader reads back the messages ServerClient writes and refuses a message carrying any other type.
         [Fact]
         public void ProcessMessage_ReadsBackWhatIsWrittenAndRefusesOtherTypes()
