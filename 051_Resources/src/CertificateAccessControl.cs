@@ -55,8 +55,8 @@ namespace Resources
 		}
 
 		/// <summary>
-		/// Returns null rather than an empty list on any I/O or parse error, so callers that
-		/// enumerate the result throw.
+		/// A file that does not read as a certificate is skipped. Returns null rather than an
+		/// empty list when the folder cannot be read, so callers that enumerate the result throw.
 		/// </summary>
 		public static IEnumerable<X509Certificate> GetRejectedCertificates()
         {
@@ -72,7 +72,8 @@ namespace Resources
 				List<X509Certificate> certs = new List<X509Certificate>();  
 				foreach(var f in files)
                 {
-					certs.Add(new X509Certificate(f.FullName));
+					try { certs.Add(new X509Certificate(f.FullName)); }
+					catch (Exception e) { Console.WriteLine("MqttNetworkStream: GetRejectedCertificates: " + f.Name + ": " + e.Message); }
                 }
 				return certs;
 			}
@@ -100,7 +101,8 @@ namespace Resources
 				List<X509Certificate> certs = new List<X509Certificate>();
 				foreach (var f in files)
 				{
-					certs.Add(new X509Certificate(f.FullName));
+					try { certs.Add(new X509Certificate(f.FullName)); }
+					catch (Exception e) { Console.WriteLine("MqttNetworkStream: GetAcceptedCertificates: " + f.Name + ": " + e.Message); }
 				}
 				return certs;
 			}

@@ -226,6 +226,22 @@ public class SparkplugBTests
     }
 
     [Fact]
+    public void AcceptedBrokerCertificate_PassesWhenTheRejectedFolderHoldsAFileThatIsNoCertificate()
+    {
+        var certificate = Opc.Ua.CertificateFactory.CreateCertificate("urn:broker", "Broker", "CN=Broker", null, 2048, 12);
+        Resources.CertificateAccessControl.AcceptCertificate(certificate);
+        string folder = Resources.CertificateAccessControl.GetMqttCertificatesDirectory();
+        string broken = Path.Combine(folder, "Rejected", "broken.der");
+        Directory.CreateDirectory(Path.GetDirectoryName(broken));
+        File.WriteAllText(broken, "not a certificate");
+        try
+        {
+            Assert.True(Resources.CertificateAccessControl.AccessControlList(certificate));
+        }
+        finally { File.Delete(broken); File.Delete(Path.Combine(folder, "Accepted", certificate.GetCertHashString() + ".der")); }
+    }
+
+    [Fact]
     public void SubscriberReadsSparkplugDataThatArrivesInTwoReads()
     {
         using (var broker = new LoopbackBroker())
