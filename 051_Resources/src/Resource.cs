@@ -451,7 +451,8 @@ namespace Resources
 				// access denied
 				case 0x80070005: // E_ACCES
 					// The DCOM target depends on the type. For a server it is the server's own
-					// name on its computer; for a computer it is OpcEnum on that computer.
+					// name on its computer, as it is for a branch or item of that server; for a
+					// computer it is OpcEnum on that computer.
 					EComputer clrthis = null;
 					string sBody = "";
 					if (this is EServer)
@@ -463,6 +464,12 @@ namespace Resources
 					{
 						sBody = "OpcEnum";
 						clrthis = this as EComputer;
+					}
+					else if (this is EBranch || this is EItem)
+					{
+						EServer server = (this is EBranch) ? (this as EBranch).Server : (this as EItem).Server;
+						sBody = server.UserFriendlyName;
+						clrthis = server.Computer;
 					}
 					MessageInfo.Description += string.Format("OPC Expert (executing under the \"{1}\" user account) was able to reach the computer called {0}, but not permitted to establish a connection.", clrthis.UserFriendlyName, Environment.UserName);
 

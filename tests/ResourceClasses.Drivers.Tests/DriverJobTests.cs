@@ -71,6 +71,19 @@ namespace ResourceClasses.Drivers.Tests
         }
 
         [Fact]
+        public void OpcDaBranch_AccessDenied_IsDescribedForItsServersComputer()
+        {
+            var server = DaServer(new EComputer(null, "localhost"), TestDaServer.ProgID, TestDaServer.Clsid);
+            server.Connect();
+            EBranch plant = server.Browse().OfType<EBranch>().Single(b => b.UserFriendlyName == "Plant");
+            server.Disconnect();
+
+            string text = plant.CheckException(new Opc.ResultIDException(Opc.ResultID.E_ACCESS_DENIED));
+
+            Assert.Contains("was able to reach the computer called " + server.Computer.UserFriendlyName + ",", text);
+        }
+
+        [Fact]
         public void OpcXmlServer_ConnectsByHttpUrl_BrowsesAndReads()
         {
             var computer = new EComputer(null, "localhost");
