@@ -132,15 +132,14 @@ namespace Resources
     {
         public bool ContainsItems(List<string> items)
         {
-            // List Equals compares references, so this is true only when the exact same list
-            // instance is stored, not an equal set of names.
-            return Values.Any(i => i.Items.Equals(items));
+            // A subscription matches when it holds the same names in the same order.
+            return Values.Any(i => i.Items.SequenceEqual(items));
         }
         public JSubscriptionOLD GetSubscription(List<string> items)
         {
             foreach (JSubscriptionOLD subscription in Values)
             {
-                if (subscription.Items.Equals(items))
+                if (subscription.Items.SequenceEqual(items))
                 {
                     return subscription;
                 }

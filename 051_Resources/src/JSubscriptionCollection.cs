@@ -17,11 +17,10 @@ namespace Resources
     public class JSubscriptionCollection : Dictionary<string, JSubscription>
     {
         /// <summary>
-        /// List equality here is by reference, so only the exact list instance matches, not an
-        /// equal set of items.
+        /// A subscription matches when it holds the same items in the same order.
         /// </summary>
-        public bool ContainsItems(List<EItem> items) => Values.Any(i => i.Items.Equals(items));
+        public bool ContainsItems(List<EItem> items) => Values.Any(i => i.Items.Values.SequenceEqual(items));
 
-        public JSubscription GetSubscription(List<EItem> items) => Values.FirstOrDefault(i => i.Items.Equals(items));
+        public JSubscription GetSubscription(List<EItem> items) => Values.FirstOrDefault(i => i.Items.Values.SequenceEqual(items));
     }
 }

@@ -83,6 +83,18 @@ namespace ResourceClasses.Drivers.Tests
             Assert.Contains("was able to reach the computer called " + server.Computer.UserFriendlyName + ",", text);
         }
 
+        // A Rest API subscribe request reuses the subscription that holds the same items.
+        [Fact]
+        public void SubscriptionCollection_FindsTheSubscriptionOfTheSameItems()
+        {
+            var server = DaServer(new EComputer(null, "localhost"), TestDaServer.ProgID, TestDaServer.Clsid);
+            var items = new Dictionary<string, EItem> { { "State", server.GetDiagnosticItem(DiagnosticItem.DefaultDiagnosticItemTypes.ServerState) } };
+            var collection = new JSubscriptionCollection { { "s1", new JSubscription("s1", items) } };
+
+            Assert.True(collection.ContainsItems(items.Values.ToList()));
+            Assert.Equal("s1", collection.GetSubscription(items.Values.ToList()).ID);
+        }
+
         [Fact]
         public void OpcXmlServer_ConnectsByHttpUrl_BrowsesAndReads()
         {
