@@ -97,8 +97,8 @@ namespace MQTT_Library
         }
         /// <summary>
         /// Creates the folder if it is missing, so an empty list comes back instead of a failure.
-        /// Any error is logged and null is returned, and a caller that enumerates the result will
-        /// then throw.
+        /// A file that does not read as a certificate is logged and skipped; any other error is
+        /// logged and null is returned, and a caller that enumerates the result will then throw.
         /// </summary>
         public static IEnumerable<X509Certificate> GetRejectedCertificates(string path)
         {
@@ -111,7 +111,8 @@ namespace MQTT_Library
                 var certificates = new List<X509Certificate>();
                 foreach (var fileInfo in fileInfos)
                 {
-                    certificates.Add(new X509Certificate(fileInfo.FullName));
+                    try { certificates.Add(new X509Certificate(fileInfo.FullName)); }
+                    catch (Exception ex) { Console.WriteLine($"GetRejectedCertificates: {fileInfo.Name}: {ex.Message}"); }
                 }
                 return certificates;
             }
@@ -129,7 +130,7 @@ namespace MQTT_Library
         }
         /// <summary>
         /// Works the same way as GetRejectedCertificates: it creates the folder if needed, returns
-        /// null on any error, and reads only .der and .cer files.
+        /// null on any other error, skips a file that is no certificate, and reads only .der and .cer files.
         /// </summary>
         public static IEnumerable<X509Certificate> GetAcceptedCertificates(string path)
         {
@@ -142,7 +143,8 @@ namespace MQTT_Library
                 var certificates = new List<X509Certificate>();
                 foreach (var fileInfo in fileInfos)
                 {
-                    certificates.Add(new X509Certificate(fileInfo.FullName));
+                    try { certificates.Add(new X509Certificate(fileInfo.FullName)); }
+                    catch (Exception ex) { Console.WriteLine($"GetAcceptedCertificates: {fileInfo.Name}: {ex.Message}"); }
                 }
                 return certificates;
             }
