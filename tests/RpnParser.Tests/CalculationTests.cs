@@ -123,6 +123,15 @@ namespace RpnParser.Tests
             Assert.Equal(105.0, engine.Calculate(NoInputs, "Ramp(1000, 5, 6, 10) + 100", typeof(double), false).Value);
         }
 
+        [Theory]
+        [InlineData("Average(Item(\"Line1.Flow\"), 10)", true)]           // a rolling statistic is recalculated on a timer
+        [InlineData("Ping(\"localhost\") + Item(\"Line1.Flow\")", true)]
+        [InlineData("Sqrt(Item(\"Line1.Flow\"))", false)]                 // a plain function of one item waits for its changes
+        public void Calculator_OverOneItem_RequiresATimerOnlyForATimedFunction(string formula, bool expected)
+        {
+            Assert.Equal(expected, new RPNCalculator(formula, new List<Resource>()).bRequiresTimer);
+        }
+
         [Fact]
         public void RemovedRecord_LeavesTheFormulasThatShareItsInput()
         {

@@ -613,9 +613,9 @@ namespace Resources.InterProcess
         /// <returns></returns>
         private bool TimerRequiredFunction(string function)
         {
-            // Any name containing "ping" is excluded first, including PingPort.
+            // Any name containing "ping", including PingPort, needs a timer.
             if (function.ToLower().Contains("ping"))
-                return false;
+                return true;
 
             switch (function.ToLower())
             {
@@ -625,6 +625,7 @@ namespace Resources.InterProcess
                 case "minimum":
                 case "maximum":
                 case "standarddeviation":
+                    return true;
                 case "isna":
                 case "isnull":
                 case "isblank":
@@ -637,7 +638,7 @@ namespace Resources.InterProcess
                 case "alarm":
                     return false;
                 default:
-                    return true;
+                    return false;
             }
         }
 
