@@ -134,6 +134,38 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// The A&amp;C File Converter on a JSON alarm whose data type is "Double", saved as CSV (the save dialog answered as a
+        /// user does): the calculation record keeps the type Double.
+        /// </summary>
+        [Fact]
+        public void ACFileConverterKeepsTheAlarmDataType()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Directory.SetCurrentDirectory(folder);
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+            string json = Path.Combine(folder, "Level.json"), csv = Path.Combine(folder, "Level-converted.csv");
+            File.Delete(csv);
+            File.WriteAllText(json, "[{\"Name\":\"Level high\",\"AlarmID\":\"A300\",\"ItemID\":\"Plant.Level\",\"Severity\":\"High\",\"Mode\":\">\",\"Threshold\":\"5\",\"UpdateRate\":1000,\"DataType\":\"Double\"}]");
+            Type dialogForm = typeof(CommonDialog).GetNestedType("DialogForm", BindingFlags.NonPublic);
+            bool answered = false;
+            EventHandler user = (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && dialogForm.IsInstanceOfType(f));
+                if (dialog == null || answered) return;
+                answered = true;
+                var owner = (FileDialog)dialogForm.GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).Text = csv;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).PerformClick();
+            };
+            Application.Idle += user;
+            Resources.InterProcess_Resources.ACFileConverter.JSONfileToCSV(json);
+            Application.Idle -= user;
+
+            var records = Resources.InterProcess.Excelxml.ParsePluginCalculationCSV(csv, out _, out _);
+            Assert.Equal(typeof(double), records.Single().GetDatatype());
+        }
+
+        /// <summary>
         /// "OPC Expert.exe" of the folder run with the arguments until a log it writes says what is waited for (at most
         /// 120 s), then ended: its log.
         /// </summary>

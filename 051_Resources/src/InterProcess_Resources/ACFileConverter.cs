@@ -123,10 +123,10 @@ namespace Resources.InterProcess_Resources
         {
             System.Text.StringBuilder Formula = new System.Text.StringBuilder();
             CsvCalculationFile resulted_record = new CsvCalculationFile();
-            // Changes the source item in place: "number" becomes "Int32", and any name
-            // Type.GetType cannot resolve becomes "String".
+            // Changes the source item in place: "number" becomes "Int32", and any name that does
+            // not resolve as a System type, the way the calculation record resolves it, becomes "String".
             if (item.DataType.ToLower() == "number") item.DataType = "Int32"; // this is old OLD OPC Expert data type name
-            if (Type.GetType(item.DataType) == null) item.DataType = "String"; // in case we do not recognize the type, we settle for possibly most used type
+            if (Type.GetType("System." + item.DataType, false, true) == null) item.DataType = "String"; // in case we do not recognize the type, we settle for possibly most used type
             if (IsValidComparison(item.Mode))
                 Formula.Append("if(Item(\"" + item.ItemID + "\") " + item.Mode + " \"" + item.Threshold + "\", *, alarmk(\"" + item.AlarmID + "\", \"" + item.Severity + "\"))");
             if (item.Conditions != null)
