@@ -150,6 +150,16 @@ namespace ResourceClasses.Tests
         }
 
         [Fact]
+        public void ItemInformationFromTheBridge_KeepsTheDirectionNA()
+        {
+            var information = new ItemInformation { Direction = "Primary" };
+            information.UpdateItemInformation(new ItemInformation { Direction = "NA" }.SerializeToXml());
+
+            Assert.Equal("NA", information.Direction);
+            Assert.Equal("NA", ItemInformation.GetItemInformation(new ItemInformation { Direction = "NA" }.SerializeToXmlOLD()).Direction);
+        }
+
+        [Fact]
         public void AlarmArea_BecomesAnEventItemOfTheArea()
         {
             var server = new UAServer(new EComputer(null, "localhost"), "opc.tcp://localhost:48010");

@@ -205,12 +205,12 @@ namespace Expert_Server_Configuration
         /// <summary>
         /// XmlSerializer omits an attribute whose value equals its DefaultValue, and protobuf-net
         /// also skips writing values equal to DefaultValue. A Direction of "NA" is therefore not
-        /// written, and reading it back leaves the empty initializer value.
+        /// written, and reading it back keeps the initializer value, which is the same "NA".
         /// </summary>
         [ProtoMember(37)]
         [DefaultValue("NA")]
         [System.Xml.Serialization.XmlAttribute]
-        public string Direction { get; set; } = string.Empty;
+        public string Direction { get; set; } = "NA";
         #endregion Expression
 
         /// <summary>
