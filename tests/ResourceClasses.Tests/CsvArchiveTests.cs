@@ -183,5 +183,23 @@ namespace ResourceClasses.Tests
                 new HistoryReadDetails { StartTime = first.AddSeconds(-10), EndTime = DateTime.Now.AddMinutes(1) });
             Assert.Equal(new[] { 21.5, 22.5 }, history[0].Updates.Take(2).Select(u => Convert.ToDouble(u.Value)));
         }
+
+        [Fact]
+        public void CSVClient_CopiesOnlyTheMessagesAfterTheLastOneSent()
+        {
+            // The client's file already holds messages 1 to 4; the archive (as the store and
+            // forward's history request reads it) holds 1 to 6.
+            string directory = Path.Combine(m_directory, "Copy");
+            Directory.CreateDirectory(directory);
+            string[] archived = Enumerable.Range(1, 6).Select(i => "T1,2" + i + ",192,12:00:0" + i + "," + i).ToArray();
+            File.WriteAllLines(Path.Combine(directory, "Copy.csv"), archived.Take(4));
+            var client = new Resources.InterProcess.CSVClient(directory);
+            client.SetRequestMethods((start, end, blocksize, continuerequest) => continuerequest ? new Queue<string>()
+                : new Queue<string>(archived.Where(l => int.Parse(l.Split(',').Last()) > start)), () => 4);
+
+            client.Initialize(new Dictionary<string, EItem>(), 4);
+
+            Assert.Equal(archived, File.ReadAllLines(Path.Combine(directory, "Copy.csv")));
+        }
     }
 }

@@ -34,7 +34,7 @@ namespace Resources.InterProcess
             {
                 File.Create(filepath).Close();
             }
-            StartCopySim(0, 5);
+            StartCopySim(lastknownmessagenumbersent, -1);
 
             return true;
         }
