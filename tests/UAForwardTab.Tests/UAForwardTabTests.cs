@@ -171,6 +171,30 @@ namespace UAForwardTab.Tests
         }
 
         /// <summary>
+        /// A trigger that writes a value to an output item, opened again (Edit trigger) and
+        /// accepted unchanged, keeps writing that value to that item.
+        /// </summary>
+        [Fact]
+        public void TriggerForm_WithAWriteValueAction_OpensAgainAndKeepsIt()
+        {
+            var item = new CSVItem(m_sourceserver, "Flow", "Flow", new ItemProperties { DataType = typeof(double) });
+            var output = SourceItem("Valve");
+            item.CreateWatchdog(new List<Trigger> { new QualityTrigger { QualityBad = true, TriggerTrue = true } },
+                new List<Resources.Action> { new WriteValueAction(output, "0") });
+            var actions = new List<Resources.Action> { new ArchiveAction(), new EmailAction() };
+            using (var form = new Resources.Modals.TriggerForm(item, actions, new Resources.InterProcess.EmailSettingsConfiguration()))
+            {
+                form.Show();
+                Application.DoEvents();
+                ((Button)form.Controls.Find("btn_Ok", true).Single()).PerformClick();
+            }
+
+            var saved = Assert.Single(item.Watchdog.Actions.OfType<WriteValueAction>());
+            Assert.Same(output, saved._Item);
+            Assert.Equal("0", saved._Value);
+        }
+
+        /// <summary>
         /// Editing the forward server's MQTT broker (Edit settings) starts from its settings, TLS
         /// included, so accepting the dialog unchanged keeps TLS on.
         /// </summary>

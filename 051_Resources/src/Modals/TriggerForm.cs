@@ -284,6 +284,18 @@ namespace Resources.Modals
                         {
                             cb_SendEmail.Checked = true;
                         }
+                        else if (a is WriteValueAction)
+                        {
+                            cb_OutputItem.Checked = true;
+                            tb_WriteValue.Text = (a as WriteValueAction)._Value;
+                            // An action saved before an output item was dropped has no item;
+                            // the output box then keeps its prompt.
+                            if ((a as WriteValueAction)._Item != null)
+                            {
+                                tb_OutputItem.Text = (a as WriteValueAction)._Item.UserFriendlyName;
+                                tb_OutputItem.Tag = (a as WriteValueAction)._Item;
+                            }
+                        }
                         else
                             throw new NotImplementedException(a.GetType().Name);
                     }
