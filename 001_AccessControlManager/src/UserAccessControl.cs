@@ -706,9 +706,9 @@ namespace Access_Control_Manager
         /// <returns></returns>
         private bool GetRootPermission(SecurityObject security)
         {
-            // DeviceResource must be set before this runs, or it throws. Entries of this kind are
-            // checked on that node only, not its ancestors.
-            if (DeviceResource.GetAccessControlEntry(UserAccountManager, security, out AccessControlEntry entry))
+            // Without a device node (the root has no children) the default verdict stands. Entries
+            // of this kind are checked on that node only, not its ancestors.
+            if (DeviceResource != null && DeviceResource.GetAccessControlEntry(UserAccountManager, security, out AccessControlEntry entry))
             {
                 if (entry.AccessDenied(security.AccessType))
                 {

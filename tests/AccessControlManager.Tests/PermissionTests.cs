@@ -66,4 +66,18 @@ public class PermissionTests
         Assert.False(server.CheckPermission(read));
         Assert.Equal(SecurityObject.RejectionType.NotAllowedByDefault, read.RejectionClause);
     }
+
+    [Fact]
+    public void ConnectWithAnEmptyRootGetsTheDefaultPolicy()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "acl_" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        string acl = Path.Combine(dir, "AccessControl.xml");
+        File.WriteAllText(acl,
+            "<UserAccessControl><UserAccountFilePath>" + Path.Combine(dir, "UserAccounts.xml") + "</UserAccountFilePath>" +
+            "<Options Enabled=\"true\" AllowAll=\"true\" /><RootResource /></UserAccessControl>");
+        var server = new UserAccessControlManager(acl, "Plant");
+
+        Assert.True(server.CheckPermission(Request(AccessType.Connect, "operator", "op-pass")));
+    }
 }
