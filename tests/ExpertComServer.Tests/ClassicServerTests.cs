@@ -127,5 +127,12 @@ namespace ExpertComServer.Tests
             Assert.Equal("7:1:21.5", received.First());
             Assert.Contains("7:1:7.5", received);
         }
+
+        [Fact]
+        public void AddingAnUnknownItemWithAKnownOneFailsOnlyTheUnknownOne()
+        {
+            Dictionary<string, string> client = RunClient("addmixed");
+            Assert.Equal("1:False|2:True", client["addmixed"]);
+        }
     }
 }

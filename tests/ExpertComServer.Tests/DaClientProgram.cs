@@ -27,6 +27,8 @@ namespace ExpertComServer.Tests
                 Console.WriteLine("temperature=" + temperature);
                 if (args.FirstOrDefault() == "subscribe")
                     Subscribe(server, temperature);
+                else if (args.FirstOrDefault() == "addmixed")
+                    AddMixed(server, temperature);
                 else
                     ReadWrite(server, temperature);
                 server.Disconnect();
@@ -76,6 +78,15 @@ namespace ExpertComServer.Tests
                 changed.WaitOne(200);
             }
             lock (received) Console.WriteLine("received=" + string.Join("|", received));
+            server.CancelSubscription(group);
+        }
+
+        private static void AddMixed(Opc.Da.Server server, string temperature)
+        {
+            // An unknown item and a known one added to a group: each result keeps its own request's verdict.
+            ISubscription group = server.CreateSubscription(new SubscriptionState { Name = "mixed group", UpdateRate = 100, Active = true, ClientHandle = 8 });
+            ItemResult[] added = group.AddItems(new[] { new Item(new ItemIdentifier("No.Such.Item")) { ClientHandle = 1 }, new Item(new ItemIdentifier(temperature)) { ClientHandle = 2 } });
+            Console.WriteLine("addmixed=" + string.Join("|", added.Select(r => r.ClientHandle + ":" + r.ResultID.Succeeded())));
             server.CancelSubscription(group);
         }
 

@@ -1989,9 +1989,9 @@ namespace ExpertComServer
                     }
                 }
 
-                // Removing the nulls shifts positions, so in the loop below daitem indexes the
-                // results and items lists by the position in the compacted list, which no longer
-                // matches the original input once nulls were present.
+                // Removing the nulls shifts positions, so positions keeps each remaining item's
+                // place in the request for the results and items lists in the loop below.
+                var positions = Enumerable.Range(0, DeviceItems.Count).Where(i => DeviceItems[i] != null).ToList();
                 DeviceItems.RemoveAll(e => e == null);
 
                 if (DeviceItems.Count == 0)
@@ -2005,7 +2005,7 @@ namespace ExpertComServer
                 {
                     if (DeviceItems[daitem].Active)
                     {
-                        results[daitem].ResultID = ResultID.S_OK;
+                        results[positions[daitem]].ResultID = ResultID.S_OK;
                         if (DeviceItems[daitem].Properties.DataType == null ||
                             DeviceItems[daitem].Properties.DataType == typeof(EItem.UnknownType))
                         {
@@ -2023,12 +2023,12 @@ namespace ExpertComServer
                         if (DeviceItems[daitem].ResourceInfo.Count > 0)
                         {
                             ResourceInfo info = DeviceItems[daitem].ResourceInfo.Dequeue();
-                            results[daitem].ResultID = new ResultID(info.ErrorCode);
-                            results[daitem].DiagnosticInfo = info.Description;
+                            results[positions[daitem]].ResultID = new ResultID(info.ErrorCode);
+                            results[positions[daitem]].DiagnosticInfo = info.Description;
                         }
                         else
-                            results[daitem].ResultID = new ResultID(unchecked((int)0xC0040008));
-                        ExpertSubscriptionItems.Remove((int)items[daitem].ServerHandle);
+                            results[positions[daitem]].ResultID = new ResultID(unchecked((int)0xC0040008));
+                        ExpertSubscriptionItems.Remove((int)items[positions[daitem]].ServerHandle);
                         MonitoredItems.Remove(DeviceItems[daitem]);
                     }
                 }
