@@ -91,13 +91,13 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 			fileServerOptions.StaticFileOptions.ServeUnknownFileTypes = true;
 			fileServerOptions.EnableDirectoryBrowsing = true;
 
+			application.UseCors(CorsOptions.AllowAll);
+			Utilities.WriteLog("Enabling CORS Middleware with \"AllowAll\"");
+
 			application.UseFileServer(fileServerOptions);
 
 			// WebAPI for controllers and routes
 			application.UseWebApi(configuration);
-
-			application.UseCors(CorsOptions.AllowAll);
-			Utilities.WriteLog("Enabling CORS Middleware with \"AllowAll\"");
 
 		}
 	}

@@ -88,6 +88,18 @@ namespace RestApiPlugin.Tests
         }
 
         [Fact]
+        public void CrossOriginRequestsGetTheCorsHeader()
+        {
+            int port = StartDevice();
+            using (WebClient client = new WebClient())
+            {
+                client.Headers["Origin"] = "http://other.example";
+                client.DownloadString("http://localhost:" + port + "/browse");
+                Assert.Equal("http://other.example", client.ResponseHeaders["Access-Control-Allow-Origin"]);
+            }
+        }
+
+        [Fact]
         public void ResourceClassesRestClientReadsAnItemFromTheDevice()
         {
             int port = StartDevice();
