@@ -621,8 +621,8 @@ namespace OPCExpert
 
             bool bConnected = true;
             // This loops while the first point's server is not in the Asynchronous state,
-            // reconnecting if needed. It only exits once that server reports Asynchronous.
-            // ItemsAdded must not be empty, or First() throws.
+            // reconnecting if needed. It exits once that server reports Asynchronous, or when its
+            // connect fails. ItemsAdded must not be empty, or First() throws.
             do
             {
                 if (!ItemsAdded.First().Value.m_Item.Server.Connected)
@@ -633,7 +633,7 @@ namespace OPCExpert
                 }
                 else
                     Thread.Sleep(100);
-            } while (bConnected == true);
+            } while (bConnected == true && ItemsAdded.First().Value.m_Item.Server.Connected);
 
             if (bLiveStart)
             {
@@ -713,12 +713,12 @@ namespace OPCExpert
                 {
 
                     EItem item = value.Value.m_Item;
-                    // This reconnect wait runs on the UI thread. The form stops responding until
-                    // every server reports connected.
+                    // This reconnect wait runs on the UI thread, so it waits at most one reconnect
+                    // period per server; a server still down is reported by SubscribeItems.
                     if (item.Server.Connected == false)
                     {
                         item.Server.StartReconnect(new object[] { 0 });
-                        while (item.Server.Connected == false)
+                        for (int wait = 0; item.Server.Connected == false && wait < item.Server.ReconnectTime * 10; wait++)
                         {
                             Thread.Sleep(100);
                         }
