@@ -437,13 +437,13 @@ namespace OPCExpert
                                 if (!(i is UAItem || i is OPCItem))
                                     continue;
 
-                                // List view selections are grouped by item runtime type, while
-                                // tree selections below are grouped by server identifier; each
-                                // group gets its own worker thread.
-                                if (ServerItems.ContainsKey(i.GetType().ToString()))
-                                    ServerItems[i.GetType().ToString()].Add(i);
+                                // List view selections are grouped by server identifier, as
+                                // tree selections below are; each group gets its own worker
+                                // thread.
+                                if (ServerItems.ContainsKey(i.Server.GetIdentifier()))
+                                    ServerItems[i.Server.GetIdentifier()].Add(i);
                                 else
-                                    ServerItems.Add(i.GetType().ToString(), new List<EItem>() { i });
+                                    ServerItems.Add(i.Server.GetIdentifier(), new List<EItem>() { i });
                             }
                         }
                     }

@@ -215,6 +215,41 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// Update Item Properties on real-time rows of two DA servers of this computer asks each item's own server: each
+        /// server reports on its own item.
+        /// </summary>
+        [Fact]
+        public void UpdateItemPropertiesOfItemsOfTwoServersAsksEachItemsServer()
+        {
+            string cache = File.Exists(EComputer.CacheFileName) ? File.ReadAllText(EComputer.CacheFileName) : null, file = Path.GetFullPath("Da-two-servers.csv");
+            File.WriteAllLines(file, new[] { "Source Computer,Source ProgID,Source AppID,Source Item ID",
+                "localhost," + ResourceClasses.Drivers.Tests.TestDaServer.ProgID + ",{" + ResourceClasses.Drivers.Tests.TestDaServer.Clsid + "},Plant.Temperature",
+                "localhost," + ResourceClasses.Drivers.Tests.TestDaServerB.ProgID + ",{" + ResourceClasses.Drivers.Tests.TestDaServerB.Clsid + "},Plant.Count" });
+            try
+            {
+                using (MainForm form = Start())
+                {
+                    Resources.InterProcess.ExpertConfiguration.Options.AutoOpenProject = false;
+                    typeof(MainForm).GetMethod("LoadFile", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { file });
+                    Assert.True(WaitFor(() => Shown(form, "Successfully opened file \"Da-two-servers.csv\"")));
+                    ListView list = Field<ListView>(form, "lvRealTimeItems");
+                    Assert.True(WaitFor(() => list.VirtualListSize == 2));
+                    list.SelectedIndices.Add(0);
+                    list.SelectedIndices.Add(1);
+                    RightClick(form, list, "TSMI_UpdateItemProperties");
+                    Assert.True(WaitFor(() => Shown(form, "Succesfully updated item properties from item \"Plant.Temperature\"") &&
+                        Shown(form, "Succesfully updated item properties from item \"Plant.Count\"")));
+                    form.Close();
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+                if (cache == null) File.Delete(EComputer.CacheFileName); else File.WriteAllText(EComputer.CacheFileName, cache);
+            }
+        }
+
+        /// <summary>
         /// A DA server found on this computer whose class id holds the values the client's mimic installer writes is that
         /// mimic: its menu offers Edit Mimic, which opens the mimic window, and not Add Mimic.
         /// </summary>
