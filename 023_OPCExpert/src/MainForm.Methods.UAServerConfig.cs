@@ -802,9 +802,12 @@ namespace OPCExpert
             if (e.Button != MouseButtons.Left || bExpanding)
                 return;
             TreeView tree = sender as TreeView;
+            // A tree with no selected node has nothing to act on.
+            if (tree.SelectedNode == null)
+                return;
             int iRate = ExpertConfiguration.Options.SubscriptionRate;
-            // SelectedNode is used without a null check. Double-clicking an item subscribes it, a
-            // method node calls it, and any other node is refreshed.
+            // Double-clicking an item subscribes it, a method node calls it, and any other node
+            // is refreshed.
             if (tree.SelectedNode.Tag is UAItem && (tree.SelectedNode.Tag as UAItem).Item.NodeClass == NodeClass.Method)
             {
                 TSB_Call_Click(null, null);

@@ -52,6 +52,26 @@ namespace OPCExpert.Tests
             }
         }
 
+        /// <summary>A left double click on the destination tree, in which no node is selected, does nothing.</summary>
+        [Fact]
+        public void DoubleClickOnATreeWithNoSelectedNodeDoesNothing()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Debugging.LogTrace.Initialize(Path.Combine(folder, "Log Files/OPC Expert Client"), "OPC Expert Client");
+            Directory.SetCurrentDirectory(folder);
+
+            using (MainForm form = new MainForm(new[] { "-noprompt" }))
+            {
+                form.Show();
+                Application.DoEvents();
+                TreeView tree = Field<TreeView>(form, "tvRightTree");
+                Assert.Null(tree.SelectedNode);
+                typeof(TreeView).GetMethod("OnMouseDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tree, new object[] { new MouseEventArgs(MouseButtons.Left, 2, 10, 10, 0) });
+                Assert.Null(tree.SelectedNode);
+                form.Close();
+            }
+        }
+
         /// <summary>
         /// The snapshot commands of the program's help given together, after "-noprompt" ("-hosts localhost 127.0.0.1
         /// -baseline -exporthtml"): ProcessArguments takes the snapshot of both hosts, which the user closes, saves it as
