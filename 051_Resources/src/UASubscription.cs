@@ -1507,11 +1507,12 @@ namespace Resources
         {
           bool atWriteOnce1 = false;
           bool atWriteOnce2 = false;
-          // Results are matched to actualItems by position. A null result is treated as a failure
-          // and a bad status as a failed item. Only good results change item.Enabled.
+          // Results are matched by position to the monitored items sent, and each result goes to
+          // the item that is the handle of its monitored item. A null result is treated as a
+          // failure and a bad status as a failed item. Only good results change item.Enabled.
           for (int i = 0; i < results.Count; i++)
           {
-            EItem item = actualItems[i];
+            EItem item = (EItem)monitoredItemsToEnable[i].Handle;
             if (results[i] == null)
             {
               if (!atWriteOnce2)
@@ -1607,8 +1608,8 @@ namespace Resources
           // Without results, every item sent is assumed to have switched mode.
           for (int i = 0; i < monitoredItemsToEnable.Count; i++)
           {
-            actualItems[i].Enabled = enable;
-            actualItems[i].State = EItem.ItemState.Asynchronous;
+            ((EItem)monitoredItemsToEnable[i].Handle).Enabled = enable;
+            ((EItem)monitoredItemsToEnable[i].Handle).State = EItem.ItemState.Asynchronous;
           }
         }
 

@@ -150,5 +150,22 @@ namespace ResourceClasses.UAClient.Tests
             }
             lock (received) Assert.Contains(7.5, received);
         }
+
+        /// <summary>Disabling a list in which an item has no monitored item switches the subscribed item, not the one before it.</summary>
+        [Fact]
+        public void EnableItems_WithAnItemThatHasNoMonitoredItem_SwitchesTheSubscribedItem()
+        {
+            m_server.Connect();
+            EItem temperature = Find(m_server, "Temperature", 4);
+            int rate = 100;
+            Assert.True(m_server.SubscribeToItems(new List<EItem> { temperature }, ref rate));
+            Assert.True(temperature.Enabled);
+            var unsubscribed = new UAItem(m_server, new Opc.Ua.ReferenceDescription { NodeId = new Opc.Ua.ExpandedNodeId("Plant", 2), BrowseName = new Opc.Ua.QualifiedName("Plant"), DisplayName = new Opc.Ua.LocalizedText("Plant") });
+
+            m_server.Subscriptions.Values.Single().EnableItems(new List<EItem> { unsubscribed, temperature }, false);
+
+            Assert.False(temperature.Enabled);
+            Assert.NotEqual(EItem.ItemState.Asynchronous, unsubscribed.State);
+        }
     }
 }
