@@ -442,11 +442,11 @@ namespace Resources
                     }
                     if (results != null)
                     {
-                        // results are matched to ritems by position, so ritems must keep the order
-                        // in which the monitored items were passed to SetMonitoringMode.
+                        // results are matched by position to mitems, the monitored items passed to
+                        // SetMonitoringMode, and each goes to the item that is its handle.
                         for (int index = 0; index < results.Count; index++)
                         {
-                            EItem i = ritems[index];
+                            EItem i = mitems[index].Handle as EItem;
                             if (results[index] == null)
                             {
                                 LogTrace.WriteError("An error occurred adding the " + i.BrowsePath + " item");
@@ -526,8 +526,8 @@ namespace Resources
                     {
                         for (int index = 0; index < mitems.Count; index++)
                         {
-                            ritems[index].Enabled = enable;
-                            ritems[index].State = EItem.ItemState.Asynchronous;
+                            (mitems[index].Handle as EItem).Enabled = enable;
+                            (mitems[index].Handle as EItem).State = EItem.ItemState.Asynchronous;
                         }
                     }
                 }
