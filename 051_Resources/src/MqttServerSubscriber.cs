@@ -4398,7 +4398,8 @@ namespace Resources
                 }
                 else
                 {
-                    foreach (XElement value in element.Nodes())
+                    // A leaf element holds its value as text, so its item is made of the element itself.
+                    foreach (XElement value in new[] { element })
                     {
                         if (!parent.Items.ContainsKey(path))
                         {

@@ -296,4 +296,29 @@ public class SparkplugBTests
             }
         }
     }
+
+    [Fact]
+    public void SubscriberMakesAnItemOfAnXmlLeafElement()
+    {
+        using (var broker = new LoopbackBroker())
+        {
+            var options = new Dictionary<string, string> { { "URL", "127.0.0.1" }, { "Port", broker.Port.ToString() } };
+            var subscriber = new MqttServerSubscriber(new EComputer((Resource)null, "localhost"), "127.0.0.1:" + broker.Port, options);
+            try
+            {
+                subscriber.Connect();
+                broker.WaitForClient();
+                broker.Send(MqttExpert.PublishPacket("Plant/Tank", System.Text.Encoding.UTF8.GetBytes("<Tank><Level>42.5</Level></Tank>")));
+
+                var deadline = DateTime.Now.AddSeconds(10);
+                while (!subscriber.PropertiesDictionary.Keys.Any(k => k.EndsWith("Level")) && DateTime.Now < deadline)
+                    Thread.Sleep(100);
+                Assert.Contains(subscriber.PropertiesDictionary.Keys, k => k.EndsWith("Level"));
+            }
+            finally
+            {
+                subscriber.Disconnect();
+            }
+        }
+    }
 }
