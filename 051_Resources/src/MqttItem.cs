@@ -334,9 +334,7 @@ namespace Resources
         }
         public static ItemProperties DynamicItemProperties(XElement element, DateTime timestamp)
         {
-            var properties = new ItemProperties();
-
-            return properties;
+            return DynamicItemProperties(element.Value, timestamp, element.Name.ToString());
         }
 
         public static ItemProperties SetItemProperties(JItemVQT vqt, ItemProperties properties = null)

@@ -313,7 +313,7 @@ public class SparkplugBTests
                 var deadline = DateTime.Now.AddSeconds(10);
                 while (!subscriber.PropertiesDictionary.Keys.Any(k => k.EndsWith("Level")) && DateTime.Now < deadline)
                     Thread.Sleep(100);
-                Assert.Contains(subscriber.PropertiesDictionary.Keys, k => k.EndsWith("Level"));
+                Assert.Equal("42.5", subscriber.PropertiesDictionary.First(p => p.Key.EndsWith("Level")).Value.Value);
             }
             finally
             {
