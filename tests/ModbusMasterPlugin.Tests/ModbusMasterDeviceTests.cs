@@ -71,8 +71,10 @@ namespace ModbusMasterPlugin.Tests
                 Dictionary<string, EItem> items = plant.Browse().OfType<EItem>().ToDictionary(i => i.UserFriendlyName);
                 Assert.Equal(new[] { "Level", "Other", "Pump", "Setpoint" }, items.Keys.OrderBy(n => n));
 
-                // A read fetches the registers from the slave.
+                // A read fetches the registers from the slave, asking it once for each.
+                DateTime before = DateTime.Now;
                 m_client.ReadItems(new List<EItem> { items["Setpoint"], items["Level"] });
+                Assert.Equal(1, slave.ModbusLogData.Count(l => l != null && l.request && l.functionCode == 3 && l.timeStamp >= before));
                 Assert.Equal("1234", Convert.ToString(items["Setpoint"].Properties.Value));
                 Assert.Equal("77", Convert.ToString(items["Level"].Properties.Value));
 

@@ -557,8 +557,6 @@ namespace OPC_Expert_Modbus_Plugin_Server
                     if (MasterDictionary[read.SlaveKey].Connected)
                         read.Read();
 
-                    read.Read();
-
                     // Results are keyed by the requested item, so a duplicate item in one request
                     // makes Add throw.
                     rContainer.Add(i, new ItemContainer(read, 0));
