@@ -118,8 +118,9 @@ namespace Resources
       Name = name;
 
       Items = new SafeList<EItem>();
-      // FastItems must exist before AddItems runs below.
+      // FastItems and PollItems must exist before AddItems runs below.
       FastItems = new SafeDictionary<uint, EItem>();
+      PollItems = new SafeDictionary<string, EItem>();
       // The SDK subscription's handle points back at this wrapper, so code holding only the SDK
       // object can reach it. The subscription passed in must not be null.
       m_subscription.Handle = this;

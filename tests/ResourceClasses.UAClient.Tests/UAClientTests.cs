@@ -167,5 +167,22 @@ namespace ResourceClasses.UAClient.Tests
             Assert.False(temperature.Enabled);
             Assert.NotEqual(EItem.ItemState.Asynchronous, unsubscribed.State);
         }
+
+        /// <summary>An add in poll mode puts the UA item on the subscription's poll list.</summary>
+        [Fact]
+        public void AddItemsPrototype_InPollMode_PollsTheItem()
+        {
+            m_server.Connect();
+            EItem temperature = Find(m_server, "Temperature", 4);
+            int rate = 100;
+            bool exists = false;
+            var subscription = (UASubscription)m_server.AddSubscription("poll", true, ref rate, ref exists);
+            m_server.Options.PollServer = true;
+
+            subscription.AddItemsPrototype(new List<EItem> { temperature });
+
+            Assert.Equal(EItem.ItemState.Synchronous, temperature.State);
+            Assert.Same(temperature, subscription.PollItems[temperature.BrowsePath]);
+        }
     }
 }
