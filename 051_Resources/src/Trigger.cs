@@ -702,7 +702,8 @@ namespace Resources
         #region ITrigger Members
         /// <summary>
         /// Handles only the server-disconnect condition, under the same lock as Check so both never
-        /// update Triggered at once.
+        /// update Triggered at once. A latch is cleared only when the other enabled conditions have
+        /// recovered as well.
         /// </summary>
         public void CheckServerDisconnection()
         {
@@ -714,7 +715,7 @@ namespace Resources
                 if (Triggered == true) //If it is already true, check all other triggers before setting it to false
                 {
                     Debugging.LogTrace.WriteInfo("16093002 - The Trigger has already been triggered. Item: " + Item.BrowsePath); 
-                    if (AreServerDisconnectTriggerGood())
+                    if (AreServerDisconnectTriggerGood() && AreAllTriggersGood(true))
                     {
                         Triggered = false;
                         if (ValueChange.ValueOperandOne.Enabled == false)
@@ -763,9 +764,9 @@ namespace Resources
 
         /// <summary>
         /// Returns true only when every enabled condition has recovered; null (nothing enabled to
-        /// test) counts as not recovered, so the alert stays latched.
+        /// test) counts as not recovered, so the alert stays latched, unless bNoneEnabledIsGood.
         /// </summary>
-        private bool AreAllTriggersGood()
+        private bool AreAllTriggersGood(bool bNoneEnabledIsGood = false)
         {
             bool? bRet = null;
             if (QualityBad == true || QualityUncertain == true)
@@ -859,7 +860,7 @@ namespace Resources
                 }
             }
 
-            if (bRet == false || bRet == null)
+            if (bRet == false || (bRet == null && !bNoneEnabledIsGood))
             {
                 return false;
             }

@@ -82,6 +82,19 @@ namespace ResourceClasses.Core.Tests
             Assert.True(run.Wait(10000), "the action started the failing program again and again");
         }
 
+        [Fact]
+        public void Trigger_LatchedByBadQuality_StaysLatchedWhileTheServerIsConnected()
+        {
+            var server = new CSVReadServer(new EComputer(null, "localhost"), "Source.csv", new Resources.Drivers.CSVSettings { FilePath = "Source.csv" }) { Connected = true, State = EServer.ServerState.Asynchronous };
+            var item = new CSVItem(server, "Flow", "Flow", new ItemProperties { DataType = typeof(double), Validated = true });
+            item.Properties.SetQuality(0);   // Bad
+            var trigger = new ExpertTrigger(item) { QualityBad = true, Disconnected = true };
+
+            new WatchDog(new List<Trigger> { trigger }, new List<Action>()).Check(false);   // an item state change
+
+            Assert.True(trigger.Triggered);   // the quality is still Bad
+        }
+
         // The pipe reader reads back the messages ServerClient writes and refuses a message carrying any other type.
         [Fact]
         public void ProcessMessage_ReadsBackWhatIsWrittenAndRefusesOtherTypes()
