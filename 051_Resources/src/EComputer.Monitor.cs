@@ -315,7 +315,7 @@ public partial class EComputer : Resource, IXmlSerializable
         }
         try
         {
-            ipAddresses = Dns.GetHostAddresses(_strComputerName);
+            ipAddresses = Array.FindAll(Dns.GetHostAddresses(_strComputerName), a => a.AddressFamily == AddressFamily.InterNetwork);
         }
         catch (Exception ex)
         {
@@ -323,7 +323,7 @@ public partial class EComputer : Resource, IXmlSerializable
                                ex.Message);
         }
 
-        if (ipAddresses == null)
+        if (ipAddresses == null || ipAddresses.Length == 0)
             return sFoundProblem = "Could not get valid IP address for host.";
         // there are two IPv4 addresses for windows computers, the first one is external, the 2nd one is 
         //  internal, we need to find out which one
@@ -334,13 +334,12 @@ public partial class EComputer : Resource, IXmlSerializable
         }
         else
         {
-            // An empty list throws IndexOutOfRangeException here. It is not caught in this method.
             thisComputerIPAddress = ipAddresses[0].ToString();
             thisBytes = ipAddresses[0].GetAddressBytes();
         }
         try
         {
-            destIpAddresses = Dns.GetHostAddresses(_BrowsePath);
+            destIpAddresses = Array.FindAll(Dns.GetHostAddresses(_BrowsePath), a => a.AddressFamily == AddressFamily.InterNetwork);
         }
         catch (Exception ex)
         {
@@ -348,7 +347,7 @@ public partial class EComputer : Resource, IXmlSerializable
                                ex.Message);
         }
 
-        if (destIpAddresses == null)
+        if (destIpAddresses == null || destIpAddresses.Length == 0)
             return sFoundProblem = "Could not get valid IP address for host.";
         // there are two IPv4 addresses for windows computers, the first one is external, the 2nd one is 
         //  internal, we need to find out which one

@@ -33,6 +33,14 @@ namespace ResourceClasses.Core.Tests
             Assert.Equal(0.0, refused.Value);   // the computer answered, nothing listens
         }
 
+        [Fact]
+        public void UnreachableIPv6Computer_IsNotDiagnosedByIPv4Ranges()
+        {
+            string message = new EComputer(null, "::1").CheckSocketException(new SocketException((int)SocketError.HostUnreachable), 4840);
+
+            Assert.DoesNotContain("reserved IP address", message);   // ::1 read as the IPv4 octets 0.0
+        }
+
         [Theory]
         [InlineData("2 ** 3", 8)]
         [InlineData("3 * 2 ** 2", 12)]      // ** binds before *
