@@ -323,12 +323,13 @@ namespace Resources
             lock (m_subscriptionlock)
             {
                 var mitems = new List<Opc.Uaold.Client.MonitoredItem>();
+                var uaitems = items.OfType<UAItemOLD>().ToList();
 
                 if (m_subscription != null)
                 {
-                    foreach (EItem i in items)
+                    foreach (UAItemOLD i in uaitems)
                     {
-                        Opc.Uaold.Client.MonitoredItem m = (i as UAItemOLD).MonitoredItem;
+                        Opc.Uaold.Client.MonitoredItem m = i.MonitoredItem;
                         mitems.Add(m);
                     }
                     try
@@ -347,8 +348,8 @@ namespace Resources
                         return false;
                     }
                 }
-                // mitems was filled in the same order as items, so index ties each item to its
-                // monitored item. Items with no monitored item are left as they were.
+                // mitems was filled in the same order as the UA items of the list, so index ties each
+                // of them to its monitored item. Items with no monitored item are left as they were.
                 for (int index = 0; index < mitems.Count; index++)
                 {
                     if (mitems[index] == null)
@@ -357,13 +358,13 @@ namespace Resources
                     }
                     // The item is stopped and unlinked here, and removed from the server's active
                     // list as well as from FastItems.
-                    items[index].Watchdog.Stop();
+                    uaitems[index].Watchdog.Stop();
 
-                    items[index].Active = false;
-                    items[index].Enabled = false;
-                    items[index].Subscription = null;
-                    Server.ActiveItems.Remove(items[index]);
-                    items[index].State = EItem.ItemState.Disconnected;
+                    uaitems[index].Active = false;
+                    uaitems[index].Enabled = false;
+                    uaitems[index].Subscription = null;
+                    Server.ActiveItems.Remove(uaitems[index]);
+                    uaitems[index].State = EItem.ItemState.Disconnected;
                     FastItems.Remove(mitems[index].ClientHandle);
                     
 
