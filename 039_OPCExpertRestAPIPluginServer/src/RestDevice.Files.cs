@@ -64,8 +64,8 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 		public Dictionary<string, string> PluginServers = new Dictionary<string, string>();
 		public Dictionary<string, string> PluginComputers = new Dictionary<string, string>();
 		public Dictionary<string, Dictionary<string, string>> ItemIdentifiers = new Dictionary<string, Dictionary<string, string>>();
-		public Dictionary<string, string> ServerIdentifiers = new Dictionary<string, string>();
-		public Dictionary<string, string> ComputerIdentifiers = new Dictionary<string, string>();
+		public Dictionary<string, Dictionary<string, string>> ServerIdentifiers = new Dictionary<string, Dictionary<string, string>>();
+		public Dictionary<string, Dictionary<string, string>> ComputerIdentifiers = new Dictionary<string, Dictionary<string, string>>();
 		public Dictionary<string, EBranch> BranchLookUp = new Dictionary<string, EBranch>();
 		#endregion
 		#endregion

@@ -87,6 +87,8 @@ namespace OPC_Expert_Rest_API_Plugin_Server
             if (!ItemIdentifiers.ContainsKey(computer))
             {
                 ItemIdentifiers[computer] = new Dictionary<string, string>();
+                ServerIdentifiers[computer] = new Dictionary<string, string>();
+                ComputerIdentifiers[computer] = new Dictionary<string, string>();
             }
 
             if (!ItemIdentifiers[computer].ContainsKey(id))
@@ -157,14 +159,12 @@ namespace OPC_Expert_Rest_API_Plugin_Server
 
                 item_id = path;
 
-                // The result is cached per computer for the item id, while server and computer are
-                // cached by id alone. The same id seen under two computers therefore shares one
-                // cached server and computer entry.
+                // The result, server and computer are cached per computer for the item id.
                 ItemIdentifiers[computer][id] = item_id;
 
-                ServerIdentifiers[id] = eserver;
+                ServerIdentifiers[computer][id] = eserver;
 
-                ComputerIdentifiers[id] = ecomputer;
+                ComputerIdentifiers[computer][id] = ecomputer;
             }
 
             // These lookups run on both first and repeat calls, so the out values always come from
@@ -174,14 +174,14 @@ namespace OPC_Expert_Rest_API_Plugin_Server
                 item_id = ItemIdentifiers[computer][id];
             }
 
-            if (ServerIdentifiers.ContainsKey(id))
+            if (ServerIdentifiers[computer].ContainsKey(id))
             {
-                eserver = ServerIdentifiers[id];
+                eserver = ServerIdentifiers[computer][id];
             }
 
-            if (ComputerIdentifiers.ContainsKey(id))
+            if (ComputerIdentifiers[computer].ContainsKey(id))
             {
-                ecomputer = ComputerIdentifiers[id];
+                ecomputer = ComputerIdentifiers[computer][id];
             }
 
             return true;

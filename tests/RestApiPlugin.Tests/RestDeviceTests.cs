@@ -88,6 +88,16 @@ namespace RestApiPlugin.Tests
         }
 
         [Fact]
+        public void AnItemReadUnderTwoComputersResolvesOnTheComputerAskedFor()
+        {
+            int port = StartDevice();
+            string query = "read?item=Tag1&server=" + Uri.EscapeDataString("opc.tcp://localhost:4841/other") + "&computer=";
+            Get(port, query + "planta");
+            Get(port, query + "plantb");
+            Assert.StartsWith("PLANTA->", (string)Get(port, query + "planta")["data"][0]["BrowsePath"]);
+        }
+
+        [Fact]
         public void CrossOriginRequestsGetTheCorsHeader()
         {
             int port = StartDevice();
