@@ -114,7 +114,7 @@ namespace ExpertComServer.Tests
             Assert.Equal("21.5", client["read"]);
             Assert.Equal("True", client["written"]);
             Assert.Equal("42.25", client["readback"]);
-            Assert.Equal("2:42.25", client["mixed"]);
+            Assert.Equal("-|2:42.25|-", client["mixed"]);
         }
 
         [Fact]

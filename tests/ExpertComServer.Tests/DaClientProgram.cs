@@ -52,10 +52,11 @@ namespace ExpertComServer.Tests
             IdentifiedResult written = server.Write(new ItemValue[] { new ItemValue(temperature) { Value = 42.25 } }).Single();
             Console.WriteLine("written=" + written.ResultID.Succeeded());
             Console.WriteLine("readback=" + Read(server, temperature).Value);
-            // A device read of an unknown item and a known one: each result keeps its own request's handle.
+            // A device read of a known item between unknown ones: each result keeps its own request's place and handle.
             ItemValueResult[] mixed = server.Read(new[] { new Item(new ItemIdentifier("No.Such.Item")) { ClientHandle = 1, MaxAge = 0, MaxAgeSpecified = true },
-                new Item(new ItemIdentifier(temperature)) { ClientHandle = 2, MaxAge = 0, MaxAgeSpecified = true } });
-            Console.WriteLine("mixed=" + string.Join("|", mixed.Where(r => r.ResultID.Succeeded()).Select(r => r.ClientHandle + ":" + r.Value)));
+                new Item(new ItemIdentifier(temperature)) { ClientHandle = 2, MaxAge = 0, MaxAgeSpecified = true },
+                new Item(new ItemIdentifier("No.Such.Item")) { ClientHandle = 3, MaxAge = 0, MaxAgeSpecified = true } });
+            Console.WriteLine("mixed=" + string.Join("|", mixed.Select(r => r.ResultID.Succeeded() ? r.ClientHandle + ":" + r.Value : "-")));
         }
 
         private static void Subscribe(Opc.Da.Server server, string temperature)

@@ -2428,6 +2428,7 @@ namespace ExpertComServer
                 var results = new List<ItemValueResult>(items.Count);
                 var Items = new List<EItem>(items.Count);
                 var requested = new List<Opc.Da.Item>(items.Count);
+                var positions = new List<int>(items.Count);
                 if (!m_theserver.Connected)
                 {
                     //Bad results if server is not connected.
@@ -2463,6 +2464,7 @@ namespace ExpertComServer
                 {
                     if (item == null)
                     {
+                        results.Add(new ItemValueResult((string)null, ResultID.Da.E_INVALID_ITEM_NAME));
                         continue;
                     }
 
@@ -2474,6 +2476,8 @@ namespace ExpertComServer
                     {
                         Items.Add(DaItem);
                         requested.Add(item);
+                        positions.Add(results.Count);
+                        results.Add(result);
                     }
                     else
                     {
@@ -2502,7 +2506,7 @@ namespace ExpertComServer
                         time.Timestamp = Items[i].Properties.SourceTimestamp;
                         time.TimestampSpecified = true;
                         time.ResultID = new ResultID((Items[i]).Properties.ResultID);
-                        results.Add(time);
+                        results[positions[i]] = time;
                     }
                 }
                 m_logger.WriteMethodLog(false, " ExpertDevice.DeviceRead: Item count:" + (items == null ? "null" : items.Count().ToString()));
@@ -2519,6 +2523,7 @@ namespace ExpertComServer
                 var results = new List<ItemValueResult>(items.Count);
                 var Items = new List<EItem>(items.Count);
                 var requested = new List<SubscriptionItem>(items.Count);
+                var positions = new List<int>(items.Count);
                 if (!m_theserver.Connected)
                 {
                     //Bad results if server is not connected.
@@ -2554,6 +2559,7 @@ namespace ExpertComServer
                 {
                     if (item == null)
                     {
+                        results.Add(new ItemValueResult((string)null, ResultID.Da.E_INVALID_ITEM_NAME));
                         continue;
                     }
 
@@ -2565,6 +2571,8 @@ namespace ExpertComServer
                     {
                         Items.Add(DaItem);
                         requested.Add(item);
+                        positions.Add(results.Count);
+                        results.Add(result);
                     }
                     else
                     {
@@ -2593,7 +2601,7 @@ namespace ExpertComServer
                         time.Timestamp = Items[i].Properties.SourceTimestamp;
                         time.TimestampSpecified = true;
                         time.ResultID = new ResultID((Items[i]).Properties.ResultID);
-                        results.Add(time);
+                        results[positions[i]] = time;
                     }
                 }
                 m_logger.WriteMethodLog(false, " ExpertDevice.DeviceRead: Item count:" + (items == null ? "null" : items.Count().ToString()));
