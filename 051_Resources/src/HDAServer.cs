@@ -2366,7 +2366,18 @@ namespace Resources
         #region CheckServerStatus
         public override Opc.Da.ServerStatus CheckServerStatus()
         {
-            return (Pointer as Opc.Da.Server).GetStatus();
+            // The HDA server's status is handed on in the DA status that every server returns.
+            Opc.Hda.ServerStatus status = (Pointer as Server).GetStatus();
+            return new Opc.Da.ServerStatus
+            {
+                VendorInfo = status.VendorInfo,
+                ProductVersion = status.ProductVersion,
+                StatusInfo = status.StatusInfo,
+                StartTime = status.StartTime,
+                CurrentTime = status.CurrentTime,
+                ServerState = status.ServerState == Opc.Hda.ServerState.Up ? Opc.Da.serverState.running
+                    : status.ServerState == Opc.Hda.ServerState.Down ? Opc.Da.serverState.failed : Opc.Da.serverState.unknown
+            };
         }
         #endregion
 

@@ -157,10 +157,9 @@ namespace ResourceClasses.Drivers.Tests
             Assert.Equal(70, Convert.ToInt32(server.ReadItems(new List<EItem> { count }).Single().Value));
         }
 
-        [Fact]
-        public void HdaServer_ReadsRawHistoryAcrossMoreDataPages()
+        /// <summary>An HDAServer for the test HDA server of this machine.</summary>
+        private static HDAServer HdaServer()
         {
-            var computer = new EComputer(null, "localhost");
             var url = new Opc.URL("opchda://localhost/" + TestHdaServer.ProgID + "/{" + TestHdaServer.Clsid + "}");
             var hda = new Opc.Server(new OpcCom.Factory(), url)
             {
@@ -168,7 +167,25 @@ namespace ResourceClasses.Drivers.Tests
                 gClsid = new Guid(TestHdaServer.Clsid),
                 Description = "Drivers test HDA server"
             };
-            var server = new HDAServer(computer, hda);
+            return new HDAServer(new EComputer(null, "localhost"), hda);
+        }
+
+        [Fact]
+        public void HdaServer_ReportsTheStatusOfTheServer()
+        {
+            HDAServer server = HdaServer();
+            server.Connect();
+
+            Opc.Da.ServerStatus status = server.CheckServerStatus();
+
+            Assert.Equal(Opc.Da.serverState.running, status.ServerState);
+            Assert.Equal("Drivers tests", status.VendorInfo);
+        }
+
+        [Fact]
+        public void HdaServer_ReadsRawHistoryAcrossMoreDataPages()
+        {
+            HDAServer server = HdaServer();
 
             server.Connect();
             Assert.True(server.Connected);
