@@ -738,6 +738,8 @@ namespace Resources
                         itemProperties.Writeable = false;
                         CSVItem csvitem = new CSVItem(this, item.Parameters[xmlItem.ParameterConstants.Name], item.Parameters[xmlItem.ParameterConstants.ID], itemProperties)
                         { Alias = item.Parameters[xmlItem.ParameterConstants.Alias] };
+                        // An item loaded before (on reconnect, or when items join the header) stays.
+                        if (Items.ContainsKey(csvitem.GetItemIdentifier())) continue;
                         Items.Add(csvitem.GetItemIdentifier(), csvitem);
                         resItems.Add(csvitem);
                     }

@@ -185,6 +185,21 @@ namespace ResourceClasses.Tests
         }
 
         [Fact]
+        public void ReaderReconnects_WithAnItemAtServerLevelInTheHeader()
+        {
+            var source = new CSVBundleServer(m_computer, "Source", new CSVSettings { FilePath = Path.Combine(m_directory, "Source") });
+            string archivepath = Path.Combine(m_directory, "Archive");
+            var archive = new CSVBundleServer(m_computer, "Archive", new CSVSettings { FilePath = archivepath, FileChoice = FileChoices.AppendFile });
+            archive.AddItemsToHeader(new List<EItem> { ArchiveItem(source, "Level", "L1") });
+
+            var reader = new CSVReadServer(m_computer, "Archive", new CSVSettings { FilePath = archivepath, FileChoice = FileChoices.AppendFile });
+            reader.Connect();
+            reader.Disconnect();
+            reader.Connect();
+            Assert.Equal("Level", Assert.Single(reader.Items.Values).UserFriendlyName);
+        }
+
+        [Fact]
         public void CSVClient_CopiesOnlyTheMessagesAfterTheLastOneSent()
         {
             // The client's file already holds messages 1 to 4; the archive (as the store and
