@@ -90,5 +90,24 @@ namespace ResourceClasses.Tests
             var row = new Excelxml.CsvBridgeFile { SourceServer = "Source", SourceItemAlias = "Item 1", DestinationServer = "Archive", DestinationItemAlias = "Item 2" };
             Assert.Equal(("Item 1", "Item 2"), (row.GetValueFromRecord(Excelxml.ExcelColumns.Column.SourceItemAlias), row.GetValueFromRecord(Excelxml.ExcelColumns.Column.DestinationItemAlias)));
         }
+
+        [Fact]
+        public void SavedBridgesFromACsvArchive_OpenWithTheirSourceItemAliases()
+        {
+            var computer = new EComputer(null, Environment.MachineName);
+            var archive = new CSVSArchiveServer(computer, "Archive.csv", new Resources.Drivers.CSVSettings { FilePath = "Archive.csv" });
+            var input = new CSVItem(archive, "Level", "Level", new ItemProperties { DataType = typeof(double) }) { Alias = "Tank Level" };
+            var bridge = new EVirtualItem(new DataTransferEngine(new EComputer(null, "localhost"), "Bridge Server"), new List<Resource> { input }, "Level", typeof(double), null, null,
+                NewItem(NewServer(computer, "opc.tcp://localhost:48020/Destination", "Destination"), "Copy.Level"));
+            var columns = Excelxml.ExcelColumns.BridgeItemColumnsDefaultSaveConfig;
+            columns.Add(Excelxml.ExcelColumns.Column.SourceItemAlias);
+            Excelxml.ExportToCSVBridge(columns, new List<EItem> { bridge }, m_file, true);
+
+            List<Resource> resources = Excelxml.ParseCSVFile(new EComputer(null, Environment.MachineName), new ENetwork(null, "Entire Network"), m_file, out var errors, out var warnings);
+
+            Assert.Empty(errors);
+            var opened = resources.OfType<EVirtualServer>().Single().Items.Values.Cast<EVirtualItem>().Single();
+            Assert.Equal("Tank Level", opened.InputItems.Single().Alias);
+        }
     }
 }

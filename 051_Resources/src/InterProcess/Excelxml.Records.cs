@@ -544,10 +544,8 @@ namespace Resources.InterProcess
                     case ExcelColumns.Column.SourceItemName:
                         return SourceItemName;
 
-                    // The source alias column returns SourceItemName. What a caller receives
-                    // depends on this mapping, not on the column name.
                     case ExcelColumns.Column.SourceItemAlias:
-                        return SourceItemName;
+                        return SourceItemAlias;
 
                     case ExcelColumns.Column.SourceItemID:
                         return SourceItemID;
