@@ -186,6 +186,38 @@ namespace OPCExpert.Tests
         }
 
         /// <summary>
+        /// The A&amp;C File Converter on a CSV alarm whose condition is "&lt;&gt;" (not equal), saved as JSON (the save
+        /// dialog answered as a user does): the alarm keeps its mode "&lt;&gt;".
+        /// </summary>
+        [Fact]
+        public void ACFileConverterKeepsANotEqualCondition()
+        {
+            string folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            Directory.SetCurrentDirectory(folder);
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+            string csv = Path.Combine(folder, "Pump.csv"), json = Path.Combine(folder, "Pump-converted.json");
+            File.Delete(csv);
+            File.Delete(json);
+            Resources.InterProcess.CsvCalculationFile.WriteToCSV(csv, "Pump stopped", "ifError(ifNull(if(Item(\"Plant.Pump\") <> \"1\", alarmk(\"0\",\"none\"), alarmk(\"A400\", \"High\")), alarmk(-1,\"lastval\")), alarmk(-1,\"lastval\"))", typeof(int), 1000);
+            Type dialogForm = typeof(CommonDialog).GetNestedType("DialogForm", BindingFlags.NonPublic);
+            bool answered = false;
+            EventHandler user = (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && dialogForm.IsInstanceOfType(f));
+                if (dialog == null || answered) return;
+                answered = true;
+                var owner = (FileDialog)dialogForm.GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).Text = json;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner)).PerformClick();
+            };
+            Application.Idle += user;
+            Resources.InterProcess_Resources.ACFileConverter.CSVfileToJSON(csv);
+            Application.Idle -= user;
+
+            Assert.Equal("<>", (string)Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(json)).Single()["Mode"]);
+        }
+
+        /// <summary>
         /// "OPC Expert.exe" of the folder run with the arguments until a log it writes says what is waited for (at most
         /// 120 s), then ended: its log.
         /// </summary>

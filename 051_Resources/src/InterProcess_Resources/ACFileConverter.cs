@@ -179,8 +179,8 @@ namespace Resources.InterProcess_Resources
             // id or threshold that contains a comma breaks the parse.
             string Formula = record.Formula.Replace(DefaultResolvePrefix, string.Empty).Replace(DefaultResolveSufix, string.Empty).Replace("\"", string.Empty);
             // Matches a comparison operator bounded by whitespace or a quote; the longer operators
-            // are listed first so "<=" is not read as "<".
-            string RegexPattern = @"[\s\""](?><=|>=|<|>|<>|==|=|!=)[\s\""]";
+            // are listed first so "<=" or "<>" is not read as "<".
+            string RegexPattern = @"[\s\""](?><=|>=|<>|<|>|==|=|!=)[\s\""]";
             string[] formula_split = Formula.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
             List<JConditions> temp_conditions = new List<JConditions>();
             List<string> temp_severities = new List<string>();
