@@ -160,6 +160,20 @@ namespace ResourceClasses.Tests
         }
 
         [Fact]
+        public void ItemInformationCsv_IsReadBackWhereTheListSeparatorIsNotAComma()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                string csv = new ItemInformation { SourceValue = "21.5", DestinationValue = "22" }.SerializeToCsv();
+                var information = ItemInformation.GetItemInformationCsv(csv);
+                Assert.Equal(("21.5", "22"), (information.SourceValue, information.DestinationValue));
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void AlarmArea_BecomesAnEventItemOfTheArea()
         {
             var server = new UAServer(new EComputer(null, "localhost"), "opc.tcp://localhost:48010");

@@ -884,7 +884,8 @@ namespace Expert_Server_Configuration
         {
             using (var sRead = new StringReader(text))
             { 
-            CsvConfiguration csvconfiguration = new CsvConfiguration(CultureInfo.CurrentCulture);
+            // Read with the invariant culture SerializeToCsv writes with.
+            CsvConfiguration csvconfiguration = new CsvConfiguration(CultureInfo.InvariantCulture);
             csvconfiguration.HasHeaderRecord = false;
             using (var csv = new CsvReader(sRead, csvconfiguration))
             {
