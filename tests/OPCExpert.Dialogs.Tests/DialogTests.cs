@@ -382,5 +382,42 @@ namespace OPCExpert.Dialogs.Tests
                 try { Directory.Delete(dir, true); } catch (Exception) { }
             }
         }
+
+        // Authentication Manager, Certificates tab: a certificate file imported (the file dialog
+        // answered) goes into the server's trusted store, as its row says.
+        [Fact]
+        public void AuthenticationManager_ImportTrustsTheCertificate()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var cert = Opc.Ua.CertificateFactory.CreateCertificate("urn:peer", "Peer", "CN=Peer", null, 2048, 12);
+            string file = Path.Combine(dir, "Peer.der");
+            File.WriteAllBytes(file, cert.RawData);
+            var trusted = new Opc.Ua.CertificateTrustList { StorePath = Path.Combine(dir, "trusted") };
+            var creator = new Expert_Server_Configuration.UAServerCreator("Peer Server", "opc.tcp://localhost:62599/Peer", dir, Expert_Server_Configuration.UAServerCreator.ServerType.Custom);
+            creator.ApplicationConfiguration = new Opc.Ua.ApplicationConfiguration { SecurityConfiguration = new Opc.Ua.SecurityConfiguration { TrustedPeerCertificates = trusted, RejectedCertificateStore = new Opc.Ua.CertificateStoreIdentifier { StorePath = Path.Combine(dir, "rejected") } } };
+            var manager = new Expert_Server_Configuration.UAServerManager(creator);
+            Type dialogForm = typeof(CommonDialog).GetNestedType("DialogForm", System.Reflection.BindingFlags.NonPublic);
+            EventHandler user = (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && dialogForm.IsInstanceOfType(f));
+                if (dialog == null) return;
+                var owner = (FileDialog)dialogForm.GetField("owner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dialog);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner)).Text = file;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner)).PerformClick();
+            };
+            using (var dlg = new OPCExpert.Modals.AuthenticationManagerDialog(manager.Server, manager, manager.Server, Path.Combine(dir, "Users.xml")))
+            {
+                dlg.Show();
+                Find<TabControl>(dlg, t => true).SelectedTab = Find<TabPage>(dlg, t => t.Name == "tab_certificates");
+                Application.Idle += user;
+                ClickOk(dlg, "&Import");
+                Application.Idle -= user;
+                Assert.Contains(Find<ListView>(dlg, l => true).Items.Cast<ListViewItem>(), i => i.SubItems[1].Text == "Trusted");
+            }
+            using (var store = trusted.OpenStore())
+                Assert.Single(store.FindByThumbprint(cert.Thumbprint).Result);
+            Directory.Delete(dir, true);
+        }
     }
 }

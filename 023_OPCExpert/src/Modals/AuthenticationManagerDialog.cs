@@ -1055,7 +1055,7 @@ namespace OPCExpert.Modals
         }
 
         /// <summary>
-        /// Only the list is changed here; no certificate store is opened.
+        /// The chosen certificate is added to the trusted store and listed as trusted.
         /// </summary>
         private void btn_import_Click(object sender, EventArgs e)
         {
@@ -1069,6 +1069,9 @@ namespace OPCExpert.Modals
                     {
                         if (IsCertificate(dialog.FileName))
                         {
+                            ICertificateStore trust = TrustedCertificates.OpenStore();
+                            trust.Add(new X509Certificate2(dialog.FileName)).Wait();
+                            trust.Close();
                             AddCertificateItem(dialog.FileName, true);
                         }
                     }
