@@ -669,12 +669,12 @@ namespace ExpertModals
 
 
         /// <summary>
-        /// The button's DialogResult closes the dialog after this returns, whatever SaveSettings
-        /// reports.
+        /// The button's DialogResult closes the dialog after this returns, unless SaveSettings
+        /// reports a failure, which keeps the dialog open.
         /// </summary>
         private void btn_Apply_Click(object sender, EventArgs e)
         {
-            SaveSettings();            
+            if (!SaveSettings()) DialogResult = DialogResult.None;
         }
 
         /// <summary>

@@ -66,5 +66,26 @@ namespace ExpertModals.Tests
                 }
             Assert.Contains("<PasswordRequired Value=\"True\"", File.ReadAllText(path));
         }
+
+        /// <summary>
+        /// A server setting emptied and the dialog's OK clicked: the setting cannot be saved, so the dialog does not
+        /// answer OK (which its callers take as saved).
+        /// </summary>
+        [Fact]
+        public void EmptiedSetting_OkDoesNotAnswerOk()
+        {
+            var creator = new UAServerCreator("Simulation", "opc.tcp://localhost:62595/Simulation", m_directory, UAServerCreator.ServerType.Custom);
+            Assert.True(creator.Install());
+            creator.Initialize();
+            using (var configurator = new ModularServerConfigurator(creator))
+            {
+                configurator.Show();
+                var server = (DataGridView)typeof(ModularServerConfigurator).GetField("datagrid_Server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator);
+                foreach (DataGridViewRow row in server.Rows)
+                    if ((string)row.Cells[0].Value == "MaxSessionCount") row.Cells[1].Value = null;
+                ((Button)typeof(ModularServerConfigurator).GetField("btn_Apply", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configurator)).PerformClick();
+                Assert.NotEqual(DialogResult.OK, configurator.DialogResult);
+            }
+        }
     }
 }
