@@ -63,7 +63,7 @@ namespace Resources.InterProcess
             int count = 0;
 
             // SecondsSinceChanged and each function that TimerRequiredFunction flags add one to
-            // the count. bRequiresTimer is false only when the count is exactly one.
+            // the count. Any of them makes bRequiresTimer true.
             foreach (RpnElement element in Tokens)
             {
                 if (element.ElementType == ElementType.Variable && element.StrValue.ToLower() == "secondssincechanged")
@@ -77,7 +77,7 @@ namespace Resources.InterProcess
                 }
             }
 
-            bRequiresTimer = (count == 1) ? false : true;
+            bRequiresTimer = count > 0;
 
         }
 
