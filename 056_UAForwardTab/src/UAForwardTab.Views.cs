@@ -241,9 +241,8 @@ namespace UAForwardTab
             //Get EItems
             List<EItem> eItems = new List<EItem>();
             List<EItem> selectedItems = GetSelectedItems();
-            // Cast<UAItem> throws if any selected item is not a UAItem, even though the loop below
-            // would skip such items.
-            Dictionary<UAItem, Expert_Server_Configuration.ItemInformation> uaItemsInformation = ExpertModals.BrowserTrend.GetItemInformationPairs(ServerManager, selectedItems.Cast<UAItem>().ToList());
+            // Selected items that are not UAItems are left out here, as the loop below skips them.
+            Dictionary<UAItem, Expert_Server_Configuration.ItemInformation> uaItemsInformation = ExpertModals.BrowserTrend.GetItemInformationPairs(ServerManager, selectedItems.OfType<UAItem>().ToList());
             foreach (EItem parentItem in selectedItems)
             {
                 UAItem item = parentItem as UAItem;

@@ -208,5 +208,26 @@ namespace UAForwardTab.Tests
                 Assert.Contains("TLS:true", dialog.GetServerOptions().Options);
             }
         }
+
+        /// <summary>
+        /// New Trend of the Trend menu (its items come from the tab through BrowserTrend's delegate) on a selection
+        /// that holds a forward item not yet live: the tab's trend items are built without it, and no error is reported.
+        /// </summary>
+        [Fact]
+        public void NewTrend_OnAnItemNotLive_ReportsNoError()
+        {
+            CreateForwardingServer("Setpoint");
+            var tab = OpenTab(NewCreator());
+            ListView list = List(tab);
+            list.SelectedIndices.Add(0);
+            var trend = list.ContextMenuStrip.Items.Find("trendToolStripMenuItem", true).OfType<ToolStripMenuItem>().Single();
+            trend.PerformClick();
+            var errors = new List<string>();
+            ExpertModals.BrowserTrend.WriteEventErrorHandler report = (name, format, args) => errors.Add(string.Format(format, args));
+            ExpertModals.BrowserTrend.WriteEventError += report;
+            try { trend.DropDownItems[0].PerformClick(); }
+            finally { ExpertModals.BrowserTrend.WriteEventError -= report; }
+            Assert.Empty(errors);
+        }
     }
 }
