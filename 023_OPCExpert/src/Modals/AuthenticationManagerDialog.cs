@@ -512,7 +512,8 @@ namespace OPCExpert.Modals
                 {
                     // Watches the parent of the trusted store, including subdirectories. The
                     // rejected store is covered only if it lies under the same parent. Only
-                    // Changed events trigger a refresh.
+                    // Changed events trigger a refresh; a read is no change, as the refresh reads
+                    // every certificate.
                     ServiceDirectoryWatcher = new FileSystemWatcher(service_path);
                     ServiceDirectoryWatcher.NotifyFilter = NotifyFilters.CreationTime
                                          | NotifyFilters.LastWrite
@@ -522,7 +523,6 @@ namespace OPCExpert.Modals
                                          | NotifyFilters.Attributes
                                          | NotifyFilters.Size
                                          | NotifyFilters.LastWrite
-                                         | NotifyFilters.LastAccess
                                          | NotifyFilters.CreationTime
                                          | NotifyFilters.Security;
 
