@@ -647,9 +647,10 @@ namespace OPCExpert
                         foreach (Resources.InterProcess.xmlBranch branch in serv.Branches)
                         {
                             Resources.EBranch out_branch = Resources.InterProcess.ResourceTransformations.CreateChildResources(newserver, branch, createdresources);
-                            // Branches.Add throws if a branch with the same identifier is already
-                            // present, which can happen when the server was reused.
-                            newserver.Branches.Add(out_branch.GetIdentifier(), out_branch);
+                            // A reused server may already hold a branch with the same identifier,
+                            // which is kept.
+                            if (!newserver.Branches.ContainsKey(out_branch.GetIdentifier()))
+                                newserver.Branches.Add(out_branch.GetIdentifier(), out_branch);
                         }
 
                         // items and thier data values

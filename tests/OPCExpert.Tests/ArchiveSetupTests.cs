@@ -197,6 +197,22 @@ namespace OPCExpert.Tests
             });
         }
 
+        /// <summary>The archive's saved header opened in the client while the server of its items, with its branch, is browsed there.</summary>
+        [Fact]
+        public void CsvArchive_SavedArchiveOpensWhileItsServerIsBrowsed()
+        {
+            Archive("CSV (Excel)", dialog => Click(dialog, "OK"), (form, tab, server, items) =>
+            {
+                Assert.True(WaitFor(() => Recorded(42.25), 60), "The archive file does not hold the two values written");
+                var csv = typeof(MainForm).GetField("AutoAddDatabase", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form) as CSVBundleServer;
+                // The saved header lists also the server's branch, which the client has browsed.
+                var header = System.Xml.Linq.XDocument.Load(csv.Settings.FilePath + ".oea");
+                header.Descendants("Server").First().AddFirst(System.Xml.Linq.XElement.Parse("<Branch Type=\"UABranch\" Name=\"Archive Simulation\" ID=\"ns=2;s=Archive Simulation\" />"));
+                header.Save(csv.Settings.FilePath + ".oea");
+                Call(form, "SetUpSavedCSVArchive", csv.Settings.FilePath + ".oea");
+            });
+        }
+
         /// <summary>
         /// The operator refreshes this computer in the tree (F5), whose browse finds the archive as a CSV server, and opens
         /// the archive's node: it connects and browses, and its items from its header come under the node in place of the
