@@ -185,7 +185,7 @@ namespace Resources
 
         /// <summary>
         /// Runs on a background thread. DataChanged is raised after a successful query even when it
-        /// returned no rows.
+        /// returned no rows, and after a failed one with the item marked bad.
         /// </summary>
         void GetEvents()
         {
@@ -229,9 +229,12 @@ namespace Resources
             }
             catch (Exception ex)
             {
-                // Errors are swallowed: the flag is still cleared below and DataChanged is not
-                // raised.
+                // A failed query registers no further notification, so the item is marked bad and
+                // reported; the flag is still cleared below.
                 resultstring = ex.Message;
+                Properties.SetQuality((uint)Opc.Da.Quality.Bad.QualityBits);
+                if (DataChanged != null)
+                    DataChanged(null, new List<EItem>() { this });
             }
             bReadingBuys = false;
             Monitor.Exit(this);
