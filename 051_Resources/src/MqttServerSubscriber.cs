@@ -4025,7 +4025,7 @@ namespace Resources
             {
                 tmp = string.Format("{0}/{1}/{2}", split_topic[0], split_topic[1], "NDEATH");
             }
-            else if (split_topic.Count() > 2)
+            else if (split_topic.Count() > 3)
             {
                 tmp = string.Format("{0}/{1}/{2}/{3}", split_topic[0], split_topic[1], "NDEATH", split_topic[3]);
             }

@@ -225,6 +225,14 @@ public class SparkplugBTests
         Assert.Equal(new[] { "Flow", "Level" }, read.Items.Keys.OrderBy(k => k));
     }
 
+    /// <summary>A JSON subscriber drops the node death of a topic of three levels as of one of four.</summary>
+    [Fact]
+    public void SubscriberUnsubscribesTheNodeDeathOfAThreeLevelTopic()
+    {
+        var subscriber = new MqttServerSubscriber(new EComputer((Resource)null, "localhost"), "127.0.0.1:1883", new Dictionary<string, string> { { "URL", "127.0.0.1" } });
+        subscriber.UnsubscribeFromJsonNDEATH("Plant/Area/Tank");
+    }
+
     [Fact]
     public void AcceptedBrokerCertificate_PassesWhenTheRejectedFolderHoldsAFileThatIsNoCertificate()
     {
