@@ -906,6 +906,7 @@ namespace Resources
                             return;
                         }
                     }
+                    Thread.Sleep(100);
                 }
 
                 catch (Exception e)

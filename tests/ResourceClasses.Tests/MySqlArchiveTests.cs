@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Resources;
 using Xunit;
@@ -27,6 +29,32 @@ namespace ResourceClasses.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        [DllImport("libc")]
+        static extern int syscall(int number);
+
+        /// <summary>The history catch-up, while the archive is not connected, waits between its checks instead of spinning.</summary>
+        [Fact]
+        public void CatchUp_WaitsWhileDisconnected()
+        {
+            var server = new MYSQLArchiveServer();
+            string stat = null;
+            new Thread(() =>
+            {
+                stat = $"/proc/self/task/{syscall(186)}/stat"; // gettid
+                typeof(MYSQLArchiveServer).GetMethod("CatchUpHistory", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(server, new object[] { 0 });
+            }) { IsBackground = true }.Start();
+            Thread.Sleep(500);
+            // utime + stime of the catch-up's thread, in clock ticks (1/100 s).
+            long Ticks() { string[] f = File.ReadAllText(stat).Split(')')[1].Split(' '); return long.Parse(f[12]) + long.Parse(f[13]); }
+            long before = Ticks();
+            Thread.Sleep(1000);
+            long used = Ticks() - before;
+            // Connected, the catch-up's first history request parks it for good.
+            server.SetRequestMethods((a, b, c, d) => { Thread.Sleep(Timeout.Infinite); return null; }, null, null, null);
+            server.Connected = true;
+            Assert.True(used < 30, "The catch-up used " + used + " ticks of CPU in one second");
         }
 
         [Fact]
