@@ -240,7 +240,8 @@ namespace OPCExpert
 
             // servers_dict can also be filled by the background discovery task, so the returned
             // list reflects only what was added by the time this line runs.
-            return servers_dict.Values.ToList();
+            lock (servers_dict)
+                return servers_dict.Values.ToList();
         }
 
         private void ScanLocalDiscoveryServerTask(EComputer computer, Dictionary<string, EServer> servers)
@@ -272,8 +273,9 @@ namespace OPCExpert
                         continue;
                     }
 
-                    // cache it
-                    servers.Add(id, browse_server);
+                    // cache it; the port scan and the caller read the dictionary on other threads
+                    lock (servers)
+                        servers.Add(id, browse_server);
 
                     // Notify visual state we have a live one in the bunch
                     if (computer.State != EComputer.ComputerState.ServerArePresent)
@@ -313,8 +315,11 @@ namespace OPCExpert
 
                 // Blocking on .Result is acceptable here because this method runs on a thread-pool
                 // thread via ScanKnownPortAndPopulateAsync, not on the UI thread.
+                List<EServer> known_servers;
+                lock (servers)
+                    known_servers = servers.Values.ToList();
                 var discovered_servers = computer
-                    .PortScanForUAAsync(servers.Values.ToList(), information)
+                    .PortScanForUAAsync(known_servers, information)
                     .Result;
 
                 // Immediately report
