@@ -884,10 +884,10 @@ namespace Resources
                             }
 
 
-                            if (!fail)
+                            if (!fail && icls.Count > 0)
                             {
                                 // The next request starts at the MessageID of the last container
-                                // written. icls is indexed without checking whether it is empty.
+                                // written. A batch with nothing to write waits for the next pass.
                                 WriteHistory(icls);
                                 startmessage = icls[icls.Count - 1].MessageID;
                             }
