@@ -32,6 +32,9 @@ namespace ExpertComServer.Tests
                 else
                     ReadWrite(server, temperature);
                 server.Disconnect();
+                // Returning from Main, Mono aborts the background threads, and an abort that lands in its timer
+                // scheduler's sort ends the program with an unhandled exception; Exit suspends them instead.
+                Environment.Exit(0);
                 return 0;
             }
             catch (Exception e)
